@@ -1,0 +1,6 @@
+namespace BrasaRix.SignalSupply_GPT;
+using BrasaRix.SignalAssignment_GPT;
+/// <summary>
+/// Carries a signal plan with its hash; equality compares both members.
+/// </summary>
+internal sealed record SignalSnapshot_GPT(SignalPlan_GPT Plan, string Hash);

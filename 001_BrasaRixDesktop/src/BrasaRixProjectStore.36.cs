@@ -1,0 +1,4 @@
+namespace BrasaRix.Desktop;
+internal static partial class BrasaRixProjectStore
+{
+}

@@ -1,0 +1,7 @@
+using System.Text.Json;
+
+namespace BrasaRix.Desktop;
+
+internal static partial class NativeBaseModelNumericsService
+{
+}

@@ -1,0 +1,146 @@
+using System.Collections.Concurrent;
+using System.IO;
+using System.Text.Json;
+
+namespace BrasaRix.Desktop;
+
+internal static class TerrainService
+{
+    private static readonly ConcurrentDictionary<string, Job> Jobs = new();
+    /// <summary>
+    /// Project directories differing only in case share one lock.
+    /// </summary>
+    private static readonly ConcurrentDictionary<string, SemaphoreSlim> ProjectLocks = new(StringComparer.OrdinalIgnoreCase);
+
+    internal static bool Handles(string command) => command is "terrain_catalog" or "terrain_restore" or
+        "start_terrain_build" or "start_terrain_elevation" or "terrain_job" or "cancel_terrain_job" or
+        "terrain_sample" or "terrain_view" or "terrain_coverage";
+
+    internal static JsonElement Json(object value) => JsonSerializer.SerializeToElement(value, JsonSerializerOptions.Web);
+    internal static string Required(JsonElement args, string key) => MatrixNativeCommands.Required(args, key);
+
+    internal static void Preconditions(BrasaRixProjectIdentity p, JsonElement args)
+    {
+        // Both the id and the revision must be present and match, otherwise the request is
+        // refused. A revision that is not a JSON number throws here.
+        if (!args.TryGetProperty("expectedProjectId", out var projectId) || projectId.GetString() != p.ProjectId ||
+            !args.TryGetProperty("expectedRevision", out var revision) || revision.GetInt64() != p.Revision)
+        {
+            throw new InvalidOperationException("The project changed. Refresh terrain before applying this operation.");
+        }
+    }
+
+    internal static string RunPath(BrasaRixProjectIdentity p, string run)
+    {
+        // Only a 32-digit hex id passes, so the run cannot add separators or ".." to the path.
+        // Build outputs are named with the same "N" format, so they pass this check.
+        if (!Guid.TryParseExact(run, "N", out _)) throw new InvalidDataException("Invalid terrain run identifier.");
+        var root = Path.Combine(p.ProjectDirectory, "terrain", run);
+        using var doc = JsonDocument.Parse(File.ReadAllText(Path.Combine(root, "manifest.json")));
+        if (doc.RootElement.GetProperty("projectId").GetString() != p.ProjectId)
+            throw new InvalidOperationException("Terrain belongs to a different project.");
+        return root;
+    }
+
+    internal static double[] Extent(BrasaRixProjectIdentity p)
+    {
+        using var c = BrasaRixProjectStore.OpenConnection(p.DatabasePath, Microsoft.Data.Sqlite.SqliteOpenMode.ReadOnly);
+        c.Open();
+        using var command = c.CreateCommand();
+        command.CommandText = "SELECT min_x,min_y,max_x,max_y FROM collection_statistics WHERE collection_name='links' AND spatial_entity_count>0";
+        using var reader = command.ExecuteReader();
+        if (!reader.Read()) throw new InvalidOperationException("This terrain workflow needs a saved network study extent.");
+        // The values come back in column order: min x, min y, max x, max y.
+        return [.. Enumerable.Range(0, 4).Select(reader.GetDouble)];
+    }
+
+    internal static async Task<JsonElement> DispatchAsync(string command, JsonElement args)
+    {
+        var p = await BrasaRixProjectStore.InspectAsync(Required(args, "projectPath"));
+        if (command is "terrain_catalog")
+        {
+            var dir = Path.Combine(p.ProjectDirectory, "terrain");
+            var runs = new List<JsonElement>();
+            if (Directory.Exists(dir)) foreach (var d in Directory.EnumerateDirectories(dir))
+            {
+                var m = Path.Combine(d, "manifest.json"); if (!File.Exists(m)) continue;
+                using var doc = JsonDocument.Parse(await File.ReadAllTextAsync(m));
+                if (doc.RootElement.GetProperty("projectId").GetString() == p.ProjectId) runs.Add(doc.RootElement.Clone());
+            }
+            return Json(new { project = p, extent = Extent(p), runs = runs.OrderByDescending(r => r.GetProperty("createdUtc").GetString()) });
+        }
+        if (command is "terrain_job" or "cancel_terrain_job")
+        {
+            // A job id from another project is rejected even if it exists.
+            if (!Jobs.TryGetValue(Required(args, "jobId"), out var job) || !string.Equals(job.ProjectPath, p.ProjectDirectory, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException("Terrain job does not belong to this project session.");
+            if (command == "cancel_terrain_job") job.Cancellation.Cancel();
+            // The lock keeps status, progress and result from one consistent moment while the
+            // background task writes them.
+            lock (job.Gate) return Json(new { status = job.State, progress = job.Message, result = job.Result });
+        }
+        if (command is "start_terrain_build" or "start_terrain_elevation")
+        {
+            Preconditions(p, args);
+            var gate = ProjectLocks.GetOrAdd(p.ProjectDirectory, _ => new SemaphoreSlim(1, 1));
+            // WaitAsync(0) never blocks, so a second build or elevation for the same project
+            // directory fails at once. The finally in the background task frees the slot on every
+            // outcome.
+            if (!await gate.WaitAsync(0)) throw new InvalidOperationException("A terrain operation is already running for this project.");
+            var jobId = Guid.NewGuid().ToString("N"); var label = command == "start_terrain_build" ? "Preparazione del terreno" : "Quote della rete"; var activityId = $"terrain:{jobId}";
+            // The caller's arguments are cloned because the background task reads them after this
+            // method has returned.
+            var job = new Job(p.ProjectDirectory, activityId, label); Jobs[jobId] = job; var captured = args.Clone(); StudioActivityStatus.Report(activityId, label, job.Message);
+            _ = Task.Run(async () => {
+                try {
+                    JsonElement result;
+                    if (command == "start_terrain_build") {
+                        var request = System.Text.Json.Nodes.JsonNode.Parse(captured.GetRawText())!.AsObject();
+                        request["command"] = "build"; request["outputPath"] = Path.Combine(p.ProjectDirectory, "terrain", jobId); request["projectId"] = p.ProjectId; request["sourceRevision"] = p.Revision;
+                        // Without explicit bounds, the build covers the saved network extent, and
+                        // it fails if no links have spatial data.
+                        if (request["bounds"] is null) request["bounds"] = JsonSerializer.SerializeToNode(Extent(p));
+                        await using var worker = new TerrainWorker("terrain.py"); result = await worker.RequestAsync(request, job.Progress, job.Cancellation.Token);
+                    } else result = await BrasaRixProjectStore.EnrichTerrainAsync(p, captured, job.Progress, job.Cancellation.Token);
+                    lock (job.Gate) { job.Result = result; job.State = "completed"; job.Message = "Terrain operation saved"; }
+                    StudioActivityStatus.Finish(activityId, "Completata");
+                } catch (OperationCanceledException) { lock (job.Gate) { job.State = "cancelled"; job.Message = "Cancelled; unpublished preparation files may remain."; } StudioActivityStatus.Finish(activityId, "Annullata"); }
+                catch (Exception ex) { lock (job.Gate) { job.State = "failed"; job.Message = ex.Message; } StudioActivityStatus.Finish(activityId, ex.Message, fault: true); }
+                finally { gate.Release(); }
+            });
+            return Json(new { jobId, status = "running" });
+        }
+        if (command == "terrain_restore") { Preconditions(p, args); return await BrasaRixProjectStore.RestoreTerrainAsync(p, args); }
+        {
+            // Sample, view and coverage all require a run whose manifest belongs to this project.
+            var terrain = RunPath(p, Required(args, "runId"));
+            if (command == "terrain_coverage") return await BrasaRixProjectStore.MeasureTerrainCoverageAsync(p, terrain);
+            var request = System.Text.Json.Nodes.JsonNode.Parse(args.GetRawText())!.AsObject(); request["terrainPath"] = terrain;
+            // Any command that reaches this point other than view or sample is rejected.
+            request["command"] = command == "terrain_view" ? "view" : (command == "terrain_sample" ? "sample" : throw new InvalidDataException("Unknown terrain operation."));
+            await using var worker = new TerrainWorker("terrain.py"); return await worker.RequestAsync(request);
+        }
+    }
+
+    /// <summary>
+    /// This holds one background terrain operation. Its state, message and result are read and
+    /// written under Gate.
+    /// </summary>
+    private sealed class Job(string projectPath, string activityId, string title)
+    {
+        internal readonly string ProjectPath = projectPath;
+        internal readonly CancellationTokenSource Cancellation = new();
+        internal readonly object Gate = new();
+        internal string State = "running", Message = "Preparing terrain";
+        internal JsonElement? Result;
+        internal void Progress(JsonElement value)
+        {
+            var label = value.GetProperty("progress").GetString() ?? "Preparing terrain";
+            // For example, completed 30 of total 120 appends " · 25%"; the percent format follows
+            // the current culture. With no total, or a total of zero, only the text is shown.
+            if (value.TryGetProperty("completed", out var completed) && value.TryGetProperty("total", out var total) && total.GetDouble() > 0) label += $" · {completed.GetDouble() / total.GetDouble():P0}";
+            lock (Gate) Message = label;
+            StudioActivityStatus.Report(activityId, title, label);
+        }
+    }
+}
