@@ -4,7 +4,7 @@ namespace BrasaRix.Desktop;
 /// Parsed once at startup; any unknown switch, missing value or unmet dependency throws instead of
 /// being ignored.
 /// </summary>
-internal sealed record DesktopOptions(string? EvteRiaRoot, bool SelfTest, string? OpenProject, bool RunMicrosimulation)
+internal sealed record DesktopOptions(string? EvteRiaRoot, bool SelfTest, string? OpenProject, bool RunMicrosimulation, string? AgentPipe = null)
 {
     internal static DesktopOptions Parse(string[] args)
     {
@@ -12,6 +12,7 @@ internal sealed record DesktopOptions(string? EvteRiaRoot, bool SelfTest, string
         string? openProject = null;
         var selfTest = false;
         var runMicrosimulation = false;
+        string? agentPipe = null;
         for (var index = 0; index < args.Length; index++)
         {
             var value = args[index];
@@ -47,6 +48,11 @@ internal sealed record DesktopOptions(string? EvteRiaRoot, bool SelfTest, string
             {
                 runMicrosimulation = true;
             }
+            else if (string.Equals(value, "--agent-pipe", StringComparison.OrdinalIgnoreCase))
+            {
+                if (++index >= args.Length) throw new ArgumentException("--agent-pipe requires a pipe name.");
+                agentPipe = args[index];
+            }
             else
             {
                 throw new ArgumentException($"Unknown desktop argument: {value}");
@@ -54,6 +60,6 @@ internal sealed record DesktopOptions(string? EvteRiaRoot, bool SelfTest, string
         }
         // Checked after the loop so the two switches may come in either order.
         if (runMicrosimulation && openProject is null) throw new ArgumentException("--run-microsimulation requires --open-project.");
-        return new DesktopOptions(evteRiaRoot, selfTest, openProject, runMicrosimulation);
+        return new DesktopOptions(evteRiaRoot, selfTest, openProject, runMicrosimulation, agentPipe);
     }
 }
