@@ -1,0 +1,7 @@
+// Stand-in for the static multimodal assignment engine library's StaticMultimodal.GravityGPT namespace: the program imports this namespace and
+// calls no member of it, so the stand-in only declares the namespace.
+namespace StaticMultimodal.GravityGPT;
+
+internal static class NamespaceAnchor
+{
+}
