@@ -1,7 +1,0 @@
-// Stand-in for the macrozone assignment engine library's MacrozoneAssignment_GPT namespace: the program imports this namespace and
-// calls no member of it, so the stand-in only declares the namespace.
-namespace MacrozoneAssignment_GPT;
-
-internal static class NamespaceAnchor
-{
-}
