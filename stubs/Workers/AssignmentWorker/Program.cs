@@ -1,0 +1,64 @@
+// Stand-in for the static road assignment worker (BrasaRix.AssignmentWorker), reached through
+// BRASARIX_ASSIGNMENT_WORKER. Mode used by the peak assignment command:
+//   --static-assignment <request.json> <result.json>
+// The request holds the road graph (arcs with free-flow seconds, capacity and BPR parameters),
+// the hourly OD demand between graph nodes and the solver controls; the result holds the link
+// flows and times, the relative gap and the convergence history. Progress lines go to stdout.
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace BrasaRix.AssignmentWorker;
+
+internal static class Program
+{
+    static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+
+    static int Main(string[] args)
+    {
+        try
+        {
+            if (args.Length == 3 && args[0] == "--static-assignment")
+            {
+                File.WriteAllText(args[2], StaticAssignment(JsonNode.Parse(File.ReadAllText(args[1]))!.AsObject()).ToJsonString(Json));
+                return 0;
+            }
+            Console.Error.WriteLine("Unsupported assignment worker arguments.");
+            return 2;
+        }
+        catch (Exception error) when (error is InvalidDataException or ArgumentException or JsonException or KeyNotFoundException or FormatException)
+        {
+            Console.Error.WriteLine(error.Message);
+            return 1;
+        }
+    }
+
+    internal static JsonObject StaticAssignment(JsonObject request)
+    {
+        int nodes = request["nodes"]!.GetValue<int>();
+        var arcs = request["arcs"]!.AsArray().Select(a => new RoadArc(a!["tail"]!.GetValue<int>(), a["head"]!.GetValue<int>(),
+            a["freeSeconds"]!.GetValue<double>(), a["capacity"]?.GetValue<double>() ?? double.PositiveInfinity,
+            a["alpha"]?.GetValue<double>() ?? .15, a["beta"]?.GetValue<double>() ?? 4)).ToArray();
+        var demand = request["demand"]!.AsArray().Select(d => new RoadDemand(d![0]!.GetValue<int>(), d[1]!.GetValue<int>(), d[2]!.GetValue<double>())).ToArray();
+        if (demand.Any(d => (uint)d.Origin >= nodes || (uint)d.Destination >= nodes || !double.IsFinite(d.VehiclesPerHour) || d.VehiclesPerHour < 0))
+            throw new InvalidDataException("Demand must join graph nodes with finite nonnegative vehicles per hour.");
+        var controls = request["controls"]!.AsObject();
+        bool logit = controls["choiceModel"]?.GetValue<string>() == "logit";
+        var solution = new RoadEquilibrium(nodes, arcs).Solve(demand, logit,
+            controls["dispersionSeconds"]?.GetValue<double>() ?? 0, controls["maxIterations"]!.GetValue<int>(),
+            controls["gapTolerance"]!.GetValue<double>(), controls["maxSeconds"]?.GetValue<double>() ?? 180,
+            step => Console.WriteLine(JsonSerializer.Serialize(new { kind = "progress", step.Iteration, step.RelativeGap }, Json)));
+        return new JsonObject
+        {
+            ["flows"] = JsonSerializer.SerializeToNode(solution.Flows),
+            ["seconds"] = JsonSerializer.SerializeToNode(solution.Seconds),
+            ["relativeGap"] = solution.RelativeGap,
+            ["iterations"] = solution.Iterations,
+            ["converged"] = solution.Converged,
+            ["stop"] = solution.Stop,
+            ["served"] = solution.Served,
+            ["unserved"] = solution.Unserved,
+            ["paths"] = solution.Paths,
+            ["history"] = JsonSerializer.SerializeToNode(solution.History, Json)
+        };
+    }
+}
