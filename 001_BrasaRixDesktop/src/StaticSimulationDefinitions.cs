@@ -61,7 +61,7 @@ internal static class StaticSimulationDefinitions
     {
         List<(string ResultId, string Kind, string Name)> references = DayToDayStudies
             .StaticReferences(project)
-            .Select(item => (item.ResultId, "Day-to-day", item.Name))
+            .Select(item => (item.SourceRunId, "Day-to-day", item.Name))
             .ToList();
         using var db = BrasaRixProjectStore.OpenConnection(project.DatabasePath, SqliteOpenMode.ReadOnly);
         db.Open();
