@@ -12,18 +12,28 @@ namespace BrasaRix.Desktop;
 /// through the assignment worker, the saved runs and their link results, and the automatic
 /// assignment jobs.
 /// </summary>
-internal static class AssignmentNativeCommands
+internal static partial class AssignmentNativeCommands
 {
     static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
-    internal static bool Handles(string command) => command is "assignment_methods" or "assignment_catalog"
-        or "run_peak_assignment" or "assignment_results" or "assignment_features"
-        || AutomaticAssignmentJobs_GPT.Handles_GPT(command);
+    /// <summary>The automatic assignment jobs join in their own part of this class.</summary>
+    static partial void HandlesAutomatic(string command, ref bool handled);
+    static partial void DispatchAutomatic(string command, JsonElement args, ref Task<JsonElement>? reply);
+
+    internal static bool Handles(string command)
+    {
+        bool handled = command is "assignment_methods" or "assignment_catalog"
+            or "run_peak_assignment" or "assignment_results" or "assignment_features";
+        HandlesAutomatic(command, ref handled);
+        return handled;
+    }
 
     internal static async Task<JsonElement> DispatchAsync(string command, JsonElement args)
     {
         if (command == "assignment_methods") return Methods();
-        if (AutomaticAssignmentJobs_GPT.Handles_GPT(command)) return await AutomaticAssignmentJobs_GPT.Dispatch_GPT(command, args);
+        Task<JsonElement>? automatic = null;
+        DispatchAutomatic(command, args, ref automatic);
+        if (automatic is not null) return await automatic;
         return command switch
         {
             "assignment_catalog" => await CatalogAsync(ProjectPath(args)),
