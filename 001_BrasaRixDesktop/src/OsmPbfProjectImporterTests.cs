@@ -18,7 +18,7 @@ internal static partial class OsmPbfProjectImporterTests {
     /// derived for every link.
     /// </summary>
     internal static async Task RunModalPolicyAsync(string parentPath, string evteRiaRoot) {
-        (string Id, Dictionary<string, string> Tags, string Mode, bool Expected, string Travel, double Factor, double Speed)[] cases = {
+        (string Id, Dictionary<string, string> Tags, string Mode, bool Expected, string Travel, double Speed, double Factor)[] cases = {
             ("custom-free-flow", new() { ["highway"]="residential" }, "car", true, "car", 25, 1),
             ("car-closed", new() { ["highway"]="residential", ["motorcar"]="no", ["motorcycle"]="yes" }, "car", false, "car", 0, 1),
             ("motorcycle-exception", new() { ["highway"]="residential", ["motorcar"]="no", ["motorcycle"]="yes" }, "motorcycle", true, "motorcycle", 25, 1),
