@@ -5,7 +5,7 @@ static class NamedRoadReentryTests
     /// <summary>Covers the numeric retained fringe rule and one boundary pair that its generic arc reset cannot cross.</summary>
     internal static void Run()
     {
-        var fringe = new RoadBoundaryFringe([(12, 42), (12, 42.01), (12.01, 42.01), (12.01, 42), (12, 42)], 42);
+        var fringe = new RoadBoundaryFringe([[(12, 42), (12, 42.01), (12.01, 42.01), (12.01, 42), (12, 42)]], 42);
         // A point 0.001 outside the west edge must be near, and one 0.01 outside must not.
         if (!fringe.Near(11.999, 42.005) || fringe.Near(11.99, 42.005)) throw new InvalidOperationException("Exterior fringe distance changed.");
         var sea = new HashSet<long> { 2, 3, 4, 5, 6 };
