@@ -1,6 +1,7 @@
 namespace BrasaRix.Desktop;
 
 using BrasaRix.Calendar;
+using BrasaRix.TransitOperations;
 using Microsoft.Data.Sqlite;
 using System.Text.Json;
 using System.Text.Json.Nodes;

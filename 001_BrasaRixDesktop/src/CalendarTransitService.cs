@@ -1,5 +1,6 @@
-namespace BrasaRix.Desktop;
+namespace BrasaRix.TransitOperations;
 using BrasaRix.Calendar;
+using BrasaRix.Desktop;
 using System.Text.Json; using System.Text.Json.Nodes; using Microsoft.Data.Sqlite;
 static class CalendarTransitService
 {

@@ -122,20 +122,20 @@ internal static class MultimodalLabCalendar
         // Without a single shared choice, mode choice is disabled and scale 300 with zero
         // constants is used.
         var multimodal = new CalendarMultimodalOptions(
-            Enabled: true,
-            Allocate: true,
-            VolumeDelayFunction: "common",
-            Notes: StudioLocalization.Text(
+            Road: true,
+            Transit: true,
+            DemandScope: "common",
+            Evidence: StudioLocalization.Text(
                 "Assigned demand from joint equilibrium") + " " + runId,
             Population: population,
             ModeChoice: choice is not null,
             ModeLearn: settings.ModeLearn,
             ModeChange: settings.ModeChange,
-            Scale: choice?.Scale ?? 300, RoadConstant: choice?.RoadConstant ?? 0,
-            TransitConstant: choice?.TransitConstant ?? 0,
-            WalkFactor: 1, RefOccupancy: occupancy,
-            MaximumIterations: 1000, Tolerance: 0.000001,
-            Transit: service);
+            ModeScaleSeconds: choice?.Scale ?? 300, RoadConstantSeconds: choice?.RoadConstant ?? 0,
+            TransitConstantSeconds: choice?.TransitConstant ?? 0,
+            RoadTimeWeight: 1, PersonsPerCar: occupancy,
+            TransitMaximumIterations: 1000, TransitTolerance: 0.000001,
+            Service: service);
         // SharedDemand ties the calendar to this equilibrium and the exact input hash. The catalog
         // and later operations recognise multimodal runs by it.
         return new CalendarScenario(settings.Name, runId, settings.Start, settings.End,

@@ -1,0 +1,78 @@
+using System.Text.Json;
+using BrasaRix.Calendar;
+using BrasaRix.TransitOperations;
+using Xunit;
+
+namespace BrasaRix.Tests;
+
+public sealed class TransitTests
+{
+    private static string Study(int? fleet = null) => JsonSerializer.Serialize(new
+    {
+        name = "Weekday",
+        operations = new
+        {
+            vehicles = new
+            {
+                trips = new[]
+                {
+                    new { id = "t1", startStop = "A", endStop = "B", startSeconds = 0d, endSeconds = 600d },
+                    new { id = "t2", startStop = "B", endStop = "A", startSeconds = 700d, endSeconds = 1300d },
+                    new { id = "t3", startStop = "A", endStop = "B", startSeconds = 650d, endSeconds = 1250d },
+                    new { id = "t4", startStop = "C", endStop = "A", startSeconds = 1000d, endSeconds = 1500d }
+                },
+                minimumLayoverSeconds = 60d,
+                deadheads = new[] { new { from = "B", to = "C", seconds = 200d } },
+                fleet
+            },
+            crew = new { maximumDutySeconds = 1300d, signOnSeconds = 0d }
+        }
+    });
+
+    [Fact]
+    public void OperationalSchedulingChainsTripsWithinLayoverAndCutsDuties()
+    {
+        var study = TransitOperationsEngine.Read(Study());
+        // t2 follows t1 at B with 100 s to spare; t3 cannot follow t1 (50 s), t4 follows t1 by deadhead.
+        var result = TransitOperationsEngine.Run(study, "joint", 10, null, CancellationToken.None);
+        var blocks = TransitOperationsEngine.Blocks(result)!;
+        Assert.Equal(3, blocks.Length);
+        Assert.True(AutomaticTransitDesign_GPT.VehicleScheduleAudit_GPT.Verify_GPT(study.Operations.Vehicles, blocks).Valid);
+        Assert.Contains(blocks, b => b.TripIds.SequenceEqual(["t1", "t2"]));
+        Assert.All(result.GetProperty("duties").EnumerateArray(), d => Assert.True(d.GetProperty("endSeconds").GetDouble() - d.GetProperty("startSeconds").GetDouble() <= 1300));
+        Assert.Throws<InvalidOperationException>(() => TransitOperationsEngine.Run(study, "crew", 10, null, CancellationToken.None));
+        var small = TransitOperationsEngine.Read(Study(fleet: 2));
+        Assert.Throws<InvalidDataException>(() => TransitOperationsEngine.Run(small, "vehicles", 10, null, CancellationToken.None));
+        Assert.False(AutomaticTransitDesign_GPT.VehicleScheduleAudit_GPT.Verify_GPT(study.Operations.Vehicles,
+            [new("v1", ["t1", "t3"]), new("v2", ["t2", "t4"])]).Valid);
+    }
+
+    [Fact]
+    public void CalendarArchiveKeepsDaysAndEventsAreHalfOpen()
+    {
+        string folder = Directory.CreateTempSubdirectory("calendar-archive").FullName;
+        try
+        {
+            CalendarArc[] arcs = [new(0, 120, 14.5, false, 0.5, 1, 11.6, true), new(1, 0, null, true, 1, 1, null, false)];
+            using (var builder = new CalendarResultArchive.Builder(folder))
+            {
+                builder.WriteDay(-1, new { summary = new { demand = 120 } }, arcs);
+                builder.WriteDay(0, new { summary = new { demand = 100 } }, arcs[..1]);
+                builder.Commit(new("fingerprint", 1, [1, 2], [3, 4]));
+            }
+            var day = CalendarResultArchive.ReadDay(CalendarResultArchive.DayPath(folder, -1));
+            Assert.Equal(arcs, day.Arcs);
+            Assert.Equal(120, day.Metadata.GetProperty("summary").GetProperty("demand").GetDouble());
+            Assert.Equal(1, CalendarResultArchive.ReadCheckpoint(folder, 2)!.Days);
+            Assert.Throws<InvalidDataException>(() => CalendarResultArchive.ReadCheckpoint(folder, 3));
+        }
+        finally { Directory.Delete(folder, true); }
+        var start = new DateOnly(2028, 1, 31);
+        var scenario = new CalendarScenario("Works", "source", start, start.AddDays(5), .5, 0, 0,
+            [new CalendarEvent("close", "Works", start.AddDays(1), start.AddDays(3), "closure", "ab", 1)]);
+        CalendarFiles.Validate(scenario);
+        Assert.Single(CalendarFiles.Active(scenario, start.AddDays(2)));
+        Assert.Empty(CalendarFiles.Active(scenario, start.AddDays(3)));
+        Assert.Throws<InvalidDataException>(() => CalendarFiles.Validate(scenario with { End = start.AddDays(CalendarFiles.MaximumDays) }));
+    }
+}
