@@ -26,7 +26,7 @@ internal static class TransitPreparation_GPT
         if (!double.TryParse(text.Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double value) || !double.IsFinite(value) || (zero ? value < 0 : value <= 0)) throw new InvalidDataException(label + ": indica un valore " + (zero ? "non negativo." : "positivo."));
         return value;
     }
-    internal static async Task<TransitPreparation_GPT.Feed_GPT> InspectFeed_GPT(string project, string file, CancellationToken token)
+    internal static async Task<TransitPreparation_GPT.Feed_GPT> InspectFeed_GPT(string project, string file, CancellationToken token = default)
     {
         BrasaRixProjectIdentity identity = await BrasaRixProjectStore.InspectAsync(project); string folder = TransitSimulationService_GPT.Contained_GPT(identity.ProjectDirectory, Path.Combine("scenarios", "transit-preparation", Guid.NewGuid().ToString("N"))); Directory.CreateDirectory(folder);
         // The size limit is checked before any bytes are copied. CreateNew never overwrites, and
@@ -35,7 +35,7 @@ internal static class TransitPreparation_GPT
         JsonObject request = new() { ["gtfsZip"] = Path.Combine(folder, "feed.zip") }; JsonObject response = await Node_GPT(folder, request, "inspect", token);
         return new TransitPreparation_GPT.Feed_GPT(folder, identity.ProjectId, identity.Revision, response);
     }
-    internal static Task<string> PrepareFeed_GPT(string project, TransitPreparation_GPT.Feed_GPT feed, JsonObject config, CancellationToken token) => PrepareFeed_GPT(project, feed, config, token, null);
+    internal static Task<string> PrepareFeed_GPT(string project, TransitPreparation_GPT.Feed_GPT feed, JsonObject config, CancellationToken token = default) => PrepareFeed_GPT(project, feed, config, token, null);
     internal static async Task<string> PrepareFeed_GPT(string project, TransitPreparation_GPT.Feed_GPT feed, JsonObject config, CancellationToken token, JsonObject? savedModel)
     {
         // The feed's catalog was read at a known project revision, and preparing against a
@@ -56,7 +56,7 @@ internal static class TransitPreparation_GPT
         response["provenance"]!["projectId"] = identity.ProjectId; response["provenance"]!["sourceRevision"] = identity.Revision; response["provenance"]!["sourceArtifact"] = Path.GetRelativePath(identity.ProjectDirectory, Path.Combine(folder, "feed.zip"));
         return await Save_GPT(identity, response, token);
     }
-    internal static async Task<string> Save_GPT(BrasaRixProjectIdentity expected, JsonObject request, CancellationToken token, bool compact = false)
+    internal static async Task<string> Save_GPT(BrasaRixProjectIdentity expected, JsonObject request, CancellationToken token = default, bool compact = false)
     {
         token.ThrowIfCancellationRequested(); BrasaRixProjectIdentity fresh = await BrasaRixProjectStore.InspectAsync(expected.ProjectDirectory);
         if (fresh.ProjectId != expected.ProjectId || fresh.Revision != expected.Revision) throw new InvalidOperationException("Il progetto è cambiato durante la preparazione: studio non pubblicato.");

@@ -151,7 +151,7 @@ internal static class TransitSimulationService_GPT
         else { var source = input["nativeSource"]!.AsObject(); if (!string.Equals(BrasaRixProjectStore.ResolveProjectDirectory(source["projectPath"]!.GetValue<string>()), project.ProjectDirectory, StringComparison.OrdinalIgnoreCase) || source["expectedProjectId"]?.GetValue<string>() != project.ProjectId || source["expectedRevision"]?.GetValue<long>() != project.Revision) throw new InvalidOperationException("The saved design must belong to this exact project and revision."); if (input["demand"] is not JsonArray) throw new InvalidDataException("Native demand in passengers/hour required."); }
     }
 
-    internal static async Task<string> Import_GPT(string projectPath, string? selectedFile)
+    internal static async Task<string> Import_GPT(string projectPath, string? selectedFile = null)
     {
         var project = await BrasaRixProjectStore.InspectAsync(projectPath);
         var input = selectedFile is null ? JsonNode.Parse(Resource_GPT("example_GPT.json"))!.AsObject() : Read_GPT(selectedFile);

@@ -88,7 +88,7 @@ internal static class TransitSimulationTests_GPT
         JsonElement start = await Call("start", args); string runId = start.GetProperty("runId").GetString();
         JsonElement job = await Done(runId);
         Require(job.GetProperty("status").GetProperty("published").GetBoolean(), "Native report publication: " + job.GetRawText());
-        var report = await TransitSimulationService_GPT.ReportPath_GPT(root, runId);
+        (string path, bool stale) report = await TransitSimulationService_GPT.ReportPath_GPT(root, runId);
         Require(!report.stale && File.Exists(report.path), "Report belongs to current revision");
         string html = File.ReadAllText(report.path);
         Require(html.Contains("report-data") && html.Contains("Grafico orario"), "Shared report renderer embedded");
@@ -255,7 +255,7 @@ internal static class TransitSimulationTests_GPT
         // Saving the model loaded at creation with the same expected revision must keep that
         // revision. It must also leave the first report current.
         Require((await BrasaRixProjectStore.SaveModelAsync(root, persistedModel, identity.Revision, null, default, false, true)).Revision == identity.Revision &&
-                !(await TransitSimulationService_GPT.ReportPath_GPT(root, runId)).stale, "Unchanged model save preserves the current report revision");
+                !(await TransitSimulationService_GPT.ReportPath_GPT(root, runId)).Stale, "Unchanged model save preserves the current report revision");
         JsonObject edited = (JsonObject)JsonNode.Parse(model.GetRawText())!;
         edited["nodes"] = JsonNode.Parse("[{\"type\":\"Feature\",\"properties\":{\"id\":\"revision-probe\"},\n" +
             "  \"geometry\":{\"type\":\"Point\",\"coordinates\":[12.5,41.9]}}]");
@@ -263,7 +263,7 @@ internal static class TransitSimulationTests_GPT
         // after this point.
         var edit = await BrasaRixProjectStore.SaveModelAsync(root, System.Text.Json.JsonSerializer.SerializeToElement(edited), identity.Revision, null, default, false, true);
         Require(edit.Revision > identity.Revision, "A genuine model edit advances the revision");
-        Require((await TransitSimulationService_GPT.ReportPath_GPT(root, runId)).stale, "Historical report is explicitly stale");
+        Require((await TransitSimulationService_GPT.ReportPath_GPT(root, runId)).Stale, "Historical report is explicitly stale");
 
         string example = await TransitSimulationService_GPT.Import_GPT(root);
         JsonObject nextArgs = new() { ["method"] = "transit-hyperpath", ["inputPath"] = example };

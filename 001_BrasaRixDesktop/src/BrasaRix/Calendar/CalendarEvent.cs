@@ -4,4 +4,4 @@ namespace BrasaRix.Calendar;
 /// End, BusTimeFactor and Evidence may be null.
 /// </summary>
 public sealed record CalendarEvent(string Id, string Title, DateOnly Start, DateOnly? End,
-    string Kind, string LinkId, double Value, double? BusTimeFactor = null, string Evidence = null);
+    string Kind, string LinkId, double Value = 1, double? BusTimeFactor = null, string Evidence = null);

@@ -74,7 +74,8 @@ public static class CalendarFiles
 
     public static void Validate(CalendarScenario scenario)
     {
-        if (scenario is null || string.IsNullOrWhiteSpace(scenario.Name) || scenario.Name.Length > 200 || string.IsNullOrWhiteSpace(scenario.SourceRunId))
+        // Transit-only calendars have no road reference.
+        if (scenario is null || string.IsNullOrWhiteSpace(scenario.Name) || scenario.Name.Length > 200 || (scenario.Multimodal?.Road ?? true) && string.IsNullOrWhiteSpace(scenario.SourceRunId))
             throw new InvalidDataException("Name the calendar and select its road reference.");
         int days = scenario.End.DayNumber - scenario.Start.DayNumber + 1;
         if (days is < 1 or > MaximumDays) throw new InvalidDataException($"A calendar covers 1–{MaximumDays} days.");

@@ -20,6 +20,8 @@ public sealed record CalendarScenario(
     double InitialTolerance = 1e-6,
     CalendarMultimodalOptions? Multimodal = null)
 {
+    public CalendarMultimodalOptions? Multimodal { get; set; } = Multimodal;
+
     /// <summary>
     /// This and the next two properties are left out of the JSON while null, and JSON without them
     /// reads back as null.
