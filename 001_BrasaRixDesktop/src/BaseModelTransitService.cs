@@ -102,7 +102,7 @@ internal static class BaseModelTransitService
             if (existing is not null) report = existing;
             else
             {
-                var root = EvteRiaRootLocator.Find(Path.Combine(AppContext.BaseDirectory, "EvteRiaRoot"), null, null);
+                var root = EvteRiaRootLocator.Find(Path.Combine(AppContext.BaseDirectory, "EvteRiaRoot"));
                 var startInfo = GuidedConstructionWorker.Resolve("transit", root).StartInfo(log, "--request", request, "--output", output);
                 using var process = Process.Start(startInfo) ?? throw new InvalidOperationException("Cannot start automatic transit preparation.");
                 using var whenCancelled = timeout.Token.Register(() => Stop(process));

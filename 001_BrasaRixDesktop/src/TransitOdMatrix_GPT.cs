@@ -271,7 +271,7 @@ internal static class TransitOdMatrix_GPT
 		IEnumerable<Sample> samples;
 		if (dynamic)
 		{
-			JsonNode document = new JsonObject
+			JsonObject document = new JsonObject
 			{
 				["schema"] = report.GetProperty("schema").GetString(),
 				["details"] = JsonNode.Parse(report.GetProperty("details").GetRawText()),

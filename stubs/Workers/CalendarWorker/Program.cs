@@ -1,0 +1,163 @@
+// Stand-in for the day-by-day calendar worker that CalendarService starts as
+// `BrasaRix.CalendarWorker --run <project folder> <run id>` (BRASARIX_CALENDAR_WORKER).
+// It reads the run's manifest.json and the project's road links and source assignment, and writes
+// status.json, results.bin (the MSDAY001 day archive CalendarResultArchive reads) and series.json.
+// There is no route choice: each day keeps the source assignment's arc flows scaled by the active
+// demand event; a closed arc carries nothing and its flow counts as forced and unserved. Times
+// follow a BPR curve (0.15, 4) on the day's capacity; a bus-priority arc gives buses the free-flow
+// time times the event's bus factor. Multimodal calendars are refused.
+using System.Globalization;
+using System.IO.Compression;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Microsoft.Data.Sqlite;
+
+if (args.Length != 3 || args[0] != "--run") { Console.Error.WriteLine("usage: --run <project> <run id>"); return 2; }
+string project = Path.GetFullPath(args[1]);
+string folder = Path.Combine(project, "scenarios", "calendar", args[2]);
+var web = new JsonSerializerOptions(JsonSerializerDefaults.Web);
+using var runLock = new FileStream(Path.Combine(folder, "run.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+var manifest = JsonNode.Parse(File.ReadAllBytes(Path.Combine(folder, "manifest.json")))!;
+var scenario = manifest["scenario"]!;
+var start = DateOnly.ParseExact(scenario["start"]!.GetValue<string>(), "yyyy-MM-dd", CultureInfo.InvariantCulture);
+var end = DateOnly.ParseExact(scenario["end"]!.GetValue<string>(), "yyyy-MM-dd", CultureInfo.InvariantCulture);
+int total = end.DayNumber - start.DayNumber + 1;
+var events = scenario["events"]!.AsArray().Select(e => new Event(
+    e!["kind"]!.GetValue<string>(), e["linkId"]?.GetValue<string>(),
+    DateOnly.ParseExact(e["start"]!.GetValue<string>(), "yyyy-MM-dd", CultureInfo.InvariantCulture),
+    e["end"] is { } endNode ? DateOnly.ParseExact(endNode.GetValue<string>(), "yyyy-MM-dd", CultureInfo.InvariantCulture) : null,
+    e["value"]?.GetValue<double>() ?? 1, e["busTimeFactor"]?.GetValue<double>())).ToArray();
+var status = new JsonObject { ["state"] = "running", ["completedDays"] = 0, ["totalDays"] = total };
+void Status(string state, int days, string? error = null)
+{
+    status["state"] = state; status["completedDays"] = days; status["error"] = error;
+    string temporary = Path.Combine(folder, "status.json.writing");
+    File.WriteAllText(temporary, status.ToJsonString()); File.Move(temporary, Path.Combine(folder, "status.json"), true);
+}
+try
+{
+    if (scenario["multimodal"] is JsonObject) throw new NotSupportedException("Multimodal calendars need the full calendar engine.");
+    string source = scenario["sourceRunId"]!.GetValue<string>();
+    using var db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Path.Combine(project, "project.sqlite"), Mode = SqliteOpenMode.ReadOnly }.ToString());
+    db.Open();
+    var arcs = new List<Arc>();
+    using (var command = db.CreateCommand())
+    {
+        command.CommandText = "SELECT ordinal,element_id,leng,sped,capa FROM links ORDER BY ordinal";
+        using var reader = command.ExecuteReader();
+        while (reader.Read())
+            arcs.Add(new Arc(reader.GetInt32(0), reader.IsDBNull(1) ? null : reader.GetString(1), Number(reader, 2), Number(reader, 3), Number(reader, 4)));
+    }
+    double demand = 0, gap = 0; bool hasRun = false;
+    if (Exists(db, "ms_assignment_runs"))
+        using (var command = db.CreateCommand())
+        {
+            command.CommandText = "SELECT peak_vehicle_rate,relative_gap FROM ms_assignment_runs WHERE run_id=$id";
+            command.Parameters.AddWithValue("$id", source);
+            using var reader = command.ExecuteReader();
+            if (reader.Read()) { hasRun = true; demand = Number(reader, 0) ?? 0; gap = Number(reader, 1) ?? 0; }
+        }
+    if (hasRun && Exists(db, "ms_assignment_arcs"))
+        using (var command = db.CreateCommand())
+        {
+            command.CommandText = "SELECT link_ordinal,flow_vehicles_per_hour,travel_time_seconds FROM ms_assignment_arcs WHERE run_id=$id";
+            command.Parameters.AddWithValue("$id", source);
+            using var reader = command.ExecuteReader();
+            var byOrdinal = arcs.ToDictionary(a => a.Ordinal);
+            while (reader.Read())
+                if (byOrdinal.TryGetValue(reader.GetInt32(0), out var arc)) { arc.SourceFlow = Number(reader, 1) ?? 0; arc.SourceSeconds = Number(reader, 2); }
+        }
+    double tolerance = scenario["initialTolerance"]?.GetValue<double>() ?? 1e-6;
+    bool startsEmpty = scenario["initialState"]?.GetValue<string>() == "empty";
+    var days = new List<(int Day, object Metadata, byte[] Arcs)>();
+    var series = new List<object>();
+    for (int day = -1; day < total; day++)
+    {
+        if (File.Exists(Path.Combine(folder, "cancel"))) { Status("cancelled", Math.Max(0, day)); return 0; }
+        var date = start.AddDays(Math.Max(day, 0));
+        // Events apply from the first day; the state before it is the source equilibrium.
+        var active = day < 0 ? [] : events.Where(e => e.Start <= date && (e.End is null || date < e.End)).ToArray();
+        double multiplier = day < 0 && startsEmpty ? 0 : active.SingleOrDefault(e => e.Kind == "demand")?.Value ?? 1;
+        double forced = 0;
+        using var arcBytes = new MemoryStream();
+        using (var writer = new BinaryWriter(arcBytes, Encoding.UTF8, true))
+            foreach (var arc in arcs)
+            {
+                var on = active.Where(e => e.LinkId == arc.Id).ToArray();
+                bool closed = on.Any(e => e.Kind == "closure");
+                var priority = on.LastOrDefault(e => e.Kind == "bus_priority");
+                double capacityFactor = on.Where(e => e.Kind is "capacity" or "bus_priority").Select(e => e.Value).DefaultIfEmpty(1).Aggregate((a, b) => a * b);
+                double flow = closed ? 0 : arc.SourceFlow * multiplier;
+                if (closed) forced += arc.SourceFlow * multiplier;
+                double? free = arc.Length is > 0 && arc.Speed is > 0 ? 3.6 * arc.Length / arc.Speed : arc.SourceSeconds;
+                double? time = closed || free is null ? null
+                    : arc.Capacity is > 0 && capacityFactor > 0 ? free * (1 + 0.15 * Math.Pow(flow / (arc.Capacity.Value * capacityFactor), 4)) : free;
+                double? bus = closed ? null : priority?.BusTimeFactor is { } factor && free is not null ? free * factor : time;
+                writer.Write(arc.Ordinal); writer.Write(flow); Nullable(writer, time); writer.Write(closed);
+                writer.Write(capacityFactor); writer.Write(1.0); Nullable(writer, bus); writer.Write(priority is not null);
+            }
+        double dayDemand = demand * multiplier;
+        var summary = new { date = date.ToString("yyyy-MM-dd"), demand = dayDemand, served = dayDemand - forced, unserved = forced, intrazonal = 0.0, forced, voluntary = 0.0 };
+        object metadata = new { fingerprint = manifest["fingerprint"]?.GetValue<string>(), summary, diagnostics = new { converged = gap <= tolerance, relativeGap = gap, engine = "calendar stand-in: source flows without route choice" } };
+        days.Add((day, metadata, arcBytes.ToArray()));
+        if (day >= 0) series.Add(summary);
+        WriteArchive(Path.Combine(folder, "results.bin"), days, arcs.Count, web);
+        File.WriteAllText(Path.Combine(folder, "series.json"), JsonSerializer.Serialize(series, web));
+        Status("running", day + 1);
+    }
+    Status("completed", total);
+    return 0;
+}
+catch (Exception error)
+{
+    Status("failed", (int)status["completedDays"]!, error.Message);
+    return 1;
+}
+
+static double? Number(SqliteDataReader reader, int i) => reader.IsDBNull(i) ? null : reader.GetDouble(i);
+
+static bool Exists(SqliteConnection db, string table)
+{
+    using var command = db.CreateCommand();
+    command.CommandText = "SELECT 1 FROM sqlite_master WHERE name=$name";
+    command.Parameters.AddWithValue("$name", table);
+    return command.ExecuteScalar() is not null;
+}
+
+static void Nullable(BinaryWriter writer, double? value)
+{
+    writer.Write(value.HasValue);
+    if (value.HasValue) writer.Write(value.Value);
+}
+
+static void WriteArchive(string path, List<(int Day, object Metadata, byte[] Arcs)> days, int count, JsonSerializerOptions web)
+{
+    string temporary = path + ".writing-" + Guid.NewGuid().ToString("N");
+    using (var file = new FileStream(temporary, FileMode.CreateNew))
+    using (var zip = new ZipArchive(file, ZipArchiveMode.Create))
+        foreach (var (day, metadata, arcs) in days)
+        {
+            using var entry = zip.CreateEntry(day < 0 ? "initial.bin" : $"day-{day:D4}.bin", CompressionLevel.NoCompression).Open();
+            using var gzip = new GZipStream(entry, CompressionLevel.Fastest);
+            using var writer = new BinaryWriter(gzip, Encoding.UTF8);
+            writer.Write(Encoding.ASCII.GetBytes("MSDAY001"));
+            byte[] json = JsonSerializer.SerializeToUtf8Bytes(metadata, web);
+            writer.Write(json.Length); writer.Write(json);
+            writer.Write(count); writer.Write(arcs);
+        }
+    File.Move(temporary, path, true);
+}
+
+sealed record Event(string Kind, string? LinkId, DateOnly Start, DateOnly? End, double Value, double? BusTimeFactor);
+
+sealed class Arc(int ordinal, string? id, double? length, double? speed, double? capacity)
+{
+    public int Ordinal { get; } = ordinal;
+    public string? Id { get; } = id;
+    public double? Length { get; } = length;
+    public double? Speed { get; } = speed;
+    public double? Capacity { get; } = capacity;
+    public double SourceFlow { get; set; }
+    public double? SourceSeconds { get; set; }
+}
