@@ -223,7 +223,7 @@ internal sealed class TransitSimulationWindow_GPT : LabWindow
         if (scenarios.SelectedItem is not Scenario_GPT selected) { summary.Text = "Nessun modello importato."; return; }
         string path = TransitSimulationService_GPT.Contained_GPT(projectPath, selected.Path);
         JsonObject input = TransitSimulationService_GPT.Read_GPT(path);
-        ProjectInspectionSummary project = await BrasaRixProjectStore.InspectAsync(projectPath);
+        BrasaRixProjectIdentity project = await BrasaRixProjectStore.InspectAsync(projectPath);
         TransitSimulationService_GPT.ValidateBoundary_GPT(project, input);
         var information = TransitSimulationService_GPT.Summary_GPT(input);
         // The summary is read through JSON by property name, so these names must match the summary
