@@ -8,7 +8,7 @@ using System.Runtime.CompilerServices;
 using System.Globalization;
 using Microsoft.Data.Sqlite;
 using SelectionRegionRow = (string ElementId, string Name, string BoundaryJson);
-using PublishedFileRow = (string ElementId, string Role, string Path, string SchemaVersion, DateTimeOffset CreatedUtc);
+using PublishedFileRow = (string ElementId, string Role, string Path, string SchemaVersion, System.DateTimeOffset CreatedUtc);
 using TransitTimetableRow = (string ElementId, double? HorizonSeconds, string Name);
 using DepartureRow = (string ElementId, int Trip, long Sequence, string StopId, double Seconds, string Source);
 

@@ -119,13 +119,21 @@ internal static class NativePeerFileService {
       "native-read-block"=>checked(store2.ReadBlock(Text(payload,"checkpoint"),Text(payload,"hash"),(int)Number(payload,"offset"),(int)Number(payload,"count"))),
       "native-write-block"=>store2.WriteBlock(Text(payload,"checkpoint"),Text(payload,"hash"),Text(payload,"session"),checked((int)Number(payload,"offset")),Text(payload,"data")),
       "native-adopt"=>store2.Adopt(Text(payload,"checkpoint")),
-      "native-job"=>store2.Job(Text(payload,"id")),
-      "native-job-cancel"=>store2.CancelJob(Text(payload,"id")),
+      "native-job"=>JobState(Text(payload,"id")),
+      "native-job-cancel"=>CancelJob(Text(payload,"id")),
       _=>throw new InvalidDataException("Unsupported native peer operation")
     };
     return Success(result!);
   });
 
+  /// <summary>
+  /// The state of a background job started by StartJob; an unknown id reads as missing.
+  /// </summary>
+  static object JobState(string id)=>Jobs.TryGetValue(NativePeerContract.Id(id),out var job)?(object)new{jobId=job.Id,state=job.State,phase=job.Phase,completed=Interlocked.Read(ref job.Completed),total=Interlocked.Read(ref job.Total),result=job.State=="complete"?job.Result:null}:new{jobId=id,state="missing",phase="missing",completed=0L,total=0L,result=(object?)null};
+  /// <summary>
+  /// A running job cannot be interrupted; a finished one is forgotten.
+  /// </summary>
+  static object CancelJob(string id)=>Jobs.TryGetValue(NativePeerContract.Id(id),out var job)&&job.State!="running"&&Jobs.TryRemove(id,out _)?(object)new{cancelled=true,state=job.State}:new{cancelled=false,state=job?.State??"missing"};
   /// <summary>
   /// Turns a void store call into the reply {ok:true}.
   /// </summary>

@@ -11,7 +11,7 @@ using Microsoft.Data.Sqlite;
 namespace BrasaRix.Desktop;
 
 /// <summary>Explicit native SQLite peer vault. The folder argument is never scanned wholesale.</summary>
-internal sealed class NativePeerStore : IDisposable
+internal sealed partial class NativePeerStore : IDisposable
 {
     private readonly SemaphoreSlim operations = new(1, 1);
     private readonly ConcurrentDictionary<string, (long Length, long Ticks)> verified = new(StringComparer.Ordinal);
