@@ -181,7 +181,7 @@ internal static partial class BrasaRixProjectStore
         var clock=Stopwatch.StartNew();
         void Report(string phase,string message,long? completed,long? total)
         {
-            progress?.Report(new BrasaRixProjectWriteProgress(phase,message,clock.Elapsed.TotalSeconds,completed,total));
+            progress?.Report(new BrasaRixProjectWriteProgress(phase,message,completed,total,clock.Elapsed.TotalSeconds));
         }
         try
         {

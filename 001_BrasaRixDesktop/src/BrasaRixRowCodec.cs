@@ -124,7 +124,7 @@ internal static class BrasaRixRowCodec
                 {
                     JsonValueKind.String => original.RootElement.GetString()!,
                     JsonValueKind.Number => original.RootElement.TryGetInt64(out var integer)
-                        ? integer : original.RootElement.GetDouble(),
+                        ? (object)integer : original.RootElement.GetDouble(),
                     JsonValueKind.True => 1L,
                     JsonValueKind.False => 0L,
                     _ => DBNull.Value
@@ -148,7 +148,7 @@ internal static class BrasaRixRowCodec
         // The JSON is serialized while promoted fields are removed, and they are put back before
         // the search text is built. Changing this order would either leave promoted values
         // duplicated in the stored JSON or drop them from the search text.
-        var json = root.ToJsonString();
+        var json = root?.ToJsonString() ?? "null";
         var layout = attributes.ToJsonString();
 
         // Each node was detached by Remove, so it can be reattached to its original owner. The

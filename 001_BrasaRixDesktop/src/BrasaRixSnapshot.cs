@@ -17,7 +17,7 @@ internal sealed record BrasaRixProjectIdentity(
     string ProjectId,
     string Name,
     long Revision,
-    int SchemaVersion);
+    int SchemaVersion = 3);
 
 /// <summary>
 /// Completed and Total are nullable, so check both before computing a fraction.
@@ -27,7 +27,14 @@ internal sealed record BrasaRixProjectWriteProgress(
     string Message,
     long? Completed,
     long? Total,
-    double ElapsedSeconds);
+    double ElapsedSeconds)
+{
+    /// <summary>A progress step that also counts bytes; the elapsed time is given in milliseconds.</summary>
+    internal BrasaRixProjectWriteProgress(string Phase, string Message, long? Completed, long? Total, long? Bytes, long? TotalBytes, long ElapsedMilliseconds)
+        : this(Phase, Message, Completed, Total, ElapsedMilliseconds / 1000d) { this.Bytes = Bytes; this.TotalBytes = TotalBytes; }
+    internal long? Bytes { get; init; }
+    internal long? TotalBytes { get; init; }
+}
 
 internal sealed record BrasaRixSpatialExtent(
     double West,

@@ -10,5 +10,5 @@ internal sealed record BrasaRixViewportQuery(
     double South,
     double East,
     double North,
-    IReadOnlyList<string> Collections,
-    int MaximumFeatures);
+    IReadOnlyList<string>? Collections = null,
+    int MaximumFeatures = 100000);
