@@ -18,6 +18,56 @@ internal static class LabShellBrowser
             ResultsResources.Read("workspace-startup.js"));
     }
 
+    /// <summary>
+    /// Consumes the shell's own page messages (posted by lab-shell.js): "lab-shell-commands" asks
+    /// for the header's commands, "lab-shell-command" runs one by its caption and
+    /// "lab-shell-example" runs the example command. Any other message is left to the window.
+    /// </summary>
+    internal static bool Handle(WebView2 browser, CoreWebView2WebMessageReceivedEventArgs e) {
+        if (e.WebMessageAsJson.Length > 16384 || !e.WebMessageAsJson.Contains("\"lab-shell-", StringComparison.Ordinal)) return false;
+        string? type, label;
+        try {
+            using var message = JsonDocument.Parse(e.WebMessageAsJson);
+            if (message.RootElement.ValueKind != JsonValueKind.Object ||
+                !message.RootElement.TryGetProperty("type", out var typeValue) || typeValue.ValueKind != JsonValueKind.String) return false;
+            type = typeValue.GetString();
+            label = message.RootElement.TryGetProperty("label", out var labelValue) && labelValue.ValueKind == JsonValueKind.String ? labelValue.GetString() : null;
+        }
+        catch (JsonException) { return false; }
+        if (type is not ("lab-shell-commands" or "lab-shell-command" or "lab-shell-example")) return false;
+        var window = LabWindow.Controller(browser);
+        var shell = window == null ? null : ModuleHeader.Get(window);
+        if (shell == null) return true;
+        var buttons = Commands(shell.Commands).ToList();
+        if (type == "lab-shell-commands") {
+            browser.CoreWebView2?.PostWebMessageAsJson(JsonSerializer.Serialize(new Dictionary<string, object> {
+                ["type"] = "lab-shell-commands",
+                ["commands"] = buttons.Where(button => button != shell.Example).Select(button => new Dictionary<string, object> {
+                    ["label"] = button.Content?.ToString() ?? "", ["enabled"] = Enabled(button)
+                }).ToArray()
+            }));
+            return true;
+        }
+        var target = type == "lab-shell-example" ? shell.Example : buttons.FirstOrDefault(button => button.Content?.ToString() == label);
+        // A disabled command is not run, as a click on the native button would not run it.
+        if (target != null && Enabled(target))
+            target.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, target));
+        return true;
+    }
+
+    private static IEnumerable<Button> Commands(DependencyObject root) {
+        foreach (var child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>()) {
+            if (child is Button button) yield return button;
+            else foreach (var nested in Commands(child)) yield return nested;
+        }
+    }
+
+    private static bool Enabled(UIElement element) {
+        for (DependencyObject? node = element; node != null; node = LogicalTreeHelper.GetParent(node))
+            if (node is UIElement { IsEnabled: false }) return false;
+        return true;
+    }
+
     internal static async Task AttachAsync(WebView2 browser) {
         var window = LabWindow.Controller(browser);
         var shell = window == null ? null : ModuleHeader.Get(window);

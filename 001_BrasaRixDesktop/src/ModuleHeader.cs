@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Shell;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using BrasaRix.Projects;
 using System.Diagnostics;
 
 namespace BrasaRix.Desktop;

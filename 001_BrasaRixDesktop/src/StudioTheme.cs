@@ -1,4 +1,3 @@
-using StaticMultimodal.Equilibrium_GPT;
 using System;
 using System.Windows;
 using System.Windows.Automation;
