@@ -1,4 +1,3 @@
-using BrasaRix.DemandCalibration;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
