@@ -12,6 +12,9 @@ internal sealed class App : Application
     private static int Main(string[] args)
     {
         var options = DesktopOptions.Parse(args);
+        // --self-test loads the studio off screen and runs its importer check (exit 0 on success).
+        if (options.SelfTest) return DesktopWorkerSelfTest.Run(EvteRiaRootLocator.Find(options.EvteRiaRoot));
+        if (options.StudyAreaCold is not null) return RunStudyAreaCold(options.StudyAreaCold);
         var host = EvteRiaContentHost.StartAsync(EvteRiaRootLocator.Find(options.EvteRiaRoot)).GetAwaiter().GetResult();
         try
         {
@@ -24,6 +27,25 @@ internal sealed class App : Application
         finally
         {
             host.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        }
+    }
+
+    /// <summary>
+    /// The new-process cold check that StudyAreaWorkflowRegression starts: project, expected saved
+    /// model, evidence file. Exit 0 when the cold open matches, else the error on stderr and 1.
+    /// </summary>
+    private static int RunStudyAreaCold(IReadOnlyList<string> arguments)
+    {
+        try
+        {
+            // Join: StudyAreaWorkflowRegression.VerifyColdAsync(arguments[0], arguments[1], arguments[2])
+            // once the study-area workflow is in the build.
+            throw new NotSupportedException("The study-area cold check is not in this desktop build.");
+        }
+        catch (Exception exception)
+        {
+            Console.Error.WriteLine(exception);
+            return 1;
         }
     }
 }

@@ -4,7 +4,8 @@ namespace BrasaRix.Desktop;
 /// Parsed once at startup; any unknown switch, missing value or unmet dependency throws instead of
 /// being ignored.
 /// </summary>
-internal sealed record DesktopOptions(string? EvteRiaRoot, bool SelfTest, string? OpenProject, bool RunMicrosimulation, string? AgentPipe = null)
+internal sealed record DesktopOptions(string? EvteRiaRoot, bool SelfTest, string? OpenProject, bool RunMicrosimulation, string? AgentPipe = null,
+    IReadOnlyList<string>? StudyAreaCold = null)
 {
     internal static DesktopOptions Parse(string[] args)
     {
@@ -13,6 +14,7 @@ internal sealed record DesktopOptions(string? EvteRiaRoot, bool SelfTest, string
         var selfTest = false;
         var runMicrosimulation = false;
         string? agentPipe = null;
+        IReadOnlyList<string>? studyAreaCold = null;
         for (var index = 0; index < args.Length; index++)
         {
             var value = args[index];
@@ -53,6 +55,13 @@ internal sealed record DesktopOptions(string? EvteRiaRoot, bool SelfTest, string
                 if (++index >= args.Length) throw new ArgumentException("--agent-pipe requires a pipe name.");
                 agentPipe = args[index];
             }
+            else if (string.Equals(value, "--self-test-study-area-cold", StringComparison.OrdinalIgnoreCase))
+            {
+                // The study-area regression starts this executable with the project, the expected
+                // saved model and the evidence file to write.
+                if (index + 3 >= args.Length) throw new ArgumentException("--self-test-study-area-cold requires a project, an expected model and an evidence path.");
+                studyAreaCold = [args[++index], args[++index], args[++index]];
+            }
             else
             {
                 throw new ArgumentException($"Unknown desktop argument: {value}");
@@ -60,6 +69,6 @@ internal sealed record DesktopOptions(string? EvteRiaRoot, bool SelfTest, string
         }
         // Checked after the loop so the two switches may come in either order.
         if (runMicrosimulation && openProject is null) throw new ArgumentException("--run-microsimulation requires --open-project.");
-        return new DesktopOptions(evteRiaRoot, selfTest, openProject, runMicrosimulation, agentPipe);
+        return new DesktopOptions(evteRiaRoot, selfTest, openProject, runMicrosimulation, agentPipe, studyAreaCold);
     }
 }

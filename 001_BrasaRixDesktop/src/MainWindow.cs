@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Windows;
 using Microsoft.Web.WebView2.Core;
@@ -7,15 +8,25 @@ namespace BrasaRix.Desktop;
 
 /// <summary>
 /// The shell window: hosts the EvteRia page served by <see cref="EvteRiaContentHost"/> in
-/// WebView2 and answers the page's native messages.
+/// WebView2, answers the page's native requests and serves the agent pipe, both through
+/// <see cref="DesktopCommandRouter"/>.
 /// </summary>
-internal sealed partial class MainWindow : Window
+internal sealed partial class MainWindow : Window, IDesktopShell
 {
+    private const string ProjectRequest = "desktop-project-request:";
+    private const string ProjectResponse = "desktop-project-response:";
+    private const string AgentRequest = "desktop-agent-request:";
+    private const string AgentResponse = "desktop-agent-response:";
     private readonly EvteRiaContentHost host;
     private readonly DesktopOptions options;
-    private readonly WebView2 browser = new();
+    private readonly WebView2 browser = new() { Name = "Browser" };
+    private readonly BrasaRixAgentBridge agentBridge;
+    private readonly ConcurrentDictionary<string, TaskCompletionSource<JsonElement>> pageCommands = new();
+    private readonly TaskCompletionSource pageReady = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private bool uiRuntimeReady;
     private Exception? uiRuntimeInitializationError;
+
+    public DesktopWorkspaces Workspaces { get; } = new();
 
     internal MainWindow(EvteRiaContentHost host, DesktopOptions options)
     {
@@ -24,9 +35,20 @@ internal sealed partial class MainWindow : Window
         Title = "BrasaRix";
         Width = 1440;
         Height = 900;
+        // Registered so callers find the page as FindName("Browser").
+        System.Windows.NameScope.SetNameScope(this, new System.Windows.NameScope());
+        RegisterName(browser.Name, browser);
         Content = browser;
+        agentBridge = new BrasaRixAgentBridge(
+            (command, arguments) => DesktopCommandRouter.DispatchAgentAsync(command, arguments, this),
+            options.AgentPipe ?? BrasaRixAgentBridge.PipeName);
         Loaded += async (_, _) => await InitializeBrowserAsync();
-        Closed += (_, _) => browser.Dispose();
+        Closed += async (_, _) =>
+        {
+            browser.Dispose();
+            foreach (var pending in pageCommands.Values) pending.TrySetCanceled();
+            await agentBridge.DisposeAsync();
+        };
     }
 
     private async Task InitializeBrowserAsync()
@@ -35,8 +57,11 @@ internal sealed partial class MainWindow : Window
         {
             await browser.EnsureCoreWebView2Async();
             browser.CoreWebView2.WebMessageReceived += OnWebMessageReceived;
+            browser.CoreWebView2.NavigationCompleted += (_, e) => { if (e.IsSuccess) pageReady.TrySetResult(); };
             browser.CoreWebView2.Navigate(host.BaseAddress.ToString());
             uiRuntimeReady = true;
+            agentBridge.Start();
+            if (options.OpenProject is not null) await OpenStartupProjectAsync(options.OpenProject);
         }
         catch (Exception exception)
         {
@@ -45,18 +70,107 @@ internal sealed partial class MainWindow : Window
         }
     }
 
-    private void OnWebMessageReceived(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
+    /// <summary>
+    /// --open-project asks the page to open the project once it has loaded; with
+    /// --run-microsimulation the page then runs its road microsimulation model.
+    /// </summary>
+    private async Task OpenStartupProjectAsync(string project)
+    {
+        await pageReady.Task;
+        var opened = await RunPageCommandAsync("open_local_project", JsonSerializer.SerializeToElement(new { projectPath = project }));
+        if (opened.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.False)
+            throw new InvalidOperationException("The startup project did not open: " + opened.GetRawText());
+        if (options.RunMicrosimulation)
+            await RunPageCommandAsync("run_simulation", JsonSerializer.SerializeToElement(new { model = "road_microsimulation" }));
+    }
+
+    private async void OnWebMessageReceived(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
         // "desktop-window:<action>" strings come from the caption bridge that the content host
-        // injects into the page.
+        // injects into the page; "desktop-project-request:" carries the page's native commands and
+        // "desktop-agent-response:" the page's answers to relayed agent commands.
         using var message = JsonDocument.Parse(e.WebMessageAsJson);
         if (message.RootElement.ValueKind != JsonValueKind.String) return;
-        switch (message.RootElement.GetString())
+        var text = message.RootElement.GetString()!;
+        switch (text)
         {
-            case "desktop-window:minimize": WindowState = WindowState.Minimized; break;
-            case "desktop-window:maximize": WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized; break;
-            case "desktop-window:close": Close(); break;
-            case "desktop-window:drag": DragMove(); break;
+            case "desktop-window:minimize": WindowState = WindowState.Minimized; return;
+            case "desktop-window:maximize": WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized; return;
+            case "desktop-window:close": Close(); return;
+            case "desktop-window:drag": DragMove(); return;
+        }
+        if (text.StartsWith(ProjectRequest, StringComparison.Ordinal)) await AnswerPageAsync(text[ProjectRequest.Length..]);
+        else if (text.StartsWith(AgentResponse, StringComparison.Ordinal)) CompletePageCommand(text[AgentResponse.Length..]);
+    }
+
+    private async Task AnswerPageAsync(string json)
+    {
+        string? requestId = null;
+        object result;
+        try
+        {
+            using var request = JsonDocument.Parse(json);
+            requestId = request.RootElement.GetProperty("requestId").GetString();
+            var command = request.RootElement.GetProperty("command").GetString()!;
+            var arguments = request.RootElement.TryGetProperty("arguments", out var value) ? value.Clone() : JsonSerializer.SerializeToElement(new { });
+            result = await DesktopCommandRouter.DispatchAsync(command, arguments, this);
+        }
+        catch (Exception exception)
+        {
+            // The page receives only the message, as the other hosts of this protocol answer.
+            result = new { ok = false, error = new { message = exception.Message } };
+        }
+        browser.CoreWebView2?.PostWebMessageAsString(ProjectResponse + JsonSerializer.Serialize(new { requestId, result }));
+    }
+
+    /// <summary>Relays a page-executed command to the page's scripts and waits for their answer.</summary>
+    public async Task<JsonElement> RunPageCommandAsync(string command, JsonElement arguments)
+    {
+        var requestId = Guid.NewGuid().ToString("N");
+        var answer = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
+        pageCommands[requestId] = answer;
+        try
+        {
+            await Dispatcher.InvokeAsync(async () =>
+            {
+                if (!uiRuntimeReady || browser.CoreWebView2 is null)
+                    throw new InvalidOperationException("The desktop interface is not ready.");
+                await pageReady.Task;
+                browser.CoreWebView2.PostWebMessageAsString(AgentRequest + JsonSerializer.Serialize(new { requestId, command, arguments }));
+            }).Task.Unwrap();
+            return await answer.Task.WaitAsync(TimeSpan.FromMinutes(5));
+        }
+        finally
+        {
+            pageCommands.TryRemove(requestId, out _);
         }
     }
+
+    private void CompletePageCommand(string json)
+    {
+        using var response = JsonDocument.Parse(json);
+        var root = response.RootElement;
+        if (!root.TryGetProperty("requestId", out var id) || id.GetString() is not { } requestId ||
+            !pageCommands.TryGetValue(requestId, out var pending)) return;
+        if (root.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.False)
+            pending.TrySetException(new InvalidOperationException(root.TryGetProperty("error", out var error) ? error.ToString() : "The page refused the command."));
+        else pending.TrySetResult(root.TryGetProperty("data", out var data) ? data.Clone() : JsonSerializer.SerializeToElement(new { ok = true }));
+    }
+
+    /// <summary>Shows or hides this same window; model work goes on either way.</summary>
+    public Task<JsonElement> SetInterfaceModeAsync(bool visible) => Dispatcher.InvokeAsync(() =>
+    {
+        if (visible)
+        {
+            Show();
+            if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
+            Activate();
+        }
+        else Hide();
+        return JsonSerializer.SerializeToElement(new { ok = true, visible = IsVisible });
+    }).Task;
+
+    /// <summary>Opens the window a show_* command names, as the code opens it.</summary>
+    public Task<JsonElement> ShowAsync(string command, JsonElement arguments) => Dispatcher.InvokeAsync<JsonElement>(() =>
+        throw new InvalidOperationException(command + " is not available in this desktop build.")).Task;
 }

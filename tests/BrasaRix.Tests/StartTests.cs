@@ -1,0 +1,137 @@
+using System.IO.Pipes;
+using System.Text;
+using System.Text.Json;
+using BrasaRix.Desktop;
+using Xunit;
+
+namespace BrasaRix.Tests;
+
+public sealed class StartTests
+{
+    private static JsonElement Json(object value) => JsonSerializer.SerializeToElement(value);
+
+    /// <summary>Stands in for the main window: records what the routing hands to it.</summary>
+    private sealed class RecordingShell : IDesktopShell
+    {
+        internal readonly List<(string Command, JsonElement Arguments)> Calls = [];
+        public DesktopWorkspaces Workspaces { get; } = new();
+        internal bool Visible = true;
+
+        public Task<JsonElement> ShowAsync(string command, JsonElement arguments)
+        {
+            Calls.Add((command, arguments));
+            return Task.FromResult(Json(new { ok = true, shown = command }));
+        }
+
+        public Task<JsonElement> SetInterfaceModeAsync(bool visible)
+        {
+            Visible = visible;
+            return Task.FromResult(Json(new { ok = true, visible }));
+        }
+
+        public Task<JsonElement> RunPageCommandAsync(string command, JsonElement arguments)
+        {
+            Calls.Add((command, arguments));
+            return Task.FromResult(Json(new { ok = true, page = command }));
+        }
+    }
+
+    [Fact]
+    public async Task AgentPipeServesInterfaceModeAndRelaysPageCommands()
+    {
+        var shell = new RecordingShell();
+        var pipeName = "brasarix-start-test-" + Guid.NewGuid().ToString("N");
+        await using var bridge = new BrasaRixAgentBridge((command, arguments) => DesktopCommandRouter.DispatchAgentAsync(command, arguments, shell), pipeName);
+        bridge.Start();
+        var folder = Directory.CreateTempSubdirectory("brasarix-start-");
+        try
+        {
+            var file = Path.Combine(folder.FullName, "Bus Stops (North).geojson");
+            await File.WriteAllTextAsync(file, """{"type":"FeatureCollection","features":[]}""");
+            await using var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+            await pipe.ConnectAsync(10_000);
+            using var reader = new StreamReader(pipe, Encoding.UTF8, false, -1, leaveOpen: true);
+            await using var writer = new StreamWriter(pipe, new UTF8Encoding(false), -1, leaveOpen: true) { AutoFlush = true };
+            async Task<JsonElement> Send(object request)
+            {
+                await writer.WriteLineAsync(JsonSerializer.Serialize(request));
+                return JsonDocument.Parse((await reader.ReadLineAsync())!).RootElement.Clone();
+            }
+
+            var hidden = await Send(new { requestId = "1", command = "set_interface_mode", arguments = new { mode = "hidden" } });
+            Assert.True(hidden.GetProperty("ok").GetBoolean());
+            Assert.False(shell.Visible);
+            Assert.Equal("1", hidden.GetProperty("requestId").GetString());
+
+            // The adapter reads the file here; the page gets import_geojson with the content and
+            // only the file name.
+            var imported = await Send(new { requestId = "2", command = "import_geojson_file", arguments = new { filePath = file } });
+            Assert.True(imported.GetProperty("ok").GetBoolean());
+            var (command, arguments) = Assert.Single(shell.Calls);
+            Assert.Equal("import_geojson", command);
+            Assert.Equal("bus_stops_north", arguments.GetProperty("layerId").GetString());
+            Assert.Equal("FeatureCollection", arguments.GetProperty("geojson").GetProperty("type").GetString());
+
+            var unknown = await Send(new { requestId = "3", command = "no_such_command" });
+            Assert.False(unknown.GetProperty("ok").GetBoolean());
+            Assert.Contains("no_such_command", unknown.GetProperty("error").GetString());
+        }
+        finally
+        {
+            folder.Delete(true);
+        }
+    }
+
+    [Fact]
+    public async Task RoutingRefusesWhatItCannotServe()
+    {
+        // Without a window, window and page commands are refused rather than dropped.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => DesktopCommandRouter.DispatchAsync("show_interface", Json(new { }), null));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => DesktopCommandRouter.DispatchAsync("get_status", Json(new { }), null));
+        var shell = new RecordingShell();
+        await Assert.ThrowsAsync<InvalidDataException>(() => DesktopCommandRouter.DispatchAsync("set_interface_mode", Json(new { mode = "minimised" }), shell));
+        await Assert.ThrowsAsync<InvalidDataException>(() => DesktopCommandRouter.DispatchAsync("workspace_open", Json(new { route = "show_anything" }), shell));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => DesktopCommandRouter.DispatchAsync("show_anything", Json(new { }), shell));
+        Assert.Empty(shell.Calls);
+
+        var opened = await DesktopCommandRouter.DispatchAsync("workspace_open", Json(new { route = "show_matrix_studio", projectPath = "p" }), shell);
+        Assert.Equal("show_matrix_studio", opened.GetProperty("shown").GetString());
+    }
+
+    [Fact]
+    public async Task WorkspaceCloseIsConfirmedOnlyByTheClosedEvent()
+    {
+        var shell = new RecordingShell();
+        var requests = 0;
+        var id = shell.Workspaces.Register("matrix", "Matrices", null,
+            new DesktopWorkspaces.Controller(() => { }, () => { }, () => { }, () => { requests++; return Task.FromResult(false); }));
+        var catalog = await DesktopCommandRouter.DispatchAsync("workspace_catalog", Json(new { }), shell);
+        Assert.Equal(id, catalog.GetProperty("workspaces")[0].GetProperty("sessionId").GetString());
+
+        var close = await DesktopCommandRouter.DispatchAsync("workspace_action", Json(new { sessionId = id, action = "close" }), shell);
+        Assert.False(close.GetProperty("closed").GetBoolean());
+        Assert.Equal(1, requests);
+        var status = await DesktopCommandRouter.DispatchAsync("workspace_close_status", Json(new { sessionId = id }), shell);
+        Assert.True(status.GetProperty("closeRequested").GetBoolean());
+        Assert.False(status.GetProperty("closed").GetBoolean());
+
+        shell.Workspaces.MarkClosed(id);
+        status = await DesktopCommandRouter.DispatchAsync("workspace_close_status", Json(new { sessionId = id }), shell);
+        Assert.True(status.GetProperty("closed").GetBoolean());
+        catalog = await DesktopCommandRouter.DispatchAsync("workspace_catalog", Json(new { }), shell);
+        Assert.Equal(0, catalog.GetProperty("workspaces").GetArrayLength());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => DesktopCommandRouter.DispatchAsync("workspace_action", Json(new { sessionId = id, action = "activate" }), shell));
+        await Assert.ThrowsAsync<InvalidDataException>(() => DesktopCommandRouter.DispatchAsync("workspace_close_status", Json(new { sessionId = "unknown" }), shell));
+    }
+
+    [Fact]
+    public void CommandLineModesParseAsTheirCallersPassThem()
+    {
+        var cold = DesktopOptions.Parse(["--self-test-study-area-cold", "project", "expected.json", "evidence.json"]);
+        Assert.Equal(["project", "expected.json", "evidence.json"], cold.StudyAreaCold);
+        Assert.True(DesktopOptions.Parse(["--self-test"]).SelfTest);
+        Assert.Throws<ArgumentException>(() => DesktopOptions.Parse(["--self-test-study-area-cold", "project", "expected.json"]));
+        Assert.Throws<ArgumentException>(() => DesktopOptions.Parse(["--run-microsimulation"]));
+        Assert.Throws<ArgumentException>(() => DesktopOptions.Parse(["--agent-pipe"]));
+    }
+}
