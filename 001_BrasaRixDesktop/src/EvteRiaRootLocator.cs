@@ -13,7 +13,25 @@ internal static class EvteRiaRootLocator
         if (!string.IsNullOrWhiteSpace(explicitPath)) return Validate(explicitPath);
         // The working folder is searched before the program folder, so a checkout under the
         // working folder wins.
-        foreach (var start in new[] { Environment.CurrentDirectory, AppContext.BaseDirectory })
+        return Search(Environment.CurrentDirectory, AppContext.BaseDirectory);
+    }
+
+    /// <summary>
+    /// An installed program's own EvteRiaRoot bundle outranks a checkout found from the caller's
+    /// workspace; an explicit path outranks both, and without a bundle the workspace is searched
+    /// as before, then the installed folder.
+    /// </summary>
+    internal static string Find(string? explicitPath, string installed, string workspace)
+    {
+        if (!string.IsNullOrWhiteSpace(explicitPath)) return Validate(explicitPath);
+        var bundled = Path.Combine(installed, "EvteRiaRoot");
+        if (IsEvteRiaRoot(bundled)) return Path.GetFullPath(bundled);
+        return Search(workspace, installed);
+    }
+
+    private static string Search(params string[] starts)
+    {
+        foreach (var start in starts)
         {
             // Each ancestor up to the drive root is tried as the root itself, then its
             // EvteRiaRoot child, then EvteRia/EvteRiaRoot.

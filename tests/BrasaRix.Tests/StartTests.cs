@@ -134,4 +134,31 @@ public sealed class StartTests
         Assert.Throws<ArgumentException>(() => DesktopOptions.Parse(["--run-microsimulation"]));
         Assert.Throws<ArgumentException>(() => DesktopOptions.Parse(["--agent-pipe"]));
     }
+
+    [Fact]
+    public void InstalledFrontEndOutranksTheCallersCheckout()
+    {
+        var root = Directory.CreateTempSubdirectory("brasarix-root-");
+        try
+        {
+            var installed = Path.Combine(root.FullName, "installed");
+            var workspace = Path.Combine(root.FullName, "workspace");
+            var bundled = Path.Combine(installed, "EvteRiaRoot");
+            var local = Path.Combine(workspace, "EvteRia", "EvteRiaRoot");
+            foreach (var candidate in new[] { bundled, local })
+            {
+                Directory.CreateDirectory(Path.Combine(candidate, "Configurations"));
+                File.WriteAllText(Path.Combine(candidate, "index.html"), "fixture");
+                File.WriteAllText(Path.Combine(candidate, "Configurations", "CONFIGURATION_BRASARIX.js"), "fixture");
+            }
+            Assert.Equal(bundled, EvteRiaRootLocator.Find(null, installed, workspace));
+            Assert.Equal(local, EvteRiaRootLocator.Find(local, installed, workspace));
+            Assert.Equal(local, EvteRiaRootLocator.Find(null, Path.Combine(root.FullName, "unbundled"), workspace));
+            Assert.Throws<DirectoryNotFoundException>(() => EvteRiaRootLocator.Find(workspace, installed, workspace));
+        }
+        finally
+        {
+            root.Delete(true);
+        }
+    }
 }
