@@ -327,6 +327,23 @@ sealed partial class EvteRiaContentHost : IAsyncDisposable
                     "<!doctype html><html><body style=\"font-family:Segoe UI,sans-serif;padding:2rem\"><h1>Sign-in complete</h1><p>You can return to BrasaRix and close this page.</p></body></html>",
                     cancellationToken);
             }
+            else if (context.Request.Path.StartsWithSegments("/results-studio", out var resource) &&
+                     resource.Value is { Length: > 1 } name && name.IndexOf('/', 1) < 0)
+            {
+                // The studio pages' own files ship in the executable (ResultsResources); a name
+                // that is not shipped is a 404, never a file from disk.
+                string text;
+                try { text = ResultsResources.Read(name[1..]); }
+                catch (FileNotFoundException)
+                {
+                    context.Response.StatusCode = StatusCodes.Status404NotFound;
+                    return;
+                }
+                context.Response.ContentType = new FileExtensionContentTypeProvider().TryGetContentType(name, out var type)
+                    ? type + "; charset=utf-8" : "text/plain; charset=utf-8";
+                context.Response.Headers.CacheControl = "no-store";
+                await context.Response.WriteAsync(text, cancellationToken);
+            }
             else
             {
                 await next(context);

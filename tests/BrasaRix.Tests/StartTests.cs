@@ -161,4 +161,17 @@ public sealed class StartTests
             root.Delete(true);
         }
     }
+
+    [Fact]
+    public async Task ContentHostServesOnlyTheShippedStudioFiles()
+    {
+        await using var host = await EvteRiaContentHost.StartAsync(EvteRiaRootLocator.Find(ShellTests.EvteRiaRoot));
+        using var client = new HttpClient { BaseAddress = host.BaseAddress };
+        using var script = await client.GetAsync("/results-studio/lab-shell.js");
+        Assert.True(script.IsSuccessStatusCode);
+        Assert.Contains("lab-shell-command", await script.Content.ReadAsStringAsync());
+        Assert.Equal("text/javascript", script.Content.Headers.ContentType?.MediaType);
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, (await client.GetAsync("/results-studio/not-shipped.js")).StatusCode);
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, (await client.GetAsync("/results-studio/Results/lab-shell.js")).StatusCode);
+    }
 }
