@@ -1,0 +1,100 @@
+using System.Text.Json;
+using BrasaRix.Desktop;
+using Microsoft.Data.Sqlite;
+using Xunit;
+
+namespace BrasaRix.Tests;
+
+public sealed class DemandTests
+{
+    private static string Folder()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "brasarix-demand-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        return folder;
+    }
+
+    /// <summary>A bare project database holding only the identity the matrix store checks.</summary>
+    private static string BareProject(long revision = 4)
+    {
+        var folder = Folder();
+        using var connection = new SqliteConnection($"Data Source={Path.Combine(folder, "project.sqlite")};Pooling=False");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "CREATE TABLE project_state(singleton INTEGER PRIMARY KEY,project_id TEXT,revision INTEGER);" +
+            "INSERT INTO project_state VALUES(1,'demand-test',$revision)";
+        command.Parameters.AddWithValue("$revision", revision);
+        command.ExecuteNonQuery();
+        return folder;
+    }
+
+    private static JsonElement Json(object value) => JsonSerializer.SerializeToElement(value);
+
+    [Fact]
+    public void MatrixRowEnvelopeSelfTestPasses()
+    {
+        MatrixRowCodecTests.Run();
+        Assert.True(MatrixRowEnvelopeTests.Run() > 0);
+    }
+
+    [Fact]
+    public void NativeMatrixModelAdmissionSelfTestPasses() => NativeMatrixModelAdmissionTests.Run();
+
+    [Fact]
+    public async Task MatrixRunPublishesOnlyCompleteConservedOrigins()
+    {
+        var project = BareProject();
+        var zones = Json(new[] { new { id = "a", name = "Alpha" }, new { id = "b", name = "Beta" } });
+        var layers = Json(new[] { new { id = "trips", unit = "trips/day", expectedTotal = 5.0 } });
+        await Assert.ThrowsAsync<InvalidOperationException>(() => MatrixStore.BeginAsync(project, 5, zones, layers));
+        var run = await MatrixStore.BeginAsync(project, 4, zones, layers);
+        await MatrixStore.AppendAsync(project, run, Json(new object[]
+        {
+            new { layerId = "trips", origin = 0, destination = 1, value = 5.0 },
+            new { layerId = "trips", origin = 0, destination = -1, status = "complete" }
+        }));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => MatrixStore.CompleteAsync(project, run));
+        await Assert.ThrowsAnyAsync<InvalidOperationException>(() => MatrixStore.AppendAsync(project, run,
+            Json(new[] { new { layerId = "trips", origin = 0, destination = 0, value = 1.0 } })));
+        await MatrixStore.AppendAsync(project, run, Json(new[] { new object[] { "trips", 1, -1, null!, "complete" } }), default, "tuple-v1");
+        Assert.Empty((await MatrixStore.CatalogAsync(project)).Runs);
+        await Assert.ThrowsAsync<InvalidDataException>(() => MatrixStore.CompleteAsync(project, run,
+            Json(new { matrix_totals = new { trips = 6.0 } })));
+        var published = await MatrixStore.CompleteAsync(project, run);
+        Assert.Equal(5, published.Layers[0].Total);
+        var window = await MatrixStore.WindowAsync(project, run, "trips", 0, 2, 0, 2);
+        Assert.Equal("zero", window.Cells[0].Status);
+        Assert.Equal(5, window.RowMargins[0].Total);
+        Assert.Equal(5, window.ColumnMargins[1].Total);
+        Assert.True(await MatrixStore.ValidateAxesAsync(project, run, zones));
+        Assert.False(await MatrixStore.ValidateAxesAsync(project, run, Json(new[] { new { id = "b" }, new { id = "a" } })));
+    }
+
+    [Fact]
+    public async Task MatrixAppendRejectsWholeBlocksAndStaleRuns()
+    {
+        var project = BareProject();
+        var zones = Json(new[] { new { id = "a" }, new { id = "b" } });
+        var run = await MatrixStore.BeginAsync(project, 4, zones, Json(new[] { new { id = "time", kind = "skim" } }));
+        // The second record is out of range, so the valid first one must not persist either.
+        await Assert.ThrowsAsync<InvalidDataException>(() => MatrixStore.AppendAsync(project, run, Json(new[]
+        {
+            new { layerId = "time", origin = 0, destination = 0, value = 1.0 },
+            new { layerId = "time", origin = 2, destination = 0, value = 1.0 }
+        })));
+        await MatrixStore.AppendAsync(project, run, Json(new[] { new { layerId = "time", origin = 0, destination = 0, value = 1.0 } }));
+        using (var connection = new SqliteConnection($"Data Source={Path.Combine(project, "project.sqlite")};Pooling=False"))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "UPDATE project_state SET revision=revision+1";
+            command.ExecuteNonQuery();
+        }
+        await Assert.ThrowsAsync<InvalidOperationException>(() => MatrixStore.AppendAsync(project, run,
+            Json(new[] { new { layerId = "time", origin = 1, destination = 0, value = 1.0 } })));
+        await MatrixStore.AbortAsync(project, run);
+        var missing = Path.Combine(Folder(), "absent");
+        await Assert.ThrowsAsync<FileNotFoundException>(() => MatrixStore.CatalogAsync(missing));
+        Assert.False(Directory.Exists(missing));
+    }
+}
