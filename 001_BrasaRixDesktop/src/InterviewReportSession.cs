@@ -25,7 +25,7 @@ internal sealed class InterviewReportSession(string projectPath)
         if (guard is null || !args.TryGetProperty("sourceToken", out var suppliedToken) || suppliedToken.GetString() != token) throw new InvalidOperationException("The report source changed; refresh its catalog.");
         await CheckRevisionAsync();
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        var read = await BehaviouralAnalysisService.ReadSavedCalibrationReportAsync(guard, args.GetProperty("relativePath").GetString(), timeout.Token);
+        var read = await BehaviouralAnalysisService.ReadSavedCalibrationReportAsync(guard, args.GetProperty("resultPath").GetString(), timeout.Token);
         var result = RequireSuccess(read);
         // Checked again after the read, so a report read while the project changed is thrown away
         // rather than shown.

@@ -97,4 +97,39 @@ public sealed class DemandTests
         await Assert.ThrowsAsync<FileNotFoundException>(() => MatrixStore.CatalogAsync(missing));
         Assert.False(Directory.Exists(missing));
     }
+    private sealed class EchoRuntime : IBehaviouralRuntimeRunner
+    {
+        public Task<JsonElement> RunSyntheticValidationAsync(string projectId, long projectRevision, CancellationToken cancellationToken) =>
+            Task.FromResult(Json(new { ok = true, operation = "synthetic-conditional-logit-validation" }));
+        public Task<JsonElement> RunCalibrationAsync(string projectId, long projectRevision, string operation, JsonElement evidence, string sourceFileSha256, CancellationToken cancellationToken) =>
+            Task.FromResult(Json(new { contractVersion = "brasarix.behavioural.v1", operation, calibrationStatus = "rejected", sourceFormat = evidence.GetProperty("source").GetProperty("format").GetString() }));
+        public Task<JsonElement> InspectTabularSourceAsync(string projectId, long projectRevision, JsonElement source, string sourceFileSha256, CancellationToken cancellationToken) =>
+            Task.FromResult(source);
+    }
+
+    [Fact]
+    public async Task BehaviouralCalibrationSavesAReportAndAReviewedMappingProfile()
+    {
+        var project = Folder();
+        var guard = new BehaviouralProjectGuard("behavioural-test", 3, project);
+        await using var service = new BehaviouralAnalysisService(new EchoRuntime());
+        var evidence = new BehaviouralCalibrationEvidence(default, new string('c', 64), "sources/interviews.csv", Json(new { chosen = "mode" }));
+        Assert.False(service.StartDemandModelCalibration(guard, evidence, "calibrate-mode-choice-interviews", TimeSpan.FromSeconds(2)).GetProperty("ok").GetBoolean());
+        var started = service.StartDemandModelCalibration(guard, evidence, "calibrate-mode-choice-interviews", TimeSpan.FromSeconds(30));
+        string jobId = started.GetProperty("jobId").GetString()!;
+        JsonElement job;
+        do { await Task.Delay(20); job = service.Get(jobId, guard); } while (job.GetProperty("status").GetString() == "running");
+        Assert.Equal("completed", job.GetProperty("status").GetString());
+        Assert.Equal("csv", job.GetProperty("result").GetProperty("sourceFormat").GetString());
+        Assert.False(service.Get(jobId, guard with { Revision = 4 }).GetProperty("ok").GetBoolean());
+        var reports = await BehaviouralAnalysisService.ListSavedCalibrationReportsAsync(guard, default);
+        string relative = reports.GetProperty("reports")[0].GetProperty("relativePath").GetString()!;
+        var read = await BehaviouralAnalysisService.ReadSavedCalibrationReportAsync(guard, relative, default);
+        Assert.Equal("rejected", read.GetProperty("result").GetProperty("calibrationStatus").GetString());
+        Assert.False((await BehaviouralAnalysisService.ReadSavedCalibrationReportAsync(guard, "../outside.json", default)).GetProperty("ok").GetBoolean());
+        Assert.True((await service.SaveMappingProfileAsync(jobId, guard, "survey-2026", "Survey 2026", default)).GetProperty("ok").GetBoolean());
+        var profile = await service.ReadMappingProfileAsync(guard, "survey-2026", "mode_choice", default);
+        Assert.Equal("mode", profile.Mapping!.Value.GetProperty("chosen").GetString());
+        Assert.NotNull((await service.ReadMappingProfileAsync(guard, "survey-2026", "gravity", default)).Error);
+    }
 }
