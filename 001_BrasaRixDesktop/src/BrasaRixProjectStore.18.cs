@@ -93,11 +93,11 @@ internal static partial class BrasaRixProjectStore
                 3);
         }
     }
-    private sealed record PendingEntityMutation(
+    private sealed partial record PendingEntityMutation(
         string Operation, string Collection, string ElementId, JsonElement? Entity);
     private sealed record ProjectState(
         string ProjectId, string Name, long Revision);
-    private sealed record PendingCollectionElement(
+    private sealed partial record PendingCollectionElement(
         string ElementId, int Ordinal, string Json, BrasaRixSpatialExtent Bounds, JsonElement Source = default);
     private sealed partial record ExistingEntityIds(
         Dictionary<string, ExistingEntity> ByElementId, Dictionary<int, ExistingEntity> ByOrdinal);

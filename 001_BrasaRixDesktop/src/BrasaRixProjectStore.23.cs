@@ -229,7 +229,7 @@ internal static partial class BrasaRixProjectStore
                 model,
                 expectedRevision,
                 deferSearchIndexes,
-                reportProgress: false,
+                fresh: false,
                 totalEntities,
                 Report,
                 cancellationToken);

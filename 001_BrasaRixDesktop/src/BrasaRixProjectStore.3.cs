@@ -251,7 +251,7 @@ internal static partial class BrasaRixProjectStore
                     pending = await PrepareInteractiveEntityEditAsync(
                         connection, transaction, pending, cancellationToken, editReverseGeometry);
                 if (networkEdit && mergeNodeLinks)
-                    pending = await PrepareNodeRemovalAsync(
+                    pending = await ExpandNodeChangesAsync(
                         connection, transaction, pending, cancellationToken);
                 if (polygonTopology || avoidPolygonOverlap || interactiveEdit || networkEdit)
                     pending = await PreparePolygonEditsAsync(

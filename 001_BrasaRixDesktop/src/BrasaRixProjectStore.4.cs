@@ -71,7 +71,7 @@ internal static partial class BrasaRixProjectStore
     /// <summary>
     /// Looks up by either element_id or internal_id and returns only the first row read.
     /// </summary>
-    private static async Task<(string Id, int Ordinal, long Revision, string Json)?>
+    private static async Task<MutationTarget?>
         ReadMutationTargetAsync(SqliteConnection connection,
             SqliteTransaction transaction, string collection, string elementId,
             CancellationToken cancellationToken)
@@ -86,7 +86,7 @@ internal static partial class BrasaRixProjectStore
         command.Parameters.AddWithValue("$id", elementId);
         await using var reader = await command.ExecuteReaderAsync(cancellationToken);
         if (!await reader.ReadAsync(cancellationToken)) return null;
-        return (reader.GetString(0), reader.GetInt32(1), reader.GetInt64(2),
+        return new MutationTarget(reader.GetString(0), reader.GetInt32(1), reader.GetInt64(2),
             reader.GetString(3));
     }
 

@@ -197,10 +197,10 @@ internal static partial class BrasaRixProjectStore
                 // Without a reload both snapshot parts are null, so callers that pass reloadModel
                 // false must not read the snapshot.
                 if (savedCollections is null)
-                    return new BrasaRixProjectSnapshot(null!, null!);
-                return new BrasaRixProjectSnapshot(
-                    new JsonObject(savedCollections),
-                    OriginalCollectionProjectionJson(databasePath));
+                    return await SavedSnapshotAsync(projectDirectory.FullName, databasePath, null);
+                return await SavedSnapshotAsync(
+                    projectDirectory.FullName, databasePath,
+                    new JsonObject(savedCollections));
             }
             finally
             {
@@ -666,7 +666,7 @@ internal static partial class BrasaRixProjectStore
 
     private static async Task<ProjectState> ReadStateAsync(
         SqliteConnection connection,
-        CancellationToken cancellationToken,
+        CancellationToken cancellationToken = default,
         SqliteTransaction? transaction = null)
     {
         using var command = connection.CreateCommand();
@@ -763,7 +763,7 @@ internal static partial class BrasaRixProjectStore
        SqliteConnection connection,
        string collection,
        string valueKind,
-       CancellationToken cancellationToken,
+       CancellationToken cancellationToken = default,
        SqliteTransaction? transaction = null)
     {
         using var command = connection.CreateCommand();

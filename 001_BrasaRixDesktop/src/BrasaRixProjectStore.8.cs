@@ -312,7 +312,8 @@ internal static partial class BrasaRixProjectStore
     /// For legacy files this is the plain json column; alias "o" gives "o.json".
     /// </summary>
     internal static string EntityJsonExpression(
-        SqliteConnection connection, string alias = "", bool includeGeometry = true)
+        SqliteConnection connection, string alias = "", bool includeGeometry = true,
+        bool forceFullJson = false, bool includeHistory = false, bool includeNode = false, bool claimed = false)
         => IsStructured(connection)
             ? BrasaRixRowCodec.JsonExpression(alias, includeGeometry)
             : alias.Length == 0 ? "json" : alias + ".json";

@@ -9,7 +9,7 @@ namespace BrasaRix.Desktop;
 // Store exactly one GeoJSON feature per SQLite row.  Promoted fields are native
 // columns, geometry is a compact binary encoding, and the remaining attributes stay
 // in the row's JSON.  Reconstruction restores the promoted values in place.
-internal static class BrasaRixRowCodec
+internal static partial class BrasaRixRowCodec
 {
     /// <summary>
     /// Values holds one entry per Fields item, in that order, and is DBNull where the field is

@@ -32,6 +32,15 @@ internal sealed record BrasaRixProjectWriteProgress(
     /// <summary>A progress step that also counts bytes; the elapsed time is given in milliseconds.</summary>
     internal BrasaRixProjectWriteProgress(string Phase, string Message, long? Completed, long? Total, long? Bytes, long? TotalBytes, long ElapsedMilliseconds)
         : this(Phase, Message, Completed, Total, ElapsedMilliseconds / 1000d) { this.Bytes = Bytes; this.TotalBytes = TotalBytes; }
+    internal BrasaRixProjectWriteProgress(string Phase, string Message, long? Completed = null, long? Total = null)
+        : this(Phase, Message, Completed, Total, 0d) { }
+    /// <summary>A numbered step of a fixed sequence, such as step 7 of 8 on one file.</summary>
+    internal BrasaRixProjectWriteProgress(int Step, int Steps, string File, string Message)
+        : this("step-" + Step, Message, Step, Steps, 0d) { this.File = File; }
+    /// <summary>A stage reached with a completed fraction (NaN when unknown).</summary>
+    internal BrasaRixProjectWriteProgress(BrasaRixProjectSaveStage Stage, double Fraction, string Message)
+        : this(Stage.ToString().ToLowerInvariant(), Message, double.IsFinite(Fraction) ? (long)Math.Round(Fraction * 1000) : null, double.IsFinite(Fraction) ? 1000 : null, 0d) { }
+    internal string? File { get; init; }
     internal long? Bytes { get; init; }
     internal long? TotalBytes { get; init; }
 }
@@ -51,3 +60,10 @@ internal sealed record BrasaRixRenderingProjection(
     IReadOnlyList<string> SpatialCollections,
     BrasaRixSpatialExtent Extent,
     int MaximumFeaturesPerRequest);
+
+internal enum BrasaRixProjectSaveStage
+{
+    Preparing,
+    Writing,
+    Finishing
+}
