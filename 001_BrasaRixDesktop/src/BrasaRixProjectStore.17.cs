@@ -163,14 +163,14 @@ internal static partial class BrasaRixProjectStore
             }
             catch { await transaction.RollbackAsync(CancellationToken.None); await transaction.DisposeAsync(); await connection.DisposeAsync(); throw; }
         }
-        internal async Task WriteFieldAsync(string name,int ordinal,JsonElement value,CancellationToken cancellationToken)
+        internal async Task WriteFieldAsync(string name,int ordinal,JsonElement value,CancellationToken cancellationToken = default)
         {
             // Any field that is new or whose value differs from the snapshot clears
             // presentationOnly. The "infos" field is compared with the flag set.
             savedFields.Add(name); if(!originalFields.TryGetValue(name,out var oldJson)||!BrasaRixProjectStore.PresentationValueEqual(oldJson,value,name=="infos")) presentationOnly=false;
             await InsertProjectFieldAsync(connection,transaction,name,ordinal,value,cancellationToken);
         }
-        internal async Task<BrasaRixProjectWriteProgress> WriteCollectionChunkAsync(string collection,string valueKind,int propertyOrdinal,int startOrdinal,JsonElement value,bool firstChunk,CancellationToken cancellationToken)
+        internal async Task<BrasaRixProjectWriteProgress> WriteCollectionChunkAsync(string collection,string valueKind,int propertyOrdinal,int startOrdinal,JsonElement value,bool firstChunk,CancellationToken cancellationToken = default)
         {
             if(!ModelCollections.TryGetValue(collection,out var expectedKind)||expectedKind!=valueKind) throw new InvalidDataException($"Unsupported BrasaRix collection '{collection}' ({valueKind}).");
             if((valueKind=="array"&&value.ValueKind!=JsonValueKind.Array)||(valueKind=="object"&&value.ValueKind!=JsonValueKind.Object)) throw new InvalidDataException($"Collection chunk '{collection}' has the wrong JSON shape.");
@@ -194,7 +194,7 @@ internal static partial class BrasaRixProjectStore
         /// request fails before any chunk is sent. Any exception marks the stream failed for the
         /// rest of the session.
         /// </summary>
-        internal async Task<object> BeginValueAsync(string kind,JsonElement metadata,CancellationToken cancellationToken)
+        internal async Task<object> BeginValueAsync(string kind,JsonElement metadata,CancellationToken cancellationToken = default)
         {
             await valueStreamGate.WaitAsync(cancellationToken);
             try
@@ -235,7 +235,7 @@ internal static partial class BrasaRixProjectStore
         /// Sequence starts at 0 and must equal the next expected number. A duplicate, gap or empty
         /// chunk fails the whole stream.
         /// </summary>
-        internal async Task<object> AppendValueChunkAsync(int sequence,string text,string sha256,CancellationToken cancellationToken)
+        internal async Task<object> AppendValueChunkAsync(int sequence,string text,string sha256,CancellationToken cancellationToken = default)
         {
             await valueStreamGate.WaitAsync(cancellationToken);
             try
@@ -258,7 +258,7 @@ internal static partial class BrasaRixProjectStore
             catch{valueStreamFailed=true;CleanupPendingValue();throw;}
             finally{valueStreamGate.Release();}
         }
-        internal async Task<BrasaRixProjectWriteProgress> CompleteValueAsync(int chunks,long totalBytes,CancellationToken cancellationToken)
+        internal async Task<BrasaRixProjectWriteProgress> CompleteValueAsync(int chunks,long totalBytes,CancellationToken cancellationToken = default)
         {
             await valueStreamGate.WaitAsync(cancellationToken);
             try

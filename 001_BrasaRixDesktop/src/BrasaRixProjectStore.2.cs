@@ -406,8 +406,8 @@ WHERE e >= $w AND w <= $e AND n >= $s AND s <= $n ORDER BY id
     }
 
     internal static Task<BrasaRixProjectReplaceSession> BeginChunkedReplaceAsync(
-        string projectPath, long? expectedRevision, long totalEntities,
-        CancellationToken cancellationToken = default) =>
+        string projectPath, long? expectedRevision, long totalEntities = 0,
+        CancellationToken cancellationToken = default, int chunkCount = 0) =>
         BrasaRixProjectReplaceSession.BeginAsync(
             projectPath, expectedRevision, totalEntities, cancellationToken);
 
@@ -717,7 +717,7 @@ SELECT 1 FROM sqlite_schema WHERE name=$name AND type='table';
                         target, transaction, cancellationToken);
                 else
                     await BuildStructuredIndexesAsync(target, transaction, cancellationToken,
-                        validate: true,
+                        reportProgress: true,
                         compactSearch: compactSearch);
                 Console.WriteLine($"Catalog indexes completed: {phase.Elapsed.TotalSeconds:F2}s");
                 // The version bump commits together with the copied data.
@@ -749,7 +749,7 @@ SELECT 1 FROM sqlite_schema WHERE name=$name AND type='table';
                 await FinishMigrationDatabaseAsync(target, database, cancellationToken);
             }
 
-            CopyProjectArtifacts(sourceDirectory, temporaryDirectory, cancellationToken, includeCache: true);
+            CopyProjectArtifacts(sourceDirectory, temporaryDirectory, cancellationToken, projectRoot: true);
             Directory.CreateDirectory(Path.Combine(temporaryDirectory, "cache"));
             Directory.CreateDirectory(Path.Combine(temporaryDirectory, "objects"));
             // This is the last cancellation point, because the move below publishes the target.

@@ -9,7 +9,7 @@ namespace BrasaRix.Desktop;
 
 internal static partial class BrasaRixProjectStore
 {
-    static async Task PrepareLinkTableIndexesAsync(string projectPath)
+    internal static async Task PrepareTableIndexesAsync(string projectPath)
     {
         var identity = await InspectAsync(projectPath, default);
         await using var connection = OpenConnection(identity.DatabasePath, SqliteOpenMode.ReadWrite);

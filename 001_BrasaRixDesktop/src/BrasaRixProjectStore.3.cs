@@ -211,8 +211,14 @@ internal static partial class BrasaRixProjectStore
         bool mergeNodeLinks = false,
         bool editReverseGeometry = true,
         bool polygonTopology = false,
-        bool avoidPolygonOverlap = false)
+        bool avoidPolygonOverlap = false,
+        bool pairGeometry = true,
+        bool rewriteArtifacts = true,
+        bool prepareRenderCache = false,
+        bool rebuildQueryIndex = true,
+        bool prepareSearchIndexes = false)
     {
+        editReverseGeometry &= pairGeometry;
         // Input is parsed before the database is touched, so malformed input fails without opening
         // the project.
         var pending = ReadEntityMutations(mutations);
@@ -419,6 +425,9 @@ internal static partial class BrasaRixProjectStore
         // Re-inspects with no token, because the commit has already happened and the result must
         // describe it even if the caller has since cancelled.
         var paths = await InspectAsync(projectDirectory, CancellationToken.None);
+        if (prepareSearchIndexes) await PrepareSearchIndexesAsync(projectDirectory, CancellationToken.None);
+        if (prepareRenderCache && renderChanges.Count > 0)
+            await BrasaRixRenderCache.PrepareIncrementalAsync(projectDirectory, expectedRevision, renderChanges, progress, CancellationToken.None);
         Report("completed", "Incremental project changes ready", pending.Count);
         return new BrasaRixEntityMutationResult(
             paths, [.. changedCollections.Order(StringComparer.Ordinal)], historyChanges.Count,

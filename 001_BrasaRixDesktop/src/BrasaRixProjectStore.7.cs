@@ -25,8 +25,11 @@ internal static partial class BrasaRixProjectStore
         IProgress<BrasaRixProjectWriteProgress>? progress = null,
         CancellationToken cancellationToken = default,
         bool deferSearchIndexes = false,
-        bool reloadModel = true)
+        bool reloadModel = true,
+        bool deferMutableIndexes = false,
+        bool createRecovery = false)
     {
+        deferSearchIndexes |= deferMutableIndexes;
         return Task.Run(async () =>
         {
             if (model.ValueKind != JsonValueKind.Object)
@@ -35,6 +38,7 @@ internal static partial class BrasaRixProjectStore
             var projectDirectory = new DirectoryInfo(projectPath);
             var databasePath = Path.Combine(projectDirectory.FullName, DatabaseFileName);
             var fresh = !File.Exists(databasePath);
+            if (createRecovery && !fresh) await CreateRecoveryCopyAsync(databasePath, cancellationToken);
             string projectId;
             string projectName;
 

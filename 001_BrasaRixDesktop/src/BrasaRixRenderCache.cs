@@ -10,7 +10,7 @@ using Microsoft.Extensions.Caching.Memory;
 namespace BrasaRix.Desktop;
 
 /// <summary>Immutable Web Mercator paths for every tile up to zoom fourteen of one committed revision.</summary>
-internal sealed class BrasaRixRenderCache : IDisposable
+internal sealed partial class BrasaRixRenderCache : IDisposable
 {
     /// <summary>
     /// FormatVersion is part of each cache file name and manifest; OriginalGeometryMinimumZoom is

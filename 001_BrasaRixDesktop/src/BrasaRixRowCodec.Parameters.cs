@@ -37,3 +37,9 @@ internal static partial class BrasaRixRowCodec
         parameters[^1].Value = (object?)row.Geometry ?? DBNull.Value;
     }
 }
+
+internal static partial class BrasaRixRowCodec
+{
+    /// <summary>Restores a row that has no geometry column.</summary>
+    internal static string Restore(string json, string layout, string values) => Restore(json, layout, values, null);
+}

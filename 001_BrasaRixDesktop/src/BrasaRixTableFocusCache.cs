@@ -28,7 +28,7 @@ internal sealed class BrasaRixTableFocusCache
                  (query.OrderColumn == "index" &&
                   !query.OrderDescending)) &&
                 string.IsNullOrWhiteSpace(query.Search) &&
-                !Array.Exists(query.Columns,
+                !Array.Exists(query.Columns.ToArray(),
                     column => !string.IsNullOrWhiteSpace(column.Search)))
             ? JsonSerializer.Serialize(new
               {
@@ -96,7 +96,7 @@ internal sealed class BrasaRixTableFocusCache
         // on the anchor instead.
         if (query.Start != 0 || filtered > MaximumRows || filtered != rows.GetArrayLength() ||
             (string.IsNullOrWhiteSpace(query.Search) &&
-             Array.TrueForAll(query.Columns, column => string.IsNullOrWhiteSpace(column.Search))))
+             Array.TrueForAll(query.Columns.ToArray(), column => string.IsNullOrWhiteSpace(column.Search))))
             return;
         string identity = Key(projectDirectory, revision, query);
         long[] values = new long[rows.GetArrayLength()];
