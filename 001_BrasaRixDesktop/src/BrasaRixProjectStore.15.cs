@@ -28,6 +28,7 @@ internal static partial class BrasaRixProjectStore
         // Each (layer, id) is fetched once, so repeated links cost one lookup, and a missing row
         // always throws.
         JsonElement Row(string layer, string id) => cache.TryGetValue((layer, id), out var row) ? row : cache[(layer, id)] = source(layer, id) ?? throw new InvalidDataException($"{layer} id does not exist: {id}");
+        double[] NodeCoordinate(string id) => Point(Row("nodes", id).GetProperty("geometry").GetProperty("coordinates"));
         var remaining = new List<string>();
         var nodes = new List<string>();
         var lines = new List<double[][]>();

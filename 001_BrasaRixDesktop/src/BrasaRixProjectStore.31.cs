@@ -65,7 +65,7 @@ internal static partial class BrasaRixProjectStore
         var ids = new HashSet<string>(nodes.Select(n => n.Id));
         // Node ids must be unique, every road endpoint must be a kept node, and self-loops are
         // rejected.
-        if (ids.Count != nodes.Count || roads.Any(r => !ids.Contains(r.Tail) || !ids.Contains(r.Head) || r.Tail == r.Head)) throw new InvalidDataException("Road endpoints need unique georeferenced source nodes.");
+        if (ids.Count != nodes.Count || roads.Any(r => !ids.Contains(r.From) || !ids.Contains(r.To) || r.From == r.To)) throw new InvalidDataException("Road endpoints need unique georeferenced source nodes.");
         // Any row in restrictions aborts the import.
         if (Objects("restrictions", 1000).Length != 0) throw new InvalidDataException("Conditional/general restrictions require explicit preprocessing; this importer supports directed roads and node-triple turns only.");
         var turns = Objects("turns", 10_000).Select(J).Select(p => new ParkingSourceTurn(StringRequired(p,"from"), StringRequired(p,"via"), StringRequired(p,"to"), NumberRequired(p,"delay"))).ToArray();

@@ -74,7 +74,7 @@ internal static partial class BrasaRixProjectStore
     private static async Task<MutationTarget?>
         ReadMutationTargetAsync(SqliteConnection connection,
             SqliteTransaction transaction, string collection, string elementId,
-            CancellationToken cancellationToken)
+            CancellationToken cancellationToken = default)
     {
         await using var command = connection.CreateCommand();
         command.Transaction = transaction;
@@ -92,7 +92,7 @@ internal static partial class BrasaRixProjectStore
 
     private static async Task DeleteMutationTargetAsync(SqliteConnection connection,
         SqliteTransaction transaction, string collection, string internalId,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         // Inline map collections live as one JSON array in project_fields. They have no typed
         // table and no spatial rows, so deletion goes by the id inside that array.

@@ -14,6 +14,8 @@ internal static partial class BrasaRixProjectStore {
         // revision.
         db.Open(); using SqliteTransaction tx = db.BeginTransaction(!write);
         ProjectState state = await ReadStateAsync(db, CancellationToken.None, tx);
+        JsonElement? LoadFeature(string collection, string id) => ReadTransitFeature(db, tx, collection, id);
+        JsonElement LoadVersion(string versionId) => ReadTransitDesignVersion(db, tx, state.ProjectId, versionId);
         // Catalog and load only report staleness, so they skip this check. Every other command
         // must name the current project ID and revision, and a missing expectedRevision throws.
         if (!string.Equals(command, "transit_design_catalog", StringComparison.Ordinal)
@@ -94,6 +96,7 @@ internal static partial class BrasaRixProjectStore {
             string routeId = MatrixNativeCommands.Required(args, "routeId");
             if (LoadFeature("transit_routes", routeId) is not { } route) throw new InvalidDataException("Unknown source route.");
             var p = Properties(route);
+            string[] RouteIds(string key) => p.TryGetProperty(key, out var values) && values.ValueKind == JsonValueKind.Array ? values.EnumerateArray().Select(value => value.ToString()).ToArray() : [];
             string patternId = Guid.NewGuid().ToString("N"), name = Field(p, "name").Length == 0 ? routeId : Field(p, "name");
             var pattern = new TransitDesignPattern(patternId, name, routeId, RouteIds("stops"), RouteIds("segments"), "", null, null, null, "unknown", "", new Dictionary<string, double>(), null, null, null);
             return V(new { pattern, source = route, message = "Only route structure is imported. Choose the service day, period frequencies, vehicle type and running times explicitly; GTFS schedules are not converted into assumed frequencies." });
@@ -103,6 +106,8 @@ internal static partial class BrasaRixProjectStore {
         // ToDictionary throws if two drawn features share a collection/ID key, even across
         // different patterns.
         var localFeatures = plan.Patterns.SelectMany(p => (p.Drawing?.Stops ?? Array.Empty<JsonElement>()).Select(f => ("stops/" + TransitDesignDrawing.Id(f), f)).Concat((p.Drawing?.Segments ?? Array.Empty<JsonElement>()).Select(f => ("line_segments/" + TransitDesignDrawing.Id(f), f)))).ToDictionary(x => x.Item1, x => x.Item2, StringComparer.Ordinal);
+        var scope = new TransitReferenceScope(db, tx, snapshot, localFeatures, issues);
+        JsonElement? RequireFeature(string collection, string id) => scope.Resolve(collection, id);
         foreach (var value in plan.ProtectedStopIds) RequireFeature("stops", value);
         foreach (var value in plan.BusAccess?.Keys ?? Enumerable.Empty<string>()) RequireFeature("links", value);
         var referencedGeometry = new List<object>();
