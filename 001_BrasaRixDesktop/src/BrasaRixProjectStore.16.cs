@@ -463,7 +463,7 @@ namespace BrasaRix.Desktop
         internal static Task<BrasaRixProjectIdentity> SaveWorkspaceMetadataAsync(
             string projectPath, long expectedRevision, JsonElement metadata,
             CancellationToken cancellationToken = default) => Task.Run(() =>
-            SaveWorkspaceMetadataCoreAsync(projectPath, expectedRevision, metadata, cancellationToken),
+            SaveWorkspaceMetadataAsync(metadata, projectPath, expectedRevision, cancellationToken),
             cancellationToken);
     }
 }

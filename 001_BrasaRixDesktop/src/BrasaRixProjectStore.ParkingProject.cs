@@ -70,7 +70,7 @@ internal static partial class BrasaRixProjectStore
                 if (!root.TryGetProperty("pairs", out var pairs) ||
                     pairs.ValueKind != JsonValueKind.Array) continue;
                 var f = PairFacts(pairs, token);
-                hasMatrixPairs |= f.Any; hasPositiveMatrix |= f.Positive;
+                hasMatrixPairs |= f.Present; hasPositiveMatrix |= f.Reachable;
             }
             var state = await ReadStateAsync(db, token, tx);
             // The first flag needs an existing network and positive demand. The second needs

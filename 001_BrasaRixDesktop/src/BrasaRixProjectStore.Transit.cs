@@ -82,3 +82,27 @@ internal static partial class BrasaRixProjectStore
         private JsonElement? ResolveStored(string collection, string id) => ReadTransitFeature(db, tx, collection, id);
     }
 }
+
+internal static partial class BrasaRixProjectStore
+{
+    private static double[] OnePoint(JsonElement coordinate) => ReadLongitudeLatitude(coordinate);
+    private static double ProjectedMeters(double[] from, double[] to) => DistanceMeters(from, to);
+}
+
+internal static partial class BrasaRixProjectStore
+{
+    /// <summary>The cache key of a regional study-area extract: the extract name and the exact polygon text.</summary>
+    private static string RegionalCacheKey(string slug, JsonElement geometry)
+        => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(slug + "\n" + geometry.GetRawText()))).ToLowerInvariant();
+
+    /// <summary>The study-area border as stored with the extract: a checked Polygon or MultiPolygon.</summary>
+    private static string PreparedBorderJson(JsonElement geometry)
+    {
+        var node = JsonNode.Parse(geometry.GetRawText()) as JsonObject ?? throw new InvalidDataException("The study area must be a polygon.");
+        var shape = node["type"]?.ToString() == "Feature" ? node["geometry"] as JsonObject : node;
+        if (shape?["type"]?.ToString() is not ("Polygon" or "MultiPolygon") || shape["coordinates"] is not JsonArray coordinates) throw new InvalidDataException("The study area must be a polygon.");
+        var budget = new BrasaRix.Strategic.bim();
+        CountCoordinateVertices(coordinates, ref budget);
+        return shape.ToJsonString();
+    }
+}

@@ -40,6 +40,10 @@ internal sealed record BrasaRixProjectWriteProgress(
     /// <summary>A stage reached with a completed fraction (NaN when unknown).</summary>
     internal BrasaRixProjectWriteProgress(BrasaRixProjectSaveStage Stage, double Fraction, string Message)
         : this(Stage.ToString().ToLowerInvariant(), Message, double.IsFinite(Fraction) ? (long)Math.Round(Fraction * 1000) : null, double.IsFinite(Fraction) ? 1000 : null, 0d) { }
+    /// <summary>A step on a fixed scale (for example 21 of 100) with a message and a detail line.</summary>
+    internal BrasaRixProjectWriteProgress(string Phase, int Step, int Scale, int Stage, string Message, string Detail)
+        : this(Phase, Message, Step, Scale, 0d) { this.Detail = Detail; }
+    internal string? Detail { get; init; }
     internal string? File { get; init; }
     internal long? Bytes { get; init; }
     internal long? TotalBytes { get; init; }
