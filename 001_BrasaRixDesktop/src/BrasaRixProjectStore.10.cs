@@ -193,7 +193,7 @@ internal static partial class BrasaRixProjectStore
             // All writes go to a snapshot copy. The project database is replaced only by the
             // publish step, which also receives expectedRevision.
             CreateDatabaseSnapshot(databasePath,candidatePath);
-            await WriteStagedOsmAsync(candidatePath,expectedRevision,stagePath,staged,osmRoadCatalog,Report,cancellationToken,studyCountry);
+            await ImportStreamingOsmPbfCoreAsync(candidatePath,stagePath,staged,osmRoadCatalog,studyCountry,expectedRevision,Report,cancellationToken);
             await FinalizeOsmCandidateAsync(candidatePath,Report,cancellationToken);
             Report("publishing","Publishing the verified native OSM database",staged.Links,staged.Links);
             BrasaRixProjectIdentity identity=await PublishOsmCandidateAsync(databasePath,projectDirectory,candidatePath,backupPath,expectedRevision,cancellationToken);

@@ -58,7 +58,7 @@ internal static partial class BrasaRixProjectStore
     {
         public void Dispose()=>NodeData.Dispose();
     }
-    private sealed class OsmCollectionWriter : IDisposable
+    private sealed partial class OsmCollectionWriter : IDisposable
     {
         private readonly string collection;
         private readonly OsmNativeInsert nativeInsert;

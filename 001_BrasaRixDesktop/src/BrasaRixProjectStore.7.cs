@@ -801,8 +801,8 @@ internal static partial class BrasaRixProjectStore
         int propertyOrdinal,
         JsonElement value,
         ExistingEntityIds existingIds,
-        Action<int> onProgress,
-        CancellationToken cancellationToken,
+        Action<int>? onProgress = null,
+        CancellationToken cancellationToken = default,
         int startOrdinal = 0,
         bool insertCatalog = true)
     {
@@ -854,7 +854,7 @@ internal static partial class BrasaRixProjectStore
 
                 ordinal++;
                 // Progress counts only the entities written in this call.
-                onProgress(ordinal - startOrdinal);
+                onProgress?.Invoke(ordinal - startOrdinal);
             }
         }
         else
@@ -870,7 +870,7 @@ internal static partial class BrasaRixProjectStore
                 else SupplementalCollectionIndexes.BindObjectEntry(rowParameters, collection, entry.Value);
                 await editions.ExecuteNonQueryAsync(cancellationToken);
                 ordinal++;
-                onProgress(ordinal - startOrdinal);
+                onProgress?.Invoke(ordinal - startOrdinal);
             }
         }
 

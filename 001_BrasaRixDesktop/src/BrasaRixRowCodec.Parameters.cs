@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 
@@ -42,4 +43,22 @@ internal static partial class BrasaRixRowCodec
 {
     /// <summary>Restores a row that has no geometry column.</summary>
     internal static string Restore(string json, string layout, string values) => Restore(json, layout, values, null);
+}
+
+internal static partial class BrasaRixRowCodec
+{
+    internal sealed partial record Row
+    {
+        /// <summary>The promoted field names followed by "id".</summary>
+        internal List<string> Fields => [.. BrasaRixRowCodec.Fields, "id"];
+
+        /// <summary>The promoted values in field order, then the element id read from the row JSON.</summary>
+        internal object[] Cells => [.. Values, ElementId() ?? (object)DBNull.Value];
+
+        private string? ElementId()
+        {
+            var node = JsonNode.Parse(Json);
+            return (node?["properties"]?["id"] ?? node?["id"])?.ToString();
+        }
+    }
 }

@@ -15,7 +15,7 @@ internal static partial class BrasaRixRowCodec
     /// Values holds one entry per Fields item, in that order, and is DBNull where the field is
     /// absent.
     /// </summary>
-    internal sealed record Row(
+    internal sealed partial record Row(
         string Json,
         string Layout,
         byte[]? Geometry,
