@@ -25,8 +25,11 @@ internal static partial class BrasaRixProjectStore
         IProgress<BrasaRixProjectWriteProgress>? progress = null,
         CancellationToken cancellationToken = default,
         bool deferSearchIndexes = false,
-        bool reloadModel = true)
+        bool reloadModel = true,
+        bool deferMutableIndexes = false,
+        bool createRecovery = false)
     {
+        deferSearchIndexes |= deferMutableIndexes;
         return Task.Run(async () =>
         {
             if (model.ValueKind != JsonValueKind.Object)
@@ -35,6 +38,7 @@ internal static partial class BrasaRixProjectStore
             var projectDirectory = new DirectoryInfo(projectPath);
             var databasePath = Path.Combine(projectDirectory.FullName, DatabaseFileName);
             var fresh = !File.Exists(databasePath);
+            if (createRecovery && !fresh) await CreateRecoveryCopyAsync(databasePath, cancellationToken);
             string projectId;
             string projectName;
 
@@ -197,10 +201,10 @@ internal static partial class BrasaRixProjectStore
                 // Without a reload both snapshot parts are null, so callers that pass reloadModel
                 // false must not read the snapshot.
                 if (savedCollections is null)
-                    return new BrasaRixProjectSnapshot(null!, null!);
-                return new BrasaRixProjectSnapshot(
-                    new JsonObject(savedCollections),
-                    OriginalCollectionProjectionJson(databasePath));
+                    return await SavedSnapshotAsync(projectDirectory.FullName, databasePath, null);
+                return await SavedSnapshotAsync(
+                    projectDirectory.FullName, databasePath,
+                    new JsonObject(savedCollections));
             }
             finally
             {
@@ -666,7 +670,7 @@ internal static partial class BrasaRixProjectStore
 
     private static async Task<ProjectState> ReadStateAsync(
         SqliteConnection connection,
-        CancellationToken cancellationToken,
+        CancellationToken cancellationToken = default,
         SqliteTransaction? transaction = null)
     {
         using var command = connection.CreateCommand();
@@ -763,7 +767,7 @@ internal static partial class BrasaRixProjectStore
        SqliteConnection connection,
        string collection,
        string valueKind,
-       CancellationToken cancellationToken,
+       CancellationToken cancellationToken = default,
        SqliteTransaction? transaction = null)
     {
         using var command = connection.CreateCommand();
@@ -797,8 +801,8 @@ internal static partial class BrasaRixProjectStore
         int propertyOrdinal,
         JsonElement value,
         ExistingEntityIds existingIds,
-        Action<int> onProgress,
-        CancellationToken cancellationToken,
+        Action<int>? onProgress = null,
+        CancellationToken cancellationToken = default,
         int startOrdinal = 0,
         bool insertCatalog = true)
     {
@@ -850,7 +854,7 @@ internal static partial class BrasaRixProjectStore
 
                 ordinal++;
                 // Progress counts only the entities written in this call.
-                onProgress(ordinal - startOrdinal);
+                onProgress?.Invoke(ordinal - startOrdinal);
             }
         }
         else
@@ -866,7 +870,7 @@ internal static partial class BrasaRixProjectStore
                 else SupplementalCollectionIndexes.BindObjectEntry(rowParameters, collection, entry.Value);
                 await editions.ExecuteNonQueryAsync(cancellationToken);
                 ordinal++;
-                onProgress(ordinal - startOrdinal);
+                onProgress?.Invoke(ordinal - startOrdinal);
             }
         }
 
