@@ -349,6 +349,7 @@ sealed partial class EvteRiaContentHost : IAsyncDisposable
                 await next(context);
             }
         });
+        MapRendering(application);
         // Runs only for requests the middleware above passed on. HTML files are never cached.
         // Everything else is marked immutable for a year (31536000 s), so changed assets need new
         // file names.
@@ -383,6 +384,9 @@ sealed partial class EvteRiaContentHost : IAsyncDisposable
             new Uri(address),
             authCallbackRelay);
     }
+
+    /// <summary>Adds the map rendering endpoints (EvteRiaContentHost.Rendering.cs) when they are in the build.</summary>
+    static partial void MapRendering(WebApplication application);
 
     internal static string BuildIndexHtml(string evteRiaRoot)
     {
