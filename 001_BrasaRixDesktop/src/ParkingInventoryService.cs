@@ -82,4 +82,3 @@ internal static class ParkingInventoryService
   // Non-null here: init created the document, or every other path required it.
   return ParkingLabService.Json(new{Inventory=current!.Inventory,Version=ParkingInventoryContract_GPT.Hash_GPT(current.Inventory)});}
 }
-internal sealed record ParkingInventoryDocument(CurbPlan_GPT Baseline,ParkingInventory_GPT Inventory);

@@ -1,6 +1,6 @@
 namespace BrasaRix.Desktop;
 internal sealed record ParkingWalkInput(string DestinationZoneId, string ParkingId, double Minutes, string Evidence);
-internal sealed record ParkingPeriodInput(string Id, string Purpose, string MatrixRunId, string[] LayerIds, double DailyShare, double PersonsPerCar, double Hours, double MeanStayHours, double? OutsideMinutes = null);
+internal sealed record ParkingPeriodInput(string Id, string Purpose, string MatrixRunId, string[] LayerIds, double DailyShare, double PersonsPerCar, double Hours, double MeanStayHours, double? OutsideMinutes = null, string? ModalSplitEvidence = null);
 /// <summary>
 /// Record equality compares these arrays by reference, so requests holding equal contents in
 /// separate arrays are unequal.
