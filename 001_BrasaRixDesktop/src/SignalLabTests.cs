@@ -44,7 +44,7 @@ internal static class SignalLabTests
         double residual = job.GetProperty("result").GetProperty("conservationResidual").GetDouble();
         // The conservation residual must be within 1e-6 of zero.
         if (Math.Abs(residual) > 1e-6) throw new Exception("Flow accounting failed.");
-        if ((await store.OpenAsync(path)).manifest.ModuleType != "signal_design") throw new Exception("Module routing failed.");
+        if ((await store.OpenAsync(path)).Manifest.ModuleType != "signal_design") throw new Exception("Module routing failed.");
         File.WriteAllText(Path.Combine(root, "signal-test-study.txt"), path);
         Console.WriteLine("PASS BrasaRix Signal persistence, identity, stale revision, immutable versions, module reopening and saved evaluation.");
         return path;

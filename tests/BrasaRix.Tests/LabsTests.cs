@@ -1,0 +1,56 @@
+using System.Text.Json;
+using BrasaRix.Desktop;
+using Xunit;
+
+namespace BrasaRix.Tests;
+
+public sealed class LabsTests
+{
+    static string Module(string type)
+    {
+        string path = Path.Combine(Path.GetTempPath(), "brasarix-labs-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(path);
+        File.WriteAllText(Path.Combine(path, "module.msmodule"), JsonSerializer.Serialize(new { contractVersion = "1", id = Guid.NewGuid().ToString("N"), moduleType = type, name = "Test", createdAtUtc = DateTimeOffset.UtcNow, updatedAtUtc = DateTimeOffset.UtcNow, links = Array.Empty<object>() }));
+        return path;
+    }
+
+    static async Task<JsonElement> Completed(Func<JsonElement, Task<JsonElement>> dispatch, object start, string path, string job = "job")
+    {
+        var started = await dispatch(JsonSerializer.SerializeToElement(start));
+        string id = started.GetProperty("jobId").GetString()!;
+        var until = DateTime.UtcNow.AddSeconds(60);
+        JsonElement reply;
+        do { await Task.Delay(20); reply = await dispatch(JsonSerializer.SerializeToElement(new { operation = job, moduleProjectPath = path, jobId = id })); }
+        while (reply.GetProperty("state").GetString() == "running" && DateTime.UtcNow < until);
+        Assert.Equal("completed", reply.GetProperty("state").GetString());
+        return reply;
+    }
+
+    [Fact]
+    public async Task SignalLabEvaluatesAndOptimisesThroughTheDispatcher()
+    {
+        string path = Module("signal_design");
+        var example = await SignalLabService.DispatchAsync(JsonSerializer.SerializeToElement(new { operation = "example" }));
+        var saved = await SignalLabService.DispatchAsync(JsonSerializer.SerializeToElement(new { operation = "save", moduleProjectPath = path, study = example }));
+        var evaluated = await Completed(SignalLabService.DispatchAsync, new { operation = "evaluate", moduleProjectPath = path, study = example }, path);
+        Assert.True(Math.Abs(evaluated.GetProperty("result").GetProperty("conservationResidual").GetDouble()) < 1e-6);
+        var optimised = await Completed(SignalLabService.DispatchAsync, new { operation = "optimize", moduleProjectPath = path, study = example }, path);
+        var result = optimised.GetProperty("result");
+        Assert.True(result.GetProperty("bestDelayVehicleHours").GetDouble() <= result.GetProperty("baselineDelayVehicleHours").GetDouble());
+        Assert.Equal(2, Directory.GetFiles(Path.Combine(path, "signal-runs")).Length);
+        Assert.Throws<InvalidDataException>(() => SignalLabService.Save(path, JsonSerializer.Deserialize<SignalDesign_GPT.Study_GPT>(example, SignalLabService.JsonOptions)!, "stale"));
+        Assert.Equal(64, saved.GetProperty("hash").GetString()!.Length);
+    }
+
+    [Fact]
+    public async Task SignalLabValidationReportsTimingAndServiceIssues()
+    {
+        var study = SignalDesign_GPT.Design_GPT.Example_GPT(false);
+        var broken = study with { Junctions = [study.Junctions[0] with { CycleSeconds = 100, Phases = [study.Junctions[0].Phases[0]] }] };
+        var reply = await SignalLabService.DispatchAsync(JsonSerializer.SerializeToElement(new { operation = "validate", study = broken }, SignalLabService.JsonOptions));
+        var issues = reply.GetProperty("issues").EnumerateArray().Select(i => i.GetString()!).ToArray();
+        Assert.Contains(issues, i => i.Contains("must equal the cycle"));
+        Assert.Contains(issues, i => i.Contains("served by no phase"));
+        Assert.Empty(SignalDesign_GPT.Engine_GPT.Validate_GPT(study));
+    }
+}
