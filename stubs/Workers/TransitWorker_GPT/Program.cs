@@ -6,17 +6,19 @@
 // brasarix-transit-result-gpt-v1 result the desktop publishes. Each OD pair goes all-or-nothing on
 // its least generalized-cost path (access, half-headway wait, ride, transfer, walk, egress, weighted
 // by the first user class); common-line waiting and capacity effects are not modelled. Schedule
-// inputs, design-version sources and the --select-stop / --platform-waiting helpers are refused.
+// inputs, design-version sources and the --platform-waiting helper are refused. --select-stop rebuilds
+// the same graph and sums the report's arc flows boarding and alighting at one stop, per line.
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-if (args.Length != 2 || args[0].StartsWith("--", StringComparison.Ordinal))
+bool selectStop = args.Length == 4 && args[0] == "--select-stop";
+if (!selectStop && (args.Length != 2 || args[0].StartsWith("--", StringComparison.Ordinal)))
 {
-    Console.Error.WriteLine("This transit worker computes frequency assignments only: <input.json> <result.json>.");
+    Console.Error.WriteLine("This transit worker computes frequency assignments and stop selections only: <input.json> <result.json> or --select-stop <input.json> <report.json> <stop id>.");
     return 3;
 }
-byte[] bytes = File.ReadAllBytes(args[0]);
+byte[] bytes = File.ReadAllBytes(args[selectStop ? 1 : 0]);
 var input = JsonNode.Parse(bytes)!.AsObject();
 var model = input["model"] as JsonObject;
 if (model is null || model["mode"]?.GetValue<string>() != "frequency")
@@ -77,6 +79,35 @@ foreach (var p in model["patterns"]?.AsArray() ?? [])
         if (i > 0) arcs.Add((first + i, ArriveSide(stop), 0, 0, id, i, "alight_flow"));
         if (i > 0) arcs.Add((first + i - 1, first + i, run[i - 1], rideWeight * run[i - 1], id, i, "run_flow"));
     }
+}
+if (selectStop)
+{
+    // Boardings and alightings at the stop per line, from the published arc flows of this input.
+    var report = JsonNode.Parse(File.ReadAllBytes(args[2]))!;
+    if (!string.Equals(report["inputSha256"]?.GetValue<string>(), Convert.ToHexString(SHA256.HashData(bytes)), StringComparison.OrdinalIgnoreCase))
+    {
+        Console.Error.WriteLine("The report belongs to another input.");
+        return 1;
+    }
+    var linkFlows = report["result"]!["linkFlows"]!.AsArray().Select(f => f!.GetValue<double>()).ToArray();
+    if (linkFlows.Length != arcs.Count || !stopIndex.TryGetValue(args[3], out int selected))
+    {
+        Console.Error.WriteLine("The stop or the arc flows do not match this input.");
+        return 1;
+    }
+    JsonArray Lines(string measure, Func<(int Tail, int Head, double Seconds, double Cost, string? Run, int Stop, string Measure), bool> at) => new(arcs
+        .Select((arc, index) => (arc, index)).Where(x => x.arc.Measure == measure && at(x.arc))
+        .GroupBy(x => x.arc.Run!, StringComparer.Ordinal)
+        .Select(g => (JsonNode?)new JsonObject { ["run"] = g.Key, ["passengers"] = g.Sum(x => linkFlows[x.index]) }).ToArray());
+    var selection = new JsonObject
+    {
+        ["stopId"] = args[3],
+        ["boardings"] = Lines("embark_flow", arc => arc.Tail == BoardSide(selected)),
+        ["alightings"] = Lines("alight_flow", arc => arc.Head == ArriveSide(selected)),
+        ["connections"] = new JsonArray()
+    };
+    Console.Out.Write(selection.ToJsonString());
+    return 0;
 }
 var outgoing = new List<int>[nodes];
 for (int n = 0; n < nodes; n++) outgoing[n] = [];
