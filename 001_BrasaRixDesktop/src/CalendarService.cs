@@ -109,7 +109,7 @@ internal static class CalendarService
             }
             // Both dates count, so Start 1 March and End 3 March give dayCount 3. Preview works
             // even when the worker is absent.
-            if (command == "calendar_preview") return Json(new { scenario, dayCount = scenario.End.DayNumber - scenario.Start.DayNumber + 1, workerAvailable = File.Exists(Worker), note = scenario.Multimodal == null ? "Equilibrio statico prima degli eventi, poi adattamento dei percorsi; domanda stradale esogena." : "Modi e popolazione espliciti; equilibrio statico iniziale, memoria modale e di percorso separate, TPL frequency based. Generazione e destinazioni fisse; nessuna dinamica within-day." });
+            if (command == "calendar_preview") return Json(new { scenario, days = scenario.End.DayNumber - scenario.Start.DayNumber + 1, available = File.Exists(Worker), note = scenario.Multimodal == null ? "Equilibrio statico prima degli eventi, poi adattamento dei percorsi; domanda stradale esogena." : "Modi e popolazione espliciti; equilibrio statico iniziale, memoria modale e di percorso separate, TPL frequency based. Generazione e destinazioni fisse; nessuna dinamica within-day." });
             if (!File.Exists(Worker)) throw new FileNotFoundException("This build does not contain the calendar worker.");
             var id = Guid.NewGuid().ToString("N");
             var folder = CalendarFiles.Folder(project.ProjectDirectory, id);

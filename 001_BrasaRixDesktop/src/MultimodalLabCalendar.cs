@@ -44,7 +44,7 @@ internal static class MultimodalLabCalendar
                 args.GetProperty("settings"), CalendarFiles.ScenarioJson)
                 ?? throw new InvalidDataException("Configure the calendar before running it.");
             CalendarScenario scenario = CreateScenario(project, runId, settings);
-            JsonElement dispatch = Json(new { projectId = project.ProjectId, project.Revision, scenario });
+            JsonElement dispatch = Json(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, scenario });
             if (operation == "day-start")
                 return await CalendarService.DispatchSharedAsync(root, "calendar_start", dispatch);
             JsonElement preview = await CalendarService.DispatchSharedAsync(root, "calendar_preview", dispatch);
