@@ -349,7 +349,7 @@ internal static class DynamicIndicatorQueries
             draw = Int(args, "draw", 0),
             recordsTotal = source.Length,
             recordsFiltered = rows.Length,
-            rows = od.Skip(offset).Take(length).Select(row =>
+            data = od.Skip(offset).Take(length).Select(row =>
                 columns.Select((name, i) => (name, value: ValueAt(row, i)))
                     .ToDictionary(p => p.name, p => p.value)),
             runId = run

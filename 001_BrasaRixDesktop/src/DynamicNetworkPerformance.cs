@@ -30,10 +30,10 @@ internal static class DynamicNetworkPerformance
                 a.VehicleHours,
                 a.VehicleKm,
                 a.DelayHours)).ToArray(),
-                observedDemand: (double)period["arrived"]!,
-                accountedObservedDemand: (double)period["waiting"]! + (double)period["vehicles"]!,
-                recoveredDemand: 0d, requestedDemand: (double)period["requested"]!,
-                observedHours: observedHours, observationBasis: "Saved temporal aggregates. Distance and congestion use completed arc-entry cohorts; vehicle-hours cover the selected observation period.", scenarioComparable: false))!.AsObject();
+                served: (double)period["arrived"]!,
+                unserved: (double)period["waiting"]! + (double)period["vehicles"]!,
+                intrazonal: 0d, demand: (double)period["requested"]!,
+                hours: observedHours, scopeLabel: "Saved temporal aggregates. Distance and congestion use completed arc-entry cohorts; vehicle-hours cover the selected observation period.", demandRates: false))!.AsObject();
         // Performance fractions require demand-to-service classification; temporal flow
         // aggregates are not a substitute for that accounting.
         var totalArcHours = arcs.Sum(a => a.CompletedCohortHours);
@@ -44,6 +44,7 @@ internal static class DynamicNetworkPerformance
         result["congestionIndex"] = totalArcHours > 0 && freeFlowHours > 0 ? totalArcHours / freeFlowHours : null;
         // The node is cloned because a JsonNode can have only one parent, and period still owns
         // this one.
+        result["vehicleKilometres"] = result["vehicleDistanceKm"]?.DeepClone();
         result["meanSpeedKph"] = period["speedKph"]?.DeepClone();
         result["demandAvailable"] = false;
         result["metricAvailability"] = new JsonObject { ["meanMinutesPerServedUser"] = false, ["meanDelayMinutesPerServedUser"] = false, ["zeroFlowVehicleHours"] = false, ["servedDemandShare"] = false, ["demandAccountingResidual"] = false };

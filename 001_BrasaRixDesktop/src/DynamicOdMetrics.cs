@@ -1,6 +1,8 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using DynamicAssignment;
+using MultiRate_GPT = DynamicAssignment.MultiRate_GPT;
+using Road = BrasaRix.Desktop.DynamicPerformance.Road;
 
 namespace BrasaRix.Desktop;
 

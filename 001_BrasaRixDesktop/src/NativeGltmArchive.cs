@@ -65,8 +65,8 @@ internal static class NativeGltmArchive
  internal static bool IsNative(JsonElement result)=>result.TryGetProperty("nativeCurves",out var curves)&&
   curves.TryGetProperty("schema",out var s)&&s.GetString()==Schema;
  internal static JsonObject Write(AggregateGltmResult load,AggregateDynamicRouting routing,
-  DynamicAssignmentNetwork network,double[] policyClock,IReadOnlyDictionary<string,double> lengths,Target? target,
-  CancellationToken token,bool fixedTurnShares=false,IReadOnlyList<string>? modelRoadOrder=null)
+  DynamicAssignmentNetwork network,double[] policyClock,IReadOnlyDictionary<string,double> lengths,Target? target=null,
+  CancellationToken token=default,bool fixedTurnShares=false,IReadOnlyList<string>? modelRoadOrder=null)
  {
   var curves=new JsonArray();var roads=new JsonArray();var origins=new JsonArray();
   var modelOrder=modelRoadOrder??network.Arcs.Select(a=>a.Id).ToArray();

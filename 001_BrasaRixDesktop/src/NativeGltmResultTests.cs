@@ -3,7 +3,7 @@ namespace BrasaRix.Desktop;
 /// <summary>Falsifiable scientific/security contract for the native binary results plane.</summary>
 internal static class NativeGltmResultTests {
   internal static object Compare(string nativePath, string legacyPath, string root, string inputPath, string evidence) {
-    Directory.CreateDirectory(evidence); using var native = SavedSimulationFiles.Read(nativePath), legacy = SavedSimulationFiles.Read(legacyPath);
+    Directory.CreateDirectory(evidence); using var native = SavedSimulationFiles.Read(nativePath); using var legacy = SavedSimulationFiles.Read(legacyPath);
     using var reader = new NativeGltmArchive.Reader(native.RootElement.GetProperty("nativeCurves"), root); var total = Stopwatch.StartNew(); long scalars = 0, bad = 0; double maxError = 0;
     double[] times = legacy.RootElement.GetProperty("intervalBoundariesSeconds").EnumerateArray().Select(v => v.GetDouble()).ToArray();
     foreach (var a in legacy.RootElement.GetProperty("arcResults").EnumerateArray()) {

@@ -50,14 +50,14 @@ namespace BrasaRix.Desktop
             double physicalSeconds=0;
             int currentIteration=0;
             monitor?.SetIntervals(clock);
-            provider=new LayerAkwPerformance_GPT(network,clock,akw){Progress_GPT=(done,total)=>monitor?.Update(new(phase:"physical",evaluation:evaluation,progressDone:done))};
+            provider=new LayerAkwPerformance_GPT(network,clock,akw){Progress_GPT=(done,total)=>monitor?.Update(new("physical",Evaluation:evaluation,Events:done))};
             // Parallelism leaves two processors free and is clamped to between 1 and 4.
             var settings=new TemporalGradientOptions_GPT(1000,Math.Max(1,Math.Min(4,Environment.ProcessorCount-2)),0.0001,1e-06);
             // Cancellation is checked before every physical evaluation. The last evaluation is
             // kept so its profiles and physical result can be read after the solve.
-            var solver=new TemporalGradientEquilibrium_GPT(network,bins+1,entries=>{token.ThrowIfCancellationRequested();int call=Interlocked.Increment(ref evaluation);monitor?.Update(new(phase:"physical",evaluation:call,progressDone:0));var clockWatch=Stopwatch.StartNew();layerPhysical=provider.Evaluate_GPT(entries,token);physical=layerPhysical.Physical_GPT;physicalSeconds+=clockWatch.Elapsed.TotalSeconds;return layerPhysical;},()=>layerPhysical.Profiles_GPT,settings){Cancellation_GPT=token,Progress_GPT=(iteration,phase)=>{currentIteration=iteration;string name=phase=="physical-load"?"physical":phase=="dsp-trees"?"trees":phase=="commodity-load"?"destinations":phase=="audit"?"audit":"routing";monitor?.Update(new(name,iteration,evaluation:evaluation));},
-                Destinations_GPT=(done,total)=>monitor?.Update(new(phase:"destinations",iteration:currentIteration,evaluation:evaluation,destinationDone:done,destinationTotal:total)),
-                Iteration_GPT=point=>monitor?.Update(new(phase:"audit",iteration:point.Iteration,evaluation:evaluation,relativeGap:double.IsFinite(point.RelativeGap)?point.RelativeGap:null))};
+            var solver=new TemporalGradientEquilibrium_GPT(network,bins+1,entries=>{token.ThrowIfCancellationRequested();int call=Interlocked.Increment(ref evaluation);monitor?.Update(new("physical",Evaluation:call,Events:0));var clockWatch=Stopwatch.StartNew();layerPhysical=provider.Evaluate_GPT(entries,token);physical=layerPhysical.Physical_GPT;physicalSeconds+=clockWatch.Elapsed.TotalSeconds;return layerPhysical;},()=>layerPhysical.Profiles_GPT,settings){Cancellation_GPT=token,Progress_GPT=(iteration,phase)=>{currentIteration=iteration;string name=phase=="physical-load"?"physical":phase=="dsp-trees"?"trees":phase=="commodity-load"?"destinations":phase=="audit"?"audit":"routing";monitor?.Update(new(name,iteration,Evaluation:evaluation));},
+                Destinations_GPT=(done,total)=>monitor?.Update(new("destinations",currentIteration,Evaluation:evaluation,Destinations:done,TotalDestinations:total)),
+                Iteration_GPT=point=>monitor?.Update(new("audit",point.Iteration,Evaluation:evaluation,RelativeGap:double.IsFinite(point.RelativeGap)?point.RelativeGap:null))};
             var solveWatch=Stopwatch.StartNew();
             TemporalGradientResult_GPT solved=solver.Solve_GPT(od);
             solveWatch.Stop();

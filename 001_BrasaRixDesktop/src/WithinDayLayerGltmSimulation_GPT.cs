@@ -54,11 +54,11 @@ internal static class WithinDayLayerGltmSimulation_GPT
                 phase == "dsp-trees" ? "trees" :
                 phase == "commodity-load" ? "destinations" :
                 phase == "audit" ? "audit" : "routing";
-            monitor?.Update(new SimulationProgressSample(current, EvaluationEquivalents: i));
+            monitor?.Update(new SimulationProgressSample(current, Evaluation: i));
         };
         solver.Destinations_GPT = (done, total) =>
             monitor?.Update(new SimulationProgressSample(
-                current, EvaluationEquivalents: evaluation, CompletedDestinations: done, TotalDestinations: total));
+                current, Evaluation: evaluation, Destinations: done, TotalDestinations: total));
         // Iteration summaries always report as audit.
         solver.Iteration_GPT = h => monitor?.Update(new SimulationProgressSample(
             "audit", h.GpUpdates_GPT, h.PhysicalEvaluation_GPT, RelativeGap: h.Consistency_GPT.RelativeGap_GPT));

@@ -80,7 +80,7 @@ internal static class WithinDaySubnetworks {
     // Without a polygon, every source ordinal is a member, in ascending order.
     return polygon.ValueKind is JsonValueKind.Undefined or JsonValueKind.Null
       ? source.Input["sourceOrdinals"]!.AsArray().Select(n => n!.GetValue<int>()).Order().ToArray()
-      : CorridorMicrosimulation.SelectPolygon(project, Element(source.Input), polygon).Selected;
+      : CorridorMicrosimulation.SelectPolygon(project, Element(source.Input), polygon).Members;
   }
   private static string Status(BrasaRixProjectIdentity project, JsonObject d, JsonObject? run, WithinDayStaticSource.Source? source) {
     if (run is null) return "not_simulated";

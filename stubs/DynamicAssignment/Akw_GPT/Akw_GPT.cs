@@ -190,7 +190,7 @@ public sealed class TemporalGradientEquilibrium_GPT
             double residual = Math.Abs(total - flows.Completed - flows.Unassigned);
             bool converged = double.IsFinite(gap) && gap <= options.RelativeGapTolerance && residual <= options.PhysicalResidualTolerance * Math.Max(1, total);
             if (converged) reason = "relative-gap";
-            else if (iteration < limit) { policy = DestinationPolicy.Mix(policy, target, 1.0 / (iteration + 1)); updates++; }
+            else if (iteration < limit) { policy = DestinationPolicy.Mix(policy, target, GradientProjectionGraph_GPT.Step_GPT(iteration)); updates++; }
             var point = new TemporalGradientIteration_GPT(iteration, updates, gap, residual, flows.Completed, residual, flows.Unassigned,
                 treeSeconds, forwardSeconds, audit.Elapsed.TotalSeconds);
             history.Add(point);
@@ -208,4 +208,11 @@ public sealed class TemporalGradientEquilibrium_GPT
             StopReason = reason
         };
     }
+}
+
+/// <summary>The averaging step of the gradient projection on the destination policies.</summary>
+public static class GradientProjectionGraph_GPT
+{
+    /// <summary>The share moved towards the shortest policy after an iteration: 1/(iteration+1).</summary>
+    public static double Step_GPT(int iteration) => 1.0 / (iteration + 1);
 }
