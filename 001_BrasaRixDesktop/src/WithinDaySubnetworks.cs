@@ -110,6 +110,220 @@ internal static class WithinDaySubnetworks {
     return "current";
   }
 
+  private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+  private static JsonObject Artifact(string file, string root, string directory) => new() {
+    ["path"] = Path.GetRelativePath(root, Path.Combine(directory, file)),
+    ["sha256"] = SavedSimulationFiles.Hash(Path.Combine(directory, file))
+  };
+  private static string Name(JsonElement args) {
+    string name = args.GetProperty("name").GetString()?.Trim() ?? "";
+    if (name.Length is < 1 or > 120 || name.Any(char.IsControl))
+      throw Error("Enter a subnetwork name of 1–120 characters.");
+    return name;
+  }
+  private static void Write(SqliteConnection db, BrasaRixProjectIdentity project, JsonObject d, int? previous, string? latest = null) {
+    using SqliteTransaction tx = db.BeginTransaction();
+    Revision(db, tx, project.Revision);
+    using SqliteCommand c = db.CreateCommand(); c.Transaction = tx;
+    c.CommandText = previous is null
+      ? "INSERT INTO ms_within_day_subnetworks(id,project_id,version,definition_json) VALUES($id,$project,$version,$definition)"
+      : "UPDATE ms_within_day_subnetworks SET version=$version,definition_json=$definition" + (latest is null ? "" : ",latest_json=$latest") +
+        " WHERE id=$id AND project_id=$project AND deleted=0 AND version=$previous";
+    c.Parameters.AddWithValue("$id", d["id"]!.GetValue<string>());
+    c.Parameters.AddWithValue("$project", project.ProjectId);
+    c.Parameters.AddWithValue("$version", d["version"]!.GetValue<int>());
+    c.Parameters.AddWithValue("$definition", d.ToJsonString(Json));
+    if (previous is not null) c.Parameters.AddWithValue("$previous", previous.Value);
+    if (latest is not null) c.Parameters.AddWithValue("$latest", latest);
+    if (c.ExecuteNonQuery() != 1) throw Error("The subnetwork changed. Reload it before saving.");
+    tx.Commit();
+  }
+
+  /// <summary>
+  /// Within-day definitions on a saved static simulation: catalogue, selection, save, rename,
+  /// area save and delete, and the run and map of the latest result.
+  /// </summary>
+  internal static Task<JsonElement> DispatchAsync(string path, string command, JsonElement args) => Task.Run(async () => {
+    if (!Handles(command)) throw Error("The selected subnetwork is unavailable.");
+    await Gate.WaitAsync().ConfigureAwait(false);
+    try {
+      BrasaRixProjectIdentity project = await BrasaRixProjectStore.InspectAsync(path);
+      if (args.GetProperty("expectedProjectId").GetString() != project.ProjectId ||
+          args.GetProperty("expectedRevision").GetInt64() != project.Revision)
+        throw Error("The project changed. Refresh the subnetworks.");
+      using SqliteConnection db = BrasaRixProjectStore.OpenConnection(project.DatabasePath, SqliteOpenMode.ReadWrite);
+      db.Open();
+      using (SqliteCommand schema = db.CreateCommand()) {
+        schema.CommandText = """
+        CREATE TABLE IF NOT EXISTS ms_within_day_subnetworks(
+          id TEXT PRIMARY KEY,project_id TEXT NOT NULL,version INTEGER NOT NULL,
+          definition_json TEXT NOT NULL,latest_json TEXT,deleted INTEGER NOT NULL DEFAULT 0);
+        """;
+        schema.ExecuteNonQuery();
+      }
+      if (command is "within_day_delete" or "within_day_rename") {
+        JsonObject d = Read(db, project.ProjectId, Id(args.GetProperty("id")));
+        Version(d, args);
+        if (command == "within_day_rename") {
+          int previous = d["version"]!.GetValue<int>();
+          // A current run keeps its result: its binding is recomputed for the renamed definition.
+          JsonObject? run = Latest(db, d["id"]!.ToString());
+          bool current = run?["binding"]?.ToString() == Binding(d, run?["sourceKey"]?.ToString() ?? "");
+          d["name"] = Name(args); d["version"] = previous + 1;
+          if (current) run!["binding"] = Binding(d, run["sourceKey"]!.ToString());
+          Write(db, project, d, previous, current ? run!.ToJsonString(Json) : null);
+          return Element(d);
+        }
+        using SqliteTransaction tx = db.BeginTransaction();
+        Revision(db, tx, project.Revision);
+        using SqliteCommand delete = db.CreateCommand(); delete.Transaction = tx;
+        delete.CommandText = "UPDATE ms_within_day_subnetworks SET deleted=1,version=version+1 WHERE id=$id AND project_id=$project AND version=$version AND deleted=0";
+        delete.Parameters.AddWithValue("$id", d["id"]!.GetValue<string>());
+        delete.Parameters.AddWithValue("$project", project.ProjectId);
+        delete.Parameters.AddWithValue("$version", d["version"]!.GetValue<int>());
+        if (delete.ExecuteNonQuery() != 1) throw Error("The subnetwork changed. Reload it before saving.");
+        tx.Commit();
+        NativeGltmResults.ReleaseReplaced(project.ProjectDirectory, d["id"]!.ToString(), "");
+        return Element(new JsonObject { ["deleted"] = true });
+      }
+      WithinDayStaticSource.Source? source = null; string? sourceError = null;
+      try { source = await WithinDayStaticSource.Read(project, args); }
+      catch (Exception ex) when (ex is InvalidDataException or InvalidOperationException or IOException or KeyNotFoundException or JsonException) {
+        sourceError = ex.Message;
+      }
+      if (command == "within_day_catalog") {
+        JsonArray definitions = [];
+        using (SqliteCommand query = db.CreateCommand()) {
+          query.CommandText = "SELECT definition_json,latest_json FROM ms_within_day_subnetworks WHERE project_id=$project AND deleted=0 ORDER BY id LIMIT 1001";
+          query.Parameters.AddWithValue("$project", project.ProjectId);
+          using SqliteDataReader rows = query.ExecuteReader();
+          while (rows.Read()) {
+            if (definitions.Count == 1000) throw Error("The project has too many subnetworks to display.");
+            JsonObject d = JsonNode.Parse(rows.GetString(0))!.AsObject();
+            JsonObject? run = rows.IsDBNull(1) ? null : JsonNode.Parse(rows.GetString(1))!.AsObject();
+            WithinDayStaticSource.Source? owner = source?.Id == d["sourceStaticRunId"]?.ToString() ? source : null;
+            d["status"] = Status(project, d, run, owner);
+            d["lastRun"] = run;
+            definitions.Add(d);
+          }
+        }
+        return Element(new JsonObject {
+          ["projectId"] = project.ProjectId, ["revision"] = project.Revision, ["name"] = project.Name,
+          ["definitions"] = definitions,
+          ["areas"] = source == null ? new JsonArray() : SimulationSubnetworkCatalog.ScopedCatalog(db, project, "dynamic", source.Id),
+          ["sources"] = await WithinDayStaticSource.ChoicesAsync(project),
+          ["methods"] = WithinDayConfiguration_GPT.Methods(),
+          ["source"] = source == null
+            ? new JsonObject { ["available"] = false, ["reason"] = sourceError }
+            : new JsonObject {
+                ["available"] = true, ["key"] = source.Key, ["id"] = source.Id,
+                ["periodOriginSeconds"] = source.OriginSeconds, ["periodSeconds"] = source.PeriodSeconds,
+                ["features"] = source.Features.DeepClone()
+              }
+        });
+      }
+      if (source == null) throw Error("Choose a saved static simulation for the current project revision.");
+      if (args.TryGetProperty("expectedSourceKey", out JsonElement expected) && expected.GetString() != source.Key)
+        throw Error("The static source changed. Refresh the subnetworks.");
+      if (command is "within_day_select" or "within_day_save" or "within_day_area_save") {
+        args.TryGetProperty("polygon", out JsonElement polygon);
+        int[] members = Members(project, source, polygon);
+        if (command == "within_day_select")
+          return Element(new JsonObject { ["members"] = JsonSerializer.SerializeToNode(members), ["sourceKey"] = source.Key });
+        if (command == "within_day_area_save")
+          return SimulationSubnetworkCatalog.ScopedSave(db, project, args, polygon, members, "dynamic", source.Id);
+        string name = Name(args);
+        double start = args.GetProperty("startSeconds").GetDouble(), end = args.GetProperty("endSeconds").GetDouble();
+        Interval(start, end, source.PeriodSeconds);
+        string? id = args.TryGetProperty("id", out JsonElement idElement) && idElement.ValueKind == JsonValueKind.String ? Id(idElement) : null;
+        JsonObject? previous = id == null ? null : Read(db, project.ProjectId, id);
+        if (previous != null) Version(previous, args);
+        // Settings not in the request keep their saved values.
+        JsonObject d = previous?.DeepClone().AsObject() ?? new JsonObject();
+        d["id"] = id ?? Guid.NewGuid().ToString("N");
+        d["name"] = name; d["projectId"] = project.ProjectId; d["sourceRevision"] = project.Revision;
+        d["version"] = (previous?["version"]?.GetValue<int>() ?? 0) + 1;
+        d["polygon"] = polygon.ValueKind is JsonValueKind.Undefined or JsonValueKind.Null ? null : JsonNode.Parse(polygon.GetRawText());
+        d["wholeNetwork"] = polygon.ValueKind is JsonValueKind.Undefined or JsonValueKind.Null;
+        d["members"] = JsonSerializer.SerializeToNode(members);
+        d["startSeconds"] = start; d["endSeconds"] = end;
+        d["sourceStaticRunId"] = source.Id;
+        d["savedUtc"] = DateTime.UtcNow.ToString("O");
+        d.Remove("status"); d.Remove("lastRun");
+        WithinDayConfiguration_GPT.Bind(d, args);
+        d["sourceStaticRunId"] = source.Id;
+        WithinDayDemandComponents.BindSelection(d, args, source);
+        SimulationSubnetworkCatalog.BindScopedSelection(db, project, args, polygon, d, "dynamic", source.Id);
+        Write(db, project, d, previous?["version"]?.GetValue<int>());
+        d["status"] = "not_simulated";
+        return Element(d);
+      }
+      JsonObject selected = Read(db, project.ProjectId, Id(args.GetProperty("id")));
+      Version(selected, args);
+      if (selected["sourceStaticRunId"]?.ToString() is { } owned && owned != source.Id)
+        throw Error("The selected subnetwork is unavailable.");
+      JsonObject? latest = Latest(db, selected["id"]!.ToString());
+      if (command == "within_day_map") {
+        if (Status(project, selected, latest, source) != "current")
+          return Element(new JsonObject { ["available"] = false, ["reason"] = StudioLocalization.Text("Simulate the selected subnetwork to update its results.") });
+        JsonObject map = new() {
+          ["available"] = true, ["subnetworkId"] = selected["id"]!.DeepClone(), ["run"] = latest!.DeepClone(),
+          ["startTimeSeconds"] = source.OriginSeconds,
+          ["features"] = new JsonArray(source.Features.Where(f => latest["linkOrdinals"]!.AsArray().Any(o => o!.GetValue<int>() == f!["properties"]?["ordinal"]?.GetValue<int>())).Select(f => f!.DeepClone()).ToArray())
+        };
+        if (latest["nativeCurves"] is JsonObject descriptor) {
+          using JsonDocument input = SavedSimulationFiles.Read(TransitSimulationService_GPT.Contained_GPT(project.ProjectDirectory, latest["input"]!["path"]!.GetValue<string>()));
+          JsonObject sampling = NativeGltmResults.Register(project, Element(descriptor), input.RootElement);
+          map["sampling"] = sampling;
+          map["centroids"] = JsonSerializer.SerializeToNode(NativeGltmResults.RegisteredCentroidMetadata(sampling["key"]!.GetValue<string>()));
+        }
+        return Element(map);
+      }
+      // within_day_run
+      double startSeconds = selected["startSeconds"]!.GetValue<double>(), endSeconds = selected["endSeconds"]!.GetValue<double>();
+      Interval(startSeconds, endSeconds, source.PeriodSeconds);
+      int[] selectedMembers = Members(project, source, selected["polygon"] == null ? default : Element(selected["polygon"]!));
+      string method = WithinDayConfiguration_GPT.Method(selected);
+      JsonObject plan = await WithinDaySubnetworkSimulation.PrepareAsync(project, source, selectedMembers, startSeconds, endSeconds, method == "dnl");
+      plan["calculationMethod"] = method;
+      plan["sourceRevision"] = project.Revision;
+      foreach (string key in new[] { "freeFlowThresholdPercent", "odIntervalMinutes", "assignmentTimeProfile", "physicalLoadingOnly", "componentIds", "coupledStaticDynamic" })
+        if (selected[key] is { } value) plan[key] = value.DeepClone();
+      string runId = Guid.NewGuid().ToString("N");
+      string directory = Path.Combine(path, "reports", "within-day-subnetworks", selected["id"]!.GetValue<string>(), runId);
+      Directory.CreateDirectory(directory);
+      WriteJson(Path.Combine(directory, "input.json"), plan);
+      JsonObject result = WithinDaySubnetworkSimulation.RunToArchive(plan, CancellationToken.None, path, Path.Combine(directory, "native-curves.bin"));
+      DynamicPerformanceStore.SaveState(path, directory, result);
+      WriteJson(Path.Combine(directory, "result.json"), result);
+      JsonObject summary = result["summary"]!.DeepClone().AsObject();
+      summary["calculationMethod"] = method;
+      var runRecord = new JsonObject {
+        ["id"] = runId, ["name"] = selected["name"]!.DeepClone(), ["kind"] = "dynamic",
+        ["binding"] = Binding(selected, source), ["sourceKey"] = source.Key,
+        ["sourceStaticRunId"] = source.Id,
+        ["input"] = Artifact("input.json", path, directory), ["output"] = Artifact("result.json", path, directory),
+        ["linkOrdinals"] = plan["sourceOrdinals"]!.DeepClone(),
+        ["summary"] = summary, ["completedUtc"] = DateTime.UtcNow.ToString("O"),
+        ["indicatorState"] = result["indicatorState"]!.DeepClone()
+      };
+      if (result["nativeCurves"] is JsonObject curves) runRecord["nativeCurves"] = curves.DeepClone();
+      using (SqliteTransaction tx = db.BeginTransaction()) {
+        Revision(db, tx, project.Revision);
+        using SqliteCommand update = db.CreateCommand(); update.Transaction = tx;
+        update.CommandText = "UPDATE ms_within_day_subnetworks SET latest_json=$result WHERE id=$id AND project_id=$project AND version=$version AND deleted=0";
+        update.Parameters.AddWithValue("$result", runRecord.ToJsonString(Json));
+        update.Parameters.AddWithValue("$id", selected["id"]!.GetValue<string>());
+        update.Parameters.AddWithValue("$project", project.ProjectId);
+        update.Parameters.AddWithValue("$version", selected["version"]!.GetValue<int>());
+        if (update.ExecuteNonQuery() != 1) throw Error("The subnetwork changed during simulation. Reload and simulate again.");
+        tx.Commit();
+      }
+      NativeGltmResults.ReleaseReplaced(project.ProjectDirectory, selected["id"]!.ToString(), runId);
+      return Element(new JsonObject { ["id"] = selected["id"]!.DeepClone(), ["status"] = "current", ["run"] = runRecord });
+    } finally { Gate.Release(); }
+  });
+
   internal static async Task<JsonElement> DispatchMicroAsync(string path, string command, JsonElement args) {
     JsonObject payload = JsonNode.Parse(args.GetRawText())!.AsObject();
     bool valid = false; JsonObject? d = null;
