@@ -1,0 +1,83 @@
+using System.Text;
+using BrasaRix.Desktop;
+using BrasaRix.Desktop.Gltm;
+using DynamicAssignment;
+using DynamicAssignment.MultiRate_GPT;
+using TransportData;
+using Xunit;
+
+namespace BrasaRix.Tests;
+
+public sealed class DynamicTests
+{
+    // A → B → C with 300 vehicles released at A in the first of two 600 s intervals, all bound
+    // for C; B passes everything on, C absorbs.
+    static (DynamicAssignmentNetwork Network, double[] Clock, AggregateGltmArc[] Arcs, AggregateDynamicRouting Routing) Corridor(double capacity = 1800)
+    {
+        var network = new DynamicAssignmentNetwork([new DynamicAssignmentArc("a", "A", "B"), new DynamicAssignmentArc("b", "B", "C")]);
+        double[] clock = [0, 600, 1200];
+        var arcs = network.Arcs.Select(a => new AggregateGltmArc(a.Id, 500,
+            new FundamentalDiagram { vmax = 50, qmax = capacity, jwav = 25, kmax = 1.1 * (2 * capacity / 50 + 2 * capacity / 25), gipo = 2, gipe = 2 },
+            AggregateLinkPerformance.Physical)).ToArray();
+        using var stream = new MemoryStream();
+        using (var w = new BinaryWriter(stream, Encoding.UTF8, true))
+        {
+            w.Write("AggregateRoutingCheckpoint_GPT"); w.Write(1); w.Write(2); w.Write(0.0); w.Write(0.0);
+            w.Write(network.Arcs.Count);
+            foreach (var arc in network.Arcs) { w.Write(arc.Id); w.Write(arc.TailNodeId); w.Write(arc.HeadNodeId); }
+            foreach (var node in network.Nodes)
+            {
+                w.Write(node);
+                for (int k = 0; k < 2; k++) w.Write(node == "A" && k == 0 ? 300.0 : 0.0);
+                foreach (var input in network.Arcs.Where(r => r.HeadNodeId == node).Select(r => r.Id).Append(""))
+                    for (int k = 0; k < 2; k++)
+                        foreach (var output in network.GetOutgoingArcs(node).Select(r => r.Id).Append(""))
+                            w.Write(node == "C" ? (output == "" ? 1.0 : 0.0) : (output == "" ? 0.0 : 1.0));
+            }
+        }
+        stream.Position = 0;
+        using var reader = new BinaryReader(stream);
+        return (network, clock, arcs, AggregateDynamicRouting.ReadCheckpoint_GPT(network, reader));
+    }
+
+    [Fact]
+    public void GltmLoadersConserveTheRoutedDemand()
+    {
+        var (network, clock, arcs, routing) = Corridor();
+        var policy = FixedGltmClockPolicy_GPT.UniformOneSecond_GPT(network, clock, arcs);
+        var gates = new Dictionary<string, FixedSignalGate_GPT>();
+        foreach (var load in new Func<AggregateGltmResult>[]
+        {
+            () => new TailCachedGltmLoader_GPT(network, clock, policy, gates).Load_GPT(routing),
+            () => new NativeCurveClockGltmLoader_GPT(network, clock, policy, gates).Load_GPT(routing)
+        })
+        {
+            var result = load();
+            Assert.Equal(300, result.OriginDemand, 6);
+            Assert.True(result.MaximumConservationResidual < 1e-6);
+            // At 1800 veh/h the 300 vehicles enter within the first interval and reach C well
+            // before the horizon; the exit curve of b ends at the demand.
+            Assert.Equal(300, result.CompletedVolume + result.RemainingInNetwork + result.RemainingAtOrigins, 6);
+            Assert.Equal(300, result.Exits["b"].ValueAt(clock[^1]), 3);
+            Assert.Equal(clock[^1], result.Entries["a"].EndTime);
+        }
+    }
+
+    [Fact]
+    public void PlaybackCheckpointKeepsOnlyConservingLoadings()
+    {
+        var (network, clock, arcs, routing) = Corridor(capacity: 600);
+        var policy = FixedGltmClockPolicy_GPT.UniformOneSecond_GPT(network, clock, arcs);
+        var physical = new TailCachedGltmLoader_GPT(network, clock, policy, new Dictionary<string, FixedSignalGate_GPT>()).Load_GPT(routing);
+        // At 600 veh/h only part of the demand has entered by the end of the first interval, so
+        // vehicles are still queued at the origin.
+        Assert.True(physical.OriginQueues["A"].ValueAt(600) > 0);
+        var checkpoint = new WithinDayPlaybackCheckpoint(clock[^1]);
+        checkpoint.Capture(physical, routing, 1, "test");
+        Assert.True(checkpoint.Available);
+        // A loading on another horizon is refused and the previous snapshot stays.
+        var shorter = new WithinDayPlaybackCheckpoint(clock[^1] + 60);
+        shorter.Capture(physical, routing, 2, "test");
+        Assert.False(shorter.Available);
+    }
+}
