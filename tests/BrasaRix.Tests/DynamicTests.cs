@@ -3,6 +3,7 @@ using BrasaRix.Desktop;
 using BrasaRix.Desktop.Gltm;
 using DynamicAssignment;
 using DynamicAssignment.MultiRate_GPT;
+using SignalAssignment_GPT;
 using TransportData;
 using Xunit;
 
@@ -79,5 +80,26 @@ public sealed class DynamicTests
         var shorter = new WithinDayPlaybackCheckpoint(clock[^1] + 60);
         shorter.Capture(physical, routing, 2, "test");
         Assert.False(shorter.Available);
+    }
+
+    [Fact]
+    public void SignalCostKernelIsConsistentAndPlansAreValidated()
+    {
+        var approach = new SignalApproach_GPT { LinkOrdinal = 0, LinkId = "road", SaturationFlow = 1800, StageIds = ["green"] };
+        var junction = new SignalJunction_GPT { NodeId = "n", Model = "webster", CycleSeconds = 90, Stages = [new SignalStage_GPT { Id = "green", GreenSeconds = 45 }], Approaches = [approach] };
+        var plan = new SignalPlan_GPT { Intersections = [junction] };
+        SignalSettings_GPT.Validate_GPT(plan);
+        var kernel = new SignalCostKernel_GPT(plan, junction, approach, 30, double.PositiveInfinity, 0, 1, 0, double.PositiveInfinity);
+        // Green ratio 0.5 gives capacity 900 veh/h; at zero flow Webster leaves 0.9 of the uniform
+        // delay 0.5·90·0.5² = 11.25 s on top of the 30 s running time.
+        Assert.Equal(900, kernel.Capacity_GPT, 9);
+        Assert.Equal(30 + 0.9 * 11.25, kernel.Evaluate_GPT(0), 9);
+        foreach (double q in new[] { 100.0, 600, 880 })
+            Assert.Equal((kernel.Evaluate_GPT(q + 1e-3) - kernel.Evaluate_GPT(q - 1e-3)) / 2e-3, kernel.Derivative_GPT(q), 4);
+        // The integral follows the cost curve, also across the continuation beyond the threshold.
+        double sum = 0; for (int i = 0; i < 2000; i++) sum += kernel.Evaluate_GPT((i + 0.5) * 0.5) * 0.5;
+        Assert.True(Math.Abs(sum - kernel.Integral_GPT(0, 1000)) < 1e-6 * sum);
+        Assert.True(kernel.Evaluate_GPT(1000) > kernel.Evaluate_GPT(800));
+        Assert.Throws<ArgumentException>(() => SignalSettings_GPT.Validate_GPT(plan with { Intersections = [junction with { CycleSeconds = 5 }] }));
     }
 }
