@@ -25,6 +25,8 @@ public sealed class AggregateGltmResult
     public IReadOnlyDictionary<string, IReadOnlyList<bool>> ExitOpportunities { get; internal init; } = null!;
     /// <summary>Vehicles added or removed by rounding of sending flows; zero when none.</summary>
     public double SendingRoundoffAdjustmentVehicles { get; internal init; }
+    /// <summary>Per arc, the cumulative vehicles released into it at its origin and those admitted, when the loading kept them.</summary>
+    internal IReadOnlyDictionary<string, (PiecewiseAffineProfile Released, PiecewiseAffineProfile Admitted)>? OriginArcQueues { get; set; }
 }
 
 public static class AggregateGltmResultFactory_GPT

@@ -58,7 +58,8 @@ internal sealed class CumulativeLoading
         internal double Free, Capacity, Storage;
         internal FixedSignalGate_GPT? Gate;
         internal readonly Curve Entry = new(), Exit = new() { Flags = new() };
-        internal double Sending, Flow;
+        internal double Sending, Flow, Desired, Admitted;
+        internal readonly Curve DesiredCurve = new(), AdmittedCurve = new();
     }
 
     /// <summary>
@@ -94,6 +95,7 @@ internal sealed class CumulativeLoading
             };
             if (!isVirtual && !(road.Capacity > 0 && road.Storage > 0)) throw new ArgumentException("Arc capacity and jam density must be positive: " + a.Id);
             road.Entry.Add(clock[0], 0); road.Exit.Add(clock[0], 0, true);
+            road.DesiredCurve.Add(clock[0], 0); road.AdmittedCurve.Add(clock[0], 0);
             return road;
         }).ToArray();
         var roadIndex = roads.Select((r, i) => (r.Id, i)).ToDictionary(p => p.Id, p => p.i, StringComparer.Ordinal);
@@ -105,7 +107,7 @@ internal sealed class CumulativeLoading
         var departures = nodes.Select(_ => new Curve()).ToArray();
         var admissions = nodes.Select(_ => new Curve()).ToArray();
         for (int n = 0; n < nodes.Length; n++) { queue[n].Add(clock[0], 0); departures[n].Add(clock[0], 0); admissions[n].Add(clock[0], 0); }
-        var waiting = new double[nodes.Length];
+        var waiting = outgoing.Select(o => new double[o.Length]).ToArray();
         double released = 0, absorbed = 0, residual = 0;
         // Normalised split rows per node, input and output for the current clock interval.
         double[][][] rows = new double[nodes.Length][][];
@@ -151,36 +153,49 @@ internal sealed class CumulativeLoading
                 Events++;
                 double release = volumes[n] is { } v ? v[k] * dt / span : 0;
                 var ins = incoming[n]; var outs = outgoing[n]; var row = rows[n];
-                double[] sending = new double[ins.Length + 1];
+                // Released vehicles join the origin queue of their output; the share to the exit
+                // completes at once. Each output's queue is served first in, first out.
+                var queued = waiting[n];
+                for (int o = 0; o < outs.Length; o++) queued[o] += release * row[^1][o];
+                absorbed += release * row[^1][^1];
+                double[] sending = new double[ins.Length];
                 for (int i = 0; i < ins.Length; i++) sending[i] = roads[ins[i]].Sending;
-                sending[^1] = waiting[n] + release;
                 // Receiving: capacity and the room left on the road.
                 var ratio = new double[outs.Length + 1];
                 for (int o = 0; o < outs.Length; o++)
                 {
                     var road = roads[outs[o]];
                     double receiving = Math.Min(road.Capacity * dt, Math.Max(0, road.Storage - (road.Entry.Last - road.Exit.Last)));
-                    double demand = 0;
+                    double demand = queued[o];
                     for (int i = 0; i < sending.Length; i++) demand += sending[i] * row[i][o];
                     ratio[o] = demand > receiving ? receiving / demand : 1;
                 }
                 ratio[^1] = 1;
                 for (int i = 0; i < sending.Length; i++)
                 {
-                    if (sending[i] <= 0) { if (i < ins.Length) roads[ins[i]].Sending = 0; continue; }
+                    if (sending[i] <= 0) { roads[ins[i]].Sending = 0; continue; }
                     double fraction = 1;
                     for (int o = 0; o < ratio.Length; o++) if (row[i][o] > 0) fraction = Math.Min(fraction, ratio[o]);
                     double flow = sending[i] * fraction;
                     if (flow > 0) idle = false;
                     for (int o = 0; o < outs.Length; o++) entering[outs[o]] += flow * row[i][o];
                     absorbed += flow * row[i][^1];
-                    if (i < ins.Length) roads[ins[i]].Sending = flow;
-                    else { waiting[n] = Math.Max(0, waiting[n] + release - flow); admissions[n].Add(next, admissions[n].Last + flow); }
+                    roads[ins[i]].Sending = flow;
                 }
-                if (sending[^1] <= 0) admissions[n].Add(next, admissions[n].Last);
+                double admitted = release * row[^1][^1];
+                for (int o = 0; o < outs.Length; o++)
+                {
+                    double flow = queued[o] * ratio[o];
+                    if (flow > 0) idle = false;
+                    entering[outs[o]] += flow; admitted += flow;
+                    queued[o] = Math.Max(0, queued[o] - flow);
+                    var road = roads[outs[o]];
+                    road.Desired += release * row[^1][o]; road.Admitted += flow;
+                }
+                admissions[n].Add(next, admissions[n].Last + admitted);
                 released += release;
                 departures[n].Add(next, departures[n].Last + release);
-                queue[n].Add(next, waiting[n]);
+                queue[n].Add(next, queued.Sum());
             }
             double inNetwork = 0;
             for (int r = 0; r < roads.Length; r++)
@@ -188,25 +203,28 @@ internal sealed class CumulativeLoading
                 var road = roads[r];
                 road.Exit.Add(next, road.Exit.Last + road.Sending, road.Flow > 0);
                 road.Entry.Add(next, road.Entry.Last + entering[r]);
+                road.DesiredCurve.Add(next, road.Desired); road.AdmittedCurve.Add(next, road.Admitted);
                 inNetwork += road.Entry.Last - road.Exit.Last;
             }
             if (idle) IdleSteps++;
-            residual = Math.Max(residual, Math.Abs(released - absorbed - inNetwork - waiting.Sum()));
+            residual = Math.Max(residual, Math.Abs(released - absorbed - inNetwork - waiting.Sum(w => w.Sum())));
             if (progress is not null && (s % 1000 == 0 || s == grid.Count - 1)) progress(Events, watch.Elapsed.TotalSeconds);
         }
         StoredKnots = roads.Sum(r => (long)r.Entry.T.Count + r.Exit.T.Count) + queue.Sum(q => (long)q.T.Count);
         MergedKnots = roads.Sum(r => r.Entry.Merged + r.Exit.Merged);
         double remainingOnRoads = roads.Sum(r => r.Entry.Last - r.Exit.Last);
-        return AggregateGltmResultFactory_GPT.Create_GPT(
+        var result = AggregateGltmResultFactory_GPT.Create_GPT(
             roads.ToDictionary(r => r.Id, r => r.Entry.Profile()),
             roads.ToDictionary(r => r.Id, r => r.Exit.Profile()),
             nodes.Select((n, i) => (n, i)).ToDictionary(p => p.n, p => queue[p.i].Profile()),
             nodes.Select((n, i) => (n, i)).ToDictionary(p => p.n, p => departures[p.i].Profile()),
             nodes.Select((n, i) => (n, i)).ToDictionary(p => p.n, p => admissions[p.i].Profile()),
-            completedBefore + absorbed, Math.Max(0, waiting.Sum()), Math.Max(0, remainingOnRoads), residual,
+            completedBefore + absorbed, Math.Max(0, waiting.Sum(w => w.Sum())), Math.Max(0, remainingOnRoads), residual,
             released + completedBefore,
             roads.ToDictionary(r => r.Id, r => r.Free),
             roads.ToDictionary(r => r.Id, r => (IReadOnlyList<bool>)r.Exit.Flags!.ToArray()));
+        result.OriginArcQueues = roads.ToDictionary(r => r.Id, r => (r.DesiredCurve.Profile(), r.AdmittedCurve.Profile()), StringComparer.Ordinal);
+        return result;
     }
 
     /// <summary>The clock boundaries refined so that no step exceeds the given length.</summary>

@@ -79,6 +79,12 @@ internal sealed class IntervalKernel : IArcTemporalKernel
         double Exit(string arc, double time)
         {
             double free = physical.FreeRunningTimes.GetValueOrDefault(arc);
+            // Vehicles released at the arc's tail first wait in its origin queue.
+            if (physical.OriginArcQueues?.TryGetValue(arc, out var origin) == true && origin.Released.ValueAt(time) > origin.Admitted.ValueAt(time) + 1e-9)
+            {
+                double admitted = GltmCohortMetrics_GPT.Before(origin.Admitted, origin.Released.ValueAt(time));
+                time = double.IsPositiveInfinity(admitted) ? Math.Max(origin.Admitted.EndTime, time) : Math.Max(time, admitted);
+            }
             var entry = physical.Entries[arc]; var exit = physical.Exits[arc];
             double count = entry.ValueAt(time);
             double reached = GltmCohortMetrics_GPT.Before(exit, count);
@@ -126,6 +132,7 @@ internal sealed class DestinationPolicy
 /// <summary>Destination flows of one propagation.</summary>
 internal sealed class CommodityFlows
 {
+    internal int Slots;
     internal readonly Dictionary<(string Destination, string Arc), double[]> ArcEntries = new();
     /// <summary>Arrivals at an arc's head per destination, arc and interval.</summary>
     internal readonly Dictionary<(string Destination, string Arc), double[]> ArcArrivals = new();
@@ -228,7 +235,7 @@ internal static class DestinationPolicyEngine
         IReadOnlyList<DynamicOdDemand> demand, DestinationPolicy policy,
         Func<string, string, int, IReadOnlyList<DynamicArcRoutingShare>>? fallback, CancellationToken token)
     {
-        var flows = new CommodityFlows();
+        var flows = new CommodityFlows { Slots = slots };
         foreach (var group in demand.GroupBy(d => d.DestinationNodeId))
         {
             token.ThrowIfCancellationRequested();
@@ -304,11 +311,20 @@ internal static class DestinationPolicyEngine
         {
             if (cache.TryGetValue((node, input, k), out var row)) return row;
             row = new Dictionary<string, double>(StringComparer.Ordinal);
+            // Vehicles may reach a node, or wait at their origin, in another interval than the
+            // one predicted. An input without predicted volume in this interval takes the
+            // destination mix of its earlier volumes (or of all of them), so nobody leaves the
+            // network at an intermediate node or at the origin.
+            double Volume(string destination, int j) => input == ""
+                ? originByDestination.GetValueOrDefault((node, destination, j))
+                : flows.ArcArrivals.TryGetValue((destination, input), out var arrivals) ? arrivals[Math.Min(j, arrivals.Length - 1)] : 0;
+            int horizon = flows.Slots;
+            IEnumerable<int> window = destinations.Any(d => Volume(d, k) > 0) ? [k]
+                : destinations.Any(d => Enumerable.Range(0, k).Any(j => Volume(d, j) > 0)) ? Enumerable.Range(0, k) : Enumerable.Range(0, horizon);
+            var span = window.ToArray();
             foreach (var destination in destinations)
             {
-                double volume = input == ""
-                    ? originByDestination.GetValueOrDefault((node, destination, k))
-                    : flows.ArcArrivals.TryGetValue((destination, input), out var arrivals) ? arrivals[Math.Min(k, arrivals.Length - 1)] : 0;
+                double volume = span.Sum(j => Volume(destination, j));
                 if (volume <= 0) continue;
                 if (destination == node) { row[""] = row.GetValueOrDefault("") + volume; continue; }
                 IEnumerable<(string Arc, double Share)> shares = policy.Shares.TryGetValue((destination, node, k), out var p) && p.Count > 0
