@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using BrasaRix.ActionModel;
 using BrasaRix.DataManagement;
-using BrasaRix.Input;
 using BrasaRix.Network;
 using BrasaRix.Simulation;
 using BrasaRix.Spatial;

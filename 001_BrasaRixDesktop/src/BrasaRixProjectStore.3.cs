@@ -177,8 +177,9 @@ internal static partial class BrasaRixProjectStore
 
     internal static async Task<JsonElement> ReadFreightSourceAsync(
         string projectPath, long revision, CancellationToken token = default,
-        string? expectedProjectId = null, bool includeSupply = true)
+        string? expectedProjectId = null, bool includeSupply = true, string? projectId = null, bool includeOsm = false)
     {
+        expectedProjectId ??= projectId;
         var paths=await InspectAsync(projectPath);
         await using var db=OpenConnection(paths.DatabasePath,SqliteOpenMode.ReadOnly);
         db.Open();

@@ -1,57 +1,11 @@
 using System.Globalization;
+using System.Text.Json;
+using Microsoft.Data.Sqlite;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 
 namespace BrasaRix.Desktop;
-
-/// <summary>
-/// The shared OSM access policy written on every imported road: which of car, bus, bicycle and
-/// foot may use it, from the way's own tags, the highway class and the controls at its end nodes.
-/// </summary>
-internal static class OsmModalPolicy
-{
-    internal const string Version = "unified-modal-1";
-    private const string Rules = "modes=car,bus,bike,walk;defaults=highway;overrides=access,vehicle,motor_vehicle,motorcar,psv,bus,bicycle,foot;nodes=barrier,highway control,bicycle=dismount,foot=no";
-    internal static readonly string Sha256 = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Version + "\n" + Rules))).ToLowerInvariant();
-
-    private static readonly HashSet<string> ControlHighways = new(StringComparer.Ordinal) { "traffic_signals", "stop", "give_way", "crossing", "mini_roundabout", "motorway_junction" };
-    private static readonly HashSet<string> Denied = new(StringComparer.Ordinal) { "no", "private", "agricultural", "forestry", "delivery" };
-    private static readonly HashSet<string> Granted = new(StringComparer.Ordinal) { "yes", "designated", "permissive", "destination" };
-
-    /// <summary>A node that controls movement: a traffic control, a barrier, calming, or a mode restriction.</summary>
-    internal static bool IsControlNode(IReadOnlyDictionary<string, string> tags)
-        => tags.TryGetValue("highway", out var highway) && ControlHighways.Contains(highway)
-           || tags.ContainsKey("barrier") || tags.ContainsKey("traffic_calming")
-           || new[] { "access", "vehicle", "motor_vehicle", "bicycle", "foot" }.Any(key => tags.TryGetValue(key, out var value) && (Denied.Contains(value) || value == "dismount"));
-
-    /// <summary>Writes the policy version, the resolved country and the per-mode access of one directed road.</summary>
-    internal static void Apply(IDictionary<string, object?> properties, IReadOnlyDictionary<string, string> tags, IEnumerable<IReadOnlyDictionary<string, string>> nodeTags, string? country, string direction)
-    {
-        var highway = tags.GetValueOrDefault("highway") ?? "";
-        bool motor = highway is not ("footway" or "path" or "pedestrian" or "steps" or "cycleway" or "bridleway" or "corridor" or "platform") && highway.Length > 0;
-        bool foot = highway is not ("motorway" or "motorway_link" or "trunk" or "trunk_link") || country is "IT" or "DE" or "FR" ? highway is not ("motorway" or "motorway_link") : false;
-        bool bike = highway is not ("motorway" or "motorway_link" or "steps" or "footway" or "pedestrian");
-        bool? Tag(params string[] keys)
-        {
-            foreach (var key in keys)
-                if (tags.TryGetValue(key, out var value)) return Granted.Contains(value) ? true : Denied.Contains(value) || value == "dismount" ? false : null;
-            return null;
-        }
-        var all = Tag("access");
-        bool car = Tag("motorcar", "motor_vehicle", "vehicle") ?? all ?? motor;
-        bool bus = Tag("bus", "psv") ?? Tag("motor_vehicle", "vehicle") ?? all ?? motor;
-        bike = Tag("bicycle") ?? Tag("vehicle") ?? all ?? bike;
-        foot = Tag("foot") ?? all ?? foot;
-        var controls = nodeTags.ToArray();
-        if (controls.Any(node => node.GetValueOrDefault("bicycle") is "no" or "dismount")) bike = false;
-        if (controls.Any(node => node.GetValueOrDefault("foot") == "no")) foot = false;
-        if (controls.Any(node => node.GetValueOrDefault("motor_vehicle") is "no" || node.GetValueOrDefault("barrier") is "bollard" or "block")) { car = false; bus = false; }
-        properties["unified_modal_policy"] = Version;
-        properties["unified_modal_country"] = country;
-        properties["modal_access"] = new Dictionary<string, object?> { ["car"] = car, ["bus"] = bus, ["bike"] = bike, ["walk"] = foot, ["direction"] = direction };
-    }
-}
 
 internal static partial class BrasaRixProjectStore
 {
@@ -108,11 +62,14 @@ internal static partial class BrasaRixProjectStore
 
     private sealed partial class OsmCollectionWriter
     {
-        /// <summary>Detaches the prepared inserts from the batch transaction about to commit.</summary>
-        internal void BreakTransactionForLargeWrite() => nativeInsert.BreakTransactionForLargeWrite();
+        /// <summary>
+        /// The native inserts are prepared on the connection handle, not enlisted in a managed
+        /// transaction, so a batch commit leaves them valid: there is nothing to detach.
+        /// </summary>
+        internal void BreakTransactionForLargeWrite() { }
 
-        /// <summary>Attaches the prepared inserts to the next batch transaction.</summary>
-        internal void ResumeTransactionAfterLargeWrite() => nativeInsert.ResumeTransactionAfterLargeWrite();
+        /// <summary>The native inserts continue in the next batch transaction as they are.</summary>
+        internal void ResumeTransactionAfterLargeWrite() { }
     }
 }
 
@@ -123,5 +80,162 @@ internal static partial class BrasaRixProjectStore
         /// <summary>Inserts a row keyed by a promoted cell value.</summary>
         internal void Insert(object elementId, BrasaRixRowCodec.Row row, double west, double south, double east, double north)
             => Insert(Convert.ToString(elementId, CultureInfo.InvariantCulture) ?? throw new InvalidDataException("An OSM row has no id."), row, west, south, east, north);
+    }
+}
+
+internal static partial class BrasaRixProjectStore
+{
+    /// <summary>
+    /// Writes the regional railway reference: every rail, tram and metro way of the extract (tram
+    /// tracks also when a tram route uses them), split at shared nodes, as directed links between
+    /// "rail:node:N" points. Returns the node and link counts.
+    /// </summary>
+    private static (int Nodes, int Links) WriteAutomaticRailwayReference(string source, string sourceHash, string output, IProgress<BrasaRixProjectWriteProgress>? progress, CancellationToken token)
+    {
+        var builder = new RailReferenceBuilder { progress = progress, ways = [], wanted = [], tramRouteWays = [], coordinates = [], junctions = [] };
+        OsmPbfReader.Read(source, builder.AddWay, null!, null!, builder.ReportWayProgress, token, builder.AddTramRoute);
+        builder.ways.RemoveAll(builder.IsNotRailway);
+        builder.wanted = builder.ways.SelectMany(way => way.Nodes).ToHashSet();
+        OsmPbfReader.Read(source, null!, builder.AddNode, builder.wanted.Contains, builder.ReportNodeProgress, token);
+        var usage = new Dictionary<long, int>();
+        foreach (var way in builder.ways)
+        {
+            foreach (var node in way.Nodes.Distinct()) usage[node] = usage.GetValueOrDefault(node) + 1;
+            builder.junctions.Add(way.Nodes[0]); builder.junctions.Add(way.Nodes[^1]);
+        }
+        foreach (var (node, count) in usage) if (count > 1) builder.junctions.Add(node);
+        using var stream = new FileStream(output, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+        using (builder.json = new Utf8JsonWriter(stream))
+        {
+            builder.json.WriteStartObject();
+            builder.json.WriteString("type", "FeatureCollection");
+            builder.json.WriteString("sourceSha256", sourceHash);
+            builder.json.WriteStartArray("features");
+            var nodes = 0;
+            foreach (var entry in builder.coordinates.OrderBy(entry => entry.Key).Where(builder.IsJunction))
+            {
+                token.ThrowIfCancellationRequested();
+                builder.json.WriteStartObject();
+                builder.json.WriteString("type", "Feature");
+                builder.WriteGeometry("Point", entry.Value, null);
+                builder.json.WriteStartObject("properties");
+                builder.json.WriteString("id", RailNodeEntityId(entry.Key));
+                builder.json.WriteBoolean("automatic_rail_reference", true);
+                builder.json.WriteEndObject();
+                builder.json.WriteEndObject();
+                nodes++;
+            }
+            foreach (var way in builder.ways.OrderBy(way => way.Id))
+            {
+                token.ThrowIfCancellationRequested();
+                var modes = AutomaticRailwayModes(way.Tags, builder.tramRouteWays.Contains(way.Id));
+                var type = "rail:" + (way.Tags.GetValueOrDefault("railway") ?? "rail");
+                var present = way.Nodes.Where(builder.coordinates.ContainsKey).ToArray();
+                var segment = 0;
+                var start = 0;
+                for (var index = 1; index < present.Length; index++)
+                {
+                    if (!builder.junctions.Contains(present[index]) && index < present.Length - 1) continue;
+                    var ids = present[start..(index + 1)];
+                    var metres = 0d;
+                    for (var step = 1; step < ids.Length; step++)
+                    {
+                        var (x0, y0) = builder.coordinates[ids[step - 1]]; var (x1, y1) = builder.coordinates[ids[step]];
+                        metres += DistanceMeters([x0, y0], [x1, y1]);
+                    }
+                    builder.WriteLink(ids, "f", metres, way, type, modes, segment);
+                    if (way.Tags.GetValueOrDefault("oneway") is not ("yes" or "true" or "1"))
+                        builder.WriteLink(ids.Reverse().ToArray(), "b", metres, way, type, modes, segment);
+                    segment++;
+                    start = index;
+                }
+            }
+            builder.json.WriteEndArray();
+            builder.json.WriteEndObject();
+            builder.json.Flush();
+            return (nodes, builder.links);
+        }
+    }
+
+    /// <summary>The closure a parking source import reads its tables and node ids through.</summary>
+    private sealed partial class bgw
+    {
+        internal SqliteConnection db = null!;
+        internal SqliteTransaction tx = null!;
+        internal HashSet<string> ids = null!;
+
+        private static string Text(JsonElement properties, string key) => RequiredSourceText(properties, key);
+        private static double Number(JsonElement properties, string key) => RequiredSourceNumber(properties, key);
+    }
+
+    /// <summary>The state of one external bus road reference build.</summary>
+    private sealed partial class bjl
+    {
+        internal IReadOnlyList<string> sources = null!;
+        internal string temporary = null!;
+        internal (double West, double South, double East, double North)[] windows = null!;
+        internal HashSet<string> excluded = null!;
+        internal object identities = null!;
+        internal BusReferenceSettings syi = null!;
+    }
+
+    /// <summary>The acquisition corridors, progress and cancellation of a bus road reference build.</summary>
+    private sealed record BusReferenceSettings(JsonElement corridors, Action<long, long>? syh, CancellationToken token);
+}
+
+/// <summary>Extraction of the road graph around bus corridors from one or more regional extracts.</summary>
+internal static class PbfOsmRuntime
+{
+    /// <summary>Writes the road graph inside the windows to the output file; returns the way and node counts.</summary>
+    internal static (int Ways, int Nodes) ConvertPbfToRoadGraphJson(IReadOnlyList<string> sources, string output, (double West, double South, double East, double North)[] windows, HashSet<string> excluded, CancellationToken token)
+        => BrasaRixProjectStore.BuildBusRoadReference(sources, output, windows, excluded, token);
+}
+
+internal static partial class BrasaRixProjectStore
+{
+    internal static (int Ways, int Nodes) BuildBusRoadReference(IReadOnlyList<string> sources, string output, (double West, double South, double East, double North)[] windows, HashSet<string> excluded, CancellationToken token)
+    {
+        var identities = sources.Select(source => new { name = Path.GetFileName(source), bytes = new FileInfo(source).Length }).ToArray();
+        var build = new bjl
+        {
+            sources = sources, temporary = output, windows = windows, excluded = excluded, identities = identities,
+            syi = new BusReferenceSettings(System.Text.Json.JsonSerializer.SerializeToElement(windows.Select(window => new[] { window.West, window.South, window.East, window.North })), null, token)
+        };
+        var (nodes, ways) = build.WriteToTemporary();
+        return (ways, nodes);
+    }
+}
+
+internal static partial class BrasaRixProjectStore
+{
+    internal sealed partial class PbfSelectionPolygon
+    {
+        private sealed partial class Ring
+        {
+            private sealed partial class EdgeIndex
+            {
+                private const int LeafEdges = 8;
+
+                /// <summary>
+                /// A latitude interval tree over the ring's edges: each node spans the latitudes of
+                /// its slice of edges, halves split until a leaf holds at most eight edges.
+                /// </summary>
+                private static EdgeIndex Build((double Longitude, double Latitude)[] ring, int[] order, int start, int count)
+                {
+                    double minLat = double.PositiveInfinity, maxLat = double.NegativeInfinity;
+                    for (int index = start; index < start + count; index++)
+                    {
+                        int self = order[index];
+                        var current = ring[self];
+                        var previous = ring[self == 0 ? ring.Length - 1 : self - 1];
+                        minLat = Math.Min(minLat, Math.Min(current.Latitude, previous.Latitude));
+                        maxLat = Math.Max(maxLat, Math.Max(current.Latitude, previous.Latitude));
+                    }
+                    if (count <= LeafEdges) return new EdgeIndex(order, start, count, minLat, maxLat, null, null);
+                    int half = count / 2;
+                    return new EdgeIndex(order, start, count, minLat, maxLat, Build(ring, order, start, half), Build(ring, order, start + half, count - half));
+                }
+            }
+        }
     }
 }

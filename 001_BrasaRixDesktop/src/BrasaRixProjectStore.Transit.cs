@@ -28,15 +28,8 @@ internal static partial class BrasaRixProjectStore
     private static double NumberRequired(JsonElement properties, string key) => RequiredSourceNumber(properties, key);
     private static string StringRequired(JsonElement properties, string key) => RequiredSourceText(properties, key);
 
-    /// <summary>A parking source zone: its id, the network node it loads at (which must exist) and an optional access time.</summary>
-    private static ParkingSourceZone Zone(JsonElement properties, HashSet<string> nodes)
-    {
-        var id = StringRequired(properties, "id");
-        var node = properties.TryGetProperty("centerNode", out var center) ? center.ToString() : StringRequired(properties, "node");
-        if (!nodes.Contains(node)) throw new InvalidDataException($"Zone {id} loads at an unknown road node.");
-        double? access = properties.TryGetProperty("accessMinutes", out var minutes) && minutes.ValueKind == JsonValueKind.Number ? minutes.GetDouble() : null;
-        return new ParkingSourceZone(id, node, access);
-    }
+    /// <summary>A parking source zone, read by the import closure against the known road nodes.</summary>
+    private static ParkingSourceZone Zone(JsonElement properties, HashSet<string> nodes) => new bgw { ids = nodes }.ste(properties);
 
     private static JsonElement ReadFeature(string json)
     {
@@ -105,4 +98,18 @@ internal static partial class BrasaRixProjectStore
         CountCoordinateVertices(coordinates, ref budget);
         return shape.ToJsonString();
     }
+}
+
+internal static partial class BrasaRixProjectStore
+{
+    /// <summary>The car road graph, turns and zones of a project as the parking design reads them.</summary>
+    internal static Task<ParkingSourceGraph> ReadParkingSourceAsync(string path) => ReadParkingSourceGraphAsync(path);
+
+    /// <summary>
+    /// The road reference around external bus corridors, built from the region's retained extract
+    /// (and any pinned neighbouring extracts).
+    /// </summary>
+    internal static Task<object?> PrepareAutomaticTransitRoadReferenceAsync(string projectPath, string region, string? localSourcePath, JsonElement corridors,
+        JsonElement existingWayIds, IProgress<BrasaRixProjectWriteProgress>? progress, CancellationToken token, JsonElement? additionalPbfSources = null)
+        => BuildExternalBusRoadReferenceAsync(region, projectPath, localSourcePath, corridors, additionalPbfSources, existingWayIds, token, progress);
 }
