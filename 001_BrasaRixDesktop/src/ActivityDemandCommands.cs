@@ -143,7 +143,7 @@ internal static class ActivityDemandCommands
                 }
                 else
                 {
-                    var run = await ActivityDemandService.RunAsync(job.ProjectPath, input2!, resultPath, ct, progress, projectId: job.ProjectId, expectedRevision: job.Revision);
+                    var run = await ActivityDemandService.RunAsync(job.ProjectPath, input2!, resultPath, ct, progress, expectedProjectId: job.ProjectId, expectedRevision: job.Revision);
                     result = ActivityDemandService.Json(new { runId = run.RunId, zones = run.ZoneCount, published = true });
                 }
                 // Result and state change together under the lock, so a status read never sees

@@ -64,7 +64,7 @@ internal static class ActivityDemandWorkflow
             throw new InvalidDataException("Unexpected loop response.");
         JsonElement summary = result.GetProperty("summary");
         string status = summary.GetProperty("status").GetString()!;
-        DemandCanonicalRunResult? canonical = null;
+        MatrixStoreRun? canonical = null;
         // Demand is stored only when the status text and the boolean flag both report convergence.
         // Otherwise canonical stays null.
         if (status == "Converged" && summary.GetProperty("converged").GetBoolean())
@@ -76,7 +76,7 @@ internal static class ActivityDemandWorkflow
             byte[] summaryBytes = await File.ReadAllBytesAsync(Path.Combine(folder, "loop", "summary.json"), token);
             canonical = await ActivityDemandService.RunAsync(project.ProjectDirectory, Path.Combine(finalFolder, "input_snapshot.json"),
                 Path.Combine(finalFolder, "result.json"), token, progress,
-                LoopProvenance: ActivityDemandService.Json(new
+                outerLoop: ActivityDemandService.Json(new
                 {
                     summary,
                     loopDirectory,

@@ -69,7 +69,7 @@ internal static class MatrixNativeCommands
             payload = new
             {
                 ok = true,
-                supportedTransportLayouts = new[] { "tuple-v1", "packed-origin-v1" },
+                appendEncodings = new[] { "tuple-v1", "packed-origin-v1" },
                 backends = NativeBaseModelNumericsService.Availability,
                 plan = MatrixStore.AdaptiveMemoryPlan(project, Integer(args, "zoneCount", 1), Integer(args, "layerCount", 16))
             };

@@ -60,9 +60,9 @@ internal static class MatrixDemandProjectTests {
 		// and 1 complete.
 		await MatrixStore.AppendAsync(path, run, JsonSerializer.Deserialize<JsonElement>("[{\"layerId\":\"owned\",\"origin\":0,\"destination\":1,\"value\":4},{\"layerId\":\"owned\",\"origin\":0,\"destination\":-1,\"status\":\"complete\"},{\"layerId\":\"owned\",\"origin\":1,\"destination\":-1,\"status\":\"complete\"}]")!);
 		// Total 3 against 4 plus an unknown layer must fail and publish no run.
-		await Reject(() => MatrixNativeCommands.DispatchAsync("matrix_complete", JsonSerializer.SerializeToElement(new { path, runId = run, totals = new { owned = new[] { new { id = "owned", total = 3.0 } }, external = new { total = 4.0 } } })));
+		await Reject(() => MatrixNativeCommands.DispatchAsync("matrix_complete", JsonSerializer.SerializeToElement(new { projectPath = path, runId = run, report = new { totals = new { owned = new[] { new { id = "owned", total = 3.0 } }, external = new { total = 4.0 } } } })));
 		Check((await MatrixStore.CatalogAsync(path)).Runs.Count == 0, "Conflicting completion totals must not publish through the desktop adapter.");
-		await MatrixNativeCommands.DispatchAsync("matrix_complete", JsonSerializer.SerializeToElement(new { path, runId = run, totals = new { owned = new { total = 4.0 } } }));
+		await MatrixNativeCommands.DispatchAsync("matrix_complete", JsonSerializer.SerializeToElement(new { projectPath = path, runId = run, report = new { totals = new { owned = new { total = 4.0 } } } }));
 		JsonObject replacement = JsonNode.Parse(ownedRead.Model.GetRawText())!.AsObject();
 		JsonObject owned = replacement["odmxs"]!["owned"]!.AsObject();
 		// An unknown layer is rejected, and so is a zone count other than the two project zones.
@@ -86,7 +86,7 @@ internal static class MatrixDemandProjectTests {
 		Console.WriteLine("Matrix project integration checks passed. Fixture: " + path);
 
 		// Save reads revision when it is called, so each call sends the latest value.
-		JsonElement Save(JsonObject model) => JsonSerializer.SerializeToElement(new { path, expectedRevision = revision, model = Element(model) });
+		JsonElement Save(JsonObject model) => JsonSerializer.SerializeToElement(new { projectPath = path, expectedRevision = revision, model = Element(model) });
 	}
 
 	private static JsonElement Element(JsonNode node) => JsonSerializer.SerializeToElement(node);

@@ -84,7 +84,7 @@ internal static class MatrixRowEnvelopeStoreTests
         await MatrixStore.AppendNativeDemandAsync(path, staging, new[] { new NativeDemandCell("a", 1, 0, 1.25, "value") });
         await MatrixStore.AppendAsync(path, staging, Json(new object[] { new { layerId = "a", origin = 1, destination = 1, value = 0, status = "zero" }, new { layerId = "a", origin = 1, destination = 2, status = "unavailable" }, new { layerId = "a", origin = 1, destination = -1, status = "complete" } }));
         var rowTuples = Json(new object[][] { new object[] { "a", 2, 0, 2.25, "value" }, new object[] { "a", 2, 1, 0, "zero" }, new object[] { "a", 2, 2, null!, "unavailable" }, new object[] { "a", 2, -1, null!, "complete" } });
-        await MatrixNativeCommands.DispatchAsync("matrix_append", Json(new { path, staging, surface = "tuple-v1", rows = rowTuples }));
+        await MatrixNativeCommands.DispatchAsync("matrix_append", Json(new { projectPath = path, runId = staging, encoding = "tuple-v1", rows = rowTuples }));
         // There are four 14-byte entries, 56 bytes in all. Each holds an int32 destination
         // (little-endian) at offset 0, a status byte at 4, a presence byte at 5 and a
         // little-endian double at 6.
@@ -102,7 +102,7 @@ internal static class MatrixRowEnvelopeStoreTests
         Write(1, 1, 2, 0, 0);
         Write(2, 2, 4, 0, 0);
         Write(3, -1, 5, 0, 0);
-        await MatrixNativeCommands.DispatchAsync("matrix_append", Json(new { path, staging, surface = "packed-origin-v1", rows = new object[][] { new object[] { "a", 3, Convert.ToBase64String(packedWire) } } }));
+        await MatrixNativeCommands.DispatchAsync("matrix_append", Json(new { projectPath = path, runId = staging, encoding = "packed-origin-v1", rows = new object[][] { new object[] { "a", 3, Convert.ToBase64String(packedWire) } } }));
         await MatrixStore.AppendNativeOriginsAsync(path, staging, [input[4]]);
         Require(StorageVersion(staging) == 3 && RowCount(staging) == 5, "Every append path must retain v3");
         using (var connection = Open(path))

@@ -89,7 +89,7 @@ internal static class MatrixStoreTests
         Check(result.Layers[0].Total==7 && result.Layers[0].StoredCells==3,
             "Conservation and stored cell counts.");
         var hourlyCells=new List<(int Origin,int Destination,double Flow)>();
-        var hourlyAssignment=await PeakAssignmentDemand.StreamAsync(path,run,new("demand"),
+        var hourlyAssignment=await PeakAssignmentDemand.StreamAsync(path,run,["demand"],
             new(0.2,1.25,2),(origin,destination,flow)=>hourlyCells.Add((origin,destination,flow)));
         // The hourly rate is 7 × 0.2 ÷ 1.25 ÷ 2 = 0.56. Only the two positive pairs are streamed:
         // zero cells are never expanded, and the unavailable pair is only counted.
@@ -100,10 +100,10 @@ internal static class MatrixStoreTests
             Math.Abs(hourlyCells.Sum(cell=>cell.Flow)-.56)<1e-10,
             "Daily person trips convert to the selected peak's hourly vehicle rate without expanding zero cells.");
         // A skim layer cannot be converted to demand.
-        await Reject(()=>PeakAssignmentDemand.StreamAsync(path,run,new("time"),
+        await Reject(()=>PeakAssignmentDemand.StreamAsync(path,run,["time"],
             new(0.2,1.25,2),(_,_,_)=>{}));
         // A first factor of 1.1 must be rejected.
-        await Reject(()=>PeakAssignmentDemand.StreamAsync(path,run,new("demand"),
+        await Reject(()=>PeakAssignmentDemand.StreamAsync(path,run,["demand"],
             new(1.1,1.25,2),(_,_,_)=>{}));
         Check(await MatrixStore.ValidateAxesAsync(path,run,zones),"Axis fingerprint matches.");
         using var reversed=JsonDocument.Parse("[{\"id\":\"b\"},{\"id\":\"a\"},{\"id\":\"c\"}]");
