@@ -19,7 +19,7 @@ internal static class ElasticPageTests
         // the backend can refuse a stale project.
         async Task<JsonElement> Invoke(string op, JsonObject? a = null)
         { a ??= new(); a["expectedProjectId"] = identity.ProjectId; a["expectedRevision"] = identity.Revision;
-            return await ElasticPage.DispatchAsync(JsonSerializer.SerializeToElement(new { project, operation = op, arguments = a })); }
+            return await ElasticPage.DispatchAsync(JsonSerializer.SerializeToElement(new { projectPath = project, operation = op, arguments = a })); }
         async Task BadDraft(Action<JsonObject> change)
         { JsonObject bad = draft.DeepClone().AsObject(); change(bad); bool rejected = false;
             try { await ElasticPage.CompileAsync(identity, bad); } catch (InvalidDataException) { rejected = true; }
@@ -227,7 +227,7 @@ internal sealed class ElasticStudioWindow : LabWindow
             requests++;
             try
             {
-                JsonElement result = await dispatch(JsonSerializer.SerializeToElement(new { project = projectPath, operation = name, arguments }), DialogOwner);
+                JsonElement result = await dispatch(JsonSerializer.SerializeToElement(new { projectPath, operation = name, arguments }), DialogOwner);
                 Reply(new { requestId = id, ok = true, result });
             }
             finally { requests--; }

@@ -92,7 +92,7 @@ internal static class ElasticWindowTests
                     try
                     {
                         var value = await ElasticPage.DispatchAsync(
-                            JsonSerializer.SerializeToElement(new { project, operation = doc.RootElement.GetProperty("operation").GetString(), arguments = doc.RootElement.GetProperty("arguments") }));
+                            JsonSerializer.SerializeToElement(new { projectPath = project, operation = doc.RootElement.GetProperty("operation").GetString(), arguments = doc.RootElement.GetProperty("arguments") }));
                         browser.CoreWebView2.PostWebMessageAsJson(JsonSerializer.Serialize(new { id, value }));
                     }
                     catch (Exception error) { browser.CoreWebView2.PostWebMessageAsJson(JsonSerializer.Serialize(new { id, error = error.Message })); }

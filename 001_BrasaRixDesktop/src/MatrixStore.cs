@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using BaseModelNumerics_GPT;
 using Microsoft.Data.Sqlite;
 
 namespace BrasaRix.Desktop;
@@ -896,6 +897,50 @@ internal static partial class MatrixStore
             if (descending) ordered = ordered.Reverse();
             return new MatrixStorePairPage(total, all.Count, start, ordered.Skip(start).Take(length).ToArray());
         }, token);
+    }
+
+    // ---------------------------------------------------------------- native demand rows
+
+    /// <summary>
+    /// Packs one origin of a native demand computation into one raw sealed row a layer. The row's
+    /// records cover the purpose's layers PurposeIndex × layerCount onwards, each closed by exactly
+    /// one Complete record at destination -1 after its cells.
+    /// </summary>
+    internal static NativeDemandOrigin[] PackNativeDemandOrigin(DemandRow_GPT row, int zoneCount, int layerCount, IReadOnlyList<string> layerIds,
+        CancellationToken token = default)
+    {
+        token.ThrowIfCancellationRequested();
+        int first = checked(row.PurposeIndex * layerCount);
+        if (row.Records is not { Count: > 0 } || layerCount <= 0 || first < 0 || first + layerCount > layerIds.Count || (uint)row.Origin >= (uint)zoneCount)
+            throw new InvalidDataException("A native demand row must cover its purpose's layers.");
+        var rows = new byte[layerCount][];
+        var complete = new bool[layerCount];
+        foreach (var record in row.Records)
+        {
+            int layer = record.LayerIndex - first;
+            if ((uint)layer >= (uint)layerCount || record.Origin != row.Origin || complete[layer])
+                throw new InvalidDataException("A native demand record lies outside its open origin row.");
+            if (record.State == DemandCellState_GPT.Complete)
+            {
+                if (record.Destination != -1) throw new InvalidDataException("Only destination -1 completes a native origin.");
+                complete[layer] = true;
+                continue;
+            }
+            if ((uint)record.Destination >= (uint)zoneCount || !double.IsFinite(record.Value))
+                throw new InvalidDataException("A native demand cell is out of range or not finite.");
+            var target = rows[layer] ??= MatrixRowCodec.Create(zoneCount);
+            if (MatrixRowCodec.Status(target, record.Destination) != 0) throw new InvalidDataException("A native demand cell repeats.");
+            switch (record.State)
+            {
+                case DemandCellState_GPT.Value: MatrixRowCodec.SetCell(target, record.Destination, record.Value); break;
+                case DemandCellState_GPT.Zero when record.Value == 0: MatrixRowCodec.SetCell(target, record.Destination, null, "zero"); break;
+                case DemandCellState_GPT.Unavailable: MatrixRowCodec.SetCell(target, record.Destination, null, "unavailable"); break;
+                default: throw new InvalidDataException("Invalid native demand cell state.");
+            }
+        }
+        if (complete.Any(done => !done)) throw new InvalidDataException("Every layer of a native origin must be completed.");
+        return Enumerable.Range(0, layerCount).Select(layer =>
+            new NativeDemandOrigin(layerIds[first + layer], row.Origin, rows[layer] ?? MatrixRowCodec.Create(zoneCount))).ToArray();
     }
 
     // ---------------------------------------------------------------- memory plan
