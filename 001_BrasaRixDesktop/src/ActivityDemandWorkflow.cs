@@ -79,7 +79,7 @@ internal static class ActivityDemandWorkflow
                 outerLoop: ActivityDemandService.Json(new
                 {
                     summary,
-                    loopDirectory,
+                    artifacts = loopDirectory,
                     summarySha256 = Convert.ToHexStringLower(SHA256.HashData(summaryBytes))
                 }));
         }
