@@ -255,7 +255,7 @@ internal static partial class MatrixStore
                 using var insert = Command(c, t, "INSERT INTO ms_matrix_layers(run_id,layer_id,ordinal,name,unit,kind,implicit_status,expected_total) " +
                     "VALUES($run,$layer,$ordinal,$name,$unit,$kind,$implicit,$expected)",
                     ("$run", runId), ("$layer", id), ("$ordinal", index++), ("$name", Text(layer, "name", "label") ?? id),
-                    ("$unit", Text(layer, "unit", "units", "temporalUnit") ?? ""), ("$kind", kind), ("$implicit", implicitStatus), ("$expected", expected));
+                    ("$unit", Text(layer, "unit", "units", "quantity", "temporalUnit") ?? ""), ("$kind", kind), ("$implicit", implicitStatus), ("$expected", expected));
                 insert.ExecuteNonQuery();
             }
             token.ThrowIfCancellationRequested();
