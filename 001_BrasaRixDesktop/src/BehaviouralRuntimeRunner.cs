@@ -264,7 +264,7 @@ internal sealed class BehaviouralRuntimeRunner : IBehaviouralRuntimeRunner
                 ["canonicalSourceCommit"] = configuration.CanonicalSourceCommit,
                 ["isolatedFromUserPython"] = true,
                 ["wallMilliseconds"] = Math.Round(wall.Elapsed.TotalMilliseconds, 3),
-                ["processorMilliseconds"] = Math.Round(process.TotalProcessorTime.TotalMilliseconds, 3),
+                ["processorMilliseconds"] = ProcessorMilliseconds(process),
                 ["peakWorkingSetBytes"] = peakWorkingSet,
             };
             return JsonSerializer.SerializeToElement(response);
@@ -309,6 +309,13 @@ internal sealed class BehaviouralRuntimeRunner : IBehaviouralRuntimeRunner
     /// Returns 0 if the process exits before the first sample. The delay takes no token, so the
     /// loop ends only when the process exits or its handle becomes invalid.
     /// </summary>
+    /// <summary>The worker's processor time; null where the platform no longer reports it for an exited process.</summary>
+    private static double? ProcessorMilliseconds(Process process)
+    {
+        try { return Math.Round(process.TotalProcessorTime.TotalMilliseconds, 3); }
+        catch (InvalidOperationException) { return null; }
+    }
+
     private static async Task<long> MonitorPeakWorkingSetAsync(Process process)
     {
         long peak = 0L;

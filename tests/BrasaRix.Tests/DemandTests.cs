@@ -132,4 +132,15 @@ public sealed class DemandTests
         Assert.Equal("mode", profile.Mapping!.Value.GetProperty("chosen").GetString());
         Assert.NotNull((await service.ReadMappingProfileAsync(guard, "survey-2026", "gravity", default)).Error);
     }
+    [Fact]
+    public async Task BehaviouralRuntimeStandInRunsTheSyntheticValidationAndAModeChoiceFit()
+    {
+        Assert.True(BehaviouralRuntimeRunner.IsAvailable(AppContext.BaseDirectory));
+        var runner = BehaviouralRuntimeRunner.LoadFromInstallation(AppContext.BaseDirectory);
+        var synthetic = await runner.RunSyntheticValidationAsync("runtime-test", 2, default);
+        Assert.Equal("completed", synthetic.GetProperty("calibrationStatus").GetString());
+        var evidence = Json(new { observations = new[] { new { chosen = "car" }, new { chosen = "car" }, new { chosen = "bus" } } });
+        var fit = await runner.RunCalibrationAsync("runtime-test", 2, "calibrate-mode-choice-interviews", evidence, new string('d', 64), default);
+        Assert.Equal(Math.Log(0.5), fit.GetProperty("model").GetProperty("coefficients")[0].GetProperty("value").GetDouble(), 12);
+    }
 }
