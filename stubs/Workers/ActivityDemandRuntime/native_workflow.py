@@ -44,13 +44,31 @@ def loop(request, output):
     controls = request["controls"]
     snapshot = read_json(request["inputSnapshot"])
     folder = os.path.dirname(output)
-    # Outer loop: the skim gap of each iteration is the undamped change of the zone-to-zone costs,
-    # damped by the relaxation; it stops below 0.01 minutes or at the iteration limit.
-    gap, iterations = 10.0, 0
-    history = []
+    # Outer loop: the demand of the scenario is loaded on straight zone-to-zone links whose minutes
+    # follow a BPR curve; each iteration moves the flows towards the demand (the first step is
+    # whole, later ones damped by the relaxation) and reports the largest undamped change of the
+    # zone-to-zone minutes. It stops below 0.01 minutes or at the iteration limit.
+    zones = {z["id"]: z for z in snapshot["zones"]}
+    demand = {}
+    for row in departures(snapshot["zones"], snapshot["controls"]["teleworkShare"]):
+        key = (row["origin_zone"], row["destination_zone"])
+        demand[key] = demand.get(key, 0) + row["volume"]
+
+    def minutes(key, flow):
+        a, b = zones[key[0]], zones[key[1]]
+        free = max(math.hypot(a["x"] - b["x"], a["y"] - b["y"]) * 111.0 / 50.0 * 60.0, 0.5)
+        return free * (1 + 0.15 * (flow / 1800.0) ** 4)
+
+    flows = {key: 0.0 for key in demand}
+    costs = {key: minutes(key, 0.0) for key in demand}
+    gap, iterations, history = math.inf, 0, []
     while iterations < controls["maxIterations"]:
+        step = 1.0 if iterations == 0 else controls["relaxation"]
         iterations += 1
-        gap *= 1 - controls["relaxation"]
+        flows = {key: flows[key] + step * (demand[key] - flows[key]) for key in demand}
+        loaded = {key: minutes(key, flows[key]) for key in demand}
+        gap = max((abs(loaded[key] - costs[key]) for key in demand), default=0.0)
+        costs = loaded
         history.append({"iteration": iterations, "max_undamped_skim_gap_min": gap, "inner_status": "converged"})
         print(json.dumps(history[-1]), flush=True)
         if gap < 0.01:
