@@ -111,7 +111,7 @@ internal sealed class ChoiceAgentService : IDisposable
                 if (known.Request != request) throw new InvalidDataException("request_id_conflict");
                 return Status(known);
             }
-            var doc = Guard(root, a); Idle(root);
+            var guarded = Guard(root, a); Idle(root);
             // Jobs are only ever added to the dictionary, so the cap counts every job started
             // since this service was created, finished ones too.
             if (jobs.Count >= 100) throw new InvalidDataException("application_job_limit_restart");
@@ -128,7 +128,7 @@ internal sealed class ChoiceAgentService : IDisposable
                 try
                 {
                     // The long work runs outside the gate; the lock is taken again only to commit.
-                    var derived = await ExecuteAsync(root, doc, frozen, job.Cancellation.Token);
+                    var derived = await ExecuteAsync(root, guarded, frozen, job.Cancellation.Token);
                     lock (gate)
                     {
                         // Cancel also takes the gate, so a cancel that wins the lock before this
