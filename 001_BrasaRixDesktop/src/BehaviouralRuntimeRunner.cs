@@ -8,24 +8,6 @@ using System.Text.Json.Serialization;
 
 namespace BrasaRix.Desktop;
 
-public interface IBehaviouralRuntimeRunner
-{
-    Task<JsonElement> RunSyntheticValidationAsync(string projectId, long projectRevision, CancellationToken cancellationToken);
-    Task<JsonElement> RunCalibrationAsync(
-        string projectId,
-        long projectRevision,
-        string operation,
-        JsonElement evidence,
-        string sourceFileSha256,
-        CancellationToken cancellationToken);
-    Task<JsonElement> InspectTabularSourceAsync(
-        string projectId,
-        long projectRevision,
-        JsonElement source,
-        string sourceFileSha256,
-        CancellationToken cancellationToken);
-}
-
 /// <summary>A small allowlisted native boundary for isolated behavioural validation.</summary>
 internal sealed class BehaviouralRuntimeRunner : IBehaviouralRuntimeRunner
 {
