@@ -27,16 +27,21 @@ internal static partial class BrasaRixProjectStore
 
     private static readonly IReadOnlyDictionary<string, string> ModelCollections = new Dictionary<string, string>
     {
-        ["nodes"] = "ms_nodes",
-        ["links"] = "ms_links",
-        ["zones"] = "ms_zones",
-        ["facilities"] = "ms_facilities",
-        ["ltyps"] = "ms_link_types",
-        ["parks"] = "ms_parking_fee_types",
-        ["policies"] = "ms_facility_pricing",
-        ["odmxs"] = "ms_odmxs",
-        ["transit_routes"] = "ms_transit_routes",
-        ["line_segments"] = "ms_transit_line_segments"
+        ["nodes"] = "array",
+        ["links"] = "array",
+        ["zones"] = "array",
+        ["facilities"] = "array",
+        ["ltyps"] = "object",
+        ["parks"] = "object",
+        ["policies"] = "object",
+        ["odmxs"] = "object",
+        ["transit_routes"] = "array",
+        ["line_segments"] = "array",
+        ["stops"] = "array",
+        ["buildings"] = "array",
+        ["signals"] = "array",
+        ["turns"] = "array",
+        ["restrictions"] = "array"
     };
 
     private static readonly IReadOnlySet<string> RenderingMetadataCollections =
