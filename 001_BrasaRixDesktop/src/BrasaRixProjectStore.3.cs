@@ -456,7 +456,9 @@ internal static partial class BrasaRixProjectStore
                 throw new InvalidDataException("Each incremental project change must be an object.");
             var operation = mutation.GetProperty("operation").GetString();
             var collection = mutation.GetProperty("collection").GetString();
-            var elementId = mutation.GetProperty("elementId").GetString();
+            // Callers name the element "elementId", "id" or "entityId" and its value "entity" or
+            // "feature".
+            var elementId = (mutation.TryGetProperty("elementId", out var named) ? named : mutation.TryGetProperty("id", out named) ? named : mutation.GetProperty("entityId")).GetString();
             if (operation is not ("upsert" or "delete"))
                 throw new InvalidDataException("Entity change operation must be 'upsert' or 'delete'.");
             if (collection is null || (!ModelCollections.ContainsKey(collection) &&
@@ -467,7 +469,7 @@ internal static partial class BrasaRixProjectStore
             JsonElement? entity = null;
             if (operation == "upsert")
             {
-                if (!mutation.TryGetProperty("entity", out var value) || value.ValueKind != JsonValueKind.Object)
+                if (!(mutation.TryGetProperty("entity", out var value) || mutation.TryGetProperty("feature", out value)) || value.ValueKind != JsonValueKind.Object)
                     throw new InvalidDataException("An upsert entity object is required.");
                 // Clone lets the entity outlive the document that owns the input element.
                 entity = value.Clone();
