@@ -45,4 +45,51 @@ internal sealed partial class MainWindow
         var session = await EvteRiaLabs.OpenAsync(ProjectPath(arguments), Required(arguments, "lab"));
         return OpenWorkspace("evteria-" + session.Lab.Id, new EvteRiaLabWindow(session, host.BaseAddress, browser.CoreWebView2.Environment), session.Project.ProjectDirectory);
     }
+
+    partial void AttachStudio()
+    {
+        StudioTheme.Apply(this);
+        AttachWorkspaceTabs();
+        StudioReleaseUpdates.Attach(this, CudaRuntime());
+    }
+
+    partial void AttachStudioBrowser(ref Task? attached) => attached = AttachStudioBrowserAsync();
+
+    private async Task AttachStudioBrowserAsync()
+    {
+        LabWorkspaceTabs.AttachBrowser(browser);
+        await StudioLocalization.AttachBrowserAsync(browser);
+        await ApplicationThemeSettings.AttachBrowserAsync(browser);
+        await browser.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(LabSettingsEntry.Script);
+    }
+
+    /// <summary>
+    /// "desktop-lab-themes:set:&lt;theme&gt;" from the settings card; a failed save sends the
+    /// current theme back with the message.
+    /// </summary>
+    partial void HandleStudioMessage(string text, ref bool handled)
+    {
+        const string prefix = "desktop-lab-themes:set:";
+        if (!text.StartsWith(prefix, StringComparison.Ordinal)) return;
+        handled = true;
+        try { ApplicationThemeSettings.Set(text[prefix.Length..]); }
+        catch (Exception exception) when (exception is InvalidDataException or IOException or UnauthorizedAccessException)
+        {
+            browser.CoreWebView2?.PostWebMessageAsJson(JsonSerializer.Serialize(new
+            {
+                type = "studio-theme-save-error", theme = ApplicationThemeSettings.Current, message = StudioLocalization.Text(exception.Message)
+            }));
+        }
+    }
+
+    /// <summary>
+    /// The installed CUDA runtime: the folder that &lt;installation&gt;\cuda\current names (its name is
+    /// its content id), or none, so the updater offers no runtime it cannot compare.
+    /// </summary>
+    private static string CudaRuntime()
+    {
+        if (StudioCodexRuntime.InstallationRoot is not { } installation) return "";
+        var pointer = Path.Combine(installation, "cuda", "current");
+        return File.Exists(pointer) ? Path.Combine(installation, "cuda", File.ReadAllText(pointer).Trim()) : "";
+    }
 }

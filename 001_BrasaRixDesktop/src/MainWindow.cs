@@ -42,6 +42,7 @@ internal sealed partial class MainWindow : Window, IDesktopShell
         agentBridge = new BrasaRixAgentBridge(
             (command, arguments) => DesktopCommandRouter.DispatchAgentAsync(command, arguments, this),
             options.AgentPipe ?? BrasaRixAgentBridge.PipeName);
+        AttachStudio();
         Loaded += async (_, _) => await InitializeBrowserAsync();
         Closed += async (_, _) =>
         {
@@ -56,6 +57,9 @@ internal sealed partial class MainWindow : Window, IDesktopShell
         try
         {
             await browser.EnsureCoreWebView2Async();
+            Task? studio = null;
+            AttachStudioBrowser(ref studio);
+            if (studio is not null) await studio;
             browser.CoreWebView2.WebMessageReceived += OnWebMessageReceived;
             browser.CoreWebView2.NavigationCompleted += (_, e) => { if (e.IsSuccess) pageReady.TrySetResult(); };
             browser.CoreWebView2.Navigate(host.BaseAddress.ToString());
@@ -99,6 +103,9 @@ internal sealed partial class MainWindow : Window, IDesktopShell
             case "desktop-window:close": Close(); return;
             case "desktop-window:drag": DragMove(); return;
         }
+        var handled = false;
+        HandleStudioMessage(text, ref handled);
+        if (handled) return;
         if (text.StartsWith(ProjectRequest, StringComparison.Ordinal)) await AnswerPageAsync(text[ProjectRequest.Length..]);
         else if (text.StartsWith(AgentResponse, StringComparison.Ordinal)) CompletePageCommand(text[AgentResponse.Length..]);
     }
@@ -169,6 +176,15 @@ internal sealed partial class MainWindow : Window, IDesktopShell
         else Hide();
         return JsonSerializer.SerializeToElement(new { ok = true, visible = IsVisible });
     }).Task;
+
+    /// <summary>Studio services of the window (theme, zoom, language, workspace tabs, updates): MainWindow.Windows.cs.</summary>
+    partial void AttachStudio();
+
+    /// <summary>The studio scripts of the page (language, theme, settings card): MainWindow.Windows.cs.</summary>
+    partial void AttachStudioBrowser(ref Task? attached);
+
+    /// <summary>The studio's own page messages (the settings card's theme choice): MainWindow.Windows.cs.</summary>
+    partial void HandleStudioMessage(string text, ref bool handled);
 
     /// <summary>Opens the window a show_* command names, as the code opens it.</summary>
     public Task<JsonElement> ShowAsync(string command, JsonElement arguments) => Dispatcher.InvokeAsync<JsonElement>(() =>
