@@ -69,6 +69,12 @@ internal sealed partial class MainWindow
     /// </summary>
     partial void HandleStudioMessage(string text, ref bool handled)
     {
+        // open_project_folder answers the page itself, as the other project requests are answered.
+        if (text.StartsWith(ProjectRequest, StringComparison.Ordinal) && ProjectFolderCommands.TryHandle(browser, text[ProjectRequest.Length..]))
+        {
+            handled = true;
+            return;
+        }
         const string prefix = "desktop-lab-themes:set:";
         if (!text.StartsWith(prefix, StringComparison.Ordinal)) return;
         handled = true;

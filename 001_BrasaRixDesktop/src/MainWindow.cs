@@ -127,7 +127,7 @@ internal sealed partial class MainWindow : Window, IDesktopShell
             // The page receives only the message, as the other hosts of this protocol answer.
             result = new { ok = false, error = new { message = exception.Message } };
         }
-        browser.CoreWebView2?.PostWebMessageAsString(ProjectResponse + JsonSerializer.Serialize(new { requestId, data = result }));
+        browser.CoreWebView2?.PostWebMessageAsString(ProjectResponse + JsonSerializer.Serialize(new { requestId, result }));
     }
 
     /// <summary>Relays a page-executed command to the page's scripts and waits for their answer.</summary>
