@@ -8,8 +8,8 @@ internal static class ParkingLabExample
   // A new Guid each run keeps repeated examples apart. The day study and curb plan reuse this Id.
   var study=ParkingDesign_GPT.ParkingDesign_GPT.Example_GPT() with{Id=Guid.NewGuid().ToString("N"),Name="ESEMPIO · Sosta centrale e periferica"};
   var store=new ModuleProjectStore(root,Path.Combine(root,"example-modules.json"));await store.CreateAsync(root,"parking_design",study.Name,false);
-  ParkingLabService.Save(root,study);ParkingDayService.Save(root,ParkingDesign_GPT.WithinDay_GPT.Example_GPT() with{Id=study.Id,Name="ESEMPIO · Occupazione e ricerca nella giornata"});ParkingCityService.Save(root,ParkingDesign_GPT.CurbExample_GPT.Create_GPT() with{Id=study.Id});
-  var started=await ParkingLabService.DispatchAsync(ParkingLabService.Json(new{operation="evaluate",moduleProjectPath=root,scenario=study}));var id=started.GetProperty("jobId").GetString()!;
+  ParkingLabService.Save(root,study,null);ParkingDayService.Save(root,ParkingDesign_GPT.WithinDay_GPT.Example_GPT() with{Id=study.Id,Name="ESEMPIO · Occupazione e ricerca nella giornata"},null);ParkingCityService.Save(root,ParkingDesign_GPT.CurbExample_GPT.Create_GPT() with{Id=study.Id},null);
+  var started=await ParkingLabService.DispatchAsync(ParkingLabService.Json(new{operation="evaluate",moduleProjectPath=root,study}));var id=started.GetProperty("jobId").GetString()!;
   // Polls every 40 ms for up to 60 seconds. The deadline is checked after each poll, so at least
   // one poll always happens.
   var until=DateTime.UtcNow.AddSeconds(60);var done=false;

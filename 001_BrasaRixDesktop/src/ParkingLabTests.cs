@@ -28,7 +28,7 @@ internal static class ParkingLabTests
         var study=ParkingDesign_GPT.ParkingDesign_GPT.Example_GPT();
         ParkingLabService.Save(path,study,null);
         var first=ParkingLabService.Json(ParkingLabService.Read(path));
-        var hash=first.GetProperty("hash").GetString()!;
+        var hash=first.GetProperty("inputHash").GetString()!;
         var rejected=false;
         // A save whose expected hash is not the current one must throw InvalidDataException. The
         // next save succeeds only because it passes the hash read back after the first save.
@@ -39,12 +39,12 @@ internal static class ParkingLabTests
         // Exactly two version files must exist, one for each accepted save. The rejected stale
         // save must have left none.
         if(Directory.GetFiles(Path.Combine(path,"parking-versions")).Length!=2)throw new Exception("History was not preserved.");
-        var job=await ParkingLabService.DispatchAsync(ParkingLabService.Json(new{operation="evaluate",modulePath=path,study}));
+        var job=await ParkingLabService.DispatchAsync(ParkingLabService.Json(new{operation="evaluate",moduleProjectPath=path,study}));
         var id=job.GetProperty("jobId").GetString()!;
         var until=DateTime.UtcNow.AddSeconds(60);
         // Polls every 25 ms. The deadline is checked after each fetch, so a job still running
         // after 60 s fails even if the next poll would have completed it.
-        do{await Task.Delay(25);job=await ParkingLabService.DispatchAsync(ParkingLabService.Json(new{operation="job",modulePath=path,jobId=id}));if(DateTime.UtcNow>until)throw new TimeoutException("Parking job timed out.");}
+        do{await Task.Delay(25);job=await ParkingLabService.DispatchAsync(ParkingLabService.Json(new{operation="job",moduleProjectPath=path,jobId=id}));if(DateTime.UtcNow>until)throw new TimeoutException("Parking job timed out.");}
         while(job.GetProperty("state").GetString()=="running");
         if(job.GetProperty("state").GetString()!="completed"||!job.GetProperty("result").GetProperty("converged").GetBoolean())throw new Exception(job.ToString());
         var saved=Path.Combine(path,"parking-runs",id+".json");
@@ -55,7 +55,7 @@ internal static class ParkingLabTests
         await store.CreateAsync(other,"parking_design","Other",false);
         rejected=false;
         // A job id from one study must not be readable through another study's module path.
-        try{await ParkingLabService.DispatchAsync(ParkingLabService.Json(new{operation="job",modulePath=other,jobId=id}));}
+        try{await ParkingLabService.DispatchAsync(ParkingLabService.Json(new{operation="job",moduleProjectPath=other,jobId=id}));}
         catch(InvalidDataException){rejected=true;}
         if(!rejected)throw new Exception("Cross-study job exposed.");
         if((await store.OpenAsync(path)).Item2.ModuleType!="parking_design")throw new Exception("Module reopen failed.");
@@ -235,7 +235,7 @@ internal static class ParkingLabTests
             if(await browser.ExecuteScriptAsync("cityStudy.rules[0].feePerHour===3 && !cityDirty")!="true")throw new Exception("Inventory application lost policies or did not save.");
             // The batch is empty, so the rejection can only come from the stale inventory hash,
             // not from its content.
-            rejected=false;try{ParkingInventoryService.Dispatch(ParkingLabService.Json(new{operation="inventory-import",modulePath=path,expectedInventoryHash="stale",batch=new ParkingEvidenceBatch_GPT([],[],[],"parking-evidence-v1")}));}catch(InvalidDataException){rejected=true;}
+            rejected=false;try{ParkingInventoryService.Dispatch(ParkingLabService.Json(new{operation="inventory-import",moduleProjectPath=path,expectedHash="stale",batch=new ParkingEvidenceBatch_GPT([],[],[],"parking-evidence-v1")}));}catch(InvalidDataException){rejected=true;}
             if(!rejected)throw new Exception("Inventory stale write accepted.");
             await browser.ExecuteScriptAsync("[...document.querySelectorAll('#editor h3')].find(h=>h.textContent==='Inventario e fonti').scrollIntoView()");
             using(var image=File.Create(Path.Combine(root,"parking-inventory.png")))await browser.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png,image);
@@ -243,13 +243,13 @@ internal static class ParkingLabTests
             await browser.ExecuteScriptAsync("citySection='inventory';renderEditor()");await Wait("inventoryLoaded && inventoryData.decisions.length===1");
             // The current inventory hash is read first so the preview and import below pass the
             // concurrency check.
-            var before=ParkingInventoryService.Dispatch(ParkingLabService.Json(new{operation="inventory-read",modulePath=path}));
-            var beforeHash=before.GetProperty("hash").GetString()!;
+            var before=ParkingInventoryService.Dispatch(ParkingLabService.Json(new{operation="inventory-read",moduleProjectPath=path}));
+            var beforeHash=before.GetProperty("version").GetString()!;
             // The empty assetId leaves the observation unattached to any asset. The import must
             // keep the original text as exactly one file in the sources folder.
             var csv="assetId,quantity,value,unit,interpretation\n,vehicle-count,5,vehicles,Unassociated survey observation";
-            var preview=ParkingInventoryService.Dispatch(ParkingLabService.Json(new{operation="inventory-preview",modulePath=path,expectedInventoryHash=beforeHash,format="csv-comma",text=csv,sourceName="Native test",sourceMeaning="survey",sourceSummary="Synthetic"}));
-            ParkingInventoryService.Dispatch(ParkingLabService.Json(new{operation="inventory-import",modulePath=path,expectedInventoryHash=beforeHash,batch=preview.GetProperty("batch"),originalText=csv}));
+            var preview=ParkingInventoryService.Dispatch(ParkingLabService.Json(new{operation="inventory-preview",moduleProjectPath=path,expectedHash=beforeHash,format="csv-comma",content=csv,provider="Native test",method="survey",rightsNote="Synthetic"}));
+            ParkingInventoryService.Dispatch(ParkingLabService.Json(new{operation="inventory-import",moduleProjectPath=path,expectedHash=beforeHash,batch=preview.GetProperty("batch"),artifact=csv}));
             if(Directory.GetFiles(Path.Combine(path,"parking-inventory-sources")).Length!=1)throw new Exception("Original import artifact not retained.");
             // Two space options, one seed and at most two evaluations, so exactly two candidates
             // are expected. The pool must still hold 14 afterwards, because search results are not

@@ -15,7 +15,7 @@ internal static class ParkingProjectSource
 
     internal static async Task<object> CatalogAsync(string path)
     {
-        var graph = await BrasaRixProjectStore.ReadParkingSourceAsync(path);
+        var graph = await BrasaRixProjectStore.ReadParkingSourceGraphAsync(path);
         var catalog = await MatrixStore.CatalogAsync(path);
         return new { projectPath = Path.GetFullPath(path), graph, matrix = catalog, limits = new { maxExpandedNodes = 5000, maxRows = 10000 }, source = "Daily person layers require an explicit car-mode selection, period share and persons/car. Supply surveyed facilities and explicit pedestrian access times." };
     }
@@ -24,7 +24,7 @@ internal static class ParkingProjectSource
     {
         if (!Path.IsPathFullyQualified(request.ProjectPath) || string.IsNullOrWhiteSpace(request.StudyId) || string.IsNullOrWhiteSpace(request.Name) || string.IsNullOrWhiteSpace(request.Evidence) || request.Facilities.Length is < 1 or > 100 || request.Periods.Length is < 1 or > 24)
             throw new InvalidDataException("Supply project, study identity, evidence, 1–100 facilities and 1–24 independent periods.");
-        var graph = await BrasaRixProjectStore.ReadParkingSourceAsync(request.ProjectPath);
+        var graph = await BrasaRixProjectStore.ReadParkingSourceGraphAsync(request.ProjectPath);
         CheckIdentity(graph, request);
         // This hash is taken before the graph is expanded. It is compared with a fresh read at the
         // end to catch changes made while the awaits ran.
@@ -111,7 +111,7 @@ internal static class ParkingProjectSource
         var study = new ParkingDesign_GPT.Study_GPT(request.StudyId, request.Name, request.Evidence + " | Source snapshot: parking-source.json", next, [.. roads], [.. facilities.ToArray()], periods.ToArray(), request.ValueOfTimeEuroPerHour, request.WalkingWeight);
         ParkingDesign_GPT.Contract_GPT.Validate_GPT(study, new ParkingDesign_GPT.Controls_GPT(2000, 1e-07));
         if (JsonSerializer.SerializeToUtf8Bytes(study, ParkingLabService.JsonOptions).Length > 3_000_000) throw new InvalidDataException("Expanded parking study exceeds the 3 MB editor budget; use fewer zones, facilities or periods.");
-        var current = await BrasaRixProjectStore.ReadParkingSourceAsync(request.ProjectPath);
+        var current = await BrasaRixProjectStore.ReadParkingSourceGraphAsync(request.ProjectPath);
         CheckIdentity(current, request);
         if (sourceHash != Digest(current)) throw new InvalidDataException("Source network changed during import.");
         var provenance = new { schema = "brasarix.parking-project.v1", studyId = study.Id, projectPath = Path.GetFullPath(request.ProjectPath), sourceProjectId = graph.ProjectId, sourceRevision = graph.Revision, sourceHash, sourceGraph = graph, request, periods = ledgers, studyHash = ParkingLabService.Hash(study), assumptions = new[] { "Independent steady-state periods; purpose/stay are recorded but no mixed-stay simultaneous equilibrium.", "Selected daily-person layers are explicitly treated as car demand. Modal choice is not inferred.", "Explicit walking times; geographic display is not a pedestrian routing model. Background traffic is zero.", "Intrazonal trips are retained; source matrices may predate the network revision. Review the recorded revisions." } };

@@ -75,9 +75,9 @@ internal static class ParkingProjectTests
         string target = Path.Combine(root, "urban-import-" + Guid.NewGuid().ToString("N"));
         await store.CreateAsync(target, "parking_design", "Imported source");
         // Only InvalidDataException counts here; any other exception propagates and fails the run.
-        bool staleRejected = false; try { await ParkingLabService.DispatchAsync(ParkingLabService.Json(new { recipe = "project-import", moduleRoot = target, request, expectedPreviewHash = "stale" })); } catch (InvalidDataException) { staleRejected = true; }
+        bool staleRejected = false; try { await ParkingLabService.DispatchAsync(ParkingLabService.Json(new { operation = "project-import", moduleProjectPath = target, importRequest = request, previewHash = "stale" })); } catch (InvalidDataException) { staleRejected = true; }
         Check(staleRejected && !File.Exists(Path.Combine(target, "parking-study.json")), "Stale preview wrote a study.");
-        JsonElement args = ParkingLabService.Json(new { recipe = "project-import", moduleRoot = target, request, expectedPreviewHash = preview.GetProperty("previewHash").GetString() });
+        JsonElement args = ParkingLabService.Json(new { operation = "project-import", moduleProjectPath = target, importRequest = request, previewHash = preview.GetProperty("previewHash").GetString() });
         var imported = await ParkingLabService.DispatchAsync(args);
         Check(imported.GetProperty("source").GetProperty("sourceHash").GetString() == preview.GetProperty("source").GetProperty("sourceHash").GetString(), "Provenance not persisted.");
         // Importing the same arguments again into a module that already holds a study must throw
