@@ -120,7 +120,7 @@ def handle(request):
     if command == "build":
         folder = request.get("sourceDirectory") or request.get("sourcePath") or request.get("path")
         output = request.get("outputPath") or request.get("outputDirectory")
-        bounds, margin = request["bounds"], float(request.get("margin", 0) or 0)
+        bounds, margin = request.get("bounds") or request["modelBounds"], float(request.get("margin", 0) or 0)
         grids = []
         for name in sorted(os.listdir(folder)):
             full = os.path.join(folder, name)
