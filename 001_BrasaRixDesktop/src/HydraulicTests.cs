@@ -37,23 +37,23 @@ J-A 12.500 41.900
 J-B 12.510 41.905
 [END]
 """);
-        var import=await HydraulicService.DispatchAsync(path,"hydraulic_import",Payload(new{path=source,name="Synthetic distribution network",sourceCrs="EPSG:4326"}));
-        var id=import.GetProperty("id").GetString()!;
-        await HydraulicService.DispatchAsync(path,"hydraulic_run",Payload(new{id}));
-        var read=await HydraulicService.DispatchAsync(path,"hydraulic_read",Payload(new{id,frame=1}));
+        var import=await HydraulicService.DispatchAsync(path,"hydraulic_import",Payload(new{sourcePath=source,name="Synthetic distribution network",sourceCrs="EPSG:4326"}));
+        var id=import.GetProperty("modelId").GetString()!;
+        await HydraulicService.DispatchAsync(path,"hydraulic_run",Payload(new{modelId=id}));
+        var read=await HydraulicService.DispatchAsync(path,"hydraulic_read",Payload(new{modelId=id,frame=1}));
         // Frame 1 is the second hour, where the HOURLY pattern multiplier is 2. Both junctions
         // draw 1 LPS, and MAIN is the only pipe from SOURCE, so its flow is (1+1)×2 = 4. A 2:00
         // duration at a 1:00 step gives frames 0, 1 and 2, so three in all.
-        if(read.GetProperty("frameCount").GetInt32()!=3 || Math.Abs(read.GetProperty("frame").GetProperty("links").GetProperty("MAIN").GetProperty("flow").GetDouble()-4)>0.00001) throw new Exception("Hourly demand was not simulated.");
+        if(read.GetProperty("frames").GetInt32()!=3 || Math.Abs(read.GetProperty("frame").GetProperty("links").GetProperty("MAIN").GetProperty("flow").GetDouble()-4)>0.00001) throw new Exception("Hourly demand was not simulated.");
         // Two junctions plus the reservoir make three nodes.
         if(read.GetProperty("network").GetProperty("nodes").GetArrayLength()!=3)throw new Exception("Typed network not preserved.");
-        var changed=JsonNode.Parse(Payload(new{id}).GetRawText())!.AsObject();
+        var changed=JsonNode.Parse(Payload(new{modelId=id}).GetRawText())!.AsObject();
         // Raising the revision by one makes the request stale, so the dispatch must fail.
         changed["expectedRevision"]=project.Revision+1;
         await Expect(()=>HydraulicService.DispatchAsync(path,"hydraulic_read",HydraulicService.Json(changed)));
-        await Expect(()=>HydraulicService.DispatchAsync(path,"hydraulic_read",Payload(new{id="../escape"})));
+        await Expect(()=>HydraulicService.DispatchAsync(path,"hydraulic_read",Payload(new{modelId="../escape"})));
         // Only frames 0 to 2 exist, so frame 99 is out of range.
-        await Expect(()=>HydraulicService.DispatchAsync(path,"hydraulic_read",Payload(new{id,frame=99})));
+        await Expect(()=>HydraulicService.DispatchAsync(path,"hydraulic_read",Payload(new{modelId=id,frame=99})));
         await File.WriteAllTextAsync(Path.Combine(root,"hydraulic-test-project.txt"),path);
         Console.WriteLine("Hydraulic acceptance passed: typed import, hourly EPANET, persistence, stale revision and traversal rejection. "+path);
 
