@@ -158,10 +158,14 @@ def handle(request):
         return {k: terrain[k] for k in ("bounds", "tiles", "cells", "minElevation", "maxElevation")}
     raise ValueError("Unknown terrain command: %s" % command)
 
-for line in sys.stdin:
-    if not line.strip():
-        continue
-    try:
-        print(json.dumps({"ok": True, "result": handle(json.loads(line))}), flush=True)
-    except Exception as error:
-        print(json.dumps({"ok": False, "error": str(error)}), flush=True)
+def serve(handler):
+    for line in sys.stdin:
+        if not line.strip():
+            continue
+        try:
+            print(json.dumps({"ok": True, "result": handler(json.loads(line))}), flush=True)
+        except Exception as error:
+            print(json.dumps({"ok": False, "error": str(error)}), flush=True)
+
+if __name__ == "__main__":
+    serve(handle)
