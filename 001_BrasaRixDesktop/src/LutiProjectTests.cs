@@ -95,7 +95,7 @@ internal static class LutiProjectTests
 		await File.WriteAllTextAsync(Path.Combine(project.ProjectDirectory, "scenario.json"), JsonSerializer.Serialize(scenario, LutiService.JsonOptions));
 		JsonElement jsonElement2 = await dispatch_gpt("luti_catalog", new
 		{
-			projectFolder = project.ProjectDirectory
+			projectPath = project.ProjectDirectory
 		});
 		// A freshly created project must list no runs.
 		if (jsonElement2.GetProperty("runs").GetArrayLength() != 0)
@@ -106,25 +106,25 @@ internal static class LutiProjectTests
 		// inline scenario whose expected source revision is one ahead.
 		await Reject(() => dispatch_gpt("luti_start", new
 		{
-			projectFolder = project.ProjectDirectory,
+			projectPath = project.ProjectDirectory,
 			expectedProjectId = "wrong",
 			expectedRevision = project.Revision,
-			scenarioPath = "scenario.json"
+			sourcePath = "scenario.json"
 		}));
 		await Reject(() => dispatch_gpt("luti_start", new
 		{
-			projectFolder = project.ProjectDirectory,
+			projectPath = project.ProjectDirectory,
 			expectedProjectId = project.ProjectId,
 			expectedRevision = project.Revision + 1,
-			scenarioPath = "scenario.json"
+			sourcePath = "scenario.json"
 		}));
 		await Reject(() => dispatch_gpt("luti_start", new
 		{
-			projectFolder = project.ProjectDirectory,
+			projectPath = project.ProjectDirectory,
 			expectedProjectId = project.ProjectId,
 			expectedRevision = project.Revision,
 			scenario,
-			expectedScenario = new
+			provenance = new
 			{
 				projectId = project.ProjectId,
 				sourceRevision = project.Revision + 1
@@ -139,7 +139,7 @@ internal static class LutiProjectTests
 			File.Copy(officialArchive, Path.Combine(text2, "R06_21.zip"));
 			source = await dispatch_gpt("luti_acquire_istat", new
 			{
-				projectFolder = project.ProjectDirectory,
+				projectPath = project.ProjectDirectory,
 				expectedProjectId = project.ProjectId,
 				expectedRevision = project.Revision,
 				year = 6
@@ -147,7 +147,7 @@ internal static class LutiProjectTests
 			Check(source.GetProperty("edition").GetInt32() == 2021 && !source.TryGetProperty("shapeZip", out _), "Compact ISTAT provenance");
 			result = await dispatch_gpt("luti_acquire_istat", new
 			{
-				projectFolder = project.ProjectDirectory,
+				projectPath = project.ProjectDirectory,
 				expectedProjectId = project.ProjectId,
 				expectedRevision = project.Revision,
 				year = 6
@@ -200,10 +200,10 @@ internal static class LutiProjectTests
 		await Reject(() => LutiAllocationSource.AttachAsync(folder2, allocationModel));
 		JsonElement started = await dispatch_gpt("luti_start", new
 		{
-			projectFolder = project.ProjectDirectory,
+			projectPath = project.ProjectDirectory,
 			expectedProjectId = project.ProjectId,
 			expectedRevision = project.Revision,
-			scenarioPath = "scenario.json"
+			sourcePath = "scenario.json"
 		});
 		string id = started.GetProperty("jobId").GetString();
 		DateTime utcNow = DateTime.UtcNow;
@@ -216,7 +216,7 @@ internal static class LutiProjectTests
 			await Task.Delay(20);
 			failed = await dispatch_gpt("luti_job", new
 			{
-				projectFolder = project.ProjectDirectory,
+				projectPath = project.ProjectDirectory,
 				jobId = id
 			});
 			if (DateTime.UtcNow > deadline)
@@ -225,41 +225,41 @@ internal static class LutiProjectTests
 			}
 		}
 		while (failed.GetProperty("state").GetString() == "running");
-		Check(failed.GetProperty("persisted").GetBoolean(), failed.GetRawText());
+		Check(failed.GetProperty("completed").GetBoolean(), failed.GetRawText());
 		string runId = failed.GetProperty("runId").GetString();
 		JsonElement output = await dispatch_gpt("luti_result", new
 		{
-			projectFolder = project.ProjectDirectory,
+			projectPath = project.ProjectDirectory,
 			runId,
 			year = 2041,
-			zone = "b"
+			zoneId = "b"
 		});
 		// Scenario starts at 2026 and runs 15 years, so 2041 is the last year; 15 steps plus the
 		// baseline year give 16 trend entries.
 		Check(output.GetProperty("trend").GetArrayLength() == 16, "Time series must include baseline");
 		// Index 1 is zone "b". The 2030 transport period shortens a–b from 20 to 8 and b–c from 25
 		// to 10, so by 2041 its rent index should have moved off 100.
-		Check(output.GetProperty("annual").GetProperty("markets")[0].GetProperty("rentIndex")[1]
+		Check(output.GetProperty("yearResult").GetProperty("markets")[0].GetProperty("rentIndex")[1]
 			.GetDouble() != 100.0, "Persisted response");
 		// Running a scenario must not bump the project revision.
 		Check((await BrasaRixProjectStore.InspectAsync(project.ProjectDirectory)).Revision == project.Revision, "Source model mutated");
 		JsonElement catalog = await dispatch_gpt("luti_catalog", new
 		{
-			projectFolder = project.ProjectDirectory
+			projectPath = project.ProjectDirectory
 		});
 		Check(catalog.GetProperty("runs").GetArrayLength() == 1, "Run publication");
 		// A scenario path leading outside the project folder must be refused.
 		await Reject(() => dispatch_gpt("luti_start", new
 		{
-			projectFolder = project.ProjectDirectory,
+			projectPath = project.ProjectDirectory,
 			expectedProjectId = project.ProjectId,
 			expectedRevision = project.Revision,
-			scenarioPath = "../escape.json"
+			sourcePath = "../escape.json"
 		}));
 		// 1900 lies outside the run's years.
 		await Reject(() => dispatch_gpt("luti_result", new
 		{
-			projectFolder = project.ProjectDirectory,
+			projectPath = project.ProjectDirectory,
 			runId,
 			year = 1900
 		}));
@@ -281,7 +281,7 @@ internal static class LutiProjectTests
 		await File.WriteAllTextAsync(Path.Combine(project.ProjectDirectory, "annual.json"), JsonSerializer.Serialize(new
 		{
 			scenario = coupledScenario,
-			roadFeedback = coupling,
+			coupling = coupling,
 			provenance = new
 			{
 				source = "synthetic annual fixture"
@@ -289,23 +289,23 @@ internal static class LutiProjectTests
 		}, LutiService.JsonOptions));
 		JsonElement annual = await WaitAsync(await dispatch_gpt("luti_start", new
 		{
-			projectFolder = project.ProjectDirectory,
+			projectPath = project.ProjectDirectory,
 			expectedProjectId = project.ProjectId,
 			expectedRevision = project.Revision,
-			scenarioPath = "annual.json"
+			sourcePath = "annual.json"
 		}));
-		Check(annual.GetProperty("persisted").GetBoolean(), annual.GetRawText());
+		Check(annual.GetProperty("completed").GetBoolean(), annual.GetRawText());
 		string coupledRunId = annual.GetProperty("runId").GetString();
 		JsonElement traffic = await dispatch_gpt("luti_result", new
 		{
-			projectFolder = project.ProjectDirectory,
+			projectPath = project.ProjectDirectory,
 			runId = coupledRunId,
 			year = 2029,
-			includeArcs = true
+			includeArcFlows = true
 		});
 		// 12 directed arcs: 6 ordered zone pairs (3 × 2) plus one "out-" and one "in-" connector
 		// per zone.
-		Check(traffic.GetProperty("annualTraffic").GetProperty("arcIds").GetArrayLength() == 12, "Directed road results not persisted");
+		Check(traffic.GetProperty("traffic").GetProperty("arcIds").GetArrayLength() == 12, "Directed road results not persisted");
 		Check(traffic.GetProperty("provenance").GetProperty("roadFeedback").GetProperty("demand").GetProperty("occupancy")
 			.GetDouble() == 1.2, "Demand assumptions not persisted");
 		// Per-arc vectors belong only to the requested year's annualTraffic, not to provenance.
@@ -314,20 +314,20 @@ internal static class LutiProjectTests
 		Check(traffic.GetProperty("inputSha256").GetString() != output.GetProperty("inputSha256").GetString(), "Coupled input hash missing");
 		JsonElement bounded = await dispatch_gpt("luti_result", new
 		{
-			projectFolder = project.ProjectDirectory,
+			projectPath = project.ProjectDirectory,
 			runId = coupledRunId
 		});
 		// Without includeArcs the arc id array is left out of the result.
-		Check(!bounded.GetProperty("annualTraffic").TryGetProperty("arcIds", out _), "Arc arrays must be opt-in");
+		Check(!bounded.GetProperty("traffic").TryGetProperty("arcIds", out _), "Arc arrays must be opt-in");
 		// Capping MaximumDemandIterations at 1 makes the same coupled run fail to converge. It
 		// must end "failed" and leave no published run.
 		JsonElement unconverged = await WaitAsync(await dispatch_gpt("luti_start", new
 		{
-			projectFolder = project.ProjectDirectory,
+			projectPath = project.ProjectDirectory,
 			expectedProjectId = project.ProjectId,
 			expectedRevision = project.Revision,
 			scenario = coupledScenario,
-			roadFeedback = coupling with
+			coupling = coupling with
 			{
 				Solver = coupling.Solver with
 				{
@@ -335,10 +335,10 @@ internal static class LutiProjectTests
 				}
 			}
 		}));
-		Check(unconverged.GetProperty("state").GetString() == "failed" && !unconverged.GetProperty("persisted").GetBoolean(), "Unconverged run published");
+		Check(unconverged.GetProperty("state").GetString() == "failed" && !unconverged.GetProperty("completed").GetBoolean(), "Unconverged run published");
 		catalog = await dispatch_gpt("luti_catalog", new
 		{
-			projectFolder = project.ProjectDirectory
+			projectPath = project.ProjectDirectory
 		});
 		// Still two runs, the first and the annual one, so the unconverged job added nothing to
 		// the catalog.
@@ -352,7 +352,7 @@ internal static class LutiProjectTests
 		// with road coupling is accepted from yearly.json below.
 		await Reject(() => dispatch_gpt("luti_start", new
 		{
-			projectFolder = project.ProjectDirectory,
+			projectPath = project.ProjectDirectory,
 			expectedProjectId = project.ProjectId,
 			expectedRevision = project.Revision,
 			scenario = coupledScenario,
@@ -361,25 +361,25 @@ internal static class LutiProjectTests
 		await File.WriteAllTextAsync(Path.Combine(project.ProjectDirectory, "yearly.json"), JsonSerializer.Serialize(new
 		{
 			scenario = coupledScenario,
-			roadFeedback = coupling,
+			coupling = coupling,
 			annualCalendar
 		}, LutiService.JsonOptions));
 		JsonElement yearly = await WaitAsync(await dispatch_gpt("luti_start", new
 		{
-			projectFolder = project.ProjectDirectory,
+			projectPath = project.ProjectDirectory,
 			expectedProjectId = project.ProjectId,
 			expectedRevision = project.Revision,
-			scenarioPath = "yearly.json"
+			sourcePath = "yearly.json"
 		}));
-		Check(yearly.GetProperty("persisted").GetBoolean(), yearly.GetRawText());
+		Check(yearly.GetProperty("completed").GetBoolean(), yearly.GetRawText());
 		JsonElement year = await dispatch_gpt("luti_result", new
 		{
-			projectFolder = project.ProjectDirectory,
+			projectPath = project.ProjectDirectory,
 			runId = yearly.GetProperty("runId").GetString(),
 			year = 2028
 		});
-		Check(year.GetProperty("annualCalendarAudit").GetProperty("events")[0].GetString() == "Scheduled demand", "Calendar evidence missing");
-		Check(year.GetProperty("annualCalendarAudit").GetProperty("equilibrium").GetArrayLength() > 0, "Annual frequency evidence missing");
+		Check(year.GetProperty("trafficYear").GetProperty("events")[0].GetString() == "Scheduled demand", "Calendar evidence missing");
+		Check(year.GetProperty("trafficYear").GetProperty("equilibrium").GetArrayLength() > 0, "Annual frequency evidence missing");
 		Check(year.GetProperty("provenance").GetProperty("annualCalendar").GetProperty("tripTimeElasticity")
 			.GetDouble() == -0.2, "Calendar not persisted");
 		// The calendar must change the input hash, so this run differs from the coupled run
@@ -388,12 +388,12 @@ internal static class LutiProjectTests
 		Check(!year.GetProperty("provenance").TryGetProperty("annualCalendarAudit", out _), "All-year audits leak into year view");
 		await File.WriteAllTextAsync(Path.Combine(text, "fixture.json"), JsonSerializer.Serialize(new
 		{
-			projectFolder = project.ProjectDirectory,
+			projectPath = project.ProjectDirectory,
 			runId,
 			scenario,
 			coupledRunId,
 			coupledScenario,
-			roadFeedback = coupling
+			coupling = coupling
 		}, LutiService.JsonOptions));
 		// Preparation tests run only when this variable is set, reusing the same working folder.
 		string? network = Environment.GetEnvironmentVariable("BRASARIX_LUTI_TEST_NETWORK");
@@ -405,7 +405,7 @@ internal static class LutiProjectTests
 		{
 			ok = true,
 			fixture = Path.Combine(text, "fixture.json"),
-			projectFolder = project.ProjectDirectory,
+			projectPath = project.ProjectDirectory,
 			runId
 		}));
 		return;
@@ -445,7 +445,7 @@ internal static class LutiProjectTests
 				await Task.Delay(20);
 				job = await dispatch_gpt("luti_job", new
 				{
-					projectFolder = project.ProjectDirectory,
+					projectPath = project.ProjectDirectory,
 					jobId = startedJob.GetProperty("jobId").GetString()
 				});
 				if (DateTime.UtcNow > limit)
