@@ -1,5 +1,5 @@
 namespace BrasaRix.SignalSupply_GPT;
-using BrasaRix.SignalAssignment_GPT;
+using SignalAssignment_GPT;
 /// <summary>
 /// Carries a signal plan with its hash; equality compares both members.
 /// </summary>
