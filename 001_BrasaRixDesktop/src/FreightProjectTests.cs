@@ -35,18 +35,18 @@ internal static class FreightProjectTests
             new[]{new FreightZone("portal","n0",.1,.2,.05,1,.1,1,"synthetic access"),new FreightZone("shop1","n1",.1,.2,.05,1,.1,0,"synthetic access"),new FreightZone("shop2","n2",.1,.2,.05,1,.1,0,"synthetic access")},
             new FreightVehicle("light_goods",1.5,3.5,2,2.5,2.1,6,90),"M2",2,new double[]{0,1},.05,10,"Synthetic engineering fixture; not calibrated.");
         string path=project.ProjectDirectory;
-        JsonElement catalog=await Command("freight_catalog",new{path});
+        JsonElement catalog=await Command("freight_catalog",new{projectPath=path});
         Check(catalog.GetProperty("runs").GetArrayLength()==0,"empty catalog");
         // A wrong project id, and below that a revision one ahead of the stored one, must both be
         // rejected before any job starts.
-        await Reject(()=>Command("freight_start",new{projectPath=path,projectId="wrong",sourceRevision=project.Revision,scenario}));
-        await Reject(()=>Command("freight_start",new{projectPath=path,projectId=project.ProjectId,sourceRevision=project.Revision+1,scenario}));
-        JsonElement source=await Command("freight_source",new{path,projectId=project.ProjectId,sourceRevision=project.Revision});
+        await Reject(()=>Command("freight_start",new{projectPath=path,expectedProjectId="wrong",expectedRevision=project.Revision,scenario}));
+        await Reject(()=>Command("freight_start",new{projectPath=path,expectedProjectId=project.ProjectId,expectedRevision=project.Revision+1,scenario}));
+        JsonElement source=await Command("freight_source",new{projectPath=path,expectedProjectId=project.ProjectId,expectedRevision=project.Revision});
         Check(source.GetProperty("zones").GetArrayLength()==3,"source axes");
-        JsonElement prepared=await Command("freight_prepare",new{projectPath=path,projectId=project.ProjectId,sourceRevision=project.Revision,scenario});
+        JsonElement prepared=await Command("freight_prepare",new{projectPath=path,expectedProjectId=project.ProjectId,expectedRevision=project.Revision,scenario});
         // Establishment sizes 4 + 2 at 2 movements per employee give 12 movements. The one link
         // carrying osm tags is the one expected to be excluded.
-        Check(prepared.GetProperty("movements").GetDouble()==12 && prepared.GetProperty("excludedLinks").GetInt32()==1,"generation and restrictions");
+        Check(prepared.GetProperty("activityTrips").GetDouble()==12 && prepared.GetProperty("exclusions").GetInt32()==1,"generation and restrictions");
         JsonElement snapshot=await BrasaRixProjectStore.ReadFreightSourceAsync(path,project.Revision);
         var network=FreightNetwork.Build(snapshot,scenario,project.Revision.ToString(),null);
         var skim=network.Adapter.Skim_GPT(network.Supply.FreeTime);
@@ -87,43 +87,43 @@ internal static class FreightProjectTests
         var cancelled=new CancellationTokenSource();
         cancelled.Cancel();
         RejectSync(()=>network.Adapter.Skim_GPT(network.Supply.FreeTime,cancelled.Token));
-        JsonElement started=await Command("freight_start",new{projectPath=path,projectId=project.ProjectId,sourceRevision=project.Revision,scenario});
+        JsonElement started=await Command("freight_start",new{projectPath=path,expectedProjectId=project.ProjectId,expectedRevision=project.Revision,scenario});
         string id=started.GetProperty("jobId").GetString()!;
         var deadline=DateTime.UtcNow.AddSeconds(40);
         JsonElement job;
         do
         {
             await Task.Delay(20);
-            job=await Command("freight_job",new{path,jobId=id});
+            job=await Command("freight_job",new{projectPath=path,jobId=id});
             if(DateTime.UtcNow>deadline)throw new TimeoutException();
         }while(job.GetProperty("state").GetString()=="running");
-        Check(job.GetProperty("persisted").GetBoolean(),job.GetRawText());
+        Check(job.GetProperty("completed").GetBoolean(),job.GetRawText());
         string runId=job.GetProperty("runId").GetString()!;
-        JsonElement result=await Command("freight_result",new{path,runId,links=2});
+        JsonElement result=await Command("freight_result",new{projectPath=path,runId,limit=2});
         JsonElement results=result.GetProperty("summary");
-        Check(!result.GetProperty("requiresRecalculation").GetBoolean(),"native metre-based result version persisted");
+        Check(!result.GetProperty("oldResult").GetBoolean(),"native metre-based result version persisted");
         JsonElement coordinator=result.GetProperty("coordinator");
-        Check(coordinator.GetProperty("version").GetString()=="demand-supply-v1" && coordinator.GetProperty("history").GetArrayLength()==results.GetProperty("iterations").GetInt32(),"coordinator history persisted and exposed");
-        Check(coordinator.GetProperty("history")[0].GetProperty("costs").GetArrayLength()==3 && coordinator.GetProperty("history")[0].GetProperty("demand").GetArrayLength()==3,"cost and demand channels remain distinct");
-        Near(results.GetProperty("tours").GetDouble(),6,"tours");
-        Near(results.GetProperty("vehicleLegs").GetDouble(),18,"expected legs");
+        Check(coordinator.GetProperty("method").GetString()=="demand-supply-v1" && coordinator.GetProperty("iterations").GetArrayLength()==results.GetProperty("iterations").GetInt32(),"coordinator history persisted and exposed");
+        Check(coordinator.GetProperty("iterations")[0].GetProperty("costs").GetArrayLength()==3 && coordinator.GetProperty("iterations")[0].GetProperty("demand").GetArrayLength()==3,"cost and demand channels remain distinct");
+        Near(results.GetProperty("vehiclesOneWay").GetDouble(),6,"tours");
+        Near(results.GetProperty("directedFreightDistance").GetDouble(),18,"expected legs");
         // links=2 caps the returned entries, while linkCount still reports every link.
-        Check(result.GetProperty("links").GetArrayLength()==2 && result.GetProperty("linkCount").GetInt32()==10,"bounded link result");
+        Check(result.GetProperty("rows").GetArrayLength()==2 && result.GetProperty("links").GetInt32()==10,"bounded link result");
         Near((await MatrixStore.WindowAsync(path,runId,"total",0,3,0,3)).Total,18,"published matrix total");
         // There is one first leg per tour, so this total equals the 6 tours.
         Near((await MatrixStore.WindowAsync(path,runId,"first",0,3,0,3)).Total,6,"published first legs");
         Check((await BrasaRixProjectStore.InspectAsync(path)).Revision==project.Revision,"source revision preserved");
-        JsonElement afterPublish=await Command("freight_catalog",new{path});
+        JsonElement afterPublish=await Command("freight_catalog",new{projectPath=path});
         Check(afterPublish.GetProperty("runs").GetArrayLength()==1,"atomic catalog publication");
-        await Reject(()=>Command("freight_result",new{path,runId="missing"}));
+        await Reject(()=>Command("freight_result",new{projectPath=path,runId="missing"}));
         // Pointing every zone at an unknown node lets the job start but makes it fail while
         // building supply.
-        var missingNode=await Command("freight_start",new{projectPath=path,projectId=project.ProjectId,sourceRevision=project.Revision,scenario=scenario with{Zones=scenario.Zones.Select(z=>z with{Node="missing"}).ToArray()}});
+        var missingNode=await Command("freight_start",new{projectPath=path,expectedProjectId=project.ProjectId,expectedRevision=project.Revision,scenario=scenario with{Zones=scenario.Zones.Select(z=>z with{Node="missing"}).ToArray()}});
         string badId=missingNode.GetProperty("jobId").GetString()!;
         do
         {
             await Task.Delay(20);
-            job=await Command("freight_job",new{path,jobId=badId});
+            job=await Command("freight_job",new{projectPath=path,jobId=badId});
         }while(job.GetProperty("state").GetString()=="running");
         Check(job.GetProperty("state").GetString()=="failed","invalid supply is not published");
         Check((await MatrixStore.CatalogAsync(path)).Runs.Count==1,"failure leaves no published matrix");
@@ -133,12 +133,12 @@ internal static class FreightProjectTests
         await FreightService.ComputationGate.WaitAsync();
         try
         {
-            string pendingId=(await Command("freight_start",new{projectPath=path,projectId=project.ProjectId,sourceRevision=project.Revision,scenario})).GetProperty("jobId").GetString()!;
-            await Command("freight_cancel",new{path,jobId=pendingId});
+            string pendingId=(await Command("freight_start",new{projectPath=path,expectedProjectId=project.ProjectId,expectedRevision=project.Revision,scenario})).GetProperty("jobId").GetString()!;
+            await Command("freight_cancel",new{projectPath=path,jobId=pendingId});
             do
             {
                 await Task.Delay(20);
-                job=await Command("freight_job",new{path,jobId=pendingId});
+                job=await Command("freight_job",new{projectPath=path,jobId=pendingId});
             }while(job.GetProperty("state").GetString()=="running");
             Check(job.GetProperty("state").GetString()=="cancelled","cancel queued calculation");
             Check((await MatrixStore.CatalogAsync(path)).Runs.Count==1,"cancel leaves no published matrix");
@@ -163,7 +163,7 @@ internal static class FreightProjectTests
         Check((await MatrixStore.CatalogAsync(path)).Runs.Count==1,"stale publication leaves no result");
         // The revision bump above is what makes this earlier run stale, so this check has to come
         // after it.
-        JsonElement stale=await Command("freight_result",new{path,runId});
+        JsonElement stale=await Command("freight_result",new{projectPath=path,runId});
         Check(stale.GetProperty("stale").GetBoolean(),"old result remains visible as stale");
         string fixture=Path.Combine(root,"fixture.json");
         JsonElement fixtureJson=FreightService.Json(new{projectPath=path,runId,scenario});
@@ -241,7 +241,7 @@ internal static class FreightRealNetworkTests
         string jobId=started.GetProperty("jobId").GetString()!;
         var deadline=DateTime.UtcNow.AddMinutes(3);JsonElement job;
         do{await Task.Delay(100);job=await FreightService.DispatchAsync("freight_job",FreightService.Json(new{path=copy.ProjectDirectory,jobId}));if(DateTime.UtcNow>deadline)throw new TimeoutException(job.GetRawText());}while(job.GetProperty("state").GetString()=="running");
-        end.Stop();if(!job.GetProperty("persisted").GetBoolean())throw new InvalidOperationException(job.GetRawText());
+        end.Stop();if(!job.GetProperty("completed").GetBoolean())throw new InvalidOperationException(job.GetRawText());
         string runId=job.GetProperty("runId").GetString()!;
         var result=await FreightService.DispatchAsync("freight_result",FreightService.Json(new{path=copy.ProjectDirectory,runId,links=5}));
         var summary=result.GetProperty("summary");
