@@ -267,14 +267,16 @@ internal static class WithinDaySubnetworks {
         if (Status(project, selected, latest, source) != "current")
           return Element(new JsonObject { ["available"] = false, ["reason"] = StudioLocalization.Text("Simulate the selected subnetwork to update its results.") });
         JsonObject map = new() {
-          ["available"] = true, ["subnetworkId"] = selected["id"]!.DeepClone(), ["run"] = latest!.DeepClone(),
+          ["available"] = true, ["subnetworkId"] = selected["id"]!.DeepClone(), ["sourceRunId"] = latest!["id"]!.DeepClone(),
+          ["run"] = latest.DeepClone(), ["summary"] = latest["summary"]?.DeepClone(),
           ["startTimeSeconds"] = source.OriginSeconds,
           ["features"] = new JsonArray(source.Features.Where(f => latest["linkOrdinals"]!.AsArray().Any(o => o!.GetValue<int>() == f!["properties"]?["ordinal"]?.GetValue<int>())).Select(f => f!.DeepClone()).ToArray())
         };
         if (latest["nativeCurves"] is JsonObject descriptor) {
           using JsonDocument input = SavedSimulationFiles.Read(TransitSimulationService_GPT.Contained_GPT(project.ProjectDirectory, latest["input"]!["path"]!.GetValue<string>()));
           JsonObject sampling = NativeGltmResults.Register(project, Element(descriptor), input.RootElement);
-          map["sampling"] = sampling;
+          map["nativeCurves"] = true;
+          map["nativeSampling"] = sampling;
           map["centroids"] = JsonSerializer.SerializeToNode(NativeGltmResults.RegisteredCentroidMetadata(sampling["key"]!.GetValue<string>()));
         }
         return Element(map);
