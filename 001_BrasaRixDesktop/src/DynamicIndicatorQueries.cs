@@ -84,9 +84,11 @@ internal static class DynamicIndicatorQueries
                 ranges.Select((p, i) => new
                 {
                     index = i,
+                    period = i,
                     start = p.Start,
                     end = p.End,
-                    step
+                    step,
+                    intervalSeconds = step
                 }));
             catalog["nativeCurves"] = native;
             catalog["minimumAggregationSeconds"] = 60;
