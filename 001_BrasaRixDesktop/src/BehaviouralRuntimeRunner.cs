@@ -8,24 +8,6 @@ using System.Text.Json.Serialization;
 
 namespace BrasaRix.Desktop;
 
-public interface IBehaviouralRuntimeRunner
-{
-    Task<JsonElement> RunSyntheticValidationAsync(string projectId, long projectRevision, CancellationToken cancellationToken);
-    Task<JsonElement> RunCalibrationAsync(
-        string projectId,
-        long projectRevision,
-        string operation,
-        JsonElement evidence,
-        string sourceFileSha256,
-        CancellationToken cancellationToken);
-    Task<JsonElement> InspectTabularSourceAsync(
-        string projectId,
-        long projectRevision,
-        JsonElement source,
-        string sourceFileSha256,
-        CancellationToken cancellationToken);
-}
-
 /// <summary>A small allowlisted native boundary for isolated behavioural validation.</summary>
 internal sealed class BehaviouralRuntimeRunner : IBehaviouralRuntimeRunner
 {
@@ -264,7 +246,7 @@ internal sealed class BehaviouralRuntimeRunner : IBehaviouralRuntimeRunner
                 ["canonicalSourceCommit"] = configuration.CanonicalSourceCommit,
                 ["isolatedFromUserPython"] = true,
                 ["wallMilliseconds"] = Math.Round(wall.Elapsed.TotalMilliseconds, 3),
-                ["processorMilliseconds"] = Math.Round(process.TotalProcessorTime.TotalMilliseconds, 3),
+                ["processorMilliseconds"] = ProcessorMilliseconds(process),
                 ["peakWorkingSetBytes"] = peakWorkingSet,
             };
             return JsonSerializer.SerializeToElement(response);
@@ -309,6 +291,13 @@ internal sealed class BehaviouralRuntimeRunner : IBehaviouralRuntimeRunner
     /// Returns 0 if the process exits before the first sample. The delay takes no token, so the
     /// loop ends only when the process exits or its handle becomes invalid.
     /// </summary>
+    /// <summary>The worker's processor time; null where the platform no longer reports it for an exited process.</summary>
+    private static double? ProcessorMilliseconds(Process process)
+    {
+        try { return Math.Round(process.TotalProcessorTime.TotalMilliseconds, 3); }
+        catch (InvalidOperationException) { return null; }
+    }
+
     private static async Task<long> MonitorPeakWorkingSetAsync(Process process)
     {
         long peak = 0L;
