@@ -13,7 +13,7 @@ public sealed class DynamicTests
 {
     // A → B → C with 300 vehicles released at A in the first of two 600 s intervals, all bound
     // for C; B passes everything on, C absorbs.
-    static (DynamicAssignmentNetwork Network, double[] Clock, AggregateGltmArc[] Arcs, AggregateDynamicRouting Routing) Corridor(double capacity = 1800)
+    static (DynamicAssignmentNetwork Network, double[] Clock, AggregateGltmArc[] Arcs, AggregateDynamicRouting Routing) Corridor(double capacity = 1800, double laterExitShare = 0)
     {
         var network = new DynamicAssignmentNetwork([new DynamicAssignmentArc("a", "A", "B"), new DynamicAssignmentArc("b", "B", "C")]);
         double[] clock = [0, 600, 1200];
@@ -33,7 +33,9 @@ public sealed class DynamicTests
                 foreach (var input in network.Arcs.Where(r => r.HeadNodeId == node).Select(r => r.Id).Append(""))
                     for (int k = 0; k < 2; k++)
                         foreach (var output in network.GetOutgoingArcs(node).Select(r => r.Id).Append(""))
-                            w.Write(node == "C" ? (output == "" ? 1.0 : 0.0) : (output == "" ? 0.0 : 1.0));
+                            w.Write(node == "C" ? (output == "" ? 1.0 : 0.0)
+                                : node == "A" && input == "" && k == 1 ? (output == "" ? laterExitShare : 1 - laterExitShare)
+                                : (output == "" ? 0.0 : 1.0));
             }
         }
         stream.Position = 0;
@@ -101,5 +103,19 @@ public sealed class DynamicTests
         Assert.True(Math.Abs(sum - kernel.Integral_GPT(0, 1000)) < 1e-6 * sum);
         Assert.True(kernel.Evaluate_GPT(1000) > kernel.Evaluate_GPT(800));
         Assert.Throws<ArgumentException>(() => SignalSettings_GPT.Validate_GPT(plan with { Intersections = [junction with { CycleSeconds = 5 }] }));
+    }
+
+    [Fact]
+    public void DnlProfileLoadingDetectsChangingOriginRoutesAndConserves()
+    {
+        var steady = Corridor();
+        Assert.False(DnlProfileLoading.NeedsCohortQueues(steady.Network, steady.Routing, 2));
+        // In the second interval half of A's own release would leave at once: the origin routes
+        // change, so the loading needs per-route source queues.
+        var (network, clock, arcs, routing) = Corridor(laterExitShare: 0.5);
+        Assert.True(DnlProfileLoading.NeedsCohortQueues(network, routing, 2));
+        var result = DnlProfileLoading.Load(network, clock, arcs, routing, CancellationToken.None);
+        Assert.True(result.MaximumConservationResidual < 1e-6);
+        Assert.Equal(300, result.Exits["b"].ValueAt(clock[^1]), 3);
     }
 }
