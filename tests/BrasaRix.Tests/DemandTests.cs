@@ -143,4 +143,17 @@ public sealed class DemandTests
         var fit = await runner.RunCalibrationAsync("runtime-test", 2, "calibrate-mode-choice-interviews", evidence, new string('d', 64), default);
         Assert.Equal(Math.Log(0.5), fit.GetProperty("model").GetProperty("coefficients")[0].GetProperty("value").GetDouble(), 12);
     }
+    [Fact]
+    public async Task OdColumnSelectionSavesOnlyDistinctKnownColumns()
+    {
+        var file = Path.Combine(Folder(), "od-columns.json");
+        Environment.SetEnvironmentVariable("BRASARIX_OD_COLUMNS_SETTINGS", file);
+        var shown = await AssignmentOdPreferences.DispatchAsync(Json(new { action = "get" }));
+        Assert.Contains("demand", shown.GetProperty("columns").EnumerateArray().Select(c => c.GetString()));
+        var saved = await AssignmentOdPreferences.DispatchAsync(Json(new { action = "save", columns = new[] { "origin", "demand" } }));
+        Assert.Equal(2, saved.GetProperty("columns").GetArrayLength());
+        Assert.Contains("demand", File.ReadAllText(file));
+        await Assert.ThrowsAsync<InvalidDataException>(() => AssignmentOdPreferences.DispatchAsync(Json(new { action = "save", columns = new[] { "demand", "demand" } })));
+        await Assert.ThrowsAsync<InvalidDataException>(() => AssignmentOdPreferences.DispatchAsync(Json(new { action = "save", columns = new[] { "secret" } })));
+    }
 }
