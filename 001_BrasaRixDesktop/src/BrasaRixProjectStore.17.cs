@@ -203,6 +203,7 @@ internal static partial class BrasaRixProjectStore
                 string requestedKind=kind;
                 if(requestedKind is not ("field" or "collection")) throw new InvalidDataException("Unknown project value kind.");
                 if(metadata.TryGetProperty("value",out _)) throw new InvalidDataException("The value must be sent in bounded chunks.");
+                metadata=NormalizeValueMetadata(kind,metadata);
                 if(kind=="field")
                 {
                     RequiredValueString(metadata,"name");

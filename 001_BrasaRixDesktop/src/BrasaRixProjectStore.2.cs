@@ -409,7 +409,7 @@ WHERE e >= $w AND w <= $e AND n >= $s AND s <= $n ORDER BY id
         string projectPath, long? expectedRevision, long totalEntities = 0,
         CancellationToken cancellationToken = default, int chunkCount = 0) =>
         BrasaRixProjectReplaceSession.BeginAsync(
-            projectPath, expectedRevision, totalEntities, cancellationToken);
+            projectPath, expectedRevision, totalEntities + chunkCount, cancellationToken);
 
     /// <summary>
     /// True only when collection_search exists as a table whose CREATE text contains the FTS5

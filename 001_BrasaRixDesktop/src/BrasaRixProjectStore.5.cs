@@ -273,7 +273,7 @@ internal static partial class BrasaRixProjectStore
                     var key = reader.GetString(0); if (key == "geometry") continue;
                     columns.Add(new
                     {
-                        key,
+                        name = key,
                         // List every scalar type present in the dictionary.
                         // Preserving int+float columns prevents a derived
                         // metric from appearing integral because of its

@@ -861,9 +861,10 @@ internal static partial class BrasaRixProjectStore
         {
             foreach (var entry in value.EnumerateObject())
             {
-                // Object entries use their key as the internal id and carry no element id.
+                // Object entries use their key as both the internal id and the element id, which
+                // is how the readers address them.
                 idParameter.Value = entry.Name;
-                elementParameter.Value = DBNull.Value;
+                elementParameter.Value = entry.Name;
                 orderParameter.Value = ordinal;
                 jsonParameter.Value = entry.Value.GetRawText();
                 if (collection == "deductibleRoutes") BrasaRixRowCodec.Write(rowParameters, entry.Value, collection);

@@ -41,7 +41,12 @@ internal static partial class BrasaRixProjectStore
         ["buildings"] = "array",
         ["signals"] = "array",
         ["turns"] = "array",
-        ["restrictions"] = "array"
+        ["restrictions"] = "array",
+        ["museq_units"] = "array",
+        ["users"] = "object",
+        ["tpros"] = "object",
+        ["tsys"] = "object",
+        ["modes"] = "object"
     };
 
     private static readonly IReadOnlySet<string> RenderingMetadataCollections =
