@@ -1,5 +1,6 @@
 using System.Text.Json;
 using BrasaRix.Desktop;
+using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace BrasaRix.Tests;
@@ -53,5 +54,87 @@ public sealed class StoreTests
         using var first = JsonDocument.Parse("{\"b\":1,\"a\":{\"d\":2,\"c\":3}}");
         using var second = JsonDocument.Parse("{ \"a\": {\"c\":3,\"d\":2}, \"b\": 1 }");
         Assert.Equal(NativePeerContract.CanonicalRecord(first.RootElement), NativePeerContract.CanonicalRecord(second.RootElement));
+    }
+
+    [Fact]
+    public async Task ReplacementPagerBudgetFollowsMemoryHeadroomAndStaysOnItsConnection()
+    {
+        Assert.Equal(131072, ProjectReplacePagerBudget.CalculateCacheKiB(4294967296L, 8589934592L, 1073741824L));
+        Assert.Equal(8192, ProjectReplacePagerBudget.CalculateCacheKiB(8589934592L, 1073741824L, 805306368L));
+        Assert.Equal(2049, ProjectReplacePagerBudget.CalculateCacheKiB(67141632L, 1073741824L, 0L));
+        Assert.Equal(0, ProjectReplacePagerBudget.CalculateCacheKiB(67108864L, 1073741824L, 0L));
+        Assert.Equal(0, ProjectReplacePagerBudget.CalculateCacheKiB(1073741824L, 1073741824L, 1073741824L));
+        var folder = Directory.CreateTempSubdirectory("brasarix-pager-").FullName;
+        try
+        {
+            await using var connection = new SqliteConnection($"Data Source={Path.Combine(folder, "p.sqlite")};Pooling=False");
+            await connection.OpenAsync();
+            string Read() { using var c = connection.CreateCommand(); c.CommandText = "PRAGMA cache_size;"; return Convert.ToString(c.ExecuteScalar())!; }
+            var initial = Read();
+            await ProjectReplacePagerBudget.ApplyAsync(connection, null, 0);
+            Assert.Equal(initial, Read());
+            await ProjectReplacePagerBudget.ApplyAsync(connection, null, 4096);
+            Assert.Equal("-4096", Read());
+            await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => ProjectReplacePagerBudget.ApplyAsync(connection, null, 2048));
+            using (var transaction = connection.BeginTransaction())
+                await ProjectReplacePagerBudget.ApplyAsync(connection, transaction, 32768);
+            Assert.Equal("-32768", Read());
+        }
+        finally { SqliteConnection.ClearAllPools(); Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public void RegionalExtractsFollowTheAdministrativeRegion()
+    {
+        foreach (var (code, cache) in new[] { ("ITI1", "centro"), ("ITF1", "sud"), ("FRM0", "france-corse"), ("FRI2", "france"), ("ES53", "spain-islas-baleares"), ("PT1C", "portugal") })
+            Assert.Equal(cache, RegionalPbfSources.ForRegion(code).CacheName);
+        Assert.Throws<InvalidDataException>(() => RegionalPbfSources.ForRegion("ES70"));
+        Assert.Throws<InvalidDataException>(() => RegionalPbfSources.ForRegion("PT30"));
+        Assert.Throws<InvalidDataException>(() => RegionalPbfSources.ValidateKnownFileName(RegionalPbfSources.ForRegion("FRM0"), "spain-islas-baleares-latest.osm.pbf"));
+        RegionalPbfSources.ValidateKnownFileName(RegionalPbfSources.ForRegion("FRM0"), "/data/corse-latest.osm.pbf");
+    }
+
+    [Fact]
+    public async Task RegionalExtractIsReusedOnlyWhenVerified()
+    {
+        var root = Directory.CreateTempSubdirectory("brasarix-extract-").FullName;
+        try
+        {
+            string Folder(string name) => Directory.CreateDirectory(Path.Combine(root, name)).FullName;
+            string first = Folder("first"), second = Folder("second"), shared = Path.Combine(root, "shared");
+            var identity = new RegionalExtractReuse.Identity(9, "ITF1", "polygon", new string('a', 64), 10, new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc), "sud-latest.osm.pbf", "https://example.invalid/sud");
+            var partial = Path.Combine(first, "extract.partial");
+            await File.WriteAllTextAsync(partial, "{\"nodes\":[1,2,3]}");
+            var manifest = await RegionalExtractReuse.CommitFreshAsync(partial, "{\"quarantinedFeatures\":0}", first, identity, 0);
+            Assert.Equal(manifest, await RegionalExtractReuse.TryLocalAsync(first, identity));
+            Assert.True(await RegionalExtractReuse.PublishSharedAsync(shared, first, manifest));
+            Assert.Equal(manifest, await RegionalExtractReuse.TrySharedAsync(shared, second, identity));
+            Assert.Null(await RegionalExtractReuse.TryLocalAsync(second, identity with { polygon = "polygon " }));
+            // A flipped bit with the same length is caught by the content hash, and the shared copy repairs it.
+            var copy = Path.Combine(second, RegionalExtractReuse.ExtractFile);
+            var bytes = await File.ReadAllBytesAsync(copy); bytes[3] ^= 1; await File.WriteAllBytesAsync(copy, bytes);
+            Assert.Null(await RegionalExtractReuse.TryLocalAsync(second, identity));
+            Assert.Equal(manifest, await RegionalExtractReuse.TrySharedAsync(shared, second, identity));
+            Assert.True(await RegionalExtractReuse.HasObsoleteFormatAsync(first, 10));
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    [Fact]
+    public void ResultMemoryStreamGrowsInBlocksAndSharesReadOnlyViews()
+    {
+        using var stream = new ResultMemoryStream();
+        var data = Enumerable.Range(0, 3 << 20).Select(i => (byte)(i * 7)).ToArray();
+        stream.Write(data);
+        stream.Position = (1 << 20) - 2;
+        stream.Write([1, 2, 3, 4]);
+        using var view = stream.OpenRead();
+        var read = new byte[data.Length];
+        view.ReadExactly(read);
+        Assert.Equal(new byte[] { 1, 2, 3, 4 }, read[((1 << 20) - 2)..((1 << 20) + 2)]);
+        Assert.Equal(data[^10..], read[^10..]);
+        Assert.Throws<NotSupportedException>(() => view.Write([0]));
+        stream.SetLength(5);
+        Assert.Equal(5, stream.Length);
     }
 }
