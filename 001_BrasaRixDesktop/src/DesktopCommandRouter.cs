@@ -21,7 +21,7 @@ internal interface IDesktopShell
 /// page-executed commands back to the page. An unknown command throws, so the caller answers
 /// ok:false instead of guessing.
 /// </summary>
-internal static class DesktopCommandRouter
+internal static partial class DesktopCommandRouter
 {
     /// <summary>Commands the page's own scripts carry out (the capabilities' desktopExclusiveCommands).</summary>
     internal static readonly HashSet<string> PageCommands = new(StringComparer.Ordinal)
@@ -53,6 +53,9 @@ internal static class DesktopCommandRouter
 
     internal static async Task<JsonElement> DispatchAsync(string command, JsonElement arguments, IDesktopShell? shell)
     {
+        Task<JsonElement>? routed = null;
+        RouteProject(command, arguments, ref routed);
+        if (routed is not null) return await routed;
         switch (command)
         {
             case "show_interface":
@@ -76,6 +79,9 @@ internal static class DesktopCommandRouter
         if (PageCommands.Contains(command)) return await Require(shell, command).RunPageCommandAsync(command, arguments);
         throw new InvalidOperationException("Unknown desktop command: " + command);
     }
+
+    /// <summary>Project and module-project commands (DesktopCommandRouter.Projects.cs); leaves routed null for others.</summary>
+    static partial void RouteProject(string command, JsonElement arguments, ref Task<JsonElement>? routed);
 
     private static IDesktopShell Require(IDesktopShell? shell, string command)
         => shell ?? throw new InvalidOperationException("The desktop window is not open, so " + command + " is unavailable.");

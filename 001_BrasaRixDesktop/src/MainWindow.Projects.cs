@@ -4,36 +4,7 @@ namespace BrasaRix.Desktop;
 
 internal sealed partial class MainWindow
 {
-    /// <summary>
-    /// create_project: a new project in the named folder (which must be new or empty), with the
-    /// page's initial model; it joins the recent projects at once.
-    /// </summary>
-    internal static async Task<object> CreateProjectAsync(JsonElement arguments, IProgress<BrasaRixProjectWriteProgress>? progress = null)
-    {
-        var projectPath = Required(arguments, "projectPath");
-        if (!Path.IsPathFullyQualified(projectPath)) throw new InvalidDataException("The project folder must be a full path.");
-        var name = Optional(arguments, "name") ?? Path.GetFileName(Path.TrimEndingDirectorySeparator(projectPath));
-        var projectId = Optional(arguments, "projectId") ?? Guid.NewGuid().ToString("N");
-        if (!arguments.TryGetProperty("model", out var model) || model.ValueKind != JsonValueKind.Object)
-            throw new InvalidDataException("The initial project model must be an object.");
-        var created = await BrasaRixProjectStore.CreateAsync(projectPath, projectId, name, model, progress);
-        RecentProjectCatalog.ForCurrentUser().Remember(created.ProjectId, created.Name, created.ProjectDirectory, created.Revision);
-        return new
-        {
-            ok = true,
-            projectPath = created.ProjectDirectory,
-            projectDirectory = created.ProjectDirectory,
-            databasePath = created.DatabasePath,
-            projectId = created.ProjectId,
-            name = created.Name,
-            revision = created.Revision,
-        };
-    }
-
-    private static string Required(JsonElement arguments, string name)
-        => Optional(arguments, name) ?? throw new InvalidDataException(name + " is required.");
-
-    private static string? Optional(JsonElement arguments, string name)
-        => arguments.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(value.GetString())
-            ? value.GetString() : null;
+    /// <summary>create_project, as the study-area workflow calls it on the main window.</summary>
+    internal static Task<object> CreateProjectAsync(JsonElement arguments, IProgress<BrasaRixProjectWriteProgress>? progress = null)
+        => DesktopProjects.CreateAsync(arguments, progress);
 }

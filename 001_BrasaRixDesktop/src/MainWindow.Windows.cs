@@ -37,12 +37,12 @@ internal sealed partial class MainWindow
     }
 
     private static string ProjectPath(JsonElement arguments)
-        => Required(arguments, "projectPath");
+        => DesktopProjects.Required(arguments, "projectPath");
 
     /// <summary>show_evteria_lab: the EvteRia application (accessibility, bikes, road safety) linked to the project.</summary>
     private async Task<JsonElement> ShowEvteRiaLabAsync(JsonElement arguments)
     {
-        var session = await EvteRiaLabs.OpenAsync(ProjectPath(arguments), Required(arguments, "lab"));
+        var session = await EvteRiaLabs.OpenAsync(ProjectPath(arguments), DesktopProjects.Required(arguments, "lab"));
         return OpenWorkspace("evteria-" + session.Lab.Id, new EvteRiaLabWindow(session, host.BaseAddress, browser.CoreWebView2.Environment), session.Project.ProjectDirectory);
     }
 
