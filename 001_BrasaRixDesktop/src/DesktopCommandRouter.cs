@@ -53,6 +53,9 @@ internal static partial class DesktopCommandRouter
 
     internal static async Task<JsonElement> DispatchAsync(string command, JsonElement arguments, IDesktopShell? shell)
     {
+        Task<JsonElement?>? native = null;
+        RouteAgent(command, arguments, ref native);
+        if (native is not null && await native is { } answered) return answered;
         Task<JsonElement>? routed = null;
         RouteProject(command, arguments, ref routed);
         if (routed is not null) return await routed;
@@ -79,6 +82,9 @@ internal static partial class DesktopCommandRouter
         if (PageCommands.Contains(command)) return await Require(shell, command).RunPageCommandAsync(command, arguments);
         throw new InvalidOperationException("Unknown desktop command: " + command);
     }
+
+    /// <summary>The native agent service (DesktopCommandRouter.Agent.cs); leaves native null while it is not in the build.</summary>
+    static partial void RouteAgent(string command, JsonElement arguments, ref Task<JsonElement?>? native);
 
     /// <summary>Project and module-project commands (DesktopCommandRouter.Projects.cs); leaves routed null for others.</summary>
     static partial void RouteProject(string command, JsonElement arguments, ref Task<JsonElement>? routed);
