@@ -42,7 +42,7 @@ internal static partial class DesktopCommandRouter
     }
 
     private static async Task<JsonElement> ListModuleProjectsAsync()
-        => JsonSerializer.SerializeToElement(new { ok = true, projects = await ModuleProjectStore.ForCurrentUser().ListAsync() }, RecentProjectCatalog.JsonOptions);
+        => JsonSerializer.SerializeToElement(new { ok = true, modules = await ModuleProjectStore.ForCurrentUser().ListAsync() }, RecentProjectCatalog.JsonOptions);
 
     /// <summary>
     /// A module project in the named folder; without one, a new pedestrian study or the module's

@@ -35,13 +35,15 @@ internal static partial class DesktopCommandRouter
         "accept_invitation", "export_recovery_copy",
     };
 
-    /// <summary>Window commands the main window opens as the code opens them.</summary>
+    /// <summary>Window commands the main window serves as the code opens its windows (saved dynamic runs live in Results Studio).</summary>
     internal static readonly HashSet<string> WindowCommands = new(StringComparer.Ordinal)
     {
         "show_results_studio", "show_calendar_multimodal_studio", "show_externalities_studio", "show_hydraulic_studio",
         "show_flood_studio", "show_freight_studio", "show_activity_demand", "show_luti_studio", "show_matrix_studio",
         "show_terrain_studio", "show_evteria_lab", "show_choice_studio", "show_simulation_studio",
         "show_transit_simulation", "show_demand_model", "open_module", "results_present",
+        "saved_dynamic_catalog", "saved_dynamic_rename", "saved_dynamic_launch", "saved_dynamic_status",
+        "export_pedestrian_node_feed",
     };
 
     /// <summary>An agent pipe command: the desktop adapter maps it first (import_geojson_file reads its file here).</summary>
@@ -58,6 +60,7 @@ internal static partial class DesktopCommandRouter
         if (native is not null && await native is { } answered) return answered;
         Task<JsonElement>? routed = null;
         RouteProject(command, arguments, ref routed);
+        RouteFamilies(command, arguments, shell, ref routed);
         if (routed is not null) return await routed;
         switch (command)
         {
@@ -88,6 +91,33 @@ internal static partial class DesktopCommandRouter
 
     /// <summary>Project and module-project commands (DesktopCommandRouter.Projects.cs); leaves routed null for others.</summary>
     static partial void RouteProject(string command, JsonElement arguments, ref Task<JsonElement>? routed);
+
+    /// <summary>
+    /// The dispatchers that already answer these families, first match wins; each join lives in
+    /// DesktopCommandRouter.&lt;Family&gt;.cs and takes part once its dispatcher is in the build.
+    /// </summary>
+    private static void RouteFamilies(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed)
+    {
+        if (routed is null) RouteMatrix(command, arguments, shell, ref routed);
+        if (routed is null) RouteResults(command, arguments, shell, ref routed);
+        if (routed is null) RouteAssignment(command, arguments, shell, ref routed);
+        if (routed is null) RouteSignalSupply(command, arguments, shell, ref routed);
+        if (routed is null) RouteAutomaticAssignment(command, arguments, shell, ref routed);
+        if (routed is null) RouteBaseModelNumerics(command, arguments, shell, ref routed);
+        if (routed is null) RouteRoadPreparation(command, arguments, shell, ref routed);
+        if (routed is null) RouteZoningInput(command, arguments, shell, ref routed);
+        if (routed is null) RouteBaseModelTransit(command, arguments, shell, ref routed);
+    }
+
+    static partial void RouteMatrix(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
+    static partial void RouteResults(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
+    static partial void RouteAssignment(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
+    static partial void RouteSignalSupply(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
+    static partial void RouteAutomaticAssignment(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
+    static partial void RouteBaseModelNumerics(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
+    static partial void RouteRoadPreparation(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
+    static partial void RouteZoningInput(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
+    static partial void RouteBaseModelTransit(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
 
     private static IDesktopShell Require(IDesktopShell? shell, string command)
         => shell ?? throw new InvalidOperationException("The desktop window is not open, so " + command + " is unavailable.");

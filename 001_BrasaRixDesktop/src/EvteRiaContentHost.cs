@@ -426,7 +426,12 @@ sealed partial class EvteRiaContentHost : IAsyncDisposable
             $"initApp(APP_CONFIG, {defaults});");
         var desktopChrome = DesktopWindowBridge +
             "<script>window.BrasaRixLicence = Object.freeze(" +
-            JsonSerializer.Serialize<object>(FreeLicence.PublicStatus) + ");</script></head>";
+            JsonSerializer.Serialize<object>(FreeLicence.PublicStatus) + ");</script>" +
+            // The desktop's own page entries: the module library, the toolbar commands that open
+            // the native studios and labs, and the signal supply / static assignment dialogs.
+            ModuleHomeEntry.Script + ActivityDemandEntry.Script + ChoiceStudioEntry.Script + DynamicEntry.Script +
+            MicroLabEntry.Script + ObservatoryLabEntry.Script + ParkingLabEntry.Script + SignalLabEntry.Script +
+            AssignmentEntry_GPT.Script + "</head>";
         // Every </head> is replaced, matched case-insensitively. A page without one gets neither
         // the window bridge nor the licence object.
         html = html.Replace("</head>", desktopChrome, StringComparison.OrdinalIgnoreCase);

@@ -173,5 +173,9 @@ public sealed class StartTests
         Assert.Equal("text/javascript", script.Content.Headers.ContentType?.MediaType);
         Assert.Equal(System.Net.HttpStatusCode.NotFound, (await client.GetAsync("/results-studio/not-shipped.js")).StatusCode);
         Assert.Equal(System.Net.HttpStatusCode.NotFound, (await client.GetAsync("/results-studio/Results/lab-shell.js")).StatusCode);
+        // The page carries the desktop's entries that ask the routing for modules and studios.
+        var page = await client.GetStringAsync("/");
+        Assert.Contains("list_module_projects", page);
+        Assert.Contains("'open_module',{moduleType:'parking_design'}", page);
     }
 }

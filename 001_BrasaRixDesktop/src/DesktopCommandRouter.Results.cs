@@ -1,0 +1,13 @@
+using System.Text.Json;
+
+namespace BrasaRix.Desktop;
+
+internal static partial class DesktopCommandRouter
+{
+    /// <summary>results_*: ResultsNativeCommands; a missing analysis snapshot is captured by the open Results Studio through the shell.</summary>
+    static partial void RouteResults(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed)
+    {
+        if (ResultsNativeCommands.Handles(command))
+            routed = ResultsNativeCommands.DispatchAsync(command, arguments, () => Require(shell, command).ShowAsync("results_analysis", arguments));
+    }
+}
