@@ -19,8 +19,11 @@ internal class LabWindow : Window
     /// <summary>Answers whether the window may close; null means it may always close.</summary>
     internal Func<Task<bool>>? CheckCloseAsync { get; set; }
 
-    /// <summary>The main window's tab host that "Return to main window" docks this lab into.</summary>
-    internal LabWorkspaceTabs? WorkspaceTabs { get; set; } = LabWorkspaceTabs.Main;
+    /// <summary>
+    /// The main window's tab host that "Return to main window" docks this lab into; a lab run on
+    /// its own (a standalone session) has none.
+    /// </summary>
+    internal LabWorkspaceTabs? WorkspaceTabs { get; set; } = BrasaRix.Runtime.StandaloneDesktopSession.IsActive ? null : LabWorkspaceTabs.Main;
 
     /// <summary>The window that owns dialogs opened by this lab.</summary>
     internal Window DialogOwner => DialogHost(this);

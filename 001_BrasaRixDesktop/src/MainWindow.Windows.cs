@@ -39,6 +39,11 @@ internal sealed partial class MainWindow
     private static string ProjectPath(JsonElement arguments)
         => DesktopProjects.Required(arguments, "projectPath");
 
+    partial void ShowEvteRiaLab(string command, JsonElement arguments, ref Task<JsonElement>? shown)
+    {
+        if (shown is null && command == "show_evteria_lab") shown = ShowEvteRiaLabAsync(arguments);
+    }
+
     /// <summary>show_evteria_lab: the EvteRia application (accessibility, bikes, road safety) linked to the project.</summary>
     private async Task<JsonElement> ShowEvteRiaLabAsync(JsonElement arguments)
     {

@@ -187,6 +187,22 @@ internal sealed partial class MainWindow : Window, IDesktopShell
     partial void HandleStudioMessage(string text, ref bool handled);
 
     /// <summary>Opens the window a show_* command names, as the code opens it.</summary>
-    public Task<JsonElement> ShowAsync(string command, JsonElement arguments) => Dispatcher.InvokeAsync<JsonElement>(() =>
-        throw new InvalidOperationException(command + " is not available in this desktop build.")).Task;
+    public Task<JsonElement> ShowAsync(string command, JsonElement arguments) => Dispatcher.InvokeAsync(async () =>
+    {
+        Task<JsonElement>? shown = null;
+        ShowEvteRiaLab(command, arguments, ref shown);
+        ShowResults(command, arguments, ref shown);
+        ShowDemand(command, arguments, ref shown);
+        ShowLabs(command, arguments, ref shown);
+        ShowSimulation(command, arguments, ref shown);
+        return shown is null ? throw new InvalidOperationException(command + " is not available in this desktop build.") : await shown;
+    }).Task.Unwrap();
+
+    // The windows of each part join here once they are in the build: MainWindow.Windows.cs (EvteRia
+    // labs), MainWindow.Results.cs, MainWindow.Demand.cs, MainWindow.Labs.cs, MainWindow.Simulation.cs.
+    partial void ShowEvteRiaLab(string command, JsonElement arguments, ref Task<JsonElement>? shown);
+    partial void ShowResults(string command, JsonElement arguments, ref Task<JsonElement>? shown);
+    partial void ShowDemand(string command, JsonElement arguments, ref Task<JsonElement>? shown);
+    partial void ShowLabs(string command, JsonElement arguments, ref Task<JsonElement>? shown);
+    partial void ShowSimulation(string command, JsonElement arguments, ref Task<JsonElement>? shown);
 }
