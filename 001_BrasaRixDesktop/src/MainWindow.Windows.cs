@@ -37,12 +37,17 @@ internal sealed partial class MainWindow
     }
 
     private static string ProjectPath(JsonElement arguments)
-        => Required(arguments, "projectPath");
+        => DesktopProjects.Required(arguments, "projectPath");
+
+    partial void ShowEvteRiaLab(string command, JsonElement arguments, ref Task<JsonElement>? shown)
+    {
+        if (shown is null && command == "show_evteria_lab") shown = ShowEvteRiaLabAsync(arguments);
+    }
 
     /// <summary>show_evteria_lab: the EvteRia application (accessibility, bikes, road safety) linked to the project.</summary>
     private async Task<JsonElement> ShowEvteRiaLabAsync(JsonElement arguments)
     {
-        var session = await EvteRiaLabs.OpenAsync(ProjectPath(arguments), Required(arguments, "lab"));
+        var session = await EvteRiaLabs.OpenAsync(ProjectPath(arguments), DesktopProjects.Required(arguments, "lab"));
         return OpenWorkspace("evteria-" + session.Lab.Id, new EvteRiaLabWindow(session, host.BaseAddress, browser.CoreWebView2.Environment), session.Project.ProjectDirectory);
     }
 
