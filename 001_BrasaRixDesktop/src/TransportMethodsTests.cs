@@ -40,7 +40,7 @@ internal static class TransportMethodsTests
             // state other than "running" is returned as terminal.
             for (int i = 0; i < 1200; i++)
             {
-                var status = await Dispatch("job", new { id });
+                var status = await Dispatch("job", new { runId = id });
                 if (status.GetProperty("status").GetProperty("state").GetString() != "running") return status;
                 await Task.Delay(50);
             }
@@ -54,41 +54,41 @@ internal static class TransportMethodsTests
         }
         var catalog = await Dispatch("catalog", new { });
         // Requires all three methods to be listed as available, not just present.
-        Ok(catalog.GetProperty("methods").EnumerateArray().Where(m => m.GetProperty("method").GetString() is "freight" or "transit" or "multimodal")
-            .Count(m => m.GetProperty("available").GetBoolean()) == 3,
+        Ok(catalog.GetProperty("methods").EnumerateArray().Where(m => m.GetProperty("id").GetString() is "freight" or "transit" or "multimodal")
+            .Count(m => m.GetProperty("workerReady").GetBoolean()) == 3,
             "Freight and static transit/multimodal workers available");
         var mmMethod = catalog.GetProperty("methods").EnumerateArray()
-            .Single(m => m.GetProperty("method").GetString() == "multimodal");
-        Ok(mmMethod.GetProperty("studio").GetString() == "BrasaRix Calendar Multimodal",
+            .Single(m => m.GetProperty("id").GetString() == "multimodal");
+        Ok(mmMethod.GetProperty("measurementContext").GetString() == "BrasaRix Calendar Multimodal",
             "Joint equilibrium belongs to Calendar");
 
         foreach (string example in new[] { "mrio-feedback", "urban-feedback", "routing", "osm-activities" })
         {
-        var preview = await Dispatch("example", new { model = example });
+        var preview = await Dispatch("example", new { example });
         string input = preview.GetProperty("inputPath").GetString()!;
         var freightPreview = await Dispatch("prepare", new { method = "freight", inputPath = input });
         string hash = freightPreview.GetProperty("inputSha256").GetString()!;
         // A hash that does not match the prepared input must be refused before a run starts.
         await ExpectFailureAsync(async () =>
-            await Dispatch("start", new { method = "freight", inputPath = input, inputSha256 = "changed" }),
+            await Dispatch("start", new { method = "freight", inputPath = input, expectedInputSha256 = "changed" }),
             "Changed input accepted");
-        var started = await Dispatch("start", new { method = "freight", inputPath = input, inputSha256 = hash });
+        var started = await Dispatch("start", new { method = "freight", inputPath = input, expectedInputSha256 = hash });
         string id = started.GetProperty("runId").GetString()!;
         var done = await WaitAsync(id);
         Ok(done.GetProperty("status").GetProperty("published").GetBoolean(), done.GetRawText());
-        var result = await Dispatch("result", new { id });
+        var result = await Dispatch("result", new { runId = id });
         Ok(result.GetProperty("value").GetProperty("schema").GetString() == "brasarix.freight-result/1",
             "Freight result protocol");
         // Cancelling a run that has already finished must leave it completed and published.
-        var late = await Dispatch("cancel", new { id });
+        var late = await Dispatch("cancel", new { runId = id });
         Ok(late.GetProperty("status").GetProperty("state").GetString() == "completed", "Late cancellation preserves publication");
         if (example is "mrio-feedback" or "urban-feedback")
         {
-            var published = await Dispatch("publish_matrices", new { id });
+            var published = await Dispatch("publish_matrices", new { runId = id });
             string matrixId = published.GetProperty("matrixRunId").GetString()!;
             // A second publication must report the existing matrix run rather than creating
             // another.
-            var repeated = await Dispatch("publish_matrices", new { id });
+            var repeated = await Dispatch("publish_matrices", new { runId = id });
             Ok(repeated.GetProperty("alreadyPublished").GetBoolean()
                 && repeated.GetProperty("matrixRunId").GetString() == matrixId, "Idempotent matrix publication");
             var catalogMatrix = await MatrixStore.CatalogAsync(projectPath);
@@ -189,7 +189,7 @@ internal static class TransportMethodsTests
             try
             {
                 File.WriteAllText(manifestPath, staleManifest.ToJsonString());
-                await ExpectFailureAsync(async () => await Dispatch("publish_matrices", new { id }), "Stale source study published");
+                await ExpectFailureAsync(async () => await Dispatch("publish_matrices", new { runId = id }), "Stale source study published");
             }
             finally { File.WriteAllText(manifestPath, originalManifest); }
 
@@ -200,13 +200,13 @@ internal static class TransportMethodsTests
                 // One trailing space changes the bytes but not the JSON. It must still be detected
                 // as an altered frozen input.
                 File.WriteAllText(inputFile, originalInput + " ");
-                await ExpectFailureAsync(async () => await Dispatch("publish_matrices", new { id }), "Altered frozen input published");
+                await ExpectFailureAsync(async () => await Dispatch("publish_matrices", new { runId = id }), "Altered frozen input published");
             }
             finally { File.WriteAllText(inputFile, originalInput); }
         }
         else
         {
-            await ExpectFailureAsync(async () => await Dispatch("publish_matrices", new { id }),
+            await ExpectFailureAsync(async () => await Dispatch("publish_matrices", new { runId = id }),
                 "Unsupported model published as freight OD demand");
         }
         }
@@ -218,11 +218,11 @@ internal static class TransportMethodsTests
         {
             var preview = await Dispatch("prepare", new { method = "multimodal", inputPath = "multimodal.json" });
             var started = await Dispatch("start", new { method = "multimodal", inputPath = "multimodal.json",
-                inputSha256 = preview.GetProperty("inputSha256").GetString() });
+                expectedInputSha256 = preview.GetProperty("inputSha256").GetString() });
             string id = started.GetProperty("runId").GetString()!;
             var done = await WaitAsync(id);
             Ok(done.GetProperty("status").GetProperty("published").GetBoolean(), "Calendar worker publishes joint equilibrium");
-            var result = await Dispatch("result", new { id });
+            var result = await Dispatch("result", new { runId = id });
             Ok(result.GetProperty("value").GetProperty("converged").GetBoolean(), "Moved equilibrium converges through native service");
             var raw = ResultBlob.ReadObject(Path.Combine(projectPath, "results", "transport-methods", id, "result.json"));
             var expectedObserved = JsonNode.Parse(File.ReadAllText(Path.Combine(projectPath, "expected-multimodal.json")))!;
@@ -232,16 +232,16 @@ internal static class TransportMethodsTests
 
         var transitPreview = await Dispatch("prepare", new { method = "transit", inputPath = "request.json" });
         var transit = await Dispatch("start", new { method = "transit", inputPath = "request.json",
-            inputSha256 = transitPreview.GetProperty("inputSha256").GetString() });
+            expectedInputSha256 = transitPreview.GetProperty("inputSha256").GetString() });
         string transitId = transit.GetProperty("runId").GetString()!;
         var transitDone = await WaitAsync(transitId);
         Ok(transitDone.GetProperty("status").GetProperty("published").GetBoolean(), transitDone.GetRawText());
         // Pages one vector by JSON pointer. Offset 0 with limit 2 must return exactly two
         // elements.
-        var page = await Dispatch("result", new { id = transitId, jsonPointer = "/assignment/passengersPerHour/0", offset = 0, limit = 2 });
+        var page = await Dispatch("result", new { runId = transitId, pointer = "/assignment/passengersPerHour/0", offset = 0, limit = 2 });
         Ok(page.GetProperty("value").GetArrayLength() == 2, "Bounded vector page");
         // A limit of 501 is over the accepted page size and must be refused.
-        await ExpectFailureAsync(async () => await Dispatch("result", new { id = transitId, limit = 501 }), "Unbounded result query");
+        await ExpectFailureAsync(async () => await Dispatch("result", new { runId = transitId, limit = 501 }), "Unbounded result query");
         // Input paths that resolve outside the project must be refused.
         await ExpectFailureAsync(async () => await Dispatch("prepare", new { method = "transit", inputPath = "../outside.json" }), "Outside project input");
         var stale = JsonSerializer.SerializeToNode(Arguments(new { }))!.AsObject();
@@ -251,10 +251,10 @@ internal static class TransportMethodsTests
         await ExpectFailureAsync(async () => await TransportMethodsService.DispatchAsync("transport_methods_catalog", JsonSerializer.SerializeToElement(stale)), "Stale identity");
 
         var cancelStarted = await Dispatch("start", new { method = "transit", inputPath = "request.json",
-            inputSha256 = transitPreview.GetProperty("inputSha256").GetString() });
+            expectedInputSha256 = transitPreview.GetProperty("inputSha256").GetString() });
         string cancelId = cancelStarted.GetProperty("runId").GetString()!;
         // Cancellation can race completion, so both terminal states are accepted below.
-        await Dispatch("cancel", new { id = cancelId });
+        await Dispatch("cancel", new { runId = cancelId });
         var cancelStatus = await WaitAsync(cancelId);
         string cancelState = cancelStatus.GetProperty("status").GetProperty("state").GetString()!;
         Ok(cancelState is "cancelled" or "completed", "Cancellation reaches a terminal state");
