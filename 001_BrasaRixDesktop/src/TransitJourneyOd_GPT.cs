@@ -36,7 +36,7 @@ internal static class TransitJourneyOd_GPT
     /// The journeys of one origin-destination pair, optionally of one class, largest first, at
     /// most 500.
     /// </summary>
-    internal static Task<JsonElement> ReadAsync(string folder, JsonElement report, JsonObject args) => Task.Run(() =>
+    internal static Task<JsonObject> ReadAsync(string folder, JsonElement report, JsonObject args) => Task.Run(() =>
     {
         bool schedule = report.TryGetProperty("journeyTimeDetails", out var receipt) && receipt.ValueKind == JsonValueKind.Object;
         if (!schedule && !(report.TryGetProperty("journeyDetails", out receipt) && receipt.ValueKind == JsonValueKind.Object))
@@ -58,6 +58,6 @@ internal static class TransitJourneyOd_GPT
                 ["served"] = values.GetDouble(0), ["accessSeconds"] = values.GetDouble(1), ["transferSeconds"] = values.GetDouble(2),
                 ["egressSeconds"] = values.GetDouble(3), ["waitingSeconds"] = values.GetDouble(4), ["onboardSeconds"] = values.GetDouble(5)
             });
-        return JsonSerializer.SerializeToElement(new { origin = args["origin"]?.DeepClone(), destination = args["destination"]?.DeepClone(), userClass, journeys });
+        return new JsonObject { ["origin"] = args["origin"]?.DeepClone(), ["destination"] = args["destination"]?.DeepClone(), ["userClass"] = userClass, ["journeys"] = journeys };
     });
 }
