@@ -289,11 +289,11 @@ internal static class NativeGltmResults
     {
         // The road and terminal order here must match the order the arrays are written below. Each
         // reader splits the payload using these lengths.
-        var metadata = new { role = "brasarix.gltm-native-window/1", value.start, value.end, declared = true,
+        var metadata = new { role = "brasarix.gltm-native-window/1", value.start, value.end, nativeResolution = true,
             value.history,
             vehicles = value.vehicles,
             roads = value.roads.Select(r => new { r.id, r.linkIndex, r.finalExit, r.freeTime, r.lengthMetres,
-                entryLength = r.entry.Length, exitLength = r.exit.Length, stopLength = r.stops.Length }),
+                entryLength = r.entry.Length, exitLength = r.exit.Length, stopsLength = r.stops.Length }),
             terminals = value.terminals.Select(t => new { t.node, t.id, t.position, t.kind, t.zoneIds,
                 admittedLength = t.admitted.Length, arrivedLength = t.arrived.Length }) };
         byte[] json = JsonSerializer.SerializeToUtf8Bytes(metadata, Options);
@@ -323,8 +323,8 @@ internal static class NativeGltmResults
             }
         }
         // GetBuffer can be longer than the data, so only Length bytes are encoded.
-        return JsonSerializer.SerializeToElement(new { role = "brasarix.gltm-native-window/2",
-            data = Convert.ToBase64String(decoded.GetBuffer(), 0, checked((int)decoded.Length)) }, Options);
+        return JsonSerializer.SerializeToElement(new { encoding = "brasarix.gltm-native-window/2",
+            base64 = Convert.ToBase64String(decoded.GetBuffer(), 0, checked((int)decoded.Length)) }, Options);
     }
 
     private sealed record RoadWindow(string id, int linkIndex, double[] entry, double[] exit, double[] stops,
