@@ -120,7 +120,7 @@ def handle(request):
     if command == "build":
         folder = request.get("sourceDirectory") or request.get("sourcePath") or request.get("path")
         output = request.get("outputPath") or request.get("outputDirectory")
-        bounds, margin = request["bounds"], float(request.get("margin", 0) or 0)
+        bounds, margin = request.get("bounds") or request["modelBounds"], float(request.get("margin", 0) or 0)
         grids = []
         for name in sorted(os.listdir(folder)):
             full = os.path.join(folder, name)
@@ -158,10 +158,14 @@ def handle(request):
         return {k: terrain[k] for k in ("bounds", "tiles", "cells", "minElevation", "maxElevation")}
     raise ValueError("Unknown terrain command: %s" % command)
 
-for line in sys.stdin:
-    if not line.strip():
-        continue
-    try:
-        print(json.dumps({"ok": True, "result": handle(json.loads(line))}), flush=True)
-    except Exception as error:
-        print(json.dumps({"ok": False, "error": str(error)}), flush=True)
+def serve(handler):
+    for line in sys.stdin:
+        if not line.strip():
+            continue
+        try:
+            print(json.dumps({"ok": True, "result": handler(json.loads(line))}), flush=True)
+        except Exception as error:
+            print(json.dumps({"ok": False, "error": str(error)}), flush=True)
+
+if __name__ == "__main__":
+    serve(handle)
