@@ -152,10 +152,10 @@ static class MicroscopicSubnetworkSimulation
             if (clockTimer.Elapsed.TotalSeconds >= nextProgress)
             {
                 progress?.Invoke(new(
-                    table: "micro",
-                    duration: Math.Round(simulator.Time, 1),
-                    intervalSeconds: stopTime,
-                    vehicles: simulator.VehicleCount));
+                    Phase: "micro",
+                    SimulatedSeconds: Math.Round(simulator.Time, 1),
+                    HorizonSeconds: stopTime,
+                    Vehicles: simulator.VehicleCount));
                 nextProgress = clockTimer.Elapsed.TotalSeconds + .25;
             }
             if (clockTimer.Elapsed.TotalMinutes > 5)
@@ -243,10 +243,10 @@ static class MicroscopicSubnetworkSimulation
         trajectories?.Observe(simulator);
         terminalCounts.Observe();
         progress?.Invoke(new(
-            table: "micro",
-            duration: Math.Round(simulator.Time, 1),
-            intervalSeconds: stopTime,
-            vehicles: simulator.VehicleCount));
+            Phase: "micro",
+            SimulatedSeconds: Math.Round(simulator.Time, 1),
+            HorizonSeconds: stopTime,
+            Vehicles: simulator.VehicleCount));
         var waiting = queues.Sum(q => q.Count);
         var admitted = admittedVehicles;
         var completed = admitted - simulator.VehicleCount;

@@ -9,7 +9,7 @@ using BrasaRix.SignalSupply_GPT;
 
 namespace BrasaRix.Desktop;
 
-internal sealed record MicroscopicMovementSignals(int Version, string SupplyHash, Controller[] Controllers)
+internal sealed record MicroscopicMovementSignals(int Version, string SupplyHash, MicroscopicMovementSignals.Controller[] Controllers)
 {
     static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     internal JsonNode ToJson() => JsonSerializer.SerializeToNode(this, Json)!;

@@ -60,17 +60,17 @@ internal static class SimulationMonitorTests
             }
             // Italian is restored because the Details check below expects the Italian label.
             StudioLocalization.SetLanguage("it", false);
-            monitor.Update(new(Phase: "destinations", AssignmentDestinations: 170, AssignmentDestinationTotal: 759));
+            monitor.Update(new(Phase: "destinations", Destinations: 170, TotalDestinations: 759));
             Pump(300);
             // The fraction is 170/759 ≈ 0.224, compared with a tolerance of 1e-9.
             checks.True(text.Text.Contains("170/759") && !progress.IsIndeterminate && Math.Abs(progress.Value - (170.0 / 759)) < .000000001, "Destination count/fraction.");
             monitor.SetIntervals([0, 60, 120, 180]);
-            monitor.Update(new(Phase: "physical", SimulationSeconds: 90, TotalSeconds: 180, SimulationMicroseconds: 900_000));
+            monitor.Update(new(Phase: "physical", SimulatedSeconds: 90, HorizonSeconds: 180, Events: 900_000));
             Pump(300);
             // With intervals [0, 60, 120, 180] at 90 s, one of three intervals is complete, so
             // "1/3" must show while the raw microsecond count must not.
             checks.True(text.Text.Contains(StudioLocalization.Format("Intervals {0}/{1}", 1, 3)) && !text.Text.Contains("900000"), "Physical progress reports completed intervals rather than engine events.");
-            monitor.Update(new(Phase: "micro", SimulationSeconds: 123.4, TotalSeconds: 3600, Vehicles: 74));
+            monitor.Update(new(Phase: "micro", SimulatedSeconds: 123.4, HorizonSeconds: 3600, Vehicles: 74));
             Pump(300);
             // The expected fraction is 123.4/3600 ≈ 0.0343.
             checks.True(text.Text.Contains("123") && text.Text.Contains("3600") && text.Text.Contains("74") && Math.Abs(progress.Value - 123.4 / 3600) < .000000001, "Real micro clock and vehicles.");
@@ -98,7 +98,7 @@ internal static class SimulationMonitorTests
                 // Updates arrive with no pause. The modulo keeps SimulationSeconds below
                 // TotalSeconds.
                 while (watch.Elapsed.TotalSeconds < 2)
-                    monitor!.Update(new(Phase: "physical", AssignmentIteration: 3, SimulationSeconds: tick++ % 3600, TotalSeconds: 3600, SimulationMicroseconds: tick));
+                    monitor!.Update(new(Phase: "physical", Iteration: 3, SimulatedSeconds: tick++ % 3600, HorizonSeconds: 3600, Events: tick));
             });
             while (!worker.IsCompleted) Pump(25);
             // Rethrows any exception raised by the worker.
@@ -108,7 +108,7 @@ internal static class SimulationMonitorTests
             details.IsChecked = true;
             Pump(100);
             checks.True(copy.Text.Contains("Ultimo aggiornamento"), "Full counters and freshness must be available in Details.");
-            monitor.Update(new(Phase: "physical", AssignmentIteration: 17, SimulationSeconds: 3600, TotalSeconds: 3600));
+            monitor.Update(new(Phase: "physical", Iteration: 17, SimulatedSeconds: 3600, HorizonSeconds: 3600));
             monitor.Phase("saving"); monitor.Complete("Completed"); monitor.Dispose();
             Pump(100);
             checks.True(!progress.IsVisible, "Completed simulation remains busy.");
