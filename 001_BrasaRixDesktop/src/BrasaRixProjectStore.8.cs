@@ -313,7 +313,7 @@ internal static partial class BrasaRixProjectStore
     /// </summary>
     internal static string EntityJsonExpression(
         SqliteConnection connection, string alias = "", bool includeGeometry = true,
-        bool forceFullJson = false, bool includeHistory = false, bool includeNode = false, bool claimed = false)
+        bool forceFullJson = false, bool includeHistory = false, bool includeNode = false, bool claimed = false, bool azimuth = false)
         => IsStructured(connection)
             ? BrasaRixRowCodec.JsonExpression(alias, includeGeometry)
             : alias.Length == 0 ? "json" : alias + ".json";
