@@ -22,7 +22,7 @@ namespace BrasaRix.Desktop;
 internal static partial class BrasaRixProjectStore
 {
     // Snapshot state through read-only SQLite transactions while this method owns no project mutation.
-    internal static Task WriteSimulationSnapshotAsync(BrasaRixProjectIdentity identity, string target, CancellationToken token)
+    internal static Task WriteSimulationSnapshotAsync(BrasaRixProjectIdentity identity, string target, CancellationToken token = default)
         => Task.Run(async () =>
         {
             // A read-only transaction gives one consistent view across the field, catalog and

@@ -138,7 +138,7 @@ internal static partial class BrasaRixProjectStore
     }
 
     internal static async Task<object?> ExportExternalitiesSourceAsync(
-        BrasaRixProjectIdentity project, string folder, CancellationToken token)
+        BrasaRixProjectIdentity project, string folder, CancellationToken token = default)
     {
         await using var db = OpenConnection(project.DatabasePath, SqliteOpenMode.ReadOnly);
         db.Open();

@@ -236,7 +236,7 @@ ON CONFLICT(name) DO UPDATE SET json=excluded.json;
     /// natural=water, any water tag, or a rail line.
     /// </summary>
     private static bool IsZoningSeparator(IReadOnlyDictionary<string, string> tags) => tags.TryGetValue("waterway", out var waterway) && waterway is "river" or "canal" || tags.TryGetValue("natural", out var natural) && natural == "water" || tags.ContainsKey("water") || tags.TryGetValue("railway", out var railway) && railway == "rail";
-    internal static async Task<object> PrepareRegionalPbfStudyAreaAsync(string projectPath, string region, JsonElement geometry, string? localSourcePath, bool updateSharedSource, IProgress<BrasaRixProjectWriteProgress>? progress = null, CancellationToken cancellationToken = default)
+    internal static async Task<object> PrepareRegionalPbfStudyAreaAsync(string projectPath, string region, JsonElement geometry, string? localSourcePath, bool updateSharedSource = false, IProgress<BrasaRixProjectWriteProgress>? progress = null, CancellationToken cancellationToken = default)
     {
         var directory = ResolveProjectDirectory(projectPath);
         var source = RegionalPbfSources.ForRegion(region);
