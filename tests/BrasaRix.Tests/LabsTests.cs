@@ -1,5 +1,7 @@
 using System.Text.Json;
 using BrasaRix.Desktop;
+using BrasaRix.SignalSupply_GPT;
+using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace BrasaRix.Tests;
@@ -52,5 +54,24 @@ public sealed class LabsTests
         Assert.Contains(issues, i => i.Contains("must equal the cycle"));
         Assert.Contains(issues, i => i.Contains("served by no phase"));
         Assert.Empty(SignalDesign_GPT.Engine_GPT.Validate_GPT(study));
+    }
+
+    [Fact]
+    public void SignalSupplyHashGuardsStaleSettingsAndRuns()
+    {
+        string path = Module("signal_design");
+        var empty = SignalSupplyStore_GPT.Read_GPT(path);
+        Assert.Empty(empty.Plan.Intersections);
+        SignalSupplyStore_GPT.RequireCurrent_GPT(path, empty.Hash);
+        Assert.Throws<InvalidOperationException>(() => SignalSupplyStore_GPT.RequireCurrent_GPT(path, "stale"));
+        using (var db = new SqliteConnection("Data Source=:memory:"))
+        {
+            db.Open();
+            using var tx = db.BeginTransaction();
+            // An unrecorded run is acceptable while no intersection is configured.
+            SignalSupplyStore_GPT.RequireRunCurrent_GPT(db, tx, path, "run");
+        }
+        File.WriteAllText(Path.Combine(path, SignalSupplyStore_GPT.FileName_GPT), "null");
+        Assert.Throws<InvalidDataException>(() => SignalSupplyStore_GPT.Read_GPT(path));
     }
 }
