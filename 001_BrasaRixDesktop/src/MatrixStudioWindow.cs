@@ -17,7 +17,7 @@ using StaticMultimodal.Studio;
 
 namespace BrasaRix.Desktop;
 
-internal sealed class MatrixStudioWindow : LabWindow
+internal sealed partial class MatrixStudioWindow : LabWindow
 {
     private readonly DataGrid _demandMatrices;
     private readonly TextBlock _matrixInventoryStatus;
