@@ -89,6 +89,23 @@ internal sealed class InterviewReportWindow : LabWindow
         // disposed browser.
         Closed += delegate { closed = true; StudioLocalization.LanguageChanged -= LanguageChanged; browser.Dispose(); };
     }
+    private Action? showEmbedded;
+    /// <summary>
+    /// Shows this reports workspace inside another module's window: the content moves into host,
+    /// the browser starts once it is loaded there, and showReports brings the reports tab forward
+    /// after a folder or an imported result is chosen.
+    /// </summary>
+    internal void EmbedIn(Window owner, ContentControl host, Action showReports)
+    {
+        var content = (FrameworkElement)Content;
+        Content = null;
+        Owner = owner;
+        showEmbedded = showReports;
+        RoutedEventHandler? start = null;
+        start = (sender, args) => { content.Loaded -= start; Initialize(sender, args); };
+        content.Loaded += start;
+        host.Content = content;
+    }
     private async void Initialize(object sender, RoutedEventArgs args)
     {
         // Loaded can fire again, for example after reparenting, so the browser is initialized only
@@ -180,6 +197,7 @@ internal sealed class InterviewReportWindow : LabWindow
                 result = dialog.ShowDialog(DialogOwner) == true ? await reports.ImportAsync(dialog.FileName) : JsonSerializer.SerializeToElement(new Dictionary<string, object?> { ["cancelled"] = true });
             }
             else result = await reports.DispatchAsync(command ?? "", root.GetProperty("arguments"));
+            if (command is "report_folder" or "report_import") showEmbedded?.Invoke();
             Reply(new Dictionary<string, object?> { ["requestId"] = requestId, ["ok"] = true, ["result"] = result });
         }
         catch (Exception ex) { Reply(new Dictionary<string, object?> { ["requestId"] = requestId, ["ok"] = false, ["error"] = StudioLocalization.Text(ex.Message) }); }

@@ -580,7 +580,7 @@ internal static class ModelDemand
         unit is "daily_person_trips" or "person/day" or "people/day" or
             "persons/day";
 
-    internal static double Number(JsonObject obj, string key, double fallback)
+    internal static double Number(JsonObject obj, string key, double fallback = 0)
     {
         // A key is looked up on the object first and then under attr. A top-level value wins when
         // both exist.
