@@ -1,73 +1,52 @@
 using System.Text.Json;
+using Microsoft.Web.WebView2.Wpf;
 
 namespace BrasaRix.Desktop;
 
+/// <summary>The demand windows the main window opens: matrices, demand model, activity demand, choice studio and interview reports.</summary>
 internal sealed partial class MainWindow
 {
-    private ChoiceStudioWindow? choiceStudio;
+    /// <summary>The page browser; the interview reports open once it is ready.</summary>
+    internal WebView2 Browser => browser;
 
-    /// <summary>The demand studios: demand model, matrices, activity demand and Behaviour (choice) with its interview reports.</summary>
     partial void ShowDemand(string command, JsonElement arguments, ref Task<JsonElement>? shown)
     {
         if (shown is not null) return;
         shown = command switch
         {
+            "show_matrix_studio" => Task.FromResult(ShowMatrixStudio(ProjectPath(arguments))),
             "show_demand_model" => Task.FromResult(ShowDemandModel(arguments)),
-            "show_matrix_studio" => Task.FromResult(OpenWorkspace("matrix", new MatrixStudioWindow(ProjectPath(arguments)), ProjectPath(arguments))),
             "show_activity_demand" => Task.FromResult(ShowActivityDemand(ProjectPath(arguments))),
-            "show_choice_studio" => Task.FromResult(ShowChoiceStudio()),
-            _ => null,
+            "show_choice_studio" => Task.FromResult(ShowChoiceStudio(arguments)),
+            _ => null
         };
     }
 
-    /// <summary>
-    /// The demand model editor; after each save the open page takes the saved demand through the
-    /// entry's synchronise script, which itself refuses a page on another project or revision.
-    /// </summary>
+    private JsonElement ShowMatrixStudio(string projectPath) =>
+        OpenWorkspace("matrix", new MatrixStudioWindow(projectPath), projectPath);
+
+    /// <summary>The demand model editor of a project: "components" (users) or "profiles" (temporal profiles).</summary>
     internal JsonElement ShowDemandModel(JsonElement arguments)
     {
-        var projectPath = Path.GetFullPath(ProjectPath(arguments));
-        var page = DesktopProjects.Optional(arguments, "page") ?? "components";
-        return OpenWorkspace("demand", new DemandModelWindow(projectPath, browser.CoreWebView2.Environment,
-            saved: async revision =>
-            {
-                var identity = await BrasaRixProjectStore.InspectAsync(projectPath);
-                await browser.ExecuteScriptAsync("(" + DemandModelEntry.SynchronizeScript + ")(" +
-                    JsonSerializer.Serialize(new { path = projectPath, projectId = identity.ProjectId, revision }) + ")");
-            },
-            showMatrix: matrix => ShowAsync("show_matrix_studio", matrix),
-            page: page), projectPath);
+        var projectPath = ProjectPath(arguments);
+        var page = arguments.TryGetProperty("page", out var value) && value.ValueKind == JsonValueKind.String ? value.GetString()! : "components";
+        var window = new DemandModelWindow(projectPath, browser.CoreWebView2.Environment,
+            showMatrix: matrix => Task.FromResult(ShowMatrixStudio(projectPath)), page: page);
+        return OpenWorkspace("demand-" + page, window, projectPath);
     }
 
-    private JsonElement ShowActivityDemand(string projectPath)
-        => OpenWorkspace("abm", new ActivityDemandWindow(projectPath,
-            () => _ = ShowAsync("show_matrix_studio", JsonSerializer.SerializeToElement(new { projectPath }))), projectPath);
+    private JsonElement ShowActivityDemand(string projectPath) =>
+        OpenWorkspace("activity-demand", new ActivityDemandWindow(projectPath, () => ShowMatrixStudio(projectPath), options.EvteRiaRoot), projectPath);
 
-    private JsonElement ShowChoiceStudio()
+    private JsonElement ShowChoiceStudio(JsonElement arguments)
     {
-        if (choiceStudio is { IsLoaded: true })
-        {
-            choiceStudio.Activate();
-            return JsonSerializer.SerializeToElement(new { ok = true, kind = "choice", activated = true });
-        }
-        choiceStudio = new ChoiceStudioWindow(browser.CoreWebView2.Environment);
-        choiceStudio.Closed += (_, _) => choiceStudio = null;
-        return OpenWorkspace("choice", choiceStudio, null);
+        var window = new ChoiceStudioWindow(browser.CoreWebView2.Environment, AppContext.BaseDirectory);
+        string? projectPath = arguments.TryGetProperty("projectPath", out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+        if (projectPath is not null) window.ConfigureInterviewWorkspace(host.BaseAddress, browser.CoreWebView2.Environment, projectPath);
+        return OpenWorkspace("choice", window, projectPath);
     }
 
-    /// <summary>The interview and model reports of a project, in the Behaviour studio's reports tab.</summary>
-    internal JsonElement ShowChoiceInterviewReports(string project)
-    {
-        ShowChoiceStudio();
-        choiceStudio!.ConfigureInterviewWorkspace(host.BaseAddress, browser.CoreWebView2.Environment, project);
-        choiceStudio.OpenInterviewReports();
-        return JsonSerializer.SerializeToElement(new Dictionary<string, object?>
-        {
-            ["ok"] = true,
-            ["windowVisible"] = choiceStudio.IsVisible,
-            ["activated"] = choiceStudio.Activate(),
-            ["projectPath"] = project,
-            ["domain"] = "demand"
-        });
-    }
+    /// <summary>The calibration reports of a project, beside the main window.</summary>
+    internal JsonElement ShowChoiceInterviewReports(string projectPath) =>
+        OpenWorkspace("interview-reports", new InterviewReportWindow(projectPath, host.BaseAddress, browser.CoreWebView2.Environment), projectPath);
 }
