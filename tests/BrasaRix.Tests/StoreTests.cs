@@ -137,4 +137,23 @@ public sealed class StoreTests
         stream.SetLength(5);
         Assert.Equal(5, stream.Length);
     }
+
+    [Fact]
+    public void WorkingFolderIsSavedAtomicallyAndMustBeAnAbsoluteProjectFolder()
+    {
+        var root = Directory.CreateTempSubdirectory("brasarix-workfolder-").FullName;
+        try
+        {
+            var settings = Path.Combine(root, "settings", "workspace.json");
+            var folder = Path.Combine(root, "Projects");
+            BrasaRix.ProjectWorkingDirectory.Save(folder, settings);
+            Assert.Equal(folder, BrasaRix.ProjectWorkingDirectory.Read(settings));
+            Assert.Empty(Directory.GetFiles(folder));
+            Assert.Throws<InvalidDataException>(() => BrasaRix.ProjectWorkingDirectory.Validate("relative/folder"));
+            Assert.Throws<InvalidDataException>(() => BrasaRix.ProjectWorkingDirectory.Validate(Path.GetPathRoot(root)));
+            var installation = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "BrasaRix", "projects");
+            Assert.Throws<InvalidDataException>(() => BrasaRix.ProjectWorkingDirectory.Validate(installation));
+        }
+        finally { Directory.Delete(root, true); }
+    }
 }
