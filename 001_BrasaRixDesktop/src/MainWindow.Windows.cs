@@ -103,4 +103,53 @@ internal sealed partial class MainWindow
         var pointer = Path.Combine(installation, "cuda", "current");
         return File.Exists(pointer) ? Path.Combine(installation, "cuda", File.ReadAllText(pointer).Trim()) : "";
     }
+
+    private bool closeApproved, closeDeciding;
+
+    /// <summary>
+    /// A close first asks the page for its workspace safety; only a positively clean workspace
+    /// closes at once, anything else (busy, unsaved, unknown or no answer) asks the user.
+    /// </summary>
+    partial void GuardClose(System.ComponentModel.CancelEventArgs e)
+    {
+        if (closeApproved || !uiRuntimeReady) return;
+        e.Cancel = true;
+        if (closeDeciding) return;
+        closeDeciding = true;
+        _ = DecideCloseAsync();
+    }
+
+    private async Task DecideCloseAsync()
+    {
+        try
+        {
+            JsonElement state = default;
+            try { state = await RunPageCommandAsync("get_workspace_safety", JsonSerializer.SerializeToElement(new { })).WaitAsync(TimeSpan.FromSeconds(10)); }
+            catch (Exception exception) when (exception is TimeoutException or InvalidOperationException or OperationCanceledException) { }
+            var decision = WorkspaceClosePolicy.Read(state);
+            if (!decision.Clean)
+            {
+                if (decision.Busy)
+                {
+                    WorkspaceCloseDialog.Show(this, "Wait for the current operation to finish before closing.", "BrasaRix", MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
+                }
+                var choice = WorkspaceCloseDialog.Show(this,
+                    decision.CanSave ? "Save the changes to the workspace before closing?" : "The workspace has changes that cannot be confirmed as saved. Close anyway?",
+                    "BrasaRix", decision.CanSave ? MessageBoxButton.YesNoCancel : MessageBoxButton.OKCancel, MessageBoxImage.Warning);
+                if (choice is MessageBoxResult.Cancel or MessageBoxResult.None) return;
+                if (choice == MessageBoxResult.Yes)
+                {
+                    var saved = await RunPageCommandAsync("save_current_workspace", JsonSerializer.SerializeToElement(new { }));
+                    if (saved.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.False) return;
+                }
+            }
+            closeApproved = true;
+            Close();
+        }
+        finally
+        {
+            closeDeciding = false;
+        }
+    }
 }

@@ -46,6 +46,7 @@ internal sealed partial class MainWindow : Window, IDesktopShell
             (command, arguments) => DesktopCommandRouter.DispatchAgentAsync(command, arguments, this),
             options.AgentPipe ?? BrasaRixAgentBridge.PipeName);
         AttachStudio();
+        Closing += (_, e) => GuardClose(e);
         Loaded += async (_, _) => await InitializeBrowserAsync();
         Closed += async (_, _) =>
         {
@@ -179,6 +180,9 @@ internal sealed partial class MainWindow : Window, IDesktopShell
         else Hide();
         return JsonSerializer.SerializeToElement(new { ok = true, visible = IsVisible });
     }).Task;
+
+    /// <summary>Workspace safety before the window closes (MainWindow.Windows.cs).</summary>
+    partial void GuardClose(System.ComponentModel.CancelEventArgs e);
 
     /// <summary>Studio services of the window (theme, zoom, language, workspace tabs, updates): MainWindow.Windows.cs.</summary>
     partial void AttachStudio();
