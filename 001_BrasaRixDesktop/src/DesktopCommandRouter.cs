@@ -13,6 +13,7 @@ internal interface IDesktopShell
     Task<JsonElement> ShowAsync(string command, JsonElement arguments);
     Task<JsonElement> SetInterfaceModeAsync(bool visible);
     Task<JsonElement> RunPageCommandAsync(string command, JsonElement arguments);
+    Task<JsonElement> CloseProjectAsync(JsonElement arguments);
 }
 
 /// <summary>
@@ -80,6 +81,8 @@ internal static partial class DesktopCommandRouter
                 return Require(shell, command).Workspaces.Act(Text(arguments, "sessionId"), Text(arguments, "action"));
             case "workspace_close_status":
                 return Require(shell, command).Workspaces.CloseStatus(Text(arguments, "sessionId"));
+            case "workspace_close_project":
+                return await Require(shell, command).CloseProjectAsync(arguments);
         }
         if (WindowCommands.Contains(command)) return await Require(shell, command).ShowAsync(command, arguments);
         if (PageCommands.Contains(command)) return await Require(shell, command).RunPageCommandAsync(command, arguments);

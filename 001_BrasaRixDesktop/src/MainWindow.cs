@@ -15,8 +15,6 @@ internal sealed partial class MainWindow : Window, IDesktopShell
 {
     private const string ProjectRequest = "desktop-project-request:";
     private const string ProjectResponse = "desktop-project-response:";
-    private const string AgentRequest = "desktop-agent-request:";
-    private const string AgentResponse = "desktop-agent-response:";
     private readonly EvteRiaContentHost host;
     private readonly DesktopOptions options;
     private readonly WebView2 browser = new() { Name = "Browser" };
@@ -96,8 +94,9 @@ internal sealed partial class MainWindow : Window, IDesktopShell
     {
         // "desktop-window:<action>" strings come from the caption bridge that the content host
         // injects into the page; "desktop-project-request:" carries the page's native commands and
-        // "desktop-agent-response:" the page's answers to relayed agent commands.
+        // objects tagged desktopCommandRequest the page's answers to the commands run in it.
         using var message = JsonDocument.Parse(e.WebMessageAsJson);
+        if (message.RootElement.ValueKind == JsonValueKind.Object) CompletePageCommand(message.RootElement);
         if (message.RootElement.ValueKind != JsonValueKind.String) return;
         var text = message.RootElement.GetString()!;
         switch (text)
@@ -111,7 +110,6 @@ internal sealed partial class MainWindow : Window, IDesktopShell
         HandleStudioMessage(text, ref handled);
         if (handled) return;
         if (text.StartsWith(ProjectRequest, StringComparison.Ordinal)) await AnswerPageAsync(text[ProjectRequest.Length..]);
-        else if (text.StartsWith(AgentResponse, StringComparison.Ordinal)) CompletePageCommand(text[AgentResponse.Length..]);
     }
 
     private async Task AnswerPageAsync(string json)
@@ -134,8 +132,19 @@ internal sealed partial class MainWindow : Window, IDesktopShell
         browser.CoreWebView2?.PostWebMessageAsString(ProjectResponse + JsonSerializer.Serialize(new { requestId, result }));
     }
 
-    /// <summary>Relays a page-executed command to the page's scripts and waits for their answer.</summary>
-    public async Task<JsonElement> RunPageCommandAsync(string command, JsonElement arguments)
+    /// <summary>Runs a page-executed command through the page's own executeBrasaRixAgentCommand.</summary>
+    public Task<JsonElement> RunPageCommandAsync(string command, JsonElement arguments)
+        => RunPageFunctionAsync("() => executeBrasaRixAgentCommand(" + JsonSerializer.Serialize(command) + "," + arguments.GetRawText() + ")");
+
+    /// <summary>workspace_close_project: the page releases the exact clean current project (PluginProjectCloseRuntime).</summary>
+    public Task<JsonElement> CloseProjectAsync(JsonElement arguments)
+        => RunPageFunctionAsync("() => (" + PluginProjectCloseRuntime.Script + ")(" + arguments.GetRawText() + ")");
+
+    /// <summary>
+    /// Evaluates an async page function and waits for its value, which the page posts back tagged
+    /// with the request id, as the map capture does; the page not answering in five minutes fails.
+    /// </summary>
+    private async Task<JsonElement> RunPageFunctionAsync(string operation)
     {
         var requestId = Guid.NewGuid().ToString("N");
         var answer = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -147,7 +156,9 @@ internal sealed partial class MainWindow : Window, IDesktopShell
                 if (!uiRuntimeReady || browser.CoreWebView2 is null)
                     throw new InvalidOperationException("The desktop interface is not ready.");
                 await pageReady.Task;
-                browser.CoreWebView2.PostWebMessageAsString(AgentRequest + JsonSerializer.Serialize(new { requestId, command, arguments }));
+                await browser.ExecuteScriptAsync("void(async()=>{try{chrome.webview.postMessage({desktopCommandRequest:'" + requestId +
+                    "',result:await(" + operation + ")()});}catch(error){chrome.webview.postMessage({desktopCommandRequest:'" + requestId +
+                    "',error:String(error?.message??error)});}})()");
             }).Task.Unwrap();
             return await answer.Task.WaitAsync(TimeSpan.FromMinutes(5));
         }
@@ -157,15 +168,12 @@ internal sealed partial class MainWindow : Window, IDesktopShell
         }
     }
 
-    private void CompletePageCommand(string json)
+    private void CompletePageCommand(JsonElement message)
     {
-        using var response = JsonDocument.Parse(json);
-        var root = response.RootElement;
-        if (!root.TryGetProperty("requestId", out var id) || id.GetString() is not { } requestId ||
+        if (!message.TryGetProperty("desktopCommandRequest", out var id) || id.GetString() is not { } requestId ||
             !pageCommands.TryGetValue(requestId, out var pending)) return;
-        if (root.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.False)
-            pending.TrySetException(new InvalidOperationException(root.TryGetProperty("error", out var error) ? error.ToString() : "The page refused the command."));
-        else pending.TrySetResult(root.TryGetProperty("data", out var data) ? data.Clone() : JsonSerializer.SerializeToElement(new { ok = true }));
+        if (message.TryGetProperty("error", out var error)) pending.TrySetException(new InvalidOperationException(error.ToString()));
+        else pending.TrySetResult(message.TryGetProperty("result", out var result) ? result.Clone() : JsonSerializer.SerializeToElement(new { ok = true }));
     }
 
     /// <summary>Shows or hides this same window; model work goes on either way.</summary>

@@ -34,6 +34,8 @@ public sealed class StartTests
             Calls.Add((command, arguments));
             return Task.FromResult(Json(new { ok = true, page = command }));
         }
+
+        public Task<JsonElement> CloseProjectAsync(JsonElement arguments) => RunPageCommandAsync("workspace_close_project", arguments);
     }
 
     [Fact]
