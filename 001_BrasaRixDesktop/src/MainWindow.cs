@@ -26,9 +26,6 @@ internal sealed partial class MainWindow : Window, IDesktopShell
 
     public DesktopWorkspaces Workspaces { get; } = new();
 
-    /// <summary>The page's browser, for the windows that check it is ready.</summary>
-    internal WebView2 Browser => browser;
-
     internal MainWindow(EvteRiaContentHost host, DesktopOptions options)
     {
         this.host = host;
