@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.Json.Nodes;
 using BrasaRix.Desktop;
 using BrasaRix.Desktop.Gltm;
 using DynamicAssignment;
@@ -117,5 +118,33 @@ public sealed class DynamicTests
         var result = DnlProfileLoading.Load(network, clock, arcs, routing, CancellationToken.None);
         Assert.True(result.MaximumConservationResidual < 1e-6);
         Assert.Equal(300, result.Exits["b"].ValueAt(clock[^1]), 3);
+    }
+
+    [Fact]
+    public void StaticDnlRoutingReleasesTheStaticRatesAndRejectsInconsistentSnapshots()
+    {
+        JsonObject Plan(double linkRate) => new()
+        {
+            ["sourceRevision"] = 1L, ["startTimeSeconds"] = 25200.0, ["startSeconds"] = 0.0, ["endSeconds"] = 3600.0, ["periodSeconds"] = 3600.0,
+            ["visits"] = new JsonArray(new JsonObject { ["origin"] = "A", ["destination"] = "D", ["vehiclesPerHour"] = 600.0 }),
+            ["network"] = new JsonObject { ["links"] = new JsonArray(new JsonObject { ["id"] = "ad", ["tail"] = "A", ["head"] = "D", ["sourceOrdinal"] = 0, ["leng"] = 100.0, ["sped"] = 36.0, ["capa"] = 5000.0, ["staticVehiclesPerHour"] = linkRate }) },
+            ["staticRouting"] = new JsonObject
+            {
+                ["schema"] = "brasarix.static-dnl-movements/1", ["units"] = "vehicles/hour",
+                ["movements"] = new JsonArray(new JsonObject { ["incoming"] = -1, ["outgoing"] = 0, ["vehiclesPerHour"] = 600.0 }, new JsonObject { ["incoming"] = 0, ["outgoing"] = -1, ["vehiclesPerHour"] = 600.0 })
+            }
+        };
+        var network = new DynamicAssignmentNetwork([new DynamicAssignmentArc("ad", "A", "D")]);
+        double[] clock = [0, 1200, 2400, 3600, 5400];
+        var routing = StaticDnlRouting_GPT.Build(Plan(600), network, clock);
+        // 600 veh/h over the one-hour period, nothing released during the clearance interval.
+        Assert.Equal(600, routing.OriginVolumes["A"].Sum(), 6);
+        Assert.Equal(0, routing.OriginVolumes["A"][3]);
+        var arcs = new[] { new AggregateGltmArc("ad", 100, new FundamentalDiagram { vmax = 36, qmax = 5000, jwav = 18, kmax = 1.1 * (2 * 5000 / 36.0 + 2 * 5000 / 18.0), gipo = 2, gipe = 2 }, AggregateLinkPerformance.Physical) };
+        var policy = FixedGltmClockPolicy_GPT.UniformOneSecond_GPT(network, clock, arcs);
+        var loaded = new TailCachedGltmLoader_GPT(network, clock, policy, new Dictionary<string, FixedSignalGate_GPT>()).Load_GPT(routing);
+        Assert.Equal(600, loaded.Exits["ad"].ValueAt(clock[^1]), 3);
+        // A link whose static volume differs from its movements is refused.
+        Assert.Throws<InvalidDataException>(() => StaticDnlRouting_GPT.Build(Plan(500), network, clock));
     }
 }
