@@ -77,38 +77,59 @@ public sealed class TransitTests
         Assert.Throws<InvalidDataException>(() => CalendarFiles.Validate(scenario with { End = start.AddDays(CalendarFiles.MaximumDays) }));
     }
 
+    private static string Supply(string folder, string mode)
+    {
+        string file = Path.Combine(folder, mode + ".json");
+        File.WriteAllText(file, JsonSerializer.Serialize(new
+        {
+            model = new
+            {
+                mode, transferSeconds = 0,
+                stops = new[] { new { id = "s1" }, new { id = "s2" } },
+                patterns = new[] { new { id = "L1", stops = new[] { "s1", "s2" }, runSeconds = new[] { 300.0 }, departuresPerHour = 6.0 } },
+                access = new[] { new { zone = "A", stop = "s1", accessSeconds = 60.0, egressSeconds = 60.0 }, new { zone = "B", stop = "s2", accessSeconds = 60.0, egressSeconds = 60.0 } }
+            },
+            provenance = new { waitingAssumption = "exponential", periodStart = 25200, periodEnd = 32400 }
+        }));
+        return file;
+    }
+
+    private static string Sha(string file) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(file))).ToLowerInvariant();
+
     [Fact]
     public void BaseModelTransitSkimsFollowTheFrequencySupplyAndRefuseOtherSupplies()
     {
         string folder = Directory.CreateTempSubdirectory("transit-skims").FullName;
         try
         {
-            string Write(string mode)
-            {
-                string file = Path.Combine(folder, mode + ".json");
-                File.WriteAllText(file, JsonSerializer.Serialize(new
-                {
-                    model = new
-                    {
-                        mode, transferSeconds = 0,
-                        stops = new[] { new { id = "s1" }, new { id = "s2" } },
-                        patterns = new[] { new { id = "L1", stops = new[] { "s1", "s2" }, runSeconds = new[] { 300.0 }, departuresPerHour = 6.0 } },
-                        access = new[] { new { zone = "A", stop = "s1", accessSeconds = 60.0, egressSeconds = 60.0 }, new { zone = "B", stop = "s2", accessSeconds = 60.0, egressSeconds = 60.0 } }
-                    },
-                    provenance = new { waitingAssumption = "exponential", periodStart = 25200, periodEnd = 32400 }
-                }));
-                return file;
-            }
-            static string Sha(string file) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(file))).ToLowerInvariant();
-            string frequency = Write("frequency");
+            string frequency = Supply(folder, "frequency");
             var skims = TransitBaseModelSkims.Load(frequency, Sha(frequency), ["A", "B"]);
-            // One-way line: A reaches B, B cannot reach A; the diagonal and B to A stay unavailable.
+            // One-way line: A reaches B, B cannot reach A.
             Assert.True(double.IsFinite(skims.Minutes[1]) && skims.Minutes[1] > (60 + 300 + 60) / 60.0);
             Assert.True(double.IsPositiveInfinity(skims.Minutes[2]));
             Assert.Throws<InvalidDataException>(() => TransitBaseModelSkims.Load(frequency, new string('0', 64), ["A", "B"]));
             Assert.Throws<InvalidDataException>(() => TransitBaseModelSkims.Load(frequency, Sha(frequency), ["A", "C"]));
-            string schedule = Write("schedule");
+            string schedule = Supply(folder, "schedule");
             Assert.Throws<InvalidDataException>(() => TransitBaseModelSkims.Load(schedule, Sha(schedule), ["A", "B"]));
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public void TransitDemandReferenceLoadsDailyDemandOnceAndBalancesEveryStop()
+    {
+        string folder = Directory.CreateTempSubdirectory("transit-reference").FullName;
+        try
+        {
+            string supply = Supply(folder, "frequency");
+            var source = JsonSerializer.SerializeToElement(new { sourcePath = supply, sha256 = Sha(supply) });
+            string reference = NativeTransitDemandReference.Write(folder, "project", 1, "run-1", source, ["A", "B"], null, [0, 200, 0, 0]);
+            using var written = JsonDocument.Parse(File.ReadAllText(reference));
+            Assert.Equal(2, written.RootElement.GetProperty("serviceHours").GetDouble());
+            Assert.ThrowsAny<IOException>(() => NativeTransitDemandReference.Write(folder, "project", 1, "run-1", source, ["A", "B"], null, [0, 200, 0, 0]));
+            Assert.Throws<InvalidDataException>(() => NativeTransitDemandReference.Write(folder, "project", 1, "run-2", source, ["A", "B"], null, [0, -1, 0, 0]));
+            Assert.Throws<InvalidDataException>(() => NativeTransitDemandReference.Write(folder, "project", 1, "run-3",
+                JsonSerializer.SerializeToElement(new { sourcePath = supply, sha256 = new string('0', 64) }), ["A", "B"], null, [0, 200, 0, 0]));
         }
         finally { Directory.Delete(folder, true); }
     }
