@@ -15,8 +15,6 @@ internal sealed partial class MainWindow : Window, IDesktopShell
 {
     private const string ProjectRequest = "desktop-project-request:";
     private const string ProjectResponse = "desktop-project-response:";
-    private const string AgentRequest = "desktop-agent-request:";
-    private const string AgentResponse = "desktop-agent-response:";
     private readonly EvteRiaContentHost host;
     private readonly DesktopOptions options;
     private readonly WebView2 browser = new() { Name = "Browser" };
@@ -27,9 +25,6 @@ internal sealed partial class MainWindow : Window, IDesktopShell
     private Exception? uiRuntimeInitializationError;
 
     public DesktopWorkspaces Workspaces { get; } = new();
-
-    /// <summary>The page's browser, for the windows that check it is ready.</summary>
-    internal WebView2 Browser => browser;
 
     internal MainWindow(EvteRiaContentHost host, DesktopOptions options)
     {
@@ -46,6 +41,7 @@ internal sealed partial class MainWindow : Window, IDesktopShell
             (command, arguments) => DesktopCommandRouter.DispatchAgentAsync(command, arguments, this),
             options.AgentPipe ?? BrasaRixAgentBridge.PipeName);
         AttachStudio();
+        Closing += (_, e) => GuardClose(e);
         Loaded += async (_, _) => await InitializeBrowserAsync();
         Closed += async (_, _) =>
         {
@@ -95,8 +91,9 @@ internal sealed partial class MainWindow : Window, IDesktopShell
     {
         // "desktop-window:<action>" strings come from the caption bridge that the content host
         // injects into the page; "desktop-project-request:" carries the page's native commands and
-        // "desktop-agent-response:" the page's answers to relayed agent commands.
+        // objects tagged desktopCommandRequest the page's answers to the commands run in it.
         using var message = JsonDocument.Parse(e.WebMessageAsJson);
+        if (message.RootElement.ValueKind == JsonValueKind.Object) CompletePageCommand(message.RootElement);
         if (message.RootElement.ValueKind != JsonValueKind.String) return;
         var text = message.RootElement.GetString()!;
         switch (text)
@@ -110,7 +107,6 @@ internal sealed partial class MainWindow : Window, IDesktopShell
         HandleStudioMessage(text, ref handled);
         if (handled) return;
         if (text.StartsWith(ProjectRequest, StringComparison.Ordinal)) await AnswerPageAsync(text[ProjectRequest.Length..]);
-        else if (text.StartsWith(AgentResponse, StringComparison.Ordinal)) CompletePageCommand(text[AgentResponse.Length..]);
     }
 
     private async Task AnswerPageAsync(string json)
@@ -133,8 +129,19 @@ internal sealed partial class MainWindow : Window, IDesktopShell
         browser.CoreWebView2?.PostWebMessageAsString(ProjectResponse + JsonSerializer.Serialize(new { requestId, result }));
     }
 
-    /// <summary>Relays a page-executed command to the page's scripts and waits for their answer.</summary>
-    public async Task<JsonElement> RunPageCommandAsync(string command, JsonElement arguments)
+    /// <summary>Runs a page-executed command through the page's own executeBrasaRixAgentCommand.</summary>
+    public Task<JsonElement> RunPageCommandAsync(string command, JsonElement arguments)
+        => RunPageFunctionAsync("() => executeBrasaRixAgentCommand(" + JsonSerializer.Serialize(command) + "," + arguments.GetRawText() + ")");
+
+    /// <summary>workspace_close_project: the page releases the exact clean current project (PluginProjectCloseRuntime).</summary>
+    public Task<JsonElement> CloseProjectAsync(JsonElement arguments)
+        => RunPageFunctionAsync("() => (" + PluginProjectCloseRuntime.Script + ")(" + arguments.GetRawText() + ")");
+
+    /// <summary>
+    /// Evaluates an async page function and waits for its value, which the page posts back tagged
+    /// with the request id, as the map capture does; the page not answering in five minutes fails.
+    /// </summary>
+    private async Task<JsonElement> RunPageFunctionAsync(string operation)
     {
         var requestId = Guid.NewGuid().ToString("N");
         var answer = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -146,7 +153,9 @@ internal sealed partial class MainWindow : Window, IDesktopShell
                 if (!uiRuntimeReady || browser.CoreWebView2 is null)
                     throw new InvalidOperationException("The desktop interface is not ready.");
                 await pageReady.Task;
-                browser.CoreWebView2.PostWebMessageAsString(AgentRequest + JsonSerializer.Serialize(new { requestId, command, arguments }));
+                await browser.ExecuteScriptAsync("void(async()=>{try{chrome.webview.postMessage({desktopCommandRequest:'" + requestId +
+                    "',result:await(" + operation + ")()});}catch(error){chrome.webview.postMessage({desktopCommandRequest:'" + requestId +
+                    "',error:String(error?.message??error)});}})()");
             }).Task.Unwrap();
             return await answer.Task.WaitAsync(TimeSpan.FromMinutes(5));
         }
@@ -156,15 +165,12 @@ internal sealed partial class MainWindow : Window, IDesktopShell
         }
     }
 
-    private void CompletePageCommand(string json)
+    private void CompletePageCommand(JsonElement message)
     {
-        using var response = JsonDocument.Parse(json);
-        var root = response.RootElement;
-        if (!root.TryGetProperty("requestId", out var id) || id.GetString() is not { } requestId ||
+        if (!message.TryGetProperty("desktopCommandRequest", out var id) || id.GetString() is not { } requestId ||
             !pageCommands.TryGetValue(requestId, out var pending)) return;
-        if (root.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.False)
-            pending.TrySetException(new InvalidOperationException(root.TryGetProperty("error", out var error) ? error.ToString() : "The page refused the command."));
-        else pending.TrySetResult(root.TryGetProperty("data", out var data) ? data.Clone() : JsonSerializer.SerializeToElement(new { ok = true }));
+        if (message.TryGetProperty("error", out var error)) pending.TrySetException(new InvalidOperationException(error.ToString()));
+        else pending.TrySetResult(message.TryGetProperty("result", out var result) ? result.Clone() : JsonSerializer.SerializeToElement(new { ok = true }));
     }
 
     /// <summary>Shows or hides this same window; model work goes on either way.</summary>
@@ -179,6 +185,9 @@ internal sealed partial class MainWindow : Window, IDesktopShell
         else Hide();
         return JsonSerializer.SerializeToElement(new { ok = true, visible = IsVisible });
     }).Task;
+
+    /// <summary>Workspace safety before the window closes (MainWindow.Windows.cs).</summary>
+    partial void GuardClose(System.ComponentModel.CancelEventArgs e);
 
     /// <summary>Studio services of the window (theme, zoom, language, workspace tabs, updates): MainWindow.Windows.cs.</summary>
     partial void AttachStudio();
