@@ -15,7 +15,9 @@ internal static partial class BrasaRixProjectStore
 {
     private static readonly SemaphoreSlim BuildingPreparation = new(1);
     private static readonly MemoryCache EditingIds = new(new MemoryCacheOptions { ExpirationScanFrequency = TimeSpan.FromMinutes(5) });
-    private static readonly string[] InlineMapCollections = new[] { "nodes", "links", "zones", "facilities", "transit_routes", "line_segments", "museq_units" };
+    // A map collection is inline (one JSON array in project_fields) only while it has no table of
+    // its own among the model collections.
+    private static string[] InlineMapCollections => new[] { "nodes", "links", "zones", "facilities", "transit_routes", "line_segments", "museq_units" }.Where(name => !ModelCollections.ContainsKey(name)).ToArray();
     internal const string TransportModelPackageFormat = "evteria_transport_model_package";
     internal const int TransportModelPackageVersion = 1;
     internal const string TransportModelDefinitionVersion = "transit-routes-1";
@@ -63,7 +65,7 @@ internal static partial class BrasaRixProjectStore
     /// </summary>
     private static readonly MemoryCache FeatureTiles = new(new MemoryCacheOptions { SizeLimit = 1024 * 1024 * 1024L, ExpirationScanFrequency = TimeSpan.FromMinutes(1) });
     private static readonly SemaphoreSlim[] FeatureTileGates = Enumerable.Range(0, 16).Select(_ => new SemaphoreSlim(1)).ToArray();
-    private static readonly string[] EditableMapCollections = new[] { "nodes", "links", "zones", "facilities" };
+    private static readonly string[] EditableMapCollections = new[] { "nodes", "links", "zones", "facilities", "buildings" };
     private static readonly string[] CollaborationStudyTables = new[]
     {
         "ms_nodes","ms_links","ms_link_types","ms_zones","ms_conversion_rates","ms_centroid_connectors",
