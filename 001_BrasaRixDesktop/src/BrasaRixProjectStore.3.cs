@@ -426,7 +426,7 @@ internal static partial class BrasaRixProjectStore
         // Re-inspects with no token, because the commit has already happened and the result must
         // describe it even if the caller has since cancelled.
         var paths = await InspectAsync(projectDirectory, CancellationToken.None);
-        if (prepareSearchIndexes) await PrepareSearchIndexesAsync(projectDirectory, CancellationToken.None);
+        if (prepareSearchIndexes) await PrepareSearchIndexesAsync(projectDirectory, changedCollections, CancellationToken.None);
         if (prepareRenderCache && renderChanges.Count > 0)
             await BrasaRixRenderCache.PrepareIncrementalAsync(projectDirectory, expectedRevision, renderChanges, progress, CancellationToken.None);
         Report("completed", "Incremental project changes ready", pending.Count);
