@@ -16,7 +16,8 @@ internal static class ActivityDemandService
     private sealed record Departure(string Origin, string Destination, string Mode, int Start, int End, string Unit, double Volume)
     { internal string LayerId => $"abm:{Mode}:{Start:0000}"; }
     private sealed record Layer(string id, string name, string unit, string kind, string implicitStatus, double expectedTotal);
-    internal static JsonElement Json(object? value) => JsonSerializer.SerializeToElement(value);
+    internal static JsonElement Json(object? value) => JsonSerializer.SerializeToElement(value, WebJson);
+    private static readonly JsonSerializerOptions WebJson = new(JsonSerializerDefaults.Web);
     internal static async Task<MatrixStoreRun> RunAsync(string projectPath,string inputPath,string? resultPath=null,CancellationToken token=default,IProgress<string>? progress=null,string? pythonOverride=null,JsonElement? outerLoop=null,string? expectedProjectId=null,long? expectedRevision=null)
     {
         await ComputationGate.WaitAsync(token);
