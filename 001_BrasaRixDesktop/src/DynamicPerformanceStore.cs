@@ -28,6 +28,13 @@ internal static class DynamicPerformanceStore
         // The OD interval is the one the result reports, five minutes when it reports none.
         int minutes = result["summary"]?["odIntervalMinutes"] is JsonValue value && value.TryGetValue(out double m) && m > 0 ? (int)Math.Round(m) : 5;
         Attached.AddOrUpdate(result, new DynamicIndicatorArchive.State(performance, demand, minutes));
+        // Every method's summary reports the demand the indicators account for and their
+        // conservation residual under the same names.
+        if (result["summary"] is JsonObject summary)
+        {
+            summary["totalDemand"] = performance.Whole.Requested;
+            summary["physicalResidual"] = Math.Abs(performance.Whole.Residual);
+        }
     }
 
     /// <summary>Writes the attached indicators into the run directory and points the result at them.</summary>
