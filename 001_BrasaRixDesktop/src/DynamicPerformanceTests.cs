@@ -151,7 +151,7 @@ internal static class DynamicPerformanceTests
             throw new Exception("Microscopic conservation failed.");
         // Ten one-minute periods cover the 600 s clock.
         if (archived.Performance.Periods.Length != 10) throw new Exception("Missing one-minute microscopic KPIs.");
-        var page = DynamicIndicatorQueries.Read(output, JsonSerializer.SerializeToElement(new { run = "micro-run" }), archived, "dynamic_od_page", JsonSerializer.SerializeToElement(new { draw = 1 }), () => []);
+        var page = DynamicIndicatorQueries.Read(output, JsonSerializer.SerializeToElement(new { id = "micro-run" }), archived, "dynamic_od_page", JsonSerializer.SerializeToElement(new { draw = 1 }), () => []);
         // The request has one origin-destination pair, so exactly one OD row is expected.
         if (page.GetProperty("data").GetArrayLength() != 1) throw new Exception("Microscopic OD page unavailable after reopening.");
         File.WriteAllText(Path.Combine(output, "micro-analytic.json"), JsonSerializer.Serialize(whole));
