@@ -111,7 +111,7 @@ internal static class ParkingLabTests
             await Wait("typeof study!=='undefined' && !!study && document.querySelectorAll('#editor .card').length===2");
             if(window.Title!="Parking")throw new Exception("Parking product title is inconsistent.");
             var catalog=await ParkingLabService.DispatchAsync(ParkingLabService.Json(new{operation="capabilities"}));
-            if(catalog.GetProperty("features").GetArrayLength()!=9||catalog.GetProperty("surveyApp").GetProperty("evidenceContract").GetString()!="parking-evidence-v1")throw new Exception("Parking catalogue or mobile evidence return path is missing.");
+            if(catalog.GetProperty("implemented").GetArrayLength()!=9||catalog.GetProperty("survey").GetProperty("evidenceSchema").GetString()!="parking-evidence-v1")throw new Exception("Parking catalogue or mobile evidence return path is missing.");
             await browser.ExecuteScriptAsync("document.querySelector('#parking-features').click()");
             await Wait("document.querySelector('#parking-feature-guide').open && document.querySelectorAll('[data-parking-feature]').length===10");
             using(var image=File.Create(Path.Combine(root,"parking-functions.png")))await browser.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png,image);
