@@ -1,3 +1,6 @@
+using System.Buffers.Binary;
+using System.IO.Compression;
+using System.Text;
 using BrasaRix.Desktop;
 using Xunit;
 
@@ -54,5 +57,90 @@ public sealed class ImportTests
         Assert.True(OsmModalPolicy.IsControlNode(new Dictionary<string, string> { ["highway"] = "traffic_signals" }));
         Assert.True(OsmModalPolicy.IsControlNode(new Dictionary<string, string> { ["foot"] = "no" }));
         Assert.False(OsmModalPolicy.IsControlNode(new Dictionary<string, string> { ["highway"] = "bus_stop" }));
+    }
+
+    /// <summary>Protobuf fields as the PBF format packs them: varints, length-delimited bytes, zigzag deltas.</summary>
+    private static byte[] Proto(params (int Field, object Value)[] fields)
+    {
+        var stream = new MemoryStream();
+        void Varint(ulong value) { for (; value >= 0x80; value >>= 7) stream.WriteByte((byte)(value | 0x80)); stream.WriteByte((byte)value); }
+        foreach (var (field, value) in fields)
+        {
+            if (value is ulong number) { Varint((ulong)field << 3); Varint(number); continue; }
+            var bytes = value switch { byte[] raw => raw, string text => Encoding.UTF8.GetBytes(text), _ => throw new ArgumentException() };
+            Varint((ulong)(field << 3 | 2)); Varint((ulong)bytes.Length); stream.Write(bytes);
+        }
+        return stream.ToArray();
+    }
+
+    private static byte[] Packed(IEnumerable<long> values, bool zigzagDeltas)
+    {
+        long previous = 0;
+        var stream = new MemoryStream();
+        foreach (var value in values)
+        {
+            ulong encoded = zigzagDeltas ? (ulong)(((value - previous) << 1) ^ ((value - previous) >> 63)) : (ulong)value;
+            previous = value;
+            for (; encoded >= 0x80; encoded >>= 7) stream.WriteByte((byte)(encoded | 0x80));
+            stream.WriteByte((byte)encoded);
+        }
+        return stream.ToArray();
+    }
+
+    /// <summary>
+    /// One zlib-compressed OSMData block: strings "", highway, traffic_signals, residential,
+    /// restriction, no_left_turn, from, via, to, type; nodes 1-3 (node 2 a signal), way 10 over
+    /// 1-2-3 and restriction relation 100 (from way 10, via node 2, to way 10).
+    /// </summary>
+    private static void WriteTinyPbf(string path, int? declaredSize = null)
+    {
+        string[] strings = ["", "highway", "traffic_signals", "residential", "restriction", "no_left_turn", "from", "via", "to", "type"];
+        var table = Proto(strings.Select(text => (1, (object)text)).ToArray());
+        var dense = Proto((1, Packed([1, 2, 3], true)), (8, Packed([419000000, 419000000, 419000000], true)), (9, Packed([124000000, 125000000, 126000000], true)),
+            (10, Packed([0, 1, 2, 0, 0], false)));
+        var way = Proto((1, 10UL), (2, Packed([1], false)), (3, Packed([3], false)), (8, Packed([1, 2, 3], true)));
+        var relation = Proto((1, 100UL), (2, Packed([9], false)), (3, Packed([4], false)), (8, Packed([6, 7, 8], false)), (9, Packed([10, 2, 10], true)), (10, Packed([1, 0, 1], false)));
+        var block = Proto((1, table), (2, Proto((2, dense))), (2, Proto((3, way))), (2, Proto((4, relation))), (17, 100UL));
+        var compressed = new MemoryStream();
+        using (var zlib = new ZLibStream(compressed, CompressionLevel.Fastest, true)) zlib.Write(block);
+        var blob = Proto((2, (ulong)(declaredSize ?? block.Length)), (3, compressed.ToArray()));
+        var header = Proto((1, "OSMData"), (3, (ulong)blob.Length));
+        using var output = File.Create(path);
+        Span<byte> length = stackalloc byte[4];
+        BinaryPrimitives.WriteInt32BigEndian(length, header.Length);
+        output.Write(length); output.Write(header); output.Write(blob);
+    }
+
+    [Fact]
+    public void OsmPbfReaderDecodesNodesWaysAndRelationsAndIndexesReferences()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "brasarix-import-" + Guid.NewGuid().ToString("N") + ".osm.pbf");
+        try
+        {
+            WriteTinyPbf(path);
+            var nodes = new List<OsmPbfNode>(); var ways = new List<OsmPbfWay>(); var relations = new List<OsmPbfRelation>();
+            // The filter passes nodes 2 and 3 only, as the import reads referenced nodes.
+            OsmPbfReader.Read(path, ways.Add, nodes.Add, id => id > 1, null!, CancellationToken.None, relations.Add);
+            Assert.Equal([2L, 3L], nodes.Select(node => node.Id));
+            Assert.Equal(12.5, nodes[0].Longitude, 9); Assert.Equal(41.9, nodes[0].Latitude, 9);
+            Assert.Equal("traffic_signals", nodes[0].Tags["highway"]);
+            Assert.Empty(nodes[1].Tags);
+            var refs = OsmPbfReader.DecodeReferenceDeltas(Assert.Single(ways).PackedReferenceDeltas);
+            Assert.Equal([1L, 2L, 3L], refs);
+            Assert.Equal("residential", ways[0].Tags["highway"]);
+            var restriction = Assert.Single(relations);
+            Assert.Equal("restriction", restriction.Tags["type"]);
+            Assert.Equal([("way", 10L, "from"), ("node", 2L, "via"), ("way", 10L, "to")], restriction.Members.Select(m => (m.Type, m.Reference, m.Role)));
+            // Endpoints count as shared at once; an interior node counts each visit, up to two.
+            using var index = new CompactOsmNodeIndex();
+            for (int i = 0; i < refs.Length; i++) index.RegisterReference(refs[i], i == 0 || i == refs.Length - 1);
+            Assert.Equal(2, index.GetUsage(1)); Assert.Equal(1, index.GetUsage(2)); Assert.Equal(2, index.GetUsage(3));
+            index.RegisterReference(2, false);
+            Assert.Equal(2, index.GetUsage(2));
+            // A blob that decompresses to another size than it declares is refused.
+            WriteTinyPbf(path, 7);
+            Assert.Throws<InvalidDataException>(() => OsmPbfReader.Read(path, _ => { }, _ => { }, null!, null!, CancellationToken.None));
+        }
+        finally { File.Delete(path); }
     }
 }
