@@ -148,7 +148,10 @@ public sealed class ImportTests
     [Fact]
     public async Task FileImportStreamsEachUploadedFileThroughTheImporter()
     {
+        var previous = Environment.GetEnvironmentVariable("BRASARIX_TRANSIT_NODE");
         Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_NODE", "node");
+        try
+        {
         const string boundary = "import-boundary";
         string Part(string name, string value, string? file = null) =>
             $"--{boundary}\r\nContent-Disposition: form-data; name=\"{name}\"" + (file is null ? "" : $"; filename=\"{file}\"") + $"\r\n\r\n{value}\r\n";
@@ -173,5 +176,7 @@ public sealed class ImportTests
         foreign.Request.Headers.Origin = "http://elsewhere.example"; foreign.Request.ContentType = context.Request.ContentType;
         await FileImportWorker.StreamAsync(foreign, ShellTests.EvteRiaRoot);
         Assert.Equal(403, foreign.Response.StatusCode);
+        }
+        finally { Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_NODE", previous); }
     }
 }
