@@ -152,30 +152,30 @@ public sealed class ImportTests
         Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_NODE", "node");
         try
         {
-        const string boundary = "import-boundary";
-        string Part(string name, string value, string? file = null) =>
-            $"--{boundary}\r\nContent-Disposition: form-data; name=\"{name}\"" + (file is null ? "" : $"; filename=\"{file}\"") + $"\r\n\r\n{value}\r\n";
-        var body = Part("format", "auto") + Part("names", "[\"stops.csv\",\"area.geojson\"]")
-            + Part("file", "name,lon,lat\nA,12.5,41.9\nB,12.6,41.8\n", "stops.csv")
-            + Part("file", "{\"type\":\"Polygon\",\"coordinates\":[[[12,41],[13,41],[13,42],[12,41]]]}", "area.geojson") + $"--{boundary}--\r\n";
-        var context = new DefaultHttpContext();
-        context.Request.Scheme = "http"; context.Request.Host = new HostString("localhost:5000");
-        context.Request.Headers.Origin = "http://localhost:5000";
-        context.Request.ContentType = "multipart/form-data; boundary=" + boundary;
-        context.Request.Body = new MemoryStream(Encoding.UTF8.GetBytes(body));
-        var response = new MemoryStream();
-        context.Response.Body = response;
-        await FileImportWorker.StreamAsync(context, ShellTests.EvteRiaRoot);
-        var lines = Encoding.UTF8.GetString(response.ToArray()).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => System.Text.Json.JsonDocument.Parse(line).RootElement).ToArray();
-        Assert.Equal(["layer", "layer", "done"], lines.Select(line => line.GetProperty("type").GetString()));
-        Assert.Equal(2, lines[0].GetProperty("count").GetInt32());
-        Assert.Equal("area.geojson", lines[1].GetProperty("name").GetString());
-        // A cross-origin upload is refused before anything is read.
-        var foreign = new DefaultHttpContext();
-        foreign.Request.Scheme = "http"; foreign.Request.Host = new HostString("localhost:5000");
-        foreign.Request.Headers.Origin = "http://elsewhere.example"; foreign.Request.ContentType = context.Request.ContentType;
-        await FileImportWorker.StreamAsync(foreign, ShellTests.EvteRiaRoot);
-        Assert.Equal(403, foreign.Response.StatusCode);
+            const string boundary = "import-boundary";
+            string Part(string name, string value, string? file = null) =>
+                $"--{boundary}\r\nContent-Disposition: form-data; name=\"{name}\"" + (file is null ? "" : $"; filename=\"{file}\"") + $"\r\n\r\n{value}\r\n";
+            var body = Part("format", "auto") + Part("names", "[\"stops.csv\",\"area.geojson\"]")
+                + Part("file", "name,lon,lat\nA,12.5,41.9\nB,12.6,41.8\n", "stops.csv")
+                + Part("file", "{\"type\":\"Polygon\",\"coordinates\":[[[12,41],[13,41],[13,42],[12,41]]]}", "area.geojson") + $"--{boundary}--\r\n";
+            var context = new DefaultHttpContext();
+            context.Request.Scheme = "http"; context.Request.Host = new HostString("localhost:5000");
+            context.Request.Headers.Origin = "http://localhost:5000";
+            context.Request.ContentType = "multipart/form-data; boundary=" + boundary;
+            context.Request.Body = new MemoryStream(Encoding.UTF8.GetBytes(body));
+            var response = new MemoryStream();
+            context.Response.Body = response;
+            await FileImportWorker.StreamAsync(context, ShellTests.EvteRiaRoot);
+            var lines = Encoding.UTF8.GetString(response.ToArray()).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => System.Text.Json.JsonDocument.Parse(line).RootElement).ToArray();
+            Assert.Equal(["layer", "layer", "done"], lines.Select(line => line.GetProperty("type").GetString()));
+            Assert.Equal(2, lines[0].GetProperty("count").GetInt32());
+            Assert.Equal("area.geojson", lines[1].GetProperty("name").GetString());
+            // A cross-origin upload is refused before anything is read.
+            var foreign = new DefaultHttpContext();
+            foreign.Request.Scheme = "http"; foreign.Request.Host = new HostString("localhost:5000");
+            foreign.Request.Headers.Origin = "http://elsewhere.example"; foreign.Request.ContentType = context.Request.ContentType;
+            await FileImportWorker.StreamAsync(foreign, ShellTests.EvteRiaRoot);
+            Assert.Equal(403, foreign.Response.StatusCode);
         }
         finally { Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_NODE", previous); }
     }
