@@ -24,7 +24,7 @@ internal static class StudioActivityStatus
     /// <summary>
     /// The weak table gives each window one stable id without keeping closed windows alive.
     /// </summary>
-    private static readonly Runtime.CompilerServices.ConditionalWeakTable<Window,OwnerScope> Scopes=new();
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Window,OwnerScope> Scopes=new();
     private static readonly System.Threading.AsyncLocal<string?> CurrentScope=new();
     private static readonly object Gate=new();
     private static readonly Dictionary<string,Activity> Active=new(StringComparer.Ordinal);
