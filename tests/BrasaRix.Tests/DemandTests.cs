@@ -156,4 +156,31 @@ public sealed class DemandTests
         await Assert.ThrowsAsync<InvalidDataException>(() => AssignmentOdPreferences.DispatchAsync(Json(new { action = "save", columns = new[] { "demand", "demand" } })));
         await Assert.ThrowsAsync<InvalidDataException>(() => AssignmentOdPreferences.DispatchAsync(Json(new { action = "save", columns = new[] { "secret" } })));
     }
+    [Fact]
+    public async Task NativeDemandRowsPackPerLayerAndPromoteTheRunToPackedStorage()
+    {
+        var project = BareProject();
+        var run = await MatrixStore.BeginAsync(project, 4, Json(new[] { new { id = "a" }, new { id = "b" } }),
+            Json(new[] { new { id = "total" }, new { id = "car" } }));
+        var records = new[]
+        {
+            new BaseModelNumerics_GPT.DemandRecord_GPT(0, 1, 0, 6, BaseModelNumerics_GPT.DemandCellState_GPT.Value),
+            new BaseModelNumerics_GPT.DemandRecord_GPT(0, 1, -1, 0, BaseModelNumerics_GPT.DemandCellState_GPT.Complete),
+            new BaseModelNumerics_GPT.DemandRecord_GPT(1, 1, 1, 0, BaseModelNumerics_GPT.DemandCellState_GPT.Unavailable),
+            new BaseModelNumerics_GPT.DemandRecord_GPT(1, 1, -1, 0, BaseModelNumerics_GPT.DemandCellState_GPT.Complete)
+        };
+        var rows = MatrixStore.PackNativeDemandOrigin(new BaseModelNumerics_GPT.DemandRow_GPT(0, 1, records), 2, 2, ["total", "car"]);
+        Assert.Equal(["total", "car"], rows.Select(r => r.LayerId));
+        Assert.Equal(6, MatrixRowCodec.ReadCell(rows[0].Payload, 0).Value);
+        Assert.Throws<InvalidDataException>(() => MatrixStore.PackNativeDemandOrigin(
+            new BaseModelNumerics_GPT.DemandRow_GPT(0, 1, records[..2]), 2, 2, ["total", "car"]));
+        await MatrixStore.AppendNativeOriginsAsync(project, run, rows);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => MatrixStore.AppendNativeOriginsAsync(project, run, rows[..1]));
+        var empty = MatrixRowCodec.Create(2);
+        await MatrixStore.AppendNativeOriginsAsync(project, run, [new NativeDemandOrigin("total", 0, empty), new NativeDemandOrigin("car", 0, empty)]);
+        var published = await MatrixStore.CompleteAsync(project, run);
+        Assert.Equal(3, published.StorageVersion);
+        Assert.Equal(6, published.Layers[0].Total);
+        Assert.Equal(1, published.Layers[1].UnavailableCells);
+    }
 }
