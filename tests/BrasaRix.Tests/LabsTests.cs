@@ -74,4 +74,24 @@ public sealed class LabsTests
         File.WriteAllText(Path.Combine(path, SignalSupplyStore_GPT.FileName_GPT), "null");
         Assert.Throws<InvalidDataException>(() => SignalSupplyStore_GPT.Read_GPT(path));
     }
+
+    static string Python() => (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
+        .Select(d => Path.Combine(d, "python3")).First(File.Exists);
+
+    [Fact]
+    public async Task TerrainWorkerRelaysRepliesAndRefusesUnknownScripts()
+    {
+        Environment.SetEnvironmentVariable("BRASARIX_TERRAIN_PYTHON", Python());
+        Assert.Throws<InvalidDataException>(() => new TerrainWorker("other.py"));
+        string root = Module("terrain");
+        Directory.CreateDirectory(Path.Combine(root, "source"));
+        File.WriteAllText(Path.Combine(root, "source", "ground.asc"), "ncols 2\nnrows 2\nxllcorner 12\nyllcorner 42\ncellsize 0.01\nNODATA_value -9999\n10 12\n10 12\n");
+        await using var worker = new TerrainWorker();
+        var built = await worker.RequestAsync(new { command = "build", sourceDirectory = Path.Combine(root, "source"), outputPath = Path.Combine(root, "run"), bounds = new[] { 12.0, 42.0, 12.02, 42.02 } });
+        Assert.Equal(4, built.GetProperty("cells").GetInt32());
+        // A worker error reply surfaces as InvalidDataException and leaves the worker usable.
+        await Assert.ThrowsAsync<InvalidDataException>(() => worker.RequestAsync(new { command = "unknown", terrainPath = Path.Combine(root, "run") }));
+        var sampled = await worker.RequestAsync(new { command = "sample", terrainPath = Path.Combine(root, "run"), points = new[] { new[] { 12.005, 42.005 } } });
+        Assert.Equal(10, sampled.GetProperty("samples")[0].GetDouble());
+    }
 }
