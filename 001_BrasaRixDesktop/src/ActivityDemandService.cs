@@ -105,7 +105,7 @@ internal static class ActivityDemandService
         }
         finally{ComputationGate.Release();}
     }
-    internal static async Task<MatrixStoreRun> PublishAsync(string projectPath,string projectId,long revision,IReadOnlyCollection<string> currentZones,JsonElement payload,string artifacts,CancellationToken token,JsonElement? outerLoop=null)
+    internal static async Task<MatrixStoreRun> PublishAsync(string projectPath,string projectId,long revision,IReadOnlyCollection<string> currentZones,JsonElement payload,string artifacts,CancellationToken token=default,JsonElement? outerLoop=null)
     {
         string? publicationId=null;
         try

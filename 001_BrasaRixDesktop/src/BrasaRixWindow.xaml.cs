@@ -87,7 +87,7 @@ window.addEventListener('load', async()=>{
                     }
                     // The first result message completes the test, and TrySetResult ignores later
                     // ones.
-                    if(json.RootElement.TryGetProperty("savedOpenRegression",out _)) done.TrySetResult(e.WebMessageAsJson);
+                    if(json.RootElement.TryGetProperty("savedOpenRegression",out JsonElement _)) done.TrySetResult(e.WebMessageAsJson);
                 };
                 // Registered before navigation so the script runs on the first document.
                 await browser.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync("window.savedFixtureProject="+JsonSerializer.Serialize(project)+";"+Script);

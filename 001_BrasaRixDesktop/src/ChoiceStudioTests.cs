@@ -29,7 +29,7 @@ internal static class ChoiceStudioTests
                 new() { Code = "cycle", Label = "Cycle", SourceValue = "cycle", Nest = "active" }],
             Attributes = [new() { Name = "travel_time", Unit = "min/one-way", Scale = 60, Column = "Time" },
                 new() { Name = "travel_cost", Unit = "EUR/commute-day", Scale = 10, Column = "Cost" }] };
-        document = ChoiceStudyStore.Save(root, document with { Name = form.Name, SourceRelativePath = imported.relative, SourceSha256 = imported.hash,
+        document = ChoiceStudyStore.Save(root, document with { Name = form.Name, SourceRelativePath = imported.Relative, SourceSha256 = imported.Hash,
             Form = JsonSerializer.SerializeToNode(form)!.AsObject() });
         // stale keeps the revision from before the next save. Saving it afterwards must throw,
         // because the store has already moved past that revision.
@@ -37,8 +37,8 @@ internal static class ChoiceStudioTests
         document = ChoiceStudyStore.Save(root, document);
         Throws(() => ChoiceStudyStore.Save(root, stale), "Concurrent revision must be rejected.");
         Throws(() => ChoiceStudyStore.Contained(root, "../outside.json"), "Traversal must be rejected.");
-        JsonObject inspect = new() { ["operation"] = "inspect", ["sourceFileSha256"] = imported.hash,
-            ["source"] = new JsonObject { ["path"] = ChoiceStudyStore.Contained(root, imported.relative), ["relativePath"] = imported.relative, ["format"] = "csv" } };
+        JsonObject inspect = new() { ["operation"] = "inspect", ["sourceFileSha256"] = imported.Hash,
+            ["source"] = new JsonObject { ["path"] = ChoiceStudyStore.Contained(root, imported.Relative), ["relativePath"] = imported.Relative, ["format"] = "csv" } };
         var runner = new ChoiceAuthoringRunner(installation);
         ChoiceExtensionTests.RunAsync(root, runner).GetAwaiter().GetResult();
         var inspection = runner.RunAsync(inspect, CancellationToken.None).GetAwaiter().GetResult();
@@ -96,13 +96,13 @@ internal static class ChoiceStudioTests
             var hashBefore = ChoiceStudyStore.Hash(filename); questionnaireRoot = Path.Combine(root, "questionnaire-study");
             questionnaire = ChoiceStudyStore.Create(questionnaireRoot);
             var sourceImport = ChoiceStudyStore.Import(questionnaireRoot, filename);
-            JsonObject questionnaireInspect = new() { ["operation"] = "inspect", ["sourceFileSha256"] = sourceImport.hash,
-                ["source"] = new JsonObject { ["path"] = ChoiceStudyStore.Contained(questionnaireRoot, sourceImport.relative), ["relativePath"] = sourceImport.relative, ["format"] = "xlsx" } };
+            JsonObject questionnaireInspect = new() { ["operation"] = "inspect", ["sourceFileSha256"] = sourceImport.Hash,
+                ["source"] = new JsonObject { ["path"] = ChoiceStudyStore.Contained(questionnaireRoot, sourceImport.Relative), ["relativePath"] = sourceImport.Relative, ["format"] = "xlsx" } };
             var inspected = runner.RunAsync(questionnaireInspect, CancellationToken.None).GetAwaiter().GetResult();
             // The null-conditional reads make missing fields fail the check instead of throwing.
             Check(inspected["ok"]?.GetValue<bool>() == true && inspected["survey"]?["format"]?.ToString() == "mobility_manager", "Historical questionnaire recognized after immutable copy.");
             ChoiceForm questionnaireForm = new() { Name = "Historical questionnaire acceptance", Site = first["site"]!.ToString(), Year = first["year"]!.ToString(), Survey = inspected["survey"]!.DeepClone().AsObject() };
-            questionnaire = ChoiceStudyStore.Save(questionnaireRoot, questionnaire with { SourceRelativePath = sourceImport.relative, SourceSha256 = sourceImport.hash,
+            questionnaire = ChoiceStudyStore.Save(questionnaireRoot, questionnaire with { SourceRelativePath = sourceImport.Relative, SourceSha256 = sourceImport.Hash,
                 Form = JsonSerializer.SerializeToNode(questionnaireForm)!.AsObject() });
             // int.Parse throws if the manifest year is not an integer.
             questionnaireInspect["operation"] = "questionnaire"; questionnaireInspect["site"] = questionnaireForm.Site; questionnaireInspect["year"] = int.Parse(questionnaireForm.Year!);
@@ -128,10 +128,10 @@ internal static class ChoiceStudioTests
                 // the study root.
                 var environment = await CoreWebView2Environment.CreateAsync(userDataFolder: Path.Combine(root, "webview-test")).WaitAsync(TimeSpan.FromSeconds(30));
                 var template = await runner.RunAsync(new JsonObject { ["operation"] = "rp_template" });
-                Capture(new ChoicePlanningWindow(true, form, template: template["template"]!.AsObject()), root, "native-designer.png");
+                Capture(new ChoicePlanningWindow(true, form, rpTemplate: template["template"]!.AsObject()), root, "native-designer.png");
                 Capture(new ChoicePlanningWindow(false, form), root, "native-starting-model.png");
                 Capture(new ChoiceSupplyWindow(form, ["Origin", "Destination", "Mode"]), root, "native-supply-editor.png");
-                ChoicePlanningWindow designDialog = new(true, form, template: template["template"]!.AsObject())
+                ChoicePlanningWindow designDialog = new(true, form, rpTemplate: template["template"]!.AsObject())
                     { ShowInTaskbar = false, WindowStartupLocation = WindowStartupLocation.Manual, Left = -16000, Top = -16000 };
                 // This is queued before ShowDialog, which blocks, and runs once the modal loop is
                 // idle and laid out. It clicks the last button of the first StackPanel that holds

@@ -131,7 +131,7 @@ internal static class LegendDesktopWebViewTests
                     }
                     // Only the final report completes the run. TrySetResult ignores any later
                     // report.
-                    if(json.RootElement.TryGetProperty("savedOpenRegression",out _))finished.TrySetResult(args.WebMessageAsJson);
+                    if(json.RootElement.TryGetProperty("savedOpenRegression",out JsonElement _))finished.TrySetResult(args.WebMessageAsJson);
                 };
                 // The project path is serialized as a JSON string literal, so quotes and
                 // backslashes survive. The script is registered before navigation so it runs on

@@ -221,7 +221,7 @@ window.addEventListener('load', async()=>{
                         // complete left click at one point.
                         foreach(var type in new[]{"mouseMoved","mousePressed","mouseReleased"})
                             await browser.CoreWebView2.CallDevToolsProtocolMethodAsync("Input.dispatchMouseEvent",System.Text.Json.JsonSerializer.Serialize(new{type,x,y,button=type=="mouseMoved"?"none":"left",clickCount=1}));
-                    } else if(json.RootElement.TryGetProperty("savedOpenRegression",out _)) done.TrySetResult(e.WebMessageAsJson);
+                    } else if(json.RootElement.TryGetProperty("savedOpenRegression",out JsonElement _)) done.TrySetResult(e.WebMessageAsJson);
                 };
                 // Registered before Source is set so that it is already in place for the first
                 // document. The project path is serialized as a JSON string so quotes and

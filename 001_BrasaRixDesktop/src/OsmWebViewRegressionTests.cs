@@ -202,7 +202,7 @@ window.addEventListener('load', async () => {
                           string runId=args.GetProperty("runId").GetString()!;
                           // The zoning input must arrive through the chunked staging token, never
                           // inline.
-                          if(args.TryGetProperty("input",out _))
+                          if(args.TryGetProperty("input",out JsonElement _))
                               throw new InvalidDataException("Regression sent a monolithic zoning input.");
                           string target=Path.Combine(testProject,"reports","zoning-input.json");
                           await AutomaticZoningInputStaging.ConsumeAsync(testProject,runId,
@@ -252,10 +252,10 @@ window.addEventListener('load', async () => {
                   browser.CoreWebView2.PostWebMessageAsString("desktop-project-response:"+JsonSerializer.Serialize(new{requestId,ok=result}));
                   return;
               }
-              if(!message.RootElement.TryGetProperty("osmWebViewRegression",out _))return;
+              if(!message.RootElement.TryGetProperty("osmWebViewRegression",out JsonElement _))return;
               // Every tagged event is logged, but only one carrying ok ends the run.
               File.AppendAllText(Path.Combine(output,"events.jsonl"),e.WebMessageAsJson+"\n");
-              if(message.RootElement.TryGetProperty("ok",out _))completion.TrySetResult(e.WebMessageAsJson); };
+              if(message.RootElement.TryGetProperty("ok",out JsonElement _))completion.TrySetResult(e.WebMessageAsJson); };
             browser.CoreWebView2.WebResourceResponseReceived+=(_,e)=>{if(e.Response.StatusCode>=400)Record("events.jsonl",new{phase="http-error",uri=e.Request.Uri,status=e.Response.StatusCode});};
             string script=Script;
             // The fixture must sit at <project>/cache/regional-pbf/study-area-osm.json; two levels

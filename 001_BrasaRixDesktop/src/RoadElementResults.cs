@@ -182,10 +182,10 @@ SELECT 1 FROM ms_assignment_runs WHERE run_id=$run AND project_id=$project AND s
             check.Parameters.AddWithValue("$project", project.ProjectId);
             check.Parameters.AddWithValue("$revision", project.Revision);
             if (check.ExecuteScalar() is null) return new(new());
-            var ordinals = StaticResultArchive.Ordinals(connection, runId);
+            var runOrdinals = StaticResultArchive.Ordinals(connection, runId);
             // Null ordinals switch to run-id mode. The ordinals then come from ms_assignment_arcs
             // at query time.
-            return ordinals is null ? new(new(), runId) : new(ordinals);
+            return runOrdinals is null ? new(new(), runId) : new(runOrdinals);
         }
         var simulationId = context["simulationId"]?.ToString();
         if (string.IsNullOrEmpty(simulationId)) return new(new());

@@ -151,7 +151,7 @@ internal static class RoadResultGraphics
                 var writer = spool.Get($"{z}-{x}-{y}");
                 writer.Write(ordinal); writer.Write(flags);
                 writer.Write(flow); writer.Write(speed); writer.Write(actual); writer.Write(length); writer.Write(time); writer.Write(roadName);
-                writer.Write(path.Points.Length); foreach (var point in path.Points) { writer.Write(point.X); writer.Write(point.Y); }
+                writer.Write(path.Points.Length); foreach (var point in path.Points) { writer.Write(point.Longitude); writer.Write(point.Latitude); }
             }, MinZoom, MaxZoom);
             count++;
         }

@@ -94,7 +94,7 @@ static class SimulationPresentation
             StudioActivityStatus.Report(operation, "Simulation", message);
             // A missing or false "running" closes the activity as succeeded, while true keeps it
             // open for further messages. A non-boolean value throws.
-            if (!args.TryGetProperty("running", out var running) || !running.GetBoolean()) StudioActivityStatus.Finish(operation, message, succeeded: true);
+            if (!args.TryGetProperty("running", out var running) || !running.GetBoolean()) StudioActivityStatus.Finish(operation, message, failed: false);
             return JsonSerializer.SerializeToElement(new { ok = true });
         }
         // Scope is part of the row key, so only these five values can ever be stored.

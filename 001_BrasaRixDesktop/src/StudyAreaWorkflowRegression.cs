@@ -849,7 +849,7 @@ internal static class StudyAreaWorkflowRegression
                         return;
                     }
                     if (!incoming.RootElement.TryGetProperty(
-                        "studyAreaRegression", out _))
+                        "studyAreaRegression", out JsonElement _))
                         return;
                     File.AppendAllText(Path.Combine(
                         request.Output, phase + "-events.jsonl"),
@@ -857,7 +857,7 @@ internal static class StudyAreaWorkflowRegression
                     // Progress events are logged but do not finish the phase. Only a message
                     // carrying ok completes it, whether ok is true or false, and later messages
                     // are ignored by TrySetResult.
-                    if (incoming.RootElement.TryGetProperty("ok", out _))
+                    if (incoming.RootElement.TryGetProperty("ok", out JsonElement _))
                         done.TrySetResult(incoming.RootElement.Clone());
                 }
                 catch (Exception ex)

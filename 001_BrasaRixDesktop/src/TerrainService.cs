@@ -105,7 +105,7 @@ internal static class TerrainService
                     lock (job.Gate) { job.Result = result; job.State = "completed"; job.Message = "Terrain operation saved"; }
                     StudioActivityStatus.Finish(activityId, "Completata");
                 } catch (OperationCanceledException) { lock (job.Gate) { job.State = "cancelled"; job.Message = "Cancelled; unpublished preparation files may remain."; } StudioActivityStatus.Finish(activityId, "Annullata"); }
-                catch (Exception ex) { lock (job.Gate) { job.State = "failed"; job.Message = ex.Message; } StudioActivityStatus.Finish(activityId, ex.Message, fault: true); }
+                catch (Exception ex) { lock (job.Gate) { job.State = "failed"; job.Message = ex.Message; } StudioActivityStatus.Finish(activityId, ex.Message, failed: true); }
                 finally { gate.Release(); }
             });
             return Json(new { jobId, status = "running" });

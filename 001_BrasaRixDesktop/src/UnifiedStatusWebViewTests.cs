@@ -81,7 +81,7 @@ static class UnifiedStatusWebViewTests {
                     // String messages are bridge requests. Objects are accepted only as the
                     // script's tagged result, and others are ignored.
                     if (json.RootElement.ValueKind != JsonValueKind.String) {
-                        if (json.RootElement.TryGetProperty("savedOpenRegression", out _))
+                        if (json.RootElement.TryGetProperty("savedOpenRegression", out JsonElement _))
                             done.TrySetResult(e.WebMessageAsJson);
                         return;
                     }
