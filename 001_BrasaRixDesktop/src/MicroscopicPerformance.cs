@@ -101,7 +101,7 @@ internal sealed class MicroscopicPerformance
    var pa=Enumerable.Range(0,links.Length).Select(road=>ToPeriod(k,road,Arc(k,road))).ToArray();
    samplingPending+=admitted[k]-arrived[k];queuedPending+=requested[k]-admitted[k];
    double completed=pa.Sum(a=>a.CompletedCohortHours),vehicleKm=pa.Sum(a=>a.VehicleKm);
-   periods[k]=new(clock[k],clock[k+1],requested[k],admitted[k],arrived[k],samplingPending,queuedPending,peak[k],peakTime[k],pa.Sum(a=>a.VehicleHours),vehicleKm,pa.Sum(a=>a.DelayHours),waitingHours[k],completed>0?vehicleKm/completed:null,0,pa)with{IntervalSeconds=60};
+   periods[k]=new DynamicPerformance.Period(clock[k],clock[k+1],requested[k],admitted[k],arrived[k],samplingPending,queuedPending,peak[k],peakTime[k],pa.Sum(a=>a.VehicleHours),vehicleKm,pa.Sum(a=>a.DelayHours),waitingHours[k],completed>0?vehicleKm/completed:null,0,pa)with{IntervalSeconds=60};
   }
   var total=DynamicPerformance.Combine(periods,0) with{Arcs=periods.SelectMany(p=>p.Arcs).GroupBy(a=>a.Ordinal).Select(g=>DynamicPerformance.CombineArcs(g.ToArray(),start,end)).ToArray()};
   var cohorts=trips.Values.Where(t=>t.Departure>=start).GroupBy(t=>
