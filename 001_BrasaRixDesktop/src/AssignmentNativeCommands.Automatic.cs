@@ -9,6 +9,6 @@ internal static partial class AssignmentNativeCommands
 
     static partial void DispatchAutomatic(string command, JsonElement args, ref Task<JsonElement>? reply)
     {
-        if (AutomaticAssignmentJobs_GPT.Handles_GPT(command)) reply = AutomaticAssignmentJobs_GPT.Dispatch_GPT(command, args);
+        if (reply is null && AutomaticAssignmentJobs_GPT.Handles_GPT(command)) reply = AutomaticAssignmentJobs_GPT.Dispatch_GPT(command, args);
     }
 }

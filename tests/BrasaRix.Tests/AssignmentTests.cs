@@ -1,5 +1,6 @@
 using System.Text.Json;
 using BrasaRix.AssignmentContract_GPT;
+using BrasaRix.Desktop;
 using Xunit;
 
 namespace BrasaRix.Tests;
@@ -42,5 +43,19 @@ public sealed class AssignmentTests
         Assert.Equal(1800, AssignmentMethods_GPT.Read_GPT(Json(new { algorithm = "rigid_capacity", demandLaw = law })).DemandLaw.ZeroDemandCost);
         Assert.Throws<ArgumentException>(() => AssignmentMethods_GPT.Read_GPT(Json(new { algorithm = "luce", demandLaw = law })));
         Assert.Null(AssignmentMethods_GPT.Read_GPT(Json(new { algorithm = "luce", demandLaw = (object?)null })).DemandLaw);
+    }
+
+    [Fact]
+    public async Task MethodCatalogueListsEveryOperationalMethodWithTheRecommendedDefaults()
+    {
+        Assert.True(AssignmentNativeCommands.Handles("assignment_methods"));
+        var catalog = (await AssignmentNativeCommands.DispatchAsync("assignment_methods", Json(new { }))).GetProperty("catalog");
+        var ids = catalog.GetProperty("methods").EnumerateArray().Select(method => method.GetProperty("id").GetString()!).ToArray();
+        Assert.Equal(14, ids.Length);
+        Assert.Contains("luce", ids);
+        Assert.DoesNotContain("msa", ids);
+        Assert.DoesNotContain("vc_pbcd", ids);
+        Assert.Equal("luce", catalog.GetProperty("defaults").GetProperty("algorithm").GetString());
+        await Assert.ThrowsAsync<ArgumentException>(() => AssignmentNativeCommands.DispatchAsync("assignment_unknown", Json(new { })));
     }
 }
