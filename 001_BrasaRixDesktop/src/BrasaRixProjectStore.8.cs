@@ -421,6 +421,19 @@ internal static partial class BrasaRixProjectStore
             await ExecuteNonQueryAsync(connection, transaction, sql, cancellationToken);
             completed++;
         }
+        // Once the file holds planner statistics, an index without its own statistics loses to
+        // the analysed ones, so each navigation index is analysed on its own (the table rows are
+        // not rescanned for the other indexes).
+        await using var statistics = connection.CreateCommand();
+        statistics.Transaction = transaction;
+        statistics.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name='sqlite_stat1';";
+        if (Convert.ToInt64(await statistics.ExecuteScalarAsync(cancellationToken), System.Globalization.CultureInfo.InvariantCulture) > 0)
+        {
+            var names = ModelCollections.Keys.SelectMany(collection => new[] { "ix_" + collection + "_name_ASC", "ix_" + collection + "_name_DESC" })
+                .Concat(linkIndexes.Select(index => index.Sql.Split(' ')[5]));
+            foreach (var name in names)
+                await ExecuteNonQueryAsync(connection, transaction, "ANALYZE " + QuoteIdentifier(name) + ";", cancellationToken);
+        }
         // The final report has completed equal to total.
         progress?.Invoke("Native navigation indexes ready", completed, total);
     }
