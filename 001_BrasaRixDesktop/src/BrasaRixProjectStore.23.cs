@@ -100,7 +100,7 @@ internal static partial class BrasaRixProjectStore
         if (!defaultOrder)
         {
             command.Parameters.AddWithValue("$orderPath", BuildJsonPath(query.OrderColumn!));
-            orderExpression = TableFieldExpression(connection, query.OrderColumn!, "$orderPath");
+            orderExpression = TableOrderExpression(connection, query.OrderColumn!, "$orderPath");
         }
 
         // The target row must also pass every filter; a row hidden by the current view yields null

@@ -78,7 +78,8 @@ internal readonly record struct BrasaRixProjectElementIdentity(string InternalId
     private static string? IdText(JsonElement value) => value.ValueKind switch
     {
         JsonValueKind.String => value.GetString() is { Length: > 0 } text ? text : null,
-        JsonValueKind.Number => value.GetRawText(),
+        // Numbers and booleans keep their raw JSON text, as ReadScalarId does.
+        JsonValueKind.Number or JsonValueKind.True or JsonValueKind.False => value.GetRawText(),
         _ => null
     };
 }

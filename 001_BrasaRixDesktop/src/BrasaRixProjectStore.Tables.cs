@@ -49,7 +49,7 @@ internal static partial class BrasaRixProjectStore
         else
         {
             command.Parameters.AddWithValue("$orderPath", BuildJsonPath(query.OrderColumn));
-            var expression = TableFieldExpression(connection, query.OrderColumn, "$orderPath");
+            var expression = TableOrderExpression(connection, query.OrderColumn, "$orderPath");
             order = $"({expression}) IS NULL, {expression} COLLATE NOCASE {(query.OrderDescending ? "DESC" : "ASC")}, entity.ordinal ASC";
         }
         command.Parameters.AddWithValue("$start", query.Start);
