@@ -75,6 +75,13 @@ public sealed class TransitTests
         Assert.Single(CalendarFiles.Active(scenario, start.AddDays(2)));
         Assert.Empty(CalendarFiles.Active(scenario, start.AddDays(3)));
         Assert.Throws<InvalidDataException>(() => CalendarFiles.Validate(scenario with { End = start.AddDays(CalendarFiles.MaximumDays) }));
+        // Multimodal rules: transit needs a reviewed service; a transit-only calendar needs no road reference.
+        var population = new[] { new CalendarPopulation("o", "d", 100, 0.6) };
+        var service = new CalendarTransitOptions(Guid.NewGuid().ToString("N"), "peak", "fixed", "exponential",
+            [new CalendarPatternTimes("bus", [60], "Reviewed")], [new CalendarTransitAccess("o", "s1", 5, 5)], [], []);
+        Assert.Throws<ArgumentException>(() => CalendarFiles.Validate(scenario with { Multimodal = new CalendarMultimodalOptions(true, true, "common", "Evidence", population) }));
+        CalendarFiles.Validate(scenario with { SourceRunId = "", Multimodal = new CalendarMultimodalOptions(false, true, "baseline-mode", "Evidence", population, Service: service) });
+        Assert.Throws<ArgumentException>(() => CalendarFiles.Validate(scenario with { SourceRunId = "", Multimodal = new CalendarMultimodalOptions(false, true, "baseline-mode", "Evidence", population, Service: service with { RoadContext = "coupled" }) }));
     }
 
     private static string Supply(string folder, string mode)
