@@ -108,7 +108,7 @@ internal sealed class OsmWebViewProjectPersistence : IAsyncDisposable {
         // throws.
         await using (value) {
             if (command == "abort_project_replace") return new { ok = true };
-            var (identity, lifecycle) = await ProjectRenderingLifecycle.CompleteAsync(
+            var (lifecycle, identity) = await ProjectRenderingLifecycle.CompleteAsync(
                 value,
                 lifecycleProgress,
                 deferRendering);
