@@ -139,6 +139,9 @@ internal static partial class BrasaRixProjectStore
 
         internal bool IsMemberWay(long id) => memberWays.ContainsKey(id);
 
+        /// <summary>Node members carry free roles (label, admin_centre...), as in ObserveDescendant.</summary>
+        internal bool IsExcludedMember(OsmPbfRelationMember member) => member.Type == "node";
+
         internal void SelectWay(long id)
         {
             if (!memberWays.TryGetValue(id, out List<long>? pending)) return;
@@ -267,6 +270,7 @@ internal static partial class BrasaRixProjectStore
             if (polygons.Count == 0) throw new InvalidDataException("Study-area geometry is empty.");
             return new PbfSelectionPolygon(polygons);
         }
+        internal bool Contains((double Longitude, double Latitude) point) => Contains(point.Longitude, point.Latitude);
         internal bool Contains(double longitude, double latitude)
         {
             // Cheap rejection before any ring test.

@@ -73,7 +73,7 @@ internal static partial class BrasaRixProjectStore
                 // finished finds the file present and does not download it twice.
                 // updateSharedSource still forces a download for each caller that asked for it.
                 if (updateSharedSource || !File.Exists(sourcePath))
-                    await DownloadRegionalPbfAsync(sourceUrl, sourcePath, progress, cancellationToken);
+                    await DownloadRegionalPbfAsync(sourcePath, sourceUrl, cancellationToken, new Progress<BrasaRixProjectWriteProgress>(step => progress?.Invoke(new(step.Phase, step.Message, step.Completed ?? 0, step.Total ?? 0))));
             }
             finally { gate.Release(); }
         }
@@ -99,6 +99,8 @@ internal static partial class BrasaRixProjectStore
             : await RegionalPbfSourceDigest.ReadAsync(receiptPath, providerVersion, cancellationToken);
         bool sourceDigestReused = storedDigest is not null;
         var sourceDigest = storedDigest ?? await sourceLease.DigestAsync(cancellationToken);
+        // The extract version is the one HasObsoleteFormatAsync checks against below.
+        RegionalExtractReuse.Identity Identity(RegionalExtractReuse.Digest digest) => new(9, region, polygonJson, digest.sha256, digest.bytes, sourceInfo.LastWriteTimeUtc, sourceInfo.Name, sourceUrl);
         var identity = Identity(sourceDigest);
         string sharedCache = Path.Combine(sharedRegionalPbf, "verified-extracts-v1");
         var exactManifest = await RegionalExtractReuse.TryLocalAsync(cache, identity, cancellationToken);
@@ -186,7 +188,7 @@ internal static partial class BrasaRixProjectStore
                     if (block.Kind == RegionalPbfBlockKind.Relations)
                     {
                         cancellationToken.ThrowIfCancellationRequested();
-                        foreach (var relation in cutter.ReadRelations(block)) relationSelection.ObserveAncestors(relation);
+                        foreach (var relation in cutter.ReadRelations(block)) relationSelection.ObserveDescendant(relation);
                     }
                 }, cancellationToken);
             }, cancellationToken);
@@ -244,10 +246,11 @@ internal static partial class BrasaRixProjectStore
                 {
                     if (block.Kind != RegionalPbfBlockKind.Ways) return;
                     cancellationToken.ThrowIfCancellationRequested();
-                    foreach (var way in cutter.ReadWays(block))
+                    foreach (var way in cutter.ReadPbfWays(block))
                     {
-                        if (reentry.IsNextWay(way.Id) && !selectedWayIds.Contains(way.Id) && way.Tags.ContainsKey("highway"))
-                            selectedWays.Add((way.Id, way.Tags, way.Nodes));
+                        // Only ways not already selected count as exterior for same-name reentry;
+                        // Resolve below returns the runs that join two boundary accesses.
+                        if (!selectedWayIds.Contains(way.Id)) reentry.ObserveExterior(way);
                     }
                 }, cancellationToken);
             }, cancellationToken);
@@ -263,7 +266,7 @@ internal static partial class BrasaRixProjectStore
         // connected outside roads into the extract.
         var contextSeeds = selectedWays.Concat(wholeWays)
             .Where(w => w.Tags.ContainsKey("highway") && w.Tags.GetValueOrDefault("area") != "yes")
-            .SelectMany(static w => w.Nodes)
+            .SelectMany(static w => w.Item3)
             .Where(nearOutside.Contains)
             .ToHashSet();
         nearOutside.Clear();
@@ -282,7 +285,7 @@ internal static partial class BrasaRixProjectStore
             selectedWays.Add(way);
             selectedWayIds.Add(way.Id);
             // Nodes first referenced by a whole way are tracked as context nodes.
-            foreach (var node in way.Nodes) if (referenced.Add(node)) contextNodes.Add(node);
+            foreach (var node in way.Refs) if (referenced.Add(node)) contextNodes.Add(node);
         }
         var quarantined = relationSelection.Quarantined();
         // Any member whose role the classifier does not support and that is not excluded counts as

@@ -18,6 +18,12 @@ internal static class OsmPbfReader
         Action<OsmPbfRelation>? onRelation = null)
     {
         using var stream = new FileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4 * 1024 * 1024, FileOptions.SequentialScan);
+        ReadBlocks(stream, data => ReadPrimitiveBlock(data, onWay, onNode, nodeFilter, cancellationToken, onRelation), onProgress, cancellationToken);
+    }
+
+    /// <summary>Hands the decompressed bytes of every OSMData block to onData, in file order.</summary>
+    internal static void ReadBlocks(Stream stream, Action<byte[]> onData, Action<long, long>? onProgress, CancellationToken cancellationToken)
+    {
         Span<byte> header = stackalloc byte[4];
         // A file that ends mid-block makes ReadExactly throw EndOfStreamException.
         while (stream.Position < stream.Length)
@@ -44,7 +50,7 @@ internal static class OsmPbfReader
             stream.ReadExactly(blobData);
             // Other block types are read but skipped, yet they still count toward progress.
             if (blockType == "OSMData")
-                ReadPrimitiveBlock(ReadBlob(blobData), onWay, onNode, nodeFilter, cancellationToken, onRelation);
+                onData(ReadBlob(blobData));
             onProgress?.Invoke(stream.Position, stream.Length);
         }
     }
@@ -120,7 +126,24 @@ internal static class OsmPbfReader
         return destination.ToArray();
     }
 
-    private static void ReadPrimitiveBlock(byte[] data, Action<OsmPbfWay>? onWay, Action<OsmPbfNode>? onNode, Func<long, bool>? nodeFilter, CancellationToken cancellationToken, Action<OsmPbfRelation>? onRelation)
+    /// <summary>
+    /// Field number of the first element of the block's first group: 1 or 2 for nodes, 3 ways,
+    /// 4 relations, 5 changesets, 0 for a block without elements.
+    /// </summary>
+    internal static int FirstElementField(byte[] data)
+    {
+        var reader = new ProtoReader(data);
+        while (!reader.End)
+        {
+            var tag = reader.ReadTag();
+            if (tag >> 3 != 2) { reader.Skip(tag); continue; }
+            var group = new ProtoReader(reader.ReadBytes());
+            if (!group.End) return (int)(group.ReadTag() >> 3);
+        }
+        return 0;
+    }
+
+    internal static void ReadPrimitiveBlock(byte[] data, Action<OsmPbfWay>? onWay, Action<OsmPbfNode>? onNode, Func<long, bool>? nodeFilter, CancellationToken cancellationToken, Action<OsmPbfRelation>? onRelation)
     {
         var reader = new ProtoReader(data);
         var strings = Array.Empty<string>();

@@ -61,6 +61,8 @@ internal sealed class RoadBoundaryFringe
         return false;
     }
 
+    internal bool Contains((double Longitude,double Latitude) point)=>Near(point.Longitude,point.Latitude);
+
     internal void ObserveExterior(OsmPbfWay way,long[] refs,HashSet<long> near)
     {
         if(refs.Length<2||!way.Tags.ContainsKey("highway")||way.Tags.GetValueOrDefault("area")=="yes")return;
