@@ -180,4 +180,15 @@ public sealed class StartTests
         Assert.Contains("list_module_projects", page);
         Assert.Contains("'open_module',{moduleType:'parking_design'}", page);
     }
+
+    [Fact]
+    public async Task RoutingHandsAssignmentMethodsToTheAssignmentCommands()
+    {
+        // No window is needed: the page or agent gets the same catalogue the static studies use.
+        var methods = await DesktopCommandRouter.DispatchAsync("assignment_methods", Json(new { }), null);
+        Assert.True(methods.GetProperty("ok").GetBoolean());
+        var catalog = methods.GetProperty("catalog");
+        Assert.True(catalog.GetProperty("methods").GetArrayLength() > 0);
+        Assert.Equal(2, catalog.GetProperty("defaults").GetProperty("periodHours").GetInt32());
+    }
 }
