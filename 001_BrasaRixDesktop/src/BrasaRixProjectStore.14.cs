@@ -133,7 +133,7 @@ internal static partial class BrasaRixProjectStore
         var companions = await TerrainContractService.ReadCompanions(Path.GetDirectoryName(terrainPath)!, terrainPath);
         // Abs tolerates reversed edges, and the 1e-7 floor keeps a degenerate extent from
         // producing zero width or height.
-        var tile = await TerrainService.ReadTileAsync((float)MercatorX(format.WestLongitude), (float)MercatorY(format.NorthLatitude), (float)Math.Max(Math.Abs(MercatorX(format.EastLongitude) - MercatorX(format.WestLongitude)), 1e-7), (float)Math.Max(Math.Abs(MercatorY(format.NorthLatitude) - MercatorY(format.SouthLatitude)), 1e-7), false, TerrainTileLimits.MaximumSourceDecodeBytes, CancellationToken.None);
+        var tile = await TerrainService.ReadTileAsync(terrain, (float)MercatorX(format.WestLongitude), (float)MercatorY(format.NorthLatitude), (float)Math.Max(Math.Abs(MercatorX(format.EastLongitude) - MercatorX(format.WestLongitude)), 1e-7), (float)Math.Max(Math.Abs(MercatorY(format.NorthLatitude) - MercatorY(format.SouthLatitude)), 1e-7), false, TerrainTileLimits.MaximumSourceDecodeBytes, CancellationToken.None);
         // The decoded tile must match the band format cell for cell. Otherwise elevations and
         // observations would be measured on a different grid.
         if (tile is null || tile.Width != format.Width || tile.Height != format.Height)
@@ -143,9 +143,57 @@ internal static partial class BrasaRixProjectStore
         using SHA256 digest = SHA256.Create();
         // The digest covers elevations first and DTM observations second. Changing that order
         // changes the lowercase hex fingerprint.
-        digest.TransformBlock(tile.Elevations, 0, tile.Elevations.Length * sizeof(int), null, 0);
+        digest.TransformBlock(System.Runtime.InteropServices.MemoryMarshal.AsBytes(tile.Elevations.AsSpan()).ToArray(), 0, tile.Elevations.Length * sizeof(int), null, 0);
         digest.TransformFinalBlock(tile.DtmObservations, 0, tile.DtmObservations.Length);
         return await MeasureTerrainCoverageAsync(project, format, companions, tile.Elevations, tile.DtmObservations, Convert.ToHexString(digest.Hash!).ToLowerInvariant());
+    }
+
+    // Each node and link vertex is placed on the measured raster: covered when its cell holds a
+    // DTM observation, missing when the cell has none, outside when it falls beyond the band.
+    internal static async Task<JsonElement> MeasureTerrainCoverageAsync(BrasaRixProjectIdentity project, TerrainBandFormat format, string[] companions, int[] elevations, byte[] observations, string digest)
+    {
+        using var db = OpenConnection(project.DatabasePath, SqliteOpenMode.ReadOnly);
+        db.Open();
+        using var tx = db.BeginTransaction();
+        var state = await ReadStateAsync(db, CancellationToken.None, tx);
+        if (state.ProjectId != project.ProjectId || state.Revision != project.Revision) throw new InvalidOperationException("The project changed. Refresh terrain before measuring coverage.");
+        double west = MercatorX(format.WestLongitude), north = MercatorY(format.NorthLatitude);
+        double cellWidth = Math.Max(Math.Abs(MercatorX(format.EastLongitude) - west), 1e-7) / format.Width, cellHeight = Math.Max(Math.Abs(MercatorY(format.SouthLatitude) - north), 1e-7) / format.Height;
+        var collections = new List<object>();
+        foreach (var collection in new[] { "nodes", "links" })
+        {
+            long vertices = 0, covered = 0, missing = 0, outside = 0;
+            using var query = db.CreateCommand();
+            query.Transaction = tx;
+            query.CommandText = $"SELECT {EntityJsonExpression(db, "", forceFullJson: true)} FROM {QuoteIdentifier(collection)} ORDER BY ordinal";
+            using var reader = query.ExecuteReader();
+            while (reader.Read())
+            {
+                using var entity = JsonDocument.Parse(reader.GetString(0));
+                if (entity.RootElement.TryGetProperty("geometry", out var geometry) && geometry.ValueKind == JsonValueKind.Object && geometry.TryGetProperty("coordinates", out var coordinates)) Visit(coordinates);
+            }
+            collections.Add(new { collection, vertices, covered, missing, outside });
+
+            void Visit(JsonElement position)
+            {
+                if (position.ValueKind != JsonValueKind.Array || position.GetArrayLength() == 0) return;
+                if (position[0].ValueKind != JsonValueKind.Number) { foreach (var inner in position.EnumerateArray()) Visit(inner); return; }
+                vertices++;
+                int column = (int)Math.Floor((MercatorX(position[0].GetDouble()) - west) / cellWidth), row = (int)Math.Floor((MercatorY(position[1].GetDouble()) - north) / cellHeight);
+                if (column < 0 || row < 0 || column >= format.Width || row >= format.Height) outside++;
+                else if (observations[row * format.Width + column] > 0) covered++;
+                else missing++;
+            }
+        }
+        var observed = Enumerable.Range(0, observations.Length).Where(i => observations[i] > 0).ToArray();
+        return TerrainService.Json(new
+        {
+            projectId = project.ProjectId, revision = project.Revision, digest, companions, format,
+            rasterCoverage = observations.Length == 0 ? 0 : (double)observed.Length / observations.Length,
+            minElevation = observed.Length == 0 ? (double?)null : observed.Min(i => elevations[i]) / 1000d,
+            maxElevation = observed.Length == 0 ? (double?)null : observed.Max(i => elevations[i]) / 1000d,
+            collections
+        });
     }
 
     internal static bool IsTerrainStructure(JsonNode feature)
@@ -176,7 +224,7 @@ internal static partial class BrasaRixProjectStore
         // Measuring first makes an unusable terrain source throw before any run starts. The
         // measurement result itself is not used here.
         await MeasureTerrainCoverageAsync(project, terrainPath);
-        return await TerrainService.RootsAsync(project, TerrainService.CapabilitiesFromArgs(args), progress, token);
+        return await AssignTerrainWithWorker(args, project, token, progress ?? (_ => { }));
     }
 
     internal static async Task<JsonElement> RestoreTerrainAsync(BrasaRixProjectIdentity project, JsonElement args)

@@ -54,6 +54,42 @@ internal static class TerrainService
         return [.. Enumerable.Range(0, 4).Select(reader.GetDouble)];
     }
 
+    /// <summary>
+    /// Decodes the cells of the terrain_bands grid inside a Web Mercator window (x, y is the
+    /// north-west corner, 0..1 units). A window reaching past the band gives null unless partial
+    /// windows are allowed, which clip it to the band.
+    /// </summary>
+    internal static async Task<TerrainTile?> ReadTileAsync(Microsoft.Data.Sqlite.SqliteConnection terrain, float x, float y, float width, float height, bool allowPartial, long maximumDecodeBytes, CancellationToken token)
+    {
+        var format = await TerrainContractService.TerrainBands(terrain);
+        var (west, north) = BrasaRixRenderCache.Project(format.WestLongitude, format.NorthLatitude);
+        var (east, south) = BrasaRixRenderCache.Project(format.EastLongitude, format.SouthLatitude);
+        double cellWidth = Math.Max(Math.Abs(east - west), 1e-7) / format.Width, cellHeight = Math.Max(Math.Abs(south - north), 1e-7) / format.Height;
+        // The small tolerance absorbs float rounding of window edges that fall on cell edges.
+        int c0 = (int)Math.Floor((x - Math.Min(west, east)) / cellWidth + 1e-3), c1 = (int)Math.Ceiling((x + width - Math.Min(west, east)) / cellWidth - 1e-3);
+        int r0 = (int)Math.Floor((y - Math.Min(north, south)) / cellHeight + 1e-3), r1 = (int)Math.Ceiling((y + height - Math.Min(north, south)) / cellHeight - 1e-3);
+        if (!allowPartial && (c0 < 0 || r0 < 0 || c1 > format.Width || r1 > format.Height)) return null;
+        c0 = Math.Max(c0, 0); r0 = Math.Max(r0, 0); c1 = Math.Min(c1, format.Width); r1 = Math.Min(r1, format.Height);
+        if (c1 <= c0 || r1 <= r0) return null;
+        if ((long)(c1 - c0) * (r1 - r0) * (sizeof(int) + 1) > maximumDecodeBytes) throw new InvalidDataException("The terrain window exceeds the source decode limit.");
+        await using var command = terrain.CreateCommand();
+        command.CommandText = "SELECT elevations,observations FROM terrain_bands LIMIT 1";
+        await using var reader = await command.ExecuteReaderAsync(token);
+        await reader.ReadAsync(token);
+        var elevations = (byte[])reader.GetValue(0); var observations = (byte[])reader.GetValue(1);
+        if (elevations.Length != format.Width * format.Height * sizeof(int) || observations.Length != format.Width * format.Height)
+            throw new InvalidDataException("The terrain bands do not match their format.");
+        var tile = new TerrainTile(c1 - c0, r1 - r0, new int[(c1 - c0) * (r1 - r0)], new byte[(c1 - c0) * (r1 - r0)]);
+        for (int row = r0; row < r1; row++)
+            for (int column = c0; column < c1; column++)
+            {
+                int source = row * format.Width + column, target = (row - r0) * tile.Width + column - c0;
+                tile.Elevations[target] = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(elevations.AsSpan(source * sizeof(int)));
+                tile.DtmObservations[target] = observations[source];
+            }
+        return tile;
+    }
+
     internal static async Task<JsonElement> DispatchAsync(string command, JsonElement args)
     {
         var p = await BrasaRixProjectStore.InspectAsync(Required(args, "projectPath"));
