@@ -65,9 +65,12 @@ internal static class TerrainService
         var (west, north) = BrasaRixRenderCache.Project(format.WestLongitude, format.NorthLatitude);
         var (east, south) = BrasaRixRenderCache.Project(format.EastLongitude, format.SouthLatitude);
         double cellWidth = Math.Max(Math.Abs(east - west), 1e-7) / format.Width, cellHeight = Math.Max(Math.Abs(south - north), 1e-7) / format.Height;
-        // The small tolerance absorbs float rounding of window edges that fall on cell edges.
-        int c0 = (int)Math.Floor((x - Math.Min(west, east)) / cellWidth + 1e-3), c1 = (int)Math.Ceiling((x + width - Math.Min(west, east)) / cellWidth - 1e-3);
-        int r0 = (int)Math.Floor((y - Math.Min(north, south)) / cellHeight + 1e-3), r1 = (int)Math.Ceiling((y + height - Math.Min(north, south)) / cellHeight - 1e-3);
+        // A window edge within float rounding (a few 1e-7 in 0..1 units, several cells of a
+        // metre-scale raster) of a cell edge snaps to it; other edges widen to whole cells.
+        static int Edge(double cells, double slack, bool upper) => Math.Abs(cells - Math.Round(cells)) <= slack ? (int)Math.Round(cells) : (int)(upper ? Math.Ceiling(cells) : Math.Floor(cells));
+        double slackX = Math.Max(1e-3, 2.5e-7 / cellWidth), slackY = Math.Max(1e-3, 2.5e-7 / cellHeight);
+        int c0 = Edge((x - Math.Min(west, east)) / cellWidth, slackX, false), c1 = Edge((x + width - Math.Min(west, east)) / cellWidth, slackX, true);
+        int r0 = Edge((y - Math.Min(north, south)) / cellHeight, slackY, false), r1 = Edge((y + height - Math.Min(north, south)) / cellHeight, slackY, true);
         if (!allowPartial && (c0 < 0 || r0 < 0 || c1 > format.Width || r1 > format.Height)) return null;
         c0 = Math.Max(c0, 0); r0 = Math.Max(r0, 0); c1 = Math.Min(c1, format.Width); r1 = Math.Min(r1, format.Height);
         if (c1 <= c0 || r1 <= r0) return null;
