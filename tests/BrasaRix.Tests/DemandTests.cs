@@ -40,63 +40,6 @@ public sealed class DemandTests
     [Fact]
     public void NativeMatrixModelAdmissionSelfTestPasses() => NativeMatrixModelAdmissionTests.Run();
 
-    [Fact]
-    public async Task MatrixRunPublishesOnlyCompleteConservedOrigins()
-    {
-        var project = BareProject();
-        var zones = Json(new[] { new { id = "a", name = "Alpha" }, new { id = "b", name = "Beta" } });
-        var layers = Json(new[] { new { id = "trips", unit = "trips/day", expectedTotal = 5.0 } });
-        await Assert.ThrowsAsync<InvalidOperationException>(() => MatrixStore.BeginAsync(project, 5, zones, layers));
-        var run = await MatrixStore.BeginAsync(project, 4, zones, layers);
-        await MatrixStore.AppendAsync(project, run, Json(new object[]
-        {
-            new { layerId = "trips", origin = 0, destination = 1, value = 5.0 },
-            new { layerId = "trips", origin = 0, destination = -1, status = "complete" }
-        }));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => MatrixStore.CompleteAsync(project, run));
-        await Assert.ThrowsAnyAsync<InvalidOperationException>(() => MatrixStore.AppendAsync(project, run,
-            Json(new[] { new { layerId = "trips", origin = 0, destination = 0, value = 1.0 } })));
-        await MatrixStore.AppendAsync(project, run, Json(new[] { new object[] { "trips", 1, -1, null!, "complete" } }), default, "tuple-v1");
-        Assert.Empty((await MatrixStore.CatalogAsync(project)).Runs);
-        await Assert.ThrowsAsync<InvalidDataException>(() => MatrixStore.CompleteAsync(project, run,
-            Json(new { matrix_totals = new { trips = 6.0 } })));
-        var published = await MatrixStore.CompleteAsync(project, run);
-        Assert.Equal(5, published.Layers[0].Total);
-        var window = await MatrixStore.WindowAsync(project, run, "trips", 0, 2, 0, 2);
-        Assert.Equal("zero", window.Cells[0].Status);
-        Assert.Equal(5, window.RowMargins[0].Total);
-        Assert.Equal(5, window.ColumnMargins[1].Total);
-        Assert.True(await MatrixStore.ValidateAxesAsync(project, run, zones));
-        Assert.False(await MatrixStore.ValidateAxesAsync(project, run, Json(new[] { new { id = "b" }, new { id = "a" } })));
-    }
-
-    [Fact]
-    public async Task MatrixAppendRejectsWholeBlocksAndStaleRuns()
-    {
-        var project = BareProject();
-        var zones = Json(new[] { new { id = "a" }, new { id = "b" } });
-        var run = await MatrixStore.BeginAsync(project, 4, zones, Json(new[] { new { id = "time", kind = "skim" } }));
-        // The second record is out of range, so the valid first one must not persist either.
-        await Assert.ThrowsAsync<InvalidDataException>(() => MatrixStore.AppendAsync(project, run, Json(new[]
-        {
-            new { layerId = "time", origin = 0, destination = 0, value = 1.0 },
-            new { layerId = "time", origin = 2, destination = 0, value = 1.0 }
-        })));
-        await MatrixStore.AppendAsync(project, run, Json(new[] { new { layerId = "time", origin = 0, destination = 0, value = 1.0 } }));
-        using (var connection = new SqliteConnection($"Data Source={Path.Combine(project, "project.sqlite")};Pooling=False"))
-        {
-            connection.Open();
-            using var command = connection.CreateCommand();
-            command.CommandText = "UPDATE project_state SET revision=revision+1";
-            command.ExecuteNonQuery();
-        }
-        await Assert.ThrowsAsync<InvalidOperationException>(() => MatrixStore.AppendAsync(project, run,
-            Json(new[] { new { layerId = "time", origin = 1, destination = 0, value = 1.0 } })));
-        await MatrixStore.AbortAsync(project, run);
-        var missing = Path.Combine(Folder(), "absent");
-        await Assert.ThrowsAsync<FileNotFoundException>(() => MatrixStore.CatalogAsync(missing));
-        Assert.False(Directory.Exists(missing));
-    }
     private sealed class EchoRuntime : IBehaviouralRuntimeRunner
     {
         public Task<JsonElement> RunSyntheticValidationAsync(string projectId, long projectRevision, CancellationToken cancellationToken) =>
@@ -156,31 +99,5 @@ public sealed class DemandTests
         await Assert.ThrowsAsync<InvalidDataException>(() => AssignmentOdPreferences.DispatchAsync(Json(new { action = "save", columns = new[] { "demand", "demand" } })));
         await Assert.ThrowsAsync<InvalidDataException>(() => AssignmentOdPreferences.DispatchAsync(Json(new { action = "save", columns = new[] { "secret" } })));
     }
-    [Fact]
-    public async Task NativeDemandRowsPackPerLayerAndPromoteTheRunToPackedStorage()
-    {
-        var project = BareProject();
-        var run = await MatrixStore.BeginAsync(project, 4, Json(new[] { new { id = "a" }, new { id = "b" } }),
-            Json(new[] { new { id = "total" }, new { id = "car" } }));
-        var records = new[]
-        {
-            new BaseModelNumerics_GPT.DemandRecord_GPT(0, 1, 0, 6, BaseModelNumerics_GPT.DemandCellState_GPT.Value),
-            new BaseModelNumerics_GPT.DemandRecord_GPT(0, 1, -1, 0, BaseModelNumerics_GPT.DemandCellState_GPT.Complete),
-            new BaseModelNumerics_GPT.DemandRecord_GPT(1, 1, 1, 0, BaseModelNumerics_GPT.DemandCellState_GPT.Unavailable),
-            new BaseModelNumerics_GPT.DemandRecord_GPT(1, 1, -1, 0, BaseModelNumerics_GPT.DemandCellState_GPT.Complete)
-        };
-        var rows = MatrixStore.PackNativeDemandOrigin(new BaseModelNumerics_GPT.DemandRow_GPT(0, 1, records), 2, 2, ["total", "car"]);
-        Assert.Equal(["total", "car"], rows.Select(r => r.LayerId));
-        Assert.Equal(6, MatrixRowCodec.ReadCell(rows[0].Payload, 0).Value);
-        Assert.Throws<InvalidDataException>(() => MatrixStore.PackNativeDemandOrigin(
-            new BaseModelNumerics_GPT.DemandRow_GPT(0, 1, records[..2]), 2, 2, ["total", "car"]));
-        await MatrixStore.AppendNativeOriginsAsync(project, run, rows);
-        await Assert.ThrowsAsync<InvalidOperationException>(() => MatrixStore.AppendNativeOriginsAsync(project, run, rows[..1]));
-        var empty = MatrixRowCodec.Create(2);
-        await MatrixStore.AppendNativeOriginsAsync(project, run, [new NativeDemandOrigin("total", 0, empty), new NativeDemandOrigin("car", 0, empty)]);
-        var published = await MatrixStore.CompleteAsync(project, run);
-        Assert.Equal(3, published.StorageVersion);
-        Assert.Equal(6, published.Layers[0].Total);
-        Assert.Equal(1, published.Layers[1].UnavailableCells);
-    }
+
 }

@@ -1,0 +1,54 @@
+using System.Text.Json;
+using BrasaRix.Desktop;
+using Xunit;
+
+namespace BrasaRix.Tests;
+
+/// <summary>The demand part's own self-tests, each on a project it makes in a temporary folder.</summary>
+public sealed class DemandSelfTests
+{
+    private static string Folder()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "brasarix-demand-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        return folder;
+    }
+
+    private static JsonElement Json(object value) => JsonSerializer.SerializeToElement(value);
+
+    [Fact]
+    public Task MatrixStoreSelfTestPasses() => MatrixStoreTests.RunAsync(Folder());
+
+    [Fact]
+    public Task MatrixPackedAppendSelfTestPasses() => MatrixPackedAppendTests.RunAsync(Folder());
+
+    [Fact]
+    public Task MatrixNativeOriginSelfTestPasses() => MatrixNativeOriginTests.RunAsync(Folder());
+
+    [Fact]
+    public Task InterviewReportSelfTestPasses() => InterviewReportTests.RunAsync(Folder());
+
+    [Fact]
+    public async Task MatrixCommandsListReadAndPreviewAPublishedRun()
+    {
+        var path = Path.Combine(Folder(), "project");
+        var zones = new[] { new { properties = new { id = "a", name = "Alpha" } }, new { properties = new { id = "b", name = "Beta" } } };
+        var project = await BrasaRixProjectStore.CreateAsync(path, "matrix-commands", "Matrix commands", Json(new { zones }));
+        var begun = await MatrixNativeCommands.DispatchAsync("matrix_begin", Json(new { projectPath = path, expectedRevision = project.Revision, zones,
+            layers = new[] { new { id = "cars", unit = "persons/day" } } }));
+        string run = begun.GetProperty("runId").GetString()!;
+        await MatrixNativeCommands.DispatchAsync("matrix_append", Json(new { projectPath = path, runId = run, encoding = "tuple-v1",
+            rows = new object[][] { ["cars", 0, 1, 500.0, "value"], ["cars", 0, -1, null!, "complete"], ["cars", 1, -1, null!, "complete"] } }));
+        await MatrixNativeCommands.DispatchAsync("matrix_complete", Json(new { projectPath = path, runId = run }));
+        var catalog = await MatrixNativeCommands.DispatchAsync("matrix_catalog", Json(new { projectPath = path }));
+        Assert.Equal(500, catalog.GetProperty("runs").GetProperty("runs")[0].GetProperty("layers")[0].GetProperty("total").GetDouble());
+        var window = await MatrixNativeCommands.DispatchAsync("matrix_window", Json(new { projectPath = path, runId = run, layerId = "cars", search = "Beta" }));
+        Assert.Equal(1, window.GetProperty("window").GetProperty("filteredZoneCount").GetInt32());
+        var pairs = await MatrixNativeCommands.DispatchAsync("matrix_pairs", Json(new { projectPath = path, runId = run, layerId = "cars" }));
+        Assert.Equal("b", pairs.GetProperty("page").GetProperty("rows")[0].GetProperty("destinationId").GetString());
+        var preview = await MatrixNativeCommands.DispatchAsync("assignment_demand_preview", Json(new { projectPath = path, runId = run,
+            layerIds = new[] { "cars" }, dailyPeakShare = 0.1, personsPerCar = 1.25, periodHours = 2.0 }));
+        Assert.Equal(20, preview.GetProperty("summary").GetProperty("hourlyVehicleRate").GetDouble(), 9);
+        await Assert.ThrowsAsync<InvalidDataException>(() => MatrixNativeCommands.DispatchAsync("matrix_window", Json(new { runId = run, layerId = "cars" })));
+    }
+}
