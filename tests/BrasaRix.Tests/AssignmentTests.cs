@@ -58,4 +58,104 @@ public sealed class AssignmentTests
         Assert.Equal("luce", catalog.GetProperty("defaults").GetProperty("algorithm").GetString());
         await Assert.ThrowsAsync<ArgumentException>(() => AssignmentNativeCommands.DispatchAsync("assignment_unknown", Json(new { })));
     }
+
+    static string AssignmentWorker
+    {
+        get
+        {
+            var folder = Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "AssignmentWorker", "bin", "Debug", "net10.0");
+            var exe = Path.Combine(folder, "BrasaRix.AssignmentWorker.exe");
+            return File.Exists(exe) ? exe : Path.Combine(folder, "BrasaRix.AssignmentWorker");
+        }
+    }
+
+    static Task<JsonElement> Dispatch(string command, object args) => AssignmentNativeCommands.DispatchAsync(command, Json(args));
+
+    /// <summary>Two routes from a to d (a-b-d 200 m, a-c-d 400 m) and 2000 hourly cars between the zones at a and d.</summary>
+    static async Task<BrasaRixProjectSnapshot> TwoRouteProjectAsync(string path)
+    {
+        var coordinates = new Dictionary<string, double[]> { ["a"] = [13, 45], ["b"] = [13.01, 45], ["c"] = [13.01, 45.005], ["d"] = [13.02, 45] };
+        object Link(string id, string tail, string head, double length) => new { type = "Feature", properties = new { id, tail, head, name = id, leng = length, sped = 36, capa = 1000 }, geometry = new { type = "LineString", coordinates = new[] { coordinates[tail], coordinates[head] } } };
+        object Zone(string id, string node) => new { type = "Feature", properties = new { id, node }, geometry = new { type = "Point", coordinates = coordinates[node] } };
+        var model = Json(new
+        {
+            nodes = coordinates.Select(p => new { type = "Feature", properties = new { id = p.Key, longitude = p.Value[0], latitude = p.Value[1] }, geometry = new { type = "Point", coordinates = p.Value } }).ToArray(),
+            links = new[] { Link("ab", "a", "b", 100), Link("bd", "b", "d", 100), Link("ac", "a", "c", 200), Link("cd", "c", "d", 200) },
+            zones = new[] { Zone("origin", "a"), Zone("destination", "d") },
+            odmxs = new { hourly = new { name = "Hourly car demand", unit = "vehicles/hour", pairs = new[] { new { orig = "origin", dest = "destination", flow = 2000 } } } },
+            tpros = new { morning = new { name = "Morning", end_time = new[] { "07:00:00", "09:00:00" }, end_value = new[] { 0, 1 } } },
+            users = new Dictionary<string, object> { ["road-user"] = new { name = "Road user", odmx = "hourly", tpro = "morning", tsys = "CAR", dmul = 1, pceu = 1 } }
+        });
+        return await BrasaRixProjectStore.CreateAsync(path, "assignment-test", "Assignment test", model);
+    }
+
+    [Fact]
+    public async Task PeakAssignmentRunsThroughTheWorkerAndJoinsTheCatalog()
+    {
+        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
+        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var project = await TwoRouteProjectAsync(path);
+            var methods = await Dispatch("assignment_methods", new { });
+            Assert.Equal("luce", methods.GetProperty("catalog").GetProperty("defaults").GetProperty("algorithm").GetString());
+            var run = (await Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "luce", componentIds = new[] { "road-user" } })).GetProperty("result");
+            Assert.True(run.GetProperty("method").GetProperty("converged").GetBoolean(), run.ToString());
+            Assert.True(run.GetProperty("served").GetDouble() > 0, run.ToString());
+            Assert.Equal(2000, run.GetProperty("served").GetDouble(), 6);
+            var arcs = (await Dispatch("assignment_results", new { projectPath = path, assignmentRunId = run.GetProperty("assignmentRunId").GetString() }))
+                .GetProperty("arcs").EnumerateArray().Select(a => a.GetProperty("flowVehiclesPerHour").GetDouble()).ToArray();
+            // Both routes carry flow at equal cost, and each route carries the same flow on both links.
+            Assert.Equal(2000, arcs[0] + arcs[2], 6);
+            Assert.Equal(arcs[0], arcs[1], 6);
+            Assert.True(arcs[2] > 0 && arcs[0] > arcs[2]);
+            var saved = Assert.Single((await Dispatch("assignment_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray());
+            Assert.Equal(("luce", false, "09:00"), (saved.GetProperty("method").GetProperty("algorithm").GetString(), saved.GetProperty("stale").GetBoolean(), saved.GetProperty("periodEnd").GetString()));
+        }
+        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
+    }
+
+    [Fact]
+    public async Task PeakAssignmentRefusesAStaleRevisionAndRetiredMethodsWithoutSaving()
+    {
+        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
+        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var project = await TwoRouteProjectAsync(path);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision - 1, algorithm = "luce", componentIds = new[] { "road-user" } }));
+            await Assert.ThrowsAsync<ArgumentException>(() => Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "msa", componentIds = new[] { "road-user" } }));
+            Assert.Empty((await Dispatch("assignment_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray());
+        }
+        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
+    }
+
+    [Fact]
+    public async Task NativeBaseModelSessionsStageInOrderAndReleaseTheirBudget()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "brasarix-numerics-" + Guid.NewGuid().ToString("N"));
+        var zones = new[] { new { id = "a" }, new { id = "b" }, new { id = "c" } };
+        var project = await BrasaRixProjectStore.CreateAsync(path, "native-demand", "Native demand", Json(new { zones }));
+        Task<JsonElement> Call(string command, object args) => NativeBaseModelNumericsService.DispatchAsync(command, Json(args));
+        string session = Guid.NewGuid().ToString("N");
+        object Begin() => new { action = "begin", projectPath = path, sessionId = session, expectedProjectId = project.ProjectId, expectedRevision = project.Revision,
+            nodeCount = 3, arcCount = 3, zoneIds = new[] { "a", "b", "c" }, modeIds = new[] { "walk" }, workspaceBudgetBytes = 64L << 20,
+            maxWorkers = 1, maxTripMinutes = 120, intrazonalMinutes = 1, carAccessMinutes = 0 };
+        try
+        {
+            NativeBaseModelNumericsService.ConfigureBrowserVersion("unqualified");
+            Assert.False((await Call("native_base_model_capability", new { })).GetProperty("available").GetBoolean());
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Call("native_base_model_skims", Begin()));
+            NativeBaseModelNumericsService.ConfigureBrowserVersion(NativeBaseModelNumericsService.QualifiedBrowserVersion);
+            await Call("native_base_model_skims", Begin());
+            // Chunks apply once and in order; an out-of-order chunk fails the session.
+            await Call("native_base_model_skims", new { action = "append", sessionId = session, sequence = 0, kind = "arcs", offset = 0, rows = new[] { new[] { 0, 1, 60 }, new[] { 1, 2, 60 }, new[] { 2, 0, 60 } } });
+            await Call("native_base_model_skims", new { action = "append", sessionId = session, sequence = 1, kind = "anchors", modeIndex = 0, offset = 0, rows = new[] { new[] { 0, 0, 0 }, new[] { 1, 0, 0 }, new[] { 2, 0, 0 } } });
+            await Assert.ThrowsAsync<InvalidDataException>(() => Call("native_base_model_skims", new { action = "append", sessionId = session, sequence = 5, kind = "arcs", offset = 0, rows = new[] { new[] { 0, 1, 60 } } }));
+            await Call("native_base_model_abort", new { sessionId = session });
+            Assert.False(NativeBaseModelNumericsService.HasActiveOperations);
+            Assert.Equal("already_released", (await Call("native_base_model_abort", new { sessionId = session })).GetProperty("state").GetString());
+        }
+        finally { await NativeBaseModelNumericsService.AbortAllAsync(); try { Directory.Delete(path, true); } catch (IOException) { } }
+    }
 }
