@@ -179,4 +179,29 @@ public sealed class ImportTests
         }
         finally { Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_NODE", previous); }
     }
+
+    private static string Temp() => Directory.CreateTempSubdirectory("brasarix-import-").FullName;
+
+    [Fact]
+    public Task AutomaticZoningServiceSelfTestPasses() => AutomaticZoningServiceTests.RunAsync(Temp());
+
+    [Fact]
+    public Task AutomaticZoningInputStagingSelfTestPasses() => AutomaticZoningInputStagingTests.RunAsync(Temp());
+
+    [Fact]
+    public async Task StagedZoningInputRunsTheZoningWorker()
+    {
+        var root = Temp();
+        var fixture = Path.Combine(root, "zoning-input.json");
+        await File.WriteAllTextAsync(fixture, "{\"boundary\":{\"type\":\"Polygon\",\"coordinates\":[[[10,40],[11,40],[11,41],[10,41],[10,40]]]},\"municipalities\":{},\"separators\":{},\"settings\":{\"coarseZones\":2,\"targetZones\":4},\"buildings\":[],\"nodes\":[[10.1,40.1],[10.9,40.2],[10.5,40.9],[10.2,40.7],[10.8,40.8],[10.4,40.4]],\"links\":[]}");
+        await AutomaticZoningInputStagingTests.RunWorkerAsync(ShellTests.EvteRiaRoot, fixture, root);
+        using var result = System.Text.Json.JsonDocument.Parse(await File.ReadAllTextAsync(Path.Combine(root, "worker-result.json")));
+        Assert.Equal(4, result.RootElement.GetProperty("zones").GetProperty("features").GetArrayLength());
+    }
+
+    [Fact]
+    public Task AdministrativeAreaCacheSelfTestPasses() => AdministrativeAreaCacheTests.Run(Temp());
+
+    [Fact]
+    public Task AutomaticProjectLocationSelfTestPasses() => AutomaticProjectLocationTests.RunAsync(Temp());
 }
