@@ -191,4 +191,12 @@ public sealed class StartTests
         Assert.True(catalog.GetProperty("methods").GetArrayLength() > 0);
         Assert.Equal(2, catalog.GetProperty("defaults").GetProperty("periodHours").GetInt32());
     }
+
+    [Fact]
+    public async Task RoutingAsksTheNativeAgentServiceFirst()
+    {
+        var capabilities = await DesktopCommandRouter.DispatchAsync("get_native_capabilities", Json(new { }), null);
+        Assert.Equal("brasarix.agent.v1", capabilities.GetProperty("contract").GetString());
+        Assert.Contains(capabilities.GetProperty("desktopExclusiveCommands").EnumerateArray(), command => command.GetString() == "get_workspace_safety");
+    }
 }
