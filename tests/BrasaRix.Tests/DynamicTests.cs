@@ -148,3 +148,14 @@ public sealed class DynamicTests
         Assert.Throws<InvalidDataException>(() => StaticDnlRouting_GPT.Build(Plan(500), network, clock));
     }
 }
+
+public sealed class DynamicSelfTests
+{
+    static string Temp() { var d = Path.Combine(Path.GetTempPath(), "brx-dyn-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
+
+    [Fact]
+    public void DynamicPerformanceSelfTest() => Assert.Equal(0, DynamicPerformanceTests.Run(Temp()));
+
+    [Fact]
+    public async Task WithinDayDemandComponentSelfTest() => await WithinDayDemandComponentTests.RunAsync(Temp());
+}
