@@ -158,4 +158,23 @@ public sealed class DynamicSelfTests
 
     [Fact]
     public async Task WithinDayDemandComponentSelfTest() => await WithinDayDemandComponentTests.RunAsync(Temp());
+
+    static System.Text.Json.JsonElement Args(object value) => System.Text.Json.JsonSerializer.SerializeToElement(value);
+
+    [Fact]
+    public async Task TrajectoryLinkExperimentDelaysTheInflowByTheFreeFlowTime()
+    {
+        var service = new BrasaRixNativeAgentService(null);
+        var run = await service.TryDispatchAsync("run_trajectory_link_experiment", Args(new
+        {
+            upstreamDemand = new[] { 1800.0, 1800, 0, 0 }, intervalSeconds = 60.0, lengthMeters = 600.0,
+            freeFlowSpeedMetersPerSecond = 10.0, capacityVehiclesPerHour = 3600.0
+        }));
+        Assert.True(run.Handled);
+        // 30 vehicles a minute for two minutes, 60 s free-flow time: each minute's entries leave one minute later.
+        Assert.Equal(new[] { 0.0, 30, 60, 60, 60 }, run.Result.GetProperty("cumulativeInflow").EnumerateArray().Select(v => v.GetDouble()));
+        Assert.Equal(new[] { 0.0, 0, 30, 60, 60 }, run.Result.GetProperty("cumulativeOutflow").EnumerateArray().Select(v => v.GetDouble()));
+        var missing = await service.TryDispatchAsync("run_trajectory_link_experiment", Args(new { intervalSeconds = 60.0 }));
+        Assert.Equal("invalid_arguments", missing.Result.GetProperty("error").GetProperty("code").GetString());
+    }
 }
