@@ -246,7 +246,7 @@ internal static class DayToDayStudies
                     study["runs"] = carried;
                     studies.Add(study);
                 }
-                var all = new JsonObject { ["studies"] = studies, ["available"] = calendar["available"]!.DeepClone(), ["currentAssignmentRunIds"] = JsonNode.Parse(source.GetProperty("currentAssignmentRunIds").GetRawText()) };
+                var all = new JsonObject { ["studies"] = studies, ["available"] = calendar["workerAvailable"]!.DeepClone(), ["currentAssignmentRunIds"] = JsonNode.Parse(source.GetProperty("currentAssignmentRunIds").GetRawText()) };
                 return Element(all);
             }
             if (command is "day_study_save")

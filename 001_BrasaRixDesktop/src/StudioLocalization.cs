@@ -23,7 +23,9 @@ internal static class StudioLocalization
     /// same text appears in several rows, the first row wins.
     /// </summary>
     private static readonly Dictionary<string, string[]> MessageTerms = Terms.Values.Distinct().SelectMany(row => row.Select(value => (value, row))).Concat(Terms.Select(item => (value: item.Key, row: item.Value))).GroupBy(item => item.value, StringComparer.Ordinal).ToDictionary(group => group.Key, group => group.First().row, StringComparer.Ordinal);
-    private static readonly List<WeakReference<WebView2>> Browsers = new();
+    // The browser list is held apart, so that reading a text does not load the browser control's
+    // assembly.
+    private static class BrowserList { internal static readonly List<WeakReference<WebView2>> Items = new(); }
     /// <summary>
     /// Templates with the most literal text come first, so specific templates match before generic
     /// ones. Each placeholder becomes a lazy group anchored to the whole string. The int array
@@ -193,8 +195,8 @@ internal static class StudioLocalization
         LanguageChanged?.Invoke();
         // The loop iterates over a copy so dead references can be removed during it. Views whose
         // CoreWebView2 is still null are kept but not messaged.
-        foreach (var reference in Browsers.ToArray())
-            if (!reference.TryGetTarget(out var browser)) Browsers.Remove(reference);
+        foreach (var reference in BrowserList.Items.ToArray())
+            if (!reference.TryGetTarget(out var browser)) BrowserList.Items.Remove(reference);
             else
                 try
                 {
@@ -202,17 +204,17 @@ internal static class StudioLocalization
                 }
                 catch (ObjectDisposedException)
                 {
-                    Browsers.Remove(reference);
+                    BrowserList.Items.Remove(reference);
                 }
     }
 
     internal static async Task AttachBrowserAsync(WebView2 browser)
     {
-        Browsers.RemoveAll(reference => !reference.TryGetTarget(out _));
+        BrowserList.Items.RemoveAll(reference => !reference.TryGetTarget(out _));
         // Duplicates are ignored. The view is registered before the awaits, so a concurrent second
         // call returns early.
-        if (Browsers.Any(reference => reference.TryGetTarget(out var item) && ReferenceEquals(item, browser))) return;
-        Browsers.Add(new WeakReference<WebView2>(browser));
+        if (BrowserList.Items.Any(reference => reference.TryGetTarget(out var item) && ReferenceEquals(item, browser))) return;
+        BrowserList.Items.Add(new WeakReference<WebView2>(browser));
         await ApplicationZoomSettings.AttachBrowserAsync(browser);
         LabWorkspaceTabs.AttachBrowser(browser);
         await StudioContextInfo.AttachBrowserAsync(browser);
