@@ -156,4 +156,17 @@ public sealed class StoreTests
         }
         finally { Directory.Delete(root, true); }
     }
+    static async Task InTemp(string name, Func<string, Task> run)
+    {
+        var folder = Directory.CreateTempSubdirectory("brasarix-" + name + "-").FullName;
+        try { await run(folder); }
+        finally { SqliteConnection.ClearAllPools(); Directory.Delete(folder, true); }
+    }
+
+    [Fact] public Task IncrementalProjectChangesSelfTestPasses() => InTemp("incremental", IncrementalProjectChangesTests.RunAsync);
+    [Fact] public Task ProjectReplacePagerBudgetSelfTestPasses() => InTemp("replacepager", ProjectReplacePagerBudgetTests.RunAsync);
+    [Fact] public Task TableIndexSelfTestPasses() => InTemp("tableindex", TableIndexTests.RunAsync);
+    [Fact] public void CompactStoreSearchSelfTestPasses() => CompactStoreSearchTests.Run();
+    [Fact] public Task AutomaticZoningServiceSelfTestPasses() => InTemp("zoning", AutomaticZoningServiceTests.RunAsync);
+    [Fact] public Task AutomaticZoningInputStagingSelfTestPasses() => InTemp("zoningstaging", AutomaticZoningInputStagingTests.RunAsync);
 }
