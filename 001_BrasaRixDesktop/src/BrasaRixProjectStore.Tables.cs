@@ -147,6 +147,8 @@ internal static partial class BrasaRixProjectStore
                 JsonValueKind.False => 0L,
                 _ => null
             };
+            if (bound is string && filter.Operator is "lt" or "<" or "le" or "lte" or "<=" or "gt" or ">" or "ge" or "gte" or ">=")
+                throw new ArgumentException($"The table filter on '{filter.Column}' compares numbers and needs a numeric value.");
             var condition = filter.Operator switch
             {
                 "eq" or "=" or "==" => $"{expression} = {value}",

@@ -167,6 +167,7 @@ public sealed class StoreTests
     [Fact] public Task ProjectReplacePagerBudgetSelfTestPasses() => InTemp("replacepager", ProjectReplacePagerBudgetTests.RunAsync);
     [Fact] public Task TableIndexSelfTestPasses() => InTemp("tableindex", TableIndexTests.RunAsync);
     [Fact] public void CompactStoreSearchSelfTestPasses() => CompactStoreSearchTests.Run();
+    [Fact] public Task ModelTableCommandsSelfTestPasses() => InTemp("modeltable", ModelTableCommandsTests.RunAsync);
     [Fact] public Task AutomaticZoningServiceSelfTestPasses() => InTemp("zoning", AutomaticZoningServiceTests.RunAsync);
     [Fact] public Task AutomaticZoningInputStagingSelfTestPasses() => InTemp("zoningstaging", AutomaticZoningInputStagingTests.RunAsync);
 }
