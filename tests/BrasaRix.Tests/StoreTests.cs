@@ -170,4 +170,27 @@ public sealed class StoreTests
     [Fact] public Task ModelTableCommandsSelfTestPasses() => InTemp("modeltable", ModelTableCommandsTests.RunAsync);
     [Fact] public Task AutomaticZoningServiceSelfTestPasses() => InTemp("zoning", AutomaticZoningServiceTests.RunAsync);
     [Fact] public Task AutomaticZoningInputStagingSelfTestPasses() => InTemp("zoningstaging", AutomaticZoningInputStagingTests.RunAsync);
+    [Fact]
+    public Task ProjectIsCreatedSavedReopenedAndCarriedAsAPackage() => InTemp("package", async folder =>
+    {
+        static object Link(string id, double x) => new { type = "Feature", properties = new { id, ltyp = "road", tail = "a", head = "b" }, geometry = new { type = "LineString", coordinates = new[] { new[] { x, 42.0 }, new[] { x + .01, 42.0 } } } };
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "package-test", "Package test", Payload(new { links = new[] { Link("l1", 11) } }));
+        await using (var persistence = new OsmWebViewProjectPersistence(project.ProjectDirectory, folder))
+        {
+            var begun = Payload(await persistence.DispatchAsync("begin_project_replace", Payload(new { projectPath = project.ProjectDirectory, expectedRevision = project.Revision, totalEntities = 2 })));
+            var sessionId = begun.GetProperty("writeSessionId").GetString();
+            await persistence.DispatchAsync("append_project_collection", Payload(new { sessionId, collection = "links", valueKind = "array", propertyOrdinal = 0, startOrdinal = 0, value = new[] { Link("l1", 11), Link("l2", 12) }, firstChunk = true }));
+            var saved = Payload(await persistence.DispatchAsync("complete_project_replace", Payload(new { sessionId }), null, true));
+            Assert.Equal(project.Revision + 1, saved.GetProperty("revision").GetInt64());
+            await Assert.ThrowsAsync<InvalidDataException>(() => persistence.DispatchAsync("complete_project_replace", Payload(new { sessionId })));
+        }
+        var reopened = await BrasaRixProjectStore.LoadAsync(project.ProjectDirectory);
+        Assert.Equal(2, reopened.Model.GetProperty("links").GetArrayLength());
+        var archive = Path.Combine(folder, "package.zip");
+        await ProjectPackageService.ExportAsync(project.ProjectDirectory, reopened.ProjectId, reopened.Revision, archive);
+        await Assert.ThrowsAnyAsync<Exception>(() => ProjectPackageService.ExportAsync(project.ProjectDirectory, reopened.ProjectId, reopened.Revision + 1, Path.Combine(folder, "stale.zip")));
+        var imported = await ProjectPackageService.ImportAsync(archive, Path.Combine(folder, "imported"));
+        Assert.Equal((reopened.ProjectId, reopened.Revision), (imported.ProjectId, imported.Revision));
+        Assert.True(JsonElement.DeepEquals(reopened.Model.GetProperty("links"), (await BrasaRixProjectStore.LoadAsync(imported.ProjectDirectory)).Model.GetProperty("links")));
+    });
 }
