@@ -38,9 +38,8 @@ internal sealed class App : Application
     {
         try
         {
-            // Join: StudyAreaWorkflowRegression.VerifyColdAsync(arguments[0], arguments[1], arguments[2])
-            // once the study-area workflow is in the build.
-            throw new NotSupportedException("The study-area cold check is not in this desktop build.");
+            StudyAreaWorkflowRegression.VerifyColdAsync(arguments[0], arguments[1], arguments[2]).GetAwaiter().GetResult();
+            return 0;
         }
         catch (Exception exception)
         {
