@@ -94,4 +94,32 @@ public sealed class LabsTests
         var sampled = await worker.RequestAsync(new { command = "sample", terrainPath = Path.Combine(root, "run"), points = new[] { new[] { 12.005, 42.005 } } });
         Assert.Equal(10, sampled.GetProperty("samples")[0].GetDouble());
     }
+
+    static string Temp()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "brasarix-labs-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(path);
+        return path;
+    }
+
+    static string Node() => (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
+        .Select(d => Path.Combine(d, "node")).First(File.Exists);
+
+    static async Task With(Dictionary<string, string> settings, Func<Task> body)
+    {
+        var previous = settings.Keys.ToDictionary(k => k, Environment.GetEnvironmentVariable);
+        foreach (var (k, v) in settings) Environment.SetEnvironmentVariable(k, v);
+        try { await body(); }
+        finally { foreach (var (k, v) in previous) Environment.SetEnvironmentVariable(k, v); }
+    }
+
+    [Fact] public Task ParkingLabSelfTest() => ParkingLabTests.RunAsync(Temp());
+
+    [Fact] public Task SignalLabSelfTest() => SignalLabTests.RunAsync(Temp());
+
+    [Fact]
+    public Task HydraulicSelfTest() =>
+        With(new() { ["BRASARIX_HYDRAULIC_NODE"] = Node(), ["BRASARIX_HYDRAULIC_RUNTIME"] = Path.Combine(AppContext.BaseDirectory, "HydraulicRuntime") },
+            () => HydraulicTests.RunAsync(Temp()));
 }
+
