@@ -60,7 +60,7 @@ internal static class FreightService
         }
         if (command == "freight_source")
         {
-            var model = await BrasaRixProjectStore.ReadFreightSourceAsync(project.ProjectDirectory, project.Revision, expectedProjectId: project.ProjectId);
+            var model = await BrasaRixProjectStore.ReadFreightSourceAsync(project.ProjectDirectory, project.Revision, expectedProjectId: project.ProjectId, includeSupply: false);
             int o = Offset(args), l = Limit(args);
             // All buildings are candidates. Nodes qualify only if they have one of the listed keys
             // at the top level or under "osm". The id is prefixed with its collection so a

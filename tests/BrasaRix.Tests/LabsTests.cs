@@ -121,5 +121,51 @@ public sealed class LabsTests
     public Task HydraulicSelfTest() =>
         With(new() { ["BRASARIX_HYDRAULIC_NODE"] = Node(), ["BRASARIX_HYDRAULIC_RUNTIME"] = Path.Combine(AppContext.BaseDirectory, "HydraulicRuntime") },
             () => HydraulicTests.RunAsync(Temp()));
-}
+    [Fact]
+    public async Task ParkingLabIsRoutedByTheAgentDispatcher()
+    {
+        var agent = new BrasaRixNativeAgentService(null);
+        var example = await agent.TryDispatchAsync("parking_lab", JsonSerializer.SerializeToElement(new { operation = "example" }));
+        Assert.True(example.Handled);
+        var valid = await agent.TryDispatchAsync("parking_lab", JsonSerializer.SerializeToElement(new { operation = "validate", study = example.Result }));
+        Assert.True(valid.Result.GetProperty("valid").GetBoolean());
+    }
 
+    // Two nodes (one a shop), one zone and one building; the source lists the zone and both candidates.
+    static async Task<BrasaRixProjectSnapshot> SourceProject() => await BrasaRixProjectStore.CreateAsync(Path.Combine(Temp(), "project"), "labs-source", "Labs source",
+        JsonSerializer.SerializeToElement(new
+        {
+            nodes = new object[] { new { properties = new { id = "n0" } }, new { properties = new { id = "n1", shop = "bakery" } } },
+            zones = new object[] { new { properties = new { id = "z0", name = "Centre", node = "n0" } } },
+            buildings = new object[] { new { properties = new { id = "b1" } } }
+        }), null);
+
+    [Fact]
+    public async Task FreightSourceListsZonesAndCandidatesOfTheCurrentRevision()
+    {
+        var project = await SourceProject();
+        string path = project.ProjectDirectory;
+        var catalog = await FreightService.DispatchAsync("freight_catalog", JsonSerializer.SerializeToElement(new { projectPath = path }));
+        Assert.Empty(catalog.GetProperty("runs").EnumerateArray());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => FreightService.DispatchAsync("freight_source",
+            JsonSerializer.SerializeToElement(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision + 1 })));
+        var source = await FreightService.DispatchAsync("freight_source", JsonSerializer.SerializeToElement(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
+        Assert.Equal("n0", source.GetProperty("zones")[0].GetProperty("node").GetString());
+        Assert.Equal(["buildings:b1", "nodes:n1"], source.GetProperty("candidates").EnumerateArray().Select(c => c.GetProperty("id").GetString()).Order());
+    }
+
+    [Fact]
+    public async Task LutiAndTransportMethodCataloguesStartEmpty()
+    {
+        var project = await SourceProject();
+        var luti = await LutiService.DispatchAsync("luti_catalog", JsonSerializer.SerializeToElement(new { projectPath = project.ProjectDirectory }));
+        Assert.Empty(luti.GetProperty("runs").EnumerateArray());
+        await With(new() { ["BRASARIX_FREIGHT_WORKER"] = Path.Combine(AppContext.BaseDirectory, "BrasaRix.FreightWorker") }, async () =>
+        {
+            var methods = await TransportMethodsService.DispatchAsync("transport_methods_catalog",
+                JsonSerializer.SerializeToElement(new { projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
+            Assert.Empty(methods.GetProperty("runs").EnumerateArray());
+            Assert.True(methods.GetProperty("methods").EnumerateArray().Single(m => m.GetProperty("id").GetString() == "freight").GetProperty("workerReady").GetBoolean());
+        });
+    }
+}
