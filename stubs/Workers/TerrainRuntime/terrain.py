@@ -4,7 +4,7 @@
 # folder, keeps the cells inside the bounds plus margin and writes terrain.json; "enrich" adds a
 # bilinear ground elevation to the coordinates of each feature (structures are left unchanged);
 # "sample" and "view" read the built grid.
-import json, os, struct, sys, math
+import json, os, struct, sys, math, time
 
 def read_asc(path):
     header, values = {}, []
@@ -141,6 +141,9 @@ def handle(request):
                    "tiles": len(grids), "cells": sum(g["cols"] * g["rows"] for g in grids), "minElevation": min(valid), "maxElevation": max(valid)}
         with open(os.path.join(output, "terrain.json"), "w") as f:
             json.dump({**summary, "grids": grids}, f)
+        # The manifest is what the terrain catalogue lists and what sampling checks the project against.
+        with open(os.path.join(output, "manifest.json"), "w") as f:
+            json.dump({**summary, "runId": os.path.basename(os.path.normpath(output)), "createdUtc": time.strftime("%Y-%m-%dT%H:%M:%SZ", time.gmtime())}, f)
         return {**summary, "outputPath": output}
     terrain = locate(request)
     if command == "enrich":
