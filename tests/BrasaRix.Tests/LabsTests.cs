@@ -1,4 +1,5 @@
 using System.Text.Json;
+using BrasaRix.Calendar;
 using BrasaRix.Desktop;
 using BrasaRix.SignalSupply_GPT;
 using Microsoft.Data.Sqlite;
@@ -188,5 +189,24 @@ public sealed class LabsTests
         var sampled = await Terrain("terrain_sample", new { projectPath = project.ProjectDirectory, runId = job, points = new[] { new[] { 12.015, 42.005 } } });
         Assert.Equal(12, sampled.GetProperty("samples")[0].GetDouble());
         await Assert.ThrowsAsync<InvalidDataException>(() => Terrain("terrain_sample", new { projectPath = project.ProjectDirectory, runId = "../other" }));
+    }
+    static JsonElement Civil(BrasaRixProjectSnapshot project, object extra)
+    {
+        var request = JsonSerializer.SerializeToNode(extra, CalendarFiles.Json)!.AsObject();
+        request["expectedProjectId"] = project.ProjectId;
+        request["expectedRevision"] = project.Revision;
+        return CivilScenarioStore.Json(request);
+    }
+
+    [Fact]
+    public async Task DrainageRunoffIsStoredAndReadBackThroughTheFloodDispatcher()
+    {
+        var project = await SourceProject();
+        string path = project.ProjectDirectory;
+        var drainage = await FloodScenarioService.DispatchAsync(path, "drainage_runoff", Civil(project, new { name = "Storm", areaHa = 2, imperviousPercent = 60, widthM = 150, slopePercent = 1, infiltrationMmHour = 5, roughness = .015, storageMm = 2, rainfall = new[] { 0, 40, 20, 0 }, intervalMinutes = 15 }));
+        Assert.Contains("Runoff Quantity Continuity", drainage.GetProperty("report").GetString());
+        var read = await FloodScenarioService.DispatchAsync(path, "drainage_read", Civil(project, new { runId = drainage.GetProperty("manifest").GetProperty("runId").GetString() }));
+        Assert.Equal(drainage.GetProperty("report").GetString(), read.GetProperty("report").GetString());
+        Assert.Empty((await FloodScenarioService.DispatchAsync(path, "flood_catalog", Civil(project, new { }))).GetProperty("flood").EnumerateArray());
     }
 }
