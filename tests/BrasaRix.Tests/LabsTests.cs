@@ -170,6 +170,7 @@ public sealed class LabsTests
             Assert.True(methods.GetProperty("methods").EnumerateArray().Single(m => m.GetProperty("id").GetString() == "freight").GetProperty("workerReady").GetBoolean());
         });
     }
+
     [Fact]
     public async Task TerrainRunsAreListedAndSampledThroughTheDispatcher()
     {
@@ -177,19 +178,22 @@ public sealed class LabsTests
         string source = Path.Combine(Temp(), "source");
         Directory.CreateDirectory(source);
         File.WriteAllText(Path.Combine(source, "ground.asc"), "ncols 2\nnrows 2\nxllcorner 12\nyllcorner 42\ncellsize 0.01\nNODATA_value -9999\n10 12\n10 12\n");
-        Environment.SetEnvironmentVariable("BRASARIX_TERRAIN_PYTHON", Python());
-        Task<JsonElement> Terrain(string command, object args) => TerrainService.DispatchAsync(command, JsonSerializer.SerializeToElement(args));
-        // Starting a job is refused for a stale project; the job itself reports to the desktop activity bar.
-        await Assert.ThrowsAsync<InvalidOperationException>(() => Terrain("start_terrain_build", new { projectPath = project.ProjectDirectory, expectedProjectId = "other", expectedRevision = project.Revision }));
-        string job = Guid.NewGuid().ToString("N");
-        await using (var worker = new TerrainWorker())
-            await worker.RequestAsync(new { command = "build", sourceDirectory = source, outputPath = Path.Combine(project.ProjectDirectory, "terrain", job), bounds = new[] { 12.0, 42.0, 12.02, 42.02 }, projectId = project.ProjectId, sourceRevision = project.Revision });
-        var catalog = await Terrain("terrain_catalog", new { projectPath = project.ProjectDirectory });
-        Assert.Single(catalog.GetProperty("runs").EnumerateArray());
-        var sampled = await Terrain("terrain_sample", new { projectPath = project.ProjectDirectory, runId = job, points = new[] { new[] { 12.015, 42.005 } } });
-        Assert.Equal(12, sampled.GetProperty("samples")[0].GetDouble());
-        await Assert.ThrowsAsync<InvalidDataException>(() => Terrain("terrain_sample", new { projectPath = project.ProjectDirectory, runId = "../other" }));
+        await With(new() { ["BRASARIX_TERRAIN_PYTHON"] = Python() }, async () =>
+        {
+            Task<JsonElement> Terrain(string command, object args) => TerrainService.DispatchAsync(command, JsonSerializer.SerializeToElement(args));
+            // Starting a job is refused for a stale project; the job itself reports to the desktop activity bar.
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Terrain("start_terrain_build", new { projectPath = project.ProjectDirectory, expectedProjectId = "other", expectedRevision = project.Revision }));
+            string job = Guid.NewGuid().ToString("N");
+            await using (var worker = new TerrainWorker())
+                await worker.RequestAsync(new { command = "build", sourceDirectory = source, outputPath = Path.Combine(project.ProjectDirectory, "terrain", job), bounds = new[] { 12.0, 42.0, 12.02, 42.02 }, projectId = project.ProjectId, sourceRevision = project.Revision });
+            var catalog = await Terrain("terrain_catalog", new { projectPath = project.ProjectDirectory });
+            Assert.Single(catalog.GetProperty("runs").EnumerateArray());
+            var sampled = await Terrain("terrain_sample", new { projectPath = project.ProjectDirectory, runId = job, points = new[] { new[] { 12.015, 42.005 } } });
+            Assert.Equal(12, sampled.GetProperty("samples")[0].GetDouble());
+            await Assert.ThrowsAsync<InvalidDataException>(() => Terrain("terrain_sample", new { projectPath = project.ProjectDirectory, runId = "../other" }));
+        });
     }
+
     static JsonElement Civil(BrasaRixProjectSnapshot project, object extra)
     {
         var request = JsonSerializer.SerializeToNode(extra, CalendarFiles.Json)!.AsObject();
