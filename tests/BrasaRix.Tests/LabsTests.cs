@@ -1,4 +1,5 @@
 using System.Text.Json;
+using BrasaRix.Calendar;
 using BrasaRix.Desktop;
 using BrasaRix.SignalSupply_GPT;
 using Microsoft.Data.Sqlite;
@@ -93,5 +94,123 @@ public sealed class LabsTests
         await Assert.ThrowsAsync<InvalidDataException>(() => worker.RequestAsync(new { command = "unknown", terrainPath = Path.Combine(root, "run") }));
         var sampled = await worker.RequestAsync(new { command = "sample", terrainPath = Path.Combine(root, "run"), points = new[] { new[] { 12.005, 42.005 } } });
         Assert.Equal(10, sampled.GetProperty("samples")[0].GetDouble());
+    }
+
+    static string Temp()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "brasarix-labs-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(path);
+        return path;
+    }
+
+    static string Node() => (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
+        .Select(d => Path.Combine(d, "node")).First(File.Exists);
+
+    static async Task With(Dictionary<string, string> settings, Func<Task> body)
+    {
+        var previous = settings.Keys.ToDictionary(k => k, Environment.GetEnvironmentVariable);
+        foreach (var (k, v) in settings) Environment.SetEnvironmentVariable(k, v);
+        try { await body(); }
+        finally { foreach (var (k, v) in previous) Environment.SetEnvironmentVariable(k, v); }
+    }
+
+    [Fact] public Task ParkingLabSelfTest() => ParkingLabTests.RunAsync(Temp());
+
+    [Fact] public Task SignalLabSelfTest() => SignalLabTests.RunAsync(Temp());
+
+    [Fact]
+    public Task HydraulicSelfTest() =>
+        With(new() { ["BRASARIX_HYDRAULIC_NODE"] = Node(), ["BRASARIX_HYDRAULIC_RUNTIME"] = Path.Combine(AppContext.BaseDirectory, "HydraulicRuntime") },
+            () => HydraulicTests.RunAsync(Temp()));
+    [Fact]
+    public async Task ParkingLabIsRoutedByTheAgentDispatcher()
+    {
+        var agent = new BrasaRixNativeAgentService(null);
+        var example = await agent.TryDispatchAsync("parking_lab", JsonSerializer.SerializeToElement(new { operation = "example" }));
+        Assert.True(example.Handled);
+        var valid = await agent.TryDispatchAsync("parking_lab", JsonSerializer.SerializeToElement(new { operation = "validate", study = example.Result }));
+        Assert.True(valid.Result.GetProperty("valid").GetBoolean());
+    }
+
+    // Two nodes (one a shop) joined by one located link, one zone and one building; the source lists the zone and both candidates.
+    static async Task<BrasaRixProjectSnapshot> SourceProject() => await BrasaRixProjectStore.CreateAsync(Path.Combine(Temp(), "project"), "labs-source", "Labs source",
+        JsonSerializer.SerializeToElement(new
+        {
+            nodes = new object[] { new { properties = new { id = "n0" } }, new { properties = new { id = "n1", shop = "bakery" } } },
+            links = new object[] { new { type = "Feature", properties = new { id = "l0", tail = "n0", head = "n1" }, geometry = new { type = "LineString", coordinates = new[] { new[] { 12.005, 42.005 }, new[] { 12.015, 42.015 } } } } },
+            zones = new object[] { new { properties = new { id = "z0", name = "Centre", node = "n0" } } },
+            buildings = new object[] { new { properties = new { id = "b1" } } }
+        }), null);
+
+    [Fact]
+    public async Task FreightSourceListsZonesAndCandidatesOfTheCurrentRevision()
+    {
+        var project = await SourceProject();
+        string path = project.ProjectDirectory;
+        var catalog = await FreightService.DispatchAsync("freight_catalog", JsonSerializer.SerializeToElement(new { projectPath = path }));
+        Assert.Empty(catalog.GetProperty("runs").EnumerateArray());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => FreightService.DispatchAsync("freight_source",
+            JsonSerializer.SerializeToElement(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision + 1 })));
+        var source = await FreightService.DispatchAsync("freight_source", JsonSerializer.SerializeToElement(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
+        Assert.Equal("n0", source.GetProperty("zones")[0].GetProperty("node").GetString());
+        Assert.Equal(["buildings:b1", "nodes:n1"], source.GetProperty("candidates").EnumerateArray().Select(c => c.GetProperty("id").GetString()).Order());
+    }
+
+    [Fact]
+    public async Task LutiAndTransportMethodCataloguesStartEmpty()
+    {
+        var project = await SourceProject();
+        var luti = await LutiService.DispatchAsync("luti_catalog", JsonSerializer.SerializeToElement(new { projectPath = project.ProjectDirectory }));
+        Assert.Empty(luti.GetProperty("runs").EnumerateArray());
+        await With(new() { ["BRASARIX_FREIGHT_WORKER"] = Path.Combine(AppContext.BaseDirectory, "BrasaRix.FreightWorker") }, async () =>
+        {
+            var methods = await TransportMethodsService.DispatchAsync("transport_methods_catalog",
+                JsonSerializer.SerializeToElement(new { projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
+            Assert.Empty(methods.GetProperty("runs").EnumerateArray());
+            Assert.True(methods.GetProperty("methods").EnumerateArray().Single(m => m.GetProperty("id").GetString() == "freight").GetProperty("workerReady").GetBoolean());
+        });
+    }
+
+    [Fact]
+    public async Task TerrainRunsAreListedAndSampledThroughTheDispatcher()
+    {
+        var project = await SourceProject();
+        string source = Path.Combine(Temp(), "source");
+        Directory.CreateDirectory(source);
+        File.WriteAllText(Path.Combine(source, "ground.asc"), "ncols 2\nnrows 2\nxllcorner 12\nyllcorner 42\ncellsize 0.01\nNODATA_value -9999\n10 12\n10 12\n");
+        await With(new() { ["BRASARIX_TERRAIN_PYTHON"] = Python() }, async () =>
+        {
+            Task<JsonElement> Terrain(string command, object args) => TerrainService.DispatchAsync(command, JsonSerializer.SerializeToElement(args));
+            // Starting a job is refused for a stale project; the job itself reports to the desktop activity bar.
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Terrain("start_terrain_build", new { projectPath = project.ProjectDirectory, expectedProjectId = "other", expectedRevision = project.Revision }));
+            string job = Guid.NewGuid().ToString("N");
+            await using (var worker = new TerrainWorker())
+                await worker.RequestAsync(new { command = "build", sourceDirectory = source, outputPath = Path.Combine(project.ProjectDirectory, "terrain", job), bounds = new[] { 12.0, 42.0, 12.02, 42.02 }, projectId = project.ProjectId, sourceRevision = project.Revision });
+            var catalog = await Terrain("terrain_catalog", new { projectPath = project.ProjectDirectory });
+            Assert.Single(catalog.GetProperty("runs").EnumerateArray());
+            var sampled = await Terrain("terrain_sample", new { projectPath = project.ProjectDirectory, runId = job, points = new[] { new[] { 12.015, 42.005 } } });
+            Assert.Equal(12, sampled.GetProperty("samples")[0].GetDouble());
+            await Assert.ThrowsAsync<InvalidDataException>(() => Terrain("terrain_sample", new { projectPath = project.ProjectDirectory, runId = "../other" }));
+        });
+    }
+
+    static JsonElement Civil(BrasaRixProjectSnapshot project, object extra)
+    {
+        var request = JsonSerializer.SerializeToNode(extra, CalendarFiles.Json)!.AsObject();
+        request["expectedProjectId"] = project.ProjectId;
+        request["expectedRevision"] = project.Revision;
+        return CivilScenarioStore.Json(request);
+    }
+
+    [Fact]
+    public async Task DrainageRunoffIsStoredAndReadBackThroughTheFloodDispatcher()
+    {
+        var project = await SourceProject();
+        string path = project.ProjectDirectory;
+        var drainage = await FloodScenarioService.DispatchAsync(path, "drainage_runoff", Civil(project, new { name = "Storm", areaHa = 2, imperviousPercent = 60, widthM = 150, slopePercent = 1, infiltrationMmHour = 5, roughness = .015, storageMm = 2, rainfall = new[] { 0, 40, 20, 0 }, intervalMinutes = 15 }));
+        Assert.Contains("Runoff Quantity Continuity", drainage.GetProperty("report").GetString());
+        var read = await FloodScenarioService.DispatchAsync(path, "drainage_read", Civil(project, new { runId = drainage.GetProperty("manifest").GetProperty("runId").GetString() }));
+        Assert.Equal(drainage.GetProperty("report").GetString(), read.GetProperty("report").GetString());
+        Assert.Empty((await FloodScenarioService.DispatchAsync(path, "flood_catalog", Civil(project, new { }))).GetProperty("flood").EnumerateArray());
     }
 }
