@@ -244,7 +244,7 @@ internal static partial class MatrixStore
             int index = 0;
             foreach (var layer in layers.EnumerateArray())
             {
-                string? id = Text(layer, "id", "layerId", "speed_id");
+                string? id = Text(layer, "id", "layerId", "layer", "speed_id");
                 if (!ValidId(id) || !ids.Add(id!)) throw new InvalidDataException("Matrix layer ids must be unique non-empty strings.");
                 string kind = Text(layer, "kind", "metric") ?? "demand";
                 string implicitStatus = Text(layer, "implicitStatus", "missingStatus", "missing", "semantics", "zeroMeaning", "accumulation", "diagonal")
