@@ -24,10 +24,10 @@ namespace BrasaRix.Desktop {
    string projectPath=Path.Combine(output,"isolated","projects","test");
    BrasaRixProjectSnapshot snapshot=await BrasaRixProjectStore.CreateAsync(projectPath,Guid.NewGuid().ToString(),"Transit test",JsonSerializer.SerializeToElement(new { }));
    BrasaRixProjectIdentity identity=await BrasaRixProjectStore.InspectAsync(projectPath);
-   BaseModelTransitService.ValidateIdentity(JsonSerializer.SerializeToElement(new{projectId=identity.ProjectId,revision=identity.Revision}),identity);
+   BaseModelTransitService.ValidateIdentity(JsonSerializer.SerializeToElement(new{expectedProjectId=identity.ProjectId,expectedRevision=identity.Revision}),identity);
    // Off by one revision must fail, so a stale saved revision cannot pass.
-   Reject(()=>BaseModelTransitService.ValidateIdentity(JsonSerializer.SerializeToElement(new{projectId=identity.ProjectId,revision=identity.Revision+1}),identity));
-   Reject(()=>BaseModelTransitService.ValidateIdentity(JsonSerializer.SerializeToElement(new{projectId="another-project",revision=identity.Revision}),identity));
+   Reject(()=>BaseModelTransitService.ValidateIdentity(JsonSerializer.SerializeToElement(new{expectedProjectId=identity.ProjectId,expectedRevision=identity.Revision+1}),identity));
+   Reject(()=>BaseModelTransitService.ValidateIdentity(JsonSerializer.SerializeToElement(new{expectedProjectId="another-project",expectedRevision=identity.Revision}),identity));
    checks.Add("Saved identity and revision are mandatory");
    string catalogue=Path.Combine(output,"isolated","TransitSources","catalog.json");Directory.CreateDirectory(Path.GetDirectoryName(catalogue)!);await File.WriteAllTextAsync(catalogue,"{}");
    if(BaseModelTransitService.FindCatalog(projectPath,output)!=Path.GetFullPath(catalogue))throw new Exception("Catalogue discovery did not use the project ancestry.");

@@ -140,4 +140,20 @@ public sealed class TransitTests
         }
         finally { Directory.Delete(folder, true); }
     }
+
+    private static async Task InTemp(string name, Func<string, Task> run)
+    {
+        string folder = Directory.CreateTempSubdirectory(name).FullName;
+        try { await run(folder); }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public Task TransitCsvSelfTest() => InTemp("transit-csv", folder => { Assert.True(TransitCsvTests_GPT.Run_GPT(folder) > 0); return Task.CompletedTask; });
+
+    [Fact]
+    public Task BaseModelTransitSelfTest() => InTemp("base-model-transit", folder => BaseModelTransitTests.RunAsync(Path.Combine(folder, "output")));
+
+    [Fact]
+    public Task AutomaticTransitPayloadSelfTest() => InTemp("transit-payload", AutomaticTransitPayloadTests.RunAsync);
 }
