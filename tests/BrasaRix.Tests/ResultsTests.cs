@@ -13,4 +13,19 @@ public sealed class ResultsTests
         var result = await agent.TryDispatchAsync("report_schema", JsonSerializer.SerializeToElement(new { }));
         Assert.True(result.Handled);
     }
+
+    [Fact]
+    public async Task ResultsCatalogOfAFreshProjectHasNoRunsAndUnknownCommandsFail()
+    {
+        string folder = Directory.CreateTempSubdirectory("results-jobs").FullName;
+        try
+        {
+            var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "results", "Results jobs", JsonSerializer.SerializeToElement(new { }));
+            var args = JsonSerializer.SerializeToElement(new { projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision });
+            var catalog = await ResultsNativeCommands.DispatchAsync("results_catalog", args, () => Task.FromResult(args));
+            Assert.Equal(0, catalog.GetProperty("runs").GetArrayLength());
+            await Assert.ThrowsAsync<InvalidDataException>(() => ResultsNativeCommands.DispatchAsync("results_unknown", args, () => Task.FromResult(args)));
+        }
+        finally { Directory.Delete(folder, true); }
+    }
 }

@@ -156,4 +156,16 @@ public sealed class TransitTests
 
     [Fact]
     public Task AutomaticTransitPayloadSelfTest() => InTemp("transit-payload", AutomaticTransitPayloadTests.RunAsync);
+
+    [Fact]
+    public Task TransitDesignCatalogListsNothingAndRefusesStaleSaves() => InTemp("transit-design-jobs", async folder =>
+    {
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "design", "Design jobs", JsonSerializer.SerializeToElement(new { }));
+        var catalog = await TransitDesignService.DispatchAsync("transit_design_catalog", JsonSerializer.SerializeToElement(new { projectPath = project.ProjectDirectory }));
+        Assert.Contains("[]", catalog.GetRawText());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => TransitDesignService.DispatchAsync("transit_design_save", JsonSerializer.SerializeToElement(new
+        {
+            projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision + 1, document = new { }
+        })));
+    });
 }
