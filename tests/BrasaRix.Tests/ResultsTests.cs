@@ -15,7 +15,7 @@ public sealed class ResultsTests
     }
 
     [Fact]
-    public async Task ResultsCatalogOfAFreshProjectHasNoRunsAndUnknownCommandsFail()
+    public async Task ResultsCatalogIsEmptyAndAnalysisSnapshotsKeepOnlyThisRevision()
     {
         string folder = Directory.CreateTempSubdirectory("results-jobs").FullName;
         try
@@ -24,6 +24,12 @@ public sealed class ResultsTests
             var args = JsonSerializer.SerializeToElement(new { projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision });
             var catalog = await ResultsNativeCommands.DispatchAsync("results_catalog", args, () => Task.FromResult(args));
             Assert.Equal(0, catalog.GetProperty("runs").GetArrayLength());
+            // The analysis snapshot keeps only live results of this project and revision.
+            Task<JsonElement> Analysis(object live) => ResultsNativeCommands.DispatchAsync("results_analysis", args, () => Task.FromResult(JsonSerializer.SerializeToElement(live)));
+            await Analysis(new { projectId = project.ProjectId, projectRevision = project.Revision });
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Analysis(new { projectId = "another" }));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Analysis(new { projectId = project.ProjectId, projectRevision = project.Revision + 1 }));
+            await Assert.ThrowsAsync<InvalidDataException>(() => Analysis(new[] { 1 }));
             await Assert.ThrowsAsync<InvalidDataException>(() => ResultsNativeCommands.DispatchAsync("results_unknown", args, () => Task.FromResult(args)));
         }
         finally { Directory.Delete(folder, true); }
