@@ -7,11 +7,24 @@ namespace BrasaRix.Tests;
 public sealed class ResultsTests
 {
     [Fact]
-    public async Task ReportSchemaAnswersThroughTheAgentDispatcher()
+    public async Task ReportSchemaAnswersAndPreparationChecksRevisionAndLanguage()
     {
         await using var agent = new BrasaRixNativeAgentService();
         var result = await agent.TryDispatchAsync("report_schema", JsonSerializer.SerializeToElement(new { }));
         Assert.True(result.Handled);
+        // A report is prepared only for the project revision it was asked for, in a listed language.
+        string folder = Directory.CreateTempSubdirectory("report-jobs").FullName;
+        try
+        {
+            var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "report", "Report jobs", JsonSerializer.SerializeToElement(new { }));
+            Task Prepare(long revision, string language) => agent.TryDispatchAsync("prepare_report", JsonSerializer.SerializeToElement(new
+            {
+                projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = revision, language, kind = "assignment"
+            }));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Prepare(project.Revision + 1, "en"));
+            await Assert.ThrowsAsync<InvalidDataException>(() => Prepare(project.Revision, "xx"));
+        }
+        finally { Directory.Delete(folder, true); }
     }
 
     [Fact]
