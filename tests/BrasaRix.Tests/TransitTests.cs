@@ -140,4 +140,32 @@ public sealed class TransitTests
         }
         finally { Directory.Delete(folder, true); }
     }
+
+    private static async Task InTemp(string name, Func<string, Task> run)
+    {
+        string folder = Directory.CreateTempSubdirectory(name).FullName;
+        try { await run(folder); }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public Task TransitCsvSelfTest() => InTemp("transit-csv", folder => { Assert.True(TransitCsvTests_GPT.Run_GPT(folder) > 0); return Task.CompletedTask; });
+
+    [Fact]
+    public Task BaseModelTransitSelfTest() => InTemp("base-model-transit", folder => BaseModelTransitTests.RunAsync(Path.Combine(folder, "output")));
+
+    [Fact]
+    public Task AutomaticTransitPayloadSelfTest() => InTemp("transit-payload", AutomaticTransitPayloadTests.RunAsync);
+
+    [Fact]
+    public Task TransitDesignCatalogListsNothingAndRefusesStaleSaves() => InTemp("transit-design-jobs", async folder =>
+    {
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "design", "Design jobs", JsonSerializer.SerializeToElement(new { }));
+        var catalog = await TransitDesignService.DispatchAsync("transit_design_catalog", JsonSerializer.SerializeToElement(new { projectPath = project.ProjectDirectory }));
+        Assert.Contains("[]", catalog.GetRawText());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => TransitDesignService.DispatchAsync("transit_design_save", JsonSerializer.SerializeToElement(new
+        {
+            projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision + 1, document = new { }
+        })));
+    });
 }
