@@ -827,7 +827,7 @@ internal static class ResultsStore
 
             hasMore = more,
 
-            nextAfterOrdinal = nextOrdinal,
+            nextOrdinal,
 
             unplayable,
 

@@ -59,8 +59,8 @@ internal static class ResultsStoreTests
    // Column 3 of EXPLAIN QUERY PLAN is the detail text. A TEMP B-TREE would mean a sort. "SEARCH
    // arc ... link_ordinal>?" means a keyset seek on the (run_id, link_ordinal) key.
    using(SqliteCommand plan=db.CreateCommand()){plan.CommandText="EXPLAIN QUERY PLAN "+ResultsStore.MapPageSql(db,false);plan.Parameters.AddWithValue("$run","fixture");plan.Parameters.AddWithValue("$after",0);plan.Parameters.AddWithValue("$limit",2);using var rows=plan.ExecuteReader();bool indexedSeek=false;while(rows.Read()){string detail=rows.GetString(3);Check(!detail.Contains("TEMP B-TREE",StringComparison.OrdinalIgnoreCase),"Result pagination must not sort the remaining full assignment.");indexedSeek|=detail.Contains("SEARCH arc",StringComparison.OrdinalIgnoreCase)&&detail.Contains("link_ordinal>?",StringComparison.OrdinalIgnoreCase);}Check(indexedSeek,"Result pagination must seek the saved assignment cursor.");}
-   JsonElement page=await DispatchNative("results_map",new{projectPath,projectId=project.ProjectId,revision=project.Revision,runId="fixture",limitLinks=1});
-   // With limitLinks=1, only ordinal 0 is returned, and nextOrdinal is the last ordinal served
+   JsonElement page=await DispatchNative("results_map",new{projectPath,projectId=project.ProjectId,revision=project.Revision,runId="fixture",limit=1});
+   // With limit=1, only ordinal 0 is returned, and nextOrdinal is the last ordinal served
    // (0), not a count.
    JsonElement hasMore=page.GetProperty("hasMore");Check(hasMore.GetBoolean()&&page.GetProperty("nextOrdinal").GetInt32()==0,"Pagination must advance by source ordinal.");
    JsonElement reversed=page.GetProperty("features")[0];JsonElement reversedProperties=reversed.GetProperty("properties");

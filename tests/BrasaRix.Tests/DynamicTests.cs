@@ -159,6 +159,9 @@ public sealed class DynamicSelfTests
     [Fact]
     public async Task WithinDayDemandComponentSelfTest() => await WithinDayDemandComponentTests.RunAsync(Temp());
 
+    [Fact]
+    public void NativeGltmResultSelfTest() => NativeGltmResultTests.Run(Temp());
+
     static System.Text.Json.JsonElement Args(object value) => System.Text.Json.JsonSerializer.SerializeToElement(value);
 
     [Fact]
