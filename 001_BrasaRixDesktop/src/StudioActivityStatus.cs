@@ -24,7 +24,9 @@ internal static class StudioActivityStatus
     /// <summary>
     /// The weak table gives each window one stable id without keeping closed windows alive.
     /// </summary>
-    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Window,OwnerScope> Scopes=new();
+    // Window scopes are held apart, so that reporting an activity does not load the window
+    // assembly.
+    private static class WindowScopes{internal static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Window,OwnerScope> Items=new();}
     private static readonly System.Threading.AsyncLocal<string?> CurrentScope=new();
     private static readonly object Gate=new();
     private static readonly Dictionary<string,Activity> Active=new(StringComparer.Ordinal);
@@ -37,7 +39,7 @@ internal static class StudioActivityStatus
         // CurrentScope is AsyncLocal, so the scope flows into async work started inside it.
         // Disposing the lease restores the previous scope, which lets scopes nest.
         var previous=new ScopeLease(CurrentScope.Value);
-        CurrentScope.Value=Scopes.GetValue(owner,_=>new()).Id;
+        CurrentScope.Value=WindowScopes.Items.GetValue(owner,_=>new()).Id;
         return previous;
     }
 
@@ -135,7 +137,7 @@ internal static class StudioActivityStatus
         {
             // Returns the detailed render of the monitored activity started most recently in this
             // window's scope. Returns null if the window never got a scope.
-            return Scopes.TryGetValue(owner,out var scope)
+            return WindowScopes.Items.TryGetValue(owner,out var scope)
                 ?Active.Values.Where(a=>a.Scope==scope.Id&&a.Monitor is not null)
                     .OrderBy(a=>a.Started).LastOrDefault()?.Monitor?.Render(true)
                 :null;
@@ -196,7 +198,7 @@ internal static class StudioActivityStatus
     {
         // Bars without a local status get no scope and show activity from every window. Bars with
         // one show only what was started under this window's scope.
-        string? scope=localStatus is null?null:Scopes.GetValue(owner,_=>new()).Id;
+        string? scope=localStatus is null?null:WindowScopes.Items.GetValue(owner,_=>new()).Id;
         var progress=new Controls.ProgressBar{Width=70,Height=4,IsIndeterminate=true,Margin=new(0,0,8,0),VerticalAlignment=VerticalAlignment.Center};
         var label=new Controls.TextBlock{TextTrimming=TextTrimming.CharacterEllipsis,VerticalAlignment=VerticalAlignment.Center,FontSize=14};
         var detailsText=new Controls.TextBlock{Text="▸ Dettagli",Foreground=Brushes.Black,FontSize=14,VerticalAlignment=VerticalAlignment.Center};
