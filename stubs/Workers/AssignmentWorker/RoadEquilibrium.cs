@@ -115,6 +115,7 @@ internal sealed class RoadEquilibrium
                 if (!trees.TryGetValue(item.Od.Origin, out var tree)) trees[item.Od.Origin] = tree = Tree(item.Od.Origin, cost);
                 shortest += item.Od.VehiclesPerHour * tree.Seconds[item.Od.Destination];
             }
+            double[]? target = null;
             if (logit)
             {
                 // For Logit the residual is the relative change of the link flows towards the
@@ -126,27 +127,24 @@ internal sealed class RoadEquilibrium
                     var path = Path(tree.Previous, arcs, item.Od.Destination);
                     if (!item.Paths.Any(p => p.SequenceEqual(path))) { item.Paths.Add(path); item.PathFlows.Add(0); }
                 }
-                var target = Loading(served, cost, dispersionSeconds);
+                target = Loading(served, cost, dispersionSeconds);
                 double change = 0, norm = 0;
                 for (int a = 0; a < arcs.Length; a++) { change += Math.Abs(target[a] - flows[a]); norm += flows[a]; }
                 gap = norm > 0 ? change / norm : 0;
-                history.Add(new RoadIteration(iteration, gap, total, watch.Elapsed.TotalMilliseconds));
-                progress?.Invoke(history[^1]);
-                if (gap <= gapTolerance) { stop = "gap"; break; }
-                if (iteration >= maximumIterations) break;
-                if (watch.Elapsed.TotalSeconds >= maximumSeconds) { stop = "maximum-seconds"; break; }
-                iteration++;
-                double step = 1.0 / (iteration + 1);
-                for (int a = 0; a < arcs.Length; a++) flows[a] += step * (target[a] - flows[a]);
-                continue;
             }
-            gap = total > 0 ? Math.Max(0, (total - shortest) / total) : 0;
+            else gap = total > 0 ? Math.Max(0, (total - shortest) / total) : 0;
             history.Add(new RoadIteration(iteration, gap, total, watch.Elapsed.TotalMilliseconds));
             progress?.Invoke(history[^1]);
             if (gap <= gapTolerance) { stop = "gap"; break; }
             if (iteration >= maximumIterations) break;
             if (watch.Elapsed.TotalSeconds >= maximumSeconds) { stop = "maximum-seconds"; break; }
             iteration++;
+            if (target is not null)
+            {
+                double step = 1.0 / (iteration + 1);
+                for (int a = 0; a < arcs.Length; a++) flows[a] += step * (target[a] - flows[a]);
+                continue;
+            }
             // Gradient projection: per OD, move flow from each costlier path to the current
             // shortest path by the Newton step of their cost difference.
             foreach (var item in served)
