@@ -271,16 +271,16 @@ internal static partial class AssignmentNativeCommands
         command.ExecuteNonQuery();
     }
 
-    sealed record RoadArc(int Ordinal, int Tail, int Head, double FreeSeconds, double Capacity);
+    internal sealed record RoadArc(int Ordinal, int Tail, int Head, double FreeSeconds, double Capacity);
 
-    sealed record RoadNetwork(int NodeCount, List<RoadArc> Arcs, int Links, string[] ZoneIds, Dictionary<string, int> ZoneNodes);
+    internal sealed record RoadNetwork(int NodeCount, List<RoadArc> Arcs, int Links, string[] ZoneIds, Dictionary<string, int> ZoneNodes);
 
     /// <summary>
     /// Each project link is one directed arc from tail to head; its free-flow time is length over
     /// speed, at least one second. Links without a positive length and speed cannot be travelled
     /// and stay out of the graph. A zone loads and unloads at its node.
     /// </summary>
-    static RoadNetwork ReadNetwork(BrasaRixProjectIdentity project)
+    internal static RoadNetwork ReadNetwork(BrasaRixProjectIdentity project)
     {
         using var db = BrasaRixProjectStore.OpenConnection(project.DatabasePath, SqliteOpenMode.ReadOnly);
         db.Open();

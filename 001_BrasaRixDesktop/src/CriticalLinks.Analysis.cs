@@ -57,41 +57,20 @@ internal static partial class CriticalLinks
             using (var arcs = Command("SELECT link_ordinal,travel_time_seconds FROM ms_assignment_arcs WHERE run_id=$run"))
             using (var rows = arcs.ExecuteReader())
                 while (rows.Read()) if (!rows.IsDBNull(1)) seconds[rows.GetInt32(0)] = rows.GetDouble(1);
-            var nodes = new Dictionary<string, int>(StringComparer.Ordinal);
-            int Node(string id) => nodes.TryGetValue(id, out int index) ? index : nodes[id] = nodes.Count;
-            var outgoing = new List<List<(int Head, int Ordinal, double Seconds)>>();
-            using (var links = db.CreateCommand())
-            {
-                links.CommandText = "SELECT ordinal,CAST(tail AS TEXT),CAST(head AS TEXT) FROM links";
-                using var rows = links.ExecuteReader();
-                while (rows.Read())
-                {
-                    if (rows.IsDBNull(1) || rows.IsDBNull(2) || !seconds.TryGetValue(rows.GetInt32(0), out double time)) continue;
-                    int tail = Node(rows.GetString(1)), head = Node(rows.GetString(2));
-                    while (outgoing.Count < nodes.Count) outgoing.Add([]);
-                    outgoing[tail].Add((head, rows.GetInt32(0), Math.Max(time, 0)));
-                }
-            }
-            var zoneNodes = new Dictionary<string, int>(StringComparer.Ordinal);
-            using (var zones = db.CreateCommand())
-            {
-                zones.CommandText = "SELECT CAST(element_id AS TEXT)," + BrasaRixProjectStore.EntityJsonExpression(db, "", false) + " FROM zones";
-                using var rows = zones.ExecuteReader();
-                while (rows.Read())
-                {
-                    using var entity = JsonDocument.Parse(rows.GetString(1));
-                    var properties = entity.RootElement.TryGetProperty("properties", out var inner) ? inner : entity.RootElement;
-                    if (properties.TryGetProperty("node", out var node) && nodes.TryGetValue(node.ToString(), out int index)) zoneNodes[rows.GetString(0)] = index;
-                }
-            }
+            // The graph is the assignment's own: its arcs carry the run's loaded times here.
+            var network = AssignmentNativeCommands.ReadNetwork(project);
+            var outgoing = Enumerable.Range(0, network.NodeCount).Select(_ => new List<(int Head, int Ordinal, double Seconds)>()).ToArray();
+            foreach (var arc in network.Arcs)
+                if (seconds.TryGetValue(arc.Ordinal, out double time)) outgoing[arc.Tail].Add((arc.Head, arc.Ordinal, Math.Max(time, 0)));
+            var zoneNodes = network.ZoneNodes;
             var selected = members.ToHashSet();
             var found = new List<(string Origin, string Destination, double Vehicles)>();
             foreach (var group in pairs.GroupBy(pair => pair.Origin))
             {
                 if (!zoneNodes.TryGetValue(group.Key, out int origin)) continue;
                 // Dijkstra from the origin; each node remembers the link it was reached by.
-                var cost = Enumerable.Repeat(double.PositiveInfinity, nodes.Count).ToArray();
-                var via = Enumerable.Repeat((Node: -1, Ordinal: -1), nodes.Count).ToArray();
+                var cost = Enumerable.Repeat(double.PositiveInfinity, network.NodeCount).ToArray();
+                var via = Enumerable.Repeat((Node: -1, Ordinal: -1), network.NodeCount).ToArray();
                 var queue = new PriorityQueue<int, double>();
                 cost[origin] = 0; queue.Enqueue(origin, 0);
                 while (queue.TryDequeue(out int node, out double reached))
