@@ -51,6 +51,11 @@ internal static partial class BrasaRixProjectStore
     }
 
     internal static Task<BrasaRixProjectSnapshot> CreateAsync(string projectDirectory, string projectId, string projectName, JsonElement model,
+        IProgress<BrasaRixProjectWriteProgress>? progress = null, CancellationToken cancellationToken = default)
+        => Task.Run(() => CreateNewProjectAsync(projectDirectory, projectId, projectName, model, progress, cancellationToken), cancellationToken);
+
+    /// <summary>Creation through a validated temporary database file, without phase reports.</summary>
+    private static Task<BrasaRixProjectSnapshot> CreateThroughTemporaryFileAsync(string projectDirectory, string projectId, string projectName, JsonElement model,
         IProgress<BrasaRixProjectWriteProgress>? progress = null, CancellationToken cancellationToken = default) => Task.Run(async () =>
     {
         var directory = Path.GetFullPath(projectDirectory);

@@ -115,7 +115,7 @@ internal static class SupplementalCollectionIndexes
     {
         parameters[0].Value = "{}";
         parameters[1].Value = BrasaRixRowCodec.BuildSearchText(value.GetRawText());
-        for (var index = 2; index < parameters.Length; index++) parameters[index].Value = DBNull.Value;
+        for (var index = 2; index < BrasaRixRowCodec.Fields.Length + 3; index++) parameters[index].Value = DBNull.Value;
     }
 }
 

@@ -14,7 +14,7 @@ internal static partial class BrasaRixRowCodec
     internal static string ParameterNames =>
         "$field_layout, $search_text, " + string.Join(", ", Fields.Select(static name => "$field_" + name)) + ", $geometry";
 
-    /// <summary>Adds the codec parameters to the command, in the order of <see cref="ColumnNames"/>.</summary>
+    /// <summary>Adds the codec parameters to the command, in the order of <see cref="ColumnNames"/>, then the command's $json.</summary>
     internal static SqliteParameter[] CreateParameters(SqliteCommand command, SqliteType numericType)
     {
         var parameters = new List<SqliteParameter>
@@ -25,6 +25,8 @@ internal static partial class BrasaRixRowCodec
         // Promoted values keep their own storage class; the numeric type is only the declared hint.
         foreach (var name in Fields) { var parameter = command.Parameters.Add("$field_" + name, numericType); parameter.SqliteType = default; parameters.Add(parameter); }
         parameters.Add(command.Parameters.Add("$geometry", SqliteType.Blob));
+        // The row's own json parameter follows, so the residual payload replaces the raw text.
+        if (command.Parameters.Contains("$json")) parameters.Add(command.Parameters["$json"]);
         return parameters.ToArray();
     }
 
@@ -35,7 +37,8 @@ internal static partial class BrasaRixRowCodec
         parameters[0].Value = row.Layout;
         parameters[1].Value = row.SearchText;
         for (var field = 0; field < row.Values.Length; field++) parameters[field + 2].Value = row.Values[field];
-        parameters[^1].Value = (object?)row.Geometry ?? DBNull.Value;
+        parameters[Fields.Length + 2].Value = (object?)row.Geometry ?? DBNull.Value;
+        if (parameters.Length > Fields.Length + 3) parameters[^1].Value = row.Json;
     }
 }
 

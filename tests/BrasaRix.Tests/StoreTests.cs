@@ -163,6 +163,7 @@ public sealed class StoreTests
         finally { SqliteConnection.ClearAllPools(); Directory.Delete(folder, true); }
     }
 
+    [Fact] public Task StructuredStoreSelfTestPasses() => InTemp("structured", StructuredStoreTests.RunAsync);
     [Fact] public Task IncrementalProjectChangesSelfTestPasses() => InTemp("incremental", IncrementalProjectChangesTests.RunAsync);
     [Fact] public Task ProjectReplacePagerBudgetSelfTestPasses() => InTemp("replacepager", ProjectReplacePagerBudgetTests.RunAsync);
     [Fact] public Task TableIndexSelfTestPasses() => InTemp("tableindex", TableIndexTests.RunAsync);
