@@ -22,12 +22,12 @@ internal static class RenderCacheShapeTests
         // kind, so every channel should hold each segment in both orientations.
         var links = curves.SelectMany(pair => new[] { pair.Value, pair.Value.Reverse().ToArray() }.Select((coordinates, index) => new
         {
-            properties = new { id = pair.Key + index, kind = pair.Key },
+            properties = new { id = pair.Key + index, ltyp = pair.Key },
             geometry = new { type = "LineString", coordinates },
         })).Cast<object>().Concat(
         [
-            new { properties = new { id = "oneway", kind = "oneway" }, geometry = new { type = "LineString", coordinates = new[] { new double[] { 12.9, 42.4 }, new double[] { 12.899, 42.4 } } } },
-            new { properties = new { id = "foot", kind = "foot", bidirectional = true }, geometry = new { type = "LineString", coordinates = new[] { new double[] { 12.9, 42.41 }, new double[] { 12.899, 42.41 } } } },
+            new { properties = new { id = "oneway", ltyp = "oneway" }, geometry = new { type = "LineString", coordinates = new[] { new double[] { 12.9, 42.4 }, new double[] { 12.899, 42.4 } } } },
+            new { properties = new { id = "foot", ltyp = "foot", bidirectional = true }, geometry = new { type = "LineString", coordinates = new[] { new double[] { 12.9, 42.41 }, new double[] { 12.899, 42.41 } } } },
         ]).ToArray();
         using var model = JsonDocument.Parse(JsonSerializer.Serialize(new { links }));
 

@@ -164,6 +164,8 @@ public sealed class StoreTests
     }
 
     [Fact] public Task StructuredStoreSelfTestPasses() => InTemp("structured", StructuredStoreTests.RunAsync);
+    // The rendering lifecycle self-test runs the render cache shape self-test inside it.
+    [Fact] public Task RenderingLifecycleSelfTestPasses() => InTemp("rendering", RenderingLifecycleTests.RunAsync);
     [Fact] public Task IncrementalProjectChangesSelfTestPasses() => InTemp("incremental", IncrementalProjectChangesTests.RunAsync);
     [Fact] public Task ProjectReplacePagerBudgetSelfTestPasses() => InTemp("replacepager", ProjectReplacePagerBudgetTests.RunAsync);
     [Fact] public Task TableIndexSelfTestPasses() => InTemp("tableindex", TableIndexTests.RunAsync);
