@@ -213,13 +213,14 @@ internal static partial class BrasaRixProjectStore
         bool editReverseGeometry = true,
         bool polygonTopology = false,
         bool avoidPolygonOverlap = false,
-        bool pairGeometry = true,
+        bool? pairGeometry = null,
         bool rewriteArtifacts = true,
         bool prepareRenderCache = false,
         bool rebuildQueryIndex = true,
         bool prepareSearchIndexes = false)
     {
-        editReverseGeometry &= pairGeometry;
+        // A geometry edit that names its pairing is an interactive edit, with or without the opposite direction.
+        if (pairGeometry is { } paired) { interactiveEdit = true; editReverseGeometry = paired; }
         // Input is parsed before the database is touched, so malformed input fails without opening
         // the project.
         var pending = ReadEntityMutations(mutations);

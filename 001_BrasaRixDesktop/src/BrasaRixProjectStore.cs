@@ -65,7 +65,7 @@ internal static partial class BrasaRixProjectStore
     /// </summary>
     private static readonly MemoryCache FeatureTiles = new(new MemoryCacheOptions { SizeLimit = 1024 * 1024 * 1024L, ExpirationScanFrequency = TimeSpan.FromMinutes(1) });
     private static readonly SemaphoreSlim[] FeatureTileGates = Enumerable.Range(0, 16).Select(_ => new SemaphoreSlim(1)).ToArray();
-    private static readonly string[] EditableMapCollections = new[] { "nodes", "links", "zones", "facilities", "stops", "transit_routes", "buildings" };
+    private static readonly string[] EditableMapCollections = new[] { "nodes", "links", "zones", "facilities", "stops", "transit_routes", "line_segments", "buildings" };
     private static readonly string[] CollaborationStudyTables = new[]
     {
         "ms_nodes","ms_links","ms_link_types","ms_zones","ms_conversion_rates","ms_centroid_connectors",

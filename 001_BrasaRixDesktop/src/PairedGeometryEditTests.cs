@@ -27,14 +27,14 @@ internal static class PairedGeometryEditTests
                 Feature(new { id = "road-r", head = "b", tail = "a", type = "road", speed = 50, length = 1000, lanes = 1, capacity = 250 },
                     JsonNode.Parse("{\"type\":\"LineString\",\"coordinates\":[[12.002,42],[12.001,42.001],[12,42]]}")!) },
             stops = new object[] {
-                Feature(new { id = "sa", parent = "a" }, JsonNode.Parse("{\"type\":\"Point\",\"coordinates\":[12,42]}")!),
-                Feature(new { id = "sb", parent = "b" }, JsonNode.Parse("{\"type\":\"Point\",\"coordinates\":[12.002,42]}")!) },
+                Feature(new { id = "sa", node = "a" }, JsonNode.Parse("{\"type\":\"Point\",\"coordinates\":[12,42]}")!),
+                Feature(new { id = "sb", node = "b" }, JsonNode.Parse("{\"type\":\"Point\",\"coordinates\":[12.002,42]}")!) },
             transit_routes = new object[] {
-                Feature(new { id = "line", agency = "bus", stops = new[] { "sa", "sb" }, segments = new[] { "segment" }, lengths = new[] { 100 } },
+                Feature(new { id = "line", ttyp = "bus", stops = new[] { "sa", "sb" }, segments = new[] { "segment" }, lengths = new[] { 100 } },
                     JsonNode.Parse("{\"type\":\"LineString\",\"coordinates\":[[12,42],[12.001,42.001],[12.002,42]]}")!),
-                Feature(new { id = "line-r", agency = "bus", stops = new[] { "sb", "sa" }, segments = new[] { "segment-r" }, lengths = new[] { 120 } },
+                Feature(new { id = "line-r", ttyp = "bus", stops = new[] { "sb", "sa" }, segments = new[] { "segment-r" }, lengths = new[] { 120 } },
                     JsonNode.Parse("{\"type\":\"LineString\",\"coordinates\":[[12.002,42],[12.001,42.001],[12,42]]}")!),
-                Feature(new { id = "other-line", agency = "bus", stops = new[] { "sa", "sb" }, segments = new[] { "segment" }, lengths = new[] { 90 } },
+                Feature(new { id = "other-line", ttyp = "bus", stops = new[] { "sa", "sb" }, segments = new[] { "segment" }, lengths = new[] { 90 } },
                     JsonNode.Parse("{\"type\":\"LineString\",\"coordinates\":[[12,42],[12.001,42.001],[12.002,42]]}")!) },
             line_segments = new object[] {
                 Feature(new { id = "segment", tail = "sa", head = "sb", transit_capacity = 250 },
@@ -42,7 +42,7 @@ internal static class PairedGeometryEditTests
                 Feature(new { id = "segment-r", tail = "sb", head = "sa", transit_capacity = 250 },
                     JsonNode.Parse("{\"type\":\"LineString\",\"coordinates\":[[12.002,42],[12.001,42.001],[12,42]]}")!) },
             rpm = new { parameters = new { } },
-            agencies = new { bus = new { id = "bus", name = "Bus", stop_layer = "lines_bus", color = "bus" } },
+            ttyps = new { bus = new { id = "bus", name = "Bus", stop_layer = "lines_bus", color = "bus" } },
             link_segments = Array.Empty<object>(),
             demand_segments = Array.Empty<object>(),
             zones = Array.Empty<object>()
