@@ -196,4 +196,32 @@ public sealed class StoreTests
         Assert.Equal((reopened.ProjectId, reopened.Revision), (imported.ProjectId, imported.Revision));
         Assert.True(JsonElement.DeepEquals(reopened.Model.GetProperty("links"), (await BrasaRixProjectStore.LoadAsync(imported.ProjectDirectory)).Model.GetProperty("links")));
     });
+
+    [Fact]
+    public Task PairedTransitEditMirrorsTheReverseLineAndForksItsSharedSegment() => InTemp("paired", async folder =>
+    {
+        static object F(object properties, params double[][] points) => new { type = "Feature", properties, geometry = points.Length == 1 ? (object)new { type = "Point", coordinates = points[0] } : new { type = "LineString", coordinates = points } };
+        double[] a = [12, 42], m = [12.001, 42.001], b = [12.002, 42];
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "paired", "Paired", Payload(new
+        {
+            nodes = new[] { F(new { id = "a" }, a), F(new { id = "b" }, b) },
+            stops = new[] { F(new { id = "sa", node = "a" }, a), F(new { id = "sb", node = "b" }, b) },
+            transit_routes = new[] { F(new { id = "line", ttyp = "bus", stops = new[] { "sa", "sb" }, segments = new[] { "segment" } }, a, m, b),
+                F(new { id = "line-r", ttyp = "bus", stops = new[] { "sb", "sa" }, segments = new[] { "segment-r" } }, b, m, a),
+                F(new { id = "other", ttyp = "bus", stops = new[] { "sa", "sb" }, segments = new[] { "segment" } }, a, m, b) },
+            line_segments = new[] { F(new { id = "segment", tail = "sa", head = "sb" }, a, m, b), F(new { id = "segment-r", tail = "sb", head = "sa" }, b, m, a) },
+            ttyps = new { bus = new { id = "bus" } }
+        }));
+        var edited = JsonSerializer.SerializeToNode(F(new { id = "line", ttyp = "bus", stops = new[] { "sa", "sb" }, segments = new[] { "segment" } }, a, [12.001, 42.0014], b))!;
+        var result = await BrasaRixProjectStore.ApplyEntityMutationsAsync(project.ProjectDirectory, project.Revision,
+            Payload(new[] { new { operation = "upsert", collection = "transit_routes", id = "line", feature = edited } }), pairGeometry: true);
+        var model = (await BrasaRixProjectStore.LoadAsync(project.ProjectDirectory)).Model;
+        JsonElement Item(string collection, string id) => model.GetProperty(collection).EnumerateArray().Single(item => item.GetProperty("properties").GetProperty("id").GetString() == id);
+        Assert.Equal(42.0014, Item("transit_routes", "line-r").GetProperty("geometry").GetProperty("coordinates")[1][1].GetDouble());
+        var fork = Item("transit_routes", "line").GetProperty("properties").GetProperty("segments")[0].GetString()!;
+        Assert.NotEqual("segment", fork);
+        Assert.Equal(42.0014, Item("line_segments", fork).GetProperty("geometry").GetProperty("coordinates")[1][1].GetDouble());
+        Assert.Equal(42.001, Item("line_segments", "segment").GetProperty("geometry").GetProperty("coordinates")[1][1].GetDouble());
+        Assert.Equal(project.Revision + 1, result.Project.Revision);
+    });
 }
