@@ -246,8 +246,8 @@ internal static partial class MatrixStore
             {
                 string? id = Text(layer, "id", "layerId", "layer", "speed_id");
                 if (!ValidId(id) || !ids.Add(id!)) throw new InvalidDataException("Matrix layer ids must be unique non-empty strings.");
-                string kind = Text(layer, "kind", "metric") ?? "demand";
-                string implicitStatus = Text(layer, "implicitStatus", "missingStatus", "missing", "semantics", "zeroMeaning", "accumulation", "diagonal")
+                string kind = Text(layer, "kind", "metric", "state") ?? "demand";
+                string implicitStatus = Text(layer, "implicitStatus", "missingStatus", "missing", "semantics", "zeroMeaning", "accumulation", "diagonal", "cellPolicy")
                     ?? (kind == "skim" ? "missing" : "zero");
                 if (implicitStatus is not ("zero" or "missing")) implicitStatus = kind == "skim" ? "missing" : "zero";
                 double? expected = TryGet(layer, out var total, "expectedTotal", "total", "grandTotal") && total.ValueKind == JsonValueKind.Number
@@ -255,7 +255,7 @@ internal static partial class MatrixStore
                 using var insert = Command(c, t, "INSERT INTO ms_matrix_layers(run_id,layer_id,ordinal,name,unit,kind,implicit_status,expected_total) " +
                     "VALUES($run,$layer,$ordinal,$name,$unit,$kind,$implicit,$expected)",
                     ("$run", runId), ("$layer", id), ("$ordinal", index++), ("$name", Text(layer, "name", "label") ?? id),
-                    ("$unit", Text(layer, "unit", "units", "quantity", "temporalUnit") ?? ""), ("$kind", kind), ("$implicit", implicitStatus), ("$expected", expected));
+                    ("$unit", Text(layer, "unit", "units", "quantity", "temporalUnit", "totalMethod") ?? ""), ("$kind", kind), ("$implicit", implicitStatus), ("$expected", expected));
                 insert.ExecuteNonQuery();
             }
             token.ThrowIfCancellationRequested();

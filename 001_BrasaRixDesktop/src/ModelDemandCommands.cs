@@ -44,7 +44,11 @@ internal static class ModelDemandCommands
 					var route = user["route_choice"] ?? (user["route_choice"] = new JsonObject()); route["monetary_vot"] = valuation;
 					// && binds tighter than ||. A user is revalidated if its own data changed, or
 					// if the profile it references changed in this save.
-					if (!JsonNode.DeepEquals(node, snapshot.Users[id]) || node["tpro"]?.ToString() is {} tpro && !JsonNode.DeepEquals(tpros[tpro], snapshot.Profiles[tpro]))
+					// A stored user without a valuation is compared with the default filled in the
+					// same way, so the recomputation alone does not count as a change.
+					var stored = snapshot.Users[id]?.DeepClone();
+					if (stored is JsonObject storedUser && storedUser["route_choice"]?["monetary_vot"] is null) (storedUser["route_choice"] ??= new JsonObject())["monetary_vot"] = ModelDemand.ValueOfTimeEuroPerHour(storedUser);
+					if (!JsonNode.DeepEquals(node, stored) || node["tpro"]?.ToString() is {} tpro && !JsonNode.DeepEquals(tpros[tpro], snapshot.Profiles[tpro]))
 						ModelDemand.ValidateAssociation(user, snapshot.Matrices, tpros);
 				}
 				var result = await BrasaRixProjectStore.SaveDemandCollectionsAsync(project, identity, revision, JsonSerializer.SerializeToElement(
@@ -183,7 +187,7 @@ internal static class ModelDemandCommands
 		if (matrix["nativeMatrix"] is JsonObject native)
 		{
 			var window = await MatrixStore.WindowAsync(project, ModelDemand.Text(native, "runId", ""), ModelDemand.Text(native, "layerId", ""), rowStart, rowCount, colStart, colCount);
-			return JsonSerializer.SerializeToElement(new { ok = true, matrix = new { rows = window.Rows.Select(a => new { id = a.Id, label = a.Label }), columns = window.Columns.Select(a => new { id = a.Id, label = a.Label }), cells = window.Cells.Select(c => new { originId = window.Rows.Single(a => a.Ordinal == c.Origin).Id, destinationId = window.Columns.Single(a => a.Ordinal == c.Destination).Id, value = c.Value, status = c.Status }), total = window.Total } }, MatrixNativeCommands.JsonOptions);
+			return JsonSerializer.SerializeToElement(new { ok = true, window = new { rows = window.Rows.Select(a => new { id = a.Id, label = a.Label }), columns = window.Columns.Select(a => new { id = a.Id, label = a.Label }), cells = window.Cells.Select(c => new { originId = window.Rows.Single(a => a.Ordinal == c.Origin).Id, destinationId = window.Columns.Single(a => a.Ordinal == c.Destination).Id, value = c.Value, status = c.Status }), total = window.Total } }, MatrixNativeCommands.JsonOptions);
 		}
 		// A window past the last zone yields empty rows or columns.
 		var origins = snapshot.ZoneIds.Skip(rowStart).Take(rowCount).ToArray();
@@ -200,7 +204,7 @@ internal static class ModelDemandCommands
 		return JsonSerializer.SerializeToElement(new
 		{
 			ok = true,
-			matrix = new { rows = origins.Select(o => new { id = o, label = o }), columns = destinations.Select(d => new { id = d, label = d }),
+			window = new { rows = origins.Select(o => new { id = o, label = o }), columns = destinations.Select(d => new { id = d, label = d }),
 				cells = origins.SelectMany(o => destinations.Select(d => new { originId = o, destinationId = d, value = values.GetValueOrDefault((o, d)), status = values.GetValueOrDefault((o, d)) == 0 ? "zero" : "value" })),
 				total = ModelDemand.Number(matrix, "total", 0) }
 		}, MatrixNativeCommands.JsonOptions);
@@ -219,13 +223,13 @@ internal static class ModelDemandCommands
 			if (reloaded.ProjectId == projectId && reloaded.Revision >= committedRevision) return Response(reloaded, committedRevision);
 		}
 		catch (Exception exception) when (exception is IOException or InvalidOperationException or JsonException or SqliteException or ArgumentException or FormatException) { }
-		return JsonSerializer.SerializeToElement(new { ok = true, committed = true, revision = committedRevision, projectId, committedRevision, refreshRequired = true }, MatrixNativeCommands.JsonOptions);
+		return JsonSerializer.SerializeToElement(new { ok = true, committed = true, revision = committedRevision, projectId, committedRevision, reloadRequired = true }, MatrixNativeCommands.JsonOptions);
 	}
 	private static JsonElement Response(ModelDemand.Snapshot snapshot, long? committedRevision = null) => JsonSerializer.SerializeToElement(new
 	{
 		ok = true, projectId = snapshot.ProjectId, revision = snapshot.Revision, matrices = snapshot.Matrices, tpros = snapshot.Profiles, users = snapshot.Users,
 		components = snapshot.Components, diagnostics = snapshot.Diagnostics, zones = snapshot.ZoneIds.Select(id => new { id, label = id }), committed = committedRevision.HasValue, committedRevision,
-		refreshRequired = false
+		reloadRequired = false
 	}, MatrixNativeCommands.JsonOptions);
 	private static string Required(JsonElement args, string name) => args.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(value.GetString()) ? value.GetString()! : throw new InvalidDataException("A Demand identifier or name is required.");
 	private static JsonObject Object(JsonElement args, string name) => JsonNode.Parse(args.GetProperty(name).GetRawText()) as JsonObject ?? throw new InvalidDataException("A Demand collection is required.");

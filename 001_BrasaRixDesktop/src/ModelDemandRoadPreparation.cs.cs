@@ -136,7 +136,7 @@ internal static class ModelDemandRoadPreparation
             return JsonSerializer.SerializeToElement(new
             {
                 preview = true, projectId = identity, revision, committed = false,
-                factor, originTotals = results, totalTrips = results.Sum(r => r.hourlyTotal)
+                factor, originTotals = results, totalHourly = results.Sum(r => r.hourlyTotal)
             });
 
         // Layer ids are fresh per run and line up with ids by index.
@@ -331,7 +331,7 @@ internal static class ModelDemandRoadPreparation
             // The new matrix references are admitted against the project zones before the model is
             // saved.
             await NativeMatrixModelAdmission.ValidateAsync(project, JsonSerializer.SerializeToElement(
-                new { zones = m["zones"], odmxsByLayer = byLayer }));
+                new { zones = m["zones"], links = m["links"], odmxs = byLayer }));
             // Saving against the original revision ties the write to the snapshot these matrices
             // were built from.
             BrasaRixProjectSnapshot saved = await BrasaRixProjectStore.SaveModelAsync(

@@ -160,11 +160,11 @@ internal static class ModelDemandRoadPreparationTests
                 projectPath = root,
                 expectedProjectId = snapshot.ProjectId,
                 expectedRevision = snapshot.Revision,
-                componentId = work.MatrixId,
-                row = 0,
-                rows = 1,
-                col = 0,
-                cols = 1
+                matrixId = work.MatrixId,
+                rowStart = 0,
+                rowCount = 1,
+                colStart = 0,
+                colCount = 1
             }));
         Check(cell.GetProperty("window").GetProperty("cells")[0].GetProperty("status").GetString() == "unavailable",
             "Prepared unavailable cells are not silently replaced by zero");

@@ -26,6 +26,15 @@ public sealed class DemandSelfTests
     public Task MatrixNativeOriginSelfTestPasses() => MatrixNativeOriginTests.RunAsync(Folder());
 
     [Fact]
+    public Task ModelDemandSelfTestPasses() => ModelDemandTests.RunAsync(Folder());
+
+    [Fact]
+    public Task ModelDemandRoadPreparationSelfTestPasses() => ModelDemandRoadPreparationTests.RunAsync(Folder());
+
+    [Fact]
+    public Task DemandComponentRoutingReviewSelfTestPasses() => DemandComponentRoutingReviewTests.RunAsync(Folder());
+
+    [Fact]
     public Task InterviewReportSelfTestPasses() => InterviewReportTests.RunAsync(Folder());
 
     [Fact]
