@@ -244,7 +244,7 @@ internal static partial class MatrixStore
             int index = 0;
             foreach (var layer in layers.EnumerateArray())
             {
-                string? id = Text(layer, "id", "layerId", "layer", "speed_id");
+                string? id = Text(layer, "id", "layerId", "layer", "speed_id", "class_id");
                 if (!ValidId(id) || !ids.Add(id!)) throw new InvalidDataException("Matrix layer ids must be unique non-empty strings.");
                 string kind = Text(layer, "kind", "metric", "state") ?? "demand";
                 string implicitStatus = Text(layer, "implicitStatus", "missingStatus", "missing", "semantics", "zeroMeaning", "accumulation", "diagonal", "cellPolicy")
@@ -411,7 +411,7 @@ internal static partial class MatrixStore
                 continue;
             }
             if (row.ValueKind != JsonValueKind.Object) throw new InvalidDataException("Matrix rows must be objects.");
-            string? layer = TryGet(row, out var l, "layerId", "layer", "speed_id") && l.ValueKind == JsonValueKind.String ? l.GetString() : null;
+            string? layer = TryGet(row, out var l, "layerId", "layer", "speed_id", "class_id") && l.ValueKind == JsonValueKind.String ? l.GetString() : null;
             int origin = TryGet(row, out var o, "origin", "row", "o", "i") ? Integer(o) : throw new InvalidDataException("A matrix row needs an origin.");
             int destination = TryGet(row, out var d, "destination", "column", "d", "j") ? Integer(d) : throw new InvalidDataException("A matrix row needs a destination.");
             double? value = null; string? status = null;

@@ -35,6 +35,29 @@ public sealed class DemandSelfTests
     public Task DemandComponentRoutingReviewSelfTestPasses() => DemandComponentRoutingReviewTests.RunAsync(Folder());
 
     [Fact]
+    public async Task ActivityDemandCommandsSelfTestPasses()
+    {
+        // The workflow stand-in loads its demand itself, so it is also the macro engine the loop names.
+        var settings = new Dictionary<string, string?>
+        {
+            ["BRASARIX_ACTIVITY_NODE"] = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator).Select(d => Path.Combine(d, "node")).First(File.Exists),
+            ["BRASARIX_ACTIVITY_MACRO_WORKER"] = Path.Combine(AppContext.BaseDirectory, "ActivityDemandRuntime", "native_workflow.py"),
+        };
+        var previous = settings.Keys.ToDictionary(k => k, Environment.GetEnvironmentVariable);
+        try
+        {
+            foreach (var (key, value) in settings) Environment.SetEnvironmentVariable(key, value);
+            var path = Path.Combine(Folder(), "project");
+            var zones = Enumerable.Range(0, 4).Select(i => new { type = "Feature", properties = new { id = "z" + i, node = "n" + i,
+                population = new { residents = 1, workers = 1, students = 1, jobs = 1, households = 1 } },
+                geometry = new { type = "Point", coordinates = new[] { 13.0 + i * .001, 45.0 } } });
+            await BrasaRixProjectStore.CreateAsync(path, "activity-commands", "Activity commands", Json(new { zones }));
+            await ActivityDemandCommandTests.RunAsync(path, Path.Combine(AppContext.BaseDirectory, "EvteRiaRoot"));
+        }
+        finally { foreach (var (key, value) in previous) Environment.SetEnvironmentVariable(key, value); }
+    }
+
+    [Fact]
     public Task InterviewReportSelfTestPasses() => InterviewReportTests.RunAsync(Folder());
 
     [Fact]
