@@ -87,6 +87,29 @@ public sealed class DemandTests
         Assert.Equal(Math.Log(0.5), fit.GetProperty("model").GetProperty("coefficients")[0].GetProperty("value").GetDouble(), 12);
     }
     [Fact]
+    public async Task ElasticCatalogOffersOnlyCompleteFreightTotalsAndRefusesAStaleProject()
+    {
+        var path = Path.Combine(Folder(), "project");
+        var zones = new[] { new { properties = new { id = "a" } }, new { properties = new { id = "b" } } };
+        var project = await BrasaRixProjectStore.CreateAsync(path, "elastic-catalog", "Elastic catalog", Json(new { zones }));
+        async Task<string> Publish(string layer, object report)
+        {
+            var run = await MatrixStore.BeginAsync(path, project.Revision, Json(zones), Json(new[] { new { id = layer, unit = "vehicles/hour" } }));
+            await MatrixStore.AppendAsync(path, run, Json(new object[][] { [layer, 0, 1, 5.0, "value"], [layer, 0, -1, null!, "complete"], [layer, 1, -1, null!, "complete"] }), default, "tuple-v1");
+            await MatrixStore.CompleteAsync(path, run, Json(report));
+            return run;
+        }
+        var freight = await Publish("total", new { freight = new { source = "test" } });
+        await Publish("total", new { source = "plain" });
+        await Publish("cars", new { freight = new { source = "test" } });
+        var catalog = await ElasticPage.DispatchAsync(Json(new { projectPath = path, operation = "catalog", arguments = new { } }));
+        Assert.Equal(freight, Assert.Single(catalog.GetProperty("freight").EnumerateArray()).GetProperty("runId").GetString());
+        Assert.Equal(0, catalog.GetProperty("drafts").GetArrayLength());
+        var stale = new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision + 1 };
+        await Assert.ThrowsAsync<InvalidOperationException>(() => ElasticPage.DispatchAsync(Json(new { projectPath = path, operation = "load", arguments = stale })));
+    }
+
+    [Fact]
     public async Task OdColumnSelectionSavesOnlyDistinctKnownColumns()
     {
         var file = Path.Combine(Folder(), "od-columns.json");
