@@ -248,6 +248,6 @@ internal static partial class BrasaRixProjectStore
         if(bidirectional)properties["bidirectional"]=true;
         var row=new Dictionary<string,object?>{["tail"]=tail.ToString(CultureInfo.InvariantCulture),["head"]=head.ToString(CultureInfo.InvariantCulture),["name"]=tags.GetValueOrDefault("name")??"",["leng"]=length,["ltyp"]=type,["sped"]=speed,["capa"]=capacity,["nlan"]=lanes};
         var feature=new Dictionary<string,object?>{["type"]="Feature",["properties"]=properties};BrasaRixRowCodec.Row linkRow=BrasaRixRowCodec.CreateFeatureRow(JsonSerializer.Serialize(feature),row,BrasaRixRowCodec.EncodeLineStringGeometry(path));
-        writer(id,linkRow,path.Min(point=>point.X),path.Min(point=>point.Y),path.Max(point=>point.X),path.Max(point=>point.Y));
+        writer("links",linkRow,path.Min(point=>point.X),path.Min(point=>point.Y),path.Max(point=>point.X),path.Max(point=>point.Y));
     }
 }

@@ -58,7 +58,7 @@ internal static class EuropeanLauReaderSelfTest
                 .Select(index => new
                 {
                     type = "Feature",
-                    properties = new { tabacod = $"IT_{index:000000}", tabaci = $"Comune {index}" },
+                    properties = new { gisco_id = $"IT_{index:000000}", lau_name = $"Comune {index}" },
                     geometry = new
                     {
                         type = "Polygon",

@@ -47,7 +47,7 @@ internal static partial class OsmPbfProjectImporterTests {
             // cases drop its highway=traffic_signals tag, so the node carries a mode control and
             // nothing else.
             WriteModalPolicyFixture(path,item.Tags,item.Id is "node-dismount-foot-closed" or "isolated-node-dismount", item.Id.StartsWith("isolated-node", StringComparison.Ordinal));
-            var imported=await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(project,revision,new FileInfo(path),null,CancellationToken.None,evteRiaRoot,"IT");
+            var imported=await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(project,revision,[path],null,CancellationToken.None,evteRiaRoot,"IT");
             var ids=await BrasaRixProjectStore.LoadAsync(project);
             revision=ids.Revision;
             // The revision returned by the import must match the one read back, so a later case
@@ -168,7 +168,7 @@ internal static partial class OsmPbfProjectImporterTests {
             """);
         var created=await BrasaRixProjectStore.CreateAsync(projectPath,"native-osm-catalog","OSM hierarchy catalog",initial.RootElement);
         WriteFixture(pbfPath,1,"secondary","no");
-        await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,created.Revision,new FileInfo(pbfPath),null,CancellationToken.None,evteRiaRoot);
+        await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,created.Revision,[pbfPath],null,CancellationToken.None,evteRiaRoot);
         var loaded=await BrasaRixProjectStore.LoadAsync(projectPath);
         var types=loaded.Model.GetProperty("ltyps");
         // The existing secondary type keeps its own speed of 55 while its deck is realigned. The
@@ -180,7 +180,7 @@ internal static partial class OsmPbfProjectImporterTests {
             throw new InvalidOperationException("Native OSM import did not align the shared hierarchy while retaining an existing speed assumption.");
 
         WriteFixture(pbfPath,1,"tertiary","no");
-        await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,loaded.Revision,new FileInfo(pbfPath),null,CancellationToken.None,evteRiaRoot);
+        await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,loaded.Revision,[pbfPath],null,CancellationToken.None,evteRiaRoot);
         loaded=await BrasaRixProjectStore.LoadAsync(projectPath);
         var newTertiary=loaded.Model.GetProperty("links")[0].GetProperty("properties");
         // A tertiary type created by the import gets sped 30, one lane and capa 1600.
@@ -192,7 +192,7 @@ internal static partial class OsmPbfProjectImporterTests {
         // capa 3200, and the backward link 1 lane and 1600.
         WriteFixture(pbfPath,1,"tertiary","no",false,null,null,new Dictionary<string,string> {
             ["lanes"]="4",["lanes:forward"]="2",["lanes:backward"]="1",["lanes:both_ways"]="1" });
-        await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,loaded.Revision,new FileInfo(pbfPath),null,CancellationToken.None,evteRiaRoot);
+        await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,loaded.Revision,[pbfPath],null,CancellationToken.None,evteRiaRoot);
         loaded=await BrasaRixProjectStore.LoadAsync(projectPath);
         var directionalLinks=loaded.Model.GetProperty("links").EnumerateArray()
             .Select(feature => feature.GetProperty("properties")).ToArray();
@@ -221,7 +221,7 @@ internal static partial class OsmPbfProjectImporterTests {
                 command.ExecuteNonQuery();
             }
             WriteFixture(pbfPath,1,tags["highway"],tags.GetValueOrDefault("oneway"),false,null,null,tags);
-            await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,loaded.Revision,new FileInfo(pbfPath),null,CancellationToken.None,evteRiaRoot);
+            await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,loaded.Revision,[pbfPath],null,CancellationToken.None,evteRiaRoot);
             loaded=await BrasaRixProjectStore.LoadAsync(projectPath);
             var properties=loaded.Model.GetProperty("links").EnumerateArray().Select(feature => feature.GetProperty("properties")).ToArray();
             foreach(var p in properties) {
@@ -253,7 +253,7 @@ internal static partial class OsmPbfProjectImporterTests {
         // This way is unclassified but has a ref. Passing "IT" explicitly must promote it to
         // osm_secondary_unclassified.
         WriteFixture(pbfPath,1,"unclassified","no",false,null,null,new Dictionary<string,string> { ["ref"]="SP 45",["access"]="yes" });
-        await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,loaded.Revision,new FileInfo(pbfPath),null,CancellationToken.None,evteRiaRoot,"IT");
+        await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,loaded.Revision,[pbfPath],null,CancellationToken.None,evteRiaRoot,"IT");
         loaded=await BrasaRixProjectStore.LoadAsync(projectPath);
         var promotedCount=loaded.Model.GetProperty("links").EnumerateArray().First().GetProperty("properties").GetProperty("ltyp").GetString();
         if(promotedCount!="osm_secondary_unclassified") throw new InvalidOperationException("Native import did not use the selected study country.");
@@ -326,7 +326,7 @@ internal static partial class OsmPbfProjectImporterTests {
         WriteFixture(pbfPath,1,"footway","no");
         var phases=new HashSet<string>(StringComparer.Ordinal);
         var result=await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(
-            projectPath,created.Revision,new FileInfo(pbfPath),new InlineProgress(value=>phases.Add(value.Phase)));
+            projectPath,created.Revision,[pbfPath],new InlineProgress(value=>phases.Add(value.Phase)));
         // Each of these phases must be reported at least once. The cancellation check below relies
         // on identity-indexes being reported.
         string[] expectedPhases={ "write-timing","identity-indexes","statistics","checkpointing","verifying","publishing" };
@@ -355,7 +355,7 @@ internal static partial class OsmPbfProjectImporterTests {
         // as a blob in hex. Reading raw bytes shows whether "tail" after the NUL was kept.
         if(firstRows[4]!=Convert.ToHexString(Encoding.UTF8.GetBytes("Karl-Straße ÀÉ\0tail")))
             throw new InvalidOperationException("Native scalar storage must preserve the bytes after an embedded NUL.");
-        result=await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,loaded.Revision,new FileInfo(pbfPath));
+        result=await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,loaded.Revision,[pbfPath]);
         var reloaded=await BrasaRixProjectStore.LoadAsync(projectPath);
         // Importing the same file again must still publish a new revision (+1), but with an
         // identical model, identical stored rows and the unrelated zone untouched.
@@ -371,7 +371,7 @@ internal static partial class OsmPbfProjectImporterTests {
                 // Cancelling from inside the identity-indexes progress callback must roll back
                 // completely: same revision, same model, and no osm-*.sqlite scratch files left in
                 // cache.
-                await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,loaded.Revision,new FileInfo(pbfPath),
+                await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,loaded.Revision,[pbfPath],
                     new InlineProgress(value=>{if(value.Phase=="identity-indexes") cancellation.Cancel();}),cancellation.Token);
             } catch(OperationCanceledException) { cancelled=true; }
             var afterCancellation=await BrasaRixProjectStore.LoadAsync(projectPath);
@@ -388,7 +388,7 @@ internal static partial class OsmPbfProjectImporterTests {
         bool staleRejected=false;
         // created.Revision is several revisions old by now, so the import must refuse it and
         // publish nothing.
-        try { await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,created.Revision,new FileInfo(pbfPath)); }
+        try { await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,created.Revision,[pbfPath]); }
         catch(InvalidOperationException) { staleRejected=true; }
         var afterStale=await BrasaRixProjectStore.LoadAsync(projectPath);
         if(!staleRejected || afterStale.Revision!=loaded.Revision || !JsonElement.DeepEquals(afterStale.Model,loaded.Model))
@@ -396,7 +396,7 @@ internal static partial class OsmPbfProjectImporterTests {
         // 600 ways give 1200 links, two segments each. Ids must run from way 10 through way 609
         // (10 + 599) in source order.
         WriteFixture(pbfPath,600,"footway","no");
-        await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,loaded.Revision,new FileInfo(pbfPath));
+        await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,loaded.Revision,[pbfPath]);
         var maxLoaded=await BrasaRixProjectStore.LoadAsync(projectPath);
         var maxLinks=maxLoaded.Model.GetProperty("links");
         if(maxLinks.GetArrayLength()!=1200 ||
@@ -410,7 +410,7 @@ internal static partial class OsmPbfProjectImporterTests {
             ("residential","no",false),("residential","-1",false),("residential","yes",false),
             ("residential","no",true)}) {
             WriteFixture(pbfPath,1,highway,oneway,cancelled);
-            await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,revision,new FileInfo(pbfPath));
+            await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,revision,[pbfPath]);
             var imported=await BrasaRixProjectStore.LoadAsync(projectPath);
             revision=imported.Revision;
             var importedLinks=imported.Model.GetProperty("links");
@@ -441,7 +441,7 @@ internal static partial class OsmPbfProjectImporterTests {
         // A foot-specific oneway:foot=-1 must be kept as a tag while the footway link itself stays
         // bidirectional.
         WriteFixture(pbfPath,1,"footway","yes",false,null,"-1");
-        await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,revision,new FileInfo(pbfPath));
+        await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,revision,[pbfPath]);
         var foot = await BrasaRixProjectStore.LoadAsync(projectPath);
         revision = foot.Revision;
         foreach (var feature in foot.Model.GetProperty("links").EnumerateArray()) {
@@ -462,7 +462,7 @@ internal static partial class OsmPbfProjectImporterTests {
             ("motorway","-1",null,false,new[]{"backward"}),
             ("residential",null,null,false,new[]{"forward","backward"}) }) {
             WriteFixture(pbfPath,1,highway,oneway,cancelled,junction);
-            await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,revision,new FileInfo(pbfPath));
+            await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,revision,[pbfPath]);
             var imported=await BrasaRixProjectStore.LoadAsync(projectPath);
             revision=imported.Revision;
             var importedLinks=imported.Model.GetProperty("links").EnumerateArray().ToArray();
@@ -865,7 +865,7 @@ internal static partial class OsmPbfProjectImporterTests {
     internal static void Lanes(Dictionary<string,string> tags,double forward,double backward,bool separate=true,bool reversed=false) {
         var actual=BrasaRixProjectStore.OsmDirectionalLaneCounts(tags,separate,reversed);
         double expectedForward=forward,expectedBackward=backward;
-        if(actual.Forward!=expectedForward || actual.Backward!=expectedBackward)
+        if(actual.Forward!=expectedForward || actual.Reverse!=expectedBackward)
             throw new InvalidOperationException("Unexpected OSM directional lane counts: "+JsonSerializer.Serialize(tags));
     }
     internal static double[][] Ring(params (double X,double Y)[] points) =>
@@ -908,7 +908,7 @@ internal static partial class OsmPbfProjectImporterTests {
              "transit_routes":[],"line_segments":[],"lanes":[],"signals":[],"restrictions":[],"connectors":[],"ltyps":{},"users":{},"odmxs":{},"tpros":{},"tsys":{},"modes":{}}
             """);
         var created=await BrasaRixProjectStore.CreateAsync(project,"real-modal-subset","Frozen Rome modal subset",initial.RootElement);
-        await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(project,created.Revision,new FileInfo(Path.GetFullPath(sourcePbf)),
+        await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(project,created.Revision,[Path.GetFullPath(sourcePbf)],
             null,CancellationToken.None,evteRiaRoot,"IT");
         var loaded=await BrasaRixProjectStore.LoadAsync(project);
         string path=Path.Combine(parentPath,"native-model.json");
@@ -933,7 +933,7 @@ internal static partial class OsmPbfProjectImporterTests {
             // and must survive every reimport.
             if(id=="no_right_turn") document["turns"]=JsonNode.Parse("""[{"id":"manual","from":"3","via":"2","to":"4","delay":7}]""");
             var created=await BrasaRixProjectStore.CreateAsync(projectPath,"turn-"+id,id,JsonSerializer.SerializeToElement(document));
-            WriteTurnFixture(pbf,item);await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,created.Revision,new FileInfo(pbf));
+            WriteTurnFixture(pbf,item);await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,created.Revision,[pbf]);
             var model=await BrasaRixProjectStore.LoadAsync(projectPath);
             var turns=model.Model.GetProperty("turns").EnumerateArray().Where(t=>t.GetProperty("id").GetString()!="manual").Select(t=>new BrasaRix.Transport.RoadTurnRule(
                 t.GetProperty("from").ToString(),t.GetProperty("via").ToString(),t.GetProperty("to").ToString(),t.GetProperty("delay").GetDouble())).ToArray();
@@ -956,7 +956,7 @@ internal static partial class OsmPbfProjectImporterTests {
             foreach(var left in feature)foreach(var right in feature.Where(b=>b.Item1==left.Item2))
                 if((rules.Delay(left.Item1,left.Item2,right.Item2)<0)!=expandedMovements.Contains($"{left.Item1},{left.Item2},{right.Item2}"))
                     throw new InvalidDataException("Native movement lookup mismatch: "+id);
-            await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,model.Revision,new FileInfo(pbf));
+            await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,model.Revision,[pbf]);
             var repeated=await BrasaRixProjectStore.LoadAsync(projectPath);
             if(!JsonElement.DeepEquals(model.Model,repeated.Model)) throw new InvalidDataException("Repeated turn import changed the model: "+id);
             if(id=="no_right_turn") {
@@ -967,7 +967,7 @@ internal static partial class OsmPbfProjectImporterTests {
                 var conflict=JsonNode.Parse(item.GetRawText())!;conflict["relations"]![0]!["members"]![0]!["ref"]=11;conflict["relations"]![0]!["members"]![2]!["ref"]=12;
                 WriteTurnFixture(pbf,JsonSerializer.SerializeToElement(conflict));
                 bool rejected=false;
-                try { await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,repeated.Revision,new FileInfo(pbf)); }
+                try { await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(projectPath,repeated.Revision,[pbf]); }
                 catch(InvalidDataException e) { rejected=e.Message.Contains("authored turn"); }
                 var afterRejectedImport=await BrasaRixProjectStore.LoadAsync(projectPath);
                 if(!rejected || afterRejectedImport.Revision!=repeated.Revision || !JsonElement.DeepEquals(afterRejectedImport.Model,repeated.Model))

@@ -204,4 +204,20 @@ public sealed class ImportTests
 
     [Fact]
     public Task AutomaticProjectLocationSelfTestPasses() => AutomaticProjectLocationTests.RunAsync(Temp());
+
+    /// <summary>Runs with the application download folder (shared OSM sources, LAU cache) in a temp folder.</summary>
+    private static async Task WithDownloads(Func<string, Task> run)
+    {
+        var previous = Environment.GetEnvironmentVariable("BRASARIX_DOWNLOAD_DIRECTORY");
+        var root = Temp();
+        Environment.SetEnvironmentVariable("BRASARIX_DOWNLOAD_DIRECTORY", Path.Combine(root, "Download"));
+        try { await run(root); }
+        finally { Environment.SetEnvironmentVariable("BRASARIX_DOWNLOAD_DIRECTORY", previous); }
+    }
+
+    [Fact]
+    public Task EuropeanLauReaderSelfTestPasses() => WithDownloads(_ => EuropeanLauReaderSelfTest.RunAsync());
+
+    [Fact]
+    public Task OsmPbfModalPolicySelfTestPasses() => OsmPbfProjectImporterTests.RunModalPolicyAsync(Temp(), null!);
 }
