@@ -242,6 +242,7 @@ ON CONFLICT(name) DO UPDATE SET json=excluded.json;
         var source = RegionalPbfSources.ForRegion(region);
         var slug = source.CacheName;
         var area = ApplicationDownloads.Folder("OSM");
+        Directory.CreateDirectory(area);
         var destination = Path.Combine(area, slug + "-latest.osm.pbf");
         var cacheKey = RegionalCacheKey(slug, geometry);
         var cacheDirectory = Path.Combine(directory, "cache", "regional-pbf");

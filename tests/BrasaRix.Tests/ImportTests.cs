@@ -220,4 +220,40 @@ public sealed class ImportTests
 
     [Fact]
     public Task OsmPbfModalPolicySelfTestPasses() => OsmPbfProjectImporterTests.RunModalPolicyAsync(Temp(), null!);
+
+    [Fact]
+    public Task RegionalPbfStudyAreaCutTakesTheLocalSourceAndReusesItsExtract() => WithDownloads(async root =>
+    {
+        var project = Path.Combine(root, "project");
+        Directory.CreateDirectory(project);
+        var geometry = System.Text.Json.JsonSerializer.SerializeToElement(new { type = "Polygon", coordinates = new[] { new[] { new[] { 12.3, 41.8 }, new[] { 12.7, 41.8 }, new[] { 12.7, 42.0 }, new[] { 12.3, 42.0 }, new[] { 12.3, 41.8 } } } });
+        // With no shared regional file and no local one there is nothing to cut.
+        await Assert.ThrowsAsync<FileNotFoundException>(() => BrasaRixProjectStore.PrepareRegionalPbfStudyAreaAsync(project, "ITF1", geometry, null));
+        await Assert.ThrowsAsync<InvalidDataException>(() => BrasaRixProjectStore.PrepareRegionalPbfStudyAreaAsync(project, "XX00", geometry, null));
+        var local = Path.Combine(root, "picked.osm.pbf");
+        WriteTinyPbf(local);
+        var fresh = System.Text.Json.JsonSerializer.SerializeToElement(await BrasaRixProjectStore.PrepareRegionalPbfStudyAreaAsync(project, "ITF1", geometry, local));
+        Assert.False(fresh.GetProperty("cached").GetBoolean());
+        Assert.Equal(1, fresh.GetProperty("counts").GetProperty("links").GetInt32());
+        // The local file becomes the application-wide regional source of southern Italy.
+        Assert.False(File.Exists(local));
+        Assert.Equal(Path.Combine(root, "Download", "OSM", "sud-latest.osm.pbf"), fresh.GetProperty("sourcePath").GetString());
+        using (var extract = System.Text.Json.JsonDocument.Parse(BrasaRixProjectStore.OpenRegionalPbfExtract(project)))
+            Assert.Equal(1, extract.RootElement.GetProperty("links").GetArrayLength());
+        var again = System.Text.Json.JsonSerializer.SerializeToElement(await BrasaRixProjectStore.PrepareRegionalPbfStudyAreaAsync(project, "ITF1", geometry, null));
+        Assert.True(again.GetProperty("cached").GetBoolean());
+    });
+
+    [Fact]
+    public void EuropeanAreaCatalogueChecksEachLevelsParentCode()
+    {
+        Assert.True(EuropeanAreaCatalogue.IsValidQuery(0, "") && EuropeanAreaCatalogue.IsValidQuery(2, "IT") && EuropeanAreaCatalogue.IsValidQuery(3, "ITF1") && EuropeanAreaCatalogue.IsValidQuery(4, "ITF14"));
+        Assert.False(EuropeanAreaCatalogue.IsValidQuery(1, "I") || EuropeanAreaCatalogue.IsValidQuery(2, "ITF") || EuropeanAreaCatalogue.IsValidQuery(4, "ITF1"));
+        using var bad = System.Text.Json.JsonDocument.Parse("{\"level\":3,\"parent\":\"IT\"}");
+        Assert.Throws<InvalidDataException>(() => EuropeanAreaCatalogue.Options(bad.RootElement));
+        // An unknown province lists no municipalities, and a region the catalogue lacks has no members.
+        Assert.Empty(EuropeanAreaCatalogue.Options(4, "ZZ999"));
+        using var selection = System.Text.Json.JsonDocument.Parse("{\"country\":\"ZZ\",\"region\":\"ZZ99\"}");
+        Assert.Throws<InvalidDataException>(() => EuropeanAreaCatalogue.Members(selection.RootElement));
+    }
 }
