@@ -256,4 +256,67 @@ public sealed class ImportTests
         using var selection = System.Text.Json.JsonDocument.Parse("{\"country\":\"ZZ\",\"region\":\"ZZ99\"}");
         Assert.Throws<InvalidDataException>(() => EuropeanAreaCatalogue.Members(selection.RootElement));
     }
+
+    [Fact]
+    public Task AdministrativeAreaResolvesACustomFootprintThroughTheZoningDispatcher() => WithDownloads(async root =>
+    {
+        System.Text.Json.JsonElement Args(object value) => System.Text.Json.JsonSerializer.SerializeToElement(value);
+        var polygon = new { type = "Polygon", coordinates = new[] { new[] { new[] { 10.0, 40.0 }, new[] { 11.0, 40.0 }, new[] { 11.0, 41.0 }, new[] { 10.0, 40.0 } } } };
+        var request = Args(new { selection = new { countryCode = "IT", regionCode = "ITF1" }, study = new { geometry = polygon } });
+        var resolved = await AutomaticZoningService.DispatchAsync("resolve_administrative_area", request, null);
+        Assert.True(resolved.GetProperty("ok").GetBoolean());
+        Assert.Equal("custom", Assert.Single(resolved.GetProperty("municipalities").GetProperty("features").EnumerateArray()).GetProperty("properties").GetProperty("source").GetString());
+        // The same request is answered again from the administrative area cache.
+        Assert.True(System.Text.Json.JsonElement.DeepEquals(resolved, await AutomaticZoningService.DispatchAsync("resolve_administrative_area", request, null)));
+        // Codes that are not plain identifiers never reach the runtime; an area the runtime cannot resolve is refused.
+        await Assert.ThrowsAsync<InvalidDataException>(() => AutomaticZoningService.DispatchAsync("resolve_administrative_area", Args(new { selection = new { regionCode = "../IT" } }), null));
+        await Assert.ThrowsAsync<InvalidDataException>(() => AutomaticZoningService.DispatchAsync("resolve_administrative_area", Args(new { selection = new { regionCode = "ITF1" } }), null));
+    });
+
+    [Fact]
+    public Task GuidedModelBuildRunsEachWorkerStepThroughTheNativeHandlers() => WithDownloads(async root =>
+    {
+        var previous = (Environment.GetEnvironmentVariable("BRASARIX_TRANSIT_NODE"), Environment.GetEnvironmentVariable("BRASARIX_GUIDED_CONSTRUCTION_ROOT"));
+        Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_NODE", "node");
+        Environment.SetEnvironmentVariable("BRASARIX_GUIDED_CONSTRUCTION_ROOT", Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "GuidedConstruction"));
+        try
+        {
+            var area = Path.Combine(root, "area.geojson");
+            await File.WriteAllTextAsync(area, "{\"type\":\"Polygon\",\"coordinates\":[[[12.3,41.8],[12.7,41.8],[12.7,42.0],[12.3,42.0],[12.3,41.8]]]}");
+            var local = Path.Combine(root, "sud-latest.osm.pbf");
+            WriteTinyPbf(local);
+            var project = Path.Combine(root, "guided");
+            var steps = new List<string>();
+            // The steps go where the desktop routing sends them; the project is created without the user's recent-project list.
+            async Task<object> Dispatch(string command, System.Text.Json.JsonElement arguments)
+            {
+                steps.Add(command);
+                if (AutomaticZoningService.Handles(command)) return await AutomaticZoningService.DispatchAsync(command, arguments, null);
+                if (AutomaticZoningInputStaging.Handles(command)) return await AutomaticZoningInputStaging.DispatchAsync(command, arguments);
+                return command switch
+                {
+                    "create_project" => await BrasaRixProjectStore.CreateAsync(arguments.GetProperty("projectPath").GetString()!, "guided", "Guided", arguments.GetProperty("model")),
+                    "prepare_regional_pbf_study_area" => await BrasaRixProjectStore.PrepareRegionalPbfStudyAreaAsync(arguments.GetProperty("projectPath").GetString()!,
+                        arguments.GetProperty("region").GetString()!, arguments.GetProperty("geometry"), arguments.GetProperty("localSourcePath").GetString()),
+                    _ => throw new InvalidOperationException("Unexpected guided step " + command),
+                };
+            }
+            var guided = System.Text.Json.JsonSerializer.SerializeToElement(new { runId = "guided-test", projectPath = project, projectName = "Guided", studyArea = new { country = "IT", region = "ITF1" },
+                customStudyArea = area, pbfSourcePolicy = "reuse", localSourcePath = local, zoneCount = 4 });
+            var result = System.Text.Json.JsonSerializer.SerializeToElement(await GuidedModelProcess.RunAsync(guided, new Uri("http://localhost:5000/"), ShellTests.EvteRiaRoot, Dispatch, null, CancellationToken.None));
+            Assert.Equal("completed", result.GetProperty("job").GetProperty("status").GetString());
+            Assert.Equal(4, result.GetProperty("zones").GetInt32());
+            Assert.Equal(["resolve_administrative_area", "create_project", "prepare_regional_pbf_study_area", "begin_automatic_zoning_input", "append_automatic_zoning_input",
+                "complete_automatic_zoning_input", "build_automatic_zoning"], steps);
+            Assert.True(File.Exists(Path.Combine(project, "reports", "automatic-zoning", "zoning-test", "result.json")));
+            // A finished run can no longer be cancelled.
+            var cancel = System.Text.Json.JsonSerializer.SerializeToElement(GuidedModelProcess.Cancel(System.Text.Json.JsonSerializer.SerializeToElement(new { runId = "guided-test" })));
+            Assert.False(cancel.GetProperty("cancellationRequested").GetBoolean());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_NODE", previous.Item1);
+            Environment.SetEnvironmentVariable("BRASARIX_GUIDED_CONSTRUCTION_ROOT", previous.Item2);
+        }
+    });
 }
