@@ -319,4 +319,31 @@ public sealed class ImportTests
             Environment.SetEnvironmentVariable("BRASARIX_GUIDED_CONSTRUCTION_ROOT", previous.Item2);
         }
     });
+
+    [Fact]
+    public Task OverpassCacheKeepsOnlyCompleteResponsesUnderPlainKeys() => WithDownloads(async root =>
+    {
+        var project = Path.Combine(root, "project");
+        using (var model = System.Text.Json.JsonDocument.Parse("{\"infos\":{\"name\":\"Overpass\"}}"))
+            await BrasaRixProjectStore.CreateAsync(project, "overpass", "Overpass", model.RootElement);
+        Stream Text(string value) => new MemoryStream(Encoding.UTF8.GetBytes(value));
+        string key = new('a', 64), other = new('b', 64), legacy = new('c', 64);
+        await OverpassProjectCache.SaveAsync(project, key, Text("{\"elements\":[{\"id\":1}]}"), CancellationToken.None);
+        // An upper-case key names the same file.
+        await using (var cached = await OverpassProjectCache.OpenAsync(project, key.ToUpperInvariant()))
+            Assert.Contains("\"id\":1", await new StreamReader(cached!).ReadToEndAsync());
+        // A response with a remark or without elements is refused and leaves the cached one in place.
+        await Assert.ThrowsAsync<InvalidDataException>(() => OverpassProjectCache.SaveAsync(project, key, Text("{\"elements\":[],\"remark\":\"timeout\"}"), CancellationToken.None));
+        await Assert.ThrowsAsync<InvalidDataException>(() => OverpassProjectCache.SaveAsync(project, other, Text("{\"nodes\":[]}"), CancellationToken.None));
+        Assert.Null(await OverpassProjectCache.OpenAsync(project, other));
+        await Assert.ThrowsAsync<InvalidDataException>(() => OverpassProjectCache.OpenAsync(project, "../" + new string('a', 61)));
+        Assert.Single(Directory.GetFiles(Path.Combine(root, "Download", "Overpass")));
+        // A recent response in the project's old cache folder is carried forward; an expired one is absent.
+        var folder = Directory.CreateDirectory(Path.Combine(project, "cache", "overpass-v1")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(folder, legacy + ".json"), "{\"elements\":[]}");
+        await using (var carried = await OverpassProjectCache.OpenAsync(project, legacy)) Assert.NotNull(carried);
+        await File.WriteAllTextAsync(Path.Combine(folder, other + ".json"), "{\"elements\":[]}");
+        File.SetLastWriteTimeUtc(Path.Combine(folder, other + ".json"), DateTime.UtcNow.AddDays(-8));
+        Assert.Null(await OverpassProjectCache.OpenAsync(project, other));
+    });
 }
