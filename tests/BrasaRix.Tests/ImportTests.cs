@@ -219,6 +219,9 @@ public sealed class ImportTests
     public Task EuropeanLauReaderSelfTestPasses() => WithDownloads(_ => EuropeanLauReaderSelfTest.RunAsync());
 
     [Fact]
+    public void PbfSelectionPolygonSelfTestPasses() => OsmPbfProjectImporterTests.VerifySelectionEnvelopeParity();
+
+    [Fact]
     public Task OsmPbfModalPolicySelfTestPasses() => OsmPbfProjectImporterTests.RunModalPolicyAsync(Temp(), null!);
 
     [Fact]
