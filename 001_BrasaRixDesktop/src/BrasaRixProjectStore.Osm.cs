@@ -13,9 +13,12 @@ internal static partial class BrasaRixProjectStore
     private static string OsmNodeIdentifier(long id) => RailNodeEntityId(id);
 
     /// <summary>
-    /// Maps restriction relations onto the imported directed roads: a "no_*" rule bans the from→to
-    /// movement at its via node, an "only_*" rule bans every other exit. A relation whose from
-    /// and to roads do not meet at the via node is returned unresolved with its reason.
+    /// Maps restriction relations onto the imported directed roads as turn rules over their node
+    /// ids (BrasaRix.Transport.RoadTurnRule): a "no_*" rule gives the from→to movement at its via
+    /// node a delay of -1 (prohibited), an "only_*" rule a delay of -2 (mandatory, so every other
+    /// exit is prohibited). A relation whose from and to roads do not meet at the via node is
+    /// returned unresolved, its reason among its tags. Both carry osm_relation, by which a reimport
+    /// replaces them while authored turns stay.
     /// </summary>
     private static (JsonArray Turns, JsonArray Unresolved) ConvertOsmTurnRestrictions(IReadOnlyList<OsmPbfRelation> restrictions, List<OsmTurnArc> arcs)
     {
@@ -30,32 +33,29 @@ internal static partial class BrasaRixProjectStore
             string? reason = from.Length != 1 || via.Length != 1 || to.Length != 1 ? "unsupported_members"
                 : !(restriction.StartsWith("no_", StringComparison.Ordinal) || restriction.StartsWith("only_", StringComparison.Ordinal)) ? "unsupported_restriction" : null;
             var entering = reason is null ? arcs.Where(arc => arc.Way == from[0] && arc.Head == via[0]).ToArray() : [];
-            var leaving = reason is null ? arcs.Where(arc => arc.Tail == via[0]).ToArray() : [];
-            if (reason is null && (entering.Length == 0 || !leaving.Any(arc => arc.Way == to[0]))) reason = "incomplete_network_mapping";
+            var leaving = reason is null ? arcs.Where(arc => arc.Tail == via[0] && arc.Way == to[0]).ToArray() : [];
+            if (reason is null && (entering.Length == 0 || leaving.Length == 0)) reason = "incomplete_network_mapping";
             if (reason is not null)
             {
-                unresolved.Add(new JsonObject { ["id"] = relation.Id, ["reason"] = reason, ["tags"] = new JsonObject(relation.Tags.Select(tag => KeyValuePair.Create(tag.Key, (JsonNode?)tag.Value))) });
+                var tags = new JsonObject(relation.Tags.Select(tag => KeyValuePair.Create(tag.Key, (JsonNode?)tag.Value))) { ["reason"] = reason };
+                unresolved.Add(new JsonObject { ["id"] = relation.Id, ["reason"] = reason, ["tags"] = tags, ["osm_relation"] = relation.Id });
                 continue;
             }
-            var banned = restriction.StartsWith("no_", StringComparison.Ordinal) ? leaving.Where(arc => arc.Way == to[0]) : leaving.Where(arc => arc.Way != to[0]);
+            double delay = restriction.StartsWith("no_", StringComparison.Ordinal) ? -1d : -2d;
             foreach (var enter in entering)
-                foreach (var exit in banned)
-                {
-                    if (exit.Head == enter.Tail && exit.Way == enter.Way && restriction.StartsWith("only_", StringComparison.Ordinal)) continue;
+                // On a single way (from = to) a u-turn rule takes the movements back to where the
+                // road came from, any other rule the movements through.
+                foreach (var exit in leaving.Where(exit => from[0] != to[0] || (exit.Head == enter.Tail) == restriction.EndsWith("u_turn", StringComparison.Ordinal)))
                     turns.Add(new JsonObject
                     {
-                        ["properties"] = new JsonObject
-                        {
-                            ["id"] = $"osm-turn:{relation.Id.ToString(CultureInfo.InvariantCulture)}:{enter.Tail.ToString(CultureInfo.InvariantCulture)}:{exit.Head.ToString(CultureInfo.InvariantCulture)}",
-                            ["from"] = enter.Tail.ToString(CultureInfo.InvariantCulture),
-                            ["via"] = via[0].ToString(CultureInfo.InvariantCulture),
-                            ["to"] = exit.Head.ToString(CultureInfo.InvariantCulture),
-                            ["prohibited"] = true,
-                            ["restriction"] = restriction,
-                            ["osm_relation"] = relation.Id
-                        }
+                        ["id"] = $"osm-turn:{relation.Id.ToString(CultureInfo.InvariantCulture)}:{enter.Tail.ToString(CultureInfo.InvariantCulture)}:{exit.Head.ToString(CultureInfo.InvariantCulture)}",
+                        ["from"] = enter.Tail.ToString(CultureInfo.InvariantCulture),
+                        ["via"] = via[0].ToString(CultureInfo.InvariantCulture),
+                        ["to"] = exit.Head.ToString(CultureInfo.InvariantCulture),
+                        ["delay"] = delay,
+                        ["restriction"] = restriction,
+                        ["osm_relation"] = relation.Id
                     });
-                }
         }
         return (turns, unresolved);
     }

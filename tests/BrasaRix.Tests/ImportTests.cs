@@ -100,7 +100,7 @@ public sealed class ImportTests
         var dense = Proto((1, Packed([1, 2, 3], true)), (8, Packed([419000000, 419000000, 419000000], true)), (9, Packed([124000000, 125000000, 126000000], true)),
             (10, Packed([0, 1, 2, 0, 0], false)));
         var way = Proto((1, 10UL), (2, Packed([1], false)), (3, Packed([3], false)), (8, Packed([1, 2, 3], true)));
-        var relation = Proto((1, 100UL), (2, Packed([9], false)), (3, Packed([4], false)), (8, Packed([6, 7, 8], false)), (9, Packed([10, 2, 10], true)), (10, Packed([1, 0, 1], false)));
+        var relation = Proto((1, 100UL), (2, Packed([9, 4], false)), (3, Packed([4, 5], false)), (8, Packed([6, 7, 8], false)), (9, Packed([10, 2, 10], true)), (10, Packed([1, 0, 1], false)));
         var block = Proto((1, table), (2, Proto((2, dense))), (2, Proto((3, way))), (2, Proto((4, relation))), (17, 100UL));
         var compressed = new MemoryStream();
         using (var zlib = new ZLibStream(compressed, CompressionLevel.Fastest, true)) zlib.Write(block);
@@ -349,4 +349,36 @@ public sealed class ImportTests
         File.SetLastWriteTimeUtc(Path.Combine(folder, other + ".json"), DateTime.UtcNow.AddDays(-8));
         Assert.Null(await OverpassProjectCache.OpenAsync(project, other));
     });
+
+    [Fact]
+    public async Task OsmPbfImportPublishesRoadsSignalsAndTurnRestrictions()
+    {
+        var root = Temp();
+        var project = Path.Combine(root, "project");
+        using var model = System.Text.Json.JsonDocument.Parse("{\"infos\":{\"name\":\"PBF\"},\"nodes\":[],\"links\":[],\"turns\":[],\"restrictions\":[],\"signals\":[],\"ltyps\":{\"residential\":{\"id\":\"residential\",\"deck\":\"links_road\",\"fund\":{\"sped\":30,\"capa\":800},\"car\":{\"routing\":1}}}}");
+        var created = await BrasaRixProjectStore.CreateAsync(project, "pbf", "PBF", model.RootElement);
+        var pbf = Path.Combine(root, "roads.osm.pbf");
+        WriteTinyPbf(pbf);
+        var result = await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(project, created.Revision, [pbf]);
+        var loaded = await BrasaRixProjectStore.LoadAsync(project);
+        Assert.Equal((1, 3, 4, 1), (result.Ways, result.Nodes, result.Links, result.Signals));
+        // The signal at node 2 splits way 10 into two segments, each a link a direction.
+        Assert.Equal(["1>2", "2>1", "2>3", "3>2"], loaded.Model.GetProperty("links").EnumerateArray().Select(link => link.GetProperty("properties"))
+            .Select(p => p.GetProperty("tail").GetString() + ">" + p.GetProperty("head").GetString()).Order());
+        // no_left_turn from way 10 to way 10 at node 2 prohibits the movements through node 2.
+        Assert.Equal(["1,2,3,-1", "3,2,1,-1"], loaded.Model.GetProperty("turns").EnumerateArray()
+            .Select(t => $"{t.GetProperty("from").GetString()},{t.GetProperty("via").GetString()},{t.GetProperty("to").GetString()},{t.GetProperty("delay").GetDouble()}").Order());
+        Assert.Empty(loaded.Model.GetProperty("restrictions").EnumerateArray());
+        // Reimporting publishes a new revision of the same model.
+        await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(project, loaded.Revision, [pbf]);
+        var again = await BrasaRixProjectStore.LoadAsync(project);
+        Assert.Equal(loaded.Revision + 1, again.Revision);
+        Assert.True(System.Text.Json.JsonElement.DeepEquals(loaded.Model.GetProperty("turns"), again.Model.GetProperty("turns")));
+        // An authored turn on the same movement refuses the import and leaves the project as it was.
+        var authored = Path.Combine(root, "authored");
+        using var manual = System.Text.Json.JsonDocument.Parse(model.RootElement.GetRawText().Replace("\"turns\":[]", "\"turns\":[{\"id\":\"manual\",\"from\":\"1\",\"via\":\"2\",\"to\":\"3\",\"delay\":7}]"));
+        var before = await BrasaRixProjectStore.CreateAsync(authored, "authored", "Authored", manual.RootElement);
+        await Assert.ThrowsAsync<InvalidDataException>(() => BrasaRixProjectStore.ImportOsmPbfRoadsAsync(authored, before.Revision, [pbf]));
+        Assert.Equal(before.Revision, (await BrasaRixProjectStore.LoadAsync(authored)).Revision);
+    }
 }
