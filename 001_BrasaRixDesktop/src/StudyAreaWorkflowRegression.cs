@@ -1172,13 +1172,14 @@ internal static class StudyAreaWorkflowRegression
                         if (policy is not ("reuse" or "update"))
                             throw new InvalidDataException(
                                 "Interactive PBF selection is not permitted.");
-                        value = await BrasaRixProjectStore.PrepareRegionalPbfStudyAreaAsync(
+                        value = await BrasaRixProjectStore.ImportRegionalPbfAsync(
                             request.ProjectPath, subargs.GetProperty("region").GetString()!,
                             subargs.GetProperty("geometry"),
+                            step => progress.Report(new(step.Phase, step.Message, step.Completed, step.Total, 0)),
+                            policy == "update", cancellation.Token,
                             subargs.TryGetProperty("localSourcePath", out JsonElement local) &&
                             local.ValueKind == JsonValueKind.String
-                                ? local.GetString() : null,
-                            policy == "update", progress, cancellation.Token);
+                                ? local.GetString() : null);
                         Write(request.Output, "pbf-acquisition.json", value);
                     }
                     else if (subcommand == "open_project_path")
