@@ -381,4 +381,21 @@ public sealed class ImportTests
         await Assert.ThrowsAsync<InvalidDataException>(() => BrasaRixProjectStore.ImportOsmPbfRoadsAsync(authored, before.Revision, [pbf]));
         Assert.Equal(before.Revision, (await BrasaRixProjectStore.LoadAsync(authored)).Revision);
     }
+
+    [Fact]
+    public Task VerifiedRegionalExtractRefusesUnfitLocalSources() => WithDownloads(async root =>
+    {
+        var project = Directory.CreateDirectory(Path.Combine(root, "project")).FullName;
+        var geometry = System.Text.Json.JsonSerializer.SerializeToElement(new { type = "Polygon", coordinates = new[] { new[] { new[] { 12.3, 41.8 }, new[] { 12.7, 41.8 }, new[] { 12.7, 42.0 }, new[] { 12.3, 41.8 } } } });
+        Task Import(string region, string source) => BrasaRixProjectStore.ImportRegionalPbfAsync(project, region, geometry, localSourcePath: source);
+        var sud = Path.Combine(root, "sud-latest.osm.pbf");
+        WriteTinyPbf(sud);
+        // A region no extract covers, another region's file, a missing file and a file too short to be a regional extract.
+        await Assert.ThrowsAsync<InvalidDataException>(() => Import("ES70", sud));
+        await Assert.ThrowsAsync<InvalidDataException>(() => Import("ITC1", sud));
+        await Assert.ThrowsAsync<FileNotFoundException>(() => Import("ITF1", Path.Combine(root, "OSM", "sud-latest.osm.pbf")));
+        var refused = await Assert.ThrowsAsync<InvalidDataException>(() => Import("ITF1", sud));
+        Assert.Contains("incomplete", refused.Message);
+        Assert.False(File.Exists(Path.Combine(project, "cache", "regional-pbf", "study-area-osm.json")));
+    });
 }
