@@ -100,7 +100,7 @@ public sealed class ImportTests
         var dense = Proto((1, Packed([1, 2, 3], true)), (8, Packed([419000000, 419000000, 419000000], true)), (9, Packed([124000000, 125000000, 126000000], true)),
             (10, Packed([0, 1, 2, 0, 0], false)));
         var way = Proto((1, 10UL), (2, Packed([1], false)), (3, Packed([3], false)), (8, Packed([1, 2, 3], true)));
-        var relation = Proto((1, 100UL), (2, Packed([9], false)), (3, Packed([4], false)), (8, Packed([6, 7, 8], false)), (9, Packed([10, 2, 10], true)), (10, Packed([1, 0, 1], false)));
+        var relation = Proto((1, 100UL), (2, Packed([9, 4], false)), (3, Packed([4, 5], false)), (8, Packed([6, 7, 8], false)), (9, Packed([10, 2, 10], true)), (10, Packed([1, 0, 1], false)));
         var block = Proto((1, table), (2, Proto((2, dense))), (2, Proto((3, way))), (2, Proto((4, relation))), (17, 100UL));
         var compressed = new MemoryStream();
         using (var zlib = new ZLibStream(compressed, CompressionLevel.Fastest, true)) zlib.Write(block);
@@ -204,4 +204,198 @@ public sealed class ImportTests
 
     [Fact]
     public Task AutomaticProjectLocationSelfTestPasses() => AutomaticProjectLocationTests.RunAsync(Temp());
+
+    /// <summary>Runs with the application download folder (shared OSM sources, LAU cache) in a temp folder.</summary>
+    private static async Task WithDownloads(Func<string, Task> run)
+    {
+        var previous = Environment.GetEnvironmentVariable("BRASARIX_DOWNLOAD_DIRECTORY");
+        var root = Temp();
+        Environment.SetEnvironmentVariable("BRASARIX_DOWNLOAD_DIRECTORY", Path.Combine(root, "Download"));
+        try { await run(root); }
+        finally { Environment.SetEnvironmentVariable("BRASARIX_DOWNLOAD_DIRECTORY", previous); }
+    }
+
+    [Fact]
+    public Task EuropeanLauReaderSelfTestPasses() => WithDownloads(_ => EuropeanLauReaderSelfTest.RunAsync());
+
+    [Fact]
+    public void PbfSelectionPolygonSelfTestPasses() => OsmPbfProjectImporterTests.VerifySelectionEnvelopeParity();
+
+    [Fact]
+    public Task OsmPbfModalPolicySelfTestPasses() => OsmPbfProjectImporterTests.RunModalPolicyAsync(Temp(), null!);
+
+    [Fact]
+    public Task RegionalPbfStudyAreaCutTakesTheLocalSourceAndReusesItsExtract() => WithDownloads(async root =>
+    {
+        var project = Path.Combine(root, "project");
+        Directory.CreateDirectory(project);
+        var geometry = System.Text.Json.JsonSerializer.SerializeToElement(new { type = "Polygon", coordinates = new[] { new[] { new[] { 12.3, 41.8 }, new[] { 12.7, 41.8 }, new[] { 12.7, 42.0 }, new[] { 12.3, 42.0 }, new[] { 12.3, 41.8 } } } });
+        // With no shared regional file and no local one there is nothing to cut.
+        await Assert.ThrowsAsync<FileNotFoundException>(() => BrasaRixProjectStore.PrepareRegionalPbfStudyAreaAsync(project, "ITF1", geometry, null));
+        await Assert.ThrowsAsync<InvalidDataException>(() => BrasaRixProjectStore.PrepareRegionalPbfStudyAreaAsync(project, "XX00", geometry, null));
+        var local = Path.Combine(root, "picked.osm.pbf");
+        WriteTinyPbf(local);
+        var fresh = System.Text.Json.JsonSerializer.SerializeToElement(await BrasaRixProjectStore.PrepareRegionalPbfStudyAreaAsync(project, "ITF1", geometry, local));
+        Assert.False(fresh.GetProperty("cached").GetBoolean());
+        Assert.Equal(1, fresh.GetProperty("counts").GetProperty("links").GetInt32());
+        // The local file becomes the application-wide regional source of southern Italy.
+        Assert.False(File.Exists(local));
+        Assert.Equal(Path.Combine(root, "Download", "OSM", "sud-latest.osm.pbf"), fresh.GetProperty("sourcePath").GetString());
+        using (var extract = System.Text.Json.JsonDocument.Parse(BrasaRixProjectStore.OpenRegionalPbfExtract(project)))
+            Assert.Equal(1, extract.RootElement.GetProperty("links").GetArrayLength());
+        var again = System.Text.Json.JsonSerializer.SerializeToElement(await BrasaRixProjectStore.PrepareRegionalPbfStudyAreaAsync(project, "ITF1", geometry, null));
+        Assert.True(again.GetProperty("cached").GetBoolean());
+    });
+
+    [Fact]
+    public void EuropeanAreaCatalogueChecksEachLevelsParentCode()
+    {
+        Assert.True(EuropeanAreaCatalogue.IsValidQuery(0, "") && EuropeanAreaCatalogue.IsValidQuery(2, "IT") && EuropeanAreaCatalogue.IsValidQuery(3, "ITF1") && EuropeanAreaCatalogue.IsValidQuery(4, "ITF14"));
+        Assert.False(EuropeanAreaCatalogue.IsValidQuery(1, "I") || EuropeanAreaCatalogue.IsValidQuery(2, "ITF") || EuropeanAreaCatalogue.IsValidQuery(4, "ITF1"));
+        using var bad = System.Text.Json.JsonDocument.Parse("{\"level\":3,\"parent\":\"IT\"}");
+        Assert.Throws<InvalidDataException>(() => EuropeanAreaCatalogue.Options(bad.RootElement));
+        // An unknown province lists no municipalities, and a region the catalogue lacks has no members.
+        Assert.Empty(EuropeanAreaCatalogue.Options(4, "ZZ999"));
+        using var selection = System.Text.Json.JsonDocument.Parse("{\"country\":\"ZZ\",\"region\":\"ZZ99\"}");
+        Assert.Throws<InvalidDataException>(() => EuropeanAreaCatalogue.Members(selection.RootElement));
+    }
+
+    [Fact]
+    public Task AdministrativeAreaResolvesACustomFootprintThroughTheZoningDispatcher() => WithDownloads(async root =>
+    {
+        System.Text.Json.JsonElement Args(object value) => System.Text.Json.JsonSerializer.SerializeToElement(value);
+        var polygon = new { type = "Polygon", coordinates = new[] { new[] { new[] { 10.0, 40.0 }, new[] { 11.0, 40.0 }, new[] { 11.0, 41.0 }, new[] { 10.0, 40.0 } } } };
+        var request = Args(new { selection = new { countryCode = "IT", regionCode = "ITF1" }, study = new { geometry = polygon } });
+        var resolved = await AutomaticZoningService.DispatchAsync("resolve_administrative_area", request, null);
+        Assert.True(resolved.GetProperty("ok").GetBoolean());
+        Assert.Equal("custom", Assert.Single(resolved.GetProperty("municipalities").GetProperty("features").EnumerateArray()).GetProperty("properties").GetProperty("source").GetString());
+        // The same request is answered again from the administrative area cache.
+        Assert.True(System.Text.Json.JsonElement.DeepEquals(resolved, await AutomaticZoningService.DispatchAsync("resolve_administrative_area", request, null)));
+        // Codes that are not plain identifiers never reach the runtime; an area the runtime cannot resolve is refused.
+        await Assert.ThrowsAsync<InvalidDataException>(() => AutomaticZoningService.DispatchAsync("resolve_administrative_area", Args(new { selection = new { regionCode = "../IT" } }), null));
+        await Assert.ThrowsAsync<InvalidDataException>(() => AutomaticZoningService.DispatchAsync("resolve_administrative_area", Args(new { selection = new { regionCode = "ITF1" } }), null));
+    });
+
+    [Fact]
+    public Task GuidedModelBuildRunsEachWorkerStepThroughTheNativeHandlers() => WithDownloads(async root =>
+    {
+        var previous = (Environment.GetEnvironmentVariable("BRASARIX_TRANSIT_NODE"), Environment.GetEnvironmentVariable("BRASARIX_GUIDED_CONSTRUCTION_ROOT"));
+        Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_NODE", "node");
+        Environment.SetEnvironmentVariable("BRASARIX_GUIDED_CONSTRUCTION_ROOT", Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "GuidedConstruction"));
+        try
+        {
+            var area = Path.Combine(root, "area.geojson");
+            await File.WriteAllTextAsync(area, "{\"type\":\"Polygon\",\"coordinates\":[[[12.3,41.8],[12.7,41.8],[12.7,42.0],[12.3,42.0],[12.3,41.8]]]}");
+            var local = Path.Combine(root, "sud-latest.osm.pbf");
+            WriteTinyPbf(local);
+            var project = Path.Combine(root, "guided");
+            var steps = new List<string>();
+            // The steps go where the desktop routing sends them; the project is created without the user's recent-project list.
+            async Task<object> Dispatch(string command, System.Text.Json.JsonElement arguments)
+            {
+                steps.Add(command);
+                if (AutomaticZoningService.Handles(command)) return await AutomaticZoningService.DispatchAsync(command, arguments, null);
+                if (AutomaticZoningInputStaging.Handles(command)) return await AutomaticZoningInputStaging.DispatchAsync(command, arguments);
+                return command switch
+                {
+                    "create_project" => await BrasaRixProjectStore.CreateAsync(arguments.GetProperty("projectPath").GetString()!, "guided", "Guided", arguments.GetProperty("model")),
+                    "prepare_regional_pbf_study_area" => await BrasaRixProjectStore.PrepareRegionalPbfStudyAreaAsync(arguments.GetProperty("projectPath").GetString()!,
+                        arguments.GetProperty("region").GetString()!, arguments.GetProperty("geometry"), arguments.GetProperty("localSourcePath").GetString()),
+                    _ => throw new InvalidOperationException("Unexpected guided step " + command),
+                };
+            }
+            var guided = System.Text.Json.JsonSerializer.SerializeToElement(new { runId = "guided-test", projectPath = project, projectName = "Guided", studyArea = new { country = "IT", region = "ITF1" },
+                customStudyArea = area, pbfSourcePolicy = "reuse", localSourcePath = local, zoneCount = 4 });
+            var result = System.Text.Json.JsonSerializer.SerializeToElement(await GuidedModelProcess.RunAsync(guided, new Uri("http://localhost:5000/"), ShellTests.EvteRiaRoot, Dispatch, null, CancellationToken.None));
+            Assert.Equal("completed", result.GetProperty("job").GetProperty("status").GetString());
+            Assert.Equal(4, result.GetProperty("zones").GetInt32());
+            Assert.Equal(["resolve_administrative_area", "create_project", "prepare_regional_pbf_study_area", "begin_automatic_zoning_input", "append_automatic_zoning_input",
+                "complete_automatic_zoning_input", "build_automatic_zoning"], steps);
+            Assert.True(File.Exists(Path.Combine(project, "reports", "automatic-zoning", "zoning-test", "result.json")));
+            // A finished run can no longer be cancelled.
+            var cancel = System.Text.Json.JsonSerializer.SerializeToElement(GuidedModelProcess.Cancel(System.Text.Json.JsonSerializer.SerializeToElement(new { runId = "guided-test" })));
+            Assert.False(cancel.GetProperty("cancellationRequested").GetBoolean());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_NODE", previous.Item1);
+            Environment.SetEnvironmentVariable("BRASARIX_GUIDED_CONSTRUCTION_ROOT", previous.Item2);
+        }
+    });
+
+    [Fact]
+    public Task OverpassCacheKeepsOnlyCompleteResponsesUnderPlainKeys() => WithDownloads(async root =>
+    {
+        var project = Path.Combine(root, "project");
+        using (var model = System.Text.Json.JsonDocument.Parse("{\"infos\":{\"name\":\"Overpass\"}}"))
+            await BrasaRixProjectStore.CreateAsync(project, "overpass", "Overpass", model.RootElement);
+        Stream Text(string value) => new MemoryStream(Encoding.UTF8.GetBytes(value));
+        string key = new('a', 64), other = new('b', 64), legacy = new('c', 64);
+        await OverpassProjectCache.SaveAsync(project, key, Text("{\"elements\":[{\"id\":1}]}"), CancellationToken.None);
+        // An upper-case key names the same file.
+        await using (var cached = await OverpassProjectCache.OpenAsync(project, key.ToUpperInvariant()))
+            Assert.Contains("\"id\":1", await new StreamReader(cached!).ReadToEndAsync());
+        // A response with a remark or without elements is refused and leaves the cached one in place.
+        await Assert.ThrowsAsync<InvalidDataException>(() => OverpassProjectCache.SaveAsync(project, key, Text("{\"elements\":[],\"remark\":\"timeout\"}"), CancellationToken.None));
+        await Assert.ThrowsAsync<InvalidDataException>(() => OverpassProjectCache.SaveAsync(project, other, Text("{\"nodes\":[]}"), CancellationToken.None));
+        Assert.Null(await OverpassProjectCache.OpenAsync(project, other));
+        await Assert.ThrowsAsync<InvalidDataException>(() => OverpassProjectCache.OpenAsync(project, "../" + new string('a', 61)));
+        Assert.Single(Directory.GetFiles(Path.Combine(root, "Download", "Overpass")));
+        // A recent response in the project's old cache folder is carried forward; an expired one is absent.
+        var folder = Directory.CreateDirectory(Path.Combine(project, "cache", "overpass-v1")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(folder, legacy + ".json"), "{\"elements\":[]}");
+        await using (var carried = await OverpassProjectCache.OpenAsync(project, legacy)) Assert.NotNull(carried);
+        await File.WriteAllTextAsync(Path.Combine(folder, other + ".json"), "{\"elements\":[]}");
+        File.SetLastWriteTimeUtc(Path.Combine(folder, other + ".json"), DateTime.UtcNow.AddDays(-8));
+        Assert.Null(await OverpassProjectCache.OpenAsync(project, other));
+    });
+
+    [Fact]
+    public async Task OsmPbfImportPublishesRoadsSignalsAndTurnRestrictions()
+    {
+        var root = Temp();
+        var project = Path.Combine(root, "project");
+        using var model = System.Text.Json.JsonDocument.Parse("{\"infos\":{\"name\":\"PBF\"},\"nodes\":[],\"links\":[],\"turns\":[],\"restrictions\":[],\"signals\":[],\"ltyps\":{\"residential\":{\"id\":\"residential\",\"deck\":\"links_road\",\"fund\":{\"sped\":30,\"capa\":800},\"car\":{\"routing\":1}}}}");
+        var created = await BrasaRixProjectStore.CreateAsync(project, "pbf", "PBF", model.RootElement);
+        var pbf = Path.Combine(root, "roads.osm.pbf");
+        WriteTinyPbf(pbf);
+        var result = await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(project, created.Revision, [pbf]);
+        var loaded = await BrasaRixProjectStore.LoadAsync(project);
+        Assert.Equal((1, 3, 4, 1), (result.Ways, result.Nodes, result.Links, result.Signals));
+        // The signal at node 2 splits way 10 into two segments, each a link a direction.
+        Assert.Equal(["1>2", "2>1", "2>3", "3>2"], loaded.Model.GetProperty("links").EnumerateArray().Select(link => link.GetProperty("properties"))
+            .Select(p => p.GetProperty("tail").GetString() + ">" + p.GetProperty("head").GetString()).Order());
+        // no_left_turn from way 10 to way 10 at node 2 prohibits the movements through node 2.
+        Assert.Equal(["1,2,3,-1", "3,2,1,-1"], loaded.Model.GetProperty("turns").EnumerateArray()
+            .Select(t => $"{t.GetProperty("from").GetString()},{t.GetProperty("via").GetString()},{t.GetProperty("to").GetString()},{t.GetProperty("delay").GetDouble()}").Order());
+        Assert.Empty(loaded.Model.GetProperty("restrictions").EnumerateArray());
+        // Reimporting publishes a new revision of the same model.
+        await BrasaRixProjectStore.ImportOsmPbfRoadsAsync(project, loaded.Revision, [pbf]);
+        var again = await BrasaRixProjectStore.LoadAsync(project);
+        Assert.Equal(loaded.Revision + 1, again.Revision);
+        Assert.True(System.Text.Json.JsonElement.DeepEquals(loaded.Model.GetProperty("turns"), again.Model.GetProperty("turns")));
+        // An authored turn on the same movement refuses the import and leaves the project as it was.
+        var authored = Path.Combine(root, "authored");
+        using var manual = System.Text.Json.JsonDocument.Parse(model.RootElement.GetRawText().Replace("\"turns\":[]", "\"turns\":[{\"id\":\"manual\",\"from\":\"1\",\"via\":\"2\",\"to\":\"3\",\"delay\":7}]"));
+        var before = await BrasaRixProjectStore.CreateAsync(authored, "authored", "Authored", manual.RootElement);
+        await Assert.ThrowsAsync<InvalidDataException>(() => BrasaRixProjectStore.ImportOsmPbfRoadsAsync(authored, before.Revision, [pbf]));
+        Assert.Equal(before.Revision, (await BrasaRixProjectStore.LoadAsync(authored)).Revision);
+    }
+
+    [Fact]
+    public Task VerifiedRegionalExtractRefusesUnfitLocalSources() => WithDownloads(async root =>
+    {
+        var project = Directory.CreateDirectory(Path.Combine(root, "project")).FullName;
+        var geometry = System.Text.Json.JsonSerializer.SerializeToElement(new { type = "Polygon", coordinates = new[] { new[] { new[] { 12.3, 41.8 }, new[] { 12.7, 41.8 }, new[] { 12.7, 42.0 }, new[] { 12.3, 41.8 } } } });
+        Task Import(string region, string source) => BrasaRixProjectStore.ImportRegionalPbfAsync(project, region, geometry, localSourcePath: source);
+        var sud = Path.Combine(root, "sud-latest.osm.pbf");
+        WriteTinyPbf(sud);
+        // A region no extract covers, another region's file, a missing file and a file too short to be a regional extract.
+        await Assert.ThrowsAsync<InvalidDataException>(() => Import("ES70", sud));
+        await Assert.ThrowsAsync<InvalidDataException>(() => Import("ITC1", sud));
+        await Assert.ThrowsAsync<FileNotFoundException>(() => Import("ITF1", Path.Combine(root, "OSM", "sud-latest.osm.pbf")));
+        var refused = await Assert.ThrowsAsync<InvalidDataException>(() => Import("ITF1", sud));
+        Assert.Contains("incomplete", refused.Message);
+        Assert.False(File.Exists(Path.Combine(project, "cache", "regional-pbf", "study-area-osm.json")));
+    });
 }
