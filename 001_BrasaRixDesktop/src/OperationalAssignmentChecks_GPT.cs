@@ -26,7 +26,7 @@ static class OperationalAssignmentChecks_GPT
         var ids=catalog.GetProperty("catalog").GetProperty("methods").EnumerateArray().Select(static m=>m.GetProperty("id").GetString()).ToArray();
         // SequenceEqual also checks order, so the catalog fails if it reorders, adds or drops a
         // method.
-        Check(ids.SequenceEqual(["adaptive_contraction_distance_logit","torch_logit_anderson","torch_logit_cg","torch_logit_lsmr","managed_path","managed_link","rg_diagonal","rg_bisection","tapas","algorithm_b","gradient_projection","luce","rigid_capacity"]),"Operational catalog");
+        Check(ids.SequenceEqual(["adaptive_contraction_distance_logit","torch_logit_anderson","torch_logit_cg","torch_logit_lsmr","managed_path","managed_link","rg_diagonal","rg_bisection","tapas","algorithm_b","gradient_projection","fw","luce","rigid_capacity"]),"Operational catalog");
         var identity=await BrasaRixProjectStore.InspectAsync(projectPath);
         var history=Path.Combine(evidence,"historical-fixtures");
         // Retired methods stay readable for history but must be refused by validation, launch and

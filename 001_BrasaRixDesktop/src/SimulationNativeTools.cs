@@ -88,7 +88,7 @@ internal static class SimulationNativeTools
         var convergence = await ResultsStore.DispatchAsync(path, "convergence", SimulationStudies.Element(new JsonObject
         {
             ["expectedProjectId"] = catalog["projectId"]!.DeepClone(),
-            ["expectedRevision"] = catalog["revision"]!.DeepClone(),
+            ["expectedRevision"] = catalog["projectRevision"]!.DeepClone(),
             ["runId"] = runId
         }));
         return new JsonObject

@@ -115,6 +115,66 @@ public sealed class AssignmentTests
         finally { try { Directory.Delete(path, true); } catch (IOException) { } }
     }
 
+    static JsonElement Od(JsonElement page) => Assert.Single(page.GetProperty("data").EnumerateArray());
+
+    [Fact]
+    public async Task OdPagesOfARunWithoutStoredRowsAreDerivedFromItsLinkTimes()
+    {
+        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
+        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var project = await TwoRouteProjectAsync(path);
+            var run = (await Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "luce", componentIds = new[] { "road-user" } })).GetProperty("result");
+            var page = await ResultsStore.DispatchAsync(path, "assignment_od_page", Json(new { runId = run.GetProperty("assignmentRunId").GetString(), expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
+            Assert.True(page.GetProperty("complete").GetBoolean(), page.ToString());
+            var od = Od(page);
+            Assert.Equal(("origin", "destination", "served"), (od.GetProperty("origin").GetString(), od.GetProperty("destination").GetString(), od.GetProperty("status").GetString()));
+            Assert.Equal((2000, 2000), (od.GetProperty("demand").GetDouble(), od.GetProperty("served").GetDouble()));
+            // Free flow takes the short route (2 x 10 s); the loaded routes cost more, and the delay follows.
+            Assert.Equal(20, od.GetProperty("free_flow_seconds").GetDouble(), 6);
+            double loaded = od.GetProperty("minimum_seconds").GetDouble();
+            Assert.True(loaded > 20, od.ToString());
+            Assert.Equal(2000 * (loaded - 20) / 3600, od.GetProperty("delay_vehicle_hours_per_hour").GetDouble(), 6);
+            await Assert.ThrowsAsync<InvalidDataException>(() => ResultsStore.DispatchAsync(path, "assignment_od_page", Json(new { runId = run.GetProperty("assignmentRunId").GetString(), expectedProjectId = project.ProjectId, expectedRevision = project.Revision, length = 0 })));
+        }
+        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
+    }
+
+    [Fact]
+    public async Task SavedStaticStudyRunsAsASessionResultThroughTheAgent()
+    {
+        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
+        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var project = await TwoRouteProjectAsync(path);
+            var study = await ResultsStore.DispatchAsync(path, "static_study_save", Json(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, name = "Morning peak",
+                settings = new { algorithm = "luce", periodHours = 2, componentIds = new[] { "road-user" } } }));
+            string studyId = study.GetProperty("id").GetString()!;
+            var catalog = await ResultsStore.DispatchAsync(path, "static_study_catalog", Json(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
+            string fingerprint = Assert.Single(catalog.GetProperty("studies").EnumerateArray()).GetProperty("fingerprint").GetString()!;
+            var agent = new BrasaRixNativeAgentService(null);
+            var reply = await agent.TryDispatchAsync("simulation_configure", Json(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision,
+                mode = "static", action = "run", parameters = new { studyId, expectedStudyFingerprint = fingerprint } }));
+            Assert.True(reply.Handled, reply.Result.ToString());
+            var run = reply.Result.GetProperty("run");
+            Assert.True(run.GetProperty("sessionOnly").GetBoolean(), reply.Result.ToString());
+            string runId = run.GetProperty("assignmentRunId").GetString()!;
+            Assert.Equal(2000, reply.Result.GetProperty("response").GetProperty("result").GetProperty("served").GetDouble(), 6);
+            // The session run is listed with its study but never written to the project.
+            Assert.Empty((await Dispatch("assignment_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray());
+            catalog = await ResultsStore.DispatchAsync(path, "static_study_catalog", Json(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
+            Assert.Equal(runId, Assert.Single(Assert.Single(catalog.GetProperty("studies").EnumerateArray()).GetProperty("runs").EnumerateArray()).GetProperty("assignmentRunId").GetString());
+            var od = Od(await ResultsStore.DispatchAsync(path, "assignment_od_page", Json(new { runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision })));
+            Assert.Equal((2000, 2000), (od.GetProperty("demand").GetDouble(), od.GetProperty("served").GetDouble()));
+            // A stale fingerprint is refused before anything runs.
+            await Assert.ThrowsAnyAsync<Exception>(() => SimulationNativeTools.DispatchAsync("simulation_configure", Json(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision,
+                mode = "static", action = "run", parameters = new { studyId, expectedStudyFingerprint = "changed" } })));
+        }
+        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
+    }
+
     [Fact]
     public async Task PeakAssignmentRefusesAStaleRevisionAndRetiredMethodsWithoutSaving()
     {

@@ -45,7 +45,7 @@ internal sealed class RoadEquilibrium
     }
 
     /// <summary>Shortest-path tree from one origin: predecessor arc per node and seconds.</summary>
-    (int[] Previous, double[] Seconds) Tree(int origin, double[] cost)
+    internal (int[] Previous, double[] Seconds) Tree(int origin, double[] cost)
     {
         var seconds = new double[nodes];
         var previous = new int[nodes];
