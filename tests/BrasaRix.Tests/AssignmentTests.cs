@@ -118,7 +118,7 @@ public sealed class AssignmentTests
     static JsonElement Od(JsonElement page) => Assert.Single(page.GetProperty("data").EnumerateArray());
 
     [Fact]
-    public async Task OdPagesOfARunWithoutStoredRowsAreDerivedFromItsLinkTimes()
+    public async Task OdPagesAndCriticalLinksOfARunWithoutStoredRowsAreDerivedFromItsLinkTimes()
     {
         Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
         string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
@@ -137,6 +137,13 @@ public sealed class AssignmentTests
             Assert.True(loaded > 20, od.ToString());
             Assert.Equal(2000 * (loaded - 20) / 3600, od.GetProperty("delay_vehicle_hours_per_hour").GetDouble(), 6);
             await Assert.ThrowsAsync<InvalidDataException>(() => ResultsStore.DispatchAsync(path, "assignment_od_page", Json(new { runId = run.GetProperty("assignmentRunId").GetString(), expectedProjectId = project.ProjectId, expectedRevision = project.Revision, length = 0 })));
+            // Critical links read the same derived rows: the pair crosses one of the two first links, whichever route it traces.
+            string runId = run.GetProperty("assignmentRunId").GetString()!;
+            var ordinals = (await Dispatch("assignment_results", new { projectPath = path, assignmentRunId = runId })).GetProperty("arcs").EnumerateArray()
+                .ToDictionary(a => a.GetProperty("linkId").GetString()!, a => a.GetProperty("linkOrdinal").GetInt32());
+            var critical = await ResultsStore.DispatchAsync(path, "critical_link_analyze", Json(new { runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, members = new[] { ordinals["ab"], ordinals["ac"] } }));
+            Assert.Equal(2000, critical.GetProperty("vehicles").GetDouble(), 6);
+            await Assert.ThrowsAsync<InvalidDataException>(() => ResultsStore.DispatchAsync(path, "critical_link_analyze", Json(new { runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, members = Array.Empty<int>() })));
         }
         finally { try { Directory.Delete(path, true); } catch (IOException) { } }
     }
