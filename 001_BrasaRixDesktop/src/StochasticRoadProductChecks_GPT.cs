@@ -22,7 +22,7 @@ internal static class StochasticRoadProductChecks_GPT
         await File.WriteAllTextAsync(Path.Combine(evidence, "stochastic-road-catalog.json"),
             catalog.GetRawText());
         await File.WriteAllTextAsync(Path.Combine(evidence, "stochastic-road-ui.js"),
-            ResultLabsBridge.RoadScript);
+            AssignmentEntry_GPT.Script);
         // This is read from the catalogue once and shared by both solvers' zero-flow runs.
         double zeroFlowTarget = catalog.GetProperty("variantDefaults")
             .GetProperty("residualTolerance").GetDouble();
@@ -542,7 +542,7 @@ internal static class StochasticRoadProductChecks_GPT
         await File.WriteAllTextAsync(Path.Combine(evidence,
             "stochastic-road-catalog.json"), catalog.GetRawText());
         await File.WriteAllTextAsync(Path.Combine(evidence,
-            "stochastic-road-ui.js"), ResultLabsBridge.RoadScript);
+            "stochastic-road-ui.js"), AssignmentEntry_GPT.Script);
         Console.WriteLine($"PASS {checks} stochastic road product checks.");
     }
 
