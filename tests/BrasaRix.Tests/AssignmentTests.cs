@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using BrasaRix.AssignmentContract_GPT;
 using BrasaRix.Desktop;
 using Xunit;
@@ -178,6 +179,42 @@ public sealed class AssignmentTests
             // A stale fingerprint is refused before anything runs.
             await Assert.ThrowsAnyAsync<Exception>(() => SimulationNativeTools.DispatchAsync("simulation_configure", Json(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision,
                 mode = "static", action = "run", parameters = new { studyId, expectedStudyFingerprint = "changed" } })));
+        }
+        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
+    }
+
+    [Fact]
+    public async Task WithinDayDemandIsPreparedFromASavedRunByTheWorker()
+    {
+        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
+        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var project = await TwoRouteProjectAsync(path);
+            var run = (await Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "luce", componentIds = new[] { "road-user" } })).GetProperty("result");
+            var identity = await BrasaRixProjectStore.InspectAsync(path);
+            string runId = run.GetProperty("assignmentRunId").GetString()!;
+            // The source as the within-day reader gives it: the run's roads with their saved flows.
+            var arcs = (await Dispatch("assignment_results", new { projectPath = path, assignmentRunId = runId })).GetProperty("arcs").EnumerateArray().ToArray();
+            var ends = new Dictionary<string, (string, string)> { ["ab"] = ("a", "b"), ["bd"] = ("b", "d"), ["ac"] = ("a", "c"), ["cd"] = ("c", "d") };
+            var input = new JsonObject
+            {
+                ["sourceOrdinals"] = new JsonArray(arcs.Select(a => (JsonNode)a.GetProperty("linkOrdinal").GetInt32()).ToArray()),
+                ["network"] = new JsonObject { ["links"] = new JsonArray(arcs.Select(a => (JsonNode)new JsonObject { ["sourceOrdinal"] = a.GetProperty("linkOrdinal").GetInt32(),
+                    ["tail"] = ends[a.GetProperty("linkId").GetString()!].Item1, ["head"] = ends[a.GetProperty("linkId").GetString()!].Item2, ["staticVehiclesPerHour"] = a.GetProperty("flowVehiclesPerHour").GetDouble() }).ToArray()) }
+            };
+            var runs = new JsonArray(new JsonObject { ["runId"] = runId, ["matrixRunId"] = "model-users", ["method"] = new JsonObject { ["algorithm"] = "luce" } });
+            var source = new WithinDayStaticSource.Source(runId, "source-" + runId, 7 * 3600, 7200, input, new JsonArray(), null!, runs);
+            var links = arcs.ToDictionary(a => a.GetProperty("linkId").GetString()!, a => a.GetProperty("linkOrdinal").GetInt32());
+            // The whole network keeps the zones' demand at their nodes.
+            var whole = await WithinDayImplicitDemand.PrepareAsync(identity, source, links.Values.ToArray());
+            var visit = Assert.Single(whole["visits"]!.AsArray())!;
+            Assert.Equal(("a", "d", 2000.0), (visit["origin"]!.GetValue<string>(), visit["destination"]!.GetValue<string>(), visit["vehiclesPerHour"]!.GetValue<double>()));
+            // A cut of the two roads from b and c: each route's share enters where it crosses the cut and both reach d.
+            var cut = await WithinDayImplicitDemand.PrepareAsync(identity, source, [links["bd"], links["cd"]]);
+            var visits = cut["visits"]!.AsArray().ToDictionary(v => v!["origin"]!.GetValue<string>(), v => v!["vehiclesPerHour"]!.GetValue<double>());
+            Assert.Equal(2000, visits["b"] + visits["c"], 6);
+            Assert.All(cut["visits"]!.AsArray(), v => Assert.Equal("d", v!["destination"]!.GetValue<string>()));
         }
         finally { try { Directory.Delete(path, true); } catch (IOException) { } }
     }

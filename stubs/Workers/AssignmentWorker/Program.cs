@@ -1,6 +1,8 @@
 // Stand-in for the static road assignment worker (BrasaRix.AssignmentWorker), reached through
 // BRASARIX_ASSIGNMENT_WORKER. Mode used by the peak assignment command:
 //   --static-assignment <request.json> <result.json>
+// The within-day modes (--prepare-whole-network-demand, --prepare-within-day-cut,
+// --coupled-static-msa) are in WithinDayPreparation.cs.
 // The request holds the road graph (arcs with free-flow seconds, capacity and BPR parameters),
 // the hourly OD demand between graph nodes and the solver controls; the result holds the link
 // flows and times, the relative gap and the convergence history. Progress lines go to stdout.
@@ -22,10 +24,18 @@ internal static class Program
                 File.WriteAllText(args[2], StaticAssignment(JsonNode.Parse(File.ReadAllText(args[1]))!.AsObject()).ToJsonString(Json));
                 return 0;
             }
+            if (args.Length == 3 && args[0] is "--prepare-whole-network-demand" or "--prepare-within-day-cut")
+            {
+                var request = JsonNode.Parse(File.ReadAllText(args[1]))!.AsObject();
+                File.WriteAllText(args[2], (args[0] == "--prepare-within-day-cut" ? WithinDayPreparation.WithinDayCut(request) : WithinDayPreparation.WholeNetwork(request)).ToJsonString(Json));
+                return 0;
+            }
+            if (args.Length == 2 && args[0] == "--coupled-static-msa")
+                return WithinDayPreparation.CoupledMsa(JsonNode.Parse(File.ReadAllText(args[1]))!.AsObject(), Console.In, Console.Out);
             Console.Error.WriteLine("Unsupported assignment worker arguments.");
             return 2;
         }
-        catch (Exception error) when (error is InvalidDataException or ArgumentException or JsonException or KeyNotFoundException or FormatException)
+        catch (Exception error) when (error is InvalidDataException or ArgumentException or JsonException or KeyNotFoundException or FormatException or InvalidOperationException)
         {
             Console.Error.WriteLine(error.Message);
             return 1;

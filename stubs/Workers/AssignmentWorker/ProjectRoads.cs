@@ -7,7 +7,7 @@ using Microsoft.Data.Sqlite;
 namespace BrasaRix.AssignmentWorker;
 
 internal sealed record ProjectRoads(int Nodes, RoadArc[] Arcs, int[] Ordinals, double[] Meters, int Links,
-    string[] ZoneIds, Dictionary<string, int> ZoneNodes, Dictionary<string, string> ZoneNames)
+    string[] ZoneIds, Dictionary<string, int> ZoneNodes, Dictionary<string, string> ZoneNames, string[] NodeIds)
 {
     /// <summary>
     /// Each link with a positive length and speed is one arc from tail to head, its free-flow time
@@ -54,7 +54,8 @@ internal sealed record ProjectRoads(int Nodes, RoadArc[] Arcs, int[] Ordinals, d
                 if (!rows.IsDBNull(1) && nodes.TryGetValue(rows.GetString(1), out int node)) zoneNodes[id] = node;
             }
         }
-        return new ProjectRoads(Math.Max(1, nodes.Count), arcs.ToArray(), ordinals.ToArray(), meters.ToArray(), links, zoneIds.ToArray(), zoneNodes, names);
+        return new ProjectRoads(Math.Max(1, nodes.Count), arcs.ToArray(), ordinals.ToArray(), meters.ToArray(), links, zoneIds.ToArray(), zoneNodes, names,
+            nodes.OrderBy(node => node.Value).Select(node => node.Key).ToArray());
     }
 
     /// <summary>The project identity row; a run refuses a project other than the one it was asked for.</summary>

@@ -11,7 +11,7 @@ internal sealed record RoadDemand(int Origin, int Destination, double VehiclesPe
 internal sealed record RoadIteration(int Iteration, double RelativeGap, double TotalLinkCost, double ElapsedMilliseconds);
 
 internal sealed record RoadSolution(double[] Flows, double[] Seconds, double RelativeGap, int Iterations, bool Converged,
-    string Stop, double Served, double Unserved, List<RoadIteration> History, int Paths);
+    string Stop, double Served, double Unserved, List<RoadIteration> History, int Paths, List<(int[] Arcs, double Flow)>? Routes = null);
 
 internal sealed class RoadEquilibrium
 {
@@ -172,7 +172,8 @@ internal sealed class RoadEquilibrium
         }
         Costs();
         return new RoadSolution(flows, (double[])cost.Clone(), gap, iteration, stop == "gap", stop,
-            served.Sum(s => s.Od.VehiclesPerHour), unserved, history, served.Sum(s => s.Paths.Count));
+            served.Sum(s => s.Od.VehiclesPerHour), unserved, history, served.Sum(s => s.Paths.Count),
+            logit ? null : served.SelectMany(s => s.Paths.Zip(s.PathFlows)).Where(route => route.Second > 0).ToList());
     }
 
     /// <summary>Logit split of each OD over its known paths on the given costs.</summary>
