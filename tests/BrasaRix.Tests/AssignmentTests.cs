@@ -183,6 +183,28 @@ public sealed class AssignmentTests
         finally { try { Directory.Delete(path, true); } catch (IOException) { } }
     }
 
+    /// <summary>The within-day source of a saved run as its reader gives it: the run's roads (with their saved flows and times) and nodes.</summary>
+    static async Task<(WithinDayStaticSource.Source Source, Dictionary<string, int> Links)> SavedSourceAsync(string path, string runId)
+    {
+        var arcs = (await Dispatch("assignment_results", new { projectPath = path, assignmentRunId = runId })).GetProperty("arcs").EnumerateArray().ToArray();
+        var ends = new Dictionary<string, (string Tail, string Head, double Metres)> { ["ab"] = ("a", "b", 100), ["bd"] = ("b", "d", 100), ["ac"] = ("a", "c", 200), ["cd"] = ("c", "d", 200) };
+        JsonNode Link(JsonElement arc)
+        {
+            var (tail, head, metres) = ends[arc.GetProperty("linkId").GetString()!];
+            return new JsonObject { ["id"] = arc.GetProperty("linkId").GetString(), ["sourceOrdinal"] = arc.GetProperty("linkOrdinal").GetInt32(), ["tail"] = tail, ["head"] = head,
+                ["leng"] = metres, ["sped"] = 36, ["capa"] = 1000, ["staticVehiclesPerHour"] = arc.GetProperty("flowVehiclesPerHour").GetDouble(), ["staticTravelSeconds"] = arc.GetProperty("travelTimeSeconds").GetDouble() };
+        }
+        var input = new JsonObject
+        {
+            ["sourceOrdinals"] = new JsonArray(arcs.Select(a => (JsonNode)a.GetProperty("linkOrdinal").GetInt32()).ToArray()),
+            ["network"] = new JsonObject { ["links"] = new JsonArray(arcs.Select(Link).ToArray()),
+                ["nodes"] = new JsonArray(new[] { "a", "b", "c", "d" }.Select((id, i) => (JsonNode)new JsonObject { ["id"] = id, ["lon"] = 13 + i * .005, ["lat"] = 45 }).ToArray()) }
+        };
+        var runs = new JsonArray(new JsonObject { ["runId"] = runId, ["matrixRunId"] = "model-users", ["method"] = new JsonObject { ["algorithm"] = "luce" } });
+        return (new WithinDayStaticSource.Source(runId, "source-" + runId, 7 * 3600, 7200, input, new JsonArray(), null!, runs),
+            arcs.ToDictionary(a => a.GetProperty("linkId").GetString()!, a => a.GetProperty("linkOrdinal").GetInt32()));
+    }
+
     [Fact]
     public async Task WithinDayDemandIsPreparedFromASavedRunByTheWorker()
     {
@@ -193,19 +215,7 @@ public sealed class AssignmentTests
             var project = await TwoRouteProjectAsync(path);
             var run = (await Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "luce", componentIds = new[] { "road-user" } })).GetProperty("result");
             var identity = await BrasaRixProjectStore.InspectAsync(path);
-            string runId = run.GetProperty("assignmentRunId").GetString()!;
-            // The source as the within-day reader gives it: the run's roads with their saved flows.
-            var arcs = (await Dispatch("assignment_results", new { projectPath = path, assignmentRunId = runId })).GetProperty("arcs").EnumerateArray().ToArray();
-            var ends = new Dictionary<string, (string, string)> { ["ab"] = ("a", "b"), ["bd"] = ("b", "d"), ["ac"] = ("a", "c"), ["cd"] = ("c", "d") };
-            var input = new JsonObject
-            {
-                ["sourceOrdinals"] = new JsonArray(arcs.Select(a => (JsonNode)a.GetProperty("linkOrdinal").GetInt32()).ToArray()),
-                ["network"] = new JsonObject { ["links"] = new JsonArray(arcs.Select(a => (JsonNode)new JsonObject { ["sourceOrdinal"] = a.GetProperty("linkOrdinal").GetInt32(),
-                    ["tail"] = ends[a.GetProperty("linkId").GetString()!].Item1, ["head"] = ends[a.GetProperty("linkId").GetString()!].Item2, ["staticVehiclesPerHour"] = a.GetProperty("flowVehiclesPerHour").GetDouble() }).ToArray()) }
-            };
-            var runs = new JsonArray(new JsonObject { ["runId"] = runId, ["matrixRunId"] = "model-users", ["method"] = new JsonObject { ["algorithm"] = "luce" } });
-            var source = new WithinDayStaticSource.Source(runId, "source-" + runId, 7 * 3600, 7200, input, new JsonArray(), null!, runs);
-            var links = arcs.ToDictionary(a => a.GetProperty("linkId").GetString()!, a => a.GetProperty("linkOrdinal").GetInt32());
+            var (source, links) = await SavedSourceAsync(path, run.GetProperty("assignmentRunId").GetString()!);
             // The whole network keeps the zones' demand at their nodes.
             var whole = await WithinDayImplicitDemand.PrepareAsync(identity, source, links.Values.ToArray());
             var visit = Assert.Single(whole["visits"]!.AsArray())!;
@@ -215,6 +225,35 @@ public sealed class AssignmentTests
             var visits = cut["visits"]!.AsArray().ToDictionary(v => v!["origin"]!.GetValue<string>(), v => v!["vehiclesPerHour"]!.GetValue<double>());
             Assert.Equal(2000, visits["b"] + visits["c"], 6);
             Assert.All(cut["visits"]!.AsArray(), v => Assert.Equal("d", v!["destination"]!.GetValue<string>()));
+        }
+        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
+    }
+
+    [Fact]
+    public async Task CoupledStaticDynamicRoundsRunThroughTheWorker()
+    {
+        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
+        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var project = await TwoRouteProjectAsync(path);
+            var run = (await Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "luce", componentIds = new[] { "road-user" } })).GetProperty("result");
+            var identity = await BrasaRixProjectStore.InspectAsync(path);
+            var (source, links) = await SavedSourceAsync(path, run.GetProperty("assignmentRunId").GetString()!);
+            var plan = CoupledStaticDynamic_GPT.Plan(source, [links["bd"], links["cd"]], 7 * 3600, 9 * 3600);
+            plan["couplingMaximumIterations"] = 3;
+            plan["sourceRevision"] = identity.Revision;
+            string folder = Path.Combine(path, "coupled");
+            Directory.CreateDirectory(folder);
+            var result = await CoupledStaticDynamic_GPT.Run(identity, source, plan, folder, CancellationToken.None);
+            // Three averaging rounds (steps 1, 1/2, 1/3) stop at the round limit; the averaged flows keep all 2000 veh/h
+            // on the two roads into d, and the cut loads the two hours of demand.
+            var summary = result["summary"]!.AsObject();
+            Assert.Equal("CoupledMsaIterationLimit", summary["status"]!.GetValue<string>());
+            Assert.Equal([1, .5, 1 / 3.0], summary["convergenceHistory"]!.AsArray().Select(h => h!["alpha"]!.GetValue<double>()));
+            var flows = result["coupledStaticFlows"]!.AsArray().ToDictionary(f => f!["ordinal"]!.GetValue<int>(), f => f!["vehiclesPerHour"]!.GetValue<double>());
+            Assert.Equal(2000, flows[links["bd"]] + flows[links["cd"]], 6);
+            Assert.Equal(4000, summary["entered"]!.GetValue<double>(), 6);
         }
         finally { try { Directory.Delete(path, true); } catch (IOException) { } }
     }
