@@ -259,6 +259,26 @@ public sealed class AssignmentTests
     }
 
     [Fact]
+    public async Task AssignmentReportEvidenceGathersTheSavedRun()
+    {
+        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
+        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var project = await TwoRouteProjectAsync(path);
+            var run = (await Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "luce", componentIds = new[] { "road-user" } })).GetProperty("result");
+            string runId = run.GetProperty("assignmentRunId").GetString()!;
+            // The report's evidence (the PDF itself needs the browser control): the saved run, its convergence and every mapped road.
+            var report = await AssignmentReport.ReadAsync(path, Json(new { projectPath = path, runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
+            Assert.Equal(("brasarix.assignment-report.v1", runId), (report["schema"]!.GetValue<string>(), report["sources"]!["assignment"]!["runId"]!.GetValue<string>()));
+            Assert.Equal(2000, report["sources"]!["assignment"]!["servedVehicleRate"]!.GetValue<double>(), 6);
+            Assert.True(report["sources"]!["convergence"]!["available"]!.GetValue<bool>());
+            await Assert.ThrowsAsync<InvalidOperationException>(() => AssignmentReport.ReadAsync(path, Json(new { projectPath = path, runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision + 1 })));
+        }
+        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
+    }
+
+    [Fact]
     public async Task PeakAssignmentRefusesAStaleRevisionAndRetiredMethodsWithoutSaving()
     {
         Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
