@@ -177,7 +177,7 @@ public sealed class AssignmentTests
             var od = Od(await ResultsStore.DispatchAsync(path, "assignment_od_page", Json(new { runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision })));
             Assert.Equal((2000, 2000), (od.GetProperty("demand").GetDouble(), od.GetProperty("served").GetDouble()));
             // A stale fingerprint is refused before anything runs.
-            await Assert.ThrowsAnyAsync<Exception>(() => SimulationNativeTools.DispatchAsync("simulation_configure", Json(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision,
+            await Assert.ThrowsAsync<InvalidOperationException>(() => SimulationNativeTools.DispatchAsync("simulation_configure", Json(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision,
                 mode = "static", action = "run", parameters = new { studyId, expectedStudyFingerprint = "changed" } })));
         }
         finally { try { Directory.Delete(path, true); } catch (IOException) { } }
