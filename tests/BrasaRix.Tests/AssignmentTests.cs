@@ -176,6 +176,10 @@ public sealed class AssignmentTests
             Assert.Equal(runId, Assert.Single(Assert.Single(catalog.GetProperty("studies").EnumerateArray()).GetProperty("runs").EnumerateArray()).GetProperty("assignmentRunId").GetString());
             var od = Od(await ResultsStore.DispatchAsync(path, "assignment_od_page", Json(new { runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision })));
             Assert.Equal((2000, 2000), (od.GetProperty("demand").GetDouble(), od.GetProperty("served").GetDouble()));
+            // The session's map pages read its link flows: every road, the two routes' first links carrying all 2000 veh/h.
+            var flows = (await ResultsStore.DispatchAsync(path, "map", Json(new { runId, afterOrdinal = -1, limit = 100 }))).GetProperty("features").EnumerateArray()
+                .ToDictionary(f => f.GetProperty("properties").GetProperty("id").GetString()!, f => f.GetProperty("properties").GetProperty("flow").GetDouble());
+            Assert.Equal(2000, flows["ab"] + flows["ac"], 6);
             // A stale fingerprint is refused before anything runs.
             await Assert.ThrowsAsync<InvalidOperationException>(() => SimulationNativeTools.DispatchAsync("simulation_configure", Json(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision,
                 mode = "static", action = "run", parameters = new { studyId, expectedStudyFingerprint = "changed" } })));
