@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using BrasaRix.AssignmentContract_GPT;
 using BrasaRix.Desktop;
 using Xunit;
@@ -111,6 +112,172 @@ public sealed class AssignmentTests
             Assert.True(arcs[2] > 0 && arcs[0] > arcs[2]);
             var saved = Assert.Single((await Dispatch("assignment_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray());
             Assert.Equal(("luce", false, "09:00"), (saved.GetProperty("method").GetProperty("algorithm").GetString(), saved.GetProperty("stale").GetBoolean(), saved.GetProperty("periodEnd").GetString()));
+        }
+        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
+    }
+
+    static JsonElement Od(JsonElement page) => Assert.Single(page.GetProperty("data").EnumerateArray());
+
+    [Fact]
+    public async Task OdPagesAndCriticalLinksOfARunWithoutStoredRowsAreDerivedFromItsLinkTimes()
+    {
+        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
+        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var project = await TwoRouteProjectAsync(path);
+            var run = (await Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "luce", componentIds = new[] { "road-user" } })).GetProperty("result");
+            var page = await ResultsStore.DispatchAsync(path, "assignment_od_page", Json(new { runId = run.GetProperty("assignmentRunId").GetString(), expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
+            Assert.True(page.GetProperty("complete").GetBoolean(), page.ToString());
+            var od = Od(page);
+            Assert.Equal(("origin", "destination", "served"), (od.GetProperty("origin").GetString(), od.GetProperty("destination").GetString(), od.GetProperty("status").GetString()));
+            Assert.Equal((2000, 2000), (od.GetProperty("demand").GetDouble(), od.GetProperty("served").GetDouble()));
+            // Free flow takes the short route (2 x 10 s); the loaded routes cost more, and the delay follows.
+            Assert.Equal(20, od.GetProperty("free_flow_seconds").GetDouble(), 6);
+            double loaded = od.GetProperty("minimum_seconds").GetDouble();
+            Assert.True(loaded > 20, od.ToString());
+            Assert.Equal(2000 * (loaded - 20) / 3600, od.GetProperty("delay_vehicle_hours_per_hour").GetDouble(), 6);
+            await Assert.ThrowsAsync<InvalidDataException>(() => ResultsStore.DispatchAsync(path, "assignment_od_page", Json(new { runId = run.GetProperty("assignmentRunId").GetString(), expectedProjectId = project.ProjectId, expectedRevision = project.Revision, length = 0 })));
+            // Critical links read the same derived rows: the pair crosses one of the two first links, whichever route it traces.
+            string runId = run.GetProperty("assignmentRunId").GetString()!;
+            var ordinals = (await Dispatch("assignment_results", new { projectPath = path, assignmentRunId = runId })).GetProperty("arcs").EnumerateArray()
+                .ToDictionary(a => a.GetProperty("linkId").GetString()!, a => a.GetProperty("linkOrdinal").GetInt32());
+            var critical = await ResultsStore.DispatchAsync(path, "critical_link_analyze", Json(new { runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, members = new[] { ordinals["ab"], ordinals["ac"] } }));
+            Assert.Equal(2000, critical.GetProperty("vehicles").GetDouble(), 6);
+            await Assert.ThrowsAsync<InvalidDataException>(() => ResultsStore.DispatchAsync(path, "critical_link_analyze", Json(new { runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, members = Array.Empty<int>() })));
+        }
+        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
+    }
+
+    [Fact]
+    public async Task SavedStaticStudyRunsAsASessionResultThroughTheAgent()
+    {
+        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
+        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var project = await TwoRouteProjectAsync(path);
+            var study = await ResultsStore.DispatchAsync(path, "static_study_save", Json(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, name = "Morning peak",
+                settings = new { algorithm = "luce", periodHours = 2, componentIds = new[] { "road-user" } } }));
+            string studyId = study.GetProperty("id").GetString()!;
+            var catalog = await ResultsStore.DispatchAsync(path, "static_study_catalog", Json(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
+            string fingerprint = Assert.Single(catalog.GetProperty("studies").EnumerateArray()).GetProperty("fingerprint").GetString()!;
+            var agent = new BrasaRixNativeAgentService(null);
+            var reply = await agent.TryDispatchAsync("simulation_configure", Json(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision,
+                mode = "static", action = "run", parameters = new { studyId, expectedStudyFingerprint = fingerprint } }));
+            Assert.True(reply.Handled, reply.Result.ToString());
+            var run = reply.Result.GetProperty("run");
+            Assert.True(run.GetProperty("sessionOnly").GetBoolean(), reply.Result.ToString());
+            string runId = run.GetProperty("assignmentRunId").GetString()!;
+            Assert.Equal(2000, reply.Result.GetProperty("response").GetProperty("result").GetProperty("served").GetDouble(), 6);
+            // The session run is listed with its study but never written to the project.
+            Assert.Empty((await Dispatch("assignment_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray());
+            catalog = await ResultsStore.DispatchAsync(path, "static_study_catalog", Json(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
+            Assert.Equal(runId, Assert.Single(Assert.Single(catalog.GetProperty("studies").EnumerateArray()).GetProperty("runs").EnumerateArray()).GetProperty("assignmentRunId").GetString());
+            var od = Od(await ResultsStore.DispatchAsync(path, "assignment_od_page", Json(new { runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision })));
+            Assert.Equal((2000, 2000), (od.GetProperty("demand").GetDouble(), od.GetProperty("served").GetDouble()));
+            // The session's map pages read its link flows: every road, the two routes' first links carrying all 2000 veh/h.
+            var flows = (await ResultsStore.DispatchAsync(path, "map", Json(new { runId, afterOrdinal = -1, limit = 100 }))).GetProperty("features").EnumerateArray()
+                .ToDictionary(f => f.GetProperty("properties").GetProperty("id").GetString()!, f => f.GetProperty("properties").GetProperty("flow").GetDouble());
+            Assert.Equal(2000, flows["ab"] + flows["ac"], 6);
+            // A stale fingerprint is refused before anything runs.
+            await Assert.ThrowsAsync<InvalidOperationException>(() => SimulationNativeTools.DispatchAsync("simulation_configure", Json(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision,
+                mode = "static", action = "run", parameters = new { studyId, expectedStudyFingerprint = "changed" } })));
+        }
+        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
+    }
+
+    /// <summary>The within-day source of a saved run as its reader gives it: the run's roads (with their saved flows and times) and nodes.</summary>
+    static async Task<(WithinDayStaticSource.Source Source, Dictionary<string, int> Links)> SavedSourceAsync(string path, string runId)
+    {
+        var arcs = (await Dispatch("assignment_results", new { projectPath = path, assignmentRunId = runId })).GetProperty("arcs").EnumerateArray().ToArray();
+        var ends = new Dictionary<string, (string Tail, string Head, double Metres)> { ["ab"] = ("a", "b", 100), ["bd"] = ("b", "d", 100), ["ac"] = ("a", "c", 200), ["cd"] = ("c", "d", 200) };
+        JsonNode Link(JsonElement arc)
+        {
+            var (tail, head, metres) = ends[arc.GetProperty("linkId").GetString()!];
+            return new JsonObject { ["id"] = arc.GetProperty("linkId").GetString(), ["sourceOrdinal"] = arc.GetProperty("linkOrdinal").GetInt32(), ["tail"] = tail, ["head"] = head,
+                ["leng"] = metres, ["sped"] = 36, ["capa"] = 1000, ["staticVehiclesPerHour"] = arc.GetProperty("flowVehiclesPerHour").GetDouble(), ["staticTravelSeconds"] = arc.GetProperty("travelTimeSeconds").GetDouble() };
+        }
+        var input = new JsonObject
+        {
+            ["sourceOrdinals"] = new JsonArray(arcs.Select(a => (JsonNode)a.GetProperty("linkOrdinal").GetInt32()).ToArray()),
+            ["network"] = new JsonObject { ["links"] = new JsonArray(arcs.Select(Link).ToArray()),
+                ["nodes"] = new JsonArray(new[] { "a", "b", "c", "d" }.Select((id, i) => (JsonNode)new JsonObject { ["id"] = id, ["lon"] = 13 + i * .005, ["lat"] = 45 }).ToArray()) }
+        };
+        var runs = new JsonArray(new JsonObject { ["runId"] = runId, ["matrixRunId"] = "model-users", ["method"] = new JsonObject { ["algorithm"] = "luce" } });
+        return (new WithinDayStaticSource.Source(runId, "source-" + runId, 7 * 3600, 7200, input, new JsonArray(), null!, runs),
+            arcs.ToDictionary(a => a.GetProperty("linkId").GetString()!, a => a.GetProperty("linkOrdinal").GetInt32()));
+    }
+
+    [Fact]
+    public async Task WithinDayDemandIsPreparedFromASavedRunByTheWorker()
+    {
+        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
+        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var project = await TwoRouteProjectAsync(path);
+            var run = (await Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "luce", componentIds = new[] { "road-user" } })).GetProperty("result");
+            var identity = await BrasaRixProjectStore.InspectAsync(path);
+            var (source, links) = await SavedSourceAsync(path, run.GetProperty("assignmentRunId").GetString()!);
+            // The whole network keeps the zones' demand at their nodes.
+            var whole = await WithinDayImplicitDemand.PrepareAsync(identity, source, links.Values.ToArray());
+            var visit = Assert.Single(whole["visits"]!.AsArray())!;
+            Assert.Equal(("a", "d", 2000.0), (visit["origin"]!.GetValue<string>(), visit["destination"]!.GetValue<string>(), visit["vehiclesPerHour"]!.GetValue<double>()));
+            // A cut of the two roads from b and c: each route's share enters where it crosses the cut and both reach d.
+            var cut = await WithinDayImplicitDemand.PrepareAsync(identity, source, [links["bd"], links["cd"]]);
+            var visits = cut["visits"]!.AsArray().ToDictionary(v => v!["origin"]!.GetValue<string>(), v => v!["vehiclesPerHour"]!.GetValue<double>());
+            Assert.Equal(2000, visits["b"] + visits["c"], 6);
+            Assert.All(cut["visits"]!.AsArray(), v => Assert.Equal("d", v!["destination"]!.GetValue<string>()));
+        }
+        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
+    }
+
+    [Fact]
+    public async Task CoupledStaticDynamicRoundsRunThroughTheWorker()
+    {
+        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
+        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var project = await TwoRouteProjectAsync(path);
+            var run = (await Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "luce", componentIds = new[] { "road-user" } })).GetProperty("result");
+            var identity = await BrasaRixProjectStore.InspectAsync(path);
+            var (source, links) = await SavedSourceAsync(path, run.GetProperty("assignmentRunId").GetString()!);
+            var plan = CoupledStaticDynamic_GPT.Plan(source, [links["bd"], links["cd"]], 7 * 3600, 9 * 3600);
+            plan["couplingMaximumIterations"] = 3;
+            plan["sourceRevision"] = identity.Revision;
+            string folder = Path.Combine(path, "coupled");
+            Directory.CreateDirectory(folder);
+            var result = await CoupledStaticDynamic_GPT.Run(identity, source, plan, folder, CancellationToken.None);
+            // Three averaging rounds (steps 1, 1/2, 1/3) stop at the round limit; the averaged flows keep all 2000 veh/h
+            // on the two roads into d, and the cut loads the two hours of demand.
+            var summary = result["summary"]!.AsObject();
+            Assert.Equal("CoupledMsaIterationLimit", summary["status"]!.GetValue<string>());
+            Assert.Equal([1, .5, 1 / 3.0], summary["convergenceHistory"]!.AsArray().Select(h => h!["alpha"]!.GetValue<double>()));
+            var flows = result["coupledStaticFlows"]!.AsArray().ToDictionary(f => f!["ordinal"]!.GetValue<int>(), f => f!["vehiclesPerHour"]!.GetValue<double>());
+            Assert.Equal(2000, flows[links["bd"]] + flows[links["cd"]], 6);
+            Assert.Equal(4000, summary["entered"]!.GetValue<double>(), 6);
+        }
+        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
+    }
+
+    [Fact]
+    public async Task AssignmentReportEvidenceGathersTheSavedRun()
+    {
+        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
+        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var project = await TwoRouteProjectAsync(path);
+            var run = (await Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "luce", componentIds = new[] { "road-user" } })).GetProperty("result");
+            string runId = run.GetProperty("assignmentRunId").GetString()!;
+            // The report's evidence (the PDF itself needs the browser control): the saved run, its convergence and every mapped road.
+            var report = await AssignmentReport.ReadAsync(path, Json(new { projectPath = path, runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
+            Assert.Equal(("brasarix.assignment-report.v1", runId), (report["schema"]!.GetValue<string>(), report["sources"]!["assignment"]!["runId"]!.GetValue<string>()));
+            Assert.Equal(2000, report["sources"]!["assignment"]!["servedVehicleRate"]!.GetValue<double>(), 6);
+            Assert.True(report["sources"]!["convergence"]!["available"]!.GetValue<bool>());
+            await Assert.ThrowsAsync<InvalidOperationException>(() => AssignmentReport.ReadAsync(path, Json(new { projectPath = path, runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision + 1 })));
         }
         finally { try { Directory.Delete(path, true); } catch (IOException) { } }
     }

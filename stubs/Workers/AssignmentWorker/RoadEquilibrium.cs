@@ -11,7 +11,7 @@ internal sealed record RoadDemand(int Origin, int Destination, double VehiclesPe
 internal sealed record RoadIteration(int Iteration, double RelativeGap, double TotalLinkCost, double ElapsedMilliseconds);
 
 internal sealed record RoadSolution(double[] Flows, double[] Seconds, double RelativeGap, int Iterations, bool Converged,
-    string Stop, double Served, double Unserved, List<RoadIteration> History, int Paths);
+    string Stop, double Served, double Unserved, List<RoadIteration> History, int Paths, List<(int[] Arcs, double Flow)>? Routes = null);
 
 internal sealed class RoadEquilibrium
 {
@@ -45,7 +45,7 @@ internal sealed class RoadEquilibrium
     }
 
     /// <summary>Shortest-path tree from one origin: predecessor arc per node and seconds.</summary>
-    (int[] Previous, double[] Seconds) Tree(int origin, double[] cost)
+    internal (int[] Previous, double[] Seconds) Tree(int origin, double[] cost)
     {
         var seconds = new double[nodes];
         var previous = new int[nodes];
@@ -172,7 +172,8 @@ internal sealed class RoadEquilibrium
         }
         Costs();
         return new RoadSolution(flows, (double[])cost.Clone(), gap, iteration, stop == "gap", stop,
-            served.Sum(s => s.Od.VehiclesPerHour), unserved, history, served.Sum(s => s.Paths.Count));
+            served.Sum(s => s.Od.VehiclesPerHour), unserved, history, served.Sum(s => s.Paths.Count),
+            logit ? null : served.SelectMany(s => s.Paths.Zip(s.PathFlows)).Where(route => route.Second > 0).ToList());
     }
 
     /// <summary>Logit split of each OD over its known paths on the given costs.</summary>
