@@ -300,6 +300,13 @@ internal static class ApplicationThemeSettings
         if (window is not null) window.Closed += (_, _) => Changed -= Broadcast;
     }
 
+    /// <summary>The current theme, as posted after each navigation.</summary>
+    internal static Task SendSnapshotAsync(Microsoft.Web.WebView2.Wpf.WebView2 browser)
+    {
+        browser.CoreWebView2?.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "studio-theme", theme = Current }));
+        return Task.CompletedTask;
+    }
+
     private static Window? activeDialog;
 
     /// <summary>

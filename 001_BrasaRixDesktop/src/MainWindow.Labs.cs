@@ -14,7 +14,7 @@ internal sealed partial class MainWindow
             "show_freight_studio" => Task.FromResult(OpenWorkspace("freight", new FreightStudioWindow(ProjectPath(arguments), host.BaseAddress, environment), ProjectPath(arguments))),
             "show_luti_studio" => Task.FromResult(OpenWorkspace("luti", new LutiStudioWindow(ProjectPath(arguments), host.BaseAddress, environment), ProjectPath(arguments))),
             "show_terrain_studio" => Task.FromResult(OpenWorkspace("terrain", new TerrainStudioWindow(ProjectPath(arguments), host.BaseAddress, environment), ProjectPath(arguments))),
-            "open_module" when DesktopProjects.Optional(arguments, "moduleType") is ModuleProjectStore.ParkingModule or ModuleProjectStore.SignalModule
+            "open_module" when DesktopProjects.Optional(arguments, "moduleType") is ModuleProjectStore.ParkingModule or ModuleProjectStore.SignalModule or ModuleProjectStore.ObservatoryModule
                 => OpenModuleAsync(arguments),
             _ => null,
         };
@@ -32,7 +32,7 @@ internal sealed partial class MainWindow
         {
             ModuleProjectStore.ParkingModule => new ParkingLabWindow(directory, environment),
             ModuleProjectStore.SignalModule => new SignalLabWindow(directory, environment),
-            // ModuleProjectStore.ObservatoryModule joins with ObservatoryLabWindow once it is in the build.
+            ModuleProjectStore.ObservatoryModule => new ObservatoryLabWindow(directory, environment),
             var other => throw new InvalidDataException("The module project belongs to another module: " + other),
         };
         return OpenWorkspace(manifest.ModuleType, window, directory);

@@ -194,6 +194,63 @@ internal static class StudioActivityStatus
         }
     }
 
+    // Page statuses wait here, per browser, until the window's refresh mirrors them under its
+    // prefix; held apart like the window scopes.
+    private static class BrowserStatuses{internal static readonly System.Runtime.CompilerServices.ConditionalWeakTable<object,List<string>> Items=new();}
+
+    /// <summary>A "desktop-activity-status:" payload posted by a page, kept for its window's next update.</summary>
+    internal static void Receive(object browser,string status)
+    {
+        lock(Gate)
+        {
+            BrowserStatuses.Items.GetOrCreateValue(browser).Add(status);
+        }
+    }
+
+    /// <summary>Mirrors the statuses the page posted since the last update as this window's prefixed activities.</summary>
+    internal static Task UpdatePrefixAsync(Microsoft.Web.WebView2.Wpf.WebView2 browser,string prefix)
+    {
+        string[] pending;
+        lock(Gate)
+        {
+            if(!BrowserStatuses.Items.TryGetValue(browser,out var list))
+            {
+                return Task.CompletedTask;
+            }
+            pending=[..list];
+            list.Clear();
+        }
+        foreach(var status in pending)
+        {
+            Apply(prefix,status);
+        }
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// One page status {id,title,message,state}: running reports it, completed, failed and
+    /// cancelled finish it; a completion is retired at once only when retainCompletion is false.
+    /// </summary>
+    internal static void Apply(string prefix,string status)
+    {
+        using var document=System.Text.Json.JsonDocument.Parse(status);
+        var root=document.RootElement;
+        string Field(string name)=>root.ValueKind==System.Text.Json.JsonValueKind.Object&&root.TryGetProperty(name,out var value)&&value.ValueKind==System.Text.Json.JsonValueKind.String?value.GetString()!:"";
+        var id=Field("id");
+        if(string.IsNullOrWhiteSpace(id))
+        {
+            throw new InvalidDataException("A page activity status needs an id.");
+        }
+        switch(Field("state"))
+        {
+            case "running":Report(prefix+id,Field("title"),Field("message"));break;
+            case "completed":Finish(prefix+id,Field("message"),false,!(root.TryGetProperty("retainCompletion",out var retain)&&retain.ValueKind==System.Text.Json.JsonValueKind.False));break;
+            case "failed":Finish(prefix+id,Field("message"),true);break;
+            case "cancelled":Finish(prefix+id,Field("message"));break;
+            case var state:throw new InvalidDataException("Unknown page activity state: "+state);
+        }
+    }
+
     internal static Border CreateBar(Window owner,Action? openProcedure=null,Controls.TextBlock? localStatus=null)
     {
         // Bars without a local status get no scope and show activity from every window. Bars with

@@ -227,6 +227,41 @@ internal static class StudioLocalization
         browser.CoreWebView2.NavigationCompleted += (_, _) => browser.CoreWebView2?.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "studio-language", language = Language }));
     }
 
+    private const string ActivityStatusMessage = "desktop-activity-status:", ThemeMessage = "desktop-lab-themes:set:";
+
+    /// <summary>
+    /// A lab page's studio messages: "desktop-activity-status:{...}" (the page's activity, which
+    /// the window's refresh mirrors under its own prefix) and "desktop-lab-themes:set:&lt;theme&gt;".
+    /// After a handled message the refresh sends the page the studio's current state; a failure
+    /// goes to report. Any other message is left to the window (false).
+    /// </summary>
+    internal static async Task<bool> HandleBrowserMessageAsync(WebView2 browser, string json, Func<Task> refresh, Func<WebView2, Exception, Task> report)
+    {
+        string? text;
+        try
+        {
+            using var message = JsonDocument.Parse(json);
+            text = message.RootElement.ValueKind == JsonValueKind.String ? message.RootElement.GetString() : null;
+        }
+        catch (JsonException) { return false; }
+        if (text is null || !(text.StartsWith(ActivityStatusMessage, StringComparison.Ordinal) || text.StartsWith(ThemeMessage, StringComparison.Ordinal))) return false;
+        try
+        {
+            if (text.StartsWith(ThemeMessage, StringComparison.Ordinal)) ApplicationThemeSettings.Set(text[ThemeMessage.Length..]);
+            else StudioActivityStatus.Receive(browser, text[ActivityStatusMessage.Length..]);
+            await refresh();
+        }
+        catch (Exception exception) { await report(browser, exception); }
+        return true;
+    }
+
+    /// <summary>The current language, as posted after each navigation.</summary>
+    internal static Task SendSnapshotAsync(WebView2 browser)
+    {
+        browser.CoreWebView2?.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "studio-language", language = Language }));
+        return Task.CompletedTask;
+    }
+
     internal static void Attach(Window window)
     {
         var originals = new Dictionary<(DependencyObject node, DependencyProperty property), (string original, string localized)>();
