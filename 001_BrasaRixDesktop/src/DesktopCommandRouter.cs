@@ -10,6 +10,9 @@ namespace BrasaRix.Desktop;
 internal interface IDesktopShell
 {
     DesktopWorkspaces Workspaces { get; }
+    /// <summary>The content host serving the page, and the EvteRia folder it serves (guided model, automatic zoning).</summary>
+    Uri BaseAddress { get; }
+    string BrowserRoot { get; }
     Task<JsonElement> ShowAsync(string command, JsonElement arguments);
     Task<JsonElement> SetInterfaceModeAsync(bool visible);
     Task<JsonElement> RunPageCommandAsync(string command, JsonElement arguments);
@@ -110,6 +113,8 @@ internal static partial class DesktopCommandRouter
         if (routed is null) RouteRoadPreparation(command, arguments, shell, ref routed);
         if (routed is null) RouteZoningInput(command, arguments, shell, ref routed);
         if (routed is null) RouteBaseModelTransit(command, arguments, shell, ref routed);
+        if (routed is null) RouteStudyArea(command, arguments, shell, ref routed);
+        if (routed is null) RouteTransit(command, arguments, shell, ref routed);
     }
 
     static partial void RouteMatrix(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
@@ -121,6 +126,8 @@ internal static partial class DesktopCommandRouter
     static partial void RouteRoadPreparation(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
     static partial void RouteZoningInput(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
     static partial void RouteBaseModelTransit(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
+    static partial void RouteStudyArea(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
+    static partial void RouteTransit(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
 
     private static IDesktopShell Require(IDesktopShell? shell, string command)
         => shell ?? throw new InvalidOperationException("The desktop window is not open, so " + command + " is unavailable.");

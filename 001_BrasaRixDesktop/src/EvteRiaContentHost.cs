@@ -350,6 +350,7 @@ sealed partial class EvteRiaContentHost : IAsyncDisposable
             }
         });
         MapRendering(application);
+        EvteRiaLabs.MapRoutes(application, evteRiaRoot);
         // Runs only for requests the middleware above passed on. HTML files are never cached.
         // Everything else is marked immutable for a year (31536000 s), so changed assets need new
         // file names.

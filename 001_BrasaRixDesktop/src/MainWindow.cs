@@ -25,6 +25,8 @@ internal sealed partial class MainWindow : Window, IDesktopShell
     private Exception? uiRuntimeInitializationError;
 
     public DesktopWorkspaces Workspaces { get; } = new();
+    public Uri BaseAddress => host.BaseAddress;
+    public string BrowserRoot => EvteRiaRootLocator.Find(options.EvteRiaRoot);
 
     internal MainWindow(EvteRiaContentHost host, DesktopOptions options)
     {
@@ -56,6 +58,8 @@ internal sealed partial class MainWindow : Window, IDesktopShell
         try
         {
             await browser.EnsureCoreWebView2Async();
+            // The page's base-model numerics run only on a qualified browser build.
+            NativeBaseModelNumericsService.ConfigureBrowserVersion(browser.CoreWebView2.Environment.BrowserVersionString);
             Task? studio = null;
             AttachStudioBrowser(ref studio);
             if (studio is not null) await studio;

@@ -15,6 +15,8 @@ public sealed class StartTests
     {
         internal readonly List<(string Command, JsonElement Arguments)> Calls = [];
         public DesktopWorkspaces Workspaces { get; } = new();
+        public Uri BaseAddress { get; } = new("http://127.0.0.1:9/");
+        public string BrowserRoot => ShellTests.EvteRiaRoot;
         internal bool Visible = true;
 
         public Task<JsonElement> ShowAsync(string command, JsonElement arguments)
@@ -198,5 +200,90 @@ public sealed class StartTests
         var capabilities = await DesktopCommandRouter.DispatchAsync("get_native_capabilities", Json(new { }), null);
         Assert.Equal("brasarix.agent.v1", capabilities.GetProperty("contract").GetString());
         Assert.Contains(capabilities.GetProperty("desktopExclusiveCommands").EnumerateArray(), command => command.GetString() == "get_workspace_safety");
+    }
+
+    private static async Task InTemp(string name, Func<string, Task> body)
+    {
+        var folder = Directory.CreateTempSubdirectory("brasarix-" + name + "-");
+        try { await body(folder.FullName); }
+        finally { folder.Delete(true); }
+    }
+
+    [Fact]
+    public void RecentProjectCatalogSelfTestPasses() => RecentProjectCatalogTests.Run();
+
+    [Fact]
+    public Task UncommittedChunkedSaveLeavesTheCommittedProjectReadable() => InTemp("crash-child", async folder =>
+    {
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "crash", "Crash child", Json(new { }));
+        // The child holds its replace open for ever, as the process a parent ends from outside.
+        var child = ProjectSaveCrashChildTests.RunAsync(project.ProjectDirectory);
+        var ready = Path.Combine(project.ProjectDirectory, "child-ready.txt");
+        for (var wait = 0; !File.Exists(ready) && !child.IsCompleted && wait < 200; wait++) await Task.Delay(50);
+        Assert.False(child.IsCompleted);
+        Assert.True(File.Exists(ready));
+        Assert.Equal(project.Revision, (await BrasaRixProjectStore.InspectAsync(project.ProjectDirectory)).Revision);
+    });
+
+    [Fact]
+    public Task RoutingHandsCalendarAndTransitDesignToTheirServices() => InTemp("route-transit", async folder =>
+    {
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "route-transit", "Route transit", Json(new { }));
+        var catalog = await DesktopCommandRouter.DispatchAsync("calendar_catalog", Json(new
+        {
+            projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision
+        }), null);
+        Assert.Equal(0, catalog.GetProperty("runs").GetArrayLength());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => DesktopCommandRouter.DispatchAsync("calendar_catalog", Json(new
+        {
+            projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision + 1
+        }), null));
+        var designs = await DesktopCommandRouter.DispatchAsync("transit_design_catalog", Json(new { projectPath = project.ProjectDirectory }), null);
+        Assert.Contains("[]", designs.GetRawText());
+    });
+
+    [Fact]
+    public async Task RoutingServesTheGuidedStudyAreaSteps()
+    {
+        var capability = await DesktopCommandRouter.DispatchAsync("automatic_zoning_capability", Json(new { }), null);
+        Assert.True(capability.GetProperty("ok").GetBoolean());
+        Assert.True(capability.GetProperty("maxChunkBytes").GetInt32() > 0);
+        var cancel = await DesktopCommandRouter.DispatchAsync("cancel_desktop_guided_model", Json(new { runId = "guided-none" }), null);
+        Assert.False(cancel.GetProperty("cancellationRequested").GetBoolean());
+        // The guided build needs the window's content host; the steps refuse incomplete requests.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => DesktopCommandRouter.DispatchAsync("build_desktop_guided_model", Json(new { }), null));
+        await Assert.ThrowsAsync<InvalidDataException>(() => DesktopCommandRouter.DispatchAsync("prepare_regional_pbf_study_area", Json(new { region = "ITC4" }), null));
+        await Assert.ThrowsAsync<InvalidDataException>(() => DesktopCommandRouter.DispatchAsync("fetch_european_lau_items", Json(new { bbox = new[] { 9.0, 45.0 } }), null));
+    }
+
+    [Fact]
+    public Task ContentHostServesAnOpenedEvteRiaLab() => InTemp("evteria-lab", async folder =>
+    {
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "lab-host", "Lab host", Json(new { }));
+        var session = await EvteRiaLabs.OpenAsync(project.ProjectDirectory, "bikes");
+        try
+        {
+            await using var host = await EvteRiaContentHost.StartAsync(EvteRiaRootLocator.Find(ShellTests.EvteRiaRoot));
+            using var client = new HttpClient { BaseAddress = host.BaseAddress };
+            var page = await client.GetStringAsync("/evteria-labs/" + session.Token + "/index.html");
+            Assert.Contains("/evteria-labs/" + session.Token, page);
+            Assert.Contains("CONFIGURATION_THEBIKENET.js", page);
+            Assert.Equal(System.Net.HttpStatusCode.NotFound, (await client.GetAsync("/evteria-labs/unknown/index.html")).StatusCode);
+        }
+        finally
+        {
+            EvteRiaLabs.Close(session);
+        }
+    });
+
+    [Fact]
+    public void LabPageActivityNeedsAnIdAndAKnownState()
+    {
+        var prefix = "browser:test:" + Guid.NewGuid().ToString("N") + ":";
+        StudioActivityStatus.Apply(prefix, """{"id":"load","title":"Campagna","message":"Lettura","state":"running"}""");
+        StudioActivityStatus.Apply(prefix, """{"id":"load","message":"done","state":"completed","retainCompletion":false}""");
+        Assert.Throws<InvalidDataException>(() => StudioActivityStatus.Apply(prefix, """{"title":"Campagna","state":"running"}"""));
+        Assert.Throws<InvalidDataException>(() => StudioActivityStatus.Apply(prefix, """{"id":"load","state":"paused"}"""));
+        StudioActivityStatus.ClearPrefix(prefix);
     }
 }
