@@ -115,6 +115,7 @@ internal static partial class DesktopCommandRouter
         if (routed is null) RouteBaseModelTransit(command, arguments, shell, ref routed);
         if (routed is null) RouteStudyArea(command, arguments, shell, ref routed);
         if (routed is null) RouteTransit(command, arguments, shell, ref routed);
+        if (routed is null) RouteStudios(command, arguments, shell, ref routed);
     }
 
     static partial void RouteMatrix(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
@@ -128,6 +129,7 @@ internal static partial class DesktopCommandRouter
     static partial void RouteBaseModelTransit(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
     static partial void RouteStudyArea(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
     static partial void RouteTransit(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
+    static partial void RouteStudios(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
 
     private static IDesktopShell Require(IDesktopShell? shell, string command)
         => shell ?? throw new InvalidOperationException("The desktop window is not open, so " + command + " is unavailable.");

@@ -286,4 +286,18 @@ public sealed class StartTests
         Assert.Throws<InvalidDataException>(() => StudioActivityStatus.Apply(prefix, """{"id":"load","state":"paused"}"""));
         StudioActivityStatus.ClearPrefix(prefix);
     }
+
+    [Fact]
+    public Task RoutingHandsTheStudioFamiliesToTheirServices() => InTemp("route-studios", async folder =>
+    {
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "route-studios", "Route studios", Json(new { }));
+        var arguments = Json(new { projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision });
+        Assert.Equal(0, (await DesktopCommandRouter.DispatchAsync("freight_catalog", arguments, null)).GetProperty("runs").GetArrayLength());
+        Assert.Equal(0, (await DesktopCommandRouter.DispatchAsync("worksites_catalog", arguments, null)).GetProperty("scenarios").GetArrayLength());
+        Assert.Equal(0, (await DesktopCommandRouter.DispatchAsync("hydraulic_catalog", arguments, null)).GetProperty("models").GetArrayLength());
+        Assert.False((await DesktopCommandRouter.DispatchAsync("day_study_catalog", arguments, null)).GetProperty("available").GetBoolean());
+        // Terrain needs the saved network's study extent; every studio needs the project named.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => DesktopCommandRouter.DispatchAsync("terrain_catalog", arguments, null));
+        await Assert.ThrowsAsync<InvalidDataException>(() => DesktopCommandRouter.DispatchAsync("flood_catalog", Json(new { }), null));
+    });
 }
