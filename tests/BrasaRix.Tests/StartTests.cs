@@ -300,4 +300,39 @@ public sealed class StartTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => DesktopCommandRouter.DispatchAsync("terrain_catalog", arguments, null));
         await Assert.ThrowsAsync<InvalidDataException>(() => DesktopCommandRouter.DispatchAsync("flood_catalog", Json(new { }), null));
     });
+
+    [Fact]
+    public Task ReferenceProjectSelfTestPasses() => InTemp("reference", async folder =>
+    {
+        // The installed library: a zipped project with nodes, links, zones and a published matrix,
+        // and the catalogue that names the archive and every file by its SHA-256.
+        var source = Path.Combine(folder, "source");
+        object Point(string id, double x) => new { type = "Feature", properties = new { id }, geometry = new { type = "Point", coordinates = new[] { x, 45.0 } } };
+        var project = await BrasaRixProjectStore.CreateAsync(source, "reference-seed", "Reference", Json(new
+        {
+            nodes = new[] { Point("a", 13.0), Point("b", 13.01) },
+            links = new[] { new { type = "Feature", properties = new { id = "ab", tail = "a", head = "b", leng = 100, sped = 36, capa = 1000 },
+                geometry = new { type = "LineString", coordinates = new[] { new[] { 13.0, 45.0 }, new[] { 13.01, 45.0 } } } } },
+            zones = new[] { Point("za", 13.0), Point("zb", 13.01) },
+        }));
+        var zones = new[] { new { properties = new { id = "za" } }, new { properties = new { id = "zb" } } };
+        var begun = await DesktopCommandRouter.DispatchAsync("matrix_begin", Json(new { projectPath = source, expectedRevision = project.Revision, zones,
+            layers = new[] { new { id = "cars", unit = "persons/day" } } }), null);
+        var run = begun.GetProperty("runId").GetString();
+        await DesktopCommandRouter.DispatchAsync("matrix_append", Json(new { projectPath = source, runId = run, encoding = "tuple-v1",
+            rows = new object[][] { ["cars", 0, 1, 50.0, "value"], ["cars", 0, -1, null!, "complete"], ["cars", 1, -1, null!, "complete"] } }), null);
+        await DesktopCommandRouter.DispatchAsync("matrix_complete", Json(new { projectPath = source, runId = run }), null);
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        var library = Directory.CreateDirectory(Path.Combine(folder, "library")).FullName;
+        var archive = Path.Combine(library, "project.zip");
+        System.IO.Compression.ZipFile.CreateFromDirectory(source, archive);
+        string Hash(string file) => Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(file)));
+        var files = Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories)
+            .ToDictionary(file => Path.GetRelativePath(source, file).Replace('\\', '/'), Hash);
+        await File.WriteAllTextAsync(Path.Combine(library, "catalog.json"), JsonSerializer.Serialize(new
+        {
+            version = 1, id = "reference", name = "Reference", archive = "project.zip", sha256 = Hash(archive), files
+        }));
+        await ReferenceProjectTests.RunAsync(library, Path.Combine(folder, "output"));
+    });
 }
