@@ -229,7 +229,7 @@ internal static class ModuleExamplesWindowTests
                         "transit-design" => new TransitDesignWindow(path, host.BaseAddress, environment),
                         "terrain" => new TerrainStudioWindow(path, host.BaseAddress, environment),
                         "pedestrian" => new PedestrianStudioWindow(pedestrian!, environment, true),
-                        _ => new ResultsStudioWindow(path, host.BaseAddress, environment, _ => { }, externalitiesMode: module == "externalities")
+                        _ => new ResultsStudioWindow(path, host.BaseAddress, environment, _ => { }, environmental: module == "externalities")
                     };
                     // The window is placed far off screen, kept out of the taskbar and not
                     // activated, so the check does not take focus.
