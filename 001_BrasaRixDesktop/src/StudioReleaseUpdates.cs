@@ -212,6 +212,36 @@ internal static class StudioReleaseUpdates {
             closed = true; cancelled.Cancel(); if (!running) cancelled.Dispose();
         };
         later.Click += (_, _) => dialog.Close();
+        // The offers install one after another; closing the dialog cancels the download, and the
+        // token is disposed by whichever of the two ends last.
+        update.Click += async (_, _) => {
+            if (running) return;
+            running = true;
+            update.IsEnabled = false;
+            progress.Visibility = Visibility.Visible;
+            try {
+                foreach (Offer offer in offers) {
+                    string name = Name(offer.Component, version);
+                    status.Text = StudioLocalization.Text("Downloading") + " · " + name;
+                    progress.IsIndeterminate = false;
+                    progress.Maximum = offer.Package.Bytes;
+                    progress.Value = 0;
+                    await StudioUpdateInstallation.InstallAsync(Downloads, offer, installation, version,
+                        bytes => progress.Value = bytes,
+                        () => { status.Text = StudioLocalization.Text("Installing") + " · " + name; progress.IsIndeterminate = true; },
+                        cancelled.Token);
+                }
+                if (!closed) status.Text = StudioLocalization.Text("Restart BrasaRix to use the update.");
+            } catch (Exception exception) when (!closed) {
+                status.Text = StudioLocalization.Text(exception.Message);
+                update.IsEnabled = true;
+            } catch (Exception) {
+            } finally {
+                running = false;
+                progress.Visibility = Visibility.Collapsed;
+                if (closed) cancelled.Dispose();
+            }
+        };
         panel.Children.Add(actions);
         dialog.Content = panel;
         // The dialog is modeless and not activated, so it neither blocks nor takes focus from the

@@ -335,4 +335,23 @@ public sealed class StartTests
         }));
         await ReferenceProjectTests.RunAsync(library, Path.Combine(folder, "output"));
     });
+
+    [Fact]
+    public void UpdateOffersFollowTheReleaseRules()
+    {
+        string Hash(char digit) => new(digit, 64);
+        var installed = new Version(1, 4, 2);
+        var payload = new string('a', 16);
+        var client = new StudioReleaseUpdates.Package("BrasaRix-1.5.0-win-x64.zip", 1000, Hash('1'));
+        var delta = new StudioReleaseUpdates.PartialPackage("1.4.2", payload + new string('b', 48), "BrasaRix-1.4.2-to-1.5.0-win-x64-update.zip", 200, Hash('2'));
+        StudioReleaseUpdates.Release Release(string version, StudioReleaseUpdates.Package full) => new(version, "preview", "Windows x64", full,
+            new("BrasaRix-" + version + "-optional-cuda.zip", 10, Hash('3')), Hash('4'), [delta], null, null);
+        // The smaller delta from exactly the installed version wins; from another version the full client.
+        Assert.Equal(delta.File, Assert.Single(StudioReleaseUpdates.Select(Release("1.5.0", client), installed, payload, null, null)).Package.File);
+        Assert.Equal(client.File, Assert.Single(StudioReleaseUpdates.Select(Release("1.5.0", client), new Version(1, 4, 1), payload, null, null)).Package.File);
+        // An older release or an invalid client offers nothing; the same version still offers a changed CUDA runtime.
+        Assert.Empty(StudioReleaseUpdates.Select(Release("1.4.0", client), installed, payload, null, null));
+        Assert.Empty(StudioReleaseUpdates.Select(Release("1.5.0", client with { Sha256 = Hash('A') }), installed, payload, null, null));
+        Assert.Equal(StudioReleaseUpdates.Component.Torch, Assert.Single(StudioReleaseUpdates.Select(Release("1.4.2", client), installed, payload, null, Hash('5'))).Component);
+    }
 }
