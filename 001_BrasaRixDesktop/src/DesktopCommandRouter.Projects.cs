@@ -16,6 +16,7 @@ internal static partial class DesktopCommandRouter
             "link_module_project" => LinkModuleProjectAsync(arguments, false),
             "link_default_module_project" => LinkModuleProjectAsync(arguments, true),
             "present_artifact" => ChatArtifact.ReadAsync(arguments),
+            "export_pedestrian_node_feed" => ExportPedestrianNodeFeedAsync(arguments),
             _ => null,
         };
     }
@@ -71,5 +72,27 @@ internal static partial class DesktopCommandRouter
         var linked = await store.LinkAsync(moduleProjectPath, DesktopProjects.Required(arguments, "linkedProjectFile"),
             DesktopProjects.Required(arguments, "role"));
         return JsonSerializer.SerializeToElement(new { ok = true, moduleProjectPath = linked.Directory, manifest = linked.Manifest }, RecentProjectCatalog.JsonOptions);
+    }
+
+    /// <summary>
+    /// export_pedestrian_node_feed: the page's node/stop feed (brasarix.pedestrian-node-feed.v1)
+    /// of the unchanged saved project goes into the anchor's node-focus folder, for a later import
+    /// by the independent pedestrian module; the microsimulator is not opened.
+    /// </summary>
+    private static async Task<JsonElement> ExportPedestrianNodeFeedAsync(JsonElement arguments)
+    {
+        var project = await BrasaRixProjectStore.InspectAsync(DesktopProjects.Required(arguments, "projectPath"));
+        if (DesktopProjects.Required(arguments, "expectedProjectId") != project.ProjectId
+            || !arguments.TryGetProperty("expectedRevision", out var revision) || revision.ValueKind != JsonValueKind.Number || revision.GetInt64() != project.Revision)
+            throw new InvalidOperationException("The project changed; save it and select the node again before exporting its feed.");
+        var feed = arguments.GetProperty("feed");
+        if (DesktopProjects.Optional(feed, "format") != "brasarix.pedestrian-node-feed.v1") throw new InvalidDataException("Unsupported pedestrian node feed.");
+        var anchor = feed.GetProperty("anchor");
+        var anchorId = DesktopProjects.Required(anchor, "id");
+        var (directory, _) = await ModuleProjectStore.ForCurrentUser().GetOrCreateNodeFocusAsync(project.ProjectDirectory, project.ProjectId,
+            anchorId, DesktopProjects.Optional(anchor, "name") ?? anchorId);
+        var outputPath = Path.Combine(directory, "node-feed.json");
+        await File.WriteAllTextAsync(outputPath, feed.GetRawText());
+        return JsonSerializer.SerializeToElement(new { ok = true, outputPath, moduleProjectPath = directory });
     }
 }

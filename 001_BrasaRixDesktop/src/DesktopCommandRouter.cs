@@ -47,7 +47,6 @@ internal static partial class DesktopCommandRouter
         "show_terrain_studio", "show_evteria_lab", "show_choice_studio", "show_simulation_studio",
         "show_transit_simulation", "show_demand_model", "open_module", "results_present",
         "saved_dynamic_catalog", "saved_dynamic_rename", "saved_dynamic_launch", "saved_dynamic_status",
-        "export_pedestrian_node_feed",
     };
 
     /// <summary>An agent pipe command: the desktop adapter maps it first (import_geojson_file reads its file here).</summary>

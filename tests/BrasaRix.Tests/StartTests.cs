@@ -354,4 +354,20 @@ public sealed class StartTests
         Assert.Empty(StudioReleaseUpdates.Select(Release("1.5.0", client with { Sha256 = Hash('A') }), installed, payload, null, null));
         Assert.Equal(StudioReleaseUpdates.Component.Torch, Assert.Single(StudioReleaseUpdates.Select(Release("1.4.2", client), installed, payload, null, Hash('5'))).Component);
     }
+
+    [Fact]
+    public Task PedestrianNodeFeedExportsOnlyFromTheUnchangedProject() => InTemp("node-feed", async folder =>
+    {
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "feed", "Feed", Json(new { }));
+        var feed = new { format = "brasarix.pedestrian-node-feed.v1", anchor = new { kind = "stop", id = "s1", name = "Stop" } };
+        await Assert.ThrowsAsync<InvalidOperationException>(() => DesktopCommandRouter.DispatchAsync("export_pedestrian_node_feed", Json(new
+        {
+            projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision + 1, feed
+        }), null));
+        await Assert.ThrowsAsync<InvalidDataException>(() => DesktopCommandRouter.DispatchAsync("export_pedestrian_node_feed", Json(new
+        {
+            projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, feed = new { format = "other" }
+        }), null));
+        Assert.False(Directory.Exists(Path.Combine(project.ProjectDirectory, "pedestrian-studies")));
+    });
 }
