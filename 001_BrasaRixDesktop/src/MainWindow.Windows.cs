@@ -70,7 +70,7 @@ internal sealed partial class MainWindow
 
     /// <summary>
     /// "desktop-lab-themes:set:&lt;theme&gt;" from the settings card; a failed save sends the
-    /// current theme back with the message.
+    /// current theme back with the message. The page's activity statuses join the studio status.
     /// </summary>
     partial void HandleStudioMessage(string text, ref bool handled)
     {
@@ -78,6 +78,19 @@ internal sealed partial class MainWindow
         if (text.StartsWith(ProjectRequest, StringComparison.Ordinal) && ProjectFolderCommands.TryHandle(browser, text[ProjectRequest.Length..]))
         {
             handled = true;
+            return;
+        }
+        // The page's own activities ("desktop-activity-status:{...}") join the studio status as
+        // browser:<id>, where the status bar finds browser:procedure.
+        const string activity = "desktop-activity-status:";
+        if (text.StartsWith(activity, StringComparison.Ordinal))
+        {
+            handled = true;
+            try { StudioActivityStatus.Apply("browser:", text[activity.Length..]); }
+            catch (Exception exception) when (exception is InvalidDataException or JsonException)
+            {
+                System.Diagnostics.Trace.TraceWarning("Page activity status ignored: {0}", exception.Message);
+            }
             return;
         }
         const string prefix = "desktop-lab-themes:set:";

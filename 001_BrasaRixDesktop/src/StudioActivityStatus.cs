@@ -228,7 +228,7 @@ internal static class StudioActivityStatus
     }
 
     /// <summary>
-    /// One page status {id,title,message,state}: running reports it, completed, failed and
+    /// One page status {id,title,message,state,canOpenOptions?}: running reports it, completed, failed and
     /// cancelled finish it; a completion is retired at once only when retainCompletion is false.
     /// </summary>
     internal static void Apply(string prefix,string status)
@@ -243,7 +243,7 @@ internal static class StudioActivityStatus
         }
         switch(Field("state"))
         {
-            case "running":Report(prefix+id,Field("title"),Field("message"));break;
+            case "running":Report(prefix+id,Field("title"),Field("message"),root.TryGetProperty("canOpenOptions",out var options)&&options.ValueKind==System.Text.Json.JsonValueKind.True);break;
             case "completed":Finish(prefix+id,Field("message"),false,!(root.TryGetProperty("retainCompletion",out var retain)&&retain.ValueKind==System.Text.Json.JsonValueKind.False));break;
             case "failed":Finish(prefix+id,Field("message"),true);break;
             case "cancelled":Finish(prefix+id,Field("message"));break;
