@@ -23,11 +23,14 @@ internal static class LabShellBrowser
     /// for the header's commands, "lab-shell-command" runs one by its caption and
     /// "lab-shell-example" runs the example command. Any other message is left to the window.
     /// </summary>
-    internal static bool Handle(WebView2 browser, CoreWebView2WebMessageReceivedEventArgs e) {
-        if (e.WebMessageAsJson.Length > 16384 || !e.WebMessageAsJson.Contains("\"lab-shell-", StringComparison.Ordinal)) return false;
+    internal static bool Handle(WebView2 browser, CoreWebView2WebMessageReceivedEventArgs e) => Handle(browser, e.WebMessageAsJson);
+
+    /// <summary>The same for a window that hands on only the message text (the observatory's studio messages).</summary>
+    internal static bool Handle(WebView2 browser, string json) {
+        if (json.Length > 16384 || !json.Contains("\"lab-shell-", StringComparison.Ordinal)) return false;
         string? type, label;
         try {
-            using var message = JsonDocument.Parse(e.WebMessageAsJson);
+            using var message = JsonDocument.Parse(json);
             if (message.RootElement.ValueKind != JsonValueKind.Object ||
                 !message.RootElement.TryGetProperty("type", out var typeValue) || typeValue.ValueKind != JsonValueKind.String) return false;
             type = typeValue.GetString();

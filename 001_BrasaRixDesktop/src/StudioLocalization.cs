@@ -230,13 +230,15 @@ internal static class StudioLocalization
     private const string ActivityStatusMessage = "desktop-activity-status:", ThemeMessage = "desktop-lab-themes:set:";
 
     /// <summary>
-    /// A lab page's studio messages: "desktop-activity-status:{...}" (the page's activity, which
-    /// the window's refresh mirrors under its own prefix) and "desktop-lab-themes:set:&lt;theme&gt;".
-    /// After a handled message the refresh sends the page the studio's current state; a failure
-    /// goes to report. Any other message is left to the window (false).
+    /// A lab page's studio messages: the lab shell's command menus (LabShellBrowser),
+    /// "desktop-activity-status:{...}" (the page's activity, which the window's refresh mirrors
+    /// under its own prefix) and "desktop-lab-themes:set:&lt;theme&gt;". After a handled status or
+    /// theme message the refresh sends the page the studio's current state; a failure goes to
+    /// report. Any other message is left to the window (false).
     /// </summary>
     internal static async Task<bool> HandleBrowserMessageAsync(WebView2 browser, string json, Func<Task> refresh, Func<WebView2, Exception, Task> report)
     {
+        if (LabShellBrowser.Handle(browser, json)) return true;
         string? text;
         try
         {
