@@ -10,6 +10,9 @@ namespace BrasaRix.Desktop;
 internal interface IDesktopShell
 {
     DesktopWorkspaces Workspaces { get; }
+    /// <summary>The content host serving the page, and the EvteRia folder it serves (guided model, automatic zoning).</summary>
+    Uri BaseAddress { get; }
+    string BrowserRoot { get; }
     Task<JsonElement> ShowAsync(string command, JsonElement arguments);
     Task<JsonElement> SetInterfaceModeAsync(bool visible);
     Task<JsonElement> RunPageCommandAsync(string command, JsonElement arguments);
@@ -44,7 +47,6 @@ internal static partial class DesktopCommandRouter
         "show_terrain_studio", "show_evteria_lab", "show_choice_studio", "show_simulation_studio",
         "show_transit_simulation", "show_demand_model", "open_module", "results_present",
         "saved_dynamic_catalog", "saved_dynamic_rename", "saved_dynamic_launch", "saved_dynamic_status",
-        "export_pedestrian_node_feed",
     };
 
     /// <summary>An agent pipe command: the desktop adapter maps it first (import_geojson_file reads its file here).</summary>
@@ -110,6 +112,9 @@ internal static partial class DesktopCommandRouter
         if (routed is null) RouteRoadPreparation(command, arguments, shell, ref routed);
         if (routed is null) RouteZoningInput(command, arguments, shell, ref routed);
         if (routed is null) RouteBaseModelTransit(command, arguments, shell, ref routed);
+        if (routed is null) RouteStudyArea(command, arguments, shell, ref routed);
+        if (routed is null) RouteTransit(command, arguments, shell, ref routed);
+        if (routed is null) RouteStudios(command, arguments, shell, ref routed);
     }
 
     static partial void RouteMatrix(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
@@ -121,6 +126,9 @@ internal static partial class DesktopCommandRouter
     static partial void RouteRoadPreparation(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
     static partial void RouteZoningInput(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
     static partial void RouteBaseModelTransit(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
+    static partial void RouteStudyArea(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
+    static partial void RouteTransit(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
+    static partial void RouteStudios(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
 
     private static IDesktopShell Require(IDesktopShell? shell, string command)
         => shell ?? throw new InvalidOperationException("The desktop window is not open, so " + command + " is unavailable.");

@@ -15,6 +15,8 @@ public sealed class StartTests
     {
         internal readonly List<(string Command, JsonElement Arguments)> Calls = [];
         public DesktopWorkspaces Workspaces { get; } = new();
+        public Uri BaseAddress { get; } = new("http://127.0.0.1:9/");
+        public string BrowserRoot => ShellTests.EvteRiaRoot;
         internal bool Visible = true;
 
         public Task<JsonElement> ShowAsync(string command, JsonElement arguments)
@@ -199,4 +201,173 @@ public sealed class StartTests
         Assert.Equal("brasarix.agent.v1", capabilities.GetProperty("contract").GetString());
         Assert.Contains(capabilities.GetProperty("desktopExclusiveCommands").EnumerateArray(), command => command.GetString() == "get_workspace_safety");
     }
+
+    private static async Task InTemp(string name, Func<string, Task> body)
+    {
+        var folder = Directory.CreateTempSubdirectory("brasarix-" + name + "-");
+        try { await body(folder.FullName); }
+        finally { folder.Delete(true); }
+    }
+
+    [Fact]
+    public void RecentProjectCatalogSelfTestPasses() => RecentProjectCatalogTests.Run();
+
+    [Fact]
+    public Task UncommittedChunkedSaveLeavesTheCommittedProjectReadable() => InTemp("crash-child", async folder =>
+    {
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "crash", "Crash child", Json(new { }));
+        // The child holds its replace open for ever, as the process a parent ends from outside.
+        var child = ProjectSaveCrashChildTests.RunAsync(project.ProjectDirectory);
+        var ready = Path.Combine(project.ProjectDirectory, "child-ready.txt");
+        for (var wait = 0; !File.Exists(ready) && !child.IsCompleted && wait < 200; wait++) await Task.Delay(50);
+        Assert.False(child.IsCompleted);
+        Assert.True(File.Exists(ready));
+        Assert.Equal(project.Revision, (await BrasaRixProjectStore.InspectAsync(project.ProjectDirectory)).Revision);
+    });
+
+    [Fact]
+    public Task RoutingHandsCalendarAndTransitDesignToTheirServices() => InTemp("route-transit", async folder =>
+    {
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "route-transit", "Route transit", Json(new { }));
+        var catalog = await DesktopCommandRouter.DispatchAsync("calendar_catalog", Json(new
+        {
+            projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision
+        }), null);
+        Assert.Equal(0, catalog.GetProperty("runs").GetArrayLength());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => DesktopCommandRouter.DispatchAsync("calendar_catalog", Json(new
+        {
+            projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision + 1
+        }), null));
+        var designs = await DesktopCommandRouter.DispatchAsync("transit_design_catalog", Json(new { projectPath = project.ProjectDirectory }), null);
+        Assert.Contains("[]", designs.GetRawText());
+    });
+
+    [Fact]
+    public async Task RoutingServesTheGuidedStudyAreaSteps()
+    {
+        var capability = await DesktopCommandRouter.DispatchAsync("automatic_zoning_capability", Json(new { }), null);
+        Assert.True(capability.GetProperty("ok").GetBoolean());
+        Assert.True(capability.GetProperty("maxChunkBytes").GetInt32() > 0);
+        var cancel = await DesktopCommandRouter.DispatchAsync("cancel_desktop_guided_model", Json(new { runId = "guided-none" }), null);
+        Assert.False(cancel.GetProperty("cancellationRequested").GetBoolean());
+        // The guided build needs the window's content host; the steps refuse incomplete requests.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => DesktopCommandRouter.DispatchAsync("build_desktop_guided_model", Json(new { }), null));
+        await Assert.ThrowsAsync<InvalidDataException>(() => DesktopCommandRouter.DispatchAsync("prepare_regional_pbf_study_area", Json(new { region = "ITC4" }), null));
+        await Assert.ThrowsAsync<InvalidDataException>(() => DesktopCommandRouter.DispatchAsync("fetch_european_lau_items", Json(new { bbox = new[] { 9.0, 45.0 } }), null));
+    }
+
+    [Fact]
+    public Task ContentHostServesAnOpenedEvteRiaLab() => InTemp("evteria-lab", async folder =>
+    {
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "lab-host", "Lab host", Json(new { }));
+        var session = await EvteRiaLabs.OpenAsync(project.ProjectDirectory, "bikes");
+        try
+        {
+            await using var host = await EvteRiaContentHost.StartAsync(EvteRiaRootLocator.Find(ShellTests.EvteRiaRoot));
+            using var client = new HttpClient { BaseAddress = host.BaseAddress };
+            var page = await client.GetStringAsync("/evteria-labs/" + session.Token + "/index.html");
+            Assert.Contains("/evteria-labs/" + session.Token, page);
+            Assert.Contains("CONFIGURATION_THEBIKENET.js", page);
+            Assert.Equal(System.Net.HttpStatusCode.NotFound, (await client.GetAsync("/evteria-labs/unknown/index.html")).StatusCode);
+        }
+        finally
+        {
+            EvteRiaLabs.Close(session);
+        }
+    });
+
+    [Fact]
+    public void LabPageActivityNeedsAnIdAndAKnownState()
+    {
+        var prefix = "browser:test:" + Guid.NewGuid().ToString("N") + ":";
+        StudioActivityStatus.Apply(prefix, """{"id":"load","title":"Campagna","message":"Lettura","state":"running"}""");
+        StudioActivityStatus.Apply(prefix, """{"id":"load","message":"done","state":"completed","retainCompletion":false}""");
+        Assert.Throws<InvalidDataException>(() => StudioActivityStatus.Apply(prefix, """{"title":"Campagna","state":"running"}"""));
+        Assert.Throws<InvalidDataException>(() => StudioActivityStatus.Apply(prefix, """{"id":"load","state":"paused"}"""));
+        StudioActivityStatus.ClearPrefix(prefix);
+    }
+
+    [Fact]
+    public Task RoutingHandsTheStudioFamiliesToTheirServices() => InTemp("route-studios", async folder =>
+    {
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "route-studios", "Route studios", Json(new { }));
+        var arguments = Json(new { projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision });
+        Assert.Equal(0, (await DesktopCommandRouter.DispatchAsync("freight_catalog", arguments, null)).GetProperty("runs").GetArrayLength());
+        Assert.Equal(0, (await DesktopCommandRouter.DispatchAsync("worksites_catalog", arguments, null)).GetProperty("scenarios").GetArrayLength());
+        Assert.Equal(0, (await DesktopCommandRouter.DispatchAsync("hydraulic_catalog", arguments, null)).GetProperty("models").GetArrayLength());
+        Assert.False((await DesktopCommandRouter.DispatchAsync("day_study_catalog", arguments, null)).GetProperty("available").GetBoolean());
+        // Terrain needs the saved network's study extent; every studio needs the project named.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => DesktopCommandRouter.DispatchAsync("terrain_catalog", arguments, null));
+        await Assert.ThrowsAsync<InvalidDataException>(() => DesktopCommandRouter.DispatchAsync("flood_catalog", Json(new { }), null));
+    });
+
+    [Fact]
+    public Task ReferenceProjectSelfTestPasses() => InTemp("reference", async folder =>
+    {
+        // The installed library: a zipped project with nodes, links, zones and a published matrix,
+        // and the catalogue that names the archive and every file by its SHA-256.
+        var source = Path.Combine(folder, "source");
+        object Point(string id, double x) => new { type = "Feature", properties = new { id }, geometry = new { type = "Point", coordinates = new[] { x, 45.0 } } };
+        var project = await BrasaRixProjectStore.CreateAsync(source, "reference-seed", "Reference", Json(new
+        {
+            nodes = new[] { Point("a", 13.0), Point("b", 13.01) },
+            links = new[] { new { type = "Feature", properties = new { id = "ab", tail = "a", head = "b", leng = 100, sped = 36, capa = 1000 },
+                geometry = new { type = "LineString", coordinates = new[] { new[] { 13.0, 45.0 }, new[] { 13.01, 45.0 } } } } },
+            zones = new[] { Point("za", 13.0), Point("zb", 13.01) },
+        }));
+        var zones = new[] { new { properties = new { id = "za" } }, new { properties = new { id = "zb" } } };
+        var begun = await DesktopCommandRouter.DispatchAsync("matrix_begin", Json(new { projectPath = source, expectedRevision = project.Revision, zones,
+            layers = new[] { new { id = "cars", unit = "persons/day" } } }), null);
+        var run = begun.GetProperty("runId").GetString();
+        await DesktopCommandRouter.DispatchAsync("matrix_append", Json(new { projectPath = source, runId = run, encoding = "tuple-v1",
+            rows = new object[][] { ["cars", 0, 1, 50.0, "value"], ["cars", 0, -1, null!, "complete"], ["cars", 1, -1, null!, "complete"] } }), null);
+        await DesktopCommandRouter.DispatchAsync("matrix_complete", Json(new { projectPath = source, runId = run }), null);
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        var library = Directory.CreateDirectory(Path.Combine(folder, "library")).FullName;
+        var archive = Path.Combine(library, "project.zip");
+        System.IO.Compression.ZipFile.CreateFromDirectory(source, archive);
+        string Hash(string file) => Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(file)));
+        var files = Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories)
+            .ToDictionary(file => Path.GetRelativePath(source, file).Replace('\\', '/'), Hash);
+        await File.WriteAllTextAsync(Path.Combine(library, "catalog.json"), JsonSerializer.Serialize(new
+        {
+            version = 1, id = "reference", name = "Reference", archive = "project.zip", sha256 = Hash(archive), files
+        }));
+        await ReferenceProjectTests.RunAsync(library, Path.Combine(folder, "output"));
+    });
+
+    [Fact]
+    public void UpdateOffersFollowTheReleaseRules()
+    {
+        string Hash(char digit) => new(digit, 64);
+        var installed = new Version(1, 4, 2);
+        var payload = new string('a', 16);
+        var client = new StudioReleaseUpdates.Package("BrasaRix-1.5.0-win-x64.zip", 1000, Hash('1'));
+        var delta = new StudioReleaseUpdates.PartialPackage("1.4.2", payload + new string('b', 48), "BrasaRix-1.4.2-to-1.5.0-win-x64-update.zip", 200, Hash('2'));
+        StudioReleaseUpdates.Release Release(string version, StudioReleaseUpdates.Package full) => new(version, "preview", "Windows x64", full,
+            new("BrasaRix-" + version + "-optional-cuda.zip", 10, Hash('3')), Hash('4'), [delta], null, null);
+        // The smaller delta from exactly the installed version wins; from another version the full client.
+        Assert.Equal(delta.File, Assert.Single(StudioReleaseUpdates.Select(Release("1.5.0", client), installed, payload, null, null)).Package.File);
+        Assert.Equal(client.File, Assert.Single(StudioReleaseUpdates.Select(Release("1.5.0", client), new Version(1, 4, 1), payload, null, null)).Package.File);
+        // An older release or an invalid client offers nothing; the same version still offers a changed CUDA runtime.
+        Assert.Empty(StudioReleaseUpdates.Select(Release("1.4.0", client), installed, payload, null, null));
+        Assert.Empty(StudioReleaseUpdates.Select(Release("1.5.0", client with { Sha256 = Hash('A') }), installed, payload, null, null));
+        Assert.Equal(StudioReleaseUpdates.Component.Torch, Assert.Single(StudioReleaseUpdates.Select(Release("1.4.2", client), installed, payload, null, Hash('5'))).Component);
+    }
+
+    [Fact]
+    public Task PedestrianNodeFeedExportsOnlyFromTheUnchangedProject() => InTemp("node-feed", async folder =>
+    {
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "feed", "Feed", Json(new { }));
+        var feed = new { format = "brasarix.pedestrian-node-feed.v1", anchor = new { kind = "stop", id = "s1", name = "Stop" } };
+        await Assert.ThrowsAsync<InvalidOperationException>(() => DesktopCommandRouter.DispatchAsync("export_pedestrian_node_feed", Json(new
+        {
+            projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision + 1, feed
+        }), null));
+        await Assert.ThrowsAsync<InvalidDataException>(() => DesktopCommandRouter.DispatchAsync("export_pedestrian_node_feed", Json(new
+        {
+            projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, feed = new { format = "other" }
+        }), null));
+        Assert.False(Directory.Exists(Path.Combine(project.ProjectDirectory, "pedestrian-studies")));
+    });
 }
