@@ -325,7 +325,9 @@ public sealed class StartTests
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         var library = Directory.CreateDirectory(Path.Combine(folder, "library")).FullName;
         var archive = Path.Combine(library, "project.zip");
-        System.IO.Compression.ZipFile.CreateFromDirectory(source, archive);
+        using (var zip = System.IO.Compression.ZipFile.Open(archive, System.IO.Compression.ZipArchiveMode.Create))
+            foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
+                System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(zip, file, Path.GetRelativePath(source, file).Replace('\\', '/'));
         string Hash(string file) => Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(file)));
         var files = Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories)
             .ToDictionary(file => Path.GetRelativePath(source, file).Replace('\\', '/'), Hash);
