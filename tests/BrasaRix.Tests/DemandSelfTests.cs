@@ -34,8 +34,7 @@ public sealed class DemandSelfTests
     [Fact]
     public Task DemandComponentRoutingReviewSelfTestPasses() => DemandComponentRoutingReviewTests.RunAsync(Folder());
 
-    [Fact]
-    public async Task ActivityDemandCommandsSelfTestPasses()
+    private static async Task WithActivityRuntime(Func<Task> run)
     {
         // The workflow stand-in loads its demand itself, so it is also the macro engine the loop names.
         var settings = new Dictionary<string, string?>
@@ -47,15 +46,46 @@ public sealed class DemandSelfTests
         try
         {
             foreach (var (key, value) in settings) Environment.SetEnvironmentVariable(key, value);
-            var path = Path.Combine(Folder(), "project");
-            var zones = Enumerable.Range(0, 4).Select(i => new { type = "Feature", properties = new { id = "z" + i, node = "n" + i,
-                population = new { residents = 1, workers = 1, students = 1, jobs = 1, households = 1 } },
-                geometry = new { type = "Point", coordinates = new[] { 13.0 + i * .001, 45.0 } } });
-            await BrasaRixProjectStore.CreateAsync(path, "activity-commands", "Activity commands", Json(new { zones }));
-            await ActivityDemandCommandTests.RunAsync(path, Path.Combine(AppContext.BaseDirectory, "EvteRiaRoot"));
+            await run();
         }
         finally { foreach (var (key, value) in previous) Environment.SetEnvironmentVariable(key, value); }
     }
+
+    // Four zones on the nodes n0..n3, 80 m apart.
+    private static IEnumerable<object> ActivityZones() => Enumerable.Range(0, 4).Select(i => new { type = "Feature", properties = new { id = "z" + i, node = "n" + i,
+        population = new { residents = 1, workers = 1, students = 1, jobs = 1, households = 1 } },
+        geometry = new { type = "Point", coordinates = new[] { 13.0 + i * .001, 45.0 } } });
+
+    [Fact]
+    public Task ActivityDemandCommandsSelfTestPasses() => WithActivityRuntime(async () =>
+    {
+        var path = Path.Combine(Folder(), "project");
+        await BrasaRixProjectStore.CreateAsync(path, "activity-commands", "Activity commands", Json(new { zones = ActivityZones() }));
+        await ActivityDemandCommandTests.RunAsync(path, Path.Combine(AppContext.BaseDirectory, "EvteRiaRoot"));
+    });
+
+    [Fact]
+    public Task ActivityDemandWorkflowSelfTestPasses() => WithActivityRuntime(async () =>
+    {
+        // Four zones on a road chain, and a remote two-way chain of 1400 links that only the
+        // full-network loop loads, past the macro engine's declared budget.
+        var links = Enumerable.Range(0, 3).SelectMany(i => new[] { ActivityDemandWorkflowTests.Road($"f{i}", i, i + 1), ActivityDemandWorkflowTests.Road($"b{i}", i + 1, i) })
+            .Concat(Enumerable.Range(200, 700).SelectMany(i => new[] { ActivityDemandWorkflowTests.Road($"r{i}", i, i + 1), ActivityDemandWorkflowTests.Road($"s{i}", i + 1, i) }));
+        var nodes = Enumerable.Range(0, 4).Concat(Enumerable.Range(200, 701)).Select(i => ActivityDemandWorkflowTests.Node("n" + i, 13 + i * .001));
+        var path = Path.Combine(Folder(), "project");
+        await BrasaRixProjectStore.CreateAsync(path, "activity-workflow", "Activity workflow", Json(new { nodes, links, zones = ActivityZones() }));
+        await ActivityDemandWorkflowTests.RunAsync(path, Path.Combine(AppContext.BaseDirectory, "EvteRiaRoot"));
+    });
+
+    [Fact]
+    public Task ActivityDemandGenerationSelfTestPasses() => WithActivityRuntime(async () =>
+    {
+        var path = Path.Combine(Folder(), "project");
+        await BrasaRixProjectStore.CreateAsync(path, "activity-generation", "Activity generation", Json(new { zones = ActivityZones() }));
+        var scenario = await ActivityDemandWorkflow.PrepareAsync(path, Path.Combine(AppContext.BaseDirectory, "EvteRiaRoot"), new(4, 1, 0));
+        string python = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator).Select(d => Path.Combine(d, "python3")).First(File.Exists);
+        await ActivityDemandTests.RunAsync(Folder(), python, scenario.InputPath);
+    });
 
     [Fact]
     public Task InterviewReportSelfTestPasses() => InterviewReportTests.RunAsync(Folder());
