@@ -351,6 +351,9 @@ sealed partial class EvteRiaContentHost : IAsyncDisposable
         });
         MapRendering(application);
         EvteRiaLabs.MapRoutes(application, evteRiaRoot);
+        // The native extract route: the page streams the study area's regional OSM extract from here.
+        application.MapGet("/brasarix/regional-pbf-extract", (string projectPath) =>
+            Results.Stream(BrasaRixProjectStore.OpenRegionalPbfExtract(projectPath), "application/json"));
         // Runs only for requests the middleware above passed on. HTML files are never cached.
         // Everything else is marked immutable for a year (31536000 s), so changed assets need new
         // file names.

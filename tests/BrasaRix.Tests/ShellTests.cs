@@ -30,6 +30,10 @@ public sealed class ShellTests
         Assert.Contains("CONFIGURATION_BRASARIX.js?v=desktop-preview", page);
         var configuration = await client.GetStringAsync("/Configurations/CONFIGURATION_BRASARIX.js");
         Assert.Contains("APP_CONFIG", configuration);
+        var project = Directory.CreateTempSubdirectory("brasarix-extract-").FullName;
+        Directory.CreateDirectory(Path.Combine(project, "cache", "regional-pbf"));
+        await File.WriteAllTextAsync(Path.Combine(project, "cache", "regional-pbf", "study-area-osm.json"), "{\"nodes\":[]}");
+        Assert.Equal("{\"nodes\":[]}", await client.GetStringAsync("/brasarix/regional-pbf-extract?projectPath=" + Uri.EscapeDataString(project)));
     }
 
     [Fact]
