@@ -168,4 +168,72 @@ public sealed class TransitTests
             projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision + 1, document = new { }
         })));
     });
+
+    private static string CalendarWorker
+    {
+        get
+        {
+            var folder = Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "CalendarWorker", "bin", "Debug", "net10.0");
+            var exe = Path.Combine(folder, "BrasaRix.CalendarWorker.exe");
+            return File.Exists(exe) ? exe : Path.Combine(folder, "BrasaRix.CalendarWorker");
+        }
+    }
+
+    [Fact]
+    public Task CalendarRunsDayByDayThroughItsWorkerAndPagesTheDays() => InTemp("calendar-run", async folder =>
+    {
+        object road(string id, string tail, string head, double length) => new { type = "Feature",
+            properties = new { id, tail, head, leng = length, sped = 36, capa = 1000 },
+            geometry = new { type = "LineString", coordinates = new[] { new[] { 13.0, 45.0 }, new[] { 13.01, 45.0 } } } };
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "calendar-run", "Calendar run",
+            JsonSerializer.SerializeToElement(new { links = new[] { road("ab", "a", "b", 100), road("bd", "b", "d", 100), road("ac", "a", "c", 200) } }));
+        string path = project.ProjectDirectory;
+        using (var db = BrasaRixProjectStore.OpenConnection(project.DatabasePath, Microsoft.Data.Sqlite.SqliteOpenMode.ReadWrite))
+        {
+            db.Open();
+            using var command = db.CreateCommand();
+            // The saved assignment the calendar starts from: 100 veh/h on a-b-d, nothing on a-c.
+            command.CommandText = "CREATE TABLE ms_assignment_runs(run_id TEXT,project_id TEXT,source_revision INTEGER,period_start TEXT,period_end TEXT,peak_vehicle_rate REAL,relative_gap REAL);" +
+                "CREATE TABLE ms_assignment_arcs(run_id TEXT,link_ordinal INTEGER,flow_vehicles_per_hour REAL,travel_time_seconds REAL);" +
+                "INSERT INTO ms_assignment_runs VALUES($run,$project,$revision,'07:00','09:00',100,0);" +
+                "INSERT INTO ms_assignment_arcs SELECT $run,ordinal,CASE WHEN element_id IN ('ab','bd') THEN 100 ELSE 0 END,leng/10 FROM links;";
+            command.Parameters.AddWithValue("$run", "source");
+            command.Parameters.AddWithValue("$project", project.ProjectId);
+            command.Parameters.AddWithValue("$revision", project.Revision);
+            command.ExecuteNonQuery();
+        }
+        Task<JsonElement> call(string command, object args, long? revision = null)
+        {
+            var request = JsonSerializer.SerializeToNode(args, CalendarFiles.Json)!.AsObject();
+            request["expectedProjectId"] = project.ProjectId; request["expectedRevision"] = revision ?? project.Revision;
+            return CalendarService.DispatchAsync(path, command, JsonSerializer.SerializeToElement(request));
+        }
+        var start = new DateOnly(2028, 1, 31);
+        var scenario = new CalendarScenario("Works", "source", start, start.AddDays(3), .5, 0, 0,
+            [new CalendarEvent("close", "Works", start.AddDays(1), start.AddDays(3), "closure", "ab"), new CalendarEvent("grow", "Growth", start.AddDays(3), null, "demand", null, 1.2)]);
+        string? saved = Environment.GetEnvironmentVariable("BRASARIX_CALENDAR_WORKER");
+        Environment.SetEnvironmentVariable("BRASARIX_CALENDAR_WORKER", CalendarWorker);
+        try
+        {
+            Assert.Equal(4, (await call("calendar_preview", new { scenario })).GetProperty("days").GetInt32());
+            await Assert.ThrowsAsync<InvalidDataException>(() => call("calendar_preview", new { scenario = scenario with { Events = [scenario.Events[0] with { LinkId = "zz" }] } }));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => call("calendar_preview", new { scenario }, project.Revision + 1));
+            string runId = (await call("calendar_start", new { scenario })).GetProperty("runId").GetString()!;
+            string? state = null;
+            for (var deadline = DateTime.UtcNow.AddSeconds(30); state != "completed" && DateTime.UtcNow < deadline; await Task.Delay(100))
+                state = (await call("calendar_status", new { runId })).GetProperty("status").GetProperty("state").GetString();
+            Assert.Equal("completed", state);
+            Assert.Equal(100, (await call("calendar_day", new { runId, day = -1 })).GetProperty("arcs")[0].GetProperty("flow").GetDouble());
+            var closed = await call("calendar_day", new { runId, day = 1, limit = 2 });
+            Assert.True(closed.GetProperty("arcs")[0].GetProperty("closed").GetBoolean() && closed.GetProperty("arcs").GetArrayLength() == 2 && closed.GetProperty("totalArcs").GetInt32() == 3);
+            var points = (await call("calendar_series", new { runId })).GetProperty("points");
+            Assert.Equal((4, 100d, 120d), (points.GetArrayLength(), points[1].GetProperty("forced").GetDouble(), points[3].GetProperty("demand").GetDouble()));
+            // A corridor through the closed road has no time on the closed days, not zero.
+            var corridor = (await call("calendar_series", new { runId, ordinals = new[] { 0, 1 } })).GetProperty("points");
+            Assert.Equal(JsonValueKind.Null, corridor[1].GetProperty("corridorSeconds").ValueKind);
+            Assert.True(corridor[0].GetProperty("corridorSeconds").GetDouble() > 0);
+            await Assert.ThrowsAsync<ArgumentException>(() => call("calendar_day", new { runId, day = 4 }));
+        }
+        finally { Environment.SetEnvironmentVariable("BRASARIX_CALENDAR_WORKER", saved); }
+    });
 }
