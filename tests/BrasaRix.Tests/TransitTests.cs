@@ -236,4 +236,42 @@ public sealed class TransitTests
         }
         finally { Environment.SetEnvironmentVariable("BRASARIX_CALENDAR_WORKER", saved); }
     });
+
+    [Fact]
+    public Task ImportedTransitStudyRunsThroughTheStudyToolsAndPublishesItsReport() => InTemp("transit-study", async folder =>
+    {
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "transit-study", "Transit study",
+            JsonSerializer.SerializeToElement(new { nodes = Array.Empty<object>(), zones = Array.Empty<object>(), links = Array.Empty<object>() }));
+        string root = project.ProjectDirectory;
+        var study = System.Text.Json.Nodes.JsonNode.Parse(TransitSimulationService_GPT.Resource_GPT("example_GPT.json"))!.AsObject();
+        study["provenance"]!["studyName"] = "Rete di prova";
+        File.WriteAllText(Path.Combine(root, "study.json"), study.ToJsonString());
+        JsonElement Args(object extra)
+        {
+            var args = JsonSerializer.SerializeToNode(extra)!.AsObject();
+            args["projectPath"] = root; args["expectedProjectId"] = project.ProjectId; args["expectedRevision"] = project.Revision;
+            return JsonSerializer.SerializeToElement(args);
+        }
+        string? saved = Environment.GetEnvironmentVariable("BRASARIX_TRANSIT_HYPERPATH_WORKER");
+        Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_HYPERPATH_WORKER",
+            Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "TransitWorker_GPT", "bin", "Debug", "net10.0", "BrasaRix.TransitWorker_GPT"));
+        try
+        {
+            string input = (await TransitSimulationAgent_GPT.Dispatch_GPT("transit_simulation_import", Args(new { inputPath = "study.json" }))).GetProperty("inputPath").GetString()!;
+            await Assert.ThrowsAsync<InvalidDataException>(() => SimulationNativeTools.DispatchAsync("simulation_inspect", Args(new { mode = "schedule", action = "read", parameters = new { inputPath = input } })));
+            string hash = (await SimulationNativeTools.DispatchAsync("simulation_inspect", Args(new { mode = "frequency", action = "read", parameters = new { inputPath = input } }))).GetProperty("inputSha256").GetString()!;
+            await Assert.ThrowsAsync<InvalidOperationException>(() => SimulationNativeTools.DispatchAsync("simulation_configure", Args(new { mode = "frequency", action = "run", parameters = new { inputPath = input, expectedInputSha256 = new string('0', 64) } })));
+            string runId = (await SimulationNativeTools.DispatchAsync("simulation_configure", Args(new { mode = "frequency", action = "run", parameters = new { inputPath = input, expectedInputSha256 = hash } }))).GetProperty("runId").GetString()!;
+            JsonElement job = default;
+            for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; await Task.Delay(50))
+                if ((job = await TransportMethodsService.DispatchAsync("transport_methods_job", Args(new { runId }))).GetProperty("status").GetProperty("state").GetString() != "running") break;
+            Assert.True(job.GetProperty("status").GetProperty("published").GetBoolean(), job.ToString());
+            // Every passenger of the study's demand (100 + 40 + 25) is carried to a destination.
+            var skims = await TransportMethodsService.DispatchAsync("transport_methods_result", Args(new { runId, pointer = "/result/skims" }));
+            Assert.Equal(165, skims.GetProperty("value").EnumerateArray().Sum(pair => pair.GetProperty("passengers").GetDouble()));
+            var report = await TransitSimulationAgent_GPT.Dispatch_GPT("transit_simulation_report", Args(new { runId }));
+            Assert.True(!report.GetProperty("stale").GetBoolean() && File.Exists(report.GetProperty("reportPath").GetString()));
+        }
+        finally { Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_HYPERPATH_WORKER", saved); }
+    });
 }
