@@ -215,7 +215,7 @@ internal static class CalendarService
                 transitLoads = metadata.TryGetProperty("transitLoads", out var transitLoads) ? transitLoads : (JsonElement?)null,
                 suspendedPatterns = metadata.TryGetProperty("suspendedPatterns", out var suspended) ? suspended : (JsonElement?)null,
                 offset,
-                totalArcs = page.Arcs.Length,
+                total = page.Arcs.Length,
                 arcs = page.Arcs.Skip(offset).Take(limit).ToArray()
             });
         }

@@ -179,62 +179,100 @@ public sealed class TransitTests
         }
     }
 
-    [Fact]
-    public Task CalendarRunsDayByDayThroughItsWorkerAndPagesTheDays() => InTemp("calendar-run", async folder =>
+    /// <summary>Roads a-b-d (100 m each) and a-c (200 m), and a saved assignment with 100 veh/h on a-b-d from 07:00 to 09:00.</summary>
+    private static async Task<BrasaRixProjectSnapshot> CalendarProjectAsync(string folder)
     {
         object road(string id, string tail, string head, double length) => new { type = "Feature",
             properties = new { id, tail, head, leng = length, sped = 36, capa = 1000 },
             geometry = new { type = "LineString", coordinates = new[] { new[] { 13.0, 45.0 }, new[] { 13.01, 45.0 } } } };
         var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "calendar-run", "Calendar run",
             JsonSerializer.SerializeToElement(new { links = new[] { road("ab", "a", "b", 100), road("bd", "b", "d", 100), road("ac", "a", "c", 200) } }));
-        string path = project.ProjectDirectory;
-        using (var db = BrasaRixProjectStore.OpenConnection(project.DatabasePath, Microsoft.Data.Sqlite.SqliteOpenMode.ReadWrite))
-        {
-            db.Open();
-            using var command = db.CreateCommand();
-            // The saved assignment the calendar starts from: 100 veh/h on a-b-d, nothing on a-c.
-            command.CommandText = "CREATE TABLE ms_assignment_runs(run_id TEXT,project_id TEXT,source_revision INTEGER,period_start TEXT,period_end TEXT,peak_vehicle_rate REAL,relative_gap REAL);" +
-                "CREATE TABLE ms_assignment_arcs(run_id TEXT,link_ordinal INTEGER,flow_vehicles_per_hour REAL,travel_time_seconds REAL);" +
-                "INSERT INTO ms_assignment_runs VALUES($run,$project,$revision,'07:00','09:00',100,0);" +
-                "INSERT INTO ms_assignment_arcs SELECT $run,ordinal,CASE WHEN element_id IN ('ab','bd') THEN 100 ELSE 0 END,leng/10 FROM links;";
-            command.Parameters.AddWithValue("$run", "source");
-            command.Parameters.AddWithValue("$project", project.ProjectId);
-            command.Parameters.AddWithValue("$revision", project.Revision);
-            command.ExecuteNonQuery();
-        }
-        Task<JsonElement> call(string command, object args, long? revision = null)
-        {
-            var request = JsonSerializer.SerializeToNode(args, CalendarFiles.Json)!.AsObject();
-            request["expectedProjectId"] = project.ProjectId; request["expectedRevision"] = revision ?? project.Revision;
-            return CalendarService.DispatchAsync(path, command, JsonSerializer.SerializeToElement(request));
-        }
-        var start = new DateOnly(2028, 1, 31);
-        var scenario = new CalendarScenario("Works", "source", start, start.AddDays(3), .5, 0, 0,
-            [new CalendarEvent("close", "Works", start.AddDays(1), start.AddDays(3), "closure", "ab"), new CalendarEvent("grow", "Growth", start.AddDays(3), null, "demand", null, 1.2)]);
+        using var db = BrasaRixProjectStore.OpenConnection(project.DatabasePath, Microsoft.Data.Sqlite.SqliteOpenMode.ReadWrite);
+        db.Open();
+        using var command = db.CreateCommand();
+        command.CommandText = "CREATE TABLE ms_assignment_runs(run_id TEXT,project_id TEXT,source_revision INTEGER,period_start TEXT,period_end TEXT,peak_vehicle_rate REAL,relative_gap REAL);" +
+            "CREATE TABLE ms_assignment_arcs(run_id TEXT,link_ordinal INTEGER,flow_vehicles_per_hour REAL,travel_time_seconds REAL);" +
+            "INSERT INTO ms_assignment_runs VALUES($run,$project,$revision,'07:00','09:00',100,0);" +
+            "INSERT INTO ms_assignment_arcs SELECT $run,ordinal,CASE WHEN element_id IN ('ab','bd') THEN 100 ELSE 0 END,leng/10 FROM links;";
+        command.Parameters.AddWithValue("$run", "source");
+        command.Parameters.AddWithValue("$project", project.ProjectId);
+        command.Parameters.AddWithValue("$revision", project.Revision);
+        command.ExecuteNonQuery();
+        return project;
+    }
+
+    private static Task<JsonElement> Calendar(BrasaRixProjectSnapshot project, string command, object args, long? revision = null)
+    {
+        var request = JsonSerializer.SerializeToNode(args, CalendarFiles.Json)!.AsObject();
+        request["expectedProjectId"] = project.ProjectId; request["expectedRevision"] = revision ?? project.Revision;
+        return CalendarService.DispatchAsync(project.ProjectDirectory, command, JsonSerializer.SerializeToElement(request));
+    }
+
+    private static readonly DateOnly CalendarStart = new(2028, 1, 31);
+
+    /// <summary>Four days: ab closed on days 1 and 2 (the end date is exclusive), demand up 20% from day 3.</summary>
+    private static readonly CalendarScenario Works = new("Works", "source", CalendarStart, CalendarStart.AddDays(3), .5, 0, 0,
+        [new CalendarEvent("close", "Works", CalendarStart.AddDays(1), CalendarStart.AddDays(3), "closure", "ab"), new CalendarEvent("grow", "Growth", CalendarStart.AddDays(3), null, "demand", null, 1.2)]);
+
+    private static async Task<string> RunCalendarAsync(BrasaRixProjectSnapshot project)
+    {
         string? saved = Environment.GetEnvironmentVariable("BRASARIX_CALENDAR_WORKER");
         Environment.SetEnvironmentVariable("BRASARIX_CALENDAR_WORKER", CalendarWorker);
         try
         {
-            Assert.Equal(4, (await call("calendar_preview", new { scenario })).GetProperty("days").GetInt32());
-            await Assert.ThrowsAsync<InvalidDataException>(() => call("calendar_preview", new { scenario = scenario with { Events = [scenario.Events[0] with { LinkId = "zz" }] } }));
-            await Assert.ThrowsAsync<InvalidOperationException>(() => call("calendar_preview", new { scenario }, project.Revision + 1));
-            string runId = (await call("calendar_start", new { scenario })).GetProperty("runId").GetString()!;
+            string runId = (await Calendar(project, "calendar_start", new { scenario = Works })).GetProperty("runId").GetString()!;
             string? state = null;
             for (var deadline = DateTime.UtcNow.AddSeconds(30); state != "completed" && DateTime.UtcNow < deadline; await Task.Delay(100))
-                state = (await call("calendar_status", new { runId })).GetProperty("status").GetProperty("state").GetString();
+                state = (await Calendar(project, "calendar_status", new { runId })).GetProperty("status").GetProperty("state").GetString();
             Assert.Equal("completed", state);
-            Assert.Equal(100, (await call("calendar_day", new { runId, day = -1 })).GetProperty("arcs")[0].GetProperty("flow").GetDouble());
-            var closed = await call("calendar_day", new { runId, day = 1, limit = 2 });
-            Assert.True(closed.GetProperty("arcs")[0].GetProperty("closed").GetBoolean() && closed.GetProperty("arcs").GetArrayLength() == 2 && closed.GetProperty("totalArcs").GetInt32() == 3);
-            var points = (await call("calendar_series", new { runId })).GetProperty("points");
-            Assert.Equal((4, 100d, 120d), (points.GetArrayLength(), points[1].GetProperty("forced").GetDouble(), points[3].GetProperty("demand").GetDouble()));
-            // A corridor through the closed road has no time on the closed days, not zero.
-            var corridor = (await call("calendar_series", new { runId, ordinals = new[] { 0, 1 } })).GetProperty("points");
-            Assert.Equal(JsonValueKind.Null, corridor[1].GetProperty("corridorSeconds").ValueKind);
-            Assert.True(corridor[0].GetProperty("corridorSeconds").GetDouble() > 0);
-            await Assert.ThrowsAsync<ArgumentException>(() => call("calendar_day", new { runId, day = 4 }));
+            return runId;
         }
         finally { Environment.SetEnvironmentVariable("BRASARIX_CALENDAR_WORKER", saved); }
+    }
+
+    [Fact]
+    public Task CalendarRunsDayByDayThroughItsWorkerAndPagesTheDays() => InTemp("calendar-run", async folder =>
+    {
+        var project = await CalendarProjectAsync(folder);
+        Assert.Equal(4, (await Calendar(project, "calendar_preview", new { scenario = Works })).GetProperty("days").GetInt32());
+        await Assert.ThrowsAsync<InvalidDataException>(() => Calendar(project, "calendar_preview", new { scenario = Works with { Events = [Works.Events[0] with { LinkId = "zz" }] } }));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Calendar(project, "calendar_preview", new { scenario = Works }, project.Revision + 1));
+        string runId = await RunCalendarAsync(project);
+        Assert.Equal(100, (await Calendar(project, "calendar_day", new { runId, day = -1 })).GetProperty("arcs")[0].GetProperty("flow").GetDouble());
+        var closed = await Calendar(project, "calendar_day", new { runId, day = 1, limit = 2 });
+        Assert.True(closed.GetProperty("arcs")[0].GetProperty("closed").GetBoolean() && closed.GetProperty("arcs").GetArrayLength() == 2 && closed.GetProperty("total").GetInt32() == 3);
+        var points = (await Calendar(project, "calendar_series", new { runId })).GetProperty("points");
+        Assert.Equal((4, 100d, 120d), (points.GetArrayLength(), points[1].GetProperty("forced").GetDouble(), points[3].GetProperty("demand").GetDouble()));
+        // A corridor through the closed road has no time on the closed days, not zero.
+        var corridor = (await Calendar(project, "calendar_series", new { runId, ordinals = new[] { 0, 1 } })).GetProperty("points");
+        Assert.Equal(JsonValueKind.Null, corridor[1].GetProperty("corridorSeconds").ValueKind);
+        Assert.True(corridor[0].GetProperty("corridorSeconds").GetDouble() > 0);
+        await Assert.ThrowsAsync<ArgumentException>(() => Calendar(project, "calendar_day", new { runId, day = 4 }));
+    });
+
+    [Fact]
+    public Task BusRunningTimesFollowTheCalendarDaysRoadCosts() => InTemp("calendar-bus", async folder =>
+    {
+        var project = await CalendarProjectAsync(folder);
+        string runId = await RunCalendarAsync(project);
+        var pattern = new TransitDesignPattern("bus", "Bus", null, ["s1", "s2"], ["segment"], "vehicle", null, null, 5, "reviewed", "Synthetic",
+            new() { ["peak"] = 2 }, null, new TransitRoadAlignment(["ab", "bd"], 2, "Synthetic stop allowance"), null);
+        var plan = new TransitDesignPlan("Calendar bus", "weekday", "Synthetic", [new("peak", 420, 540)], [new("vehicle", "Bus", 50, 5)], [pattern], [], null);
+        Task<JsonElement> times(int day, TransitDesignPlan input) => TransitDesignService.DispatchAsync("transit_design_calendar_times", TransitDesignModel.Json(new
+        {
+            projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, runId, day, plan = input, patternId = "bus"
+        }));
+        // 10 s on each 100 m road at 36 km/h (barely slowed by 100 of 1000 veh/h) plus the 2 fixed minutes.
+        var open = await times(0, plan);
+        Assert.Equal(2 + 20 / 60.0, open.GetProperty("pattern").GetProperty("runningMinutes").GetDouble(), 3);
+        Assert.Equal(JsonValueKind.Null, (await times(1, plan)).GetProperty("pattern").GetProperty("runningMinutes").ValueKind);
+        await Assert.ThrowsAsync<InvalidDataException>(() => times(0, plan with { Patterns = [pattern with { RoadAlignment = pattern.RoadAlignment! with { LinkIds = ["bd", "ab"] } }] }));
+        await Assert.ThrowsAsync<InvalidDataException>(() => times(0, plan with { BusAccess = new() { ["ab"] = false } }));
+        var catalog = await TransitDesignService.DispatchAsync("transit_design_calendar_catalog", TransitDesignModel.Json(new
+        {
+            projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision
+        }));
+        Assert.Equal(runId, catalog.GetProperty("runs")[0].GetProperty("manifest").GetProperty("runId").GetString());
     });
 
     [Fact]
