@@ -190,9 +190,9 @@ public sealed class TransitTests
         using var db = BrasaRixProjectStore.OpenConnection(project.DatabasePath, Microsoft.Data.Sqlite.SqliteOpenMode.ReadWrite);
         db.Open();
         using var command = db.CreateCommand();
-        command.CommandText = "CREATE TABLE ms_assignment_runs(run_id TEXT,project_id TEXT,source_revision INTEGER,period_start TEXT,period_end TEXT,peak_vehicle_rate REAL,relative_gap REAL);" +
+        command.CommandText = "CREATE TABLE ms_assignment_runs(run_id TEXT,project_id TEXT,source_revision INTEGER,period_start TEXT,period_end TEXT,period_hours REAL,peak_vehicle_rate REAL,relative_gap REAL);" +
             "CREATE TABLE ms_assignment_arcs(run_id TEXT,link_ordinal INTEGER,flow_vehicles_per_hour REAL,travel_time_seconds REAL);" +
-            "INSERT INTO ms_assignment_runs VALUES($run,$project,$revision,'07:00','09:00',100,0);" +
+            "INSERT INTO ms_assignment_runs VALUES($run,$project,$revision,'07:00','09:00',2,100,0);" +
             "INSERT INTO ms_assignment_arcs SELECT $run,ordinal,CASE WHEN element_id IN ('ab','bd') THEN 100 ELSE 0 END,leng/10 FROM links;";
         command.Parameters.AddWithValue("$run", "source");
         command.Parameters.AddWithValue("$project", project.ProjectId);
@@ -248,6 +248,13 @@ public sealed class TransitTests
         Assert.Equal(JsonValueKind.Null, corridor[1].GetProperty("corridorSeconds").ValueKind);
         Assert.True(corridor[0].GetProperty("corridorSeconds").GetDouble() > 0);
         await Assert.ThrowsAsync<ArgumentException>(() => Calendar(project, "calendar_day", new { runId, day = 4 }));
+        Task<JsonElement> results(string command, object args) => ResultsStore.DispatchAsync(project.ProjectDirectory, command, TransitDesignModel.Json(args));
+        // Vehicle distance: 100 veh/h for 2 h over 0.1 km a road, on a-b-d before the works, on b-d alone while ab is closed.
+        var kpis = (await results("calendar_network_kpis", new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, runId })).GetProperty("days");
+        Assert.Equal((5, 40d, 20d), (kpis.GetArrayLength(), kpis[0].GetProperty("networkPerformance").GetProperty("vehicleDistanceKm").GetDouble(),
+            kpis[2].GetProperty("networkPerformance").GetProperty("vehicleDistanceKm").GetDouble()));
+        var arcPage = (await results("calendar_arc_page", new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, runId, day = 1 })).GetProperty("data");
+        Assert.True(arcPage.GetArrayLength() == 3 && arcPage[0].GetProperty("travelTimeSeconds").ValueKind == JsonValueKind.Null && arcPage[0].GetProperty("referenceSeconds").GetDouble() == 10);
     });
 
     [Fact]
