@@ -282,8 +282,10 @@ public sealed class TransitTests
         Assert.Equal(runId, catalog.GetProperty("runs")[0].GetProperty("manifest").GetProperty("runId").GetString());
     });
 
-    [Fact]
-    public Task ImportedTransitStudyRunsThroughTheStudyToolsAndPublishesItsReport() => InTemp("transit-study", async folder =>
+    private static string TransitWorker => Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "TransitWorker_GPT", "bin", "Debug", "net10.0", "BrasaRix.TransitWorker_GPT");
+
+    /// <summary>The packaged frequency example (three stops, three lines, 165 passengers) imported as a named study.</summary>
+    private static async Task<(BrasaRixProjectSnapshot Project, string Input, Func<object, JsonElement> Args)> TransitStudyAsync(string folder)
     {
         var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "transit-study", "Transit study",
             JsonSerializer.SerializeToElement(new { nodes = Array.Empty<object>(), zones = Array.Empty<object>(), links = Array.Empty<object>() }));
@@ -297,26 +299,57 @@ public sealed class TransitTests
             args["projectPath"] = root; args["expectedProjectId"] = project.ProjectId; args["expectedRevision"] = project.Revision;
             return JsonSerializer.SerializeToElement(args);
         }
+        string input = (await TransitSimulationAgent_GPT.Dispatch_GPT("transit_simulation_import", Args(new { inputPath = "study.json" }))).GetProperty("inputPath").GetString()!;
+        return (project, input, Args);
+    }
+
+    private static async Task<(string RunId, string Hash)> RunTransitStudyAsync(string input, Func<object, JsonElement> args)
+    {
+        string hash = (await SimulationNativeTools.DispatchAsync("simulation_inspect", args(new { mode = "frequency", action = "read", parameters = new { inputPath = input } }))).GetProperty("inputSha256").GetString()!;
+        string runId = (await SimulationNativeTools.DispatchAsync("simulation_configure", args(new { mode = "frequency", action = "run", parameters = new { inputPath = input, expectedInputSha256 = hash } }))).GetProperty("runId").GetString()!;
+        JsonElement job = default;
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; await Task.Delay(50))
+            if ((job = await TransportMethodsService.DispatchAsync("transport_methods_job", args(new { runId }))).GetProperty("status").GetProperty("state").GetString() != "running") break;
+        Assert.True(job.GetProperty("status").GetProperty("published").GetBoolean(), job.ToString());
+        return (runId, hash);
+    }
+
+    private static async Task WithTransitWorker(Func<Task> run)
+    {
         string? saved = Environment.GetEnvironmentVariable("BRASARIX_TRANSIT_HYPERPATH_WORKER");
-        Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_HYPERPATH_WORKER",
-            Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "TransitWorker_GPT", "bin", "Debug", "net10.0", "BrasaRix.TransitWorker_GPT"));
-        try
-        {
-            string input = (await TransitSimulationAgent_GPT.Dispatch_GPT("transit_simulation_import", Args(new { inputPath = "study.json" }))).GetProperty("inputPath").GetString()!;
-            await Assert.ThrowsAsync<InvalidDataException>(() => SimulationNativeTools.DispatchAsync("simulation_inspect", Args(new { mode = "schedule", action = "read", parameters = new { inputPath = input } })));
-            string hash = (await SimulationNativeTools.DispatchAsync("simulation_inspect", Args(new { mode = "frequency", action = "read", parameters = new { inputPath = input } }))).GetProperty("inputSha256").GetString()!;
-            await Assert.ThrowsAsync<InvalidOperationException>(() => SimulationNativeTools.DispatchAsync("simulation_configure", Args(new { mode = "frequency", action = "run", parameters = new { inputPath = input, expectedInputSha256 = new string('0', 64) } })));
-            string runId = (await SimulationNativeTools.DispatchAsync("simulation_configure", Args(new { mode = "frequency", action = "run", parameters = new { inputPath = input, expectedInputSha256 = hash } }))).GetProperty("runId").GetString()!;
-            JsonElement job = default;
-            for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; await Task.Delay(50))
-                if ((job = await TransportMethodsService.DispatchAsync("transport_methods_job", Args(new { runId }))).GetProperty("status").GetProperty("state").GetString() != "running") break;
-            Assert.True(job.GetProperty("status").GetProperty("published").GetBoolean(), job.ToString());
-            // Every passenger of the study's demand (100 + 40 + 25) is carried to a destination.
-            var skims = await TransportMethodsService.DispatchAsync("transport_methods_result", Args(new { runId, pointer = "/result/skims" }));
-            Assert.Equal(165, skims.GetProperty("value").EnumerateArray().Sum(pair => pair.GetProperty("passengers").GetDouble()));
-            var report = await TransitSimulationAgent_GPT.Dispatch_GPT("transit_simulation_report", Args(new { runId }));
-            Assert.True(!report.GetProperty("stale").GetBoolean() && File.Exists(report.GetProperty("reportPath").GetString()));
-        }
+        Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_HYPERPATH_WORKER", TransitWorker);
+        try { await run(); }
         finally { Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_HYPERPATH_WORKER", saved); }
-    });
+    }
+
+    [Fact]
+    public Task ImportedTransitStudyRunsThroughTheStudyToolsAndPublishesItsReport() => InTemp("transit-study", folder => WithTransitWorker(async () =>
+    {
+        var (_, input, args) = await TransitStudyAsync(folder);
+        await Assert.ThrowsAsync<InvalidDataException>(() => SimulationNativeTools.DispatchAsync("simulation_inspect", args(new { mode = "schedule", action = "read", parameters = new { inputPath = input } })));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => SimulationNativeTools.DispatchAsync("simulation_configure", args(new { mode = "frequency", action = "run", parameters = new { inputPath = input, expectedInputSha256 = new string('0', 64) } })));
+        var (runId, _) = await RunTransitStudyAsync(input, args);
+        // Every passenger of the study's demand (100 + 40 + 25) is carried to a destination.
+        var skims = await TransportMethodsService.DispatchAsync("transport_methods_result", args(new { runId, pointer = "/result/skims" }));
+        Assert.Equal(165, skims.GetProperty("value").EnumerateArray().Sum(pair => pair.GetProperty("passengers").GetDouble()));
+        var report = await TransitSimulationAgent_GPT.Dispatch_GPT("transit_simulation_report", args(new { runId }));
+        Assert.True(!report.GetProperty("stale").GetBoolean() && File.Exists(report.GetProperty("reportPath").GetString()));
+    }));
+
+    [Fact]
+    public Task TransitResultsPageTheirSkimsAndOdPairsAndSelectAStop() => InTemp("transit-results", folder => WithTransitWorker(async () =>
+    {
+        var (project, input, args) = await TransitStudyAsync(folder);
+        var (runId, hash) = await RunTransitStudyAsync(input, args);
+        Task<System.Text.Json.Nodes.JsonObject> study(object extra) =>
+            SimulationStudies.TransitAsync(project.ProjectDirectory, System.Text.Json.Nodes.JsonNode.Parse(args(extra).GetRawText())!.AsObject());
+        var skims = await study(new { mode = "frequency", operation = "skim-page", runId, expectedInputSha256 = hash, offset = 0, count = 2 });
+        Assert.Equal((3, 2), (skims["total"]!.GetValue<int>(), skims["rows"]!.AsArray().Count));
+        var od = (await study(new { mode = "frequency", operation = "od-matrix-page", runId, expectedInputSha256 = hash }))["rows"]!.AsArray();
+        Assert.Equal((165d, 165d), (od.Sum(row => row!["passengers"]!.GetValue<double>()), od.Sum(row => row!["served"]!.GetValue<double>())));
+        await Assert.ThrowsAsync<InvalidDataException>(() => study(new { mode = "frequency", operation = "od-matrix-page", runId, expectedInputSha256 = new string('0', 64) }));
+        // At the middle stop the A-B passengers change from line 1 to line 2, joined by those from C.
+        var stop = await study(new { mode = "frequency", operation = "select-stop", runId, expectedInputSha256 = hash, stopId = "s2" });
+        Assert.Equal((125d, 140d), (stop["boardings"]!.AsArray().Sum(b => b!["passengers"]!.GetValue<double>()), stop["alightings"]!.AsArray().Sum(a => a!["passengers"]!.GetValue<double>())));
+    }));
 }
