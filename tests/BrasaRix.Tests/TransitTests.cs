@@ -49,6 +49,34 @@ public sealed class TransitTests
     }
 
     [Fact]
+    public Task OperationalRunsAreSavedListedAndReopenedToSeedTheCrewStage() => InTemp("transit-operations", async folder =>
+    {
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "operations", "Operations", JsonSerializer.SerializeToElement(new { }));
+        string path = project.ProjectDirectory, file = Path.Combine(folder, "study.json");
+        File.WriteAllText(file, Study());
+        JsonElement args(object extra)
+        {
+            var node = JsonSerializer.SerializeToNode(extra)!.AsObject();
+            node["expectedProjectId"] = project.ProjectId; node["expectedRevision"] = project.Revision;
+            return JsonSerializer.SerializeToElement(node);
+        }
+        var session = new TransitOperationsSession();
+        // The crew stage needs vehicle blocks, from a run of this session or from a reopened result.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => session.Run(path, args(new { operation = "vehicles", seconds = 10 })));
+        await session.Import(path, file, args(new { }));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => session.Run(path, args(new { operation = "crew", seconds = 10 })));
+        var vehicles = await session.Run(path, args(new { operation = "vehicles", seconds = 10 }));
+        string id = vehicles.GetProperty("saved").GetProperty("id").GetString()!;
+        var listed = await TransitOperationsSession.List(path, args(new { }));
+        Assert.Equal((id, "vehicles", false), (listed[0].GetProperty("id").GetString(), listed[0].GetProperty("operation").GetString(), listed[0].GetProperty("stale").GetBoolean()));
+        var reopened = new TransitOperationsSession();
+        await reopened.Open(path, args(new { id }));
+        var crew = await reopened.Run(path, args(new { operation = "crew", seconds = 10 }));
+        Assert.NotEmpty(crew.GetProperty("saved").GetProperty("result").GetProperty("duties").EnumerateArray());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => reopened.Open(path, JsonSerializer.SerializeToElement(new { id, expectedProjectId = project.ProjectId, expectedRevision = project.Revision + 1 })));
+    });
+
+    [Fact]
     public void CalendarArchiveKeepsDaysAndEventsAreHalfOpen()
     {
         string folder = Directory.CreateTempSubdirectory("calendar-archive").FullName;
