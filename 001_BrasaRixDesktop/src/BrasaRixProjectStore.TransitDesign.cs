@@ -45,7 +45,7 @@ internal static partial class BrasaRixProjectStore {
         }
         if (command == "transit_design_load") {
             var loadedVersion = LoadVersion(MatrixNativeCommands.Required(args, "versionId"));
-            return V(new { version = loadedVersion, stale = loadedVersion.GetProperty("sourceRevision").GetInt64() != state.Revision, currentRevision = state.Revision, currentProjectId = state.ProjectId });
+            return V(new { document = loadedVersion, stale = loadedVersion.GetProperty("sourceRevision").GetInt64() != state.Revision, currentRevision = state.Revision, currentProjectId = state.ProjectId });
         }
         if (command == "transit_design_search") {
             string collection = MatrixNativeCommands.Required(args, "collection");
@@ -145,13 +145,13 @@ internal static partial class BrasaRixProjectStore {
         if (parent is not null && LoadVersion(parent).GetProperty("sourceRevision").GetInt64() != state.Revision) throw new InvalidOperationException("The parent design belongs to a different model revision; create a new plan after reviewing source references.");
         string id = Guid.NewGuid().ToString("N"), created = DateTimeOffset.UtcNow.ToString("O");
         // formatVersion is 2 when any pattern carries a drawing, and 1 otherwise.
-        var version = V(new { formatVersion = plan.Patterns.Any(p => p.Drawing is not null) ? 2 : 1, id, parentId = parent, projectId = state.ProjectId, sourceRevision = state.Revision, createdUtc = created, sourceHash, plan, evaluation, referencedGeometry, referencedFeatures = referenced });
+        var version = V(new { formatVersion = plan.Patterns.Any(p => p.Drawing is not null) ? 2 : 1, versionId = id, parentId = parent, projectId = state.ProjectId, sourceRevision = state.Revision, createdUtc = created, sourceHash, plan, report = evaluation, referencedGeometry, referencedFeatures = referenced });
         // The INSERT is positional, so its values must follow the table's column order. Creating
         // the table inside the same transaction means it is rolled back if the insert fails.
         using var c = db.CreateCommand(); c.Transaction = tx; c.CommandText = "CREATE TABLE IF NOT EXISTS ms_transit_design_versions (\r\n    id TEXT PRIMARY KEY, parent_id TEXT, project_id TEXT NOT NULL,\r\n    source_revision INTEGER NOT NULL, name TEXT NOT NULL,\r\n    created_utc TEXT NOT NULL, document TEXT NOT NULL);\r\nINSERT INTO ms_transit_design_versions VALUES($id,$parent,$project,$revision,$name,$created,$document);";
         // Commit comes last. If an earlier step throws, the transaction is disposed uncommitted
         // and nothing is kept.
-        c.Parameters.AddWithValue("$id", id); c.Parameters.AddWithValue("$parent", parent ?? (object)DBNull.Value); c.Parameters.AddWithValue("$project", state.ProjectId); c.Parameters.AddWithValue("$revision", state.Revision); c.Parameters.AddWithValue("$name", plan.Name); c.Parameters.AddWithValue("$created", created); c.Parameters.AddWithValue("$document", version.GetRawText()); c.ExecuteNonQuery(); tx.Commit(); return V(new { saved = true, version });
+        c.Parameters.AddWithValue("$id", id); c.Parameters.AddWithValue("$parent", parent ?? (object)DBNull.Value); c.Parameters.AddWithValue("$project", state.ProjectId); c.Parameters.AddWithValue("$revision", state.Revision); c.Parameters.AddWithValue("$name", plan.Name); c.Parameters.AddWithValue("$created", created); c.Parameters.AddWithValue("$document", version.GetRawText()); c.ExecuteNonQuery(); tx.Commit(); return V(new { saved = true, document = version });
     }
     /// <summary>
     /// Features without a properties member are read as flat objects.

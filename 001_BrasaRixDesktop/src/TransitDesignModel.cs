@@ -243,7 +243,7 @@ internal static class TransitDesignModel
         return Json(new
         {
             status = issues.Any(i => i.Severity is "error" or "violation") ? "violations" : "incomplete",
-            feasible = !issues.Any(i => i.Severity == "error"),
+            structurallyValid = !issues.Any(i => i.Severity == "error"),
             supply,
             fleet,
             issues,

@@ -380,4 +380,36 @@ public sealed class TransitTests
         var stop = await study(new { mode = "frequency", operation = "select-stop", runId, expectedInputSha256 = hash, stopId = "s2" });
         Assert.Equal((125d, 140d), (stop["boardings"]!.AsArray().Sum(b => b!["passengers"]!.GetValue<double>()), stop["alightings"]!.AsArray().Sum(a => a!["passengers"]!.GetValue<double>())));
     }));
+
+    [Fact]
+    public Task SavedDesignBecomesANativeFrequencyStudyAndBrokenDesignsAreNotSaved() => InTemp("transit-native", async folder =>
+    {
+        object stop(string id, double lon) => new { type = "Feature", properties = new { id, name = "Fermata " + id }, geometry = new { type = "Point", coordinates = new[] { lon, 43.0 } } };
+        var created = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "native", "Native study", TransitDesignModel.Json(new
+        {
+            stops = new[] { stop("A", 11.0), stop("B", 11.01) },
+            line_segments = new[] { new { type = "Feature", properties = new { id = "AB", tail = "A", head = "B", leng = 1000 },
+                geometry = new { type = "LineString", coordinates = new[] { new[] { 11.0, 43.0 }, new[] { 11.01, 43.0 } } } } }
+        }));
+        var project = await BrasaRixProjectStore.InspectAsync(created.ProjectDirectory);
+        var pattern = new TransitDesignPattern("L1", "Linea", null, ["A", "B"], ["AB"], "bus", null, 10, 0, "reviewed", "Synthetic", new() { ["peak"] = 6 });
+        var plan = new TransitDesignPlan("Piano", "Feriale", "Synthetic", [new TransitDesignPeriod("peak", 420, 540)], [new TransitDesignVehicle("bus", "Bus", 80, 4)], [pattern], [], null);
+        Task<JsonElement> save(TransitDesignPlan value) => TransitDesignService.DispatchAsync("transit_design_save",
+            TransitDesignModel.Json(new { projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, plan = value }));
+        // A segment running against the stop order (B to A) or missing from the project is a structural error: nothing is saved.
+        await Assert.ThrowsAsync<InvalidDataException>(() => save(plan with { Patterns = [pattern with { StopIds = ["B", "A"] }] }));
+        await Assert.ThrowsAsync<InvalidDataException>(() => save(plan with { Patterns = [pattern with { SegmentIds = ["AC"] }] }));
+        string versionId = (await save(plan)).GetProperty("document").GetProperty("versionId").GetString()!;
+        Assert.Equal(versionId, (await TransitPreparation_GPT.Designs_GPT(project.ProjectDirectory))["versions"]![0]!["id"]!.ToString());
+        var document = await TransitPreparation_GPT.Design_GPT(project.ProjectDirectory, versionId);
+        var demand = System.Text.Json.Nodes.JsonNode.Parse("""[{"origin":"A","destination":"B","passengersPerHour":50}]""")!.AsArray();
+        System.Text.Json.Nodes.JsonArray times(double seconds) => System.Text.Json.Nodes.JsonNode.Parse($$"""[{"patternId":"L1","segmentSeconds":[{{seconds}}],"evidence":"Synthetic"}]""")!.AsArray();
+        // The segment times must add up to the plan's 10 running minutes.
+        Assert.Throws<InvalidDataException>(() => TransitPreparation_GPT.NativeRequest_GPT(project, document, "peak", times(500), demand, 60, "Synthetic"));
+        var request = TransitPreparation_GPT.NativeRequest_GPT(project, document, "peak", times(600), demand, 60, "Synthetic");
+        string path = await TransitPreparation_GPT.Save_GPT(project, request);
+        using var study = JsonDocument.Parse(File.ReadAllText(Path.Combine(project.ProjectDirectory, path)));
+        Assert.Equal(versionId, study.RootElement.GetProperty("nativeSource").GetProperty("versionId").GetString());
+        Assert.Equal("AB", study.RootElement.GetProperty("provenance").GetProperty("infrastructureSupport").GetProperty("line_segments")[0].GetProperty("properties").GetProperty("id").GetString());
+    });
 }
