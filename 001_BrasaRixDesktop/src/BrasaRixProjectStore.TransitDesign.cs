@@ -136,7 +136,7 @@ internal static partial class BrasaRixProjectStore {
         // The snapshot is sorted by ordinal key, so the same references serialize identically and
         // give the same lowercase hex SHA-256.
         var evaluation = TransitDesignModel.Evaluate(plan, travel, issues); string sourceHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(snapshot)))).ToLowerInvariant(); var referenced = snapshot.Where(x => x.Key.StartsWith("stops/", StringComparison.Ordinal)).Select(x => x.Value).ToArray();
-        if (!write) return V(new { evaluation, referencedGeometry, referencedFeatures = referenced, sourceHash, revision = state.Revision });
+        if (!write) return V(new { report = evaluation, referencedGeometry, referencedFeatures = referenced, sourceHash, revision = state.Revision });
         // Only saves reach this point. A plan that fails structural validation is never stored.
         if (!evaluation.GetProperty("structurallyValid").GetBoolean()) throw new InvalidDataException("Fix missing references and directed-segment errors before saving. Use Check plan for details.");
         string? parent = args.TryGetProperty("parentId", out var parentElement) && parentElement.ValueKind != JsonValueKind.Null ? parentElement.GetString() : null;

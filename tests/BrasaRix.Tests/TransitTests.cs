@@ -398,7 +398,11 @@ public sealed class TransitTests
             TransitDesignModel.Json(new { projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, plan = value }));
         // A segment running against the stop order (B to A) or missing from the project is a structural error: nothing is saved.
         await Assert.ThrowsAsync<InvalidDataException>(() => save(plan with { Patterns = [pattern with { StopIds = ["B", "A"] }] }));
-        await Assert.ThrowsAsync<InvalidDataException>(() => save(plan with { Patterns = [pattern with { SegmentIds = ["AC"] }] }));
+        var missing = await TransitDesignService.DispatchAsync("transit_design_validate", TransitDesignModel.Json(new
+        {
+            projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, plan = plan with { Patterns = [pattern with { SegmentIds = ["AC"] }] }
+        }));
+        Assert.False(missing.GetProperty("report").GetProperty("structurallyValid").GetBoolean());
         string versionId = (await save(plan)).GetProperty("document").GetProperty("versionId").GetString()!;
         Assert.Equal(versionId, (await TransitPreparation_GPT.Designs_GPT(project.ProjectDirectory))["versions"]![0]!["id"]!.ToString());
         var document = await TransitPreparation_GPT.Design_GPT(project.ProjectDirectory, versionId);
