@@ -244,10 +244,10 @@ internal static partial class MatrixStore
             int index = 0;
             foreach (var layer in layers.EnumerateArray())
             {
-                string? id = Text(layer, "id", "layerId", "layer", "speed_id");
+                string? id = Text(layer, "id", "layerId", "layer", "speed_id", "class_id");
                 if (!ValidId(id) || !ids.Add(id!)) throw new InvalidDataException("Matrix layer ids must be unique non-empty strings.");
-                string kind = Text(layer, "kind", "metric") ?? "demand";
-                string implicitStatus = Text(layer, "implicitStatus", "missingStatus", "missing", "semantics", "zeroMeaning", "accumulation", "diagonal")
+                string kind = Text(layer, "kind", "metric", "state") ?? "demand";
+                string implicitStatus = Text(layer, "implicitStatus", "missingStatus", "missing", "semantics", "zeroMeaning", "accumulation", "diagonal", "cellPolicy")
                     ?? (kind == "skim" ? "missing" : "zero");
                 if (implicitStatus is not ("zero" or "missing")) implicitStatus = kind == "skim" ? "missing" : "zero";
                 double? expected = TryGet(layer, out var total, "expectedTotal", "total", "grandTotal") && total.ValueKind == JsonValueKind.Number
@@ -255,7 +255,7 @@ internal static partial class MatrixStore
                 using var insert = Command(c, t, "INSERT INTO ms_matrix_layers(run_id,layer_id,ordinal,name,unit,kind,implicit_status,expected_total) " +
                     "VALUES($run,$layer,$ordinal,$name,$unit,$kind,$implicit,$expected)",
                     ("$run", runId), ("$layer", id), ("$ordinal", index++), ("$name", Text(layer, "name", "label") ?? id),
-                    ("$unit", Text(layer, "unit", "units", "quantity", "temporalUnit") ?? ""), ("$kind", kind), ("$implicit", implicitStatus), ("$expected", expected));
+                    ("$unit", Text(layer, "unit", "units", "quantity", "temporalUnit", "totalMethod") ?? ""), ("$kind", kind), ("$implicit", implicitStatus), ("$expected", expected));
                 insert.ExecuteNonQuery();
             }
             token.ThrowIfCancellationRequested();
@@ -411,7 +411,7 @@ internal static partial class MatrixStore
                 continue;
             }
             if (row.ValueKind != JsonValueKind.Object) throw new InvalidDataException("Matrix rows must be objects.");
-            string? layer = TryGet(row, out var l, "layerId", "layer", "speed_id") && l.ValueKind == JsonValueKind.String ? l.GetString() : null;
+            string? layer = TryGet(row, out var l, "layerId", "layer", "speed_id", "class_id") && l.ValueKind == JsonValueKind.String ? l.GetString() : null;
             int origin = TryGet(row, out var o, "origin", "row", "o", "i") ? Integer(o) : throw new InvalidDataException("A matrix row needs an origin.");
             int destination = TryGet(row, out var d, "destination", "column", "d", "j") ? Integer(d) : throw new InvalidDataException("A matrix row needs a destination.");
             double? value = null; string? status = null;
