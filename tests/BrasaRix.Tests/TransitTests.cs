@@ -242,13 +242,15 @@ public sealed class TransitTests
     private static readonly CalendarScenario Works = new("Works", "source", CalendarStart, CalendarStart.AddDays(3), .5, 0, 0,
         [new CalendarEvent("close", "Works", CalendarStart.AddDays(1), CalendarStart.AddDays(3), "closure", "ab"), new CalendarEvent("grow", "Growth", CalendarStart.AddDays(3), null, "demand", null, 1.2)]);
 
-    private static async Task<string> RunCalendarAsync(BrasaRixProjectSnapshot project)
+    /// <summary>Starts the calendar (or resumes the given run) through its worker and waits for it to complete.</summary>
+    private static async Task<string> RunCalendarAsync(BrasaRixProjectSnapshot project, string? resume = null)
     {
         string? saved = Environment.GetEnvironmentVariable("BRASARIX_CALENDAR_WORKER");
         Environment.SetEnvironmentVariable("BRASARIX_CALENDAR_WORKER", CalendarWorker);
         try
         {
-            string runId = (await Calendar(project, "calendar_start", new { scenario = Works })).GetProperty("runId").GetString()!;
+            string runId = (await (resume is null ? Calendar(project, "calendar_start", new { scenario = Works }) : Calendar(project, "calendar_resume", new { runId = resume })))
+                .GetProperty("runId").GetString()!;
             string? state = null;
             for (var deadline = DateTime.UtcNow.AddSeconds(30); state != "completed" && DateTime.UtcNow < deadline; await Task.Delay(100))
                 state = (await Calendar(project, "calendar_status", new { runId })).GetProperty("status").GetProperty("state").GetString();
@@ -276,6 +278,13 @@ public sealed class TransitTests
         Assert.Equal(JsonValueKind.Null, corridor[1].GetProperty("corridorSeconds").ValueKind);
         Assert.True(corridor[0].GetProperty("corridorSeconds").GetDouble() > 0);
         await Assert.ThrowsAsync<ArgumentException>(() => Calendar(project, "calendar_day", new { runId, day = 4 }));
+        // A completed run is not started again; an interrupted one is, and rebuilds the same days.
+        Assert.True((await Calendar(project, "calendar_resume", new { runId })).GetProperty("resumed").GetBoolean());
+        string folderOfRun = CalendarFiles.Folder(project.ProjectDirectory, runId);
+        string before = JsonSerializer.Serialize(CalendarResultArchive.ReadDay(CalendarResultArchive.DayPath(folderOfRun, 3)), CalendarFiles.Json);
+        CalendarFiles.Write(Path.Combine(folderOfRun, "status.json"), new CalendarProgress("interrupted", 2, 4, null, null, null, null, null, null, null, null, null));
+        await RunCalendarAsync(project, runId);
+        Assert.Equal(before, JsonSerializer.Serialize(CalendarResultArchive.ReadDay(CalendarResultArchive.DayPath(folderOfRun, 3)), CalendarFiles.Json));
         Task<JsonElement> results(string command, object args) => ResultsStore.DispatchAsync(project.ProjectDirectory, command, TransitDesignModel.Json(args));
         // Vehicle distance: 100 veh/h for 2 h over 0.1 km a road, on a-b-d before the works, on b-d alone while ab is closed.
         var kpis = (await results("calendar_network_kpis", new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, runId })).GetProperty("days");
