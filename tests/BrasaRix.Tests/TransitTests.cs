@@ -424,5 +424,19 @@ public sealed class TransitTests
         using var study = JsonDocument.Parse(File.ReadAllText(Path.Combine(project.ProjectDirectory, path)));
         Assert.Equal(versionId, study.RootElement.GetProperty("nativeSource").GetProperty("versionId").GetString());
         Assert.Equal("AB", study.RootElement.GetProperty("provenance").GetProperty("infrastructureSupport").GetProperty("line_segments")[0].GetProperty("properties").GetProperty("id").GetString());
+        // The study runs on the saved design: its 50 passengers an hour ride line L1 from A to B.
+        await WithTransitWorker(async () =>
+        {
+            var args = new System.Text.Json.Nodes.JsonObject { ["method"] = "transit-hyperpath", ["inputPath"] = path };
+            args["expectedInputSha256"] = (await TransitSimulationService_GPT.Call_GPT(project.ProjectDirectory, "prepare", args)).GetProperty("inputSha256").GetString();
+            string runId = (await TransitSimulationService_GPT.Call_GPT(project.ProjectDirectory, "start", args)).GetProperty("runId").GetString()!;
+            JsonElement job = default;
+            for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; await Task.Delay(50))
+                if ((job = await TransitSimulationService_GPT.Call_GPT(project.ProjectDirectory, "job", new() { ["runId"] = runId })).GetProperty("status").GetProperty("state").GetString() != "running") break;
+            Assert.True(job.GetProperty("status").GetProperty("published").GetBoolean(), job.ToString());
+            var skims = await TransitSimulationService_GPT.Call_GPT(project.ProjectDirectory, "result", new() { ["runId"] = runId, ["pointer"] = "/result/skims" });
+            Assert.Equal(50, skims.GetProperty("value")[0].GetProperty("passengers").GetDouble());
+            Assert.Equal(JsonValueKind.Number, skims.GetProperty("value")[0].GetProperty("expectedGeneralizedSeconds").ValueKind);
+        });
     });
 }

@@ -5,12 +5,16 @@
 // model.walks, model.transferSeconds, model.demand in passengers) and writes the
 // brasarix-transit-result-gpt-v1 result the desktop publishes. Each OD pair goes all-or-nothing on
 // its least generalized-cost path (access, half-headway wait, ride, transfer, walk, egress, weighted
-// by the first user class); common-line waiting and capacity effects are not modelled. Schedule
-// inputs, design-version sources and the --platform-waiting helper are refused. --select-stop rebuilds
-// the same graph and sums the report's arc flows boarding and alighting at one stop, per line.
+// by the first user class); common-line waiting and capacity effects are not modelled. A design-version
+// source (nativeSource) is read from the project database as the full engine reads it: the saved version
+// of the expected project revision, its patterns running in the period, timed by the reviewed segment
+// seconds plus the alighting seconds, joined to zones by the reviewed access and walks. Schedule inputs
+// and the --platform-waiting helper are refused. --select-stop rebuilds the same graph and sums the
+// report's arc flows boarding and alighting at one stop, per line.
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.Data.Sqlite;
 
 bool selectStop = args.Length == 4 && args[0] == "--select-stop";
 if (!selectStop && (args.Length != 2 || args[0].StartsWith("--", StringComparison.Ordinal)))
@@ -21,6 +25,15 @@ if (!selectStop && (args.Length != 2 || args[0].StartsWith("--", StringCompariso
 byte[] bytes = File.ReadAllBytes(args[selectStop ? 1 : 0]);
 var input = JsonNode.Parse(bytes)!.AsObject();
 var model = input["model"] as JsonObject;
+if (model is null && input["nativeSource"] is JsonObject native)
+{
+    try { model = NativeModel(native, input["demand"]?.AsArray() ?? []); }
+    catch (Exception error) when (error is InvalidDataException or InvalidOperationException or SqliteException)
+    {
+        Console.Error.WriteLine(error.Message);
+        return 1;
+    }
+}
 if (model is null || model["mode"]?.GetValue<string>() != "frequency")
 {
     Console.Error.WriteLine("Only prepared frequency models can be assigned by this worker; schedule and design-version inputs need the full transit engine.");
@@ -167,3 +180,40 @@ var result = new JsonObject
 };
 File.WriteAllText(args[1], result.ToJsonString());
 return 0;
+
+static JsonObject NativeModel(JsonObject native, JsonArray demand)
+{
+    string project = native["projectPath"]!.GetValue<string>();
+    string directory = Directory.Exists(project) ? Path.GetFullPath(project) : Path.GetDirectoryName(Path.GetFullPath(project))!;
+    using var db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Path.Combine(directory, "project.sqlite"), Mode = SqliteOpenMode.ReadOnly }.ToString());
+    db.Open();
+    using var command = db.CreateCommand();
+    command.CommandText = "SELECT v.document FROM ms_transit_design_versions v JOIN project_state s ON s.project_id=v.project_id AND s.revision=v.source_revision WHERE v.id=$id AND v.project_id=$p AND v.source_revision=$r";
+    command.Parameters.AddWithValue("$id", native["versionId"]!.GetValue<string>());
+    command.Parameters.AddWithValue("$p", native["expectedProjectId"]!.GetValue<string>());
+    command.Parameters.AddWithValue("$r", native["expectedRevision"]!.GetValue<long>());
+    var plan = JsonNode.Parse(command.ExecuteScalar() as string ?? throw new InvalidDataException("The saved design must belong to this exact project and revision."))!["plan"]!;
+    string period = native["periodId"]!.GetValue<string>();
+    double alight = native["alightSeconds"]?.GetValue<double>() ?? 0;
+    var patterns = new JsonArray();
+    foreach (var pattern in plan["patterns"]!.AsArray())
+    {
+        double perHour = pattern!["frequencies"]?[period]?.GetValue<double>() ?? 0;
+        if (perHour <= 0) continue;
+        string id = pattern["id"]!.GetValue<string>();
+        var times = native["times"]!.AsArray().SingleOrDefault(t => t!["patternId"]!.GetValue<string>() == id)
+            ?? throw new InvalidDataException("Supply segment times for exactly the active transit patterns.");
+        patterns.Add(new JsonObject
+        {
+            ["id"] = id, ["stops"] = pattern["stopIds"]!.DeepClone(), ["departuresPerHour"] = perHour,
+            ["runSeconds"] = new JsonArray(times["segmentSeconds"]!.AsArray().Select(t => (JsonNode?)(t!.GetValue<double>() + alight)).ToArray())
+        });
+    }
+    if (patterns.Count == 0) throw new InvalidDataException("No transit pattern runs in this period.");
+    var stops = patterns.SelectMany(p => p!["stops"]!.AsArray().Select(s => s!.GetValue<string>())).Distinct(StringComparer.Ordinal);
+    return new JsonObject
+    {
+        ["mode"] = "frequency", ["transferSeconds"] = 0.0, ["stops"] = new JsonArray(stops.Select(s => (JsonNode?)new JsonObject { ["id"] = s }).ToArray()),
+        ["patterns"] = patterns, ["access"] = native["access"]!.DeepClone(), ["walks"] = native["walks"]?.DeepClone() ?? new JsonArray(), ["demand"] = demand.DeepClone()
+    };
+}
