@@ -439,4 +439,37 @@ public sealed class TransitTests
             Assert.Equal(JsonValueKind.Number, skims.GetProperty("value")[0].GetProperty("expectedGeneralizedSeconds").ValueKind);
         });
     });
+
+    [Fact]
+    public Task RoadPickingViewsAndSearchesDirectedRoadsWithTheirBusAccess() => InTemp("transit-roads", async folder =>
+    {
+        var at = new Dictionary<string, double[]> { ["A"] = [12.45, 41.90], ["B"] = [12.46, 41.90], ["C"] = [12.47, 41.90] };
+        object point(string id) => new { type = "Feature", properties = new { id }, geometry = new { type = "Point", coordinates = at[id] } };
+        object road(string? id, string tail, string head, double? bus) => new { type = "Feature", properties = new { id, tail, head, leng = 800, tsys = bus is null ? null : new { bus } },
+            geometry = new { type = "LineString", coordinates = new[] { at[tail], at[head] } } };
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "roads", "Roads", TransitDesignModel.Json(new
+        {
+            nodes = at.Keys.Select(point), stops = at.Keys.Select(point),
+            links = new[] { road("AB", "A", "B", 1), road("BC", "B", "C", null), road("BA", "B", "A", 0), road(null, "C", "B", 1) }
+        }));
+        Task<JsonElement> call(string command, object extra)
+        {
+            var args = JsonSerializer.SerializeToNode(extra)!.AsObject();
+            args["projectPath"] = project.ProjectDirectory; args["expectedProjectId"] = project.ProjectId; args["expectedRevision"] = project.Revision;
+            return TransitDesignService.DispatchAsync(command, JsonSerializer.SerializeToElement(args));
+        }
+        var view = (await call("transit_design_road_view", new { bounds = new { west = 12.44, south = 41.89, east = 12.48, north = 41.91 }, linkIds = Array.Empty<string>() }))
+            .GetProperty("features").EnumerateArray().ToDictionary(TransitDesignDrawing.Id, road => road.GetProperty("properties").GetProperty("transitBusAllowed"));
+        // A road without a source id is named by its native ordinal; bus access is allowed, unknown or denied as the source says.
+        Assert.Equal(["AB", "BC", "BA", "@link-ordinal:3"], view.Keys);
+        Assert.Equal([JsonValueKind.True, JsonValueKind.Null, JsonValueKind.False, JsonValueKind.True], view.Values.Select(v => v.ValueKind));
+        // A selected road outside the viewport is still returned, once.
+        var far = (await call("transit_design_road_view", new { bounds = new { west = 0, south = 0, east = 1, north = 1 }, linkIds = new[] { "AB", "AB" } })).GetProperty("features");
+        Assert.Equal("AB", Assert.Single(far.EnumerateArray().Select(TransitDesignDrawing.Id)));
+        await Assert.ThrowsAsync<InvalidDataException>(() => call("transit_design_road_view", new { bounds = new { west = 0, south = 0, east = 1, north = 1 }, linkIds = new[] { "ZZ" } }));
+        // Searching the roads leaving B lists the two directed roads that start there.
+        var outgoing = (await call("transit_design_search", new { collection = "links", search = "", tail = "B" })).GetProperty("items");
+        Assert.Equal(["BC", "BA"], outgoing.EnumerateArray().Select(item => item.GetProperty("id").GetString()));
+        await Assert.ThrowsAsync<InvalidDataException>(() => call("transit_design_search", new { collection = "zones" }));
+    });
 }
