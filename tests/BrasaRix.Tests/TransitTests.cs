@@ -390,17 +390,24 @@ public sealed class TransitTests
         Assert.Equal((125d, 140d), (stop["boardings"]!.AsArray().Sum(b => b!["passengers"]!.GetValue<double>()), stop["alightings"]!.AsArray().Sum(a => a!["passengers"]!.GetValue<double>())));
     }));
 
-    [Fact]
-    public Task SavedDesignBecomesANativeFrequencyStudyAndBrokenDesignsAreNotSaved() => InTemp("transit-native", async folder =>
+    /// <summary>Stops A and B, the 1 km segment AB between them and the source route R1 over it.</summary>
+    private static async Task<BrasaRixProjectIdentity> DesignProjectAsync(string folder)
     {
         object stop(string id, double lon) => new { type = "Feature", properties = new { id, name = "Fermata " + id }, geometry = new { type = "Point", coordinates = new[] { lon, 43.0 } } };
+        var line = new[] { new[] { 11.0, 43.0 }, new[] { 11.01, 43.0 } };
         var created = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "native", "Native study", TransitDesignModel.Json(new
         {
             stops = new[] { stop("A", 11.0), stop("B", 11.01) },
-            line_segments = new[] { new { type = "Feature", properties = new { id = "AB", tail = "A", head = "B", leng = 1000 },
-                geometry = new { type = "LineString", coordinates = new[] { new[] { 11.0, 43.0 }, new[] { 11.01, 43.0 } } } } }
+            line_segments = new[] { new { type = "Feature", properties = new { id = "AB", tail = "A", head = "B", leng = 1000 }, geometry = new { type = "LineString", coordinates = line } } },
+            transit_routes = new[] { new { type = "Feature", properties = new { id = "R1", name = "Linea R1", stops = new[] { "A", "B" }, segments = new[] { "AB" } }, geometry = new { type = "LineString", coordinates = line } } }
         }));
-        var project = await BrasaRixProjectStore.InspectAsync(created.ProjectDirectory);
+        return await BrasaRixProjectStore.InspectAsync(created.ProjectDirectory);
+    }
+
+    [Fact]
+    public Task SavedDesignBecomesANativeFrequencyStudyAndBrokenDesignsAreNotSaved() => InTemp("transit-native", async folder =>
+    {
+        var project = await DesignProjectAsync(folder);
         var pattern = new TransitDesignPattern("L1", "Linea", null, ["A", "B"], ["AB"], "bus", null, 10, 0, "reviewed", "Synthetic", new() { ["peak"] = 6 });
         var plan = new TransitDesignPlan("Piano", "Feriale", "Synthetic", [new TransitDesignPeriod("peak", 420, 540)], [new TransitDesignVehicle("bus", "Bus", 80, 4)], [pattern], [], null);
         Task<JsonElement> save(TransitDesignPlan value) => TransitDesignService.DispatchAsync("transit_design_save",
@@ -471,5 +478,33 @@ public sealed class TransitTests
         var outgoing = (await call("transit_design_search", new { collection = "links", search = "", tail = "B" })).GetProperty("items");
         Assert.Equal(["BC", "BA"], outgoing.EnumerateArray().Select(item => item.GetProperty("id").GetString()));
         await Assert.ThrowsAsync<InvalidDataException>(() => call("transit_design_search", new { collection = "zones" }));
+    });
+
+    [Fact]
+    public Task ImportedRoutesKeepTheirStructureAndRedrawingClearsOperatingAssumptions() => InTemp("transit-drawing", async folder =>
+    {
+        var project = await DesignProjectAsync(folder);
+        Task<JsonElement> call(string command, object extra)
+        {
+            var args = JsonSerializer.SerializeToNode(extra, TransitDesignModel.Options)!.AsObject();
+            args["projectPath"] = project.ProjectDirectory; args["expectedProjectId"] = project.ProjectId; args["expectedRevision"] = project.Revision;
+            return TransitDesignService.DispatchAsync(command, JsonSerializer.SerializeToElement(args));
+        }
+        // A source route brings its ordered stops and segments, and no invented frequencies.
+        var imported = JsonSerializer.Deserialize<TransitDesignPattern>((await call("transit_design_import_route", new { routeId = "R1" })).GetProperty("pattern"), TransitDesignModel.Options)!;
+        Assert.Equal(["A", "B", "AB"], imported.StopIds.Concat(imported.SegmentIds));
+        Assert.Empty(imported.Frequencies);
+        await Assert.ThrowsAsync<InvalidDataException>(() => call("transit_design_import_route", new { routeId = "R9" }));
+        var pattern = imported with { VehicleTypeId = "bus", RunningMinutes = 10, TurnaroundMinutes = 2, EngineeringStatus = "reviewed", Frequencies = new() { ["peak"] = 6 } };
+        var source = await call("transit_design_drawing_source", new { pattern });
+        var drawing = System.Text.Json.Nodes.JsonNode.Parse(JsonSerializer.Serialize(new { stopIds = new[] { "A", "B" }, stops = source.GetProperty("stops"), segments = source.GetProperty("segments") }))!;
+        var kept = JsonSerializer.Deserialize<TransitDesignPattern>((await call("transit_design_accept_drawing", new { pattern, drawing })).GetProperty("pattern"), TransitDesignModel.Options)!;
+        Assert.Equal(["A", "B"], kept.StopIds);
+        Assert.True(kept.RunningMinutes is null && kept.EngineeringStatus == "unknown");
+        // A moved stop becomes a new design stop instead of overwriting the model's stop.
+        drawing["stops"]![1]!["geometry"]!["coordinates"]![0] = 11.0101;
+        var moved = JsonSerializer.Deserialize<TransitDesignPattern>((await call("transit_design_accept_drawing", new { pattern, drawing })).GetProperty("pattern"), TransitDesignModel.Options)!;
+        Assert.Equal("A", moved.StopIds[0]);
+        Assert.StartsWith(TransitDesignDrawing.Prefix(pattern), moved.StopIds[1]);
     });
 }
