@@ -49,6 +49,34 @@ public sealed class TransitTests
     }
 
     [Fact]
+    public Task OperationalRunsAreSavedListedAndReopenedToSeedTheCrewStage() => InTemp("transit-operations", async folder =>
+    {
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "operations", "Operations", JsonSerializer.SerializeToElement(new { }));
+        string path = project.ProjectDirectory, file = Path.Combine(folder, "study.json");
+        File.WriteAllText(file, Study());
+        JsonElement args(object extra)
+        {
+            var node = JsonSerializer.SerializeToNode(extra)!.AsObject();
+            node["expectedProjectId"] = project.ProjectId; node["expectedRevision"] = project.Revision;
+            return JsonSerializer.SerializeToElement(node);
+        }
+        var session = new TransitOperationsSession();
+        // The crew stage needs vehicle blocks, from a run of this session or from a reopened result.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => session.Run(path, args(new { operation = "vehicles", seconds = 10 })));
+        await session.Import(path, file, args(new { }));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => session.Run(path, args(new { operation = "crew", seconds = 10 })));
+        var vehicles = await session.Run(path, args(new { operation = "vehicles", seconds = 10 }));
+        string id = vehicles.GetProperty("saved").GetProperty("id").GetString()!;
+        var listed = await TransitOperationsSession.List(path, args(new { }));
+        Assert.Equal((id, "vehicles", false), (listed[0].GetProperty("id").GetString(), listed[0].GetProperty("operation").GetString(), listed[0].GetProperty("stale").GetBoolean()));
+        var reopened = new TransitOperationsSession();
+        await reopened.Open(path, args(new { id }));
+        var crew = await reopened.Run(path, args(new { operation = "crew", seconds = 10 }));
+        Assert.NotEmpty(crew.GetProperty("saved").GetProperty("result").GetProperty("duties").EnumerateArray());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => reopened.Open(path, JsonSerializer.SerializeToElement(new { id, expectedProjectId = project.ProjectId, expectedRevision = project.Revision + 1 })));
+    });
+
+    [Fact]
     public void CalendarArchiveKeepsDaysAndEventsAreHalfOpen()
     {
         string folder = Directory.CreateTempSubdirectory("calendar-archive").FullName;
@@ -167,5 +195,316 @@ public sealed class TransitTests
         {
             projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision + 1, document = new { }
         })));
+    });
+
+    private static string CalendarWorker
+    {
+        get
+        {
+            var folder = Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "CalendarWorker", "bin", "Debug", "net10.0");
+            var exe = Path.Combine(folder, "BrasaRix.CalendarWorker.exe");
+            return File.Exists(exe) ? exe : Path.Combine(folder, "BrasaRix.CalendarWorker");
+        }
+    }
+
+    /// <summary>Roads a-b-d (100 m each) and a-c (200 m), and a saved assignment with 100 veh/h on a-b-d from 07:00 to 09:00.</summary>
+    private static async Task<BrasaRixProjectSnapshot> CalendarProjectAsync(string folder)
+    {
+        object road(string id, string tail, string head, double length) => new { type = "Feature",
+            properties = new { id, tail, head, leng = length, sped = 36, capa = 1000 },
+            geometry = new { type = "LineString", coordinates = new[] { new[] { 13.0, 45.0 }, new[] { 13.01, 45.0 } } } };
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "calendar-run", "Calendar run",
+            JsonSerializer.SerializeToElement(new { links = new[] { road("ab", "a", "b", 100), road("bd", "b", "d", 100), road("ac", "a", "c", 200) } }));
+        using var db = BrasaRixProjectStore.OpenConnection(project.DatabasePath, Microsoft.Data.Sqlite.SqliteOpenMode.ReadWrite);
+        db.Open();
+        using var command = db.CreateCommand();
+        command.CommandText = "CREATE TABLE ms_assignment_runs(run_id TEXT,project_id TEXT,source_revision INTEGER,period_start TEXT,period_end TEXT,period_hours REAL,peak_vehicle_rate REAL,relative_gap REAL);" +
+            "CREATE TABLE ms_assignment_arcs(run_id TEXT,link_ordinal INTEGER,flow_vehicles_per_hour REAL,travel_time_seconds REAL);" +
+            "INSERT INTO ms_assignment_runs VALUES($run,$project,$revision,'07:00','09:00',2,100,0);" +
+            "INSERT INTO ms_assignment_arcs SELECT $run,ordinal,CASE WHEN element_id IN ('ab','bd') THEN 100 ELSE 0 END,leng/10 FROM links;";
+        command.Parameters.AddWithValue("$run", "source");
+        command.Parameters.AddWithValue("$project", project.ProjectId);
+        command.Parameters.AddWithValue("$revision", project.Revision);
+        command.ExecuteNonQuery();
+        return project;
+    }
+
+    private static Task<JsonElement> Calendar(BrasaRixProjectSnapshot project, string command, object args, long? revision = null)
+    {
+        var request = JsonSerializer.SerializeToNode(args, CalendarFiles.Json)!.AsObject();
+        request["expectedProjectId"] = project.ProjectId; request["expectedRevision"] = revision ?? project.Revision;
+        return CalendarService.DispatchAsync(project.ProjectDirectory, command, JsonSerializer.SerializeToElement(request));
+    }
+
+    private static readonly DateOnly CalendarStart = new(2028, 1, 31);
+
+    /// <summary>Four days: ab closed on days 1 and 2 (the end date is exclusive), demand up 20% from day 3.</summary>
+    private static readonly CalendarScenario Works = new("Works", "source", CalendarStart, CalendarStart.AddDays(3), .5, 0, 0,
+        [new CalendarEvent("close", "Works", CalendarStart.AddDays(1), CalendarStart.AddDays(3), "closure", "ab"), new CalendarEvent("grow", "Growth", CalendarStart.AddDays(3), null, "demand", null, 1.2)]);
+
+    /// <summary>Starts the calendar (or resumes the given run) through its worker and waits for it to complete.</summary>
+    private static async Task<string> RunCalendarAsync(BrasaRixProjectSnapshot project, string? resume = null)
+    {
+        string? saved = Environment.GetEnvironmentVariable("BRASARIX_CALENDAR_WORKER");
+        Environment.SetEnvironmentVariable("BRASARIX_CALENDAR_WORKER", CalendarWorker);
+        try
+        {
+            string runId = (await (resume is null ? Calendar(project, "calendar_start", new { scenario = Works }) : Calendar(project, "calendar_resume", new { runId = resume })))
+                .GetProperty("runId").GetString()!;
+            string? state = null;
+            for (var deadline = DateTime.UtcNow.AddSeconds(30); state != "completed" && DateTime.UtcNow < deadline; await Task.Delay(100))
+                state = (await Calendar(project, "calendar_status", new { runId })).GetProperty("status").GetProperty("state").GetString();
+            Assert.Equal("completed", state);
+            return runId;
+        }
+        finally { Environment.SetEnvironmentVariable("BRASARIX_CALENDAR_WORKER", saved); }
+    }
+
+    [Fact]
+    public Task CalendarRunsDayByDayThroughItsWorkerAndPagesTheDays() => InTemp("calendar-run", async folder =>
+    {
+        var project = await CalendarProjectAsync(folder);
+        Assert.Equal(4, (await Calendar(project, "calendar_preview", new { scenario = Works })).GetProperty("days").GetInt32());
+        await Assert.ThrowsAsync<InvalidDataException>(() => Calendar(project, "calendar_preview", new { scenario = Works with { Events = [Works.Events[0] with { LinkId = "zz" }] } }));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Calendar(project, "calendar_preview", new { scenario = Works }, project.Revision + 1));
+        string runId = await RunCalendarAsync(project);
+        Assert.Equal(100, (await Calendar(project, "calendar_day", new { runId, day = -1 })).GetProperty("arcs")[0].GetProperty("flow").GetDouble());
+        var closed = await Calendar(project, "calendar_day", new { runId, day = 1, limit = 2 });
+        Assert.True(closed.GetProperty("arcs")[0].GetProperty("closed").GetBoolean() && closed.GetProperty("arcs").GetArrayLength() == 2 && closed.GetProperty("total").GetInt32() == 3);
+        var points = (await Calendar(project, "calendar_series", new { runId })).GetProperty("points");
+        Assert.Equal((4, 100d, 120d), (points.GetArrayLength(), points[1].GetProperty("forced").GetDouble(), points[3].GetProperty("demand").GetDouble()));
+        // A corridor through the closed road has no time on the closed days, not zero.
+        var corridor = (await Calendar(project, "calendar_series", new { runId, ordinals = new[] { 0, 1 } })).GetProperty("points");
+        Assert.Equal(JsonValueKind.Null, corridor[1].GetProperty("corridorSeconds").ValueKind);
+        Assert.True(corridor[0].GetProperty("corridorSeconds").GetDouble() > 0);
+        await Assert.ThrowsAsync<ArgumentException>(() => Calendar(project, "calendar_day", new { runId, day = 4 }));
+        // A completed run is not started again; an interrupted one is, and rebuilds the same days.
+        Assert.True((await Calendar(project, "calendar_resume", new { runId })).GetProperty("resumed").GetBoolean());
+        string folderOfRun = CalendarFiles.Folder(project.ProjectDirectory, runId);
+        string before = JsonSerializer.Serialize(CalendarResultArchive.ReadDay(CalendarResultArchive.DayPath(folderOfRun, 3)), CalendarFiles.Json);
+        CalendarFiles.Write(Path.Combine(folderOfRun, "status.json"), new CalendarProgress("interrupted", 2, 4, null, null, null, null, null, null, null, null, null));
+        await RunCalendarAsync(project, runId);
+        Assert.Equal(before, JsonSerializer.Serialize(CalendarResultArchive.ReadDay(CalendarResultArchive.DayPath(folderOfRun, 3)), CalendarFiles.Json));
+        Task<JsonElement> results(string command, object args) => ResultsStore.DispatchAsync(project.ProjectDirectory, command, TransitDesignModel.Json(args));
+        // Vehicle distance: 100 veh/h for 2 h over 0.1 km a road, on a-b-d before the works, on b-d alone while ab is closed.
+        var kpis = (await results("calendar_network_kpis", new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, runId })).GetProperty("days");
+        Assert.Equal((5, 40d, 20d), (kpis.GetArrayLength(), kpis[0].GetProperty("networkPerformance").GetProperty("vehicleDistanceKm").GetDouble(),
+            kpis[2].GetProperty("networkPerformance").GetProperty("vehicleDistanceKm").GetDouble()));
+        var arcPage = (await results("calendar_arc_page", new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, runId, day = 1 })).GetProperty("data");
+        Assert.True(arcPage.GetArrayLength() == 3 && arcPage[0].GetProperty("travelTimeSeconds").ValueKind == JsonValueKind.Null && arcPage[0].GetProperty("referenceSeconds").GetDouble() == 10);
+    });
+
+    [Fact]
+    public Task BusRunningTimesFollowTheCalendarDaysRoadCosts() => InTemp("calendar-bus", async folder =>
+    {
+        var project = await CalendarProjectAsync(folder);
+        string runId = await RunCalendarAsync(project);
+        var pattern = new TransitDesignPattern("bus", "Bus", null, ["s1", "s2"], ["segment"], "vehicle", null, null, 5, "reviewed", "Synthetic",
+            new() { ["peak"] = 2 }, null, new TransitRoadAlignment(["ab", "bd"], 2, "Synthetic stop allowance"), null);
+        var plan = new TransitDesignPlan("Calendar bus", "weekday", "Synthetic", [new("peak", 420, 540)], [new("vehicle", "Bus", 50, 5)], [pattern], [], null);
+        Task<JsonElement> times(int day, TransitDesignPlan input) => TransitDesignService.DispatchAsync("transit_design_calendar_times", TransitDesignModel.Json(new
+        {
+            projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, runId, day, plan = input, patternId = "bus"
+        }));
+        // 10 s on each 100 m road at 36 km/h (barely slowed by 100 of 1000 veh/h) plus the 2 fixed minutes.
+        var open = await times(0, plan);
+        Assert.Equal(2 + 20 / 60.0, open.GetProperty("pattern").GetProperty("runningMinutes").GetDouble(), 3);
+        Assert.Equal(JsonValueKind.Null, (await times(1, plan)).GetProperty("pattern").GetProperty("runningMinutes").ValueKind);
+        await Assert.ThrowsAsync<InvalidDataException>(() => times(0, plan with { Patterns = [pattern with { RoadAlignment = pattern.RoadAlignment! with { LinkIds = ["bd", "ab"] } }] }));
+        await Assert.ThrowsAsync<InvalidDataException>(() => times(0, plan with { BusAccess = new() { ["ab"] = false } }));
+        var catalog = await TransitDesignService.DispatchAsync("transit_design_calendar_catalog", TransitDesignModel.Json(new
+        {
+            projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision
+        }));
+        Assert.Equal(runId, catalog.GetProperty("runs")[0].GetProperty("manifest").GetProperty("runId").GetString());
+    });
+
+    private static string TransitWorker => Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "TransitWorker_GPT", "bin", "Debug", "net10.0", "BrasaRix.TransitWorker_GPT");
+
+    /// <summary>The packaged frequency example (three stops, three lines, 165 passengers) imported as a named study.</summary>
+    private static async Task<(BrasaRixProjectSnapshot Project, string Input, Func<object, JsonElement> Args)> TransitStudyAsync(string folder)
+    {
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "transit-study", "Transit study",
+            JsonSerializer.SerializeToElement(new { nodes = Array.Empty<object>(), zones = Array.Empty<object>(), links = Array.Empty<object>() }));
+        string root = project.ProjectDirectory;
+        var study = System.Text.Json.Nodes.JsonNode.Parse(TransitSimulationService_GPT.Resource_GPT("example_GPT.json"))!.AsObject();
+        study["provenance"]!["studyName"] = "Rete di prova";
+        File.WriteAllText(Path.Combine(root, "study.json"), study.ToJsonString());
+        JsonElement Args(object extra)
+        {
+            var args = JsonSerializer.SerializeToNode(extra)!.AsObject();
+            args["projectPath"] = root; args["expectedProjectId"] = project.ProjectId; args["expectedRevision"] = project.Revision;
+            return JsonSerializer.SerializeToElement(args);
+        }
+        string input = (await TransitSimulationAgent_GPT.Dispatch_GPT("transit_simulation_import", Args(new { inputPath = "study.json" }))).GetProperty("inputPath").GetString()!;
+        return (project, input, Args);
+    }
+
+    private static async Task<(string RunId, string Hash)> RunTransitStudyAsync(string input, Func<object, JsonElement> args)
+    {
+        string hash = (await SimulationNativeTools.DispatchAsync("simulation_inspect", args(new { mode = "frequency", action = "read", parameters = new { inputPath = input } }))).GetProperty("inputSha256").GetString()!;
+        string runId = (await SimulationNativeTools.DispatchAsync("simulation_configure", args(new { mode = "frequency", action = "run", parameters = new { inputPath = input, expectedInputSha256 = hash } }))).GetProperty("runId").GetString()!;
+        JsonElement job = default;
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; await Task.Delay(50))
+            if ((job = await TransportMethodsService.DispatchAsync("transport_methods_job", args(new { runId }))).GetProperty("status").GetProperty("state").GetString() != "running") break;
+        Assert.True(job.GetProperty("status").GetProperty("published").GetBoolean(), job.ToString());
+        return (runId, hash);
+    }
+
+    private static async Task WithTransitWorker(Func<Task> run)
+    {
+        string? saved = Environment.GetEnvironmentVariable("BRASARIX_TRANSIT_HYPERPATH_WORKER");
+        Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_HYPERPATH_WORKER", TransitWorker);
+        try { await run(); }
+        finally { Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_HYPERPATH_WORKER", saved); }
+    }
+
+    [Fact]
+    public Task ImportedTransitStudyRunsThroughTheStudyToolsAndPublishesItsReport() => InTemp("transit-study", folder => WithTransitWorker(async () =>
+    {
+        var (_, input, args) = await TransitStudyAsync(folder);
+        await Assert.ThrowsAsync<InvalidDataException>(() => SimulationNativeTools.DispatchAsync("simulation_inspect", args(new { mode = "schedule", action = "read", parameters = new { inputPath = input } })));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => SimulationNativeTools.DispatchAsync("simulation_configure", args(new { mode = "frequency", action = "run", parameters = new { inputPath = input, expectedInputSha256 = new string('0', 64) } })));
+        var (runId, _) = await RunTransitStudyAsync(input, args);
+        // Every passenger of the study's demand (100 + 40 + 25) is carried to a destination.
+        var skims = await TransportMethodsService.DispatchAsync("transport_methods_result", args(new { runId, pointer = "/result/skims" }));
+        Assert.Equal(165, skims.GetProperty("value").EnumerateArray().Sum(pair => pair.GetProperty("passengers").GetDouble()));
+        var report = await TransitSimulationAgent_GPT.Dispatch_GPT("transit_simulation_report", args(new { runId }));
+        Assert.True(!report.GetProperty("stale").GetBoolean() && File.Exists(report.GetProperty("reportPath").GetString()));
+    }));
+
+    [Fact]
+    public Task TransitResultsPageTheirSkimsAndOdPairsAndSelectAStop() => InTemp("transit-results", folder => WithTransitWorker(async () =>
+    {
+        var (project, input, args) = await TransitStudyAsync(folder);
+        var (runId, hash) = await RunTransitStudyAsync(input, args);
+        Task<System.Text.Json.Nodes.JsonObject> study(object extra) =>
+            SimulationStudies.TransitAsync(project.ProjectDirectory, System.Text.Json.Nodes.JsonNode.Parse(args(extra).GetRawText())!.AsObject());
+        var skims = await study(new { mode = "frequency", operation = "skim-page", runId, expectedInputSha256 = hash, offset = 0, count = 2 });
+        Assert.Equal((3, 2), (skims["total"]!.GetValue<int>(), skims["rows"]!.AsArray().Count));
+        var od = (await study(new { mode = "frequency", operation = "od-matrix-page", runId, expectedInputSha256 = hash }))["rows"]!.AsArray();
+        Assert.Equal((165d, 165d), (od.Sum(row => row!["passengers"]!.GetValue<double>()), od.Sum(row => row!["served"]!.GetValue<double>())));
+        await Assert.ThrowsAsync<InvalidDataException>(() => study(new { mode = "frequency", operation = "od-matrix-page", runId, expectedInputSha256 = new string('0', 64) }));
+        // At the middle stop the A-B passengers change from line 1 to line 2, joined by those from C.
+        var stop = await study(new { mode = "frequency", operation = "select-stop", runId, expectedInputSha256 = hash, stopId = "s2" });
+        Assert.Equal((125d, 140d), (stop["boardings"]!.AsArray().Sum(b => b!["passengers"]!.GetValue<double>()), stop["alightings"]!.AsArray().Sum(a => a!["passengers"]!.GetValue<double>())));
+    }));
+
+    /// <summary>Stops A and B, the 1 km segment AB between them and the source route R1 over it.</summary>
+    private static async Task<BrasaRixProjectIdentity> DesignProjectAsync(string folder)
+    {
+        object stop(string id, double lon) => new { type = "Feature", properties = new { id, name = "Fermata " + id }, geometry = new { type = "Point", coordinates = new[] { lon, 43.0 } } };
+        var line = new[] { new[] { 11.0, 43.0 }, new[] { 11.01, 43.0 } };
+        var created = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "native", "Native study", TransitDesignModel.Json(new
+        {
+            stops = new[] { stop("A", 11.0), stop("B", 11.01) },
+            line_segments = new[] { new { type = "Feature", properties = new { id = "AB", tail = "A", head = "B", leng = 1000 }, geometry = new { type = "LineString", coordinates = line } } },
+            transit_routes = new[] { new { type = "Feature", properties = new { id = "R1", name = "Linea R1", stops = new[] { "A", "B" }, segments = new[] { "AB" } }, geometry = new { type = "LineString", coordinates = line } } }
+        }));
+        return await BrasaRixProjectStore.InspectAsync(created.ProjectDirectory);
+    }
+
+    [Fact]
+    public Task SavedDesignBecomesANativeFrequencyStudyAndBrokenDesignsAreNotSaved() => InTemp("transit-native", async folder =>
+    {
+        var project = await DesignProjectAsync(folder);
+        var pattern = new TransitDesignPattern("L1", "Linea", null, ["A", "B"], ["AB"], "bus", null, 10, 0, "reviewed", "Synthetic", new() { ["peak"] = 6 });
+        var plan = new TransitDesignPlan("Piano", "Feriale", "Synthetic", [new TransitDesignPeriod("peak", 420, 540)], [new TransitDesignVehicle("bus", "Bus", 80, 4)], [pattern], [], null);
+        Task<JsonElement> save(TransitDesignPlan value) => TransitDesignService.DispatchAsync("transit_design_save",
+            TransitDesignModel.Json(new { projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, plan = value }));
+        // A segment running against the stop order (B to A) or missing from the project is a structural error: nothing is saved.
+        await Assert.ThrowsAsync<InvalidDataException>(() => save(plan with { Patterns = [pattern with { StopIds = ["B", "A"] }] }));
+        var missing = await TransitDesignService.DispatchAsync("transit_design_validate", TransitDesignModel.Json(new
+        {
+            projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, plan = plan with { Patterns = [pattern with { SegmentIds = ["AC"] }] }
+        }));
+        Assert.False(missing.GetProperty("report").GetProperty("structurallyValid").GetBoolean());
+        string versionId = (await save(plan)).GetProperty("document").GetProperty("versionId").GetString()!;
+        Assert.Equal(versionId, (await TransitPreparation_GPT.Designs_GPT(project.ProjectDirectory))["versions"]![0]!["id"]!.ToString());
+        var document = await TransitPreparation_GPT.Design_GPT(project.ProjectDirectory, versionId);
+        var demand = System.Text.Json.Nodes.JsonNode.Parse("""[{"origin":"A","destination":"B","passengersPerHour":50}]""")!.AsArray();
+        System.Text.Json.Nodes.JsonArray times(double seconds) => System.Text.Json.Nodes.JsonNode.Parse($$"""[{"patternId":"L1","segmentSeconds":[{{seconds}}],"evidence":"Synthetic"}]""")!.AsArray();
+        // The segment times must add up to the plan's 10 running minutes.
+        Assert.Throws<InvalidDataException>(() => TransitPreparation_GPT.NativeRequest_GPT(project, document, "peak", times(500), demand, 60, "Synthetic"));
+        var request = TransitPreparation_GPT.NativeRequest_GPT(project, document, "peak", times(600), demand, 60, "Synthetic");
+        string path = await TransitPreparation_GPT.Save_GPT(project, request);
+        using var study = JsonDocument.Parse(File.ReadAllText(Path.Combine(project.ProjectDirectory, path)));
+        Assert.Equal(versionId, study.RootElement.GetProperty("nativeSource").GetProperty("versionId").GetString());
+        Assert.Equal("AB", study.RootElement.GetProperty("provenance").GetProperty("infrastructureSupport").GetProperty("line_segments")[0].GetProperty("properties").GetProperty("id").GetString());
+        // The study runs on the saved design: its 50 passengers an hour ride line L1 from A to B.
+        await WithTransitWorker(async () =>
+        {
+            var args = new System.Text.Json.Nodes.JsonObject { ["method"] = "transit-hyperpath", ["inputPath"] = path };
+            args["expectedInputSha256"] = (await TransitSimulationService_GPT.Call_GPT(project.ProjectDirectory, "prepare", args)).GetProperty("inputSha256").GetString();
+            string runId = (await TransitSimulationService_GPT.Call_GPT(project.ProjectDirectory, "start", args)).GetProperty("runId").GetString()!;
+            JsonElement job = default;
+            for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; await Task.Delay(50))
+                if ((job = await TransitSimulationService_GPT.Call_GPT(project.ProjectDirectory, "job", new() { ["runId"] = runId })).GetProperty("status").GetProperty("state").GetString() != "running") break;
+            Assert.True(job.GetProperty("status").GetProperty("published").GetBoolean(), job.ToString());
+            var skims = await TransitSimulationService_GPT.Call_GPT(project.ProjectDirectory, "result", new() { ["runId"] = runId, ["pointer"] = "/result/skims" });
+            Assert.Equal(50, skims.GetProperty("value")[0].GetProperty("passengers").GetDouble());
+            Assert.Equal(JsonValueKind.Number, skims.GetProperty("value")[0].GetProperty("expectedGeneralizedSeconds").ValueKind);
+        });
+    });
+
+    [Fact]
+    public Task RoadPickingViewsAndSearchesDirectedRoadsWithTheirBusAccess() => InTemp("transit-roads", async folder =>
+    {
+        var at = new Dictionary<string, double[]> { ["A"] = [12.45, 41.90], ["B"] = [12.46, 41.90], ["C"] = [12.47, 41.90] };
+        object point(string id) => new { type = "Feature", properties = new { id }, geometry = new { type = "Point", coordinates = at[id] } };
+        object road(string? id, string tail, string head, double? bus) => new { type = "Feature", properties = new { id, tail, head, leng = 800, tsys = bus is null ? null : new { bus } },
+            geometry = new { type = "LineString", coordinates = new[] { at[tail], at[head] } } };
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "roads", "Roads", TransitDesignModel.Json(new
+        {
+            nodes = at.Keys.Select(point), stops = at.Keys.Select(point),
+            links = new[] { road("AB", "A", "B", 1), road("BC", "B", "C", null), road("BA", "B", "A", 0), road(null, "C", "B", 1) }
+        }));
+        Task<JsonElement> call(string command, object extra)
+        {
+            var args = JsonSerializer.SerializeToNode(extra)!.AsObject();
+            args["projectPath"] = project.ProjectDirectory; args["expectedProjectId"] = project.ProjectId; args["expectedRevision"] = project.Revision;
+            return TransitDesignService.DispatchAsync(command, JsonSerializer.SerializeToElement(args));
+        }
+        var view = (await call("transit_design_road_view", new { bounds = new { west = 12.44, south = 41.89, east = 12.48, north = 41.91 }, linkIds = Array.Empty<string>() }))
+            .GetProperty("features").EnumerateArray().ToDictionary(TransitDesignDrawing.Id, road => road.GetProperty("properties").GetProperty("transitBusAllowed"));
+        // A road without a source id is named by its native ordinal; bus access is allowed, unknown or denied as the source says.
+        Assert.Equal(["AB", "BC", "BA", "@link-ordinal:3"], view.Keys);
+        Assert.Equal([JsonValueKind.True, JsonValueKind.Null, JsonValueKind.False, JsonValueKind.True], view.Values.Select(v => v.ValueKind));
+        // A selected road outside the viewport is still returned, once.
+        var far = (await call("transit_design_road_view", new { bounds = new { west = 0, south = 0, east = 1, north = 1 }, linkIds = new[] { "AB", "AB" } })).GetProperty("features");
+        Assert.Equal("AB", Assert.Single(far.EnumerateArray().Select(TransitDesignDrawing.Id)));
+        await Assert.ThrowsAsync<InvalidDataException>(() => call("transit_design_road_view", new { bounds = new { west = 0, south = 0, east = 1, north = 1 }, linkIds = new[] { "ZZ" } }));
+        // Searching the roads leaving B lists the two directed roads that start there.
+        var outgoing = (await call("transit_design_search", new { collection = "links", search = "", tail = "B" })).GetProperty("items");
+        Assert.Equal(["BC", "BA"], outgoing.EnumerateArray().Select(item => item.GetProperty("id").GetString()));
+        await Assert.ThrowsAsync<InvalidDataException>(() => call("transit_design_search", new { collection = "zones" }));
+    });
+
+    [Fact]
+    public Task ImportedRoutesKeepTheirStructureAndRedrawingClearsOperatingAssumptions() => InTemp("transit-drawing", async folder =>
+    {
+        var project = await DesignProjectAsync(folder);
+        Task<JsonElement> call(string command, object extra)
+        {
+            var args = JsonSerializer.SerializeToNode(extra, TransitDesignModel.Options)!.AsObject();
+            args["projectPath"] = project.ProjectDirectory; args["expectedProjectId"] = project.ProjectId; args["expectedRevision"] = project.Revision;
+            return TransitDesignService.DispatchAsync(command, JsonSerializer.SerializeToElement(args));
+        }
+        // A source route brings its ordered stops and segments, and no invented frequencies.
+        var imported = JsonSerializer.Deserialize<TransitDesignPattern>((await call("transit_design_import_route", new { routeId = "R1" })).GetProperty("pattern"), TransitDesignModel.Options)!;
+        Assert.Equal(["A", "B", "AB"], imported.StopIds.Concat(imported.SegmentIds));
+        Assert.Empty(imported.Frequencies);
+        await Assert.ThrowsAsync<InvalidDataException>(() => call("transit_design_import_route", new { routeId = "R9" }));
+        var pattern = imported with { VehicleTypeId = "bus", RunningMinutes = 10, TurnaroundMinutes = 2, EngineeringStatus = "reviewed", Frequencies = new() { ["peak"] = 6 } };
+        var source = await call("transit_design_drawing_source", new { pattern });
+        var drawing = System.Text.Json.Nodes.JsonNode.Parse(JsonSerializer.Serialize(new { stopIds = new[] { "A", "B" }, stops = source.GetProperty("stops"), segments = source.GetProperty("segments") }))!;
+        var kept = JsonSerializer.Deserialize<TransitDesignPattern>((await call("transit_design_accept_drawing", new { pattern, drawing })).GetProperty("pattern"), TransitDesignModel.Options)!;
+        Assert.Equal(["A", "B"], kept.StopIds);
+        Assert.True(kept.RunningMinutes is null && kept.EngineeringStatus == "unknown");
+        // A moved stop becomes a new design stop instead of overwriting the model's stop.
+        drawing["stops"]![1]!["geometry"]!["coordinates"]![0] = 11.0101;
+        var moved = JsonSerializer.Deserialize<TransitDesignPattern>((await call("transit_design_accept_drawing", new { pattern, drawing })).GetProperty("pattern"), TransitDesignModel.Options)!;
+        Assert.Equal("A", moved.StopIds[0]);
+        Assert.StartsWith(TransitDesignDrawing.Prefix(pattern), moved.StopIds[1]);
     });
 }
