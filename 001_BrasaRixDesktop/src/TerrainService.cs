@@ -153,7 +153,7 @@ internal static class TerrainService
         {
             // Sample, view and coverage all require a run whose manifest belongs to this project.
             var terrain = RunPath(p, Required(args, "runId"));
-            if (command == "terrain_coverage") return await BrasaRixProjectStore.MeasureTerrainCoverageAsync(p, terrain);
+            if (command == "terrain_coverage") return await BrasaRixProjectStore.MeasureTerrainCoverageAsync(p, Path.Combine(terrain, "terrain.sqlite"));
             var request = System.Text.Json.Nodes.JsonNode.Parse(args.GetRawText())!.AsObject(); request["terrainPath"] = terrain;
             // Any command that reaches this point other than view or sample is rejected.
             request["command"] = command == "terrain_view" ? "view" : (command == "terrain_sample" ? "sample" : throw new InvalidDataException("Unknown terrain operation."));

@@ -172,20 +172,29 @@ public sealed class LabsTests
     }
 
     [Fact]
-    public async Task TerrainRunsAreListedAndSampledThroughTheDispatcher()
+    public async Task TerrainIsBuiltMeasuredListedAndSampledThroughTheDispatcher()
     {
         var project = await SourceProject();
         string source = Path.Combine(Temp(), "source");
         Directory.CreateDirectory(source);
-        File.WriteAllText(Path.Combine(source, "ground.asc"), "ncols 2\nnrows 2\nxllcorner 12\nyllcorner 42\ncellsize 0.01\nNODATA_value -9999\n10 12\n10 12\n");
+        File.WriteAllText(Path.Combine(source, "ground.asc"), "ncols 2\nnrows 2\nxllcorner 12\nyllcorner 42\ncellsize 0.01\nNODATA_value -9999\n10 12\n-9999 12\n");
         await With(new() { ["BRASARIX_TERRAIN_PYTHON"] = Python() }, async () =>
         {
             Task<JsonElement> Terrain(string command, object args) => TerrainService.DispatchAsync(command, JsonSerializer.SerializeToElement(args));
             // Starting a job is refused for a stale project; the job itself reports to the desktop activity bar.
             await Assert.ThrowsAsync<InvalidOperationException>(() => Terrain("start_terrain_build", new { projectPath = project.ProjectDirectory, expectedProjectId = "other", expectedRevision = project.Revision }));
-            string job = Guid.NewGuid().ToString("N");
-            await using (var worker = new TerrainWorker())
-                await worker.RequestAsync(new { command = "build", sourceDirectory = source, outputPath = Path.Combine(project.ProjectDirectory, "terrain", job), bounds = new[] { 12.0, 42.0, 12.02, 42.02 }, projectId = project.ProjectId, sourceRevision = project.Revision });
+            // Without bounds the build covers the saved network extent.
+            string job = (await Terrain("start_terrain_build", new { projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, sourceDirectory = source })).GetProperty("jobId").GetString()!;
+            JsonElement state;
+            do { await Task.Delay(20); state = await Terrain("terrain_job", new { projectPath = project.ProjectDirectory, jobId = job }); }
+            while (state.GetProperty("status").GetString() == "running");
+            Assert.Equal("completed", state.GetProperty("status").GetString());
+            // The lower-left cell has no data: the link's first vertex lies there, its second on a measured cell.
+            var coverage = await Terrain("terrain_coverage", new { projectPath = project.ProjectDirectory, runId = job });
+            Assert.Equal(0.75, coverage.GetProperty("rasterCoverage").GetDouble());
+            Assert.Equal(10, coverage.GetProperty("minElevation").GetDouble());
+            var links = coverage.GetProperty("collections").EnumerateArray().Single(c => c.GetProperty("collection").GetString() == "links");
+            Assert.Equal((2, 1, 1), (links.GetProperty("vertices").GetInt32(), links.GetProperty("covered").GetInt32(), links.GetProperty("missing").GetInt32()));
             var catalog = await Terrain("terrain_catalog", new { projectPath = project.ProjectDirectory });
             Assert.Single(catalog.GetProperty("runs").EnumerateArray());
             var sampled = await Terrain("terrain_sample", new { projectPath = project.ProjectDirectory, runId = job, points = new[] { new[] { 12.015, 42.005 } } });

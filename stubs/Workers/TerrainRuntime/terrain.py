@@ -1,10 +1,12 @@
 # Stand-in for the terrain worker (TerrainRuntime/terrain.py) started by TerrainWorker through
 # BRASARIX_TERRAIN_PYTHON: one JSON request a line on stdin, one {"ok","result"} line back.
 # "build" reads elevation grids (ESRI ASCII .asc, or uncompressed single-band GeoTIFF strips) from a
-# folder, keeps the cells inside the bounds plus margin and writes terrain.json; "enrich" adds a
+# folder, keeps the cells inside the bounds plus margin and writes terrain.json and terrain.sqlite
+# (one terrain_bands row: the edges, the grid size, int32 millimetre elevations and one observation
+# byte a cell, as terrain coverage reads it); "enrich" adds a
 # bilinear ground elevation to the coordinates of each feature (structures are left unchanged);
 # "sample" and "view" read the built grid.
-import json, os, struct, sys, math, time
+import json, os, sqlite3, struct, sys, math, time
 
 def read_asc(path):
     header, values = {}, []
@@ -87,6 +89,35 @@ def elevation(terrain, x, y):
         return round(top * (1 - ty) + bottom * ty, 3)
     return None
 
+def write_bands(path, grids):
+    # One band over all cropped grids at the finest cell size; each cell takes the value of the grid
+    # cell under its centre (no observation where none has data).
+    def cell(x, y):
+        for g in grids:
+            c, r = int(math.floor((x - g["x0"]) / g["dx"])), int(math.floor((g["y0"] - y) / g["dy"]))
+            if 0 <= c < g["cols"] and 0 <= r < g["rows"]:
+                v = g["values"][r * g["cols"] + c]
+                if v != g["nodata"] and v == v:
+                    return v
+        return None
+    west, north = min(g["x0"] for g in grids), max(g["y0"] for g in grids)
+    east, south = max(g["x0"] + g["cols"] * g["dx"] for g in grids), min(g["y0"] - g["rows"] * g["dy"] for g in grids)
+    dx, dy = min(g["dx"] for g in grids), min(g["dy"] for g in grids)
+    width, height = max(1, int(round((east - west) / dx))), max(1, int(round((north - south) / dy)))
+    elevations, observations = [], bytearray()
+    for r in range(height):
+        for c in range(width):
+            z = cell(west + (c + 0.5) * dx, north - (r + 0.5) * dy)
+            elevations.append(0 if z is None else int(round(z * 1000)))
+            observations.append(0 if z is None else 1)
+    if os.path.exists(path):
+        os.remove(path)
+    db = sqlite3.connect(path)
+    db.execute("CREATE TABLE terrain_bands(west_longitude REAL,east_longitude REAL,north_latitude REAL,south_latitude REAL,width INTEGER,height INTEGER,elevations BLOB,observations BLOB)")
+    db.execute("INSERT INTO terrain_bands VALUES(?,?,?,?,?,?,?,?)", (west, west + width * dx, north, north - height * dy, width, height, struct.pack("<%di" % len(elevations), *elevations), bytes(observations)))
+    db.commit()
+    db.close()
+
 def enrich_feature(terrain, feature, structure):
     counts = {"sampled": 0, "missing": 0, "assigned": 0, "preserved": 0}
     if structure:
@@ -141,10 +172,11 @@ def handle(request):
                    "tiles": len(grids), "cells": sum(g["cols"] * g["rows"] for g in grids), "minElevation": min(valid), "maxElevation": max(valid)}
         with open(os.path.join(output, "terrain.json"), "w") as f:
             json.dump({**summary, "grids": grids}, f)
+        write_bands(os.path.join(output, "terrain.sqlite"), grids)
         # The manifest is what the terrain catalogue lists and what sampling checks the project against.
         with open(os.path.join(output, "manifest.json"), "w") as f:
             json.dump({**summary, "runId": os.path.basename(os.path.normpath(output)), "createdUtc": time.strftime("%Y-%m-%dT%H:%M:%SZ", time.gmtime())}, f)
-        return {**summary, "outputPath": output}
+        return {**summary, "outputPath": output, "path": os.path.join(output, "terrain.sqlite")}
     terrain = locate(request)
     if command == "enrich":
         items = []
