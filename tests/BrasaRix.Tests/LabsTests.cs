@@ -116,6 +116,8 @@ public sealed class LabsTests
 
     [Fact] public Task ParkingLabSelfTest() => ParkingLabTests.RunAsync(Temp());
 
+    [Fact] public Task ParkingProjectImportSelfTest() => ParkingProjectTests.RunAsync(Temp());
+
     [Fact] public Task SignalLabSelfTest() => SignalLabTests.RunAsync(Temp());
 
     [Fact]
