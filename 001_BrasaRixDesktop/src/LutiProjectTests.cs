@@ -25,13 +25,13 @@ internal static class LutiProjectTests
 		};
 		JsonElement jsonElement = JsonSerializer.SerializeToElement(new
 		{
-			features = zones.Select((Zone_GPT z) => new
+			zones = zones.Select((Zone_GPT z) => new
 			{
 				type = "Feature",
 				properties = new
 				{
-					ZONE = z.Id,
-					NAME = z.Name,
+					id = z.Id,
+					name = z.Name,
 					POP_2021 = 230,
 					EMP_2021 = 100
 				},
@@ -160,17 +160,17 @@ internal static class LutiProjectTests
 		string path3 = Path.Combine(folder2, "cache", "regional-pbf", "study-area-osm.meta.json");
 		JsonElement allocationModel = JsonSerializer.SerializeToElement(new
 		{
-			parameters = new
+			infos = new
 			{
-				contextNuts = "ITH4"
+				study_area = new { region = "ITH4" }
 			},
-			results = new[]
+			zones = new[]
 			{
 				new
 				{
-					run = new
+					properties = new
 					{
-						integratedAreaBoundary = true
+						osm_demand_zone = true
 					}
 				}
 			}
@@ -180,8 +180,8 @@ internal static class LutiProjectTests
 		const string polygon = "{\"type\":\"Polygon\",\"coordinates\":[[[13,45],[14,45],[14,46],[13,46],[13,45]]]}";
 		await File.WriteAllTextAsync(path3, JsonSerializer.Serialize(new
 		{
-			studySignature = "ITH4",
-			boundaryGeoJson = polygon
+			region = "ITH4",
+			polygon
 		}));
 		JsonElement jsonElement3 = await LutiAllocationSource.AttachAsync(folder2, allocationModel);
 		Check(jsonElement3.GetProperty("lutiAllocationBoundary").GetProperty("geometry").GetProperty("type")
@@ -190,12 +190,12 @@ internal static class LutiProjectTests
 		Check(jsonElement3.GetProperty("lutiAllocationBoundary").GetProperty("sha256").GetString()
 			.Length == 64, "Boundary fingerprint absent");
 		Check(!allocationModel.TryGetProperty("lutiAllocationBoundary", out _), "Source model mutated by allocation adapter");
-		// Rewriting the cached signature to ITH3 no longer matches contextNuts "ITH4", so
+		// Rewriting the cached region to ITH3 no longer matches the study area's "ITH4", so
 		// attaching must now be refused.
 		await File.WriteAllTextAsync(path3, JsonSerializer.Serialize(new
 		{
-			studySignature = "ITH3",
-			boundaryGeoJson = polygon
+			region = "ITH3",
+			polygon
 		}));
 		await Reject(() => LutiAllocationSource.AttachAsync(folder2, allocationModel));
 		JsonElement started = await dispatch_gpt("luti_start", new

@@ -118,6 +118,8 @@ public sealed class LabsTests
 
     [Fact] public Task ParkingProjectImportSelfTest() => ParkingProjectTests.RunAsync(Temp());
 
+    [Fact] public Task LutiProjectSelfTest() => LutiProjectTests.RunAsync(Temp());
+
     [Fact] public Task SignalLabSelfTest() => SignalLabTests.RunAsync(Temp());
 
     [Fact]
