@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using BrasaRix.Calendar;
 using BrasaRix.Desktop;
 using BrasaRix.SignalSupply_GPT;
@@ -204,6 +205,51 @@ public sealed class LabsTests
             var sampled = await Terrain("terrain_sample", new { projectPath = project.ProjectDirectory, runId = job, points = new[] { new[] { 12.015, 42.005 } } });
             Assert.Equal(12, sampled.GetProperty("samples")[0].GetDouble());
             await Assert.ThrowsAsync<InvalidDataException>(() => Terrain("terrain_sample", new { projectPath = project.ProjectDirectory, runId = "../other" }));
+        });
+    }
+
+    [Fact]
+    public async Task LutiPreparationBuildsTheScenarioFromTheProjectZonesAndCarNetwork()
+    {
+        object Point(string id, double x) => new { type = "Feature", properties = new { id }, geometry = new { type = "Point", coordinates = new[] { x, 42.0 } } };
+        object Link(string id, string tail, string head, double leng) => new { type = "Feature", properties = new { id, tail, head, ltyp = "road", leng, sped = 60, capa = 900, bidirectional = true }, geometry = new { type = "LineString", coordinates = new[] { new[] { 12.0, 42.0 }, new[] { 12.02, 42.0 } } } };
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(Temp(), "project"), "luti-prepare", "LUTI preparation", JsonSerializer.SerializeToElement(new
+        {
+            ltyps = new { road = new { car = new { routing = 1 } } },
+            nodes = new[] { Point("n0", 12.0), Point("n1", 12.01), Point("n2", 12.02) },
+            links = new[] { Link("l01", "n0", "n1", 1000), Link("l12", "n1", "n2", 2000) },
+            zones = new object[] { new { properties = new { id = "z0", name = "West", node = "n0", lon = 12.0, lat = 42.0, habitants_total = 250, employees_total = 40 } },
+                new { properties = new { id = "z1", name = "East", node = "n2", lon = 12.02, lat = 42.0, habitants_total = 100, employees_total = 200 } } }
+        }), null);
+        string path = project.ProjectDirectory;
+        var options = new Dictionary<string, object> { ["name"] = "Prepared", ["year"] = 2026, ["years"] = 3, ["mode"] = "car", ["householdSize"] = 2.5, ["vacancyRate"] = .2, ["annualCongestion"] = false, ["istatRegions"] = Array.Empty<int>(), ["includeEmployment"] = false };
+        File.WriteAllText(Path.Combine(path, "options.json"), JsonSerializer.Serialize(options));
+        options["unknownControl"] = true;
+        File.WriteAllText(Path.Combine(path, "invalid.json"), JsonSerializer.Serialize(options));
+        Task<JsonElement> Luti(string command, object args) => LutiService.DispatchAsync(command, JsonSerializer.SerializeToElement(args));
+        async Task<JsonElement> Finished(JsonElement started)
+        {
+            JsonElement job;
+            do { await Task.Delay(20); job = await Luti("luti_job", new { projectPath = path, jobId = started.GetProperty("jobId").GetString() }); }
+            while (job.GetProperty("state").GetString() == "running");
+            return job;
+        }
+        await With(new() { ["BRASARIX_LUTI_NODE"] = Node(), ["BRASARIX_LUTI_SHARED_ROOT"] = ShellTests.EvteRiaRoot }, async () =>
+        {
+            var job = await Finished(await Luti("luti_prepare", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, optionsPath = "options.json" }));
+            Assert.True(job.GetProperty("completed").GetBoolean(), job.GetRawText());
+            string source = job.GetProperty("sourcePath").GetString()!;
+            var prepared = JsonNode.Parse(File.ReadAllText(Path.Combine(path, source)))!;
+            // Three free-flow minutes between the zones over both links; each zone's own minutes are half that.
+            Assert.Equal(3, prepared["scenario"]!["transport"]![0]!["minutes"]![0]![1]!.GetValue<double>(), 6);
+            Assert.Equal(1.5, prepared["scenario"]!["transport"]![0]!["minutes"]![1]![1]!.GetValue<double>(), 6);
+            // 250 residents in households of 2.5 with 20% vacancy.
+            Assert.Equal(125, prepared["scenario"]!["markets"]![0]!["capacity"]![0]!.GetValue<double>(), 6);
+            Assert.Equal(project.ProjectId, prepared["provenance"]!["projectId"]!.GetValue<string>());
+            var run = await Finished(await Luti("luti_start", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, sourcePath = source }));
+            Assert.True(run.GetProperty("completed").GetBoolean(), run.GetRawText());
+            var rejected = await Finished(await Luti("luti_prepare", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, optionsPath = "invalid.json" }));
+            Assert.Equal("failed", rejected.GetProperty("state").GetString());
         });
     }
 
