@@ -167,12 +167,41 @@ public sealed class LabsTests
         var project = await SourceProject();
         var luti = await LutiService.DispatchAsync("luti_catalog", JsonSerializer.SerializeToElement(new { projectPath = project.ProjectDirectory }));
         Assert.Empty(luti.GetProperty("runs").EnumerateArray());
-        await With(new() { ["BRASARIX_FREIGHT_WORKER"] = Path.Combine(AppContext.BaseDirectory, "BrasaRix.FreightWorker") }, async () =>
+        await With(new() { ["BRASARIX_FREIGHT_WORKER"] = FreightWorker }, async () =>
         {
             var methods = await TransportMethodsService.DispatchAsync("transport_methods_catalog",
                 JsonSerializer.SerializeToElement(new { projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
             Assert.Empty(methods.GetProperty("runs").EnumerateArray());
             Assert.True(methods.GetProperty("methods").EnumerateArray().Single(m => m.GetProperty("id").GetString() == "freight").GetProperty("workerReady").GetBoolean());
+        });
+    }
+
+    // The worker's own build folder holds its program beside its examples.
+    static string FreightWorker => Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "FreightWorker", "bin", "Debug", "net10.0", "BrasaRix.FreightWorker");
+
+    [Fact]
+    public async Task TransportMethodFreightRunIsReviewedRunAndPublished()
+    {
+        var project = await SourceProject();
+        JsonElement Args(object extra)
+        {
+            var args = JsonSerializer.SerializeToNode(extra)!.AsObject();
+            args["projectPath"] = project.ProjectDirectory; args["expectedProjectId"] = project.ProjectId; args["expectedRevision"] = project.Revision;
+            return JsonSerializer.SerializeToElement(args);
+        }
+        Task<JsonElement> Methods(string op, object extra) => TransportMethodsService.DispatchAsync("transport_methods_" + op, Args(extra));
+        await With(new() { ["BRASARIX_FREIGHT_WORKER"] = FreightWorker }, async () =>
+        {
+            string input = (await Methods("example", new { example = "routing" })).GetProperty("inputPath").GetString()!;
+            string hash = (await Methods("prepare", new { method = "freight", inputPath = input })).GetProperty("inputSha256").GetString()!;
+            // A start whose input differs from the reviewed one is refused before any worker runs.
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Methods("start", new { method = "freight", inputPath = input, expectedInputSha256 = "changed" }));
+            string run = (await Methods("start", new { method = "freight", inputPath = input, expectedInputSha256 = hash })).GetProperty("runId").GetString()!;
+            JsonElement job;
+            do { await Task.Delay(50); job = await Methods("job", new { runId = run }); }
+            while (job.GetProperty("status").GetProperty("state").GetString() == "running");
+            Assert.True(job.GetProperty("status").GetProperty("published").GetBoolean(), job.GetRawText());
+            Assert.Equal("brasarix.freight-result/1", (await Methods("result", new { runId = run })).GetProperty("value").GetProperty("schema").GetString());
         });
     }
 
