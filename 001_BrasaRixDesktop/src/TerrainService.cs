@@ -174,7 +174,8 @@ internal static class TerrainService
         internal JsonElement? Result;
         internal void Progress(JsonElement value)
         {
-            var label = value.GetProperty("progress").GetString() ?? "Preparing terrain";
+            // Worker lines carry "progress"; the elevation pages of the store report "status".
+            var label = (value.TryGetProperty("progress", out var text) ? text : value.GetProperty("status")).GetString() ?? "Preparing terrain";
             // For example, completed 30 of total 120 appends " · 25%"; the percent format follows
             // the current culture. With no total, or a total of zero, only the text is shown.
             if (value.TryGetProperty("completed", out var completed) && value.TryGetProperty("total", out var total) && total.GetDouble() > 0) label += $" · {completed.GetDouble() / total.GetDouble():P0}";

@@ -282,6 +282,34 @@ public sealed class LabsTests
         });
     }
 
+    [Fact]
+    public async Task TerrainElevationIsAssignedAndRestoredThroughTheDispatcher()
+    {
+        var project = await SourceProject();
+        string path = project.ProjectDirectory, source = Path.Combine(Temp(), "source"), run = Guid.NewGuid().ToString("N");
+        Directory.CreateDirectory(source);
+        File.WriteAllText(Path.Combine(source, "ground.asc"), "ncols 2\nnrows 2\nxllcorner 12\nyllcorner 42\ncellsize 0.01\nNODATA_value -9999\n10 12\n-9999 12\n");
+        await With(new() { ["BRASARIX_TERRAIN_PYTHON"] = Python() }, async () =>
+        {
+            Task<JsonElement> Terrain(string command, object args) => TerrainService.DispatchAsync(command, JsonSerializer.SerializeToElement(args));
+            await using (var worker = new TerrainWorker())
+                await worker.RequestAsync(new { command = "build", sourceDirectory = source, outputPath = Path.Combine(path, "terrain", run), bounds = new[] { 12.0, 42.0, 12.02, 42.02 }, projectId = project.ProjectId, sourceRevision = project.Revision });
+            string job = (await Terrain("start_terrain_elevation", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, runId = run, path = Path.Combine(path, "terrain", run, "terrain.sqlite") })).GetProperty("jobId").GetString()!;
+            JsonElement state;
+            do { await Task.Delay(20); state = await Terrain("terrain_job", new { projectPath = path, jobId = job }); }
+            while (state.GetProperty("status").GetString() == "running");
+            Assert.True("completed" == state.GetProperty("status").GetString(), state.GetRawText());
+            // The link's first vertex lies on the cell without data and keeps two coordinates; the second takes the ground height.
+            var link = (await BrasaRixProjectStore.LoadAsync(path)).Model.GetProperty("links")[0].GetProperty("geometry").GetProperty("coordinates");
+            Assert.Equal((2, 12.0), (link[0].GetArrayLength(), link[1][2].GetDouble()));
+            var assigned = await BrasaRixProjectStore.InspectAsync(path);
+            Assert.Equal(project.Revision + 1, assigned.Revision);
+            var restored = await Terrain("terrain_restore", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = assigned.Revision, runId = run, changeId = state.GetProperty("result").GetProperty("token").GetString() });
+            Assert.True(restored.GetProperty("restored").GetBoolean());
+            Assert.Equal(2, (await BrasaRixProjectStore.LoadAsync(path)).Model.GetProperty("links")[0].GetProperty("geometry").GetProperty("coordinates")[1].GetArrayLength());
+        });
+    }
+
     static JsonElement Civil(BrasaRixProjectSnapshot project, object extra)
     {
         var request = JsonSerializer.SerializeToNode(extra, CalendarFiles.Json)!.AsObject();
