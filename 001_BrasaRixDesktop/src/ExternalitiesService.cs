@@ -156,7 +156,7 @@ internal static class ExternalitiesService
                 catch (Exception error) { lock (job.Gate) { job.State = "failed"; job.Message = error.Message; } StudioActivityStatus.Finish("externalities:" + id, error.Message, true); }
                 finally { gate.Release(); }
             });
-            return TerrainService.Json(new { id, state = "running" });
+            return TerrainService.Json(new { jobId = id, state = "running" });
         }
         string run = RunPath(p, TerrainService.Required(args, "runId"));
         // The worker payload is a copy of every argument. runPath is set afterwards, so a
@@ -190,7 +190,7 @@ internal static class ExternalitiesService
                 catch (Exception error) { lock (job.Gate) { job.State = "failed"; job.Message = error.Message; } StudioActivityStatus.Finish("externalities:" + id, error.Message, true); }
                 finally { gate.Release(); }
             });
-            return TerrainService.Json(new { id, state = "running" });
+            return TerrainService.Json(new { jobId = id, state = "running" });
         }
         if (command == "externalities_dispersion_view")
         {

@@ -310,6 +310,40 @@ public sealed class LabsTests
         });
     }
 
+    [Fact]
+    public async Task ExternalitiesGeometryIsPreparedAndEmissionsAccountedThroughTheDispatcher()
+    {
+        var project = await SourceProject();
+        string path = project.ProjectDirectory, source = Path.Combine(Temp(), "source"), terrain = Guid.NewGuid().ToString("N");
+        Directory.CreateDirectory(source);
+        File.WriteAllText(Path.Combine(source, "ground.asc"), "ncols 2\nnrows 2\nxllcorner 12\nyllcorner 42\ncellsize 0.01\nNODATA_value -9999\n10 12\n10 12\n");
+        await With(new() { ["BRASARIX_TERRAIN_PYTHON"] = Python() }, async () =>
+        {
+            Task<JsonElement> Externalities(string command, object args)
+            {
+                var request = JsonSerializer.SerializeToNode(args)!.AsObject();
+                request["projectPath"] = path; request["expectedProjectId"] = project.ProjectId; request["expectedRevision"] = project.Revision;
+                return ExternalitiesService.DispatchAsync(command, JsonSerializer.SerializeToElement(request));
+            }
+            // Urban geometry needs a prepared ground first.
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Externalities("start_externalities_geometry", new { }));
+            await using (var worker = new TerrainWorker())
+                await worker.RequestAsync(new { command = "build", sourceDirectory = source, outputPath = Path.Combine(path, "terrain", terrain), bounds = new[] { 12.0, 42.0, 12.02, 42.02 }, projectId = project.ProjectId, sourceRevision = project.Revision });
+            string run = (await Externalities("start_externalities_geometry", new { terrainRunId = terrain })).GetProperty("jobId").GetString()!;
+            JsonElement state;
+            do { await Task.Delay(20); state = await Externalities("externalities_job", new { jobId = run }); }
+            while (state.GetProperty("state").GetString() == "running");
+            Assert.True(state.GetProperty("state").GetString() == "completed", state.GetRawText());
+            Assert.Single((await Externalities("externalities_catalog", new { })).GetProperty("runs").EnumerateArray());
+            string activity = Path.Combine(path, "activity.json");
+            File.WriteAllText(activity, JsonSerializer.Serialize(new { records = new[] { new { linkId = "l0", pollutant = "NOx", vehicleKm = 100, gramsPerVehicleKm = .5 } } }));
+            var emissions = await Externalities("compute_externalities_emissions", new { runId = run, activityPath = activity });
+            Assert.Equal(50, emissions.GetProperty("totalMassGrams").GetProperty("NOx").GetDouble(), 9);
+            // Exactly one traffic source: a saved assignment and explicit activity together are refused.
+            await Assert.ThrowsAsync<InvalidDataException>(() => Externalities("compute_externalities_emissions", new { runId = run, activityPath = activity, assignmentRunId = "acceptance" }));
+        });
+    }
+
     static JsonElement Civil(BrasaRixProjectSnapshot project, object extra)
     {
         var request = JsonSerializer.SerializeToNode(extra, CalendarFiles.Json)!.AsObject();

@@ -69,7 +69,7 @@ def prepare(r):
         roads.append({"linkId": link["id"], "lengthM": length, "widthM": width, "buildingHeightM": mean_height, "aspectRatio": mean_height / width if width > 0 else 0,
                       "groundM": terrain.elevation(ground, mid[0], mid[1])})
     write(os.path.join(folder, "geometry.json"), {"roads": roads})
-    manifest = {"projectId": r.get("projectId"), "sourceRevision": r.get("sourceRevision"), "terrainRunId": os.path.basename(os.path.normpath(r["terrainPath"])),
+    manifest = {"kind": "urban_geometry", "projectId": r.get("projectId"), "sourceRevision": r.get("sourceRevision"), "terrainRunId": os.path.basename(os.path.normpath(r["terrainPath"])),
                 "createdUtc": now(), "links": len(roads), "buildings": len(buildings), "method": "street-canyon screening geometry"}
     write(os.path.join(folder, "prepared.json"), manifest)
     return manifest
@@ -103,7 +103,10 @@ def emissions(r):
             vkm = float(row["vehicleKm"])
             records.append({"linkId": road["linkId"], "pollutant": row["pollutant"], "vehicleKm": vkm, "grams": vkm * float(row["gramsPerVehicleKm"])})
         source = None
-    return {"records": records, "totalMassGrams": sum(x["grams"] for x in records), "assignmentSource": source}
+    totals = {}
+    for x in records:
+        totals[x["pollutant"]] = totals.get(x["pollutant"], 0) + x["grams"]
+    return {"records": records, "totalMassGrams": totals, "assignmentSource": source}
 
 def increments(roads, flows, wind, mixing):
     out = []
@@ -121,7 +124,8 @@ def dispersion(r, folder, flows, label=None, template=None):
     write(os.path.join(folder, "results.json"), {"records": records})
     run = r.get("runPath") or r["geometryPath"]
     base = json.load(open(os.path.join(run, "manifest.json")))
-    manifest = {"projectId": base["projectId"], "geometryRunId": os.path.basename(os.path.normpath(run)), "sourceRevision": base["sourceRevision"], "terrainRunId": base["terrainRunId"],
+    # The catalogue lists dispersion runs by this kind.
+    manifest = {"kind": "dispersion_reference", "projectId": base["projectId"], "geometryRunId": os.path.basename(os.path.normpath(run)), "sourceRevision": base["sourceRevision"], "terrainRunId": base["terrainRunId"],
                 "createdUtc": now(), "label": label, "template": template, "windSpeed": wind, "mixingHeight": mixing, "method": "street-canyon screening increment", "roads": len(records)}
     write(os.path.join(folder, "prepared.json"), manifest)
     return {**manifest, "maximum": max((x["microgramsPerM3"] for x in records), default=0)}
