@@ -251,7 +251,7 @@ public sealed class LabsTests
                 new { properties = new { id = "z1", name = "East", node = "n2", lon = 12.02, lat = 42.0, habitants_total = 100, employees_total = 200 } } }
         }), null);
         string path = project.ProjectDirectory;
-        var options = new Dictionary<string, object> { ["name"] = "Prepared", ["year"] = 2026, ["years"] = 3, ["mode"] = "car", ["householdSize"] = 2.5, ["vacancyRate"] = .2, ["annualCongestion"] = false, ["istatRegions"] = Array.Empty<int>(), ["includeEmployment"] = false };
+        var options = new Dictionary<string, object> { ["name"] = "Prepared", ["year"] = 2026, ["years"] = 3, ["mode"] = "car", ["householdSize"] = 2.5, ["vacancyRate"] = .2, ["annualCongestion"] = true, ["demand"] = new { tripsPerUnit = 2, carShare = .6, occupancy = 1.2, peakHours = 2, destinationDecay = .05 }, ["istatRegions"] = Array.Empty<int>(), ["includeEmployment"] = false };
         File.WriteAllText(Path.Combine(path, "options.json"), JsonSerializer.Serialize(options));
         options["unknownControl"] = true;
         File.WriteAllText(Path.Combine(path, "invalid.json"), JsonSerializer.Serialize(options));
