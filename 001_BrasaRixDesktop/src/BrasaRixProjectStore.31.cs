@@ -92,7 +92,7 @@ internal static partial class BrasaRixProjectStore
 
         JsonElement[] Objects(string name, int limit)
         {
-            using var c = db.CreateCommand(); c.Transaction = tx; c.CommandText = "SELECT json FROM " + name;
+            using var c = db.CreateCommand(); c.Transaction = tx; c.CommandText = "SELECT " + EntityJsonExpression(db, "", forceFullJson: true) + " FROM " + name;
             using var r = c.ExecuteReader(); var result = new List<JsonElement>();
             // Up to limit rows are accepted; one more row throws.
             while (r.Read()) { var document = JsonDocument.Parse(r.GetString(0)); if (result.Count >= limit) throw new InvalidDataException(name + " exceed the configured limit."); result.Add(document.RootElement); }
