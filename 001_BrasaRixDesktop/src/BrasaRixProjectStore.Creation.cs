@@ -22,8 +22,6 @@ internal static partial class BrasaRixProjectStore
     {
         if (model.ValueKind != JsonValueKind.Object) throw new ArgumentException("The project model must be a JSON object.");
         await ReplaceModelAsync(connection, transaction, model, null, false, true, CountModelEntities(model), static (_, _, _, _) => { }, cancellationToken);
-        // A new project starts at revision 0: the replacement's journal entry for revision 1 would claim the next revision.
-        await ExecuteNonQueryAsync(connection, transaction, "DELETE FROM change_journal;", cancellationToken);
         return model.EnumerateObject().Select(property => property.Name).Where(ModelCollections.ContainsKey).ToArray();
     }
 
