@@ -30,8 +30,8 @@ internal static class CivilScenarioStore
   var root=Path.Combine(p.ProjectDirectory,"scenarios",kind);
   if(!Directory.Exists(root))return Array.Empty<object>();
   // Skips folders without a manifest or from another project and keeps the newest 100 by
-  // createdUtc text. Older revisions are still listed but marked stale.
-  return Directory.EnumerateDirectories(root).Where(f=>Guid.TryParseExact(Path.GetFileName(f),"N",out _)).Select(f=>Folder(p.ProjectDirectory,kind,Path.GetFileName(f))).Where(f=>File.Exists(Path.Combine(f,"manifest.json"))).Select(f=>CalendarFiles.Read<JsonElement>(Path.Combine(f,"manifest.json"))).Where(m=>m.GetProperty("projectId").GetString()==p.ProjectId).OrderByDescending(m=>m.GetProperty("createdUtc").GetString()).Take(100).Select(m=>new{manifest=m,stale=m.GetProperty("revision").GetInt64()!=p.Revision}).ToArray();
+  // createdAt text. Older revisions are still listed but marked stale.
+  return Directory.EnumerateDirectories(root).Where(f=>Guid.TryParseExact(Path.GetFileName(f),"N",out _)).Select(f=>Folder(p.ProjectDirectory,kind,Path.GetFileName(f))).Where(f=>File.Exists(Path.Combine(f,"manifest.json"))).Select(f=>CalendarFiles.Read<JsonElement>(Path.Combine(f,"manifest.json"))).Where(m=>m.GetProperty("projectId").GetString()==p.ProjectId).OrderByDescending(m=>m.GetProperty("createdAt").GetString()).Take(100).Select(m=>new{manifest=m,stale=m.GetProperty("revision").GetInt64()!=p.Revision}).ToArray();
  }
  internal static JsonElement Read(BrasaRixProjectIdentity p,string kind,string id)
  {

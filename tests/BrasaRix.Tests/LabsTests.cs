@@ -362,5 +362,38 @@ public sealed class LabsTests
         var read = await FloodScenarioService.DispatchAsync(path, "drainage_read", Civil(project, new { runId = drainage.GetProperty("manifest").GetProperty("runId").GetString() }));
         Assert.Equal(drainage.GetProperty("report").GetString(), read.GetProperty("report").GetString());
         Assert.Empty((await FloodScenarioService.DispatchAsync(path, "flood_catalog", Civil(project, new { }))).GetProperty("flood").EnumerateArray());
+        Assert.Single((await FloodScenarioService.DispatchAsync(path, "drainage_catalog", Civil(project, new { }))).GetProperty("drainage").EnumerateArray());
+    }
+
+    [Fact]
+    public async Task WorksitePlansAreSavedListedReadAndScheduledByPhaseDependencies()
+    {
+        var project = await SourceProject();
+        string path = project.ProjectDirectory;
+        var scenario = new CalendarScenario("Works", "reference", new(2028, 1, 1), new(2028, 1, 6), .5, .2, 0,
+            [new("first", "Closure", new(2028, 1, 2), new(2028, 1, 3), "closure", "l0", 1), new("second", "Partial reopening", new(2028, 1, 3), new(2028, 1, 5), "capacity", "l0", .5)]);
+        WorksitePhase[] phases = [new("Water main", "Excavation", ["first"], "dig"), new("Water main", "Reinstatement", ["second"], "restore", ["dig"], 1)];
+        // The calendar's road reference: a saved assignment of this project revision.
+        using (var db = BrasaRixProjectStore.OpenConnection(project.DatabasePath, SqliteOpenMode.ReadWrite))
+        {
+            db.Open();
+            using var seed = db.CreateCommand();
+            seed.CommandText = "CREATE TABLE ms_assignment_runs(run_id TEXT,project_id TEXT,source_revision INTEGER,period_start TEXT,period_end TEXT,period_hours REAL,relative_gap REAL,served_vehicle_rate REAL,unserved_vehicle_rate REAL,intrazonal_vehicle_rate REAL,road_arcs INTEGER,matrix_run_id TEXT); INSERT INTO ms_assignment_runs(run_id,project_id,source_revision) VALUES('reference',$project,$revision)";
+            seed.Parameters.AddWithValue("$project", project.ProjectId); seed.Parameters.AddWithValue("$revision", project.Revision);
+            seed.ExecuteNonQuery();
+        }
+        Task<JsonElement> Works(string command, object args) => WorksitePlanService.DispatchAsync(path, command, Civil(project, args));
+        // Saved as given, the reinstatement would start before the excavation and its lag end.
+        await Assert.ThrowsAsync<InvalidDataException>(() => Works("worksites_save", new { scenario, phases }));
+        var scheduled = await Works("worksites_schedule", new { scenario, phases });
+        var shifted = JsonSerializer.Deserialize<CalendarScenario>(scheduled.GetProperty("scenario"), CalendarFiles.Json)!;
+        // The reinstatement waits for the excavation (ending 3 January) plus one day and keeps its two-day span.
+        Assert.Equal((new DateOnly(2028, 1, 4), (DateOnly?)new DateOnly(2028, 1, 6)), (shifted.Events[1].Start, shifted.Events[1].End));
+        var saved = await Works("worksites_save", new { scenario = shifted, phases });
+        Assert.Single((await Works("worksites_catalog", new { })).GetProperty("scenarios").EnumerateArray());
+        var read = await Works("worksites_read", new { planId = saved.GetProperty("id").GetString() });
+        Assert.Equal(saved.GetProperty("scenario").GetRawText(), read.GetProperty("scenario").GetRawText());
+        // A cycle between the phases cannot be scheduled.
+        await Assert.ThrowsAsync<InvalidDataException>(() => Works("worksites_schedule", new { scenario, phases = new[] { phases[0] with { Predecessors = ["restore"] }, phases[1] } }));
     }
 }
