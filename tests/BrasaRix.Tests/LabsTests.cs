@@ -396,4 +396,33 @@ public sealed class LabsTests
         // A cycle between the phases cannot be scheduled.
         await Assert.ThrowsAsync<InvalidDataException>(() => Works("worksites_schedule", new { scenario, phases = new[] { phases[0] with { Predecessors = ["restore"] }, phases[1] } }));
     }
+
+    [Fact]
+    public async Task FloodScreeningListsCrossedRoadsAndDraftsTheirReviewedClosures()
+    {
+        var project = await SourceProject();
+        string path = project.ProjectDirectory;
+        using (var db = BrasaRixProjectStore.OpenConnection(project.DatabasePath, SqliteOpenMode.ReadWrite))
+        {
+            db.Open();
+            using var seed = db.CreateCommand();
+            seed.CommandText = "CREATE TABLE ms_assignment_runs(run_id TEXT PRIMARY KEY,project_id TEXT,source_revision INTEGER,matrix_run_id TEXT,created_utc TEXT,period_start TEXT,period_end TEXT,layer_ids_json TEXT,daily_peak_share REAL,persons_per_car REAL,period_hours REAL,daily_person_trips REAL,peak_vehicle_rate REAL,intrazonal_vehicle_rate REAL,served_vehicle_rate REAL,unserved_vehicle_rate REAL,relative_gap REAL,iterations INTEGER,elapsed_seconds REAL,graph_nodes INTEGER,graph_arcs INTEGER,road_arcs INTEGER); CREATE TABLE ms_assignment_arcs(run_id TEXT,link_ordinal INTEGER,flow_vehicles_per_hour REAL,travel_time_seconds REAL,PRIMARY KEY(run_id,link_ordinal)) WITHOUT ROWID; INSERT INTO ms_assignment_runs VALUES('reference',$project,$revision,'m','2028-01-01T00:00:00Z','07:00','08:00','[\"car\"]',.1,1.2,1,1000,100,0,100,0,.001,5,1,2,1,1); INSERT INTO ms_assignment_arcs SELECT 'reference',ordinal,100,36 FROM links";
+            seed.Parameters.AddWithValue("$project", project.ProjectId); seed.Parameters.AddWithValue("$revision", project.Revision);
+            seed.ExecuteNonQuery();
+        }
+        string flood = Path.Combine(Temp(), "flood.geojson");
+        File.WriteAllText(flood, """{"type":"FeatureCollection","features":[{"type":"Feature","properties":{"depth_m":0.4},"geometry":{"type":"Polygon","coordinates":[[[12.004,42.004],[12.006,42.004],[12.006,42.006],[12.004,42.006],[12.004,42.004]]]}}]}""");
+        await With(new() { ["BRASARIX_CIVIL_NODE"] = Node() }, async () =>
+        {
+            var screened = await FloodScenarioService.DispatchAsync(path, "flood_import", Civil(project, new { name = "Storm flood", sourceRunId = "reference", sourcePath = flood, sourceCrs = "EPSG:4326" }));
+            Assert.Equal(["l0"], screened.GetProperty("result").GetProperty("candidates").EnumerateArray().Select(c => c.GetProperty("linkId").GetString()));
+            // The reviewed road becomes one closure of the calendar from the flood until the recovery day (exclusive).
+            string study = screened.GetProperty("manifest").GetProperty("studyId").GetString()!;
+            var calendar = new CalendarScenario("Flood", "reference", new(2028, 1, 1), new(2028, 1, 6), .5, .2, 0, []);
+            var draft = await FloodScenarioService.DispatchAsync(path, "flood_calendar_draft", Civil(project, new { studyId = study, reviewedLinkIds = new[] { "l0" }, reviewEvidence = "Site visit", start = "2028-01-02", end = "2028-01-04", scenario = calendar }));
+            var closure = JsonSerializer.Deserialize<CalendarScenario>(draft.GetProperty("scenario"), CalendarFiles.Json)!.Events.Single();
+            Assert.Equal(("closure", "l0", new DateOnly(2028, 1, 2)), (closure.Kind, closure.LinkId, closure.Start));
+            await Assert.ThrowsAsync<InvalidDataException>(() => FloodScenarioService.DispatchAsync(path, "flood_calendar_draft", Civil(project, new { studyId = study, reviewedLinkIds = new[] { "l0" }, reviewEvidence = "Site visit", start = "2028-01-02", end = "2028-01-09", scenario = calendar })));
+        });
+    }
 }
