@@ -425,4 +425,40 @@ public sealed class LabsTests
             await Assert.ThrowsAsync<InvalidDataException>(() => FloodScenarioService.DispatchAsync(path, "flood_calendar_draft", Civil(project, new { studyId = study, reviewedLinkIds = new[] { "l0" }, reviewEvidence = "Site visit", start = "2028-01-02", end = "2028-01-09", scenario = calendar })));
         });
     }
+
+    [Fact]
+    public async Task FreightRunGeneratesToursAndPublishesTheirMatrices()
+    {
+        object Point(string id, double x) => new { type = "Feature", properties = new { id }, geometry = new { type = "Point", coordinates = new[] { x, 45.0 } } };
+        object Road(string id, string tail, string head) => new { type = "Feature", properties = new { id, tail, head, ltyp = "road", leng = 1000, sped = 60, capa = 1000, bidirectional = true }, geometry = new { type = "LineString", coordinates = new[] { new[] { 13.0, 45.0 }, new[] { 13.01, 45.0 } } } };
+        object Zone(string id, string node) => new { properties = new { id, name = id, node } };
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(Temp(), "project"), "freight-run", "Freight run", JsonSerializer.SerializeToElement(new
+        {
+            ltyps = new { road = new { car = new { routing = 1 } } },
+            nodes = new[] { Point("n0", 13), Point("n1", 13.01), Point("n2", 13.02) },
+            links = new[] { Road("01", "n0", "n1"), Road("12", "n1", "n2") },
+            zones = new[] { Zone("portal", "n0"), Zone("shop1", "n1"), Zone("shop2", "n2") }
+        }), null);
+        string path = project.ProjectDirectory;
+        // Two shops of 4 and 2 employees at two movements an employee: 12 movements a day from the portal.
+        var scenario = new FreightScenario("Retail", "retail", "day", 8,
+            [new("a", "shop1", "shop", 4, "employees", "synthetic"), new("b", "shop2", "shop", 2, "employees", "synthetic")],
+            [new("shop", "retail", "day", "employees", 2, "synthetic rate")], new() { { "shop", null! } },
+            [new("portal", "n0", .1, .2, .05, 1, .1, 1, "synthetic access"), new("shop1", "n1", .1, .2, .05, 1, .1, 0, "synthetic access"), new("shop2", "n2", .1, .2, .05, 1, .1, 0, "synthetic access")],
+            new("light_goods", 1.5, 3.5, 2, 2.5, 2.1, 6, 90), "M2", 2, [0, 1], .05, 10, "Synthetic fixture; not calibrated.");
+        Task<JsonElement> Freight(string command, object args) => FreightService.DispatchAsync(command, JsonSerializer.SerializeToElement(args, FreightService.Options));
+        var prepared = await Freight("freight_prepare", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, scenario });
+        Assert.Equal(12, prepared.GetProperty("activityTrips").GetDouble());
+        string job = (await Freight("freight_start", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, scenario })).GetProperty("jobId").GetString()!;
+        JsonElement state;
+        do { await Task.Delay(20); state = await Freight("freight_job", new { projectPath = path, jobId = job }); }
+        while (state.GetProperty("state").GetString() == "running");
+        Assert.True(state.GetProperty("completed").GetBoolean(), state.GetRawText());
+        string run = state.GetProperty("runId").GetString()!;
+        var result = await Freight("freight_result", new { projectPath = path, runId = run, limit = 2 });
+        Assert.False(result.GetProperty("stale").GetBoolean());
+        Assert.Single((await Freight("freight_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray());
+        // The published first legs are one a tour.
+        Assert.Equal(result.GetProperty("summary").GetProperty("vehiclesOneWay").GetDouble(), (await MatrixStore.WindowAsync(path, run, "first", 0, 3, 0, 3)).Total, 6);
+    }
 }
