@@ -153,7 +153,7 @@ internal static class TerrainService
         {
             // Sample, view and coverage all require a run whose manifest belongs to this project.
             var terrain = RunPath(p, Required(args, "runId"));
-            if (command == "terrain_coverage") return await BrasaRixProjectStore.MeasureTerrainCoverageAsync(p, terrain);
+            if (command == "terrain_coverage") return await BrasaRixProjectStore.MeasureTerrainCoverageAsync(p, Path.Combine(terrain, "terrain.sqlite"));
             var request = System.Text.Json.Nodes.JsonNode.Parse(args.GetRawText())!.AsObject(); request["terrainPath"] = terrain;
             // Any command that reaches this point other than view or sample is rejected.
             request["command"] = command == "terrain_view" ? "view" : (command == "terrain_sample" ? "sample" : throw new InvalidDataException("Unknown terrain operation."));
@@ -174,7 +174,8 @@ internal static class TerrainService
         internal JsonElement? Result;
         internal void Progress(JsonElement value)
         {
-            var label = value.GetProperty("progress").GetString() ?? "Preparing terrain";
+            // Worker lines carry "progress"; the elevation pages of the store report "status".
+            var label = (value.TryGetProperty("progress", out var text) ? text : value.GetProperty("status")).GetString() ?? "Preparing terrain";
             // For example, completed 30 of total 120 appends " · 25%"; the percent format follows
             // the current culture. With no total, or a total of zero, only the text is shown.
             if (value.TryGetProperty("completed", out var completed) && value.TryGetProperty("total", out var total) && total.GetDouble() > 0) label += $" · {completed.GetDouble() / total.GetDouble():P0}";

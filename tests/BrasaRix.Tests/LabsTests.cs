@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using BrasaRix.Calendar;
 using BrasaRix.Desktop;
 using BrasaRix.SignalSupply_GPT;
@@ -116,6 +117,10 @@ public sealed class LabsTests
 
     [Fact] public Task ParkingLabSelfTest() => ParkingLabTests.RunAsync(Temp());
 
+    [Fact] public Task ParkingProjectImportSelfTest() => ParkingProjectTests.RunAsync(Temp());
+
+    [Fact] public Task LutiProjectSelfTest() => LutiProjectTests.RunAsync(Temp());
+
     [Fact] public Task SignalLabSelfTest() => SignalLabTests.RunAsync(Temp());
 
     [Fact]
@@ -162,7 +167,7 @@ public sealed class LabsTests
         var project = await SourceProject();
         var luti = await LutiService.DispatchAsync("luti_catalog", JsonSerializer.SerializeToElement(new { projectPath = project.ProjectDirectory }));
         Assert.Empty(luti.GetProperty("runs").EnumerateArray());
-        await With(new() { ["BRASARIX_FREIGHT_WORKER"] = Path.Combine(AppContext.BaseDirectory, "BrasaRix.FreightWorker") }, async () =>
+        await With(new() { ["BRASARIX_FREIGHT_WORKER"] = FreightWorker }, async () =>
         {
             var methods = await TransportMethodsService.DispatchAsync("transport_methods_catalog",
                 JsonSerializer.SerializeToElement(new { projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
@@ -171,26 +176,171 @@ public sealed class LabsTests
         });
     }
 
+    // The worker's own build folder holds its program beside its examples.
+    static string FreightWorker => Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "FreightWorker", "bin", "Debug", "net10.0", "BrasaRix.FreightWorker");
+
     [Fact]
-    public async Task TerrainRunsAreListedAndSampledThroughTheDispatcher()
+    public async Task TransportMethodFreightRunIsReviewedRunAndPublished()
+    {
+        var project = await SourceProject();
+        JsonElement Args(object extra)
+        {
+            var args = JsonSerializer.SerializeToNode(extra)!.AsObject();
+            args["projectPath"] = project.ProjectDirectory; args["expectedProjectId"] = project.ProjectId; args["expectedRevision"] = project.Revision;
+            return JsonSerializer.SerializeToElement(args);
+        }
+        Task<JsonElement> Methods(string op, object extra) => TransportMethodsService.DispatchAsync("transport_methods_" + op, Args(extra));
+        await With(new() { ["BRASARIX_FREIGHT_WORKER"] = FreightWorker }, async () =>
+        {
+            string input = (await Methods("example", new { example = "routing" })).GetProperty("inputPath").GetString()!;
+            string hash = (await Methods("prepare", new { method = "freight", inputPath = input })).GetProperty("inputSha256").GetString()!;
+            // A start whose input differs from the reviewed one is refused before any worker runs.
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Methods("start", new { method = "freight", inputPath = input, expectedInputSha256 = "changed" }));
+            string run = (await Methods("start", new { method = "freight", inputPath = input, expectedInputSha256 = hash })).GetProperty("runId").GetString()!;
+            JsonElement job;
+            do { await Task.Delay(50); job = await Methods("job", new { runId = run }); }
+            while (job.GetProperty("status").GetProperty("state").GetString() == "running");
+            Assert.True(job.GetProperty("status").GetProperty("published").GetBoolean(), job.GetRawText());
+            Assert.Equal("brasarix.freight-result/1", (await Methods("result", new { runId = run })).GetProperty("value").GetProperty("schema").GetString());
+        });
+    }
+
+    [Fact]
+    public async Task TerrainIsBuiltMeasuredListedAndSampledThroughTheDispatcher()
     {
         var project = await SourceProject();
         string source = Path.Combine(Temp(), "source");
         Directory.CreateDirectory(source);
-        File.WriteAllText(Path.Combine(source, "ground.asc"), "ncols 2\nnrows 2\nxllcorner 12\nyllcorner 42\ncellsize 0.01\nNODATA_value -9999\n10 12\n10 12\n");
+        File.WriteAllText(Path.Combine(source, "ground.asc"), "ncols 2\nnrows 2\nxllcorner 12\nyllcorner 42\ncellsize 0.01\nNODATA_value -9999\n10 12\n-9999 12\n");
         await With(new() { ["BRASARIX_TERRAIN_PYTHON"] = Python() }, async () =>
         {
             Task<JsonElement> Terrain(string command, object args) => TerrainService.DispatchAsync(command, JsonSerializer.SerializeToElement(args));
             // Starting a job is refused for a stale project; the job itself reports to the desktop activity bar.
             await Assert.ThrowsAsync<InvalidOperationException>(() => Terrain("start_terrain_build", new { projectPath = project.ProjectDirectory, expectedProjectId = "other", expectedRevision = project.Revision }));
-            string job = Guid.NewGuid().ToString("N");
-            await using (var worker = new TerrainWorker())
-                await worker.RequestAsync(new { command = "build", sourceDirectory = source, outputPath = Path.Combine(project.ProjectDirectory, "terrain", job), bounds = new[] { 12.0, 42.0, 12.02, 42.02 }, projectId = project.ProjectId, sourceRevision = project.Revision });
+            // Without bounds the build covers the saved network extent.
+            string job = (await Terrain("start_terrain_build", new { projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, sourceDirectory = source })).GetProperty("jobId").GetString()!;
+            JsonElement state;
+            do { await Task.Delay(20); state = await Terrain("terrain_job", new { projectPath = project.ProjectDirectory, jobId = job }); }
+            while (state.GetProperty("status").GetString() == "running");
+            Assert.Equal("completed", state.GetProperty("status").GetString());
+            // The lower-left cell has no data: the link's first vertex lies there, its second on a measured cell.
+            var coverage = await Terrain("terrain_coverage", new { projectPath = project.ProjectDirectory, runId = job });
+            Assert.Equal(0.75, coverage.GetProperty("rasterCoverage").GetDouble());
+            Assert.Equal(10, coverage.GetProperty("minElevation").GetDouble());
+            var links = coverage.GetProperty("collections").EnumerateArray().Single(c => c.GetProperty("collection").GetString() == "links");
+            Assert.Equal((2, 1, 1), (links.GetProperty("vertices").GetInt32(), links.GetProperty("covered").GetInt32(), links.GetProperty("missing").GetInt32()));
             var catalog = await Terrain("terrain_catalog", new { projectPath = project.ProjectDirectory });
             Assert.Single(catalog.GetProperty("runs").EnumerateArray());
             var sampled = await Terrain("terrain_sample", new { projectPath = project.ProjectDirectory, runId = job, points = new[] { new[] { 12.015, 42.005 } } });
             Assert.Equal(12, sampled.GetProperty("samples")[0].GetDouble());
             await Assert.ThrowsAsync<InvalidDataException>(() => Terrain("terrain_sample", new { projectPath = project.ProjectDirectory, runId = "../other" }));
+        });
+    }
+
+    [Fact]
+    public async Task LutiPreparationBuildsTheScenarioFromTheProjectZonesAndCarNetwork()
+    {
+        object Point(string id, double x) => new { type = "Feature", properties = new { id }, geometry = new { type = "Point", coordinates = new[] { x, 42.0 } } };
+        object Link(string id, string tail, string head, double leng) => new { type = "Feature", properties = new { id, tail, head, ltyp = "road", leng, sped = 60, capa = 900, bidirectional = true }, geometry = new { type = "LineString", coordinates = new[] { new[] { 12.0, 42.0 }, new[] { 12.02, 42.0 } } } };
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(Temp(), "project"), "luti-prepare", "LUTI preparation", JsonSerializer.SerializeToElement(new
+        {
+            ltyps = new { road = new { car = new { routing = 1 } } },
+            nodes = new[] { Point("n0", 12.0), Point("n1", 12.01), Point("n2", 12.02) },
+            links = new[] { Link("l01", "n0", "n1", 1000), Link("l12", "n1", "n2", 2000) },
+            zones = new object[] { new { properties = new { id = "z0", name = "West", node = "n0", lon = 12.0, lat = 42.0, habitants_total = 250, employees_total = 40 } },
+                new { properties = new { id = "z1", name = "East", node = "n2", lon = 12.02, lat = 42.0, habitants_total = 100, employees_total = 200 } } }
+        }), null);
+        string path = project.ProjectDirectory;
+        var options = new Dictionary<string, object> { ["name"] = "Prepared", ["year"] = 2026, ["years"] = 3, ["mode"] = "car", ["householdSize"] = 2.5, ["vacancyRate"] = .2, ["annualCongestion"] = true, ["demand"] = new { tripsPerUnit = 2, carShare = .6, occupancy = 1.2, peakHours = 2, destinationDecay = .05 }, ["istatRegions"] = Array.Empty<int>(), ["includeEmployment"] = false };
+        File.WriteAllText(Path.Combine(path, "options.json"), JsonSerializer.Serialize(options));
+        options["unknownControl"] = true;
+        File.WriteAllText(Path.Combine(path, "invalid.json"), JsonSerializer.Serialize(options));
+        Task<JsonElement> Luti(string command, object args) => LutiService.DispatchAsync(command, JsonSerializer.SerializeToElement(args));
+        async Task<JsonElement> Finished(JsonElement started)
+        {
+            JsonElement job;
+            do { await Task.Delay(20); job = await Luti("luti_job", new { projectPath = path, jobId = started.GetProperty("jobId").GetString() }); }
+            while (job.GetProperty("state").GetString() == "running");
+            return job;
+        }
+        await With(new() { ["BRASARIX_LUTI_NODE"] = Node(), ["BRASARIX_LUTI_SHARED_ROOT"] = ShellTests.EvteRiaRoot }, async () =>
+        {
+            var job = await Finished(await Luti("luti_prepare", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, optionsPath = "options.json" }));
+            Assert.True(job.GetProperty("completed").GetBoolean(), job.GetRawText());
+            string source = job.GetProperty("sourcePath").GetString()!;
+            var prepared = JsonNode.Parse(File.ReadAllText(Path.Combine(path, source)))!;
+            // Three free-flow minutes between the zones over both links; each zone's own minutes are half that.
+            Assert.Equal(3, prepared["scenario"]!["transport"]![0]!["minutes"]![0]![1]!.GetValue<double>(), 6);
+            Assert.Equal(1.5, prepared["scenario"]!["transport"]![0]!["minutes"]![1]![1]!.GetValue<double>(), 6);
+            // 250 residents in households of 2.5 with 20% vacancy.
+            Assert.Equal(125, prepared["scenario"]!["markets"]![0]!["capacity"]![0]!.GetValue<double>(), 6);
+            Assert.Equal(project.ProjectId, prepared["provenance"]!["projectId"]!.GetValue<string>());
+            var run = await Finished(await Luti("luti_start", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, sourcePath = source }));
+            Assert.True(run.GetProperty("completed").GetBoolean(), run.GetRawText());
+            var rejected = await Finished(await Luti("luti_prepare", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, optionsPath = "invalid.json" }));
+            Assert.Equal("failed", rejected.GetProperty("state").GetString());
+        });
+    }
+
+    [Fact]
+    public async Task TerrainElevationIsAssignedAndRestoredThroughTheDispatcher()
+    {
+        var project = await SourceProject();
+        string path = project.ProjectDirectory, source = Path.Combine(Temp(), "source"), run = Guid.NewGuid().ToString("N");
+        Directory.CreateDirectory(source);
+        File.WriteAllText(Path.Combine(source, "ground.asc"), "ncols 2\nnrows 2\nxllcorner 12\nyllcorner 42\ncellsize 0.01\nNODATA_value -9999\n10 12\n-9999 12\n");
+        await With(new() { ["BRASARIX_TERRAIN_PYTHON"] = Python() }, async () =>
+        {
+            Task<JsonElement> Terrain(string command, object args) => TerrainService.DispatchAsync(command, JsonSerializer.SerializeToElement(args));
+            await using (var worker = new TerrainWorker())
+                await worker.RequestAsync(new { command = "build", sourceDirectory = source, outputPath = Path.Combine(path, "terrain", run), bounds = new[] { 12.0, 42.0, 12.02, 42.02 }, projectId = project.ProjectId, sourceRevision = project.Revision });
+            string job = (await Terrain("start_terrain_elevation", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, runId = run, path = Path.Combine(path, "terrain", run, "terrain.sqlite") })).GetProperty("jobId").GetString()!;
+            JsonElement state;
+            do { await Task.Delay(20); state = await Terrain("terrain_job", new { projectPath = path, jobId = job }); }
+            while (state.GetProperty("status").GetString() == "running");
+            Assert.True("completed" == state.GetProperty("status").GetString(), state.GetRawText());
+            // The link's first vertex lies on the cell without data and keeps two coordinates; the second takes the ground height.
+            var link = (await BrasaRixProjectStore.LoadAsync(path)).Model.GetProperty("links")[0].GetProperty("geometry").GetProperty("coordinates");
+            Assert.Equal((2, 12.0), (link[0].GetArrayLength(), link[1][2].GetDouble()));
+            var assigned = await BrasaRixProjectStore.InspectAsync(path);
+            Assert.Equal(project.Revision + 1, assigned.Revision);
+            var restored = await Terrain("terrain_restore", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = assigned.Revision, runId = run, changeId = state.GetProperty("result").GetProperty("token").GetString() });
+            Assert.True(restored.GetProperty("restored").GetBoolean());
+            Assert.Equal(2, (await BrasaRixProjectStore.LoadAsync(path)).Model.GetProperty("links")[0].GetProperty("geometry").GetProperty("coordinates")[1].GetArrayLength());
+        });
+    }
+
+    [Fact]
+    public async Task ExternalitiesGeometryIsPreparedAndEmissionsAccountedThroughTheDispatcher()
+    {
+        var project = await SourceProject();
+        string path = project.ProjectDirectory, source = Path.Combine(Temp(), "source"), terrain = Guid.NewGuid().ToString("N");
+        Directory.CreateDirectory(source);
+        File.WriteAllText(Path.Combine(source, "ground.asc"), "ncols 2\nnrows 2\nxllcorner 12\nyllcorner 42\ncellsize 0.01\nNODATA_value -9999\n10 12\n10 12\n");
+        await With(new() { ["BRASARIX_TERRAIN_PYTHON"] = Python() }, async () =>
+        {
+            Task<JsonElement> Externalities(string command, object args)
+            {
+                var request = JsonSerializer.SerializeToNode(args)!.AsObject();
+                request["projectPath"] = path; request["expectedProjectId"] = project.ProjectId; request["expectedRevision"] = project.Revision;
+                return ExternalitiesService.DispatchAsync(command, JsonSerializer.SerializeToElement(request));
+            }
+            // Urban geometry needs a prepared ground first.
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Externalities("start_externalities_geometry", new { }));
+            await using (var worker = new TerrainWorker())
+                await worker.RequestAsync(new { command = "build", sourceDirectory = source, outputPath = Path.Combine(path, "terrain", terrain), bounds = new[] { 12.0, 42.0, 12.02, 42.02 }, projectId = project.ProjectId, sourceRevision = project.Revision });
+            string run = (await Externalities("start_externalities_geometry", new { terrainRunId = terrain })).GetProperty("jobId").GetString()!;
+            JsonElement state;
+            do { await Task.Delay(20); state = await Externalities("externalities_job", new { jobId = run }); }
+            while (state.GetProperty("state").GetString() == "running");
+            Assert.True(state.GetProperty("state").GetString() == "completed", state.GetRawText());
+            Assert.Single((await Externalities("externalities_catalog", new { })).GetProperty("runs").EnumerateArray());
+            string activity = Path.Combine(path, "activity.json");
+            File.WriteAllText(activity, JsonSerializer.Serialize(new { records = new[] { new { linkId = "l0", pollutant = "NOx", vehicleKm = 100, gramsPerVehicleKm = .5 } } }));
+            var emissions = await Externalities("compute_externalities_emissions", new { runId = run, activityPath = activity });
+            Assert.Equal(50, emissions.GetProperty("totalMassGrams").GetProperty("NOx").GetDouble(), 9);
+            // Exactly one traffic source: a saved assignment and explicit activity together are refused.
+            await Assert.ThrowsAsync<InvalidDataException>(() => Externalities("compute_externalities_emissions", new { runId = run, activityPath = activity, assignmentRunId = "acceptance" }));
         });
     }
 
@@ -212,5 +362,103 @@ public sealed class LabsTests
         var read = await FloodScenarioService.DispatchAsync(path, "drainage_read", Civil(project, new { runId = drainage.GetProperty("manifest").GetProperty("runId").GetString() }));
         Assert.Equal(drainage.GetProperty("report").GetString(), read.GetProperty("report").GetString());
         Assert.Empty((await FloodScenarioService.DispatchAsync(path, "flood_catalog", Civil(project, new { }))).GetProperty("flood").EnumerateArray());
+        Assert.Single((await FloodScenarioService.DispatchAsync(path, "drainage_catalog", Civil(project, new { }))).GetProperty("drainage").EnumerateArray());
+    }
+
+    [Fact]
+    public async Task WorksitePlansAreSavedListedReadAndScheduledByPhaseDependencies()
+    {
+        var project = await SourceProject();
+        string path = project.ProjectDirectory;
+        var scenario = new CalendarScenario("Works", "reference", new(2028, 1, 1), new(2028, 1, 6), .5, .2, 0,
+            [new("first", "Closure", new(2028, 1, 2), new(2028, 1, 3), "closure", "l0", 1), new("second", "Partial reopening", new(2028, 1, 3), new(2028, 1, 5), "capacity", "l0", .5)]);
+        WorksitePhase[] phases = [new("Water main", "Excavation", ["first"], "dig"), new("Water main", "Reinstatement", ["second"], "restore", ["dig"], 1)];
+        // The calendar's road reference: a saved assignment of this project revision.
+        using (var db = BrasaRixProjectStore.OpenConnection(project.DatabasePath, SqliteOpenMode.ReadWrite))
+        {
+            db.Open();
+            using var seed = db.CreateCommand();
+            seed.CommandText = "CREATE TABLE ms_assignment_runs(run_id TEXT,project_id TEXT,source_revision INTEGER,period_start TEXT,period_end TEXT,period_hours REAL,relative_gap REAL,served_vehicle_rate REAL,unserved_vehicle_rate REAL,intrazonal_vehicle_rate REAL,road_arcs INTEGER,matrix_run_id TEXT); INSERT INTO ms_assignment_runs(run_id,project_id,source_revision) VALUES('reference',$project,$revision)";
+            seed.Parameters.AddWithValue("$project", project.ProjectId); seed.Parameters.AddWithValue("$revision", project.Revision);
+            seed.ExecuteNonQuery();
+        }
+        Task<JsonElement> Works(string command, object args) => WorksitePlanService.DispatchAsync(path, command, Civil(project, args));
+        // Saved as given, the reinstatement would start before the excavation and its lag end.
+        await Assert.ThrowsAsync<InvalidDataException>(() => Works("worksites_save", new { scenario, phases }));
+        var scheduled = await Works("worksites_schedule", new { scenario, phases });
+        var shifted = JsonSerializer.Deserialize<CalendarScenario>(scheduled.GetProperty("scenario"), CalendarFiles.Json)!;
+        // The reinstatement waits for the excavation (ending 3 January) plus one day and keeps its two-day span.
+        Assert.Equal((new DateOnly(2028, 1, 4), (DateOnly?)new DateOnly(2028, 1, 6)), (shifted.Events[1].Start, shifted.Events[1].End));
+        var saved = await Works("worksites_save", new { scenario = shifted, phases });
+        Assert.Single((await Works("worksites_catalog", new { })).GetProperty("scenarios").EnumerateArray());
+        var read = await Works("worksites_read", new { planId = saved.GetProperty("id").GetString() });
+        Assert.Equal(saved.GetProperty("scenario").GetRawText(), read.GetProperty("scenario").GetRawText());
+        // A cycle between the phases cannot be scheduled.
+        await Assert.ThrowsAsync<InvalidDataException>(() => Works("worksites_schedule", new { scenario, phases = new[] { phases[0] with { Predecessors = ["restore"] }, phases[1] } }));
+    }
+
+    [Fact]
+    public async Task FloodScreeningListsCrossedRoadsAndDraftsTheirReviewedClosures()
+    {
+        var project = await SourceProject();
+        string path = project.ProjectDirectory;
+        using (var db = BrasaRixProjectStore.OpenConnection(project.DatabasePath, SqliteOpenMode.ReadWrite))
+        {
+            db.Open();
+            using var seed = db.CreateCommand();
+            seed.CommandText = "CREATE TABLE ms_assignment_runs(run_id TEXT PRIMARY KEY,project_id TEXT,source_revision INTEGER,matrix_run_id TEXT,created_utc TEXT,period_start TEXT,period_end TEXT,layer_ids_json TEXT,daily_peak_share REAL,persons_per_car REAL,period_hours REAL,daily_person_trips REAL,peak_vehicle_rate REAL,intrazonal_vehicle_rate REAL,served_vehicle_rate REAL,unserved_vehicle_rate REAL,relative_gap REAL,iterations INTEGER,elapsed_seconds REAL,graph_nodes INTEGER,graph_arcs INTEGER,road_arcs INTEGER); CREATE TABLE ms_assignment_arcs(run_id TEXT,link_ordinal INTEGER,flow_vehicles_per_hour REAL,travel_time_seconds REAL,PRIMARY KEY(run_id,link_ordinal)) WITHOUT ROWID; INSERT INTO ms_assignment_runs VALUES('reference',$project,$revision,'m','2028-01-01T00:00:00Z','07:00','08:00','[\"car\"]',.1,1.2,1,1000,100,0,100,0,.001,5,1,2,1,1); INSERT INTO ms_assignment_arcs SELECT 'reference',ordinal,100,36 FROM links";
+            seed.Parameters.AddWithValue("$project", project.ProjectId); seed.Parameters.AddWithValue("$revision", project.Revision);
+            seed.ExecuteNonQuery();
+        }
+        string flood = Path.Combine(Temp(), "flood.geojson");
+        File.WriteAllText(flood, """{"type":"FeatureCollection","features":[{"type":"Feature","properties":{"depth_m":0.4},"geometry":{"type":"Polygon","coordinates":[[[12.004,42.004],[12.006,42.004],[12.006,42.006],[12.004,42.006],[12.004,42.004]]]}}]}""");
+        await With(new() { ["BRASARIX_CIVIL_NODE"] = Node() }, async () =>
+        {
+            var screened = await FloodScenarioService.DispatchAsync(path, "flood_import", Civil(project, new { name = "Storm flood", sourceRunId = "reference", sourcePath = flood, sourceCrs = "EPSG:4326" }));
+            Assert.Equal(["l0"], screened.GetProperty("result").GetProperty("candidates").EnumerateArray().Select(c => c.GetProperty("linkId").GetString()));
+            // The reviewed road becomes one closure of the calendar from the flood until the recovery day (exclusive).
+            string study = screened.GetProperty("manifest").GetProperty("studyId").GetString()!;
+            var calendar = new CalendarScenario("Flood", "reference", new(2028, 1, 1), new(2028, 1, 6), .5, .2, 0, []);
+            var draft = await FloodScenarioService.DispatchAsync(path, "flood_calendar_draft", Civil(project, new { studyId = study, reviewedLinkIds = new[] { "l0" }, reviewEvidence = "Site visit", start = "2028-01-02", end = "2028-01-04", scenario = calendar }));
+            var closure = JsonSerializer.Deserialize<CalendarScenario>(draft.GetProperty("scenario"), CalendarFiles.Json)!.Events.Single();
+            Assert.Equal(("closure", "l0", new DateOnly(2028, 1, 2)), (closure.Kind, closure.LinkId, closure.Start));
+            await Assert.ThrowsAsync<InvalidDataException>(() => FloodScenarioService.DispatchAsync(path, "flood_calendar_draft", Civil(project, new { studyId = study, reviewedLinkIds = new[] { "l0" }, reviewEvidence = "Site visit", start = "2028-01-02", end = "2028-01-09", scenario = calendar })));
+        });
+    }
+
+    [Fact]
+    public async Task FreightRunGeneratesToursAndPublishesTheirMatrices()
+    {
+        object Point(string id, double x) => new { type = "Feature", properties = new { id }, geometry = new { type = "Point", coordinates = new[] { x, 45.0 } } };
+        object Road(string id, string tail, string head) => new { type = "Feature", properties = new { id, tail, head, ltyp = "road", leng = 1000, sped = 60, capa = 1000, bidirectional = true }, geometry = new { type = "LineString", coordinates = new[] { new[] { 13.0, 45.0 }, new[] { 13.01, 45.0 } } } };
+        object Zone(string id, string node) => new { properties = new { id, name = id, node } };
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(Temp(), "project"), "freight-run", "Freight run", JsonSerializer.SerializeToElement(new
+        {
+            ltyps = new { road = new { car = new { routing = 1 } } },
+            nodes = new[] { Point("n0", 13), Point("n1", 13.01), Point("n2", 13.02) },
+            links = new[] { Road("01", "n0", "n1"), Road("12", "n1", "n2") },
+            zones = new[] { Zone("portal", "n0"), Zone("shop1", "n1"), Zone("shop2", "n2") }
+        }), null);
+        string path = project.ProjectDirectory;
+        // Two shops of 4 and 2 employees at two movements an employee: 12 movements a day from the portal.
+        var scenario = new FreightScenario("Retail", "retail", "day", 8,
+            [new("a", "shop1", "shop", 4, "employees", "synthetic"), new("b", "shop2", "shop", 2, "employees", "synthetic")],
+            [new("shop", "retail", "day", "employees", 2, "synthetic rate")], new() { { "shop", null! } },
+            [new("portal", "n0", .1, .2, .05, 1, .1, 1, "synthetic access"), new("shop1", "n1", .1, .2, .05, 1, .1, 0, "synthetic access"), new("shop2", "n2", .1, .2, .05, 1, .1, 0, "synthetic access")],
+            new("light_goods", 1.5, 3.5, 2, 2.5, 2.1, 6, 90), "M2", 2, [0, 1], .05, 10, "Synthetic fixture; not calibrated.");
+        Task<JsonElement> Freight(string command, object args) => FreightService.DispatchAsync(command, JsonSerializer.SerializeToElement(args, FreightService.Options));
+        var prepared = await Freight("freight_prepare", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, scenario });
+        Assert.Equal(12, prepared.GetProperty("activityTrips").GetDouble());
+        string job = (await Freight("freight_start", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, scenario })).GetProperty("jobId").GetString()!;
+        JsonElement state;
+        do { await Task.Delay(20); state = await Freight("freight_job", new { projectPath = path, jobId = job }); }
+        while (state.GetProperty("state").GetString() == "running");
+        Assert.True(state.GetProperty("completed").GetBoolean(), state.GetRawText());
+        string run = state.GetProperty("runId").GetString()!;
+        var result = await Freight("freight_result", new { projectPath = path, runId = run, limit = 2 });
+        Assert.False(result.GetProperty("stale").GetBoolean());
+        Assert.Single((await Freight("freight_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray());
+        // The published first legs are one a tour.
+        Assert.Equal(result.GetProperty("summary").GetProperty("vehiclesOneWay").GetDouble(), (await MatrixStore.WindowAsync(path, run, "first", 0, 3, 0, 3)).Total, 6);
     }
 }
