@@ -47,7 +47,7 @@ internal static class AssignmentOdCsv
                 {
                     var rest = JsonSerializer.SerializeToElement(request);
                     var result = request["method"]?.GetValue<string>() == "day" ? await CalendarResultTables.ReadAsync(project, arcs, rest) : arcs ? dynamic ? await DynamicPerformanceStore.ReadAsync(project, "dynamic_arc_page", rest) : await ArcResultsTable.ReadStaticAsync(project, rest) : dynamic ? await DynamicPerformanceStore.ReadAsync(project, "dynamic_od_page", rest) : await AssignmentOdResults.ReadAsync(project, rest);
-                    if (!result.GetProperty("available").GetBoolean()) throw new InvalidDataException(result.GetProperty("reason").GetString());
+                    if (result.TryGetProperty("available", out var available) && !available.GetBoolean()) throw new InvalidDataException(result.GetProperty("reason").GetString());
                     var data = result.GetProperty("data");
                     foreach (var row in data.EnumerateArray())
                     {

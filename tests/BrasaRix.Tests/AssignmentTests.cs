@@ -150,6 +150,28 @@ public sealed class AssignmentTests
     }
 
     [Fact]
+    public async Task OdCsvExportWritesTheRunsPagesWithFactorsAndRefusesUnknownColumns()
+    {
+        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
+        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var project = await TwoRouteProjectAsync(path);
+            var run = (await Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "luce", componentIds = new[] { "road-user" } })).GetProperty("result");
+            object Export(string column) => new { runId = run.GetProperty("assignmentRunId").GetString(), expectedProjectId = project.ProjectId, expectedRevision = project.Revision,
+                fields = new[] { new { name = "origin", label = "From \"zone\"", factor = 1.0 }, new { name = column, label = "Served (thousands)", factor = .001 } } };
+            string csv = Path.Combine(path, "od.csv");
+            var result = await AssignmentOdCsv.ExportAsync(path, csv, Json(Export("served")));
+            Assert.Equal(1, result.GetProperty("rows").GetInt64());
+            Assert.Equal(["\"From \"\"zone\"\"\";\"Served (thousands)\"", "\"origin\";2"], File.ReadAllLines(csv));
+            // An unknown column refuses the whole export and leaves the written file as it was.
+            await Assert.ThrowsAsync<InvalidDataException>(() => AssignmentOdCsv.ExportAsync(path, csv, Json(Export("link_count"))));
+            Assert.Equal("\"origin\";2", File.ReadAllLines(csv)[1]);
+        }
+        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
+    }
+
+    [Fact]
     public async Task SavedStaticStudyRunsAsASessionResultThroughTheAgent()
     {
         Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
