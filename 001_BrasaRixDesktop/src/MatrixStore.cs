@@ -244,18 +244,18 @@ internal static partial class MatrixStore
             int index = 0;
             foreach (var layer in layers.EnumerateArray())
             {
-                string? id = Text(layer, "id", "layerId", "layer", "speed_id", "class_id");
+                string? id = Text(layer, "id", "layerId", "layer", "speed_id", "class_id", "vehicleClassId");
                 if (!ValidId(id) || !ids.Add(id!)) throw new InvalidDataException("Matrix layer ids must be unique non-empty strings.");
                 string kind = Text(layer, "kind", "metric", "state") ?? "demand";
                 string implicitStatus = Text(layer, "implicitStatus", "missingStatus", "missing", "semantics", "zeroMeaning", "accumulation", "diagonal", "cellPolicy")
                     ?? (kind == "skim" ? "missing" : "zero");
                 if (implicitStatus is not ("zero" or "missing")) implicitStatus = kind == "skim" ? "missing" : "zero";
-                double? expected = TryGet(layer, out var total, "expectedTotal", "total", "grandTotal") && total.ValueKind == JsonValueKind.Number
+                double? expected = TryGet(layer, out var total, "expectedTotal", "total", "grandTotal", "totalVehicles") && total.ValueKind == JsonValueKind.Number
                     ? total.GetDouble() : null;
                 using var insert = Command(c, t, "INSERT INTO ms_matrix_layers(run_id,layer_id,ordinal,name,unit,kind,implicit_status,expected_total) " +
                     "VALUES($run,$layer,$ordinal,$name,$unit,$kind,$implicit,$expected)",
                     ("$run", runId), ("$layer", id), ("$ordinal", index++), ("$name", Text(layer, "name", "label") ?? id),
-                    ("$unit", Text(layer, "unit", "units", "quantity", "temporalUnit", "totalMethod") ?? ""), ("$kind", kind), ("$implicit", implicitStatus), ("$expected", expected));
+                    ("$unit", Text(layer, "unit", "units", "quantity", "temporalUnit", "totalMethod", "trafficInUnits") ?? ""), ("$kind", kind), ("$implicit", implicitStatus), ("$expected", expected));
                 insert.ExecuteNonQuery();
             }
             token.ThrowIfCancellationRequested();
@@ -411,11 +411,13 @@ internal static partial class MatrixStore
                 continue;
             }
             if (row.ValueKind != JsonValueKind.Object) throw new InvalidDataException("Matrix rows must be objects.");
-            string? layer = TryGet(row, out var l, "layerId", "layer", "speed_id", "class_id") && l.ValueKind == JsonValueKind.String ? l.GetString() : null;
-            int origin = TryGet(row, out var o, "origin", "row", "o", "i") ? Integer(o) : throw new InvalidDataException("A matrix row needs an origin.");
-            int destination = TryGet(row, out var d, "destination", "column", "d", "j") ? Integer(d) : throw new InvalidDataException("A matrix row needs a destination.");
+            string? layer = TryGet(row, out var l, "layerId", "layer", "speed_id", "class_id", "vehicleClassId") && l.ValueKind == JsonValueKind.String ? l.GetString() : null;
+            // A segment row names its cell [segmentIndex, originIndex, destinationIndex] = [origin, destination, value];
+            // an origin's completion names startOrigin and startDestination.
+            int origin = TryGet(row, out var o, "origin", "row", "o", "i", "segmentIndex", "startOrigin") ? Integer(o) : throw new InvalidDataException("A matrix row needs an origin.");
+            int destination = TryGet(row, out var d, "destination", "column", "d", "j", "originIndex", "startDestination") ? Integer(d) : throw new InvalidDataException("A matrix row needs a destination.");
             double? value = null; string? status = null;
-            if (TryGet(row, out var v, "value", "v"))
+            if (TryGet(row, out var v, "value", "v", "destinationIndex"))
             {
                 if (v.ValueKind == JsonValueKind.String) status = v.GetString();
                 else if (v.ValueKind is JsonValueKind.Number) value = Number(v);
@@ -750,7 +752,7 @@ internal static partial class MatrixStore
             foreach (var layer in layers.EnumerateArray())
                 if (Text(layer, "id", "layerId") is { } id && TryGet(layer, out var total, "expectedTotal", "total") && total.ValueKind == JsonValueKind.Number)
                     Claim(id, total.GetDouble());
-        foreach (var name in new[] { "matrix_totals", "totals" })
+        foreach (var name in new[] { "matrix_totals", "totals", "peakSpecific" })
         {
             if (!value.TryGetProperty(name, out var totals)) continue;
             if (totals.ValueKind != JsonValueKind.Object) throw new InvalidDataException("Report totals must be an object.");

@@ -172,6 +172,38 @@ public sealed class AssignmentTests
     }
 
     [Fact]
+    public async Task AutomaticAssignmentJobRunsLuceOnThePublishedCarMatrix()
+    {
+        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
+        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var project = await TwoRouteProjectAsync(path);
+            // 20000 daily car persons from origin to destination, published as one complete matrix layer the model's car demand links to.
+            string matrix = await MatrixStore.BeginAsync(path, project.Revision, project.Model.GetProperty("zones"), Json(new[] { new { id = "car", unit = "daily_person_trips" } }));
+            await MatrixStore.AppendAsync(path, matrix, Json(new object[] { new { layerId = "car", origin = 0, destination = 1, value = 20000 },
+                new { layerId = "car", origin = 0, destination = -1, status = "complete" }, new { layerId = "car", origin = 1, destination = -1, status = "complete" } }));
+            await MatrixStore.CompleteAsync(path, matrix);
+            var model = JsonNode.Parse(project.Model.GetRawText())!;
+            model["odmxs"]!["car"] = new JsonObject { ["name"] = "Daily car persons", ["mode"] = "car", ["nativeMatrix"] = new JsonObject { ["runId"] = matrix, ["layerId"] = "car" } };
+            var saved = await BrasaRixProjectStore.SaveModelAsync(path, Json(model), project.Revision);
+            var settings = JsonNode.Parse((await Dispatch("automatic_assignment_settings", new { projectPath = path })).GetProperty("settings").GetRawText())!;
+            settings["dailyPeakShare"] = .2; settings["personsPerCar"] = 1; settings["workers"] = 2;
+            await Dispatch("automatic_assignment_save_settings", new { projectPath = path, expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision, settings });
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Dispatch("automatic_assignment_start", new { projectPath = path, expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision - 1 }));
+            string jobId = (await Dispatch("automatic_assignment_start", new { projectPath = path, expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision })).GetProperty("jobId").GetString()!;
+            JsonElement manifest;
+            do { await Task.Delay(20); manifest = (await Dispatch("automatic_assignment_status", new { projectPath = path, jobId })).GetProperty("manifest"); }
+            while (manifest.GetProperty("state").GetString() == "running");
+            // The LUCE stage assigns 20000 x 0.2 / 1 persons per car over three hours, all of it served.
+            var luce = manifest.GetProperty("stages").EnumerateArray().First();
+            Assert.Equal(("luce", "saved"), (luce.GetProperty("method").GetString(), luce.GetProperty("state").GetString()));
+            Assert.Equal(4000 / 3.0, luce.GetProperty("result").GetProperty("served").GetDouble(), 6);
+        }
+        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
+    }
+
+    [Fact]
     public async Task SavedStaticStudyRunsAsASessionResultThroughTheAgent()
     {
         Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
