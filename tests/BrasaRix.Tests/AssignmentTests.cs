@@ -179,11 +179,13 @@ public sealed class AssignmentTests
         try
         {
             var project = await TwoRouteProjectAsync(path);
-            // 20000 daily car persons from origin to destination, published as one complete matrix layer the model's car demand links to.
-            string matrix = await MatrixStore.BeginAsync(path, project.Revision, project.Model.GetProperty("zones"), Json(new[] { new { id = "car", unit = "daily_person_trips" } }));
-            await MatrixStore.AppendAsync(path, matrix, Json(new object[] { new { layerId = "car", origin = 0, destination = 1, value = 20000 },
-                new { layerId = "car", origin = 0, destination = -1, status = "complete" }, new { layerId = "car", origin = 1, destination = -1, status = "complete" } }));
-            await MatrixStore.CompleteAsync(path, matrix);
+            // 20000 daily car persons from origin to destination, sent as the portfolio fixture sends its vehicle-class layer and segment rows;
+            // a report total that contradicts the layer's refuses the publication.
+            string matrix = await MatrixStore.BeginAsync(path, project.Revision, project.Model.GetProperty("zones"), Json(new[] { new { vehicleClassId = "car", trafficInUnits = "daily_person_trips", totalVehicles = 20000 } }));
+            await MatrixStore.AppendAsync(path, matrix, Json(new object[] { new { vehicleClassId = "car", segmentIndex = 0, originIndex = 1, destinationIndex = 20000 },
+                new { vehicleClassId = "car", startOrigin = 0, startDestination = -1, status = "complete" }, new { vehicleClassId = "car", startOrigin = 1, startDestination = -1, status = "complete" } }));
+            await Assert.ThrowsAsync<InvalidDataException>(() => MatrixStore.CompleteAsync(path, matrix, Json(new { peakSpecific = new { car = 2000 } })));
+            await MatrixStore.CompleteAsync(path, matrix, Json(new { peakSpecific = new { car = 20000 } }));
             var model = JsonNode.Parse(project.Model.GetRawText())!;
             model["odmxs"]!["car"] = new JsonObject { ["name"] = "Daily car persons", ["mode"] = "car", ["nativeMatrix"] = new JsonObject { ["runId"] = matrix, ["layerId"] = "car" } };
             var saved = await BrasaRixProjectStore.SaveModelAsync(path, Json(model), project.Revision);
@@ -193,7 +195,8 @@ public sealed class AssignmentTests
             await Assert.ThrowsAsync<InvalidOperationException>(() => Dispatch("automatic_assignment_start", new { projectPath = path, expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision - 1 }));
             string jobId = (await Dispatch("automatic_assignment_start", new { projectPath = path, expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision })).GetProperty("jobId").GetString()!;
             JsonElement manifest;
-            do { await Task.Delay(20); manifest = (await Dispatch("automatic_assignment_status", new { projectPath = path, jobId })).GetProperty("manifest"); }
+            int polls = 0;
+            do { Assert.True(polls++ < 1500, "The automatic job did not finish."); await Task.Delay(20); manifest = (await Dispatch("automatic_assignment_status", new { projectPath = path, jobId })).GetProperty("manifest"); }
             while (manifest.GetProperty("state").GetString() == "running");
             // The LUCE stage assigns 20000 x 0.2 / 1 persons per car over three hours, all of it served.
             var luce = manifest.GetProperty("stages").EnumerateArray().First();
