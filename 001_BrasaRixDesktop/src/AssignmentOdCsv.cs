@@ -68,7 +68,7 @@ internal static class AssignmentOdCsv
             }
             // Runs after the writer is disposed, so the moved file is complete and closed.
             File.Move(temporary, destination, true);
-            return JsonSerializer.SerializeToElement(new { available = true, rows });
+            return JsonSerializer.SerializeToElement(new { available = true, exported = true, rows });
         }
         finally { if (File.Exists(temporary)) File.Delete(temporary); }
     }

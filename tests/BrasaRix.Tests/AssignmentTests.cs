@@ -162,7 +162,7 @@ public sealed class AssignmentTests
                 fields = new[] { new { name = "origin", label = "From \"zone\"", factor = 1.0 }, new { name = column, label = "Served (thousands)", factor = .001 } } };
             string csv = Path.Combine(path, "od.csv");
             var result = await AssignmentOdCsv.ExportAsync(path, csv, Json(Export("served")));
-            Assert.Equal(1, result.GetProperty("rows").GetInt64());
+            Assert.Equal((true, 1L), (result.GetProperty("exported").GetBoolean(), result.GetProperty("rows").GetInt64()));
             Assert.Equal(["\"From \"\"zone\"\"\";\"Served (thousands)\"", "\"origin\";2"], File.ReadAllLines(csv));
             // An unknown column refuses the whole export and leaves the written file as it was.
             await Assert.ThrowsAsync<InvalidDataException>(() => AssignmentOdCsv.ExportAsync(path, csv, Json(Export("link_count"))));
