@@ -150,6 +150,63 @@ public sealed class AssignmentTests
     }
 
     [Fact]
+    public async Task OdCsvExportWritesTheRunsPagesWithFactorsAndRefusesUnknownColumns()
+    {
+        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
+        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var project = await TwoRouteProjectAsync(path);
+            var run = (await Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "luce", componentIds = new[] { "road-user" } })).GetProperty("result");
+            object Export(string column) => new { runId = run.GetProperty("assignmentRunId").GetString(), expectedProjectId = project.ProjectId, expectedRevision = project.Revision,
+                fields = new[] { new { name = "origin", label = "From \"zone\"", factor = 1.0 }, new { name = column, label = "Served (thousands)", factor = .001 } } };
+            string csv = Path.Combine(path, "od.csv");
+            var result = await AssignmentOdCsv.ExportAsync(path, csv, Json(Export("served")));
+            Assert.Equal((true, 1L), (result.GetProperty("exported").GetBoolean(), result.GetProperty("rows").GetInt64()));
+            Assert.Equal(["\"From \"\"zone\"\"\";\"Served (thousands)\"", "\"origin\";2"], File.ReadAllLines(csv));
+            // An unknown column refuses the whole export and leaves the written file as it was.
+            await Assert.ThrowsAsync<InvalidDataException>(() => AssignmentOdCsv.ExportAsync(path, csv, Json(Export("link_count"))));
+            Assert.Equal("\"origin\";2", File.ReadAllLines(csv)[1]);
+        }
+        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
+    }
+
+    [Fact]
+    public async Task AutomaticAssignmentJobRunsLuceOnThePublishedCarMatrix()
+    {
+        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
+        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var project = await TwoRouteProjectAsync(path);
+            // 20000 daily car persons from origin to destination, sent as the portfolio fixture sends its vehicle-class layer and segment rows;
+            // a report total that contradicts the layer's refuses the publication.
+            string matrix = await MatrixStore.BeginAsync(path, project.Revision, project.Model.GetProperty("zones"), Json(new[] { new { vehicleClassId = "car", trafficInUnits = "daily_person_trips", totalVehicles = 20000 } }));
+            await MatrixStore.AppendAsync(path, matrix, Json(new object[] { new { vehicleClassId = "car", segmentIndex = 0, originIndex = 1, destinationIndex = 20000 },
+                new { vehicleClassId = "car", startOrigin = 0, startDestination = -1, status = "complete" }, new { vehicleClassId = "car", startOrigin = 1, startDestination = -1, status = "complete" } }));
+            await Assert.ThrowsAsync<InvalidDataException>(() => MatrixStore.CompleteAsync(path, matrix, Json(new { peakSpecific = new { car = 2000 } })));
+            await MatrixStore.CompleteAsync(path, matrix, Json(new { peakSpecific = new { car = 20000 } }));
+            var model = JsonNode.Parse(project.Model.GetRawText())!;
+            model["odmxs"]!["car"] = new JsonObject { ["name"] = "Daily car persons", ["mode"] = "car", ["nativeMatrix"] = new JsonObject { ["runId"] = matrix, ["layerId"] = "car" } };
+            var saved = await BrasaRixProjectStore.SaveModelAsync(path, Json(model), project.Revision);
+            var settings = JsonNode.Parse((await Dispatch("automatic_assignment_settings", new { projectPath = path })).GetProperty("settings").GetRawText())!;
+            settings["dailyPeakShare"] = .2; settings["personsPerCar"] = 1; settings["workers"] = 2;
+            await Dispatch("automatic_assignment_save_settings", new { projectPath = path, expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision, settings });
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Dispatch("automatic_assignment_start", new { projectPath = path, expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision - 1 }));
+            string jobId = (await Dispatch("automatic_assignment_start", new { projectPath = path, expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision })).GetProperty("jobId").GetString()!;
+            JsonElement manifest;
+            int polls = 0;
+            do { Assert.True(polls++ < 1500, "The automatic job did not finish."); await Task.Delay(20); manifest = (await Dispatch("automatic_assignment_status", new { projectPath = path, jobId })).GetProperty("manifest"); }
+            while (manifest.GetProperty("state").GetString() == "running");
+            // The LUCE stage assigns 20000 x 0.2 / 1 persons per car over three hours, all of it served.
+            var luce = manifest.GetProperty("stages").EnumerateArray().First();
+            Assert.Equal(("luce", "saved"), (luce.GetProperty("method").GetString(), luce.GetProperty("state").GetString()));
+            Assert.Equal(4000 / 3.0, luce.GetProperty("result").GetProperty("served").GetDouble(), 6);
+        }
+        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
+    }
+
+    [Fact]
     public async Task SavedStaticStudyRunsAsASessionResultThroughTheAgent()
     {
         Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
