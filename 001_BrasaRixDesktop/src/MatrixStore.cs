@@ -412,12 +412,10 @@ internal static partial class MatrixStore
             }
             if (row.ValueKind != JsonValueKind.Object) throw new InvalidDataException("Matrix rows must be objects.");
             string? layer = TryGet(row, out var l, "layerId", "layer", "speed_id", "class_id", "vehicleClassId") && l.ValueKind == JsonValueKind.String ? l.GetString() : null;
-            // A segment row names its cell [segmentIndex, originIndex, destinationIndex] = [origin, destination, value];
-            // an origin's completion names startOrigin and startDestination.
-            int origin = TryGet(row, out var o, "origin", "row", "o", "i", "segmentIndex", "startOrigin") ? Integer(o) : throw new InvalidDataException("A matrix row needs an origin.");
-            int destination = TryGet(row, out var d, "destination", "column", "d", "j", "originIndex", "startDestination") ? Integer(d) : throw new InvalidDataException("A matrix row needs a destination.");
+            int origin = TryGet(row, out var o, "origin", "row", "o", "i") ? Integer(o) : throw new InvalidDataException("A matrix row needs an origin.");
+            int destination = TryGet(row, out var d, "destination", "column", "d", "j") ? Integer(d) : throw new InvalidDataException("A matrix row needs a destination.");
             double? value = null; string? status = null;
-            if (TryGet(row, out var v, "value", "v", "destinationIndex"))
+            if (TryGet(row, out var v, "value", "v"))
             {
                 if (v.ValueKind == JsonValueKind.String) status = v.GetString();
                 else if (v.ValueKind is JsonValueKind.Number) value = Number(v);

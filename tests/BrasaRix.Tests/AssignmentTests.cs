@@ -179,11 +179,11 @@ public sealed class AssignmentTests
         try
         {
             var project = await TwoRouteProjectAsync(path);
-            // 20000 daily car persons from origin to destination, sent as the portfolio fixture sends its vehicle-class layer and segment rows;
+            // 20000 daily car persons from origin to destination, the layer named as the portfolio fixture names its vehicle class;
             // a report total that contradicts the layer's refuses the publication.
             string matrix = await MatrixStore.BeginAsync(path, project.Revision, project.Model.GetProperty("zones"), Json(new[] { new { vehicleClassId = "car", trafficInUnits = "daily_person_trips", totalVehicles = 20000 } }));
-            await MatrixStore.AppendAsync(path, matrix, Json(new object[] { new { vehicleClassId = "car", segmentIndex = 0, originIndex = 1, destinationIndex = 20000 },
-                new { vehicleClassId = "car", startOrigin = 0, startDestination = -1, status = "complete" }, new { vehicleClassId = "car", startOrigin = 1, startDestination = -1, status = "complete" } }));
+            await MatrixStore.AppendAsync(path, matrix, Json(new object[] { new { layerId = "car", origin = 0, destination = 1, value = 20000 },
+                new { layerId = "car", origin = 0, destination = -1, value = "complete" }, new { layerId = "car", origin = 1, destination = -1, value = "complete" } }));
             await Assert.ThrowsAsync<InvalidDataException>(() => MatrixStore.CompleteAsync(path, matrix, Json(new { peakSpecific = new { car = 2000 } })));
             await MatrixStore.CompleteAsync(path, matrix, Json(new { peakSpecific = new { car = 20000 } }));
             var model = JsonNode.Parse(project.Model.GetRawText())!;
