@@ -21,7 +21,7 @@ internal static class ResponsivenessAuditTests
             "Responsiveness",
             JsonSerializer.SerializeToElement(new { nodes = Array.Empty<object>(), links = Array.Empty<object>(), zones = Array.Empty<object>() }));
         var args = JsonSerializer.SerializeToElement(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision });
-        var exampleArgs = JsonSerializer.SerializeToElement(new { rootOperation = "example" });
+        var exampleArgs = JsonSerializer.SerializeToElement(new { operation = "example" });
         // Running each example once here puts any one-time setup before the timed 250 ms check in
         // the loop.
         await ParkingLabService.DispatchAsync(exampleArgs);
@@ -119,7 +119,7 @@ internal static class ResponsivenessAuditTests
                 "test",
                 map,
                 "map",
-                JsonSerializer.SerializeToElement(new { storage = "saved", ordinal = nextOrdinal, limit = 5000 })));
+                JsonSerializer.SerializeToElement(new { storage = "saved", afterOrdinal = nextOrdinal, limit = 5000 })));
             var root = document.RootElement;
             var result = root.GetProperty("result");
             var page = result.GetProperty("features");
@@ -141,7 +141,7 @@ internal static class ResponsivenessAuditTests
 
         // The three cases are an unknown storage name, an ordinal below -1, and a limit of 10,001.
         foreach (var page in new[]
-                     { new { storage = "other", ordinal = -1, limit = 5 }, new { storage = "saved", ordinal = -2, limit = 5 }, new { storage = "saved", ordinal = -1, limit = 10001 } })
+                     { new { storage = "other", afterOrdinal = -1, limit = 5 }, new { storage = "saved", afterOrdinal = -2, limit = 5 }, new { storage = "saved", afterOrdinal = -1, limit = 10001 } })
         {
             try
             {
@@ -169,7 +169,7 @@ internal static class ResponsivenessAuditTests
         // last ordinal, 180018.
         while (nextOrdinal < 180018)
         {
-            var pageArgs = JsonSerializer.SerializeToElement(new { storage = "saved", ordinal = nextOrdinal, limit = 5000 });
+            var pageArgs = JsonSerializer.SerializeToElement(new { storage = "saved", afterOrdinal = nextOrdinal, limit = 5000 });
             var live = SavedSimulationResponses.Serialize("test", map, "map", pageArgs);
             var indexed = SavedSimulationResponses.Serialize("test", opened["map"], "map", pageArgs);
             if (!JsonNode.DeepEquals(JsonNode.Parse(live), JsonNode.Parse(indexed))) throw new Exception("File indexing changed historical geometry or page metadata.");

@@ -473,7 +473,7 @@ internal static class ResultsStore
 
                 corridors,
 
-                savedSnapshots
+                analysisSnapshotCount = savedSnapshots
 
             }, JsonOptions);
 
@@ -629,7 +629,9 @@ internal static class ResultsStore
 
                 members = memberRows,
 
-                stale = false
+                stale = false,
+
+                turnPermissionsValidated = false
 
             }, JsonOptions);
 
@@ -795,9 +797,9 @@ internal static class ResultsStore
 
                     time = NullableNumber(9, rows),
 
-                    orientationVerified = oriented,
+                    directionKnown = oriented,
 
-                    takesDirectionFromStoredEndpoints = oriented && BrasaRixRenderCache.SourceDirection(geometryNode["properties"]) == 1
+                    oneWay = oriented && BrasaRixRenderCache.SourceDirection(geometryNode["properties"]) == 1
 
                 }
 

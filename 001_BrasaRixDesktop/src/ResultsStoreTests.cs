@@ -25,7 +25,7 @@ internal static class ResultsStoreTests
   Task<JsonElement> Dispatch(string command,object args)=>ResultsStore.DispatchAsync(projectPath,command,JsonSerializer.SerializeToElement(args));
   // Link a joins node 1 to node 2, but its geometry is stored from 14.01 back to 14.0. Link c runs
   // 2 to 1, the reverse of a. Link b is the only one-way link.
-  JsonElement facilities=JsonSerializer.SerializeToElement(new{metadata=new{network=new{directed=true}},nodes=new[]{new{properties=new{id="1",x=14.0,y=42.0},geometry=new{type="Point",coordinates=new[]{14.0,42.0}}},new{properties=new{id="2",x=14.01,y=42.0},geometry=new{type="Point",coordinates=new[]{14.01,42.0}}},new{properties=new{id="3",x=14.02,y=42.01},geometry=new{type="Point",coordinates=new[]{14.02,42.01}}}},links=new[]{new{properties=new{id="a",a=1,b=2,oneWay=false,name="First arc",length=1800,lanes=36,capacity=1000},geometry=new{type="LineString",coordinates=new[]{new[]{14.01,42.0},new[]{14.0,42.0}}}},new{properties=new{id="b",a=2,b=3,oneWay=true,name="Second arc",length=1800,lanes=36,capacity=1000},geometry=new{type="LineString",coordinates=new[]{new[]{14.01,42.0},new[]{14.02,42.01}}}},new{properties=new{id="c",a=2,b=1,oneWay=false,name="Reverse arc",length=1800,lanes=36,capacity=1000},geometry=new{type="LineString",coordinates=new[]{new[]{14.01,42.0},new[]{14.0,42.0}}}}}});
+  JsonElement facilities=JsonSerializer.SerializeToElement(new{metadata=new{network=new{directed=true}},nodes=new[]{new{properties=new{id="1",lon=14.0,lat=42.0},geometry=new{type="Point",coordinates=new[]{14.0,42.0}}},new{properties=new{id="2",lon=14.01,lat=42.0},geometry=new{type="Point",coordinates=new[]{14.01,42.0}}},new{properties=new{id="3",lon=14.02,lat=42.01},geometry=new{type="Point",coordinates=new[]{14.02,42.01}}}},links=new[]{new{properties=new{id="a",tail=1,head=2,oneway=false,name="First arc",length=1800,lanes=36,capacity=1000},geometry=new{type="LineString",coordinates=new[]{new[]{14.01,42.0},new[]{14.0,42.0}}}},new{properties=new{id="b",tail=2,head=3,oneway=true,name="Second arc",length=1800,lanes=36,capacity=1000},geometry=new{type="LineString",coordinates=new[]{new[]{14.01,42.0},new[]{14.02,42.01}}}},new{properties=new{id="c",tail=2,head=1,oneway=false,name="Reverse arc",length=1800,lanes=36,capacity=1000},geometry=new{type="LineString",coordinates=new[]{new[]{14.01,42.0},new[]{14.0,42.0}}}}}});
   BrasaRixProjectSnapshot project=await BrasaRixProjectStore.CreateAsync(projectPath,"results-test","Results acceptance fixture",facilities);
   Check(new[]{"results_catalog","results_convergence","results_map","results_analysis","results_save_corridor"}.All(ResultsNativeCommands.Handles),"Every plugin Results command must be handled by the desktop bridge.");
   JsonElement catalog=await Dispatch("catalog",new{});JsonElement runs=catalog.GetProperty("runs");Check(runs.GetArrayLength()==0,"Empty projects must have an empty catalog.");
@@ -69,9 +69,9 @@ internal static class ResultsStoreTests
    // The first coordinate must be 14.0 (node 1, the tail), although the stored line starts at
    // 14.01.
    JsonElement reversedKnown=reversed.GetProperty("properties").GetProperty("directionKnown");Check(reversedKnown.GetBoolean()&&reversed.GetProperty("geometry").GetProperty("coordinates")[0][0].GetDouble()==14.0,"Reversed stored geometry must be normalized to tail-to-head.");
-   // start=0 acts as an exclusive cursor, so this page holds ordinals 1 and 2 (links b and c) and
+   // afterOrdinal=0 acts as an exclusive cursor, so this page holds ordinals 1 and 2 (links b and c) and
    // nothing remains.
-   JsonElement twoWayPage=await Dispatch("map",new{runId="fixture",start=0,limit=2});JsonElement oneWay=twoWayPage.GetProperty("features")[0].GetProperty("properties").GetProperty("oneWay");
+   JsonElement twoWayPage=await Dispatch("map",new{runId="fixture",afterOrdinal=0,limit=2});JsonElement oneWay=twoWayPage.GetProperty("features")[0].GetProperty("properties").GetProperty("oneWay");
    Check(oneWay.GetBoolean(),"A genuinely one-way arc must retain its directional glyph.");
    // default is only used when more pages remain. The && in the next check then skips GetDouble on
    // it.
@@ -79,13 +79,13 @@ internal static class ResultsStoreTests
    Check(!hasRemaining.GetBoolean()&&zero.GetDouble()==0,"Known zero flow must remain present and distinct from missing geometry.");
    // Ordinals 0 then 1 join at node 2 (a ends there, b starts there). The reverse order [1,0]
    // below does not connect and must be refused.
-   JsonElement corridor=await DispatchNative("results_save_corridor",new{projectPath,projectId=project.ProjectId,revision=project.Revision,name="Fixture corridor",linkOrdinals=new[]{0,1}});
+   JsonElement corridor=await DispatchNative("results_save_corridor",new{projectPath,expectedProjectId=project.ProjectId,expectedRevision=project.Revision,name="Fixture corridor",members=new[]{0,1}});
    Check(!corridor.GetProperty("turnPermissionsValidated").GetBoolean(),"Connectivity must not be presented as legal-turn validation.");
-   await Dispatch("save_corridor",new{projectId=project.ProjectId,revision=project.Revision,name="Single arc",linkOrdinals=new[]{2}});
-   await Reject(()=>Dispatch("save_corridor",new{projectId=project.ProjectId,revision=project.Revision,name="Invalid order",linkOrdinals=new[]{1,0}}));
+   await Dispatch("save_corridor",new{expectedProjectId=project.ProjectId,expectedRevision=project.Revision,name="Single arc",members=new[]{2}});
+   await Reject(()=>Dispatch("save_corridor",new{expectedProjectId=project.ProjectId,expectedRevision=project.Revision,name="Invalid order",members=new[]{1,0}}));
    // A corridor without projectId and revision must be refused.
-   await Reject(()=>Dispatch("save_corridor",new{name="Missing provenance",linkOrdinals=new[]{0}}));
-   await Reject(()=>Dispatch("map",new{runId="fixture",projectId="another-project"}));
+   await Reject(()=>Dispatch("save_corridor",new{name="Missing provenance",members=new[]{0}}));
+   await Reject(()=>Dispatch("map",new{runId="fixture",expectedProjectId="another-project"}));
    // A page limit of 10001 must be refused.
    await Reject(()=>Dispatch("map",new{runId="fixture",limit=10001}));
    await Reject(()=>Dispatch("map",new{runId="missing"}));
@@ -106,10 +106,10 @@ internal static class ResultsStoreTests
    JsonElement corridors=full.GetProperty("corridors");Check(corridors.GetArrayLength()==2&&(await BrasaRixProjectStore.InspectAsync(projectPath)).Revision==project.Revision,"Named corridors must persist without invalidating source result revisions.");
    JsonElement convergence=(await DispatchNative("results_convergence",new{projectPath,runId="fixture",projectId=project.ProjectId,revision=project.Revision}));
    // Three points, one per seeded convergence row.
-   Check(convergence.GetProperty("historyAvailable").GetBoolean()&&convergence.GetProperty("points").GetArrayLength()==3,"Persisted convergence history must be available to Results Studio.");
+   Check(convergence.GetProperty("available").GetBoolean()&&convergence.GetProperty("iterations").GetArrayLength()==3,"Persisted convergence history must be available to Results Studio.");
    // Captured before the revision bump, so the UI fixture holds a current, non-stale map.
    JsonElement mapFixture=await Dispatch("map",new{runId="fixture"});
-   JsonElement liveAnalysis=JsonSerializer.SerializeToElement(new{capturedUtc="2026-09-28T10:05:00Z",projectId=project.ProjectId,revision=project.Revision,
+   JsonElement liveAnalysis=JsonSerializer.SerializeToElement(new{capturedUtc="2026-09-28T10:05:00Z",projectId=project.ProjectId,projectRevision=project.Revision,
     dynamicAssignment=new{state="completed",progressive=true,method="point_queue",module="projected_gradient",solver="projected_gradient",
      relativeGap=8.0e-5,residualNorm=4.0e-7,iterations=34,totalLinkCost=420.0,totalAverageCost=415.0,zeroCost=1e-4,welfare=1e-6,maxIterations=100,
      convergenceHistory=new[]{new{iteration=1,relativeGap=.08,residualNorm=.04,totalAverageCost=360.0,solutionNorm=2.0,marketResidualNorm=.04,solverRootMeanSquareError=.03},new{iteration=2,relativeGap=.012,residualNorm=.004,totalAverageCost=405.0,solutionNorm=.2,marketResidualNorm=.004,solverRootMeanSquareError=.003},new{iteration=3,relativeGap=8.0e-5,residualNorm=4.0e-7,totalAverageCost=415.0,solutionNorm=2e-4,marketResidualNorm=4.0e-7,solverRootMeanSquareError=3e-7}},
@@ -123,11 +123,11 @@ internal static class ResultsStoreTests
    Check(analysis.GetProperty("storage").GetProperty("snapshotId").GetString()==exact.GetProperty("storage").GetProperty("snapshotId").GetString(),"Equivalent analysis refreshes must reuse one persisted snapshot.");
    // A capture with both sections null must return the saved snapshot, whose history has the three
    // live entries.
-   JsonElement empty=await ResultsStore.CaptureAnalysisAsync(projectPath,JsonSerializer.SerializeToElement(new{capturedUtc="2026-09-28T10:06:00Z",projectId=project.ProjectId,revision=project.Revision,dynamicAssignment=(object?)null,vehiclePerson=(object?)null}));
+   JsonElement empty=await ResultsStore.CaptureAnalysisAsync(projectPath,JsonSerializer.SerializeToElement(new{capturedUtc="2026-09-28T10:06:00Z",projectId=project.ProjectId,projectRevision=project.Revision,dynamicAssignment=(object?)null,vehiclePerson=(object?)null}));
    JsonElement fallback=empty.GetProperty("storage");
    Check(fallback.GetProperty("source").GetString()=="saved"&&empty.GetProperty("dynamicAssignment").GetProperty("convergenceHistory").GetArrayLength()==3,"An empty live capture must fall back to the latest compatible saved snapshot.");
    // A capture naming a revision the project does not have must be refused.
-   await Reject(()=>ResultsStore.CaptureAnalysisAsync(projectPath,JsonSerializer.SerializeToElement(new{projectId=project.ProjectId,revision=project.Revision+1L,dynamicAssignment=(object?)null,vehiclePerson=(object?)null})));
+   await Reject(()=>ResultsStore.CaptureAnalysisAsync(projectPath,JsonSerializer.SerializeToElement(new{projectId=project.ProjectId,projectRevision=project.Revision+1L,dynamicAssignment=(object?)null,vehiclePerson=(object?)null})));
    // Count 1 means the dedup held and the fallback capture stored nothing new.
    catalog=await Dispatch("catalog",new{});Check(catalog.GetProperty("analysisSnapshotCount").GetInt64()==1,"The catalog must count deduplicated snapshots for the current revision.");
    File.WriteAllText(Path.Combine(folder,"fixture.json"),JsonSerializer.Serialize(new{catalog,map=mapFixture,convergence,analysis}));
@@ -135,7 +135,7 @@ internal static class ResultsStoreTests
    // revision bump mimics a network edit without touching the run row.
    sql.Parameters.Clear();sql.CommandText="UPDATE project_state SET revision=revision+1";sql.ExecuteNonQuery();
    await Reject(()=>Dispatch("map",new{runId="fixture"}));
-   await Reject(()=>Dispatch("save_corridor",new{projectId=project.ProjectId,revision=project.Revision,name="Stale",linkOrdinals=new[]{0}}));
+   await Reject(()=>Dispatch("save_corridor",new{expectedProjectId=project.ProjectId,expectedRevision=project.Revision,name="Stale",members=new[]{0}}));
    catalog=await Dispatch("catalog",new{});runs=catalog.GetProperty("runs");Check(runs[0].GetProperty("stale").GetBoolean(),"Old runs must be marked stale after network changes.");
    // Restores the revision so the simulation and presentation checks see the run as current.
    sql.CommandText="UPDATE project_state SET revision=revision-1";sql.ExecuteNonQuery();
@@ -157,7 +157,7 @@ internal static class ResultsStoreTests
  {
   // revision overrides the project's value, so stale requests can be sent.
   async Task<JsonElement> call(string command,string mode,string action,object?parameters=null,long? revision=null)=>
-   await SimulationNativeTools.DispatchAsync(command,JsonSerializer.SerializeToElement(new{projectPath=project.ProjectDirectory,projectId=project.ProjectId,revision=revision??project.Revision,mode,action,parameters=parameters??new{}}));
+   await SimulationNativeTools.DispatchAsync(command,JsonSerializer.SerializeToElement(new{projectPath=project.ProjectDirectory,expectedProjectId=project.ProjectId,expectedRevision=revision??project.Revision,mode,action,parameters=parameters??new{}}));
   JsonElement model=await call("simulation_inspect","schedule","options");
   Check(model.GetProperty("operations").EnumerateArray().Any(item=>item.GetProperty("action").GetString()=="run"),"Timetable discovery must expose the same named study run service.");
   await call("simulation_inspect","frequency","catalog");await call("simulation_inspect","static","demand");

@@ -30,7 +30,7 @@ internal static class SimulationNativeTools
         if (!writes && action == "options" && operations.Any()) return JsonSerializer.SerializeToElement(new
         {
             mode,
-            operations = operations.Select(entry => new { entry.Action, entry.Arguments, entry.Writes })
+            operations = operations.Select(entry => new { action = entry.Action, arguments = entry.Arguments, writes = entry.Writes })
         });
         // SingleOrDefault also throws when more than one operation matches.
         var operation = operations.SingleOrDefault(entry => entry.Action == action && entry.Writes == writes)

@@ -7,6 +7,20 @@ namespace BrasaRix.Tests;
 public sealed class ResultsTests
 {
     [Fact]
+    public async Task ResultsStoreSelfTestRunsUpToThePageAssets()
+    {
+        string folder = Directory.CreateTempSubdirectory("results-store").FullName;
+        try
+        {
+            // Every store check passes up to the Results Studio page assets, which belong to the web
+            // front end and are not shipped here.
+            var missing = await Assert.ThrowsAsync<FileNotFoundException>(() => ResultsStoreTests.RunAsync(folder));
+            Assert.Contains("index.html", missing.Message);
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
     public async Task ReportSchemaAnswersAndPreparationChecksRevisionAndLanguage()
     {
         await using var agent = new BrasaRixNativeAgentService();
