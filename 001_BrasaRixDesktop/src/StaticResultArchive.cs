@@ -197,6 +197,9 @@ internal static class StaticResultArchive
         var builder = new SqliteConnectionStringBuilder { DataSource = System.IO.Path.Combine(projectPath, "project.sqlite"), Mode = SqliteOpenMode.ReadWrite };
         using var db = new SqliteConnection(builder.ToString());
         db.Open();
+        // A project without runs has no run table yet: its runs are unknown too.
+        using (var table = Query(db, null, "SELECT 1 FROM sqlite_master WHERE type='table' AND name='ms_assignment_runs'"))
+            if (table.ExecuteScalar() is null) throw new InvalidDataException("Unknown static assignment.");
         using (var exists = Query(db, null, "SELECT 1 FROM ms_assignment_runs WHERE run_id=$run", runId))
             if (exists.ExecuteScalar() is null) throw new InvalidDataException("Unknown static assignment.");
         // Direct runs are read from their archive and need no rows in the main table.

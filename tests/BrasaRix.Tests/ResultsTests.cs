@@ -58,6 +58,9 @@ public sealed class ResultsTests
             await Assert.ThrowsAsync<InvalidOperationException>(() => Analysis(new { projectId = project.ProjectId, projectRevision = project.Revision + 1 }));
             await Assert.ThrowsAsync<InvalidDataException>(() => Analysis(new[] { 1 }));
             await Assert.ThrowsAsync<InvalidDataException>(() => ResultsNativeCommands.DispatchAsync("results_unknown", args, () => Task.FromResult(args)));
+            // A project without runs answers a map request as for any unknown run.
+            var map = JsonSerializer.SerializeToElement(new { projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, runId = "none" });
+            await Assert.ThrowsAsync<InvalidDataException>(() => ResultsNativeCommands.DispatchAsync("results_map", map, () => Task.FromResult(map)));
         }
         finally { Directory.Delete(folder, true); }
     }
