@@ -151,7 +151,9 @@ internal static class DesktopSimulationRuntime
             // they are; other JSON kinds are passed as raw text.
             if (json.RootElement.TryGetProperty("error", out var error))
             {
-                await context.Response.WriteAsJsonAsync(new Dictionary<string, object>
+                // The heartbeat may already have started the JSON response, so the error goes to its
+                // body as the worker's answer would.
+                await JsonSerializer.SerializeAsync(stream, new Dictionary<string, object>
                 {
                     ["error"] = new Dictionary<string, string>
                     {
@@ -159,7 +161,7 @@ internal static class DesktopSimulationRuntime
                         ["code"] = error.ValueKind == JsonValueKind.String ? error.GetString()! : error.GetRawText(),
                         ["message"] = StudioLocalization.Text("#Simulation failed!")
                     }
-                });
+                }, cancellationToken: context.RequestAborted);
                 return;
             }
             await stream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(text), context.RequestAborted);

@@ -327,6 +327,10 @@ sealed partial class EvteRiaContentHost : IAsyncDisposable
                     "<!doctype html><html><body style=\"font-family:Segoe UI,sans-serif;padding:2rem\"><h1>Sign-in complete</h1><p>You can return to BrasaRix and close this page.</p></body></html>",
                     cancellationToken);
             }
+            else if (context.Request.Path.StartsWithSegments(DesktopSimulationRuntime.ApiRoot.TrimEnd('/')))
+            {
+                await DesktopSimulationRuntime.ExecuteAsync(context);
+            }
             else if (context.Request.Path.StartsWithSegments("/results-studio", out var resource) &&
                      resource.Value is { Length: > 1 } name && name.IndexOf('/', 1) < 0)
             {

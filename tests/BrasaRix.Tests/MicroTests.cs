@@ -31,6 +31,34 @@ public sealed class MicroTests
     }
 
     [Fact]
+    public async Task SameOriginSimulationEndpointRunsTheWorkerAndRefusesOtherCalls()
+    {
+        await using var host = await EvteRiaContentHost.StartAsync(ShellTests.EvteRiaRoot);
+        using var client = new HttpClient { BaseAddress = host.BaseAddress };
+        async Task<System.Text.Json.JsonElement> Post(string operation, string body)
+        {
+            using var response = await client.PostAsync("/brasarix/simulation/post?" + Uri.EscapeDataString(operation), new StringContent(body));
+            response.EnsureSuccessStatusCode();
+            return System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.Clone();
+        }
+        // Three of four vehicles depart within the 60 s horizon; one frame every 0.5 s plus the start.
+        var micro = await Post("BuildAndMicrosimulateNetwork§60§0.1§0.5", "{\"links\":[{\"id\":\"a\",\"leng\":100,\"sped\":36}],\"vehicles\":[{\"id\":\"1\",\"departure\":0,\"route\":[\"a\"]},{\"id\":\"2\",\"departure\":0,\"route\":[\"a\"]},{\"id\":\"3\",\"departure\":30,\"route\":[\"a\"]},{\"id\":\"4\",\"departure\":90,\"route\":[\"a\"]}]}");
+        Assert.Equal((3, 121), (micro.GetProperty("loadedVehicles").GetInt32(), micro.GetProperty("frames").GetArrayLength()));
+        var gltm = await Post("BuildAndDynamicallyAssignNetwork", "{\"links\":[{\"id\":\"s\",\"tail\":\"a\",\"head\":\"b\",\"leng\":100,\"sped\":36,\"capa\":1000},{\"id\":\"l\",\"tail\":\"a\",\"head\":\"b\",\"leng\":200,\"sped\":36,\"capa\":1000}],\"demand\":[{\"origin\":\"a\",\"destination\":\"b\",\"vehiclesPerHour\":2000}]}");
+        Assert.True(gltm.GetProperty("result").GetProperty("converged").GetBoolean());
+        Assert.Equal(2000, gltm.GetProperty("result").GetProperty("links").EnumerateArray().Sum(l => l.GetProperty("flow").GetDouble()), 6);
+        // A worker failure comes back as the desktop's own error, never as the browser's server recovery.
+        var invalid = await Post("BuildAndMicrosimulateNetwork", "invalid");
+        Assert.Equal("DesktopSimulationError", invalid.GetProperty("error").GetProperty("name").GetString());
+        using var unknown = await client.PostAsync("/brasarix/simulation/post?Unknown", new StringContent("{}"));
+        Assert.Equal(System.Net.HttpStatusCode.BadRequest, unknown.StatusCode);
+        using var request = new HttpRequestMessage(HttpMethod.Post, "/brasarix/simulation/post?BuildAndMicrosimulateNetwork") { Content = new StringContent("{}") };
+        request.Headers.Add("Origin", "https://unrelated.invalid");
+        using var crossOrigin = await client.SendAsync(request);
+        Assert.Equal(System.Net.HttpStatusCode.Forbidden, crossOrigin.StatusCode);
+    }
+
+    [Fact]
     public void MicroOdPageGroupsWholeRunDeparturesByTheAggregationInterval()
     {
         var output = Temp();
