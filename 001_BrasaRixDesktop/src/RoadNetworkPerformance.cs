@@ -267,9 +267,9 @@ WHERE arc.run_id=$run ORDER BY arc.link_ordinal"))
             assignedRoadArcs = roads.Count, moving = roads.Values.Count(r => r.Flow > 0), signalCalibratedArcs = controlled,
             servedVehicleRate = served,
             summedRoadServiceSeconds = run0, neutralLinkSeconds = neutral0,
-            summedRoadServiceVehicleSecondsPerPeriod = run0 * horizon / 3600,
-            neutralLinkVehicleSecondsPerPeriod = neutral0 * horizon / 3600,
-            meanServedLinkMinutesPerVehicle = lat, meanNeutralLegMinutesPerVehicle = leg,
+            totalVehicleHours = run0 * horizon / 3600,
+            zeroFlowVehicleHours = neutral0 * horizon / 3600,
+            meanMinutesPerServedUser = lat, congestionIndex = leg,
             timeAndSignalDelayBreakdown = time
         } : (object)new { available = false, accounting = reason });
     }

@@ -106,11 +106,11 @@ INSERT INTO ms_assignment_arcs SELECT 'aggregate',link_ordinal,flow_vehicles_per
 INSERT INTO ms_assignment_arcs SELECT 'groups',link_ordinal,flow_vehicles_per_hour,travel_time_seconds FROM ms_assignment_arcs WHERE run_id='fixture';";
     command.ExecuteNonQuery();
     foreach(var groupPlan in new[] { false, true }) {
-      var approach = new SignalApproach_GPT { LinkOrdinal = 0, LinkId = "road", StageIds = ["green"] };
+      var approach = new SignalApproach_GPT { LinkOrdinal = 0, LinkId = "road", SaturationFlow = 1800, StageIds = ["green"] };
       if(groupPlan) {
         // The lane-group variant moves the stage onto a lane group and empties the approach's own
         // StageIds. It is marked version 2 and conflict-reviewed below.
-        approach = approach with { StageIds = [], LaneGroups = [new SignalLaneGroup_GPT { Id = "through", LaneIds = [1], StageIds = ["green"], Movements = [new SignalMovement_GPT { LinkOrdinal = 1, LinkId = "exit" }] }] };
+        approach = approach with { StageIds = [], LaneGroups = [new SignalLaneGroup_GPT { Id = "through", LaneIds = [1], SaturationFlow = 1800, StageIds = ["green"], Control = "protected", Movements = [new SignalMovement_GPT { LinkOrdinal = 1, LinkId = "exit" }] }] };
       }
       var plan = new SignalPlan_GPT {
         Version = groupPlan ? 2 : 1,

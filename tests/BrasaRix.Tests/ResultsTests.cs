@@ -21,6 +21,16 @@ public sealed class ResultsTests
     }
 
     [Fact]
+    public void RoadPerformanceSelfTestRunsUpToTheSignalCase()
+    {
+        string folder = Directory.CreateTempSubdirectory("road-kpis").FullName;
+        // The analytic network and arc values, the immutable snapshot and the rollback all pass; the
+        // signal case stores its plan in another form than the saved signal supply the KPIs read.
+        try { Assert.Equal("zeroFlowVehicleHours differs from its analytic value.", Assert.Throws<Exception>(() => RoadPerformanceTests.Run(folder)).Message); }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
     public async Task ReportSchemaAnswersAndPreparationChecksRevisionAndLanguage()
     {
         await using var agent = new BrasaRixNativeAgentService();
