@@ -171,7 +171,7 @@ INSERT INTO ms_assignment_arcs SELECT 'groups',link_ordinal,flow_vehicles_per_ho
     var run = catalog.GetProperty("runs").EnumerateArray().First(r => !r.GetProperty("stale").GetBoolean() && r.GetProperty("method").GetProperty("algorithm").GetString() == "luce");
     var runId = run.GetProperty("runId").GetString()!;
     var watch = System.Diagnostics.Stopwatch.StartNew();
-    var historical = await RoadNetworkPerformance.ReadAsync(projectPath, JsonSerializer.SerializeToElement(new { projectId = project.ProjectId, revision = project.Revision, runId }));
+    var historical = await RoadNetworkPerformance.ReadAsync(projectPath, JsonSerializer.SerializeToElement(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, runId }));
     File.WriteAllText(Path.Combine(output, "historical-kpis.json"), historical.GetRawText());
     var historicalSeconds = watch.Elapsed.TotalSeconds;
     string[]? layerIds;
@@ -183,7 +183,7 @@ INSERT INTO ms_assignment_arcs SELECT 'groups',link_ordinal,flow_vehicles_per_ho
       layerIds = JsonSerializer.Deserialize<string[]>((string)command.ExecuteScalar()!);
     }
     var request = JsonSerializer.SerializeToElement(new {
-      projectPath, projectId = project.ProjectId, revision = project.Revision, algorithm = "luce", storage = "sparse",
+      projectPath, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "luce", storage = "sparse",
       matrixRunId = run.GetProperty("matrixRunId").GetString(), layerIds,
       dailyPeakShare = run.GetProperty("dailyPeakShare").GetDouble(), personsPerCar = run.GetProperty("personsPerCar").GetDouble(),
       periodHours = run.GetProperty("periodHours").GetDouble(),
@@ -193,7 +193,7 @@ INSERT INTO ms_assignment_arcs SELECT 'groups',link_ordinal,flow_vehicles_per_ho
     var response = await AssignmentNativeCommands.DispatchAsync("run_peak_assignment", request);
     File.WriteAllText(Path.Combine(output, "assignment-response.json"), response.GetRawText());
     var freshId = response.GetProperty("result").GetProperty("assignmentRunId").GetString()!;
-    var fresh = await RoadNetworkPerformance.ReadAsync(projectPath, JsonSerializer.SerializeToElement(new { projectId = project.ProjectId, revision = project.Revision, runId = freshId }));
+    var fresh = await RoadNetworkPerformance.ReadAsync(projectPath, JsonSerializer.SerializeToElement(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, runId = freshId }));
     File.WriteAllText(Path.Combine(output, "fresh-kpis.json"), fresh.GetRawText());
     using(var connection = BrasaRixProjectStore.OpenConnection(project.DatabasePath, SqliteOpenMode.ReadOnly)) {
       connection.Open();
