@@ -165,6 +165,32 @@ public sealed class DynamicSelfTests
     static System.Text.Json.JsonElement Args(object value) => System.Text.Json.JsonSerializer.SerializeToElement(value);
 
     [Fact]
+    public async Task WithinDayDefinitionsKeepTheirVersionAndTheStaticPeriod()
+    {
+        var path = Path.Combine(Temp(), "project");
+        var project = await SavedLuceRun.CreateAsync(path);
+        Task<System.Text.Json.JsonElement> Call(string command, object args) => WithinDaySubnetworks.DispatchAsync(path, command, Args(args));
+        var catalog = await Call("within_day_catalog", new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision });
+        var source = catalog.GetProperty("source");
+        // The two-hour static period bounds the within-day period.
+        Assert.Equal(7200, source.GetProperty("periodSeconds").GetDouble());
+        object Save(double end, object? id = null, int version = 0) => new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, sourceStaticRunId = source.GetProperty("id").GetString(),
+            name = "Morning", calculationMethod = "dnl", startSeconds = 0.0, endSeconds = end, polygon = (object?)null, id, version };
+        var saved = await Call("within_day_save", Save(3600));
+        Assert.Equal((1, "not_simulated"), (saved.GetProperty("version").GetInt32(), saved.GetProperty("status").GetString()));
+        var id = saved.GetProperty("id").GetString();
+        Assert.Equal(2, (await Call("within_day_save", Save(7200, id, 1))).GetProperty("version").GetInt32());
+        // A save from a stale version, or beyond the static period or off whole minutes, is refused.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Call("within_day_save", Save(3600, id, 1)));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Call("within_day_save", Save(7260)));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Call("within_day_save", Save(3630)));
+        // An unsimulated definition has no map yet.
+        var map = await Call("within_day_map", new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, id, version = 2 });
+        Assert.False(map.GetProperty("available").GetBoolean());
+        Assert.Single((await Call("within_day_catalog", new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision })).GetProperty("definitions").EnumerateArray());
+    }
+
+    [Fact]
     public async Task TrajectoryLinkExperimentDelaysTheInflowByTheFreeFlowTime()
     {
         var service = new BrasaRixNativeAgentService(null);

@@ -30,43 +30,13 @@ public sealed class ResultsTests
         finally { Directory.Delete(folder, true); }
     }
 
-    static string AssignmentWorker
-    {
-        get
-        {
-            var folder = Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "AssignmentWorker", "bin", "Debug", "net10.0");
-            var exe = Path.Combine(folder, "BrasaRix.AssignmentWorker.exe");
-            return File.Exists(exe) ? exe : Path.Combine(folder, "BrasaRix.AssignmentWorker");
-        }
-    }
-
     [Fact]
     public async Task RoadPerformanceOfASavedRunAndItsRerun()
     {
-        // The same worker the assignment tests start, under the same setting and value.
-        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
         string output = Directory.CreateTempSubdirectory("road-kpi-project").FullName, path = Path.Combine(output, "project");
         try
         {
-            // Two routes from a to d between the zones at a and d.
-            var coordinates = new Dictionary<string, double[]> { ["a"] = [13, 45], ["b"] = [13.01, 45], ["c"] = [13.01, 45.005], ["d"] = [13.02, 45] };
-            object Link(string id, string tail, string head, double length) => new { type = "Feature", properties = new { id, tail, head, name = id, leng = length, sped = 36, capa = 1000 }, geometry = new { type = "LineString", coordinates = new[] { coordinates[tail], coordinates[head] } } };
-            object Zone(string id, string node) => new { type = "Feature", properties = new { id, node }, geometry = new { type = "Point", coordinates = coordinates[node] } };
-            var project = await BrasaRixProjectStore.CreateAsync(path, "road-kpis", "Road KPIs", JsonSerializer.SerializeToElement(new
-            {
-                nodes = coordinates.Select(p => new { type = "Feature", properties = new { id = p.Key, lon = p.Value[0], lat = p.Value[1] }, geometry = new { type = "Point", coordinates = p.Value } }).ToArray(),
-                links = new[] { Link("ab", "a", "b", 100), Link("bd", "b", "d", 100), Link("ac", "a", "c", 200), Link("cd", "c", "d", 200) },
-                zones = new[] { Zone("origin", "a"), Zone("destination", "d") }
-            }));
-            // A daily person matrix: 10 % in the peak, 1.25 persons a car, over two hours gives 2000 cars an hour.
-            var zones = new[] { new { properties = new { id = "origin" } }, new { properties = new { id = "destination" } } };
-            string matrix = (await MatrixNativeCommands.DispatchAsync("matrix_begin", JsonSerializer.SerializeToElement(new { projectPath = path, expectedRevision = project.Revision, zones,
-                layers = new[] { new { id = "cars", unit = "persons/day" } } }))).GetProperty("runId").GetString()!;
-            await MatrixNativeCommands.DispatchAsync("matrix_append", JsonSerializer.SerializeToElement(new { projectPath = path, runId = matrix, encoding = "tuple-v1",
-                rows = new object[][] { ["cars", 0, 1, 50000.0, "value"], ["cars", 0, -1, null!, "complete"], ["cars", 1, -1, null!, "complete"] } }));
-            await MatrixNativeCommands.DispatchAsync("matrix_complete", JsonSerializer.SerializeToElement(new { projectPath = path, runId = matrix }));
-            await AssignmentNativeCommands.DispatchAsync("run_peak_assignment", JsonSerializer.SerializeToElement(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision,
-                algorithm = "luce", matrixRunId = matrix, layerIds = new[] { "cars" }, dailyPeakShare = 0.1, personsPerCar = 1.25, periodHours = 2.0 }));
+            await SavedLuceRun.CreateAsync(path);
             Assert.Equal(0, await RoadPerformanceTests.RunProjectAsync(path, output));
         }
         finally { try { Directory.Delete(output, true); } catch (IOException) { } }
@@ -115,5 +85,45 @@ public sealed class ResultsTests
             await Assert.ThrowsAsync<InvalidDataException>(() => ResultsNativeCommands.DispatchAsync("results_map", map, () => Task.FromResult(map)));
         }
         finally { Directory.Delete(folder, true); }
+    }
+}
+
+/// <summary>A saved project with a current luce static run, made through the program's own commands.</summary>
+internal static class SavedLuceRun
+{
+    static string AssignmentWorker
+    {
+        get
+        {
+            var folder = Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "AssignmentWorker", "bin", "Debug", "net10.0");
+            var exe = Path.Combine(folder, "BrasaRix.AssignmentWorker.exe");
+            return File.Exists(exe) ? exe : Path.Combine(folder, "BrasaRix.AssignmentWorker");
+        }
+    }
+
+    internal static async Task<BrasaRixProjectSnapshot> CreateAsync(string path)
+    {
+        // The same worker the assignment tests start, under the same setting and value.
+        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
+        // Two routes from a to d between the zones at a and d.
+        var coordinates = new Dictionary<string, double[]> { ["a"] = [13, 45], ["b"] = [13.01, 45], ["c"] = [13.01, 45.005], ["d"] = [13.02, 45] };
+        object Link(string id, string tail, string head, double length) => new { type = "Feature", properties = new { id, tail, head, name = id, leng = length, sped = 36, capa = 1000 }, geometry = new { type = "LineString", coordinates = new[] { coordinates[tail], coordinates[head] } } };
+        object Zone(string id, string node) => new { type = "Feature", properties = new { id, node }, geometry = new { type = "Point", coordinates = coordinates[node] } };
+        var project = await BrasaRixProjectStore.CreateAsync(path, "saved-run", "Saved run", JsonSerializer.SerializeToElement(new
+        {
+            nodes = coordinates.Select(p => new { type = "Feature", properties = new { id = p.Key, lon = p.Value[0], lat = p.Value[1] }, geometry = new { type = "Point", coordinates = p.Value } }).ToArray(),
+            links = new[] { Link("ab", "a", "b", 100), Link("bd", "b", "d", 100), Link("ac", "a", "c", 200), Link("cd", "c", "d", 200) },
+            zones = new[] { Zone("origin", "a"), Zone("destination", "d") }
+        }));
+        // A daily person matrix: 10 % in the peak, 1.25 persons a car, over two hours gives 2000 cars an hour.
+        var zones = new[] { new { properties = new { id = "origin" } }, new { properties = new { id = "destination" } } };
+        string matrix = (await MatrixNativeCommands.DispatchAsync("matrix_begin", JsonSerializer.SerializeToElement(new { projectPath = path, expectedRevision = project.Revision, zones,
+            layers = new[] { new { id = "cars", unit = "persons/day" } } }))).GetProperty("runId").GetString()!;
+        await MatrixNativeCommands.DispatchAsync("matrix_append", JsonSerializer.SerializeToElement(new { projectPath = path, runId = matrix, encoding = "tuple-v1",
+            rows = new object[][] { ["cars", 0, 1, 50000.0, "value"], ["cars", 0, -1, null!, "complete"], ["cars", 1, -1, null!, "complete"] } }));
+        await MatrixNativeCommands.DispatchAsync("matrix_complete", JsonSerializer.SerializeToElement(new { projectPath = path, runId = matrix }));
+        await AssignmentNativeCommands.DispatchAsync("run_peak_assignment", JsonSerializer.SerializeToElement(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision,
+            algorithm = "luce", matrixRunId = matrix, layerIds = new[] { "cars" }, dailyPeakShare = 0.1, personsPerCar = 1.25, periodHours = 2.0 }));
+        return project;
     }
 }
