@@ -31,6 +31,26 @@ public sealed class MicroTests
     }
 
     [Fact]
+    public async Task MicroSubnetworksSaveOnASavedStaticRunAndKeepTheirVersion()
+    {
+        var path = Path.Combine(Temp(), "project");
+        var project = await SavedLuceRun.CreateAsync(path);
+        var runId = (await AssignmentNativeCommands.DispatchAsync("assignment_catalog", System.Text.Json.JsonSerializer.SerializeToElement(new { projectPath = path }))).GetProperty("runs")[0].GetProperty("runId").GetString();
+        Task<System.Text.Json.JsonElement> Call(string command, object args) => MicroscopicSubnetworks.DispatchAsync(path, command, System.Text.Json.JsonSerializer.SerializeToElement(args));
+        object Save(double end, string? id = null, int version = 0) => new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, microSource = new { kind = "static", runId },
+            name = "Corridor", startSeconds = 0.0, endSeconds = end, polygon = (object?)null, id, version };
+        var saved = await Call("subnetwork_save", Save(600));
+        Assert.Equal(1, saved.GetProperty("version").GetInt32());
+        var id = saved.GetProperty("id").GetString();
+        Assert.Equal(2, (await Call("subnetwork_save", Save(900, id, 1))).GetProperty("version").GetInt32());
+        // A stale version, or a period beyond the two static hours, is refused.
+        await Assert.ThrowsAnyAsync<InvalidOperationException>(() => Call("subnetwork_save", Save(600, id, 1)));
+        await Assert.ThrowsAnyAsync<InvalidOperationException>(() => Call("subnetwork_save", Save(7260)));
+        var catalog = await Call("subnetwork_catalog", new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, microSource = new { kind = "static", runId } });
+        Assert.Equal(900, Assert.Single(catalog.GetProperty("definitions").EnumerateArray()).GetProperty("endSeconds").GetDouble());
+    }
+
+    [Fact]
     public async Task SameOriginSimulationEndpointRunsTheWorkerAndRefusesOtherCalls()
     {
         await using var host = await EvteRiaContentHost.StartAsync(ShellTests.EvteRiaRoot);
