@@ -831,7 +831,7 @@ internal static class ResultsStore
 
             nextOrdinal,
 
-            unplayable,
+            skipped = unplayable,
 
             displayUnitSemantics = "vehicles/hour"
 

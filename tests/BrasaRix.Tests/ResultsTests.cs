@@ -38,6 +38,11 @@ public sealed class ResultsTests
         {
             await SavedLuceRun.CreateAsync(path);
             Assert.Equal(0, await RoadPerformanceTests.RunProjectAsync(path, output));
+            // The saved run maps all four roads, oriented from their end nodes, with none skipped.
+            var runs = (await AssignmentNativeCommands.DispatchAsync("assignment_catalog", JsonSerializer.SerializeToElement(new { projectPath = path }))).GetProperty("runs");
+            var map = await ResultsStore.DispatchAsync(path, "map", JsonSerializer.SerializeToElement(new { runId = runs[0].GetProperty("runId").GetString() }));
+            Assert.Equal(0, map.GetProperty("skipped").GetInt32());
+            Assert.Equal(4, map.GetProperty("features").EnumerateArray().Count(f => f.GetProperty("properties").GetProperty("directionKnown").GetBoolean()));
         }
         finally { try { Directory.Delete(output, true); } catch (IOException) { } }
     }
