@@ -106,11 +106,11 @@ INSERT INTO ms_assignment_arcs SELECT 'aggregate',link_ordinal,flow_vehicles_per
 INSERT INTO ms_assignment_arcs SELECT 'groups',link_ordinal,flow_vehicles_per_hour,travel_time_seconds FROM ms_assignment_arcs WHERE run_id='fixture';";
     command.ExecuteNonQuery();
     foreach(var groupPlan in new[] { false, true }) {
-      var approach = new SignalApproach_GPT { LinkOrdinal = 0, LinkId = "road", StageIds = ["green"] };
+      var approach = new SignalApproach_GPT { LinkOrdinal = 0, LinkId = "road", SaturationFlow = 1800, StageIds = ["green"] };
       if(groupPlan) {
         // The lane-group variant moves the stage onto a lane group and empties the approach's own
         // StageIds. It is marked version 2 and conflict-reviewed below.
-        approach = approach with { StageIds = [], LaneGroups = [new SignalLaneGroup_GPT { Id = "through", LaneIds = [1], StageIds = ["green"], Movements = [new SignalMovement_GPT { LinkOrdinal = 1, LinkId = "exit" }] }] };
+        approach = approach with { StageIds = [], LaneGroups = [new SignalLaneGroup_GPT { Id = "through", LaneIds = [1], SaturationFlow = 1800, StageIds = ["green"], Control = "protected", Movements = [new SignalMovement_GPT { LinkOrdinal = 1, LinkId = "exit" }] }] };
       }
       var plan = new SignalPlan_GPT {
         Version = groupPlan ? 2 : 1,
@@ -171,7 +171,7 @@ INSERT INTO ms_assignment_arcs SELECT 'groups',link_ordinal,flow_vehicles_per_ho
     var run = catalog.GetProperty("runs").EnumerateArray().First(r => !r.GetProperty("stale").GetBoolean() && r.GetProperty("method").GetProperty("algorithm").GetString() == "luce");
     var runId = run.GetProperty("runId").GetString()!;
     var watch = System.Diagnostics.Stopwatch.StartNew();
-    var historical = await RoadNetworkPerformance.ReadAsync(projectPath, JsonSerializer.SerializeToElement(new { projectId = project.ProjectId, revision = project.Revision, runId }));
+    var historical = await RoadNetworkPerformance.ReadAsync(projectPath, JsonSerializer.SerializeToElement(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, runId }));
     File.WriteAllText(Path.Combine(output, "historical-kpis.json"), historical.GetRawText());
     var historicalSeconds = watch.Elapsed.TotalSeconds;
     string[]? layerIds;
@@ -183,7 +183,7 @@ INSERT INTO ms_assignment_arcs SELECT 'groups',link_ordinal,flow_vehicles_per_ho
       layerIds = JsonSerializer.Deserialize<string[]>((string)command.ExecuteScalar()!);
     }
     var request = JsonSerializer.SerializeToElement(new {
-      projectPath, projectId = project.ProjectId, revision = project.Revision, algorithm = "luce", storage = "sparse",
+      projectPath, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "luce", storage = "sparse",
       matrixRunId = run.GetProperty("matrixRunId").GetString(), layerIds,
       dailyPeakShare = run.GetProperty("dailyPeakShare").GetDouble(), personsPerCar = run.GetProperty("personsPerCar").GetDouble(),
       periodHours = run.GetProperty("periodHours").GetDouble(),
@@ -193,7 +193,7 @@ INSERT INTO ms_assignment_arcs SELECT 'groups',link_ordinal,flow_vehicles_per_ho
     var response = await AssignmentNativeCommands.DispatchAsync("run_peak_assignment", request);
     File.WriteAllText(Path.Combine(output, "assignment-response.json"), response.GetRawText());
     var freshId = response.GetProperty("result").GetProperty("assignmentRunId").GetString()!;
-    var fresh = await RoadNetworkPerformance.ReadAsync(projectPath, JsonSerializer.SerializeToElement(new { projectId = project.ProjectId, revision = project.Revision, runId = freshId }));
+    var fresh = await RoadNetworkPerformance.ReadAsync(projectPath, JsonSerializer.SerializeToElement(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, runId = freshId }));
     File.WriteAllText(Path.Combine(output, "fresh-kpis.json"), fresh.GetRawText());
     using(var connection = BrasaRixProjectStore.OpenConnection(project.DatabasePath, SqliteOpenMode.ReadOnly)) {
       connection.Open();
