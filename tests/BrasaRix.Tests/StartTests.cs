@@ -295,7 +295,7 @@ public sealed class StartTests
         Assert.Equal(0, (await DesktopCommandRouter.DispatchAsync("freight_catalog", arguments, null)).GetProperty("runs").GetArrayLength());
         Assert.Equal(0, (await DesktopCommandRouter.DispatchAsync("worksites_catalog", arguments, null)).GetProperty("scenarios").GetArrayLength());
         Assert.Equal(0, (await DesktopCommandRouter.DispatchAsync("hydraulic_catalog", arguments, null)).GetProperty("models").GetArrayLength());
-        Assert.False((await DesktopCommandRouter.DispatchAsync("day_study_catalog", arguments, null)).GetProperty("available").GetBoolean());
+        Assert.Equal(0, (await DesktopCommandRouter.DispatchAsync("day_study_catalog", arguments, null)).GetProperty("studies").GetArrayLength());
         // Terrain needs the saved network's study extent; every studio needs the project named.
         await Assert.ThrowsAsync<InvalidOperationException>(() => DesktopCommandRouter.DispatchAsync("terrain_catalog", arguments, null));
         await Assert.ThrowsAsync<InvalidDataException>(() => DesktopCommandRouter.DispatchAsync("flood_catalog", Json(new { }), null));
