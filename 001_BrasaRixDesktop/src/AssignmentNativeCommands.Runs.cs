@@ -173,7 +173,11 @@ internal static partial class AssignmentNativeCommands
             await PeakAssignmentDemand.StreamAsync(path, matrixRunId, layers, new(dailyPeakShare.Value, personsPerCar.Value, period.Hours),
                 (origin, destination, vehicles) => Add(network.ZoneIds.ElementAtOrDefault(origin), network.ZoneIds.ElementAtOrDefault(destination), vehicles));
         }
+        // The execution covers the solver and an independent audit of its gap on the returned times.
+        var cpu = Process.GetCurrentProcess().TotalProcessorTime; var pause = GC.GetTotalPauseDuration(); long allocated = GC.GetTotalAllocatedBytes();
+        var execution = Stopwatch.StartNew();
         var solution = RunWorker(network, demand, settings, variant);
+        double solverSeconds = execution.Elapsed.TotalSeconds, auditGap = AuditGap(network, demand, solution);
         double served = solution["served"]!.GetValue<double>();
         double unserved = solution["unserved"]!.GetValue<double>() + unconnected;
         // The run is saved only if the project is still the one the demand and network came from.
@@ -201,7 +205,10 @@ internal static partial class AssignmentNativeCommands
             ["diagnostics"] = new JsonObject { ["outer"] = iterations, ["paths"] = solution["paths"]!.DeepClone(), ["solverStopReason"] = solution["stop"]!.DeepClone() },
             ["reduction"] = new JsonObject { ["principalNetworkOnly"] = settings.PrincipalNetworkOnly },
             ["elasticDemand"] = settings.DemandLaw is null ? null : new JsonObject { ["law"] = JsonSerializer.SerializeToNode(settings.DemandLaw, JsonOptions) },
-            ["worker"] = "BrasaRix.AssignmentWorker"
+            ["worker"] = "BrasaRix.AssignmentWorker", ["solverSeconds"] = solverSeconds,
+            ["execution"] = new JsonObject { ["phase"] = "solver-and-independent-audit", ["wallSeconds"] = execution.Elapsed.TotalSeconds, ["auditRelativeGap"] = auditGap,
+                ["cpuSeconds"] = (Process.GetCurrentProcess().TotalProcessorTime - cpu).TotalSeconds, ["gcPauseSeconds"] = (GC.GetTotalPauseDuration() - pause).TotalSeconds,
+                ["allocatedBytes"] = GC.GetTotalAllocatedBytes() - allocated, ["processorCount"] = Environment.ProcessorCount }
         };
         using (var db = BrasaRixProjectStore.OpenConnection(project.DatabasePath, SqliteOpenMode.ReadWrite))
         {
@@ -320,6 +327,30 @@ internal static partial class AssignmentNativeCommands
             }
         }
         return new RoadNetwork(nodes.Count, arcs, links, zoneIds.ToArray(), zoneNodes);
+    }
+
+    /// <summary>
+    /// Relative gap of the worker's flows recomputed here: total travel time over the returned arc
+    /// times against the demand on their shortest paths (0 when nothing travels).
+    /// </summary>
+    static double AuditGap(RoadNetwork network, Dictionary<(int, int), double> demand, JsonObject solution)
+    {
+        var flows = solution["flows"]!.AsArray().Select(v => v!.GetValue<double>()).ToArray();
+        var seconds = solution["seconds"]!.AsArray().Select(v => v!.GetValue<double>()).ToArray();
+        double total = network.Arcs.Select((_, arc) => flows[arc] * seconds[arc]).Sum(), shortest = 0;
+        var outgoing = network.Arcs.Select((arc, index) => (arc.Tail, index)).ToLookup(pair => pair.Tail, pair => pair.index);
+        foreach (var group in demand.GroupBy(pair => pair.Key.Item1))
+        {
+            var cost = Enumerable.Repeat(double.PositiveInfinity, Math.Max(1, network.NodeCount)).ToArray();
+            var queue = new PriorityQueue<int, double>();
+            cost[group.Key] = 0; queue.Enqueue(group.Key, 0);
+            while (queue.TryDequeue(out int node, out double reached))
+                if (reached <= cost[node])
+                    foreach (int arc in outgoing[node])
+                        if (reached + seconds[arc] < cost[network.Arcs[arc].Head]) { cost[network.Arcs[arc].Head] = reached + seconds[arc]; queue.Enqueue(network.Arcs[arc].Head, reached + seconds[arc]); }
+            shortest += group.Where(pair => double.IsFinite(cost[pair.Key.Item2])).Sum(pair => pair.Value * cost[pair.Key.Item2]);
+        }
+        return total > 0 ? Math.Max(0, (total - shortest) / total) : 0;
     }
 
     /// <summary>

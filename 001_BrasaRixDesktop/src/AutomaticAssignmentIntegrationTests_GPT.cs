@@ -13,7 +13,7 @@ internal static class AutomaticAssignmentIntegrationTests_GPT
         var options = new JsonSerializerOptions(JsonSerializerDefaults.Web);
         JsonElement J(object value) => JsonSerializer.SerializeToElement(value, options);
         Task<JsonElement> Dispatch(string command, object args) => AssignmentNativeCommands.DispatchAsync(command, J(args));
-        var settingsValue = await Dispatch("automatic_assignment_settings", new { path });
+        var settingsValue = await Dispatch("automatic_assignment_settings", new { projectPath = path });
         var settings = JsonNode.Parse(settingsValue.GetProperty("settings").GetRawText())!;
         settings["dailyPeakShare"] = 0.2;
         settings["personsPerCar"] = 1;
@@ -36,14 +36,14 @@ internal static class AutomaticAssignmentIntegrationTests_GPT
             settings["transitFrequencyInputPath"] = "scenarios/transit-simulation/automatic-frequency.json";
             settings["transitScheduleInputPath"] = "scenarios/transit-simulation/automatic-schedule.json";
         }
-        await Dispatch("automatic_assignment_save_settings", new { path, projectId, revision, settings });
-        var started = await Dispatch("automatic_assignment_start", new { path, projectId, revision });
+        await Dispatch("automatic_assignment_save_settings", new { projectPath = path, expectedProjectId = projectId, expectedRevision = revision, settings });
+        var started = await Dispatch("automatic_assignment_start", new { projectPath = path, expectedProjectId = projectId, expectedRevision = revision });
         var id = started.GetProperty("jobId").GetString()!;
         var timer = Stopwatch.StartNew();
         JsonElement job;
         while (true)
         {
-            job = await Dispatch("automatic_assignment_status", new { path, id });
+            job = await Dispatch("automatic_assignment_status", new { projectPath = path, jobId = id });
             if (job.GetProperty("job").GetProperty("state").GetString() != "running") break;
             if (timer.Elapsed.TotalSeconds > 120) throw new InvalidOperationException("Automatic integration timeout.");
             await Task.Delay(5);
@@ -70,7 +70,7 @@ internal static class AutomaticAssignmentIntegrationTests_GPT
             || execution.GetProperty("allocatedBytes").GetInt64() < 0
             || execution.GetProperty("processorCount").GetInt32() < 1)
             throw new InvalidOperationException("Saved LUCE must retain valid execution diagnostics separately from solver time.");
-        var assignment = await Dispatch("assignment_results", new { path, runId = luceResult.GetProperty("assignmentRunId").GetString()! });
+        var assignment = await Dispatch("assignment_results", new { projectPath = path, assignmentRunId = luceResult.GetProperty("assignmentRunId").GetString()! });
         if (assignment.GetProperty("arcs").GetArrayLength() == 0)
             throw new InvalidOperationException("Automatic LUCE has no persisted source-road flows.");
         if (transitWorker is not null)
@@ -80,7 +80,7 @@ internal static class AutomaticAssignmentIntegrationTests_GPT
                 if (!File.Exists(Path.Combine(path, stage.GetProperty("reportPath").GetString()!)))
                     throw new InvalidOperationException("Automatic TPL HTML result is missing.");
                 var pageMethod = stage.GetProperty("method").GetString() == "transit_schedule" ? "schedule" : "frequency";
-                var page = await TransitPageService_GPT.Dispatch_GPT(J(new { path, method = pageMethod, pageMode = "catalog" }), null);
+                var page = await TransitPageService_GPT.Dispatch_GPT(J(new { projectPath = path, method = pageMethod, pageMode = "catalog" }), null);
                 if (!page.GetProperty("runs").EnumerateArray().Any(r =>
                         r.GetProperty("runId").GetString() == stage.GetProperty("runId").GetString()))
                     throw new InvalidOperationException("Automatic TPL run is missing from its visible results page.");

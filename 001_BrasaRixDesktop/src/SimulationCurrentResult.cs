@@ -57,6 +57,8 @@ internal static class SimulationCurrentResult
             if (args.ContainsKey("expectedStudyFingerprint")) throw new InvalidDataException("Choose a static road simulation.");
             return await attempt(path, args, prepare, execute);
         }
+        var settings = SimulationStudies.Element(document["settings"]);
+        AssignmentMethods_GPT.RequireOperational_GPT(settings);
         var lockPath = Path.Combine(study, ".edit.lock");
         Check(lockPath);
         // FileShare.None keeps the lock for the whole method, including the awaited attempt.
@@ -69,8 +71,6 @@ internal static class SimulationCurrentResult
         if (Path.Exists(Path.Combine(study, "archived.json")) || args.TryGetPropertyValue("expectedStudyFingerprint", out var want)
             && Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(f))).ToLowerInvariant() != want?.ToString())
             throw new InvalidOperationException("The saved simulation changed. Select it again.");
-        var settings = SimulationStudies.Element(document["settings"]);
-        AssignmentMethods_GPT.RequireOperational_GPT(settings);
         string runs = Path.Combine(study, "runs");
         Check(runs);
         before = Directory.Exists(runs)

@@ -188,20 +188,31 @@ public sealed class AssignmentTests
             await MatrixStore.CompleteAsync(path, matrix, Json(new { peakSpecific = new { car = 20000 } }));
             var model = JsonNode.Parse(project.Model.GetRawText())!;
             model["odmxs"]!["car"] = new JsonObject { ["name"] = "Daily car persons", ["mode"] = "car", ["nativeMatrix"] = new JsonObject { ["runId"] = matrix, ["layerId"] = "car" } };
+            // A road-only construction, so the suite holds the LUCE stage alone.
+            model["infos"] = new JsonObject { ["automatic_import_policy"] = new JsonObject { ["road_only"] = true } };
             var saved = await BrasaRixProjectStore.SaveModelAsync(path, Json(model), project.Revision);
-            var settings = JsonNode.Parse((await Dispatch("automatic_assignment_settings", new { projectPath = path })).GetProperty("settings").GetRawText())!;
-            settings["dailyPeakShare"] = .2; settings["personsPerCar"] = 1; settings["workers"] = 2;
-            await Dispatch("automatic_assignment_save_settings", new { projectPath = path, expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision, settings });
-            await Assert.ThrowsAsync<InvalidOperationException>(() => Dispatch("automatic_assignment_start", new { projectPath = path, expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision - 1 }));
-            string jobId = (await Dispatch("automatic_assignment_start", new { projectPath = path, expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision })).GetProperty("jobId").GetString()!;
-            JsonElement manifest;
-            int polls = 0;
-            do { Assert.True(polls++ < 1500, "The automatic job did not finish."); await Task.Delay(20); manifest = (await Dispatch("automatic_assignment_status", new { projectPath = path, jobId })).GetProperty("manifest"); }
-            while (manifest.GetProperty("state").GetString() == "running");
-            // The LUCE stage assigns 20000 x 0.2 / 1 persons per car over three hours, all of it served.
-            var luce = manifest.GetProperty("stages").EnumerateArray().First();
-            Assert.Equal(("luce", "saved"), (luce.GetProperty("method").GetString(), luce.GetProperty("state").GetString()));
-            Assert.Equal(4000 / 3.0, luce.GetProperty("result").GetProperty("served").GetDouble(), 6);
+            await AutomaticAssignmentIntegrationTests_GPT.Run_GPT(path, saved.ProjectId, saved.Revision);
+        }
+        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
+    }
+
+    [Fact]
+    public async Task RetiredMethodsAreRefusedBeforeAnyRerunTouchesTheStudy()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            // The operational checks' own rerun case (their language loop needs WPF): a retired method is refused
+            // before the study is locked, so the study folder keeps exactly its files.
+            string id = Guid.NewGuid().ToString("N"), folder = Path.Combine(path, "studies", "simulations", id);
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "study.json"), new JsonObject { ["schema"] = "brasarix.named-simulation/1", ["id"] = id, ["kind"] = "static",
+                ["settings"] = new JsonObject { ["algorithm"] = "msa", ["pathRepresentation"] = "implicit" } }.ToJsonString());
+            bool entered = false;
+            var refused = await Assert.ThrowsAsync<ArgumentException>(() => SimulationStudies.RunAsync(path, new JsonObject { ["studyId"] = id },
+                _ => { entered = true; return Task.FromResult(new JsonObject()); }, static (_, _) => Task.FromResult(new JsonObject())));
+            Assert.Equal(("Check the simulation parameters.", false), (refused.Message, entered));
+            Assert.Equal(["study.json"], Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Select(Path.GetFileName));
         }
         finally { try { Directory.Delete(path, true); } catch (IOException) { } }
     }
