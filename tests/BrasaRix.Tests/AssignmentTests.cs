@@ -192,6 +192,10 @@ public sealed class AssignmentTests
             model["infos"] = new JsonObject { ["automatic_import_policy"] = new JsonObject { ["road_only"] = true } };
             var saved = await BrasaRixProjectStore.SaveModelAsync(path, Json(model), project.Revision);
             await AutomaticAssignmentIntegrationTests_GPT.Run_GPT(path, saved.ProjectId, saved.Revision);
+            // The OD page of the matrix-built run reads the published layer back: 20000 x 0.2 / 1 over three hours.
+            string runId = Assert.Single((await Dispatch("assignment_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray()).GetProperty("runId").GetString()!;
+            var od = Od(await ResultsStore.DispatchAsync(path, "assignment_od_page", Json(new { runId, expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision })));
+            Assert.Equal((4000 / 3.0, 4000 / 3.0), (od.GetProperty("demand").GetDouble(), od.GetProperty("served").GetDouble()));
         }
         finally { try { Directory.Delete(path, true); } catch (IOException) { } }
     }

@@ -1,7 +1,7 @@
 // Stand-in for the assignment worker's in-process session run, which the desktop program loads
 // from this assembly (AssignmentOdMemoryRuntime binds SessionRoadAssignment.Run). The request is
 // the saved study's settings with the checked project path and identity; the run reads the road
-// graph and the road-user demand from the project, solves the static equilibrium with the same
+// graph and the road-user or published matrix demand from the project, solves the static equilibrium with the same
 // solver as --static-assignment, and writes the run, its link flows, convergence and method into
 // the session's memory database (the project stays attached read-only). It returns the run
 // summary, no flow checkpoint (the link rows stand in the memory database) and the OD demand the
@@ -37,10 +37,16 @@ internal static class SessionRoadAssignment
         var identity = ProjectRoads.Identity(db, "project");
         if (identity.Id != settings["expectedProjectId"]?.GetValue<string>() || identity.Revision != settings["expectedRevision"]?.GetValue<long>())
             throw new InvalidOperationException("The project changed. Refresh it before assigning traffic.");
-        var components = settings["componentIds"]?.AsArray().Select(id => id!.GetValue<string>()).ToArray()
-            ?? throw new InvalidDataException("The assignment worker reads demand from the study's road users only.");
+        // Demand comes from the study's road users or from the layers of its published matrix run.
+        var components = settings["componentIds"]?.AsArray().Select(id => id!.GetValue<string>()).ToArray();
+        string matrixRunId = components is null ? settings["matrixRunId"]?.GetValue<string>() ?? throw new InvalidDataException("Choose a demand matrix and at least one layer.") : "model-users";
+        double? share = components is null ? settings["dailyPeakShare"]?.GetValue<double>() ?? .15 : null, persons = components is null ? settings["personsPerCar"]?.GetValue<double>() ?? 1.2 : null;
+        components ??= settings["layerIds"]?.AsArray().Select(id => id!.GetValue<string>()).ToArray() ?? [];
         var roads = ProjectRoads.Read(db, "project");
-        var demand = ProjectRoads.Demand(db, "project", components, roads.ZoneIds);
+        double hours = settings["periodHours"]?.GetValue<double>() ?? 2;
+        var demand = share is double daily && persons is double occupancy
+            ? PublishedMatrix.Demand(db, "project", identity.Id, matrixRunId, components, daily, occupancy, hours, roads.ZoneIds)
+            : ProjectRoads.Demand(db, "project", components, roads.ZoneIds);
         double total = demand.Sum(item => item.Vehicles), intrazonal = 0, unconnected = 0;
         var od = new Dictionary<(int, int), double>();
         foreach (var (origin, destination, vehicles) in demand)
@@ -57,7 +63,6 @@ internal static class SessionRoadAssignment
         var solution = new RoadEquilibrium(roads.Nodes, roads.Arcs).Solve(od.Select(pair => new RoadDemand(pair.Key.Item1, pair.Key.Item2, pair.Value)).ToArray(),
             logit, settings["dispersionSeconds"]?.GetValue<double>() ?? 0, iterations, gapTolerance, seconds,
             step => progress?.Invoke("BRASARIX_PROGRESS " + JsonSerializer.Serialize(new { Phase = "assignment", step.Iteration, step.RelativeGap })));
-        double hours = settings["periodHours"]?.GetValue<double>() ?? 2;
         string start = settings["periodStart"]?.GetValue<string>() ?? "07:00";
         string end = settings["periodEnd"]?.GetValue<string>()
             ?? TimeSpan.ParseExact(start, @"hh\:mm", CultureInfo.InvariantCulture).Add(TimeSpan.FromHours(hours)).ToString(@"hh\:mm", CultureInfo.InvariantCulture);
@@ -94,8 +99,8 @@ internal static class SessionRoadAssignment
                   user_average_cost REAL,PRIMARY KEY(run_id,iteration)) WITHOUT ROWID;
                 CREATE TABLE IF NOT EXISTS main.ms_assignment_method_GPT(run_id TEXT PRIMARY KEY,metadata_json TEXT);
                 """);
-            Execute("INSERT INTO main.ms_assignment_runs VALUES($run,$project,$revision,'model-users',$created,$start,$end,$layers,NULL,NULL,$hours,NULL,$peak,$intrazonal,$served,$unserved,$gap,$iterations,$elapsed,$nodes,$arcs,$links)",
-                ("$run", runId), ("$project", identity.Id), ("$revision", identity.Revision), ("$created", DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture)),
+            Execute("INSERT INTO main.ms_assignment_runs VALUES($run,$project,$revision,$matrix,$created,$start,$end,$layers,$share,$persons,$hours,NULL,$peak,$intrazonal,$served,$unserved,$gap,$iterations,$elapsed,$nodes,$arcs,$links)",
+                ("$run", runId), ("$project", identity.Id), ("$revision", identity.Revision), ("$matrix", matrixRunId), ("$share", share), ("$persons", persons), ("$created", DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture)),
                 ("$start", start), ("$end", end), ("$layers", JsonSerializer.Serialize(components)), ("$hours", hours), ("$peak", total), ("$intrazonal", intrazonal),
                 ("$served", solution.Served), ("$unserved", unserved), ("$gap", solution.RelativeGap), ("$iterations", solution.Iterations),
                 ("$elapsed", watch.Elapsed.TotalSeconds), ("$nodes", roads.Nodes), ("$arcs", roads.Arcs.Length), ("$links", roads.Links));
@@ -110,7 +115,7 @@ internal static class SessionRoadAssignment
         }
         var result = new JsonObject
         {
-            ["assignmentRunId"] = runId, ["projectId"] = identity.Id, ["sourceRevision"] = identity.Revision, ["matrixRunId"] = "model-users",
+            ["assignmentRunId"] = runId, ["projectId"] = identity.Id, ["sourceRevision"] = identity.Revision, ["matrixRunId"] = matrixRunId,
             ["periodStart"] = start, ["periodEnd"] = end, ["periodHours"] = hours, ["peakVehicleRate"] = total, ["served"] = solution.Served,
             ["unserved"] = unserved, ["intrazonal"] = intrazonal, ["relativeGap"] = solution.RelativeGap, ["iterations"] = solution.Iterations,
             ["elapsedSeconds"] = watch.Elapsed.TotalSeconds, ["roadArcs"] = roads.Links, ["graphArcs"] = roads.Arcs.Length, ["graphNodes"] = roads.Nodes, ["method"] = method

@@ -1,7 +1,7 @@
 // Stand-in for the assignment worker's OD readers, which the desktop program loads from this
 // assembly (AssignmentOdMemoryRuntime binds WithinDayImplicitCut_GPT.ReadOdInMemory_GPT and
 // ReadSessionOd). A run that stored no OD rows gets them derived here: its demand (the run's road
-// users, or the session's demand) on the shortest routes of its saved link times. Each row goes
+// users or published matrix layers, or the session's demand) on the shortest routes of its saved link times. Each row goes
 // to the caller's receive callback; the return value is the scope text of the rows.
 using Microsoft.Data.Sqlite;
 using System.Text.Json.Nodes;
@@ -16,10 +16,7 @@ internal static class WithinDayImplicitCut_GPT
         db.Open();
         Owned(db, "main", owner, revision);
         var roads = ProjectRoads.Read(db, "main");
-        var (matrix, layers) = Source(db, run, owner);
-        if (matrix != "model-users") throw new InvalidDataException("The assignment worker derives OD rows of road-user runs only.");
-        var components = JsonNode.Parse(layers)!.AsArray().Select(id => id!.GetValue<string>()).ToArray();
-        return roads.OdRows(ProjectRoads.Demand(db, "main", components, roads.ZoneIds), Seconds(db, roads, run), receive);
+        return roads.OdRows(PublishedMatrix.OfRun(db, "main", owner, run, roads), Seconds(db, roads, run), receive);
     }
 
     internal static string ReadSessionOd(string project, string owner, long revision, string run, string database, Lazy<byte[]> checkpoint, string? demand, Action<string, string, string, string, string, int, double[]> receive)

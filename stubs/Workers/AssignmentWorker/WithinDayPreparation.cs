@@ -39,8 +39,7 @@ internal static class WithinDayPreparation
             (matrix, layers, vehicles) = (rows.GetString(0), rows.GetString(1), rows.GetDouble(2));
             if (!rows.IsDBNull(3)) method = JsonNode.Parse(rows.GetString(3))!.AsObject();
         }
-        if (matrix != "model-users") throw new InvalidDataException("The assignment worker prepares demand of road-user runs only.");
-        var demand = ProjectRoads.Demand(db, "main", JsonNode.Parse(layers)!.AsArray().Select(id => id!.GetValue<string>()).ToArray(), roads.ZoneIds);
+        var demand = PublishedMatrix.OfRun(db, "main", project.Id, run, roads);
         var flows = new Dictionary<int, double>();
         using (var read = db.CreateCommand())
         {
