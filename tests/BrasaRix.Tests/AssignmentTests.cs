@@ -172,7 +172,7 @@ public sealed class AssignmentTests
     }
 
     [Fact]
-    public async Task AutomaticAssignmentJobRunsLuceOnThePublishedCarMatrix()
+    public async Task AutomaticJobAndMatrixStudiesRunOnThePublishedCarMatrix()
     {
         Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
         string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
@@ -196,6 +196,16 @@ public sealed class AssignmentTests
             string runId = Assert.Single((await Dispatch("assignment_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray()).GetProperty("runId").GetString()!;
             var od = Od(await ResultsStore.DispatchAsync(path, "assignment_od_page", Json(new { runId, expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision })));
             Assert.Equal((4000 / 3.0, 4000 / 3.0), (od.GetProperty("demand").GetDouble(), od.GetProperty("served").GetDouble()));
+            // A saved study on the same matrix layer runs as a session: 20000 x 0.1 / 1 over two hours, read back on its OD page.
+            var study = await ResultsStore.DispatchAsync(path, "static_study_save", Json(new { expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision, name = "Matrix peak",
+                settings = new { algorithm = "luce", periodHours = 2, matrixRunId = matrix, layerIds = new[] { "car" }, dailyPeakShare = .1, personsPerCar = 1 } }));
+            string fingerprint = Assert.Single((await ResultsStore.DispatchAsync(path, "static_study_catalog", Json(new { expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision })))
+                .GetProperty("studies").EnumerateArray()).GetProperty("fingerprint").GetString()!;
+            var reply = await new BrasaRixNativeAgentService(null).TryDispatchAsync("simulation_configure", Json(new { projectPath = path, expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision,
+                mode = "static", action = "run", parameters = new { studyId = study.GetProperty("id").GetString(), expectedStudyFingerprint = fingerprint } }));
+            string sessionRun = reply.Result.GetProperty("run").GetProperty("assignmentRunId").GetString()!;
+            od = Od(await ResultsStore.DispatchAsync(path, "assignment_od_page", Json(new { runId = sessionRun, expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision })));
+            Assert.Equal((1000, 1000), (od.GetProperty("demand").GetDouble(), od.GetProperty("served").GetDouble()));
         }
         finally { try { Directory.Delete(path, true); } catch (IOException) { } }
     }
