@@ -7,6 +7,8 @@ using Xunit;
 
 namespace BrasaRix.Tests;
 
+// Shares BRASARIX_TRANSIT_NODE and BRASARIX_GUIDED_CONSTRUCTION_ROOT with TransitTests, so the two never run side by side.
+[Collection("transit-node")]
 public sealed class ImportTests
 {
     [Fact]

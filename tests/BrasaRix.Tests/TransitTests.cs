@@ -6,6 +6,7 @@ using Xunit;
 
 namespace BrasaRix.Tests;
 
+[Collection("transit-node")]
 public sealed class TransitTests
 {
     private static string Study(int? fleet = null) => JsonSerializer.Serialize(new
@@ -181,6 +182,39 @@ public sealed class TransitTests
 
     [Fact]
     public Task BaseModelTransitSelfTest() => InTemp("base-model-transit", folder => BaseModelTransitTests.RunAsync(Path.Combine(folder, "output")));
+
+    [Fact]
+    public Task BaseModelTransitPreparationRunsItsWorkerOnTheCatalogueAndKeepsEachRunsEvidence() => InTemp("base-model-prepare", async folder =>
+    {
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "transit", "Transit", JsonSerializer.SerializeToElement(new { }));
+        var geometry = new { type = "Polygon", coordinates = new[] { new[] { new[] { 14.1, 42.4 }, new[] { 14.2, 42.4 }, new[] { 14.2, 42.5 }, new[] { 14.1, 42.4 } } } };
+        Task<JsonElement> prepare(string runId) => DesktopCommandRouter.DispatchAsync("prepare_base_model_transit", JsonSerializer.SerializeToElement(new
+        {
+            projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, country = "IT", geometry, serviceDate = "2028-02-01", runId
+        }), null);
+        // Without a source catalogue no worker starts: the sources are reported missing.
+        Assert.Equal("source_catalogue_missing", (await prepare("transit-none")).GetProperty("error").GetProperty("code").GetString());
+        Directory.CreateDirectory(Path.Combine(folder, "TransitSources"));
+        File.WriteAllText(Path.Combine(folder, "TransitSources", "catalog.json"), """{"sources":[{"id":"it-bus"},{"id":"it-rail"}]}""");
+        var previous = (Environment.GetEnvironmentVariable("BRASARIX_TRANSIT_NODE"), Environment.GetEnvironmentVariable("BRASARIX_GUIDED_CONSTRUCTION_ROOT"));
+        Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_NODE", "node");
+        Environment.SetEnvironmentVariable("BRASARIX_GUIDED_CONSTRUCTION_ROOT", Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "GuidedConstruction"));
+        try
+        {
+            var report = await prepare("transit-catalogue");
+            Assert.Equal(["it-bus", "it-rail"], report.GetProperty("sources").EnumerateArray().Select(source => source.GetString()));
+            Assert.False(report.GetProperty("available").GetBoolean());
+            Assert.Equal(Sha(Path.Combine(folder, "TransitSources", "catalog.json")), report.GetProperty("catalogueSha256").GetString());
+            Assert.True(File.Exists(report.GetProperty("reportPath").GetString()));
+            // A run's evidence is written once: the same run id is refused.
+            await Assert.ThrowsAsync<InvalidOperationException>(() => prepare("transit-catalogue"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_NODE", previous.Item1);
+            Environment.SetEnvironmentVariable("BRASARIX_GUIDED_CONSTRUCTION_ROOT", previous.Item2);
+        }
+    });
 
     [Fact]
     public Task AutomaticTransitPayloadSelfTest() => InTemp("transit-payload", AutomaticTransitPayloadTests.RunAsync);
