@@ -3,7 +3,8 @@
 // for the transit-hyperpath and transit-simple methods. It reads a prepared frequency input
 // (model.stops, model.patterns with stops, runSeconds and departuresPerHour, model.access,
 // model.walks, model.transferSeconds, model.demand in passengers) and writes the
-// brasarix-transit-result-gpt-v1 result the desktop publishes. Each OD pair goes all-or-nothing on
+// brasarix-transit-result-gpt-v1 result the desktop publishes (with the requested, served and unserved
+// passenger totals the study summary reads). Each OD pair goes all-or-nothing on
 // its least generalized-cost path (access, half-headway wait, ride, transfer, walk, egress, weighted
 // by the first user class); common-line waiting and capacity effects are not modelled. A design-version
 // source (nativeSource) is read from the project database as the full engine reads it: the saved version
@@ -127,6 +128,7 @@ for (int n = 0; n < nodes; n++) outgoing[n] = [];
 for (int a = 0; a < arcs.Count; a++) outgoing[arcs[a].Tail].Add(a);
 var flows = new double[arcs.Count];
 var skims = new JsonArray();
+double servedPassengers = 0, unservedPassengers = 0;
 foreach (var group in demand.GroupBy(d => d.Origin, StringComparer.Ordinal))
 {
     int origin = Origin(zoneIndex[group.Key]);
@@ -145,6 +147,7 @@ foreach (var group in demand.GroupBy(d => d.Origin, StringComparer.Ordinal))
         int destination = Destination(zoneIndex[d.Destination]);
         bool served = double.IsFinite(cost[destination]);
         if (served) for (int n = destination; n != origin; n = arcs[via[n]].Tail) flows[via[n]] += d.Passengers;
+        if (served) servedPassengers += d.Passengers; else unservedPassengers += d.Passengers;
         skims.Add(new JsonObject
         {
             ["origin"] = d.Origin, ["destination"] = d.Destination, ["originNode"] = origin, ["destinationNode"] = destination,
@@ -172,6 +175,9 @@ var result = new JsonObject
     {
         ["converged"] = true,
         ["method"] = "all-or-nothing least generalized cost",
+        ["requested"] = servedPassengers + unservedPassengers,
+        ["served"] = servedPassengers,
+        ["unserved"] = unservedPassengers,
         ["skims"] = skims,
         ["linkFlows"] = new JsonArray(flows.Select(f => (JsonNode?)f).ToArray()),
         ["linkSeconds"] = new JsonArray(arcs.Select(a => (JsonNode?)a.Seconds).ToArray()),
