@@ -412,8 +412,8 @@ internal static partial class MatrixStore
             }
             if (row.ValueKind != JsonValueKind.Object) throw new InvalidDataException("Matrix rows must be objects.");
             string? layer = TryGet(row, out var l, "layerId", "layer", "speed_id", "class_id", "vehicleClassId") && l.ValueKind == JsonValueKind.String ? l.GetString() : null;
-            int origin = TryGet(row, out var o, "origin", "row", "o", "i") ? Integer(o) : throw new InvalidDataException("A matrix row needs an origin.");
-            int destination = TryGet(row, out var d, "destination", "column", "d", "j") ? Integer(d) : throw new InvalidDataException("A matrix row needs a destination.");
+            int origin = TryGet(row, out var o, "origin", "originIndex", "row", "o", "i") ? Integer(o) : throw new InvalidDataException("A matrix row needs an origin.");
+            int destination = TryGet(row, out var d, "destination", "destinationIndex", "column", "d", "j") ? Integer(d) : throw new InvalidDataException("A matrix row needs a destination.");
             double? value = null; string? status = null;
             if (TryGet(row, out var v, "value", "v"))
             {
@@ -421,7 +421,7 @@ internal static partial class MatrixStore
                 else if (v.ValueKind is JsonValueKind.Number) value = Number(v);
                 else if (v.ValueKind != JsonValueKind.Null) throw new InvalidDataException("Matrix values must be numbers.");
             }
-            if (TryGet(row, out var s, "status", "sparse", "cellState", "availability") && s.ValueKind != JsonValueKind.Null)
+            if (TryGet(row, out var s, "status", "state", "sparse", "cellState", "availability") && s.ValueKind != JsonValueKind.Null)
                 status = s.ValueKind == JsonValueKind.String ? s.GetString() : throw new InvalidDataException("Matrix statuses must be strings.");
             entries.Add(Checked(layers, zones, layer, origin, destination, value, status ?? (value is null ? null : "value")));
         }
