@@ -217,10 +217,9 @@ internal static partial class BrasaRixProjectStore
 
     internal static async Task<JsonElement> EnrichTerrainAsync(BrasaRixProjectIdentity project, JsonElement args, Action<JsonElement>? progress, CancellationToken token)
     {
-        if (!args.TryGetProperty("path", out JsonElement pathValue) || pathValue.GetString() is not { } terrainPath)
-        {
-            throw new JsonException("Terrain file path is required.");
-        }
+        // Without a path the run's own terrain.sqlite is measured, as terrain_coverage does.
+        string terrainPath = args.TryGetProperty("path", out JsonElement pathValue) && pathValue.GetString() is { } given ? given
+            : Path.Combine(TerrainService.RunPath(project, TerrainService.Required(args, "runId")), "terrain.sqlite");
         // Measuring first makes an unusable terrain source throw before any run starts. The
         // measurement result itself is not used here.
         await MeasureTerrainCoverageAsync(project, terrainPath);

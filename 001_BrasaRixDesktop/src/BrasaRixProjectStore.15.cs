@@ -91,11 +91,13 @@ internal static partial class BrasaRixProjectStore
             for (int j = a; j < b; j++) coords.AddRange(j == a ? lines[j] : lines[j].Skip(1));
             // Length is the sum of the declared link lengths, not the measured geometry. Anchors 2
             // and 4 give lengths[2] + lengths[3].
-            features.Add(TransitDesignModel.Json(new { type = "Feature", properties = new { roadLinkId = "road-draft:" + i, fromStopId = pattern.StopIds[i - 1], toStopId = pattern.StopIds[i], lengthMeters = lengths.Skip(a).Take(b - a).Sum() }, geometry = new { type = "LineString", coordinates = coords } }));
+            features.Add(TransitDesignModel.Json(new { type = "Feature", properties = new { roadLinkId = "road-draft:" + i, tail = pattern.StopIds[i - 1], head = pattern.StopIds[i], leng = lengths.Skip(a).Take(b - a).Sum() }, geometry = new { type = "LineString", coordinates = coords } }));
         }
-        var feature = TransitDesignModel.Json(new { features = pattern.StopIds, stops = stopsById.Values, roads = features });
+        var feature = TransitDesignModel.Json(new { stopIds = pattern.StopIds, stops = stopsById.Values, segments = features });
         var accepted = TransitDesignDrawing.Accept(pattern, feature, source);
-        var orderedSegments = accepted.Drawing!.Segments.Select((s, ordinal) => s.Clone()).ToArray();
+        // Each accepted segment names the directed road links it was cut from.
+        var road = new bhy { ids = ids, anchors = anchors };
+        var orderedSegments = accepted.Drawing!.Segments.Select((s, ordinal) => road.swd(s, ordinal)).ToArray();
         accepted = accepted with { Drawing = new TransitDesignGeometry(accepted.Drawing.Stops, orderedSegments) };
         return TransitDesignModel.Json(new { pattern = accepted, access, assessed = ids.Distinct().Select(id => new { roadLinkId = id, busAccessible = access.TryGetValue(id, out var known) ? known : (bool?)null }), blocked = remaining.Distinct(), anchorIndices=ids,nodeOccurrences=anchors,stopGapMeters=gaps,requestedLengthMeters=nodes.Select((n,i)=>new{nodeOccurrenceIndex=i,roadNodeId=n}),lengthMeters = lengths.Sum(), segments = orderedSegments, ordered = stopsById.Values, checks = new[] { remaining.Count == 0 ? "Percorribilità bus indicata per tutti gli archi." : "Percorribilità bus da indicare: " + string.Join(", ", remaining.Distinct()), "Stop matching uses a 30 m editor tolerance and network-node occurrences; stops inside links require a prepared network node. This is not an accessibility or vehicle-clearance check.", "Turn evaluation is outside the scope of this design workflow." } });
     }

@@ -100,7 +100,7 @@ internal static partial class BrasaRixProjectStore
             using(var finish=output.CreateCommand()){finish.CommandText="INSERT INTO metadata VALUES('appliedRevision',$revision),('projectId',$project)";finish.Parameters.AddWithValue("$revision",(project.Revision+1).ToString(CultureInfo.InvariantCulture));finish.Parameters.AddWithValue("$project",project.ProjectId);finish.ExecuteNonQuery();}
             var mergeTotal=await ApplyTerrainChangesAsync(project,output,false,token0,token);
             // Reports the revision before the merge.
-            var metrics=TerrainService.Json(new{projectId=project.ProjectId,revision=project.Revision,mergeTotal,runId,token=token0,total,sampled,missing,assigned,preserved,samples=Path.GetRelativePath(project.ProjectDirectory,samples),applied=true});
+            var metrics=TerrainService.Json(new{projectId=project.ProjectId,revision=project.Revision,mergeTotal,runId,changeId=token0,total,sampled,missing,assigned,preserved,samples=Path.GetRelativePath(project.ProjectDirectory,samples),applied=true});
             await File.WriteAllTextAsync(Path.Combine(runDir,$"elevation-{token0}.json"),metrics.GetRawText());
             return metrics;
         }

@@ -177,14 +177,16 @@ internal static partial class BrasaRixProjectStore
                 }
 
                 var savedCollections = reloadModel ? new Dictionary<string, JsonNode?> { [ProjectStateStore.OriginalWorkspaceCollectionName] = ((await ProjectStateStore.ReadLocalNodeAsync(projectDirectory.FullName, CancellationToken.None)) ?? new JsonObject()).DeepClone() } : null;
+                BrasaRixProjectSnapshot? reloaded = null;
                 if (reloadModel)
                 {
                     using var readConnection = OpenConnection(databasePath, SqliteOpenMode.ReadOnly);
                     // The database has already been swapped, so the read-back ignores cancellation
                     // rather than leave a completed save half reported.
                     await readConnection.OpenAsync(CancellationToken.None);
-                    foreach (var (name, valueKind) in ModelCollections)
-                        savedCollections![name] = await ReadCollectionAsync(readConnection, name, valueKind, CancellationToken.None);
+                    // The snapshot carries the saved model as LoadAsync reads it: project fields and
+                    // collections in their stored order.
+                    reloaded = await ReadSnapshotAsync(readConnection, projectDirectory.FullName, databasePath, CancellationToken.None);
                 }
 
                 // The backup is released only after the saved collections have been read back from
@@ -202,9 +204,7 @@ internal static partial class BrasaRixProjectStore
                 // false must not read the snapshot.
                 if (savedCollections is null)
                     return await SavedSnapshotAsync(projectDirectory.FullName, databasePath, null);
-                return await SavedSnapshotAsync(
-                    projectDirectory.FullName, databasePath,
-                    new JsonObject(savedCollections));
+                return reloaded!;
             }
             finally
             {

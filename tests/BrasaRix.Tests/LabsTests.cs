@@ -294,7 +294,7 @@ public sealed class LabsTests
             Task<JsonElement> Terrain(string command, object args) => TerrainService.DispatchAsync(command, JsonSerializer.SerializeToElement(args));
             await using (var worker = new TerrainWorker())
                 await worker.RequestAsync(new { command = "build", sourceDirectory = source, outputPath = Path.Combine(path, "terrain", run), bounds = new[] { 12.0, 42.0, 12.02, 42.02 }, projectId = project.ProjectId, sourceRevision = project.Revision });
-            string job = (await Terrain("start_terrain_elevation", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, runId = run, path = Path.Combine(path, "terrain", run, "terrain.sqlite") })).GetProperty("jobId").GetString()!;
+            string job = (await Terrain("start_terrain_elevation", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, runId = run })).GetProperty("jobId").GetString()!;
             JsonElement state;
             do { await Task.Delay(20); state = await Terrain("terrain_job", new { projectPath = path, jobId = job }); }
             while (state.GetProperty("status").GetString() == "running");
@@ -304,7 +304,7 @@ public sealed class LabsTests
             Assert.Equal((2, 12.0), (link[0].GetArrayLength(), link[1][2].GetDouble()));
             var assigned = await BrasaRixProjectStore.InspectAsync(path);
             Assert.Equal(project.Revision + 1, assigned.Revision);
-            var restored = await Terrain("terrain_restore", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = assigned.Revision, runId = run, changeId = state.GetProperty("result").GetProperty("token").GetString() });
+            var restored = await Terrain("terrain_restore", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = assigned.Revision, runId = run, changeId = state.GetProperty("result").GetProperty("changeId").GetString() });
             Assert.True(restored.GetProperty("restored").GetBoolean());
             Assert.Equal(2, (await BrasaRixProjectStore.LoadAsync(path)).Model.GetProperty("links")[0].GetProperty("geometry").GetProperty("coordinates")[1].GetArrayLength());
         });

@@ -195,6 +195,10 @@ public sealed class StoreTests
         var imported = await ProjectPackageService.ImportAsync(archive, Path.Combine(folder, "imported"));
         Assert.Equal((reopened.ProjectId, reopened.Revision), (imported.ProjectId, imported.Revision));
         Assert.True(JsonElement.DeepEquals(reopened.Model.GetProperty("links"), (await BrasaRixProjectStore.LoadAsync(imported.ProjectDirectory)).Model.GetProperty("links")));
+        // A whole-model save answers the saved model, project fields included; saving it back unchanged keeps the revision.
+        var whole = await BrasaRixProjectStore.SaveModelAsync(project.ProjectDirectory, Payload(new { infos = new { visible = new { roads = false } }, links = new[] { Link("l1", 11) } }), reopened.Revision);
+        Assert.False(whole.Model.GetProperty("infos").GetProperty("visible").GetProperty("roads").GetBoolean());
+        Assert.Equal(whole.Revision, (await BrasaRixProjectStore.SaveModelAsync(project.ProjectDirectory, whole.Model, whole.Revision)).Revision);
     });
 
     [Fact]
@@ -223,5 +227,31 @@ public sealed class StoreTests
         Assert.Equal(42.0014, Item("line_segments", fork).GetProperty("geometry").GetProperty("coordinates")[1][1].GetDouble());
         Assert.Equal(42.001, Item("line_segments", "segment").GetProperty("geometry").GetProperty("coordinates")[1][1].GetDouble());
         Assert.Equal(project.Revision + 1, result.Project.Revision);
+    });
+
+    [Fact]
+    public Task TransitDesignRoadPathCutsEachStopSegmentFromItsDirectedLinks() => InTemp("roadpath", async folder =>
+    {
+        double[][] at = [[12.45, 41.90], [12.46, 41.90], [12.47, 41.90]];
+        object Point(int i) => new { type = "Feature", properties = new { id = "ABC"[i].ToString() }, geometry = new { type = "Point", coordinates = at[i] } };
+        object Road(int a, object? tsys) => new { type = "Feature", properties = new { id = "ABC".Substring(a, 2), tail = "ABC"[a].ToString(), head = "ABC"[a + 1].ToString(), leng = 100.0 * (a + 1), tsys }, geometry = new { type = "LineString", coordinates = new[] { at[a], at[a + 1] } } };
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "road-path", "Road path", Payload(new
+        {
+            nodes = new[] { Point(0), Point(1), Point(2) },
+            stops = new[] { Point(0), Point(1), Point(2) },
+            links = new[] { Road(0, new { bus = 1 }), Road(1, null) }
+        }));
+        var pattern = new TransitDesignPattern("line", "Line", null!, ["A", "B", "C"], ["AB", "BC"], "bus", null!, 10, 2, "reviewed", "", new() { ["peak"] = 2 });
+        Task<JsonElement> RoadPath(string[] linkIds, object? busAccess = null) => TransitDesignService.DispatchAsync("transit_design_road_path",
+            Payload(new { projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, pattern, linkIds, busAccess }));
+        var path = await RoadPath(["AB", "BC"]);
+        var segments = path.GetProperty("pattern").GetProperty("drawing").GetProperty("segments");
+        Assert.Equal(["AB", "BC"], segments.EnumerateArray().Select(s => s.GetProperty("properties").GetProperty("roadLinkIds").EnumerateArray().Single().GetString()));
+        Assert.Equal((100.0, 300.0), (segments[0].GetProperty("properties").GetProperty("leng").GetDouble(), path.GetProperty("lengthMeters").GetDouble()));
+        // AB declares bus access, BC none: BC stays to be declared and adoption resets the operating assumptions.
+        Assert.Equal(["BC"], path.GetProperty("blocked").EnumerateArray().Select(b => b.GetString()));
+        Assert.Equal("unknown", path.GetProperty("pattern").GetProperty("engineeringStatus").GetString());
+        Assert.Contains("Disconnected", (await Assert.ThrowsAsync<InvalidDataException>(() => RoadPath(["BC", "AB"]))).Message);
+        Assert.Contains("non percorribile", (await Assert.ThrowsAsync<InvalidDataException>(() => RoadPath(["AB", "BC"], new { AB = false }))).Message);
     });
 }
