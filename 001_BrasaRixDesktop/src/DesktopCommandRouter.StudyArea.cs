@@ -26,11 +26,11 @@ internal static partial class DesktopCommandRouter
         };
     }
 
-    /// <summary>Cuts the region's OpenStreetMap extract to the study area; "update" refreshes the shared regional source.</summary>
+    /// <summary>Cuts the region's OpenStreetMap extract (nodes, ways, relations; verified and reused when unchanged) to the study area; "update" refreshes the shared regional source.</summary>
     private static async Task<JsonElement> PrepareRegionalPbfAsync(JsonElement arguments)
-        => JsonSerializer.SerializeToElement(await BrasaRixProjectStore.PrepareRegionalPbfStudyAreaAsync(
+        => JsonSerializer.SerializeToElement(await BrasaRixProjectStore.ImportRegionalPbfAsync(
             DesktopProjects.Required(arguments, "projectPath"), DesktopProjects.Required(arguments, "region"), arguments.GetProperty("geometry"),
-            DesktopProjects.Optional(arguments, "localSourcePath"), DesktopProjects.Optional(arguments, "sourcePolicy") == "update"));
+            null, DesktopProjects.Optional(arguments, "sourcePolicy") == "update", CancellationToken.None, DesktopProjects.Optional(arguments, "localSourcePath")));
 
     private static async Task<JsonElement> FetchEuropeanLauItemsAsync(JsonElement arguments)
         => JsonSerializer.SerializeToElement(new { ok = true, result = await EuropeanLauReader.ReadAsync(arguments) });

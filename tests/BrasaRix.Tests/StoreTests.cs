@@ -254,4 +254,19 @@ public sealed class StoreTests
         Assert.Contains("Disconnected", (await Assert.ThrowsAsync<InvalidDataException>(() => RoadPath(["BC", "AB"]))).Message);
         Assert.Contains("non percorribile", (await Assert.ThrowsAsync<InvalidDataException>(() => RoadPath(["AB", "BC"], new { AB = false }))).Message);
     });
+
+    [Fact]
+    public Task RegionalPbfStudyAreaCommandTakesOnlyTheRegionsOwnCompleteSource() => InTemp("regionalpbf", async folder =>
+    {
+        var geometry = new { type = "Polygon", coordinates = new[] { new[] { new[] { 12.3, 41.8 }, new[] { 12.7, 41.8 }, new[] { 12.7, 42.0 }, new[] { 12.3, 41.8 } } } };
+        Task<JsonElement> Prepare(string name)
+        {
+            File.WriteAllBytes(Path.Combine(folder, name), new byte[16]);
+            return DesktopCommandRouter.DispatchAsync("prepare_regional_pbf_study_area", Payload(new { projectPath = folder, region = "ITF1", geometry, sourcePolicy = "reuse", localSourcePath = Path.Combine(folder, name) }), null);
+        }
+        // A local file must carry the region's extract name and is refused while incomplete; it is never moved.
+        Assert.Contains("sud", (await Assert.ThrowsAsync<InvalidDataException>(() => Prepare("picked.osm.pbf"))).Message);
+        Assert.Contains("incomplete", (await Assert.ThrowsAsync<InvalidDataException>(() => Prepare("sud-latest.osm.pbf"))).Message);
+        Assert.True(File.Exists(Path.Combine(folder, "picked.osm.pbf")));
+    });
 }
