@@ -331,6 +331,19 @@ sealed partial class EvteRiaContentHost : IAsyncDisposable
             {
                 await DesktopSimulationRuntime.ExecuteAsync(context);
             }
+            else if (context.Request.Path.Value is "/TransportModel/Configuration/settings.json" or
+                     "/TransportModel/SimulationServer.js" or "/TransportModel/BrasaRix/SimulationModels.js" &&
+                     File.Exists(Path.Combine(evteRiaRoot, context.Request.Path.Value[1..])))
+            {
+                // The simulation front end is served for the desktop (DesktopSimulationRuntime): the
+                // settings name the same-origin endpoint and the scripts skip the browser's manual
+                // server startup.
+                var source = await File.ReadAllTextAsync(Path.Combine(evteRiaRoot, context.Request.Path.Value[1..]), cancellationToken);
+                context.Response.ContentType = context.Request.Path.Value.EndsWith(".json") ? "application/json; charset=utf-8" : "text/javascript; charset=utf-8";
+                context.Response.Headers.CacheControl = "no-store";
+                await context.Response.WriteAsync(context.Request.Path.Value.EndsWith(".json") ? DesktopSimulationRuntime.Settings(source)
+                    : DesktopSimulationRuntime.BrowserScript(source, context.Request.Path.Value.EndsWith("SimulationModels.js")), cancellationToken);
+            }
             else if (context.Request.Path.StartsWithSegments("/results-studio", out var resource) &&
                      resource.Value is { Length: > 1 } name && name.IndexOf('/', 1) < 0)
             {

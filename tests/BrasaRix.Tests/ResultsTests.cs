@@ -7,17 +7,45 @@ namespace BrasaRix.Tests;
 public sealed class ResultsTests
 {
     [Fact]
-    public async Task ResultsStoreSelfTestRunsUpToThePageAssets()
+    public async Task ResultsStoreSelfTestRunsUpToTheTransitTimetableTools()
     {
         string folder = Directory.CreateTempSubdirectory("results-store").FullName;
         try
         {
-            // Every store check passes up to the Results Studio page assets, which belong to the web
-            // front end and are not shipped here.
-            var missing = await Assert.ThrowsAsync<FileNotFoundException>(() => ResultsStoreTests.RunAsync(folder));
-            Assert.Contains("index.html", missing.Message);
+            // Every store check and the shipped page assets pass; the simulation tools' timetable
+            // discovery reaches TransitPageService_GPT.Dispatch_GPT, whose signature names a WPF
+            // window, which does not load here.
+            var stop = await Assert.ThrowsAsync<FileNotFoundException>(() => ResultsStoreTests.RunAsync(folder));
+            Assert.Contains("PresentationFramework", stop.Message);
         }
         finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public async Task ContentHostServesTheResultsPageFilesAndTheDesktopSimulationFrontEnd()
+    {
+        string root = Directory.CreateTempSubdirectory("content-root").FullName;
+        try
+        {
+            File.Copy(Path.Combine(ShellTests.EvteRiaRoot, "index.html"), Path.Combine(root, "index.html"));
+            Directory.CreateDirectory(Path.Combine(root, "TransportModel", "Configuration"));
+            Directory.CreateDirectory(Path.Combine(root, "TransportModel", "BrasaRix"));
+            File.WriteAllText(Path.Combine(root, "TransportModel", "Configuration", "settings.json"), "{\"app_specs\":{\"api_url\":\"https://simulation.invalid/\"}}");
+            File.WriteAllText(Path.Combine(root, "TransportModel", "SimulationServer.js"), "if (response?.error) {\r\n    const opened = tryOpenCustomProtocolCompat();\n}\nif (json?.error?.name === \"TypeError\") {}");
+            await using var host = await EvteRiaContentHost.StartAsync(root);
+            using var client = new HttpClient { BaseAddress = host.BaseAddress };
+            // Every file the Results Studio page loads is shipped and served beside it.
+            string page = await client.GetStringAsync("/results-studio/index.html");
+            foreach (System.Text.RegularExpressions.Match file in System.Text.RegularExpressions.Regex.Matches(page, "(?:src|href)=\"([^\"]+)\""))
+                Assert.True((await client.GetAsync("/results-studio/" + file.Groups[1].Value)).IsSuccessStatusCode, file.Groups[1].Value);
+            // The simulation front end is served for the desktop: the same-origin endpoint, and no
+            // manual server startup; a script the root lacks is not found.
+            using (var settings = JsonDocument.Parse(await client.GetStringAsync("/TransportModel/Configuration/settings.json")))
+                Assert.Equal(DesktopSimulationRuntime.ApiRoot, settings.RootElement.GetProperty("app_specs").GetProperty("api_url").GetString());
+            Assert.Contains("app.config.desktop !== true && json?.error?.name", await client.GetStringAsync("/TransportModel/SimulationServer.js"));
+            Assert.Equal(System.Net.HttpStatusCode.NotFound, (await client.GetAsync("/TransportModel/BrasaRix/SimulationModels.js")).StatusCode);
+        }
+        finally { Directory.Delete(root, true); }
     }
 
     [Fact]
