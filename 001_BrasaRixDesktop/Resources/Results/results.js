@@ -70,8 +70,9 @@ globalThis.brasaRixResults = (() => {
     let reply;
     try {
       const kind = args.kind ?? 'static-run', id = args.runId ?? args.id;
-      reply = { ok: true, value: kind === 'static-run' ? await openRun(id) : { view: await showView(kind === 'day' ? 'day' : kind), id } };
+      if (!['static-run', 'dynamic', 'micro', 'day'].includes(kind)) throw new Error('Results Studio has no view for ' + kind + '.');
       if (kind === 'static-run') await showView('static');
+      reply = { ok: true, value: kind === 'static-run' ? await openRun(id) : { view: await showView(kind), id } };
     } catch (error) { reply = { ok: false, error: error.message }; }
     bridge.postMessage({ requestId, command: 'results_present_reply', arguments: reply });
   }
