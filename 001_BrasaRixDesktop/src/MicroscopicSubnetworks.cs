@@ -83,7 +83,8 @@ internal static class MicroscopicSubnetworks
 
     private static async Task<JsonElement> DispatchCoreAsync(string path, string command, JsonElement args)
     {
-        await Gate.WaitAsync().ConfigureAwait(false);
+        bool gated = !MicroscopicWorker.IsWorker;
+        if (gated) await Gate.WaitAsync().ConfigureAwait(false);
         try
         {
             BrasaRixProjectIdentity project = await BrasaRixProjectStore.InspectAsync(path, default);
@@ -485,7 +486,7 @@ internal static class MicroscopicSubnetworks
             }
         }
         catch (InvalidDataException) { throw Error("The polygon or saved GLTM data are incompatible with this subnetwork."); }
-        finally { Gate.Release(); }
+        finally { if (gated) Gate.Release(); }
     }
     internal static void ValidateInterval(double start, double end, double maximum)
     {

@@ -787,15 +787,15 @@ internal static class ResultsStore
 
                     name = rows.IsDBNull(4) ? "Arc " + nextOrdinal : Convert.ToString(rows.GetValue(4), CultureInfo.InvariantCulture)!,
 
-                    lanes = NullableNumber(5, rows),
+                    capacity = NullableNumber(5, rows),
 
-                    speed = NullableNumber(6, rows),
+                    speedKph = NullableNumber(6, rows),
 
-                    length = NullableNumber(7, rows),
+                    lengthMetres = NullableNumber(7, rows),
 
                     flow = NullableNumber(8, rows),
 
-                    time = NullableNumber(9, rows),
+                    timeSeconds = NullableNumber(9, rows),
 
                     directionKnown = oriented,
 

@@ -6,6 +6,7 @@ using Xunit;
 
 namespace BrasaRix.Tests;
 
+[Collection("assignment-worker")]
 public sealed class AssignmentTests
 {
     static JsonElement Json(object value) => JsonSerializer.SerializeToElement(value);

@@ -149,6 +149,7 @@ public sealed class DynamicTests
     }
 }
 
+[Collection("assignment-worker")]
 public sealed class DynamicSelfTests
 {
     static string Temp() { var d = Path.Combine(Path.GetTempPath(), "brx-dyn-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
@@ -188,6 +189,46 @@ public sealed class DynamicSelfTests
         var map = await Call("within_day_map", new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, id, version = 2 });
         Assert.False(map.GetProperty("available").GetBoolean());
         Assert.Single((await Call("within_day_catalog", new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision })).GetProperty("definitions").EnumerateArray());
+    }
+
+    // A 4 × 4 grid of two-way 800 m roads with six zones (30 OD pairs) and an hour of road-user
+    // demand, assigned by luce through the assignment worker.
+    static async Task<BrasaRixProjectSnapshot> SavedGridRunAsync(string path)
+    {
+        var folder = Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "AssignmentWorker", "bin", "Debug", "net10.0");
+        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", File.Exists(Path.Combine(folder, "BrasaRix.AssignmentWorker.exe")) ? Path.Combine(folder, "BrasaRix.AssignmentWorker.exe") : Path.Combine(folder, "BrasaRix.AssignmentWorker"));
+        var nodes = Enumerable.Range(0, 16).ToDictionary(i => $"n{i}", i => new[] { 13 + 0.01 * (i % 4), 45 + 0.01 * (i / 4) });
+        var links = new List<object>();
+        void Road(int a, int b) { foreach (var (t, h) in new[] { (a, b), (b, a) }) links.Add(new { type = "Feature", properties = new { id = $"n{t}-n{h}", tail = $"n{t}", head = $"n{h}", name = $"n{t}-n{h}", leng = 800, sped = 50, capa = 1800 }, geometry = new { type = "LineString", coordinates = new[] { nodes[$"n{t}"], nodes[$"n{h}"] } } }); }
+        for (int i = 0; i < 16; i++) { if (i % 4 < 3) Road(i, i + 1); if (i < 12) Road(i, i + 4); }
+        int[] zones = [0, 3, 5, 10, 12, 15];
+        var project = await BrasaRixProjectStore.CreateAsync(path, "grid-run", "Grid run", Args(new
+        {
+            nodes = nodes.Select(p => new { type = "Feature", properties = new { id = p.Key, lon = p.Value[0], lat = p.Value[1] }, geometry = new { type = "Point", coordinates = p.Value } }).ToArray(),
+            links,
+            zones = zones.Select(n => new { type = "Feature", properties = new { id = $"z{n}", node = $"n{n}" }, geometry = new { type = "Point", coordinates = nodes[$"n{n}"] } }).ToArray(),
+            odmxs = new { hourly = new { name = "Hourly car demand", unit = "vehicles/hour", pairs = zones.SelectMany(o => zones.Where(d => d != o).Select(d => new { orig = $"z{o}", dest = $"z{d}", flow = 40 + o + d })).ToArray() } },
+            tpros = new { morning = new { name = "Morning", end_time = new[] { "07:00:00", "08:00:00" }, end_value = new[] { 0, 1 } } },
+            users = new Dictionary<string, object> { ["road-user"] = new { name = "Road user", odmx = "hourly", tpro = "morning", tsys = "CAR", dmul = 1, pceu = 1 } }
+        }));
+        await AssignmentNativeCommands.DispatchAsync("run_peak_assignment", Args(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "luce", componentIds = new[] { "road-user" } }));
+        return project;
+    }
+
+    [Fact]
+    public async Task WithinDayRunOfASavedStaticRunKeepsItsKpis()
+    {
+        string output = Temp(), path = Path.Combine(output, "project");
+        var project = await SavedGridRunAsync(path);
+        var runId = (await AssignmentNativeCommands.DispatchAsync("assignment_catalog", Args(new { projectPath = path }))).GetProperty("runs")[0].GetProperty("runId").GetString();
+        var saved = await WithinDaySubnetworks.DispatchAsync(path, "within_day_save", Args(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, sourceStaticRunId = runId,
+            name = "Morning", calculationMethod = "tre", startSeconds = 0.0, endSeconds = 3600.0, polygon = (object?)null }));
+        string id = saved.GetProperty("id").GetString()!; int version = saved.GetProperty("version").GetInt32();
+        var result = await WithinDaySubnetworks.DispatchAsync(path, "within_day_run", Args(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, sourceStaticRunId = runId, id, version }));
+        // The whole network runs: all 48 roads of the static source, and the saved KPIs conserve
+        // the demand, page the 30 OD pairs and aggregate at every whole multiple of the interval.
+        Assert.Equal(48, result.GetProperty("run").GetProperty("linkOrdinals").GetArrayLength());
+        await DynamicPerformanceTests.VerifySaved(path, output, id, version, result.GetProperty("run").GetProperty("id").GetString()!);
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using Xunit;
 
 namespace BrasaRix.Tests;
 
+[Collection("assignment-worker")]
 public sealed class MicroTests
 {
     static string Temp() { var d = Path.Combine(Path.GetTempPath(), "brx-micro-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
