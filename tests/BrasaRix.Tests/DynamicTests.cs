@@ -229,6 +229,9 @@ public sealed class DynamicSelfTests
         // the demand, page the 30 OD pairs and aggregate at every whole multiple of the interval.
         Assert.Equal(48, result.GetProperty("run").GetProperty("linkOrdinals").GetArrayLength());
         await DynamicPerformanceTests.VerifySaved(path, output, id, version, result.GetProperty("run").GetProperty("id").GetString()!);
+        var map = await WithinDaySubnetworks.DispatchAsync(path, "within_day_map", Args(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, id, version }));
+        Assert.True(map.GetProperty("available").GetBoolean());
+        Assert.Equal(48, map.GetProperty("features").GetArrayLength());
     }
 
     [Fact]
