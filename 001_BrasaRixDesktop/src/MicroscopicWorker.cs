@@ -24,6 +24,7 @@ internal static class MicroscopicWorker
     {
         var plan = JsonNode.Parse(await File.ReadAllTextAsync(input))!.AsObject();
         var result = await Task.Run(() => MicroscopicSubnetworkSimulation.SimulateWorker(plan, null, path));
+        DynamicPerformanceStore.SaveState(path, Path.GetDirectoryName(Path.GetFullPath(output))!, result);
         await File.WriteAllTextAsync(output, result.ToJsonString());
         return result;
     }

@@ -193,7 +193,7 @@ public sealed class DynamicSelfTests
 
     // A 4 × 4 grid of two-way 800 m roads with six zones (30 OD pairs) and an hour of road-user
     // demand, assigned by luce through the assignment worker.
-    static async Task<BrasaRixProjectSnapshot> SavedGridRunAsync(string path)
+    internal static async Task<BrasaRixProjectSnapshot> SavedGridRunAsync(string path, double hours = 2)
     {
         var folder = Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "AssignmentWorker", "bin", "Debug", "net10.0");
         Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", File.Exists(Path.Combine(folder, "BrasaRix.AssignmentWorker.exe")) ? Path.Combine(folder, "BrasaRix.AssignmentWorker.exe") : Path.Combine(folder, "BrasaRix.AssignmentWorker"));
@@ -211,7 +211,7 @@ public sealed class DynamicSelfTests
             tpros = new { morning = new { name = "Morning", end_time = new[] { "07:00:00", "08:00:00" }, end_value = new[] { 0, 1 } } },
             users = new Dictionary<string, object> { ["road-user"] = new { name = "Road user", odmx = "hourly", tpro = "morning", tsys = "CAR", dmul = 1, pceu = 1 } }
         }));
-        await AssignmentNativeCommands.DispatchAsync("run_peak_assignment", Args(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "luce", componentIds = new[] { "road-user" } }));
+        await AssignmentNativeCommands.DispatchAsync("run_peak_assignment", Args(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "luce", componentIds = new[] { "road-user" }, periodHours = hours }));
         return project;
     }
 
@@ -249,5 +249,15 @@ public sealed class DynamicSelfTests
         Assert.Equal(new[] { 0.0, 0, 30, 60, 60 }, run.Result.GetProperty("cumulativeOutflow").EnumerateArray().Select(v => v.GetDouble()));
         var missing = await service.TryDispatchAsync("run_trajectory_link_experiment", Args(new { intervalSeconds = 60.0 }));
         Assert.Equal("invalid_arguments", missing.Result.GetProperty("error").GetProperty("code").GetString());
+    }
+
+    [Fact]
+    public async Task DnlRunOfASavedStaticRunUsesItsStaticRouting()
+    {
+        // Three static hours: the self-test runs 0-10800 s by DNL on the run's routing movements.
+        string output = Temp(), path = Path.Combine(output, "project");
+        await SavedGridRunAsync(path, 3);
+        Assert.Equal(0, await DynamicPerformanceTests.RunProject(path, output));
+        Assert.Equal(0, await DynamicPerformanceTests.VerifySaved(path, output));
     }
 }

@@ -99,4 +99,14 @@ public sealed class MicroTests
         Assert.Equal(10, whole[0].GetProperty("requested").GetDouble(), 9);
         Assert.Throws<InvalidDataException>(() => Page(new { aggregationSeconds = 90 }));
     }
+
+    [Fact]
+    public async Task MicroRunOfASavedStaticRunSavesItsKpisAndTables()
+    {
+        // The 48-road grid: ten minutes of the static routing simulated, then paged and exported.
+        string output = Temp(), path = Path.Combine(output, "project");
+        await DynamicSelfTests.SavedGridRunAsync(path);
+        Assert.Equal(0, await DynamicPerformanceTests.RunMicroProject(path, output));
+        Assert.Equal(0, await DynamicPerformanceTests.VerifyMicroSaved(path, output));
+    }
 }

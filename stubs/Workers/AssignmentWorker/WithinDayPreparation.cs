@@ -3,7 +3,9 @@
 //   --prepare-whole-network-demand <request.json> <result.json>  the saved run's OD demand at the
 //     zones' access nodes, with the run's saved flows on the selected roads;
 //   --prepare-within-day-cut <request.json> <result.json>  the saved run re-solved with its own
-//     method settings, its route flows cut into visits of the selected roads;
+//     method settings, its route flows cut into visits of the selected roads; with
+//     includeStaticRouting also the visits as OD paths, their summed turning movements and the
+//     origin/destination rates at their end nodes;
 //   --coupled-static-msa <request.json>  full-network method of successive averages, one round a
 //     stdin line: the host sends the cut costs ({} first), the worker answers one line with the
 //     averaged flows and the plan's cut visits; {"stop":true} ends it.
@@ -81,7 +83,7 @@ internal static class WithinDayPreparation
     /// Each route is cut into maximal runs of consecutive selected roads; a run is one visit from
     /// the tail of its first road to the head of its last, and visits of the same pair add up.
     /// </summary>
-    static (JsonArray Visits, Dictionary<int, double> Rates) Cut(ProjectRoads roads, IEnumerable<(int[] Arcs, double Flow)> routes, HashSet<int> members)
+    static (JsonArray Visits, Dictionary<int, double> Rates) Cut(ProjectRoads roads, IEnumerable<(int[] Arcs, double Flow)> routes, HashSet<int> members, Action<int[], double>? segment = null)
     {
         var visits = new Dictionary<(string, string), double>();
         var rates = members.ToDictionary(ordinal => ordinal, _ => 0.0);
@@ -95,6 +97,7 @@ internal static class WithinDayPreparation
                 if (first < 0) continue;
                 var key = (roads.NodeIds[roads.Arcs[arcs[first]].Tail], roads.NodeIds[roads.Arcs[arcs[i - 1]].Head]);
                 visits[key] = visits.GetValueOrDefault(key) + flow;
+                segment?.Invoke(arcs[first..i], flow);
                 first = -1;
             }
         }
@@ -109,15 +112,46 @@ internal static class WithinDayPreparation
 
     internal static JsonObject WithinDayCut(JsonObject request)
     {
-        if (request["includeStaticRouting"]?.GetValue<bool>() == true) throw new InvalidDataException("The assignment worker prepares cut demand without static routing proportions.");
         var saved = Read(request);
         if (saved.Method["choiceModel"]?.GetValue<string>() == "logit") throw new InvalidDataException("Cut demand needs a deterministic static run.");
         // The run is solved again with its own settings to recover the route flows behind its link flows.
         var solution = new RoadEquilibrium(saved.Roads.Nodes, saved.Roads.Arcs).Solve(GraphDemand(saved), false, 0,
             saved.Method["maximumSweeps"]?.GetValue<int>() ?? 10000, saved.Method["targetGap"]?.GetValue<double>() ?? 1e-8, saved.Method["maximumSeconds"]?.GetValue<double>() ?? 180);
         var members = Members(request);
-        var (visits, rates) = Cut(saved.Roads, solution.Routes!, members.ToHashSet());
-        return Result(request, saved, "brasarix.implicit-within-day-cut/1", Rates(members, ordinal => rates[ordinal]), visits);
+        // With static routing each visit (a run of selected roads) is also kept as an OD path, its
+        // movements (-1 = entry/exit) are summed per incoming/outgoing road, and its ends add to
+        // the origin and destination rates of their nodes.
+        var paths = new JsonArray();
+        var movements = new Dictionary<(int Incoming, int Outgoing), double>();
+        var terminals = new SortedDictionary<string, (double Origin, double Destination)>(StringComparer.Ordinal);
+        void Segment(int[] arcs, double flow)
+        {
+            if (flow <= 0) return;
+            var ordinals = arcs.Select(a => saved.Roads.Ordinals[a]).ToArray();
+            string origin = saved.Roads.NodeIds[saved.Roads.Arcs[arcs[0]].Tail], destination = saved.Roads.NodeIds[saved.Roads.Arcs[arcs[^1]].Head];
+            paths.Add(new JsonObject { ["origin"] = origin, ["destination"] = destination, ["vehiclesPerHour"] = flow, ["roadOrdinals"] = JsonSerializer.SerializeToNode(ordinals) });
+            for (int k = 0; k <= ordinals.Length; k++)
+            {
+                var key = (k == 0 ? -1 : ordinals[k - 1], k == ordinals.Length ? -1 : ordinals[k]);
+                movements[key] = movements.GetValueOrDefault(key) + flow;
+            }
+            var start = terminals.GetValueOrDefault(origin); terminals[origin] = (start.Origin + flow, start.Destination);
+            var end = terminals.GetValueOrDefault(destination); terminals[destination] = (end.Origin, end.Destination + flow);
+        }
+        bool routing = request["includeStaticRouting"]?.GetValue<bool>() == true;
+        var (visits, rates) = Cut(saved.Roads, solution.Routes!, members.ToHashSet(), routing ? Segment : null);
+        var result = Result(request, saved, "brasarix.implicit-within-day-cut/1", Rates(members, ordinal => rates[ordinal]), visits);
+        if (!routing) return result;
+        result["odPaths"] = paths;
+        result["staticRouting"] = new JsonObject
+        {
+            ["schema"] = "brasarix.static-dnl-movements/1", ["routing"] = "fixed-static-incoming-movement-shares", ["units"] = "vehicles/hour",
+            ["movements"] = new JsonArray(movements.OrderBy(m => m.Key.Incoming).ThenBy(m => m.Key.Outgoing).Select(m => (JsonNode)new JsonObject
+                { ["incoming"] = m.Key.Incoming, ["outgoing"] = m.Key.Outgoing, ["vehiclesPerHour"] = m.Value }).ToArray())
+        };
+        result["staticTerminalRates"] = new JsonArray(terminals.Select(t => (JsonNode)new JsonObject
+            { ["node"] = t.Key, ["originVehiclesPerHour"] = t.Value.Origin, ["destinationVehiclesPerHour"] = t.Value.Destination }).ToArray());
+        return result;
     }
 
     internal static int CoupledMsa(JsonObject request, TextReader input, TextWriter output)
