@@ -14,7 +14,7 @@ internal static class TransitPageService_GPT
     /// Routes every page operation for both modes. Anything except "catalog" needs the expected
     /// project id and revision to match the project.
     /// </summary>
-    internal static async Task<JsonElement> Dispatch_GPT(JsonElement arguments, Window? owner = null)
+    internal static async Task<JsonElement> Dispatch_GPT(JsonElement arguments, object? owner = null)
     {
         string mode = arguments.GetProperty("mode").GetString()
             ?? throw new InvalidDataException("mode");
@@ -142,33 +142,7 @@ internal static class TransitPageService_GPT
             // Both branches open dialogs, so they need an owner window.
             if (owner is null)
                 throw new InvalidOperationException("This operation requires an interactive transit page.");
-            string? prepared;
-            if (operation == "import")
-            {
-                var dialog = new OpenFileDialog { Title = "Apri modello TPL", Filter = "Modello TPL (*.json)|*.json" };
-                // A dismissed dialog is reported as ok with cancelled set, not as an error.
-                if (dialog.ShowDialog(LabWindow.DialogHost(owner)) != true)
-                    return Converted(new { ok = true, cancelled = true });
-                var selected = TransitSimulationService_GPT.Read_GPT(dialog.FileName);
-                // The mode is checked before Import_GPT copies the file into the project.
-                if (ModeOf(selected) != mode)
-                    throw new InvalidDataException("Scegli un modello " + (mode == "schedule" ? "Schedule Based" : "Headway Based") + ".");
-                prepared = await TransitSimulationService_GPT.Import_GPT(project.ProjectDirectory, dialog.FileName);
-            }
-            else
-            {
-                var wizard = new TransitPreparationWindow_GPT(project.ProjectDirectory)
-                {
-                    Owner = LabWindow.DialogHost(owner)
-                };
-                if (wizard.ShowDialog() != true)
-                    return Converted(new { ok = true, cancelled = true });
-                prepared = wizard.PreparedPath_GPT;
-                // The wizard can close successfully without a path; runPath is then null.
-                if (prepared is not null)
-                    Prepared_GPT(prepared);
-            }
-            return Converted(new { ok = true, runPath = prepared });
+            return await Dialogs.OpenAsync(operation, mode, project, owner, Prepared_GPT);
         }
         if (operation == "start")
         {
@@ -217,6 +191,42 @@ internal static class TransitPageService_GPT
             if (ModeOf(input) != mode)
                 throw new InvalidDataException("Il modello appartiene all’altra pagina di simulazione TPL.");
             return input;
+        }
+    }
+
+    // The dialogs are held apart, so that the other page operations do not load the window
+    // assembly.
+    private static class Dialogs
+    {
+        internal static async Task<JsonElement> OpenAsync(string operation, string mode, BrasaRixProjectIdentity project, object owner, Func<string, JsonObject> Prepared_GPT)
+        {
+            string? prepared;
+            if (operation == "import")
+            {
+                var dialog = new OpenFileDialog { Title = "Apri modello TPL", Filter = "Modello TPL (*.json)|*.json" };
+                // A dismissed dialog is reported as ok with cancelled set, not as an error.
+                if (dialog.ShowDialog(LabWindow.DialogHost((Window)owner)) != true)
+                    return Converted(new { ok = true, cancelled = true });
+                var selected = TransitSimulationService_GPT.Read_GPT(dialog.FileName);
+                // The mode is checked before Import_GPT copies the file into the project.
+                if (ModeOf(selected) != mode)
+                    throw new InvalidDataException("Scegli un modello " + (mode == "schedule" ? "Schedule Based" : "Headway Based") + ".");
+                prepared = await TransitSimulationService_GPT.Import_GPT(project.ProjectDirectory, dialog.FileName);
+            }
+            else
+            {
+                var wizard = new TransitPreparationWindow_GPT(project.ProjectDirectory)
+                {
+                    Owner = LabWindow.DialogHost((Window)owner)
+                };
+                if (wizard.ShowDialog() != true)
+                    return Converted(new { ok = true, cancelled = true });
+                prepared = wizard.PreparedPath_GPT;
+                // The wizard can close successfully without a path; runPath is then null.
+                if (prepared is not null)
+                    Prepared_GPT(prepared);
+            }
+            return Converted(new { ok = true, runPath = prepared });
         }
     }
 

@@ -40,7 +40,7 @@ internal sealed class TransitSimulationWindow_GPT : LabWindow
         {
             candidate = new TransitSimulationWindow_GPT(path, environment) { Owner = owner };
             Windows_GPT[path] = candidate;
-            ModuleExamples.TrackProjectWindow(candidate, Windows_GPT, path);
+            ModuleExamples.ProjectWindows.TrackProjectWindow(candidate, Windows_GPT, path);
             candidate.Show();
         }
         // A minimised window is restored first, because activating it while minimised would not

@@ -7,16 +7,15 @@ namespace BrasaRix.Tests;
 public sealed class ResultsTests
 {
     [Fact]
-    public async Task ResultsStoreSelfTestRunsUpToTheTransitTimetableTools()
+    public async Task ResultsStoreSelfTestRunsUpToTheMapStyleTools()
     {
         string folder = Directory.CreateTempSubdirectory("results-store").FullName;
         try
         {
-            // Every store check and the shipped page assets pass; the simulation tools' timetable
-            // discovery reaches TransitPageService_GPT.Dispatch_GPT, whose signature names a WPF
-            // window, which does not load here.
-            var stop = await Assert.ThrowsAsync<FileNotFoundException>(() => ResultsStoreTests.RunAsync(folder));
-            Assert.Contains("PresentationFramework", stop.Message);
+            // Every store check, the shipped page assets and the timetable, frequency and static
+            // discovery pass; the map style read sends a layer where the presentation reads a scope.
+            var stop = await Assert.ThrowsAsync<KeyNotFoundException>(() => ResultsStoreTests.RunAsync(folder));
+            Assert.Contains("SimulationPresentation", stop.StackTrace);
         }
         finally { Directory.Delete(folder, true); }
     }
