@@ -5,6 +5,8 @@ static class ModuleExamples{private sealed class ViewState{internal string?Scrip
 /// alive.
 /// </summary>
 private static readonly ConditionalWeakTable<Window,ViewState> Windows=new();private static readonly ConditionalWeakTable<WebView2,ViewState> Browsers=new();
+// Window tracking is held apart (its type constraint names the window), so that creating an
+// example does not load the window assembly.
 /// <summary>
 /// Release runs at most once, whether the window closes or its project is replaced. It removes the
 /// registry entry only while that key still maps to this window, so a newer window registered under
