@@ -5,12 +5,14 @@ static class ModuleExamples{private sealed class ViewState{internal string?Scrip
 /// alive.
 /// </summary>
 private static readonly ConditionalWeakTable<Window,ViewState> Windows=new();private static readonly ConditionalWeakTable<WebView2,ViewState> Browsers=new();
+// Window tracking is held apart (its type constraint names the window), so that creating an
+// example does not load the window assembly.
 /// <summary>
 /// Release runs at most once, whether the window closes or its project is replaced. It removes the
 /// registry entry only while that key still maps to this window, so a newer window registered under
 /// the same key stays.
 /// </summary>
-internal static bool IsExample(Window window)=>Windows.TryGetValue(window,out var state)&&state.Example;internal static bool IsLoading(Window window)=>Windows.TryGetValue(window,out var state)&&state.Loading;internal static void OnProjectReplaced(Window window,Action callback)=>Windows.GetOrCreateValue(window).Subscribe(callback);internal static void TrackProjectWindow<T>(T window,System.Collections.Generic.IDictionary<string,T> registry,string key,Action?release=null)where T:Window{var released=false;void Release(){if(released)return;released=true;if(registry.TryGetValue(key,out var current)&&ReferenceEquals(current,window))registry.Remove(key);release?.Invoke();}window.Closed+=(_,_)=>Release();OnProjectReplaced(window,Release);}internal static void RequireIdle(bool busy){if(busy)throw new InvalidOperationException("Attendi la fine del calcolo o dell’operazione prima di caricare l’esempio.");}
+internal static bool IsExample(Window window)=>Windows.TryGetValue(window,out var state)&&state.Example;internal static bool IsLoading(Window window)=>Windows.TryGetValue(window,out var state)&&state.Loading;internal static void OnProjectReplaced(Window window,Action callback)=>Windows.GetOrCreateValue(window).Subscribe(callback);internal static class ProjectWindows{internal static void TrackProjectWindow<T>(T window,System.Collections.Generic.IDictionary<string,T> registry,string key,Action?release=null)where T:Window{var released=false;void Release(){if(released)return;released=true;if(registry.TryGetValue(key,out var current)&&ReferenceEquals(current,window))registry.Remove(key);release?.Invoke();}window.Closed+=(_,_)=>Release();OnProjectReplaced(window,Release);}}internal static void RequireIdle(bool busy){if(busy)throw new InvalidOperationException("Attendi la fine del calcolo o dell’operazione prima di caricare l’esempio.");}
 internal static string Library=>Path.Combine(AppContext.BaseDirectory,"Examples");
 /// <summary>
 /// A non-empty environment variable overrides the location and is made absolute; otherwise the
