@@ -4,6 +4,7 @@ using Xunit;
 
 namespace BrasaRix.Tests;
 
+[Collection("assignment-worker")]
 public sealed class ResultsTests
 {
     [Fact]
