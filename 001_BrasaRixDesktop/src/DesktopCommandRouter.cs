@@ -115,6 +115,9 @@ internal static partial class DesktopCommandRouter
         if (routed is null) RouteStudyArea(command, arguments, shell, ref routed);
         if (routed is null) RouteTransit(command, arguments, shell, ref routed);
         if (routed is null) RouteStudios(command, arguments, shell, ref routed);
+        // The page's serverless collaboration file operations (working and recovery copies, native peer sync).
+        if (routed is null && (command is "read-working-copy" or "write-working-copy" or "export-recovery-copy" || command.StartsWith("native-", StringComparison.Ordinal)))
+            routed = DesktopCollaborationFileService.DispatchAsync(command, arguments);
     }
 
     static partial void RouteMatrix(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);

@@ -372,4 +372,20 @@ public sealed class StartTests
         }), null));
         Assert.False(Directory.Exists(Path.Combine(project.ProjectDirectory, "pedestrian-studies")));
     });
+
+    [Fact]
+    public Task RoutingHandsTheCollaborationFileOperationsToTheirService() => InTemp("route-collaboration", async folder =>
+    {
+        var copy = new { format = "brasarix-local-relay-v1", projectId = "p1", content = new { revision = 3 } };
+        var written = await DesktopCommandRouter.DispatchAsync("write-working-copy", Json(new { folderPath = folder, projectId = "p1", value = copy }), null);
+        Assert.True(written.GetProperty("ok").GetBoolean(), written.ToString());
+        var read = await DesktopCommandRouter.DispatchAsync("read-working-copy", Json(new { folderPath = folder }), null);
+        Assert.Equal(3, read.GetProperty("value").GetProperty("value").GetProperty("content").GetProperty("revision").GetInt32());
+        // Another project's copy never replaces this one, and a recovery export never overwrites a file.
+        var other = await DesktopCommandRouter.DispatchAsync("write-working-copy", Json(new { folderPath = folder, projectId = "p2", value = copy with { projectId = "p2" } }), null);
+        Assert.False(other.GetProperty("ok").GetBoolean());
+        string recovery = Path.Combine(folder, "recovery.json");
+        Assert.True((await DesktopCommandRouter.DispatchAsync("export-recovery-copy", Json(new { filePath = recovery, projectId = "p1", value = copy }), null)).GetProperty("ok").GetBoolean());
+        Assert.False((await DesktopCommandRouter.DispatchAsync("export-recovery-copy", Json(new { filePath = recovery, projectId = "p1", value = copy }), null)).GetProperty("ok").GetBoolean());
+    });
 }
