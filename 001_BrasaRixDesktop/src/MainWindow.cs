@@ -97,6 +97,9 @@ internal sealed partial class MainWindow : Window, IDesktopShell
         // injects into the page; "desktop-project-request:" carries the page's native commands and
         // objects tagged desktopCommandRequest the page's answers to the commands run in it.
         using var message = JsonDocument.Parse(e.WebMessageAsJson);
+        // The project overview page's requests ({type:"BrasaRixProjectOverviewRequest"}) are answered by ProjectOverview.
+        if (message.RootElement.ValueKind == JsonValueKind.Object && message.RootElement.TryGetProperty("type", out _)
+            && await ProjectOverview.TryHandleAsync(browser, e.WebMessageAsJson)) return;
         if (message.RootElement.ValueKind == JsonValueKind.Object) CompletePageCommand(message.RootElement);
         if (message.RootElement.ValueKind != JsonValueKind.String) return;
         var text = message.RootElement.GetString()!;

@@ -388,4 +388,14 @@ public sealed class StartTests
         Assert.True((await DesktopCommandRouter.DispatchAsync("export-recovery-copy", Json(new { filePath = recovery, projectId = "p1", value = copy }), null)).GetProperty("ok").GetBoolean());
         Assert.False((await DesktopCommandRouter.DispatchAsync("export-recovery-copy", Json(new { filePath = recovery, projectId = "p1", value = copy }), null)).GetProperty("ok").GetBoolean());
     });
+
+    [Fact]
+    public Task ProjectOverviewListsTheProjectAndRefusesAnotherOne() => InTemp("overview", async folder =>
+    {
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "overview", "Overview", Json(new { }));
+        var overview = ProjectOverview.Read(project.ProjectDirectory, project.ProjectId);
+        Assert.True(overview["ok"]!.GetValue<bool>());
+        Assert.Equal(project.Revision, overview["revision"]!.GetValue<long>());
+        Assert.Throws<InvalidOperationException>(() => ProjectOverview.Read(project.ProjectDirectory, "another"));
+    });
 }
