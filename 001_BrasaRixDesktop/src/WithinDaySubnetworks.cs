@@ -286,7 +286,8 @@ internal static class WithinDaySubnetworks {
       Interval(startSeconds, endSeconds, source.PeriodSeconds);
       int[] selectedMembers = Members(project, source, selected["polygon"] == null ? default : Element(selected["polygon"]!));
       string method = WithinDayConfiguration_GPT.Method(selected);
-      JsonObject plan = await WithinDaySubnetworkSimulation.PrepareAsync(project, source, selectedMembers, startSeconds, endSeconds, method == "dnl");
+      bool coupled = selected["coupledStaticDynamic"]?.GetValue<bool>() == true;
+      JsonObject plan = coupled ? CoupledStaticDynamic_GPT.Plan(source, selectedMembers, startSeconds, endSeconds) : await WithinDaySubnetworkSimulation.PrepareAsync(project, source, selectedMembers, startSeconds, endSeconds, method == "dnl");
       plan["calculationMethod"] = method;
       plan["sourceRevision"] = project.Revision;
       foreach (string key in new[] { "freeFlowThresholdPercent", "odIntervalMinutes", "assignmentTimeProfile", "physicalLoadingOnly", "componentIds", "coupledStaticDynamic" })
@@ -294,8 +295,9 @@ internal static class WithinDaySubnetworks {
       string runId = Guid.NewGuid().ToString("N");
       string directory = Path.Combine(path, "reports", "within-day-subnetworks", selected["id"]!.GetValue<string>(), runId);
       Directory.CreateDirectory(directory);
+      // The coupled run replaces the plan with the worker's last one, so the input is written after it.
+      JsonObject result = coupled ? await CoupledStaticDynamic_GPT.Run(project, source, plan, directory, CancellationToken.None) : WithinDaySubnetworkSimulation.RunToArchive(plan, CancellationToken.None, path, Path.Combine(directory, "native-curves.bin"));
       WriteJson(Path.Combine(directory, "input.json"), plan);
-      JsonObject result = WithinDaySubnetworkSimulation.RunToArchive(plan, CancellationToken.None, path, Path.Combine(directory, "native-curves.bin"));
       DynamicPerformanceStore.SaveState(path, directory, result);
       WriteJson(Path.Combine(directory, "result.json"), result);
       JsonObject summary = result["summary"]!.DeepClone().AsObject();

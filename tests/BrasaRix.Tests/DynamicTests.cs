@@ -260,4 +260,28 @@ public sealed class DynamicSelfTests
         Assert.Equal(0, await DynamicPerformanceTests.RunProject(path, output));
         Assert.Equal(0, await DynamicPerformanceTests.VerifySaved(path, output));
     }
+
+    [Fact]
+    public async Task CoupledWithinDayRunAveragesStaticRoundsThroughTheWorker()
+    {
+        string output = Temp(), path = Path.Combine(output, "project");
+        var project = await SavedGridRunAsync(path);
+        var runId = (await AssignmentNativeCommands.DispatchAsync("assignment_catalog", Args(new { projectPath = path }))).GetProperty("runs")[0].GetProperty("runId").GetString();
+        var saved = await WithinDaySubnetworks.DispatchAsync(path, "within_day_save", Args(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, sourceStaticRunId = runId,
+            name = "Coupled", calculationMethod = "tre", coupledStaticDynamic = true, startSeconds = 0.0, endSeconds = 3600.0, polygon = (object?)null }));
+        var run = (await WithinDaySubnetworks.DispatchAsync(path, "within_day_run", Args(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, sourceStaticRunId = runId,
+            id = saved.GetProperty("id").GetString(), version = saved.GetProperty("version").GetInt32() }))).GetProperty("run");
+        System.Text.Json.Nodes.JsonNode Saved(string side) => System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(path, run.GetProperty(side).GetProperty("path").GetString()!)))!;
+        // The rounds average with steps 1, 1/2, 1/3 ... until the gap and the flow, cost and physical
+        // residuals all meet their thresholds; the hour's 1650 vehicles enter on the averaged routes.
+        var summary = Saved("output")["summary"]!;
+        Assert.Equal(("CoupledMsaConverged", true), (summary["status"]!.GetValue<string>(), summary["coupledStaticDynamic"]!.GetValue<bool>()));
+        var rounds = summary["convergenceHistory"]!.AsArray();
+        Assert.All(rounds, r => Assert.Equal(1.0 / r!["iteration"]!.GetValue<int>(), r!["alpha"]!.GetValue<double>(), 12));
+        Assert.True(rounds[^1]!["relativeGap"]!.GetValue<double>() <= .0001 && rounds[^1]!["flowResidual"]!.GetValue<double>() <= .001);
+        Assert.Equal(1650, summary["entered"]!.GetValue<double>(), 6);
+        // The last round's static flows stay on every road, and the saved input is the worker's last plan.
+        Assert.Equal(48, Saved("output")["coupledStaticFlows"]!.AsArray().Count);
+        Assert.NotEmpty(Saved("input")["visits"]!.AsArray());
+    }
 }
