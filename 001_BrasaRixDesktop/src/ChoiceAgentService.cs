@@ -211,7 +211,7 @@ internal sealed class ChoiceAgentService : IDisposable
         if (tool == "choice_prepare")
         {
             var form = JsonSerializer.Deserialize<ChoiceForm>(doc.Form) ?? new ChoiceForm();
-            return await runner.RunAsync(ChoiceStudioWindow.AnalysisRequest(root, doc, form, false));
+            return await runner.RunAsync(ChoiceStudioRequests.AnalysisRequest(root, doc, form, false));
         }
         if (tool == "choice_supply_catalog")
         {
@@ -248,7 +248,7 @@ internal sealed class ChoiceAgentService : IDisposable
             if (format is not ("html" or "json" or "specification")) throw new InvalidDataException("unsupported_export_format");
             // A fresh name per export means an earlier export is never overwritten.
             string relative = "exports/" + Guid.NewGuid().ToString("N") + (format == "html" ? ".html" : ".json");
-            string text = format switch { "html" => ChoiceStudioWindow.ExportHtml(artifact),
+            string text = format switch { "html" => ChoiceStudioRequests.ExportHtml(artifact),
                 "specification" => (artifact["report"]?["specification"] ?? artifact["form"]).ToJsonString(new JsonSerializerOptions { WriteIndented = true }),
                 _ => artifact["report"].ToJsonString(new JsonSerializerOptions { WriteIndented = true })};
             Directory.CreateDirectory(ChoiceStudyStore.Contained(root, "exports"));
@@ -270,7 +270,7 @@ internal sealed class ChoiceAgentService : IDisposable
         if (operation is "design" or "starting")
             request = new JsonObject { ["operation"] = operation, ["specification"] = a["specification"].DeepClone() };
         else if (operation == "compare")
-            request = ChoiceStudioWindow.AnalysisRequest(root, doc, form, true);
+            request = ChoiceStudioRequests.AnalysisRequest(root, doc, form, true);
         else
         {
             request = SourceRequest(root, doc, operation == "supply" ? "supply_keys" : "questionnaire");

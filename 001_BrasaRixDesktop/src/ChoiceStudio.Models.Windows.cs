@@ -412,6 +412,15 @@ private Task<JsonObject> SourceRequestAsync(ChoiceStudyDocument saved, string op
     });
 }
 
+internal static JsonObject Mapping(ChoiceForm form) => ChoiceStudioRequests.Mapping(form);
+internal static JsonObject AnalysisRequest(string root, ChoiceStudyDocument saved, ChoiceForm form, bool compare) => ChoiceStudioRequests.AnalysisRequest(root, saved, form, compare);
+internal static string ExportHtml(JsonObject saved) => ChoiceStudioRequests.ExportHtml(saved);
+}
+
+// The study's requests and export are held apart from the window, so that the agent service
+// builds them without loading the window assembly.
+internal static class ChoiceStudioRequests
+{
 /// <summary>Creates the JSON mapping with complete validation before launching research logic.</summary>
 internal static JsonObject Mapping(ChoiceForm form)
 {
@@ -545,6 +554,25 @@ internal static JsonObject AnalysisRequest(string root, ChoiceStudyDocument save
     request["candidates"] = candidates;
     return request;
 }
+
+internal static string ExportHtml(JsonObject saved)
+{
+    var html = saved["html"]!.GetValue<string>();
+    // Saved HTML containing script or iframe tags is refused before export.
+    if (html.Contains("<script", StringComparison.OrdinalIgnoreCase) || html.Contains("<iframe", StringComparison.OrdinalIgnoreCase))
+        throw new InvalidDataException("Il documento salvato contiene elementi non ammessi per l'esportazione.");
+    const string policy = "<meta http-equiv=\"Content-Security-Policy\" content=\"default-src 'none'; style-src 'unsafe-inline'; img-src data:; base-uri 'none'; form-action 'none'\">";
+    // The policy is inserted after every "<head>" tag, matched case-insensitively. Without a head
+    // tag, it is prepended together with a doctype.
+    html = html.Replace("<head>", "<head>" + policy, StringComparison.OrdinalIgnoreCase);
+    if (!html.Contains("Content-Security-Policy", StringComparison.Ordinal))
+        html = "<!doctype html>" + policy + html;
+    return html;
+}
+}
+
+internal sealed partial class ChoiceStudioWindow : LabWindow
+{
 
 private async Task Analyze(bool compare)
 {
@@ -751,21 +779,6 @@ private async Task ExportSpecification()
             JsonSerializer.Serialize(output, saved["report"], new JsonSerializerOptions { WriteIndented = true });
         });
     }
-}
-
-internal static string ExportHtml(JsonObject saved)
-{
-    var html = saved["html"]!.GetValue<string>();
-    // Saved HTML containing script or iframe tags is refused before export.
-    if (html.Contains("<script", StringComparison.OrdinalIgnoreCase) || html.Contains("<iframe", StringComparison.OrdinalIgnoreCase))
-        throw new InvalidDataException("Il documento salvato contiene elementi non ammessi per l'esportazione.");
-    const string policy = "<meta http-equiv=\"Content-Security-Policy\" content=\"default-src 'none'; style-src 'unsafe-inline'; img-src data:; base-uri 'none'; form-action 'none'\">";
-    // The policy is inserted after every "<head>" tag, matched case-insensitively. Without a head
-    // tag, it is prepended together with a doctype.
-    html = html.Replace("<head>", "<head>" + policy, StringComparison.OrdinalIgnoreCase);
-    if (!html.Contains("Content-Security-Policy", StringComparison.Ordinal))
-        html = "<!doctype html>" + policy + html;
-    return html;
 }
 
 private async Task Busy(Func<CancellationToken, Task> action)

@@ -123,4 +123,32 @@ public sealed class DemandTests
         await Assert.ThrowsAsync<InvalidDataException>(() => AssignmentOdPreferences.DispatchAsync(Json(new { action = "save", columns = new[] { "secret" } })));
     }
 
+    [Fact]
+    public async Task ChoiceToolsOfferTemplatesAndPrepareAnImportedWideStudy()
+    {
+        var agent = new BrasaRixNativeAgentService(null);
+        async Task<JsonElement> Tool(string name, object arguments) => (await agent.TryDispatchAsync(name, Json(arguments))).Result;
+        var templates = await Tool("choice_templates", new { });
+        Assert.Equal(5, templates.GetProperty("families").GetArrayLength());
+        Assert.Equal("wide", templates.GetProperty("rp").GetProperty("layout").GetString());
+        var parent = Folder();
+        var root = Path.Combine(parent, "study");
+        var source = Path.Combine(parent, "interviews.csv");
+        File.WriteAllText(source, "person,mode,time_car,time_bus\n1,car,10,20\n2,car,12,18\n3,bus,15,9\n");
+        var created = await Tool("choice_workspace", new { studyPath = root, action = "create" });
+        var imported = await Tool("choice_workspace", new { studyPath = root, action = "import", studyId = created.GetProperty("studyId").GetString(), revision = created.GetProperty("revision").GetInt64(), sourcePath = source });
+        var columns = imported.GetProperty("form").GetProperty("Inspection")[0].GetProperty("columns");
+        Assert.Equal("mode", columns[1].GetString());
+        var form = new ChoiceForm { Site = "Centre", Period = "am", Chosen = "mode", Respondent = "person", Reference = "car",
+            Alternatives = [new() { Code = "car", Label = "Car", SourceValue = "car" }, new() { Code = "bus", Label = "Bus", SourceValue = "bus" }],
+            Attributes = [new() { Name = "time", Unit = "min" }],
+            Columns = [new() { Alternative = "car", Attribute = "time", Column = "time_car" }, new() { Alternative = "bus", Attribute = "time", Column = "time_bus" }] };
+        var configured = await Tool("choice_workspace", new { studyPath = root, action = "configure", studyId = imported.GetProperty("studyId").GetString(), revision = imported.GetProperty("revision").GetInt64(), form });
+        var guarded = new { studyPath = root, studyId = configured.GetProperty("studyId").GetString(), revision = configured.GetProperty("revision").GetInt64() };
+        Assert.Equal(3, (await Tool("choice_inspect", guarded)).GetProperty("sheets")[0].GetProperty("rows").GetInt32());
+        var prepared = await Tool("choice_prepare", guarded);
+        Assert.Equal(Math.Log(0.5), prepared.GetProperty("report").GetProperty("constants").GetProperty("bus").GetDouble(), 12);
+        var stale = await Tool("choice_prepare", guarded with { revision = 0L });
+        Assert.Equal("choice_operation_rejected", stale.GetProperty("error").GetProperty("code").GetString());
+    }
 }
