@@ -24,8 +24,28 @@ internal static class StudioLocalization
     /// </summary>
     private static readonly Dictionary<string, string[]> MessageTerms = Terms.Values.Distinct().SelectMany(row => row.Select(value => (value, row))).Concat(Terms.Select(item => (value: item.Key, row: item.Value))).GroupBy(item => item.value, StringComparer.Ordinal).ToDictionary(group => group.Key, group => group.First().row, StringComparer.Ordinal);
     // The browser list is held apart, so that reading a text does not load the browser control's
-    // assembly.
-    private static class BrowserList { internal static readonly List<WeakReference<WebView2>> Items = new(); }
+    // assembly; a language change reaches it only once a browser was attached.
+    private static bool browsersAttached;
+    private static class BrowserList
+    {
+        internal static readonly List<WeakReference<WebView2>> Items = new();
+        internal static void Post(string language)
+        {
+            // The loop iterates over a copy so dead references can be removed during it. Views whose
+            // CoreWebView2 is still null are kept but not messaged.
+            foreach (var reference in Items.ToArray())
+                if (!reference.TryGetTarget(out var browser)) Items.Remove(reference);
+                else
+                    try
+                    {
+                        browser.CoreWebView2?.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "studio-language", language }));
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                        Items.Remove(reference);
+                    }
+        }
+    }
     /// <summary>
     /// Templates with the most literal text come first, so specific templates match before generic
     /// ones. Each placeholder becomes a lazy group anchored to the whole string. The int array
@@ -193,23 +213,12 @@ internal static class StudioLocalization
             File.WriteAllText(Settings, language);
         }
         LanguageChanged?.Invoke();
-        // The loop iterates over a copy so dead references can be removed during it. Views whose
-        // CoreWebView2 is still null are kept but not messaged.
-        foreach (var reference in BrowserList.Items.ToArray())
-            if (!reference.TryGetTarget(out var browser)) BrowserList.Items.Remove(reference);
-            else
-                try
-                {
-                    browser.CoreWebView2?.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "studio-language", language }));
-                }
-                catch (ObjectDisposedException)
-                {
-                    BrowserList.Items.Remove(reference);
-                }
+        if (browsersAttached) BrowserList.Post(language);
     }
 
     internal static async Task AttachBrowserAsync(WebView2 browser)
     {
+        browsersAttached = true;
         BrowserList.Items.RemoveAll(reference => !reference.TryGetTarget(out _));
         // Duplicates are ignored. The view is registered before the awaits, so a concurrent second
         // call returns early.
