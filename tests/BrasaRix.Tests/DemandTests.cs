@@ -151,4 +151,18 @@ public sealed class DemandTests
         var stale = await Tool("choice_prepare", guarded with { revision = 0L });
         Assert.Equal("choice_operation_rejected", stale.GetProperty("error").GetProperty("code").GetString());
     }
+
+    [Fact]
+    public async Task DayToDayPageServesTheCatalogAndRefusesAChangedProject()
+    {
+        var path = Path.Combine(Folder(), "project");
+        var project = await BrasaRixProjectStore.CreateAsync(path, "day-to-day", "Day to day", Json(new { zones = new[] { new { properties = new { id = "a" } } } }));
+        var catalog = await DayToDayPage.DispatchAsync(Json(new { projectPath = path, operation = "catalog", arguments = new { } }));
+        Assert.Equal(0, catalog.GetProperty("runs").GetArrayLength());
+        var guard = new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision };
+        var analysis = await DayToDayPage.DispatchAsync(Json(new { projectPath = path, operation = "analysis", arguments = guard }));
+        Assert.Equal(project.Revision, analysis.GetProperty("revision").GetInt64());
+        await Assert.ThrowsAsync<InvalidDataException>(() => DayToDayPage.DispatchAsync(Json(new { projectPath = path, operation = "unknown", arguments = guard })));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => DayToDayPage.DispatchAsync(Json(new { projectPath = path, operation = "analysis", arguments = guard with { expectedRevision = project.Revision + 1 } })));
+    }
 }
