@@ -124,7 +124,7 @@ public sealed class DemandTests
     }
 
     [Fact]
-    public async Task ChoiceToolsOfferTemplatesAndPrepareAnImportedWideStudy()
+    public async Task ChoiceToolsPrepareCompareAndExportAnImportedWideStudy()
     {
         var agent = new BrasaRixNativeAgentService(null);
         async Task<JsonElement> Tool(string name, object arguments) => (await agent.TryDispatchAsync(name, Json(arguments))).Result;
@@ -150,6 +150,13 @@ public sealed class DemandTests
         Assert.Equal(Math.Log(0.5), prepared.GetProperty("report").GetProperty("constants").GetProperty("bus").GetDouble(), 12);
         var stale = await Tool("choice_prepare", guarded with { revision = 0L });
         Assert.Equal("choice_operation_rejected", stale.GetProperty("error").GetProperty("code").GetString());
+        var started = await Tool("choice_start", new { guarded.studyPath, guarded.studyId, guarded.revision, operation = "compare", requestId = "compare-1" });
+        JsonElement job;
+        do { await Task.Delay(20); job = await Tool("choice_job", new { studyPath = root, jobId = started.GetProperty("jobId").GetString() }); } while (job.GetProperty("status").GetString() == "running");
+        Assert.Equal("completed", job.GetProperty("status").GetString());
+        var compared = job.GetProperty("result");
+        var exported = await Tool("choice_export", new { studyPath = root, studyId = compared.GetProperty("studyId").GetString(), revision = compared.GetProperty("revision").GetInt64(), format = "html" });
+        Assert.Contains("Content-Security-Policy", File.ReadAllText(Path.Combine(root, exported.GetProperty("path").GetString()!)));
     }
 
     [Fact]
