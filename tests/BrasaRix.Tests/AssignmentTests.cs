@@ -74,6 +74,19 @@ public sealed class AssignmentTests
     static Task<JsonElement> Dispatch(string command, object args) => AssignmentNativeCommands.DispatchAsync(command, Json(args));
 
     /// <summary>Two routes from a to d (a-b-d 200 m, a-c-d 400 m) and 2000 hourly cars between the zones at a and d.</summary>
+    /// <summary>Runs a test on the two-route project in a temporary folder, the worker stand-in set.</summary>
+    static async Task InTwoRouteProject(Func<string, BrasaRixProjectSnapshot, Task> body)
+    {
+        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
+        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
+        try { await body(path, await TwoRouteProjectAsync(path)); }
+        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
+    }
+
+    /// <summary>The default peak run (luce) of the project's road users.</summary>
+    static async Task<JsonElement> PeakRunAsync(string path, BrasaRixProjectSnapshot project)
+        => (await Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "luce", componentIds = new[] { "road-user" } })).GetProperty("result");
+
     static async Task<BrasaRixProjectSnapshot> TwoRouteProjectAsync(string path)
     {
         var coordinates = new Dictionary<string, double[]> { ["a"] = [13, 45], ["b"] = [13.01, 45], ["c"] = [13.01, 45.005], ["d"] = [13.02, 45] };
@@ -92,124 +105,96 @@ public sealed class AssignmentTests
     }
 
     [Fact]
-    public async Task PeakAssignmentRunsThroughTheWorkerAndJoinsTheCatalog()
+    public Task PeakAssignmentRunsThroughTheWorkerAndJoinsTheCatalog() => InTwoRouteProject(async (path, project) =>
     {
-        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
-        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
-        try
-        {
-            var project = await TwoRouteProjectAsync(path);
-            var methods = await Dispatch("assignment_methods", new { });
-            Assert.Equal("luce", methods.GetProperty("catalog").GetProperty("defaults").GetProperty("algorithm").GetString());
-            var run = (await Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "luce", componentIds = new[] { "road-user" } })).GetProperty("result");
-            Assert.True(run.GetProperty("method").GetProperty("converged").GetBoolean(), run.ToString());
-            Assert.True(run.GetProperty("served").GetDouble() > 0, run.ToString());
-            Assert.Equal(2000, run.GetProperty("served").GetDouble(), 6);
-            var arcs = (await Dispatch("assignment_results", new { projectPath = path, assignmentRunId = run.GetProperty("assignmentRunId").GetString() }))
-                .GetProperty("arcs").EnumerateArray().Select(a => a.GetProperty("flowVehiclesPerHour").GetDouble()).ToArray();
-            // Both routes carry flow at equal cost, and each route carries the same flow on both links.
-            Assert.Equal(2000, arcs[0] + arcs[2], 6);
-            Assert.Equal(arcs[0], arcs[1], 6);
-            Assert.True(arcs[2] > 0 && arcs[0] > arcs[2]);
-            var saved = Assert.Single((await Dispatch("assignment_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray());
-            Assert.Equal(("luce", false, "09:00"), (saved.GetProperty("method").GetProperty("algorithm").GetString(), saved.GetProperty("stale").GetBoolean(), saved.GetProperty("periodEnd").GetString()));
-        }
-        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
-    }
+        var methods = await Dispatch("assignment_methods", new { });
+        Assert.Equal("luce", methods.GetProperty("catalog").GetProperty("defaults").GetProperty("algorithm").GetString());
+        var run = await PeakRunAsync(path, project);
+        Assert.True(run.GetProperty("method").GetProperty("converged").GetBoolean(), run.ToString());
+        Assert.True(run.GetProperty("served").GetDouble() > 0, run.ToString());
+        Assert.Equal(2000, run.GetProperty("served").GetDouble(), 6);
+        var arcs = (await Dispatch("assignment_results", new { projectPath = path, assignmentRunId = run.GetProperty("assignmentRunId").GetString() }))
+            .GetProperty("arcs").EnumerateArray().Select(a => a.GetProperty("flowVehiclesPerHour").GetDouble()).ToArray();
+        // Both routes carry flow at equal cost, and each route carries the same flow on both links.
+        Assert.Equal(2000, arcs[0] + arcs[2], 6);
+        Assert.Equal(arcs[0], arcs[1], 6);
+        Assert.True(arcs[2] > 0 && arcs[0] > arcs[2]);
+        var saved = Assert.Single((await Dispatch("assignment_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray());
+        Assert.Equal(("luce", false, "09:00"), (saved.GetProperty("method").GetProperty("algorithm").GetString(), saved.GetProperty("stale").GetBoolean(), saved.GetProperty("periodEnd").GetString()));
+    });
 
     static JsonElement Od(JsonElement page) => Assert.Single(page.GetProperty("data").EnumerateArray());
 
     [Fact]
-    public async Task OdPagesAndCriticalLinksOfARunWithoutStoredRowsAreDerivedFromItsLinkTimes()
+    public Task OdPagesAndCriticalLinksOfARunWithoutStoredRowsAreDerivedFromItsLinkTimes() => InTwoRouteProject(async (path, project) =>
     {
-        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
-        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
-        try
-        {
-            var project = await TwoRouteProjectAsync(path);
-            var run = (await Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "luce", componentIds = new[] { "road-user" } })).GetProperty("result");
-            var page = await ResultsStore.DispatchAsync(path, "assignment_od_page", Json(new { runId = run.GetProperty("assignmentRunId").GetString(), expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
-            Assert.True(page.GetProperty("complete").GetBoolean(), page.ToString());
-            var od = Od(page);
-            Assert.Equal(("origin", "destination", "served"), (od.GetProperty("origin").GetString(), od.GetProperty("destination").GetString(), od.GetProperty("status").GetString()));
-            Assert.Equal((2000, 2000), (od.GetProperty("demand").GetDouble(), od.GetProperty("served").GetDouble()));
-            // Free flow takes the short route (2 x 10 s); the loaded routes cost more, and the delay follows.
-            Assert.Equal(20, od.GetProperty("free_flow_seconds").GetDouble(), 6);
-            double loaded = od.GetProperty("minimum_seconds").GetDouble();
-            Assert.True(loaded > 20, od.ToString());
-            Assert.Equal(2000 * (loaded - 20) / 3600, od.GetProperty("delay_vehicle_hours_per_hour").GetDouble(), 6);
-            await Assert.ThrowsAsync<InvalidDataException>(() => ResultsStore.DispatchAsync(path, "assignment_od_page", Json(new { runId = run.GetProperty("assignmentRunId").GetString(), expectedProjectId = project.ProjectId, expectedRevision = project.Revision, length = 0 })));
-            // Critical links read the same derived rows: the pair crosses one of the two first links, whichever route it traces.
-            string runId = run.GetProperty("assignmentRunId").GetString()!;
-            var ordinals = (await Dispatch("assignment_results", new { projectPath = path, assignmentRunId = runId })).GetProperty("arcs").EnumerateArray()
-                .ToDictionary(a => a.GetProperty("linkId").GetString()!, a => a.GetProperty("linkOrdinal").GetInt32());
-            var critical = await ResultsStore.DispatchAsync(path, "critical_link_analyze", Json(new { runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, members = new[] { ordinals["ab"], ordinals["ac"] } }));
-            Assert.Equal(2000, critical.GetProperty("vehicles").GetDouble(), 6);
-            await Assert.ThrowsAsync<InvalidDataException>(() => ResultsStore.DispatchAsync(path, "critical_link_analyze", Json(new { runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, members = Array.Empty<int>() })));
-        }
-        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
-    }
+        var run = await PeakRunAsync(path, project);
+        var page = await ResultsStore.DispatchAsync(path, "assignment_od_page", Json(new { runId = run.GetProperty("assignmentRunId").GetString(), expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
+        Assert.True(page.GetProperty("complete").GetBoolean(), page.ToString());
+        var od = Od(page);
+        Assert.Equal(("origin", "destination", "served"), (od.GetProperty("origin").GetString(), od.GetProperty("destination").GetString(), od.GetProperty("status").GetString()));
+        Assert.Equal((2000, 2000), (od.GetProperty("demand").GetDouble(), od.GetProperty("served").GetDouble()));
+        // Free flow takes the short route (2 x 10 s); the loaded routes cost more, and the delay follows.
+        Assert.Equal(20, od.GetProperty("free_flow_seconds").GetDouble(), 6);
+        double loaded = od.GetProperty("minimum_seconds").GetDouble();
+        Assert.True(loaded > 20, od.ToString());
+        Assert.Equal(2000 * (loaded - 20) / 3600, od.GetProperty("delay_vehicle_hours_per_hour").GetDouble(), 6);
+        await Assert.ThrowsAsync<InvalidDataException>(() => ResultsStore.DispatchAsync(path, "assignment_od_page", Json(new { runId = run.GetProperty("assignmentRunId").GetString(), expectedProjectId = project.ProjectId, expectedRevision = project.Revision, length = 0 })));
+        // Critical links read the same derived rows: the pair crosses one of the two first links, whichever route it traces.
+        string runId = run.GetProperty("assignmentRunId").GetString()!;
+        var ordinals = (await Dispatch("assignment_results", new { projectPath = path, assignmentRunId = runId })).GetProperty("arcs").EnumerateArray()
+            .ToDictionary(a => a.GetProperty("linkId").GetString()!, a => a.GetProperty("linkOrdinal").GetInt32());
+        var critical = await ResultsStore.DispatchAsync(path, "critical_link_analyze", Json(new { runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, members = new[] { ordinals["ab"], ordinals["ac"] } }));
+        Assert.Equal(2000, critical.GetProperty("vehicles").GetDouble(), 6);
+        await Assert.ThrowsAsync<InvalidDataException>(() => ResultsStore.DispatchAsync(path, "critical_link_analyze", Json(new { runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, members = Array.Empty<int>() })));
+    });
 
     [Fact]
-    public async Task OdCsvExportWritesTheRunsPagesWithFactorsAndRefusesUnknownColumns()
+    public Task OdCsvExportWritesTheRunsPagesWithFactorsAndRefusesUnknownColumns() => InTwoRouteProject(async (path, project) =>
     {
-        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
-        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
-        try
-        {
-            var project = await TwoRouteProjectAsync(path);
-            var run = (await Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "luce", componentIds = new[] { "road-user" } })).GetProperty("result");
-            object Export(string column) => new { runId = run.GetProperty("assignmentRunId").GetString(), expectedProjectId = project.ProjectId, expectedRevision = project.Revision,
-                fields = new[] { new { name = "origin", label = "From \"zone\"", factor = 1.0 }, new { name = column, label = "Served (thousands)", factor = .001 } } };
-            string csv = Path.Combine(path, "od.csv");
-            var result = await AssignmentOdCsv.ExportAsync(path, csv, Json(Export("served")));
-            Assert.Equal((true, 1L), (result.GetProperty("exported").GetBoolean(), result.GetProperty("rows").GetInt64()));
-            Assert.Equal(["\"From \"\"zone\"\"\";\"Served (thousands)\"", "\"origin\";2"], File.ReadAllLines(csv));
-            // An unknown column refuses the whole export and leaves the written file as it was.
-            await Assert.ThrowsAsync<InvalidDataException>(() => AssignmentOdCsv.ExportAsync(path, csv, Json(Export("link_count"))));
-            Assert.Equal("\"origin\";2", File.ReadAllLines(csv)[1]);
-        }
-        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
-    }
+        var run = await PeakRunAsync(path, project);
+        object Export(string column) => new { runId = run.GetProperty("assignmentRunId").GetString(), expectedProjectId = project.ProjectId, expectedRevision = project.Revision,
+            fields = new[] { new { name = "origin", label = "From \"zone\"", factor = 1.0 }, new { name = column, label = "Served (thousands)", factor = .001 } } };
+        string csv = Path.Combine(path, "od.csv");
+        var result = await AssignmentOdCsv.ExportAsync(path, csv, Json(Export("served")));
+        Assert.Equal((true, 1L), (result.GetProperty("exported").GetBoolean(), result.GetProperty("rows").GetInt64()));
+        Assert.Equal(["\"From \"\"zone\"\"\";\"Served (thousands)\"", "\"origin\";2"], File.ReadAllLines(csv));
+        // An unknown column refuses the whole export and leaves the written file as it was.
+        await Assert.ThrowsAsync<InvalidDataException>(() => AssignmentOdCsv.ExportAsync(path, csv, Json(Export("link_count"))));
+        Assert.Equal("\"origin\";2", File.ReadAllLines(csv)[1]);
+    });
 
     [Fact]
-    public async Task AutomaticJobAndMatrixStudiesRunOnThePublishedCarMatrix()
+    public Task AutomaticJobAndMatrixStudiesRunOnThePublishedCarMatrix() => InTwoRouteProject(async (path, project) =>
     {
-        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
-        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
-        try
-        {
-            var project = await TwoRouteProjectAsync(path);
-            // 20000 daily car persons from origin to destination, the layer named as the portfolio fixture names its vehicle class;
-            // a report total that contradicts the layer's refuses the publication.
-            string matrix = await MatrixStore.BeginAsync(path, project.Revision, project.Model.GetProperty("zones"), Json(new[] { new { vehicleClassId = "car", trafficInUnits = "daily_person_trips", totalVehicles = 20000 } }));
-            await MatrixStore.AppendAsync(path, matrix, Json(new object[] { new { layerId = "car", origin = 0, destination = 1, value = 20000 },
-                new { layerId = "car", origin = 0, destination = -1, value = "complete" }, new { layerId = "car", origin = 1, destination = -1, value = "complete" } }));
-            await Assert.ThrowsAsync<InvalidDataException>(() => MatrixStore.CompleteAsync(path, matrix, Json(new { peakSpecific = new { car = 2000 } })));
-            await MatrixStore.CompleteAsync(path, matrix, Json(new { peakSpecific = new { car = 20000 } }));
-            var model = JsonNode.Parse(project.Model.GetRawText())!;
-            model["odmxs"]!["car"] = new JsonObject { ["name"] = "Daily car persons", ["mode"] = "car", ["nativeMatrix"] = new JsonObject { ["runId"] = matrix, ["layerId"] = "car" } };
-            // A road-only construction, so the suite holds the LUCE stage alone.
-            model["infos"] = new JsonObject { ["automatic_import_policy"] = new JsonObject { ["road_only"] = true } };
-            var saved = await BrasaRixProjectStore.SaveModelAsync(path, Json(model), project.Revision);
-            await AutomaticAssignmentIntegrationTests_GPT.Run_GPT(path, saved.ProjectId, saved.Revision);
-            // The OD page of the matrix-built run reads the published layer back: 20000 x 0.2 / 1 over three hours.
-            string runId = Assert.Single((await Dispatch("assignment_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray()).GetProperty("runId").GetString()!;
-            var od = Od(await ResultsStore.DispatchAsync(path, "assignment_od_page", Json(new { runId, expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision })));
-            Assert.Equal((4000 / 3.0, 4000 / 3.0), (od.GetProperty("demand").GetDouble(), od.GetProperty("served").GetDouble()));
-            // A saved study on the same matrix layer runs as a session: 20000 x 0.1 / 1 over two hours, read back on its OD page.
-            var study = await ResultsStore.DispatchAsync(path, "static_study_save", Json(new { expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision, name = "Matrix peak",
-                settings = new { algorithm = "luce", periodHours = 2, matrixRunId = matrix, layerIds = new[] { "car" }, dailyPeakShare = .1, personsPerCar = 1 } }));
-            string fingerprint = Assert.Single((await ResultsStore.DispatchAsync(path, "static_study_catalog", Json(new { expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision })))
-                .GetProperty("studies").EnumerateArray()).GetProperty("fingerprint").GetString()!;
-            var reply = await new BrasaRixNativeAgentService(null).TryDispatchAsync("simulation_configure", Json(new { projectPath = path, expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision,
-                mode = "static", action = "run", parameters = new { studyId = study.GetProperty("id").GetString(), expectedStudyFingerprint = fingerprint } }));
-            string sessionRun = reply.Result.GetProperty("run").GetProperty("assignmentRunId").GetString()!;
-            od = Od(await ResultsStore.DispatchAsync(path, "assignment_od_page", Json(new { runId = sessionRun, expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision })));
-            Assert.Equal((1000, 1000), (od.GetProperty("demand").GetDouble(), od.GetProperty("served").GetDouble()));
-        }
-        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
-    }
+        // 20000 daily car persons from origin to destination, the layer named as the portfolio fixture names its vehicle class;
+        // a report total that contradicts the layer's refuses the publication.
+        string matrix = await MatrixStore.BeginAsync(path, project.Revision, project.Model.GetProperty("zones"), Json(new[] { new { vehicleClassId = "car", trafficInUnits = "daily_person_trips", totalVehicles = 20000 } }));
+        await MatrixStore.AppendAsync(path, matrix, Json(new object[] { new { layerId = "car", origin = 0, destination = 1, value = 20000 },
+            new { layerId = "car", origin = 0, destination = -1, value = "complete" }, new { layerId = "car", origin = 1, destination = -1, value = "complete" } }));
+        await Assert.ThrowsAsync<InvalidDataException>(() => MatrixStore.CompleteAsync(path, matrix, Json(new { peakSpecific = new { car = 2000 } })));
+        await MatrixStore.CompleteAsync(path, matrix, Json(new { peakSpecific = new { car = 20000 } }));
+        var model = JsonNode.Parse(project.Model.GetRawText())!;
+        model["odmxs"]!["car"] = new JsonObject { ["name"] = "Daily car persons", ["mode"] = "car", ["nativeMatrix"] = new JsonObject { ["runId"] = matrix, ["layerId"] = "car" } };
+        // A road-only construction, so the suite holds the LUCE stage alone.
+        model["infos"] = new JsonObject { ["automatic_import_policy"] = new JsonObject { ["road_only"] = true } };
+        var saved = await BrasaRixProjectStore.SaveModelAsync(path, Json(model), project.Revision);
+        await AutomaticAssignmentIntegrationTests_GPT.Run_GPT(path, saved.ProjectId, saved.Revision);
+        // The OD page of the matrix-built run reads the published layer back: 20000 x 0.2 / 1 over three hours.
+        string runId = Assert.Single((await Dispatch("assignment_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray()).GetProperty("runId").GetString()!;
+        var od = Od(await ResultsStore.DispatchAsync(path, "assignment_od_page", Json(new { runId, expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision })));
+        Assert.Equal((4000 / 3.0, 4000 / 3.0), (od.GetProperty("demand").GetDouble(), od.GetProperty("served").GetDouble()));
+        // A saved study on the same matrix layer runs as a session: 20000 x 0.1 / 1 over two hours, read back on its OD page.
+        var study = await ResultsStore.DispatchAsync(path, "static_study_save", Json(new { expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision, name = "Matrix peak",
+            settings = new { algorithm = "luce", periodHours = 2, matrixRunId = matrix, layerIds = new[] { "car" }, dailyPeakShare = .1, personsPerCar = 1 } }));
+        string fingerprint = Assert.Single((await ResultsStore.DispatchAsync(path, "static_study_catalog", Json(new { expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision })))
+            .GetProperty("studies").EnumerateArray()).GetProperty("fingerprint").GetString()!;
+        var reply = await new BrasaRixNativeAgentService(null).TryDispatchAsync("simulation_configure", Json(new { projectPath = path, expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision,
+            mode = "static", action = "run", parameters = new { studyId = study.GetProperty("id").GetString(), expectedStudyFingerprint = fingerprint } }));
+        string sessionRun = reply.Result.GetProperty("run").GetProperty("assignmentRunId").GetString()!;
+        od = Od(await ResultsStore.DispatchAsync(path, "assignment_od_page", Json(new { runId = sessionRun, expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision })));
+        Assert.Equal((1000, 1000), (od.GetProperty("demand").GetDouble(), od.GetProperty("served").GetDouble()));
+    });
 
     [Fact]
     public async Task RetiredMethodsAreRefusedBeforeAnyRerunTouchesTheStudy()
@@ -233,42 +218,35 @@ public sealed class AssignmentTests
     }
 
     [Fact]
-    public async Task SavedStaticStudyRunsAsASessionResultThroughTheAgent()
+    public Task SavedStaticStudyRunsAsASessionResultThroughTheAgent() => InTwoRouteProject(async (path, project) =>
     {
-        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
-        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
-        try
-        {
-            var project = await TwoRouteProjectAsync(path);
-            var study = await ResultsStore.DispatchAsync(path, "static_study_save", Json(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, name = "Morning peak",
-                settings = new { algorithm = "luce", periodHours = 2, componentIds = new[] { "road-user" } } }));
-            string studyId = study.GetProperty("id").GetString()!;
-            var catalog = await ResultsStore.DispatchAsync(path, "static_study_catalog", Json(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
-            string fingerprint = Assert.Single(catalog.GetProperty("studies").EnumerateArray()).GetProperty("fingerprint").GetString()!;
-            var agent = new BrasaRixNativeAgentService(null);
-            var reply = await agent.TryDispatchAsync("simulation_configure", Json(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision,
-                mode = "static", action = "run", parameters = new { studyId, expectedStudyFingerprint = fingerprint } }));
-            Assert.True(reply.Handled, reply.Result.ToString());
-            var run = reply.Result.GetProperty("run");
-            Assert.True(run.GetProperty("sessionOnly").GetBoolean(), reply.Result.ToString());
-            string runId = run.GetProperty("assignmentRunId").GetString()!;
-            Assert.Equal(2000, reply.Result.GetProperty("response").GetProperty("result").GetProperty("served").GetDouble(), 6);
-            // The session run is listed with its study but never written to the project.
-            Assert.Empty((await Dispatch("assignment_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray());
-            catalog = await ResultsStore.DispatchAsync(path, "static_study_catalog", Json(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
-            Assert.Equal(runId, Assert.Single(Assert.Single(catalog.GetProperty("studies").EnumerateArray()).GetProperty("runs").EnumerateArray()).GetProperty("assignmentRunId").GetString());
-            var od = Od(await ResultsStore.DispatchAsync(path, "assignment_od_page", Json(new { runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision })));
-            Assert.Equal((2000, 2000), (od.GetProperty("demand").GetDouble(), od.GetProperty("served").GetDouble()));
-            // The session's map pages read its link flows: every road, the two routes' first links carrying all 2000 veh/h.
-            var flows = (await ResultsStore.DispatchAsync(path, "map", Json(new { runId, afterOrdinal = -1, limit = 100 }))).GetProperty("features").EnumerateArray()
-                .ToDictionary(f => f.GetProperty("properties").GetProperty("id").GetString()!, f => f.GetProperty("properties").GetProperty("flow").GetDouble());
-            Assert.Equal(2000, flows["ab"] + flows["ac"], 6);
-            // A stale fingerprint is refused before anything runs.
-            await Assert.ThrowsAsync<InvalidOperationException>(() => SimulationNativeTools.DispatchAsync("simulation_configure", Json(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision,
-                mode = "static", action = "run", parameters = new { studyId, expectedStudyFingerprint = "changed" } })));
-        }
-        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
-    }
+        var study = await ResultsStore.DispatchAsync(path, "static_study_save", Json(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, name = "Morning peak",
+            settings = new { algorithm = "luce", periodHours = 2, componentIds = new[] { "road-user" } } }));
+        string studyId = study.GetProperty("id").GetString()!;
+        var catalog = await ResultsStore.DispatchAsync(path, "static_study_catalog", Json(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
+        string fingerprint = Assert.Single(catalog.GetProperty("studies").EnumerateArray()).GetProperty("fingerprint").GetString()!;
+        var agent = new BrasaRixNativeAgentService(null);
+        var reply = await agent.TryDispatchAsync("simulation_configure", Json(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision,
+            mode = "static", action = "run", parameters = new { studyId, expectedStudyFingerprint = fingerprint } }));
+        Assert.True(reply.Handled, reply.Result.ToString());
+        var run = reply.Result.GetProperty("run");
+        Assert.True(run.GetProperty("sessionOnly").GetBoolean(), reply.Result.ToString());
+        string runId = run.GetProperty("assignmentRunId").GetString()!;
+        Assert.Equal(2000, reply.Result.GetProperty("response").GetProperty("result").GetProperty("served").GetDouble(), 6);
+        // The session run is listed with its study but never written to the project.
+        Assert.Empty((await Dispatch("assignment_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray());
+        catalog = await ResultsStore.DispatchAsync(path, "static_study_catalog", Json(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
+        Assert.Equal(runId, Assert.Single(Assert.Single(catalog.GetProperty("studies").EnumerateArray()).GetProperty("runs").EnumerateArray()).GetProperty("assignmentRunId").GetString());
+        var od = Od(await ResultsStore.DispatchAsync(path, "assignment_od_page", Json(new { runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision })));
+        Assert.Equal((2000, 2000), (od.GetProperty("demand").GetDouble(), od.GetProperty("served").GetDouble()));
+        // The session's map pages read its link flows: every road, the two routes' first links carrying all 2000 veh/h.
+        var flows = (await ResultsStore.DispatchAsync(path, "map", Json(new { runId, afterOrdinal = -1, limit = 100 }))).GetProperty("features").EnumerateArray()
+            .ToDictionary(f => f.GetProperty("properties").GetProperty("id").GetString()!, f => f.GetProperty("properties").GetProperty("flow").GetDouble());
+        Assert.Equal(2000, flows["ab"] + flows["ac"], 6);
+        // A stale fingerprint is refused before anything runs.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => SimulationNativeTools.DispatchAsync("simulation_configure", Json(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision,
+            mode = "static", action = "run", parameters = new { studyId, expectedStudyFingerprint = "changed" } })));
+    });
 
     /// <summary>The within-day source of a saved run as its reader gives it: the run's roads (with their saved flows and times) and nodes.</summary>
     static async Task<(WithinDayStaticSource.Source Source, Dictionary<string, int> Links)> SavedSourceAsync(string path, string runId)
@@ -293,92 +271,64 @@ public sealed class AssignmentTests
     }
 
     [Fact]
-    public async Task WithinDayDemandIsPreparedFromASavedRunByTheWorker()
+    public Task WithinDayDemandIsPreparedFromASavedRunByTheWorker() => InTwoRouteProject(async (path, project) =>
     {
-        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
-        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
-        try
-        {
-            var project = await TwoRouteProjectAsync(path);
-            var run = (await Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "luce", componentIds = new[] { "road-user" } })).GetProperty("result");
-            var identity = await BrasaRixProjectStore.InspectAsync(path);
-            var (source, links) = await SavedSourceAsync(path, run.GetProperty("assignmentRunId").GetString()!);
-            // The whole network keeps the zones' demand at their nodes.
-            var whole = await WithinDayImplicitDemand.PrepareAsync(identity, source, links.Values.ToArray());
-            var visit = Assert.Single(whole["visits"]!.AsArray())!;
-            Assert.Equal(("a", "d", 2000.0), (visit["origin"]!.GetValue<string>(), visit["destination"]!.GetValue<string>(), visit["vehiclesPerHour"]!.GetValue<double>()));
-            // A cut of the two roads from b and c: each route's share enters where it crosses the cut and both reach d.
-            var cut = await WithinDayImplicitDemand.PrepareAsync(identity, source, [links["bd"], links["cd"]]);
-            var visits = cut["visits"]!.AsArray().ToDictionary(v => v!["origin"]!.GetValue<string>(), v => v!["vehiclesPerHour"]!.GetValue<double>());
-            Assert.Equal(2000, visits["b"] + visits["c"], 6);
-            Assert.All(cut["visits"]!.AsArray(), v => Assert.Equal("d", v!["destination"]!.GetValue<string>()));
-        }
-        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
-    }
+        var run = await PeakRunAsync(path, project);
+        var identity = await BrasaRixProjectStore.InspectAsync(path);
+        var (source, links) = await SavedSourceAsync(path, run.GetProperty("assignmentRunId").GetString()!);
+        // The whole network keeps the zones' demand at their nodes.
+        var whole = await WithinDayImplicitDemand.PrepareAsync(identity, source, links.Values.ToArray());
+        var visit = Assert.Single(whole["visits"]!.AsArray())!;
+        Assert.Equal(("a", "d", 2000.0), (visit["origin"]!.GetValue<string>(), visit["destination"]!.GetValue<string>(), visit["vehiclesPerHour"]!.GetValue<double>()));
+        // A cut of the two roads from b and c: each route's share enters where it crosses the cut and both reach d.
+        var cut = await WithinDayImplicitDemand.PrepareAsync(identity, source, [links["bd"], links["cd"]]);
+        var visits = cut["visits"]!.AsArray().ToDictionary(v => v!["origin"]!.GetValue<string>(), v => v!["vehiclesPerHour"]!.GetValue<double>());
+        Assert.Equal(2000, visits["b"] + visits["c"], 6);
+        Assert.All(cut["visits"]!.AsArray(), v => Assert.Equal("d", v!["destination"]!.GetValue<string>()));
+    });
 
     [Fact]
-    public async Task CoupledStaticDynamicRoundsRunThroughTheWorker()
+    public Task CoupledStaticDynamicRoundsRunThroughTheWorker() => InTwoRouteProject(async (path, project) =>
     {
-        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
-        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
-        try
-        {
-            var project = await TwoRouteProjectAsync(path);
-            var run = (await Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "luce", componentIds = new[] { "road-user" } })).GetProperty("result");
-            var identity = await BrasaRixProjectStore.InspectAsync(path);
-            var (source, links) = await SavedSourceAsync(path, run.GetProperty("assignmentRunId").GetString()!);
-            var plan = CoupledStaticDynamic_GPT.Plan(source, [links["bd"], links["cd"]], 7 * 3600, 9 * 3600);
-            plan["couplingMaximumIterations"] = 3;
-            plan["sourceRevision"] = identity.Revision;
-            string folder = Path.Combine(path, "coupled");
-            Directory.CreateDirectory(folder);
-            var result = await CoupledStaticDynamic_GPT.Run(identity, source, plan, folder, CancellationToken.None);
-            // Three averaging rounds (steps 1, 1/2, 1/3) stop at the round limit; the averaged flows keep all 2000 veh/h
-            // on the two roads into d, and the cut loads the two hours of demand.
-            var summary = result["summary"]!.AsObject();
-            Assert.Equal("CoupledMsaIterationLimit", summary["status"]!.GetValue<string>());
-            Assert.Equal([1, .5, 1 / 3.0], summary["convergenceHistory"]!.AsArray().Select(h => h!["alpha"]!.GetValue<double>()));
-            var flows = result["coupledStaticFlows"]!.AsArray().ToDictionary(f => f!["ordinal"]!.GetValue<int>(), f => f!["vehiclesPerHour"]!.GetValue<double>());
-            Assert.Equal(2000, flows[links["bd"]] + flows[links["cd"]], 6);
-            Assert.Equal(4000, summary["entered"]!.GetValue<double>(), 6);
-        }
-        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
-    }
+        var run = await PeakRunAsync(path, project);
+        var identity = await BrasaRixProjectStore.InspectAsync(path);
+        var (source, links) = await SavedSourceAsync(path, run.GetProperty("assignmentRunId").GetString()!);
+        var plan = CoupledStaticDynamic_GPT.Plan(source, [links["bd"], links["cd"]], 7 * 3600, 9 * 3600);
+        plan["couplingMaximumIterations"] = 3;
+        plan["sourceRevision"] = identity.Revision;
+        string folder = Path.Combine(path, "coupled");
+        Directory.CreateDirectory(folder);
+        var result = await CoupledStaticDynamic_GPT.Run(identity, source, plan, folder, CancellationToken.None);
+        // Three averaging rounds (steps 1, 1/2, 1/3) stop at the round limit; the averaged flows keep all 2000 veh/h
+        // on the two roads into d, and the cut loads the two hours of demand.
+        var summary = result["summary"]!.AsObject();
+        Assert.Equal("CoupledMsaIterationLimit", summary["status"]!.GetValue<string>());
+        Assert.Equal([1, .5, 1 / 3.0], summary["convergenceHistory"]!.AsArray().Select(h => h!["alpha"]!.GetValue<double>()));
+        var flows = result["coupledStaticFlows"]!.AsArray().ToDictionary(f => f!["ordinal"]!.GetValue<int>(), f => f!["vehiclesPerHour"]!.GetValue<double>());
+        Assert.Equal(2000, flows[links["bd"]] + flows[links["cd"]], 6);
+        Assert.Equal(4000, summary["entered"]!.GetValue<double>(), 6);
+    });
 
     [Fact]
-    public async Task AssignmentReportEvidenceGathersTheSavedRun()
+    public Task AssignmentReportEvidenceGathersTheSavedRun() => InTwoRouteProject(async (path, project) =>
     {
-        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
-        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
-        try
-        {
-            var project = await TwoRouteProjectAsync(path);
-            var run = (await Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "luce", componentIds = new[] { "road-user" } })).GetProperty("result");
-            string runId = run.GetProperty("assignmentRunId").GetString()!;
-            // The report's evidence (the PDF itself needs the browser control): the saved run, its convergence and every mapped road.
-            var report = await AssignmentReport.ReadAsync(path, Json(new { projectPath = path, runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
-            Assert.Equal(("brasarix.assignment-report.v1", runId), (report["schema"]!.GetValue<string>(), report["sources"]!["assignment"]!["runId"]!.GetValue<string>()));
-            Assert.Equal(2000, report["sources"]!["assignment"]!["servedVehicleRate"]!.GetValue<double>(), 6);
-            Assert.True(report["sources"]!["convergence"]!["available"]!.GetValue<bool>());
-            await Assert.ThrowsAsync<InvalidOperationException>(() => AssignmentReport.ReadAsync(path, Json(new { projectPath = path, runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision + 1 })));
-        }
-        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
-    }
+        var run = await PeakRunAsync(path, project);
+        string runId = run.GetProperty("assignmentRunId").GetString()!;
+        // The report's evidence (the PDF itself needs the browser control): the saved run, its convergence and every mapped road.
+        var report = await AssignmentReport.ReadAsync(path, Json(new { projectPath = path, runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
+        Assert.Equal(("brasarix.assignment-report.v1", runId), (report["schema"]!.GetValue<string>(), report["sources"]!["assignment"]!["runId"]!.GetValue<string>()));
+        Assert.Equal(2000, report["sources"]!["assignment"]!["servedVehicleRate"]!.GetValue<double>(), 6);
+        Assert.True(report["sources"]!["convergence"]!["available"]!.GetValue<bool>());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => AssignmentReport.ReadAsync(path, Json(new { projectPath = path, runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision + 1 })));
+    });
 
     [Fact]
-    public async Task PeakAssignmentRefusesAStaleRevisionAndRetiredMethodsWithoutSaving()
+    public Task PeakAssignmentRefusesAStaleRevisionAndRetiredMethodsWithoutSaving() => InTwoRouteProject(async (path, project) =>
     {
-        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
-        string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
-        try
-        {
-            var project = await TwoRouteProjectAsync(path);
-            await Assert.ThrowsAsync<InvalidOperationException>(() => Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision - 1, algorithm = "luce", componentIds = new[] { "road-user" } }));
-            await Assert.ThrowsAsync<ArgumentException>(() => Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "msa", componentIds = new[] { "road-user" } }));
-            Assert.Empty((await Dispatch("assignment_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray());
-        }
-        finally { try { Directory.Delete(path, true); } catch (IOException) { } }
-    }
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision - 1, algorithm = "luce", componentIds = new[] { "road-user" } }));
+        await Assert.ThrowsAsync<ArgumentException>(() => Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "msa", componentIds = new[] { "road-user" } }));
+        Assert.Empty((await Dispatch("assignment_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray());
+    });
 
     [Fact]
     public async Task NativeBaseModelSessionsStageInOrderAndReleaseTheirBudget()
