@@ -5,6 +5,7 @@ using Xunit;
 namespace BrasaRix.Tests;
 
 /// <summary>The demand part's own self-tests, each on a project it makes in a temporary folder.</summary>
+[Collection("alone")]
 public sealed class DemandSelfTests
 {
     private static string Folder()
@@ -114,3 +115,8 @@ public sealed class DemandSelfTests
         await Assert.ThrowsAsync<InvalidDataException>(() => MatrixNativeCommands.DispatchAsync("matrix_window", Json(new { runId = run, layerId = "cars" })));
     }
 }
+
+/// <summary>The matrix self-test cancels a large append after 1 ms; it runs with no other test
+/// holding the thread pool, so the cancellation lands while the block is written.</summary>
+[CollectionDefinition("alone", DisableParallelization = true)]
+public sealed class AloneCollection;
