@@ -26,7 +26,7 @@ internal static class AssignmentPortfolioTests_GPT
         // other exception escapes and fails the whole run.
         async Task rrs(Func<Task> action){bool rejected=false;try{await action();}catch(Exception exception) when(exception is ArgumentException||exception is InvalidOperationException||exception is InvalidDataException){rejected=true;}rrr(rejected,"Expected rejected request");}
         static JsonObject AsNode_GPT(object value,JsonSerializerOptions options)=>JsonSerializer.SerializeToNode(value,options)!.AsObject();
-        object rrt(string id,string tail,string head,double length)=>new{type="Feature",properties=new{id,tail,head,name=id,functionType="road",lengthMeters=length,lanes=1,speedKmh=36,roadCapacityPerHour=1000},geometry=new{type="LineString",coordinates=new[]{coords[tail],coords[head]}}};
+        object rrt(string id,string tail,string head,double length)=>new{type="Feature",properties=new{id,tail,head,name=id,functionType="road",leng=length,lanes=1,sped=36,capa=1000},geometry=new{type="LineString",coordinates=new[]{coords[tail],coords[head]}}};
         object rru(string id,string node)=>new{type="Feature",properties=new{id,node,demand=new{car=new{destination=node,productionPerHour=0,attractionPerHour=0}}},geometry=new{type="Point",coordinates=coords[node]}};
         var model=rrq(new{
             nodes=coords.Select(p=>new{type="Feature",properties=new{id=p.Key,longitude=p.Value[0],latitude=p.Value[1]},geometry=new{type="Point",coordinates=p.Value}}).ToArray(),
@@ -35,11 +35,11 @@ internal static class AssignmentPortfolioTests_GPT
             zones=new[]{rru("origin","a"),rru("destination","d")},
             linkTypes=new{road=new{lanes=new{count=1},speedKmh=36,capacityPerHour=1000}},
             parameters=new{assignment=new{defaults=new{perceivedTimeValue=0.15,perceivedDistanceValue=4,maxChange=0}}},
-            odmxs=new{car=new{name="car",nativeMatrix=new{status="pending",vehicleClassId="car"}}}
+            odmxs=new{car=new{mode="car",nativeMatrix=new{status="pending",layerId="car"}}}
         });
         var path=Path.Combine(root,"project"); var project=await BrasaRixProjectStore.CreateAsync(path,"assignment-portfolio-test","Assignment acceptance · synthetic",model,null);
         var matrix=await MatrixStore.BeginAsync(path,project.Revision,model.GetProperty("zones"),rrq(new[]{new{vehicleClassId="car",trafficInUnits="daily_person_trips",totalVehicles=20000}}));
-        await MatrixStore.AppendAsync(path,matrix,rrq(new object[]{new{vehicleClassId="car",segmentIndex=0,originIndex=1,destinationIndex=20000},new{vehicleClassId="car",startOrigin=0,startDestination=-1,status="complete"},new{vehicleClassId="car",startOrigin=1,startDestination=-1,status="complete"}}));
+        await MatrixStore.AppendAsync(path,matrix,rrq(new object[]{new{vehicleClassId="car",originIndex=0,destinationIndex=1,value=20000},new{vehicleClassId="car",originIndex=0,destinationIndex=-1,status="complete"},new{vehicleClassId="car",originIndex=1,destinationIndex=-1,status="complete"}}));
         var convert=rrq(new{peakSpecific=new{car=20000},note="Synthetic fixture"}); await MatrixStore.CompleteAsync(path,matrix,convert);
         // The model must reference the completed matrix run before it is saved.
         var updated=JsonNode.Parse(model.GetRawText())!; updated["odmxs"]!["car"]!["nativeMatrix"]!["runId"]=matrix;
@@ -72,7 +72,7 @@ internal static class AssignmentPortfolioTests_GPT
         }
         // Each call builds a fresh mutable object, so tests can add or remove keys without
         // affecting one another.
-        JsonObject rrv(string algorithm,string profile="sparse",int workers=2)=>AsNode_GPT(new{projectPath=path,projectId=project.ProjectId,expectedRevision=save.Revision,matrixRunId=matrix,vehicleClassIds=new[]{"car"},searchRadiusKm=0.2,assignmentId=1,segmentIndex=2,algorithm,profile,workers,gapTolerance=1e-8,maxSeconds=15,maxIterations=10000},jsonOptions);
+        JsonObject rrv(string algorithm,string profile="sparse",int workers=2)=>AsNode_GPT(new{projectPath=path,projectId=project.ProjectId,expectedRevision=save.Revision,matrixRunId=matrix,vehicleClassIds=new[]{"car"},dailyPeakShare=0.2,personsPerCar=1,periodHours=2,algorithm,profile,workers,gapTolerance=1e-8,maxSeconds=15,maxIterations=10000},jsonOptions);
         var results=new List<JsonElement>();
         foreach(string algorithm in new[]{"luce"}){
             foreach(string profile in new[]{"sparse","dense"}){
