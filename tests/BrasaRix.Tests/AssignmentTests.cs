@@ -164,22 +164,30 @@ public sealed class AssignmentTests
         Assert.Equal("\"origin\";2", File.ReadAllLines(csv)[1]);
     });
 
-    [Fact]
-    public Task AutomaticJobAndMatrixStudiesRunOnThePublishedCarMatrix() => InTwoRouteProject(async (path, project) =>
+    /// <summary>
+    /// Publishes 20000 daily car persons from origin to destination as the car layer of a matrix run, binds it to the
+    /// model of a road-only construction (so the automatic suite holds the LUCE stage alone) and runs the automatic job.
+    /// </summary>
+    static async Task<(BrasaRixProjectSnapshot Saved, string Matrix)> AutomaticRunOnCarMatrixAsync(string path, BrasaRixProjectSnapshot project)
     {
-        // 20000 daily car persons from origin to destination, the layer named as the portfolio fixture names its vehicle class;
-        // a report total that contradicts the layer's refuses the publication.
         string matrix = await MatrixStore.BeginAsync(path, project.Revision, project.Model.GetProperty("zones"), Json(new[] { new { vehicleClassId = "car", trafficInUnits = "daily_person_trips", totalVehicles = 20000 } }));
         await MatrixStore.AppendAsync(path, matrix, Json(new object[] { new { layerId = "car", origin = 0, destination = 1, value = 20000 },
             new { layerId = "car", origin = 0, destination = -1, value = "complete" }, new { layerId = "car", origin = 1, destination = -1, value = "complete" } }));
+        // A report total that contradicts the layer's refuses the publication.
         await Assert.ThrowsAsync<InvalidDataException>(() => MatrixStore.CompleteAsync(path, matrix, Json(new { peakSpecific = new { car = 2000 } })));
         await MatrixStore.CompleteAsync(path, matrix, Json(new { peakSpecific = new { car = 20000 } }));
         var model = JsonNode.Parse(project.Model.GetRawText())!;
         model["odmxs"]!["car"] = new JsonObject { ["name"] = "Daily car persons", ["mode"] = "car", ["nativeMatrix"] = new JsonObject { ["runId"] = matrix, ["layerId"] = "car" } };
-        // A road-only construction, so the suite holds the LUCE stage alone.
         model["infos"] = new JsonObject { ["automatic_import_policy"] = new JsonObject { ["road_only"] = true } };
         var saved = await BrasaRixProjectStore.SaveModelAsync(path, Json(model), project.Revision);
         await AutomaticAssignmentIntegrationTests_GPT.Run_GPT(path, saved.ProjectId, saved.Revision);
+        return (saved, matrix);
+    }
+
+    [Fact]
+    public Task AutomaticJobAndMatrixStudiesRunOnThePublishedCarMatrix() => InTwoRouteProject(async (path, project) =>
+    {
+        var (saved, matrix) = await AutomaticRunOnCarMatrixAsync(path, project);
         // The OD page of the matrix-built run reads the published layer back: 20000 x 0.2 / 1 over three hours.
         string runId = Assert.Single((await Dispatch("assignment_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray()).GetProperty("runId").GetString()!;
         var od = Od(await ResultsStore.DispatchAsync(path, "assignment_od_page", Json(new { runId, expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision })));
@@ -194,6 +202,20 @@ public sealed class AssignmentTests
         string sessionRun = reply.Result.GetProperty("run").GetProperty("assignmentRunId").GetString()!;
         od = Od(await ResultsStore.DispatchAsync(path, "assignment_od_page", Json(new { runId = sessionRun, expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision })));
         Assert.Equal((1000, 1000), (od.GetProperty("demand").GetDouble(), od.GetProperty("served").GetDouble()));
+    });
+
+    [Fact]
+    public Task AutomaticCarAssignmentIsAdoptedAsTheSelectedStaticStudyOnce() => InTwoRouteProject(async (path, project) =>
+    {
+        var (saved, _) = await AutomaticRunOnCarMatrixAsync(path, project);
+        var adopted = await AutomaticSimulationStudy.AdoptLatestAsync(path);
+        string runId = Assert.Single((await Dispatch("assignment_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray()).GetProperty("runId").GetString()!;
+        Assert.Equal(runId, adopted["assignmentRunId"]!.GetValue<string>());
+        var study = Assert.Single((await ResultsStore.DispatchAsync(path, "static_study_catalog", Json(new { expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision }))).GetProperty("studies").EnumerateArray());
+        Assert.Equal((adopted["studyId"]!.GetValue<string>(), "luce", 3.0), (study.GetProperty("id").GetString(), study.GetProperty("settings").GetProperty("algorithm").GetString(), study.GetProperty("settings").GetProperty("periodHours").GetDouble()));
+        // Adopting the same saved assignment again reuses the study's run instead of making another.
+        var again = await AutomaticSimulationStudy.AdoptLatestAsync(path);
+        Assert.Equal((true, adopted["runId"]!.GetValue<string>()), (again["unchanged"]!.GetValue<bool>(), again["runId"]!.GetValue<string>()));
     });
 
     [Fact]
@@ -246,6 +268,33 @@ public sealed class AssignmentTests
         // A stale fingerprint is refused before anything runs.
         await Assert.ThrowsAsync<InvalidOperationException>(() => SimulationNativeTools.DispatchAsync("simulation_configure", Json(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision,
             mode = "static", action = "run", parameters = new { studyId, expectedStudyFingerprint = "changed" } })));
+    });
+
+    [Fact]
+    public Task StaticStudiesAreEditedSelectedAndArchivedOnlyFromTheirCurrentFingerprint() => InTwoRouteProject(async (path, project) =>
+    {
+        Task<JsonElement> Studies(string command, JsonObject args)
+        {
+            args["expectedProjectId"] = project.ProjectId; args["expectedRevision"] = project.Revision;
+            return ResultsStore.DispatchAsync(path, command, Json(args));
+        }
+        JsonObject Settings(double hours) => new() { ["algorithm"] = "luce", ["periodHours"] = hours, ["componentIds"] = new JsonArray("road-user") };
+        string id = (await Studies("static_study_save", new JsonObject { ["name"] = "Morning peak", ["settings"] = Settings(2) })).GetProperty("id").GetString()!;
+        async Task<JsonElement> Study() => Assert.Single((await Studies("static_study_catalog", new JsonObject())).GetProperty("studies").EnumerateArray());
+        string first = (await Study()).GetProperty("fingerprint").GetString()!;
+        // An edit from the current view rewrites the study; one from the older view is refused.
+        await Studies("static_study_save", new JsonObject { ["studyId"] = id, ["expectedStudyFingerprint"] = first, ["name"] = "Long peak", ["settings"] = Settings(3) });
+        var edited = await Study();
+        Assert.Equal(("Long peak", 3.0), (edited.GetProperty("name").GetString(), edited.GetProperty("settings").GetProperty("periodHours").GetDouble()));
+        string current = edited.GetProperty("fingerprint").GetString()!;
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Studies("static_study_save", new JsonObject { ["studyId"] = id, ["expectedStudyFingerprint"] = first, ["name"] = "Stale", ["settings"] = Settings(2) }));
+        await Studies("static_study_select", new JsonObject { ["studyId"] = id });
+        Assert.Equal(id, (await Studies("static_study_catalog", new JsonObject())).GetProperty("selectedStudyId").GetString());
+        // Nothing builds on the study, so it is archived: the catalogue no longer lists it.
+        Assert.Empty((await Studies("static_study_delete_check", new JsonObject { ["studyId"] = id, ["expectedStudyFingerprint"] = current })).GetProperty("dependentSimulations").EnumerateArray());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Studies("static_study_delete", new JsonObject { ["studyId"] = id, ["expectedStudyFingerprint"] = first }));
+        Assert.True((await Studies("static_study_delete", new JsonObject { ["studyId"] = id, ["expectedStudyFingerprint"] = current })).GetProperty("deleted").GetBoolean());
+        Assert.Empty((await Studies("static_study_catalog", new JsonObject())).GetProperty("studies").EnumerateArray());
     });
 
     /// <summary>The within-day source of a saved run as its reader gives it: the run's roads (with their saved flows and times) and nodes.</summary>
@@ -328,6 +377,44 @@ public sealed class AssignmentTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision - 1, algorithm = "luce", componentIds = new[] { "road-user" } }));
         await Assert.ThrowsAsync<ArgumentException>(() => Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, algorithm = "msa", componentIds = new[] { "road-user" } }));
         Assert.Empty((await Dispatch("assignment_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray());
+    });
+
+    [Fact]
+    public Task SignalSupplyListsTheNodesApproachesAndSavesAPlanAgainstItsHash() => InTwoRouteProject(async (path, project) =>
+    {
+        Task<JsonElement> Route(string command, JsonObject args)
+        {
+            args["projectPath"] = path; args["expectedProjectId"] = project.ProjectId; args["expectedRevision"] ??= project.Revision;
+            return DesktopCommandRouter.DispatchAsync(command, Json(args), null);
+        }
+        // Node d is entered by bd and cd and left by nothing.
+        var approaches = await Route("assignment_supply_approaches", new JsonObject { ["nodeId"] = "d" });
+        var inbound = approaches.GetProperty("inbound").EnumerateArray().ToDictionary(a => a.GetProperty("roadId").GetString()!, a => a.GetProperty("ordinal").GetInt32());
+        Assert.Equal(["bd", "cd"], inbound.Keys.Order());
+        Assert.Empty(approaches.GetProperty("outbound").EnumerateArray());
+        var empty = (await Route("assignment_supply_read", new JsonObject())).GetProperty("data");
+        Assert.Empty(empty.GetProperty("plan").GetProperty("intersections").EnumerateArray());
+        JsonObject Plan(string first) => new()
+        {
+            ["intersections"] = new JsonArray(new JsonObject
+            {
+                ["nodeId"] = "d", ["cycleSeconds"] = 90, ["lostSeconds"] = 9,
+                ["stages"] = new JsonArray(new JsonObject { ["id"] = "A", ["greenSeconds"] = 40 }, new JsonObject { ["id"] = "B", ["greenSeconds"] = 40 }),
+                ["approaches"] = new JsonArray(
+                    new JsonObject { ["linkOrdinal"] = inbound[first], ["linkId"] = first, ["saturationFlow"] = 1800, ["stageIds"] = new JsonArray("A") },
+                    new JsonObject { ["linkOrdinal"] = inbound["cd"], ["linkId"] = "cd", ["saturationFlow"] = 1800, ["stageIds"] = new JsonArray("B") })
+            })
+        };
+        string hash = empty.GetProperty("hash").GetString()!;
+        var saved = (await Route("assignment_supply_save", new JsonObject { ["expectedHash"] = hash, ["plan"] = Plan("bd") })).GetProperty("data");
+        Assert.NotEqual(hash, saved.GetProperty("hash").GetString());
+        var read = (await Route("assignment_supply_read", new JsonObject())).GetProperty("data");
+        Assert.Equal((saved.GetProperty("hash").GetString(), "d"), (read.GetProperty("hash").GetString(), Assert.Single(read.GetProperty("plan").GetProperty("intersections").EnumerateArray()).GetProperty("nodeId").GetString()));
+        // A save over a plan the client did not load, a road that does not enter the node, and a stale project are refused.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Route("assignment_supply_save", new JsonObject { ["expectedHash"] = hash, ["plan"] = Plan("bd") }));
+        inbound["ab"] = Assert.Single((await Route("assignment_supply_approaches", new JsonObject { ["nodeId"] = "b" })).GetProperty("inbound").EnumerateArray()).GetProperty("ordinal").GetInt32();
+        await Assert.ThrowsAsync<InvalidDataException>(() => Route("assignment_supply_save", new JsonObject { ["expectedHash"] = read.GetProperty("hash").GetString(), ["plan"] = Plan("ab") }));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Route("assignment_supply_read", new JsonObject { ["expectedRevision"] = project.Revision + 1 }));
     });
 
     [Fact]
