@@ -147,6 +147,11 @@ public sealed class AssignmentTests
         var critical = await ResultsStore.DispatchAsync(path, "critical_link_analyze", Json(new { runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, members = new[] { ordinals["ab"], ordinals["ac"] } }));
         Assert.Equal(2000, critical.GetProperty("vehicles").GetDouble(), 6);
         await Assert.ThrowsAsync<InvalidDataException>(() => ResultsStore.DispatchAsync(path, "critical_link_analyze", Json(new { runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, members = Array.Empty<int>() })));
+        // The OD trace lists the served pairs towards one destination zone: the one pair into "destination", none into "origin".
+        Task<JsonElement> Trace(string destination) => ResultsStore.DispatchAsync(path, "assignment_od_trace", Json(new { runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, destination }));
+        var traced = Assert.Single((await Trace("destination")).GetProperty("odPairs").EnumerateArray());
+        Assert.Equal(("origin", 2000.0), (traced.GetProperty("origin").GetString(), traced.GetProperty("vehicles").GetDouble()));
+        Assert.Empty((await Trace("origin")).GetProperty("odPairs").EnumerateArray());
     });
 
     [Fact]
