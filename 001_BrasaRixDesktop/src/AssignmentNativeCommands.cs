@@ -64,6 +64,26 @@ internal static partial class AssignmentNativeCommands
             ["maxSeconds"] = bush["maxSeconds"]!.DeepClone(),
             ["periodHours"] = 2
         };
+        // The assignment dialog and the stochastic checks read the stochastic part of the
+        // catalogue under their own names: the managed and Torch surfaces, the option
+        // definitions, the named Logit variants, the distance-dispersion solvers and the default
+        // residual target.
+        var managed = catalog["managedSolvers"]!;
+        catalog["managedAssignment"] = new JsonObject
+        {
+            ["path"] = managed["marker"]!.DeepClone(), ["link"] = managed["markerLink"]!.DeepClone(), ["maxIterations"] = managed["maxIterations"]!.DeepClone(),
+            ["solvers"] = new JsonArray(managed["names"]!.AsArray().Select(solver => (JsonNode)new JsonObject
+                { ["id"] = solver!["value"]!.DeepClone(), ["name"] = solver["label"]!.DeepClone(), ["advanced"] = solver["bomAdvanced"]!.DeepClone() }).ToArray())
+        };
+        catalog["torchLogit"] = new JsonObject { ["algorithms"] = catalog["torchSharp"]!["versions"]!.DeepClone(), ["maxIterations"] = catalog["torchSharp"]!["maxIterations"]!.DeepClone() };
+        catalog["stochasticOptions"] = catalog["managedSolverDefinitions"]!.DeepClone();
+        catalog["logitSelector"] = new JsonArray(catalog["stochasticPortfolio"]!.AsArray().Select(variant => (JsonNode)new JsonObject
+        {
+            ["id"] = variant!["id"]!.DeepClone(), ["name"] = variant["name"]!.DeepClone(), ["algorithm"] = variant["surface"]!.DeepClone(),
+            ["solver"] = variant["solver"]?.DeepClone(), ["alternatives"] = variant["options"]!.DeepClone()
+        }).ToArray());
+        catalog["distanceDispersion"] = new JsonObject { ["solvers"] = catalog["tailoredOptions"]!["adaptiveContraction"]!.DeepClone() };
+        catalog["variantDefaults"] = new JsonObject { ["residualTolerance"] = catalog["stochasticPerception"]!["residualTolerance"]!.DeepClone() };
         return JsonSerializer.SerializeToElement(new JsonObject { ["ok"] = true, ["catalog"] = catalog }, JsonOptions);
     }
 }

@@ -58,6 +58,12 @@ public sealed class AssignmentTests
         Assert.DoesNotContain("msa", ids);
         Assert.DoesNotContain("vc_pbcd", ids);
         Assert.Equal("luce", catalog.GetProperty("defaults").GetProperty("algorithm").GetString());
+        // The stochastic part under the names the assignment dialog and the stochastic checks read.
+        Assert.Equal(("managed_path", "managed_link", 7), (catalog.GetProperty("managedAssignment").GetProperty("path").GetString(),
+            catalog.GetProperty("managedAssignment").GetProperty("link").GetString(), catalog.GetProperty("managedAssignment").GetProperty("solvers").GetArrayLength()));
+        var torchAd = catalog.GetProperty("logitSelector").EnumerateArray().Single(v => v.GetProperty("id").GetString() == "logit-torch-ad");
+        Assert.Equal(["torch_logit_cg", "torch_logit_lsmr"], torchAd.GetProperty("alternatives").EnumerateArray().Select(a => a.GetString()));
+        Assert.Equal(["adaptive_contraction", "nonlinear"], catalog.GetProperty("distanceDispersion").GetProperty("solvers").EnumerateArray().Select(a => a.GetString()));
         await Assert.ThrowsAsync<ArgumentException>(() => AssignmentNativeCommands.DispatchAsync("assignment_unknown", Json(new { })));
     }
 
