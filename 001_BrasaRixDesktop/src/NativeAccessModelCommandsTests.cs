@@ -36,8 +36,8 @@ internal static class NativeAccessModelCommandsTests
                     ltyp = "connector",
                     tsys = 1,
                     transit = 1,
-                    access = new { walk = false, bicycle = false, car = true, transit = false, truck = false, bus = false, rail = false },
-                    connection = new { tool = "network_node_access_v1", role = "centroid", subMode = "car", kind = "zone", source = "access", direction, forward_minutes = 2, backward_minutes = 3 }
+                    access = new { walk = false, bike = false, car = true, transit = false, truck = false, bus = false, rail = false },
+                    connection = new { method = "network_node_access_v1", role = "centroid", mode = "car", element = "zone", segment = "access", direction, forward_minutes = 2, backward_minutes = 3 }
                 }
             }));
         }
