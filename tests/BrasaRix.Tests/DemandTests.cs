@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using BrasaRix.Desktop;
 using Microsoft.Data.Sqlite;
 using Xunit;
@@ -87,6 +88,37 @@ public sealed class DemandTests
         Assert.Equal(Math.Log(0.5), fit.GetProperty("model").GetProperty("coefficients")[0].GetProperty("value").GetDouble(), 12);
     }
     [Fact]
+    public async Task BehaviouralCommandsRunThroughTheAgentOnAGuardedProject()
+    {
+        var path = Path.Combine(Folder(), "project");
+        var project = await BrasaRixProjectStore.CreateAsync(path, "behavioural-agent", "Behavioural agent", Json(new { zones = new[] { new { properties = new { id = "a" } } } }));
+        File.WriteAllText(Path.Combine(path, "interviews.csv"), "person,mode\n1,car\n2,bus\n");
+        var outside = Path.Combine(Folder(), "outside.csv");
+        File.WriteAllText(outside, "person,mode\n1,car\n");
+        await using var agent = new BrasaRixNativeAgentService();
+        var guard = new JsonObject { ["projectPath"] = path, ["expectedProjectId"] = project.ProjectId, ["expectedRevision"] = project.Revision };
+        async Task<JsonElement> Tool(string name, params (string Key, JsonNode? Value)[] extra)
+        {
+            var arguments = (JsonObject)guard.DeepClone();
+            foreach (var (key, value) in extra) arguments[key] = value;
+            return (await agent.TryDispatchAsync(name, Json(arguments))).Result;
+        }
+        string Code(JsonElement reply) => reply.GetProperty("error").GetProperty("code").GetString()!;
+        var started = await Tool("start_behavioural_synthetic_validation");
+        JsonElement job;
+        do { await Task.Delay(20); job = await Tool("get_behavioural_analysis", ("jobId", started.GetProperty("jobId").GetString())); } while (job.GetProperty("status").GetString() == "running");
+        Assert.Equal("completed", job.GetProperty("result").GetProperty("calibrationStatus").GetString());
+        var inspected = await Tool("inspect_demand_model_source", ("sourcePath", Path.Combine(path, "interviews.csv")));
+        Assert.Equal("interviews.csv", inspected.GetProperty("source").GetProperty("relativePath").GetString());
+        Assert.Equal("invalid_demand_source_path", Code(await Tool("inspect_demand_model_source", ("sourcePath", outside))));
+        Assert.Equal("invalid_model_family", Code(await Tool("start_demand_model_calibration", ("modelFamily", "unknown"))));
+        Assert.Equal("invalid_demand_source_selection", Code(await Tool("start_demand_model_calibration", ("modelFamily", "mode_choice"))));
+        Assert.Equal("invalid_source_mapping_selection", Code(await Tool("start_behavioural_mode_choice_calibration", ("sourcePath", Path.Combine(path, "interviews.csv")))));
+        guard["expectedRevision"] = project.Revision + 1;
+        Assert.Equal("project_precondition_failed", Code(await Tool("list_demand_model_reports")));
+    }
+
+    [Fact]
     public async Task ElasticCatalogOffersOnlyCompleteFreightTotalsAndRefusesAStaleProject()
     {
         var path = Path.Combine(Folder(), "project");
@@ -107,6 +139,47 @@ public sealed class DemandTests
         Assert.Equal(0, catalog.GetProperty("drafts").GetArrayLength());
         var stale = new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision + 1 };
         await Assert.ThrowsAsync<InvalidOperationException>(() => ElasticPage.DispatchAsync(Json(new { projectPath = path, operation = "load", arguments = stale })));
+    }
+
+    [Fact]
+    public async Task AccessConnectorsSaveThroughTheRoutingAndEveryOtherEditIsRefused()
+    {
+        var path = Path.Combine(Folder(), "project");
+        object Point(double x) => new { type = "Point", coordinates = new[] { x, x } };
+        var project = await BrasaRixProjectStore.CreateAsync(path, "access-test", "Access", Json(new
+        {
+            nodes = new[] { new { properties = new { id = "z" }, geometry = Point(0) }, new { properties = new { id = "n" }, geometry = Point(.001) } },
+            zones = new[] { new { properties = new { id = "zone", node = "z" }, geometry = Point(0) } },
+            links = new[] { new { properties = new { id = "road", tail = "n", head = "z", ltyp = "road", leng = 150.0, sped = 30.0 } } },
+            ltyps = new { connector = new { walk = new { routing = 1 } } }, odmxs = new { },
+        }));
+        var guard = new JsonObject { ["projectPath"] = path, ["expectedProjectId"] = project.ProjectId, ["expectedRevision"] = project.Revision, ["role"] = "centroid" };
+        Task<JsonElement> Route(string command, JsonObject arguments) => DesktopCommandRouter.DispatchAsync(command, Json(arguments), null);
+        var source = (await Route("model_access_source", guard)).GetProperty("model");
+        JsonObject Edited(Action<JsonObject>? change = null)
+        {
+            var model = JsonNode.Parse(source.GetRawText())!.AsObject();
+            foreach (var forward in new[] { true, false })
+                model["links"]!.AsArray().Add(JsonSerializer.SerializeToNode(new
+                {
+                    type = "Feature", geometry = new { type = "LineString", coordinates = new[] { new[] { 0.0, 0.0 }, new[] { .001, .001 } } },
+                    properties = new { id = forward ? "a:f" : "a:b", tail = forward ? "z" : "n", head = forward ? "n" : "z", ltyp = "connector", leng = 150.0, sped = 5.0,
+                        access = new { walk = true, bike = false, car = false, transit = false, car_ltz = false, truck = false, moto = false },
+                        connection = new { method = "network_node_access_v1", role = "centroid", mode = "walk", element = "zone", segment = "a", direction = forward ? "forward" : "backward", forward_minutes = 2, backward_minutes = 2 } }
+                }));
+            change?.Invoke(model);
+            return model;
+        }
+        JsonObject With(JsonObject model) { var arguments = (JsonObject)guard.DeepClone(); arguments["model"] = model; return arguments; }
+        Assert.True((await Route("model_access_save", With(JsonNode.Parse(source.GetRawText())!.AsObject()))).GetProperty("noop").GetBoolean());
+        await Assert.ThrowsAsync<InvalidDataException>(() => Route("model_access_save", With(Edited(m => m["links"]![1]!["properties"]!["access"]!["car"] = true))));
+        await Assert.ThrowsAsync<InvalidDataException>(() => Route("model_access_save", With(Edited(m => m["links"]![0]!["properties"]!["sped"] = 50.0))));
+        await Assert.ThrowsAsync<InvalidDataException>(() => Route("model_access_save", With(Edited(m => m["links"]!.AsArray().RemoveAt(2)))));
+        var saved = await Route("model_access_save", With(Edited()));
+        Assert.True(saved.GetProperty("revision").GetInt64() > project.Revision);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Route("model_access_source", guard));
+        guard["expectedRevision"] = saved.GetProperty("revision").GetInt64();
+        Assert.Equal(3, (await Route("model_access_source", guard)).GetProperty("model").GetProperty("links").GetArrayLength());
     }
 
     [Fact]
