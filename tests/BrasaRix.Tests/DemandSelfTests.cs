@@ -103,6 +103,9 @@ public sealed class DemandSelfTests
         await MatrixNativeCommands.DispatchAsync("matrix_append", Json(new { projectPath = path, runId = run, encoding = "tuple-v1",
             rows = new object[][] { ["cars", 0, 1, 500.0, "value"], ["cars", 0, -1, null!, "complete"], ["cars", 1, -1, null!, "complete"] } }));
         await MatrixNativeCommands.DispatchAsync("matrix_complete", Json(new { projectPath = path, runId = run }));
+        var source = await MatrixNativeCommands.DispatchAsync("matrix_read_source", Json(new { projectPath = path, expectedRevision = project.Revision }));
+        Assert.Equal(2, source.GetProperty("model").GetProperty("zones").GetArrayLength());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => MatrixNativeCommands.DispatchAsync("matrix_read_source", Json(new { projectPath = path, expectedRevision = project.Revision + 1 })));
         var catalog = await MatrixNativeCommands.DispatchAsync("matrix_catalog", Json(new { projectPath = path }));
         Assert.Equal(500, catalog.GetProperty("runs").GetProperty("runs")[0].GetProperty("layers")[0].GetProperty("total").GetDouble());
         var window = await MatrixNativeCommands.DispatchAsync("matrix_window", Json(new { projectPath = path, runId = run, layerId = "cars", search = "Beta" }));

@@ -230,6 +230,28 @@ public sealed class DemandTests
         var compared = job.GetProperty("result");
         var exported = await Tool("choice_export", new { studyPath = root, studyId = compared.GetProperty("studyId").GetString(), revision = compared.GetProperty("revision").GetInt64(), format = "html" });
         Assert.Contains("Content-Security-Policy", File.ReadAllText(Path.Combine(root, exported.GetProperty("path").GetString()!)));
+        var current = guarded with { revision = compared.GetProperty("revision").GetInt64() };
+        var saved = await Tool("choice_results", current);
+        var result = await Tool("choice_result", current);
+        Assert.Equal("compare", saved.GetProperty("results")[0].GetProperty("kind").GetString());
+        Assert.Equal(Math.Log(0.5), result.GetProperty("report").GetProperty("constants").GetProperty("bus").GetDouble(), 12);
+        var supply = Path.Combine(parent, "supply");
+        var project = await BrasaRixProjectStore.CreateAsync(supply, "choice-supply", "Choice supply", Json(new { zones = new[] { new { properties = new { id = "a" } } } }));
+        var catalog = await Tool("choice_supply_catalog", new { current.studyPath, current.studyId, current.revision, projectPath = supply });
+        Assert.Equal(project.Revision, catalog.GetProperty("revision").GetInt64());
+    }
+
+    [Fact]
+    public async Task LabCalendarDaysListOnlyThisProjectsRunsAndNeedASavedEquilibrium()
+    {
+        var path = Path.Combine(Folder(), "project");
+        var project = await BrasaRixProjectStore.CreateAsync(path, "lab-days", "Lab days", Json(new { zones = new[] { new { properties = new { id = "a" } } } }));
+        JsonObject Guarded(JsonObject? extra = null) { extra ??= new(); extra["expectedProjectId"] = project.ProjectId; extra["expectedRevision"] = project.Revision; return extra; }
+        Task<JsonElement> Day(string operation, JsonObject arguments) => ElasticPage.DispatchAsync(Json(new { projectPath = path, operation, arguments }));
+        Assert.Equal(0, (await Day("day-catalog", Guarded())).GetArrayLength());
+        var settings = new JsonObject { ["name"] = "Week", ["start"] = "2026-11-17", ["end"] = "2026-11-18", ["dayLearn"] = .5, ["dayChange"] = .2, ["modeLearn"] = .5, ["modeChange"] = .2, ["events"] = new JsonArray() };
+        await Assert.ThrowsAsync<InvalidDataException>(() => Day("day-preview", Guarded(new() { ["staticRunId"] = "not-a-run", ["settings"] = settings })));
+        await Assert.ThrowsAnyAsync<IOException>(() => Day("day-preview", Guarded(new() { ["staticRunId"] = Guid.NewGuid().ToString("N"), ["settings"] = settings.DeepClone() })));
     }
 
     [Fact]
