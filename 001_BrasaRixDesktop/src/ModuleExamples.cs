@@ -163,7 +163,7 @@ var weights=Enumerable.Range(0,zones.Length).SelectMany(a=>Enumerable.Range(0,zo
  var updated=System.Text.Json.Nodes.JsonNode.Parse(model.GetRawText())!.AsObject();
  updated["odmxs"]=JsonSerializer.SerializeToNode(new System.Collections.Generic.Dictionary<string,object>{["car-day"]=new{name="ESEMPIO · persone auto/giorno",mode="car",matrix=new{run_id=run,speed_id="car-day",size=zones.Length}}});
  // The save is guarded by the revision read before the matrix run began.
- await MatrixNativeCommands.DispatchAsync("matrix_save_model",Json(new{project=p.ProjectDirectory,expectedRevision=p.Revision,model=updated}));
+ await MatrixNativeCommands.DispatchAsync("matrix_save_model",Json(new{projectPath=p.ProjectDirectory,expectedRevision=p.Revision,model=updated}));
  return run;
 }
 /// <summary>
