@@ -18,11 +18,12 @@ internal static partial class OsmPbfProjectImporterTests {
     /// Node n lies at longitude 12.3 + n/10, latitude 41.9; node 2 is a traffic signal. Way ids
     /// start at 10 and each way runs 1→2→3, or 1→2→3→2→1 with loop, which gives three segments
     /// that all touch the signal. The way carries a Unicode name with an embedded NUL, a left cycle
-    /// lane, a right track and a 5% incline; extra tags are applied last and win.
+    /// lane, a right track, a 5% incline and maxspeed 30 (the speed the import keeps over its road
+    /// type's own); extra tags are applied last and win.
     /// </summary>
     private static void WriteFixture(string path,int ways,string highway,string? oneway,bool loop=false,string? junction=null,string? onewayFoot=null,Dictionary<string,string>? extra=null) {
         var nodes=Enumerable.Range(1,3).Select(n=>new FixtureNode(n,12.3+n/10d,41.9,n==2?new() { ["highway"]="traffic_signals" }:null)).ToArray();
-        var tags=new Dictionary<string,string> { ["highway"]=highway,["name"]="Karl-Straße ÀÉ\0tail",["cycleway:left"]="lane",["cycleway:right"]="track",["incline"]="5%" };
+        var tags=new Dictionary<string,string> { ["highway"]=highway,["name"]="Karl-Straße ÀÉ\0tail",["cycleway:left"]="lane",["cycleway:right"]="track",["incline"]="5%",["maxspeed"]="30" };
         if(oneway!=null) tags["oneway"]=oneway;
         if(junction!=null) tags["junction"]=junction;
         if(onewayFoot!=null) tags["oneway:foot"]=onewayFoot;

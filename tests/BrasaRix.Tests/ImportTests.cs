@@ -218,6 +218,9 @@ public sealed class ImportTests
     }
 
     [Fact]
+    public Task RegionalExtractReuseArtifactsSelfTestPasses() => RegionalExtractReuseTests.VerifyArtifactsAsync(Temp());
+
+    [Fact]
     public Task EuropeanLauReaderSelfTestPasses() => WithDownloads(_ => EuropeanLauReaderSelfTest.RunAsync());
 
     [Fact]
@@ -250,7 +253,7 @@ public sealed class ImportTests
     });
 
     [Fact]
-    public void EuropeanAreaCatalogueChecksEachLevelsParentCode()
+    public async Task EuropeanAreaCatalogueChecksEachLevelsParentCode()
     {
         Assert.True(EuropeanAreaCatalogue.IsValidQuery(0, "") && EuropeanAreaCatalogue.IsValidQuery(2, "IT") && EuropeanAreaCatalogue.IsValidQuery(3, "ITF1") && EuropeanAreaCatalogue.IsValidQuery(4, "ITF14"));
         Assert.False(EuropeanAreaCatalogue.IsValidQuery(1, "I") || EuropeanAreaCatalogue.IsValidQuery(2, "ITF") || EuropeanAreaCatalogue.IsValidQuery(4, "ITF1"));
@@ -260,22 +263,25 @@ public sealed class ImportTests
         Assert.Empty(EuropeanAreaCatalogue.Options(4, "ZZ999"));
         using var selection = System.Text.Json.JsonDocument.Parse("{\"country\":\"ZZ\",\"region\":\"ZZ99\"}");
         Assert.Throws<InvalidDataException>(() => EuropeanAreaCatalogue.Members(selection.RootElement));
+        // The municipality items of a box are fetched only for a box whose minimum corner lies below its maximum one.
+        await Assert.ThrowsAsync<InvalidDataException>(() => DesktopCommandRouter.DispatchAsync("fetch_european_lau_items",
+            System.Text.Json.JsonSerializer.SerializeToElement(new { bbox = new[] { 13.0, 41.0, 12.0, 42.0 } }), null));
     }
 
     [Fact]
-    public Task AdministrativeAreaResolvesACustomFootprintThroughTheZoningDispatcher() => WithDownloads(async root =>
+    public Task AdministrativeAreaResolvesACustomFootprintThroughTheDesktopRouting() => WithDownloads(async root =>
     {
         System.Text.Json.JsonElement Args(object value) => System.Text.Json.JsonSerializer.SerializeToElement(value);
         var polygon = new { type = "Polygon", coordinates = new[] { new[] { new[] { 10.0, 40.0 }, new[] { 11.0, 40.0 }, new[] { 11.0, 41.0 }, new[] { 10.0, 40.0 } } } };
         var request = Args(new { selection = new { countryCode = "IT", regionCode = "ITF1" }, study = new { geometry = polygon } });
-        var resolved = await AutomaticZoningService.DispatchAsync("resolve_administrative_area", request, null);
+        var resolved = await DesktopCommandRouter.DispatchAsync("resolve_administrative_area", request, null);
         Assert.True(resolved.GetProperty("ok").GetBoolean());
         Assert.Equal("custom", Assert.Single(resolved.GetProperty("municipalities").GetProperty("features").EnumerateArray()).GetProperty("properties").GetProperty("source").GetString());
         // The same request is answered again from the administrative area cache.
-        Assert.True(System.Text.Json.JsonElement.DeepEquals(resolved, await AutomaticZoningService.DispatchAsync("resolve_administrative_area", request, null)));
+        Assert.True(System.Text.Json.JsonElement.DeepEquals(resolved, await DesktopCommandRouter.DispatchAsync("resolve_administrative_area", request, null)));
         // Codes that are not plain identifiers never reach the runtime; an area the runtime cannot resolve is refused.
-        await Assert.ThrowsAsync<InvalidDataException>(() => AutomaticZoningService.DispatchAsync("resolve_administrative_area", Args(new { selection = new { regionCode = "../IT" } }), null));
-        await Assert.ThrowsAsync<InvalidDataException>(() => AutomaticZoningService.DispatchAsync("resolve_administrative_area", Args(new { selection = new { regionCode = "ITF1" } }), null));
+        await Assert.ThrowsAsync<InvalidDataException>(() => DesktopCommandRouter.DispatchAsync("resolve_administrative_area", Args(new { selection = new { regionCode = "../IT" } }), null));
+        await Assert.ThrowsAsync<InvalidDataException>(() => DesktopCommandRouter.DispatchAsync("resolve_administrative_area", Args(new { selection = new { regionCode = "ITF1" } }), null));
     });
 
     [Fact]
@@ -292,12 +298,12 @@ public sealed class ImportTests
             WriteTinyPbf(local);
             var project = Path.Combine(root, "guided");
             var steps = new List<string>();
-            // The steps go where the desktop routing sends them; the project is created without the user's recent-project list.
+            // The zoning steps go through the desktop routing; the project is created without the user's recent-project list, and
+            // the tiny source is cut by the study-area cut, since the routing's verified regional import refuses so short a file.
             async Task<object> Dispatch(string command, System.Text.Json.JsonElement arguments)
             {
                 steps.Add(command);
-                if (AutomaticZoningService.Handles(command)) return await AutomaticZoningService.DispatchAsync(command, arguments, null);
-                if (AutomaticZoningInputStaging.Handles(command)) return await AutomaticZoningInputStaging.DispatchAsync(command, arguments);
+                if (AutomaticZoningService.Handles(command) || AutomaticZoningInputStaging.Handles(command)) return await DesktopCommandRouter.DispatchAsync(command, arguments, null);
                 return command switch
                 {
                     "create_project" => await BrasaRixProjectStore.CreateAsync(arguments.GetProperty("projectPath").GetString()!, "guided", "Guided", arguments.GetProperty("model")),
@@ -315,7 +321,7 @@ public sealed class ImportTests
                 "complete_automatic_zoning_input", "build_automatic_zoning"], steps);
             Assert.True(File.Exists(Path.Combine(project, "reports", "automatic-zoning", "zoning-test", "result.json")));
             // A finished run can no longer be cancelled.
-            var cancel = System.Text.Json.JsonSerializer.SerializeToElement(GuidedModelProcess.Cancel(System.Text.Json.JsonSerializer.SerializeToElement(new { runId = "guided-test" })));
+            var cancel = await DesktopCommandRouter.DispatchAsync("cancel_desktop_guided_model", System.Text.Json.JsonSerializer.SerializeToElement(new { runId = "guided-test" }), null);
             Assert.False(cancel.GetProperty("cancellationRequested").GetBoolean());
         }
         finally
@@ -389,7 +395,9 @@ public sealed class ImportTests
     {
         var project = Directory.CreateDirectory(Path.Combine(root, "project")).FullName;
         var geometry = System.Text.Json.JsonSerializer.SerializeToElement(new { type = "Polygon", coordinates = new[] { new[] { new[] { 12.3, 41.8 }, new[] { 12.7, 41.8 }, new[] { 12.7, 42.0 }, new[] { 12.3, 41.8 } } } });
-        Task Import(string region, string source) => BrasaRixProjectStore.ImportRegionalPbfAsync(project, region, geometry, localSourcePath: source);
+        // The page's prepare_regional_pbf_study_area reaches the verified regional import through the desktop routing.
+        Task Import(string region, string source) => DesktopCommandRouter.DispatchAsync("prepare_regional_pbf_study_area",
+            System.Text.Json.JsonSerializer.SerializeToElement(new { projectPath = project, region, geometry, localSourcePath = source }), null);
         var sud = Path.Combine(root, "sud-latest.osm.pbf");
         WriteTinyPbf(sud);
         // A region no extract covers, another region's file, a missing file and a file too short to be a regional extract.
