@@ -390,6 +390,55 @@ public sealed class ImportTests
         Assert.Equal(before.Revision, (await BrasaRixProjectStore.LoadAsync(authored)).Revision);
     }
 
+    /// <summary>
+    /// The road catalogue self-test on a configuration this test writes where the web front end keeps its own: the shared
+    /// road types (tertiary as a 1600 veh/h a lane collector) and two functional cases, a provincial road promoted by its
+    /// Italian name and a private one left as it is.
+    /// </summary>
+    [Fact]
+    public async Task OsmRoadCatalogSelfTestPasses()
+    {
+        var root = Temp();
+        var configuration = Directory.CreateDirectory(Path.Combine(root, "evteria", "TransportModel", "Configuration")).FullName;
+        object Road(string id, string deck, double speed, double capacity) => new { id, deck, fund = new { sped = speed, capa = capacity }, car = new { routing = 1 } };
+        await File.WriteAllTextAsync(Path.Combine(configuration, "settings.json"), System.Text.Json.JsonSerializer.Serialize(new { procedure_parameters = new { import_network = new { road_types = new Dictionary<string, object>
+        {
+            ["secondary"] = Road("secondary", "links_secondary", 50, 1800), ["secondary_link"] = Road("secondary_link", "links_secondary", 40, 1800),
+            ["tertiary"] = Road("tertiary", "links_collector", 30, 1600), ["tertiary_link"] = Road("tertiary_link", "links_collector", 30, 1600),
+            ["unclassified"] = Road("unclassified", "links_road", 30, 1200),
+        } } } }));
+        await File.WriteAllTextAsync(Path.Combine(configuration, "osm-road-function-cases.json"), System.Text.Json.JsonSerializer.Serialize(new { cases = new object[]
+        {
+            new { id = "provincial-name", tags = new Dictionary<string, string> { ["highway"] = "unclassified", ["name"] = "Strada Provinciale 12" }, type = "osm_secondary_unclassified", studyCountry = "IT" },
+            new { id = "private-reference", tags = new Dictionary<string, string> { ["highway"] = "tertiary", ["ref"] = "SP 3", ["access"] = "private" }, type = "tertiary", studyCountry = "IT" },
+        } }));
+        await OsmPbfProjectImporterTests.RunCatalogAsync(root, Path.Combine(root, "evteria"));
+    }
+
+    /// <summary>
+    /// The turn self-test on cases this test writes where the web front end keeps its own: three residential roads meet at
+    /// node 2. A mandatory straight-on turn prohibits the other exits and a via-way relation stays unresolved; a plain
+    /// no_left_turn prohibits its one movement.
+    /// </summary>
+    [Fact]
+    public async Task OsmTurnRestrictionSelfTestPasses()
+    {
+        var root = Temp();
+        var cases = Directory.CreateDirectory(Path.Combine(root, "evteria", "Tests", "TransportModel")).FullName;
+        var road = new { highway = "residential" };
+        object[] ways = [new { id = 10, nodes = new[] { 1, 2 }, tags = road }, new { id = 11, nodes = new[] { 2, 3 }, tags = road }, new { id = 12, nodes = new[] { 2, 4 }, tags = road }];
+        static object Relation(int id, string restriction, string viaType, int via, int to) => new { id, tags = new { type = "restriction", restriction },
+            members = new[] { new { type = "way", @ref = 10, role = "from" }, new { type = viaType, @ref = via, role = "via" }, new { type = "way", @ref = to, role = "to" } } };
+        await File.WriteAllTextAsync(Path.Combine(cases, "osm_turn_restriction_cases.json"), System.Text.Json.JsonSerializer.Serialize(new { cases = new object[]
+        {
+            new { id = "only_straight_on", ways, relations = new[] { Relation(100, "only_straight_on", "node", 2, 11), Relation(101, "no_left_turn", "way", 12, 11) },
+                turns = new[] { new object[] { "1", "2", "3", -2 } }, reasons = new[] { "unsupported_members" }, expanded_turns = new[] { new[] { "1", "2", "1" }, new[] { "1", "2", "4" } } },
+            new { id = "no_left_turn", ways, relations = new[] { Relation(100, "no_left_turn", "node", 2, 12) },
+                turns = new[] { new object[] { "1", "2", "4", -1 } }, reasons = Array.Empty<string>(), expanded_turns = new[] { new[] { "1", "2", "4" } } },
+        } }));
+        await OsmPbfProjectImporterTests.RunTurnRestrictionsAsync(root, Path.Combine(root, "evteria"));
+    }
+
     [Fact]
     public Task VerifiedRegionalExtractRefusesUnfitLocalSources() => WithDownloads(async root =>
     {
