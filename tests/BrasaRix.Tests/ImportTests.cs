@@ -218,6 +218,9 @@ public sealed class ImportTests
     }
 
     [Fact]
+    public Task RegionalExtractReuseArtifactsSelfTestPasses() => RegionalExtractReuseTests.VerifyArtifactsAsync(Temp());
+
+    [Fact]
     public Task EuropeanLauReaderSelfTestPasses() => WithDownloads(_ => EuropeanLauReaderSelfTest.RunAsync());
 
     [Fact]
@@ -250,7 +253,7 @@ public sealed class ImportTests
     });
 
     [Fact]
-    public void EuropeanAreaCatalogueChecksEachLevelsParentCode()
+    public async Task EuropeanAreaCatalogueChecksEachLevelsParentCode()
     {
         Assert.True(EuropeanAreaCatalogue.IsValidQuery(0, "") && EuropeanAreaCatalogue.IsValidQuery(2, "IT") && EuropeanAreaCatalogue.IsValidQuery(3, "ITF1") && EuropeanAreaCatalogue.IsValidQuery(4, "ITF14"));
         Assert.False(EuropeanAreaCatalogue.IsValidQuery(1, "I") || EuropeanAreaCatalogue.IsValidQuery(2, "ITF") || EuropeanAreaCatalogue.IsValidQuery(4, "ITF1"));
@@ -260,22 +263,25 @@ public sealed class ImportTests
         Assert.Empty(EuropeanAreaCatalogue.Options(4, "ZZ999"));
         using var selection = System.Text.Json.JsonDocument.Parse("{\"country\":\"ZZ\",\"region\":\"ZZ99\"}");
         Assert.Throws<InvalidDataException>(() => EuropeanAreaCatalogue.Members(selection.RootElement));
+        // The municipality items of a box are fetched only for a box whose minimum corner lies below its maximum one.
+        await Assert.ThrowsAsync<InvalidDataException>(() => DesktopCommandRouter.DispatchAsync("fetch_european_lau_items",
+            System.Text.Json.JsonSerializer.SerializeToElement(new { bbox = new[] { 13.0, 41.0, 12.0, 42.0 } }), null));
     }
 
     [Fact]
-    public Task AdministrativeAreaResolvesACustomFootprintThroughTheZoningDispatcher() => WithDownloads(async root =>
+    public Task AdministrativeAreaResolvesACustomFootprintThroughTheDesktopRouting() => WithDownloads(async root =>
     {
         System.Text.Json.JsonElement Args(object value) => System.Text.Json.JsonSerializer.SerializeToElement(value);
         var polygon = new { type = "Polygon", coordinates = new[] { new[] { new[] { 10.0, 40.0 }, new[] { 11.0, 40.0 }, new[] { 11.0, 41.0 }, new[] { 10.0, 40.0 } } } };
         var request = Args(new { selection = new { countryCode = "IT", regionCode = "ITF1" }, study = new { geometry = polygon } });
-        var resolved = await AutomaticZoningService.DispatchAsync("resolve_administrative_area", request, null);
+        var resolved = await DesktopCommandRouter.DispatchAsync("resolve_administrative_area", request, null);
         Assert.True(resolved.GetProperty("ok").GetBoolean());
         Assert.Equal("custom", Assert.Single(resolved.GetProperty("municipalities").GetProperty("features").EnumerateArray()).GetProperty("properties").GetProperty("source").GetString());
         // The same request is answered again from the administrative area cache.
-        Assert.True(System.Text.Json.JsonElement.DeepEquals(resolved, await AutomaticZoningService.DispatchAsync("resolve_administrative_area", request, null)));
+        Assert.True(System.Text.Json.JsonElement.DeepEquals(resolved, await DesktopCommandRouter.DispatchAsync("resolve_administrative_area", request, null)));
         // Codes that are not plain identifiers never reach the runtime; an area the runtime cannot resolve is refused.
-        await Assert.ThrowsAsync<InvalidDataException>(() => AutomaticZoningService.DispatchAsync("resolve_administrative_area", Args(new { selection = new { regionCode = "../IT" } }), null));
-        await Assert.ThrowsAsync<InvalidDataException>(() => AutomaticZoningService.DispatchAsync("resolve_administrative_area", Args(new { selection = new { regionCode = "ITF1" } }), null));
+        await Assert.ThrowsAsync<InvalidDataException>(() => DesktopCommandRouter.DispatchAsync("resolve_administrative_area", Args(new { selection = new { regionCode = "../IT" } }), null));
+        await Assert.ThrowsAsync<InvalidDataException>(() => DesktopCommandRouter.DispatchAsync("resolve_administrative_area", Args(new { selection = new { regionCode = "ITF1" } }), null));
     });
 
     [Fact]
@@ -292,12 +298,12 @@ public sealed class ImportTests
             WriteTinyPbf(local);
             var project = Path.Combine(root, "guided");
             var steps = new List<string>();
-            // The steps go where the desktop routing sends them; the project is created without the user's recent-project list.
+            // The zoning steps go through the desktop routing; the project is created without the user's recent-project list, and
+            // the tiny source is cut by the study-area cut, since the routing's verified regional import refuses so short a file.
             async Task<object> Dispatch(string command, System.Text.Json.JsonElement arguments)
             {
                 steps.Add(command);
-                if (AutomaticZoningService.Handles(command)) return await AutomaticZoningService.DispatchAsync(command, arguments, null);
-                if (AutomaticZoningInputStaging.Handles(command)) return await AutomaticZoningInputStaging.DispatchAsync(command, arguments);
+                if (AutomaticZoningService.Handles(command) || AutomaticZoningInputStaging.Handles(command)) return await DesktopCommandRouter.DispatchAsync(command, arguments, null);
                 return command switch
                 {
                     "create_project" => await BrasaRixProjectStore.CreateAsync(arguments.GetProperty("projectPath").GetString()!, "guided", "Guided", arguments.GetProperty("model")),
@@ -315,7 +321,7 @@ public sealed class ImportTests
                 "complete_automatic_zoning_input", "build_automatic_zoning"], steps);
             Assert.True(File.Exists(Path.Combine(project, "reports", "automatic-zoning", "zoning-test", "result.json")));
             // A finished run can no longer be cancelled.
-            var cancel = System.Text.Json.JsonSerializer.SerializeToElement(GuidedModelProcess.Cancel(System.Text.Json.JsonSerializer.SerializeToElement(new { runId = "guided-test" })));
+            var cancel = await DesktopCommandRouter.DispatchAsync("cancel_desktop_guided_model", System.Text.Json.JsonSerializer.SerializeToElement(new { runId = "guided-test" }), null);
             Assert.False(cancel.GetProperty("cancellationRequested").GetBoolean());
         }
         finally
@@ -384,12 +390,63 @@ public sealed class ImportTests
         Assert.Equal(before.Revision, (await BrasaRixProjectStore.LoadAsync(authored)).Revision);
     }
 
+    /// <summary>
+    /// The road catalogue self-test on a configuration this test writes where the web front end keeps its own: the shared
+    /// road types (tertiary as a 1600 veh/h a lane collector) and two functional cases, a provincial road promoted by its
+    /// Italian name and a private one left as it is.
+    /// </summary>
+    [Fact]
+    public async Task OsmRoadCatalogSelfTestPasses()
+    {
+        var root = Temp();
+        var configuration = Directory.CreateDirectory(Path.Combine(root, "evteria", "TransportModel", "Configuration")).FullName;
+        object Road(string id, string deck, double speed, double capacity) => new { id, deck, fund = new { sped = speed, capa = capacity }, car = new { routing = 1 } };
+        await File.WriteAllTextAsync(Path.Combine(configuration, "settings.json"), System.Text.Json.JsonSerializer.Serialize(new { procedure_parameters = new { import_network = new { road_types = new Dictionary<string, object>
+        {
+            ["secondary"] = Road("secondary", "links_secondary", 50, 1800), ["secondary_link"] = Road("secondary_link", "links_secondary", 40, 1800),
+            ["tertiary"] = Road("tertiary", "links_collector", 30, 1600), ["tertiary_link"] = Road("tertiary_link", "links_collector", 30, 1600),
+            ["unclassified"] = Road("unclassified", "links_road", 30, 1200),
+        } } } }));
+        await File.WriteAllTextAsync(Path.Combine(configuration, "osm-road-function-cases.json"), System.Text.Json.JsonSerializer.Serialize(new { cases = new object[]
+        {
+            new { id = "provincial-name", tags = new Dictionary<string, string> { ["highway"] = "unclassified", ["name"] = "Strada Provinciale 12" }, type = "osm_secondary_unclassified", studyCountry = "IT" },
+            new { id = "private-reference", tags = new Dictionary<string, string> { ["highway"] = "tertiary", ["ref"] = "SP 3", ["access"] = "private" }, type = "tertiary", studyCountry = "IT" },
+        } }));
+        await OsmPbfProjectImporterTests.RunCatalogAsync(root, Path.Combine(root, "evteria"));
+    }
+
+    /// <summary>
+    /// The turn self-test on cases this test writes where the web front end keeps its own: three residential roads meet at
+    /// node 2. A mandatory straight-on turn prohibits the other exits and a via-way relation stays unresolved; a plain
+    /// no_left_turn prohibits its one movement.
+    /// </summary>
+    [Fact]
+    public async Task OsmTurnRestrictionSelfTestPasses()
+    {
+        var root = Temp();
+        var cases = Directory.CreateDirectory(Path.Combine(root, "evteria", "Tests", "TransportModel")).FullName;
+        var road = new { highway = "residential" };
+        object[] ways = [new { id = 10, nodes = new[] { 1, 2 }, tags = road }, new { id = 11, nodes = new[] { 2, 3 }, tags = road }, new { id = 12, nodes = new[] { 2, 4 }, tags = road }];
+        static object Relation(int id, string restriction, string viaType, int via, int to) => new { id, tags = new { type = "restriction", restriction },
+            members = new[] { new { type = "way", @ref = 10, role = "from" }, new { type = viaType, @ref = via, role = "via" }, new { type = "way", @ref = to, role = "to" } } };
+        await File.WriteAllTextAsync(Path.Combine(cases, "osm_turn_restriction_cases.json"), System.Text.Json.JsonSerializer.Serialize(new { cases = new object[]
+        {
+            new { id = "only_straight_on", ways, relations = new[] { Relation(100, "only_straight_on", "node", 2, 11), Relation(101, "no_left_turn", "way", 12, 11) },
+                turns = new[] { new object[] { "1", "2", "3", -2 } }, reasons = new[] { "unsupported_members" }, expanded_turns = new[] { new[] { "1", "2", "1" }, new[] { "1", "2", "4" } } },
+            new { id = "no_left_turn", ways, relations = new[] { Relation(100, "no_left_turn", "node", 2, 12) },
+                turns = new[] { new object[] { "1", "2", "4", -1 } }, reasons = Array.Empty<string>(), expanded_turns = new[] { new[] { "1", "2", "4" } } },
+        } }));
+        await OsmPbfProjectImporterTests.RunTurnRestrictionsAsync(root, Path.Combine(root, "evteria"));
+    }
+
     [Fact]
     public Task VerifiedRegionalExtractRefusesUnfitLocalSources() => WithDownloads(async root =>
     {
         var project = Directory.CreateDirectory(Path.Combine(root, "project")).FullName;
         var geometry = System.Text.Json.JsonSerializer.SerializeToElement(new { type = "Polygon", coordinates = new[] { new[] { new[] { 12.3, 41.8 }, new[] { 12.7, 41.8 }, new[] { 12.7, 42.0 }, new[] { 12.3, 41.8 } } } });
-        Task Import(string region, string source) => BrasaRixProjectStore.ImportRegionalPbfAsync(project, region, geometry, localSourcePath: source);
+        // The page's prepare_regional_pbf_study_area reaches the verified regional import through the desktop routing.
+        Task Import(string region, string source) => DesktopCommandRouter.DispatchAsync("prepare_regional_pbf_study_area",
+            System.Text.Json.JsonSerializer.SerializeToElement(new { projectPath = project, region, geometry, localSourcePath = source }), null);
         var sud = Path.Combine(root, "sud-latest.osm.pbf");
         WriteTinyPbf(sud);
         // A region no extract covers, another region's file, a missing file and a file too short to be a regional extract.
