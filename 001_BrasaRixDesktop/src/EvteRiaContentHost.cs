@@ -344,6 +344,18 @@ sealed partial class EvteRiaContentHost : IAsyncDisposable
                 await context.Response.WriteAsync(context.Request.Path.Value.EndsWith(".json") ? DesktopSimulationRuntime.Settings(source)
                     : DesktopSimulationRuntime.BrowserScript(source, context.Request.Path.Value.EndsWith("SimulationModels.js")), cancellationToken);
             }
+            else if (context.Request.Path.Value is "/GIS/DataSources/OSM.js" or "/TransportModel/ImportOSM.js" &&
+                     File.Exists(Path.Combine(evteRiaRoot, context.Request.Path.Value[1..])))
+            {
+                // The OSM form and importer are served composed for the desktop, as
+                // RoadOnlyConstructionTests composes them: the road-only option and the native
+                // regional extract preparation. A changed anchor fails the request loudly.
+                var source = await File.ReadAllTextAsync(Path.Combine(evteRiaRoot, context.Request.Path.Value[1..]), cancellationToken);
+                context.Response.ContentType = "text/javascript; charset=utf-8";
+                context.Response.Headers.CacheControl = "no-store";
+                await context.Response.WriteAsync(context.Request.Path.Value == "/GIS/DataSources/OSM.js" ? RoadOnlyConstruction.ComposeOptions(source)
+                    : OsmImportResponse.Compose(source), cancellationToken);
+            }
             else if (context.Request.Path.StartsWithSegments("/results-studio", out var resource) &&
                      resource.Value is { Length: > 1 } name && name.IndexOf('/', 1) < 0)
             {

@@ -257,6 +257,23 @@ public sealed class StartTests
     }
 
     [Fact]
+    public Task ContentHostServesTheOsmFormAndImporterComposed() => InTemp("osm-scripts", async root =>
+    {
+        File.Copy(Path.Combine(ShellTests.EvteRiaRoot, "index.html"), Path.Combine(root, "index.html"));
+        Directory.CreateDirectory(Path.Combine(root, "GIS", "DataSources"));
+        Directory.CreateDirectory(Path.Combine(root, "TransportModel"));
+        File.WriteAllText(Path.Combine(root, "GIS", "DataSources", "OSM.js"), "const schema = [\r\n      {\r\n        id: \"osmTransportNetwork\",\r\n      }];\r\nconst popup = {buttons: guidedStudyArea ? [{text: \"#Import\"}] : []};\r\n");
+        File.WriteAllText(Path.Combine(root, "TransportModel", "ImportOSM.js"), "async function importOSM(tag, callBack) {}\n");
+        await using var host = await EvteRiaContentHost.StartAsync(root);
+        using var client = new HttpClient { BaseAddress = host.BaseAddress };
+        var form = await client.GetStringAsync("/GIS/DataSources/OSM.js");
+        Assert.Contains("id: \"osmRoadOnly\"", form);
+        Assert.Contains("openBrasaRixConstructionOptions", form);
+        // An importer without the regional extract anchors fails rather than being served unpatched.
+        Assert.Equal(System.Net.HttpStatusCode.InternalServerError, (await client.GetAsync("/TransportModel/ImportOSM.js")).StatusCode);
+    });
+
+    [Fact]
     public Task ContentHostServesAnOpenedEvteRiaLab() => InTemp("evteria-lab", async folder =>
     {
         var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "lab-host", "Lab host", Json(new { }));
