@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using BrasaRix.Desktop;
 using Xunit;
 
@@ -8,7 +9,7 @@ namespace BrasaRix.Tests;
 public sealed class ResultsTests
 {
     [Fact]
-    public async Task ResultsStoreSelfTestRunsUpToTheMapStyleTools()
+    public async Task ResultsStoreSelfTestRunsUpToTheMapStyleToolsAndItsPresentationChecksPass()
     {
         string folder = Directory.CreateTempSubdirectory("results-store").FullName;
         try
@@ -17,6 +18,29 @@ public sealed class ResultsTests
             // discovery pass; the map style read sends a layer where the presentation reads a scope.
             var stop = await Assert.ThrowsAsync<KeyNotFoundException>(() => ResultsStoreTests.RunAsync(folder));
             Assert.Contains("SimulationPresentation", stop.StackTrace);
+            // Its presentation checks, on the project it left: once the page has saved the layer
+            // visibility (a visibility-only save keeps the revision), visibility saves keep the
+            // results current, recovery restores them and network or model edits invalidate them.
+            string reference = Path.Combine(Directory.GetDirectories(folder, "results-*").Single(), "project");
+            var loaded = await BrasaRixProjectStore.LoadAsync(reference);
+            var model = JsonNode.Parse(loaded.Model.GetRawText())!;
+            (model["infos"] ??= new JsonObject())["visible"] = new JsonObject { ["roads"] = true };
+            Assert.Equal(loaded.Revision, (await BrasaRixProjectStore.SaveModelAsync(reference, JsonSerializer.SerializeToElement(model), loaded.Revision, null, default, false, true)).Revision);
+            await ResultsPresentationTests.RunAsync(reference, folder);
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public async Task ResponsivenessAuditRunsUpToTheSavedPageStorageCheck()
+    {
+        string folder = Directory.CreateTempSubdirectory("responsiveness").FullName;
+        try
+        {
+            // The six services return at once on a locked project and finish off the caller's
+            // context; saved maps page completely; a page asking for another storage is served.
+            var stop = await Assert.ThrowsAsync<Exception>(() => ResponsivenessAuditTests.RunAsync(folder));
+            Assert.Equal("Invalid saved page accepted.", stop.Message);
         }
         finally { Directory.Delete(folder, true); }
     }
