@@ -100,6 +100,67 @@ public sealed class ResultsTests
     }
 
     [Fact]
+    public async Task ArcResultsPageFiltersOrdersAndRefusesUnknownColumns()
+    {
+        string output = Directory.CreateTempSubdirectory("arc-results").FullName, path = Path.Combine(output, "project");
+        try
+        {
+            var project = await SavedLuceRun.CreateAsync(path);
+            string runId = (await AssignmentNativeCommands.DispatchAsync("assignment_catalog", JsonSerializer.SerializeToElement(new { projectPath = path }))).GetProperty("runs")[0].GetProperty("runId").GetString()!;
+            Task<JsonElement> Page(object filters, object order, int length = 10) => ResultsStore.DispatchAsync(path, "arc_results_page", JsonSerializer.SerializeToElement(new
+            {
+                expectedProjectId = project.ProjectId, expectedRevision = project.Revision, runId, draw = 3, start = 0, length, filters, order
+            }));
+            var all = await Page(new { }, new[] { new { column = 1, dir = "desc" } });
+            var flows = all.GetProperty("data").EnumerateArray().Select(row => row.GetProperty("flow").GetDouble()).ToArray();
+            Assert.Equal(4, all.GetProperty("recordsTotal").GetInt64());
+            Assert.Equal(flows.OrderByDescending(flow => flow), flows);
+            Assert.Equal(3, all.GetProperty("draw").GetInt32());
+            // The short route's two arcs carry the most and are the overloaded ones; a flow bound
+            // and the overloaded text filter keep them alone, counted out of all four.
+            var busy = await Page(new { flow = new { min = flows[1] }, overloaded = "TRUE" }, Array.Empty<object>(), 1);
+            Assert.Equal((4, 2), (busy.GetProperty("recordsTotal").GetInt64(), busy.GetProperty("recordsFiltered").GetInt64()));
+            Assert.True(busy.GetProperty("data").EnumerateArray().Single().GetProperty("overloaded").GetBoolean());
+            await Assert.ThrowsAsync<InvalidDataException>(() => Page(new { name = "ab" }, Array.Empty<object>()));
+            await Assert.ThrowsAsync<InvalidDataException>(() => Page(new { }, new[] { new { column = 1, dir = "up" } }));
+            await Assert.ThrowsAsync<InvalidDataException>(() => Page(new { }, Array.Empty<object>(), 1001));
+        }
+        finally { try { Directory.Delete(output, true); } catch (IOException) { } }
+    }
+
+    [Fact]
+    public async Task RoadElementSelectionsOfASavedRunAreFoundSavedListedAndDetailed()
+    {
+        string output = Directory.CreateTempSubdirectory("road-elements").FullName, path = Path.Combine(output, "project");
+        try
+        {
+            var project = await SavedLuceRun.CreateAsync(path);
+            string runId = (await AssignmentNativeCommands.DispatchAsync("assignment_catalog", JsonSerializer.SerializeToElement(new { projectPath = path }))).GetProperty("runs")[0].GetProperty("runId").GetString()!;
+            Task<JsonElement> Road(string command, object more)
+            {
+                var args = JsonNode.Parse(JsonSerializer.Serialize(more))!.AsObject();
+                args["expectedProjectId"] = project.ProjectId; args["expectedRevision"] = project.Revision; args["method"] = "static"; args["runId"] = runId;
+                return ResultsStore.DispatchAsync(path, "road_elements_" + command, JsonSerializer.SerializeToElement(args));
+            }
+            var found = (await Road("search", new { kind = "link", query = "AB" })).GetProperty("items");
+            string key = Assert.Single(found.EnumerateArray()).GetProperty("key").GetString()!;
+            // A saved selection keeps its trimmed name and one item a repeated element; it is
+            // listed current for this run, and its element details carry the run's arc flow.
+            var saved = (await Road("save", new { name = "  Short route  ", items = new[] { new { kind = "link", key }, new { kind = "link", key } } })).GetProperty("selection");
+            Assert.Equal(("Short route", 1), (saved.GetProperty("name").GetString(), saved.GetProperty("items").GetArrayLength()));
+            var listed = Assert.Single((await Road("catalog", new { })).GetProperty("selections").EnumerateArray());
+            Assert.False(listed.GetProperty("stale").GetBoolean());
+            var detail = (await Road("detail", new { kind = "link", key, selectionId = saved.GetProperty("id").GetString() })).GetProperty("detail");
+            Assert.True(Assert.Single(detail.GetProperty("arcs").EnumerateArray()).GetProperty("flow").GetDouble() > 1000);
+            // No link runs b to a; an empty name and an unknown method are refused.
+            Assert.Equal(JsonValueKind.Null, (await Road("opposite", new { key })).GetProperty("item").ValueKind);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Road("save", new { name = " ", items = new[] { new { kind = "link", key } } }));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => ResultsStore.DispatchAsync(path, "road_elements_search", JsonSerializer.SerializeToElement(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, method = "other", kind = "link", query = "ab" })));
+        }
+        finally { try { Directory.Delete(output, true); } catch (IOException) { } }
+    }
+
+    [Fact]
     public async Task ReportSchemaAnswersAndPreparationChecksRevisionAndLanguage()
     {
         await using var agent = new BrasaRixNativeAgentService();
