@@ -161,7 +161,7 @@ public sealed class ResultsTests
     }
 
     [Fact]
-    public async Task ReportSchemaAnswersAndPreparationChecksRevisionAndLanguage()
+    public async Task ReportSchemaAnswersPreparationChecksRevisionAndLanguageAndRenderChecksItsEvidence()
     {
         await using var agent = new BrasaRixNativeAgentService();
         var result = await agent.TryDispatchAsync("report_schema", JsonSerializer.SerializeToElement(new { }));
@@ -177,6 +177,22 @@ public sealed class ResultsTests
             }));
             await Assert.ThrowsAsync<InvalidOperationException>(() => Prepare(project.Revision + 1, "en"));
             await Assert.ThrowsAsync<InvalidDataException>(() => Prepare(project.Revision, "xx"));
+            // Model-creation evidence is frozen beside its hash; a render must name that hash, the
+            // prepared language and evidence paths that exist, else nothing is written.
+            var prepared = (await agent.TryDispatchAsync("prepare_report", JsonSerializer.SerializeToElement(new
+            {
+                projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, language = "it", kind = "model_creation"
+            }))).Result;
+            string evidence = prepared.GetProperty("evidencePath").GetString()!, hash = prepared.GetProperty("evidenceSha256").GetString()!;
+            Task Render(string sha, string language, params string[] paths) => agent.TryDispatchAsync("render_report", JsonSerializer.SerializeToElement(new
+            {
+                projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, evidencePath = evidence, evidenceSha256 = sha,
+                document = new { schema = "brasarix.project-report.v1", language, title = "Relazione", sections = new[] { new { id = "summary", title = "Sintesi", paragraphs = new[] { "Testo." }, evidencePaths = paths } } }
+            }));
+            await Assert.ThrowsAsync<InvalidDataException>(() => Render(new string('0', 64), "it", "project"));
+            await Assert.ThrowsAsync<InvalidDataException>(() => Render(hash, "en", "project"));
+            Assert.EndsWith("evidence.unknown", (await Assert.ThrowsAsync<InvalidDataException>(() => Render(hash, "it", "evidence.inventory", "evidence.unknown"))).Message);
+            Assert.Equal([evidence], Directory.GetFileSystemEntries(Path.GetDirectoryName(evidence)!));
         }
         finally { Directory.Delete(folder, true); }
     }
