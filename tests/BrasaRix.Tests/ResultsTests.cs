@@ -15,7 +15,8 @@ public sealed class ResultsTests
         try
         {
             // Every store check, the shipped page assets and the timetable, frequency and static
-            // discovery pass; the map style read sends a layer where the presentation reads a scope.
+            // discovery pass; its map style calls send layer/parameters where the tool contract and
+            // the presentation read scope/state (and its static save sends data, not settings).
             var stop = await Assert.ThrowsAsync<KeyNotFoundException>(() => ResultsStoreTests.RunAsync(folder));
             Assert.Contains("SimulationPresentation", stop.StackTrace);
             // Its presentation checks, on the project it left: once the page has saved the layer
@@ -205,7 +206,8 @@ public sealed class ResultsTests
         {
             var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "results", "Results jobs", JsonSerializer.SerializeToElement(new { }));
             var args = JsonSerializer.SerializeToElement(new { projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision });
-            var catalog = await ResultsNativeCommands.DispatchAsync("results_catalog", args, () => Task.FromResult(args));
+            // The catalogue is reached from the program's command routing.
+            var catalog = await DesktopCommandRouter.DispatchAsync("results_catalog", args, null);
             Assert.Equal(0, catalog.GetProperty("runs").GetArrayLength());
             // The analysis snapshot keeps only live results of this project and revision.
             Task<JsonElement> Analysis(object live) => ResultsNativeCommands.DispatchAsync("results_analysis", args, () => Task.FromResult(JsonSerializer.SerializeToElement(live)));
