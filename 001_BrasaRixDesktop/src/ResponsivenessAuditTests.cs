@@ -200,7 +200,7 @@ internal static class ResponsivenessAuditTests
                     "test",
                     map,
                     "map",
-                    JsonSerializer.SerializeToElement(new { ordinal = cursor, limit = 10000 })))!["result"]!.DeepClone().AsObject();
+                    JsonSerializer.SerializeToElement(new { afterOrdinal = cursor, limit = 10000 })))!["result"]!.DeepClone().AsObject();
                 slice.Remove("completeSavedMap");
                 return Task.FromResult(slice);
             });
