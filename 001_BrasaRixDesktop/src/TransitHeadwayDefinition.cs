@@ -69,6 +69,15 @@ internal static class TransitHeadwayDefinition
       return;
     if( fallback != null )
       throw new InvalidDataException( "Unknown headway coefficient definition." );
+    // A project without a manifest and without any headway value has nothing to migrate: it stays
+    // as it is, and no write transaction is opened.
+    if( manifestText is null )
+    {
+      using var probe = db.CreateCommand();
+      probe.CommandText = "SELECT EXISTS(SELECT 1 FROM transit_routes WHERE json_type(json,'$.properties.hreg') IS NOT NULL OR json_type(json,'$.hreg') IS NOT NULL) OR EXISTS(SELECT 1 FROM project_fields WHERE name IN ('ttyps','scens') AND instr(json,'hreg')>0)";
+      if( Convert.ToInt64( await probe.ExecuteScalarAsync( cancellation ) ) == 0 )
+        return;
+    }
 
     using var transaction = db.BeginTransaction();
     readManifest.Transaction = transaction;

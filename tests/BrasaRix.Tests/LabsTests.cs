@@ -237,6 +237,18 @@ public sealed class LabsTests
         });
     }
 
+    // Terrain enrichment of a project without a manifest: restoring it gives back the very model it was created with.
+    [Fact]
+    public Task TerrainProjectSelfTest() => With(new() { ["BRASARIX_TERRAIN_PYTHON"] = Python() }, () =>
+    {
+        string parent = Temp();
+        Directory.CreateDirectory(Path.Combine(parent, "source"));
+        File.WriteAllText(Path.Combine(parent, "source", "ground.asc"), "ncols 2\nnrows 2\nxllcorner 12\nyllcorner 42\ncellsize 0.01\nNODATA_value -9999\n10 12\n10 12\n");
+        File.WriteAllText(Path.Combine(parent, "points.json"), "[[12.005,42.005],[12.015,42.005],[12.015,42.015]]");
+        File.WriteAllText(Path.Combine(parent, "bounds.json"), "[12.0,42.0,12.02,42.02]");
+        return TerrainProjectTests.RunAsync(parent);
+    });
+
     [Fact]
     public async Task LutiPreparationBuildsTheScenarioFromTheProjectZonesAndCarNetwork()
     {

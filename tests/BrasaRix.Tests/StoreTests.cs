@@ -168,6 +168,8 @@ public sealed class StoreTests
     [Fact] public Task RenderingLifecycleSelfTestPasses() => InTemp("rendering", RenderingLifecycleTests.RunAsync);
     [Fact] public Task IncrementalProjectChangesSelfTestPasses() => InTemp("incremental", IncrementalProjectChangesTests.RunAsync);
     [Fact] public Task ProjectReplacePagerBudgetSelfTestPasses() => InTemp("replacepager", ProjectReplacePagerBudgetTests.RunAsync);
+    // Chunked values round trip exactly; an aborted transfer leaves the model as created (no manifest added on open).
+    [Fact] public Task ChunkedProjectValuesSelfTestPasses() => InTemp("chunked", ChunkedProjectValuesTests.RunAsync);
     [Fact] public Task TableIndexSelfTestPasses() => InTemp("tableindex", TableIndexTests.RunAsync);
     [Fact] public void CompactStoreSearchSelfTestPasses() => CompactStoreSearchTests.Run();
     [Fact] public Task ModelTableCommandsSelfTestPasses() => InTemp("modeltable", ModelTableCommandsTests.RunAsync);
