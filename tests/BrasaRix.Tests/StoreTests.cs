@@ -232,6 +232,37 @@ public sealed class StoreTests
     });
 
     [Fact]
+    public Task InteractiveStopMoveCarriesItsNodeRoadsSegmentsAndLines() => InTemp("stopmove", async folder =>
+    {
+        static object F(object properties, params double[][] points) => new { type = "Feature", properties, geometry = points.Length == 1 ? (object)new { type = "Point", coordinates = points[0] } : new { type = "LineString", coordinates = points } };
+        double[] a = [12, 42], m = [12.001, 42.001], b = [12.002, 42];
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "stop-move", "Stop move", Payload(new
+        {
+            nodes = new[] { F(new { id = "a" }, a), F(new { id = "b" }, b) },
+            links = new[] { F(new { id = "road", tail = "a", head = "b", ltyp = "road", sped = 50, leng = 160, nlan = 1, capa = 250 }, a, m, b) },
+            stops = new[] { F(new { id = "sa", node = "a" }, a), F(new { id = "sb", node = "b" }, b) },
+            transit_routes = new[] { F(new { id = "line", ttyp = "bus", stops = new[] { "sa", "sb" }, segments = new[] { "segment" } }, a, m, b) },
+            line_segments = new[] { F(new { id = "segment", tail = "sa", head = "sb" }, a, m, b) },
+            ltyps = new { road = new { id = "road" } },
+            ttyps = new { bus = new { id = "bus" } }
+        }));
+        var stop = JsonSerializer.SerializeToNode(F(new { id = "sa", node = "a" }, [12.0002, 42.0003]))!;
+        object Move(string id = "sa") => new { operation = "upsert", collection = "stops", id, feature = stop };
+        // An interactive edit takes one element only; the stop then moves as a move of its node.
+        await Assert.ThrowsAsync<InvalidDataException>(() => BrasaRixProjectStore.ApplyEntityMutationsAsync(project.ProjectDirectory, project.Revision, Payload(new[] { Move(), Move() }), interactiveEdit: true));
+        var moved = await BrasaRixProjectStore.ApplyEntityMutationsAsync(project.ProjectDirectory, project.Revision, Payload(new[] { Move() }), interactiveEdit: true);
+        var model = (await BrasaRixProjectStore.LoadAsync(project.ProjectDirectory)).Model;
+        double[] First(string collection, string id, bool point = false)
+        {
+            var geometry = model.GetProperty(collection).EnumerateArray().Single(item => item.GetProperty("properties").GetProperty("id").GetString() == id).GetProperty("geometry").GetProperty("coordinates");
+            return (point ? geometry : geometry[0]).EnumerateArray().Select(c => c.GetDouble()).ToArray();
+        }
+        Assert.All(new[] { First("nodes", "a", true), First("links", "road"), First("line_segments", "segment"), First("transit_routes", "line") }, p => Assert.Equal([12.0002, 42.0003], p));
+        Assert.Equal(b, First("nodes", "b", true));
+        Assert.Equal(project.Revision + 1, moved.Project.Revision);
+    });
+
+    [Fact]
     public Task TransitDesignRoadPathCutsEachStopSegmentFromItsDirectedLinks() => InTemp("roadpath", async folder =>
     {
         double[][] at = [[12.45, 41.90], [12.46, 41.90], [12.47, 41.90]];
