@@ -170,6 +170,25 @@ public sealed class StoreTests
     [Fact] public Task ProjectReplacePagerBudgetSelfTestPasses() => InTemp("replacepager", ProjectReplacePagerBudgetTests.RunAsync);
     // Chunked values round trip exactly; an aborted transfer leaves the model as created (no manifest added on open).
     [Fact] public Task ChunkedProjectValuesSelfTestPasses() => InTemp("chunked", ChunkedProjectValuesTests.RunAsync);
+    [Fact]
+    public Task LegacyHeadwayCoefficientsAreConvertedOnceAndMarkedInTheManifest() => InTemp("headway", async folder =>
+    {
+        var legacy = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "legacy"), "headway", "Headway", Payload(new
+        {
+            ttyps = new { bus = new { defc = new { hreg = 0.8 } } },
+            transit_routes = new[] { new { type = "Feature", properties = new { id = "line", hreg = 0.75 }, geometry = (object?)null } }
+        }));
+        for (var open = 0; open < 2; open++)
+        {
+            var model = (await BrasaRixProjectStore.LoadAsync(legacy.ProjectDirectory)).Model;
+            Assert.Equal(0.2, model.GetProperty("ttyps").GetProperty("bus").GetProperty("defc").GetProperty("hreg").GetDouble(), 9);
+            Assert.Equal(0.25, model.GetProperty("transit_routes")[0].GetProperty("properties").GetProperty("hreg").GetDouble(), 9);
+            Assert.Equal("coefficient-of-variation", model.GetProperty("manifest").GetProperty("hreg_definition").GetString());
+        }
+        // A legacy value above one would turn negative and is refused.
+        var invalid = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "invalid"), "headway-invalid", "Headway", Payload(new { ttyps = new { bus = new { defc = new { hreg = 1.5 } } } }));
+        await Assert.ThrowsAsync<InvalidDataException>(() => BrasaRixProjectStore.LoadAsync(invalid.ProjectDirectory));
+    });
     [Fact] public Task TableIndexSelfTestPasses() => InTemp("tableindex", TableIndexTests.RunAsync);
     [Fact] public void CompactStoreSearchSelfTestPasses() => CompactStoreSearchTests.Run();
     [Fact] public Task ModelTableCommandsSelfTestPasses() => InTemp("modeltable", ModelTableCommandsTests.RunAsync);
