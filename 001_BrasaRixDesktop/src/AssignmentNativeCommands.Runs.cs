@@ -4,6 +4,8 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
 using BrasaRix.AssignmentContract_GPT;
+using BrasaRix.SignalSupply_GPT;
+using SignalAssignment_GPT;
 
 namespace BrasaRix.Desktop;
 
@@ -139,6 +141,9 @@ internal static partial class AssignmentNativeCommands
         long? expectedRevision = args.TryGetProperty("expectedRevision", out var revision) || args.TryGetProperty("revision", out revision) ? revision.GetInt64() : null;
         if (expectedId is null || expectedRevision is null || expectedId != project.ProjectId || expectedRevision != project.Revision)
             throw new InvalidOperationException("The project changed. Refresh it before assigning traffic.");
+        // The run prices the signal plan the client loaded, which must still be the saved one.
+        var supply = SignalSupplyStore_GPT.Read_GPT(project.ProjectDirectory);
+        SignalSupplyStore_GPT.RequireCurrent_GPT(project.ProjectDirectory, Text(args, "expectedSupplyHash") ?? supply.Hash);
         var watch = Stopwatch.StartNew();
         var network = ReadNetwork(project);
         // Demand comes either from the model's road users (componentIds) or from the daily
@@ -176,7 +181,7 @@ internal static partial class AssignmentNativeCommands
         // The execution covers the solver and an independent audit of its gap on the returned times.
         var cpu = Process.GetCurrentProcess().TotalProcessorTime; var pause = GC.GetTotalPauseDuration(); long allocated = GC.GetTotalAllocatedBytes();
         var execution = Stopwatch.StartNew();
-        var solution = RunWorker(network, demand, settings, variant);
+        var solution = RunWorker(network, demand, settings, variant, supply.Plan);
         double solverSeconds = execution.Elapsed.TotalSeconds, auditGap = AuditGap(network, demand, solution);
         double served = solution["served"]!.GetValue<double>();
         double unserved = solution["unserved"]!.GetValue<double>() + unconnected;
@@ -184,6 +189,7 @@ internal static partial class AssignmentNativeCommands
         var after = await BrasaRixProjectStore.InspectAsync(path);
         if (after.ProjectId != project.ProjectId || after.Revision != project.Revision)
             throw new InvalidOperationException("The project changed during the assignment; the result was not saved.");
+        SignalSupplyStore_GPT.RequireCurrent_GPT(project.ProjectDirectory, supply.Hash);
         string runId = Guid.NewGuid().ToString("N");
         var flows = solution["flows"]!.AsArray().Select(v => v!.GetValue<double>()).ToArray();
         var seconds = solution["seconds"]!.AsArray().Select(v => v!.GetValue<double>()).ToArray();
@@ -205,6 +211,7 @@ internal static partial class AssignmentNativeCommands
             ["diagnostics"] = new JsonObject { ["outer"] = iterations, ["paths"] = solution["paths"]!.DeepClone(), ["solverStopReason"] = solution["stop"]!.DeepClone() },
             ["reduction"] = new JsonObject { ["principalNetworkOnly"] = settings.PrincipalNetworkOnly },
             ["elasticDemand"] = settings.DemandLaw is null ? null : new JsonObject { ["law"] = JsonSerializer.SerializeToNode(settings.DemandLaw, JsonOptions) },
+            ["signalSupply"] = new JsonObject { ["hash"] = supply.Hash, ["plan"] = JsonSerializer.SerializeToNode(supply.Plan, SignalSettings_GPT.Json_GPT), ["diagnostics"] = solution["signal"]!.DeepClone() },
             ["worker"] = "BrasaRix.AssignmentWorker", ["solverSeconds"] = solverSeconds,
             ["execution"] = new JsonObject { ["phase"] = "solver-and-independent-audit", ["wallSeconds"] = execution.Elapsed.TotalSeconds, ["auditRelativeGap"] = auditGap,
                 ["cpuSeconds"] = (Process.GetCurrentProcess().TotalProcessorTime - cpu).TotalSeconds, ["gcPauseSeconds"] = (GC.GetTotalPauseDuration() - pause).TotalSeconds,
@@ -355,9 +362,10 @@ internal static partial class AssignmentNativeCommands
 
     /// <summary>
     /// Writes the graph, the hourly demand and the controls to a request file, runs the
-    /// assignment worker on it and reads its result file.
+    /// assignment worker on it and reads its result file. Arcs carry their link ordinal so the
+    /// worker prices the approaches the signal plan controls.
     /// </summary>
-    static JsonObject RunWorker(RoadNetwork network, Dictionary<(int, int), double> demand, AssignmentSettings_GPT settings, AssignmentVariant_GPT variant)
+    static JsonObject RunWorker(RoadNetwork network, Dictionary<(int, int), double> demand, AssignmentSettings_GPT settings, AssignmentVariant_GPT variant, SignalPlan_GPT signals)
     {
         string worker = Environment.GetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER") is { Length: > 0 } configured
             ? Path.GetFullPath(configured) : Path.Combine(AppContext.BaseDirectory, "AssignmentWorker", "BrasaRix.AssignmentWorker.exe");
@@ -372,9 +380,10 @@ internal static partial class AssignmentNativeCommands
                 ["nodes"] = Math.Max(1, network.NodeCount),
                 ["arcs"] = new JsonArray(network.Arcs.Select(arc => (JsonNode)new JsonObject
                 {
-                    ["tail"] = arc.Tail, ["head"] = arc.Head, ["freeSeconds"] = arc.FreeSeconds,
+                    ["ordinal"] = arc.Ordinal, ["tail"] = arc.Tail, ["head"] = arc.Head, ["freeSeconds"] = arc.FreeSeconds,
                     ["capacity"] = double.IsFinite(arc.Capacity) ? arc.Capacity : null, ["alpha"] = double.IsFinite(arc.Capacity) ? .15 : 0, ["beta"] = 4
                 }).ToArray()),
+                ["signalPlan"] = JsonSerializer.SerializeToNode(signals, SignalSettings_GPT.Json_GPT),
                 ["demand"] = new JsonArray(demand.Select(pair => (JsonNode)new JsonArray(pair.Key.Item1, pair.Key.Item2, pair.Value)).ToArray()),
                 ["controls"] = new JsonObject
                 {

@@ -2,6 +2,8 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using BrasaRix.AssignmentContract_GPT;
 using BrasaRix.Desktop;
+using BrasaRix.SignalSupply_GPT;
+using SignalAssignment_GPT;
 using Xunit;
 
 namespace BrasaRix.Tests;
@@ -426,6 +428,34 @@ public sealed class AssignmentTests
         inbound["ab"] = Assert.Single((await Route("assignment_supply_approaches", new JsonObject { ["nodeId"] = "b" })).GetProperty("inbound").EnumerateArray()).GetProperty("ordinal").GetInt32();
         await Assert.ThrowsAsync<InvalidDataException>(() => Route("assignment_supply_save", new JsonObject { ["expectedHash"] = read.GetProperty("hash").GetString(), ["plan"] = Plan("ab") }));
         await Assert.ThrowsAsync<InvalidOperationException>(() => Route("assignment_supply_read", new JsonObject { ["expectedRevision"] = project.Revision + 1 }));
+    });
+
+    [Fact]
+    public Task PeakRunAfterASavedSignalPlanRecordsAndPricesItAndResultsAcceptIt() => InTwoRouteProject(async (path, project) =>
+    {
+        string before = (await PeakRunAsync(path, project)).GetProperty("assignmentRunId").GetString()!;
+        // Node d gets two stages, one for each of its entering roads bd (ordinal 1) and cd (ordinal 3).
+        var plan = new SignalPlan_GPT { Intersections = [new SignalJunction_GPT { NodeId = "d", Stages = [new() { Id = "A", GreenSeconds = 40 }, new() { Id = "B", GreenSeconds = 40 }],
+            Approaches = [new() { LinkOrdinal = 1, LinkId = "bd", SaturationFlow = 1800, StageIds = ["A"] }, new() { LinkOrdinal = 3, LinkId = "cd", SaturationFlow = 1800, StageIds = ["B"] }] }] };
+        string hash = SignalSupplyStore_GPT.Save_GPT(path, project.ProjectId, project.Revision, SignalSupplyStore_GPT.Read_GPT(path).Hash, plan).Hash;
+        Task<JsonElement> Performance(string runId) => ResultsStore.DispatchAsync(path, "network_performance", Json(new { runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
+        // The run made before the save priced the empty plan, so its results are refused, as is a run against a plan the client did not load.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Performance(before));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Dispatch("run_peak_assignment", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, expectedSupplyHash = "stale", algorithm = "luce", componentIds = new[] { "road-user" } }));
+        var run = await PeakRunAsync(path, project);
+        string runId = run.GetProperty("assignmentRunId").GetString()!;
+        var supply = run.GetProperty("method").GetProperty("signalSupply");
+        Assert.Equal((hash, "d"), (supply.GetProperty("hash").GetString(), Assert.Single(supply.GetProperty("plan").GetProperty("intersections").EnumerateArray()).GetProperty("nodeId").GetString()));
+        // Each controlled road's saved time is its running time plus its signal delay.
+        var arcs = (await Dispatch("assignment_results", new { projectPath = path, assignmentRunId = runId })).GetProperty("arcs").EnumerateArray().ToDictionary(a => a.GetProperty("linkOrdinal").GetInt32());
+        Assert.Equal([1, 3], supply.GetProperty("diagnostics").EnumerateArray().Select(d =>
+        {
+            Assert.True(d.GetProperty("signalDelaySeconds").GetDouble() > 0);
+            int ordinal = d.GetProperty("linkOrdinal").GetInt32();
+            Assert.Equal(arcs[ordinal].GetProperty("travelTimeSeconds").GetDouble(), d.GetProperty("runningSeconds").GetDouble() + d.GetProperty("signalDelaySeconds").GetDouble(), 6);
+            return ordinal;
+        }).Order());
+        Assert.Equal(runId, (await Performance(runId)).GetProperty("runId").GetString());
     });
 
     [Fact]

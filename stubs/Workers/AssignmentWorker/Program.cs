@@ -6,8 +6,12 @@
 // The request holds the road graph (arcs with free-flow seconds, capacity and BPR parameters),
 // the hourly OD demand between graph nodes and the solver controls; the result holds the link
 // flows and times, the relative gap and the convergence history. Progress lines go to stdout.
+// With the saved signal plan in the request, each arc whose link ordinal an approach of the plan
+// controls is priced by the signal cost kernel, and the result lists that approach's flow,
+// running seconds and signal delay.
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using SignalAssignment_GPT;
 
 namespace BrasaRix.AssignmentWorker;
 
@@ -48,6 +52,11 @@ internal static class Program
         var arcs = request["arcs"]!.AsArray().Select(a => new RoadArc(a!["tail"]!.GetValue<int>(), a["head"]!.GetValue<int>(),
             a["freeSeconds"]!.GetValue<double>(), a["capacity"]?.GetValue<double>() ?? double.PositiveInfinity,
             a["alpha"]?.GetValue<double>() ?? .15, a["beta"]?.GetValue<double>() ?? 4)).ToArray();
+        var plan = request["signalPlan"]?.Deserialize<SignalPlan_GPT>(SignalSettings_GPT.Json_GPT) ?? new SignalPlan_GPT();
+        var controlled = plan.Intersections.SelectMany(j => j.Approaches.Where(a => a.LaneGroups is null).Select(a => (Junction: j, Approach: a))).ToDictionary(c => c.Approach.LinkOrdinal);
+        var ordinals = request["arcs"]!.AsArray().Select(a => a!["ordinal"]?.GetValue<int>() ?? -1).ToArray();
+        arcs = arcs.Select((arc, i) => controlled.TryGetValue(ordinals[i], out var c) ? arc with { Signal = new SignalCostKernel_GPT(plan, c.Junction, c.Approach,
+            arc.FreeSeconds, arc.Capacity, arc.Alpha, arc.Beta, 0, double.PositiveInfinity) } : arc).ToArray();
         var demand = request["demand"]!.AsArray().Select(d => new RoadDemand(d![0]!.GetValue<int>(), d[1]!.GetValue<int>(), d[2]!.GetValue<double>())).ToArray();
         if (demand.Any(d => (uint)d.Origin >= nodes || (uint)d.Destination >= nodes || !double.IsFinite(d.VehiclesPerHour) || d.VehiclesPerHour < 0))
             throw new InvalidDataException("Demand must join graph nodes with finite nonnegative vehicles per hour.");
@@ -68,7 +77,10 @@ internal static class Program
             ["served"] = solution.Served,
             ["unserved"] = solution.Unserved,
             ["paths"] = solution.Paths,
-            ["history"] = JsonSerializer.SerializeToNode(solution.History, Json)
+            ["history"] = JsonSerializer.SerializeToNode(solution.History, Json),
+            ["signal"] = new JsonArray(arcs.Select((arc, i) => (arc.Signal, Flow: Math.Max(0, solution.Flows[i]), Ordinal: ordinals[i])).Where(s => s.Signal is not null)
+                .Select(s => (JsonNode)new JsonObject { ["linkOrdinal"] = s.Ordinal, ["flow"] = s.Flow,
+                    ["runningSeconds"] = s.Signal!.Components_GPT(s.Flow).Running, ["signalDelaySeconds"] = s.Signal.Components_GPT(s.Flow).Delay }).ToArray())
         };
     }
 }

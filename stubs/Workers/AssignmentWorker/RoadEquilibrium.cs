@@ -1,10 +1,13 @@
 // Stand-in for the assignment worker's road equilibrium solvers: one honest static solver for
 // every method name. Deterministic choice runs path-based gradient projection to user
 // equilibrium; Logit choice runs the method of successive averages over the generated paths.
-// Link costs follow the BPR function.
+// Link costs follow the BPR function; an approach the saved signal plan controls follows its
+// signal cost kernel (running time plus signal delay).
+using SignalAssignment_GPT;
+
 namespace BrasaRix.AssignmentWorker;
 
-internal sealed record RoadArc(int Tail, int Head, double FreeSeconds, double Capacity, double Alpha, double Beta);
+internal sealed record RoadArc(int Tail, int Head, double FreeSeconds, double Capacity, double Alpha, double Beta, SignalCostKernel_GPT? Signal = null);
 
 internal sealed record RoadDemand(int Origin, int Destination, double VehiclesPerHour);
 
@@ -34,12 +37,14 @@ internal sealed class RoadEquilibrium
     internal double Cost(int arc, double flow)
     {
         var a = arcs[arc];
+        if (a.Signal is not null) return a.Signal.Evaluate_GPT(Math.Max(0, flow));
         return a.FreeSeconds * (1 + a.Alpha * Math.Pow(Math.Max(0, flow) / a.Capacity, a.Beta));
     }
 
     double Derivative(int arc, double flow)
     {
         var a = arcs[arc];
+        if (a.Signal is not null) return a.Signal.Derivative_GPT(Math.Max(0, flow));
         if (a.Alpha == 0 || double.IsPositiveInfinity(a.Capacity)) return 0;
         return a.FreeSeconds * a.Alpha * a.Beta * Math.Pow(Math.Max(0, flow) / a.Capacity, a.Beta - 1) / a.Capacity;
     }
