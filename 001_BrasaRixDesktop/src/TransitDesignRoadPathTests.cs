@@ -13,14 +13,14 @@ internal static class TransitDesignRoadPathTests
     {
         var points=new Dictionary<string,double[]>{["A"]=new[]{12.45,41.90},["B"]=new[]{12.46,41.90},["C"]=new[]{12.47,41.90},["X"]=new[]{12.48,41.90}};
         object node(string id,bool stop)=>new{type="Feature",properties=new{sequence=id,id,stopId=stop?id:null},geometry=new{type="Point",coordinates=points[id]}};
-        // Road features default to featureId from+to, for example "AB". Reverse stores the
-        // coordinates against the fromId→toId direction.
+        // Road features default to id tail+head, for example "AB". Reverse stores the
+        // coordinates against the tail→head direction.
         object road(string a,string b,string?id=null,bool reverse=false,double length=100,double?bus=null)
-            =>new{type="Feature",properties=new{featureId=id??a+b,fromId=a,toId=b,roadName="Road "+(id??a+b),length,coefficients=new{bus}},geometry=new{type="LineString",coordinates=reverse?new[]{points[b],points[a]}:new[]{points[a],points[b]}}};
-        // Link order matters: the road without a featureId sits at zero-based position 6, which is
+            =>new{type="Feature",properties=new{id=id??a+b,tail=a,head=b,name="Road "+(id??a+b),leng=length,tsys=new{bus}},geometry=new{type="LineString",coordinates=reverse?new[]{points[b],points[a]}:new[]{points[a],points[b]}}};
+        // Link order matters: the road without an id sits at zero-based position 6, which is
         // the "@link-ordinal:6" reference the search and drawing checks expect.
         object[] links={road("A","B",bus:1),road("B","A"),road("B","C"),road("C","B"),road("A","B","bad-shape",reverse:true),road("A","B","zero",length:0),
-            new{type="Feature",properties=new{fromId="A",toId="B",roadName="Unnamed source road",length=100},geometry=new{type="LineString",coordinates=new[]{points["A"],points["B"]}}},
+            new{type="Feature",properties=new{tail="A",head="B",name="Unnamed source road",leng=100},geometry=new{type="LineString",coordinates=new[]{points["A"],points["B"]}}},
             road("A","B","no-bus",bus:0)};
         object[] traversals={road("A","B"),road("B","C")};
         var model=TransitDesignModel.Json(new{nodes=points.Keys.Select(id=>node(id,false)),stops=points.Keys.Select(id=>node(id,true)),links,traversals,turns=new[]{new{kind="turn-evidence",fromEdge="A",viaNode="B",toEdge="C"}}});
@@ -48,35 +48,35 @@ internal static class TransitDesignRoadPathTests
             throw new Exception("Invalid network path accepted: "+contains);
         }
 
-        var search=await call("transit_design_search",new{kind="links",q="B"});
+        var search=await call("transit_design_search",new{collection="links",tail="B"});
         // Exactly two links are expected for "B", matching the directed-outgoing search named in
         // the check.
         Check(search.GetProperty("items").GetArrayLength()==2,"Outgoing directed source search");
-        search=await call("transit_design_search",new{kind="links",query="Unnamed"});
+        search=await call("transit_design_search",new{collection="links",search="Unnamed"});
         Check(search.GetProperty("items")[0].GetProperty("id").GetString()=="@link-ordinal:6","Search and map use the same anonymous-road reference");
 
         // The box spans every point (X lies on its east edge), so all eight links must come back
         // untruncated.
-        var view=await call("transit_design_road_view",new{bbox=new{west=12.44,south=41.89,east=12.48,north=41.91},includeLinkIds=Array.Empty<string>()});
-        Check(view.GetProperty("links").GetArrayLength()==8 && !view.GetProperty("truncated").GetBoolean(),"Indexed native road viewport");
-        Check(!view.GetProperty("links").EnumerateArray().Single(feature=>TransitDesignDrawing.Id(feature)=="no-bus").GetProperty("properties").GetProperty("transitBusAllowed").GetBoolean(),"Map retains source bus denial");
-        var accepted=await call("transit_design_road_path",new{pattern,stopIds=new[]{"@link-ordinal:6","BC"}});
+        var view=await call("transit_design_road_view",new{bounds=new{west=12.44,south=41.89,east=12.48,north=41.91},linkIds=Array.Empty<string>()});
+        Check(view.GetProperty("features").GetArrayLength()==8 && !view.GetProperty("truncated").GetBoolean(),"Indexed native road viewport");
+        Check(!view.GetProperty("features").EnumerateArray().Single(feature=>TransitDesignDrawing.Id(feature)=="no-bus").GetProperty("properties").GetProperty("transitBusAllowed").GetBoolean(),"Map retains source bus denial");
+        var accepted=await call("transit_design_road_path",new{pattern,linkIds=new[]{"@link-ordinal:6","BC"}});
         Check(accepted.GetProperty("pattern").GetProperty("drawing").GetProperty("segments")[0].GetProperty("properties").GetProperty("roadLinkIds")[0].GetString()=="@link-ordinal:6","Roads without source IDs use revision-bound native ordinals");
         // This box holds no point, so AB comes back only because it was requested. Listing it
         // twice must still yield one feature.
-        view=await call("transit_design_road_view",new{bbox=new{west=0,south=0,east=1,north=1},includeLinkIds=new[]{"AB","AB"}});
-        Check(view.GetProperty("links").GetArrayLength()==1 && view.GetProperty("links")[0].GetProperty("properties").GetProperty("id").GetString()=="AB","Selected dependency remains outside viewport without duplicate features");
-        accepted=await call("transit_design_road_path",new{pattern,stopIds=new[]{"AB","BC"}});
+        view=await call("transit_design_road_view",new{bounds=new{west=0,south=0,east=1,north=1},linkIds=new[]{"AB","AB"}});
+        Check(view.GetProperty("features").GetArrayLength()==1 && view.GetProperty("features")[0].GetProperty("properties").GetProperty("id").GetString()=="AB","Selected dependency remains outside viewport without duplicate features");
+        accepted=await call("transit_design_road_path",new{pattern,linkIds=new[]{"AB","BC"}});
         var acceptedPattern=JsonSerializer.Deserialize<TransitDesignPattern>(accepted.GetProperty("pattern"),TransitDesignModel.Options)!;
         // The pattern entered with 10 running minutes, 2 turnaround and "reviewed". Adopting a
         // road path must clear both times and reset the status to "unknown".
         Check(acceptedPattern.RunningMinutes==null && acceptedPattern.TurnaroundMinutes==null && acceptedPattern.EngineeringStatus=="unknown","Road adoption invalidates operating assumptions");
         // AB carries bus=1 and BC has no bus coefficient, so only BC stays unknown.
-        Check(accepted.GetProperty("unknownBusLinks").Deserialize<string[]>()!.SequenceEqual(new[]{"BC"}),"Source bus coefficient reused; missing bus access remains unknown");
-        await rejects(new{pattern,stopIds=new[]{"no-bus","BC"}},"non percorribile");
-        await rejects(new{pattern,stopIds=new[]{"AB","BC"},busAccess=new Dictionary<string,bool>{["AB"]=false}},"non percorribile");
-        var permittedAccess=await call("transit_design_road_path",new{pattern,stopIds=new[]{"no-bus","BC"},busAccess=new Dictionary<string,bool>{["no-bus"]=true,["BC"]=true}});
-        Check(permittedAccess.GetProperty("unknownBusLinks").GetArrayLength()==0,"Explicit scenario access overrides source without changing it");
+        Check(accepted.GetProperty("blocked").Deserialize<string[]>()!.SequenceEqual(new[]{"BC"}),"Source bus coefficient reused; missing bus access remains unknown");
+        await rejects(new{pattern,linkIds=new[]{"no-bus","BC"}},"non percorribile");
+        await rejects(new{pattern,linkIds=new[]{"AB","BC"},busAccess=new Dictionary<string,bool>{["AB"]=false}},"non percorribile");
+        var permittedAccess=await call("transit_design_road_path",new{pattern,linkIds=new[]{"no-bus","BC"},busAccess=new Dictionary<string,bool>{["no-bus"]=true,["BC"]=true}});
+        Check(permittedAccess.GetProperty("blocked").GetArrayLength()==0,"Explicit scenario access overrides source without changing it");
         var reviewed=acceptedPattern with{EngineeringStatus="reviewed",EngineeringNote="Synthetic review"};
         // Setting the status back to "reviewed" must not make the plan valid while BC access is
         // still unknown.
@@ -92,23 +92,23 @@ internal static class TransitDesignRoadPathTests
         Check(journey.GetProperty("properties").GetProperty("roadLinkIds")[0].GetString()=="AB","Native source-link provenance");
         Check(acceptedPattern.StopIds.SequenceEqual(pattern.StopIds) && acceptedPattern.Drawing.Stops.Length==0,"Physical stop identities retained");
         // AB ends at B but CB starts at C.
-        await rejects(new{pattern,stopIds=new[]{"AB","CB"}},"Disconnected");
+        await rejects(new{pattern,linkIds=new[]{"AB","CB"}},"Disconnected");
         // This geometry runs B→A while its properties say A→B.
-        await rejects(new{pattern,stopIds=new[]{"bad-shape","BC"}},"Geometry");
-        await rejects(new{pattern,stopIds=new[]{"zero","BC"}},"positive");
-        await rejects(new{pattern,stopIds=new[]{"missing"}},"Missing");
+        await rejects(new{pattern,linkIds=new[]{"bad-shape","BC"}},"Geometry");
+        await rejects(new{pattern,linkIds=new[]{"zero","BC"}},"positive");
+        await rejects(new{pattern,linkIds=new[]{"missing"}},"Missing");
         // X lies on no link of A→B→C, so it has no candidate position.
-        await rejects(new{pattern=pattern with{StopIds=new[]{"A","X","C"}},stopIds=new[]{"AB","BC"}},"candidate");
-        await rejects(new{pattern,stopIds=new[]{"AB","BC"},calls=new[]{0,0,2}},"candidate");
+        await rejects(new{pattern=pattern with{StopIds=new[]{"A","X","C"}},linkIds=new[]{"AB","BC"}},"candidate");
+        await rejects(new{pattern,linkIds=new[]{"AB","BC"},stopNodeIndices=new[]{0,0,2}},"candidate");
         // The path visits A and B twice, so stops A,B,C are ambiguous without explicit calls.
-        await rejects(new{pattern,stopIds=new[]{"AB","BA","AB","BC"}},"candidate");
+        await rejects(new{pattern,linkIds=new[]{"AB","BA","AB","BC"}},"candidate");
         // Calls index path nodes A0,B1,A2,B3,C4. Stop B at node 3 makes the first segment span
         // AB,BA,AB, which is 4 coordinates and 3×100 m, plus BC for 400 m in total.
-        var loop=await call("transit_design_road_path",new{pattern,stopIds=new[]{"AB","BA","AB","BC"},calls=new[]{0,3,4}});
+        var loop=await call("transit_design_road_path",new{pattern,linkIds=new[]{"AB","BA","AB","BC"},stopNodeIndices=new[]{0,3,4}});
         var loopPattern=JsonSerializer.Deserialize<TransitDesignPattern>(loop.GetProperty("pattern"),TransitDesignModel.Options)!;
         Check(loopPattern.Drawing.Segments[0].GetProperty("geometry").GetProperty("coordinates").GetArrayLength()==4,"Loop must not be shortened between repeated nodes");
-        Check(loop.GetProperty("distanceMetres").GetDouble()==400,"Repeated-link distance counted per traversal");
-        var ordered=await call("transit_design_road_path",new{pattern=pattern with{StopIds=new[]{"A","B","A","B","C"}},stopIds=new[]{"AB","BA","AB","BC"},calls=new[]{0,1,2,3,4}});
+        Check(loop.GetProperty("lengthMeters").GetDouble()==400,"Repeated-link distance counted per traversal");
+        var ordered=await call("transit_design_road_path",new{pattern=pattern with{StopIds=new[]{"A","B","A","B","C"}},linkIds=new[]{"AB","BA","AB","BC"},stopNodeIndices=new[]{0,1,2,3,4}});
         Check(ordered.GetProperty("pattern").GetProperty("stopIds").GetArrayLength()==5 && ordered.GetProperty("pattern").GetProperty("drawing").GetProperty("segments").GetArrayLength()==4,"Repeated physical stops retain every ordered service call");
         var savedLoop=await call("transit_design_save",new{plan=plan with{Patterns=new[]{loopPattern}}});
         var version=savedLoop.GetProperty("document");
@@ -125,8 +125,8 @@ internal static class TransitDesignRoadPathTests
         // used by call is then outdated.
         changed["links"]![0]!["properties"]!["leng"]=101;
         await BrasaRixProjectStore.SaveModelAsync(project.ProjectDirectory,JsonSerializer.SerializeToElement(changed),project.Revision);
-        await rejects(new{pattern,stopIds=new[]{"AB","BC"}},"project changed");
-        try{await call("transit_design_road_view",new{bbox=new{west=0,south=0,east=1,north=1}});throw new Exception("Stale road viewport accepted");}catch(InvalidOperationException exception) when(exception.Message.Contains("project changed")){}
+        await rejects(new{pattern,linkIds=new[]{"AB","BC"}},"project changed");
+        try{await call("transit_design_road_view",new{bounds=new{west=0,south=0,east=1,north=1}});throw new Exception("Stale road viewport accepted");}catch(InvalidOperationException exception) when(exception.Message.Contains("project changed")){}
         Console.WriteLine("Directed network drawing: search, geometry, stop occurrences, loops, rejection, provenance, persistence and source/revision checks passed.");
     }
     private static void Check(bool condition,string message) { if(!condition) throw new InvalidOperationException(message); }

@@ -19,7 +19,7 @@ internal static class TransitDesignTests
         JsonElement graph = TransitDesignModel.Json(new
         {
             stops = points.Select(p => new { type = "Feature", properties = new { id = p.Key, name = "Fermata " + p.Key }, geometry = new { type = "Point", coordinates = p.Value } }),
-            links = new object[] { Link("A", "B"), Link("B", "C"), Link("C", "D"), Link("D", "C"), Link("C", "B"), Link("B", "A") },
+            line_segments = new object[] { Link("A", "B"), Link("B", "C"), Link("C", "D"), Link("D", "C"), Link("C", "B"), Link("B", "A") },
             transit_routes = new object[] { Route("R1", ["A", "B", "C"]), Route("R2", ["C", "B", "A"]), Route("R3", ["B", "C", "D"]), Route("R4", ["D", "C", "B"]) }
         });
         BrasaRixProjectSnapshot project = await BrasaRixProjectStore.CreateAsync(Path.Combine(root, "project"), "transit-fixture", "TPL synthetic acceptance", graph);
@@ -52,9 +52,9 @@ internal static class TransitDesignTests
         // 6 buses are required and the plan offers 5, so the shortfall must appear as an issue.
         Check(Has(report, "fleet_exceeded"), "Fleet violation must be explicit");
         Check(Has(report, "passenger_evaluation_unavailable"), "Unavailable passenger evaluation");
-        JsonElement search = await DispatchAsync("transit_design_search", new { pattern = "transit_routes", featureId = "R1" });
+        JsonElement search = await DispatchAsync("transit_design_search", new { collection = "transit_routes", search = "R1" });
         Check(search.GetProperty("items").GetArrayLength() == 1, "Source route search");
-        JsonElement imported = await DispatchAsync("transit_design_import_route", new { featureId = "R1" });
+        JsonElement imported = await DispatchAsync("transit_design_import_route", new { routeId = "R1" });
         Check(imported.GetProperty("pattern").GetProperty("stopIds").GetArrayLength() == 3, "Ordered stops retained");
         Check(imported.GetProperty("pattern").GetProperty("frequencies").EnumerateObject().Count() == 0, "No invented GTFS frequencies");
         JsonElement saved = await DispatchAsync("transit_design_save", new { plan });
@@ -206,14 +206,14 @@ internal static class TransitDesignTests
         object Link(string a, string b) => new
         {
             type = "Feature",
-            properties = new { id = a + b, from = a, to = b, length = 1000 },
+            properties = new { id = a + b, tail = a, head = b, leng = 1000 },
             geometry = new { type = "LineString", coordinates = new[] { points[a], points[b] } }
         };
 
         object Route(string routeId, string[] stops) => new
         {
             type = "Feature",
-            properties = new { id = routeId, name = "Linea " + routeId, stops, links = stops.Zip(stops.Skip(1), (a, b) => a + b).ToArray() },
+            properties = new { id = routeId, name = "Linea " + routeId, stops, segments = stops.Zip(stops.Skip(1), (a, b) => a + b).ToArray() },
             geometry = new { type = "LineString", coordinates = stops.Select(s => points[s]).ToArray() }
         };
 

@@ -217,6 +217,9 @@ public sealed class TransitTests
     });
 
     [Fact]
+    public Task TransitDesignSelfTest() => InTemp("transit-design", TransitDesignTests.RunAsync);
+
+    [Fact]
     public Task AutomaticTransitPayloadSelfTest() => InTemp("transit-payload", AutomaticTransitPayloadTests.RunAsync);
 
     [Fact]
