@@ -14,14 +14,14 @@ internal static class CalendarIntegrationTests{
   // Lengths are given explicitly, not taken from the geometry. At 36 km/h (10 m/s), ab and bd take
   // 10 s each and ac and cd take 20 s each, so a-b-d (20 s) beats a-c-d (40 s).
   object road(string id,string tail,string head,double length)=>new{type="Feature",
-   properties=new{id,from=tail,to=head,element_id=id,kind="road",leng=length,lanes=1,speed_kmh=36,capacity=1000},
+   properties=new{id,tail,head,element_id=id,kind="road",leng=length,lanes=1,speed_kmh=36,capacity=1000},
    geometry=new{type="LineString",coordinates=new[]{coords[tail],coords[head]}}};
   object node(string id,string at)=>new{type="Feature",properties=new{id,node=at,connectors=new{car=new{node=at,offset=0,penalty=0}}},
    geometry=new{type="Point",coordinates=coords[at]}};
   JsonElement zones=ToElement(new{
-   zones=coords.Select(x=>PointFeature(x.Key,x.Value[0],x.Value[1])).ToArray(),
+   nodes=coords.Select(x=>PointFeature(x.Key,x.Value[0],x.Value[1])).ToArray(),
    links=new[]{road("ab","a","b",100),road("bd","b","d",100),road("ac","a","c",200),road("cd","c","d",200)},
-   nodes=new[]{node("origin","a"),node("destination","d")},
+   zones=new[]{node("origin","a"),node("destination","d")},
    road_types=new{road=new{lanes=new{default_count=1},speed_kmh=36,capacity_per_lane=1000}},
    volume_delay=new{bpr=new{alpha=0.15,beta=4,offset=0}},
    demand=new{car=new{id="car",matrix=new{run_id="pending",class_id="car"}}}
@@ -69,32 +69,32 @@ internal static class CalendarIntegrationTests{
     new CalendarEvent("demand","Demand growth",start.AddDays(4),null,"demand",null,1.2)],null,5000,1e-6,null);
   var preview=await dispatch("calendar_preview",new{scenario});Check(preview.GetProperty("days").GetInt32()==6,"six day preview");
   var start0=await dispatch("calendar_start",new{scenario});string id=start0.GetProperty("runId").GetString()!;
-  Task<JsonElement> calendarDay(int d)=>dispatch("calendar_day",new{id,day=d});
+  Task<JsonElement> calendarDay(int d)=>dispatch("calendar_day",new{runId=id,day=d});
   const double timeout=45;
   var deadline=DateTime.UtcNow.AddSeconds(timeout);
   JsonElement status;
   // Only the listed states keep polling. Any other state ends the loop and is judged by the Check
   // that follows. The wait is capped at 45 s and the last status is reported.
-  string? state;do{await Task.Delay(100);status=await dispatch("calendar_status",new{id});
+  string? state;do{await Task.Delay(100);status=await dispatch("calendar_status",new{runId=id});
    if(DateTime.UtcNow>deadline)throw new TimeoutException(status.ToString());
    state=status.GetProperty("status").GetProperty("state").GetString();}
   while(state is "queued" or "preparing" or "equilibrating" or "running");
   Check(state=="completed",status.ToString());
   // Day -1 is the static equilibrium before any event; arcs[0] is ab, ordinal 0.
-  var day0=await dispatch("calendar_day",new{id,day=-1});
+  var day0=await dispatch("calendar_day",new{runId=id,day=-1});
   Check(day0.GetProperty("diagnostics").GetProperty("converged").GetBoolean(),"converged static baseline is persisted");
   Check(day0.GetProperty("arcs")[0].GetProperty("flow").GetDouble()>99.9,"pre-event equilibrium uses open road");
-  var series=await dispatch("calendar_series",new{id});
+  var series=await dispatch("calendar_series",new{runId=id});
   var points=series.GetProperty("points");Check(points.GetArrayLength()==6,"persisted daily series");
   Check(points[1].GetProperty("forced").GetDouble()>99.9,"closure forces rerouting");
   // The baseline of 100 veh/h times the 1.2 growth factor gives 120 from day 4 on.
   Check(points[4].GetProperty("demand").GetDouble()==120,"dated exogenous demand");
   // Asks for arcs 0 and 1 out of 4; total still reports all four.
-  var page=await dispatch("calendar_day",new{id,day=1,start=0,count=2});
+  var page=await dispatch("calendar_day",new{runId=id,day=1,offset=0,limit=2});
   Check(page.GetProperty("arcs").GetArrayLength()==2&&page.GetProperty("total").GetInt32()==4,"bounded day page");
   // The road is closed on days 1 and 2 only; day 3 has bus priority and half capacity.
   Check(page.GetProperty("arcs")[0].GetProperty("closed").GetBoolean()&&page.GetProperty("arcs")[0].GetProperty("flow").GetDouble()==0,"closure map state");
-  var dayEnd=await dispatch("calendar_day",new{id,day=3});
+  var dayEnd=await dispatch("calendar_day",new{runId=id,day=3});
   // Event boundaries use half-open dates: day 3 is reopened but has priority on the low-capacity road.
   Check(!dayEnd.GetProperty("arcs")[0].GetProperty("closed").GetBoolean(),"reopening state");
   Check(dayEnd.GetProperty("arcs")[0].GetProperty("capacityFactor").GetDouble()==.5,"post-work supply");
@@ -105,10 +105,10 @@ internal static class CalendarIntegrationTests{
     {["peak"]=2},null,new TransitRoadAlignment(["ab","bd"],2,"Synthetic stop/junction allowance"),null)],
    Array.Empty<string>(),null);
   Task<JsonElement> timing(int day,TransitDesignPlan? input=null)=>CalendarTransitService.DispatchAsync("transit_design_calendar_times",
-   ToElement(new{path,projectId=project.ProjectId,expectedRevision=project.Revision,runId=id,day,plan=input??plan,artifact="bus"}));
+   ToElement(new{projectPath=path,expectedProjectId=project.ProjectId,expectedRevision=project.Revision,runId=id,day,plan=input??plan,patternId="bus"}));
   var calendarTiming=await timing(3);
   // 8 s on ab plus 10 s on bd plus the 2 fixed minutes is 138 s, or 2.3 minutes.
-  Check(Math.Abs(calendarTiming.GetProperty("runningMinutes").GetDouble()-2.3)<1e-4,"calendar feeds static bus running time including supplied dwell");
+  Check(Math.Abs(calendarTiming.GetProperty("automaticRunningMinutes").GetDouble()-2.3)<1e-4,"calendar feeds static bus running time including supplied dwell");
   bool calendarAccess=false;try{await timing(3,plan with{BusAccess=new() {["ab"]=false}});}
    catch(InvalidDataException exception) when(exception.Message.Contains("non percorribile")){calendarAccess=true;}
   Check(calendarAccess,"calendar respects plan bus access");
@@ -116,7 +116,7 @@ internal static class CalendarIntegrationTests{
   using(var unnamed=db.CreateCommand()){unnamed.CommandText="UPDATE links SET element_id=NULL WHERE ordinal=0";unnamed.ExecuteNonQuery();}
   try{var anonymous=await timing(3,plan with{Patterns=[plan.Patterns[0] with{RoadAlignment=
     new TransitRoadAlignment(["@link-ordinal:0","bd"],2,"Synthetic ordinal alignment")}]});
-   Check(Math.Abs(anonymous.GetProperty("runningMinutes").GetDouble()-2.3)<1e-4,"calendar and map share anonymous-road resolution");}
+   Check(Math.Abs(anonymous.GetProperty("automaticRunningMinutes").GetDouble()-2.3)<1e-4,"calendar and map share anonymous-road resolution");}
   finally{using var restore=db.CreateCommand();restore.CommandText="UPDATE links SET element_id='ab' WHERE ordinal=0";restore.ExecuteNonQuery();}
   var pattern=JsonSerializer.Deserialize<TransitDesignPattern>(calendarTiming.GetProperty("pattern"),TransitDesignModel.Options);
   // The pattern returned with the timing must pass shape validation unchanged. The two checks
@@ -131,7 +131,7 @@ internal static class CalendarIntegrationTests{
   Check(staleOperatingPeriod,"static service times cannot transfer to another period");
   // Day 1 is closed: bus timing must be absent, not inferred from the persisted arc.
   var closedTiming=await timing(1);
-  var closedText=closedTiming.GetProperty("runningMinutes");
+  var closedText=closedTiming.GetProperty("automaticRunningMinutes");
   Check(closedText.ValueKind==JsonValueKind.Null,"road closure leaves bus time unavailable");
   bool wrongDirection=false;try{var edited=plan with{Patterns=[plan.Patterns[0] with{RoadAlignment=
    new TransitRoadAlignment(["bd","ab"],2,"Synthetic")}]};
@@ -139,7 +139,7 @@ internal static class CalendarIntegrationTests{
    catch(InvalidDataException){wrongDirection=true;}
   Check(wrongDirection,"bus alignment must be directed and connected");
   // A closed corridor is not collapsed to zero seconds.
-  var closedCorridor=await dispatch("calendar_series",new{id,corridor=new[]{0,1}});
+  var closedCorridor=await dispatch("calendar_series",new{runId=id,ordinals=new[]{0,1}});
   Check(closedCorridor.GetProperty("points")[1].GetProperty("corridorSeconds").ValueKind==JsonValueKind.Null,
    "closed corridor is unavailable not zero");
   Check((await BrasaRixProjectStore.InspectAsync(path)).Revision==project.Revision,"source revision preserved");
@@ -149,16 +149,16 @@ internal static class CalendarIntegrationTests{
   // Marks all six days written but the run interrupted. Resume must then rebuild day 5 to the same
   // serialized JSON.
   CalendarFiles.Write(Path.Combine(archive,"status.json"),new CalendarProgress("interrupted",6,6,null,null,null,null,null,null,null,null,null));
-  await dispatch("calendar_resume",new{id});
+  await dispatch("calendar_resume",new{runId=id});
   deadline=DateTime.UtcNow.AddSeconds(timeout);
-  do{await Task.Delay(100);status=await dispatch("calendar_status",new{id});
+  do{await Task.Delay(100);status=await dispatch("calendar_status",new{runId=id});
    if(DateTime.UtcNow>deadline)throw new TimeoutException(status.ToString());
    state=status.GetProperty("status").GetProperty("state").GetString();}
   while(state is "queued" or "preparing" or "equilibrating" or "running" or "interrupted");
   Check(JsonSerializer.Serialize(CalendarResultArchive.ReadDay(CalendarResultArchive.DayPath(archive,5)),CalendarFiles.Json)==original,"persisted resume exact parity");
 
   var catalog=await ResultsStore.DispatchAsync(path,"catalog",ToElement(new{}));
-  var map=await ResultsStore.DispatchAsync(path,"map",ToElement(new{id="source"}));
+  var map=await ResultsStore.DispatchAsync(path,"map",ToElement(new{runId="source"}));
   string fixture=Path.Combine(root,"fixture.json");
   CalendarFiles.Write(fixture,new{resultCatalog=catalog,resultMap=map,sourceCatalog=day0,layers=new{features=Array.Empty<object>()},selection=new{},
    dayToDayCatalog=await dispatch("calendar_catalog"),dayToDaySeries=series,days=await Task.WhenAll(Enumerable.Range(0,6).Select(calendarDay))});
@@ -167,32 +167,32 @@ internal static class CalendarIntegrationTests{
   var deleteScenario=scenario with{Name="First-day closure",End=start,Events=[scenario.Events[0] with{Start=start}]};
   var delete=await dispatch("calendar_start",new{scenario=deleteScenario});
   var deleted=delete.GetProperty("runId").GetString()!;deadline=DateTime.UtcNow.AddSeconds(timeout);
-  do{await Task.Delay(100);status=await dispatch("calendar_status",new{id=deleted});
+  do{await Task.Delay(100);status=await dispatch("calendar_status",new{runId=deleted});
    if(DateTime.UtcNow>deadline)throw new TimeoutException(status.ToString());
    state=status.GetProperty("status").GetProperty("state").GetString();}
   while(state is "queued" or "preparing" or "equilibrating" or "running");
   Check(state=="completed",status.ToString());
-  var baseline=await dispatch("calendar_day",new{id=deleted,day=-1});
+  var baseline=await dispatch("calendar_day",new{runId=deleted,day=-1});
   Check(baseline.GetProperty("arcs")[0].GetProperty("flow").GetDouble()>99.9,"day-zero closure cannot contaminate pre-event equilibrium");
-  var postEvent=await dispatch("calendar_day",new{id=deleted,day=0});
+  var postEvent=await dispatch("calendar_day",new{runId=deleted,day=0});
   Check(postEvent.GetProperty("arcs")[0].GetProperty("flow").GetDouble()==0,"day-zero closure is applied after equilibrium");
   // Bumping the stored revision makes every call that carries project.Revision stale. It is undone
   // after the check so the page checks below bind to the same revision.
   using(var revise=db.CreateCommand()){revise.CommandText="UPDATE project_state SET revision=revision+1";revise.ExecuteNonQuery();}
-  bool stale=false;try{await dispatch("calendar_day",new{id,day=0});}
+  bool stale=false;try{await dispatch("calendar_day",new{runId=id,day=0});}
   catch(InvalidOperationException){stale=true;}Check(stale,"stale revision rejected");
   using(var restore=db.CreateCommand()){restore.CommandText="UPDATE project_state SET revision=revision-1";restore.ExecuteNonQuery();}
-  var discovered=await DayToDayPage.DispatchAsync(ToElement(new{path,action="catalog",payload=new{}}));
+  var discovered=await DayToDayPage.DispatchAsync(ToElement(new{projectPath=path,operation="catalog",arguments=new{}}));
   Check(discovered.GetProperty("projectId").GetString()==project.ProjectId,"Day-To-Day page discovers exact project");
-  var reactSeries=await DayToDayPage.DispatchAsync(ToElement(new{path,action="calendar_series",payload=new{projectId=project.ProjectId,
-   expectedRevision=project.Revision,id}}));
+  var reactSeries=await DayToDayPage.DispatchAsync(ToElement(new{projectPath=path,operation="calendar_series",arguments=new{expectedProjectId=project.ProjectId,
+   expectedRevision=project.Revision,runId=id}}));
   Check(reactSeries.GetProperty("points").GetArrayLength()==6,"Day-To-Day page reads original saved days");
-  bool staleReactSeries=false;try{await DayToDayPage.DispatchAsync(ToElement(new{path,action="calendar_series",
-   payload=new{projectId=project.ProjectId,expectedRevision=project.Revision-1L,id}}));}
+  bool staleReactSeries=false;try{await DayToDayPage.DispatchAsync(ToElement(new{projectPath=path,operation="calendar_series",
+   arguments=new{expectedProjectId=project.ProjectId,expectedRevision=project.Revision-1L,runId=id}}));}
   catch(InvalidOperationException){staleReactSeries=true;}
   Check(staleReactSeries,"Day-To-Day rejects stale binding");
-  bool frameRejected=false;try{await DayToDayPage.DispatchAsync(ToElement(new{path,action="show_transit_simulation",
-   payload=new{projectId=project.ProjectId,expectedRevision=project.Revision}}));}catch(InvalidDataException){frameRejected=true;}
+  bool frameRejected=false;try{await DayToDayPage.DispatchAsync(ToElement(new{projectPath=path,operation="show_transit_simulation",
+   arguments=new{expectedProjectId=project.ProjectId,expectedRevision=project.Revision}}));}catch(InvalidDataException){frameRejected=true;}
   Check(frameRejected,"Day-To-Day restricts frame operations");
   Console.WriteLine("Calendar native integration and four Day-To-Day page checks passed; fixture: "+
    Path.Combine(root,"fixture.json"));

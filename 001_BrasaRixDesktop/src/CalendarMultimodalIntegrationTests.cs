@@ -76,12 +76,12 @@ static class CalendarMultimodalIntegrationTests
         // Minimal reviewed bus design.
         var modalGeo = Element(new
         {
-            type = "Feature", properties = new { id = "design:calendar-bus:segment", sourceLinkId = "design:calendar-bus:origin", targetLinkId = "design:calendar-bus:destination", lengthMeters = 200.0 },
+            type = "Feature", properties = new { id = "design:calendar-bus:segment", tail = "design:calendar-bus:origin", head = "design:calendar-bus:destination", leng = 200.0 },
             geometry = new { type = "LineString", coordinates = new[] { new[] { 13.0, 45.0 }, new[] { 13.02, 45.0 } } }
         });
         var pattern = new TransitDesignPattern("calendar-bus", "Calendar bus", null, new[] { "design:calendar-bus:origin", "design:calendar-bus:destination" }, new[] { "design:calendar-bus:segment" }, "bus", null, 1, 5, "reviewed", "Synthetic verified fixture", new Dictionary<string, double> { ["peak"] = 2 }, new(new[] { Element(Point("design:calendar-bus:origin", 13.0)), Element(Point("design:calendar-bus:destination", 13.02)) }, new[] { modalGeo }));
         var design = new TransitDesignPlan("Calendar multimodal fixture", "weekday", "Synthetic only", new[] { new TransitDesignPeriod("peak", 420, 540) }, new[] { new TransitDesignVehicle("bus", "Bus", 50, 5) }, new[] { pattern }, Array.Empty<string>(), new() { ["ab"] = true, ["bd"] = true });
-        var saved = await TransitDesignService.DispatchAsync("transit_design_save", Element(new { root = path, projectId = project.ProjectId, revision = project.Revision, design }));
+        var saved = await TransitDesignService.DispatchAsync("transit_design_save", Element(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, plan = design }));
         var version = saved.GetProperty("document").GetProperty("versionId").GetString()!;
         var transit = new CalendarTransitOptions(version, "peak", "coupled", "exponential", new[] { new CalendarPatternTimes("calendar-bus", new[] { 60.0 }, "Reviewed segment seconds") }, new[] { new CalendarTransitAccess("origin", "design:calendar-bus:origin", 5, 5), new CalendarTransitAccess("destination", "design:calendar-bus:destination", 5, 5) }, Array.Empty<CalendarTransitWalk>(), new[] { new CalendarBusAlignment("calendar-bus", 0, new[] { "ab", "bd" }, 2, 40, "Reviewed synthetic road route and fixed dwell") }, 0, 1, 1, 1);
         // The 0.6 share splits the 100 baseline persons into 60 road and 40 transit. With two

@@ -29,15 +29,15 @@ internal static class FloodCalendarChainTests
         await File.WriteAllTextAsync(source, """
 {"type":"FeatureCollection","features":[{"type":"Feature","properties":{"name":"Synthetic ab flood"},"geometry":{"type":"Polygon","coordinates":[[[13.004,44.9995],[13.006,44.9995],[13.006,45.0005],[13.004,45.0005],[13.004,44.9995]]]}}]}
 """);
-        var study = await FloodScenarioService.DispatchAsync(path, "flood_import", Command(new { name = "Flood-to-calendar acceptance", sourceRunId, sourcePath = source, sourceReference = "EPSG:4326" }));
+        var study = await FloodScenarioService.DispatchAsync(path, "flood_import", Command(new { name = "Flood-to-calendar acceptance", sourceRunId, sourcePath = source, sourceCrs = "EPSG:4326" }));
         // The scenario spans Jan 31 to Feb 2 and the closure runs Feb 1 to Feb 2, so dayOffset 1
         // is Feb 1, closed, and dayOffset 2 is Feb 2, open again because the end is exclusive.
         var scenario = new CalendarScenario("Reviewed flood closure", sourceRunId, new DateOnly(2028, 1, 31),
             new DateOnly(2028, 2, 2), 0.5, 0.2, 0, Array.Empty<CalendarEvent>());
         var draft = await FloodScenarioService.DispatchAsync(path, "flood_calendar_draft", Command(new {
-            floodId = study.GetProperty("manifest").GetProperty("id").GetString(), closedArcIds = new[] { "ab" },
-            justification = "Synthetic at-grade closure assumption", effectiveStartDate = "2028-02-01",
-            effectiveEndDate = "2028-02-02", scenario }));
+            studyId = study.GetProperty("manifest").GetProperty("studyId").GetString(), reviewedLinkIds = new[] { "ab" },
+            reviewEvidence = "Synthetic at-grade closure assumption", start = "2028-02-01",
+            end = "2028-02-02", scenario }));
         var start = await CalendarService.DispatchAsync(path, "calendar_start", Command(new { scenario = draft.GetProperty("scenario") }));
         var runId = start.GetProperty("runId").GetString()!;
         var deadline = DateTime.UtcNow.AddSeconds(45);
@@ -48,8 +48,8 @@ internal static class FloodCalendarChainTests
             if (state == "completed") break; if (state is "failed" or "interrupted" || DateTime.UtcNow > deadline)
                 throw new Exception("Flood calendar did not complete: " + status.GetRawText()); await Task.Delay(100);
         }
-        var closed = await CalendarService.DispatchAsync(path, "calendar_day", Command(new { runId, dayOffset = 1, hour = 0, columnCount = 5000 }));
-        var reopened = await CalendarService.DispatchAsync(path, "calendar_day", Command(new { runId, dayOffset = 2, hour = 0, columnCount = 5000 }));
+        var closed = await CalendarService.DispatchAsync(path, "calendar_day", Command(new { runId, day = 1, hour = 0, limit = 5000 }));
+        var reopened = await CalendarService.DispatchAsync(path, "calendar_day", Command(new { runId, day = 2, hour = 0, limit = 5000 }));
         var arcs = closed.GetProperty("arcs").EnumerateArray().ToArray();
         // The first arc must be closed with zero flow, while demand is still served and at least
         // one other arc carries flow.

@@ -323,12 +323,33 @@ public sealed class TransitTests
         await RunCalendarAsync(project, runId);
         Assert.Equal(before, JsonSerializer.Serialize(CalendarResultArchive.ReadDay(CalendarResultArchive.DayPath(folderOfRun, 3)), CalendarFiles.Json));
         Task<JsonElement> results(string command, object args) => ResultsStore.DispatchAsync(project.ProjectDirectory, command, TransitDesignModel.Json(args));
-        // Vehicle distance: 100 veh/h for 2 h over 0.1 km a road, on a-b-d before the works, on b-d alone while ab is closed.
+        // Vehicle distance: 100 veh/h for 2 h over 0.1 km a road on a-b-d before the works; none while ab is closed, as a-c leads nowhere.
         var kpis = (await results("calendar_network_kpis", new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, runId })).GetProperty("days");
-        Assert.Equal((5, 40d, 20d), (kpis.GetArrayLength(), kpis[0].GetProperty("networkPerformance").GetProperty("vehicleDistanceKm").GetDouble(),
+        Assert.Equal((5, 40d, 0d), (kpis.GetArrayLength(), kpis[0].GetProperty("networkPerformance").GetProperty("vehicleDistanceKm").GetDouble(),
             kpis[2].GetProperty("networkPerformance").GetProperty("vehicleDistanceKm").GetDouble()));
         var arcPage = (await results("calendar_arc_page", new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, runId, day = 1 })).GetProperty("data");
         Assert.True(arcPage.GetArrayLength() == 3 && arcPage[0].GetProperty("travelTimeSeconds").ValueKind == JsonValueKind.Null && arcPage[0].GetProperty("referenceSeconds").GetDouble() == 10);
+    });
+
+    [Fact]
+    public Task CalendarSelfTestPassesItsRoadChecksAndItsFixtureCarriesTheFloodChain() => InTemp("calendar-self", async folder =>
+    {
+        var saved = (Environment.GetEnvironmentVariable("BRASARIX_CALENDAR_WORKER"), Environment.GetEnvironmentVariable("BRASARIX_CIVIL_NODE"));
+        Environment.SetEnvironmentVariable("BRASARIX_CALENDAR_WORKER", CalendarWorker);
+        Environment.SetEnvironmentVariable("BRASARIX_CIVIL_NODE", (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
+            .Select(d => Path.Combine(d, "node")).First(File.Exists));
+        try
+        {
+            // Every road calendar check passes; the multimodal checks it ends with need the full calendar engine.
+            var error = await Assert.ThrowsAnyAsync<Exception>(() => CalendarIntegrationTests.RunAsync(folder));
+            Assert.True(error.Message.Contains("Multimodal calendars need the full calendar engine"), error.ToString());
+            await FloodCalendarChainTests.RunAsync(Path.Combine(Directory.GetDirectories(folder, "calendar-*").Single(), "project"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("BRASARIX_CALENDAR_WORKER", saved.Item1);
+            Environment.SetEnvironmentVariable("BRASARIX_CIVIL_NODE", saved.Item2);
+        }
     });
 
     [Fact]

@@ -2,8 +2,9 @@
 // `BrasaRix.CalendarWorker --run <project folder> <run id>` (BRASARIX_CALENDAR_WORKER).
 // It reads the run's manifest.json and the project's road links and source assignment, and writes
 // status.json, results.bin (the MSDAY001 day archive CalendarResultArchive reads) and series.json.
-// There is no route choice: each day keeps the source assignment's arc flows scaled by the active
-// demand event; a closed arc carries nothing and its flow counts as forced and unserved. Times
+// The source assignment's arc flows are split into paths between the nodes where flow enters and
+// leaves; each day scales them by the active demand event, and a path over a closed arc is forced
+// onto the quickest open route between its ends (free-flow times), or is unserved if none is left. Times
 // follow a BPR curve (0.15, 4) on the day's capacity; a bus-priority arc gives buses the free-flow
 // time times the event's bus factor. Multimodal calendars are refused.
 using System.Globalization;
@@ -44,10 +45,10 @@ try
     var arcs = new List<Arc>();
     using (var command = db.CreateCommand())
     {
-        command.CommandText = "SELECT ordinal,element_id,leng,sped,capa FROM links ORDER BY ordinal";
+        command.CommandText = "SELECT ordinal,element_id,leng,sped,capa,COALESCE(CAST(tail AS TEXT),''),COALESCE(CAST(head AS TEXT),'') FROM links ORDER BY ordinal";
         using var reader = command.ExecuteReader();
         while (reader.Read())
-            arcs.Add(new Arc(reader.GetInt32(0), reader.IsDBNull(1) ? null : reader.GetString(1), Number(reader, 2), Number(reader, 3), Number(reader, 4)));
+            arcs.Add(new Arc(reader.GetInt32(0), reader.IsDBNull(1) ? null : reader.GetString(1), Number(reader, 2), Number(reader, 3), Number(reader, 4)) { Tail = reader.GetString(5), Head = reader.GetString(6) });
     }
     double demand = 0, gap = 0; bool hasRun = false;
     if (Exists(db, "ms_assignment_runs"))
@@ -70,6 +71,7 @@ try
         }
     double tolerance = scenario["initialTolerance"]?.GetValue<double>() ?? 1e-6;
     bool startsEmpty = scenario["initialState"]?.GetValue<string>() == "empty";
+    var paths = Decompose(arcs);
     var days = new List<(int Day, object Metadata, byte[] Arcs)>();
     var series = new List<object>();
     for (int day = -1; day < total; day++)
@@ -79,7 +81,21 @@ try
         // Events apply from the first day; the state before it is the source equilibrium.
         var active = day < 0 ? [] : events.Where(e => e.Start <= date && (e.End is null || date < e.End)).ToArray();
         double multiplier = day < 0 && startsEmpty ? 0 : active.SingleOrDefault(e => e.Kind == "demand")?.Value ?? 1;
-        double forced = 0;
+        double forced = 0, unserved = 0;
+        var closedArcs = arcs.Where(arc => active.Any(e => e.Kind == "closure" && e.LinkId == arc.Id)).ToHashSet();
+        var flows = new Dictionary<Arc, double>();
+        foreach (var (route, amount) in paths)
+        {
+            double carried = amount * multiplier;
+            var used = route;
+            if (route.Any(closedArcs.Contains))
+            {
+                forced += carried;
+                used = Quickest(arcs, route[0].Tail, route[^1].Head, closedArcs);
+                if (used is null) { unserved += carried; continue; }
+            }
+            foreach (var arc in used) flows[arc] = flows.GetValueOrDefault(arc) + carried;
+        }
         using var arcBytes = new MemoryStream();
         using (var writer = new BinaryWriter(arcBytes, Encoding.UTF8, true))
             foreach (var arc in arcs)
@@ -88,9 +104,8 @@ try
                 bool closed = on.Any(e => e.Kind == "closure");
                 var priority = on.LastOrDefault(e => e.Kind == "bus_priority");
                 double capacityFactor = on.Where(e => e.Kind is "capacity" or "bus_priority").Select(e => e.Value).DefaultIfEmpty(1).Aggregate((a, b) => a * b);
-                double flow = closed ? 0 : arc.SourceFlow * multiplier;
-                if (closed) forced += arc.SourceFlow * multiplier;
-                double? free = arc.Length is > 0 && arc.Speed is > 0 ? 3.6 * arc.Length / arc.Speed : arc.SourceSeconds;
+                double flow = flows.GetValueOrDefault(arc);
+                double? free = arc.Free;
                 double? time = closed || free is null ? null
                     : arc.Capacity is > 0 && capacityFactor > 0 ? free * (1 + 0.15 * Math.Pow(flow / (arc.Capacity.Value * capacityFactor), 4)) : free;
                 double? bus = closed ? null : priority?.BusTimeFactor is { } factor && free is not null ? free * factor : time;
@@ -98,8 +113,8 @@ try
                 writer.Write(capacityFactor); writer.Write(1.0); Nullable(writer, bus); writer.Write(priority is not null);
             }
         double dayDemand = demand * multiplier;
-        var summary = new { date = date.ToString("yyyy-MM-dd"), demand = dayDemand, served = dayDemand - forced, unserved = forced, intrazonal = 0.0, forced, voluntary = 0.0 };
-        object metadata = new { fingerprint = manifest["fingerprint"]?.GetValue<string>(), summary, diagnostics = new { converged = gap <= tolerance, relativeGap = gap, engine = "calendar stand-in: source flows without route choice" } };
+        var summary = new { date = date.ToString("yyyy-MM-dd"), demand = dayDemand, served = dayDemand - unserved, unserved, intrazonal = 0.0, forced, voluntary = 0.0 };
+        object metadata = new { fingerprint = manifest["fingerprint"]?.GetValue<string>(), summary, diagnostics = new { converged = gap <= tolerance, relativeGap = gap, engine = "calendar stand-in: source paths, quickest open detour" } };
         days.Add((day, metadata, arcBytes.ToArray()));
         if (day >= 0) series.Add(summary);
         WriteArchive(Path.Combine(folder, "results.bin"), days, arcs.Count, web);
@@ -113,6 +128,53 @@ catch (Exception error)
 {
     Status("failed", (int)status["completedDays"]!, error.Message);
     return 1;
+}
+
+// Source flows as paths: each starts where more flow leaves a node than enters it and follows
+// loaded arcs until it reaches a node that passes no flow on.
+static List<(Arc[] Route, double Amount)> Decompose(List<Arc> arcs)
+{
+    var left = arcs.ToDictionary(a => a, a => a.SourceFlow);
+    var paths = new List<(Arc[], double)>();
+    double Excess(string node) => left.Where(p => p.Key.Tail == node).Sum(p => p.Value) - left.Where(p => p.Key.Head == node).Sum(p => p.Value);
+    while (true)
+    {
+        var first = left.FirstOrDefault(p => p.Value > 1e-9 && Excess(p.Key.Tail) > 1e-9).Key;
+        if (first is null) break;
+        var route = new List<Arc> { first };
+        var seen = new HashSet<string> { first.Tail, first.Head };
+        while (left.FirstOrDefault(p => p.Value > 1e-9 && p.Key.Tail == route[^1].Head && !seen.Contains(p.Key.Head)).Key is { } next && Excess(route[^1].Head) > -1e-9)
+        {
+            route.Add(next); seen.Add(next.Head);
+        }
+        double amount = Math.Min(Excess(first.Tail), route.Min(a => left[a]));
+        foreach (var arc in route) left[arc] -= amount;
+        paths.Add((route.ToArray(), amount));
+    }
+    return paths;
+}
+
+// The quickest route over open arcs by free-flow time, or null when the closures cut every route.
+static Arc[]? Quickest(List<Arc> arcs, string from, string to, HashSet<Arc> closed)
+{
+    var best = new Dictionary<string, (double Seconds, Arc? Via)> { [from] = (0, null) };
+    var queue = new PriorityQueue<string, double>();
+    queue.Enqueue(from, 0);
+    while (queue.TryDequeue(out var node, out var seconds))
+    {
+        if (seconds > best[node].Seconds) continue;
+        foreach (var arc in arcs.Where(a => a.Tail == node && !closed.Contains(a)))
+        {
+            double reach = seconds + (arc.Free ?? arc.Length ?? 1);
+            if (best.TryGetValue(arc.Head, out var known) && known.Seconds <= reach) continue;
+            best[arc.Head] = (reach, arc);
+            queue.Enqueue(arc.Head, reach);
+        }
+    }
+    if (!best.ContainsKey(to) || from == to) return null;
+    var route = new List<Arc>();
+    for (var node = to; best[node].Via is { } via; node = via.Tail) route.Insert(0, via);
+    return route.ToArray();
 }
 
 static double? Number(SqliteDataReader reader, int i) => reader.IsDBNull(i) ? null : reader.GetDouble(i);
@@ -160,4 +222,7 @@ sealed class Arc(int ordinal, string? id, double? length, double? speed, double?
     public double? Capacity { get; } = capacity;
     public double SourceFlow { get; set; }
     public double? SourceSeconds { get; set; }
+    public string Tail { get; init; } = "";
+    public string Head { get; init; } = "";
+    public double? Free => Length is > 0 && Speed is > 0 ? 3.6 * Length / Speed : SourceSeconds;
 }
