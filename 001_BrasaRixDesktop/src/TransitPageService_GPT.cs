@@ -48,7 +48,7 @@ internal static class TransitPageService_GPT
                         continue;
                     scenarios.Add(new
                     {
-                        relativePath = Path.GetRelativePath(project.ProjectDirectory, file),
+                        path = Path.GetRelativePath(project.ProjectDirectory, file),
                         modified = File.GetLastWriteTime(file).ToString("dd/MM HH:mm:ss"),
                         summary = TransitSimulationService_GPT.Summary_GPT(input),
                     });

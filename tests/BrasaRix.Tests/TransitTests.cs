@@ -450,6 +450,27 @@ public sealed class TransitTests
         Assert.Equal((125d, 140d), (stop["boardings"]!.AsArray().Sum(b => b!["passengers"]!.GetValue<double>()), stop["alightings"]!.AsArray().Sum(a => a!["passengers"]!.GetValue<double>())));
     }));
 
+    [Fact]
+    public Task TransitStudiesAreListedReadAndDeletedOnlyFromTheList() => InTemp("transit-studies", async folder =>
+    {
+        var (project, input, args) = await TransitStudyAsync(folder);
+        Task<System.Text.Json.Nodes.JsonObject> study(object extra) =>
+            SimulationStudies.TransitAsync(project.ProjectDirectory, System.Text.Json.Nodes.JsonNode.Parse(args(extra).GetRawText())!.AsObject());
+        async Task<System.Text.Json.Nodes.JsonNode?[]> listed() => (await study(new { mode = "frequency", operation = "catalog" }))["scenarios"]!.AsArray()
+            .Where(s => s!["path"]!.ToString().Replace('\\', '/') == input.Replace('\\', '/')).ToArray();
+        var entry = Assert.Single(await listed())!;
+        string hash = entry["inputSha256"]!.ToString();
+        var read = await study(new { mode = "frequency", operation = "read", inputPath = input });
+        Assert.Equal(("Rete di prova", hash, false, true), (read["name"]!.ToString(), read["inputSha256"]!.ToString(), read["stale"]!.GetValue<bool>(), read["named"]!.GetValue<bool>()));
+        await Assert.ThrowsAsync<InvalidDataException>(() => study(new { mode = "schedule", operation = "read", inputPath = input }));
+        // Deleting keeps the file: the study only leaves the list, and cannot be run until saved again.
+        Assert.True((await study(new { mode = "frequency", operation = "delete", inputPath = input, expectedInputSha256 = hash }))["deleted"]!.GetValue<bool>());
+        Assert.Empty(await listed());
+        Assert.True(File.Exists(Path.Combine(project.ProjectDirectory, input)));
+        string now = (await study(new { mode = "frequency", operation = "read", inputPath = input }))["inputSha256"]!.ToString();
+        await Assert.ThrowsAsync<InvalidOperationException>(() => study(new { mode = "frequency", operation = "start", inputPath = input, expectedInputSha256 = now }));
+    });
+
     /// <summary>Stops A and B, the 1 km segment AB between them and the source route R1 over it.</summary>
     private static async Task<BrasaRixProjectIdentity> DesignProjectAsync(string folder)
     {
