@@ -161,7 +161,7 @@ static class CalendarMultimodalIntegrationTests
         Check(badTiming, "bad transit timing rejected before launch");
 
         var configuration = await D("calendar_catalog");
-        Check(configuration.GetProperty("configuration").GetProperty("versions").GetArrayLength() > 0, "configuration exposes immutable transit versions");
+        Check(configuration.GetProperty("configuration").GetProperty("transitVersions").GetArrayLength() > 0, "configuration exposes immutable transit versions");
         var badRoad = false;
         // Tests an unknown link id, and the two known links in reversed order, which is
         // discontinuous. The flag is reset each pass so each case must be rejected on its own.

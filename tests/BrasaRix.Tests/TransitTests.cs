@@ -332,7 +332,7 @@ public sealed class TransitTests
     });
 
     [Fact]
-    public Task CalendarSelfTestPassesItsRoadChecksAndItsFixtureCarriesTheFloodChain() => InTemp("calendar-self", async folder =>
+    public Task CalendarSelfTestAndTheFloodChainOnItsFixture() => InTemp("calendar-self", async folder =>
     {
         var saved = (Environment.GetEnvironmentVariable("BRASARIX_CALENDAR_WORKER"), Environment.GetEnvironmentVariable("BRASARIX_CIVIL_NODE"));
         Environment.SetEnvironmentVariable("BRASARIX_CALENDAR_WORKER", CalendarWorker);
@@ -340,9 +340,7 @@ public sealed class TransitTests
             .Select(d => Path.Combine(d, "node")).First(File.Exists));
         try
         {
-            // Every road calendar check passes; the multimodal checks it ends with need the full calendar engine.
-            var error = await Assert.ThrowsAnyAsync<Exception>(() => CalendarIntegrationTests.RunAsync(folder));
-            Assert.True(error.Message.Contains("Multimodal calendars need the full calendar engine"), error.ToString());
+            await CalendarIntegrationTests.RunAsync(folder);
             await FloodCalendarChainTests.RunAsync(Path.Combine(Directory.GetDirectories(folder, "calendar-*").Single(), "project"));
         }
         finally

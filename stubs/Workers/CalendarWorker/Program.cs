@@ -6,7 +6,11 @@
 // leaves; each day scales them by the active demand event, and a path over a closed arc is forced
 // onto the quickest open route between its ends (free-flow times), or is unserved if none is left. Times
 // follow a BPR curve (0.15, 4) on the day's capacity; a bus-priority arc gives buses the free-flow
-// time times the event's bus factor. Multimodal calendars are refused.
+// time times the event's bus factor. A multimodal calendar replaces the source flows by its person
+// population: each OD row takes the road (quickest open route) or the reviewed transit service
+// (access, half the headway, segment seconds, egress), choosing by a logit on generalised seconds
+// on the day before the calendar and moving towards that choice by the mode-change rate each day;
+// people whose mode is closed are forced to the other one, or unserved.
 using System.Globalization;
 using System.IO.Compression;
 using System.Text;
@@ -38,7 +42,6 @@ void Status(string state, int days, string? error = null)
 }
 try
 {
-    if (scenario["multimodal"] is JsonObject) throw new NotSupportedException("Multimodal calendars need the full calendar engine.");
     string source = scenario["sourceRunId"]!.GetValue<string>();
     using var db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Path.Combine(project, "project.sqlite"), Mode = SqliteOpenMode.ReadOnly }.ToString());
     db.Open();
@@ -72,6 +75,8 @@ try
     double tolerance = scenario["initialTolerance"]?.GetValue<double>() ?? 1e-6;
     bool startsEmpty = scenario["initialState"]?.GetValue<string>() == "empty";
     var paths = Decompose(arcs);
+    var modal = scenario["multimodal"] is JsonObject options ? new Modal(options, db, arcs) : null;
+    if (modal is { Road: false }) arcs.Clear();
     var days = new List<(int Day, object Metadata, byte[] Arcs)>();
     var series = new List<object>();
     for (int day = -1; day < total; day++)
@@ -84,14 +89,15 @@ try
         double forced = 0, unserved = 0;
         var closedArcs = arcs.Where(arc => active.Any(e => e.Kind == "closure" && e.LinkId == arc.Id)).ToHashSet();
         var flows = new Dictionary<Arc, double>();
-        foreach (var (route, amount) in paths)
+        var modalDay = modal?.Day(day, active, closedArcs, arcs, flows);
+        foreach (var (route, amount) in modal is null ? paths : [])
         {
             double carried = amount * multiplier;
             var used = route;
             if (route.Any(closedArcs.Contains))
             {
                 forced += carried;
-                used = Quickest(arcs, route[0].Tail, route[^1].Head, closedArcs);
+                used = Routes.Quickest(arcs, route[0].Tail, route[^1].Head, closedArcs);
                 if (used is null) { unserved += carried; continue; }
             }
             foreach (var arc in used) flows[arc] = flows.GetValueOrDefault(arc) + carried;
@@ -113,8 +119,14 @@ try
                 writer.Write(capacityFactor); writer.Write(1.0); Nullable(writer, bus); writer.Write(priority is not null);
             }
         double dayDemand = demand * multiplier;
-        var summary = new { date = date.ToString("yyyy-MM-dd"), demand = dayDemand, served = dayDemand - unserved, unserved, intrazonal = 0.0, forced, voluntary = 0.0 };
-        object metadata = new { fingerprint = manifest["fingerprint"]?.GetValue<string>(), summary, diagnostics = new { converged = gap <= tolerance, relativeGap = gap, engine = "calendar stand-in: source paths, quickest open detour" } };
+        object summary = new { date = date.ToString("yyyy-MM-dd"), demand = dayDemand, served = dayDemand - unserved, unserved, intrazonal = 0.0, forced, voluntary = 0.0 };
+        var diagnostics = new { converged = gap <= tolerance, relativeGap = gap, engine = "calendar stand-in: source paths, quickest open detour" };
+        object metadata = new { fingerprint = manifest["fingerprint"]?.GetValue<string>(), summary, diagnostics };
+        if (modalDay is { } m)
+        {
+            summary = new { date = date.ToString("yyyy-MM-dd"), demand = m.RoadVehicles, served = m.RoadVehicles, unserved = 0.0, intrazonal = 0.0, forced = 0.0, voluntary = 0.0, modal = m.Summary };
+            metadata = new { fingerprint = manifest["fingerprint"]?.GetValue<string>(), summary, diagnostics, suspendedPatterns = m.Suspended, transitLoads = m.Loads };
+        }
         days.Add((day, metadata, arcBytes.ToArray()));
         if (day >= 0) series.Add(summary);
         WriteArchive(Path.Combine(folder, "results.bin"), days, arcs.Count, web);
@@ -154,29 +166,6 @@ static List<(Arc[] Route, double Amount)> Decompose(List<Arc> arcs)
     return paths;
 }
 
-// The quickest route over open arcs by free-flow time, or null when the closures cut every route.
-static Arc[]? Quickest(List<Arc> arcs, string from, string to, HashSet<Arc> closed)
-{
-    var best = new Dictionary<string, (double Seconds, Arc? Via)> { [from] = (0, null) };
-    var queue = new PriorityQueue<string, double>();
-    queue.Enqueue(from, 0);
-    while (queue.TryDequeue(out var node, out var seconds))
-    {
-        if (seconds > best[node].Seconds) continue;
-        foreach (var arc in arcs.Where(a => a.Tail == node && !closed.Contains(a)))
-        {
-            double reach = seconds + (arc.Free ?? arc.Length ?? 1);
-            if (best.TryGetValue(arc.Head, out var known) && known.Seconds <= reach) continue;
-            best[arc.Head] = (reach, arc);
-            queue.Enqueue(arc.Head, reach);
-        }
-    }
-    if (!best.ContainsKey(to) || from == to) return null;
-    var route = new List<Arc>();
-    for (var node = to; best[node].Via is { } via; node = via.Tail) route.Insert(0, via);
-    return route.ToArray();
-}
-
 static double? Number(SqliteDataReader reader, int i) => reader.IsDBNull(i) ? null : reader.GetDouble(i);
 
 static bool Exists(SqliteConnection db, string table)
@@ -209,6 +198,141 @@ static void WriteArchive(string path, List<(int Day, object Metadata, byte[] Arc
             writer.Write(count); writer.Write(arcs);
         }
     File.Move(temporary, path, true);
+}
+
+static class Routes
+{
+    // The quickest route over open arcs by free-flow time, or null when the closures cut every route.
+    internal static Arc[]? Quickest(List<Arc> arcs, string from, string to, HashSet<Arc> closed)
+    {
+        var best = new Dictionary<string, (double Seconds, Arc? Via)> { [from] = (0, null) };
+        var queue = new PriorityQueue<string, double>();
+        queue.Enqueue(from, 0);
+        while (queue.TryDequeue(out var node, out var seconds))
+        {
+            if (seconds > best[node].Seconds) continue;
+            foreach (var arc in arcs.Where(a => a.Tail == node && !closed.Contains(a)))
+            {
+                double reach = seconds + (arc.Free ?? arc.Length ?? 1);
+                if (best.TryGetValue(arc.Head, out var known) && known.Seconds <= reach) continue;
+                best[arc.Head] = (reach, arc);
+                queue.Enqueue(arc.Head, reach);
+            }
+        }
+        if (!best.ContainsKey(to) || from == to) return null;
+        var route = new List<Arc>();
+        for (var node = to; best[node].Via is { } via; node = via.Tail) route.Insert(0, via);
+        return route.ToArray();
+    }
+}
+
+sealed record ModalDay(object Summary, string[] Suspended, object[] Loads, double RoadVehicles);
+
+sealed class Modal
+{
+    public bool Road { get; }
+    readonly bool transit, choice, coupled;
+    readonly string scope;
+    readonly double change, scale, roadConstant, transitConstant, roadWeight, perCar, waitingWeight, ridingWeight;
+    readonly (string Origin, string Destination, double Persons, double RoadShare)[] population;
+    readonly double[] shares;
+    readonly Dictionary<string, string> zoneNodes = [];
+    readonly List<(string Id, string[] Stops, double Frequency, double[]? Seconds, string[] Links)> patterns = [];
+    readonly List<(string Zone, string Stop, double Access, double Egress)> access = [];
+
+    public Modal(JsonObject options, SqliteConnection db, List<Arc> arcs)
+    {
+        double Value(JsonNode? node, string name, double fallback) => node?[name]?.GetValue<double>() ?? fallback;
+        Road = options["road"]!.GetValue<bool>(); transit = options["transit"]!.GetValue<bool>();
+        scope = options["demandScope"]!.GetValue<string>(); choice = options["modeChoice"]?.GetValue<bool>() ?? true;
+        change = Value(options, "modeChange", .2); scale = Value(options, "modeScaleSeconds", 300);
+        roadConstant = Value(options, "roadConstantSeconds", 0); transitConstant = Value(options, "transitConstantSeconds", 0);
+        roadWeight = Value(options, "roadTimeWeight", 1); perCar = Value(options, "personsPerCar", 1);
+        population = options["population"]!.AsArray().Select(p => (p!["origin"]!.GetValue<string>(), p["destination"]!.GetValue<string>(),
+            p["personsPerHour"]!.GetValue<double>(), p["baselineRoadShare"]!.GetValue<double>())).ToArray();
+        shares = new double[population.Length];
+        using (var command = db.CreateCommand())
+        {
+            command.CommandText = "SELECT CAST(element_id AS TEXT),CAST(node AS TEXT) FROM zones";
+            using var reader = command.ExecuteReader();
+            while (reader.Read()) if (!reader.IsDBNull(1)) zoneNodes[reader.GetString(0)] = reader.GetString(1);
+        }
+        var service = options["service"];
+        if (service is null) return;
+        waitingWeight = Value(service, "waitingWeight", 1); ridingWeight = Value(service, "ridingWeight", 1);
+        coupled = service["roadContext"]?.GetValue<string>() == "coupled";
+        foreach (var a in service["access"]!.AsArray())
+            access.Add((a!["zone"]!.GetValue<string>(), a["stop"]!.GetValue<string>(), a["accessSeconds"]!.GetValue<double>(), a["egressSeconds"]!.GetValue<double>()));
+        using var version = db.CreateCommand();
+        version.CommandText = "SELECT document FROM ms_transit_design_versions WHERE id=$id";
+        version.Parameters.AddWithValue("$id", service["versionId"]!.GetValue<string>());
+        var plan = JsonNode.Parse((string)version.ExecuteScalar()!)!["plan"]!;
+        string period = service["periodId"]!.GetValue<string>();
+        foreach (var pattern in plan["patterns"]!.AsArray())
+        {
+            string id = pattern!["id"]!.GetValue<string>();
+            var times = service["times"]!.AsArray().FirstOrDefault(t => t!["patternId"]!.GetValue<string>() == id)?["segmentSeconds"]!.AsArray().Select(v => v!.GetValue<double>()).ToArray();
+            var links = service["alignments"]?.AsArray().Where(a => a!["pattern"]!.GetValue<string>() == id).SelectMany(a => a!["linkIds"]!.AsArray().Select(l => l!.GetValue<string>())).ToArray() ?? [];
+            patterns.Add((id, pattern["stopIds"]!.AsArray().Select(v => v!.GetValue<string>()).ToArray(), pattern["frequencies"]?[period]?.GetValue<double>() ?? 0, times, links));
+        }
+    }
+
+    public ModalDay Day(int day, Event[] active, HashSet<Arc> closed, List<Arc> arcs, Dictionary<Arc, double> flows)
+    {
+        var closedIds = closed.Select(a => a.Id).ToHashSet();
+        double Factor(string id) => active.Where(e => e.Kind == "transit_frequency" && e.LinkId == id).Aggregate(1.0, (f, e) => f * e.Value);
+        var suspended = patterns.Where(p => (coupled && p.Links.Any(closedIds.Contains)) || p.Frequency * Factor(p.Id) <= 0).Select(p => p.Id).ToArray();
+        double requested = 0, roadPersons = 0, transitPersons = 0, unserved = 0, forced = 0, vehicles = 0;
+        var loads = new List<object>();
+        for (int k = 0; k < population.Length; k++)
+        {
+            var (origin, destination, persons, roadShare) = population[k];
+            Arc[]? route = Road && zoneNodes.TryGetValue(origin, out var from) && zoneNodes.TryGetValue(destination, out var to) ? Routes.Quickest(arcs, from, to, closed) : null;
+            double? roadCost = route is null ? null : roadWeight * route.Sum(a => a.Free ?? a.Length ?? 1) + roadConstant;
+            (double Cost, string Pattern, string From, string To)? best = null;
+            if (transit)
+                foreach (var p in patterns.Where(p => !suspended.Contains(p.Id) && p.Seconds?.Length == p.Stops.Length - 1))
+                    foreach (var a in access.Where(a => a.Zone == origin))
+                        foreach (var e in access.Where(e => e.Zone == destination))
+                        {
+                            int i = Array.IndexOf(p.Stops, a.Stop), j = Array.LastIndexOf(p.Stops, e.Stop);
+                            if (i < 0 || j <= i) continue;
+                            double cost = a.Access + waitingWeight * 1800 / (p.Frequency * Factor(p.Id)) + ridingWeight * p.Seconds![i..j].Sum() + e.Egress + transitConstant;
+                            if (best is null || cost < best.Value.Cost) best = (cost, p.Id, a.Stop, e.Stop);
+                        }
+            double road = 0, ride = 0, lost = 0;
+            if (scope == "common")
+            {
+                requested += persons;
+                if (Road && transit && choice)
+                {
+                    double target = route is not null && best is not null ? 1 / (1 + Math.Exp((best.Value.Cost - roadCost!.Value) / scale)) : best is not null ? 1 : 0;
+                    double previous = day < 0 ? target : shares[k];
+                    double share = day < 0 ? target : (1 - change) * previous + change * target;
+                    if (best is null && route is null) { lost = persons; forced += persons; share = previous; }
+                    else if (best is null) { forced += previous * persons; share = 0; }
+                    else if (route is null) { forced += (1 - previous) * persons; share = 1; }
+                    shares[k] = share;
+                    if (lost == 0) { ride = share * persons; road = persons - ride; }
+                }
+                else if (Road && route is not null) road = persons;
+                else if (!Road && transit && best is not null) ride = persons;
+                else { lost = persons; forced += persons; }
+            }
+            else
+            {
+                double roadDemand = Road ? persons * roadShare : 0, transitDemand = transit ? persons * (1 - roadShare) : 0;
+                requested += roadDemand + transitDemand;
+                if (route is not null) road = roadDemand; else { lost += roadDemand; forced += roadDemand; }
+                if (best is not null) ride = transitDemand; else { lost += transitDemand; forced += transitDemand; }
+            }
+            roadPersons += road; transitPersons += ride; unserved += lost; vehicles += road / perCar;
+            if (route is not null && road > 0) foreach (var arc in route) flows[arc] = flows.GetValueOrDefault(arc) + road / perCar;
+            if (best is { } b && ride > 0) loads.Add(new { patternId = b.Pattern, fromStop = b.From, toStop = b.To, passengers = ride });
+        }
+        return new ModalDay(new { requestedPersons = requested, roadPersons, transitPersons, unservedPersons = unserved, forcedPersons = forced, roadVehicles = vehicles, roadActive = Road, transitActive = transit },
+            transit ? suspended : [], loads.ToArray(), vehicles);
+    }
 }
 
 sealed record Event(string Kind, string? LinkId, DateOnly Start, DateOnly? End, double Value, double? BusTimeFactor);
