@@ -336,11 +336,12 @@ public sealed class TransitTests
     {
         var saved = (Environment.GetEnvironmentVariable("BRASARIX_CALENDAR_WORKER"), Environment.GetEnvironmentVariable("BRASARIX_CIVIL_NODE"));
         Environment.SetEnvironmentVariable("BRASARIX_CALENDAR_WORKER", CalendarWorker);
-        Environment.SetEnvironmentVariable("BRASARIX_CIVIL_NODE", (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
-            .Select(d => Path.Combine(d, "node")).First(File.Exists));
         try
         {
             await CalendarIntegrationTests.RunAsync(folder);
+            // Set only now, next to the flood screening that reads it (the labs tests set the same value).
+            Environment.SetEnvironmentVariable("BRASARIX_CIVIL_NODE", (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
+                .Select(d => Path.Combine(d, "node")).First(File.Exists));
             await FloodCalendarChainTests.RunAsync(Path.Combine(Directory.GetDirectories(folder, "calendar-*").Single(), "project"));
         }
         finally
