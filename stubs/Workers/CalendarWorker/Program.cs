@@ -147,22 +147,25 @@ catch (Exception error)
 static List<(Arc[] Route, double Amount)> Decompose(List<Arc> arcs)
 {
     var left = arcs.ToDictionary(a => a, a => a.SourceFlow);
+    var leaving = arcs.ToLookup(a => a.Tail);
+    // Flow leaving a node minus flow entering it, over the flow not yet put on a path.
+    var excess = new Dictionary<string, double>();
+    foreach (var arc in arcs) { excess[arc.Tail] = excess.GetValueOrDefault(arc.Tail) + arc.SourceFlow; excess[arc.Head] = excess.GetValueOrDefault(arc.Head) - arc.SourceFlow; }
     var paths = new List<(Arc[], double)>();
-    double Excess(string node) => left.Where(p => p.Key.Tail == node).Sum(p => p.Value) - left.Where(p => p.Key.Head == node).Sum(p => p.Value);
-    while (true)
-    {
-        var first = left.FirstOrDefault(p => p.Value > 1e-9 && Excess(p.Key.Tail) > 1e-9).Key;
-        if (first is null) break;
-        var route = new List<Arc> { first };
-        var seen = new HashSet<string> { first.Tail, first.Head };
-        while (left.FirstOrDefault(p => p.Value > 1e-9 && p.Key.Tail == route[^1].Head && !seen.Contains(p.Key.Head)).Key is { } next && Excess(route[^1].Head) > -1e-9)
+    foreach (var start in arcs.Select(a => a.Tail).Distinct())
+        while (excess[start] > 1e-9 && leaving[start].FirstOrDefault(a => left[a] > 1e-9) is { } first)
         {
-            route.Add(next); seen.Add(next.Head);
+            var route = new List<Arc> { first };
+            var seen = new HashSet<string> { first.Tail, first.Head };
+            while (excess[route[^1].Head] > -1e-9 && leaving[route[^1].Head].FirstOrDefault(a => left[a] > 1e-9 && !seen.Contains(a.Head)) is { } next)
+            {
+                route.Add(next); seen.Add(next.Head);
+            }
+            double amount = Math.Min(excess[start], route.Min(a => left[a]));
+            foreach (var arc in route) left[arc] -= amount;
+            excess[start] -= amount; excess[route[^1].Head] += amount;
+            paths.Add((route.ToArray(), amount));
         }
-        double amount = Math.Min(Excess(first.Tail), route.Min(a => left[a]));
-        foreach (var arc in route) left[arc] -= amount;
-        paths.Add((route.ToArray(), amount));
-    }
     return paths;
 }
 
@@ -205,13 +208,14 @@ static class Routes
     // The quickest route over open arcs by free-flow time, or null when the closures cut every route.
     internal static Arc[]? Quickest(List<Arc> arcs, string from, string to, HashSet<Arc> closed)
     {
+        var leaving = arcs.Where(a => !closed.Contains(a)).ToLookup(a => a.Tail);
         var best = new Dictionary<string, (double Seconds, Arc? Via)> { [from] = (0, null) };
         var queue = new PriorityQueue<string, double>();
         queue.Enqueue(from, 0);
         while (queue.TryDequeue(out var node, out var seconds))
         {
             if (seconds > best[node].Seconds) continue;
-            foreach (var arc in arcs.Where(a => a.Tail == node && !closed.Contains(a)))
+            foreach (var arc in leaving[node])
             {
                 double reach = seconds + (arc.Free ?? arc.Length ?? 1);
                 if (best.TryGetValue(arc.Head, out var known) && known.Seconds <= reach) continue;
