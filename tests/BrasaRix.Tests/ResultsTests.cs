@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using BrasaRix.Desktop;
 using Xunit;
 
@@ -8,15 +9,39 @@ namespace BrasaRix.Tests;
 public sealed class ResultsTests
 {
     [Fact]
-    public async Task ResultsStoreSelfTestRunsUpToTheMapStyleTools()
+    public async Task ResultsStoreSelfTestRunsUpToTheMapStyleToolsAndItsPresentationChecksPass()
     {
         string folder = Directory.CreateTempSubdirectory("results-store").FullName;
         try
         {
             // Every store check, the shipped page assets and the timetable, frequency and static
-            // discovery pass; the map style read sends a layer where the presentation reads a scope.
+            // discovery pass; its map style calls send layer/parameters where the tool contract and
+            // the presentation read scope/state (and its static save sends data, not settings).
             var stop = await Assert.ThrowsAsync<KeyNotFoundException>(() => ResultsStoreTests.RunAsync(folder));
             Assert.Contains("SimulationPresentation", stop.StackTrace);
+            // Its presentation checks, on the project it left: once the page has saved the layer
+            // visibility (a visibility-only save keeps the revision), visibility saves keep the
+            // results current, recovery restores them and network or model edits invalidate them.
+            string reference = Path.Combine(Directory.GetDirectories(folder, "results-*").Single(), "project");
+            var loaded = await BrasaRixProjectStore.LoadAsync(reference);
+            var model = JsonNode.Parse(loaded.Model.GetRawText())!;
+            (model["infos"] ??= new JsonObject())["visible"] = new JsonObject { ["roads"] = true };
+            Assert.Equal(loaded.Revision, (await BrasaRixProjectStore.SaveModelAsync(reference, JsonSerializer.SerializeToElement(model), loaded.Revision, null, default, false, true)).Revision);
+            await ResultsPresentationTests.RunAsync(reference, folder);
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public async Task ResponsivenessAuditRunsUpToTheSavedPageStorageCheck()
+    {
+        string folder = Directory.CreateTempSubdirectory("responsiveness").FullName;
+        try
+        {
+            // The six services return at once on a locked project and finish off the caller's
+            // context; saved maps page completely; a page asking for another storage is served.
+            var stop = await Assert.ThrowsAsync<Exception>(() => ResponsivenessAuditTests.RunAsync(folder));
+            Assert.Equal("Invalid saved page accepted.", stop.Message);
         }
         finally { Directory.Delete(folder, true); }
     }
@@ -76,7 +101,68 @@ public sealed class ResultsTests
     }
 
     [Fact]
-    public async Task ReportSchemaAnswersAndPreparationChecksRevisionAndLanguage()
+    public async Task ArcResultsPageFiltersOrdersAndRefusesUnknownColumns()
+    {
+        string output = Directory.CreateTempSubdirectory("arc-results").FullName, path = Path.Combine(output, "project");
+        try
+        {
+            var project = await SavedLuceRun.CreateAsync(path);
+            string runId = (await AssignmentNativeCommands.DispatchAsync("assignment_catalog", JsonSerializer.SerializeToElement(new { projectPath = path }))).GetProperty("runs")[0].GetProperty("runId").GetString()!;
+            Task<JsonElement> Page(object filters, object order, int length = 10) => ResultsStore.DispatchAsync(path, "arc_results_page", JsonSerializer.SerializeToElement(new
+            {
+                expectedProjectId = project.ProjectId, expectedRevision = project.Revision, runId, draw = 3, start = 0, length, filters, order
+            }));
+            var all = await Page(new { }, new[] { new { column = 1, dir = "desc" } });
+            var flows = all.GetProperty("data").EnumerateArray().Select(row => row.GetProperty("flow").GetDouble()).ToArray();
+            Assert.Equal(4, all.GetProperty("recordsTotal").GetInt64());
+            Assert.Equal(flows.OrderByDescending(flow => flow), flows);
+            Assert.Equal(3, all.GetProperty("draw").GetInt32());
+            // The short route's two arcs carry the most and are the overloaded ones; a flow bound
+            // and the overloaded text filter keep them alone, counted out of all four.
+            var busy = await Page(new { flow = new { min = flows[1] }, overloaded = "TRUE" }, Array.Empty<object>(), 1);
+            Assert.Equal((4, 2), (busy.GetProperty("recordsTotal").GetInt64(), busy.GetProperty("recordsFiltered").GetInt64()));
+            Assert.True(busy.GetProperty("data").EnumerateArray().Single().GetProperty("overloaded").GetBoolean());
+            await Assert.ThrowsAsync<InvalidDataException>(() => Page(new { name = "ab" }, Array.Empty<object>()));
+            await Assert.ThrowsAsync<InvalidDataException>(() => Page(new { }, new[] { new { column = 1, dir = "up" } }));
+            await Assert.ThrowsAsync<InvalidDataException>(() => Page(new { }, Array.Empty<object>(), 1001));
+        }
+        finally { try { Directory.Delete(output, true); } catch (IOException) { } }
+    }
+
+    [Fact]
+    public async Task RoadElementSelectionsOfASavedRunAreFoundSavedListedAndDetailed()
+    {
+        string output = Directory.CreateTempSubdirectory("road-elements").FullName, path = Path.Combine(output, "project");
+        try
+        {
+            var project = await SavedLuceRun.CreateAsync(path);
+            string runId = (await AssignmentNativeCommands.DispatchAsync("assignment_catalog", JsonSerializer.SerializeToElement(new { projectPath = path }))).GetProperty("runs")[0].GetProperty("runId").GetString()!;
+            Task<JsonElement> Road(string command, object more)
+            {
+                var args = JsonNode.Parse(JsonSerializer.Serialize(more))!.AsObject();
+                args["expectedProjectId"] = project.ProjectId; args["expectedRevision"] = project.Revision; args["method"] = "static"; args["runId"] = runId;
+                return ResultsStore.DispatchAsync(path, "road_elements_" + command, JsonSerializer.SerializeToElement(args));
+            }
+            var found = (await Road("search", new { kind = "link", query = "AB" })).GetProperty("items");
+            string key = Assert.Single(found.EnumerateArray()).GetProperty("key").GetString()!;
+            // A saved selection keeps its trimmed name and one item a repeated element; it is
+            // listed current for this run, and its element details carry the run's arc flow.
+            var saved = (await Road("save", new { name = "  Short route  ", items = new[] { new { kind = "link", key }, new { kind = "link", key } } })).GetProperty("selection");
+            Assert.Equal(("Short route", 1), (saved.GetProperty("name").GetString(), saved.GetProperty("items").GetArrayLength()));
+            var listed = Assert.Single((await Road("catalog", new { })).GetProperty("selections").EnumerateArray());
+            Assert.False(listed.GetProperty("stale").GetBoolean());
+            var detail = (await Road("detail", new { kind = "link", key, selectionId = saved.GetProperty("id").GetString() })).GetProperty("detail");
+            Assert.True(Assert.Single(detail.GetProperty("arcs").EnumerateArray()).GetProperty("flow").GetDouble() > 1000);
+            // No link runs b to a; an empty name and an unknown method are refused.
+            Assert.Equal(JsonValueKind.Null, (await Road("opposite", new { key })).GetProperty("item").ValueKind);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Road("save", new { name = " ", items = new[] { new { kind = "link", key } } }));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => ResultsStore.DispatchAsync(path, "road_elements_search", JsonSerializer.SerializeToElement(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, method = "other", kind = "link", query = "ab" })));
+        }
+        finally { try { Directory.Delete(output, true); } catch (IOException) { } }
+    }
+
+    [Fact]
+    public async Task ReportSchemaAnswersPreparationChecksRevisionAndLanguageAndRenderChecksItsEvidence()
     {
         await using var agent = new BrasaRixNativeAgentService();
         var result = await agent.TryDispatchAsync("report_schema", JsonSerializer.SerializeToElement(new { }));
@@ -92,6 +178,22 @@ public sealed class ResultsTests
             }));
             await Assert.ThrowsAsync<InvalidOperationException>(() => Prepare(project.Revision + 1, "en"));
             await Assert.ThrowsAsync<InvalidDataException>(() => Prepare(project.Revision, "xx"));
+            // Model-creation evidence is frozen beside its hash; a render must name that hash, the
+            // prepared language and evidence paths that exist, else nothing is written.
+            var prepared = (await agent.TryDispatchAsync("prepare_report", JsonSerializer.SerializeToElement(new
+            {
+                projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, language = "it", kind = "model_creation"
+            }))).Result;
+            string evidence = prepared.GetProperty("evidencePath").GetString()!, hash = prepared.GetProperty("evidenceSha256").GetString()!;
+            Task Render(string sha, string language, params string[] paths) => agent.TryDispatchAsync("render_report", JsonSerializer.SerializeToElement(new
+            {
+                projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, evidencePath = evidence, evidenceSha256 = sha,
+                document = new { schema = "brasarix.project-report.v1", language, title = "Relazione", sections = new[] { new { id = "summary", title = "Sintesi", paragraphs = new[] { "Testo." }, evidencePaths = paths } } }
+            }));
+            await Assert.ThrowsAsync<InvalidDataException>(() => Render(new string('0', 64), "it", "project"));
+            await Assert.ThrowsAsync<InvalidDataException>(() => Render(hash, "en", "project"));
+            Assert.EndsWith("evidence.unknown", (await Assert.ThrowsAsync<InvalidDataException>(() => Render(hash, "it", "evidence.inventory", "evidence.unknown"))).Message);
+            Assert.Equal([evidence], Directory.GetFileSystemEntries(Path.GetDirectoryName(evidence)!));
         }
         finally { Directory.Delete(folder, true); }
     }
@@ -104,7 +206,8 @@ public sealed class ResultsTests
         {
             var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "results", "Results jobs", JsonSerializer.SerializeToElement(new { }));
             var args = JsonSerializer.SerializeToElement(new { projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision });
-            var catalog = await ResultsNativeCommands.DispatchAsync("results_catalog", args, () => Task.FromResult(args));
+            // The catalogue is reached from the program's command routing.
+            var catalog = await DesktopCommandRouter.DispatchAsync("results_catalog", args, null);
             Assert.Equal(0, catalog.GetProperty("runs").GetArrayLength());
             // The analysis snapshot keeps only live results of this project and revision.
             Task<JsonElement> Analysis(object live) => ResultsNativeCommands.DispatchAsync("results_analysis", args, () => Task.FromResult(JsonSerializer.SerializeToElement(live)));
