@@ -217,6 +217,9 @@ public sealed class TransitTests
     });
 
     [Fact]
+    public Task TransitDesignSelfTest() => InTemp("transit-design", TransitDesignTests.RunAsync);
+
+    [Fact]
     public Task AutomaticTransitPayloadSelfTest() => InTemp("transit-payload", AutomaticTransitPayloadTests.RunAsync);
 
     [Fact]
@@ -320,12 +323,32 @@ public sealed class TransitTests
         await RunCalendarAsync(project, runId);
         Assert.Equal(before, JsonSerializer.Serialize(CalendarResultArchive.ReadDay(CalendarResultArchive.DayPath(folderOfRun, 3)), CalendarFiles.Json));
         Task<JsonElement> results(string command, object args) => ResultsStore.DispatchAsync(project.ProjectDirectory, command, TransitDesignModel.Json(args));
-        // Vehicle distance: 100 veh/h for 2 h over 0.1 km a road, on a-b-d before the works, on b-d alone while ab is closed.
+        // Vehicle distance: 100 veh/h for 2 h over 0.1 km a road on a-b-d before the works; none while ab is closed, as a-c leads nowhere.
         var kpis = (await results("calendar_network_kpis", new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, runId })).GetProperty("days");
-        Assert.Equal((5, 40d, 20d), (kpis.GetArrayLength(), kpis[0].GetProperty("networkPerformance").GetProperty("vehicleDistanceKm").GetDouble(),
+        Assert.Equal((5, 40d, 0d), (kpis.GetArrayLength(), kpis[0].GetProperty("networkPerformance").GetProperty("vehicleDistanceKm").GetDouble(),
             kpis[2].GetProperty("networkPerformance").GetProperty("vehicleDistanceKm").GetDouble()));
         var arcPage = (await results("calendar_arc_page", new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, runId, day = 1 })).GetProperty("data");
         Assert.True(arcPage.GetArrayLength() == 3 && arcPage[0].GetProperty("travelTimeSeconds").ValueKind == JsonValueKind.Null && arcPage[0].GetProperty("referenceSeconds").GetDouble() == 10);
+    });
+
+    [Fact]
+    public Task CalendarSelfTestAndTheFloodChainOnItsFixture() => InTemp("calendar-self", async folder =>
+    {
+        var saved = (Environment.GetEnvironmentVariable("BRASARIX_CALENDAR_WORKER"), Environment.GetEnvironmentVariable("BRASARIX_CIVIL_NODE"));
+        Environment.SetEnvironmentVariable("BRASARIX_CALENDAR_WORKER", CalendarWorker);
+        try
+        {
+            await CalendarIntegrationTests.RunAsync(folder);
+            // Set only now, next to the flood screening that reads it (the labs tests set the same value).
+            Environment.SetEnvironmentVariable("BRASARIX_CIVIL_NODE", (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
+                .Select(d => Path.Combine(d, "node")).First(File.Exists));
+            await FloodCalendarChainTests.RunAsync(Path.Combine(Directory.GetDirectories(folder, "calendar-*").Single(), "project"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("BRASARIX_CALENDAR_WORKER", saved.Item1);
+            Environment.SetEnvironmentVariable("BRASARIX_CIVIL_NODE", saved.Item2);
+        }
     });
 
     [Fact]
@@ -425,6 +448,27 @@ public sealed class TransitTests
         var stop = await study(new { mode = "frequency", operation = "select-stop", runId, expectedInputSha256 = hash, stopId = "s2" });
         Assert.Equal((125d, 140d), (stop["boardings"]!.AsArray().Sum(b => b!["passengers"]!.GetValue<double>()), stop["alightings"]!.AsArray().Sum(a => a!["passengers"]!.GetValue<double>())));
     }));
+
+    [Fact]
+    public Task TransitStudiesAreListedReadAndDeletedOnlyFromTheList() => InTemp("transit-studies", async folder =>
+    {
+        var (project, input, args) = await TransitStudyAsync(folder);
+        Task<System.Text.Json.Nodes.JsonObject> study(object extra) =>
+            SimulationStudies.TransitAsync(project.ProjectDirectory, System.Text.Json.Nodes.JsonNode.Parse(args(extra).GetRawText())!.AsObject());
+        async Task<System.Text.Json.Nodes.JsonNode?[]> listed() => (await study(new { mode = "frequency", operation = "catalog" }))["scenarios"]!.AsArray()
+            .Where(s => s!["path"]!.ToString().Replace('\\', '/') == input.Replace('\\', '/')).ToArray();
+        var entry = Assert.Single(await listed())!;
+        string hash = entry["inputSha256"]!.ToString();
+        var read = await study(new { mode = "frequency", operation = "read", inputPath = input });
+        Assert.Equal(("Rete di prova", hash, false, true), (read["name"]!.ToString(), read["inputSha256"]!.ToString(), read["stale"]!.GetValue<bool>(), read["named"]!.GetValue<bool>()));
+        await Assert.ThrowsAsync<InvalidDataException>(() => study(new { mode = "schedule", operation = "read", inputPath = input }));
+        // Deleting keeps the file: the study only leaves the list, and cannot be run until saved again.
+        Assert.True((await study(new { mode = "frequency", operation = "delete", inputPath = input, expectedInputSha256 = hash }))["deleted"]!.GetValue<bool>());
+        Assert.Empty(await listed());
+        Assert.True(File.Exists(Path.Combine(project.ProjectDirectory, input)));
+        string now = (await study(new { mode = "frequency", operation = "read", inputPath = input }))["inputSha256"]!.ToString();
+        await Assert.ThrowsAsync<InvalidOperationException>(() => study(new { mode = "frequency", operation = "start", inputPath = input, expectedInputSha256 = now }));
+    });
 
     /// <summary>Stops A and B, the 1 km segment AB between them and the source route R1 over it.</summary>
     private static async Task<BrasaRixProjectIdentity> DesignProjectAsync(string folder)
