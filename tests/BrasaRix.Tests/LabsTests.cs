@@ -137,6 +137,40 @@ public sealed class LabsTests
         Assert.True(valid.Result.GetProperty("valid").GetBoolean());
     }
 
+    [Fact]
+    public async Task ParkingDayStudyIsSavedEvaluatedAndListedThroughTheLabDispatcher()
+    {
+        string path = Module("parking_design");
+        Task<JsonElement> Parking(object args) => ParkingLabService.DispatchAsync(JsonSerializer.SerializeToElement(args));
+        var example = await Parking(new { operation = "day-example" });
+        string hash = (await Parking(new { operation = "day-save", moduleProjectPath = path, study = example })).GetProperty("hash").GetString()!;
+        // A save must name the stored version it replaces.
+        await Assert.ThrowsAsync<InvalidDataException>(() => Parking(new { operation = "day-save", moduleProjectPath = path, study = example }));
+        var read = await Parking(new { operation = "day-read", moduleProjectPath = path });
+        Assert.Equal(hash, read.GetProperty("hash").GetString());
+        var done = await Completed(ParkingLabService.DispatchAsync, new { operation = "day-evaluate", moduleProjectPath = path, study = example }, path, "day-job");
+        Assert.Equal(0, done.GetProperty("result").GetProperty("conservationError").GetInt32());
+        Assert.Equal([done.GetProperty("jobId").GetString()], (await Parking(new { operation = "day-read", moduleProjectPath = path })).GetProperty("runs").EnumerateArray().Select(r => r.GetString()));
+        await Assert.ThrowsAsync<InvalidDataException>(() => Parking(new { operation = "day-job", moduleProjectPath = path, jobId = "../runs" }));
+    }
+
+    [Fact]
+    public async Task ParkingCurbPlansAreComparedWithinTheirLimitsThroughTheLabDispatcher()
+    {
+        string path = Module("parking_design");
+        Task<JsonElement> Parking(object args) => ParkingLabService.DispatchAsync(JsonSerializer.SerializeToElement(args));
+        var plan = await Parking(new { operation = "city-example" });
+        string hash = (await Parking(new { operation = "city-save", moduleProjectPath = path, study = plan })).GetProperty("hash").GetString()!;
+        Assert.Equal(hash, (await Parking(new { operation = "city-read", moduleProjectPath = path })).GetProperty("hash").GetString());
+        // A comparison runs the same seeds on every plan, at most twenty of them.
+        await Assert.ThrowsAsync<InvalidDataException>(() => Parking(new { operation = "city-compare", moduleProjectPath = path, study = plan, plans = new[] { plan }, seeds = Enumerable.Range(1, 21) }));
+        var compared = await Completed(ParkingLabService.DispatchAsync, new { operation = "city-compare", moduleProjectPath = path, study = plan, plans = new[] { plan, plan }, seeds = new[] { 1, 2 } }, path, "city-job");
+        var plans = compared.GetProperty("result").GetProperty("comparison");
+        Assert.Equal(2, plans[0].GetProperty("runs").GetArrayLength());
+        Assert.Equal(plans[0].GetProperty("meanUnserved").GetDouble(), plans[1].GetProperty("meanUnserved").GetDouble());
+        Assert.Single((await Parking(new { operation = "city-read", moduleProjectPath = path })).GetProperty("runs").EnumerateArray());
+    }
+
     // Two nodes (one a shop) joined by one located link, one zone and one building; the source lists the zone and both candidates.
     static async Task<BrasaRixProjectSnapshot> SourceProject() => await BrasaRixProjectStore.CreateAsync(Path.Combine(Temp(), "project"), "labs-source", "Labs source",
         JsonSerializer.SerializeToElement(new
