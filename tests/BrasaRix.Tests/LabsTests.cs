@@ -344,37 +344,96 @@ public sealed class LabsTests
         });
     }
 
+    // Environmental commands as the desktop routing hands them to the service, bound to the project.
+    static Task<JsonElement> Externalities(BrasaRixProjectSnapshot project, string command, object args)
+    {
+        var request = JsonSerializer.SerializeToNode(args)!.AsObject();
+        request["projectPath"] = project.ProjectDirectory; request["expectedProjectId"] = project.ProjectId; request["expectedRevision"] = project.Revision;
+        return DesktopCommandRouter.DispatchAsync(command, JsonSerializer.SerializeToElement(request), null);
+    }
+
+    static async Task<JsonElement> Finished(Func<Task<JsonElement>> poll)
+    {
+        JsonElement state;
+        do { await Task.Delay(20); state = await poll(); }
+        while (state.GetProperty("state").GetString() == "running");
+        Assert.True(state.GetProperty("state").GetString() == "completed", state.GetRawText());
+        return state;
+    }
+
+    // A measured ground under the source project, then its urban geometry; returns the geometry run.
+    static async Task<string> UrbanGeometry(BrasaRixProjectSnapshot project)
+    {
+        string source = Path.Combine(Temp(), "source"), terrain = Guid.NewGuid().ToString("N");
+        Directory.CreateDirectory(source);
+        File.WriteAllText(Path.Combine(source, "ground.asc"), "ncols 2\nnrows 2\nxllcorner 12\nyllcorner 42\ncellsize 0.01\nNODATA_value -9999\n10 12\n10 12\n");
+        // Urban geometry needs a prepared ground first.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Externalities(project, "start_externalities_geometry", new { }));
+        await using (var worker = new TerrainWorker())
+            await worker.RequestAsync(new { command = "build", sourceDirectory = source, outputPath = Path.Combine(project.ProjectDirectory, "terrain", terrain), bounds = new[] { 12.0, 42.0, 12.02, 42.02 }, projectId = project.ProjectId, sourceRevision = project.Revision });
+        string run = (await Externalities(project, "start_externalities_geometry", new { terrainRunId = terrain })).GetProperty("jobId").GetString()!;
+        await Finished(() => Externalities(project, "externalities_job", new { jobId = run }));
+        return run;
+    }
+
     [Fact]
     public async Task ExternalitiesGeometryIsPreparedAndEmissionsAccountedThroughTheDispatcher()
     {
         var project = await SourceProject();
-        string path = project.ProjectDirectory, source = Path.Combine(Temp(), "source"), terrain = Guid.NewGuid().ToString("N");
-        Directory.CreateDirectory(source);
-        File.WriteAllText(Path.Combine(source, "ground.asc"), "ncols 2\nnrows 2\nxllcorner 12\nyllcorner 42\ncellsize 0.01\nNODATA_value -9999\n10 12\n10 12\n");
+        string path = project.ProjectDirectory;
         await With(new() { ["BRASARIX_TERRAIN_PYTHON"] = Python() }, async () =>
         {
-            Task<JsonElement> Externalities(string command, object args)
-            {
-                var request = JsonSerializer.SerializeToNode(args)!.AsObject();
-                request["projectPath"] = path; request["expectedProjectId"] = project.ProjectId; request["expectedRevision"] = project.Revision;
-                return ExternalitiesService.DispatchAsync(command, JsonSerializer.SerializeToElement(request));
-            }
-            // Urban geometry needs a prepared ground first.
-            await Assert.ThrowsAsync<InvalidOperationException>(() => Externalities("start_externalities_geometry", new { }));
-            await using (var worker = new TerrainWorker())
-                await worker.RequestAsync(new { command = "build", sourceDirectory = source, outputPath = Path.Combine(path, "terrain", terrain), bounds = new[] { 12.0, 42.0, 12.02, 42.02 }, projectId = project.ProjectId, sourceRevision = project.Revision });
-            string run = (await Externalities("start_externalities_geometry", new { terrainRunId = terrain })).GetProperty("jobId").GetString()!;
-            JsonElement state;
-            do { await Task.Delay(20); state = await Externalities("externalities_job", new { jobId = run }); }
-            while (state.GetProperty("state").GetString() == "running");
-            Assert.True(state.GetProperty("state").GetString() == "completed", state.GetRawText());
-            Assert.Single((await Externalities("externalities_catalog", new { })).GetProperty("runs").EnumerateArray());
+            string run = await UrbanGeometry(project);
+            Assert.Single((await Externalities(project, "externalities_catalog", new { })).GetProperty("runs").EnumerateArray());
             string activity = Path.Combine(path, "activity.json");
             File.WriteAllText(activity, JsonSerializer.Serialize(new { records = new[] { new { linkId = "l0", pollutant = "NOx", vehicleKm = 100, gramsPerVehicleKm = .5 } } }));
-            var emissions = await Externalities("compute_externalities_emissions", new { runId = run, activityPath = activity });
+            var emissions = await Externalities(project, "compute_externalities_emissions", new { runId = run, activityPath = activity });
             Assert.Equal(50, emissions.GetProperty("totalMassGrams").GetProperty("NOx").GetDouble(), 9);
             // Exactly one traffic source: a saved assignment and explicit activity together are refused.
-            await Assert.ThrowsAsync<InvalidDataException>(() => Externalities("compute_externalities_emissions", new { runId = run, activityPath = activity, assignmentRunId = "acceptance" }));
+            await Assert.ThrowsAsync<InvalidDataException>(() => Externalities(project, "compute_externalities_emissions", new { runId = run, activityPath = activity, assignmentRunId = "acceptance" }));
+            // The environmental workspace lists the saved ledger under its geometry run.
+            var ledger = (await EnvironmentalWorkspace.CatalogAsync(path)).GetProperty("ledgers").EnumerateArray().Single();
+            Assert.Equal((run, false), (ledger.GetProperty("geometryRunId").GetString(), ledger.GetProperty("stale").GetBoolean()));
+        });
+    }
+
+    [Fact]
+    public async Task ExternalitiesDispersionReferenceServesATrafficAnalysisAndItsComparison()
+    {
+        var project = await SourceProject();
+        string path = project.ProjectDirectory;
+        // The road reference's saved morning-peak assignment.
+        using (var db = BrasaRixProjectStore.OpenConnection(project.DatabasePath, SqliteOpenMode.ReadWrite))
+        {
+            db.Open();
+            using var seed = db.CreateCommand();
+            seed.CommandText = "CREATE TABLE ms_assignment_runs(run_id TEXT PRIMARY KEY,project_id TEXT,source_revision INTEGER,matrix_run_id TEXT,created_utc TEXT,period_start TEXT,period_end TEXT,layer_ids_json TEXT,daily_peak_share REAL,persons_per_car REAL,period_hours REAL,daily_person_trips REAL,peak_vehicle_rate REAL,intrazonal_vehicle_rate REAL,served_vehicle_rate REAL,unserved_vehicle_rate REAL,relative_gap REAL,iterations INTEGER,elapsed_seconds REAL,graph_nodes INTEGER,graph_arcs INTEGER,road_arcs INTEGER); CREATE TABLE ms_assignment_arcs(run_id TEXT,link_ordinal INTEGER,flow_vehicles_per_hour REAL,travel_time_seconds REAL,PRIMARY KEY(run_id,link_ordinal)) WITHOUT ROWID; INSERT INTO ms_assignment_runs VALUES('peak',$project,$revision,'m','2028-01-01T00:00:00Z','07:00','09:00','[\"car\"]',.1,1.2,2,1000,100,0,100,0,.001,5,1,2,1,1); INSERT INTO ms_assignment_arcs SELECT 'peak',ordinal,800,36 FROM links";
+            seed.Parameters.AddWithValue("$project", project.ProjectId); seed.Parameters.AddWithValue("$revision", project.Revision);
+            seed.ExecuteNonQuery();
+        }
+        await With(new() { ["BRASARIX_TERRAIN_PYTHON"] = Python() }, async () =>
+        {
+            string run = await UrbanGeometry(project);
+            File.WriteAllText(Path.Combine(path, "activity.json"), JsonSerializer.Serialize(new { records = new[] { new { linkId = "l0", pollutant = "NOx", vehicleKm = 100, gramsPerVehicleKm = .5 } } }));
+            string ledger = (await Externalities(project, "compute_externalities_emissions", new { runId = run, activityPath = "activity.json" })).GetProperty("output").GetString()!;
+            // Without a planning reference the analysis is not offered yet.
+            Assert.False((await Externalities(project, "externalities_analysis_options", new { })).GetProperty("ready").GetBoolean());
+            File.WriteAllText(Path.Combine(path, "scenario.json"), JsonSerializer.Serialize(new { method = "street_network_planning_reference", pollutant = "NOx" }));
+            string reference = (await Externalities(project, "start_externalities_dispersion", new { runId = run, emissionPath = Path.GetRelativePath(path, ledger), scenarioPath = "scenario.json" })).GetProperty("jobId").GetString()!;
+            await Finished(() => Externalities(project, "externalities_job", new { jobId = reference }));
+            var view = await Externalities(project, "externalities_dispersion_view", new { runId = run, dispersionRunId = reference });
+            Assert.False(view.GetProperty("stale").GetBoolean());
+            var options = await Externalities(project, "externalities_analysis_options", new { });
+            Assert.True(options.GetProperty("ready").GetBoolean(), options.GetRawText());
+            Assert.Equal(("peak", reference), (options.GetProperty("trafficScenarios")[0].GetProperty("runId").GetString(), options.GetProperty("dispersionRuns")[0].GetProperty("runId").GetString()));
+            string analysis = (await Externalities(project, "start_externalities_analysis", new { runId = run, templateRunId = reference, assignmentRunId = "peak", label = "Peak traffic" })).GetProperty("jobId").GetString()!;
+            var done = await Finished(() => Externalities(project, "externalities_analysis_job", new { jobId = analysis }));
+            string published = done.GetProperty("result").GetProperty("runId").GetString()!;
+            var comparison = await Externalities(project, "externalities_comparison_view", new { runId = run, dispersionRunId = reference, comparisonGeometryRunId = run, comparisonRunId = published });
+            Assert.Equal(["l0"], comparison.GetProperty("rows").EnumerateArray().Select(r => r.GetProperty("linkId").GetString()));
+            Assert.False(comparison.GetProperty("stale").GetBoolean());
+            // Result ids are checked before any folder is read.
+            await Assert.ThrowsAsync<InvalidDataException>(() => Externalities(project, "externalities_comparison_view", new { runId = run, dispersionRunId = "..", comparisonGeometryRunId = run, comparisonRunId = published }));
         });
     }
 

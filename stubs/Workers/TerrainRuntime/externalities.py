@@ -69,7 +69,7 @@ def prepare(r):
         roads.append({"linkId": link["id"], "lengthM": length, "widthM": width, "buildingHeightM": mean_height, "aspectRatio": mean_height / width if width > 0 else 0,
                       "groundM": terrain.elevation(ground, mid[0], mid[1])})
     write(os.path.join(folder, "geometry.json"), {"roads": roads})
-    manifest = {"kind": "urban_geometry", "projectId": r.get("projectId"), "sourceRevision": r.get("sourceRevision"), "terrainRunId": os.path.basename(os.path.normpath(r["terrainPath"])),
+    manifest = {"kind": "urban_geometry", "runId": os.path.basename(os.path.normpath(folder)), "projectId": r.get("projectId"), "sourceRevision": r.get("sourceRevision"), "terrainRunId": os.path.basename(os.path.normpath(r["terrainPath"])),
                 "createdUtc": now(), "links": len(roads), "buildings": len(buildings), "method": "street-canyon screening geometry"}
     write(os.path.join(folder, "prepared.json"), manifest)
     return manifest
@@ -106,7 +106,12 @@ def emissions(r):
     totals = {}
     for x in records:
         totals[x["pollutant"]] = totals.get(x["pollutant"], 0) + x["grams"]
-    return {"records": records, "totalMassGrams": totals, "assignmentSource": source}
+    # The ledger header the environmental catalogue reads back from the saved file.
+    base = json.load(open(os.path.join(r["runPath"], "manifest.json")))
+    a = r.get("assignment") or {}
+    return {"kind": "road_emission_ledger", "projectId": base["projectId"], "geometryRunId": os.path.basename(os.path.normpath(r["runPath"])), "sourceRevision": base["sourceRevision"],
+            "periodStart": a.get("periodStart"), "periodSeconds": float(a.get("periodSeconds", 3600)), "factorSource": "fleet profile" if source else "activity records",
+            "trafficSource": source or {"activityPath": r.get("activityPath")}, "fleetProfile": r.get("fleetProfile"), "records": records, "totalMassGrams": totals, "assignmentSource": source}
 
 def increments(roads, flows, wind, mixing):
     out = []
@@ -116,7 +121,7 @@ def increments(roads, flows, wind, mixing):
         out.append({"linkId": g["linkId"], "microgramsPerM3": rate / 3600 / max(wind, 0.5) / max(g["widthM"], 1) / mixing * 1e6 * canyon, "aspectRatio": g.get("aspectRatio", 0)})
     return out
 
-def dispersion(r, folder, flows, label=None, template=None):
+def dispersion(r, folder, flows, label=None, template=None, method=None, pollutant=None):
     roads = geometry(r.get("runPath") or r["geometryPath"])
     wind, mixing = float(r.get("windSpeed", 2.0)), float(r.get("mixingHeight", 20.0))
     records = increments(roads, flows, wind, mixing)
@@ -125,8 +130,9 @@ def dispersion(r, folder, flows, label=None, template=None):
     run = r.get("runPath") or r["geometryPath"]
     base = json.load(open(os.path.join(run, "manifest.json")))
     # The catalogue lists dispersion runs by this kind.
-    manifest = {"kind": "dispersion_reference", "projectId": base["projectId"], "geometryRunId": os.path.basename(os.path.normpath(run)), "sourceRevision": base["sourceRevision"], "terrainRunId": base["terrainRunId"],
-                "createdUtc": now(), "label": label, "template": template, "windSpeed": wind, "mixingHeight": mixing, "method": "street-canyon screening increment", "roads": len(records)}
+    manifest = {"kind": "dispersion_reference", "runId": os.path.basename(os.path.normpath(folder)), "projectId": base["projectId"], "geometryRunId": os.path.basename(os.path.normpath(run)), "sourceRevision": base["sourceRevision"], "terrainRunId": base["terrainRunId"],
+                "createdUtc": now(), "label": label, "template": template, "windSpeed": wind, "mixingHeight": mixing,
+                "method": method or "street-canyon screening increment", "model": "street-canyon screening increment", "windMethod": "single planning wind speed", "pollutant": pollutant, "roads": len(records)}
     write(os.path.join(folder, "prepared.json"), manifest)
     return {**manifest, "maximum": max((x["microgramsPerM3"] for x in records), default=0)}
 
@@ -138,11 +144,13 @@ def handle(r):
         return emissions(r)
     if command == "dispersion":
         # Road emission rates come from a named emissions file of this geometry run, else none.
-        flows = {}
-        if r.get("emissionsPath"):
-            for x in json.load(open(r["emissionsPath"]))["records"]:
-                flows[x["linkId"]] = flows.get(x["linkId"], 0) + x["grams"]
-        return dispersion(r, r["outputPath"], flows)
+        # The method and pollutant come from the chosen scenario file, when one is given.
+        flows, scenario = {}, json.load(open(r["scenarioPath"])) if r.get("scenarioPath") else {}
+        if r.get("emissionPath"):
+            for x in json.load(open(r["emissionPath"]))["records"]:
+                if scenario.get("pollutant") in (None, x["pollutant"]):
+                    flows[x["linkId"]] = flows.get(x["linkId"], 0) + x["grams"]
+        return dispersion(r, r["outputPath"], flows, method=scenario.get("method"), pollutant=scenario.get("pollutant"))
     if command == "planning_analysis":
         a = r["assignment"]; hours = float(a.get("periodSeconds", 3600)) / 3600
         roads = {g["linkId"]: g for g in geometry(r["geometryPath"])}
@@ -152,7 +160,8 @@ def handle(r):
             road = roads.get(arc.get("elementId")) or roads.get(arc.get("id"))
             if road:
                 flows[road["linkId"]] = flows.get(road["linkId"], 0) + float(arc["flowVehiclesPerHour"]) * road["lengthM"] / 1000 * factor
-        return dispersion({"geometryPath": r["geometryPath"]}, r["folderPath"], flows, r.get("label"), os.path.basename(r["templatePath"]))
+        template = json.load(open(os.path.join(r["templatePath"], "manifest.json")))
+        return dispersion({"geometryPath": r["geometryPath"]}, r["folderPath"], flows, r.get("label"), os.path.basename(r["templatePath"]), template.get("method"), template.get("pollutant"))
     if command == "dispersion_view":
         records = json.load(open(os.path.join(r["dispersionPath"], "results.json")))["records"]
         offset, limit = int(r.get("offset", 0)), int(r.get("limit", 500))
