@@ -73,7 +73,7 @@ internal static class FreightMatrixPublication
      // The earlier run is reused only if the revision and both hashes still match; otherwise the
      // call fails.
      if(run0.SourceRevision!=project.Revision||meta.GetProperty("inputSha256").GetString()!=inputHash||meta.GetProperty("resultSha256").GetString()!=resultHash)throw new InvalidDataException("Previously published study fingerprints changed.");
-     return new{StudyRunId=studyRunId,Run=run0.RunId,AlreadyPublished=true,Converged=converged,TotalTrips=run0.Layers.Single(l=>l.Id=="total").Total};
+     return new{StudyRunId=studyRunId,MatrixRunId=run0.RunId,AlreadyPublished=true,Converged=converged,TotalTrips=run0.Layers.Single(l=>l.Id=="total").Total};
     }
     staging=await MatrixStore.BeginAsync(project.ProjectDirectory,project.Revision,Json(axisIds.Select(id=>new{Id=id,Label=id})),Json(layers.Select(l=>new{Id=l.Id,Name=l.Name,Unit=l.Unit,Kind=l.Kind,Semantics="zero",Total=total[l.Id]})),leaseProjectId:project.ProjectId);
     var rows=new List<object>();
@@ -84,7 +84,7 @@ internal static class FreightMatrixPublication
     foreach(var layer in layers){var rowsByOrigin=layer.Cells.GroupBy(c=>c.Key.O).ToDictionary(g=>g.Key,g=>g.OrderBy(c=>c.Key.D));for(int origin=0;origin<axisIds.Length;origin++){if(rowsByOrigin.TryGetValue(origin,out var cells)){foreach(var cell in cells){rows.Add(new{Layer=layer.Id,O=origin,D=cell.Key.D,V=double.IsFinite(cell.Value)?(double?)cell.Value:null,Availability=double.IsFinite(cell.Value)?"value":"unavailable"});if(rows.Count>=20000)await FlushAsync();}}rows.Add(new{Layer=layer.Id,O=origin,D=-1,Availability="complete"});if(rows.Count>=20000)await FlushAsync();}}
     await FlushAsync();
     await MatrixStore.CompleteAsync(project.ProjectDirectory,staging,transport);completed=true;
-    return new{StudyRunId=studyRunId,Run=staging,AlreadyPublished=false,Converged=converged,TotalTrips=total["total"]};
+    return new{StudyRunId=studyRunId,MatrixRunId=staging,AlreadyPublished=false,Converged=converged,TotalTrips=total["total"]};
    }finally{try{if(staging!=null && !completed)await MatrixStore.AbortAsync(project.ProjectDirectory,staging);}finally{Gate.Release();}}
  }
 }

@@ -55,7 +55,7 @@ string command,JsonElement args,Window owner){
     r?["manifest"]?["method"]?.GetValue<string>()=="freight")
     .Select(r=>r!.DeepClone()).ToArray());
    value["methods"]=new JsonArray(value["methods"]!.AsArray().Where(r=>
-    r?["method"]?.GetValue<string>()=="freight")
+    r?["id"]?.GetValue<string>()=="freight")
     .Select(r=>r!.DeepClone()).ToArray());
    // The freight catalog carries no designs.
    value.Remove("designs");

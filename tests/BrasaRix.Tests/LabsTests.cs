@@ -240,6 +240,43 @@ public sealed class LabsTests
     }
 
     [Fact]
+    public async Task TransportMethodFeedbackRunPublishesItsMatricesOnce()
+    {
+        var project = await SourceProject();
+        JsonElement Args(object extra)
+        {
+            var args = JsonSerializer.SerializeToNode(extra)!.AsObject();
+            args["projectPath"] = project.ProjectDirectory; args["expectedProjectId"] = project.ProjectId; args["expectedRevision"] = project.Revision;
+            return JsonSerializer.SerializeToElement(args);
+        }
+        Task<JsonElement> Methods(string op, object extra) => TransportMethodsService.DispatchAsync("transport_methods_" + op, Args(extra));
+        async Task<string> Run(string example)
+        {
+            string input = (await Methods("example", new { example })).GetProperty("inputPath").GetString()!;
+            string hash = (await Methods("prepare", new { method = "freight", inputPath = input })).GetProperty("inputSha256").GetString()!;
+            string run = (await Methods("start", new { method = "freight", inputPath = input, expectedInputSha256 = hash })).GetProperty("runId").GetString()!;
+            JsonElement job;
+            do { await Task.Delay(50); job = await Methods("job", new { runId = run }); }
+            while (job.GetProperty("status").GetProperty("state").GetString() == "running");
+            Assert.True(job.GetProperty("status").GetProperty("published").GetBoolean(), job.GetRawText());
+            return run;
+        }
+        await With(new() { ["BRASARIX_FREIGHT_WORKER"] = FreightWorker }, async () =>
+        {
+            string run = await Run("urban-feedback");
+            string matrix = (await Methods("publish_matrices", new { runId = run })).GetProperty("matrixRunId").GetString()!;
+            // A second publication names the matrices already published.
+            var repeated = await Methods("publish_matrices", new { runId = run });
+            Assert.Equal((true, matrix), (repeated.GetProperty("alreadyPublished").GetBoolean(), repeated.GetProperty("matrixRunId").GetString()));
+            var layers = (await MatrixStore.CatalogAsync(project.ProjectDirectory)).Runs.Single(r => r.RunId == matrix).Layers;
+            Assert.Equal(layers.Single(l => l.Id == "total").Total, layers.Where(l => l.Id.StartsWith("part-")).Sum(l => l.Total), 9);
+            // A routing run holds no origin-destination demand to publish.
+            string routing = await Run("routing");
+            await Assert.ThrowsAsync<InvalidDataException>(() => Methods("publish_matrices", new { runId = routing }));
+        });
+    }
+
+    [Fact]
     public async Task TerrainIsBuiltMeasuredListedAndSampledThroughTheDispatcher()
     {
         var project = await SourceProject();
