@@ -171,6 +171,27 @@ public sealed class LabsTests
         Assert.Single((await Parking(new { operation = "city-read", moduleProjectPath = path })).GetProperty("runs").EnumerateArray());
     }
 
+    [Fact]
+    public async Task ParkingInventoryProposalIsReviewedAdoptedAndAppliedToTheCurbPlan()
+    {
+        string path = Module("parking_design");
+        Task<JsonElement> Parking(object args) => ParkingLabService.DispatchAsync(JsonSerializer.SerializeToElement(args));
+        string city = (await Parking(new { operation = "city-save", moduleProjectPath = path, study = await Parking(new { operation = "city-example" }) })).GetProperty("hash").GetString()!;
+        string version = (await Parking(new { operation = "inventory-init", moduleProjectPath = path, cityHash = city })).GetProperty("version").GetString()!;
+        // The inventory is created once; every change names the version it replaces.
+        await Assert.ThrowsAsync<InvalidDataException>(() => Parking(new { operation = "inventory-init", moduleProjectPath = path, expectedHash = version, cityHash = city }));
+        await Assert.ThrowsAsync<InvalidDataException>(() => Parking(new { operation = "inventory-geometry", moduleProjectPath = path, expectedHash = "stale", geometry = new { } }));
+        // The 100 m frontage of Blue-A less a 30 m driveway, in parallel bays.
+        var measured = await Parking(new { operation = "inventory-geometry", moduleProjectPath = path, expectedHash = version, geometry = new { assetId = "Blue-A", layout = "parallel", exclusions = new[] { new { startMetres = 20, endMetres = 50, reason = "Driveway" } }, uncertaintyMetres = 1, assumptions = "Surveyed frontage" } });
+        var batch = measured.GetProperty("batch");
+        int spaces = batch.GetProperty("proposals")[0].GetProperty("spaces").GetInt32();
+        version = (await Parking(new { operation = "inventory-import", moduleProjectPath = path, expectedHash = version, batch })).GetProperty("version").GetString()!;
+        version = (await Parking(new { operation = "inventory-adopt", moduleProjectPath = path, expectedHash = version, proposalId = batch.GetProperty("proposals")[0].GetProperty("id").GetString(), reviewer = "Engineer", rationale = "Frontage checked" })).GetProperty("version").GetString()!;
+        await Parking(new { operation = "inventory-apply", moduleProjectPath = path, expectedHash = version, cityHash = city });
+        var plan = (await Parking(new { operation = "city-read", moduleProjectPath = path })).GetProperty("study");
+        Assert.Equal(spaces, plan.GetProperty("pools").EnumerateArray().Single(p => p.GetProperty("poolId").GetString() == "Blue-A").GetProperty("spaces").GetInt32());
+    }
+
     // Two nodes (one a shop) joined by one located link, one zone and one building; the source lists the zone and both candidates.
     static async Task<BrasaRixProjectSnapshot> SourceProject() => await BrasaRixProjectStore.CreateAsync(Path.Combine(Temp(), "project"), "labs-source", "Labs source",
         JsonSerializer.SerializeToElement(new
@@ -588,7 +609,7 @@ public sealed class LabsTests
         var result = await Freight("freight_result", new { projectPath = path, runId = run, limit = 2 });
         Assert.False(result.GetProperty("stale").GetBoolean());
         Assert.Single((await Freight("freight_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray());
-        // The published first legs are one a tour.
-        Assert.Equal(result.GetProperty("summary").GetProperty("vehiclesOneWay").GetDouble(), (await MatrixStore.WindowAsync(path, run, "first", 0, 3, 0, 3)).Total, 6);
+        // The published first legs are one a tour; the matrix page reads them back.
+        Assert.Equal(result.GetProperty("summary").GetProperty("vehiclesOneWay").GetDouble(), (await Freight("freight_matrix", new { projectPath = path, runId = run, layerId = "first" })).GetProperty("total").GetDouble(), 6);
     }
 }
