@@ -355,6 +355,10 @@ public sealed class LabsTests
             while (job.GetProperty("state").GetString() == "running");
             return job;
         }
+        // The page reads the project's zones and network at the revision it names.
+        var source = await Luti("luti_project_source", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision });
+        Assert.Equal(2, source.GetProperty("source").GetProperty("zones").GetArrayLength());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Luti("luti_project_source", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision + 1 }));
         await With(new() { ["BRASARIX_LUTI_NODE"] = Node(), ["BRASARIX_LUTI_SHARED_ROOT"] = ShellTests.EvteRiaRoot }, async () =>
         {
             var job = await Finished(await Luti("luti_prepare", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, optionsPath = "options.json" }));
@@ -513,6 +517,23 @@ public sealed class LabsTests
         var read = await FloodScenarioService.DispatchAsync(path, "drainage_read", Civil(project, new { runId = drainage.GetProperty("manifest").GetProperty("runId").GetString() }));
         Assert.Equal(drainage.GetProperty("report").GetString(), read.GetProperty("report").GetString());
         Assert.Empty((await FloodScenarioService.DispatchAsync(path, "flood_catalog", Civil(project, new { }))).GetProperty("flood").EnumerateArray());
+        Assert.Single((await FloodScenarioService.DispatchAsync(path, "drainage_catalog", Civil(project, new { }))).GetProperty("drainage").EnumerateArray());
+    }
+
+    [Fact]
+    public async Task DrainageRunsAStandaloneSwmmModelAndRefusesExternalFiles()
+    {
+        var project = await SourceProject();
+        string path = project.ProjectDirectory, folder = Temp();
+        string model = DrainageService.RunoffInput(JsonSerializer.SerializeToElement(new { areaHa = 1, imperviousPercent = 50, widthM = 100, slopePercent = 1, infiltrationMmHour = 5, roughness = .015, storageMm = 2, rainfall = new[] { 30, 0 }, intervalMinutes = 30 }));
+        string Model(string name, string text) { string file = Path.Combine(folder, name); File.WriteAllText(file, text); return file; }
+        Task<JsonElement> Run(string file) => FloodScenarioService.DispatchAsync(path, "drainage_run", Civil(project, new { name = "Catchment", sourcePath = file }));
+        var run = await Run(Model("catchment.inp", model));
+        Assert.Contains("Runoff Quantity Continuity", run.GetProperty("report").GetString());
+        Assert.Equal(("catchment.inp", false), (run.GetProperty("manifest").GetProperty("sourceFileName").GetString(), run.GetProperty("manifest").GetProperty("rainfallRunoff").GetBoolean()));
+        // Rainfall read from an outside file, and a file that is no SWMM model, are refused before the solver starts.
+        await Assert.ThrowsAsync<InvalidDataException>(() => Run(Model("files.inp", model + "\n[FILES]\nUSE RAINFALL rain.dat")));
+        await Assert.ThrowsAsync<InvalidDataException>(() => Run(Model("plain.inp", "[TITLE]\nNo options")));
         Assert.Single((await FloodScenarioService.DispatchAsync(path, "drainage_catalog", Civil(project, new { }))).GetProperty("drainage").EnumerateArray());
     }
 
