@@ -598,26 +598,75 @@ public sealed class LabsTests
         });
     }
 
-    [Fact]
-    public async Task FreightRunGeneratesToursAndPublishesTheirMatrices()
+    // A portal and two shops on a line of two 1 km roads at 60 km/h, both ways.
+    static Task<BrasaRixProjectSnapshot> FreightProject()
     {
         object Point(string id, double x) => new { type = "Feature", properties = new { id }, geometry = new { type = "Point", coordinates = new[] { x, 45.0 } } };
         object Road(string id, string tail, string head) => new { type = "Feature", properties = new { id, tail, head, ltyp = "road", leng = 1000, sped = 60, capa = 1000, bidirectional = true }, geometry = new { type = "LineString", coordinates = new[] { new[] { 13.0, 45.0 }, new[] { 13.01, 45.0 } } } };
         object Zone(string id, string node) => new { properties = new { id, name = id, node } };
-        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(Temp(), "project"), "freight-run", "Freight run", JsonSerializer.SerializeToElement(new
+        return BrasaRixProjectStore.CreateAsync(Path.Combine(Temp(), "project"), "freight-run", "Freight run", JsonSerializer.SerializeToElement(new
         {
             ltyps = new { road = new { car = new { routing = 1 } } },
             nodes = new[] { Point("n0", 13), Point("n1", 13.01), Point("n2", 13.02) },
             links = new[] { Road("01", "n0", "n1"), Road("12", "n1", "n2") },
             zones = new[] { Zone("portal", "n0"), Zone("shop1", "n1"), Zone("shop2", "n2") }
         }), null);
+    }
+
+    // Two shops of 4 and 2 employees at two movements an employee: 12 movements a day from the portal.
+    static readonly FreightScenario Retail = new("Retail", "retail", "day", 8,
+        [new("a", "shop1", "shop", 4, "employees", "synthetic"), new("b", "shop2", "shop", 2, "employees", "synthetic")],
+        [new("shop", "retail", "day", "employees", 2, "synthetic rate")], new() { { "shop", null! } },
+        [new("portal", "n0", .1, .2, .05, 1, .1, 1, "synthetic access"), new("shop1", "n1", .1, .2, .05, 1, .1, 0, "synthetic access"), new("shop2", "n2", .1, .2, .05, 1, .1, 0, "synthetic access")],
+        new("light_goods", 1.5, 3.5, 2, 2.5, 2.1, 6, 90), "M2", 2, [0, 1], .05, 10, "Synthetic fixture; not calibrated.");
+
+    [Fact]
+    public async Task FreightNetworkAppliesTurnsBackgroundAndVehicleRestrictions()
+    {
+        var project = await FreightProject();
+        var source = await BrasaRixProjectStore.ReadFreightSourceAsync(project.ProjectDirectory, project.Revision);
+        string revision = project.Revision.ToString();
+        double Minutes(FreightNetwork n, double[] costs) => n.Adapter.Skim_GPT(costs).TravelMinutes[0, 2];
+        JsonElement WithTurn(double delay)
+        {
+            var model = JsonNode.Parse(source.GetRawText())!;
+            model["turns"] = new JsonArray(new JsonObject { ["from"] = "n0", ["via"] = "n1", ["to"] = "n2", ["delay"] = delay });
+            return JsonSerializer.SerializeToElement(model);
+        }
+        // Two 1 km roads at 60 km/h plus 0.1 min out of the portal and 0.2 min into the shop.
+        var plain = FreightNetwork.Build(source, Retail, revision);
+        Assert.Equal(2.3, Minutes(plain, plain.Supply.FreeTime), 9);
+        // A turn's delay is in seconds; a negative delay forbids it, and here no other way remains.
+        var turning = FreightNetwork.Build(WithTurn(60), Retail, revision);
+        Assert.Equal((3.3, 1), (Math.Round(Minutes(turning, turning.Supply.FreeTime), 9), turning.AppliedTurns));
+        var forbidden = FreightNetwork.Build(WithTurn(-1), Retail, revision);
+        Assert.True(double.IsPositiveInfinity(Minutes(forbidden, forbidden.Supply.FreeTime)));
+        // A fixed background of this project and revision slows the loaded road; it must name known
+        // directed roads, match the revision and say what its omitted roads mean.
+        var background = new FreightBackground(project.ProjectId, project.Revision, "day", "pcu/hour", new() { ["01:forward"] = 1200 }, true, "Synthetic background");
+        var loaded = FreightNetwork.Build(source, Retail with { Background = background }, revision, project.ProjectId);
+        Assert.True(Minutes(loaded, loaded.Adapter.Costs_GPT(new double[loaded.Supply.FreeTime.Length])) > 2.3);
+        Assert.Throws<InvalidDataException>(() => FreightNetwork.Build(source, Retail with { Background = background with { SourceRevision = project.Revision + 1 } }, revision, project.ProjectId));
+        Assert.Throws<InvalidDataException>(() => FreightNetwork.Build(source, Retail with { Background = background with { MissingLinksAreZero = false } }, revision, project.ProjectId));
+        Assert.Throws<InvalidDataException>(() => FreightNetwork.Build(source, Retail with { Background = background with { LinkPcuPerHour = new() { ["unknown:forward"] = 5 } } }, revision, project.ProjectId));
+        // Tags: a lower clearance, an unread conditional rule and a closure to motor vehicles exclude
+        // the road; a goods permission outranks a general closure.
+        JsonElement Tags(object tags) => JsonSerializer.SerializeToElement(tags);
+        Assert.NotNull(FreightNetwork.Restriction(Tags(new { maxheight = "2.0" }), Retail.Vehicle));
+        Assert.NotNull(FreightNetwork.Restriction(Tags(new Dictionary<string, string> { ["goods:conditional"] = "yes @ (08:00-10:00)" }), Retail.Vehicle));
+        Assert.NotNull(FreightNetwork.Restriction(Tags(new { motor_vehicle = "no", access = "yes" }), Retail.Vehicle));
+        Assert.Null(FreightNetwork.Restriction(Tags(new { goods = "yes", access = "no", maxheight = "2.5" }), Retail.Vehicle));
+        // An establishment needs its size, and a zone is selected once.
+        Assert.Throws<InvalidDataException>(() => FreightService.Validate(Retail with { Establishments = [Retail.Establishments[0] with { Size = null }] }));
+        Assert.Throws<InvalidDataException>(() => FreightService.Validate(Retail with { Zones = [Retail.Zones[0], Retail.Zones[0]] }));
+    }
+
+    [Fact]
+    public async Task FreightRunGeneratesToursAndPublishesTheirMatrices()
+    {
+        var project = await FreightProject();
         string path = project.ProjectDirectory;
-        // Two shops of 4 and 2 employees at two movements an employee: 12 movements a day from the portal.
-        var scenario = new FreightScenario("Retail", "retail", "day", 8,
-            [new("a", "shop1", "shop", 4, "employees", "synthetic"), new("b", "shop2", "shop", 2, "employees", "synthetic")],
-            [new("shop", "retail", "day", "employees", 2, "synthetic rate")], new() { { "shop", null! } },
-            [new("portal", "n0", .1, .2, .05, 1, .1, 1, "synthetic access"), new("shop1", "n1", .1, .2, .05, 1, .1, 0, "synthetic access"), new("shop2", "n2", .1, .2, .05, 1, .1, 0, "synthetic access")],
-            new("light_goods", 1.5, 3.5, 2, 2.5, 2.1, 6, 90), "M2", 2, [0, 1], .05, 10, "Synthetic fixture; not calibrated.");
+        var scenario = Retail;
         Task<JsonElement> Freight(string command, object args) => FreightService.DispatchAsync(command, JsonSerializer.SerializeToElement(args, FreightService.Options));
         var prepared = await Freight("freight_prepare", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, scenario });
         Assert.Equal(12, prepared.GetProperty("activityTrips").GetDouble());
