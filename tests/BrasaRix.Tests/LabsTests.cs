@@ -41,7 +41,10 @@ public sealed class LabsTests
         var optimised = await Completed(SignalLabService.DispatchAsync, new { operation = "optimize", moduleProjectPath = path, study = example }, path);
         var result = optimised.GetProperty("result");
         Assert.True(result.GetProperty("bestDelayVehicleHours").GetDouble() <= result.GetProperty("baselineDelayVehicleHours").GetDouble());
-        Assert.Equal(2, Directory.GetFiles(Path.Combine(path, "signal-runs")).Length);
+        // The microscopic check of the same study is a third saved run.
+        var micro = await Completed(SignalLabService.DispatchAsync, new { operation = "micro", moduleProjectPath = path, study = example }, path);
+        Assert.True(Math.Abs(micro.GetProperty("result").GetProperty("conservationResidual").GetDouble()) < 1e-6);
+        Assert.Equal(3, Directory.GetFiles(Path.Combine(path, "signal-runs")).Length);
         Assert.Throws<InvalidDataException>(() => SignalLabService.Save(path, JsonSerializer.Deserialize<SignalDesign_GPT.Study_GPT>(example, SignalLabService.JsonOptions)!, "stale"));
         Assert.Equal(64, saved.GetProperty("hash").GetString()!.Length);
     }
@@ -325,6 +328,9 @@ public sealed class LabsTests
             Assert.Single(catalog.GetProperty("runs").EnumerateArray());
             var sampled = await Terrain("terrain_sample", new { projectPath = project.ProjectDirectory, runId = job, points = new[] { new[] { 12.015, 42.005 } } });
             Assert.Equal(12, sampled.GetProperty("samples")[0].GetDouble());
+            // The view reports the measured range of the saved grid.
+            var view = await Terrain("terrain_view", new { projectPath = project.ProjectDirectory, runId = job });
+            Assert.Equal((10, 12), (view.GetProperty("minElevation").GetDouble(), view.GetProperty("maxElevation").GetDouble()));
             await Assert.ThrowsAsync<InvalidDataException>(() => Terrain("terrain_sample", new { projectPath = project.ProjectDirectory, runId = "../other" }));
         });
     }
@@ -678,6 +684,18 @@ public sealed class LabsTests
         string run = state.GetProperty("runId").GetString()!;
         var result = await Freight("freight_result", new { projectPath = path, runId = run, limit = 2 });
         Assert.False(result.GetProperty("stale").GetBoolean());
+        Assert.Single((await Freight("freight_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray());
+        // A run waiting for the computation is cancelled before it computes and publishes nothing.
+        await FreightService.ComputationGate.WaitAsync();
+        try
+        {
+            string queued = (await Freight("freight_start", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, scenario })).GetProperty("jobId").GetString()!;
+            await Freight("freight_cancel", new { projectPath = path, jobId = queued });
+            do { await Task.Delay(20); state = await Freight("freight_job", new { projectPath = path, jobId = queued }); }
+            while (state.GetProperty("state").GetString() == "running");
+            Assert.Equal("cancelled", state.GetProperty("state").GetString());
+        }
+        finally { FreightService.ComputationGate.Release(); }
         Assert.Single((await Freight("freight_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray());
         // The published first legs are one a tour; the matrix page reads them back.
         Assert.Equal(result.GetProperty("summary").GetProperty("vehiclesOneWay").GetDouble(), (await Freight("freight_matrix", new { projectPath = path, runId = run, layerId = "first" })).GetProperty("total").GetDouble(), 6);
