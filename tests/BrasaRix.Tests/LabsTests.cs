@@ -41,7 +41,10 @@ public sealed class LabsTests
         var optimised = await Completed(SignalLabService.DispatchAsync, new { operation = "optimize", moduleProjectPath = path, study = example }, path);
         var result = optimised.GetProperty("result");
         Assert.True(result.GetProperty("bestDelayVehicleHours").GetDouble() <= result.GetProperty("baselineDelayVehicleHours").GetDouble());
-        Assert.Equal(2, Directory.GetFiles(Path.Combine(path, "signal-runs")).Length);
+        // The microscopic check of the same study is a third saved run.
+        var micro = await Completed(SignalLabService.DispatchAsync, new { operation = "micro", moduleProjectPath = path, study = example }, path);
+        Assert.True(Math.Abs(micro.GetProperty("result").GetProperty("conservationResidual").GetDouble()) < 1e-6);
+        Assert.Equal(3, Directory.GetFiles(Path.Combine(path, "signal-runs")).Length);
         Assert.Throws<InvalidDataException>(() => SignalLabService.Save(path, JsonSerializer.Deserialize<SignalDesign_GPT.Study_GPT>(example, SignalLabService.JsonOptions)!, "stale"));
         Assert.Equal(64, saved.GetProperty("hash").GetString()!.Length);
     }
@@ -137,6 +140,61 @@ public sealed class LabsTests
         Assert.True(valid.Result.GetProperty("valid").GetBoolean());
     }
 
+    [Fact]
+    public async Task ParkingDayStudyIsSavedEvaluatedAndListedThroughTheLabDispatcher()
+    {
+        string path = Module("parking_design");
+        Task<JsonElement> Parking(object args) => ParkingLabService.DispatchAsync(JsonSerializer.SerializeToElement(args));
+        var example = await Parking(new { operation = "day-example" });
+        string hash = (await Parking(new { operation = "day-save", moduleProjectPath = path, study = example })).GetProperty("hash").GetString()!;
+        // A save must name the stored version it replaces.
+        await Assert.ThrowsAsync<InvalidDataException>(() => Parking(new { operation = "day-save", moduleProjectPath = path, study = example }));
+        var read = await Parking(new { operation = "day-read", moduleProjectPath = path });
+        Assert.Equal(hash, read.GetProperty("hash").GetString());
+        var done = await Completed(ParkingLabService.DispatchAsync, new { operation = "day-evaluate", moduleProjectPath = path, study = example }, path, "day-job");
+        Assert.Equal(0, done.GetProperty("result").GetProperty("conservationError").GetInt32());
+        Assert.Equal([done.GetProperty("jobId").GetString()], (await Parking(new { operation = "day-read", moduleProjectPath = path })).GetProperty("runs").EnumerateArray().Select(r => r.GetString()));
+        await Assert.ThrowsAsync<InvalidDataException>(() => Parking(new { operation = "day-job", moduleProjectPath = path, jobId = "../runs" }));
+    }
+
+    [Fact]
+    public async Task ParkingCurbPlansAreComparedWithinTheirLimitsThroughTheLabDispatcher()
+    {
+        string path = Module("parking_design");
+        Task<JsonElement> Parking(object args) => ParkingLabService.DispatchAsync(JsonSerializer.SerializeToElement(args));
+        var plan = await Parking(new { operation = "city-example" });
+        string hash = (await Parking(new { operation = "city-save", moduleProjectPath = path, study = plan })).GetProperty("hash").GetString()!;
+        Assert.Equal(hash, (await Parking(new { operation = "city-read", moduleProjectPath = path })).GetProperty("hash").GetString());
+        // A comparison runs the same seeds on every plan, at most twenty of them.
+        await Assert.ThrowsAsync<InvalidDataException>(() => Parking(new { operation = "city-compare", moduleProjectPath = path, study = plan, plans = new[] { plan }, seeds = Enumerable.Range(1, 21) }));
+        var compared = await Completed(ParkingLabService.DispatchAsync, new { operation = "city-compare", moduleProjectPath = path, study = plan, plans = new[] { plan, plan }, seeds = new[] { 1, 2 } }, path, "city-job");
+        var plans = compared.GetProperty("result").GetProperty("comparison");
+        Assert.Equal(2, plans[0].GetProperty("runs").GetArrayLength());
+        Assert.Equal(plans[0].GetProperty("meanUnserved").GetDouble(), plans[1].GetProperty("meanUnserved").GetDouble());
+        Assert.Single((await Parking(new { operation = "city-read", moduleProjectPath = path })).GetProperty("runs").EnumerateArray());
+    }
+
+    [Fact]
+    public async Task ParkingInventoryProposalIsReviewedAdoptedAndAppliedToTheCurbPlan()
+    {
+        string path = Module("parking_design");
+        Task<JsonElement> Parking(object args) => ParkingLabService.DispatchAsync(JsonSerializer.SerializeToElement(args));
+        string city = (await Parking(new { operation = "city-save", moduleProjectPath = path, study = await Parking(new { operation = "city-example" }) })).GetProperty("hash").GetString()!;
+        string version = (await Parking(new { operation = "inventory-init", moduleProjectPath = path, cityHash = city })).GetProperty("version").GetString()!;
+        // The inventory is created once; every change names the version it replaces.
+        await Assert.ThrowsAsync<InvalidDataException>(() => Parking(new { operation = "inventory-init", moduleProjectPath = path, expectedHash = version, cityHash = city }));
+        await Assert.ThrowsAsync<InvalidDataException>(() => Parking(new { operation = "inventory-geometry", moduleProjectPath = path, expectedHash = "stale", geometry = new { } }));
+        // The 100 m frontage of Blue-A less a 30 m driveway, in parallel bays.
+        var measured = await Parking(new { operation = "inventory-geometry", moduleProjectPath = path, expectedHash = version, geometry = new { assetId = "Blue-A", layout = "parallel", exclusions = new[] { new { startMetres = 20, endMetres = 50, reason = "Driveway" } }, uncertaintyMetres = 1, assumptions = "Surveyed frontage" } });
+        var batch = measured.GetProperty("batch");
+        int spaces = batch.GetProperty("proposals")[0].GetProperty("spaces").GetInt32();
+        version = (await Parking(new { operation = "inventory-import", moduleProjectPath = path, expectedHash = version, batch })).GetProperty("version").GetString()!;
+        version = (await Parking(new { operation = "inventory-adopt", moduleProjectPath = path, expectedHash = version, proposalId = batch.GetProperty("proposals")[0].GetProperty("id").GetString(), reviewer = "Engineer", rationale = "Frontage checked" })).GetProperty("version").GetString()!;
+        await Parking(new { operation = "inventory-apply", moduleProjectPath = path, expectedHash = version, cityHash = city });
+        var plan = (await Parking(new { operation = "city-read", moduleProjectPath = path })).GetProperty("study");
+        Assert.Equal(spaces, plan.GetProperty("pools").EnumerateArray().Single(p => p.GetProperty("poolId").GetString() == "Blue-A").GetProperty("spaces").GetInt32());
+    }
+
     // Two nodes (one a shop) joined by one located link, one zone and one building; the source lists the zone and both candidates.
     static async Task<BrasaRixProjectSnapshot> SourceProject() => await BrasaRixProjectStore.CreateAsync(Path.Combine(Temp(), "project"), "labs-source", "Labs source",
         JsonSerializer.SerializeToElement(new
@@ -206,6 +264,59 @@ public sealed class LabsTests
     }
 
     [Fact]
+    public async Task TransportMethodFeedbackRunPublishesItsMatricesOnce()
+    {
+        var project = await SourceProject();
+        JsonElement Args(object extra)
+        {
+            var args = JsonSerializer.SerializeToNode(extra)!.AsObject();
+            args["projectPath"] = project.ProjectDirectory; args["expectedProjectId"] = project.ProjectId; args["expectedRevision"] = project.Revision;
+            return JsonSerializer.SerializeToElement(args);
+        }
+        Task<JsonElement> Methods(string op, object extra) => TransportMethodsService.DispatchAsync("transport_methods_" + op, Args(extra));
+        async Task<string> Run(string example)
+        {
+            string input = (await Methods("example", new { example })).GetProperty("inputPath").GetString()!;
+            string hash = (await Methods("prepare", new { method = "freight", inputPath = input })).GetProperty("inputSha256").GetString()!;
+            string run = (await Methods("start", new { method = "freight", inputPath = input, expectedInputSha256 = hash })).GetProperty("runId").GetString()!;
+            JsonElement job;
+            do { await Task.Delay(50); job = await Methods("job", new { runId = run }); }
+            while (job.GetProperty("status").GetProperty("state").GetString() == "running");
+            Assert.True(job.GetProperty("status").GetProperty("published").GetBoolean(), job.GetRawText());
+            return run;
+        }
+        await With(new() { ["BRASARIX_FREIGHT_WORKER"] = FreightWorker }, async () =>
+        {
+            string run = await Run("urban-feedback");
+            string matrix = (await Methods("publish_matrices", new { runId = run })).GetProperty("matrixRunId").GetString()!;
+            // A second publication names the matrices already published.
+            var repeated = await Methods("publish_matrices", new { runId = run });
+            Assert.Equal((true, matrix), (repeated.GetProperty("alreadyPublished").GetBoolean(), repeated.GetProperty("matrixRunId").GetString()));
+            var layers = (await MatrixStore.CatalogAsync(project.ProjectDirectory)).Runs.Single(r => r.RunId == matrix).Layers;
+            Assert.Equal(layers.Single(l => l.Id == "total").Total, layers.Where(l => l.Id.StartsWith("part-")).Sum(l => l.Total), 9);
+            // A routing run holds no origin-destination demand to publish.
+            string routing = await Run("routing");
+            await Assert.ThrowsAsync<InvalidDataException>(() => Methods("publish_matrices", new { runId = routing }));
+        });
+    }
+
+    [Fact]
+    public async Task TerrainProjectSelfTestRunsUpToItsModelComparison()
+    {
+        // The self-test's inputs beside it: three points on a measured 2 x 2 grid and its bounds.
+        string parent = Temp();
+        Directory.CreateDirectory(Path.Combine(parent, "source"));
+        File.WriteAllText(Path.Combine(parent, "source", "ground.asc"), "ncols 2\nnrows 2\nxllcorner 12\nyllcorner 42\ncellsize 0.01\nNODATA_value -9999\n10 12\n14 16\n");
+        File.WriteAllText(Path.Combine(parent, "points.json"), "[[12.005,42.005],[12.015,42.005],[12.015,42.015]]");
+        File.WriteAllText(Path.Combine(parent, "bounds.json"), "[12,42,12.02,42.02]");
+        // Z assignment, bridge ends, the attribute-only point, the spatial index, the stale refusal and
+        // the restore all pass; the restored model then carries the default manifest the store's
+        // headway migration gives a project created without one, which the created model lacks.
+        var stop = await Assert.ThrowsAsync<InvalidOperationException>(() => With(new() { ["BRASARIX_TERRAIN_PYTHON"] = Python() }, () => TerrainProjectTests.RunAsync(parent)));
+        Assert.Equal("Recovery must preserve original model byte semantics.", stop.Message);
+    }
+
+    [Fact]
     public async Task TerrainIsBuiltMeasuredListedAndSampledThroughTheDispatcher()
     {
         var project = await SourceProject();
@@ -233,6 +344,9 @@ public sealed class LabsTests
             Assert.Single(catalog.GetProperty("runs").EnumerateArray());
             var sampled = await Terrain("terrain_sample", new { projectPath = project.ProjectDirectory, runId = job, points = new[] { new[] { 12.015, 42.005 } } });
             Assert.Equal(12, sampled.GetProperty("samples")[0].GetDouble());
+            // The view reports the measured range of the saved grid.
+            var view = await Terrain("terrain_view", new { projectPath = project.ProjectDirectory, runId = job });
+            Assert.Equal((10, 12), (view.GetProperty("minElevation").GetDouble(), view.GetProperty("maxElevation").GetDouble()));
             await Assert.ThrowsAsync<InvalidDataException>(() => Terrain("terrain_sample", new { projectPath = project.ProjectDirectory, runId = "../other" }));
         });
     }
@@ -275,6 +389,10 @@ public sealed class LabsTests
             while (job.GetProperty("state").GetString() == "running");
             return job;
         }
+        // The page reads the project's zones and network at the revision it names.
+        var source = await Luti("luti_project_source", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision });
+        Assert.Equal(2, source.GetProperty("source").GetProperty("zones").GetArrayLength());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Luti("luti_project_source", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision + 1 }));
         await With(new() { ["BRASARIX_LUTI_NODE"] = Node(), ["BRASARIX_LUTI_SHARED_ROOT"] = ShellTests.EvteRiaRoot }, async () =>
         {
             var job = await Finished(await Luti("luti_prepare", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, optionsPath = "options.json" }));
@@ -322,37 +440,96 @@ public sealed class LabsTests
         });
     }
 
+    // Environmental commands as the desktop routing hands them to the service, bound to the project.
+    static Task<JsonElement> Externalities(BrasaRixProjectSnapshot project, string command, object args)
+    {
+        var request = JsonSerializer.SerializeToNode(args)!.AsObject();
+        request["projectPath"] = project.ProjectDirectory; request["expectedProjectId"] = project.ProjectId; request["expectedRevision"] = project.Revision;
+        return DesktopCommandRouter.DispatchAsync(command, JsonSerializer.SerializeToElement(request), null);
+    }
+
+    static async Task<JsonElement> Finished(Func<Task<JsonElement>> poll)
+    {
+        JsonElement state;
+        do { await Task.Delay(20); state = await poll(); }
+        while (state.GetProperty("state").GetString() == "running");
+        Assert.True(state.GetProperty("state").GetString() == "completed", state.GetRawText());
+        return state;
+    }
+
+    // A measured ground under the source project, then its urban geometry; returns the geometry run.
+    static async Task<string> UrbanGeometry(BrasaRixProjectSnapshot project)
+    {
+        string source = Path.Combine(Temp(), "source"), terrain = Guid.NewGuid().ToString("N");
+        Directory.CreateDirectory(source);
+        File.WriteAllText(Path.Combine(source, "ground.asc"), "ncols 2\nnrows 2\nxllcorner 12\nyllcorner 42\ncellsize 0.01\nNODATA_value -9999\n10 12\n10 12\n");
+        // Urban geometry needs a prepared ground first.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Externalities(project, "start_externalities_geometry", new { }));
+        await using (var worker = new TerrainWorker())
+            await worker.RequestAsync(new { command = "build", sourceDirectory = source, outputPath = Path.Combine(project.ProjectDirectory, "terrain", terrain), bounds = new[] { 12.0, 42.0, 12.02, 42.02 }, projectId = project.ProjectId, sourceRevision = project.Revision });
+        string run = (await Externalities(project, "start_externalities_geometry", new { terrainRunId = terrain })).GetProperty("jobId").GetString()!;
+        await Finished(() => Externalities(project, "externalities_job", new { jobId = run }));
+        return run;
+    }
+
     [Fact]
     public async Task ExternalitiesGeometryIsPreparedAndEmissionsAccountedThroughTheDispatcher()
     {
         var project = await SourceProject();
-        string path = project.ProjectDirectory, source = Path.Combine(Temp(), "source"), terrain = Guid.NewGuid().ToString("N");
-        Directory.CreateDirectory(source);
-        File.WriteAllText(Path.Combine(source, "ground.asc"), "ncols 2\nnrows 2\nxllcorner 12\nyllcorner 42\ncellsize 0.01\nNODATA_value -9999\n10 12\n10 12\n");
+        string path = project.ProjectDirectory;
         await With(new() { ["BRASARIX_TERRAIN_PYTHON"] = Python() }, async () =>
         {
-            Task<JsonElement> Externalities(string command, object args)
-            {
-                var request = JsonSerializer.SerializeToNode(args)!.AsObject();
-                request["projectPath"] = path; request["expectedProjectId"] = project.ProjectId; request["expectedRevision"] = project.Revision;
-                return ExternalitiesService.DispatchAsync(command, JsonSerializer.SerializeToElement(request));
-            }
-            // Urban geometry needs a prepared ground first.
-            await Assert.ThrowsAsync<InvalidOperationException>(() => Externalities("start_externalities_geometry", new { }));
-            await using (var worker = new TerrainWorker())
-                await worker.RequestAsync(new { command = "build", sourceDirectory = source, outputPath = Path.Combine(path, "terrain", terrain), bounds = new[] { 12.0, 42.0, 12.02, 42.02 }, projectId = project.ProjectId, sourceRevision = project.Revision });
-            string run = (await Externalities("start_externalities_geometry", new { terrainRunId = terrain })).GetProperty("jobId").GetString()!;
-            JsonElement state;
-            do { await Task.Delay(20); state = await Externalities("externalities_job", new { jobId = run }); }
-            while (state.GetProperty("state").GetString() == "running");
-            Assert.True(state.GetProperty("state").GetString() == "completed", state.GetRawText());
-            Assert.Single((await Externalities("externalities_catalog", new { })).GetProperty("runs").EnumerateArray());
+            string run = await UrbanGeometry(project);
+            Assert.Single((await Externalities(project, "externalities_catalog", new { })).GetProperty("runs").EnumerateArray());
             string activity = Path.Combine(path, "activity.json");
             File.WriteAllText(activity, JsonSerializer.Serialize(new { records = new[] { new { linkId = "l0", pollutant = "NOx", vehicleKm = 100, gramsPerVehicleKm = .5 } } }));
-            var emissions = await Externalities("compute_externalities_emissions", new { runId = run, activityPath = activity });
+            var emissions = await Externalities(project, "compute_externalities_emissions", new { runId = run, activityPath = activity });
             Assert.Equal(50, emissions.GetProperty("totalMassGrams").GetProperty("NOx").GetDouble(), 9);
             // Exactly one traffic source: a saved assignment and explicit activity together are refused.
-            await Assert.ThrowsAsync<InvalidDataException>(() => Externalities("compute_externalities_emissions", new { runId = run, activityPath = activity, assignmentRunId = "acceptance" }));
+            await Assert.ThrowsAsync<InvalidDataException>(() => Externalities(project, "compute_externalities_emissions", new { runId = run, activityPath = activity, assignmentRunId = "acceptance" }));
+            // The environmental workspace lists the saved ledger under its geometry run.
+            var ledger = (await EnvironmentalWorkspace.CatalogAsync(path)).GetProperty("ledgers").EnumerateArray().Single();
+            Assert.Equal((run, false), (ledger.GetProperty("geometryRunId").GetString(), ledger.GetProperty("stale").GetBoolean()));
+        });
+    }
+
+    [Fact]
+    public async Task ExternalitiesDispersionReferenceServesATrafficAnalysisAndItsComparison()
+    {
+        var project = await SourceProject();
+        string path = project.ProjectDirectory;
+        // The road reference's saved morning-peak assignment.
+        using (var db = BrasaRixProjectStore.OpenConnection(project.DatabasePath, SqliteOpenMode.ReadWrite))
+        {
+            db.Open();
+            using var seed = db.CreateCommand();
+            seed.CommandText = "CREATE TABLE ms_assignment_runs(run_id TEXT PRIMARY KEY,project_id TEXT,source_revision INTEGER,matrix_run_id TEXT,created_utc TEXT,period_start TEXT,period_end TEXT,layer_ids_json TEXT,daily_peak_share REAL,persons_per_car REAL,period_hours REAL,daily_person_trips REAL,peak_vehicle_rate REAL,intrazonal_vehicle_rate REAL,served_vehicle_rate REAL,unserved_vehicle_rate REAL,relative_gap REAL,iterations INTEGER,elapsed_seconds REAL,graph_nodes INTEGER,graph_arcs INTEGER,road_arcs INTEGER); CREATE TABLE ms_assignment_arcs(run_id TEXT,link_ordinal INTEGER,flow_vehicles_per_hour REAL,travel_time_seconds REAL,PRIMARY KEY(run_id,link_ordinal)) WITHOUT ROWID; INSERT INTO ms_assignment_runs VALUES('peak',$project,$revision,'m','2028-01-01T00:00:00Z','07:00','09:00','[\"car\"]',.1,1.2,2,1000,100,0,100,0,.001,5,1,2,1,1); INSERT INTO ms_assignment_arcs SELECT 'peak',ordinal,800,36 FROM links";
+            seed.Parameters.AddWithValue("$project", project.ProjectId); seed.Parameters.AddWithValue("$revision", project.Revision);
+            seed.ExecuteNonQuery();
+        }
+        await With(new() { ["BRASARIX_TERRAIN_PYTHON"] = Python() }, async () =>
+        {
+            string run = await UrbanGeometry(project);
+            File.WriteAllText(Path.Combine(path, "activity.json"), JsonSerializer.Serialize(new { records = new[] { new { linkId = "l0", pollutant = "NOx", vehicleKm = 100, gramsPerVehicleKm = .5 } } }));
+            string ledger = (await Externalities(project, "compute_externalities_emissions", new { runId = run, activityPath = "activity.json" })).GetProperty("output").GetString()!;
+            // Without a planning reference the analysis is not offered yet.
+            Assert.False((await Externalities(project, "externalities_analysis_options", new { })).GetProperty("ready").GetBoolean());
+            File.WriteAllText(Path.Combine(path, "scenario.json"), JsonSerializer.Serialize(new { method = "street_network_planning_reference", pollutant = "NOx" }));
+            string reference = (await Externalities(project, "start_externalities_dispersion", new { runId = run, emissionPath = Path.GetRelativePath(path, ledger), scenarioPath = "scenario.json" })).GetProperty("jobId").GetString()!;
+            await Finished(() => Externalities(project, "externalities_job", new { jobId = reference }));
+            var view = await Externalities(project, "externalities_dispersion_view", new { runId = run, dispersionRunId = reference });
+            Assert.False(view.GetProperty("stale").GetBoolean());
+            var options = await Externalities(project, "externalities_analysis_options", new { });
+            Assert.True(options.GetProperty("ready").GetBoolean(), options.GetRawText());
+            Assert.Equal(("peak", reference), (options.GetProperty("trafficScenarios")[0].GetProperty("runId").GetString(), options.GetProperty("dispersionRuns")[0].GetProperty("runId").GetString()));
+            string analysis = (await Externalities(project, "start_externalities_analysis", new { runId = run, templateRunId = reference, assignmentRunId = "peak", label = "Peak traffic" })).GetProperty("jobId").GetString()!;
+            var done = await Finished(() => Externalities(project, "externalities_analysis_job", new { jobId = analysis }));
+            string published = done.GetProperty("result").GetProperty("runId").GetString()!;
+            var comparison = await Externalities(project, "externalities_comparison_view", new { runId = run, dispersionRunId = reference, comparisonGeometryRunId = run, comparisonRunId = published });
+            Assert.Equal(["l0"], comparison.GetProperty("rows").EnumerateArray().Select(r => r.GetProperty("linkId").GetString()));
+            Assert.False(comparison.GetProperty("stale").GetBoolean());
+            // Result ids are checked before any folder is read.
+            await Assert.ThrowsAsync<InvalidDataException>(() => Externalities(project, "externalities_comparison_view", new { runId = run, dispersionRunId = "..", comparisonGeometryRunId = run, comparisonRunId = published }));
         });
     }
 
@@ -374,6 +551,23 @@ public sealed class LabsTests
         var read = await FloodScenarioService.DispatchAsync(path, "drainage_read", Civil(project, new { runId = drainage.GetProperty("manifest").GetProperty("runId").GetString() }));
         Assert.Equal(drainage.GetProperty("report").GetString(), read.GetProperty("report").GetString());
         Assert.Empty((await FloodScenarioService.DispatchAsync(path, "flood_catalog", Civil(project, new { }))).GetProperty("flood").EnumerateArray());
+        Assert.Single((await FloodScenarioService.DispatchAsync(path, "drainage_catalog", Civil(project, new { }))).GetProperty("drainage").EnumerateArray());
+    }
+
+    [Fact]
+    public async Task DrainageRunsAStandaloneSwmmModelAndRefusesExternalFiles()
+    {
+        var project = await SourceProject();
+        string path = project.ProjectDirectory, folder = Temp();
+        string model = DrainageService.RunoffInput(JsonSerializer.SerializeToElement(new { areaHa = 1, imperviousPercent = 50, widthM = 100, slopePercent = 1, infiltrationMmHour = 5, roughness = .015, storageMm = 2, rainfall = new[] { 30, 0 }, intervalMinutes = 30 }));
+        string Model(string name, string text) { string file = Path.Combine(folder, name); File.WriteAllText(file, text); return file; }
+        Task<JsonElement> Run(string file) => FloodScenarioService.DispatchAsync(path, "drainage_run", Civil(project, new { name = "Catchment", sourcePath = file }));
+        var run = await Run(Model("catchment.inp", model));
+        Assert.Contains("Runoff Quantity Continuity", run.GetProperty("report").GetString());
+        Assert.Equal(("catchment.inp", false), (run.GetProperty("manifest").GetProperty("sourceFileName").GetString(), run.GetProperty("manifest").GetProperty("rainfallRunoff").GetBoolean()));
+        // Rainfall read from an outside file, and a file that is no SWMM model, are refused before the solver starts.
+        await Assert.ThrowsAsync<InvalidDataException>(() => Run(Model("files.inp", model + "\n[FILES]\nUSE RAINFALL rain.dat")));
+        await Assert.ThrowsAsync<InvalidDataException>(() => Run(Model("plain.inp", "[TITLE]\nNo options")));
         Assert.Single((await FloodScenarioService.DispatchAsync(path, "drainage_catalog", Civil(project, new { }))).GetProperty("drainage").EnumerateArray());
     }
 
@@ -438,26 +632,75 @@ public sealed class LabsTests
         });
     }
 
-    [Fact]
-    public async Task FreightRunGeneratesToursAndPublishesTheirMatrices()
+    // A portal and two shops on a line of two 1 km roads at 60 km/h, both ways.
+    static Task<BrasaRixProjectSnapshot> FreightProject()
     {
         object Point(string id, double x) => new { type = "Feature", properties = new { id }, geometry = new { type = "Point", coordinates = new[] { x, 45.0 } } };
         object Road(string id, string tail, string head) => new { type = "Feature", properties = new { id, tail, head, ltyp = "road", leng = 1000, sped = 60, capa = 1000, bidirectional = true }, geometry = new { type = "LineString", coordinates = new[] { new[] { 13.0, 45.0 }, new[] { 13.01, 45.0 } } } };
         object Zone(string id, string node) => new { properties = new { id, name = id, node } };
-        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(Temp(), "project"), "freight-run", "Freight run", JsonSerializer.SerializeToElement(new
+        return BrasaRixProjectStore.CreateAsync(Path.Combine(Temp(), "project"), "freight-run", "Freight run", JsonSerializer.SerializeToElement(new
         {
             ltyps = new { road = new { car = new { routing = 1 } } },
             nodes = new[] { Point("n0", 13), Point("n1", 13.01), Point("n2", 13.02) },
             links = new[] { Road("01", "n0", "n1"), Road("12", "n1", "n2") },
             zones = new[] { Zone("portal", "n0"), Zone("shop1", "n1"), Zone("shop2", "n2") }
         }), null);
+    }
+
+    // Two shops of 4 and 2 employees at two movements an employee: 12 movements a day from the portal.
+    static readonly FreightScenario Retail = new("Retail", "retail", "day", 8,
+        [new("a", "shop1", "shop", 4, "employees", "synthetic"), new("b", "shop2", "shop", 2, "employees", "synthetic")],
+        [new("shop", "retail", "day", "employees", 2, "synthetic rate")], new() { { "shop", null! } },
+        [new("portal", "n0", .1, .2, .05, 1, .1, 1, "synthetic access"), new("shop1", "n1", .1, .2, .05, 1, .1, 0, "synthetic access"), new("shop2", "n2", .1, .2, .05, 1, .1, 0, "synthetic access")],
+        new("light_goods", 1.5, 3.5, 2, 2.5, 2.1, 6, 90), "M2", 2, [0, 1], .05, 10, "Synthetic fixture; not calibrated.");
+
+    [Fact]
+    public async Task FreightNetworkAppliesTurnsBackgroundAndVehicleRestrictions()
+    {
+        var project = await FreightProject();
+        var source = await BrasaRixProjectStore.ReadFreightSourceAsync(project.ProjectDirectory, project.Revision);
+        string revision = project.Revision.ToString();
+        double Minutes(FreightNetwork n, double[] costs) => n.Adapter.Skim_GPT(costs).TravelMinutes[0, 2];
+        JsonElement WithTurn(double delay)
+        {
+            var model = JsonNode.Parse(source.GetRawText())!;
+            model["turns"] = new JsonArray(new JsonObject { ["from"] = "n0", ["via"] = "n1", ["to"] = "n2", ["delay"] = delay });
+            return JsonSerializer.SerializeToElement(model);
+        }
+        // Two 1 km roads at 60 km/h plus 0.1 min out of the portal and 0.2 min into the shop.
+        var plain = FreightNetwork.Build(source, Retail, revision);
+        Assert.Equal(2.3, Minutes(plain, plain.Supply.FreeTime), 9);
+        // A turn's delay is in seconds; a negative delay forbids it, and here no other way remains.
+        var turning = FreightNetwork.Build(WithTurn(60), Retail, revision);
+        Assert.Equal((3.3, 1), (Math.Round(Minutes(turning, turning.Supply.FreeTime), 9), turning.AppliedTurns));
+        var forbidden = FreightNetwork.Build(WithTurn(-1), Retail, revision);
+        Assert.True(double.IsPositiveInfinity(Minutes(forbidden, forbidden.Supply.FreeTime)));
+        // A fixed background of this project and revision slows the loaded road; it must name known
+        // directed roads, match the revision and say what its omitted roads mean.
+        var background = new FreightBackground(project.ProjectId, project.Revision, "day", "pcu/hour", new() { ["01:forward"] = 1200 }, true, "Synthetic background");
+        var loaded = FreightNetwork.Build(source, Retail with { Background = background }, revision, project.ProjectId);
+        Assert.True(Minutes(loaded, loaded.Adapter.Costs_GPT(new double[loaded.Supply.FreeTime.Length])) > 2.3);
+        Assert.Throws<InvalidDataException>(() => FreightNetwork.Build(source, Retail with { Background = background with { SourceRevision = project.Revision + 1 } }, revision, project.ProjectId));
+        Assert.Throws<InvalidDataException>(() => FreightNetwork.Build(source, Retail with { Background = background with { MissingLinksAreZero = false } }, revision, project.ProjectId));
+        Assert.Throws<InvalidDataException>(() => FreightNetwork.Build(source, Retail with { Background = background with { LinkPcuPerHour = new() { ["unknown:forward"] = 5 } } }, revision, project.ProjectId));
+        // Tags: a lower clearance, an unread conditional rule and a closure to motor vehicles exclude
+        // the road; a goods permission outranks a general closure.
+        JsonElement Tags(object tags) => JsonSerializer.SerializeToElement(tags);
+        Assert.NotNull(FreightNetwork.Restriction(Tags(new { maxheight = "2.0" }), Retail.Vehicle));
+        Assert.NotNull(FreightNetwork.Restriction(Tags(new Dictionary<string, string> { ["goods:conditional"] = "yes @ (08:00-10:00)" }), Retail.Vehicle));
+        Assert.NotNull(FreightNetwork.Restriction(Tags(new { motor_vehicle = "no", access = "yes" }), Retail.Vehicle));
+        Assert.Null(FreightNetwork.Restriction(Tags(new { goods = "yes", access = "no", maxheight = "2.5" }), Retail.Vehicle));
+        // An establishment needs its size, and a zone is selected once.
+        Assert.Throws<InvalidDataException>(() => FreightService.Validate(Retail with { Establishments = [Retail.Establishments[0] with { Size = null }] }));
+        Assert.Throws<InvalidDataException>(() => FreightService.Validate(Retail with { Zones = [Retail.Zones[0], Retail.Zones[0]] }));
+    }
+
+    [Fact]
+    public async Task FreightRunGeneratesToursAndPublishesTheirMatrices()
+    {
+        var project = await FreightProject();
         string path = project.ProjectDirectory;
-        // Two shops of 4 and 2 employees at two movements an employee: 12 movements a day from the portal.
-        var scenario = new FreightScenario("Retail", "retail", "day", 8,
-            [new("a", "shop1", "shop", 4, "employees", "synthetic"), new("b", "shop2", "shop", 2, "employees", "synthetic")],
-            [new("shop", "retail", "day", "employees", 2, "synthetic rate")], new() { { "shop", null! } },
-            [new("portal", "n0", .1, .2, .05, 1, .1, 1, "synthetic access"), new("shop1", "n1", .1, .2, .05, 1, .1, 0, "synthetic access"), new("shop2", "n2", .1, .2, .05, 1, .1, 0, "synthetic access")],
-            new("light_goods", 1.5, 3.5, 2, 2.5, 2.1, 6, 90), "M2", 2, [0, 1], .05, 10, "Synthetic fixture; not calibrated.");
+        var scenario = Retail;
         Task<JsonElement> Freight(string command, object args) => FreightService.DispatchAsync(command, JsonSerializer.SerializeToElement(args, FreightService.Options));
         var prepared = await Freight("freight_prepare", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, scenario });
         Assert.Equal(12, prepared.GetProperty("activityTrips").GetDouble());
@@ -470,7 +713,19 @@ public sealed class LabsTests
         var result = await Freight("freight_result", new { projectPath = path, runId = run, limit = 2 });
         Assert.False(result.GetProperty("stale").GetBoolean());
         Assert.Single((await Freight("freight_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray());
-        // The published first legs are one a tour.
-        Assert.Equal(result.GetProperty("summary").GetProperty("vehiclesOneWay").GetDouble(), (await MatrixStore.WindowAsync(path, run, "first", 0, 3, 0, 3)).Total, 6);
+        // A run waiting for the computation is cancelled before it computes and publishes nothing.
+        await FreightService.ComputationGate.WaitAsync();
+        try
+        {
+            string queued = (await Freight("freight_start", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, scenario })).GetProperty("jobId").GetString()!;
+            await Freight("freight_cancel", new { projectPath = path, jobId = queued });
+            do { await Task.Delay(20); state = await Freight("freight_job", new { projectPath = path, jobId = queued }); }
+            while (state.GetProperty("state").GetString() == "running");
+            Assert.Equal("cancelled", state.GetProperty("state").GetString());
+        }
+        finally { FreightService.ComputationGate.Release(); }
+        Assert.Single((await Freight("freight_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray());
+        // The published first legs are one a tour; the matrix page reads them back.
+        Assert.Equal(result.GetProperty("summary").GetProperty("vehiclesOneWay").GetDouble(), (await Freight("freight_matrix", new { projectPath = path, runId = run, layerId = "first" })).GetProperty("total").GetDouble(), 6);
     }
 }
