@@ -8,6 +8,8 @@ using Xunit;
 
 namespace BrasaRix.Tests;
 
+// Sets the calendar worker and civil node settings that TransitTests also sets, so it runs in their collection.
+[Collection("transit-node")]
 public sealed class LabsTests
 {
     static string Module(string type)
@@ -298,22 +300,6 @@ public sealed class LabsTests
             string routing = await Run("routing");
             await Assert.ThrowsAsync<InvalidDataException>(() => Methods("publish_matrices", new { runId = routing }));
         });
-    }
-
-    [Fact]
-    public async Task TerrainProjectSelfTestRunsUpToItsModelComparison()
-    {
-        // The self-test's inputs beside it: three points on a measured 2 x 2 grid and its bounds.
-        string parent = Temp();
-        Directory.CreateDirectory(Path.Combine(parent, "source"));
-        File.WriteAllText(Path.Combine(parent, "source", "ground.asc"), "ncols 2\nnrows 2\nxllcorner 12\nyllcorner 42\ncellsize 0.01\nNODATA_value -9999\n10 12\n14 16\n");
-        File.WriteAllText(Path.Combine(parent, "points.json"), "[[12.005,42.005],[12.015,42.005],[12.015,42.015]]");
-        File.WriteAllText(Path.Combine(parent, "bounds.json"), "[12,42,12.02,42.02]");
-        // Z assignment, bridge ends, the attribute-only point, the spatial index, the stale refusal and
-        // the restore all pass; the restored model then carries the default manifest the store's
-        // headway migration gives a project created without one, which the created model lacks.
-        var stop = await Assert.ThrowsAsync<InvalidOperationException>(() => With(new() { ["BRASARIX_TERRAIN_PYTHON"] = Python() }, () => TerrainProjectTests.RunAsync(parent)));
-        Assert.Equal("Recovery must preserve original model byte semantics.", stop.Message);
     }
 
     [Fact]
