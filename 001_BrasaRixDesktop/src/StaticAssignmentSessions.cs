@@ -84,6 +84,7 @@ internal static class StaticAssignmentSessions
                 SimulationStudies.Element(settings));
             var supply = SignalSupplyStore_GPT.Read_GPT(project.ProjectDirectory);
             settings["expectedSupplyHash"] = supply.Hash;
+            settings["signalPlan"] = JsonSerializer.SerializeToNode(supply.Plan, SignalAssignment_GPT.SignalSettings_GPT.Json_GPT);
             study["sourceRevision"] = project.Revision;
             // The keeper connection must exist before the run opens and closes its own
             // connections, or the memory database would vanish between them.

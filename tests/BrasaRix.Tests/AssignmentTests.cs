@@ -434,10 +434,7 @@ public sealed class AssignmentTests
     public Task PeakRunAfterASavedSignalPlanRecordsAndPricesItAndResultsAcceptIt() => InTwoRouteProject(async (path, project) =>
     {
         string before = (await PeakRunAsync(path, project)).GetProperty("assignmentRunId").GetString()!;
-        // Node d gets two stages, one for each of its entering roads bd (ordinal 1) and cd (ordinal 3).
-        var plan = new SignalPlan_GPT { Intersections = [new SignalJunction_GPT { NodeId = "d", Stages = [new() { Id = "A", GreenSeconds = 40 }, new() { Id = "B", GreenSeconds = 40 }],
-            Approaches = [new() { LinkOrdinal = 1, LinkId = "bd", SaturationFlow = 1800, StageIds = ["A"] }, new() { LinkOrdinal = 3, LinkId = "cd", SaturationFlow = 1800, StageIds = ["B"] }] }] };
-        string hash = SignalSupplyStore_GPT.Save_GPT(path, project.ProjectId, project.Revision, SignalSupplyStore_GPT.Read_GPT(path).Hash, plan).Hash;
+        string hash = SaveSignalPlan(path, project);
         Task<JsonElement> Performance(string runId) => ResultsStore.DispatchAsync(path, "network_performance", Json(new { runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
         // The run made before the save priced the empty plan, so its results are refused, as is a run against a plan the client did not load.
         await Assert.ThrowsAsync<InvalidOperationException>(() => Performance(before));
@@ -456,6 +453,28 @@ public sealed class AssignmentTests
             return ordinal;
         }).Order());
         Assert.Equal(runId, (await Performance(runId)).GetProperty("runId").GetString());
+    });
+
+    /// <summary>Saves a plan giving node d two stages, one for each of its entering roads bd (ordinal 1) and cd (ordinal 3); returns its hash.</summary>
+    static string SaveSignalPlan(string path, BrasaRixProjectSnapshot project) => SignalSupplyStore_GPT.Save_GPT(path, project.ProjectId, project.Revision, SignalSupplyStore_GPT.Read_GPT(path).Hash,
+        new SignalPlan_GPT { Intersections = [new SignalJunction_GPT { NodeId = "d", Stages = [new() { Id = "A", GreenSeconds = 40 }, new() { Id = "B", GreenSeconds = 40 }],
+            Approaches = [new() { LinkOrdinal = 1, LinkId = "bd", SaturationFlow = 1800, StageIds = ["A"] }, new() { LinkOrdinal = 3, LinkId = "cd", SaturationFlow = 1800, StageIds = ["B"] }] }] }).Hash;
+
+    [Fact]
+    public Task SessionStudyRunAfterASavedSignalPlanRecordsItAndResultsAcceptIt() => InTwoRouteProject(async (path, project) =>
+    {
+        string studyId = (await ResultsStore.DispatchAsync(path, "static_study_save", Json(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, name = "Signals",
+            settings = new { algorithm = "luce", periodHours = 2, componentIds = new[] { "road-user" } } }))).GetProperty("id").GetString()!;
+        string fingerprint = Assert.Single((await ResultsStore.DispatchAsync(path, "static_study_catalog", Json(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision })))
+            .GetProperty("studies").EnumerateArray()).GetProperty("fingerprint").GetString()!;
+        string hash = SaveSignalPlan(path, project);
+        var reply = await SimulationNativeTools.DispatchAsync("simulation_configure", Json(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision,
+            mode = "static", action = "run", parameters = new { studyId, expectedStudyFingerprint = fingerprint } }));
+        var result = reply.GetProperty("response").GetProperty("result");
+        var supply = result.GetProperty("method").GetProperty("signalSupply");
+        Assert.Equal((hash, 2), (supply.GetProperty("hash").GetString(), supply.GetProperty("diagnostics").GetArrayLength()));
+        string runId = result.GetProperty("assignmentRunId").GetString()!;
+        Assert.Equal(runId, (await ResultsStore.DispatchAsync(path, "network_performance", Json(new { runId, expectedProjectId = project.ProjectId, expectedRevision = project.Revision }))).GetProperty("runId").GetString());
     });
 
     [Fact]

@@ -52,11 +52,8 @@ internal static class Program
         var arcs = request["arcs"]!.AsArray().Select(a => new RoadArc(a!["tail"]!.GetValue<int>(), a["head"]!.GetValue<int>(),
             a["freeSeconds"]!.GetValue<double>(), a["capacity"]?.GetValue<double>() ?? double.PositiveInfinity,
             a["alpha"]?.GetValue<double>() ?? .15, a["beta"]?.GetValue<double>() ?? 4)).ToArray();
-        var plan = request["signalPlan"]?.Deserialize<SignalPlan_GPT>(SignalSettings_GPT.Json_GPT) ?? new SignalPlan_GPT();
-        var controlled = plan.Intersections.SelectMany(j => j.Approaches.Where(a => a.LaneGroups is null).Select(a => (Junction: j, Approach: a))).ToDictionary(c => c.Approach.LinkOrdinal);
         var ordinals = request["arcs"]!.AsArray().Select(a => a!["ordinal"]?.GetValue<int>() ?? -1).ToArray();
-        arcs = arcs.Select((arc, i) => controlled.TryGetValue(ordinals[i], out var c) ? arc with { Signal = new SignalCostKernel_GPT(plan, c.Junction, c.Approach,
-            arc.FreeSeconds, arc.Capacity, arc.Alpha, arc.Beta, 0, double.PositiveInfinity) } : arc).ToArray();
+        arcs = Signals(request["signalPlan"], arcs, ordinals);
         var demand = request["demand"]!.AsArray().Select(d => new RoadDemand(d![0]!.GetValue<int>(), d[1]!.GetValue<int>(), d[2]!.GetValue<double>())).ToArray();
         if (demand.Any(d => (uint)d.Origin >= nodes || (uint)d.Destination >= nodes || !double.IsFinite(d.VehiclesPerHour) || d.VehiclesPerHour < 0))
             throw new InvalidDataException("Demand must join graph nodes with finite nonnegative vehicles per hour.");
@@ -78,9 +75,22 @@ internal static class Program
             ["unserved"] = solution.Unserved,
             ["paths"] = solution.Paths,
             ["history"] = JsonSerializer.SerializeToNode(solution.History, Json),
-            ["signal"] = new JsonArray(arcs.Select((arc, i) => (arc.Signal, Flow: Math.Max(0, solution.Flows[i]), Ordinal: ordinals[i])).Where(s => s.Signal is not null)
-                .Select(s => (JsonNode)new JsonObject { ["linkOrdinal"] = s.Ordinal, ["flow"] = s.Flow,
-                    ["runningSeconds"] = s.Signal!.Components_GPT(s.Flow).Running, ["signalDelaySeconds"] = s.Signal.Components_GPT(s.Flow).Delay }).ToArray())
+            ["signal"] = SignalDiagnostics(arcs, ordinals, solution.Flows)
         };
     }
+
+    /// <summary>The arcs with each approach the signal plan controls (by link ordinal) priced by its signal cost kernel.</summary>
+    internal static RoadArc[] Signals(JsonNode? signalPlan, RoadArc[] arcs, int[] ordinals)
+    {
+        var plan = signalPlan?.Deserialize<SignalPlan_GPT>(SignalSettings_GPT.Json_GPT) ?? new SignalPlan_GPT();
+        var controlled = plan.Intersections.SelectMany(j => j.Approaches.Where(a => a.LaneGroups is null).Select(a => (Junction: j, Approach: a))).ToDictionary(c => c.Approach.LinkOrdinal);
+        return arcs.Select((arc, i) => controlled.TryGetValue(ordinals[i], out var c) ? arc with { Signal = new SignalCostKernel_GPT(plan, c.Junction, c.Approach,
+            arc.FreeSeconds, arc.Capacity, arc.Alpha, arc.Beta, 0, double.PositiveInfinity) } : arc).ToArray();
+    }
+
+    /// <summary>Each controlled approach's flow, running seconds and signal delay.</summary>
+    internal static JsonArray SignalDiagnostics(RoadArc[] arcs, int[] ordinals, double[] flows)
+        => new(arcs.Select((arc, i) => (arc.Signal, Flow: Math.Max(0, flows[i]), Ordinal: ordinals[i])).Where(s => s.Signal is not null)
+            .Select(s => (JsonNode)new JsonObject { ["linkOrdinal"] = s.Ordinal, ["flow"] = s.Flow,
+                ["runningSeconds"] = s.Signal!.Components_GPT(s.Flow).Running, ["signalDelaySeconds"] = s.Signal.Components_GPT(s.Flow).Delay }).ToArray());
 }

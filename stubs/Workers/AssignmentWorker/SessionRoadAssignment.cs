@@ -5,7 +5,8 @@
 // solver as --static-assignment, and writes the run, its link flows, convergence and method into
 // the session's memory database (the project stays attached read-only). It returns the run
 // summary, no flow checkpoint (the link rows stand in the memory database) and the OD demand the
-// session's OD pages read.
+// session's OD pages read. The saved signal plan in the request prices its controlled approaches
+// as in --static-assignment, and the method records it under signalSupply with the supply hash.
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -60,7 +61,8 @@ internal static class SessionRoadAssignment
         int iterations = settings["maxIterations"]?.GetValue<int>() ?? 10000;
         double gapTolerance = settings["gapTolerance"]?.GetValue<double>() ?? 1e-8, seconds = settings["maxSeconds"]?.GetValue<double>() ?? 180;
         var watch = System.Diagnostics.Stopwatch.StartNew();
-        var solution = new RoadEquilibrium(roads.Nodes, roads.Arcs).Solve(od.Select(pair => new RoadDemand(pair.Key.Item1, pair.Key.Item2, pair.Value)).ToArray(),
+        var arcs = Program.Signals(settings["signalPlan"], roads.Arcs, roads.Ordinals);
+        var solution = new RoadEquilibrium(roads.Nodes, arcs).Solve(od.Select(pair => new RoadDemand(pair.Key.Item1, pair.Key.Item2, pair.Value)).ToArray(),
             logit, settings["dispersionSeconds"]?.GetValue<double>() ?? 0, iterations, gapTolerance, seconds,
             step => progress?.Invoke("BRASARIX_PROGRESS " + JsonSerializer.Serialize(new { Phase = "assignment", step.Iteration, step.RelativeGap })));
         string start = settings["periodStart"]?.GetValue<string>() ?? "07:00";
@@ -75,6 +77,8 @@ internal static class SessionRoadAssignment
             ["diagnostics"] = new JsonObject { ["outer"] = solution.Iterations, ["paths"] = solution.Paths, ["solverStopReason"] = solution.Stop },
             ["worker"] = "BrasaRix.AssignmentWorker"
         };
+        if (settings["expectedSupplyHash"] is { } hash)
+            method["signalSupply"] = new JsonObject { ["hash"] = hash.DeepClone(), ["plan"] = settings["signalPlan"]?.DeepClone(), ["diagnostics"] = Program.SignalDiagnostics(arcs, roads.Ordinals, solution.Flows) };
         using (var tx = db.BeginTransaction())
         {
             void Execute(string sql, params (string Name, object? Value)[] values)
