@@ -20,7 +20,7 @@ internal static class PolygonEditingTests
         JsonNode second = Polygon("b", 12.002, 12.004);
         JsonElement network = JsonSerializer.SerializeToElement(new
         {
-            features = new[] { first, second },
+            buildings = new[] { first, second },
             traffic = Array.Empty<object>(),
             pedestrian = Array.Empty<object>(),
             presentation = Array.Empty<object>(),

@@ -189,6 +189,18 @@ public sealed class StoreTests
         var invalid = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "invalid"), "headway-invalid", "Headway", Payload(new { ttyps = new { bus = new { defc = new { hreg = 1.5 } } } }));
         await Assert.ThrowsAsync<InvalidDataException>(() => BrasaRixProjectStore.LoadAsync(invalid.ProjectDirectory));
     });
+    // The polygon worker runs the Node runtime shipped beside the program; here it is the machine's node.
+    [Fact]
+    public Task PolygonEditingSelfTestPasses() => InTemp("polygon", folder =>
+    {
+        var runtime = Path.Combine(AppContext.BaseDirectory, "NodeRuntime", "node.exe");
+        if (!File.Exists(runtime))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(runtime)!);
+            File.CreateSymbolicLink(runtime, Environment.GetEnvironmentVariable("PATH")!.Split(Path.PathSeparator).Select(path => Path.Combine(path, "node")).First(File.Exists));
+        }
+        return PolygonEditingTests.RunAsync(folder);
+    });
     [Fact] public Task TableIndexSelfTestPasses() => InTemp("tableindex", TableIndexTests.RunAsync);
     [Fact] public void CompactStoreSearchSelfTestPasses() => CompactStoreSearchTests.Run();
     [Fact] public Task ModelTableCommandsSelfTestPasses() => InTemp("modeltable", ModelTableCommandsTests.RunAsync);
