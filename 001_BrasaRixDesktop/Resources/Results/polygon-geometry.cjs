@@ -4,8 +4,8 @@
 // edit moved moves in every neighbour that held it too. Invalid shapes are repaired (rings cleaned,
 // polygonized from their noded lines, holes cut out again). Overlap avoidance cuts the stored
 // neighbours (and the edits before it) out of each edit. stdout gets {features: [{id, geometry,
-// repaired, area in square metres, point}]} for every edit and for every neighbour that changed; a shape of which
-// nothing remains goes to stderr with exit code 1.
+// repaired, area in square metres, point}]} for every edit and for every neighbour that changed;
+// a shape of which nothing remains goes to stderr with exit code 1.
 'use strict';
 const fs = require('fs');
 const turf = require(process.argv[1]);
