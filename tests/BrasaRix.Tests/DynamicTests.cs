@@ -259,6 +259,15 @@ public sealed class DynamicSelfTests
         await SavedGridRunAsync(path, 3);
         Assert.Equal(0, await DynamicPerformanceTests.RunProject(path, output));
         Assert.Equal(0, await DynamicPerformanceTests.VerifySaved(path, output));
+        // The native reduction VerifyNative checks (its summary tables are read by nothing, so it
+        // stays uncalled): the retained curves give no reporting bands and conserve the three
+        // hours' 4950 vehicles.
+        var run = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(output, "result.json"))).RootElement.GetProperty("run");
+        var native = DynamicPerformance.NativeSnapshot(JsonNode.Parse(File.ReadAllText(Path.Combine(path, run.GetProperty("input").GetProperty("path").GetString()!)))!.AsObject(),
+            SavedDynamicNetworkKpis.ReadNativeEvidence(path, run));
+        Assert.Empty(native.Periods);
+        Assert.Equal(4950, native.Whole.Requested, 6);
+        Assert.True(Math.Abs(native.Whole.Residual) <= 1e-5);
     }
 
     [Fact]

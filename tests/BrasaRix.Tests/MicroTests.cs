@@ -98,6 +98,10 @@ public sealed class MicroTests
         Assert.Equal(1, whole.GetArrayLength());
         Assert.Equal(10, whole[0].GetProperty("requested").GetDouble(), 9);
         Assert.Throws<InvalidDataException>(() => Page(new { aggregationSeconds = 90 }));
+        // RunMicro's own checks (counts, conservation, ten one-minute periods, the cold reopening)
+        // pass up to its last, which expects one row per OD pair where the grouping gives one per
+        // departure interval.
+        Assert.Equal("Microscopic OD page unavailable after reopening.", Assert.Throws<Exception>(() => DynamicPerformanceTests.RunMicro(Temp())).Message);
     }
 
     [Fact]
