@@ -113,4 +113,44 @@ public sealed class MicroTests
         Assert.Equal(0, await DynamicPerformanceTests.RunMicroProject(path, output));
         Assert.Equal(0, await DynamicPerformanceTests.VerifyMicroSaved(path, output));
     }
+
+    [Fact]
+    public async Task CorridorOfASavedLoadingRunsOnItsPolygonAndReopensAsMicroPlayback()
+    {
+        // Three roads 1→2, 2→3, 2→1 and the corridor self-test's two-interval loading of them.
+        object Node(string id, double lon, double lat) => new { properties = new { id, lon, lat }, geometry = new { type = "Point", coordinates = new[] { lon, lat } } };
+        object Link(string id, int tail, int head, double[][] line) => new { properties = new { id, tail, head, oneway = true, length = 1000, lanes = 1, capacity = 1000 }, geometry = new { type = "LineString", coordinates = line } };
+        double[] n1 = [14, 42], n2 = [14.01, 42], n3 = [14.02, 42.01];
+        var facilities = new { metadata = new { network = new { directed = true } }, nodes = new[] { Node("1", 14, 42), Node("2", 14.01, 42), Node("3", 14.02, 42.01) },
+            links = new[] { Link("a", 1, 2, [n1, n2]), Link("b", 2, 3, [n2, n3]), Link("c", 2, 1, [n2, n1]) } };
+        var path = (await BrasaRixProjectStore.CreateAsync(Path.Combine(Temp(), "p"), "corridor", "corridor", System.Text.Json.JsonSerializer.SerializeToElement(facilities))).ProjectDirectory;
+        var project = await BrasaRixProjectStore.InspectAsync(path);
+        var source = Path.Combine(path, "reports", "loading"); Directory.CreateDirectory(source);
+        File.WriteAllText(Path.Combine(source, "input.json"), $$$"""
+            {"sourceRevision":{{{project.Revision}}},"sourceOrdinals":[0,1,2],"network":{"nodes":[{"id":"1","lon":14,"lat":42},{"id":"2","lon":14.01,"lat":42},{"id":"3","lon":14.02,"lat":42.01}],
+            "links":[{"id":"a","tail":"1","head":"2","leng":1000,"sped":36},{"id":"b","tail":"2","head":"3","leng":1000,"sped":36},{"id":"c","tail":"2","head":"1","leng":1000,"sped":36}]}}
+            """);
+        File.WriteAllText(Path.Combine(source, "output.json"), $$$"""
+            {"sourceRevision":{{{project.Revision}}},"intervalBoundariesSeconds":[0,10,20],"arcResults":[
+            {"linkIndex":0,"entryVolumes":[2,2],"exitVolumes":[1,2],"meanTravelTimeSeconds":[100,100]},{"linkIndex":1,"entryVolumes":[3,2],"exitVolumes":[1,1],"meanTravelTimeSeconds":[100,100]},
+            {"linkIndex":2,"entryVolumes":[0,0],"exitVolumes":[0,0],"meanTravelTimeSeconds":[100,100]}],"animation":{"turns":[{"incoming":"a","choices":[[{"arc":"b","share":0.5}],[{"arc":"b","share":0.5}]]},
+            {"incoming":"b","choices":[[],[]]},{"incoming":"c","choices":[[],[]]}]}}
+            """);
+        object File_(string name) => new { path = Path.Combine("reports", "loading", name), sha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(Path.Combine(source, name)))) };
+        var manifest = Path.Combine(path, "reports", "simulation-playback", "manifest.json"); Directory.CreateDirectory(Path.GetDirectoryName(manifest)!);
+        File.WriteAllText(manifest, System.Text.Json.JsonSerializer.Serialize(new { schema = "brasarix.simulation-playback/1", sourceRevision = project.Revision,
+            entries = new[] { new { id = "loading", kind = "dynamic", name = "Loading", scope = "test", input = File_("input.json"), output = File_("output.json"), linkOrdinals = new[] { 0, 1, 2 } } } }));
+        var request = new System.Text.Json.Nodes.JsonObject { ["expectedProjectId"] = project.ProjectId, ["expectedRevision"] = project.Revision, ["name"] = "Area",
+            ["polygon"] = System.Text.Json.Nodes.JsonNode.Parse("""{"type":"Polygon","coordinates":[[[14.005,41.99],[14.03,41.99],[14.03,42.02],[14.005,42.02],[14.005,41.99]]]}""") };
+        Task<System.Text.Json.JsonElement> Call(string command) => ResultsStore.DispatchAsync(path, command, System.Text.Json.JsonSerializer.SerializeToElement(request));
+        // The box east of 14.005 holds node 2 and 3 only, but every road touching it is selected.
+        Assert.Equal(3, (await Call("corridor_select")).GetProperty("members").GetArrayLength());
+        Assert.Equal("Polygon", (await Call("corridor_save")).GetProperty("polygon").GetProperty("type").GetString());
+        request["fingerprint"] = (await Call("corridor_prepare")).GetProperty("fingerprint").GetString();
+        // 7.5 boundary vehicles enter (a's half turning into b is internal) and 7 whole ones complete.
+        Assert.Equal(7, (await Call("corridor_run")).GetProperty("summary").GetProperty("completedVehicles").GetInt32());
+        Assert.True((await Call("micro_map")).GetProperty("available").GetBoolean());
+        request["fingerprint"] = "changed";
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Call("corridor_run"));
+    }
 }
