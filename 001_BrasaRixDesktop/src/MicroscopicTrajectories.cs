@@ -440,6 +440,58 @@ public void Dispose()
 
 }
 /// <summary>
+/// Registers a saved trajectory file for sampling: the data and its index must be the ones the
+/// descriptor names (same digests) inside the project. The key folds in project, revision, path and
+/// digest; the answer carries the sample clock and the network history.
+/// </summary>
+internal static JsonObject Register(
+BrasaRixProjectIdentity project,JsonElement descriptor,JsonElement input)
+{
+	if(descriptor.GetProperty("schema").GetString()!=Schema)
+		throw new InvalidDataException(
+			"Unsupported microscopic trajectory data.");
+	string path=Contained(project.ProjectDirectory,
+		descriptor.GetProperty("path").GetString()!);
+	string index=Contained(project.ProjectDirectory,
+		descriptor.GetProperty("index").GetProperty("path").GetString()!);
+	string hash=descriptor.GetProperty("sha256").GetString()!;
+	string key=Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(
+		$"{project.ProjectId}:{project.Revision}:{path}:{hash}"))).ToLowerInvariant();
+	Source? source;
+	lock(Sync)Sources.TryGetValue(key,out source);
+	if(source is null||!source.Data.Current||!source.Metadata.Current)
+	{
+		if(Hash(path)!=hash||Hash(index)!=descriptor.GetProperty("index")
+			.GetProperty("sha256").GetString())
+			throw new InvalidDataException(
+				"Microscopic trajectory checksum changed.");
+		var read=JsonSerializer.Deserialize<Index>(File.ReadAllBytes(index))!;
+		if(read.Schema!=Schema||read.Samples.Length<1)
+			throw new InvalidDataException(
+				"Invalid microscopic trajectory index.");
+		var memory=new ResultMemoryStream();
+		using(var zip=new GZipStream(File.OpenRead(path),
+			CompressionMode.Decompress))
+			zip.CopyTo(memory);
+		memory.Position=0;
+		var magic=new byte[Magic.Length];
+		if(memory.Read(magic)!=Magic.Length||!magic.AsSpan().SequenceEqual(Magic))
+			throw new InvalidDataException(
+				"Invalid microscopic trajectory data.");
+		source=new(project.ProjectId,project.ProjectDirectory,
+			project.Revision,Stamp.Read(path),Stamp.Read(index),read,
+			[..input.GetProperty("network").GetProperty("links")
+				.EnumerateArray().Select(l=>l.GetProperty("leng").GetDouble())],
+			NetworkHistory(memory,read),memory);
+		lock(Sync)Sources[key]=source;
+	}
+	return new(){["key"]=key,
+		["clock"]=JsonSerializer.SerializeToNode(
+			source.Index.Samples.Select(s=>s.Time)),
+		["networkHistory"]=source.NetworkHistory.DeepClone()};
+}
+
+/// <summary>
 /// Forgets registered microscopic trajectory sources that belong to a project directory.
 /// </summary>
 /// <param name="project">The project directory whose sources are forgotten.</param>

@@ -23,8 +23,12 @@ internal static class MicroscopicWorker
     internal static async Task<JsonObject> RunAsync(string path, string input, string output)
     {
         var plan = JsonNode.Parse(await File.ReadAllTextAsync(input))!.AsObject();
-        var result = await Task.Run(() => MicroscopicSubnetworkSimulation.SimulateWorker(plan, null, path));
-        DynamicPerformanceStore.SaveState(path, Path.GetDirectoryName(Path.GetFullPath(output))!, result);
+        string directory = Path.GetDirectoryName(Path.GetFullPath(output))!, binary = Path.Combine(directory, "trajectories.bin");
+        using var trajectories = new MicroscopicTrajectories.Writer(binary);
+        var result = await Task.Run(() => MicroscopicSubnetworkSimulation.SimulateWorker(plan, trajectories, path));
+        // The trajectories are sampled by the run's map (SavedSimulationPlayback).
+        trajectories.Complete(); result["trajectory"] = MicroscopicTrajectories.Describe(path, binary);
+        DynamicPerformanceStore.SaveState(path, directory, result);
         await File.WriteAllTextAsync(output, result.ToJsonString());
         return result;
     }

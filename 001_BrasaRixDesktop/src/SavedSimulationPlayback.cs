@@ -70,8 +70,13 @@ internal static class SavedSimulationPlayback
         };
         if (kind == "microscopic")
         {
-            if (result["frames"] is not JsonArray frames || frames.Count < 1) throw new InvalidDataException("The simulation returned no usable results.");
-            map["frames"] = frames.DeepClone();
+            // A run that saved its trajectories is sampled from them; the older form saves frames.
+            if (result["trajectory"] is JsonObject trajectory)
+                map["sampling"] = trajectory["schema"]?.ToString() == LegacyMicroscopicSqliteTrajectories.Schema
+                    ? LegacyRegistration(project, trajectory, input.RootElement)
+                    : MicroscopicTrajectories.Register(project, JsonSerializer.SerializeToElement(trajectory), input.RootElement);
+            else if (result["frames"] is not JsonArray frames || frames.Count < 1) throw new InvalidDataException("The simulation returned no usable results.");
+            else map["frames"] = frames.DeepClone();
             map["model"] = result["model"]?.DeepClone() ?? "Microsimulation";
             map["duration"] = result["duration"]?.DeepClone();
         }
@@ -124,6 +129,14 @@ internal static class SavedSimulationPlayback
             if (applies is null or "both" || applies == direction) return kind;
         }
         return null;
+    }
+
+    // Legacy SQLite trajectories are sampled under their key with the "legacy:" prefix.
+    private static JsonObject LegacyRegistration(BrasaRixProjectIdentity project, JsonObject trajectory, JsonElement input)
+    {
+        JsonObject registered = LegacyMicroscopicSqliteTrajectories.Register(project, JsonSerializer.SerializeToElement(trajectory), input);
+        registered["key"] = "legacy:" + registered["key"];
+        return registered;
     }
 
     private static JsonDocument Load(BrasaRixProjectIdentity project, JsonElement artifact)

@@ -112,6 +112,21 @@ public sealed class MicroTests
         await DynamicSelfTests.SavedGridRunAsync(path);
         Assert.Equal(0, await DynamicPerformanceTests.RunMicroProject(path, output));
         Assert.Equal(0, await DynamicPerformanceTests.VerifyMicroSaved(path, output));
+        // The run's map samples its saved trajectories: two frames around a time inside the run,
+        // and a road's speed, density and flow on the same sample clock.
+        var id = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(output, "micro-identity.json"))).RootElement;
+        var runId = (await AssignmentNativeCommands.DispatchAsync("assignment_catalog", System.Text.Json.JsonSerializer.SerializeToElement(new { projectPath = path }))).GetProperty("runs")[0].GetProperty("runId").GetString();
+        var map = await MicroscopicSubnetworks.DispatchAsync(path, "subnetwork_map", System.Text.Json.JsonSerializer.SerializeToElement(new { expectedProjectId = id.GetProperty("expectedProjectId").GetString(),
+            expectedRevision = id.GetProperty("expectedRevision").GetInt64(), microSource = new { kind = "static", runId }, id = id.GetProperty("simulationId").GetString(), version = id.GetProperty("simulationVersion").GetInt32() }));
+        var key = map.GetProperty("sampling").GetProperty("key").GetString();
+        var clock = map.GetProperty("sampling").GetProperty("clock").EnumerateArray().Select(t => t.GetDouble()).ToArray();
+        Task<System.Text.Json.JsonElement> Sample(string command, object args) => ResultsStore.DispatchAsync(path, command, System.Text.Json.JsonSerializer.SerializeToElement(args));
+        var frames = (await Sample("micro_trajectory_sample", new { expectedProjectId = "grid-run", expectedRevision = 1, samplingKey = key, time = 300.5 })).GetProperty("frames");
+        Assert.Equal([300.0, 301.0], frames.EnumerateArray().Select(f => f.GetProperty("time").GetDouble()));
+        Assert.NotEqual(0, frames[0].GetProperty("vehicles").GetArrayLength());
+        var chart = await Sample("micro_trajectory_history", new { expectedProjectId = "grid-run", expectedRevision = 1, samplingKey = key, linkIndex = 0 });
+        Assert.Equal(clock.Length, chart.GetProperty("density").GetArrayLength());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Sample("micro_trajectory_sample", new { expectedProjectId = "grid-run", expectedRevision = 1, samplingKey = "unknown", time = 0.0 }));
     }
 
     [Fact]
