@@ -268,6 +268,22 @@ public sealed class DynamicSelfTests
         Assert.Empty(native.Periods);
         Assert.Equal(4950, native.Whole.Requested, 6);
         Assert.True(Math.Abs(native.Whole.Residual) <= 1e-5);
+        // The run's map registers its native curves: a playback window from 15 s before to 120 s
+        // after the time asked, and whole-horizon histories of the roads named.
+        var identity = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(output, "identity.json"))).RootElement;
+        var (projectId, revision) = (identity.GetProperty("projectId").GetString(), identity.GetProperty("revision").GetInt64());
+        var map = await WithinDaySubnetworks.DispatchAsync(path, "within_day_map", Args(new { expectedProjectId = projectId, expectedRevision = revision, id = identity.GetProperty("simulationId").GetString(), version = identity.GetProperty("simulationVersion").GetInt32() }));
+        var key = map.GetProperty("nativeSampling").GetProperty("key").GetString();
+        System.Text.Json.JsonElement Window(System.Text.Json.JsonElement packed)
+        {
+            using var zip = new System.IO.Compression.GZipStream(new MemoryStream(Convert.FromBase64String(packed.GetProperty("base64").GetString()!)), System.IO.Compression.CompressionMode.Decompress);
+            var reader = new BinaryReader(zip); return System.Text.Json.JsonDocument.Parse(reader.ReadBytes(reader.ReadInt32())).RootElement.Clone();
+        }
+        var window = Window(await ResultsStore.DispatchAsync(path, "gltm_native_window", Args(new { expectedProjectId = projectId, expectedRevision = revision, samplingKey = key, time = 600.0 })));
+        Assert.Equal((585.0, 720.0, 48), (window.GetProperty("start").GetDouble(), window.GetProperty("end").GetDouble(), window.GetProperty("roads").GetArrayLength()));
+        var history = Window(await ResultsStore.DispatchAsync(path, "gltm_native_history", Args(new { expectedProjectId = projectId, expectedRevision = revision, samplingKey = key, linkIds = new[] { "n0-n1", "n0-n1", "n1-n0" } })));
+        Assert.Equal((0.0, 2, true), (history.GetProperty("start").GetDouble(), history.GetProperty("roads").GetArrayLength(), history.GetProperty("history").GetBoolean()));
+        await Assert.ThrowsAsync<InvalidDataException>(() => ResultsStore.DispatchAsync(path, "gltm_native_window", Args(new { expectedProjectId = projectId, expectedRevision = revision, samplingKey = key, time = -1.0 })));
     }
 
     [Fact]
