@@ -127,6 +127,10 @@ public sealed class MicroTests
         var chart = await Sample("micro_trajectory_history", new { expectedProjectId = "grid-run", expectedRevision = 1, samplingKey = key, linkIndex = 0 });
         Assert.Equal(clock.Length, chart.GetProperty("density").GetArrayLength());
         await Assert.ThrowsAsync<InvalidOperationException>(() => Sample("micro_trajectory_sample", new { expectedProjectId = "grid-run", expectedRevision = 1, samplingKey = "unknown", time = 0.0 }));
+        // The pre-run context times the static run and the micro run as samples over the 48 roads.
+        var samples = (await Sample("simulation_preflight_context", new { expectedProjectId = "grid-run", expectedRevision = 1 })).GetProperty("samples").EnumerateArray().ToArray();
+        Assert.Equal([("static", 48), ("micro", 48)], samples.Select(r => (r.GetProperty("kind").GetString(), r.GetProperty("arcs").GetInt32())));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Sample("simulation_preflight_context", new { expectedProjectId = "grid-run", expectedRevision = 2 }));
     }
 
     [Fact]
