@@ -232,6 +232,17 @@ public sealed class DynamicSelfTests
         var map = await WithinDaySubnetworks.DispatchAsync(path, "within_day_map", Args(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, id, version }));
         Assert.True(map.GetProperty("available").GetBoolean());
         Assert.Equal(48, map.GetProperty("features").GetArrayLength());
+        // A rename keeps the current run's map at the new version; a polygon around the first row
+        // of the grid selects its six roads and the eight leaving it northwards; a delete empties
+        // the catalogue.
+        var renamed = await WithinDaySubnetworks.DispatchAsync(path, "within_day_rename", Args(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, id, version, name = "Renamed" }));
+        Assert.Equal(version + 1, renamed.GetProperty("version").GetInt32());
+        Assert.True((await WithinDaySubnetworks.DispatchAsync(path, "within_day_map", Args(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, id, version = version + 1 }))).GetProperty("available").GetBoolean());
+        var polygon = new { type = "Polygon", coordinates = new[] { new[] { new[] { 12.995, 44.995 }, new[] { 13.035, 44.995 }, new[] { 13.035, 45.005 }, new[] { 12.995, 45.005 }, new[] { 12.995, 44.995 } } } };
+        var members = (await WithinDaySubnetworks.DispatchAsync(path, "within_day_select", Args(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, sourceStaticRunId = runId, polygon }))).GetProperty("members");
+        Assert.Equal(Enumerable.Range(0, 14), members.EnumerateArray().Select(m => m.GetInt32()));
+        await WithinDaySubnetworks.DispatchAsync(path, "within_day_delete", Args(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, id, version = version + 1 }));
+        Assert.Empty((await WithinDaySubnetworks.DispatchAsync(path, "within_day_catalog", Args(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision }))).GetProperty("definitions").EnumerateArray());
     }
 
     [Fact]
