@@ -172,4 +172,20 @@ public sealed class MicroTests
         request["fingerprint"] = "changed";
         await Assert.ThrowsAsync<InvalidOperationException>(() => Call("corridor_run"));
     }
+
+    [Fact]
+    public async Task PedestrianStudiesAreCreatedListedAndReopenedFromTheModuleStore()
+    {
+        // The store the Pedestrian Studio's create, catalogue and select commands use.
+        var root = Temp();
+        var store = new ModuleProjectStore(Path.Combine(root, "Modules"), Path.Combine(root, "module-projects.json"));
+        var (directory, manifest) = await store.CreatePedestrianStudyAsync("Plaza");
+        Assert.Equal(ModuleProjectStore.PedestrianModule, manifest.ModuleType);
+        var listed = System.Text.Json.JsonSerializer.SerializeToElement(await store.ListAsync(), new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web));
+        Assert.Equal(("Plaza", directory), (Assert.Single(listed.EnumerateArray()).GetProperty("name").GetString(), listed[0].GetProperty("projectDirectory").GetString()));
+        var (opened, reopened) = await store.OpenAsync(directory);
+        Assert.Equal((directory, "Plaza"), (opened, reopened.Name));
+        // A folder without a study manifest does not open.
+        await Assert.ThrowsAsync<FileNotFoundException>(() => store.OpenAsync(Path.Combine(root, "Modules", "none")));
+    }
 }
