@@ -188,4 +188,27 @@ public sealed class MicroTests
         // A folder without a study manifest does not open.
         await Assert.ThrowsAsync<FileNotFoundException>(() => store.OpenAsync(Path.Combine(root, "Modules", "none")));
     }
+
+    [Fact]
+    public async Task SimulationStudioSessionRunsOnTheVerifiedProjectOnly()
+    {
+        System.Text.Json.JsonElement Json(object value) => System.Text.Json.JsonSerializer.SerializeToElement(value);
+        string openProject = "p";
+        var calls = new List<(string Command, System.Text.Json.JsonElement Args)>();
+        Task<System.Text.Json.JsonElement> Live(string command, System.Text.Json.JsonElement args)
+        {
+            calls.Add((command, args));
+            return Task.FromResult(command == "get_simulation_status" ? Json(new { ok = true, project = new { expectedProjectId = openProject, expectedRevision = 3 } }) : Json(new { ok = true }));
+        }
+        var session = new SimulationStudioSession(Json(new { expectedProjectId = "p", expectedRevision = 3 }), Live, (_, _) => Task.FromResult(Json(new { ok = true })));
+        // The page's own revision is replaced by the one the session verified with the open model.
+        await session.DispatchAsync("run_simulation", Json(new { model = "road_microsimulation", expectedRevision = 99 }));
+        Assert.Equal(("run_simulation", 3), (calls[^1].Command, calls[^1].Args.GetProperty("expectedRevision").GetInt32()));
+        Assert.False(session.Running);
+        // Static assignment needs a saved project; another open project, or an unknown command, is refused.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => session.DispatchAsync("run_peak_assignment", Json(new { })));
+        openProject = "q";
+        await Assert.ThrowsAsync<InvalidOperationException>(() => session.DispatchAsync("status", Json(new { })));
+        await Assert.ThrowsAsync<InvalidDataException>(() => session.DispatchAsync("delete_everything", Json(new { })));
+    }
 }
