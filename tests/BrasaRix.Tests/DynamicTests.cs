@@ -295,6 +295,13 @@ public sealed class DynamicSelfTests
         var history = Window(await ResultsStore.DispatchAsync(path, "gltm_native_history", Args(new { expectedProjectId = projectId, expectedRevision = revision, samplingKey = key, linkIds = new[] { "n0-n1", "n0-n1", "n1-n0" } })));
         Assert.Equal((0.0, 2, true), (history.GetProperty("start").GetDouble(), history.GetProperty("roads").GetArrayLength(), history.GetProperty("history").GetBoolean()));
         await Assert.ThrowsAsync<InvalidDataException>(() => ResultsStore.DispatchAsync(path, "gltm_native_window", Args(new { expectedProjectId = projectId, expectedRevision = revision, samplingKey = key, time = -1.0 })));
+        // The network's cumulative admissions and arrivals, from the saved curves: none at the
+        // start, all 4950 vehicles arrived by the end.
+        var movements = (await ResultsStore.DispatchAsync(path, "dynamic_kpi_network_movements", Args(new { expectedProjectId = projectId, expectedRevision = revision,
+            simulationId = identity.GetProperty("simulationId").GetString(), simulationVersion = identity.GetProperty("simulationVersion").GetInt32(), resultId = identity.GetProperty("resultId").GetString() }))).GetProperty("movements");
+        var (first, last) = (movements[0], movements[movements.GetArrayLength() - 1]);
+        Assert.Equal((0.0, 0.0), (first.GetProperty("time").GetDouble(), first.GetProperty("arrived").GetDouble()));
+        Assert.Equal(4950, last.GetProperty("arrived").GetDouble(), 6);
     }
 
     [Fact]

@@ -49,6 +49,10 @@ public sealed class MicroTests
         await Assert.ThrowsAnyAsync<InvalidOperationException>(() => Call("subnetwork_save", Save(7260)));
         var catalog = await Call("subnetwork_catalog", new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, microSource = new { kind = "static", runId } });
         Assert.Equal(900, Assert.Single(catalog.GetProperty("definitions").EnumerateArray()).GetProperty("endSeconds").GetDouble());
+        // A delete from a stale version is refused; from the current one it empties the catalogue.
+        await Assert.ThrowsAnyAsync<InvalidOperationException>(() => Call("subnetwork_delete", new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, id, version = 1 }));
+        await Call("subnetwork_delete", new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, id, version = 2 });
+        Assert.Empty((await Call("subnetwork_catalog", new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, microSource = new { kind = "static", runId } })).GetProperty("definitions").EnumerateArray());
     }
 
     [Fact]
