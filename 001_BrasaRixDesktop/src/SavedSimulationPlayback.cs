@@ -25,16 +25,17 @@ internal static class SavedSimulationPlayback
             return Unavailable("The saved playback belongs to another revision of the network.");
         JsonObject? entry = root["entries"]?.AsArray().LastOrDefault(e => e?["kind"]?.ToString() == kind) as JsonObject;
         if (entry is null) return Unavailable("No saved simulation playback for this project.");
-        try { return ReadEntry_GPT(project, JsonSerializer.SerializeToElement(entry), kind); }
+        try { return ReadEntry_GPT(project, JsonSerializer.SerializeToElement(entry), kind, true); }
         catch (Exception ex) when (ex is IOException or InvalidDataException or JsonException or KeyNotFoundException or UnauthorizedAccessException)
         { return Unavailable("The saved simulation could not be read."); }
     }
 
     /// <summary>
     /// One saved run or catalogue entry with input and output files: its road features (lanes and
-    /// free speed from the saved input) and, for a microscopic run, its frames.
+    /// free speed from the saved input) and, for a microscopic run, its frames. A saved subnetwork
+    /// run's map writes the run's own summary, so only a catalogue entry carries the result's.
     /// </summary>
-    internal static JsonElement ReadEntry_GPT(BrasaRixProjectIdentity project, JsonElement entry, string kind)
+    internal static JsonElement ReadEntry_GPT(BrasaRixProjectIdentity project, JsonElement entry, string kind, bool summary = false)
     {
         using JsonDocument input = Load(project, entry.GetProperty("input"));
         using JsonDocument output = Load(project, entry.GetProperty("output"));
@@ -64,10 +65,10 @@ internal static class SavedSimulationPlayback
             ["scope"] = entry.TryGetProperty("scope", out var scope) ? scope.GetString() : null,
             ["source"] = "saved-computed-frames",
             ["features"] = features,
-            ["summary"] = result["summary"]?.DeepClone(),
             ["startTimeSeconds"] = input.RootElement.TryGetProperty("startTimeSeconds", out var origin) ? origin.GetDouble() : 0,
             ["centroidCounts"] = result["centroidCounts"]?.DeepClone() ?? new JsonObject()
         };
+        if (summary) map["summary"] = result["summary"]?.DeepClone();
         if (kind == "microscopic")
         {
             // A run that saved its trajectories is sampled from them; the older form saves frames.

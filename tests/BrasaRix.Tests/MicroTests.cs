@@ -123,6 +123,8 @@ public sealed class MicroTests
         var map = await MicroscopicSubnetworks.DispatchAsync(path, "subnetwork_map", System.Text.Json.JsonSerializer.SerializeToElement(new { expectedProjectId = id.GetProperty("expectedProjectId").GetString(),
             expectedRevision = id.GetProperty("expectedRevision").GetInt64(), microSource = new { kind = "static", runId }, id = id.GetProperty("simulationId").GetString(), version = id.GetProperty("simulationVersion").GetInt32() }));
         var key = map.GetProperty("sampling").GetProperty("key").GetString();
+        // The map names each property once (the micro report reads it as a JSON object).
+        Assert.Equal(map.EnumerateObject().Count(), System.Text.Json.Nodes.JsonNode.Parse(map.GetRawText())!.AsObject().Count);
         var clock = map.GetProperty("sampling").GetProperty("clock").EnumerateArray().Select(t => t.GetDouble()).ToArray();
         Task<System.Text.Json.JsonElement> Sample(string command, object args) => ResultsStore.DispatchAsync(path, command, System.Text.Json.JsonSerializer.SerializeToElement(args));
         var frames = (await Sample("micro_trajectory_sample", new { expectedProjectId = "grid-run", expectedRevision = 1, samplingKey = key, time = 300.5 })).GetProperty("frames");
