@@ -42,7 +42,7 @@ internal static class SavedSimulationPlayback
         JsonObject result = JsonNode.Parse(output.RootElement.GetRawText())!.AsObject();
         if (result["response"]?["result"] is JsonObject wrapped) result = wrapped;
         var features = new JsonArray();
-        foreach (JsonNode? link in JsonNode.Parse(input.RootElement.GetProperty("network").GetProperty("links").GetRawText())!.AsArray())
+        foreach (var (link, index) in JsonNode.Parse(input.RootElement.GetProperty("network").GetProperty("links").GetRawText())!.AsArray().Select((l, i) => (l, i)))
             features.Add(new JsonObject
             {
                 ["type"] = "Feature",
@@ -50,7 +50,7 @@ internal static class SavedSimulationPlayback
                 ["properties"] = new JsonObject
                 {
                     ["id"] = link["id"]?.ToString(),
-                    ["ordinal"] = link["sourceOrdinal"]?.DeepClone(),
+                    ["ordinal"] = link["sourceOrdinal"]?.DeepClone(), ["linkIndex"] = index,
                     ["tail"] = link["tail"]?.DeepClone(), ["head"] = link["head"]?.DeepClone(),
                     ["lanes"] = link["lanes"]?.DeepClone() ?? 1,
                     ["lengthMetres"] = link["leng"]?.DeepClone(),
@@ -60,7 +60,7 @@ internal static class SavedSimulationPlayback
         var map = new JsonObject
         {
             ["available"] = true, ["kind"] = kind, ["projectId"] = project.ProjectId, ["revision"] = project.Revision,
-            ["id"] = entry.TryGetProperty("id", out var id) ? id.GetString() : null,
+            ["id"] = entry.TryGetProperty("id", out var id) ? id.GetString() : null, ["sourceRunId"] = id.ValueKind == JsonValueKind.String ? id.GetString() : null,
             ["name"] = entry.TryGetProperty("name", out var name) ? name.GetString() : null,
             ["scope"] = entry.TryGetProperty("scope", out var scope) ? scope.GetString() : null,
             ["source"] = "saved-computed-frames",

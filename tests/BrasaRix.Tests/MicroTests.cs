@@ -123,8 +123,13 @@ public sealed class MicroTests
         var map = await MicroscopicSubnetworks.DispatchAsync(path, "subnetwork_map", System.Text.Json.JsonSerializer.SerializeToElement(new { expectedProjectId = id.GetProperty("expectedProjectId").GetString(),
             expectedRevision = id.GetProperty("expectedRevision").GetInt64(), microSource = new { kind = "static", runId }, id = id.GetProperty("simulationId").GetString(), version = id.GetProperty("simulationVersion").GetInt32() }));
         var key = map.GetProperty("sampling").GetProperty("key").GetString();
-        // The map names each property once (the micro report reads it as a JSON object).
-        Assert.Equal(map.EnumerateObject().Count(), System.Text.Json.Nodes.JsonNode.Parse(map.GetRawText())!.AsObject().Count);
+        var report = await AssignmentReport.ReadAsync(path, System.Text.Json.JsonSerializer.SerializeToElement(new { method = "micro", expectedProjectId = "grid-run", expectedRevision = 1, microSource = new { kind = "static", runId },
+            simulationId = id.GetProperty("simulationId").GetString(), simulationVersion = id.GetProperty("simulationVersion").GetInt32(), resultId = id.GetProperty("resultId").GetString() }));
+        // The micro report reads the map as one JSON object and each road's peak occupancy from
+        // the registered trajectories.
+        Assert.Equal("reportOccupancy", report["loadMeasure"]!.GetValue<string>());
+        Assert.Equal(48, report["features"]!.AsArray().Count);
+        Assert.Contains(report["features"]!.AsArray(), f => f!["properties"]!["reportOccupancy"]!.GetValue<int>() > 0);
         var clock = map.GetProperty("sampling").GetProperty("clock").EnumerateArray().Select(t => t.GetDouble()).ToArray();
         Task<System.Text.Json.JsonElement> Sample(string command, object args) => ResultsStore.DispatchAsync(path, command, System.Text.Json.JsonSerializer.SerializeToElement(args));
         var frames = (await Sample("micro_trajectory_sample", new { expectedProjectId = "grid-run", expectedRevision = 1, samplingKey = key, time = 300.5 })).GetProperty("frames");
