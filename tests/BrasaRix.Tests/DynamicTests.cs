@@ -285,6 +285,12 @@ public sealed class DynamicSelfTests
         var (projectId, revision) = (identity.GetProperty("projectId").GetString(), identity.GetProperty("revision").GetInt64());
         var map = await WithinDaySubnetworks.DispatchAsync(path, "within_day_map", Args(new { expectedProjectId = projectId, expectedRevision = revision, id = identity.GetProperty("simulationId").GetString(), version = identity.GetProperty("simulationVersion").GetInt32() }));
         var key = map.GetProperty("nativeSampling").GetProperty("key").GetString();
+        var report = await AssignmentReport.ReadAsync(path, Args(new { method = "dynamic", expectedProjectId = projectId, expectedRevision = revision,
+            simulationId = identity.GetProperty("simulationId").GetString(), simulationVersion = identity.GetProperty("simulationVersion").GetInt32(), resultId = identity.GetProperty("resultId").GetString() }));
+        // The dynamic report takes each road's entries over the horizon from the registered curves:
+        // every one of the 4950 vehicles enters at least one of the 48 roads.
+        Assert.Equal(("reportEntries", 48), (report["loadMeasure"]!.GetValue<string>(), report["features"]!.AsArray().Count));
+        Assert.True(report["features"]!.AsArray().Sum(f => f!["properties"]!["reportEntries"]!.GetValue<double>()) >= 4950 - 1e-6);
         System.Text.Json.JsonElement Window(System.Text.Json.JsonElement packed)
         {
             using var zip = new System.IO.Compression.GZipStream(new MemoryStream(Convert.FromBase64String(packed.GetProperty("base64").GetString()!)), System.IO.Compression.CompressionMode.Decompress);
