@@ -148,6 +148,39 @@ public sealed class MicroTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => Sample("simulation_preflight_context", new { expectedProjectId = "grid-run", expectedRevision = 2 }));
     }
 
+    // The corridor self-test's loading of roads a (1→2), b (2→3), c (2→1) over two 10 s intervals:
+    // half of a's exits turn into b.
+    static (string Input, string Output) CorridorSource(long revision) => ($$$"""
+        {"sourceRevision":{{{revision}}},"sourceOrdinals":[0,1,2],"network":{"nodes":[{"id":"1","lon":14,"lat":42},{"id":"2","lon":14.01,"lat":42},{"id":"3","lon":14.02,"lat":42.01}],
+        "links":[{"id":"a","tail":"1","head":"2","leng":1000,"sped":36},{"id":"b","tail":"2","head":"3","leng":1000,"sped":36},{"id":"c","tail":"2","head":"1","leng":1000,"sped":36}]}}
+        """, $$$"""
+        {"sourceRevision":{{{revision}}},"intervalBoundariesSeconds":[0,10,20],"arcResults":[
+        {"linkIndex":0,"entryVolumes":[2,2],"exitVolumes":[1,2],"meanTravelTimeSeconds":[100,100]},{"linkIndex":1,"entryVolumes":[3,2],"exitVolumes":[1,1],"meanTravelTimeSeconds":[100,100]},
+        {"linkIndex":2,"entryVolumes":[0,0],"exitVolumes":[0,0],"meanTravelTimeSeconds":[100,100]}],"animation":{"turns":[{"incoming":"a","choices":[[{"arc":"b","share":0.5}],[{"arc":"b","share":0.5}]]},
+        {"incoming":"b","choices":[[],[]]},{"incoming":"c","choices":[[],[]]}]}}
+        """);
+
+    [Fact]
+    public void CorridorExtractionKeepsOnlyBoundaryDemandAndRefusesInconsistentSources()
+    {
+        var (inputText, outputText) = CorridorSource(1);
+        var input = System.Text.Json.JsonDocument.Parse(inputText).RootElement;
+        System.Text.Json.JsonElement Output(Action<System.Text.Json.Nodes.JsonNode>? change = null)
+        { var node = System.Text.Json.Nodes.JsonNode.Parse(outputText)!; change?.Invoke(node); return System.Text.Json.JsonSerializer.SerializeToElement(node); }
+        // a's 4 entries, b's 5 less the 1.5 arriving from a: 7.5 boundary vehicles, 7 whole ones
+        // scheduled and completed; the selection order does not change the plan.
+        var plan = CorridorMicrosimulation.Extract(input, Output(), [0, 1]);
+        Assert.Equal((7.5, 2.5), (plan["boundaryVehicles"]!.GetValue<double>(), plan["boundaryVolumes"]![1]![0]!.GetValue<double>()));
+        Assert.Equal(plan.ToJsonString(), CorridorMicrosimulation.Extract(input, Output(), [1, 0]).ToJsonString());
+        var summary = CorridorMicrosimulation.Simulate(plan)["summary"]!;
+        Assert.Equal((7, 7, true), (summary["scheduledVehicles"]!.GetValue<int>(), summary["completedVehicles"]!.GetValue<int>(), summary["complete"]!.GetValue<bool>()));
+        // A road listed twice, or b entering fewer than a sends into it, is refused.
+        Assert.Throws<InvalidDataException>(() => CorridorMicrosimulation.Extract(input, Output(), [0, 0]));
+        Assert.Throws<InvalidDataException>(() => CorridorMicrosimulation.Extract(input, Output(o => o["arcResults"]![1]!["entryVolumes"]![0] = 0.1), [0, 1]));
+        // An area ring that crosses itself is refused.
+        Assert.Throws<InvalidDataException>(() => CorridorMicrosimulation.ReadPolygon(System.Text.Json.JsonDocument.Parse("""{"type":"Polygon","coordinates":[[[0,0],[2,2],[0,2],[2,0],[0,0]]]}""").RootElement));
+    }
+
     [Fact]
     public async Task CorridorOfASavedLoadingRunsOnItsPolygonAndReopensAsMicroPlayback()
     {
@@ -160,16 +193,9 @@ public sealed class MicroTests
         var path = (await BrasaRixProjectStore.CreateAsync(Path.Combine(Temp(), "p"), "corridor", "corridor", System.Text.Json.JsonSerializer.SerializeToElement(facilities))).ProjectDirectory;
         var project = await BrasaRixProjectStore.InspectAsync(path);
         var source = Path.Combine(path, "reports", "loading"); Directory.CreateDirectory(source);
-        File.WriteAllText(Path.Combine(source, "input.json"), $$$"""
-            {"sourceRevision":{{{project.Revision}}},"sourceOrdinals":[0,1,2],"network":{"nodes":[{"id":"1","lon":14,"lat":42},{"id":"2","lon":14.01,"lat":42},{"id":"3","lon":14.02,"lat":42.01}],
-            "links":[{"id":"a","tail":"1","head":"2","leng":1000,"sped":36},{"id":"b","tail":"2","head":"3","leng":1000,"sped":36},{"id":"c","tail":"2","head":"1","leng":1000,"sped":36}]}}
-            """);
-        File.WriteAllText(Path.Combine(source, "output.json"), $$$"""
-            {"sourceRevision":{{{project.Revision}}},"intervalBoundariesSeconds":[0,10,20],"arcResults":[
-            {"linkIndex":0,"entryVolumes":[2,2],"exitVolumes":[1,2],"meanTravelTimeSeconds":[100,100]},{"linkIndex":1,"entryVolumes":[3,2],"exitVolumes":[1,1],"meanTravelTimeSeconds":[100,100]},
-            {"linkIndex":2,"entryVolumes":[0,0],"exitVolumes":[0,0],"meanTravelTimeSeconds":[100,100]}],"animation":{"turns":[{"incoming":"a","choices":[[{"arc":"b","share":0.5}],[{"arc":"b","share":0.5}]]},
-            {"incoming":"b","choices":[[],[]]},{"incoming":"c","choices":[[],[]]}]}}
-            """);
+        var (input, output) = CorridorSource(project.Revision);
+        File.WriteAllText(Path.Combine(source, "input.json"), input);
+        File.WriteAllText(Path.Combine(source, "output.json"), output);
         object File_(string name) => new { path = Path.Combine("reports", "loading", name), sha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(Path.Combine(source, name)))) };
         var manifest = Path.Combine(path, "reports", "simulation-playback", "manifest.json"); Directory.CreateDirectory(Path.GetDirectoryName(manifest)!);
         File.WriteAllText(manifest, System.Text.Json.JsonSerializer.Serialize(new { schema = "brasarix.simulation-playback/1", sourceRevision = project.Revision,
