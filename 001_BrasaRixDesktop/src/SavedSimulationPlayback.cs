@@ -25,23 +25,24 @@ internal static class SavedSimulationPlayback
             return Unavailable("The saved playback belongs to another revision of the network.");
         JsonObject? entry = root["entries"]?.AsArray().LastOrDefault(e => e?["kind"]?.ToString() == kind) as JsonObject;
         if (entry is null) return Unavailable("No saved simulation playback for this project.");
-        try { return ReadEntry_GPT(project, JsonSerializer.SerializeToElement(entry), kind); }
+        try { return ReadEntry_GPT(project, JsonSerializer.SerializeToElement(entry), kind, true); }
         catch (Exception ex) when (ex is IOException or InvalidDataException or JsonException or KeyNotFoundException or UnauthorizedAccessException)
         { return Unavailable("The saved simulation could not be read."); }
     }
 
     /// <summary>
     /// One saved run or catalogue entry with input and output files: its road features (lanes and
-    /// free speed from the saved input) and, for a microscopic run, its frames.
+    /// free speed from the saved input) and, for a microscopic run, its frames. A saved subnetwork
+    /// run's map writes the run's own summary, so only a catalogue entry carries the result's.
     /// </summary>
-    internal static JsonElement ReadEntry_GPT(BrasaRixProjectIdentity project, JsonElement entry, string kind)
+    internal static JsonElement ReadEntry_GPT(BrasaRixProjectIdentity project, JsonElement entry, string kind, bool summary = false)
     {
         using JsonDocument input = Load(project, entry.GetProperty("input"));
         using JsonDocument output = Load(project, entry.GetProperty("output"));
         JsonObject result = JsonNode.Parse(output.RootElement.GetRawText())!.AsObject();
         if (result["response"]?["result"] is JsonObject wrapped) result = wrapped;
         var features = new JsonArray();
-        foreach (JsonNode? link in JsonNode.Parse(input.RootElement.GetProperty("network").GetProperty("links").GetRawText())!.AsArray())
+        foreach (var (link, index) in JsonNode.Parse(input.RootElement.GetProperty("network").GetProperty("links").GetRawText())!.AsArray().Select((l, i) => (l, i)))
             features.Add(new JsonObject
             {
                 ["type"] = "Feature",
@@ -49,7 +50,7 @@ internal static class SavedSimulationPlayback
                 ["properties"] = new JsonObject
                 {
                     ["id"] = link["id"]?.ToString(),
-                    ["ordinal"] = link["sourceOrdinal"]?.DeepClone(),
+                    ["ordinal"] = link["sourceOrdinal"]?.DeepClone(), ["linkIndex"] = index,
                     ["tail"] = link["tail"]?.DeepClone(), ["head"] = link["head"]?.DeepClone(),
                     ["lanes"] = link["lanes"]?.DeepClone() ?? 1,
                     ["lengthMetres"] = link["leng"]?.DeepClone(),
@@ -59,19 +60,24 @@ internal static class SavedSimulationPlayback
         var map = new JsonObject
         {
             ["available"] = true, ["kind"] = kind, ["projectId"] = project.ProjectId, ["revision"] = project.Revision,
-            ["id"] = entry.TryGetProperty("id", out var id) ? id.GetString() : null,
+            ["id"] = entry.TryGetProperty("id", out var id) ? id.GetString() : null, ["sourceRunId"] = id.ValueKind == JsonValueKind.String ? id.GetString() : null,
             ["name"] = entry.TryGetProperty("name", out var name) ? name.GetString() : null,
             ["scope"] = entry.TryGetProperty("scope", out var scope) ? scope.GetString() : null,
             ["source"] = "saved-computed-frames",
             ["features"] = features,
-            ["summary"] = result["summary"]?.DeepClone(),
             ["startTimeSeconds"] = input.RootElement.TryGetProperty("startTimeSeconds", out var origin) ? origin.GetDouble() : 0,
             ["centroidCounts"] = result["centroidCounts"]?.DeepClone() ?? new JsonObject()
         };
+        if (summary) map["summary"] = result["summary"]?.DeepClone();
         if (kind == "microscopic")
         {
-            if (result["frames"] is not JsonArray frames || frames.Count < 1) throw new InvalidDataException("The simulation returned no usable results.");
-            map["frames"] = frames.DeepClone();
+            // A run that saved its trajectories is sampled from them; the older form saves frames.
+            if (result["trajectory"] is JsonObject trajectory)
+                map["sampling"] = trajectory["schema"]?.ToString() == LegacyMicroscopicSqliteTrajectories.Schema
+                    ? LegacyRegistration(project, trajectory, input.RootElement)
+                    : MicroscopicTrajectories.Register(project, JsonSerializer.SerializeToElement(trajectory), input.RootElement);
+            else if (result["frames"] is not JsonArray frames || frames.Count < 1) throw new InvalidDataException("The simulation returned no usable results.");
+            else map["frames"] = frames.DeepClone();
             map["model"] = result["model"]?.DeepClone() ?? "Microsimulation";
             map["duration"] = result["duration"]?.DeepClone();
         }
@@ -124,6 +130,14 @@ internal static class SavedSimulationPlayback
             if (applies is null or "both" || applies == direction) return kind;
         }
         return null;
+    }
+
+    // Legacy SQLite trajectories are sampled under their key with the "legacy:" prefix.
+    private static JsonObject LegacyRegistration(BrasaRixProjectIdentity project, JsonObject trajectory, JsonElement input)
+    {
+        JsonObject registered = LegacyMicroscopicSqliteTrajectories.Register(project, JsonSerializer.SerializeToElement(trajectory), input);
+        registered["key"] = "legacy:" + registered["key"];
+        return registered;
     }
 
     private static JsonDocument Load(BrasaRixProjectIdentity project, JsonElement artifact)

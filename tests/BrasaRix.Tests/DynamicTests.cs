@@ -232,6 +232,17 @@ public sealed class DynamicSelfTests
         var map = await WithinDaySubnetworks.DispatchAsync(path, "within_day_map", Args(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, id, version }));
         Assert.True(map.GetProperty("available").GetBoolean());
         Assert.Equal(48, map.GetProperty("features").GetArrayLength());
+        // A rename keeps the current run's map at the new version; a polygon around the first row
+        // of the grid selects its six roads and the eight leaving it northwards; a delete empties
+        // the catalogue.
+        var renamed = await WithinDaySubnetworks.DispatchAsync(path, "within_day_rename", Args(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, id, version, name = "Renamed" }));
+        Assert.Equal(version + 1, renamed.GetProperty("version").GetInt32());
+        Assert.True((await WithinDaySubnetworks.DispatchAsync(path, "within_day_map", Args(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, id, version = version + 1 }))).GetProperty("available").GetBoolean());
+        var polygon = new { type = "Polygon", coordinates = new[] { new[] { new[] { 12.995, 44.995 }, new[] { 13.035, 44.995 }, new[] { 13.035, 45.005 }, new[] { 12.995, 45.005 }, new[] { 12.995, 44.995 } } } };
+        var members = (await WithinDaySubnetworks.DispatchAsync(path, "within_day_select", Args(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, sourceStaticRunId = runId, polygon }))).GetProperty("members");
+        Assert.Equal(Enumerable.Range(0, 14), members.EnumerateArray().Select(m => m.GetInt32()));
+        await WithinDaySubnetworks.DispatchAsync(path, "within_day_delete", Args(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, id, version = version + 1 }));
+        Assert.Empty((await WithinDaySubnetworks.DispatchAsync(path, "within_day_catalog", Args(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision }))).GetProperty("definitions").EnumerateArray());
     }
 
     [Fact]
@@ -259,6 +270,44 @@ public sealed class DynamicSelfTests
         await SavedGridRunAsync(path, 3);
         Assert.Equal(0, await DynamicPerformanceTests.RunProject(path, output));
         Assert.Equal(0, await DynamicPerformanceTests.VerifySaved(path, output));
+        // The native reduction VerifyNative checks (its summary tables are read by nothing, so it
+        // stays uncalled): the retained curves give no reporting bands and conserve the three
+        // hours' 4950 vehicles.
+        var run = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(output, "result.json"))).RootElement.GetProperty("run");
+        var native = DynamicPerformance.NativeSnapshot(JsonNode.Parse(File.ReadAllText(Path.Combine(path, run.GetProperty("input").GetProperty("path").GetString()!)))!.AsObject(),
+            SavedDynamicNetworkKpis.ReadNativeEvidence(path, run));
+        Assert.Empty(native.Periods);
+        Assert.Equal(4950, native.Whole.Requested, 6);
+        Assert.True(Math.Abs(native.Whole.Residual) <= 1e-5);
+        // The run's map registers its native curves: a playback window from 15 s before to 120 s
+        // after the time asked, and whole-horizon histories of the roads named.
+        var identity = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(output, "identity.json"))).RootElement;
+        var (projectId, revision) = (identity.GetProperty("projectId").GetString(), identity.GetProperty("revision").GetInt64());
+        var map = await WithinDaySubnetworks.DispatchAsync(path, "within_day_map", Args(new { expectedProjectId = projectId, expectedRevision = revision, id = identity.GetProperty("simulationId").GetString(), version = identity.GetProperty("simulationVersion").GetInt32() }));
+        var key = map.GetProperty("nativeSampling").GetProperty("key").GetString();
+        var report = await AssignmentReport.ReadAsync(path, Args(new { method = "dynamic", expectedProjectId = projectId, expectedRevision = revision,
+            simulationId = identity.GetProperty("simulationId").GetString(), simulationVersion = identity.GetProperty("simulationVersion").GetInt32(), resultId = identity.GetProperty("resultId").GetString() }));
+        // The dynamic report takes each road's entries over the horizon from the registered curves:
+        // every one of the 4950 vehicles enters at least one of the 48 roads.
+        Assert.Equal(("reportEntries", 48), (report["loadMeasure"]!.GetValue<string>(), report["features"]!.AsArray().Count));
+        Assert.True(report["features"]!.AsArray().Sum(f => f!["properties"]!["reportEntries"]!.GetValue<double>()) >= 4950 - 1e-6);
+        System.Text.Json.JsonElement Window(System.Text.Json.JsonElement packed)
+        {
+            using var zip = new System.IO.Compression.GZipStream(new MemoryStream(Convert.FromBase64String(packed.GetProperty("base64").GetString()!)), System.IO.Compression.CompressionMode.Decompress);
+            var reader = new BinaryReader(zip); return System.Text.Json.JsonDocument.Parse(reader.ReadBytes(reader.ReadInt32())).RootElement.Clone();
+        }
+        var window = Window(await ResultsStore.DispatchAsync(path, "gltm_native_window", Args(new { expectedProjectId = projectId, expectedRevision = revision, samplingKey = key, time = 600.0 })));
+        Assert.Equal((585.0, 720.0, 48), (window.GetProperty("start").GetDouble(), window.GetProperty("end").GetDouble(), window.GetProperty("roads").GetArrayLength()));
+        var history = Window(await ResultsStore.DispatchAsync(path, "gltm_native_history", Args(new { expectedProjectId = projectId, expectedRevision = revision, samplingKey = key, linkIds = new[] { "n0-n1", "n0-n1", "n1-n0" } })));
+        Assert.Equal((0.0, 2, true), (history.GetProperty("start").GetDouble(), history.GetProperty("roads").GetArrayLength(), history.GetProperty("history").GetBoolean()));
+        await Assert.ThrowsAsync<InvalidDataException>(() => ResultsStore.DispatchAsync(path, "gltm_native_window", Args(new { expectedProjectId = projectId, expectedRevision = revision, samplingKey = key, time = -1.0 })));
+        // The network's cumulative admissions and arrivals, from the saved curves: none at the
+        // start, all 4950 vehicles arrived by the end.
+        var movements = (await ResultsStore.DispatchAsync(path, "dynamic_kpi_network_movements", Args(new { expectedProjectId = projectId, expectedRevision = revision,
+            simulationId = identity.GetProperty("simulationId").GetString(), simulationVersion = identity.GetProperty("simulationVersion").GetInt32(), resultId = identity.GetProperty("resultId").GetString() }))).GetProperty("movements");
+        var (first, last) = (movements[0], movements[movements.GetArrayLength() - 1]);
+        Assert.Equal((0.0, 0.0), (first.GetProperty("time").GetDouble(), first.GetProperty("arrived").GetDouble()));
+        Assert.Equal(4950, last.GetProperty("arrived").GetDouble(), 6);
     }
 
     [Fact]
