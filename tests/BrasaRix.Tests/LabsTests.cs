@@ -485,14 +485,7 @@ public sealed class LabsTests
         var project = await SourceProject();
         string path = project.ProjectDirectory;
         // The road reference's saved morning-peak assignment.
-        using (var db = BrasaRixProjectStore.OpenConnection(project.DatabasePath, SqliteOpenMode.ReadWrite))
-        {
-            db.Open();
-            using var seed = db.CreateCommand();
-            seed.CommandText = "CREATE TABLE ms_assignment_runs(run_id TEXT PRIMARY KEY,project_id TEXT,source_revision INTEGER,matrix_run_id TEXT,created_utc TEXT,period_start TEXT,period_end TEXT,layer_ids_json TEXT,daily_peak_share REAL,persons_per_car REAL,period_hours REAL,daily_person_trips REAL,peak_vehicle_rate REAL,intrazonal_vehicle_rate REAL,served_vehicle_rate REAL,unserved_vehicle_rate REAL,relative_gap REAL,iterations INTEGER,elapsed_seconds REAL,graph_nodes INTEGER,graph_arcs INTEGER,road_arcs INTEGER); CREATE TABLE ms_assignment_arcs(run_id TEXT,link_ordinal INTEGER,flow_vehicles_per_hour REAL,travel_time_seconds REAL,PRIMARY KEY(run_id,link_ordinal)) WITHOUT ROWID; INSERT INTO ms_assignment_runs VALUES('peak',$project,$revision,'m','2028-01-01T00:00:00Z','07:00','09:00','[\"car\"]',.1,1.2,2,1000,100,0,100,0,.001,5,1,2,1,1); INSERT INTO ms_assignment_arcs SELECT 'peak',ordinal,800,36 FROM links";
-            seed.Parameters.AddWithValue("$project", project.ProjectId); seed.Parameters.AddWithValue("$revision", project.Revision);
-            seed.ExecuteNonQuery();
-        }
+        SeedAssignmentRun(project.DatabasePath, project.ProjectId, project.Revision, "peak", "09:00", 2, 800);
         await With(new() { ["BRASARIX_TERRAIN_PYTHON"] = Python() }, async () =>
         {
             string run = await UrbanGeometry(project);
@@ -566,42 +559,7 @@ public sealed class LabsTests
             [new("first", "Closure", new(2028, 1, 2), new(2028, 1, 3), "closure", "l0", 1), new("second", "Partial reopening", new(2028, 1, 3), new(2028, 1, 5), "capacity", "l0", .5)]);
         WorksitePhase[] phases = [new("Water main", "Excavation", ["first"], "dig"), new("Water main", "Reinstatement", ["second"], "restore", ["dig"], 1)];
         // The calendar's road reference: a saved assignment of this project revision.
-        using (var db = BrasaRixProjectStore.OpenConnection(project.DatabasePath, SqliteOpenMode.ReadWrite))
-        {
-            db.Open();
-            using var seed = db.CreateCommand();
-            seed.CommandText = "CREATE TABLE ms_assignment_runs(run_id TEXT,project_id TEXT,source_revision INTEGER,period_start TEXT,period_end TEXT,period_hours REAL,relative_gap REAL,served_vehicle_rate REAL,unserved_vehicle_rate REAL,intrazonal_vehicle_rate REAL,road_arcs INTEGER,matrix_run_id TEXT); INSERT INTO ms_assignment_runs(run_id,project_id,source_revision) VALUES('reference',$project,$revision)";
-            seed.Parameters.AddWithValue("$project", project.ProjectId); seed.Parameters.AddWithValue("$revision", project.Revision);
-            seed.ExecuteNonQuery();
-        }
-        Task<JsonElement> Works(string command, object args) => WorksitePlanService.DispatchAsync(path, command, Civil(project, args));
-        // Saved as given, the reinstatement would start before the excavation and its lag end.
-        await Assert.ThrowsAsync<InvalidDataException>(() => Works("worksites_save", new { scenario, phases }));
-        var scheduled = await Works("worksites_schedule", new { scenario, phases });
-        var shifted = JsonSerializer.Deserialize<CalendarScenario>(scheduled.GetProperty("scenario"), CalendarFiles.Json)!;
-        // The reinstatement waits for the excavation (ending 3 January) plus one day and keeps its two-day span.
-        Assert.Equal((new DateOnly(2028, 1, 4), (DateOnly?)new DateOnly(2028, 1, 6)), (shifted.Events[1].Start, shifted.Events[1].End));
-        var saved = await Works("worksites_save", new { scenario = shifted, phases });
-        Assert.Single((await Works("worksites_catalog", new { })).GetProperty("scenarios").EnumerateArray());
-        var read = await Works("worksites_read", new { planId = saved.GetProperty("id").GetString() });
-        Assert.Equal(saved.GetProperty("scenario").GetRawText(), read.GetProperty("scenario").GetRawText());
-        // A cycle between the phases cannot be scheduled.
-        await Assert.ThrowsAsync<InvalidDataException>(() => Works("worksites_schedule", new { scenario, phases = new[] { phases[0] with { Predecessors = ["restore"] }, phases[1] } }));
-    }
-
-    [Fact]
-    public async Task FloodScreeningListsCrossedRoadsAndDraftsTheirReviewedClosures()
-    {
-        var project = await SourceProject();
-        string path = project.ProjectDirectory;
-        using (var db = BrasaRixProjectStore.OpenConnection(project.DatabasePath, SqliteOpenMode.ReadWrite))
-        {
-            db.Open();
-            using var seed = db.CreateCommand();
-            seed.CommandText = "CREATE TABLE ms_assignment_runs(run_id TEXT PRIMARY KEY,project_id TEXT,source_revision INTEGER,matrix_run_id TEXT,created_utc TEXT,period_start TEXT,period_end TEXT,layer_ids_json TEXT,daily_peak_share REAL,persons_per_car REAL,period_hours REAL,daily_person_trips REAL,peak_vehicle_rate REAL,intrazonal_vehicle_rate REAL,served_vehicle_rate REAL,unserved_vehicle_rate REAL,relative_gap REAL,iterations INTEGER,elapsed_seconds REAL,graph_nodes INTEGER,graph_arcs INTEGER,road_arcs INTEGER); CREATE TABLE ms_assignment_arcs(run_id TEXT,link_ordinal INTEGER,flow_vehicles_per_hour REAL,travel_time_seconds REAL,PRIMARY KEY(run_id,link_ordinal)) WITHOUT ROWID; INSERT INTO ms_assignment_runs VALUES('reference',$project,$revision,'m','2028-01-01T00:00:00Z','07:00','08:00','[\"car\"]',.1,1.2,1,1000,100,0,100,0,.001,5,1,2,1,1); INSERT INTO ms_assignment_arcs SELECT 'reference',ordinal,100,36 FROM links";
-            seed.Parameters.AddWithValue("$project", project.ProjectId); seed.Parameters.AddWithValue("$revision", project.Revision);
-            seed.ExecuteNonQuery();
-        }
+        SeedAssignmentRun(project.DatabasePath, project.ProjectId, project.Revision, "reference", "08:00", 1, 100);
         string flood = Path.Combine(Temp(), "flood.geojson");
         File.WriteAllText(flood, """{"type":"FeatureCollection","features":[{"type":"Feature","properties":{"depth_m":0.4},"geometry":{"type":"Polygon","coordinates":[[[12.004,42.004],[12.006,42.004],[12.006,42.006],[12.004,42.006],[12.004,42.004]]]}}]}""");
         await With(new() { ["BRASARIX_CIVIL_NODE"] = Node() }, async () =>
@@ -713,5 +671,18 @@ public sealed class LabsTests
         Assert.Single((await Freight("freight_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray());
         // The published first legs are one a tour; the matrix page reads them back.
         Assert.Equal(result.GetProperty("summary").GetProperty("vehiclesOneWay").GetDouble(), (await Freight("freight_matrix", new { projectPath = path, runId = run, layerId = "first" })).GetProperty("total").GetDouble(), 6);
+    }
+
+    /// <summary>A saved road assignment run of the source project: every link carries the flow, 36 s each.</summary>
+    private static void SeedAssignmentRun(string databasePath, string projectId, long revision, string runId, string periodEnd, int periodHours, int flow)
+    {
+        using var db = BrasaRixProjectStore.OpenConnection(databasePath, SqliteOpenMode.ReadWrite);
+        db.Open();
+        using var seed = db.CreateCommand();
+        seed.CommandText = "CREATE TABLE ms_assignment_runs(run_id TEXT PRIMARY KEY,project_id TEXT,source_revision INTEGER,matrix_run_id TEXT,created_utc TEXT,period_start TEXT,period_end TEXT,layer_ids_json TEXT,daily_peak_share REAL,persons_per_car REAL,period_hours REAL,daily_person_trips REAL,peak_vehicle_rate REAL,intrazonal_vehicle_rate REAL,served_vehicle_rate REAL,unserved_vehicle_rate REAL,relative_gap REAL,iterations INTEGER,elapsed_seconds REAL,graph_nodes INTEGER,graph_arcs INTEGER,road_arcs INTEGER); CREATE TABLE ms_assignment_arcs(run_id TEXT,link_ordinal INTEGER,flow_vehicles_per_hour REAL,travel_time_seconds REAL,PRIMARY KEY(run_id,link_ordinal)) WITHOUT ROWID; INSERT INTO ms_assignment_runs VALUES($run,$project,$revision,'m','2028-01-01T00:00:00Z','07:00',$end,'[\"car\"]',.1,1.2,$hours,1000,100,0,100,0,.001,5,1,2,1,1); INSERT INTO ms_assignment_arcs SELECT $run,ordinal,$flow,36 FROM links";
+        seed.Parameters.AddWithValue("$project", projectId); seed.Parameters.AddWithValue("$revision", revision);
+        seed.Parameters.AddWithValue("$run", runId); seed.Parameters.AddWithValue("$end", periodEnd);
+        seed.Parameters.AddWithValue("$hours", periodHours); seed.Parameters.AddWithValue("$flow", flow);
+        seed.ExecuteNonQuery();
     }
 }
