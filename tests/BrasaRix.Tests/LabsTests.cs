@@ -239,67 +239,38 @@ public sealed class LabsTests
     // The worker's own build folder holds its program beside its examples.
     static string FreightWorker => Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "FreightWorker", "bin", "Debug", "net10.0", "BrasaRix.FreightWorker");
 
-    [Fact]
-    public async Task TransportMethodFreightRunIsReviewedRunAndPublished()
-    {
-        var project = await SourceProject();
-        JsonElement Args(object extra)
-        {
-            var args = JsonSerializer.SerializeToNode(extra)!.AsObject();
-            args["projectPath"] = project.ProjectDirectory; args["expectedProjectId"] = project.ProjectId; args["expectedRevision"] = project.Revision;
-            return JsonSerializer.SerializeToElement(args);
-        }
-        Task<JsonElement> Methods(string op, object extra) => TransportMethodsService.DispatchAsync("transport_methods_" + op, Args(extra));
-        await With(new() { ["BRASARIX_FREIGHT_WORKER"] = FreightWorker }, async () =>
-        {
-            string input = (await Methods("example", new { example = "routing" })).GetProperty("inputPath").GetString()!;
-            string hash = (await Methods("prepare", new { method = "freight", inputPath = input })).GetProperty("inputSha256").GetString()!;
-            // A start whose input differs from the reviewed one is refused before any worker runs.
-            await Assert.ThrowsAsync<InvalidOperationException>(() => Methods("start", new { method = "freight", inputPath = input, expectedInputSha256 = "changed" }));
-            string run = (await Methods("start", new { method = "freight", inputPath = input, expectedInputSha256 = hash })).GetProperty("runId").GetString()!;
-            JsonElement job;
-            do { await Task.Delay(50); job = await Methods("job", new { runId = run }); }
-            while (job.GetProperty("status").GetProperty("state").GetString() == "running");
-            Assert.True(job.GetProperty("status").GetProperty("published").GetBoolean(), job.GetRawText());
-            Assert.Equal("brasarix.freight-result/1", (await Methods("result", new { runId = run })).GetProperty("value").GetProperty("schema").GetString());
-        });
-    }
+    static string StaticTransitWorker => Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "StaticTransitWorker", "bin", "Debug", "net10.0", "BrasaRix.StaticTransitWorker");
+    static string CalendarWorker => Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "CalendarWorker", "bin", "Debug", "net10.0", "BrasaRix.CalendarWorker");
 
+    // The self-test reads request.json in the project: a transit design saved through its store, with the reviewed times, access and demand of its peak.
     [Fact]
-    public async Task TransportMethodFeedbackRunPublishesItsMatricesOnce()
+    public async Task TransportMethodsSelfTest()
     {
         var project = await SourceProject();
-        JsonElement Args(object extra)
+        string path = project.ProjectDirectory;
+        static JsonElement Feature(object properties, string type, object coordinates) => JsonSerializer.SerializeToElement(new { type = "Feature", properties, geometry = new { type, coordinates } });
+        string[] stops = ["design:line:a", "design:line:b", "design:line:c"];
+        var drawing = new TransitDesignGeometry(stops.Select((id, i) => Feature(new { id, name = id }, "Point", new[] { 12.0 + i * 0.01, 42.0 })).ToArray(),
+            [Feature(new { id = "design:line:ab", tail = stops[0], head = stops[1], leng = 800.0 }, "LineString", new[] { new[] { 12.0, 42.0 }, new[] { 12.01, 42.0 } }),
+             Feature(new { id = "design:line:bc", tail = stops[1], head = stops[2], leng = 800.0 }, "LineString", new[] { new[] { 12.01, 42.0 }, new[] { 12.02, 42.0 } })]);
+        var pattern = new TransitDesignPattern("line", "Line", null!, stops, ["design:line:ab", "design:line:bc"], "bus", null!, null, 5, "reviewed", "Synthetic", new() { ["peak"] = 6 }, drawing);
+        var plan = new TransitDesignPlan("Methods line", "weekday", "Synthetic", [new("peak", 420, 540)], [new("bus", "Bus", 60, 4)], [pattern], []);
+        var saved = await TransitDesignService.DispatchAsync("transit_design_save", TransitDesignModel.Json(new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, plan }));
+        var current = await BrasaRixProjectStore.InspectAsync(path);
+        File.WriteAllText(Path.Combine(path, "request.json"), JsonSerializer.Serialize(new
         {
-            var args = JsonSerializer.SerializeToNode(extra)!.AsObject();
-            args["projectPath"] = project.ProjectDirectory; args["expectedProjectId"] = project.ProjectId; args["expectedRevision"] = project.Revision;
-            return JsonSerializer.SerializeToElement(args);
-        }
-        Task<JsonElement> Methods(string op, object extra) => TransportMethodsService.DispatchAsync("transport_methods_" + op, Args(extra));
-        async Task<string> Run(string example)
-        {
-            string input = (await Methods("example", new { example })).GetProperty("inputPath").GetString()!;
-            string hash = (await Methods("prepare", new { method = "freight", inputPath = input })).GetProperty("inputSha256").GetString()!;
-            string run = (await Methods("start", new { method = "freight", inputPath = input, expectedInputSha256 = hash })).GetProperty("runId").GetString()!;
-            JsonElement job;
-            do { await Task.Delay(50); job = await Methods("job", new { runId = run }); }
-            while (job.GetProperty("status").GetProperty("state").GetString() == "running");
-            Assert.True(job.GetProperty("status").GetProperty("published").GetBoolean(), job.GetRawText());
-            return run;
-        }
-        await With(new() { ["BRASARIX_FREIGHT_WORKER"] = FreightWorker }, async () =>
-        {
-            string run = await Run("urban-feedback");
-            string matrix = (await Methods("publish_matrices", new { runId = run })).GetProperty("matrixRunId").GetString()!;
-            // A second publication names the matrices already published.
-            var repeated = await Methods("publish_matrices", new { runId = run });
-            Assert.Equal((true, matrix), (repeated.GetProperty("alreadyPublished").GetBoolean(), repeated.GetProperty("matrixRunId").GetString()));
-            var layers = (await MatrixStore.CatalogAsync(project.ProjectDirectory)).Runs.Single(r => r.RunId == matrix).Layers;
-            Assert.Equal(layers.Single(l => l.Id == "total").Total, layers.Where(l => l.Id.StartsWith("part-")).Sum(l => l.Total), 9);
-            // A routing run holds no origin-destination demand to publish.
-            string routing = await Run("routing");
-            await Assert.ThrowsAsync<InvalidDataException>(() => Methods("publish_matrices", new { runId = routing }));
-        });
+            source = new
+            {
+                projectPath = path, expectedProjectId = current.ProjectId, expectedRevision = current.Revision,
+                versionId = saved.GetProperty("document").GetProperty("versionId").GetString(), periodId = "peak", waitingAssumption = "exponential",
+                times = new[] { new { patternId = "line", segmentSeconds = new[] { 120.0, 120.0 }, evidence = "Synthetic timing" } },
+                access = new[] { new { zone = "west", stop = stops[0], accessSeconds = 60, egressSeconds = 60 }, new { zone = "east", stop = stops[2], accessSeconds = 60, egressSeconds = 60 } },
+                walks = Array.Empty<object>(), alightSeconds = 0
+            },
+            demand = new[] { new { origin = "west", destination = "east", passengersPerHour = 120.0 } }
+        }));
+        await With(new() { ["BRASARIX_FREIGHT_WORKER"] = FreightWorker, ["BRASARIX_STATICTRANSIT_WORKER"] = StaticTransitWorker, ["BRASARIX_CALENDAR_WORKER"] = CalendarWorker },
+            () => TransportMethodsTests.RunAsync(path, FreightWorker, StaticTransitWorker, CalendarWorker));
     }
 
     [Fact]
