@@ -452,16 +452,22 @@ internal static partial class CorridorMicrosimulation
         foreach (VehicleSnapshot v in source.Vehicles) vehicles.Add(new JsonObject { ["vehicleId"] = v.VehicleId, ["userGroupId"] = v.UserGroupId, ["linkId"] = v.LinkId, ["laneIndex"] = v.LaneIndex, ["position"] = v.Position, ["speed"] = v.Speed });
         return new JsonObject { ["time"] = source.Time, ["vehicles"] = vehicles };
     }
-    private static void Publish(BrasaRixProjectIdentity project, string directory, string id, JsonObject plan, JsonObject result)
+    /// <summary>
+    /// Adds a saved run to the playback catalogue: a corridor run as "microscopic", a within-day
+    /// loading as "dynamic" (the corridor's sources).
+    /// </summary>
+    internal static void Publish(BrasaRixProjectIdentity project, string directory, string id, JsonObject plan, JsonObject result, string kind = "microscopic", string name = "Microsimulazione corridoio", string? scope = "Saved within-day boundary demand; IDM/MOBIL; unconstrained lane connections; signal plans not inferred.")
     {
         // Paths are stored relative to the project so that Contained can resolve them on read.
         JsonObject FileEntry(string name) => new() { ["path"] = Path.GetRelativePath(project.ProjectDirectory, System.IO.Path.Combine(directory, name)), ["sha256"] = Hash(File.ReadAllBytes(System.IO.Path.Combine(directory, name))) };
         string catalog = System.IO.Path.Combine(project.ProjectDirectory, "reports", "simulation-playback", "manifest.json");
         Directory.CreateDirectory(System.IO.Path.GetDirectoryName(catalog)!);
-        JsonObject envelope = File.Exists(catalog) ? JsonNode.Parse(File.ReadAllBytes(catalog))!.AsObject() : new JsonObject { ["schema"] = "brasarix.simulation-playback/1", ["sourceRevision"] = project.Revision, ["entries"] = new JsonArray() };
-        // The catalog is bound to one revision; a mismatch refuses the write.
+        JsonObject? saved = File.Exists(catalog) ? JsonNode.Parse(File.ReadAllBytes(catalog))!.AsObject() : null;
+        // The catalog is bound to one revision: an older one is replaced (nothing reads its
+        // entries any more), a newer one refuses the write.
+        JsonObject envelope = saved?["sourceRevision"]!.GetValue<long>() >= project.Revision ? saved! : new JsonObject { ["schema"] = "brasarix.simulation-playback/1", ["sourceRevision"] = project.Revision, ["entries"] = new JsonArray() };
         JsonObject root = envelope; if (root["sourceRevision"]!.GetValue<long>() != project.Revision) throw new InvalidOperationException("The playback catalog changed; refresh before publishing.");
-        root["entries"]!.AsArray().Add(new JsonObject { ["id"] = id, ["kind"] = "microscopic", ["name"] = "Microsimulazione corridoio", ["scope"] = "Saved within-day boundary demand; IDM/MOBIL; unconstrained lane connections; signal plans not inferred.", ["input"] = FileEntry("input.json"), ["output"] = FileEntry("result.json"), ["linkOrdinals"] = plan["sourceOrdinals"]!.DeepClone(), ["sourceRunId"] = plan["sourceRunId"]!.DeepClone(), ["summary"] = result["summary"]!.DeepClone() });
+        root["entries"]!.AsArray().Add(new JsonObject { ["id"] = id, ["kind"] = kind, ["name"] = name, ["scope"] = scope, ["input"] = FileEntry("input.json"), ["output"] = FileEntry("result.json"), ["linkOrdinals"] = plan["sourceOrdinals"]!.DeepClone(), ["sourceRunId"] = (plan["sourceRunId"] ?? plan["sourceStaticRunId"])!.DeepClone(), ["summary"] = result["summary"]!.DeepClone() });
         // Writing to a temporary file and moving it over the catalog replaces the whole file at
         // once. The id in the name keeps concurrent publishes apart.
         string temporary = catalog + "." + id + ".tmp"; File.WriteAllText(temporary, root.ToJsonString(Json)); File.Move(temporary, catalog, true);

@@ -323,6 +323,8 @@ internal static class WithinDaySubnetworks {
         if (update.ExecuteNonQuery() != 1) throw Error("The subnetwork changed during simulation. Reload and simulate again.");
         tx.Commit();
       }
+      // The saved loading is also the newest dynamic playback, the corridor's default source.
+      CorridorMicrosimulation.Publish(project, directory, runId, plan, result, "dynamic", selected["name"]!.GetValue<string>(), plan["initialization"]?.ToString());
       NativeGltmResults.ReleaseReplaced(project.ProjectDirectory, selected["id"]!.ToString(), runId);
       return Element(new JsonObject { ["id"] = selected["id"]!.DeepClone(), ["status"] = "current", ["run"] = runRecord });
     } finally { Gate.Release(); }

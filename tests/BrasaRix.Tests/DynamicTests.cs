@@ -246,6 +246,27 @@ public sealed class DynamicSelfTests
     }
 
     [Fact]
+    public async Task WithinDayRunReopensAsTheSavedDynamicPlayback()
+    {
+        string path = Path.Combine(Temp(), "project");
+        var project = await SavedGridRunAsync(path);
+        var runId = (await AssignmentNativeCommands.DispatchAsync("assignment_catalog", Args(new { projectPath = path }))).GetProperty("runs")[0].GetProperty("runId").GetString();
+        // Before any within-day run the project has no dynamic map.
+        Assert.False((await ResultsStore.DispatchAsync(path, "dynamic_map", Args(new { }))).GetProperty("available").GetBoolean());
+        var saved = await WithinDaySubnetworks.DispatchAsync(path, "within_day_save", Args(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, sourceStaticRunId = runId,
+            name = "Morning", calculationMethod = "dnl", startSeconds = 0.0, endSeconds = 3600.0, polygon = (object?)null }));
+        var run = (await WithinDaySubnetworks.DispatchAsync(path, "within_day_run", Args(new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, sourceStaticRunId = runId,
+            id = saved.GetProperty("id").GetString(), version = saved.GetProperty("version").GetInt32() }))).GetProperty("run");
+        // Without an automatic GLTM result the dynamic map reopens the saved run: its 48 roads
+        // with lanes and free speed, and its summary.
+        var map = await ResultsStore.DispatchAsync(path, "dynamic_map", Args(new { }));
+        Assert.Equal((true, "dynamic", run.GetProperty("id").GetString(), "Morning"), (map.GetProperty("available").GetBoolean(), map.GetProperty("kind").GetString(), map.GetProperty("id").GetString(), map.GetProperty("name").GetString()));
+        Assert.Equal(48, map.GetProperty("features").GetArrayLength());
+        Assert.All(map.GetProperty("features").EnumerateArray(), f => Assert.Equal(50, f.GetProperty("properties").GetProperty("freeSpeedKph").GetDouble()));
+        Assert.Equal(System.Text.Json.JsonValueKind.Object, map.GetProperty("summary").ValueKind);
+    }
+
+    [Fact]
     public async Task TrajectoryLinkExperimentDelaysTheInflowByTheFreeFlowTime()
     {
         var service = new BrasaRixNativeAgentService(null);
