@@ -156,7 +156,7 @@ internal static class NativeGltmMicro
     var final=checked((int)Math.Floor(NativeGltmResults.Value(curve,end)+1e-9)); var served=new int[p.Length];
     for(int next=1,i=0;next<=final;next++)
     {
-      while(i+3<curve.Length && curve[i+3]<next)i+=2;
+      while(i+5<curve.Length && curve[i+3]<next)i+=2;
       // On a flat segment (r == 0) the departure takes the segment end time.
       double r=curve[i+3]-curve[i+1],t=r>0?curve[i]+(next-curve[i+1])/r*(curve[i+2]-curve[i]):curve[i+2];
       int choice=0; double best=double.NegativeInfinity;

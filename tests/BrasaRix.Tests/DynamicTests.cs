@@ -264,6 +264,13 @@ public sealed class DynamicSelfTests
         Assert.Equal(48, map.GetProperty("features").GetArrayLength());
         Assert.All(map.GetProperty("features").EnumerateArray(), f => Assert.Equal(50, f.GetProperty("properties").GetProperty("freeSpeedKph").GetDouble()));
         Assert.Equal(System.Text.Json.JsonValueKind.Object, map.GetProperty("summary").ValueKind);
+        // A corridor on the grid's southern row runs on that loading, its default source.
+        var corridor = new JsonObject { ["expectedProjectId"] = project.ProjectId, ["expectedRevision"] = project.Revision, ["name"] = "South",
+            ["polygon"] = JsonNode.Parse("""{"type":"Polygon","coordinates":[[[12.995,44.995],[13.035,44.995],[13.035,45.005],[12.995,45.005],[12.995,44.995]]]}""") };
+        Task<System.Text.Json.JsonElement> Corridor(string command) => ResultsStore.DispatchAsync(path, command, System.Text.Json.JsonSerializer.SerializeToElement(corridor));
+        await Corridor("corridor_save");
+        corridor["fingerprint"] = (await Corridor("corridor_prepare")).GetProperty("fingerprint").GetString();
+        Assert.True((await Corridor("corridor_run")).GetProperty("summary").GetProperty("completedVehicles").GetInt32() > 0);
     }
 
     [Fact]
