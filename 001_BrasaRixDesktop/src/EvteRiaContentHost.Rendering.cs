@@ -16,10 +16,14 @@ sealed partial class EvteRiaContentHost
     private static readonly JsonSerializerOptions RenderingJson = new(JsonSerializerDefaults.Web);
 
     internal BrasaRixRenderingEndpoints RegisterRenderingProject(string projectPath, long revision)
+        => RegisterRenderingProject(BaseAddress, projectPath, revision);
+
+    /// <summary>The same registration for the main window's routing, which knows the host by the address it serves.</summary>
+    internal static BrasaRixRenderingEndpoints RegisterRenderingProject(Uri baseAddress, string projectPath, long revision)
     {
         var token = Guid.NewGuid().ToString("N");
         RenderingProjects[token] = new BrasaRixRenderingProjectRegistration(Path.GetFullPath(projectPath), revision);
-        var root = new Uri(BaseAddress, "brasarix-rendering/" + token + "/").ToString();
+        var root = new Uri(baseAddress, "brasarix-rendering/" + token + "/").ToString();
         return new BrasaRixRenderingEndpoints(root + "viewport", root + "table", root + "link-counts", root + "tiles/{z}/{x}/{y}");
     }
 

@@ -15,7 +15,7 @@ public sealed class StartTests
     {
         internal readonly List<(string Command, JsonElement Arguments)> Calls = [];
         public DesktopWorkspaces Workspaces { get; } = new();
-        public Uri BaseAddress { get; } = new("http://127.0.0.1:9/");
+        public Uri BaseAddress { get; init; } = new("http://127.0.0.1:9/");
         public string BrowserRoot => ShellTests.EvteRiaRoot;
         internal bool Visible = true;
 
@@ -240,6 +240,33 @@ public sealed class StartTests
         }), null));
         var designs = await DesktopCommandRouter.DispatchAsync("transit_design_catalog", Json(new { projectPath = project.ProjectDirectory }), null);
         Assert.Contains("[]", designs.GetRawText());
+    });
+
+    [Fact]
+    public Task RoutingOpensAProjectForTheMapAndAnswersItsViewport() => InTemp("route-map", async folder =>
+    {
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "route-map", "Route map", Json(new
+        {
+            nodes = new[] { 0, 1 }.Select(i => new { properties = new { id = "n" + i }, geometry = new { type = "Point", coordinates = new[] { 11 + i * .01, 42.7 } } }),
+            links = new[] { new { properties = new { id = "l0", kind = "road" }, geometry = new { type = "LineString", coordinates = new[] { new[] { 11, 42.7 }, new[] { 11.01, 42.7 } } } } },
+        }));
+        var path = Json(new { projectPath = project.ProjectDirectory });
+        // The map is served by the window's content host, so opening needs the window.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => DesktopCommandRouter.DispatchAsync("open_project_path", path, null));
+        await using var host = await EvteRiaContentHost.StartAsync(EvteRiaRootLocator.Find(ShellTests.EvteRiaRoot));
+        var opened = await DesktopCommandRouter.DispatchAsync("open_project_path", path, new RecordingShell { BaseAddress = host.BaseAddress });
+        var rendering = opened.GetProperty("renderingProjection");
+        Assert.Equal(project.Revision, opened.GetProperty("revision").GetInt64());
+        Assert.Equal(2, rendering.GetProperty("collectionCounts").GetProperty("nodes").GetInt64());
+        var box = new { projectPath = project.ProjectDirectory, west = 10.9, south = 42.6, east = 11.1, north = 42.8, collections = new[] { "nodes", "links" }, maximumFeatures = 100 };
+        var viewport = await DesktopCommandRouter.DispatchAsync("query_project_viewport", Json(box), null);
+        Assert.Equal(3, viewport.GetProperty("featureCount").GetInt32());
+        // The endpoint registered for the page serves the same revision.
+        using var client = new HttpClient();
+        using var served = await client.PostAsync(rendering.GetProperty("viewport").GetString(), new StringContent(JsonSerializer.Serialize(box), Encoding.UTF8, "application/json"));
+        using var page = JsonDocument.Parse(await served.Content.ReadAsStringAsync());
+        Assert.Equal(3, page.RootElement.GetProperty("featureCount").GetInt32());
+        Assert.Equal(project.Revision, page.RootElement.GetProperty("revision").GetInt64());
     });
 
     [Fact]
