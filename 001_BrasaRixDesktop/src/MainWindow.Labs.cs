@@ -14,7 +14,8 @@ internal sealed partial class MainWindow
             "show_freight_studio" => Task.FromResult(OpenWorkspace("freight", new FreightStudioWindow(ProjectPath(arguments), host.BaseAddress, environment), ProjectPath(arguments))),
             "show_luti_studio" => Task.FromResult(OpenWorkspace("luti", new LutiStudioWindow(ProjectPath(arguments), host.BaseAddress, environment), ProjectPath(arguments))),
             "show_terrain_studio" => Task.FromResult(OpenWorkspace("terrain", new TerrainStudioWindow(ProjectPath(arguments), host.BaseAddress, environment), ProjectPath(arguments))),
-            "open_module" when DesktopProjects.Optional(arguments, "moduleType") is ModuleProjectStore.ParkingModule or ModuleProjectStore.SignalModule or ModuleProjectStore.ObservatoryModule
+            // Without moduleType the module project's own manifest names the module (moduleProjectPath).
+            "open_module" when DesktopProjects.Optional(arguments, "moduleType") is ModuleProjectStore.ParkingModule or ModuleProjectStore.SignalModule or ModuleProjectStore.ObservatoryModule or null
                 => OpenModuleAsync(arguments),
             _ => null,
         };
@@ -33,6 +34,7 @@ internal sealed partial class MainWindow
             ModuleProjectStore.ParkingModule => new ParkingLabWindow(directory, environment),
             ModuleProjectStore.SignalModule => new SignalLabWindow(directory, environment),
             ModuleProjectStore.ObservatoryModule => new ObservatoryLabWindow(directory, environment),
+            ModuleProjectStore.PedestrianModule => new PedestrianStudioWindow(await PedestrianStudioRuntime.OpenModuleAsync(directory, manifest), environment),
             var other => throw new InvalidDataException("The module project belongs to another module: " + other),
         };
         return OpenWorkspace(manifest.ModuleType, window, directory);

@@ -29,6 +29,8 @@ internal sealed partial class MainWindow
     /// <summary>Shows the project's Results Studio in the mode asked for (road results by default).</summary>
     internal async Task<JsonElement> ShowResultsStudioAsync(JsonElement arguments, string mode = "results")
     {
+        // view "demand-reports": the project's calibration reports window instead.
+        if (InterviewReportWindow.TryOpen(this, arguments, mode == "externalities", out var reports)) return reports;
         var window = ResultsWindow(Path.GetFullPath(ProjectPath(arguments)), mode);
         window.Activate();
         await Task.Yield();

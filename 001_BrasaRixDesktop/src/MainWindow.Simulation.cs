@@ -46,17 +46,15 @@ internal sealed partial class MainWindow
         return JsonSerializer.SerializeToElement(new { ok = true, projectPath = key, selectedModelId = model });
     }
 
-    /// <summary>The transit page: Simulation Studio on the transit frequency assignment of the saved project.</summary>
+    /// <summary>
+    /// The transit page: the project's Transit Simulation window (one a project), which the
+    /// Simulation Studio and Results Studio hand over to before they hide.
+    /// </summary>
     internal async Task<JsonElement> ShowTransitSimulationAsync(JsonElement arguments)
     {
         var identity = await BrasaRixProjectStore.InspectAsync(ProjectPath(arguments));
-        return await ShowSimulationStudioAsync(JsonSerializer.SerializeToElement(new
-        {
-            projectPath = identity.ProjectDirectory,
-            expectedProjectId = identity.ProjectId,
-            expectedRevision = identity.Revision,
-            selectedModelId = "transit_frequency_assignment"
-        }));
+        TransitSimulationWindow_GPT.ShowForProject_GPT(identity.ProjectDirectory, browser.CoreWebView2.Environment, this);
+        return JsonSerializer.SerializeToElement(new { ok = true, opened = true, projectPath = identity.ProjectDirectory, mode = DesktopProjects.Optional(arguments, "mode") });
     }
 
     /// <summary>open_module pedestrian_microsimulation: the module project's pedestrian studio on its own local runtime.</summary>
