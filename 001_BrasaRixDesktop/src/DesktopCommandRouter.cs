@@ -115,6 +115,7 @@ internal static partial class DesktopCommandRouter
         if (routed is null) RouteStudyArea(command, arguments, shell, ref routed);
         if (routed is null) RouteTransit(command, arguments, shell, ref routed);
         if (routed is null) RouteStudios(command, arguments, shell, ref routed);
+        if (routed is null) RoutePersistence(command, arguments, ref routed);
         // The page's serverless collaboration file operations (working and recovery copies, native peer sync).
         if (routed is null && (command is "read-working-copy" or "write-working-copy" or "export-recovery-copy" || command.StartsWith("native-", StringComparison.Ordinal)))
             routed = DesktopCollaborationFileService.DispatchAsync(command, arguments);
@@ -132,6 +133,7 @@ internal static partial class DesktopCommandRouter
     static partial void RouteStudyArea(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
     static partial void RouteTransit(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
     static partial void RouteStudios(string command, JsonElement arguments, IDesktopShell? shell, ref Task<JsonElement>? routed);
+    static partial void RoutePersistence(string command, JsonElement arguments, ref Task<JsonElement>? routed);
 
     private static IDesktopShell Require(IDesktopShell? shell, string command)
         => shell ?? throw new InvalidOperationException("The desktop window is not open, so " + command + " is unavailable.");

@@ -415,4 +415,33 @@ public sealed class StartTests
         Assert.Equal(project.Revision, overview["revision"]!.GetValue<long>());
         Assert.Throws<InvalidOperationException>(() => ProjectOverview.Read(project.ProjectDirectory, "another"));
     });
+
+    [Fact]
+    public Task PageSaveReplacesTheProjectThroughTheRoutingAndTheOverviewReadsIt() => InTemp("route-save", async folder =>
+    {
+        static object Link(string id, double x) => new { type = "Feature", properties = new { id, ltyp = "road", tail = "a", head = "b" }, geometry = new { type = "LineString", coordinates = new[] { new[] { x, 42.0 }, new[] { x + .01, 42.0 } } } };
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "route-save", "Route save", Json(new { links = new[] { Link("l1", 11) } }));
+        Task<JsonElement> Send(string command, object arguments) => DesktopCommandRouter.DispatchAsync(command, Json(arguments), null);
+        var sessionId = (await Send("begin_project_replace", new { projectPath = project.ProjectDirectory, expectedRevision = project.Revision, totalEntities = 2 })).GetProperty("writeSessionId").GetString();
+        await Send("append_project_field", new { sessionId, name = "infos", ordinal = 0, value = new { title = "Saved" } });
+        await Send("append_project_collection", new { sessionId, collection = "links", valueKind = "array", propertyOrdinal = 1, startOrdinal = 0, value = new[] { Link("l1", 11), Link("l2", 12) }, firstChunk = true });
+        // A long value goes in hashed chunks.
+        const string text = "{\"note\":\"chunked\"}";
+        var sha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
+        await Send("begin_project_value", new { sessionId, kind = "field", name = "manifest", ordinal = 2 });
+        await Send("append_project_value", new { sessionId, sequence = 0, text, sha256 });
+        await Send("complete_project_value", new { sessionId, chunks = 1, totalBytes = text.Length });
+        var saved = await Send("complete_project_replace", new { sessionId });
+        Assert.Equal(project.Revision + 1, saved.GetProperty("revision").GetInt64());
+        var model = (await BrasaRixProjectStore.LoadAsync(project.ProjectDirectory)).Model;
+        Assert.Equal(2, model.GetProperty("links").GetArrayLength());
+        Assert.Equal("Saved", model.GetProperty("infos").GetProperty("title").GetString());
+        Assert.Equal("chunked", model.GetProperty("manifest").GetProperty("note").GetString());
+        // An aborted replace leaves the saved revision, and the page's overview reads it.
+        sessionId = (await Send("begin_project_replace", new { projectPath = project.ProjectDirectory, expectedRevision = project.Revision + 1, totalEntities = 0 })).GetProperty("writeSessionId").GetString();
+        await Send("abort_project_replace", new { sessionId });
+        var overview = await Send("project_overview", new { projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId });
+        Assert.Equal(project.Revision + 1, overview.GetProperty("revision").GetInt64());
+        await Assert.ThrowsAsync<InvalidDataException>(() => Send("append_project_field", new { sessionId, name = "infos", ordinal = 0, value = new { } }));
+    });
 }
