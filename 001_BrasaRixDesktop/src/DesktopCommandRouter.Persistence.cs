@@ -14,7 +14,7 @@ internal static partial class DesktopCommandRouter
     private static string? savingProject;
     private static readonly object SavingGate = new();
 
-    /// <summary>The page's project_overview, read as the overview page's BrasaRixProjectOverviewRequest is (ProjectOverview.Read).</summary>
+    /// <summary>The save commands above, and the page's project_overview, read as the overview page's BrasaRixProjectOverviewRequest is (ProjectOverview.Read).</summary>
     static partial void RoutePersistence(string command, JsonElement arguments, ref Task<JsonElement>? routed)
     {
         if (command == "project_overview")
