@@ -32,6 +32,8 @@ internal static partial class DesktopCommandRouter
     private static async Task<JsonElement> OpenProjectPathAsync(string projectPath, IDesktopShell shell)
     {
         var snapshot = await ProjectRenderingLifecycle.OpenAsync(projectPath);
+        // An opened project heads the recent projects, with its opening time.
+        RecentProjectCatalog.ForCurrentUser().Remember(snapshot.ProjectId, snapshot.Name, snapshot.ProjectDirectory, snapshot.Revision);
         var endpoints = EvteRiaContentHost.RegisterRenderingProject(shell.BaseAddress, snapshot.ProjectDirectory, snapshot.Revision);
         var projection = snapshot.Projection;
         return JsonSerializer.SerializeToElement(new

@@ -258,6 +258,8 @@ public sealed class StartTests
         var rendering = opened.GetProperty("renderingProjection");
         Assert.Equal(project.Revision, opened.GetProperty("revision").GetInt64());
         Assert.Equal(2, rendering.GetProperty("collectionCounts").GetProperty("nodes").GetInt64());
+        // The opened project is among the recent projects the home page lists.
+        Assert.Contains((await DesktopCommandRouter.DispatchAsync("list_projects", Json(new { }), null)).GetProperty("projects").EnumerateArray(), p => p.GetProperty("projectId").GetString() == project.ProjectId);
         var box = new { projectPath = project.ProjectDirectory, west = 10.9, south = 42.6, east = 11.1, north = 42.8, collections = new[] { "nodes", "links" }, maximumFeatures = 100 };
         var viewport = await DesktopCommandRouter.DispatchAsync("query_project_viewport", Json(box), null);
         Assert.Equal(3, viewport.GetProperty("featureCount").GetInt32());
