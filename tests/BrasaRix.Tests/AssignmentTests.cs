@@ -483,7 +483,7 @@ public sealed class AssignmentTests
         string path = Path.Combine(Path.GetTempPath(), "brasarix-numerics-" + Guid.NewGuid().ToString("N"));
         var zones = new[] { new { id = "a" }, new { id = "b" }, new { id = "c" } };
         var project = await BrasaRixProjectStore.CreateAsync(path, "native-demand", "Native demand", Json(new { zones }));
-        Task<JsonElement> Call(string command, object args) => NativeBaseModelNumericsService.DispatchAsync(command, Json(args));
+        Task<JsonElement> Call(string command, object args) => DesktopCommandRouter.DispatchAsync(command, Json(args), null);
         string session = Guid.NewGuid().ToString("N");
         object Begin() => new { action = "begin", projectPath = path, sessionId = session, expectedProjectId = project.ProjectId, expectedRevision = project.Revision,
             nodeCount = 3, arcCount = 3, zoneIds = new[] { "a", "b", "c" }, modeIds = new[] { "walk" }, workspaceBudgetBytes = 64L << 20,

@@ -95,27 +95,33 @@ public sealed class DemandSelfTests
     public async Task MatrixCommandsListReadAndPreviewAPublishedRun()
     {
         var path = Path.Combine(Folder(), "project");
+        Task<JsonElement> Route(string command, JsonElement arguments) => DesktopCommandRouter.DispatchAsync(command, arguments, null);
         var zones = new[] { new { properties = new { id = "a", name = "Alpha" } }, new { properties = new { id = "b", name = "Beta" } } };
         var project = await BrasaRixProjectStore.CreateAsync(path, "matrix-commands", "Matrix commands", Json(new { zones }));
-        var begun = await MatrixNativeCommands.DispatchAsync("matrix_begin", Json(new { projectPath = path, expectedRevision = project.Revision, zones,
+        var begun = await Route("matrix_begin", Json(new { projectPath = path, expectedRevision = project.Revision, zones,
             layers = new[] { new { id = "cars", unit = "persons/day" } } }));
         string run = begun.GetProperty("runId").GetString()!;
-        await MatrixNativeCommands.DispatchAsync("matrix_append", Json(new { projectPath = path, runId = run, encoding = "tuple-v1",
+        // A second run aborted while staging can no longer be completed.
+        string aborted = (await Route("matrix_begin", Json(new { projectPath = path, expectedRevision = project.Revision, zones,
+            layers = new[] { new { id = "cars", unit = "persons/day" } } }))).GetProperty("runId").GetString()!;
+        await Route("matrix_abort", Json(new { projectPath = path, runId = aborted }));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Route("matrix_complete", Json(new { projectPath = path, runId = aborted })));
+        await Route("matrix_append", Json(new { projectPath = path, runId = run, encoding = "tuple-v1",
             rows = new object[][] { ["cars", 0, 1, 500.0, "value"], ["cars", 0, -1, null!, "complete"], ["cars", 1, -1, null!, "complete"] } }));
-        await MatrixNativeCommands.DispatchAsync("matrix_complete", Json(new { projectPath = path, runId = run }));
-        var source = await MatrixNativeCommands.DispatchAsync("matrix_read_source", Json(new { projectPath = path, expectedRevision = project.Revision }));
+        await Route("matrix_complete", Json(new { projectPath = path, runId = run }));
+        var source = await Route("matrix_read_source", Json(new { projectPath = path, expectedRevision = project.Revision }));
         Assert.Equal(2, source.GetProperty("model").GetProperty("zones").GetArrayLength());
-        await Assert.ThrowsAsync<InvalidOperationException>(() => MatrixNativeCommands.DispatchAsync("matrix_read_source", Json(new { projectPath = path, expectedRevision = project.Revision + 1 })));
-        var catalog = await MatrixNativeCommands.DispatchAsync("matrix_catalog", Json(new { projectPath = path }));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Route("matrix_read_source", Json(new { projectPath = path, expectedRevision = project.Revision + 1 })));
+        var catalog = await Route("matrix_catalog", Json(new { projectPath = path }));
         Assert.Equal(500, catalog.GetProperty("runs").GetProperty("runs")[0].GetProperty("layers")[0].GetProperty("total").GetDouble());
-        var window = await MatrixNativeCommands.DispatchAsync("matrix_window", Json(new { projectPath = path, runId = run, layerId = "cars", search = "Beta" }));
+        var window = await Route("matrix_window", Json(new { projectPath = path, runId = run, layerId = "cars", search = "Beta" }));
         Assert.Equal(1, window.GetProperty("window").GetProperty("filteredZoneCount").GetInt32());
-        var pairs = await MatrixNativeCommands.DispatchAsync("matrix_pairs", Json(new { projectPath = path, runId = run, layerId = "cars" }));
+        var pairs = await Route("matrix_pairs", Json(new { projectPath = path, runId = run, layerId = "cars" }));
         Assert.Equal("b", pairs.GetProperty("page").GetProperty("rows")[0].GetProperty("destinationId").GetString());
-        var preview = await MatrixNativeCommands.DispatchAsync("assignment_demand_preview", Json(new { projectPath = path, runId = run,
+        var preview = await Route("assignment_demand_preview", Json(new { projectPath = path, runId = run,
             layerIds = new[] { "cars" }, dailyPeakShare = 0.1, personsPerCar = 1.25, periodHours = 2.0 }));
         Assert.Equal(20, preview.GetProperty("summary").GetProperty("hourlyVehicleRate").GetDouble(), 9);
-        await Assert.ThrowsAsync<InvalidDataException>(() => MatrixNativeCommands.DispatchAsync("matrix_window", Json(new { runId = run, layerId = "cars" })));
+        await Assert.ThrowsAsync<InvalidDataException>(() => Route("matrix_window", Json(new { runId = run, layerId = "cars" })));
     }
 }
 

@@ -267,4 +267,23 @@ public sealed class DemandTests
         await Assert.ThrowsAsync<InvalidDataException>(() => DayToDayPage.DispatchAsync(Json(new { projectPath = path, operation = "unknown", arguments = guard })));
         await Assert.ThrowsAsync<InvalidOperationException>(() => DayToDayPage.DispatchAsync(Json(new { projectPath = path, operation = "analysis", arguments = guard with { expectedRevision = project.Revision + 1 } })));
     }
+
+    [Fact]
+    public async Task RoadPreparationPreviewsHourlyCarsThroughTheRoutingAndSavesNothing()
+    {
+        var path = Path.Combine(Folder(), "project");
+        Task<JsonElement> Route(string command, object arguments) => DesktopCommandRouter.DispatchAsync(command, Json(arguments), null);
+        var zones = new[] { new { properties = new { id = "A" } }, new { properties = new { id = "B" } } };
+        var project = await BrasaRixProjectStore.CreateAsync(path, "road-preparation", "Road preparation", Json(new { zones }));
+        // A published daily car-person matrix of 12000 trips from A to B, named in the model's demand.
+        string run = (await Route("matrix_begin", new { projectPath = path, expectedRevision = project.Revision, zones, layers = new[] { new { id = "work", unit = "persons/day" } } })).GetProperty("runId").GetString()!;
+        await Route("matrix_append", new { projectPath = path, runId = run, encoding = "tuple-v1", rows = new object[][] { ["work", 0, 1, 12000.0, "value"], ["work", 0, -1, null!, "complete"], ["work", 1, -1, null!, "complete"] } });
+        await Route("matrix_complete", new { projectPath = path, runId = run });
+        var saved = await BrasaRixProjectStore.SaveModelAsync(path, Json(new { zones, odmxs = new { work = new { name = "work", model = new { mode = "car" }, nativeMatrix = new { runId = run, layerId = "work", zoneCount = 2 } } } }), expectedRevision: project.Revision);
+        // 15 % of the day in three peak hours at 1.2 persons a car: 500 cars an hour; a preview saves nothing.
+        var preview = await Route("demand_model_prepare_road", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = saved.Revision,
+            sourceMatrixIds = new[] { "work" }, dailyPeakShare = 0.15, personsPerCar = 1.2, periodHours = 3 });
+        Assert.Equal(500, preview.GetProperty("totalHourly").GetDouble(), 6);
+        Assert.Equal((false, saved.Revision), (preview.GetProperty("committed").GetBoolean(), (await BrasaRixProjectStore.InspectAsync(path)).Revision));
+    }
 }

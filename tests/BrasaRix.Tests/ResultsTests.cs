@@ -84,7 +84,7 @@ public sealed class ResultsTests
     }
 
     [Fact]
-    public async Task RoadPerformanceOfASavedRunAndItsRerun()
+    public async Task RoadPerformanceConvergenceAndACorridorOfASavedRun()
     {
         string output = Directory.CreateTempSubdirectory("road-kpi-project").FullName, path = Path.Combine(output, "project");
         try
@@ -96,6 +96,12 @@ public sealed class ResultsTests
             var map = await ResultsStore.DispatchAsync(path, "map", JsonSerializer.SerializeToElement(new { runId = runs[0].GetProperty("runId").GetString() }));
             Assert.Equal(0, map.GetProperty("skipped").GetInt32());
             Assert.Equal(4, map.GetProperty("features").EnumerateArray().Count(f => f.GetProperty("properties").GetProperty("directionKnown").GetBoolean()));
+            // Its convergence, and a corridor of the connected roads ab then bd, through the names the routing and the agent use.
+            var project = await BrasaRixProjectStore.InspectAsync(path);
+            Task<JsonElement> Route(string command, object args) => DesktopCommandRouter.DispatchAsync(command, JsonSerializer.SerializeToElement(args), null);
+            Assert.True((await Route("results_convergence", new { projectPath = path, runId = runs[0].GetProperty("runId").GetString() })).GetProperty("available").GetBoolean());
+            await Route("results_save_corridor", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, name = "Approach", members = new[] { 0, 1 } });
+            Assert.Equal("Approach", Assert.Single((await Route("results_catalog", new { projectPath = path })).GetProperty("corridors").EnumerateArray()).GetProperty("name").GetString());
         }
         finally { try { Directory.Delete(output, true); } catch (IOException) { } }
     }

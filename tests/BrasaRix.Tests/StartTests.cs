@@ -417,6 +417,14 @@ public sealed class StartTests
             projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, feed = new { format = "other" }
         }), null));
         Assert.False(Directory.Exists(Path.Combine(project.ProjectDirectory, "pedestrian-studies")));
+        // The unchanged project's feed lands in the anchor's node-focus folder beside the project.
+        var exported = await DesktopCommandRouter.DispatchAsync("export_pedestrian_node_feed", Json(new
+        {
+            projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, feed
+        }), null);
+        string written = exported.GetProperty("outputPath").GetString()!;
+        Assert.StartsWith(Path.Combine(project.ProjectDirectory, "pedestrian-studies", "node-"), written);
+        Assert.Equal("s1", JsonDocument.Parse(File.ReadAllText(written)).RootElement.GetProperty("anchor").GetProperty("id").GetString());
     });
 
     [Fact]

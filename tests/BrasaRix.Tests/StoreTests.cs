@@ -16,23 +16,25 @@ public sealed class StoreTests
     public async Task NativePeerFolderInitializesPairsAndReportsJobs()
     {
         var folder = Directory.CreateTempSubdirectory("brasarix-peer-").FullName;
+        // The page's native-* peer operations, as the main window's routing hands them on.
+        Task<JsonElement> Route(string command, JsonElement payload) => DesktopCommandRouter.DispatchAsync(command, payload, null);
         try
         {
             var key = Convert.ToBase64String(new byte[32]);
-            var init = await NativePeerFileService.DispatchAsync("native-init", Payload(new { folder, projectId = "project-1", key }));
+            var init = await Route("native-init", Payload(new { folder, projectId = "project-1", key }));
             Assert.True(init.GetProperty("success").GetBoolean());
-            var state = await NativePeerFileService.DispatchAsync("native-state", Payload(new { folder }));
+            var state = await Route("native-state", Payload(new { folder }));
             Assert.Equal("project-1", state.GetProperty("result").GetProperty("projectId").GetString());
             Assert.Equal(key, state.GetProperty("result").GetProperty("key").GetString());
-            var pairing = await NativePeerFileService.DispatchAsync("native-pairing-open", Payload(new { folder, pairingId = "pair-1", key, projectId = "project-1" }));
+            var pairing = await Route("native-pairing-open", Payload(new { folder, pairingId = "pair-1", key, projectId = "project-1" }));
             Assert.Equal("project-1", pairing.GetProperty("result").GetProperty("id").GetString());
-            var closed = await NativePeerFileService.DispatchAsync("native-pairing-close", Payload(new { folder, pairingId = "pair-1" }));
+            var closed = await Route("native-pairing-close", Payload(new { folder, pairingId = "pair-1" }));
             Assert.True(closed.GetProperty("result").GetProperty("closed").GetBoolean());
-            var job = await NativePeerFileService.DispatchAsync("native-job", Payload(new { folder, id = "unknown-job" }));
+            var job = await Route("native-job", Payload(new { folder, id = "unknown-job" }));
             Assert.Equal("missing", job.GetProperty("result").GetProperty("state").GetString());
             // Another project cannot take over the folder, and unknown operations are refused.
-            await Assert.ThrowsAsync<InvalidDataException>(() => NativePeerFileService.DispatchAsync("native-init", Payload(new { folder, projectId = "project-2" })));
-            await Assert.ThrowsAsync<InvalidDataException>(() => NativePeerFileService.DispatchAsync("native-unknown", Payload(new { folder })));
+            await Assert.ThrowsAsync<InvalidDataException>(() => Route("native-init", Payload(new { folder, projectId = "project-2" })));
+            await Assert.ThrowsAsync<InvalidDataException>(() => Route("native-unknown", Payload(new { folder })));
         }
         finally
         {
