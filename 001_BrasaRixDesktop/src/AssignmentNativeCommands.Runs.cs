@@ -142,8 +142,8 @@ internal static partial class AssignmentNativeCommands
         if (expectedId is null || expectedRevision is null || expectedId != project.ProjectId || expectedRevision != project.Revision)
             throw new InvalidOperationException("The project changed. Refresh it before assigning traffic.");
         // The run prices the signal plan the client loaded, which must still be the saved one.
+        if (Text(args, "expectedSupplyHash") is { } expectedSupply) SignalSupplyStore_GPT.RequireCurrent_GPT(project.ProjectDirectory, expectedSupply);
         var supply = SignalSupplyStore_GPT.Read_GPT(project.ProjectDirectory);
-        SignalSupplyStore_GPT.RequireCurrent_GPT(project.ProjectDirectory, Text(args, "expectedSupplyHash") ?? supply.Hash);
         var watch = Stopwatch.StartNew();
         var network = ReadNetwork(project);
         // Demand comes either from the model's road users (componentIds) or from the daily

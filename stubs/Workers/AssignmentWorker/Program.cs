@@ -91,6 +91,7 @@ internal static class Program
     /// <summary>Each controlled approach's flow, running seconds and signal delay.</summary>
     internal static JsonArray SignalDiagnostics(RoadArc[] arcs, int[] ordinals, double[] flows)
         => new(arcs.Select((arc, i) => (arc.Signal, Flow: Math.Max(0, flows[i]), Ordinal: ordinals[i])).Where(s => s.Signal is not null)
+            .Select(s => (s.Ordinal, s.Flow, Parts: s.Signal!.Components_GPT(s.Flow)))
             .Select(s => (JsonNode)new JsonObject { ["linkOrdinal"] = s.Ordinal, ["flow"] = s.Flow,
-                ["runningSeconds"] = s.Signal!.Components_GPT(s.Flow).Running, ["signalDelaySeconds"] = s.Signal.Components_GPT(s.Flow).Delay }).ToArray());
+                ["runningSeconds"] = s.Parts.Running, ["signalDelaySeconds"] = s.Parts.Delay }).ToArray());
 }

@@ -74,8 +74,9 @@ try
         }
     double tolerance = scenario["initialTolerance"]?.GetValue<double>() ?? 1e-6;
     bool startsEmpty = scenario["initialState"]?.GetValue<string>() == "empty";
-    var paths = Decompose(arcs);
     var modal = scenario["multimodal"] is JsonObject options ? new Modal(options, db, arcs) : null;
+    // A multimodal calendar replaces the source flows by its population, so only a road calendar splits them.
+    var paths = modal is null ? Decompose(arcs) : [];
     if (modal is { Road: false }) arcs.Clear();
     var days = new List<(int Day, object Metadata, byte[] Arcs)>();
     var series = new List<object>();
@@ -90,7 +91,7 @@ try
         var closedArcs = arcs.Where(arc => active.Any(e => e.Kind == "closure" && e.LinkId == arc.Id)).ToHashSet();
         var flows = new Dictionary<Arc, double>();
         var modalDay = modal?.Day(day, active, closedArcs, arcs, flows);
-        foreach (var (route, amount) in modal is null ? paths : [])
+        foreach (var (route, amount) in paths)
         {
             double carried = amount * multiplier;
             var used = route;
