@@ -122,15 +122,15 @@ internal static partial class BrasaRixProjectStore
             ("$account", account), ("$owner", owner));
         foreach (var collection in ModelCollections.Keys.Append("project_fields"))
         {
-            var key = collection == "project_fields" ? "name" : "COALESCE(element_id,internal_id)";
             foreach (var (operation, row) in new[] { ("INSERT", "new"), ("UPDATE", "new"), ("DELETE", "old") })
             {
+                var key = collection == "project_fields" ? row + ".name" : $"COALESCE({row}.element_id,{row}.internal_id)";
                 var trigger = QuoteIdentifier("ms_collaboration_track_" + collection + "_" + operation);
                 ExecuteCollaboration(db, tx, $@"DROP TRIGGER IF EXISTS {trigger};
 CREATE TRIGGER {trigger} AFTER {operation} ON {QuoteIdentifier(collection)}
 WHEN (SELECT suppressed FROM ms_collaboration_config WHERE singleton=1)=0
 BEGIN
-  INSERT INTO ms_collaboration_pending VALUES('{collection}',{row}.{key},NULL,{(operation == "DELETE" ? "NULL" : "'changed'")})
+  INSERT INTO ms_collaboration_pending VALUES('{collection}',{key},NULL,{(operation == "DELETE" ? "NULL" : "'changed'")})
   ON CONFLICT(collection,entity) DO UPDATE SET after_json=excluded.after_json;
 END;");
             }
