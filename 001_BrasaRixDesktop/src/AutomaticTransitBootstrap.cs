@@ -108,7 +108,7 @@ internal static class AutomaticTransitBootstrap
         // existing invalid profile is rejected and left unchanged.
         var profile=File.Exists(path)? JsonSerializer.Deserialize<Profile>(File.ReadAllText(path),Json)!:new();
         Validate(profile);
-        if(!File.Exists(path))Write(path,JsonSerializer.SerializeToNode(profile,Json)!);
+        if(!File.Exists(path)){Directory.CreateDirectory(Path.GetDirectoryName(path)!);Write(path,JsonSerializer.SerializeToNode(profile,Json)!);}
         DemandSource demandSource=SelectDemand(model,p);
         JsonObject source=model["infos"]?["public_transport"] as JsonObject?? throw new InvalidDataException("Automatic public transport needs a saved dated service source.");
         string? relative=source["report_path"]?.ToString()??source["reportPath"]?.ToString()??throw new InvalidDataException("Automatic public transport source report is missing.");

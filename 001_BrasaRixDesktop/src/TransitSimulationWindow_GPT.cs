@@ -229,7 +229,7 @@ internal sealed class TransitSimulationWindow_GPT : LabWindow
         // The summary is read through JSON by property name, so these names must match the summary
         // exactly. "runs" is shown only when it is a number.
         JsonElement element = JsonSerializer.SerializeToElement(information);
-        summary.Text = $"{element.GetProperty("mode").GetString()}\nDomanda: {element.GetProperty("requested").GetDouble():N2} {element.GetProperty("units").GetString()}\n" +
+        summary.Text = $"{element.GetProperty("method").GetString()}\nDomanda: {element.GetProperty("flow").GetDouble():N2} {element.GetProperty("flowUnit").GetString()}\n" +
             (element.GetProperty("runs").ValueKind == JsonValueKind.Number ? $"Corse: {element.GetProperty("runs").GetInt32()}\n" : "") +
             $"Regole di cambio: {element.GetProperty("transfers").GetInt32()} · collegamenti pedonali: {element.GetProperty("walks").GetInt32()}\n" +
             element.GetProperty("qualification").GetString() + string.Concat(element.GetProperty("warnings").EnumerateArray().Select(w => "\n" + w.GetString()));

@@ -145,7 +145,7 @@ internal static class TransportMethodsService
             // only manifests and status are read, and the page is capped before they are.
             var allRuns = Directory.Exists(root) ? [.. Directory.EnumerateDirectories(root).Where(f => Guid.TryParseExact(Path.GetFileName(f), "N", out _)).OrderDescending().Skip(offset).Take(51)] : Array.Empty<string>();
             // Each folder is re-checked for containment before its manifest and status are read.
-            var runs = allRuns.Take(50).Select(f => { Contained(p.ProjectDirectory, f); return new { id = Path.GetFileName(f), manifest = Shape(Read(Path.Combine(f, "manifest.json"))), status = Shape(Status(f)) }; }).ToArray();
+            var runs = allRuns.Take(50).Select(f => { Contained(p.ProjectDirectory, f); return new { runId = Path.GetFileName(f), manifest = Shape(Read(Path.Combine(f, "manifest.json"))), status = Shape(Status(f)) }; }).ToArray();
             var versions = new List<object>();
             using var c = BrasaRixProjectStore.OpenConnection(p.DatabasePath, Microsoft.Data.Sqlite.SqliteOpenMode.ReadOnly); c.Open();
             using (var t = c.CreateCommand())
@@ -208,7 +208,7 @@ internal static class TransportMethodsService
                 var name = Guid.NewGuid().ToString("N"); var folder = Contained(p.ProjectDirectory, Path.Combine(root, name)); Directory.CreateDirectory(folder); File.WriteAllBytes(Path.Combine(folder, "input.json"), bytes);
                 // Recording the worker hash ties the result to the exact executable that produced
                 // it.
-                Write(Path.Combine(folder, "manifest.json"), new { id = name, method, projectId = p.ProjectId, sourceRevision = p.Revision, requestedAtUtc = DateTimeOffset.UtcNow, inputSha256 = hash, sourcePath = Path.GetRelativePath(p.ProjectDirectory, path), workerSha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(worker))).ToLowerInvariant() });
+                Write(Path.Combine(folder, "manifest.json"), new { id = name, method, projectId = p.ProjectId, sourceRevision = p.Revision, createdUtc = DateTimeOffset.UtcNow, inputSha256 = hash, inputPath = Path.GetRelativePath(p.ProjectDirectory, path), workerSha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(worker))).ToLowerInvariant() });
                 // Marked running before the process starts. If the start fails, the next line
                 // overwrites it with failed.
                 Write(Path.Combine(folder, "status.json"), new { state = "running", published = false });
