@@ -18,6 +18,8 @@ internal sealed partial class MainWindow
             "show_hydraulic_studio" => ShowResultsStudioAsync(arguments, "hydraulic"),
             "show_flood_studio" => ShowResultsStudioAsync(arguments, "flood"),
             "results_present" => PresentResultsAsync(arguments),
+            // The capture of Results Studio's own analysis, whose producer MainWindow leaves to the default.
+            "results_analysis" => DesktopCommandRouter.LiveResultsAnalysisAsync(),
             "saved_dynamic_catalog" => ResultsStore.DispatchAsync(ProjectPath(arguments), "within_day_catalog", arguments),
             "saved_dynamic_rename" => ResultsStore.DispatchAsync(ProjectPath(arguments), "within_day_rename", arguments),
             "saved_dynamic_launch" => LaunchSavedDynamicAsync(arguments),

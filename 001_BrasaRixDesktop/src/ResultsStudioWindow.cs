@@ -159,8 +159,7 @@ sealed class ResultsStudioWindow : LabWindow
         this.locate=locate;
         // The default producer returns a timestamp with null arcs and turns, so the analysis
         // command still answers.
-        this.analysis=analysis??(()=>Task.FromResult(SerializeToElement(new
-            {generated=DateTime.UtcNow.ToString("O"),arcs=(object)null,turns=(object)null})));
+        this.analysis=analysis??DesktopCommandRouter.LiveResultsAnalysisAsync;
         Title=environmental?"Emission Environment":"Results Studio · BrasaRix"; Width=1320; Height=880; MinWidth=780; MinHeight=580;
         if(calendarMultimodal) Title="BrasaRix Calendar Multimodal";
         if(worksites) Title="Cantieri e fasi costruttive · BrasaRix";
