@@ -86,7 +86,7 @@ def emissions(r):
         if not factors:
             raise ValueError("The fleet profile needs grams per vehicle-km by pollutant.")
         hours = float(a.get("periodSeconds", 3600)) / 3600
-        for arc in a.get("arcs") or a.get("roads") or []:
+        for arc in a.get("roadArcs") or []:
             road = roads.get(arc.get("elementId")) or roads.get(arc.get("id"))
             if not road:
                 continue
@@ -121,7 +121,7 @@ def increments(roads, flows, wind, mixing):
         out.append({"linkId": g["linkId"], "microgramsPerM3": rate / 3600 / max(wind, 0.5) / max(g["widthM"], 1) / mixing * 1e6 * canyon, "aspectRatio": g.get("aspectRatio", 0)})
     return out
 
-def dispersion(r, folder, flows, label=None, template=None, method=None, pollutant=None):
+def dispersion(r, folder, flows, label=None, template=None, method=None, pollutant=None, rate=None):
     roads = geometry(r.get("runPath") or r["geometryPath"])
     wind, mixing = float(r.get("windSpeed", 2.0)), float(r.get("mixingHeight", 20.0))
     records = increments(roads, flows, wind, mixing)
@@ -132,7 +132,7 @@ def dispersion(r, folder, flows, label=None, template=None, method=None, polluta
     # The catalogue lists dispersion runs by this kind.
     manifest = {"kind": "dispersion_reference", "runId": os.path.basename(os.path.normpath(folder)), "projectId": base["projectId"], "geometryRunId": os.path.basename(os.path.normpath(run)), "sourceRevision": base["sourceRevision"], "terrainRunId": base["terrainRunId"],
                 "createdUtc": now(), "label": label, "template": template, "windSpeed": wind, "mixingHeight": mixing,
-                "method": method or "street-canyon screening increment", "model": "street-canyon screening increment", "windMethod": "single planning wind speed", "pollutant": pollutant, "roads": len(records)}
+                "method": method or "street-canyon screening increment", "model": "street-canyon screening increment", "windMethod": "single planning wind speed", "pollutant": pollutant, "gramsPerVehicleKm": rate, "roads": len(records)}
     write(os.path.join(folder, "prepared.json"), manifest)
     return {**manifest, "maximum": max((x["microgramsPerM3"] for x in records), default=0)}
 
@@ -145,23 +145,25 @@ def handle(r):
     if command == "dispersion":
         # Road emission rates come from a named emissions file of this geometry run, else none.
         # The method and pollutant come from the chosen scenario file, when one is given.
-        flows, scenario = {}, json.load(open(r["scenarioPath"])) if r.get("scenarioPath") else {}
+        # The grams per vehicle-km the ledger implies are recorded for the traffic analyses on this reference.
+        flows, scenario, vkm = {}, json.load(open(r["scenarioPath"])) if r.get("scenarioPath") else {}, 0.0
         if r.get("emissionPath"):
             for x in json.load(open(r["emissionPath"]))["records"]:
                 if scenario.get("pollutant") in (None, x["pollutant"]):
                     flows[x["linkId"]] = flows.get(x["linkId"], 0) + x["grams"]
-        return dispersion(r, r["outputPath"], flows, method=scenario.get("method"), pollutant=scenario.get("pollutant"))
+                    vkm += x["vehicleKm"]
+        return dispersion(r, r["outputPath"], flows, method=scenario.get("method"), pollutant=scenario.get("pollutant"), rate=sum(flows.values()) / vkm if vkm else None)
     if command == "planning_analysis":
         a = r["assignment"]; hours = float(a.get("periodSeconds", 3600)) / 3600
         roads = {g["linkId"]: g for g in geometry(r["geometryPath"])}
-        factor = float(json.load(open(os.path.join(r["templatePath"], "manifest.json"))).get("gramsPerVehicleKm", 0.3))
+        factor = float(json.load(open(os.path.join(r["templatePath"], "manifest.json"))).get("gramsPerVehicleKm") or 0.3)
         flows = {}
-        for arc in a.get("arcs") or []:
+        for arc in a.get("roadArcs") or []:
             road = roads.get(arc.get("elementId")) or roads.get(arc.get("id"))
             if road:
                 flows[road["linkId"]] = flows.get(road["linkId"], 0) + float(arc["flowVehiclesPerHour"]) * road["lengthM"] / 1000 * factor
         template = json.load(open(os.path.join(r["templatePath"], "manifest.json")))
-        return dispersion({"geometryPath": r["geometryPath"]}, r["folderPath"], flows, r.get("label"), os.path.basename(r["templatePath"]), template.get("method"), template.get("pollutant"))
+        return dispersion({"geometryPath": r["geometryPath"]}, r["folderPath"], flows, r.get("label"), os.path.basename(r["templatePath"]), template.get("method"), template.get("pollutant"), factor)
     if command == "dispersion_view":
         records = json.load(open(os.path.join(r["dispersionPath"], "results.json")))["records"]
         offset, limit = int(r.get("offset", 0)), int(r.get("limit", 500))
