@@ -69,7 +69,7 @@ public sealed class AssignmentTests
         await Assert.ThrowsAsync<ArgumentException>(() => AssignmentNativeCommands.DispatchAsync("assignment_unknown", Json(new { })));
     }
 
-    static string AssignmentWorker
+    internal static string AssignmentWorker
     {
         get
         {

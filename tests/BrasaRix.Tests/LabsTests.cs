@@ -82,7 +82,7 @@ public sealed class LabsTests
         Assert.Throws<InvalidDataException>(() => SignalSupplyStore_GPT.Read_GPT(path));
     }
 
-    static string Python() => (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
+    internal static string Python() => (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
         .Select(d => Path.Combine(d, "python3")).First(File.Exists);
 
     [Fact]
@@ -112,7 +112,7 @@ public sealed class LabsTests
     static string Node() => (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
         .Select(d => Path.Combine(d, "node")).First(File.Exists);
 
-    static async Task With(Dictionary<string, string> settings, Func<Task> body)
+    internal static async Task With(Dictionary<string, string> settings, Func<Task> body)
     {
         var previous = settings.Keys.ToDictionary(k => k, Environment.GetEnvironmentVariable);
         foreach (var (k, v) in settings) Environment.SetEnvironmentVariable(k, v);
@@ -405,7 +405,7 @@ public sealed class LabsTests
         return DesktopCommandRouter.DispatchAsync(command, JsonSerializer.SerializeToElement(request), null);
     }
 
-    static async Task<JsonElement> Finished(Func<Task<JsonElement>> poll)
+    internal static async Task<JsonElement> Finished(Func<Task<JsonElement>> poll)
     {
         JsonElement state;
         do { await Task.Delay(20); state = await poll(); }
@@ -415,7 +415,7 @@ public sealed class LabsTests
     }
 
     // A measured ground under the source project, then its urban geometry; returns the geometry run.
-    static async Task<string> UrbanGeometry(BrasaRixProjectSnapshot project)
+    internal static async Task<string> UrbanGeometry(BrasaRixProjectSnapshot project)
     {
         string source = Path.Combine(Temp(), "source"), terrain = Guid.NewGuid().ToString("N");
         Directory.CreateDirectory(source);

@@ -408,7 +408,7 @@ public sealed class TransitTests
         return (runId, hash);
     }
 
-    private static async Task WithTransitWorker(Func<Task> run)
+    internal static async Task WithTransitWorker(Func<Task> run)
     {
         string? saved = Environment.GetEnvironmentVariable("BRASARIX_TRANSIT_HYPERPATH_WORKER");
         Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_HYPERPATH_WORKER", TransitWorker);
