@@ -65,9 +65,9 @@ internal sealed class ActivityDemandWindow : LabWindow
         Action("Apri scenario selezionato", async () =>
         {
             if (savedScenarios.SelectedValue is not string path) return;
-            var scenario = await ReadDemandAsync("activity_demand_scenario", new { path });
+            var scenario = await ReadDemandAsync("activity_demand_scenario", new { inputPath = path });
             input.Text = ActivityDemandService.Contained(projectPath,
-                Path.GetFullPath(scenario.GetProperty("inputPath").GetString()!, projectPath));
+                Path.GetFullPath(scenario.GetProperty("scenarioPath").GetString()!, projectPath));
             PresentDescriptor(scenario);
         });
         scenarios.Children.Add(scenarioDetails);
@@ -89,7 +89,7 @@ internal sealed class ActivityDemandWindow : LabWindow
             if (catalogueBusy || savedScenarios.SelectedValue is not string path) return;
             await ReadCatalogueAsync(async () =>
             {
-                var scenario = await ReadDemandAsync("activity_demand_scenario", new { path });
+                var scenario = await ReadDemandAsync("activity_demand_scenario", new { inputPath = path });
                 PresentDescriptor(scenario);
             });
         };
@@ -98,7 +98,7 @@ internal sealed class ActivityDemandWindow : LabWindow
             if (catalogueBusy || savedDemandRuns.SelectedValue is not string id) return;
             await ReadCatalogueAsync(async () =>
             {
-                var result = await ReadDemandAsync("activity_demand_result", new { id });
+                var result = await ReadDemandAsync("activity_demand_result", new { runId = id });
                 PresentAggregate(result);
             });
         };
@@ -152,8 +152,8 @@ internal sealed class ActivityDemandWindow : LabWindow
     async Task LoadCatalogueAsync()
     {
         var catalogue = await ReadDemandAsync("activity_demand_catalog", new { offset = catalogueOffset });
-        scenarioCount = catalogue.GetProperty("scenarioCount").GetInt32();
-        demandRunCount = catalogue.GetProperty("runCount").GetInt32();
+        scenarioCount = catalogue.GetProperty("totalScenarios").GetInt32();
+        demandRunCount = catalogue.GetProperty("totalRuns").GetInt32();
         // The selected value is the raw inputPath. Only the label carries the stale-revision
         // suffix.
         savedScenarios.ItemsSource = catalogue.GetProperty("scenarios").EnumerateArray()

@@ -74,6 +74,16 @@ internal sealed class DesktopWorkspaces
         return JsonSerializer.SerializeToElement(new { ok = true, sessionId = id, action, closed = session.Closed });
     }
 
+    /// <summary>Asks each open workspace's close checks in turn; false as soon as one refuses.</summary>
+    internal async Task<bool> RequestCloseAllAsync()
+    {
+        Session[] open;
+        lock (gate) open = sessions.Values.Where(session => !session.Closed).ToArray();
+        foreach (var session in open)
+            if (!await session.Controller.RequestClose()) return false;
+        return true;
+    }
+
     internal JsonElement CloseStatus(string id)
     {
         var session = Find(id);

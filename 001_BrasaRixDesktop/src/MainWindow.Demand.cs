@@ -31,7 +31,8 @@ internal sealed partial class MainWindow
         var projectPath = ProjectPath(arguments);
         var page = arguments.TryGetProperty("page", out var value) && value.ValueKind == JsonValueKind.String ? value.GetString()! : "components";
         var window = new DemandModelWindow(projectPath, browser.CoreWebView2.Environment,
-            showMatrix: matrix => Task.FromResult(ShowMatrixStudio(projectPath)), page: page);
+            showMatrix: matrix => Task.FromResult(ShowMatrixStudio(projectPath)), page: page,
+            showProfile: profile => Task.FromResult(ShowDemandModel(JsonSerializer.SerializeToElement(new { projectPath, page = "profiles" }))));
         return OpenWorkspace("demand-" + page, window, projectPath);
     }
 

@@ -121,7 +121,8 @@ internal sealed partial class MainWindow
 
     /// <summary>
     /// A close first asks the page for its workspace safety; only a positively clean workspace
-    /// closes at once, anything else (busy, unsaved, unknown or no answer) asks the user.
+    /// closes at once, anything else (busy, unsaved, unknown or no answer) asks the user. The open
+    /// workspaces are then asked to close through their own checks.
     /// </summary>
     partial void GuardClose(System.ComponentModel.CancelEventArgs e)
     {
@@ -157,6 +158,8 @@ internal sealed partial class MainWindow
                     if (saved.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.False) return;
                 }
             }
+            // The open studios and labs run their own close checks; one refusal keeps the main window open.
+            if (!await Workspaces.RequestCloseAllAsync()) return;
             closeApproved = true;
             Close();
         }

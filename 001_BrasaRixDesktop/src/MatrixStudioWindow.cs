@@ -685,14 +685,14 @@ internal sealed partial class MatrixStudioWindow : LabWindow
         {
             var args = JsonSerializer.SerializeToElement(new
             {
-                path = _projectPath,
-                projectId = snapshot.ProjectId,
-                revision = snapshot.Revision,
-                parentId = _newMatrix ? null : id,
-                id,
-                createIfMissing = !_newMatrix,
+                projectPath = _projectPath,
+                expectedProjectId = snapshot.ProjectId,
+                expectedRevision = snapshot.Revision,
+                sourceMatrixId = _newMatrix ? null : id,
+                newMatrixId = id,
+                replaceExisting = !_newMatrix,
                 name = ModelDemand.Text(snapshot.Matrices[id]!.AsObject(), "name", id),
-                cells = _matrixEdits.Select(p => new { origin = p.Key.Item1, destination = p.Key.Item2, value = p.Value }).ToArray()
+                cells = _matrixEdits.Select(p => new { originId = p.Key.Item1, destinationId = p.Key.Item2, value = p.Value }).ToArray()
             });
             var result = await Task.Run(() => ModelDemandCommands.DispatchAsync("demand_matrix_edit", args));
             // Uses committedRevision when the result has it, and revision otherwise.
@@ -821,15 +821,15 @@ internal sealed partial class MatrixStudioWindow : LabWindow
             var id = "matrix_" + Guid.NewGuid().ToString("N");
             var args = JsonSerializer.SerializeToElement(new
             {
-                path = _projectPath,
-                projectId = snapshot.ProjectId,
-                revision = snapshot.Revision,
-                sourceId,
-                id,
+                projectPath = _projectPath,
+                expectedProjectId = snapshot.ProjectId,
+                expectedRevision = snapshot.Revision,
+                sourceMatrixId = sourceId,
+                newMatrixId = id,
                 name = ModelDemand.Text(snapshot.Matrices[sourceId]!.AsObject(), "name", sourceId) + " · veh/h",
-                share = shareValue,
-                persons = personsValue,
-                hours = hoursValue
+                dailyPeakShare = shareValue,
+                personsPerCar = personsValue,
+                periodHours = hoursValue
             });
             var result = await Task.Run(() => ModelDemandCommands.DispatchAsync("demand_matrix_prepare", args));
             var revision = result.GetProperty("revision").GetInt64();

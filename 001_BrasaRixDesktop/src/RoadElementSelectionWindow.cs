@@ -199,8 +199,10 @@ internal sealed class RoadElementSelectionWindow : Window
  }
  void Notify(bool? active=null)
  {
-  // Nothing is sent unless the owner shows a WebView2 that is initialized.
-  if(host.Content is Microsoft.Web.WebView2.Wpf.WebView2{CoreWebView2:not null}view)
+  // Nothing is sent unless the owner shows a WebView2 that is initialized: its content, or the last
+  // child of the module header's panel, in its own window or docked.
+  var surface=LabWindow.Surface(host);
+  if(((surface as Panel)?.Children.OfType<Microsoft.Web.WebView2.Wpf.WebView2>().LastOrDefault()??surface as Microsoft.Web.WebView2.Wpf.WebView2) is {CoreWebView2:not null}view)
   {
    var payload=new JsonObject
    {

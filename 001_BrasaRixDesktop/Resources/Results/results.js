@@ -2,10 +2,11 @@
 // {requestId, command, arguments} and its replies {requestId, ok, result|error} settle them; the page
 // lists the saved results catalogue, pages a static run's map from the store and shows its KPIs and
 // convergence as tables, shows the saved dynamic, microscopic and day-to-day results, and answers the
-// window's own messages (results-present, demand-model-changed, basemap-changed, saved-dynamic-launch).
+// window's own messages (results-present, demand-model-changed, basemap-changed, saved-dynamic-launch,
+// road-element-mode). The open run's road elements are chosen in the window's selection window.
 globalThis.brasaRixResults = (() => {
   const bridge = globalThis.chrome?.webview, pending = new Map(), $ = id => document.getElementById(id);
-  let catalog = null;
+  let catalog = null, roadMode = null;
   const request = (command, args = {}) => new Promise((resolve, reject) => {
     if (!bridge) { reject(new Error('Results Studio opens inside BrasaRix.')); return; }
     const requestId = crypto.randomUUID();
@@ -20,6 +21,7 @@ globalThis.brasaRixResults = (() => {
     return row;
   }));
   const button = (text, action) => Object.assign(document.createElement('button'), { textContent: text, onclick: action });
+  const report = error => brasaRixActivityStatus.report(error.message);
 
   async function loadCatalog() {
     catalog = await request('catalog');
@@ -38,6 +40,11 @@ globalThis.brasaRixResults = (() => {
     }
     globalThis.brasaRixStaticResults.runId = runId;
     brasaRixTrafficMap.draw($('map'), features, f => f.properties.flow);
+    // While the selection window picks on the map (road-element-mode), a click on an arc picks it.
+    d3.select($('map')).selectAll('path').on('click', (_, feature) => {
+      if (roadMode?.active) request('road_elements_pick', { ...roadMode.context, ordinal: feature.properties.ordinal }).catch(report);
+    });
+    $('road-elements').disabled = false;
     const kpis = await request('network_performance', { runId, ...identity() });
     rows('kpis', Object.entries(kpis).filter(([, value]) => value === null || typeof value !== 'object'), ([key, value]) => [key, String(value)]);
     const convergence = await request('convergence', { runId });
@@ -77,14 +84,16 @@ globalThis.brasaRixResults = (() => {
     bridge.postMessage({ requestId, command: 'results_present_reply', arguments: reply });
   }
 
-  // saved_dynamic_launch: the page starts the named within-day definition; the window sees the start
-  // in this within_day_run and its end in the reply.
+  // saved_dynamic_launch: the page starts the named within-day definition on the static run it was
+  // built on (from the catalogue); the window sees the start in this within_day_run and its end in the reply.
   function launch(args) {
     if (typeof args.definitionId !== 'string' || !Number.isInteger(args.version)) {
       bridge.postMessage({ requestId: crypto.randomUUID(), command: 'saved_dynamic_rejected', arguments: { requestId: args.requestId, message: 'The launch names no within-day definition and version.' } });
       return;
     }
-    request('within_day_run', { id: args.definitionId, version: args.version, ...identity() })
+    request('within_day_catalog', identity())
+      .then(saved => request('within_day_run', { id: args.definitionId, version: args.version, ...identity(),
+        sourceStaticRunId: saved.definitions.find(definition => definition.id === args.definitionId)?.sourceStaticRunId }))
       .then(() => showView('dynamic')).catch(error => brasaRixActivityStatus.report(error.message));
   }
 
@@ -94,6 +103,7 @@ globalThis.brasaRixResults = (() => {
     else if (message?.type === 'demand-model-changed') loadCatalog().catch(error => brasaRixActivityStatus.report(error.message));
     else if (message?.type === 'basemap-changed') globalThis.brasaRixBasemap = { provider: message.provider, tileId: message.tileId };
     else if (message?.type === 'saved-dynamic-launch') launch(message.arguments);
+    else if (message?.type === 'road-element-mode') { roadMode = message; $('road-element-details').disabled = !message.selectionId; }
     else if (message && 'ok' in message && pending.has(message.requestId)) {
       const { resolve, reject } = pending.get(message.requestId);
       pending.delete(message.requestId);
@@ -101,7 +111,12 @@ globalThis.brasaRixResults = (() => {
       if (message.ok) resolve(message.result); else reject(new Error(message.error));
     }
   });
+  // Road elements of the open run: its selection window, and the details of the selection it saved.
+  document.addEventListener('DOMContentLoaded', () => {
+    $('road-elements').onclick = () => request('road_elements_open', { method: 'static', runId: globalThis.brasaRixStaticResults.runId, ...identity() }).catch(report);
+    $('road-element-details').onclick = () => request('road_elements_details_open', { ...roadMode.context, selectionId: roadMode.selectionId }).catch(report);
+  }, { once: true });
   globalThis.brasaRixStaticResults = { request, runId: null };
   globalThis.brasaRixExampleBusy = () => pending.size > 0;
-  return { request, loadCatalog, openRun, showView, present };
+  return { request, identity, runs: () => catalog?.runs ?? [], loadCatalog, openRun, showView, present };
 })();
