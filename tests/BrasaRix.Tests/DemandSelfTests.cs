@@ -35,13 +35,11 @@ public sealed class DemandSelfTests
     [Fact]
     public Task DemandComponentRoutingReviewSelfTestPasses() => DemandComponentRoutingReviewTests.RunAsync(Folder());
 
-    private static async Task WithActivityRuntime(Func<Task> run)
+    internal static async Task WithActivityRuntime(Func<Task> run)
     {
-        // The workflow stand-in loads its demand itself, so it is also the macro engine the loop names.
         var settings = new Dictionary<string, string?>
         {
             ["BRASARIX_ACTIVITY_NODE"] = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator).Select(d => Path.Combine(d, "node")).First(File.Exists),
-            ["BRASARIX_ACTIVITY_MACRO_WORKER"] = Path.Combine(AppContext.BaseDirectory, "ActivityDemandRuntime", "native_workflow.py"),
         };
         var previous = settings.Keys.ToDictionary(k => k, Environment.GetEnvironmentVariable);
         try

@@ -11,7 +11,7 @@ public sealed class StartTests
     private static JsonElement Json(object value) => JsonSerializer.SerializeToElement(value);
 
     /// <summary>Stands in for the main window: records what the routing hands to it.</summary>
-    private sealed class RecordingShell : IDesktopShell
+    internal sealed class RecordingShell : IDesktopShell
     {
         internal readonly List<(string Command, JsonElement Arguments)> Calls = [];
         public DesktopWorkspaces Workspaces { get; } = new();

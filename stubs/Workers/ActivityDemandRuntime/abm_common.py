@@ -35,25 +35,28 @@ def project_state(project):
 
 def road_supply(project):
     """The project's road network: node points (from the spatial index) and directed links with
-    their length in km (stored, else between their end nodes) and speed in km/h (default 50)."""
+    their length in km (stored, else between their end nodes), speed in km/h (default 50) and
+    capacity in vehicles an hour (default 1800)."""
     with sqlite3.connect("file:" + os.path.join(project, "project.sqlite") + "?mode=ro", uri=True) as db:
         boxes = {(c, i): (x0, y0, x1, y1) for c, i, x0, x1, y0, y1 in db.execute(
             "SELECT s.collection_name,s.internal_id,r.min_x,r.max_x,r.min_y,r.max_y FROM spatial_entities s "
             "JOIN spatial_index r ON r.spatial_id=s.spatial_id WHERE s.collection_name IN ('nodes','links')")}
         nodes = {element: ((b[0] + b[2]) / 2, (b[1] + b[3]) / 2) for internal, element in
                  db.execute("SELECT internal_id,COALESCE(element_id,internal_id) FROM nodes") for b in [boxes.get(("nodes", internal))] if b}
-        rows = db.execute("SELECT internal_id,json,tail,head,leng,sped FROM links ORDER BY ordinal").fetchall()
+        rows = db.execute("SELECT internal_id,json,tail,head,leng,sped,capa FROM links ORDER BY ordinal").fetchall()
     links = []
-    for internal, text, tail, head, length, speed in rows:
+    for internal, text, tail, head, length, speed, capacity in rows:
         properties = (json.loads(text).get("properties") or {}) if text else {}
         a = str(tail if tail is not None else properties.get("from_node_id", properties.get("from_node")))
         b = str(head if head is not None else properties.get("to_node_id", properties.get("to_node")))
         speed = speed if isinstance(speed, (int, float)) and speed > 0 else properties.get("speed")
         speed = float(speed) if isinstance(speed, (int, float)) and speed > 0 else 50.0
+        capacity = capacity if isinstance(capacity, (int, float)) and capacity > 0 else properties.get("capacity")
+        capacity = float(capacity) if isinstance(capacity, (int, float)) and capacity > 0 else 1800.0
         if not isinstance(length, (int, float)) or length <= 0:
             length = distance_km(nodes[a], nodes[b]) if a in nodes and b in nodes else None
         if length is not None:
-            links.append({"id": internal, "from": a, "to": b, "km": float(length), "kmh": speed, "box": boxes.get(("links", internal))})
+            links.append({"id": internal, "from": a, "to": b, "km": float(length), "kmh": speed, "capacity": capacity, "box": boxes.get(("links", internal))})
     return nodes, links
 
 

@@ -1,9 +1,10 @@
 """Stand-in for the activity-demand workflow runtime (ActivityDemandWorkflow): prepares a scenario
 from the project's zones, with zone-to-zone minutes over the project's road network where it joins
 every zone's node (travel_time_source "external_skims", else "straight_line"), and runs the outer
-demand/cost loop as a damped fixed point on the links of the assignment area (the whole network when
-no bbox is given). Declared budget of the macro loop: links x zones x iterations <= 10000 link
-evaluations; a larger run is refused with exit code 1.
+demand/cost loop as a damped fixed point whose assignment step, on the links of the assignment area
+(the whole network when no bbox is given), is the macro worker the request names. Declared budget of
+the macro loop: links x zones x iterations <= 10000 link evaluations; a larger run is refused with
+exit code 1.
 
 usage: native_workflow.py REQUEST.json OUTPUT.json
 """
@@ -11,6 +12,7 @@ import json
 import math
 import os
 import shutil
+import subprocess
 import sys
 
 from abm_common import departures, project_state, publication, read_json, road_supply, sha256, skims, write_json, zone_persons, zone_point
@@ -66,43 +68,56 @@ def loop(request, output):
                          f"({work} link evaluations) exceeds declared budget of {LINK_EVALUATION_BUDGET}; choose an assignment area")
     print(json.dumps({"stage": "assignment"}), flush=True)
     folder = os.path.dirname(output)
-    # Outer loop: the demand of the scenario is loaded on zone-to-zone paths whose free minutes are
-    # the network skims of the assignment area (the scenario's skims, else straight lines at 50
-    # km/h, where the area does not join the zones) and follow a BPR curve; each iteration moves the
-    # flows towards the demand (the first step is whole, later ones damped by the relaxation) and
-    # reports the largest undamped change of the zone-to-zone minutes. It stops below 0.01 minutes
-    # or at the iteration limit.
-    zones = {z["id"]: z for z in snapshot["zones"]}
-    free_minutes = skims(snapshot["zones"], links) or snapshot.get("skims")
-    demand = {}
-    for row in departures(snapshot["zones"], snapshot["controls"]["teleworkShare"], snapshot.get("skims")):
-        key = (row["origin_zone"], row["destination_zone"])
-        demand[key] = demand.get(key, 0) + row["volume"]
+    # Outer loop: each iteration hands the car trips of the current demand to the macro worker
+    # (the request's assignment program), which loads them on the links of the assignment area and
+    # answers the loaded zone-to-zone minutes (straight lines at 50 km/h where the area does not
+    # join two zones). The day the scenario's rules give at those minutes is the target the demand
+    # moves towards by the relaxation. Each iteration reports the largest change of the minutes
+    # since the last loading (the first against the scenario's skims); the loop stops below 0.01
+    # minutes or at the iteration limit, and the demand loaded last is the final demand.
+    zones = snapshot["zones"]
 
-    def minutes(key, flow):
-        a, b = zones[key[0]], zones[key[1]]
-        free = free_minutes[key[0]][key[1]] if free_minutes else max(math.hypot(a["x"] - b["x"], a["y"] - b["y"]) * 111.0 / 50.0 * 60.0, 0.5)
-        return free * (1 + 0.15 * (flow / 1800.0) ** 4)
+    def matrix(minutes):
+        return {a["id"]: {b["id"]: minutes[a["id"]][b["id"]] if b["id"] in minutes.get(a["id"], {}) else
+                          max(math.hypot(a["x"] - b["x"], a["y"] - b["y"]) * 111.0 / 50.0 * 60.0, 0.5) for b in zones if b is not a} for a in zones}
 
-    flows = {key: 0.0 for key in demand}
-    costs = {key: minutes(key, 0.0) for key in demand}
+    def day(minutes):
+        return {(r["origin_zone"], r["destination_zone"], r["mode"], r["start_min"], r["unit"]): r["volume"]
+                for r in departures(zones, snapshot["controls"]["teleworkShare"], minutes)}
+
+    demand, costs = day(snapshot.get("skims")), matrix(snapshot.get("skims") or {})
     gap, iterations, history = math.inf, 0, []
     while iterations < controls["maxIterations"]:
-        step = 1.0 if iterations == 0 else controls["relaxation"]
         iterations += 1
-        flows = {key: flows[key] + step * (demand[key] - flows[key]) for key in demand}
-        loaded = {key: minutes(key, flows[key]) for key in demand}
-        gap = max((abs(loaded[key] - costs[key]) for key in demand), default=0.0)
+        cars = {}
+        for (origin, destination, mode, _, _), volume in demand.items():
+            if mode == "car":
+                cars[(origin, destination)] = cars.get((origin, destination), 0.0) + volume
+        step = os.path.join(folder, "loop", f"assignment_{iterations:03d}")
+        write_json(os.path.join(step, "request.json"), {
+            "links": [{key: link[key] for key in ("from", "to", "km", "kmh", "capacity")} for link in links],
+            "zones": [{"id": z["id"], "node": z["node"]} for z in zones],
+            "demand": [{"origin": o, "destination": d, "vehicles": v} for (o, d), v in sorted(cars.items()) if v > 0]})
+        run = subprocess.run([request["assignment"], os.path.join(step, "request.json"), os.path.join(step, "result.json")],
+                             capture_output=True, text=True)
+        if run.returncode != 0:
+            raise SystemExit("macro assignment failed: " + (run.stderr or run.stdout).strip())
+        assigned = read_json(os.path.join(step, "result.json"))
+        loaded = matrix(assigned["minutes"])
+        gap = max((abs(loaded[a][b] - costs[a][b]) for a in loaded for b in loaded[a]), default=0.0)
         costs = loaded
-        history.append({"iteration": iterations, "max_undamped_skim_gap_min": gap, "inner_status": "converged"})
+        history.append({"iteration": iterations, "max_undamped_skim_gap_min": gap, "inner_status": assigned["status"]})
         print(json.dumps(history[-1]), flush=True)
         if gap < 0.01:
             break
+        target = day(loaded)
+        demand = {key: demand.get(key, 0.0) + controls["relaxation"] * (target.get(key, 0.0) - demand.get(key, 0.0)) for key in demand.keys() | target.keys()}
     converged = gap < 0.01
     final = os.path.join(folder, "final")
     os.makedirs(final, exist_ok=True)
     shutil.copyfile(request["inputSnapshot"], os.path.join(final, "input_snapshot.json"))
-    rows = departures(snapshot["zones"], snapshot["controls"]["teleworkShare"], snapshot.get("skims"))
+    rows = [{"origin_zone": o, "destination_zone": d, "mode": mode, "start_min": start, "end_min": start + 5, "unit": unit, "volume": math.floor(volume + 0.5)}
+            for (o, d, mode, start, unit), volume in sorted(demand.items()) if volume >= 0.5]
     write_json(os.path.join(final, "result.json"), publication(project_id, revision, [z["id"] for z in snapshot["zones"]], rows,
                                                                sha256(request["inputSnapshot"]), 1, {}))
     summary = {"status": "Converged" if converged else "IterationLimit", "converged": converged, "iterations": iterations, "history": history}
