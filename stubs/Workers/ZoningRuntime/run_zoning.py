@@ -3,9 +3,15 @@
 #   python -B run_zoning.py resolve-administrative-area <request.input.json> <request.output.json>
 # "build" partitions the staged study-area input by recursive coordinate bisection of its network nodes (or of the
 # boundary's extent when there are none) into settings.targetZones zones, groups them into settings.coarseZones
-# coarse zones, and reports balance figures. "resolve-administrative-area" resolves only a custom footprint: this
-# stand-in carries no administrative boundary registry.
+# coarse zones, and reports balance figures. "resolve-administrative-area" answers a custom footprint as it is, and
+# otherwise the municipalities whose boundary entries match every code of the selection ({country, nuts2, nuts3, istat}:
+# a property of the same name or with "_code" added, a code such as IT_058117 also matching 058117). The entries are
+# the GeoJSON features listed under "municipalities" in administrative-registry-2026.json, the provider-*.json files
+# (whose "country" their features inherit) and the .json files of the request's sourceDirectory; the shipped files
+# list none, as the boundary data is not part of this repository.
+import glob
 import json
+import os
 import sys
 
 
@@ -89,13 +95,57 @@ def build(data):
             "coarseZones": {"type": "FeatureCollection", "features": coarse_zones}}
 
 
+def registry(request):
+    # Yields (file, properties, geometry) for each boundary entry of the runtime's files and the source directory.
+    here = os.path.dirname(os.path.abspath(__file__))
+    files = [os.path.join(here, "administrative-registry-2026.json")] + sorted(glob.glob(os.path.join(here, "provider-*.json")))
+    directory = request.get("sourceDirectory")
+    if directory and os.path.isdir(directory):
+        files += sorted(f for f in glob.glob(os.path.join(directory, "*.json")) if not f.endswith((".input.json", ".output.json")))
+    for file in files:
+        try:
+            with open(file, encoding="utf-8") as handle:
+                data = json.load(handle)
+        except ValueError:
+            continue
+        if not isinstance(data, dict):
+            continue
+        for entry in data.get("municipalities") or []:
+            properties = dict(entry.get("properties") or {})
+            if data.get("country"):
+                properties.setdefault("country", data["country"])
+            if entry.get("geometry"):
+                yield file, properties, entry["geometry"]
+
+
+def matches(selection, properties):
+    for key, value in selection.items():
+        found = properties.get(key, properties.get(key + "_code"))
+        if found is None or str(found) not in (value, value.split("_", 1)[-1]):
+            return False
+    return True
+
+
 def resolve(request):
     custom = request.get("custom")
-    if not custom:
-        return {"ok": False, "error": "No administrative boundary registry is installed; choose a custom study area."}
-    return {"ok": True, "selection": request.get("selection"),
-            "municipalities": {"type": "FeatureCollection", "features": [{"type": "Feature", "geometry": custom["geometry"], "properties": {"source": "custom"}}]},
-            "provenance": {"registry": None, "custom": custom.get("provenance")}}
+    if custom:
+        return {"ok": True, "selection": request.get("selection"),
+                "municipalities": {"type": "FeatureCollection", "features": [{"type": "Feature", "geometry": custom["geometry"], "properties": {"source": "custom"}}]},
+                "provenance": {"registry": None, "custom": custom.get("provenance")}}
+    selection = request.get("selection") or {}
+    features, seen, used = [], set(), set()
+    for file, properties, geometry in registry(request):
+        code = properties.get("istat_code") or properties.get("code") or properties.get("id")
+        if not matches(selection, properties) or (code is not None and (properties.get("country"), code) in seen):
+            continue
+        seen.add((properties.get("country"), code))
+        used.add(file)
+        features.append({"type": "Feature", "geometry": geometry, "properties": properties})
+    if not features:
+        return {"ok": False, "error": "No administrative boundary matches the selection " + json.dumps(selection, sort_keys=True) + "."}
+    return {"ok": True, "selection": selection,
+            "municipalities": {"type": "FeatureCollection", "features": features},
+            "provenance": {"registry": sorted(used), "municipalities": len(features)}}
 
 
 def main():
