@@ -172,7 +172,7 @@ internal static class ElasticPage
             // Every prepare writes a new compiled input and a new draft file; earlier files are
             // left in place.
             var draft = await Save(path, ".elastic.json", input);
-            return J(new { inputPath = relative, inputSha256 = prepared.GetProperty("inputSha256"), available = prepared.GetProperty("available"), draftPath = draft, nodeCount = input["nodes"]!.AsArray().Count });
+            return J(new { inputPath = relative, inputSha256 = prepared.GetProperty("inputSha256"), available = prepared.GetProperty("workerReady"), draftPath = draft, nodeCount = input["nodes"]!.AsArray().Count });
         }
         if (op is "start" or "job" or "cancel" or "result")
         {

@@ -3,14 +3,22 @@
 // It reads the run's manifest.json and the project's road links and source assignment, and writes
 // status.json, results.bin (the MSDAY001 day archive CalendarResultArchive reads) and series.json.
 // The source assignment's arc flows are split into paths between the nodes where flow enters and
-// leaves; each day scales them by the active demand event, and a path over a closed arc is forced
-// onto the quickest open route between its ends (free-flow times), or is unserved if none is left. Times
-// follow a BPR curve (0.15, 4) on the day's capacity; a bus-priority arc gives buses the free-flow
-// time times the event's bus factor. A multimodal calendar replaces the source flows by its person
-// population: each OD row takes the road (quickest open route) or the reviewed transit service
-// (access, half the headway, segment seconds, egress), choosing by a logit on generalised seconds
-// on the day before the calendar and moving towards that choice by the mode-change rate each day;
-// people whose mode is closed are forced to the other one, or unserved.
+// leaves; each day scales them by the active demand event. Road times are perceived from day to
+// day: the day before the calendar gives them, then each day moves them towards the experienced
+// time by DayLearn. Flow on a route over a closed arc is forced onto the quickest open route
+// between its ends (perceived times), or stays unserved while none is left; of the rest, a
+// DayChange share of each route's flow chooses again between its route and the quickest open one
+// by a logit on perceived seconds with Teta as its scale (0: the quicker surely), and what moves
+// is counted as voluntary. Routes are kept from day to day. Times follow a BPR curve (0.15, 4) on
+// the day's capacity; a bus-priority arc gives buses the free-flow time times the event's bus
+// factor. A multimodal calendar replaces the source flows by its person population: each OD row
+// takes the road (quickest open route) or the reviewed transit service (access, half the headway,
+// segment seconds, egress), choosing by a logit on perceived generalised seconds (learnt by the
+// mode-learning rate from the day before the calendar) and moving towards that choice by the
+// mode-change rate each day, what moves being voluntary; people whose mode is closed are forced to
+// the other one, or unserved. Its day summary gives the person ledger in cars at the calendar's
+// occupancy, with the ledger by OD row and the passengers on each running pattern segment.
+// `--multimodal <input> <result>` runs the elastic loop (ElasticLoop.cs).
 using System.Globalization;
 using System.IO.Compression;
 using System.Text;
@@ -18,7 +26,8 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
 
-if (args.Length != 3 || args[0] != "--run") { Console.Error.WriteLine("usage: --run <project> <run id>"); return 2; }
+if (args.Length == 3 && args[0] == "--multimodal") return ElasticLoop.Run(args[1], args[2]);
+if (args.Length != 3 || args[0] != "--run") { Console.Error.WriteLine("usage: --run <project> <run id> | --multimodal <input> <result>"); return 2; }
 string project = Path.GetFullPath(args[1]);
 string folder = Path.Combine(project, "scenarios", "calendar", args[2]);
 var web = new JsonSerializerOptions(JsonSerializerDefaults.Web);
@@ -78,6 +87,11 @@ try
     // A multimodal calendar replaces the source flows by its population, so only a road calendar splits them.
     var paths = modal is null ? Decompose(arcs) : [];
     if (modal is { Road: false }) arcs.Clear();
+    // Each path's flow over the routes it takes, as shares of its amount, and the perceived road times.
+    var routes = paths.Select(p => new List<(Arc[] Route, double Share)> { (p.Route, 1) }).ToArray();
+    var perceived = new Dictionary<Arc, double>();
+    double Perceived(Arc arc) => perceived.TryGetValue(arc, out var seconds) ? seconds : arc.Free ?? arc.Length ?? 1;
+    double dayLearn = scenario["dayLearn"]!.GetValue<double>(), dayChange = scenario["dayChange"]!.GetValue<double>(), teta = scenario["teta"]!.GetValue<double>();
     var days = new List<(int Day, object Metadata, byte[] Arcs)>();
     var series = new List<object>();
     for (int day = -1; day < total; day++)
@@ -87,21 +101,34 @@ try
         // Events apply from the first day; the state before it is the source equilibrium.
         var active = day < 0 ? [] : events.Where(e => e.Start <= date && (e.End is null || date < e.End)).ToArray();
         double multiplier = day < 0 && startsEmpty ? 0 : active.SingleOrDefault(e => e.Kind == "demand")?.Value ?? 1;
-        double forced = 0, unserved = 0;
+        double forced = 0, unserved = 0, voluntary = 0;
         var closedArcs = arcs.Where(arc => active.Any(e => e.Kind == "closure" && e.LinkId == arc.Id)).ToHashSet();
         var flows = new Dictionary<Arc, double>();
         var modalDay = modal?.Day(day, active, closedArcs, arcs, flows);
-        foreach (var (route, amount) in paths)
+        for (int p = 0; p < paths.Count; p++)
         {
-            double carried = amount * multiplier;
-            var used = route;
-            if (route.Any(closedArcs.Contains))
+            double carried = paths[p].Amount * multiplier;
+            string from = paths[p].Route[0].Tail, to = paths[p].Route[^1].Head;
+            var next = new List<(Arc[] Route, double Share)>();
+            foreach (var (route, share) in routes[p])
             {
-                forced += carried;
-                used = Routes.Quickest(arcs, route[0].Tail, route[^1].Head, closedArcs);
-                if (used is null) { unserved += carried; continue; }
+                var quickest = day < 0 ? route : Routes.Quickest(arcs, from, to, closedArcs, Perceived);
+                if (route.Any(closedArcs.Contains))
+                {
+                    forced += share * carried;
+                    if (quickest is null) unserved += share * carried;
+                    Move(next, quickest ?? route, share);
+                    continue;
+                }
+                quickest ??= route;
+                double gain = route.Sum(Perceived) - quickest.Sum(Perceived);
+                double moved = gain <= 1e-9 ? 0 : share * dayChange * (teta > 0 ? 1 / (1 + Math.Exp(-gain / teta)) : 1);
+                voluntary += moved * carried;
+                Move(next, route, share - moved); Move(next, quickest, moved);
             }
-            foreach (var arc in used) flows[arc] = flows.GetValueOrDefault(arc) + carried;
+            routes[p] = next;
+            foreach (var (route, share) in next)
+                if (!route.Any(closedArcs.Contains)) foreach (var arc in route) flows[arc] = flows.GetValueOrDefault(arc) + share * carried;
         }
         using var arcBytes = new MemoryStream();
         using (var writer = new BinaryWriter(arcBytes, Encoding.UTF8, true))
@@ -115,18 +142,19 @@ try
                 double? free = arc.Free;
                 double? time = closed || free is null ? null
                     : arc.Capacity is > 0 && capacityFactor > 0 ? free * (1 + 0.15 * Math.Pow(flow / (arc.Capacity.Value * capacityFactor), 4)) : free;
+                if (time is { } seconds) perceived[arc] = day < 0 || !perceived.TryGetValue(arc, out var known) ? seconds : known + dayLearn * (seconds - known);
                 double? bus = closed ? null : priority?.BusTimeFactor is { } factor && free is not null ? free * factor : time;
                 writer.Write(arc.Ordinal); writer.Write(flow); Nullable(writer, time); writer.Write(closed);
                 writer.Write(capacityFactor); writer.Write(1.0); Nullable(writer, bus); writer.Write(priority is not null);
             }
         double dayDemand = demand * multiplier;
-        object summary = new { date = date.ToString("yyyy-MM-dd"), demand = dayDemand, served = dayDemand - unserved, unserved, intrazonal = 0.0, forced, voluntary = 0.0 };
+        object summary = new { date = date.ToString("yyyy-MM-dd"), demand = dayDemand, served = dayDemand - unserved, unserved, intrazonal = 0.0, forced, voluntary };
         var diagnostics = new { converged = gap <= tolerance, relativeGap = gap, engine = "calendar stand-in: source paths, quickest open detour" };
         object metadata = new { fingerprint = manifest["fingerprint"]?.GetValue<string>(), summary, diagnostics };
         if (modalDay is { } m)
         {
-            summary = new { date = date.ToString("yyyy-MM-dd"), demand = m.RoadVehicles, served = m.RoadVehicles, unserved = 0.0, intrazonal = 0.0, forced = 0.0, voluntary = 0.0, modal = m.Summary };
-            metadata = new { fingerprint = manifest["fingerprint"]?.GetValue<string>(), summary, diagnostics, suspendedPatterns = m.Suspended, transitLoads = m.Loads };
+            summary = new { date = date.ToString("yyyy-MM-dd"), demand = m.RoadVehicles + m.Unserved, served = m.RoadVehicles, unserved = m.Unserved, intrazonal = 0.0, forced = m.Forced, voluntary = m.Voluntary, modal = m.Summary };
+            metadata = new { fingerprint = manifest["fingerprint"]?.GetValue<string>(), summary, diagnostics, modalOds = m.Ods, suspendedPatterns = m.Suspended, transitLoads = m.Loads };
         }
         days.Add((day, metadata, arcBytes.ToArray()));
         if (day >= 0) series.Add(summary);
@@ -170,6 +198,14 @@ static List<(Arc[] Route, double Amount)> Decompose(List<Arc> arcs)
     return paths;
 }
 
+// Adds a share of a path's flow to a route, joining it with the same route already taken.
+static void Move(List<(Arc[] Route, double Share)> routes, Arc[] route, double share)
+{
+    if (share <= 1e-12) return;
+    int i = routes.FindIndex(r => r.Route.SequenceEqual(route));
+    if (i < 0) routes.Add((route, share)); else routes[i] = (route, routes[i].Share + share);
+}
+
 static double? Number(SqliteDataReader reader, int i) => reader.IsDBNull(i) ? null : reader.GetDouble(i);
 
 static bool Exists(SqliteConnection db, string table)
@@ -206,8 +242,19 @@ static void WriteArchive(string path, List<(int Day, object Metadata, byte[] Arc
 
 static class Routes
 {
-    // The quickest route over open arcs by free-flow time, or null when the closures cut every route.
-    internal static Arc[]? Quickest(List<Arc> arcs, string from, string to, HashSet<Arc> closed)
+    // The quickest route over open arcs by the given seconds (free-flow time unless given), or null
+    // when the closures cut every route.
+    internal static Arc[]? Quickest(List<Arc> arcs, string from, string to, HashSet<Arc> closed, Func<Arc, double>? seconds = null)
+    {
+        var best = Tree(arcs, from, closed, seconds ?? (arc => arc.Free ?? arc.Length ?? 1));
+        if (!best.ContainsKey(to) || from == to) return null;
+        var route = new List<Arc>();
+        for (var node = to; best[node].Via is { } via; node = via.Tail) route.Insert(0, via);
+        return route.ToArray();
+    }
+
+    // The quickest routes from a node to every node it reaches over open arcs: seconds and the last arc.
+    internal static Dictionary<string, (double Seconds, Arc? Via)> Tree(List<Arc> arcs, string from, HashSet<Arc> closed, Func<Arc, double> cost)
     {
         var leaving = arcs.Where(a => !closed.Contains(a)).ToLookup(a => a.Tail);
         var best = new Dictionary<string, (double Seconds, Arc? Via)> { [from] = (0, null) };
@@ -218,29 +265,28 @@ static class Routes
             if (seconds > best[node].Seconds) continue;
             foreach (var arc in leaving[node])
             {
-                double reach = seconds + (arc.Free ?? arc.Length ?? 1);
+                double reach = seconds + cost(arc);
                 if (best.TryGetValue(arc.Head, out var known) && known.Seconds <= reach) continue;
                 best[arc.Head] = (reach, arc);
                 queue.Enqueue(arc.Head, reach);
             }
         }
-        if (!best.ContainsKey(to) || from == to) return null;
-        var route = new List<Arc>();
-        for (var node = to; best[node].Via is { } via; node = via.Tail) route.Insert(0, via);
-        return route.ToArray();
+        return best;
     }
 }
 
-sealed record ModalDay(object Summary, string[] Suspended, object[] Loads, double RoadVehicles);
+sealed record ModalDay(object Summary, string[] Suspended, object[] Loads, object[] Ods, double RoadVehicles, double Unserved, double Forced, double Voluntary);
 
 sealed class Modal
 {
     public bool Road { get; }
     readonly bool transit, choice, coupled;
     readonly string scope;
-    readonly double change, scale, roadConstant, transitConstant, roadWeight, perCar, waitingWeight, ridingWeight;
+    readonly double learn, change, scale, roadConstant, transitConstant, roadWeight, perCar, waitingWeight, ridingWeight;
     readonly (string Origin, string Destination, double Persons, double RoadShare)[] population;
     readonly double[] shares;
+    // Perceived generalised seconds of each OD row's road and transit, learnt day by day.
+    readonly double?[] perceivedRoad, perceivedTransit;
     readonly Dictionary<string, string> zoneNodes = [];
     readonly List<(string Id, string[] Stops, double Frequency, double[]? Seconds, string[] Links)> patterns = [];
     readonly List<(string Zone, string Stop, double Access, double Egress)> access = [];
@@ -250,12 +296,13 @@ sealed class Modal
         double Value(JsonNode? node, string name, double fallback) => node?[name]?.GetValue<double>() ?? fallback;
         Road = options["road"]!.GetValue<bool>(); transit = options["transit"]!.GetValue<bool>();
         scope = options["demandScope"]!.GetValue<string>(); choice = options["modeChoice"]?.GetValue<bool>() ?? true;
-        change = Value(options, "modeChange", .2); scale = Value(options, "modeScaleSeconds", 300);
+        learn = Value(options, "modeLearn", .5); change = Value(options, "modeChange", .2); scale = Value(options, "modeScaleSeconds", 300);
         roadConstant = Value(options, "roadConstantSeconds", 0); transitConstant = Value(options, "transitConstantSeconds", 0);
         roadWeight = Value(options, "roadTimeWeight", 1); perCar = Value(options, "personsPerCar", 1);
         population = options["population"]!.AsArray().Select(p => (p!["origin"]!.GetValue<string>(), p["destination"]!.GetValue<string>(),
             p["personsPerHour"]!.GetValue<double>(), p["baselineRoadShare"]!.GetValue<double>())).ToArray();
         shares = new double[population.Length];
+        perceivedRoad = new double?[population.Length]; perceivedTransit = new double?[population.Length];
         using (var command = db.CreateCommand())
         {
             command.CommandText = "SELECT CAST(element_id AS TEXT),CAST(node AS TEXT) FROM zones";
@@ -287,14 +334,15 @@ sealed class Modal
         var closedIds = closed.Select(a => a.Id).ToHashSet();
         double Factor(string id) => active.Where(e => e.Kind == "transit_frequency" && e.LinkId == id).Aggregate(1.0, (f, e) => f * e.Value);
         var suspended = patterns.Where(p => (coupled && p.Links.Any(closedIds.Contains)) || p.Frequency * Factor(p.Id) <= 0).Select(p => p.Id).ToArray();
-        double requested = 0, roadPersons = 0, transitPersons = 0, unserved = 0, forced = 0, vehicles = 0;
-        var loads = new List<object>();
+        double requested = 0, roadPersons = 0, transitPersons = 0, unserved = 0, forced = 0, voluntary = 0, vehicles = 0;
+        var riders = new Dictionary<(string Pattern, int Segment), double>();
+        var ods = new List<object>();
         for (int k = 0; k < population.Length; k++)
         {
             var (origin, destination, persons, roadShare) = population[k];
             Arc[]? route = Road && zoneNodes.TryGetValue(origin, out var from) && zoneNodes.TryGetValue(destination, out var to) ? Routes.Quickest(arcs, from, to, closed) : null;
             double? roadCost = route is null ? null : roadWeight * route.Sum(a => a.Free ?? a.Length ?? 1) + roadConstant;
-            (double Cost, string Pattern, string From, string To)? best = null;
+            (double Cost, string Pattern, int From, int To)? best = null;
             if (transit)
                 foreach (var p in patterns.Where(p => !suspended.Contains(p.Id) && p.Seconds?.Length == p.Stops.Length - 1))
                     foreach (var a in access.Where(a => a.Zone == origin))
@@ -303,20 +351,23 @@ sealed class Modal
                             int i = Array.IndexOf(p.Stops, a.Stop), j = Array.LastIndexOf(p.Stops, e.Stop);
                             if (i < 0 || j <= i) continue;
                             double cost = a.Access + waitingWeight * 1800 / (p.Frequency * Factor(p.Id)) + ridingWeight * p.Seconds![i..j].Sum() + e.Egress + transitConstant;
-                            if (best is null || cost < best.Value.Cost) best = (cost, p.Id, a.Stop, e.Stop);
+                            if (best is null || cost < best.Value.Cost) best = (cost, p.Id, i, j);
                         }
-            double road = 0, ride = 0, lost = 0;
+            double? Learnt(double? known, double? seconds) => seconds is null ? known : day < 0 || known is null ? seconds : known + learn * (seconds - known);
+            perceivedRoad[k] = Learnt(perceivedRoad[k], roadCost); perceivedTransit[k] = Learnt(perceivedTransit[k], best?.Cost);
+            double road = 0, ride = 0, lost = 0, asked = persons;
             if (scope == "common")
             {
                 requested += persons;
                 if (Road && transit && choice)
                 {
-                    double target = route is not null && best is not null ? 1 / (1 + Math.Exp((best.Value.Cost - roadCost!.Value) / scale)) : best is not null ? 1 : 0;
+                    double target = route is not null && best is not null ? 1 / (1 + Math.Exp((perceivedTransit[k]!.Value - perceivedRoad[k]!.Value) / scale)) : best is not null ? 1 : 0;
                     double previous = day < 0 ? target : shares[k];
                     double share = day < 0 ? target : (1 - change) * previous + change * target;
                     if (best is null && route is null) { lost = persons; forced += persons; share = previous; }
                     else if (best is null) { forced += previous * persons; share = 0; }
                     else if (route is null) { forced += (1 - previous) * persons; share = 1; }
+                    else voluntary += Math.Abs(share - previous) * persons;
                     shares[k] = share;
                     if (lost == 0) { ride = share * persons; road = persons - ride; }
                 }
@@ -327,16 +378,23 @@ sealed class Modal
             else
             {
                 double roadDemand = Road ? persons * roadShare : 0, transitDemand = transit ? persons * (1 - roadShare) : 0;
-                requested += roadDemand + transitDemand;
+                requested += asked = roadDemand + transitDemand;
                 if (route is not null) road = roadDemand; else { lost += roadDemand; forced += roadDemand; }
                 if (best is not null) ride = transitDemand; else { lost += transitDemand; forced += transitDemand; }
             }
             roadPersons += road; transitPersons += ride; unserved += lost; vehicles += road / perCar;
             if (route is not null && road > 0) foreach (var arc in route) flows[arc] = flows.GetValueOrDefault(arc) + road / perCar;
-            if (best is { } b && ride > 0) loads.Add(new { patternId = b.Pattern, fromStop = b.From, toStop = b.To, passengers = ride });
+            if (best is { } b && ride > 0) for (int s = b.From; s < b.To; s++) riders[(b.Pattern, s)] = riders.GetValueOrDefault((b.Pattern, s)) + ride;
+            ods.Add(new { origin, destination, requestedPersons = asked, roadPersons = road, transitPersons = ride, unservedPersons = lost,
+                roadSeconds = roadCost, transitSeconds = best?.Cost, perceivedRoadSeconds = perceivedRoad[k], perceivedTransitSeconds = perceivedTransit[k] });
         }
-        return new ModalDay(new { requestedPersons = requested, roadPersons, transitPersons, unservedPersons = unserved, forcedPersons = forced, roadVehicles = vehicles, roadActive = Road, transitActive = transit },
-            transit ? suspended : [], loads.ToArray(), vehicles);
+        // Every segment of each running pattern, with the passengers riding over it.
+        var loads = transit ? patterns.Where(p => !suspended.Contains(p.Id) && p.Seconds?.Length == p.Stops.Length - 1)
+            .SelectMany(p => p.Seconds!.Select((seconds, s) => (object)new { pattern = p.Id, segment = s, passengersPerHour = riders.GetValueOrDefault((p.Id, s)), runningSeconds = seconds, departuresPerHour = p.Frequency * Factor(p.Id) })).ToArray() : [];
+        double served = roadPersons + transitPersons;
+        return new ModalDay(new { requestedPersons = requested, roadPersons, transitPersons, unservedPersons = unserved, forcedPersons = forced, voluntaryPersons = voluntary, roadVehicles = vehicles,
+                roadShare = Road && served > 0 ? roadPersons / served : (double?)null, transitShare = transit && served > 0 ? transitPersons / served : (double?)null, roadActive = Road, transitActive = transit },
+            transit ? suspended : [], loads, ods.ToArray(), vehicles, unserved / perCar, forced / perCar, voluntary / perCar);
     }
 }
 
