@@ -69,23 +69,12 @@ public sealed class AssignmentTests
         await Assert.ThrowsAsync<ArgumentException>(() => AssignmentNativeCommands.DispatchAsync("assignment_unknown", Json(new { })));
     }
 
-    static string AssignmentWorker
-    {
-        get
-        {
-            var folder = Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "AssignmentWorker", "bin", "Debug", "net10.0");
-            var exe = Path.Combine(folder, "BrasaRix.AssignmentWorker.exe");
-            return File.Exists(exe) ? exe : Path.Combine(folder, "BrasaRix.AssignmentWorker");
-        }
-    }
-
     static Task<JsonElement> Dispatch(string command, object args) => AssignmentNativeCommands.DispatchAsync(command, Json(args));
 
     /// <summary>Two routes from a to d (a-b-d 200 m, a-c-d 400 m) and 2000 hourly cars between the zones at a and d.</summary>
-    /// <summary>Runs a test on the two-route project in a temporary folder, the worker stand-in set.</summary>
+    /// <summary>Runs a test on the two-route project in a temporary folder.</summary>
     static async Task InTwoRouteProject(Func<string, BrasaRixProjectSnapshot, Task> body)
     {
-        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
         string path = Path.Combine(Path.GetTempPath(), "brasarix-assignment-" + Guid.NewGuid().ToString("N"));
         try { await body(path, await TwoRouteProjectAsync(path)); }
         finally { try { Directory.Delete(path, true); } catch (IOException) { } }

@@ -195,8 +195,6 @@ public sealed class DynamicSelfTests
     // demand, assigned by luce through the assignment worker.
     internal static async Task<BrasaRixProjectSnapshot> SavedGridRunAsync(string path, double hours = 2)
     {
-        var folder = Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "AssignmentWorker", "bin", "Debug", "net10.0");
-        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", File.Exists(Path.Combine(folder, "BrasaRix.AssignmentWorker.exe")) ? Path.Combine(folder, "BrasaRix.AssignmentWorker.exe") : Path.Combine(folder, "BrasaRix.AssignmentWorker"));
         var nodes = Enumerable.Range(0, 16).ToDictionary(i => $"n{i}", i => new[] { 13 + 0.01 * (i % 4), 45 + 0.01 * (i / 4) });
         var links = new List<object>();
         void Road(int a, int b) { foreach (var (t, h) in new[] { (a, b), (b, a) }) links.Add(new { type = "Feature", properties = new { id = $"n{t}-n{h}", tail = $"n{t}", head = $"n{h}", name = $"n{t}-n{h}", leng = 800, sped = 50, capa = 1800 }, geometry = new { type = "LineString", coordinates = new[] { nodes[$"n{t}"], nodes[$"n{h}"] } } }); }

@@ -287,9 +287,8 @@ public sealed class ImportTests
     [Fact]
     public Task GuidedModelBuildRunsEachWorkerStepThroughTheNativeHandlers() => WithDownloads(async root =>
     {
-        var previous = (Environment.GetEnvironmentVariable("BRASARIX_TRANSIT_NODE"), Environment.GetEnvironmentVariable("BRASARIX_GUIDED_CONSTRUCTION_ROOT"));
+        var previous = Environment.GetEnvironmentVariable("BRASARIX_TRANSIT_NODE");
         Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_NODE", "node");
-        Environment.SetEnvironmentVariable("BRASARIX_GUIDED_CONSTRUCTION_ROOT", Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "GuidedConstruction"));
         try
         {
             var area = Path.Combine(root, "area.geojson");
@@ -324,11 +323,7 @@ public sealed class ImportTests
             var cancel = await DesktopCommandRouter.DispatchAsync("cancel_desktop_guided_model", System.Text.Json.JsonSerializer.SerializeToElement(new { runId = "guided-test" }), null);
             Assert.False(cancel.GetProperty("cancellationRequested").GetBoolean());
         }
-        finally
-        {
-            Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_NODE", previous.Item1);
-            Environment.SetEnvironmentVariable("BRASARIX_GUIDED_CONSTRUCTION_ROOT", previous.Item2);
-        }
+        finally { Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_NODE", previous); }
     });
 
     [Fact]

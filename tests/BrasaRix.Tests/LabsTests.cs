@@ -227,20 +227,16 @@ public sealed class LabsTests
         var project = await SourceProject();
         var luti = await LutiService.DispatchAsync("luti_catalog", JsonSerializer.SerializeToElement(new { projectPath = project.ProjectDirectory }));
         Assert.Empty(luti.GetProperty("runs").EnumerateArray());
-        await With(new() { ["BRASARIX_FREIGHT_WORKER"] = FreightWorker }, async () =>
-        {
-            var methods = await TransportMethodsService.DispatchAsync("transport_methods_catalog",
-                JsonSerializer.SerializeToElement(new { projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
-            Assert.Empty(methods.GetProperty("runs").EnumerateArray());
-            Assert.True(methods.GetProperty("methods").EnumerateArray().Single(m => m.GetProperty("id").GetString() == "freight").GetProperty("workerReady").GetBoolean());
-        });
+        var methods = await TransportMethodsService.DispatchAsync("transport_methods_catalog",
+            JsonSerializer.SerializeToElement(new { projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision }));
+        Assert.Empty(methods.GetProperty("runs").EnumerateArray());
+        Assert.True(methods.GetProperty("methods").EnumerateArray().Single(m => m.GetProperty("id").GetString() == "freight").GetProperty("workerReady").GetBoolean());
     }
 
-    // The worker's own build folder holds its program beside its examples.
-    static string FreightWorker => Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "FreightWorker", "bin", "Debug", "net10.0", "BrasaRix.FreightWorker");
-
-    static string StaticTransitWorker => Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "StaticTransitWorker", "bin", "Debug", "net10.0", "BrasaRix.StaticTransitWorker");
-    static string CalendarWorker => Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "CalendarWorker", "bin", "Debug", "net10.0", "BrasaRix.CalendarWorker");
+    // The workers where the program lays them out, which the self-test names in its settings.
+    static string FreightWorker => Path.Combine(AppContext.BaseDirectory, "FreightWorker", "BrasaRix.FreightWorker.exe");
+    static string StaticTransitWorker => Path.Combine(AppContext.BaseDirectory, "StaticTransitWorker", "BrasaRix.StaticTransitWorker.exe");
+    static string CalendarWorker => Path.Combine(AppContext.BaseDirectory, "CalendarWorker", "BrasaRix.CalendarWorker.exe");
 
     // The self-test reads request.json in the project: a transit design saved through its store, with the reviewed times, access and demand of its peak.
     [Fact]

@@ -233,20 +233,8 @@ public sealed class ResultsTests
 /// <summary>A saved project with a current luce static run, made through the program's own commands.</summary>
 internal static class SavedLuceRun
 {
-    static string AssignmentWorker
-    {
-        get
-        {
-            var folder = Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "AssignmentWorker", "bin", "Debug", "net10.0");
-            var exe = Path.Combine(folder, "BrasaRix.AssignmentWorker.exe");
-            return File.Exists(exe) ? exe : Path.Combine(folder, "BrasaRix.AssignmentWorker");
-        }
-    }
-
     internal static async Task<BrasaRixProjectSnapshot> CreateAsync(string path)
     {
-        // The same worker the assignment tests start, under the same setting and value.
-        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentWorker);
         // Two routes from a to d between the zones at a and d.
         var coordinates = new Dictionary<string, double[]> { ["a"] = [13, 45], ["b"] = [13.01, 45], ["c"] = [13.01, 45.005], ["d"] = [13.02, 45] };
         object Link(string id, string tail, string head, double length) => new { type = "Feature", properties = new { id, tail, head, name = id, leng = length, sped = 36, capa = 1000 }, geometry = new { type = "LineString", coordinates = new[] { coordinates[tail], coordinates[head] } } };

@@ -5,7 +5,7 @@ namespace BrasaRix.Tests;
 
 public sealed class ShellTests
 {
-    internal static string EvteRiaRoot => Path.Combine(RepositoryRoot, "stubs", "EvteRiaRoot");
+    internal static string EvteRiaRoot => Path.Combine(AppContext.BaseDirectory, "EvteRiaRoot");
 
     internal static string RepositoryRoot
     {

@@ -196,9 +196,8 @@ public sealed class TransitTests
         Assert.Equal("source_catalogue_missing", (await prepare("transit-none")).GetProperty("error").GetProperty("code").GetString());
         Directory.CreateDirectory(Path.Combine(folder, "TransitSources"));
         File.WriteAllText(Path.Combine(folder, "TransitSources", "catalog.json"), """{"sources":[{"id":"it-bus"},{"id":"it-rail"}]}""");
-        var previous = (Environment.GetEnvironmentVariable("BRASARIX_TRANSIT_NODE"), Environment.GetEnvironmentVariable("BRASARIX_GUIDED_CONSTRUCTION_ROOT"));
+        var previous = Environment.GetEnvironmentVariable("BRASARIX_TRANSIT_NODE");
         Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_NODE", "node");
-        Environment.SetEnvironmentVariable("BRASARIX_GUIDED_CONSTRUCTION_ROOT", Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "GuidedConstruction"));
         try
         {
             var report = await prepare("transit-catalogue");
@@ -209,11 +208,7 @@ public sealed class TransitTests
             // A run's evidence is written once: the same run id is refused.
             await Assert.ThrowsAsync<InvalidOperationException>(() => prepare("transit-catalogue"));
         }
-        finally
-        {
-            Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_NODE", previous.Item1);
-            Environment.SetEnvironmentVariable("BRASARIX_GUIDED_CONSTRUCTION_ROOT", previous.Item2);
-        }
+        finally { Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_NODE", previous); }
     });
 
     [Fact]
@@ -233,16 +228,6 @@ public sealed class TransitTests
             projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision + 1, document = new { }
         })));
     });
-
-    private static string CalendarWorker
-    {
-        get
-        {
-            var folder = Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "CalendarWorker", "bin", "Debug", "net10.0");
-            var exe = Path.Combine(folder, "BrasaRix.CalendarWorker.exe");
-            return File.Exists(exe) ? exe : Path.Combine(folder, "BrasaRix.CalendarWorker");
-        }
-    }
 
     /// <summary>Roads a-b-d (100 m each) and a-c (200 m), and a saved assignment with 100 veh/h on a-b-d from 07:00 to 09:00.</summary>
     private static async Task<BrasaRixProjectSnapshot> CalendarProjectAsync(string folder)
@@ -282,19 +267,13 @@ public sealed class TransitTests
     /// <summary>Starts the calendar (or resumes the given run) through its worker and waits for it to complete.</summary>
     private static async Task<string> RunCalendarAsync(BrasaRixProjectSnapshot project, string? resume = null)
     {
-        string? saved = Environment.GetEnvironmentVariable("BRASARIX_CALENDAR_WORKER");
-        Environment.SetEnvironmentVariable("BRASARIX_CALENDAR_WORKER", CalendarWorker);
-        try
-        {
-            string runId = (await (resume is null ? Calendar(project, "calendar_start", new { scenario = Works }) : Calendar(project, "calendar_resume", new { runId = resume })))
-                .GetProperty("runId").GetString()!;
-            string? state = null;
-            for (var deadline = DateTime.UtcNow.AddSeconds(30); state != "completed" && DateTime.UtcNow < deadline; await Task.Delay(100))
-                state = (await Calendar(project, "calendar_status", new { runId })).GetProperty("status").GetProperty("state").GetString();
-            Assert.Equal("completed", state);
-            return runId;
-        }
-        finally { Environment.SetEnvironmentVariable("BRASARIX_CALENDAR_WORKER", saved); }
+        string runId = (await (resume is null ? Calendar(project, "calendar_start", new { scenario = Works }) : Calendar(project, "calendar_resume", new { runId = resume })))
+            .GetProperty("runId").GetString()!;
+        string? state = null;
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); state != "completed" && DateTime.UtcNow < deadline; await Task.Delay(100))
+            state = (await Calendar(project, "calendar_status", new { runId })).GetProperty("status").GetProperty("state").GetString();
+        Assert.Equal("completed", state);
+        return runId;
     }
 
     [Fact]
@@ -334,8 +313,7 @@ public sealed class TransitTests
     [Fact]
     public Task CalendarSelfTestAndTheFloodChainOnItsFixture() => InTemp("calendar-self", async folder =>
     {
-        var saved = (Environment.GetEnvironmentVariable("BRASARIX_CALENDAR_WORKER"), Environment.GetEnvironmentVariable("BRASARIX_CIVIL_NODE"));
-        Environment.SetEnvironmentVariable("BRASARIX_CALENDAR_WORKER", CalendarWorker);
+        var saved = Environment.GetEnvironmentVariable("BRASARIX_CIVIL_NODE");
         try
         {
             await CalendarIntegrationTests.RunAsync(folder);
@@ -344,11 +322,7 @@ public sealed class TransitTests
                 .Select(d => Path.Combine(d, "node")).First(File.Exists));
             await FloodCalendarChainTests.RunAsync(Path.Combine(Directory.GetDirectories(folder, "calendar-*").Single(), "project"));
         }
-        finally
-        {
-            Environment.SetEnvironmentVariable("BRASARIX_CALENDAR_WORKER", saved.Item1);
-            Environment.SetEnvironmentVariable("BRASARIX_CIVIL_NODE", saved.Item2);
-        }
+        finally { Environment.SetEnvironmentVariable("BRASARIX_CIVIL_NODE", saved); }
     });
 
     [Fact]
@@ -375,8 +349,6 @@ public sealed class TransitTests
         }));
         Assert.Equal(runId, catalog.GetProperty("runs")[0].GetProperty("manifest").GetProperty("runId").GetString());
     });
-
-    private static string TransitWorker => Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "TransitWorker_GPT", "bin", "Debug", "net10.0", "BrasaRix.TransitWorker_GPT");
 
     /// <summary>The packaged frequency example (three stops, three lines, 165 passengers) imported as a named study.</summary>
     private static async Task<(BrasaRixProjectSnapshot Project, string Input, Func<object, JsonElement> Args)> TransitStudyAsync(string folder)
@@ -408,16 +380,8 @@ public sealed class TransitTests
         return (runId, hash);
     }
 
-    private static async Task WithTransitWorker(Func<Task> run)
-    {
-        string? saved = Environment.GetEnvironmentVariable("BRASARIX_TRANSIT_HYPERPATH_WORKER");
-        Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_HYPERPATH_WORKER", TransitWorker);
-        try { await run(); }
-        finally { Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_HYPERPATH_WORKER", saved); }
-    }
-
     [Fact]
-    public Task ImportedTransitStudyRunsThroughTheStudyToolsAndPublishesItsReport() => InTemp("transit-study", folder => WithTransitWorker(async () =>
+    public Task ImportedTransitStudyRunsThroughTheStudyToolsAndPublishesItsReport() => InTemp("transit-study", async folder =>
     {
         var (_, input, args) = await TransitStudyAsync(folder);
         await Assert.ThrowsAsync<InvalidDataException>(() => SimulationNativeTools.DispatchAsync("simulation_inspect", args(new { mode = "schedule", action = "read", parameters = new { inputPath = input } })));
@@ -428,10 +392,10 @@ public sealed class TransitTests
         Assert.Equal(165, skims.GetProperty("value").EnumerateArray().Sum(pair => pair.GetProperty("passengers").GetDouble()));
         var report = await TransitSimulationAgent_GPT.Dispatch_GPT("transit_simulation_report", args(new { runId }));
         Assert.True(!report.GetProperty("stale").GetBoolean() && File.Exists(report.GetProperty("reportPath").GetString()));
-    }));
+    });
 
     [Fact]
-    public Task TransitResultsPageTheirSkimsAndOdPairsAndSelectAStop() => InTemp("transit-results", folder => WithTransitWorker(async () =>
+    public Task TransitResultsPageTheirSkimsAndOdPairsAndSelectAStop() => InTemp("transit-results", async folder =>
     {
         var (project, input, args) = await TransitStudyAsync(folder);
         var (runId, hash) = await RunTransitStudyAsync(input, args);
@@ -447,7 +411,7 @@ public sealed class TransitTests
         // At the middle stop the A-B passengers change from line 1 to line 2, joined by those from C.
         var stop = await study(new { mode = "frequency", operation = "select-stop", runId, expectedInputSha256 = hash, stopId = "s2" });
         Assert.Equal((125d, 140d), (stop["boardings"]!.AsArray().Sum(b => b!["passengers"]!.GetValue<double>()), stop["alightings"]!.AsArray().Sum(a => a!["passengers"]!.GetValue<double>())));
-    }));
+    });
 
     [Fact]
     public Task TransitStudiesAreListedReadAndDeletedOnlyFromTheList() => InTemp("transit-studies", async folder =>
@@ -512,19 +476,16 @@ public sealed class TransitTests
         Assert.Equal(versionId, study.RootElement.GetProperty("nativeSource").GetProperty("versionId").GetString());
         Assert.Equal("AB", study.RootElement.GetProperty("provenance").GetProperty("infrastructureSupport").GetProperty("line_segments")[0].GetProperty("properties").GetProperty("id").GetString());
         // The study runs on the saved design: its 50 passengers an hour ride line L1 from A to B.
-        await WithTransitWorker(async () =>
-        {
-            var args = new System.Text.Json.Nodes.JsonObject { ["method"] = "transit-hyperpath", ["inputPath"] = path };
-            args["expectedInputSha256"] = (await TransitSimulationService_GPT.Call_GPT(project.ProjectDirectory, "prepare", args)).GetProperty("inputSha256").GetString();
-            string runId = (await TransitSimulationService_GPT.Call_GPT(project.ProjectDirectory, "start", args)).GetProperty("runId").GetString()!;
-            JsonElement job = default;
-            for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; await Task.Delay(50))
-                if ((job = await TransitSimulationService_GPT.Call_GPT(project.ProjectDirectory, "job", new() { ["runId"] = runId })).GetProperty("status").GetProperty("state").GetString() != "running") break;
-            Assert.True(job.GetProperty("status").GetProperty("published").GetBoolean(), job.ToString());
-            var skims = await TransitSimulationService_GPT.Call_GPT(project.ProjectDirectory, "result", new() { ["runId"] = runId, ["pointer"] = "/result/skims" });
-            Assert.Equal(50, skims.GetProperty("value")[0].GetProperty("passengers").GetDouble());
-            Assert.Equal(JsonValueKind.Number, skims.GetProperty("value")[0].GetProperty("expectedGeneralizedSeconds").ValueKind);
-        });
+        var args = new System.Text.Json.Nodes.JsonObject { ["method"] = "transit-hyperpath", ["inputPath"] = path };
+        args["expectedInputSha256"] = (await TransitSimulationService_GPT.Call_GPT(project.ProjectDirectory, "prepare", args)).GetProperty("inputSha256").GetString();
+        string runId = (await TransitSimulationService_GPT.Call_GPT(project.ProjectDirectory, "start", args)).GetProperty("runId").GetString()!;
+        JsonElement job = default;
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; await Task.Delay(50))
+            if ((job = await TransitSimulationService_GPT.Call_GPT(project.ProjectDirectory, "job", new() { ["runId"] = runId })).GetProperty("status").GetProperty("state").GetString() != "running") break;
+        Assert.True(job.GetProperty("status").GetProperty("published").GetBoolean(), job.ToString());
+        var skims = await TransitSimulationService_GPT.Call_GPT(project.ProjectDirectory, "result", new() { ["runId"] = runId, ["pointer"] = "/result/skims" });
+        Assert.Equal(50, skims.GetProperty("value")[0].GetProperty("passengers").GetDouble());
+        Assert.Equal(JsonValueKind.Number, skims.GetProperty("value")[0].GetProperty("expectedGeneralizedSeconds").ValueKind);
     });
 
     [Fact]
