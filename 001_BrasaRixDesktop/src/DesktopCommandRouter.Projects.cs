@@ -23,10 +23,12 @@ internal static partial class DesktopCommandRouter
 
     private static async Task<JsonElement> Json<T>(Task<T> value) => JsonSerializer.SerializeToElement(await value, RecentProjectCatalog.JsonOptions);
 
-    /// <summary>The local project folders with their projects, and the examples folder.</summary>
+    /// <summary>The local project folders with their projects, and the examples folder, seeded once with the installed reference project.</summary>
     private static async Task<JsonElement> LocalProjectsAsync()
     {
-        var catalog = await Task.Run(LocalProjectFolders.ForCurrentUser().List);
+        var folders = LocalProjectFolders.ForCurrentUser();
+        await Task.Run(folders.EnsureInitialExamplesAsync);
+        var catalog = await Task.Run(folders.List);
         return JsonSerializer.SerializeToElement(new { ok = true, folders = catalog.Folders, projects = catalog.Projects }, RecentProjectCatalog.JsonOptions);
     }
 

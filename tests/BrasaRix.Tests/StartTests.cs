@@ -347,42 +347,10 @@ public sealed class StartTests
         await Assert.ThrowsAsync<InvalidDataException>(() => DesktopCommandRouter.DispatchAsync("flood_catalog", Json(new { }), null));
     });
 
+    // The library shipped beside the program: the zipped project with nodes, links, zones and a
+    // published matrix, and the catalogue that names the archive and every file by its SHA-256.
     [Fact]
-    public Task ReferenceProjectSelfTestPasses() => InTemp("reference", async folder =>
-    {
-        // The installed library: a zipped project with nodes, links, zones and a published matrix,
-        // and the catalogue that names the archive and every file by its SHA-256.
-        var source = Path.Combine(folder, "source");
-        object Point(string id, double x) => new { type = "Feature", properties = new { id }, geometry = new { type = "Point", coordinates = new[] { x, 45.0 } } };
-        var project = await BrasaRixProjectStore.CreateAsync(source, "reference-seed", "Reference", Json(new
-        {
-            nodes = new[] { Point("a", 13.0), Point("b", 13.01) },
-            links = new[] { new { type = "Feature", properties = new { id = "ab", tail = "a", head = "b", leng = 100, sped = 36, capa = 1000 },
-                geometry = new { type = "LineString", coordinates = new[] { new[] { 13.0, 45.0 }, new[] { 13.01, 45.0 } } } } },
-            zones = new[] { Point("za", 13.0), Point("zb", 13.01) },
-        }));
-        var zones = new[] { new { properties = new { id = "za" } }, new { properties = new { id = "zb" } } };
-        var begun = await DesktopCommandRouter.DispatchAsync("matrix_begin", Json(new { projectPath = source, expectedRevision = project.Revision, zones,
-            layers = new[] { new { id = "cars", unit = "persons/day" } } }), null);
-        var run = begun.GetProperty("runId").GetString();
-        await DesktopCommandRouter.DispatchAsync("matrix_append", Json(new { projectPath = source, runId = run, encoding = "tuple-v1",
-            rows = new object[][] { ["cars", 0, 1, 50.0, "value"], ["cars", 0, -1, null!, "complete"], ["cars", 1, -1, null!, "complete"] } }), null);
-        await DesktopCommandRouter.DispatchAsync("matrix_complete", Json(new { projectPath = source, runId = run }), null);
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        var library = Directory.CreateDirectory(Path.Combine(folder, "library")).FullName;
-        var archive = Path.Combine(library, "project.zip");
-        using (var zip = System.IO.Compression.ZipFile.Open(archive, System.IO.Compression.ZipArchiveMode.Create))
-            foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
-                System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(zip, file, Path.GetRelativePath(source, file).Replace('\\', '/'));
-        string Hash(string file) => Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(file)));
-        var files = Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories)
-            .ToDictionary(file => Path.GetRelativePath(source, file).Replace('\\', '/'), Hash);
-        await File.WriteAllTextAsync(Path.Combine(library, "catalog.json"), JsonSerializer.Serialize(new
-        {
-            version = 1, id = "reference", name = "Reference", archive = "project.zip", sha256 = Hash(archive), files
-        }));
-        await ReferenceProjectTests.RunAsync(library, Path.Combine(folder, "output"));
-    });
+    public Task ReferenceProjectSelfTestPasses() => InTemp("reference", folder => ReferenceProjectTests.RunAsync(ReferenceProjectLibrary.Library, Path.Combine(folder, "output")));
 
     [Fact]
     public void UpdateOffersFollowTheReleaseRules()
@@ -480,5 +448,60 @@ public sealed class StartTests
         var overview = await Send("project_overview", new { projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId });
         Assert.Equal(project.Revision + 1, overview.GetProperty("revision").GetInt64());
         await Assert.ThrowsAsync<InvalidDataException>(() => Send("append_project_field", new { sessionId, name = "infos", ordinal = 0, value = new { } }));
+    });
+}
+
+/// <summary>The examples folder and the working folder of the current user, made for the test: the
+/// home folders are swapped, so these run with no other test.</summary>
+[Collection("alone")]
+public sealed class ReferenceProjectRoutingTests
+{
+    private static JsonElement Json(object value) => JsonSerializer.SerializeToElement(value);
+
+    private static async Task InHome(Func<string, Task> body)
+    {
+        var home = Directory.CreateTempSubdirectory("brasarix-home-").FullName;
+        var previous = new[] { "HOME", "XDG_DATA_HOME", "XDG_CONFIG_HOME" }.ToDictionary(name => name, Environment.GetEnvironmentVariable);
+        try
+        {
+            // The user's folders are read only where they exist.
+            Environment.SetEnvironmentVariable("HOME", home);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, "data")).FullName);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
+            Directory.CreateDirectory(Path.Combine(home, "Documents"));
+            await body(home);
+        }
+        finally
+        {
+            foreach (var (name, value) in previous) Environment.SetEnvironmentVariable(name, value);
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            Directory.Delete(home, true);
+        }
+    }
+
+    [Fact]
+    public Task CreateReferenceProjectCopiesTheShippedLibraryOutsideTheProgramFolder() => InHome(async home =>
+    {
+        var work = Path.Combine(home, "work");
+        var created = await DesktopCommandRouter.DispatchAsync("create_reference_project", Json(new { workingDirectory = work }), null);
+        var directory = created.GetProperty("projectDirectory").GetString()!;
+        Assert.Equal(Path.Combine(work, "Progetto di esempio"), directory);
+        Assert.Equal("reference", JsonDocument.Parse(File.ReadAllText(Path.Combine(directory, "REFERENCE_PROJECT.json"))).RootElement.GetProperty("referenceId").GetString());
+        Assert.Single((await MatrixStore.CatalogAsync(directory)).Runs);
+        // A working folder inside the program folder is refused.
+        await Assert.ThrowsAsync<InvalidDataException>(() => DesktopCommandRouter.DispatchAsync("create_reference_project",
+            Json(new { workingDirectory = Path.Combine(AppContext.BaseDirectory, "projects") }), null));
+    });
+
+    [Fact]
+    public Task LocalProjectsSeedTheExamplesFolderOnce() => InHome(async home =>
+    {
+        async Task<JsonElement[]> Projects() => (await DesktopCommandRouter.DispatchAsync("local_projects", Json(new { }), null)).GetProperty("projects").EnumerateArray().ToArray();
+        var seeded = Assert.Single(await Projects());
+        Assert.Equal("Progetto di esempio", seeded.GetProperty("name").GetString());
+        Assert.StartsWith(Path.Combine(home, "Documents", "BrasaRix", "Examples"), seeded.GetProperty("location").GetString());
+        // The seed is not repeated, even once the copy is gone.
+        Directory.Delete(seeded.GetProperty("location").GetString()!, true);
+        Assert.Empty(await Projects());
     });
 }
