@@ -9,8 +9,6 @@ namespace BrasaRix.Tests;
 [Collection("transit-node")]
 public sealed class CalendarTests
 {
-    private static string CalendarWorker => Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "CalendarWorker", "bin", "Debug", "net10.0", "BrasaRix.CalendarWorker");
-
     private static readonly DateOnly Start = new(2028, 1, 31);
 
     private static Task<JsonElement> Route(string command, object args) =>
@@ -65,18 +63,12 @@ public sealed class CalendarTests
     /// <summary>Runs a calendar through the routing on the worker stand-in and waits for it to complete.</summary>
     private static async Task<string> RunAsync(Func<string, object, Task<JsonElement>> dispatch, CalendarScenario scenario)
     {
-        string? saved = Environment.GetEnvironmentVariable("BRASARIX_CALENDAR_WORKER");
-        Environment.SetEnvironmentVariable("BRASARIX_CALENDAR_WORKER", CalendarWorker);
-        try
-        {
-            string runId = (await dispatch("calendar_start", new { scenario })).GetProperty("runId").GetString()!;
-            JsonElement status = default;
-            for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; await Task.Delay(100))
-                if ((status = (await dispatch("calendar_status", new { runId })).GetProperty("status")).GetProperty("state").GetString() is "completed" or "failed") break;
-            Assert.Equal("completed", status.GetProperty("state").GetString());
-            return runId;
-        }
-        finally { Environment.SetEnvironmentVariable("BRASARIX_CALENDAR_WORKER", saved); }
+        string runId = (await dispatch("calendar_start", new { scenario })).GetProperty("runId").GetString()!;
+        JsonElement status = default;
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; await Task.Delay(100))
+            if ((status = (await dispatch("calendar_status", new { runId })).GetProperty("status")).GetProperty("state").GetString() is "completed" or "failed") break;
+        Assert.Equal("completed", status.GetProperty("state").GetString());
+        return runId;
     }
 
     private static async Task InTemp(Func<string, Task> run)
@@ -181,30 +173,24 @@ public sealed class CalendarTests
             request["projectPath"] = path; request["expectedProjectId"] = project.ProjectId; request["expectedRevision"] = project.Revision;
             return Route("transport_methods_" + command, request);
         }
-        string? saved = Environment.GetEnvironmentVariable("BRASARIX_CALENDAR_WORKER");
-        Environment.SetEnvironmentVariable("BRASARIX_CALENDAR_WORKER", CalendarWorker);
-        try
-        {
-            string runId = (await Methods("start", new { method = "multimodal", inputPath = prepared.GetProperty("inputPath").GetString(),
-                expectedInputSha256 = prepared.GetProperty("inputSha256").GetString() })).GetProperty("runId").GetString()!;
-            JsonElement job = default;
-            for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; await Task.Delay(100))
-                if ((job = await Methods("job", new { runId })).GetProperty("status").GetProperty("state").GetString() != "running") break;
-            Assert.True(job.GetProperty("status").GetProperty("published").GetBoolean(), job.ToString());
-            var result = (await Methods("result", new { runId })).GetProperty("value");
-            Assert.True(result.GetProperty("converged").GetBoolean() && result.GetProperty("iterations").GetInt32() > 1, result.ToString());
-            async Task<double> Trips(int row, int ledger) => (await Methods("result", new { runId, pointer = $"/assignedDemand/{row}/response/ledgers" }))
-                .GetProperty("value")[ledger].GetProperty("values").GetProperty("[\"origin\",\"destination\"]").GetDouble();
-            // All cars take a-b-d, with the bus's 2 pcu 12 times an hour; its BPR time answers the 300 base vehicles by the power law.
-            double vehicles = await Trips(0, 0), cars = await Trips(1, 0), riders = await Trips(1, 1);
-            double seconds = 20 * (1 + 0.15 * Math.Pow((vehicles + cars + 24) / 300, 4));
-            Assert.Equal(300 * Math.Pow(seconds / 20, -.5), vehicles, 2);
-            Assert.InRange(vehicles, 1, 299);
-            // The bus rides the same roads: 5 + 150 + 40 + 5 s more than the car less its 150 s constant, 50 s on a 60 s logit scale.
-            Assert.Equal(200, cars * 1.25 + riders, 6);
-            Assert.Equal(Math.Exp(-50.0 / 60), riders / (cars * 1.25), 6);
-            Assert.Equal(30, await Trips(2, 0));
-        }
-        finally { Environment.SetEnvironmentVariable("BRASARIX_CALENDAR_WORKER", saved); }
+        string runId = (await Methods("start", new { method = "multimodal", inputPath = prepared.GetProperty("inputPath").GetString(),
+            expectedInputSha256 = prepared.GetProperty("inputSha256").GetString() })).GetProperty("runId").GetString()!;
+        JsonElement job = default;
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; await Task.Delay(100))
+            if ((job = await Methods("job", new { runId })).GetProperty("status").GetProperty("state").GetString() != "running") break;
+        Assert.True(job.GetProperty("status").GetProperty("published").GetBoolean(), job.ToString());
+        var result = (await Methods("result", new { runId })).GetProperty("value");
+        Assert.True(result.GetProperty("converged").GetBoolean() && result.GetProperty("iterations").GetInt32() > 1, result.ToString());
+        async Task<double> Trips(int row, int ledger) => (await Methods("result", new { runId, pointer = $"/assignedDemand/{row}/response/ledgers" }))
+            .GetProperty("value")[ledger].GetProperty("values").GetProperty("[\"origin\",\"destination\"]").GetDouble();
+        // All cars take a-b-d, with the bus's 2 pcu 12 times an hour; its BPR time answers the 300 base vehicles by the power law.
+        double vehicles = await Trips(0, 0), cars = await Trips(1, 0), riders = await Trips(1, 1);
+        double seconds = 20 * (1 + 0.15 * Math.Pow((vehicles + cars + 24) / 300, 4));
+        Assert.Equal(300 * Math.Pow(seconds / 20, -.5), vehicles, 2);
+        Assert.InRange(vehicles, 1, 299);
+        // The bus rides the same roads: 5 + 150 + 40 + 5 s more than the car less its 150 s constant, 50 s on a 60 s logit scale.
+        Assert.Equal(200, cars * 1.25 + riders, 6);
+        Assert.Equal(Math.Exp(-50.0 / 60), riders / (cars * 1.25), 6);
+        Assert.Equal(30, await Trips(2, 0));
     });
 }

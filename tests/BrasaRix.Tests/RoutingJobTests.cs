@@ -60,7 +60,7 @@ public sealed class RoutingJobTests
     }
 
     [Fact]
-    public Task TransitPreparationAndTheCatalogOfAStudyRun() => TransitTests.WithTransitWorker(async () =>
+    public async Task TransitPreparationAndTheCatalogOfAStudyRun()
     {
         var project = await CreateAsync(new { nodes = Array.Empty<object>(), zones = Array.Empty<object>(), links = Array.Empty<object>() });
         string path = project.ProjectDirectory;
@@ -79,7 +79,7 @@ public sealed class RoutingJobTests
             if ((await Route("transport_methods_job", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, runId })).GetProperty("status").GetProperty("state").GetString() != "running") break;
         var run = Assert.Single((await Route("simulation_inspect", Args("frequency", "catalog", new { }))).GetProperty("runs").EnumerateArray());
         Assert.Equal((runId, input, hash, false), (run.GetProperty("runId").GetString(), run.GetProperty("inputPath").GetString(), run.GetProperty("inputSha256").GetString(), run.GetProperty("stale").GetBoolean()));
-    });
+    }
 
     [Fact]
     public async Task ResultsAnalysisReturnsTheNewestSavedSnapshot()
@@ -109,7 +109,6 @@ public sealed class RoutingJobTests
             users = new Dictionary<string, object> { ["road-user"] = new { name = "Road user", odmx = "hourly", tpro = "morning", tsys = "CAR", dmul = 1, pceu = 1 } }
         });
         string path = project.ProjectDirectory;
-        Environment.SetEnvironmentVariable("BRASARIX_ASSIGNMENT_WORKER", AssignmentTests.AssignmentWorker);
         Task<JsonElement> Call(string command, object args)
         {
             var request = JsonSerializer.SerializeToNode(args)!.AsObject();

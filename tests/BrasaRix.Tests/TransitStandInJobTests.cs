@@ -19,15 +19,6 @@ public sealed class TransitStandInJobTests
         finally { Directory.Delete(folder, true); }
     }
 
-    /// <summary>The worker under the name the program gives it, whose .dll platform waiting digests.</summary>
-    private static async Task WithTransitWorker(Func<Task> run)
-    {
-        string? saved = Environment.GetEnvironmentVariable("BRASARIX_TRANSIT_HYPERPATH_WORKER");
-        Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_HYPERPATH_WORKER", Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "TransitWorker_GPT", "bin", "Debug", "net10.0", "BrasaRix.TransitWorker_GPT.exe"));
-        try { await run(); }
-        finally { Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_HYPERPATH_WORKER", saved); }
-    }
-
     private static async Task<BrasaRixProjectIdentity> ProjectAsync(string folder) => await BrasaRixProjectStore.InspectAsync((await BrasaRixProjectStore.CreateAsync(folder, "stand-in",
         "Transit", JsonSerializer.SerializeToElement(new { nodes = Array.Empty<object>(), zones = Array.Empty<object>(), links = Array.Empty<object>() }))).ProjectDirectory);
 
@@ -71,16 +62,16 @@ public sealed class TransitStandInJobTests
     }
 
     [Fact]
-    public Task ScheduleStudyCarriesEachRowOnItsEarliestArrivalPath() => InTemp(folder => WithTransitWorker(async () =>
+    public Task ScheduleStudyCarriesEachRowOnItsEarliestArrivalPath() => InTemp(async folder =>
     {
         var (project, runId, _) = await ScheduleRunAsync(folder);
         var skims = (await Route("transport_methods_result", Args(project, new { runId, pointer = "/result/skims" }))).GetProperty("value");
         // Changing at B beats the direct L3: 7:58 to 8:16 door to door. No run is left for the 8:36 row.
         Assert.Equal([1080, null], skims.EnumerateArray().Select(pair => pair.GetProperty("expectedGeneralizedSeconds") is { ValueKind: JsonValueKind.Number } seconds ? seconds.GetDouble() : (double?)null));
-    }));
+    });
 
     [Fact]
-    public Task ScheduleReportShowsPlatformWaitingAndTheSelectedStopsTransfers() => InTemp(folder => WithTransitWorker(async () =>
+    public Task ScheduleReportShowsPlatformWaitingAndTheSelectedStopsTransfers() => InTemp(async folder =>
     {
         var (project, runId, hash) = await ScheduleRunAsync(folder);
         Task<JsonObject> study(object extra) => SimulationStudies.TransitAsync(project.ProjectDirectory, Args(project, extra));
@@ -95,7 +86,7 @@ public sealed class TransitStandInJobTests
         var stop = await study(new { mode = "schedule", operation = "select-stop", runId, expectedInputSha256 = hash, stopId = "B" });
         var transfer = Assert.Single(stop["connections"]!.AsArray(), connection => connection!["kind"]!.ToString() == "transfer")!;
         Assert.Equal((10d, 10d, 10d), (stop["boardings"]![0]!["passengers"]!.GetValue<double>(), stop["alightings"]![0]!["passengers"]!.GetValue<double>(), transfer["passengers"]!.GetValue<double>()));
-    }));
+    });
 
     private static void WriteFeed(string file)
     {
@@ -118,9 +109,8 @@ public sealed class TransitStandInJobTests
     [Fact]
     public Task BaseModelTransitKeepsTheCataloguedFeedInsideTheStudyArea() => InTemp(async folder =>
     {
-        var previous = (Environment.GetEnvironmentVariable("BRASARIX_TRANSIT_NODE"), Environment.GetEnvironmentVariable("BRASARIX_GUIDED_CONSTRUCTION_ROOT"));
+        var previous = Environment.GetEnvironmentVariable("BRASARIX_TRANSIT_NODE");
         Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_NODE", "node");
-        Environment.SetEnvironmentVariable("BRASARIX_GUIDED_CONSTRUCTION_ROOT", Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "GuidedConstruction"));
         try
         {
             var project = await ProjectAsync(Path.Combine(folder, "projects", "area"));
@@ -138,11 +128,7 @@ public sealed class TransitStandInJobTests
             using var stopTimes = new StreamReader(archive.GetEntry("stop_times.txt")!.Open());
             Assert.Equal(3, stopTimes.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries).Length);
         }
-        finally
-        {
-            Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_NODE", previous.Item1);
-            Environment.SetEnvironmentVariable("BRASARIX_GUIDED_CONSTRUCTION_ROOT", previous.Item2);
-        }
+        finally { Environment.SetEnvironmentVariable("BRASARIX_TRANSIT_NODE", previous); }
     });
 
     [Fact]
