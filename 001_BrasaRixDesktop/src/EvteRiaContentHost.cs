@@ -373,6 +373,29 @@ sealed partial class EvteRiaContentHost : IAsyncDisposable
                 context.Response.Headers.CacheControl = "no-store";
                 await context.Response.WriteAsync(text, cancellationToken);
             }
+            else if (StudioPageRegex().Match(context.Request.Path.Value ?? "") is { Success: true } studio)
+            {
+                // The Simulation, Freight, LUTI and Terrain windows' pages ship in the executable,
+                // each read through its own resource class; a name outside its allow-list is a 404.
+                Func<string, string> read = studio.Groups[1].Value switch
+                {
+                    "simulation" => SimulationStudioResources.Read,
+                    "freight" => FreightResources.Read,
+                    "luti" => LutiResources.Read,
+                    _ => TerrainResources.Read,
+                };
+                string text;
+                try { text = read(studio.Groups[2].Value); }
+                catch (FileNotFoundException)
+                {
+                    context.Response.StatusCode = StatusCodes.Status404NotFound;
+                    return;
+                }
+                context.Response.ContentType = new FileExtensionContentTypeProvider().TryGetContentType(studio.Groups[2].Value, out var type)
+                    ? type + "; charset=utf-8" : "text/plain; charset=utf-8";
+                context.Response.Headers.CacheControl = "no-store";
+                await context.Response.WriteAsync(text, cancellationToken);
+            }
             else
             {
                 await next(context);
@@ -487,6 +510,9 @@ sealed partial class EvteRiaContentHost : IAsyncDisposable
 
     [GeneratedRegex("initApp\\(APP_CONFIG\\);")]
     private static partial Regex InitAppRegex();
+
+    [GeneratedRegex("^/(simulation|freight|luti|terrain)-studio/([^/]+)$")]
+    private static partial Regex StudioPageRegex();
 }
 
 sealed class AuthCallbackRelay
