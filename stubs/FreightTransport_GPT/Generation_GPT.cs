@@ -7,9 +7,9 @@ namespace FreightTransport_GPT;
 
 public sealed record Establishment_GPT(string Id, string Zone, string Type, double? Size, string SizeUnit, string Evidence);
 public sealed record MovementRate_GPT(string Type, string Chain, string Period, string Unit, double Rate, string Evidence);
-public sealed record Movement_GPT(string EstablishmentId, string Zone, string Type, string RateType, double Count);
+public sealed record Movement_GPT(string Zone, double Count);
 public sealed record FreightLeg_GPT(string Origin, string Destination, string VehicleClass, string Period, string Chain, double Vehicles, string Purpose, string? ModelId, string Evidence);
-public sealed record CityGoodsResult_GPT(double Tours, double VehicleLegs, double[,] FirstLegs, double[,] ServiceLegs, double[,] ReturnLegs, int Iterations, bool Converged);
+public sealed record CityGoodsResult_GPT(double[,] FirstLegs, double[,] ServiceLegs, double[,] ReturnLegs);
 
 public static class Numerics_GPT
 {
@@ -36,7 +36,7 @@ public static class Generation_GPT
             }
             if (rate is null) throw new InvalidDataException($"No {chain}/{period} movement rate per {e.SizeUnit} for establishment type {e.Type}.");
             if (!double.IsFinite(rate.Rate) || rate.Rate < 0 || string.IsNullOrWhiteSpace(rate.Evidence)) throw new InvalidDataException($"The rate for {rate.Type} needs a non-negative value and evidence.");
-            result.Add(new(e.Id, e.Zone, e.Type, rate.Type, size * rate.Rate));
+            result.Add(new(e.Zone, size * rate.Rate));
         }
         return [.. result];
     }
@@ -66,7 +66,6 @@ public static class CityGoods_GPT
         token.ThrowIfCancellationRequested();
         double tours = total / meanStops;
         var stopShare = amounts.Select(a => a / total).ToArray(); var portalShare = portals.Select(p => p / portal).ToArray();
-        int iterations = 0; bool converged = true;
         double[,] Distribute(double[] rows, double[] columns)
         {
             var m = new double[n, n];
@@ -81,18 +80,17 @@ public static class CityGoods_GPT
             // Furness balancing of the columns, then the rows, until both margins hold.
             for (int k = 0; k < maximumIterations; k++)
             {
-                token.ThrowIfCancellationRequested(); iterations++;
+                token.ThrowIfCancellationRequested();
                 double error = 0;
                 for (int j = 0; j < n; j++) { double s = 0; for (int i = 0; i < n; i++) s += m[i, j]; if (s > 0) for (int i = 0; i < n; i++) m[i, j] *= columns[j] / s; }
                 for (int i = 0; i < n; i++) { double s = 0; for (int j = 0; j < n; j++) s += m[i, j]; if (s > 0) for (int j = 0; j < n; j++) m[i, j] *= rows[i] / s; error = Math.Max(error, Math.Abs(s - rows[i])); }
                 if (error <= tolerance * Math.Max(1, tours)) return m;
             }
-            converged = false;
             return m;
         }
         var first = Distribute(portalShare.Select(p => p * tours).ToArray(), stopShare.Select(s => s * tours).ToArray());
         var service = Distribute(stopShare.Select(s => s * tours * (meanStops - 1)).ToArray(), stopShare.Select(s => s * tours * (meanStops - 1)).ToArray());
         var back = Distribute(stopShare.Select(s => s * tours).ToArray(), portalShare.Select(p => p * tours).ToArray());
-        return new(tours, tours * (meanStops + 1), first, service, back, iterations, converged);
+        return new(first, service, back);
     }
 }

@@ -237,9 +237,9 @@ public sealed class LabsTests
     }
 
     // The worker's own build folder holds its program beside its examples.
-    static string FreightWorker => Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "FreightWorker", "bin", "Debug", "net10.0", "BrasaRix.FreightWorker");
+    internal static string FreightWorker => Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "FreightWorker", "bin", "Debug", "net10.0", "BrasaRix.FreightWorker");
 
-    static string StaticTransitWorker => Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "StaticTransitWorker", "bin", "Debug", "net10.0", "BrasaRix.StaticTransitWorker");
+    internal static string StaticTransitWorker => Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "StaticTransitWorker", "bin", "Debug", "net10.0", "BrasaRix.StaticTransitWorker");
     static string CalendarWorker => Path.Combine(ShellTests.RepositoryRoot, "stubs", "Workers", "CalendarWorker", "bin", "Debug", "net10.0", "BrasaRix.CalendarWorker");
 
     // The self-test reads request.json in the project: a transit design saved through its store, with the reviewed times, access and demand of its peak.
@@ -627,6 +627,9 @@ public sealed class LabsTests
         string run = state.GetProperty("runId").GetString()!;
         var result = await Freight("freight_result", new { projectPath = path, runId = run, limit = 2 });
         Assert.False(result.GetProperty("stale").GetBoolean());
+        // Each channel costs what its own legs cost: the service legs between the shops differ from the portal's.
+        var costs = result.GetProperty("coordinator").GetProperty("iterations").EnumerateArray().Last().GetProperty("costs").EnumerateArray().Select(c => c.GetDouble()).ToArray();
+        Assert.True(costs.Distinct().Count() > 1, string.Join(", ", costs));
         Assert.Single((await Freight("freight_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray());
         // A run waiting for the computation is cancelled before it computes and publishes nothing.
         await FreightService.ComputationGate.WaitAsync();

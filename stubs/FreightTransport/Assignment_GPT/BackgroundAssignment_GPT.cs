@@ -6,9 +6,13 @@ using MacrozoneAssignment_GPT;
 
 namespace FreightTransport.Assignment_GPT;
 
-public sealed record Skim_GPT(double[,] TravelMinutes, double[,] DistanceKm, double[,] GeneralizedCost);
+public sealed record Skim_GPT(double[,] TravelMinutes, double[,] DistanceKm, double[,] GeneralizedCost)
+{
+    /// <summary>The zones of the rows and columns.</summary>
+    internal string[] Zones { get; init; } = [];
+}
 public sealed record SupplyResponse_GPT(Skim_GPT Skim, double AssignmentGap);
-public sealed record FreightAssignmentResult_GPT(double[] LinkVehiclesPerHour, double[] LinkPcuPerHour, double IntrazonalVehicles, int Iterations, double Gap, string StopReason, SupplyResponse_GPT Response);
+public sealed record FreightAssignmentResult_GPT(double[] LinkVehiclesPerHour, double[] LinkPcuPerHour, double IntrazonalVehicles, string StopReason, SupplyResponse_GPT Response);
 
 public sealed class BackgroundAssignment_GPT(Network_GPT graph, string[] zones, int[] origins, int[] destinations, string vehicleClass, string period, string revision,
     double periodHours, double pcu, Supply_GPT supply, double[] arcKm, double[] intrazonalMinutes, double[] intrazonalKm, double[] backgroundPcu)
@@ -16,7 +20,6 @@ public sealed class BackgroundAssignment_GPT(Network_GPT graph, string[] zones, 
     readonly List<int>[] outgoing = Outgoing(graph);
     public string VehicleClass => vehicleClass;
     public string Period => period;
-    public string Revision => revision;
 
     static List<int>[] Outgoing(Network_GPT graph)
     {
@@ -50,7 +53,7 @@ public sealed class BackgroundAssignment_GPT(Network_GPT graph, string[] zones, 
                 km[i, j] = double.IsFinite(minutes[i, j]) ? length : double.PositiveInfinity;
             }
         }
-        return new(minutes, km, (double[,])minutes.Clone());
+        return new(minutes, km, (double[,])minutes.Clone()) { Zones = zones };
     }
 
     public FreightAssignmentResult_GPT Assign_GPT(FreightLeg_GPT[] legs, int maximumIterations, double tolerance, CancellationToken token = default)
@@ -84,7 +87,7 @@ public sealed class BackgroundAssignment_GPT(Network_GPT graph, string[] zones, 
         if (demand.Length == 0) { gap = 0; stop = "no network demand"; }
         var pcuLoad = vehicles.Select(v => v * pcu).ToArray();
         var response = new SupplyResponse_GPT(Skim_GPT(Costs_GPT(pcuLoad), token), double.IsFinite(gap) ? gap : 0);
-        return new(vehicles, pcuLoad, intrazonal, iteration, response.AssignmentGap, stop, response);
+        return new(vehicles, pcuLoad, intrazonal, stop, response);
     }
 
     (double[] Distance, int[] Via) Tree(double[] minutes, int origin)

@@ -9,7 +9,7 @@ using FreightTransport_GPT;
 namespace FreightTransport.Equilibrium_GPT;
 
 public sealed record CoordinatorIteration_GPT(int Number, double CostResidual, double DemandResidual, string[] Channels, double[] Costs, double[] Demand);
-public sealed record AssignedModel_GPT(string ModelId, double Vehicles);
+public sealed record AssignedModel_GPT(string ModelId);
 public sealed record CoordinatorAudit_GPT(string StopReason, AssignedModel_GPT[] AssignedDemand, CoordinatorIteration_GPT[] History);
 public sealed record CoordinatorFeedback_GPT(FreightLeg_GPT[] AssignedDemand, SupplyResponse_GPT Supply, int Iterations, bool Converged, double CostResidual, double DemandResidual);
 public sealed record CoordinatorRun_GPT(CoordinatorFeedback_GPT Feedback, CoordinatorAudit_GPT Audit);
@@ -47,7 +47,7 @@ public static class FreightCoordinator_GPT
             if (k > 1 && costResidual <= controls.CostTolerance && demandResidual <= controls.DemandTolerance && response.AssignmentGap <= Math.Max(tolerance, controls.CostTolerance)) { converged = true; stop = "cost and demand residuals"; break; }
         }
         var final = averaged!.Values.Where(l => l.Vehicles > 0).ToArray();
-        var models = final.GroupBy(l => l.ModelId ?? l.Chain + ":" + l.Purpose).Select(g => new AssignedModel_GPT(g.Key, g.Sum(l => l.Vehicles))).ToArray();
+        var models = final.Select(l => l.ModelId ?? l.Chain + ":" + l.Purpose).Distinct().Select(id => new AssignedModel_GPT(id)).ToArray();
         return new(new(final, response!, history.Count, converged, costResidual, demandResidual), new(stop, models, [.. history]));
     }
 
@@ -60,11 +60,15 @@ public static class FreightCoordinator_GPT
         return size > 0 ? change / size : 0;
     }
 
-    // Legs carry zone names, not skim indices, so each channel reports the mean finite skim cost it was built on.
+    // Each channel reports the mean skim cost of its own legs, weighted by their vehicles.
     static double Mean(IEnumerable<FreightLeg_GPT> legs, Skim_GPT skim)
     {
-        double cells = 0, count = 0;
-        foreach (var value in skim.GeneralizedCost) if (double.IsFinite(value)) { cells += value; count++; }
-        return legs.Any() && count > 0 ? cells / count : 0;
+        double cost = 0, vehicles = 0;
+        foreach (var leg in legs)
+        {
+            int i = Array.IndexOf(skim.Zones, leg.Origin), j = Array.IndexOf(skim.Zones, leg.Destination);
+            if (i >= 0 && j >= 0 && double.IsFinite(skim.GeneralizedCost[i, j])) { cost += leg.Vehicles * skim.GeneralizedCost[i, j]; vehicles += leg.Vehicles; }
+        }
+        return vehicles > 0 ? cost / vehicles : 0;
     }
 }

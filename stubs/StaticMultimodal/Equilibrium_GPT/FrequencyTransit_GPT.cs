@@ -192,7 +192,7 @@ public sealed class FrequencyTransit_GPT
     {
         var graph = network.Graph;
         var flows = users.Select(_ => new double[graph.nLinks]).ToArray();
-        double loaded = 0, delivered = 0;
+        double demanded = 0, delivered = 0;
         foreach (var group in trips.GroupBy(t => (t.User, t.Destination)))
         {
             int user = Array.FindIndex(users, u => u.Id == group.Key.User);
@@ -202,9 +202,8 @@ public sealed class FrequencyTransit_GPT
             foreach (var trip in group)
             {
                 if (!double.IsFinite(trip.PassengersPerHour) || trip.PassengersPerHour < 0) throw new InvalidDataException("Trips must be finite and nonnegative.");
-                if (!double.IsFinite(seconds[trip.Origin])) continue;
-                volume[trip.Origin] += trip.PassengersPerHour;
-                loaded += trip.PassengersPerHour;
+                demanded += trip.PassengersPerHour;
+                if (double.IsFinite(seconds[trip.Origin])) volume[trip.Origin] += trip.PassengersPerHour;
             }
             // Load along the attractive arcs in topological order (a node only after every node
             // sending volume to it): each node splits its volume over its attractive boarding
@@ -227,8 +226,10 @@ public sealed class FrequencyTransit_GPT
             progress?.Invoke(1);
         }
         // Fixed costs need a single loading. Trips from nodes that cannot reach their destination
-        // are not loaded; the error compares the loaded demand with what reached destinations.
-        return new TransitResult_GPT(true, 1, 0, Math.Abs(loaded - delivered) / Math.Max(1, loaded), flows);
+        // are not loaded; the error compares the demand with what reached destinations, and the
+        // loading converged when that error is within tolerance.
+        double error = Math.Abs(demanded - delivered) / Math.Max(1, demanded);
+        return new TransitResult_GPT(error <= 1e-9, 1, error, error, flows);
     }
 
     /// <summary>Expected seconds from each origin to each destination, origin-major; infinite when unreachable.</summary>

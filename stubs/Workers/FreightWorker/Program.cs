@@ -110,7 +110,7 @@ static class Freight
         return new { vehicleLegs = legs.Select(l => new { origin = l.Origin, destination = l.Destination, vehicleClass = l.VehicleClass, period = l.Period, chain = l.Chain, purpose = l.Purpose, vehicles = l.Vehicles }) };
     }
 
-    /// <summary>mrio: accounts {region, commodity, tonnes}, destinations, commodityMapping {commodity, tonnesPerVehicle}, directRoadPolicy {vehicleClass, period, beta}.</summary>
+    /// <summary>mrio: accounts {region, commodity, tonnes}, destinations, commodityMapping {commodity, tonnesPerVehicle}, directRoadPolicy {vehicleClass, period, beta}, optional crosswalk.</summary>
     internal static object Mrio(JsonObject input, bool feedback)
     {
         var m = input["mrio"]!.AsObject(); var policy = m["directRoadPolicy"]!.AsObject();
@@ -136,13 +136,23 @@ static class Freight
             }
             return [.. legs];
         }
-        if (feedback)
+        // Costs between regions come from the scenario's road network: its assigned skims with feedback, its free-flow skim without.
+        var road = feedback || input["network"] is not null ? Network(input, vehicleClass, period) : null;
+        var at = road?.Zones.Select((z, i) => (z, i)).ToDictionary(x => x.z, x => x.i);
+        Func<string, string, double> Costs(Skim_GPT skim) => (o, d) => skim.GeneralizedCost[at![o], at[d]];
+        if (feedback) return new { feedback = Feedback(road!, skim => Legs(Costs(skim)), input) };
+        var legs = Legs(road is null ? (_, _) => 0 : Costs(road.Adapter.Skim_GPT(road.FreeTime)));
+        // A crosswalk {region: {zone: weight}} splits each region leg over the zones of both its ends by their weight shares.
+        if (m["crosswalk"] is JsonObject crosswalk)
         {
-            var road = Network(input, vehicleClass, period);
-            var at = road.Zones.Select((z, i) => (z, i)).ToDictionary(x => x.z, x => x.i);
-            return new { feedback = Feedback(road, skim => Legs((o, d) => skim.GeneralizedCost[at[o], at[d]]), input) };
+            var shares = crosswalk.ToDictionary(r => r.Key, r =>
+            {
+                var weights = r.Value!.AsObject().Select(z => (Zone: z.Key, Weight: D(z.Value))).ToArray(); double total = weights.Sum(w => w.Weight);
+                if (!(total > 0)) throw new InvalidDataException($"Crosswalk region {r.Key} needs a positive total weight.");
+                return weights.Select(w => (w.Zone, Share: w.Weight / total)).ToArray();
+            });
+            legs = [.. legs.SelectMany(l => from o in shares[l.Origin] from d in shares[l.Destination] where o.Share * d.Share > 0 select l with { Origin = o.Zone, Destination = d.Zone, Vehicles = l.Vehicles * o.Share * d.Share })];
         }
-        var legs = Legs((_, _) => 0);
         return new { vehicleLegs = legs.Select(l => new { origin = l.Origin, destination = l.Destination, vehicleClass = l.VehicleClass, period = l.Period, chain = l.Chain, purpose = l.Purpose, vehicles = l.Vehicles }) };
     }
 

@@ -52,6 +52,7 @@ try
         }
     };
     File.WriteAllText(args[1], output.ToJsonString());
+    if (!result.Converged) Console.Error.WriteLine($"The transit loading did not converge: a share {result.ConservationError:G3} of the demand reaches no destination.");
     return result.Converged ? 0 : 1;
 }
 catch (Exception error) when (error is InvalidDataException or InvalidOperationException or JsonException or Microsoft.Data.Sqlite.SqliteException)
