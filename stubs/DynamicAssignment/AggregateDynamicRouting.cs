@@ -13,20 +13,19 @@ public sealed class AggregateDynamicRouting
 
     private sealed record NodeRows(string[] Inputs, string[] Outputs, double[][][] Shares);
 
-    private AggregateDynamicRouting(int intervals, double completed, double initial,
+    private AggregateDynamicRouting(int intervals, double completed,
         Dictionary<string, IReadOnlyList<double>> origins, Dictionary<string, NodeRows> rows)
     {
         IntervalCount = intervals;
         LocalCompletedVolume = completed;
-        LocalInitialVolume = initial;
         OriginVolumes = origins;
         this.rows = rows;
     }
 
     /// <summary>Builds a routing from origin volumes and a share function (node, input, interval, output).</summary>
-    public AggregateDynamicRouting(DynamicAssignmentNetwork network, int intervalCount,
+    internal AggregateDynamicRouting(DynamicAssignmentNetwork network, int intervalCount,
         IReadOnlyDictionary<string, double[]> originVolumes, Func<string, string, int, string, double> share)
-        : this(intervalCount, 0, 0, new Dictionary<string, IReadOnlyList<double>>(StringComparer.Ordinal),
+        : this(intervalCount, 0, new Dictionary<string, IReadOnlyList<double>>(StringComparer.Ordinal),
             new Dictionary<string, NodeRows>(StringComparer.Ordinal))
     {
         ArgumentNullException.ThrowIfNull(network);
@@ -48,7 +47,6 @@ public sealed class AggregateDynamicRouting
     public int IntervalCount { get; }
     /// <summary>Volume already completed before the loading starts.</summary>
     public double LocalCompletedVolume { get; }
-    public double LocalInitialVolume { get; }
     public IReadOnlyDictionary<string, IReadOnlyList<double>> OriginVolumes { get; }
 
     /// <summary>The share sent from an input of a node to an output in an interval; 0 for unknown pairs.</summary>
@@ -72,7 +70,8 @@ public sealed class AggregateDynamicRouting
         if (version != 1) throw new InvalidDataException("Unsupported aggregate routing checkpoint version.");
         int intervals = reader.ReadInt32();
         if (intervals < 1) throw new InvalidDataException("A routing checkpoint needs at least one interval.");
-        double completed = reader.ReadDouble(), initial = reader.ReadDouble();
+        // The initial volume that follows the completed one is not used by the loading.
+        double completed = reader.ReadDouble(); reader.ReadDouble();
         int arcCount = reader.ReadInt32();
         if (arcCount != network.Arcs.Count) throw new InvalidDataException("Routing checkpoint arcs differ from the network.");
         for (int i = 0; i < arcCount; i++)
@@ -113,6 +112,6 @@ public sealed class AggregateDynamicRouting
             }
             rows[node] = new NodeRows(inputs, outputs, shares);
         }
-        return new AggregateDynamicRouting(intervals, completed, initial, origins, rows);
+        return new AggregateDynamicRouting(intervals, completed, origins, rows);
     }
 }

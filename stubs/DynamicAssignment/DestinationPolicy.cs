@@ -29,7 +29,8 @@ internal sealed class IntervalKernel : IArcTemporalKernel
     }
 
     internal int Terminal => clock.Length - 1;
-    public double ResolutionTransferVehicles_GPT => 0;
+    /// <summary>Vehicles that the last propagation of the solve using this kernel moved to a later exit interval.</summary>
+    public double ResolutionTransferVehicles_GPT { get; internal set; }
 
     private (double Start, double End) Entry(int k) => k >= Terminal ? (clock[^1], clock[^1]) : (clock[k], clock[k + 1]);
 
@@ -104,6 +105,8 @@ internal sealed class IntervalKernel : IArcTemporalKernel
 internal sealed class DestinationPolicy
 {
     internal readonly Dictionary<(string Destination, string Node, int Interval), Dictionary<string, double>> Shares = new();
+    /// <summary>The shortest-policy scans (one a destination and interval) that built it, the nodes they reached and the arcs they examined.</summary>
+    internal long Scans, SettledNodes, ScannedArcs;
 
     internal bool TryGetDecision(string destination, string node, int interval, out DynamicRoutingDecision decision)
     {
@@ -139,6 +142,8 @@ internal sealed class CommodityFlows
     internal readonly Dictionary<(string Destination, string Node), double[]> Arrived = new();
     internal double Unassigned;
     internal double Completed;
+    /// <summary>Vehicles leaving an arc in a later interval than the one they entered it.</summary>
+    internal double Transferred;
 }
 
 internal sealed record PolicyIteration(int Iteration, double RelativeGap, double Assigned, double Completed, double Unassigned,
@@ -147,12 +152,13 @@ internal sealed record PolicyIteration(int Iteration, double RelativeGap, double
 internal static class DestinationPolicyEngine
 {
     /// <summary>Cost-to-go per interval and node towards a destination; the best arc per node and interval.</summary>
-    internal static (double[][] Cost, Dictionary<(string Node, int Interval), string> Best) Shortest(
+    internal static (double[][] Cost, Dictionary<(string Node, int Interval), string> Best, long Settled, long Scanned) Shortest(
         DynamicAssignmentNetwork network, IArcTemporalKernel kernel, int slots, string destination)
     {
         var nodes = network.Nodes;
         var cost = new double[slots][];
         var best = new Dictionary<(string, int), string>();
+        long settled = 0, scanned = 0;
         var index = nodes.Select((n, i) => (n, i)).ToDictionary(p => p.n, p => p.i, StringComparer.Ordinal);
         for (int k = slots - 1; k >= 0; k--)
         {
@@ -165,6 +171,7 @@ internal static class DestinationPolicyEngine
                 foreach (var arc in network.Arcs)
                 {
                     if (arc.TailNodeId == destination) continue;
+                    scanned++;
                     double value = kernel.GetGeneralizedCost(arc, k);
                     int head = index[arc.HeadNodeId];
                     foreach (var exit in kernel.GetExitShares(arc, k))
@@ -174,8 +181,9 @@ internal static class DestinationPolicyEngine
                 }
                 if (!changed) break;
             }
+            settled += c.Count(double.IsFinite);
         }
-        return (cost, best);
+        return (cost, best, settled, scanned);
     }
 
     /// <summary>The all-or-nothing policy of the shortest trees on a kernel.</summary>
@@ -187,7 +195,9 @@ internal static class DestinationPolicyEngine
         for (int i = 0; i < list.Length; i++)
         {
             token.ThrowIfCancellationRequested();
-            foreach (var ((node, k), arc) in Shortest(network, kernel, slots, list[i]).Best)
+            var tree = Shortest(network, kernel, slots, list[i]);
+            policy.Scans += slots; policy.SettledNodes += tree.Settled; policy.ScannedArcs += tree.Scanned;
+            foreach (var ((node, k), arc) in tree.Best)
                 policy.Shares[(list[i], node, k)] = new Dictionary<string, double>(StringComparer.Ordinal) { [arc] = 1 };
             progress?.Invoke(i + 1, list.Length);
         }
@@ -272,6 +282,7 @@ internal static class DestinationPolicyEngine
                         {
                             int j = Math.Min(slots - 1, exit.ExitInterval);
                             double moved = onArc * exit.Share;
+                            if (j != k) flows.Transferred += moved;
                             Add(flows.ArcArrivals, (destination, arcId), j, slots, moved);
                             pending[j][arc.HeadNodeId] = pending[j].GetValueOrDefault(arc.HeadNodeId) + moved;
                         }

@@ -42,7 +42,7 @@ public sealed class DynamicAssignmentNetwork
     public IReadOnlyList<DynamicAssignmentArc> GetOutgoingArcs(string node) =>
         outgoing.TryGetValue(node, out var arcs) ? arcs : Array.Empty<DynamicAssignmentArc>();
 
-    public IReadOnlyList<DynamicAssignmentArc> GetIncomingArcs(string node) =>
+    internal IReadOnlyList<DynamicAssignmentArc> GetIncomingArcs(string node) =>
         incoming.TryGetValue(node, out var arcs) ? arcs : Array.Empty<DynamicAssignmentArc>();
 }
 
@@ -86,5 +86,5 @@ public enum AggregateLinkPerformance
 public sealed record AggregateGltmArc(string ArcId, double LengthMetres, FundamentalDiagram Diagram, AggregateLinkPerformance Performance)
 {
     /// <summary>Free-flow running time in seconds (length in metres, speed in km/h).</summary>
-    public double FreeFlowSeconds => Diagram.vmax > 0 ? LengthMetres * 3.6 / Diagram.vmax : 0;
+    internal double FreeFlowSeconds => Diagram.vmax > 0 ? LengthMetres * 3.6 / Diagram.vmax : 0;
 }

@@ -14,7 +14,7 @@ public sealed class SignalGltmRouting_GPT
         IReadOnlyDictionary<string, double[]> originVolumes,
         Func<string, string, int, IReadOnlyList<DynamicArcRoutingShare>> shares, double completedVolume)
     {
-        Network = network ?? throw new ArgumentNullException(nameof(network));
+        ArgumentNullException.ThrowIfNull(network);
         if (intervalCount < 1) throw new ArgumentOutOfRangeException(nameof(intervalCount));
         IntervalCount = intervalCount;
         OriginVolumes = originVolumes.ToDictionary(p => p.Key, p => (IReadOnlyList<double>)p.Value.ToArray(), StringComparer.Ordinal);
@@ -22,12 +22,11 @@ public sealed class SignalGltmRouting_GPT
         CompletedVolume = completedVolume;
     }
 
-    public DynamicAssignmentNetwork Network { get; }
-    public int IntervalCount { get; }
-    public IReadOnlyDictionary<string, IReadOnlyList<double>> OriginVolumes { get; }
-    public double CompletedVolume { get; }
+    internal int IntervalCount { get; }
+    internal IReadOnlyDictionary<string, IReadOnlyList<double>> OriginVolumes { get; }
+    internal double CompletedVolume { get; }
 
-    public double GetShare(string node, string input, int interval, string output)
+    internal double GetShare(string node, string input, int interval, string output)
     {
         var key = (node, input, Math.Clamp(interval, 0, IntervalCount - 1));
         if (!cache.TryGetValue(key, out var row)) cache[key] = row = shares(node, input, key.Item3);

@@ -18,17 +18,17 @@ public sealed class FundamentalDiagram
     public double drop;
 
     /// <summary>Critical density: the free branch reaches qmax at gipo·qmax/vmax.</summary>
-    public double CriticalDensity => vmax > 0 ? gipo * qmax / vmax : 0;
+    internal double CriticalDensity => vmax > 0 ? gipo * qmax / vmax : 0;
 
     /// <summary>Density on the free branch for a flow: q = qmax·(1 − (1 − k/kc)^gipo).</summary>
-    public double FreeDensity(double flow)
+    internal double FreeDensity(double flow)
     {
         double ratio = Math.Clamp(qmax > 0 ? flow / qmax : 0, 0, 1);
         return CriticalDensity * (1 - Math.Pow(1 - ratio, 1 / Math.Max(gipo, 1e-9)));
     }
 
     /// <summary>Density on the congested branch for a flow: q = qmax·(1 − ((k − kc)/(kmax − kc))^gipe).</summary>
-    public double CongestedDensity(double flow)
+    internal double CongestedDensity(double flow)
     {
         double ratio = Math.Clamp(qmax > 0 ? flow / qmax : 0, 0, 1);
         double critical = Math.Min(CriticalDensity, kmax);

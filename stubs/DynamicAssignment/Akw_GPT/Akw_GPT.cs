@@ -163,7 +163,13 @@ public sealed class TemporalGradientEquilibrium_GPT
         var kernel = profiles();
         Progress_GPT?.Invoke(0, "dsp-trees");
         var policy = DestinationPolicyEngine.AllOrNothing(network, kernel, slots, destinations, Destinations_GPT, token);
-        DspSettledNodes_GPT = network.Nodes.Count; DspScannedArcs_GPT = network.Arcs.Count;
+        long scans = 0, settled = 0, scanned = 0;
+        void Count(DestinationPolicy searched)
+        {
+            scans += searched.Scans; settled += searched.SettledNodes; scanned += searched.ScannedArcs;
+            DspSettledNodes_GPT = scans > 0 ? (double)settled / scans : 0; DspScannedArcs_GPT = scans > 0 ? (double)scanned / scans : 0;
+        }
+        Count(policy);
         var history = new List<TemporalGradientIteration_GPT>();
         CommodityFlows flows = null!; Dictionary<string, double[]> entries = null!;
         double gap = double.NaN; int updates = 0; string reason = "iteration-limit";
@@ -183,6 +189,7 @@ public sealed class TemporalGradientEquilibrium_GPT
             var trees = System.Diagnostics.Stopwatch.StartNew();
             Progress_GPT?.Invoke(iteration, "dsp-trees");
             var target = DestinationPolicyEngine.AllOrNothing(network, kernel, slots, destinations, Destinations_GPT, token);
+            Count(target);
             double treeSeconds = trees.Elapsed.TotalSeconds;
             var audit = System.Diagnostics.Stopwatch.StartNew();
             Progress_GPT?.Invoke(iteration, "audit");
@@ -214,5 +221,5 @@ public sealed class TemporalGradientEquilibrium_GPT
 public static class GradientProjectionGraph_GPT
 {
     /// <summary>The share moved towards the shortest policy after an iteration: 1/(iteration+1).</summary>
-    public static double Step_GPT(int iteration) => 1.0 / (iteration + 1);
+    internal static double Step_GPT(int iteration) => 1.0 / (iteration + 1);
 }

@@ -28,7 +28,6 @@ public sealed class PiecewiseAffineProfile
 
     public IReadOnlyList<double> Times => times;
     public IReadOnlyList<double> Values => values;
-    public double StartTime => times[0];
     public double EndTime => times[^1];
 
     /// <summary>Linear interpolation between knots; the right-most knot wins at a repeated time.</summary>
@@ -57,9 +56,6 @@ public sealed class PiecewiseAffineProfile
         var union = times.Concat(other.times).Distinct().Order().ToArray();
         return new PiecewiseAffineProfile(union, union.Select(t => ValueAt(t) + other.ValueAt(t)));
     }
-
-    /// <summary>The profile scaled by a constant factor.</summary>
-    public PiecewiseAffineProfile Scale(double factor) => new(times, values.Select(v => v * factor));
 
     // Index i of the segment [times[i], times[i+1]) that holds the time, for times[0] <= time < times[^1].
     private int SegmentStart(double time)

@@ -6,9 +6,8 @@ namespace DynamicAssignment.MultiRate_GPT;
 /// <summary>The free-flow kernel and the demand the seed was built for.</summary>
 public sealed class LayerTreTree_GPT
 {
-    internal LayerTreTree_GPT(IArcTemporalKernel kernel, IReadOnlyDictionary<string, double> free) { Kernel = kernel; FreeSeconds = free; }
+    internal LayerTreTree_GPT(IArcTemporalKernel kernel) { Kernel = kernel; }
     internal IArcTemporalKernel Kernel { get; }
-    public IReadOnlyDictionary<string, double> FreeSeconds { get; }
 }
 
 /// <summary>A destination policy: the arc chosen at a node in an interval.</summary>
@@ -35,7 +34,7 @@ public static class LayerTreInitialization_GPT
         var policy = DestinationPolicyEngine.AllOrNothing(network, kernel, slots, demand.Select(d => d.DestinationNodeId), null, CancellationToken.None);
         var flows = DestinationPolicyEngine.Propagate(network, kernel, slots, demand, policy, null, CancellationToken.None);
         var routing = DestinationPolicyEngine.Aggregate(network, clock.Length - 1, demand, policy, flows, null);
-        return (routing, new LayerTreTree_GPT(kernel, free), new LayerTrePolicy_GPT(policy));
+        return (routing, new LayerTreTree_GPT(kernel), new LayerTrePolicy_GPT(policy));
     }
 }
 
@@ -123,8 +122,13 @@ public sealed class LayerTreSolver_GPT
             physical = load(routing);
             evaluations++;
             double forwardSeconds = forward.Elapsed.TotalSeconds;
-            var trees = System.Diagnostics.Stopwatch.StartNew();
+            // The return: the physical curves become the kernel, and the arc entries they loaded
+            // are compared with the ones the commodity layer sent.
+            var back = System.Diagnostics.Stopwatch.StartNew();
             kernel = IntervalKernel.FromCurves(network, clock, physical);
+            double movement = MovementResidual(flows, physical);
+            double returnSeconds = back.Elapsed.TotalSeconds;
+            var trees = System.Diagnostics.Stopwatch.StartNew();
             Progress_GPT?.Invoke(iteration, "dsp-trees");
             var target = DestinationPolicyEngine.AllOrNothing(network, kernel, slots, destinations, Destinations_GPT, token);
             double treeSeconds = trees.Elapsed.TotalSeconds;
@@ -136,13 +140,14 @@ public sealed class LayerTreSolver_GPT
             bool done = double.IsFinite(gap) && gap <= options.RelativeGapTolerance_GPT || iteration + 1 >= limit
                 || watch.Elapsed.TotalSeconds >= options.TimeLimitSeconds_GPT;
             if (!done) { policy = DestinationPolicy.Mix(policy, target, options.StepFraction_GPT / (iteration + 1)); updates++; }
-            var entry = new TreIteration_GPT(evaluations, updates, new TreConsistency_GPT(gap, physical.MaximumConservationResidual), 0,
-                treeSeconds, forwardSeconds, auditSeconds, update.Elapsed.TotalSeconds, 0);
+            var entry = new TreIteration_GPT(evaluations, updates, new TreConsistency_GPT(gap, physical.MaximumConservationResidual), movement,
+                treeSeconds, forwardSeconds, auditSeconds, update.Elapsed.TotalSeconds, returnSeconds);
             history.Add(entry);
             Iteration_GPT?.Invoke(entry);
             if (done) break;
         }
         bool converged = double.IsFinite(gap) && gap <= options.RelativeGapTolerance_GPT;
+        ((IntervalKernel)kernel).ResolutionTransferVehicles_GPT = flows.Transferred;
         return new LayerTreResult_GPT
         {
             Physical_GPT = physical,
@@ -156,5 +161,27 @@ public sealed class LayerTreSolver_GPT
             CertificatePassed_GPT = converged && physical.MaximumConservationResidual <= options.PhysicalTolerance_GPT * Math.Max(1, total),
             Status_GPT = converged ? "Converged" : watch.Elapsed.TotalSeconds >= options.TimeLimitSeconds_GPT ? "CalculationTimeLimit" : "IterationLimit"
         };
+    }
+
+    /// <summary>
+    /// |loaded − sent| over arcs and intervals, relative to their sum: 0 when the physical layer
+    /// enters every arc in the interval the commodity layer sent the vehicles.
+    /// </summary>
+    private double MovementResidual(CommodityFlows flows, AggregateGltmResult physical)
+    {
+        var sent = new Dictionary<string, double[]>(StringComparer.Ordinal);
+        foreach (var ((_, arc), values) in flows.ArcEntries)
+        {
+            if (!sent.TryGetValue(arc, out var sum)) sent[arc] = sum = new double[clock.Length - 1];
+            for (int k = 0; k < sum.Length; k++) sum[k] += values[k];
+        }
+        double difference = 0, size = 0;
+        foreach (var (arc, entries) in physical.Entries)
+            for (int k = 0; k < clock.Length - 1; k++)
+            {
+                double loaded = entries.ValueAt(clock[k + 1]) - entries.ValueAt(clock[k]), expected = sent.TryGetValue(arc, out var v) ? v[k] : 0;
+                difference += Math.Abs(loaded - expected); size += loaded + expected;
+            }
+        return size > 0 ? difference / size : 0;
     }
 }
