@@ -57,21 +57,23 @@ public static class AnnualRoadModel_GPT
     {
         Validate_GPT(scenario, coupling);
         var territorial = FixedUseModel_GPT.Run_GPT(scenario, token, progress);
-        return new(territorial, territorial.Years.Select(y => Year(scenario, coupling, y, 1, [], token).Traffic).ToArray());
+        return new(territorial, territorial.Years.Select(y => Year(scenario, coupling, y, 1, [], null, token).Traffic).ToArray());
     }
 
     public static AnnualRun_GPT RunYearToYear_GPT(Scenario_GPT scenario, RoadCoupling_GPT coupling, YearCalendar_GPT calendar, CancellationToken token = default, Action<int>? progress = null)
     {
         ValidateCalendar_GPT(scenario, coupling, calendar);
         var territorial = FixedUseModel_GPT.Run_GPT(scenario, token, progress);
-        var traffic = new List<AnnualTraffic_GPT>(); var audits = new List<YearAudit_GPT>(); double? baseMinutes = null, lastMinutes = null;
+        var traffic = new List<AnnualTraffic_GPT>(); var audits = new List<YearAudit_GPT>(); double? baseMinutes = null, lastMinutes = null; double[,]? lastDemand = null;
         foreach (var y in territorial.Years)
         {
             var active = calendar.Events.Where(e => e.FromYear <= y.Year && y.Year <= e.ToYear).ToArray();
             double demandFactor = active.Where(e => e.Kind == "demand").Aggregate(1.0, (f, e) => f * e.Factor);
             // Trips respond to last year's mean car time against the base year's.
             double timeFactor = baseMinutes is > 0 && lastMinutes is > 0 ? Math.Pow(lastMinutes.Value / baseMinutes.Value, calendar.TripTimeElasticity) : 1;
-            var (result, history) = Year(scenario, coupling, y, demandFactor * timeFactor, active.Where(e => e.Kind == "capacity").ToArray(), token);
+            // Each year starts from last year's demand, so its first residual is the change from that year.
+            var (result, history, demand) = Year(scenario, coupling, y, demandFactor * timeFactor, active.Where(e => e.Kind == "capacity").ToArray(), lastDemand, token);
+            lastDemand = demand;
             double mean = Mean(result);
             baseMinutes ??= mean; lastMinutes = mean;
             traffic.Add(result); audits.Add(new(y.Year, active.Select(e => e.Name).ToArray(), demandFactor, timeFactor, history));
@@ -85,7 +87,7 @@ public static class AnnualRoadModel_GPT
         return trips > 0 ? traffic.ZoneMeanMinutes.Zip(traffic.ZoneVehicleDepartures).Sum(p => p.First * p.Second) / trips : 0;
     }
 
-    static (AnnualTraffic_GPT Traffic, double[] History) Year(Scenario_GPT scenario, RoadCoupling_GPT coupling, YearResult_GPT land, double factor, YearEvent_GPT[] capacityEvents, CancellationToken token)
+    static (AnnualTraffic_GPT Traffic, double[] History, double[,] Demand) Year(Scenario_GPT scenario, RoadCoupling_GPT coupling, YearResult_GPT land, double factor, YearEvent_GPT[] capacityEvents, double[,]? previous, CancellationToken token)
     {
         var network = coupling.Networks.Where(n => n.Year <= land.Year).OrderBy(n => n.Year).Last();
         var d = coupling.Demand; var s = coupling.Solver;
@@ -100,7 +102,7 @@ public static class AnnualRoadModel_GPT
         var producers = land.Markets[0].Occupied; var attractors = land.Markets[Math.Min(1, land.Markets.Length - 1)].Occupied;
         var departures = producers.Select(h => h * d.TripsPerUnit * d.CarShare / d.Occupancy / d.PeakHours * factor).ToArray();
         var index = scenario.Zones.Select((z, i) => (z.Id, i)).ToDictionary(x => x.Id, x => x.i, StringComparer.Ordinal);
-        var flow = new double[arcs]; double[,] demand = new double[n, n]; var history = new List<double>();
+        var flow = new double[arcs]; double[,] demand = previous is null ? new double[n, n] : (double[,])previous.Clone(); var history = new List<double>();
         double[] Times() => network.Arcs.Select((a, i) => a.Minutes * (1 + a.Alpha * Math.Pow(flow[i] / capacity[i], a.Beta))).ToArray();
         (double[] Distance, int[] Via) Tree(double[] times, int origin)
         {
@@ -137,18 +139,18 @@ public static class AnnualRoadModel_GPT
             foreach (var b in d.Background ?? []) target[index[b.Origin], index[b.Destination]] += b.VehiclesPerHour;
             double step = iteration == 1 ? 1 : s.Relaxation, change = 0, size = 0;
             for (int i = 0; i < n; i++) for (int j = 0; j < n; j++) { double next = demand[i, j] + (target[i, j] - demand[i, j]) * step; change += Math.Abs(next - demand[i, j]); size += next; demand[i, j] = next; }
-            residual = iteration == 1 ? double.PositiveInfinity : change / Math.Max(1e-12, size);
+            residual = change / Math.Max(1e-12, size);
             gap = Assign(demand);
             var nextSkim = Skim(Times());
             double costChange = 0, costSize = 0;
             for (int i = 0; i < n; i++) for (int j = 0; j < n; j++) if (double.IsFinite(nextSkim[i, j]) && double.IsFinite(skim[i, j])) { costChange += Math.Abs(nextSkim[i, j] - skim[i, j]); costSize += nextSkim[i, j]; }
-            skim = nextSkim; history.Add(double.IsFinite(residual) ? residual : 1);
+            skim = nextSkim; history.Add(residual);
             if (iteration > 1 && residual <= s.DemandTolerance && costChange / Math.Max(1e-12, costSize) <= s.CostTolerance) { settled = true; break; }
         }
         if (!settled) throw new InvalidOperationException($"Road feedback for {land.Year} did not settle within {s.MaximumDemandIterations} demand iterations.");
         var times = Times();
         var meanMinutes = Enumerable.Range(0, n).Select(i => { double trips = 0, minutes = 0; for (int j = 0; j < n; j++) if (double.IsFinite(skim[i, j])) { trips += demand[i, j]; minutes += demand[i, j] * skim[i, j]; } return trips > 0 ? minutes / trips : s.UnreachableMinutes; }).ToArray();
-        return (new(land.Year, network.Year, network.Arcs.Select(a => a.Id).ToArray(), (double[])flow.Clone(), times, meanMinutes, Enumerable.Range(0, n).Select(i => Enumerable.Range(0, n).Where(j => j != i).Sum(j => demand[i, j])).ToArray(), iteration, residual, gap), [.. history]);
+        return (new(land.Year, network.Year, network.Arcs.Select(a => a.Id).ToArray(), (double[])flow.Clone(), times, meanMinutes, Enumerable.Range(0, n).Select(i => Enumerable.Range(0, n).Where(j => j != i).Sum(j => demand[i, j])).ToArray(), iteration, residual, gap), [.. history], demand);
 
         double Assign(double[,] od)
         {
