@@ -623,6 +623,9 @@ public sealed class LabsTests
         string run = state.GetProperty("runId").GetString()!;
         var result = await Freight("freight_result", new { projectPath = path, runId = run, limit = 2 });
         Assert.False(result.GetProperty("stale").GetBoolean());
+        // Each channel costs what its own legs cost: the service legs between the shops differ from the portal's.
+        var costs = result.GetProperty("coordinator").GetProperty("iterations").EnumerateArray().Last().GetProperty("costs").EnumerateArray().Select(c => c.GetDouble()).ToArray();
+        Assert.True(costs.Distinct().Count() > 1, string.Join(", ", costs));
         Assert.Single((await Freight("freight_catalog", new { projectPath = path })).GetProperty("runs").EnumerateArray());
         // A run waiting for the computation is cancelled before it computes and publishes nothing.
         await FreightService.ComputationGate.WaitAsync();
