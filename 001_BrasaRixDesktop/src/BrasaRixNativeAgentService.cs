@@ -898,12 +898,14 @@ internal sealed class BrasaRixNativeAgentService : IAsyncDisposable
             FileInfo source = new(sourcePath);
             if (source.Length <= 0 || source.Length > MaximumBehaviouralEvidenceBytes)
                 return new(null!, Error("invalid_demand_source_size", "The tabular demand source must be non-empty and no larger than 8 MiB."));
-            // The tabular file is read only to hash it. Its rows are not parsed here, and the
-            // evidence JSON is left as default. The source is passed on by relative path and
-            // digest.
+            // The tabular file is read only to hash it. Its rows are not parsed here: the source is
+            // passed on by relative path and digest, and by the full path where the runtime reads it.
             byte[] bytes = await File.ReadAllBytesAsync(sourcePath);
             string relativePath = Path.GetRelativePath(root, sourcePath).Replace(Path.DirectorySeparatorChar, '/');
-            return new(new(default, Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant(), relativePath, mappingOverride, mappingProfile), null);
+            BehaviouralCalibrationEvidence read = new(default, Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant(), relativePath, mappingOverride, mappingProfile);
+            JsonNode evidence = JsonNode.Parse(read.Evidence.GetRawText())!;
+            evidence["source"]!["path"] = sourcePath;
+            return new(read with { Evidence = JsonSerializer.SerializeToElement(evidence) }, null);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {

@@ -82,6 +82,8 @@ public sealed class ChoiceRuntimeJobTests
         var project = await BrasaRixProjectStore.InspectAsync(path);
         string trips = Path.Combine(path, "trips.csv");
         File.WriteAllText(trips, "from,to,trips,minutes\na,x,30,10\na,y,10,20\nb,x,10,20\nb,y,30,10\n");
+        var inspected = await Route("inspect_demand_model_source", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, sourcePath = trips });
+        Assert.Equal(4, inspected.GetProperty("records").GetInt32());
         var job = await Route("start_demand_model_calibration", new { projectPath = path, expectedProjectId = project.ProjectId, expectedRevision = project.Revision,
             modelFamily = "gravity", sourcePath = trips, mapping = new { origin = "from", destination = "to", trips = "trips", impedance = "minutes" } });
         while (job.GetProperty("status").GetString() == "running")

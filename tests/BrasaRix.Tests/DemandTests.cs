@@ -211,7 +211,7 @@ public sealed class DemandTests
         var created = await Tool("choice_workspace", new { studyPath = root, action = "create" });
         var imported = await Tool("choice_workspace", new { studyPath = root, action = "import", studyId = created.GetProperty("studyId").GetString(), revision = created.GetProperty("revision").GetInt64(), sourcePath = source });
         var columns = imported.GetProperty("form").GetProperty("Inspection")[0].GetProperty("columns");
-        Assert.Equal("mode", columns[1].GetString());
+        Assert.Equal("mode", columns[1].GetProperty("name").GetString());
         var form = new ChoiceForm { Site = "Centre", Period = "am", Chosen = "mode", Respondent = "person", Reference = "car",
             Alternatives = [new() { Code = "car", Label = "Car", SourceValue = "car" }, new() { Code = "bus", Label = "Bus", SourceValue = "bus" }],
             Attributes = [new() { Name = "time", Unit = "min" }],

@@ -51,7 +51,7 @@ def template(request):
 
 def inspect(request):
     rows = rows_of(request)
-    columns = list(rows[0].keys()) if rows else []
+    columns = [{"name": n, "missing": sum(not (r.get(n) or "").strip() for r in rows)} for n in (rows[0] if rows else [])]
     return {"ok": True, "sheets": [{"name": "", "columns": columns, "rows": len(rows), "preview": rows[:5]}]}
 
 
