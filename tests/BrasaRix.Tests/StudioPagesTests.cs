@@ -15,7 +15,7 @@ public sealed class StudioPagesTests
     {
         string page = await client.GetStringAsync($"/{studio}-studio/index.html");
         foreach (Match file in Regex.Matches(page, "(?:src|href)=\"([^\"]+)\""))
-            page += await client.GetStringAsync($"/{studio}-studio/{file.Groups[1].Value}");
+            page += await client.GetStringAsync(new Uri(new Uri(client.BaseAddress!, $"/{studio}-studio/"), file.Groups[1].Value));
         return page;
     }
 

@@ -7,22 +7,11 @@
 // project's scenario arrives as window.brasaRixExample.
 const pending = new Map();
 (() => {
-  const bridge = globalThis.chrome?.webview, $ = id => document.getElementById(id);
+  const $ = id => document.getElementById(id);
   let catalog = null, job = null, prepared = null, run = null;
   const status = text => { $('status').textContent = text; };
   const fail = error => status(error.message);
-  const request = (command, args = {}) => new Promise((resolve, reject) => {
-    if (!bridge) { reject(new Error('Land use opens inside BrasaRix.')); return; }
-    const requestId = crypto.randomUUID();
-    pending.set(requestId, { resolve, reject });
-    bridge.postMessage({ requestId, command, arguments: args });
-  });
-  bridge?.addEventListener('message', event => {
-    const reply = event.data, waiting = pending.get(reply?.requestId);
-    if (!waiting) return;
-    pending.delete(reply.requestId);
-    reply.ok ? waiting.resolve(reply.result) : waiting.reject(new Error(reply.error));
-  });
+  const request = brasaRixStudioRequest(pending, 'ok', 'Land use opens inside BrasaRix.');
   const identity = () => ({ expectedProjectId: catalog.projectId, expectedRevision: catalog.revision });
   const text = value => value === null || value === undefined ? '' : typeof value === 'object' ? JSON.stringify(value) : String(value);
   const rows = (id, items, cells) => $(id).tBodies[0].replaceChildren(...items.map(item => {

@@ -6,21 +6,10 @@
 // asks through requestBrasaRixDesktopProject. The window selects a card with
 // focusBrasaRixSimulationModel.
 (() => {
-  const bridge = globalThis.chrome?.webview, pending = new Map(), $ = id => document.getElementById(id);
+  const pending = new Map(), $ = id => document.getElementById(id);
   let binding = null, models = [], selected = null;
   const message = text => { $('message').textContent = text; };
-  const request = (command, args = {}) => new Promise((resolve, reject) => {
-    if (!bridge) { reject(new Error('Simulations open inside BrasaRix.')); return; }
-    const requestId = crypto.randomUUID();
-    pending.set(requestId, { resolve, reject });
-    bridge.postMessage({ requestId, command, arguments: args });
-  });
-  bridge?.addEventListener('message', event => {
-    const reply = event.data, waiting = pending.get(reply?.requestId);
-    if (!waiting) return;
-    pending.delete(reply.requestId);
-    reply.ok ? waiting.resolve(reply.result) : waiting.reject(new Error(reply.error));
-  });
+  const request = brasaRixStudioRequest(pending, 'ok', 'Simulations open inside BrasaRix.');
   const failed = result => result?.ok === false ? new Error(result.error?.message ?? result.error ?? 'The request failed.') : null;
   globalThis.requestBrasaRixDesktopProject = request;
   globalThis.formatMessage ??= text => String(text).replace(/^#/, '');

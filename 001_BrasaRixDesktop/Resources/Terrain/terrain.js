@@ -4,22 +4,11 @@
 // elevation assignment runs as a job (terrain_job, cancel_terrain_job), and a run shows its view,
 // coverage and samples. The window asks window.brasaRixExampleBusy() before it replaces the project.
 (() => {
-  const bridge = globalThis.chrome?.webview, pending = new Map(), $ = id => document.getElementById(id);
+  const pending = new Map(), $ = id => document.getElementById(id);
   let catalog = null, job = null, selected = null, change = null;
   const status = text => { $('status').textContent = text; };
   const fail = error => { $('error').textContent = error.message; $('error').hidden = false; };
-  const request = (command, args = {}) => new Promise((resolve, reject) => {
-    if (!bridge) { reject(new Error('Terrain opens inside BrasaRix.')); return; }
-    const requestId = crypto.randomUUID();
-    pending.set(requestId, { resolve, reject });
-    bridge.postMessage({ requestId, command, arguments: args });
-  });
-  bridge?.addEventListener('message', event => {
-    const reply = event.data, waiting = pending.get(reply?.requestId);
-    if (!waiting) return;
-    pending.delete(reply.requestId);
-    reply.success ? waiting.resolve(reply.result) : waiting.reject(new Error(reply.error));
-  });
+  const request = brasaRixStudioRequest(pending, 'success', 'Terrain opens inside BrasaRix.');
   globalThis.brasaRixExampleBusy = () => pending.size > 0 || job !== null;
   const identity = () => ({ expectedProjectId: catalog.project.projectId, expectedRevision: catalog.project.revision });
   const text = value => value === null || value === undefined ? '' : typeof value === 'object' ? JSON.stringify(value) : String(value);
