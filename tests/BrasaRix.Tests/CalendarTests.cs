@@ -39,18 +39,7 @@ public sealed class CalendarTests
         var plan = new TransitDesignPlan("Calendar bus", "weekday", "Synthetic", [new("peak", 420, 540)], [new("bus", "Bus", 50, 5)], [pattern], []);
         var saved = await Route("transit_design_save", new { projectPath = path, expectedProjectId = created.ProjectId, expectedRevision = created.Revision, plan });
         var project = await BrasaRixProjectStore.InspectAsync(path);
-        using (var db = BrasaRixProjectStore.OpenConnection(project.DatabasePath, Microsoft.Data.Sqlite.SqliteOpenMode.ReadWrite))
-        {
-            db.Open();
-            using var command = db.CreateCommand();
-            command.CommandText = "CREATE TABLE ms_assignment_runs(run_id TEXT,project_id TEXT,source_revision INTEGER,period_start TEXT,period_end TEXT,period_hours REAL,peak_vehicle_rate REAL,relative_gap REAL);" +
-                "CREATE TABLE ms_assignment_arcs(run_id TEXT,link_ordinal INTEGER,flow_vehicles_per_hour REAL,travel_time_seconds REAL);" +
-                "INSERT INTO ms_assignment_runs VALUES('source',$project,$revision,'07:00','09:00',2,100,0);" +
-                "INSERT INTO ms_assignment_arcs SELECT 'source',ordinal,CASE WHEN element_id IN ('ab','bd') THEN 100 ELSE 0 END,leng/10 FROM links;";
-            command.Parameters.AddWithValue("$project", project.ProjectId);
-            command.Parameters.AddWithValue("$revision", project.Revision);
-            command.ExecuteNonQuery();
-        }
+        TransitTests.SaveSourceRun(project.DatabasePath, project.ProjectId, project.Revision);
         Task<JsonElement> Dispatch(string command, object args)
         {
             var request = JsonSerializer.SerializeToNode(args, CalendarFiles.Json)!.AsObject();

@@ -237,7 +237,14 @@ public sealed class TransitTests
             geometry = new { type = "LineString", coordinates = new[] { new[] { 13.0, 45.0 }, new[] { 13.01, 45.0 } } } };
         var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "calendar-run", "Calendar run",
             JsonSerializer.SerializeToElement(new { links = new[] { road("ab", "a", "b", 100), road("bd", "b", "d", 100), road("ac", "a", "c", 200) } }));
-        using var db = BrasaRixProjectStore.OpenConnection(project.DatabasePath, Microsoft.Data.Sqlite.SqliteOpenMode.ReadWrite);
+        SaveSourceRun(project.DatabasePath, project.ProjectId, project.Revision);
+        return project;
+    }
+
+    /// <summary>The saved assignment "source": 100 veh/h on a-b-d from 07:00 to 09:00, each road's time its length over 10 m/s.</summary>
+    internal static void SaveSourceRun(string databasePath, string projectId, long revision)
+    {
+        using var db = BrasaRixProjectStore.OpenConnection(databasePath, Microsoft.Data.Sqlite.SqliteOpenMode.ReadWrite);
         db.Open();
         using var command = db.CreateCommand();
         command.CommandText = "CREATE TABLE ms_assignment_runs(run_id TEXT,project_id TEXT,source_revision INTEGER,period_start TEXT,period_end TEXT,period_hours REAL,peak_vehicle_rate REAL,relative_gap REAL);" +
@@ -245,10 +252,9 @@ public sealed class TransitTests
             "INSERT INTO ms_assignment_runs VALUES($run,$project,$revision,'07:00','09:00',2,100,0);" +
             "INSERT INTO ms_assignment_arcs SELECT $run,ordinal,CASE WHEN element_id IN ('ab','bd') THEN 100 ELSE 0 END,leng/10 FROM links;";
         command.Parameters.AddWithValue("$run", "source");
-        command.Parameters.AddWithValue("$project", project.ProjectId);
-        command.Parameters.AddWithValue("$revision", project.Revision);
+        command.Parameters.AddWithValue("$project", projectId);
+        command.Parameters.AddWithValue("$revision", revision);
         command.ExecuteNonQuery();
-        return project;
     }
 
     private static Task<JsonElement> Calendar(BrasaRixProjectSnapshot project, string command, object args, long? revision = null)
