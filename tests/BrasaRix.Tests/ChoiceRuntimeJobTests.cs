@@ -17,11 +17,11 @@ public sealed class ChoiceRuntimeJobTests
     static JsonElement Json(object value) => JsonSerializer.SerializeToElement(value);
 
     [Fact]
-    public async Task ChoiceStartDesignsStartsAnalysesTheQuestionnaireAndJoinsSupplyOnAnImportedStudy()
+    public async Task ChoiceStartDesignsStartsAnalysesTheRecognisedQuestionnaireAndJoinsSupplyOnAnImportedStudy()
     {
         var parent = Directory.CreateTempSubdirectory("brasarix-choice-").FullName;
         string root = Path.Combine(parent, "study"), source = Path.Combine(parent, "interviews.csv");
-        File.WriteAllText(source, "Site,Year,Origin,Destination,Mode\nNorth,2026,a,b,car\nNorth,2026,a,c,car\nNorth,2026,b,a,bus\nSouth,2026,a,b,car\nNorth,2025,a,b,bus\n");
+        File.WriteAllText(source, "Site,Year,Origin,Destination,Mode,Company\nNorth,2026,a,b,car,Acme\nNorth,2026,a,c,car,Acme\nNorth,2026,b,a,bus,Acme\nSouth,2026,a,b,car,Beta\nNorth,2025,a,b,bus,Acme\nSouth,2026,b,c,bus,Beta\n");
         var study = await Route("choice_workspace", new { studyPath = root, action = "create" });
         JsonObject Guarded(object extra)
         {
@@ -30,6 +30,9 @@ public sealed class ChoiceRuntimeJobTests
             return arguments;
         }
         study = await Route("choice_workspace", Guarded(new { action = "import", sourcePath = source }));
+        const string survey = """{"format":"mobility_manager","company":"Acme","sites":["North","South"]}""";
+        Assert.Equal(survey, study.GetProperty("form").GetProperty("Survey").GetRawText());
+        Assert.Equal(survey, (await Route("choice_inspect", Guarded(new { }))).GetProperty("survey").GetRawText());
         study = await Route("choice_workspace", Guarded(new { action = "configure", form = new ChoiceForm { Site = "North", Year = "2026", Layout = "long", Alternative = "Mode" } }));
         async Task<JsonElement> Start(string operation, object? specification = null)
         {
@@ -70,8 +73,8 @@ public sealed class ChoiceRuntimeJobTests
             bindings = new[] { new ChoiceSupplyBinding { SourceValue = "car", Layer = "time", Column = "ModelTime", TargetUnit = "min/one-way", Factor = 1d / 60 } }
         });
         var derived = File.ReadAllLines(Path.Combine(root, study.GetProperty("sourcePath").GetString()!));
-        Assert.Equal(["Site,Year,Origin,Destination,Mode,ModelTime,ModelTime_status", "North,2026,a,b,car,10,value", "North,2026,a,c,car,,unavailable",
-            "North,2026,b,a,bus,,", "South,2026,a,b,car,10,value", "North,2025,a,b,bus,,"], derived);
+        Assert.Equal(["Site,Year,Origin,Destination,Mode,Company,ModelTime,ModelTime_status", "North,2026,a,b,car,Acme,10,value", "North,2026,a,c,car,Acme,,unavailable",
+            "North,2026,b,a,bus,Acme,,", "South,2026,a,b,car,Beta,10,value", "North,2025,a,b,bus,Acme,,", "South,2026,b,c,bus,Beta,,"], derived);
     }
 
     [Fact]

@@ -2,7 +2,8 @@
 
 Reads one JSON request on stdin and writes one JSON reply, computed from the request:
 - rp_template: the reviewed-preference questionnaire template (sections of questions);
-- inspect, prepare, compare: inspection of CSV/TSV sources, and preparation or comparison of
+- inspect, prepare, compare: inspection of CSV/TSV sources (with the survey's most frequent company
+  and its sites when the rows have questionnaire's columns), and preparation or comparison of
   wide-layout studies with the exact constants-only multinomial logit (log share ratios);
 - design: a stated-preference design whose attribute levels are drawn with the specification's
   seed, with its identifiability (rank of the attribute differences) and dominated tasks;
@@ -52,7 +53,12 @@ def template(request):
 def inspect(request):
     rows = rows_of(request)
     columns = [{"name": n, "missing": sum(not (r.get(n) or "").strip() for r in rows)} for n in (rows[0] if rows else [])]
-    return {"ok": True, "sheets": [{"name": "", "columns": columns, "rows": len(rows), "preview": rows[:5]}]}
+    reply = {"ok": True, "sheets": [{"name": "", "columns": columns, "rows": len(rows), "preview": rows[:5]}]}
+    site, year, mode, company = (column(rows, n) for n in ("site", "year", "mode", "company"))
+    if site and year and mode:
+        reply["survey"] = {"format": "mobility_manager", "company": Counter(r[company] for r in rows).most_common(1)[0][0] if company else "",
+                           "sites": [s for s in dict.fromkeys((r[site] or "").strip() for r in rows) if s]}
+    return reply
 
 
 def analyse(request):
