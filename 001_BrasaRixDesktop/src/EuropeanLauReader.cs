@@ -12,7 +12,7 @@ namespace BrasaRix.Desktop;
 
 internal static class EuropeanLauReader
 {
-    private const string ItemsUrl =
+    private static string ItemsUrl => Environment.GetEnvironmentVariable("BRASARIX_LAU_ITEMS_URL") ??
         "https://gisco-services.ec.europa.eu/features/collections/gisco.lau_rg_01m_2024_4326/items.json";
     private const int PageSize = 100;
     private const int MaximumFeatures = 3000;
