@@ -2,6 +2,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using BrasaRix.Desktop;
 using Xunit;
+using static BrasaRix.Tests.RoutingJobTests;
 
 namespace BrasaRix.Tests;
 
@@ -11,9 +12,6 @@ namespace BrasaRix.Tests;
 /// </summary>
 public sealed class ChoiceRuntimeJobTests
 {
-    static Task<JsonElement> Route(string command, object arguments)
-        => DesktopCommandRouter.DispatchAgentAsync(command, JsonSerializer.SerializeToElement(arguments), null);
-
     static JsonElement Json(object value) => JsonSerializer.SerializeToElement(value);
 
     [Fact]

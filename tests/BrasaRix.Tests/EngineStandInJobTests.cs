@@ -2,6 +2,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using BrasaRix.Desktop;
 using Xunit;
+using static BrasaRix.Tests.RoutingJobTests;
 
 namespace BrasaRix.Tests;
 
@@ -12,15 +13,7 @@ namespace BrasaRix.Tests;
 [Collection("transit-node")]
 public sealed class EngineStandInJobTests
 {
-    static Task<JsonElement> Route(string command, JsonElement arguments) => DesktopCommandRouter.DispatchAgentAsync(command, arguments, null);
-    static Task<JsonElement> Route(string command, object arguments) => Route(command, JsonSerializer.SerializeToElement(arguments));
-
-    static async Task<BrasaRixProjectSnapshot> CreateAsync()
-    {
-        string path = Path.Combine(Directory.CreateTempSubdirectory("brasarix-engines-").FullName, "project");
-        await Route("create_project", new { projectPath = path, name = "Engines", model = new { nodes = Array.Empty<object>(), zones = Array.Empty<object>(), links = Array.Empty<object>() } });
-        return await BrasaRixProjectStore.LoadAsync(path);
-    }
+    static Task<BrasaRixProjectSnapshot> CreateAsync() => RoutingJobTests.CreateAsync(new { nodes = Array.Empty<object>(), zones = Array.Empty<object>(), links = Array.Empty<object>() });
 
     /// <summary>Prepares and starts a method on a project input, and waits for the run to end.</summary>
     static async Task<(string RunId, JsonElement Status)> RunAsync(BrasaRixProjectSnapshot project, string method, string inputPath)

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text.Json;
 using BrasaRix.Desktop;
 using Xunit;
+using static BrasaRix.Tests.RoutingJobTests;
 
 namespace BrasaRix.Tests;
 
@@ -28,7 +29,6 @@ public sealed class LauServiceJobTests
             string items = (await service.StandardOutput.ReadLineAsync())!;
             await LabsTests.With(new() { ["BRASARIX_LAU_ITEMS_URL"] = items, ["BRASARIX_DOWNLOAD_DIRECTORY"] = Path.Combine(root, "Download") }, async () =>
             {
-                Task<JsonElement> Route(string command, object arguments) => DesktopCommandRouter.DispatchAgentAsync(command, JsonSerializer.SerializeToElement(arguments), null);
                 await Route("create_project", new { projectPath = path, name = "Study area", model = new { } });
                 var fetched = await Route("fetch_european_lau_items", new { projectPath = path, bbox = new[] { 12.40, 41.85, 12.60, 41.95 } });
                 Assert.Equal(["IT_058091", "IT_058047"], fetched.GetProperty("result").GetProperty("features").EnumerateArray()

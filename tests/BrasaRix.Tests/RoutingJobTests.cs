@@ -13,10 +13,10 @@ namespace BrasaRix.Tests;
 [Collection("transit-node")]
 public sealed class RoutingJobTests
 {
-    static Task<JsonElement> Route(string command, object arguments, IDesktopShell? shell = null)
+    internal static Task<JsonElement> Route(string command, object arguments, IDesktopShell? shell = null)
         => DesktopCommandRouter.DispatchAgentAsync(command, JsonSerializer.SerializeToElement(arguments), shell);
 
-    static async Task<BrasaRixProjectSnapshot> CreateAsync(object model)
+    internal static async Task<BrasaRixProjectSnapshot> CreateAsync(object model)
     {
         string path = Path.Combine(Directory.CreateTempSubdirectory("brasarix-routing-").FullName, "project");
         await Route("create_project", new { projectPath = path, name = "Routing", model });

@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using BrasaRix.Desktop;
 using Xunit;
+using static BrasaRix.Tests.RoutingJobTests;
 
 namespace BrasaRix.Tests;
 
@@ -10,8 +11,6 @@ namespace BrasaRix.Tests;
 [Collection("transit-node")]
 public sealed class TransitStandInJobTests
 {
-    private static Task<JsonElement> Route(string command, object args) => DesktopCommandRouter.DispatchAgentAsync(command, JsonSerializer.SerializeToElement(args), null);
-
     private static async Task InTemp(Func<string, Task> run)
     {
         string folder = Directory.CreateTempSubdirectory("transit-stand-in").FullName;
