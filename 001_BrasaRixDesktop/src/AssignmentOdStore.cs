@@ -28,8 +28,9 @@ internal static class AssignmentOdStore
     internal static void WriteTo(Stream output, SqliteConnection db, string runId, IReadOnlyList<AssignmentOdRow> rows, string scope)
     {
         Dictionary<string, string> names = new(StringComparer.Ordinal);
-        using (var command = db.CreateCommand()) { command.CommandText = "SELECT CAST(element_id AS TEXT),name FROM zones";
-            using var reader = command.ExecuteReader(); while (reader.Read()) if (!reader.IsDBNull(1)) names[reader.GetString(0)] = reader.GetString(1); }
+        using (var command = db.CreateCommand()) { command.CommandText = "SELECT 1 FROM sqlite_master WHERE name='zones'";
+            if (command.ExecuteScalar() is not null) { command.CommandText = "SELECT CAST(element_id AS TEXT),name FROM zones";
+            using var reader = command.ExecuteReader(); while (reader.Read()) if (!reader.IsDBNull(1)) names[reader.GetString(0)] = reader.GetString(1); } }
         // The caller's stream stays open. The using declarations dispose in reverse order, so the
         // writer and the buffer flush into Brotli before it writes its final block.
         using var brotli = new BrotliStream(output, CompressionLevel.Fastest, true);
