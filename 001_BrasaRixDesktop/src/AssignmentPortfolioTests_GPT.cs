@@ -43,14 +43,14 @@ internal static class AssignmentPortfolioTests_GPT
         var convert=rrq(new{peakSpecific=new{car=20000},note="Synthetic fixture"}); await MatrixStore.CompleteAsync(path,matrix,convert);
         // The model must reference the completed matrix run before it is saved.
         var updated=JsonNode.Parse(model.GetRawText())!; updated["odmxs"]!["car"]!["nativeMatrix"]!["runId"]=matrix;
-        if(stochasticOnly){
+        if(stochasticOnly||implicitDistanceOnly){
         updated["odmxs"]!["hourly"]=new JsonObject{["name"]="Hourly car demand",["unit"]="vehicles/hour",["pairs"]=new JsonArray(new JsonObject{["orig"]="origin",["dest"]="destination",["flow"]=600})};
         updated["odmxs"]!["congested"]=new JsonObject{["name"]="Congested equilibrium demand",["unit"]="vehicles/hour",["pairs"]=new JsonArray(new JsonObject{["orig"]="origin",["dest"]="destination",["flow"]=2000})};
         updated["tpros"]=new JsonObject{["morning"]=new JsonObject{["name"]="Morning",["end_time"]=new JsonArray("07:00:00","09:00:00"),["end_value"]=new JsonArray(0,1)}};
         updated["users"]=new JsonObject{["road-user"]=new JsonObject{["name"]="Road user",["odmx"]="hourly",["tpro"]="morning",["tsys"]="CAR",["dmul"]=1,["pceu"]=1},["congested-user"]=new JsonObject{["name"]="Congested road user",["odmx"]="congested",["tpro"]="morning",["tsys"]="CAR",["dmul"]=1,["pceu"]=1}};
         }
-        // "users" exists only when stochasticOnly is also set. Without it this line dereferences a
-        // missing node.
+        // "users" is created above when stochasticOnly or implicitDistanceOnly is set, so this line
+        // always finds the node.
         if(implicitDistanceOnly){updated["users"]!["congested-user"]!["attr"]=new JsonObject{["teta"]=200,["tetaZeroFlow"]=25,["mdev"]=5};}
         // The save returns a new revision. Every run below must send save.Revision, not
         // project.Revision, as its expected revision.
