@@ -109,7 +109,7 @@ internal static class AssignmentReport
                 foreach (JsonNode feature in features)
                 {
                     JsonNode properties = feature!["properties"]!;
-                    properties["reportOccupancy"] = selectedOccupancy.GetValueOrDefault(properties["linkIndex"]!.ToString());
+                    properties["reportOccupancy"] = (double)selectedOccupancy.GetValueOrDefault(properties["linkIndex"]!.ToString());
                 }
                 measure = "reportOccupancy";
                 unit = "peak vehicles in the returned saved frames";
