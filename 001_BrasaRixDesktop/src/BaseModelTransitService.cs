@@ -185,7 +185,8 @@ internal static class BaseModelTransitService
         var visited = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var start in new[] { projectPath, workingDirectory })
         {
-            var directory = new DirectoryInfo(Path.GetFullPath(start!));
+            if (start is null) continue;
+            var directory = new DirectoryInfo(Path.GetFullPath(start));
             for (; directory is not null; directory = directory.Parent!)
             {
                 if (!visited.Add(directory.FullName)) continue;
