@@ -64,13 +64,13 @@ internal sealed class BehaviouralRuntimeRunner : IBehaviouralRuntimeRunner
         long projectRevision,
         CancellationToken cancellationToken)
     {
-        var request = JsonSerializer.SerializeToNode(new
+        var request = new JsonObject
         {
-            ContractVersion,
-            Operation = "synthetic-conditional-logit-validation",
-            Project = new { Id = projectId, Revision = projectRevision },
-            Fixture = "synthetic-three-mode-v1",
-        })!.AsObject();
+            ["contractVersion"] = ContractVersion,
+            ["operation"] = "synthetic-conditional-logit-validation",
+            ["project"] = JsonSerializer.SerializeToNode(new { Id = projectId, Revision = projectRevision }),
+            ["fixture"] = "synthetic-three-mode-v1",
+        };
 
         // 中文：合成验证不接收用户路径或证据文件。
         return await RunAsync(
