@@ -26,7 +26,6 @@ internal static class CalendarResultArchive
 
         var verification = new List<(string Path, int Day, byte[] Digest, long Length, DateTime Written)>();
         Checkpoint? migratedCheckpoint = null;
-        long sourceBytes = 0;
         using (var builder = new Builder(folder))
         {
             foreach (string file in oldFiles)
@@ -40,7 +39,6 @@ internal static class CalendarResultArchive
                 // because the binary entry stores the same content in a different encoding.
                 byte[] digest = SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new { old.Metadata, Arcs = old.Arcs }, CalendarFiles.Json));
                 verification.Add((file, day, digest, info.Length, info.LastWriteTimeUtc));
-                sourceBytes += info.Length;
                 builder.WriteDay(day, old.Metadata, old.Arcs);
                 using JsonDocument document = JsonDocument.Parse(File.ReadAllBytes(file));
                 // Files are handled in order, so the last file that holds a complete checkpoint
@@ -64,14 +62,14 @@ internal static class CalendarResultArchive
         }
         if (migratedCheckpoint is not null)
         {
-            var migrated = ReadCheckpoint(folder, migratedCheckpoint.Flows.Length);
+            var migrated = ReadCheckpoint(folder, migratedCheckpoint.Flows.Length, migratedCheckpoint.Costs.Length);
             if (migrated!.Fingerprint != migratedCheckpoint.Fingerprint || migrated.Days != migratedCheckpoint.Days || !migrated.Flows.AsSpan().SequenceEqual(migratedCheckpoint.Flows) || !migrated.Costs.AsSpan().SequenceEqual(migratedCheckpoint.Costs))
                 throw new InvalidDataException("Calendar recovery checkpoint changed during migration.");
         }
         // Sources are deleted only after every day and the checkpoint have been read back from
         // results.bin and matched.
         foreach (var item in verification) File.Delete(item.Path);
-        return new { migrated = true, dayCount = verification.Count(item => item.Day >= 0), fileCount = sourceBytes, byteCount = new FileInfo(Path.Combine(folder, "results.bin")).Length };
+        return new { migrated = true, dayCount = verification.Count(item => item.Day >= 0), fileCount = verification.Count, byteCount = new FileInfo(Path.Combine(folder, "results.bin")).Length };
     }
 
     internal static string DayPath(string folder, int day)
