@@ -577,13 +577,18 @@ internal sealed class BrasaRixNativeAgentService : IAsyncDisposable
             JsonElement? profile = null;
             if (hasProfile)
             {
-                // The saved profile is looked up by its id together with the modelFamily of this
-                // request.
-                JsonElement modelFamily = arguments.GetProperty("modelFamily");
+                // The saved profile is looked up by its id together with the model family of this
+                // operation.
+                string modelFamily = operation switch
+                {
+                    "calibrate-category-index" => "category_index",
+                    "calibrate-origin-constrained-gravity" => "gravity",
+                    _ => "mode_choice"
+                };
                 DemandMappingProfileRead read = await behaviouralAnalysis.ReadMappingProfileAsync(
                     guarded.Guard,
                     profileId.GetString()!,
-                    modelFamily.GetString()!,
+                    modelFamily,
                     CancellationToken.None);
                 // The profile's mapping is passed as the override, so the tabular reader does not
                 // look for an inline mapping.
