@@ -63,7 +63,12 @@ internal static partial class BrasaRixProjectStore
             if(state.Revision!=expectedRevision)throw new InvalidOperationException($"The project changed from revision {expectedRevision} to {state.Revision}. Reload it before importing.");
             // Checkpointing first puts every committed page into the main file, so the file that
             // becomes the backup is complete without its sidecars.
-            await ExecuteNonQueryAsync(current,"PRAGMA wal_checkpoint(TRUNCATE);",cancellationToken);
+            using(var checkpoint=current.CreateCommand())
+            {
+                checkpoint.CommandText="PRAGMA wal_checkpoint(TRUNCATE);";
+                using var result=await checkpoint.ExecuteReaderAsync(cancellationToken);
+                if(!await result.ReadAsync(cancellationToken)||result.GetInt32(0)!=0||result.GetInt64(1)!=result.GetInt64(2))throw new IOException("The project database checkpoint did not complete.");
+            }
         }
         // A leftover -wal or -shm file would be opened with whichever database carries that name
         // after the swap, so both sets are removed first.
