@@ -73,7 +73,7 @@ internal static partial class BrasaRixProjectStore
             // Searching only past the previous anchor keeps anchors strictly increasing, so two
             // consecutive stop calls never share one node occurrence.
             int begin = anchors.Count == 0 ? 0 : anchors[^1] + 1;
-            var candidates = Enumerable.Range(begin, Math.Max(0, nodes.Count - begin)).Where(j => Distance(point, nodePoints[j]) <= 30).ToArray();
+            var candidates = Enumerable.Range(begin, Math.Max(0, nodes.Count - begin)).Where(j => (i != 0 || j == 0) && (i != pattern.StopIds.Length - 1 || j == nodes.Count - 1) && Distance(point, nodePoints[j]) <= 30).ToArray();
             // With no overrides, exactly one candidate is needed; zero or several give -1, which
             // the next check rejects. An override must also be a candidate, so it still has to
             // increase.
@@ -99,6 +99,6 @@ internal static partial class BrasaRixProjectStore
         var road = new bhy { ids = ids, anchors = anchors };
         var orderedSegments = accepted.Drawing!.Segments.Select((s, ordinal) => road.swd(s, ordinal)).ToArray();
         accepted = accepted with { Drawing = new TransitDesignGeometry(accepted.Drawing.Stops, orderedSegments) };
-        return TransitDesignModel.Json(new { pattern = accepted, access, assessed = ids.Distinct().Select(id => new { roadLinkId = id, busAccessible = access.TryGetValue(id, out var known) ? known : (bool?)null }), blocked = remaining.Distinct(), anchorIndices=ids,nodeOccurrences=anchors,stopGapMeters=gaps,requestedLengthMeters=nodes.Select((n,i)=>new{nodeOccurrenceIndex=i,roadNodeId=n}),lengthMeters = lengths.Sum(), segments = orderedSegments, ordered = stopsById.Values, checks = new[] { remaining.Count == 0 ? "Percorribilità bus indicata per tutti gli archi." : "Percorribilità bus da indicare: " + string.Join(", ", remaining.Distinct()), "Stop matching uses a 30 m editor tolerance and network-node occurrences; stops inside links require a prepared network node. This is not an accessibility or vehicle-clearance check.", "Turn evaluation is outside the scope of this design workflow." } });
+        return TransitDesignModel.Json(new { pattern = accepted, access, assessed = ids.Distinct().Select(id => new { roadLinkId = id, busAccessible = access.TryGetValue(id, out var known) ? known : (bool?)null }), blocked = remaining.Distinct(), anchorIndices=anchors,nodeOccurrences=nodes.Select((n,i)=>new{nodeOccurrenceIndex=i,roadNodeId=n}),stopGapMeters=gaps,requestedLengthMeters=lengths.Sum(),lengthMeters = lengths.Sum(), segments = orderedSegments, ordered = stopsById.Values, checks = new[] { remaining.Count == 0 ? "Percorribilità bus indicata per tutti gli archi." : "Percorribilità bus da indicare: " + string.Join(", ", remaining.Distinct()), "Stop matching uses a 30 m editor tolerance and network-node occurrences; stops inside links require a prepared network node. This is not an accessibility or vehicle-clearance check.", "Turn evaluation is outside the scope of this design workflow." } });
     }
 }
