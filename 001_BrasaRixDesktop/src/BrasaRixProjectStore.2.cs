@@ -109,6 +109,8 @@ ORDER BY m.snapshot_index LIMIT 1;
                     writer.WriteEndArray();
                     writer.Flush();
                     file.Flush(flushToDisk: true);
+                    writer.Dispose();
+                    file.Dispose();
                     Pause(stop);
                     System.IO.File.Move(temporaryPath, path, true);
                     return path;
@@ -231,7 +233,7 @@ ORDER BY d.ordinal
 """;
                                 replay.Parameters.AddWithValue("$link", frozenIdentity);
                                 replay.Parameters.AddWithValue("$base", revision);
-                                replay.Parameters.AddWithValue("$segment", revision);
+                                replay.Parameters.AddWithValue("$segment", frozenIdentity);
                                 replay.Parameters.AddWithValue("$snapshot", snapshot);
                                 replay.Parameters.AddWithValue("$lastOrdinal",
                                     (object?)checkpointOrdinal ?? DBNull.Value);
