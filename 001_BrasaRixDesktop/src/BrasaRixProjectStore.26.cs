@@ -199,6 +199,10 @@ namespace BrasaRix.Desktop
                 {
                     return false;
                 }
+                else
+                {
+                    count--;
+                }
             }
             // The loop only checks names present in the model. A stored field or collection the
             // model lacks shows up here as a count shortfall.
