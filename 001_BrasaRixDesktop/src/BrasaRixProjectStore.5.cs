@@ -121,9 +121,9 @@ internal static partial class BrasaRixProjectStore
         {
             await using var linksOracle = target.CreateCommand();
             linksOracle.Transaction = targetSnapshot;
-            // The parameter is lowered in .NET and the column by SQLite lower(), which folds only
-            // ASCII letters. Non-ASCII case can therefore affect this count.
-            linksOracle.CommandText = "SELECT count(*) FROM links WHERE instr(lower(search_text),lower($search))>0;";
+            // The parameter is lowered in .NET and search_text is compared as stored, as the table
+            // query and the page scans below do.
+            linksOracle.CommandText = "SELECT count(*) FROM links WHERE instr(search_text,$search)>0;";
             linksOracle.Parameters.AddWithValue("$search", search.Trim().ToLowerInvariant());
             var expected = Convert.ToInt64(await linksOracle.ExecuteScalarAsync());
             // Strict greater-than keeps the first term seen among equal counts.
