@@ -67,12 +67,12 @@ internal static partial class BrasaRixProjectStore
             && !File.Exists(databasePath + "-shm");
         if (!isEmpty) throw new InvalidOperationException("Select an empty directory for a new BrasaRix project.");
         var createdDirectory = false;
+        // The database is built under a unique temporary name and takes the real name only
+        // after it passes validation.
+        var temporaryPath = databasePath + ".tmp-" + Guid.NewGuid().ToString("N");
         try
         {
             Directory.CreateDirectory(directory); createdDirectory = true;
-            // The database is built under a unique temporary name and takes the real name only
-            // after it passes validation.
-            var temporaryPath = databasePath + ".tmp-" + Guid.NewGuid().ToString("N");
             using (var source = await OpenConnectionAsync(temporaryPath, SqliteOpenMode.ReadWriteCreate, cancellationToken))
             {
                 using (var writeDelayCommand = source.CreateCommand())
@@ -121,6 +121,7 @@ internal static partial class BrasaRixProjectStore
         }
         catch
         {
+            foreach (var suffix in new[] { "", "-wal", "-shm" }) TryDelete(temporaryPath + suffix);
             DeleteCreatedEmptyDirectory(directory, createdDirectory);
             throw;
         }
