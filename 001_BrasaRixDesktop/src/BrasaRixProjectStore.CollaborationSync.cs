@@ -216,7 +216,10 @@ internal static partial class BrasaRixProjectStore
                 Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
                     await File.ReadAllBytesAsync(temp, cancellationToken))),
                 hash?.Trim(), StringComparison.OrdinalIgnoreCase))
+        {
+            File.Delete(temp);
             throw new InvalidDataException("The update package did not match its checksum.");
+        }
         File.Move(temp, destination, true);
         progress?.Report(new BrasaRixProjectWriteProgress(
             BrasaRixProjectSaveStage.Finishing, 1, "Update verified and ready."));
