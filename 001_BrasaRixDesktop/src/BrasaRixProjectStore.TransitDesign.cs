@@ -129,7 +129,7 @@ internal static partial class BrasaRixProjectStore {
                 var p = Properties(segment); if (Field(p, "tail") != pattern.StopIds[i] || Field(p, "head") != pattern.StopIds[i + 1]) issues.Add(new TransitDesignIssue("segment_direction", pattern.Id, "error", $"Segment {pattern.SegmentIds[i]} does not connect its ordered stop pair in the requested direction."));
                 if (p.TryGetProperty("leng", out var len) && len.ValueKind == JsonValueKind.Number && len.TryGetDouble(out double meters) && double.IsFinite(meters) && meters >= 0) minutes += meters / 1000;
                 else minutes = null;
-                if (segment.TryGetProperty("geometry", out var geometry)) referencedGeometry.Add(new { segmentId = pattern.Id, geometry });
+                if (segment.TryGetProperty("geometry", out var geometry)) referencedGeometry.Add(new { segmentId = pattern.SegmentIds[i], geometry });
             }
             travel[pattern.Id] = minutes;
         }
