@@ -37,6 +37,6 @@ static class CalendarTransitService
         var date = manifest.Scenario.Start.AddDays(index).ToString("yyyy-MM-dd"); var timing = new TransitCalendarTiming(runId,index,date,freeTailwayMinutes,runningMinutes,AlignmentHash(alignment),start,end);
         var updated = pattern with { RunningMinutes=runningMinutes, CalendarTiming=timing };
         // The priority delay is null whenever either sum is null.
-        return TransitDesignModel.Json(new { pattern = updated, automaticTailwayMinutes=freeTailwayMinutes, automaticRunningMinutes=runningMinutes, automaticPriorityDelayMinutes=freeTailwayMinutes-runningMinutes, limitations="Static mixed-traffic bus time follows car road costs; priority lanes use the explicit evidenced bus/free-flow factor. Fixed stops/junction delays are supplied separately. Alignment legality and stop matching require engineering review. No passenger benefits or bus-capacity interaction are inferred." });
+        return TransitDesignModel.Json(new { pattern = updated, automaticTailwayMinutes=freeTailwayMinutes, automaticRunningMinutes=runningMinutes, automaticPriorityDelayMinutes=runningMinutes-freeTailwayMinutes, limitations="Static mixed-traffic bus time follows car road costs; priority lanes use the explicit evidenced bus/free-flow factor. Fixed stops/junction delays are supplied separately. Alignment legality and stop matching require engineering review. No passenger benefits or bus-capacity interaction are inferred." });
     }
 }
