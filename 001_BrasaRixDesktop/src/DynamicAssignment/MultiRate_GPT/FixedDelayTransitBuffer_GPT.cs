@@ -277,6 +277,11 @@ public sealed class FixedDelayTransitBuffer_GPT
             throw new ArgumentOutOfRangeException(
                 nameof(vehiclesPerSecond));
         }
+        if (unitCounts is not null)
+        {
+            throw new InvalidOperationException(
+                "Continuation requires the piecewise-linear knot curve.");
+        }
         Enter_GPT(time, cumulativeCount);
         continuationRate = vehiclesPerSecond;
         // Replaces the zero rate Enter_GPT gave the new tail, so Eligible_GPT extrapolates past
@@ -289,6 +294,7 @@ public sealed class FixedDelayTransitBuffer_GPT
     {
         continuing = false;
         continuationRate = 0;
+        if (unitCounts is not null) { return; }
         // Beyond the last knot the count holds flat again.
         rates[At_GPT(count - 1)] = 0;
     }
@@ -300,6 +306,11 @@ public sealed class FixedDelayTransitBuffer_GPT
         if (time < delay)
         {
             return 0;
+        }
+        if (unitCounts is not null)
+        {
+            int whole = (int)Math.Floor(time - delay);
+            return UnitCount_GPT(whole + 1) - UnitCount_GPT(whole);
         }
         return rates[head];
     }
