@@ -60,8 +60,8 @@ INSERT INTO ms_assignment_arcs SELECT 'acceptance-half',link_ordinal,flow_vehicl
         var reduced = await RunAss("acceptance-half", "Traffico ridotto");
         var compared = await ExternalitiesService.DispatchAsync("externalities_comparison_view", TerrainService.Json(new {
             projectRoot = p.ProjectDirectory, baseGeometryId = geometryId,
-            baseAssignmentRunId = reduced.GetProperty("runId").GetString(), alteredGeometryId = geometryId,
-            alteredAssignmentRunId = traffic.GetProperty("runId").GetString(), pollutantId = "emissions"
+            baseAssignmentRunId = traffic.GetProperty("runId").GetString(), alteredGeometryId = geometryId,
+            alteredAssignmentRunId = reduced.GetProperty("runId").GetString(), pollutantId = "emissions"
         }));
         var delta = compared.GetProperty("features")[0].GetProperty("properties");
         // With equal travel times, volume is the only change, so the first feature must show
