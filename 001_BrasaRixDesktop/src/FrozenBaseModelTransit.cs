@@ -71,7 +71,7 @@ var objectPath = role == "preparedGtfs"
     ? Path.Combine(projectPath, "sources", "transit", "automatic", expectedHash + ".zip")
     : Path.Combine(projectPath, "sources", "transit", "automatic", "frozen", expectedHash + (role == "reference-pbf-sud" ? ".osm.pbf" : ".source"));
 Directory.CreateDirectory(Path.GetDirectoryName(objectPath)!);
-// An existing object is re-verified, never overwritten. CreateNew throws if another writer creates
+// An existing object is re-verified, never overwritten. The final move throws if another writer creates
 // the file first.
 if (File.Exists(objectPath))
 {
@@ -80,8 +80,20 @@ if (Convert.ToHexString(await SHA256.HashDataAsync(existing, token)).ToLowerInva
 }
 else
 {
-await using var output = new FileStream(objectPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, useAsync: true);
+var tempPath = objectPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
+try
+{
+await using (var output = new FileStream(tempPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, useAsync: true))
+{
 await src.CopyToAsync(output, token);
+}
+File.Move(tempPath, objectPath);
+}
+catch
+{
+File.Delete(tempPath);
+throw;
+}
 }
 if (role == "selectionReport")
 {
@@ -101,7 +113,12 @@ var outputHash = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
 var outputManifest = Path.Combine(projectPath, "sources", "transit", "automatic", "frozen", outputHash + ".manifest.json");
 Directory.CreateDirectory(Path.GetDirectoryName(outputManifest)!);
 if (File.Exists(outputManifest)) { if (!File.ReadAllBytes(outputManifest).SequenceEqual(bytes)) throw new InvalidDataException("Frozen manifest object changed."); }
-else await File.WriteAllBytesAsync(outputManifest, bytes, token);
+else
+{
+var tempManifest = outputManifest + "." + Guid.NewGuid().ToString("N") + ".tmp";
+try { await File.WriteAllBytesAsync(tempManifest, bytes, token); File.Move(tempManifest, outputManifest, true); }
+catch { File.Delete(tempManifest); throw; }
+}
 report!["archivePath"] = Path.Combine(projectPath, "sources", "transit", "automatic", archiveHash + ".zip");
 // Only local copies remain referenced; the remote location is dropped.
 report.Remove("archiveUrl");
