@@ -76,7 +76,7 @@ internal static class LabDemoPreparation
             JsonElement microscopicSnapshot = await ResultsStore.CaptureAnalysisAsync(root, ModuleExamples.Json(new
             {
                 capturedAt = DateTime.UtcNow.ToString("O"), projectId = project.ProjectId, projectRevision = project.Revision,
-                microscopic = (object?)null, routes = new
+                routes = (object?)null, microscopic = new
                 {
                     calculated = true, fallback = false, time = sim.Time, vehicles = speeds.Length,
                     averageSpeed = speeds.Length > 0 ? speeds.Average() : 0, medianSpeed = speeds.Length > 0 ? speeds[speeds.Length / 2] : 0,
