@@ -63,7 +63,7 @@ internal static class ModelDemand
         var matrices = new JsonObject();
         using (var cmd = Command(db, tx,
             "SELECT element_id," +
-            $"json_remove({NamedJson(db, tx)},'$.pairs','$.matrix') " +
+            $"json_remove({NamedJson(db, tx, "odmxs")},'$.pairs','$.matrix') " +
             "FROM odmxs ORDER BY ordinal"))
         using (var r = cmd.ExecuteReader())
             while (r.Read())
@@ -640,18 +640,19 @@ internal static class ModelDemand
     {
         var result = new JsonObject();
         using var c = Command(db, tx,
-            $"SELECT element_id,{NamedJson(db, tx)} FROM {name} ORDER BY ordinal");
+            $"SELECT element_id,{NamedJson(db, tx, name)} FROM {name} ORDER BY ordinal");
         using var rd = c.ExecuteReader();
         while (rd.Read())
             result[rd.GetString(0)] = JsonNode.Parse(rd.GetString(1));
         return result;
     }
 
-    private static string NamedJson(SqliteConnection db, SqliteTransaction tx)
+    private static string NamedJson(SqliteConnection db, SqliteTransaction tx,
+        string table)
     {
         // When the table has a name column, a non-NULL name overwrites $.name in the stored json;
         // a NULL name keeps the json as stored.
-        using var c = Command(db, tx, "PRAGMA table_info(users)");
+        using var c = Command(db, tx, $"PRAGMA table_info({table})");
         using var r = c.ExecuteReader();
         while (r.Read())
             if (r.GetString(1) == "name")
