@@ -249,7 +249,10 @@ internal static class ModelDemandCommands
 		internal SourceRows(string project, ModelDemand.Snapshot source, string matrixId, bool allowMissing = false)
 		{
 			this.allowMissing = allowMissing;
-			db = ModelDemand.Open(project); tx = db.BeginTransaction(); snapshot = ModelDemand.Load(db, tx, source.Revision); matrix = snapshot.Matrices[matrixId].AsObject();
+			db = ModelDemand.Open(project);
+			try
+			{
+			tx = db.BeginTransaction(); snapshot = ModelDemand.Load(db, tx, source.Revision); matrix = snapshot.Matrices[matrixId].AsObject();
 			if (matrix["demandError"] is { } error) throw new InvalidDataException(error.ToString());
 			if (matrix["nativeMatrix"] is JsonObject native)
 			{
@@ -276,6 +279,8 @@ internal static class ModelDemandCommands
 				ModelDemand.StreamMatrix(db, tx, snapshot, matrixId, (row, column, value) => { if (!inline.TryGetValue(row, out var list)) inline[row] = list = new(); list.Add((column, value)); });
 			}
 			ordinals = axes.Select((id, ordinal) => (id, ordinal)).ToDictionary(p => p.id, p => p.ordinal, StringComparer.Ordinal);
+			}
+			catch { tx?.Dispose(); db.Dispose(); throw; }
 		}
 		internal IEnumerable<(string DestinationId, double? Value, string Reason)> Read(string origin)
 		{
