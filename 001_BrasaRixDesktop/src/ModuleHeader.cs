@@ -224,10 +224,14 @@ static class ModuleHeader {
         try { SetProject(owner, module, (await BrasaRixProjectStore.InspectAsync(path)).Name); }
         catch {
             var manifestPath = Path.Combine(path, "module.msmodule");
-            var name = File.Exists(manifestPath)
-                ? System.Text.Json.JsonSerializer.Deserialize<ModuleProjectManifest>(
-                    File.ReadAllText(manifestPath), new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web))?.Name
-                : Path.GetFileName(Path.TrimEndingDirectorySeparator(path));
+            string? name;
+            try {
+                name = File.Exists(manifestPath)
+                    ? System.Text.Json.JsonSerializer.Deserialize<ModuleProjectManifest>(
+                        File.ReadAllText(manifestPath), new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web))?.Name
+                    : Path.GetFileName(Path.TrimEndingDirectorySeparator(path));
+            }
+            catch { name = Path.GetFileName(Path.TrimEndingDirectorySeparator(path)); }
             SetProject(owner, module, name);
         }
     }
