@@ -45,7 +45,7 @@ internal static class ModuleHomeEntry
       status.textContent=error?.message||String(error); if(!inline&&typeof showAlertError==='function')showAlertError(status.textContent); return null;
     }
   }
-  const seconds=value=>{if(Number.isFinite(Number(value)))return Number(value);const match=/^(\d{1,2}):(\d{2})(?::(\d{2}))?$/.exec(String(value??''));return match?Number(match[1])*3600+Number(match[2])*60+Number(match[3]??0):null;};
+  const seconds=value=>{if(value!=null&&value!==''&&Number.isFinite(Number(value)))return Number(value);const match=/^(\d{1,2}):(\d{2})(?::(\d{2}))?$/.exec(String(value??''));return match?Number(match[1])*3600+Number(match[2])*60+Number(match[3]??0):null;};
   function selectedAnchor(map){
     if(typeof getBrasaRixSelectedNode==='function'){const node=getBrasaRixSelectedNode(map);if(node)return {kind:'node',...node};}
     const details=map?.page?.formContainer?.selectedDetailsContext, feature=details?.info?.object??details?.feature??details?.json, props=feature?.properties??feature;
