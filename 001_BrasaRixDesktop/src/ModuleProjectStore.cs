@@ -138,6 +138,7 @@ internal sealed partial class ModuleProjectStore
         .OrderBy(item => item.Role, StringComparer.Ordinal)
         .ThenBy(item => item.ProjectName, StringComparer.OrdinalIgnoreCase)
         .ToArray();
+      if (links.Length > 32) throw new InvalidDataException("A module project can keep at most 32 project links.");
       var updated = current with { UpdatedAtUtc = DateTimeOffset.UtcNow, Links = links };
       WriteManifest(Path.Combine(opened.Directory, ManifestFileName), updated);
       return (opened.Directory, updated);
