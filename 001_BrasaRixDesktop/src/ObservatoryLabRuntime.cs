@@ -139,6 +139,10 @@ internal static class ObservatoryLabRuntime
     catch(ArgumentException) { return null; }
     catch(HttpRequestException) { return null; }
     catch(TimeoutException) { return null; }
+    catch(JsonException) { return null; }
+    catch(KeyNotFoundException) { return null; }
+    catch(InvalidOperationException) { return null; }
+    catch(FormatException) { return null; }
     catch(OperationCanceledException)
     {
       // Only the caller's cancellation propagates. The 5-second client timeout also surfaces as
