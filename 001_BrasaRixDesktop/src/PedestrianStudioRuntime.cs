@@ -113,6 +113,7 @@ internal static class PedestrianStudioRuntime
             await Task.Delay(100).ConfigureAwait(false);
         }
         // lastError stays null when every reply was a non-OK status.
+        PedestrianLabRuntime.StopSession(port);
         throw new InvalidOperationException("The pedestrian study service did not become ready.", lastError);
     }
 
