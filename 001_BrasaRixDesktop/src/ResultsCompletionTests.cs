@@ -102,8 +102,8 @@ internal static class ResultsCompletionTests
             // floor: a residual of 1e-6 on 50000 demand allows 0.05.
             var physicalTolerance=Math.Max(
                 fixedTolerance,
-                run.GetProperty("summary").GetProperty("physicalResidual").GetDouble()*
-                run.GetProperty("summary").GetProperty("totalDemand").GetDouble());
+                result.GetProperty("summary").GetProperty("physicalResidual").GetDouble()*
+                result.GetProperty("summary").GetProperty("totalDemand").GetDouble());
             if(Math.Abs(network.GetProperty("residual").GetDouble())>physicalTolerance)
                 throw new Exception("DUE KPI residual exceeds the retained physical solution residual.");
             // Every arc row on the page must carry every ArcResultsTable column.
