@@ -753,9 +753,18 @@ sealed class ResultsStudioWindow : LabWindow
             ["type"]="saved-dynamic-launch",
             ["arguments"]=savedDynamic.DeepClone()
         }.ToJsonString());
-        // Returns once the page starts or rejects the launch. A timeout throws and leaves the
-        // stored state as it was.
-        return await savedDynamicAccepted.Task.WaitAsync(TimeSpan.FromSeconds(25));
+        // Returns once the page starts or rejects the launch. A timeout throws and marks a launch
+        // that is still starting as failed.
+        var launch=savedDynamic;
+        try{ return await savedDynamicAccepted.Task.WaitAsync(TimeSpan.FromSeconds(25)); }
+        catch(TimeoutException) when(launch["state"]?.ToString()=="starting")
+        {
+            launch["state"]="failed";
+            launch["ok"]=false;
+            launch["error"]="The dynamic launch was not accepted in time.";
+            launch["finishedUtc"]=DateTimeOffset.UtcNow.ToString("O");
+            throw;
+        }
     }
 
     private bool HandleSavedDynamicMessage(string command,JsonElement args,out JsonElement result)
