@@ -20,7 +20,7 @@ internal static class RoadNetworkPerformance
         double hours, double served, double totalRate)
     {
         // Null when nothing is served, to avoid dividing by zero.
-        double? Mean(double rate) => served > 0 ? rate / served / 60 : null;
+        double? Mean(double rate) => served > 0 ? rate / served : null;
         var plan = JsonSerializer.Deserialize<SignalPlan_GPT>(savedSignal.GetProperty("plan"), SignalSettings_GPT.Json_GPT)
             ?? throw new System.IO.InvalidDataException("Missing saved signal plan.");
         SignalSettings_GPT.Validate_GPT(plan);
