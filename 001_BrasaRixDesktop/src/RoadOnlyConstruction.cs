@@ -77,7 +77,7 @@ internal static class RoadOnlyConstructionTests
             // The false case confirms that ordinary projects do not come back as road-only.
             foreach(bool roadOnly in new[]{false,true})
             {
-                var payload=JsonSerializer.SerializeToElement(new{Algorithms=Array.Empty<object>(),Infos=Array.Empty<object>(),Networks=Array.Empty<object>(),Inputs=new{osm_demand=new{road_only=roadOnly}}});
+                var payload=JsonSerializer.SerializeToElement(new{Algorithms=Array.Empty<object>(),Infos=new{automatic_import_policy=new{road_only=roadOnly}},Networks=Array.Empty<object>(),Inputs=new{osm_demand=new{road_only=roadOnly}}});
                 string folder=Path.Combine(output,roadOnly?"road-project":"ordinary-project");
                 await BrasaRixProjectStore.CreateAsync(folder,Guid.NewGuid().ToString("N"),"Scope fixture",payload);
                 var project=await BrasaRixProjectStore.InspectAsync(folder);
