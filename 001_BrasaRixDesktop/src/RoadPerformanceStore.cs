@@ -26,7 +26,7 @@ internal static JsonElement Publish(SqliteConnection db,SqliteTransaction tx,str
 internal static JsonElement CalculateForArchive(SqliteConnection db,SqliteTransaction tx,string run){return Calculate(db,tx,run,null,false);}
 /// <summary>
 /// The temp table has the same name as the persistent one, and SQLite resolves unqualified names in
-/// temp first. So AttachArcs reads these rows for direct-archive runs. Existing rows for the run
+/// temp first, so AttachArcs names the schema and reads these rows for direct-archive runs. Existing rows for the run
 /// are reused, not recomputed.
 /// </summary>
 internal static void PrepareDirectArcs(SqliteConnection db,SqliteTransaction tx,string run){if(!StaticResultArchive.IsDirect(db,tx,run))return;StaticResultArchive.Use(db,tx,run);using(var c=Query(db,tx,"CREATE TEMP TABLE IF NOT EXISTS ms_assignment_arc_kpis(\n    run_id TEXT NOT NULL,link_ordinal INTEGER NOT NULL,metrics_json TEXT NOT NULL,\n    PRIMARY KEY(run_id,link_ordinal)) WITHOUT ROWID;"))c.ExecuteNonQuery();using(var q=Query(db,tx,"SELECT 1 FROM temp.ms_assignment_arc_kpis WHERE run_id=$run LIMIT 1",run))if(q.ExecuteScalar()!=null)return;Calculate(db,tx,run,"temp",false);}
@@ -114,5 +114,5 @@ static Dictionary<int,Signal> SignalCosts(SqliteConnection db,SqliteTransaction 
 /// without stored metrics are left unchanged. DeepClone is needed because a JsonNode can belong to
 /// only one parent.
 /// </summary>
-internal static void AttachArcs(SqliteConnection db,SqliteTransaction tx,string run,JsonArray arcs){PrepareDirectArcs(db,tx,run);var ids=arcs.Select(a=>a["ordinal"]!.GetValue<int>()).ToArray();using var q=Query(db,tx,"SELECT link_ordinal,metrics_json FROM ms_assignment_arc_kpis WHERE run_id=$run AND link_ordinal IN (SELECT CAST(value AS INTEGER) FROM json_each($ids))",run);q.Parameters.AddWithValue("$ids",JsonSerializer.Serialize(ids));var map=new Dictionary<int,JsonNode>();using var r=q.ExecuteReader();while(r.Read())map.Add(r.GetInt32(0),JsonNode.Parse(r.GetString(1))!);foreach(var a in arcs){if(map.TryGetValue(a["ordinal"]!.GetValue<int>(),out var m))a["performance"]=m.DeepClone();}}
+internal static void AttachArcs(SqliteConnection db,SqliteTransaction tx,string run,JsonArray arcs){PrepareDirectArcs(db,tx,run);var schema=StaticResultArchive.IsDirect(db,tx,run)?"temp":"main";var ids=arcs.Select(a=>a["ordinal"]!.GetValue<int>()).ToArray();using var q=Query(db,tx,"SELECT link_ordinal,metrics_json FROM "+schema+".ms_assignment_arc_kpis WHERE run_id=$run AND link_ordinal IN (SELECT CAST(value AS INTEGER) FROM json_each($ids))",run);q.Parameters.AddWithValue("$ids",JsonSerializer.Serialize(ids));var map=new Dictionary<int,JsonNode>();using var r=q.ExecuteReader();while(r.Read())map.Add(r.GetInt32(0),JsonNode.Parse(r.GetString(1))!);foreach(var a in arcs){if(map.TryGetValue(a["ordinal"]!.GetValue<int>(),out var m))a["performance"]=m.DeepClone();}}
 }
