@@ -51,6 +51,7 @@ internal sealed class SimulationActivity : IDisposable {
             // A missing or zero destination count always passes, so a restart of the destination
             // counter is still accepted.
             if (value.Phase == sample.Phase && value.Evaluation == sample.Evaluation &&
+                value.Iteration == sample.Iteration &&
                 value.LoadingEvaluation == sample.LoadingEvaluation && value.Destinations is > 0 and var
                     destinations && sample.Destinations > destinations) {
                 // Concurrent pathfinding buffers can finish out of order. Never move the visible counter
