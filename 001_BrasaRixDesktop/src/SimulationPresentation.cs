@@ -53,6 +53,8 @@ static class SimulationPresentation
             }
             // Up to 500 entries are allowed, each a string of at most 512 characters.
             if(property.Name=="monitoredElements"){if(property.Value.ValueKind!=JsonValueKind.Array||property.Value.GetArrayLength()>500||property.Value.EnumerateArray().Any(v=>v.ValueKind!=JsonValueKind.String||v.GetString()!.Length>512))throw new InvalidDataException("Check the simulation parameters.");continue;}
+            if (property.Name == "schemaVersion") { if (property.Value.ValueKind != JsonValueKind.Number) throw new InvalidDataException("Check the simulation parameters."); continue; }
+            if (property.Name is "includeWalking" or "includeBicycle") { if (property.Value.ValueKind is not (JsonValueKind.True or JsonValueKind.False)) throw new InvalidDataException("Check the simulation parameters."); continue; }
             // Any top-level name not handled above, including "layers" with a non-object value, is
             // rejected. At most 64 layers are allowed.
             if (property.Name != "layers" || property.Value.ValueKind != JsonValueKind.Object || property.Value.EnumerateObject().Count() > 64) throw new InvalidDataException("Check the simulation parameters.");
