@@ -505,7 +505,7 @@ internal static class SimulationStudies
         // within ±180 and ±90, or null is returned.
         if (row["geometry"]?["type"]?.GetValue<string>() == "Point") return row["geometry"]!["coordinates"]!.DeepClone().AsArray();
         var properties = row["properties"] ?? row;
-        if (properties["lon"] is null || properties["lat"] is null) return null;
+        if (properties["lon"]?.GetValueKind() != JsonValueKind.Number || properties["lat"]?.GetValueKind() != JsonValueKind.Number) return null;
         var longitude = JsonSerializer.Deserialize<double>(properties["lon"]!.ToJsonString());
         var latitude = JsonSerializer.Deserialize<double>(properties["lat"]!.ToJsonString());
         if (!double.IsFinite(longitude) || !double.IsFinite(latitude) || Math.Abs(longitude) > 180 || Math.Abs(latitude) > 90) return null;
