@@ -54,7 +54,8 @@ internal static class SimulationSubnetworkCatalog
             Ensure(db);
             // Starts the duplicate set with shapes already stored for this scope and revision, so
             // legacy rows with the same shape are not imported again.
-            var seen=Read(db,project.ProjectId).Where(a=>a?["scopeKind"]?.ToString()==kind&&a["sourceReference"]?.ToString()==reference&&a["sourceRevision"]?.GetValue<long>()==project.Revision).ToArray().Select(a=>Fingerprint(System.Text.Json.JsonSerializer.SerializeToElement(a["polygon"]))).ToHashSet();
+            var existing=Read(db,project.ProjectId);var count=existing.Count;
+            var seen=existing.Where(a=>a?["scopeKind"]?.ToString()==kind&&a["sourceReference"]?.ToString()==reference&&a["sourceRevision"]?.GetValue<long>()==project.Revision).ToArray().Select(a=>Fingerprint(System.Text.Json.JsonSerializer.SerializeToElement(a["polygon"]))).ToHashSet();
             // The table name is always one of these two fixed names. It is confirmed in
             // sqlite_master before being put into the SQL text.
             var table=kind=="micro"?"ms_micro_subnetworks":"ms_within_day_subnetworks";
@@ -73,7 +74,8 @@ internal static class SimulationSubnetworkCatalog
                         var migrated=new System.Text.Json.Nodes.JsonObject{["id"]=id,["version"]=1,["projectId"]=project.ProjectId,["sourceRevision"]=project.Revision,["scopeKind"]=kind,["sourceReference"]=reference,["name"]=def["name"]?.DeepClone(),["polygon"]=polygon.DeepClone(),["importedFromSimulation"]=def["id"]?.DeepClone()};
                         // Each imported row commits separately. If the revision changes partway,
                         // rows imported earlier stay and the error ends the call.
-                        using var tx=db.BeginTransaction();Revision(db,tx,project.Revision);using var insert=db.CreateCommand();insert.Transaction=tx;insert.CommandText="INSERT OR IGNORE INTO ms_simulation_subnetworks VALUES($id,$project,1,$hash,$json)";insert.Parameters.AddWithValue("$id",id);insert.Parameters.AddWithValue("$project",project.ProjectId);insert.Parameters.AddWithValue("$hash",h);insert.Parameters.AddWithValue("$json",migrated.ToJsonString());insert.ExecuteNonQuery();tx.Commit();
+                        if(count>=1000)break;
+                        using var tx=db.BeginTransaction();Revision(db,tx,project.Revision);using var insert=db.CreateCommand();insert.Transaction=tx;insert.CommandText="INSERT OR IGNORE INTO ms_simulation_subnetworks VALUES($id,$project,1,$hash,$json)";insert.Parameters.AddWithValue("$id",id);insert.Parameters.AddWithValue("$project",project.ProjectId);insert.Parameters.AddWithValue("$hash",h);insert.Parameters.AddWithValue("$json",migrated.ToJsonString());count+=insert.ExecuteNonQuery();tx.Commit();
                     }
                 }
             }
@@ -113,7 +115,8 @@ internal static class SimulationSubnetworkCatalog
             Ensure(db);
             // Unlike the scoped catalog, every stored shape in the project counts as seen,
             // whatever its scope.
-            var seen=Read(db,project.ProjectId).Select(a=>Fingerprint(System.Text.Json.JsonSerializer.SerializeToElement(a["polygon"]))).ToHashSet();
+            var existing=Read(db,project.ProjectId);var count=existing.Count;
+            var seen=existing.Select(a=>Fingerprint(System.Text.Json.JsonSerializer.SerializeToElement(a["polygon"]))).ToHashSet();
             // Within-day rows are read first. A shape stored in both tables is imported once, with
             // the within-day row's name and id.
             foreach(var table in new[]{"ms_within_day_subnetworks","ms_micro_subnetworks"}){
@@ -131,7 +134,8 @@ internal static class SimulationSubnetworkCatalog
                     // sourceRevision is copied from the legacy row, not the current revision, and
                     // no scope fields are written.
                     var migrated=new System.Text.Json.Nodes.JsonObject{["id"]=id,["version"]=1,["name"]=row["name"]?.DeepClone(),["polygon"]=polygon.DeepClone(),["projectId"]=project.ProjectId,["sourceRevision"]=row["sourceRevision"]?.DeepClone(),["importedFromSimulation"]=row["id"]?.DeepClone()};
-                    using var tx=db.BeginTransaction();Revision(db,tx,project.Revision);using var c=db.CreateCommand();c.Transaction=tx;c.CommandText="INSERT OR IGNORE INTO ms_simulation_subnetworks VALUES($id,$project,1,$hash,$json)";c.Parameters.AddWithValue("$id",id);c.Parameters.AddWithValue("$project",project.ProjectId);c.Parameters.AddWithValue("$hash",h);c.Parameters.AddWithValue("$json",migrated.ToJsonString());c.ExecuteNonQuery();tx.Commit();
+                    if(count>=1000)break;
+                    using var tx=db.BeginTransaction();Revision(db,tx,project.Revision);using var c=db.CreateCommand();c.Transaction=tx;c.CommandText="INSERT OR IGNORE INTO ms_simulation_subnetworks VALUES($id,$project,1,$hash,$json)";c.Parameters.AddWithValue("$id",id);c.Parameters.AddWithValue("$project",project.ProjectId);c.Parameters.AddWithValue("$hash",h);c.Parameters.AddWithValue("$json",migrated.ToJsonString());count+=c.ExecuteNonQuery();tx.Commit();
                 }
             }
             return Read(db,project.ProjectId);
