@@ -232,7 +232,7 @@ internal static class StaticResultArchive
     {
         if (!HasArchives(db, tx)) return;
         var selection = Selections.GetOrCreateValue(db);
-        if (selection.RunId == runId) return;
+        if (selection.RunId == runId && HoldsRun(db, tx, runId)) return;
         // On first use inside a transaction, the main table already holds the working run, so no
         // temp copy is made and the selection stays unset.
         if (selection.RunId is null && tx is not null && HasWorkingCopy(db, tx))
@@ -243,6 +243,14 @@ internal static class StaticResultArchive
         var archive = Find(db, tx, runId);
         if (archive is null) return;
         LoadWorkingMemory(db, tx, selection, archive);
+    }
+
+    private static bool HoldsRun(SqliteConnection db, SqliteTransaction tx, string runId)
+    {
+        using (var table = Query(db, tx, "SELECT 1 FROM temp.sqlite_master WHERE name='ms_assignment_arcs'"))
+            if (table.ExecuteScalar() is null) return false;
+        using var rows = Query(db, tx, "SELECT 1 FROM temp.ms_assignment_arcs WHERE run_id=$run LIMIT 1", runId);
+        return rows.ExecuteScalar() is not null;
     }
 
     private static void LoadWorkingMemory(SqliteConnection db, SqliteTransaction tx, Selection selection, Snapshot archive)
