@@ -94,7 +94,8 @@ internal static class StudioContextInfo
         {
             // The menu key and Shift+F10 are the keyboard equivalents of a right click. Other keys
             // pass through.
-            if (e.Key != Key.Apps && (e.Key != Key.F10 || (Keyboard.Modifiers & ModifierKeys.Shift) == 0)) return;
+            Key key = e.Key == Key.System ? e.SystemKey : e.Key;
+            if (key != Key.Apps && (key != Key.F10 || (Keyboard.Modifiers & ModifierKeys.Shift) == 0)) return;
             // The keyboard path starts from the focused element, not from the mouse position.
             if (Keyboard.FocusedElement is DependencyObject source && Open(window, source)) e.Handled = true;
         };
