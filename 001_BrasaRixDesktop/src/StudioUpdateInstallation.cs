@@ -152,8 +152,9 @@ internal static class StudioUpdateInstallation
         // Entries must sit in a folder named after the package file, e.g. "release.zip" gives
         // "release/BrasaRixSetup.exe".
         string root = Path.GetFileNameWithoutExtension(package);
-        // The combined uncompressed size of the two entries may not exceed the downloaded archive
-        // size. For a 100 MB package with a 30 MB setup, the payload may be at most 70 MB.
+        // The combined compressed size of the two entries may not exceed the downloaded archive
+        // size. For a 100 MB package with a 30 MB compressed setup, the compressed payload may be
+        // at most 70 MB.
         long outputBudget = new FileInfo(package).Length;
         foreach (string name in new[] { executable, payload })
         {
@@ -161,12 +162,12 @@ internal static class StudioUpdateInstallation
             ZipArchiveEntry[] selected = archive.Entries
                 .Where(entry => entry.FullName == entryName).ToArray();
             if (selected.Length != 1 || selected[0].Length <= 0 ||
-                selected[0].Length > outputBudget)
+                selected[0].CompressedLength > outputBudget)
             {
                 throw new InvalidDataException(
                     "The update bundle does not contain the expected setup and payload.");
             }
-            outputBudget -= selected[0].Length;
+            outputBudget -= selected[0].CompressedLength;
             selected[0].ExtractToFile(Path.Combine(directory, name));
         }
     }
