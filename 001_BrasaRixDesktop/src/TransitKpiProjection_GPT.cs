@@ -40,7 +40,7 @@ bool hasRun=runs.TryGetValue(runId,out var run);bool hasPattern=patterns.TryGetV
 var calls=hasRun?Rows(run,"calls"):Array.Empty<JsonElement>();var order=hasRun?calls.Select(call=>Text(call,"stop")).ToArray():hasPattern?Rows(pattern,"stops").Select(stop=>stop.GetString()!).ToArray():Array.Empty<string>();
 if(node<0||node>=order.Length)continue;
 string stop=order[node];
-if(measure is "embark_flow" or "alight_flow" or "fail_flow")movements.Add(JsonSerializer.SerializeToNode(new{run=runId,stop=node,stopName=stop,direction=measure,value=flow}));
+if(measure is "embark_flow" or "alight_flow" or "fail_flow")movements.Add(JsonSerializer.SerializeToNode(new{run=runId,stop=node,stopName=stops.GetValueOrDefault(stop,stop),direction=measure,value=flow}));
 // Node 0 has no preceding stop, so it cannot end a segment.
 if(measure!="run_flow"||node==0)continue;
 // Pattern capacity is per hour, for example 80 seats-and-standing × 6 departures = 480. It becomes
