@@ -37,6 +37,7 @@ internal sealed class TransitManagerOnlineWindow : LabWindow {
 		retry.Click += (_, _) => {
 			unavailable.Visibility = Visibility.Collapsed;
 			Browser.Visibility = Visibility.Visible;
+			if (Browser.CoreWebView2 == null) { Initialize(null, new RoutedEventArgs()); return; }
 			Browser.CoreWebView2?.Navigate(Address.AbsoluteUri);
 		};
 		unavailable.Children.Add(retry);
@@ -97,6 +98,7 @@ internal sealed class TransitManagerOnlineWindow : LabWindow {
 			core.PermissionRequested += (_, args) => args.State = CoreWebView2PermissionState.Deny;
 			core.NavigationCompleted += (_, args) => {
 				if (closed) return;
+				if (!args.IsSuccess && args.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return;
 				unavailable.Visibility = args.IsSuccess ? Visibility.Collapsed : Visibility.Visible;
 				Browser.Visibility = args.IsSuccess ? Visibility.Visible : Visibility.Collapsed;
 			};
