@@ -598,7 +598,7 @@ internal static class TransitSimulationSetup
                     // PDF reports are invalidated only when the rewritten study differs from what
                     // was on disk, so saving unchanged settings keeps existing reports.
                     if (!JsonNode.DeepEquals(input, value))
-                        ProjectPdfReports.Invalidate(path, project.ProjectId, mode, inputPath: relative, reason: "parameters-changed");
+                        ProjectPdfReports.Invalidate(path, project.ProjectId, mode, inputPath: inputRelative, reason: "parameters-changed");
                     TransitSimulationSetup.Write(inputFile, value);
                     System.IO.File.Delete(FileIn(path, relative));
                     relative = inputRelative;
