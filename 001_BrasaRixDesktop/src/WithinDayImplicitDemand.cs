@@ -45,12 +45,20 @@ internal static class WithinDayImplicitDemand
         {
             if (File.Exists(cache))
             {
-                var cached = JsonNode.Parse(File.ReadAllText(cache))!.AsObject();
-                var cachedResult = cached["result"]!.AsObject();
-                if (cached["sha256"]?.ToString() != WithinDayStaticSource.Hash(System.Text.Encoding.UTF8.GetBytes(cachedResult.ToJsonString()))) throw new InvalidDataException("Cached cut demand checksum mismatch.");
-                // Validate re-checks project id and revision, so a cache file written for another
-                // revision fails as an ownership mismatch.
-                return Validate(cachedResult);
+                try
+                {
+                    var cached = JsonNode.Parse(File.ReadAllText(cache))!.AsObject();
+                    var cachedResult = cached["result"]!.AsObject();
+                    if (cached["sha256"]?.ToString() != WithinDayStaticSource.Hash(System.Text.Encoding.UTF8.GetBytes(cachedResult.ToJsonString()))) throw new InvalidDataException("Cached cut demand checksum mismatch.");
+                    // Validate re-checks project id and revision, so a cache file written for another
+                    // revision fails as an ownership mismatch.
+                    return Validate(cachedResult);
+                }
+                catch (Exception ex) when (ex is InvalidDataException or JsonException or InvalidOperationException or NullReferenceException or FormatException)
+                {
+                    // A damaged or outdated cache file is discarded and the demand is prepared again.
+                    File.Delete(cache);
+                }
             }
             // A fresh directory per run keeps concurrent preparations from sharing request, output
             // or log files.
