@@ -15,6 +15,8 @@ internal static class WithinDayStaticSource
 {
     internal sealed record Source(string Id,string Key,int OriginSeconds,double PeriodSeconds,JsonObject Input,JsonArray Features,JsonObject Archive,JsonArray Runs);
     private static readonly ConcurrentDictionary<string,Lazy<Task<Source>>> Sources=new(StringComparer.Ordinal);
+    // The most recent source key for each project, so a superseded source can be released.
+    private static readonly ConcurrentDictionary<string,string> LatestKeys=new(StringComparer.Ordinal);
     /// <summary>
     /// Gives 64 lowercase hex characters.
     /// </summary>
@@ -80,6 +82,11 @@ internal static class WithinDayStaticSource
         // The key covers the run record, the matching archives' path, size and write time, and the
         // fingerprint, so a rewritten archive or a new revision loads afresh.
         string key=Hash(Encoding.UTF8.GetBytes(project.ProjectDirectory+"|"+project.ProjectId+"|"+project.Revision.ToString()+"|"+run.GetRawText()+"|"+archiveStamp+"|"+validationKey));
+        // Only the latest source of each project stays cached; an earlier one is released.
+        string slot=project.ProjectDirectory+"|"+project.ProjectId;
+        string? previous=null;
+        LatestKeys.AddOrUpdate(slot,key,(_,old)=>{previous=old;return key;});
+        if(previous!=null&&previous!=key)Sources.TryRemove(previous,out _);
         // ExecutionAndPublication makes concurrent callers with the same key share a single
         // ReadCore run.
         Lazy<Task<Source>> pending=Sources.GetOrAdd(key,_=>new Lazy<Task<Source>>(()=>
