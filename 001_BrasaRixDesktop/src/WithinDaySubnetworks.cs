@@ -356,7 +356,9 @@ internal static class WithinDaySubnetworks {
         using SqliteCommand c = db.CreateCommand();
         c.CommandText = "SELECT definition_json FROM ms_micro_subnetworks WHERE id=$id AND deleted=0";
         c.Parameters.AddWithValue("$id", args.GetProperty("id").GetString()!);
-        JsonNode micro = JsonNode.Parse((string)c.ExecuteScalar()!)!;
+        JsonNode micro = c.ExecuteScalar() is string text
+          ? JsonNode.Parse(text)!
+          : throw Error("The selected subnetwork is unavailable.");
         if (micro["startSeconds"]!.GetValue<double>() < d["startSeconds"]!.GetValue<double>() ||
             micro["endSeconds"]!.GetValue<double>() > d["endSeconds"]!.GetValue<double>())
           throw Error("Choose a micro interval within the selected Within-day period.");
