@@ -45,7 +45,7 @@ internal static class ProjectWorkingDirectory
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         try
         {
-            File.WriteAllText(temporaryPath, JsonSerializer.Serialize(new { WorkingDirectory = workingDirectory }));
+            File.WriteAllText(temporaryPath, JsonSerializer.Serialize(new { workingDirectory }));
             // A single move means readers see the old or the new file, never a partial one.
             File.Move(temporaryPath, path, overwrite: true);
         }
