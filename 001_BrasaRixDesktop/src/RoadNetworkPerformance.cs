@@ -60,11 +60,11 @@ internal static class RoadNetworkPerformance
             runningSecondsPerVehicle = Mean(running), maneuverSecondsPerVehicle = Mean(maneuver),
             signalSecondsPerVehicle = Mean(signal), authoredTurnSecondsPerVehicle = Mean(authored),
             roadServiceSecondsPerVehicle = Mean(totalRate + maneuver + authored),
-            runningVehicleSecondsPerPeriod = running * hours / 3600,
-            maneuverVehicleSecondsPerPeriod = maneuver * hours / 3600,
-            signalVehicleSecondsPerPeriod = signal * hours / 3600,
-            authoredTurnVehicleSecondsPerPeriod = authored * hours / 3600,
-            roadServiceVehicleSecondsPerPeriod = (totalRate + maneuver + authored) * hours / 3600
+            runningVehicleSecondsPerPeriod = running * hours,
+            maneuverVehicleSecondsPerPeriod = maneuver * hours,
+            signalVehicleSecondsPerPeriod = signal * hours,
+            authoredTurnVehicleSecondsPerPeriod = authored * hours,
+            roadServiceVehicleSecondsPerPeriod = (totalRate + maneuver + authored) * hours
         };
     }
 
