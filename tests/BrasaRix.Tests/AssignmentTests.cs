@@ -441,7 +441,21 @@ public sealed class AssignmentTests
             Assert.Equal(arcs[ordinal].GetProperty("travelTimeSeconds").GetDouble(), d.GetProperty("runningSeconds").GetDouble() + d.GetProperty("signalDelaySeconds").GetDouble(), 6);
             return ordinal;
         }).Order());
-        Assert.Equal(runId, (await Performance(runId)).GetProperty("runId").GetString());
+        // With the engine's maneuver accounting beside the signals (no maneuver or authored turn
+        // time), the breakdown gives the road time in seconds a vehicle and vehicle-seconds a period.
+        using (var db = BrasaRixProjectStore.OpenConnection(project.DatabasePath, Microsoft.Data.Sqlite.SqliteOpenMode.ReadWrite))
+        {
+            db.Open();
+            using var command = db.CreateCommand();
+            command.CommandText = "UPDATE ms_assignment_method_GPT SET metadata_json=json_set(metadata_json,'$.maneuverSupply',json('{\"available\":true,\"maneuverVehicleSecondsPerHour\":0,\"authoredTurnVehicleSecondsPerHour\":0}')) WHERE run_id=$run";
+            command.Parameters.AddWithValue("$run", runId);
+            Assert.Equal(1, command.ExecuteNonQuery());
+        }
+        var performance = await Performance(runId);
+        Assert.Equal(runId, performance.GetProperty("runId").GetString());
+        var view = performance.GetProperty("view"); var time = view.GetProperty("timeAndSignalDelayBreakdown");
+        Assert.Equal(view.GetProperty("meanMinutesPerServedUser").GetDouble() * 60, time.GetProperty("roadServiceSecondsPerVehicle").GetDouble(), 6);
+        Assert.Equal(view.GetProperty("totalVehicleHours").GetDouble() * 3600, time.GetProperty("roadServiceVehicleSecondsPerPeriod").GetDouble(), 6);
     });
 
     /// <summary>Saves a plan giving node d two stages, one for each of its entering roads bd (ordinal 1) and cd (ordinal 3); returns its hash.</summary>
