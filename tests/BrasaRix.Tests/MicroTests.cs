@@ -133,7 +133,9 @@ public sealed class MicroTests
         // the registered trajectories.
         Assert.Equal("reportOccupancy", report["loadMeasure"]!.GetValue<string>());
         Assert.Equal(48, report["features"]!.AsArray().Count);
-        Assert.Contains(report["features"]!.AsArray(), f => f!["properties"]!["reportOccupancy"]!.GetValue<int>() > 0);
+        Assert.Contains(report["features"]!.AsArray(), f => f!["properties"]!["reportOccupancy"]!.GetValue<double>() > 0);
+        // Those peaks are the report's loads: its map views add details around the busiest roads.
+        Assert.True(AssignmentReport.MapViews(report).Count > 1);
         var clock = map.GetProperty("sampling").GetProperty("clock").EnumerateArray().Select(t => t.GetDouble()).ToArray();
         Task<System.Text.Json.JsonElement> Sample(string command, object args) => ResultsStore.DispatchAsync(path, command, System.Text.Json.JsonSerializer.SerializeToElement(args));
         var frames = (await Sample("micro_trajectory_sample", new { expectedProjectId = "grid-run", expectedRevision = 1, samplingKey = key, time = 300.5 })).GetProperty("frames");
