@@ -95,6 +95,14 @@ public sealed class TransitTests
             Assert.Equal(120, day.Metadata.GetProperty("summary").GetProperty("demand").GetDouble());
             Assert.Equal(1, CalendarResultArchive.ReadCheckpoint(folder, 2)!.Days);
             Assert.Throws<InvalidDataException>(() => CalendarResultArchive.ReadCheckpoint(folder, 3));
+            // A legacy day whose checkpoint has more costs than flows migrates into the archive, counted as one file.
+            File.WriteAllText(Path.Combine(folder, "day-0001.json"), JsonSerializer.Serialize(new
+            {
+                fingerprint = "fingerprint", summary = new { demand = 90 }, arcs = arcs[..1], checkpoint = new { days = 2, flows = new[] { 1d, 2 }, costs = new[] { 3d, 4, 5 } }
+            }, CalendarFiles.Json));
+            var migration = JsonSerializer.SerializeToElement(CalendarResultArchive.MigrateLegacy(folder));
+            Assert.Equal((1, 1L), (migration.GetProperty("dayCount").GetInt32(), migration.GetProperty("fileCount").GetInt64()));
+            Assert.Equal(2, CalendarResultArchive.ReadCheckpoint(folder, 2, 3)!.Days);
         }
         finally { Directory.Delete(folder, true); }
         var start = new DateOnly(2028, 1, 31);
