@@ -354,6 +354,9 @@ public sealed class TransitTests
         // 10 s on each 100 m road at 36 km/h (barely slowed by 100 of 1000 veh/h) plus the 2 fixed minutes.
         var open = await times(0, plan);
         Assert.Equal(2 + 20 / 60.0, open.GetProperty("pattern").GetProperty("runningMinutes").GetDouble(), 3);
+        // With 20% more demand from day 3 the bus runs slower than on the model day: the delay is positive.
+        var busier = await times(3, plan);
+        Assert.True(busier.GetProperty("automaticPriorityDelayMinutes").GetDouble() > 0, busier.ToString());
         Assert.Equal(JsonValueKind.Null, (await times(1, plan)).GetProperty("pattern").GetProperty("runningMinutes").ValueKind);
         await Assert.ThrowsAsync<InvalidDataException>(() => times(0, plan with { Patterns = [pattern with { RoadAlignment = pattern.RoadAlignment! with { LinkIds = ["bd", "ab"] } }] }));
         await Assert.ThrowsAsync<InvalidDataException>(() => times(0, plan with { BusAccess = new() { ["ab"] = false } }));
