@@ -424,6 +424,9 @@ public sealed class TransitTests
         Assert.Equal((165d, 165d), (od.Sum(row => row!["passengers"]!.GetValue<double>()), od.Sum(row => row!["served"]!.GetValue<double>())));
         var summary = (await study(new { mode = "frequency", operation = "result", runId, expectedInputSha256 = hash }))["summary"]!;
         Assert.Equal((165d, 165d, 0d), (summary["requested"]!.GetValue<double>(), summary["served"]!.GetValue<double>(), summary["unserved"]!.GetValue<double>()));
+        // The report lists the boardings at the middle stop under its name.
+        var html = (await study(new { mode = "frequency", operation = "result", runId, expectedInputSha256 = hash }))["html"]!.ToString();
+        Assert.Contains("\"stopName\":\"Centro\",\"direction\":\"embark_flow\"", html);
         await Assert.ThrowsAsync<InvalidDataException>(() => study(new { mode = "frequency", operation = "od-matrix-page", runId, expectedInputSha256 = new string('0', 64) }));
         // At the middle stop the A-B passengers change from line 1 to line 2, joined by those from C.
         var stop = await study(new { mode = "frequency", operation = "select-stop", runId, expectedInputSha256 = hash, stopId = "s2" });
