@@ -446,6 +446,15 @@ public sealed class TransitTests
         var read = await study(new { mode = "frequency", operation = "read", inputPath = input });
         Assert.Equal(("Rete di prova", hash, false, true), (read["name"]!.ToString(), read["inputSha256"]!.ToString(), read["stale"]!.GetValue<bool>(), read["named"]!.GetValue<bool>()));
         await Assert.ThrowsAsync<InvalidDataException>(() => study(new { mode = "schedule", operation = "read", inputPath = input }));
+        // Saving other settings keeps the named study in its file and marks a prepared report on it as no longer current.
+        string document = Path.Combine(project.ProjectDirectory, "reports", "documents", "study");
+        Directory.CreateDirectory(document);
+        File.WriteAllText(Path.Combine(document, "evidence.json"), JsonSerializer.Serialize(new { project = new { id = project.ProjectId }, inputPath = input }));
+        var saved = await study(new { mode = "frequency", operation = "save", inputPath = input, expectedInputSha256 = hash, name = "Rete di prova",
+            settings = new { maximumIterations = 50, tolerance = 1e-4, transferSeconds = 60, unservedPenaltySeconds = 3600, crowdingAlpha = 0, crowdingBeta = 1 } });
+        Assert.Equal(input, saved["inputPath"]!.ToString());
+        Assert.True(File.Exists(Path.Combine(document, "invalidated.json")));
+        hash = saved["inputSha256"]!.ToString();
         // Deleting keeps the file: the study only leaves the list, and cannot be run until saved again.
         Assert.True((await study(new { mode = "frequency", operation = "delete", inputPath = input, expectedInputSha256 = hash }))["deleted"]!.GetValue<bool>());
         Assert.Empty(await listed());
