@@ -369,6 +369,13 @@ public sealed class StartTests
         Assert.Empty(StudioReleaseUpdates.Select(Release("1.4.0", client), installed, payload, null, null));
         Assert.Empty(StudioReleaseUpdates.Select(Release("1.5.0", client with { Sha256 = Hash('A') }), installed, payload, null, null));
         Assert.Equal(StudioReleaseUpdates.Component.Torch, Assert.Single(StudioReleaseUpdates.Select(Release("1.4.2", client), installed, payload, null, Hash('5'))).Component);
+        // A client package with deflated entries unpacks its setup and payload.
+        string stage = Directory.CreateTempSubdirectory("brasarix-update-").FullName, package = Path.Combine(stage, client.File);
+        using (var archive = System.IO.Compression.ZipFile.Open(package, System.IO.Compression.ZipArchiveMode.Create))
+            foreach (var name in new[] { "BrasaRixSetup.exe", "BrasaRix.Payload.zip" })
+                using (var entry = new StreamWriter(archive.CreateEntry("BrasaRix-1.5.0-win-x64/" + name).Open())) entry.Write(new string('x', 4096));
+        StudioUpdateInstallation.ExtractSetup(package, stage, "BrasaRixSetup.exe", "BrasaRix.Payload.zip");
+        Assert.Equal(4096, new FileInfo(Path.Combine(stage, "BrasaRix.Payload.zip")).Length);
     }
 
     [Fact]
