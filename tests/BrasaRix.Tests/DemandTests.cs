@@ -114,6 +114,7 @@ public sealed class DemandTests
         Assert.Equal("invalid_model_family", Code(await Tool("start_demand_model_calibration", ("modelFamily", "unknown"))));
         Assert.Equal("invalid_demand_source_selection", Code(await Tool("start_demand_model_calibration", ("modelFamily", "mode_choice"))));
         Assert.Equal("invalid_source_mapping_selection", Code(await Tool("start_behavioural_mode_choice_calibration", ("sourcePath", Path.Combine(path, "interviews.csv")))));
+        Assert.Equal("unknown_mapping_profile", Code(await Tool("start_behavioural_mode_choice_calibration", ("sourcePath", Path.Combine(path, "interviews.csv")), ("mappingProfileId", "survey"))));
         guard["expectedRevision"] = project.Revision + 1;
         Assert.Equal("project_precondition_failed", Code(await Tool("list_demand_model_reports")));
     }
