@@ -336,6 +336,9 @@ public sealed class AssignmentTests
         var visits = cut["visits"]!.AsArray().ToDictionary(v => v!["origin"]!.GetValue<string>(), v => v!["vehiclesPerHour"]!.GetValue<double>());
         Assert.Equal(2000, visits["b"] + visits["c"], 6);
         Assert.All(cut["visits"]!.AsArray(), v => Assert.Equal("d", v!["destination"]!.GetValue<string>()));
+        // A damaged cache file is replaced by a fresh preparation.
+        foreach (var file in Directory.GetFiles(Path.Combine(path, "reports", "within-day-demand"), "*.json")) File.WriteAllText(file, "{");
+        Assert.Equal(cut.ToJsonString(), (await WithinDayImplicitDemand.PrepareAsync(identity, source, [links["bd"], links["cd"]])).ToJsonString());
     });
 
     [Fact]
