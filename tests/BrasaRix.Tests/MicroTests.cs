@@ -29,6 +29,9 @@ public sealed class MicroTests
         // A state outside the allowed ranges is refused and the saved version stays.
         await Assert.ThrowsAsync<InvalidDataException>(() => ResultsStore.DispatchAsync(path, "simulation_presentation_save", Args(1, new { layers = new { flows = new { opacity = 2.0 } } })));
         Assert.Equal(1, (await ResultsStore.DispatchAsync(path, "simulation_presentation_read", Args(0))).GetProperty("version").GetInt32());
+        // The defaults that a first read hands out save back as they are.
+        var defaults = System.Text.Json.JsonSerializer.SerializeToElement(new { expectedProjectId = identity.ProjectId, expectedRevision = identity.Revision, scope = "static", version = 0, state = first.GetProperty("state") });
+        Assert.Equal(1, (await ResultsStore.DispatchAsync(path, "simulation_presentation_save", defaults)).GetProperty("version").GetInt32());
         // The page's progress messages reach the status bar; an overlong one is refused.
         System.Text.Json.JsonElement Message(string message) => System.Text.Json.JsonSerializer.SerializeToElement(new { expectedProjectId = identity.ProjectId, expectedRevision = identity.Revision, message, running = false });
         Assert.True((await ResultsStore.DispatchAsync(path, "simulation_ui_message", Message("Simulating"))).GetProperty("ok").GetBoolean());
