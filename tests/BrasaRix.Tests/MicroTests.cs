@@ -60,6 +60,24 @@ public sealed class MicroTests
         await Assert.ThrowsAnyAsync<InvalidOperationException>(() => Call("subnetwork_delete", new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, id, version = 1 }));
         await Call("subnetwork_delete", new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, id, version = 2 });
         Assert.Empty((await Call("subnetwork_catalog", new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, microSource = new { kind = "static", runId } })).GetProperty("definitions").EnumerateArray());
+        // With 999 subnetworks already stored, the catalogue imports the two saved shapes only up
+        // to the 1000 that it lists, and still opens.
+        object Area(double size) => new { type = "Polygon", coordinates = new[] { new[] { new[] { 13 - size, 45 - size }, new[] { 13.02 + size, 45 - size }, new[] { 13.02 + size, 45.005 + size }, new[] { 13 - size, 45.005 + size }, new[] { 13 - size, 45 - size } } } };
+        foreach (var size in new[] { 0.01, 0.02 })
+            await Call("subnetwork_save", new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, microSource = new { kind = "static", runId }, name = "Area", startSeconds = 0.0, endSeconds = 600.0, polygon = Area(size) });
+        using (var db = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={Path.Combine(path, "project.sqlite")};Pooling=False"))
+        {
+            db.Open(); using var tx = db.BeginTransaction();
+            for (var i = 0; i < 999; i++)
+            {
+                using var insert = db.CreateCommand(); insert.Transaction = tx;
+                insert.CommandText = "INSERT INTO ms_simulation_subnetworks VALUES($id,$project,1,$id,'{\"scopeKind\":\"dynamic\"}')";
+                insert.Parameters.AddWithValue("$id", "stored" + i); insert.Parameters.AddWithValue("$project", project.ProjectId); insert.ExecuteNonQuery();
+            }
+            tx.Commit();
+        }
+        var full = await Call("subnetwork_catalog", new { expectedProjectId = project.ProjectId, expectedRevision = project.Revision, microSource = new { kind = "static", runId } });
+        Assert.Equal((2, 1), (full.GetProperty("definitions").GetArrayLength(), full.GetProperty("areas").GetArrayLength()));
     }
 
     [Fact]
