@@ -197,6 +197,19 @@ public sealed class LabsTests
         Assert.Equal(spaces, plan.GetProperty("pools").EnumerateArray().Single(p => p.GetProperty("poolId").GetString() == "Blue-A").GetProperty("spaces").GetInt32());
     }
 
+    [Fact]
+    public async Task ModuleProjectLinksStopAtThirtyTwoAndTheModuleStillOpens()
+    {
+        string root = Temp(), path = Path.Combine(root, "calibration");
+        var project = await SourceProject();
+        var store = new ModuleProjectStore(Path.Combine(root, "modules"), Path.Combine(root, "module-projects.json"));
+        await store.CreateAsync(path, ModuleProjectStore.DemandCalibrationModule, "Calibration");
+        for (int i = 0; i < 32; i++) await store.LinkAsync(path, project.DatabasePath, "run-" + i);
+        // A 33rd link is refused rather than written into a manifest that no longer opens.
+        await Assert.ThrowsAsync<InvalidDataException>(() => store.LinkAsync(path, project.DatabasePath, "run-32"));
+        Assert.Equal(32, (await store.OpenAsync(path)).Manifest.Links.Count);
+    }
+
     // Two nodes (one a shop) joined by one located link, one zone and one building; the source lists the zone and both candidates.
     static async Task<BrasaRixProjectSnapshot> SourceProject() => await BrasaRixProjectStore.CreateAsync(Path.Combine(Temp(), "project"), "labs-source", "Labs source",
         JsonSerializer.SerializeToElement(new
