@@ -492,7 +492,10 @@ public sealed class TransitTests
             projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, plan = plan with { Patterns = [pattern with { SegmentIds = ["AC"] }] }
         }));
         Assert.False(missing.GetProperty("report").GetProperty("structurallyValid").GetBoolean());
-        string versionId = (await save(plan)).GetProperty("document").GetProperty("versionId").GetString()!;
+        var saved = (await save(plan)).GetProperty("document");
+        string versionId = saved.GetProperty("versionId").GetString()!;
+        // The saved geometry is labelled with its segment, not with the line.
+        Assert.Equal("AB", saved.GetProperty("referencedGeometry")[0].GetProperty("segmentId").GetString());
         Assert.Equal(versionId, (await TransitPreparation_GPT.Designs_GPT(project.ProjectDirectory))["versions"]![0]!["id"]!.ToString());
         var document = await TransitPreparation_GPT.Design_GPT(project.ProjectDirectory, versionId);
         var demand = System.Text.Json.Nodes.JsonNode.Parse("""[{"origin":"A","destination":"B","passengersPerHour":50}]""")!.AsArray();
