@@ -114,6 +114,8 @@ public sealed class MicroTests
         var output = Temp();
         var request = System.Text.Json.Nodes.JsonNode.Parse("{\"network\":{\"links\":[{\"id\":\"a\",\"sourceOrdinal\":0,\"tail\":\"o\",\"head\":\"d\",\"leng\":100,\"sped\":36,\"lanes\":1,\"capa\":1800}]},\"clock\":[0,600],\"startSeconds\":0,\"endSeconds\":600,\"boundaryVolumes\":[[10]],\"boundaryVehicles\":10,\"turns\":[[[]]],\"flows\":[{\"meanTravelTimeSeconds\":[10]}]}")!.AsObject();
         var sim = MicroscopicSubnetworkSimulation.Simulate(request);
+        // Admissions at the origin balance the entries into road a, so the terminal history is usable.
+        Assert.True(sim["terminalCounts"]!["available"]!.GetValue<bool>());
         var temp = Path.Combine(output, "t"); Directory.CreateDirectory(temp);
         DynamicPerformanceStore.SaveState(output, temp, sim);
         var state = DynamicIndicatorArchive.Open(output, System.Text.Json.JsonSerializer.SerializeToElement(sim["indicatorState"]));
