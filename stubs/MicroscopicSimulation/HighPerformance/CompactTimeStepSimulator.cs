@@ -82,7 +82,6 @@ public sealed class CompactTimeStepSimulator
         var v = new Vehicle { Source = vehicle, Lane = lane, RouteIndex = routeIndex, Position = vehicle.Position, Speed = Math.Max(0, vehicle.Speed) };
         lane.Vehicles.Add(v);
         lane.Vehicles.Sort((a, b) => b.Position.CompareTo(a.Position));
-        lane.Arrivals++;
         VehicleCount++;
         LinkTransitionObserver_GPT?.Invoke(vehicle.VehicleId, "", lane.Segment.LinkId, Time);
         return true;
