@@ -308,12 +308,15 @@ public sealed class StoreTests
             links = new[] { Road(0, new { bus = 1 }), Road(1, null) }
         }));
         var pattern = new TransitDesignPattern("line", "Line", null!, ["A", "B", "C"], ["AB", "BC"], "bus", null!, 10, 2, "reviewed", "", new() { ["peak"] = 2 });
-        Task<JsonElement> RoadPath(string[] linkIds, object? busAccess = null) => TransitDesignService.DispatchAsync("transit_design_road_path",
-            Payload(new { projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, pattern, linkIds, busAccess }));
+        Task<JsonElement> RoadPath(string[] linkIds, object? busAccess = null, string[]? stopIds = null) => TransitDesignService.DispatchAsync("transit_design_road_path",
+            Payload(new { projectPath = project.ProjectDirectory, expectedProjectId = project.ProjectId, expectedRevision = project.Revision, pattern = pattern with { StopIds = stopIds ?? pattern.StopIds }, linkIds, busAccess }));
         var path = await RoadPath(["AB", "BC"]);
         var segments = path.GetProperty("pattern").GetProperty("drawing").GetProperty("segments");
         Assert.Equal(["AB", "BC"], segments.EnumerateArray().Select(s => s.GetProperty("properties").GetProperty("roadLinkIds").EnumerateArray().Single().GetString()));
         Assert.Equal((100.0, 300.0), (segments[0].GetProperty("properties").GetProperty("leng").GetDouble(), path.GetProperty("lengthMeters").GetDouble()));
+        // The stops anchor at the path's node occurrences A0, B1, C2; a path running on past the last stop is refused.
+        Assert.Equal([0, 1, 2], path.GetProperty("anchorIndices").EnumerateArray().Select(a => a.GetInt32()));
+        Assert.Contains("candidate", (await Assert.ThrowsAsync<InvalidDataException>(() => RoadPath(["AB", "BC"], stopIds: ["A", "B"]))).Message);
         // AB declares bus access, BC none: BC stays to be declared and adoption resets the operating assumptions.
         Assert.Equal(["BC"], path.GetProperty("blocked").EnumerateArray().Select(b => b.GetString()));
         Assert.Equal("unknown", path.GetProperty("pattern").GetProperty("engineeringStatus").GetString());
