@@ -1,4 +1,0 @@
-namespace BrasaRix.Desktop;
-internal static partial class BrasaRixProjectStore
-{
-}
