@@ -126,7 +126,7 @@ internal static partial class BrasaRixProjectStore
         CancellationToken cancellationToken, bool anonymous = false)
     {
         // One writer for single entities: the typed row, its codec columns and its spatial rows
-        // (BrasaRixProjectStore.33.cs).
+        // (BrasaRixProjectStore.EntityWriter.cs).
         await ApplyEntityMutationAsync(connection, transaction, mutation, existing, anonymous, cancellationToken);
     }
 
