@@ -1,7 +1,7 @@
 namespace BrasaRix.Desktop;
 
 /// <summary>A zone or layer identity as the native origin checks write it: {"id": ...}.</summary>
-internal sealed record ay<T>(T id);
+internal sealed record IdentityRecord<T>(T id);
 
 /// <summary>A model holding only its zones: {"zones": [...]}.</summary>
-internal sealed record ua<T>(T zones);
+internal sealed record ZonesOnlyModel<T>(T zones);

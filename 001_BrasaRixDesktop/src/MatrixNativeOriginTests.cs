@@ -13,10 +13,10 @@ internal static class MatrixNativeOriginTests
     internal static async Task RunAsync(string parent)
     {
         var path = Path.Combine(parent, "native-origins-" + Guid.NewGuid().ToString("N"));
-        var zones = Enumerable.Range(0, 5).Select(static i => new ay<string>("z" + i.ToString())).ToArray();
+        var zones = Enumerable.Range(0, 5).Select(static i => new IdentityRecord<string>("z" + i.ToString())).ToArray();
         var project = await BrasaRixProjectStore.CreateAsync(path, "native-origins", "Native origin tests",
-            Json(new ua<ay<string>[]>(zones)));
-        var layers = new[] { new ay<string>("a"), new ay<string>("b") };
+            Json(new ZonesOnlyModel<IdentityRecord<string>[]>(zones)));
+        var layers = new[] { new IdentityRecord<string>("a"), new IdentityRecord<string>("b") };
         var checks = 0;
         void Check(bool success, string message)
         {
@@ -239,10 +239,10 @@ internal static class MatrixNativeOriginTests
         using (var reader = selectRows.ExecuteReader())
             while (reader.Read()) rows.Add(new NativeDemandOrigin(reader.GetString(0),
                 reader.GetInt32(1), (byte[])reader.GetValue(2)));
-        var zones = Enumerable.Range(0, zoneCount).Select(static i => new ay<string>("z" + i.ToString())).ToArray();
-        var layers = rows.Select(static row => row.LayerId).Distinct().Select(static id => new ay<string>(id)).ToArray();
+        var zones = Enumerable.Range(0, zoneCount).Select(static i => new IdentityRecord<string>("z" + i.ToString())).ToArray();
+        var layers = rows.Select(static row => row.LayerId).Distinct().Select(static id => new IdentityRecord<string>(id)).ToArray();
         var path = Path.Combine(parent, "replay-" + Guid.NewGuid().ToString("N"));
-        var project = await BrasaRixProjectStore.CreateAsync(path, "row-replay", "Row replay", Json(new ua<ay<string>[]>(zones)));
+        var project = await BrasaRixProjectStore.CreateAsync(path, "row-replay", "Row replay", Json(new ZonesOnlyModel<IdentityRecord<string>[]>(zones)));
         var measurements = new List<object>();
         string? legacy = null;
         // Each method runs twice, once early and once late, so neither gets all the warm-up or all
