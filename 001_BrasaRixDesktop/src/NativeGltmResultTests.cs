@@ -76,15 +76,15 @@ internal static class NativeGltmResultTests {
     // This shifts a cumulative curve by a fixed delay. Shifted knots at or beyond the horizon are
     // dropped, 0 and the horizon are always knots, and values are zero before the delay. For
     // example, a's .25 knot moves to 1.5.
-    PiecewiseAffineProfile Agir(PiecewiseAffineProfile p, double delay) { var t = p.Times.Select(x => x + delay).Where(x => x < horizon).Append(0).Append(horizon).Distinct().Order().ToArray(); return new PiecewiseAffineProfile(t, t.Select(x => x < delay ? 0 : p.ValueAt(x - delay))); }
+    PiecewiseAffineProfile Delayed(PiecewiseAffineProfile p, double delay) { var t = p.Times.Select(x => x + delay).Where(x => x < horizon).Append(0).Append(horizon).Distinct().Order().ToArray(); return new PiecewiseAffineProfile(t, t.Select(x => x < delay ? 0 : p.ValueAt(x - delay))); }
     // At A everything routes to a. At B, flow arriving on a splits .5/.5 between b and the empty
     // id in interval 0, then goes 1.0 to b in interval 1. Every other node sends 1.0 to the empty
     // id. Only A carries demand, equal to a's increment over each clock interval.
-    AggregateDynamicRouting Agit() { using var m=new MemoryStream(); using(var w=new BinaryWriter(m,Encoding.UTF8,true)){w.Write("AggregateRoutingCheckpoint_GPT");w.Write(1);w.Write(2);w.Write(0.0);w.Write(0.0);w.Write(network.Arcs.Count);foreach(var arc in network.Arcs){w.Write(arc.Id);w.Write(arc.TailNodeId);w.Write(arc.HeadNodeId);} foreach(var node in network.Nodes){w.Write(node);for(int s=0;s<2;s++)w.Write(node=="A"?a.ValueAt(clock[s+1])-a.ValueAt(clock[s]):0.0);foreach(var inbound in network.Arcs.Where(r=>r.HeadNodeId==node).Select(r=>r.Id).Append("").ToArray())for(int st=0;st<2;st++)foreach(var outbound in network.GetOutgoingArcs(node).Select(r=>r.Id).Append(""))w.Write(node=="A"?outbound=="a"?1.0:0.0:node=="B"?inbound=="a"?(outbound=="b"?(st==0?.5:1):(st==0?.5:0)):outbound=="b"?1.0:0.0:outbound==""?1.0:0.0);}}
+    AggregateDynamicRouting Routing() { using var m=new MemoryStream(); using(var w=new BinaryWriter(m,Encoding.UTF8,true)){w.Write("AggregateRoutingCheckpoint_GPT");w.Write(1);w.Write(2);w.Write(0.0);w.Write(0.0);w.Write(network.Arcs.Count);foreach(var arc in network.Arcs){w.Write(arc.Id);w.Write(arc.TailNodeId);w.Write(arc.HeadNodeId);} foreach(var node in network.Nodes){w.Write(node);for(int s=0;s<2;s++)w.Write(node=="A"?a.ValueAt(clock[s+1])-a.ValueAt(clock[s]):0.0);foreach(var inbound in network.Arcs.Where(r=>r.HeadNodeId==node).Select(r=>r.Id).Append("").ToArray())for(int st=0;st<2;st++)foreach(var outbound in network.GetOutgoingArcs(node).Select(r=>r.Id).Append(""))w.Write(node=="A"?outbound=="a"?1.0:0.0:node=="B"?inbound=="a"?(outbound=="b"?(st==0?.5:1):(st==0?.5:0)):outbound=="b"?1.0:0.0:outbound==""?1.0:0.0);}}
       // The writer was created with leaveOpen, so the stream survives its disposal and is rewound
       // before reading.
       m.Position=0;using var read=new BinaryReader(m);return AggregateDynamicRouting.ReadCheckpoint_GPT(network,read);}
-    var arc1=Agir(a,1.25);
+    var arc1=Delayed(a,1.25);
     var times=arc1.Times.Append(5).Distinct().Order().ToArray(); double area=0; var volumes=new List<double>();
     // Entries to b are arc1's increments weighted by B's share: .5 before t = 5 and 1 after it.
     // Adding 5 as a knot keeps the share change on a knot. With these numbers l2 is .875 at t = 3
@@ -92,13 +92,13 @@ internal static class NativeGltmResultTests {
     for(int i=0;i<times.Length;i++){if(i>0)area+=(arc1.ValueAt(times[i])-arc1.ValueAt(times[i-1]))*(times[i-1]<5?.5:1);volumes.Add(area);}
     // q1 rises to .5 at 1.5 s and drains to zero by 4.25 s, so the origin queue is deliberately
     // nonmonotone.
-    var l2=new PiecewiseAffineProfile(times,volumes); var arc2=Agir(l2,.75); var l3=new PiecewiseAffineProfile(new[]{0,horizon},new double[2]);var q1=new PiecewiseAffineProfile(new[]{0,1.5,4.25,horizon},new[]{0.0,.5,0,0});
+    var l2=new PiecewiseAffineProfile(times,volumes); var arc2=Delayed(l2,.75); var l3=new PiecewiseAffineProfile(new[]{0,horizon},new double[2]);var q1=new PiecewiseAffineProfile(new[]{0,1.5,4.25,horizon},new[]{0.0,.5,0,0});
     var entries=new Dictionary<string,PiecewiseAffineProfile>{["a"]=a,["b"]=l2,["z"]=l3}; var exits=new Dictionary<string,PiecewiseAffineProfile>{["a"]=arc1,["b"]=arc2,["z"]=l3};
     var origins=new Dictionary<string,PiecewiseAffineProfile>{["A"]=q1,["B"]=l3,["C"]=l3}; var admissions=new Dictionary<string,PiecewiseAffineProfile>{["A"]=a,["B"]=l3,["C"]=l3}; var departures=new Dictionary<string,PiecewiseAffineProfile>{["A"]=a.Add(q1),["B"]=l3,["C"]=l3};
     var speeds=new Dictionary<string,double>{["a"]=1.25,["b"]=.75,["z"]=1};
     var knots=new Dictionary<string,IReadOnlyList<bool>>{["a"]=new[]{true,false,true,false,true},["b"]=new[]{false,true,true,false,true},["z"]=new bool[5]};
     var aggregate=AggregateGltmResultFactory_GPT.Create_GPT(entries,exits,origins,departures,admissions,4,0,0,1e-12,4,speeds,knots);
-    var route=Agit(); var lengths=new Dictionary<string,double>{["a"]=12.5,["b"]=7.5,["z"]=10};
+    var route=Routing(); var lengths=new Dictionary<string,double>{["a"]=12.5,["b"]=7.5,["z"]=10};
     var inline=NativeGltmArchive.Write(aggregate,route,network,clock,lengths); var file=Path.Combine(parent,"native-curves.bin");
     var artifact=NativeGltmArchive.Write(aggregate,route,network,clock,lengths,new NativeGltmArchive.Target(parent,file));
     // Writing to a file target must not change the hashed bytes.
