@@ -113,10 +113,10 @@ internal static class MicroscopicCentroidProjection
             observationKind = "saved-micro-admissions-and-kernel-boundary-counts",
             unit = "cumulative vehicles",
             networkHistory = available ? NetworkHistory(saved.Values, clock) : null,
-            nodes = nodes.Select(p => new { id = p.Key, lon = plh(p.Value) })
+            nodes = nodes.Select(p => new { id = p.Key, lon = LonLat(p.Value) })
                 .ToArray(),
             features = terminalSet.Where(nodes.ContainsKey).Order(StringComparer.Ordinal).Select(id => new {
-                id, name = id, lon = plh(nodes[id]), kind = "internal", roads = Array.Empty<string>(),
+                id, name = id, lon = LonLat(nodes[id]), kind = "internal", roads = Array.Empty<string>(),
                 clock = available && saved.TryGetValue(id, out JsonElement v)
                     && v.TryGetProperty("clock", out JsonElement c) ? c : null as JsonElement?,
                 admissions = available && saved.TryGetValue(id, out JsonElement a) ? a.GetProperty("admissionsCumulative") : null as JsonElement?,
@@ -152,7 +152,7 @@ internal static class MicroscopicCentroidProjection
         return new { clock, admitted, completed };
     }
 
-    internal static double[] plh(JsonElement n) => new[] { n.GetProperty("lon").GetDouble(), n.GetProperty("lat").GetDouble() };
+    internal static double[] LonLat(JsonElement n) => new[] { n.GetProperty("lon").GetDouble(), n.GetProperty("lat").GetDouble() };
 
     /// <summary>
     /// Samples cumulative admissions and arrivals per terminal node during a run, for export in the
