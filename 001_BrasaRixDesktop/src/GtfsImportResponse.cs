@@ -32,7 +32,7 @@ namespace BrasaRix.Desktop
 
         internal static string ComposeTransit(string source)
         {
-            // Peq also normalizes its fragments to \n, so every match below assumes LF text.
+            // PatchTransit also normalizes its fragments to \n, so every match below assumes LF text.
             source = source.ReplaceLineEndings("\n");
             int start = source.IndexOf("  function eligible(", StringComparison.Ordinal);
             int end = source.IndexOf("  function spans(", start, StringComparison.Ordinal);
@@ -50,81 +50,81 @@ namespace BrasaRix.Desktop
                 source[indexStart..indexEnd] +
                 "\nif(new Set(links.map(link=>String(link.properties.id))).size!==links.length)throw Error('Duplicate physical reference identities.');}\n";
 
-            source = Peq(source,
+            source = PatchTransit(source,
                 "const graphCache = new Map();",
                 "const graphCache = new Map(), physicalCache = new Map(), reconstructionCache = new Map(), projectionPermissions=new Map();");
             // Progress is logged every 100 routes, and only when logBrowserEvent exists.
-            source = Peq(source,
+            source = PatchTransit(source,
                 "const bound=new Set();let mapped=0,unresolved=0;",
                 "const bound=new Set();let mapped=0,unresolved=0,cachedServiceMode=null,completedRoutes=0;");
-            source = Peq(source,
+            source = PatchTransit(source,
                 "for(const route of routes){let reconstructed;",
                 "for(const route of routes){if(++completedRoutes%100===0 && typeof logBrowserEvent==='function')logBrowserEvent('info','Transit infrastructure progress.',{event:'transport.transit.phase',phase:'infrastructure_progress',completed:completedRoutes,total:routes.length,links:links.length});let reconstructed;");
             // The graph, physical and broad caches hold one service mode at a time. A change in
             // mode or level clears them, so routes that alternate modes rebuild each time.
-            source = Peq(source,
+            source = PatchTransit(source,
                 "const level=String(p.osm?.layer??0)+(p.osm?.bridge?':bridge':'')+(p.osm?.tunnel?':tunnel':'');",
                 "const level=String(p.osm?.layer??0)+(p.osm?.bridge?':bridge':'')+(p.osm?.tunnel?':tunnel':'');\n    const serviceMode=mode+':'+level;if(cachedServiceMode!==serviceMode){graphCache.clear();physicalCache.clear();broadCandidateCache.clear();cachedServiceMode=serviceMode;}");
             // Queued edges are merged into the sorted broad list only when that list is next read.
-            source = Peq(source,
+            source = PatchTransit(source,
                 "const tiles = new Map(), longEdges = [], byId = new Map(links.map(l => [String(l.properties.id), l]));",
                 "const tiles = new Map(), longEdges = [], byId = new Map(links.map(l => [String(l.properties.id), l]));\n  const edgeStore=createBrasaRixTransitEdgeStore(),longEdgeIndex=createBrasaRixTransitLongEdgeIndex(),broadCandidateCache=new Map();let broadEdges=[], pendingBroadEdges=[];\n  function broadIndexedEdges(){if(pendingBroadEdges.length){broadEdges=mergeBrasaRixTransitEdges(broadEdges,pendingBroadEdges,edgeStore.compare);pendingBroadEdges=[];}return broadEdges;}");
             // Indexing a new link changes candidate pools, so cached broad candidates and
             // reconstructions are dropped.
-            source = Peq(source,
+            source = PatchTransit(source,
                 "function index(link) {",
                 "function index(link) {\n    broadCandidateCache.clear();reconstructionCache.clear();");
-            source = Peq(source,
+            source = PatchTransit(source,
                 "const line=link.geometry?.type==='LineString'?link.geometry.coordinates:[], lengths=[];let total=0;",
                 "const roadIndex=edgeStore.addRoad(link),line=link.geometry?.type==='LineString'?link.geometry.coordinates:[], lengths=[];let total=0;");
-            source = Peq(source,
+            source = PatchTransit(source,
                 "const edge={link,a:line[i-1],b:line[i],from:before/total,to:(before+lengths[i-1])/total};before+=lengths[i-1];",
                 "const edge=edgeStore.append(roadIndex,i-1,before/total,(before+lengths[i-1])/total);before+=lengths[i-1];");
-            source = Peq(source,
+            source = PatchTransit(source,
                 "const keys=cells(edge.a,edge.b);",
                 "const keys=cells(line[i-1],line[i]);");
-            source = Peq(source,
+            source = PatchTransit(source,
                 "if(!keys){longEdges.push(edge);continue;}",
                 "if(!keys){longEdges.push(edge);longEdgeIndex.add(edge,line[i-1],line[i]);continue;}");
             // tileOrder records each tile's creation order, starting at 0 for the first tile.
             // Every indexed edge is also queued for the next broad merge.
-            source = Peq(source,
+            source = PatchTransit(source,
                 "for(const key of keys){if(!tiles.has(key))tiles.set(key,[]);tiles.get(key).push(edge);}",
                 "for(const key of keys){if(!tiles.has(key)){const group=[];group.tileOrder=tiles.size;tiles.set(key,group);}const group=tiles.get(key);group.push(edge);edgeStore.touchTile(edge,group.tileOrder);}\n      pendingBroadEdges.push(edge);");
             // The pool has three sources. Tiles are used when cells returns keys. Otherwise a
             // corridor of cells is used, sorted with edgeStore.compare. Otherwise the broad edge
             // list is filtered per mode, level and way set, with at most 4 such lists kept and the
             // oldest evicted.
-            source = Peq(source,
+            source = PatchTransit(source,
                 "const keys=cells(a,b,.0003),pool=new Set(longEdges);\n    if(keys)for(const key of keys)for(const edge of tiles.get(key)??[])pool.add(edge);\n    else for(const group of tiles.values())for(const edge of group)pool.add(edge);",
                 "const keys=cells(a,b,.0003),keep=edge=>eligible(edgeStore.link(edge),mode,wayIds,level),nearbyLong=longEdgeIndex.query(a,b)??longEdges;let pool;\n    if(keys){pool=new Set(nearbyLong.filter(keep));for(const key of keys)for(const edge of tiles.get(key)??[])if(keep(edge))pool.add(edge);}\n    else{const corridor=brasaRixTransitLongQueryCells(a,b,tileSize);if(corridor){const selected=new Set();for(const key of corridor)for(const edge of tiles.get(key)??[])if(keep(edge))selected.add(edge);pool=nearbyLong.filter(keep).concat([...selected].sort(edgeStore.compare));}\n      else{const key=JSON.stringify([mode,level,wayIds?[...wayIds]:null]);let broad=broadCandidateCache.get(key);if(!broad){broad=broadIndexedEdges().filter(keep);if(broadCandidateCache.size>=4)broadCandidateCache.delete(broadCandidateCache.keys().next().value);broadCandidateCache.set(key,broad);}pool=nearbyLong.filter(keep).concat(broad);}}");
-            source = Peq(source, "for(const edge of pool){if(!eligible(edge.link,mode,wayIds,level))continue;", "for(const edgeId of pool){const edge=edgeStore.read(edgeId);if(!eligible(edge.link,mode,wayIds,level))continue;");
+            source = PatchTransit(source, "for(const edge of pool){if(!eligible(edge.link,mode,wayIds,level))continue;", "for(const edgeId of pool){const edge=edgeStore.read(edgeId);if(!eligible(edge.link,mode,wayIds,level))continue;");
             // allowed now refers to the roadById map, whose has check behaves as the former id set
             // did.
-            source = Peq(source,
+            source = PatchTransit(source,
                 "const {gr,roadById}=cached,allowed=new Set(roadById.keys());",
                 "const {gr,roadById}=cached,allowed=roadById; if(routingEvidence)routingEvidence.canReach=(a,b)=>roadById.has(a)&&roadById.has(b)&&cached.canReach(gr.nodeDict[a],gr.nodeDict[b]);");
-            source = Peq(source,
+            source = PatchTransit(source,
                 "const pool=new Set(longEdges),keys=cells(point,point,.002);\n      for(const key of keys??[])for(const edge of tiles.get(key)??[])pool.add(edge);",
                 "const pool=new Set(longEdges.filter(edge=>allowed.has(String(edgeStore.link(edge).properties.id)))),keys=cells(point,point,.002);\n      for(const key of keys??[])for(const edge of tiles.get(key)??[]){if(allowed.has(String(edgeStore.link(edge).properties.id)))pool.add(edge);}");
-            source = Peq(source,
+            source = PatchTransit(source,
                 "for(const edge of pool){const id=String(edge.link.properties.id);if(!allowed.has(id))continue;",
                 "for(const edgeId of pool){const edge=edgeStore.read(edgeId),id=String(edge.link.properties.id);if(!allowed.has(id))continue;");
             // Physical links include osm_members support links, so adding one invalidates the
             // cached physical lists.
-            source = Peq(source,
+            source = PatchTransit(source,
                 "links.push(link);byId.set(id,link);index(link);return link;",
                 "links.push(link);byId.set(id,link);index(link);if(source==='osm_members')physicalCache.clear();return link;");
             // Every call with the same mode and level returns the same array until the cache is
             // cleared, so callers must not modify it.
-            source = Peq(source,
+            source = PatchTransit(source,
                 "return links.filter(l=>eligible(l,mode,null,level)&&l.properties.tail!=null&&l.properties.head!=null\n      && (!l.properties.transit_support||l.properties.transit_support.source==='osm_members')\n      );",
                 "const key=JSON.stringify([mode,level]);if(!physicalCache.has(key))physicalCache.set(key,links.filter(l=>eligible(l,mode,null,level)&&l.properties.tail!=null&&l.properties.head!=null\n      && (!l.properties.transit_support||l.properties.transit_support.source==='osm_members')\n      ));return physicalCache.get(key);");
             // Two known forms of the graph build are accepted, and both become the same shared
             // graph builder call with only-turn targets. Bus also receives the way-turn rules from
             // the turns list.
             if (source.Contains("const gr=graphBuilder(),outgoing=new Map(),roadById=new Map(),turns=new Set(),onlyTargets=new Map();", StringComparison.Ordinal))
-                source = Peq(source,
+                source = PatchTransit(source,
                     "      const gr=graphBuilder(),outgoing=new Map(),roadById=new Map(),turns=new Set(),onlyTargets=new Map();\r\n" +
                     "      for(const turn of netw.turns??[]){const t=turn.properties??turn;\r\n" +
                     "        if(Number(t.delay)===-2){const key=JSON.stringify([String(t.from),String(t.via)]);if(!onlyTargets.has(key))onlyTargets.set(key,new Set());onlyTargets.get(key).add(String(t.to));}\r\n" +
@@ -142,7 +142,7 @@ namespace BrasaRix.Desktop
                     "        else if(Number(t.delay)<0)turns.add(JSON.stringify([String(t.from),String(t.via),String(t.to)]));}\r\n" +
                     "      graphCache.clear();cached=buildBrasaRixTransitPhysicalGraph(physical,turns,distance,onlyTargets,mode==='bus'?(netw.turns??[]).map(row=>(row.properties??row).roadWayTurn).filter(Boolean):[]);graphCache.set(key,cached);");
             else
-                source = Peq(source,
+                source = PatchTransit(source,
                     "      const gr=graphBuilder(),outgoing=new Map(),roadById=new Map(),turns=new Set();\r\n" +
                     "      for(const turn of netw.turns??[]){const t=turn.properties??turn;if(Number(t.delay)<0)turns.add(JSON.stringify([String(t.from),String(t.via),String(t.to)]));}\r\n" +
                     "      for(const road of physical){const p=road.properties,id=String(p.id);roadById.set(id,road);gr.addNode(id);if(!outgoing.has(String(p.tail)))outgoing.set(String(p.tail),[]);outgoing.get(String(p.tail)).push(road);}\r\n" +
@@ -158,21 +158,21 @@ namespace BrasaRix.Desktop
             // This must run after the turn-loop rewrite above so that the rebuilt loop matches
             // too. Every turn loop in the script gets the filter, which drops turns flagged
             // automatic_bus_road_reference for every mode except bus.
-            source = Peq(source,
+            source = PatchTransit(source,
                 "for(const turn of netw.turns??[]){const t=turn.properties??turn;",
                 "for(const turn of netw.turns??[]){const t=turn.properties??turn;if(t.automatic_bus_road_reference&&mode!=='bus')continue;");
 
-            source = Peq(source,
+            source = PatchTransit(source,
                 "function reconstruct(route,mode,level) {",
                 "function reconstruct(route,mode,level,fixedAnchors=null,shapeStops=stopById,routingEvidence=null) {");
-            source = Peq(source,
+            source = PatchTransit(source,
                 "const fromPoint=stopById.get(String(routeProps.stops[k-1])).geometry.coordinates,toPoint=stopById.get(String(routeProps.stops[k])).geometry.coordinates;",
                 "const fromPoint=shapeStops.get(String(routeProps.stops[k-1])).geometry.coordinates,toPoint=shapeStops.get(String(routeProps.stops[k])).geometry.coordinates;");
             // Derived cordon anchors are used as given instead of being searched. They are
             // accepted only on a cordon stop of a route whose method is
             // physical_cordon_context_v3, and only as a nonempty list. Each anchor must lie on an
             // allowed road, with a fraction in [0, 1] and a finite, non-negative hint distance.
-            source = Peq(source,
+            source = PatchTransit(source,
                 "function anchors(stop){",
                 "function anchors(stop){\r\n" +
                 "      const exact=stop?.properties?.physical_cordon_candidates;\r\n" +
@@ -189,7 +189,7 @@ namespace BrasaRix.Desktop
             // Opens a retry loop that the publish replacement below closes. Both replacements must
             // apply together or the script's braces no longer balance. Each pass keeps the first
             // candidateLimit anchors per stop, and the limit doubles through 8, 16, 32 and so on.
-            source = Peq(source,
+            source = PatchTransit(source,
                 "const candidates=routeProps.stops.map(id=>anchors(stopById.get(String(id))));",
                 "const allCandidates=routeProps.stops.map((id,i)=>fixedAnchors?.has(i)?[fixedAnchors.get(i)]:anchors(shapeStops.get(String(id))));\r\n" +
                 "    const cacheKey=routeProps.territorial_context?.cacheSignature?JSON.stringify([mode,level,routeProps.territorial_context.cacheSignature,[...hintWays].sort()]):null;\r\n" +
@@ -197,25 +197,25 @@ namespace BrasaRix.Desktop
                 "    if(cacheKey&&reconstructionCache.has(cacheKey))return copyResolved(reconstructionCache.get(cacheKey));\r\n" +
                 "    for(let candidateLimit=8;;candidateLimit*=2){\r\n" +
                 "    const candidates=allCandidates.map(list=>list.slice(0,candidateLimit));");
-            source = Peq(source,
+            source = PatchTransit(source,
                 "for(const dest of candidates[k]){",
                 "const destinations=k===candidates.length-1?brasaRixTerminalCordonCandidates(candidates[k],states,closedLeg,cached,weights):candidates[k];\n      for(const dest of destinations){");
             // The ?? 0 leaves the costs of ordinary anchors unchanged, while cordon anchors add
             // their hint distance before weighting.
-            source = Peq(source,
+            source = PatchTransit(source,
                 "anchor.offset*8",
                 "(anchor.offset+(anchor.cordonHintDistanceMetres??0))*8");
-            source = Peq(source,
+            source = PatchTransit(source,
                 "dest.offset*8",
                 "(dest.offset+(dest.cordonHintDistanceMetres??0))*8");
-            source = Peq(source,
+            source = PatchTransit(source,
                 "maxAnchorDistanceMetres:Math.max(from.offset,dest.offset)",
                 "maxAnchorDistanceMetres:Math.max(from.offset,dest.offset),...(from.physicalCordon?{fromCordon:{id:from.id,fraction:from.fraction,hintDistanceMetres:from.cordonHintDistanceMetres}}:{}),...(dest.physicalCordon?{toCordon:{id:dest.id,fraction:dest.fraction,hintDistanceMetres:dest.cordonHintDistanceMetres}}:{})");
             // The loop ends when every leg found links or when no stop has anchors beyond the
             // current limit, so a stop with 40 anchors allows passes at 8, 16, 32 and 64 at most.
             // Stored rows are copies and cache hits are copied again, so callers never share rows
             // with the cache. At 2048 entries the oldest inserted key is evicted.
-            source = Peq(source,
+            source = PatchTransit(source,
                 "publish(states);return resolved;",
                 "publish(states);\r\n" +
                 "    if(resolved.every(leg=>leg.links.length)||allCandidates.every(list=>list.length<=candidateLimit)){\r\n" +
@@ -228,7 +228,7 @@ namespace BrasaRix.Desktop
             // is off the affinity set, and by 3 when hint ways exist and the road's way is not
             // among them. A 250 m road with both penalties costs 3000, and no road costs less than
             // .01.
-            source = Peq(source,
+            source = PatchTransit(source,
                 "    const weights=new Map(),lengths=new Map();\r\n" +
                 "    for(const road of physical){const p=road.properties,coords=road.geometry.coordinates;\r\n" +
                 "      let length=0;for(let i=1;i<coords.length;i++)length+=distance(coords[i-1],coords[i]);\r\n" +
@@ -244,7 +244,7 @@ namespace BrasaRix.Desktop
                 "    }};\r\n    gr.setCosts(id=>weights.get(id));");
             // Origins that cannot reach the target are dropped first. When none remain, this
             // destination is skipped.
-            source = Peq(source,
+            source = PatchTransit(source,
                 "const tree=shortestDestTree([...origins],target,gr,{withSucc:true,wMax:100000,nBuck:20000});",
                 "const reachableOrigins=[...origins].filter(origin=>cached.canReach(origin,target));if(!reachableOrigins.length)continue;\n        const tree=brasaRixTransitTree(states,dest,closedLeg,cached,weights,reachableOrigins);");
             // Routes using project_source_shape reconstruct all segments once, on first use, and
@@ -252,7 +252,7 @@ namespace BrasaRix.Desktop
             // territorial cache signature when one exists. In nearby, 1111.95 m gives dy = .01,
             // and at latitude 60 dx = .02. The .01 floor on the cosine keeps dx finite near the
             // poles.
-            source = Peq(source,
+            source = PatchTransit(source,
                 "      let reason=sp.geometry_source",
                 "      if(p.gtfsReferenceMethod==='project_source_shape'){\r\n" +
                 "        if(reconstructed===undefined){\r\n" +
@@ -344,23 +344,23 @@ namespace BrasaRix.Desktop
 
         internal static string Compose(string importer)
         {
-            importer = Per(importer,
+            importer = PatchImporter(importer,
                 "async function importTransitFromScheduleGTFS(map, gtfs) {",
                 "async function importTransitFromScheduleGTFS(map, gtfs, {deferRefresh = false} = {}) {");
-            importer = Per(importer,
+            importer = PatchImporter(importer,
                 "    map.modified = {};\n    await updateGisFile(map);",
                 "    map.modified = {};\n    if (!deferRefresh) await updateGisFile(map);");
             // Modal bus turns and identified-way rules are flagged automatic_bus_road_reference so
             // the transit patch skips them for other modes. bus_reference_turns are merged without
             // the flag.
-            importer = Per(importer,
+            importer = PatchImporter(importer,
                 "const model = {nodes: [], links: file.links, ltyps: file.ltyps, turns: file.turns, stops: file.stops,\n      transit_routes: getTransportModelTransitRoutes(file), line_segments: file.line_segments || [], ttyps: file.ttyps};",
                 "const model = createBrasaRixTransitInput({nodes: [], links: file.links, ltyps: file.ltyps, turns: [...(file.turns??[]),...(file.infos?.automatic_import_policy?.bus_reference_turns??[]),...(file.infos?.automatic_import_policy?.modal_turns?.bus??[]).map(t=>({...t,automatic_bus_road_reference:true})),...(file.infos?.automatic_import_policy?.identified_way_turns??[]).map(rule=>({roadWayTurn:rule,automatic_bus_road_reference:true}))], stops: file.stops, transit_routes: getTransportModelTransitRoutes(file), line_segments: file.line_segments || [], ttyps: file.ttyps});");
             // With 100000 or more links, finalization runs cooperatively on the page instead of in
             // the worker. On the worker path, the page drops the model and GTFS data only after
             // the worker reports 'started'. On either path, file.links must still be the same
             // array afterwards, or the import throws.
-            importer = Per(importer,
+            importer = PatchImporter(importer,
                 "const result = await runProcedureWorker(\"transit.finalize\", {model, transit: gtfs});",
                 "const originalLinks = file.links;\r\n" +
                 "    let result;\r\n" +
@@ -386,17 +386,17 @@ namespace BrasaRix.Desktop
                 "    const draftLinks = originalLinks.map(link => ({...link, properties: {...link.properties}}));\r\n" +
                 "    applyBrasaRixTransitDelta({links: draftLinks}, result, draftLinks);");
             // Only an explicit true enables shape rebuilding. Any other stored value gives false.
-            importer = Per(importer,
+            importer = PatchImporter(importer,
                 "const options = {route_ids: routeIds.filter(id => !persisted.route_ids || persisted.route_ids.split(\",\").includes(id)).join(\",\")};",
                 "const options = {route_ids: routeIds.filter(id => !persisted.route_ids || persisted.route_ids.split(\",\").includes(id)).join(\",\"), rebuildShapesOnReferenceNetwork: persisted.rebuildShapesOnReferenceNetwork === true};");
-            importer = Per(importer,
+            importer = PatchImporter(importer,
                 "defaultOptions: {value: () => ({route_ids: routeIds.join(\",\")})},",
                 "defaultOptions: {value: () => ({route_ids: routeIds.join(\",\"), rebuildShapesOnReferenceNetwork: false})},");
-            importer = Per(importer,
+            importer = PatchImporter(importer,
                 "properties: {route_ids: {type: \"string\", \"x-multiselect\": routeIds}}",
                 "properties: {route_ids: {type: \"string\", \"x-multiselect\": routeIds}, rebuildShapesOnReferenceNetwork: {type: \"boolean\", title: \"#Rebuild shapes on reference network\"}}");
             // The option is copied onto every route before the import runs.
-            return Per(importer,
+            return PatchImporter(importer,
                 "await importTransitFromScheduleGTFS(get_map(button), working);",
                 "if (button.options.rebuildShapesOnReferenceNetwork === true) for (const route of Object.values(working.transit_routes)) route.properties.rebuildShapesOnReferenceNetwork = true;\n        await importTransitFromScheduleGTFS(get_map(button), working);");
         }
@@ -405,7 +405,7 @@ namespace BrasaRix.Desktop
         /// Both fragments are normalized to \n to match the normalized source. Every occurrence is
         /// replaced, and an absent fragment throws.
         /// </summary>
-        internal static string Peq(string text, string before, string after)
+        internal static string PatchTransit(string text, string before, string after)
         {
             before = before.ReplaceLineEndings("\n");
             after = after.ReplaceLineEndings("\n");
@@ -418,7 +418,7 @@ namespace BrasaRix.Desktop
         /// Fragments take the importer's own line ending: CRLF if any CRLF appears, otherwise LF.
         /// Every occurrence is replaced.
         /// </summary>
-        internal static string Per(string source, string before, string after)
+        internal static string PatchImporter(string source, string before, string after)
         {
             string delimiter = source.Contains("\r\n", StringComparison.Ordinal) ? "\r\n" : "\n";
             before = before.ReplaceLineEndings(delimiter);
