@@ -121,7 +121,7 @@ internal static class MatrixRowEnvelopeStoreTests
                     packed++;
                 }
                 // Every stored row, whichever path wrote it, must decode byte-for-byte to
-                // OriginPayload, including the negative zero held there.
+                // OriginPayload, including its zero cell, held as positive zero.
                 Require(MatrixRowEnvelope.Decode(payload, 5, 3).SequenceEqual(input[origin].Payload), "Exact raw row reconstruction");
             }
             Require(packed == 2, "Fixture must contain both packed and raw rows");
@@ -186,8 +186,8 @@ internal static class MatrixRowEnvelopeStoreTests
     {
         var payload = MatrixRowCodec.Create(5);
         MatrixRowCodec.SetCell(payload, 0, origin + 0.25, "value");
-        // The zero cell is written as negative zero, and the byte and bit comparisons above both
-        // see that sign.
+        // The zero cell is passed as negative zero, but SetCell stores every zero cell as positive
+        // zero, so the byte and bit comparisons above see positive zero.
         MatrixRowCodec.SetCell(payload, 1, -0.0, "zero");
         MatrixRowCodec.SetCell(payload, 2, null, "unavailable");
         return payload;
