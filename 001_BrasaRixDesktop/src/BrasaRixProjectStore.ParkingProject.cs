@@ -7,18 +7,18 @@ namespace BrasaRix.Desktop;
 
 internal static partial class BrasaRixProjectStore
 {
-    private sealed class bhv
+    private sealed class SimulationReadinessReader
     {
         public string path;
         public CancellationToken token;
 
-        public bhv() { }
+        public SimulationReadinessReader() { }
 
         /// <summary>
         /// All reads share one read-only transaction, so the counts and pair facts come from the
         /// same state.
         /// </summary>
-        internal async Task<SimulationReadiness> svy()
+        internal async Task<SimulationReadiness> ReadAsync()
         {
             var identity = await InspectAsync(path, token);
             using var db = OpenConnection(identity.DatabasePath, SqliteOpenMode.ReadOnly);

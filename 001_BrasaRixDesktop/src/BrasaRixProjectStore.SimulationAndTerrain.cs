@@ -99,7 +99,7 @@ internal static partial class BrasaRixProjectStore
         }, token);
 
     // Readiness is read by the one consistent reader (BrasaRixProjectStore.ParkingProject.cs).
-    internal static Task<SimulationReadiness> ReadSimulationReadinessAsync(string path, CancellationToken token = default) => new bhv { path = path, token = token }.svy();
+    internal static Task<SimulationReadiness> ReadSimulationReadinessAsync(string path, CancellationToken token = default) => new SimulationReadinessReader { path = path, token = token }.ReadAsync();
 
     private static (bool Present, bool Reachable) PairFacts(JsonElement pairs, CancellationToken token)
     {
