@@ -225,7 +225,7 @@ internal static partial class BrasaRixProjectStore
             BrasaRixProjectSaveStage.Finishing, 1, "Update verified and ready."));
     }
 
-    private sealed partial class bjl
+    private sealed partial class BusRoadReferenceBuild
     {
         internal (int Nodes,int Ways) WriteToTemporary() { return WriteReference(temporary); }
         /// <summary>
@@ -238,21 +238,21 @@ internal static partial class BrasaRixProjectStore
             var inside = new System.Collections.Generic.List<long>();
             // The window comparisons read Item1 and Item3 as longitude bounds and Item2 and Item4
             // as latitude bounds. The pass is bounded at 8,000,000 inside nodes.
-            foreach (var source in sources) OsmPbfReader.Read(source,null,node=>{if(windows.Any(w=>node.Longitude>=w.Item1&&node.Longitude<=w.Item3&&node.Latitude>=w.Item2&&node.Latitude<=w.Item4))inside.Add(node.Id);if(inside.Count>8000000)throw new InvalidDataException("External bus acquisition windows exceed the compact node-index budget.");},nodeFilter:null,onProgress:syi.syh,cancellationToken:syi.token);
+            foreach (var source in sources) OsmPbfReader.Read(source,null,node=>{if(windows.Any(w=>node.Longitude>=w.Item1&&node.Longitude<=w.Item3&&node.Latitude>=w.Item2&&node.Latitude<=w.Item4))inside.Add(node.Id);if(inside.Count>8000000)throw new InvalidDataException("External bus acquisition windows exceed the compact node-index budget.");},nodeFilter:null,onProgress:settings.progress,cancellationToken:settings.token);
             // The list is sorted so the way pass can use BinarySearch.
             inside.Sort();
             var ways = new System.Collections.Generic.Dictionary<long,(System.Collections.Generic.IReadOnlyDictionary<string,string> Tags,long[] Refs)>(); var wanted = new System.Collections.Generic.HashSet<long>(); var nodes = new System.Collections.Generic.Dictionary<long,OsmPbfNode>(); var relations = new System.Collections.Generic.Dictionary<long,OsmPbfRelation>();
             // One inside node is enough to keep a way, and all its refs are wanted. The first
             // source to supply a way id wins. Restriction relations are collected for all ways and
             // filtered at output.
-            foreach (var source in sources) OsmPbfReader.Read(source,way=>{if(!way.Tags.ContainsKey("highway")||excluded.Contains(way.Id.ToString(System.Globalization.CultureInfo.InvariantCulture))||ways.ContainsKey(way.Id))return;var refs=OsmPbfReader.DecodeReferenceDeltas(way.PackedReferenceDeltas);if(refs.Length<2||!refs.Any(id=>inside.BinarySearch(id)>=0))return;ways.Add(way.Id,(way.Tags,refs));wanted.UnionWith(refs);if(ways.Count>150000||wanted.Count>500000)throw new InvalidDataException("External bus road reference exceeds the topology budget.");},nodeFilter:null,onNode:null,onProgress:syi.syh,cancellationToken:syi.token,onRelation:relation=>{var type=relation.Tags.GetValueOrDefault("type");if(type is "restriction"||(type?.StartsWith("restriction:",StringComparison.Ordinal)==true))relations.TryAdd(relation.Id,relation);});
+            foreach (var source in sources) OsmPbfReader.Read(source,way=>{if(!way.Tags.ContainsKey("highway")||excluded.Contains(way.Id.ToString(System.Globalization.CultureInfo.InvariantCulture))||ways.ContainsKey(way.Id))return;var refs=OsmPbfReader.DecodeReferenceDeltas(way.PackedReferenceDeltas);if(refs.Length<2||!refs.Any(id=>inside.BinarySearch(id)>=0))return;ways.Add(way.Id,(way.Tags,refs));wanted.UnionWith(refs);if(ways.Count>150000||wanted.Count>500000)throw new InvalidDataException("External bus road reference exceeds the topology budget.");},nodeFilter:null,onNode:null,onProgress:settings.progress,cancellationToken:settings.token,onRelation:relation=>{var type=relation.Tags.GetValueOrDefault("type");if(type is "restriction"||(type?.StartsWith("restriction:",StringComparison.Ordinal)==true))relations.TryAdd(relation.Id,relation);});
             // Overlapping sources must agree on a node within 1e-8 degrees. The count check proves
             // every referenced node was found.
-            foreach (var source in sources) OsmPbfReader.Read(source,null,node=>{if(nodes.TryGetValue(node.Id,out var previous)){if(Math.Abs(previous.Longitude-node.Longitude)>1e-8||Math.Abs(previous.Latitude-node.Latitude)>1e-8)throw new InvalidDataException("Neighbouring retained PBF sources disagree on a shared OSM node coordinate.");}else nodes.Add(node.Id,node);},wanted.Contains,syi.syh,cancellationToken:syi.token);if(nodes.Count!=wanted.Count)throw new InvalidDataException("External bus reference is missing original OSM nodes.");
+            foreach (var source in sources) OsmPbfReader.Read(source,null,node=>{if(nodes.TryGetValue(node.Id,out var previous)){if(Math.Abs(previous.Longitude-node.Longitude)>1e-8||Math.Abs(previous.Latitude-node.Latitude)>1e-8)throw new InvalidDataException("Neighbouring retained PBF sources disagree on a shared OSM node coordinate.");}else nodes.Add(node.Id,node);},wanted.Contains,settings.progress,cancellationToken:settings.token);if(nodes.Count!=wanted.Count)throw new InvalidDataException("External bus reference is missing original OSM nodes.");
             using var stream=new FileStream(output,FileMode.CreateNew,FileAccess.Write,FileShare.None);
             // Output is ordered by id so the same input always yields the same file. Only
             // relations naming a retained way are written.
-            JsonSerializer.Serialize(stream,new{format="brasarix.bus-road-reference/1",authorities=identities,deltaMeters=10000d,corridors=JsonSerializer.Deserialize<JsonElement>(syi.corridors.GetRawText()),nodes=nodes.OrderBy(x=>x.Key).Select(x=>new{id=x.Key,longitude=x.Value.Longitude,latitude=x.Value.Latitude,tags=x.Value.Tags}),ways=ways.OrderBy(x=>x.Key).Select(x=>new{id=x.Key,references=x.Value.Refs,tags=x.Value.Tags}),relations=relations.Values.Where(r=>r.Members.Any(m=>m.Type=="way"&&ways.ContainsKey(m.Reference))).OrderBy(r=>r.Id).Select(r=>new{id=r.Id,tags=r.Tags,members=r.Members.Select(m=>new{type=m.Type,reference=m.Reference,role=m.Role})})});
+            JsonSerializer.Serialize(stream,new{format="brasarix.bus-road-reference/1",authorities=identities,deltaMeters=10000d,corridors=JsonSerializer.Deserialize<JsonElement>(settings.corridors.GetRawText()),nodes=nodes.OrderBy(x=>x.Key).Select(x=>new{id=x.Key,longitude=x.Value.Longitude,latitude=x.Value.Latitude,tags=x.Value.Tags}),ways=ways.OrderBy(x=>x.Key).Select(x=>new{id=x.Key,references=x.Value.Refs,tags=x.Value.Tags}),relations=relations.Values.Where(r=>r.Members.Any(m=>m.Type=="way"&&ways.ContainsKey(m.Reference))).OrderBy(r=>r.Id).Select(r=>new{id=r.Id,tags=r.Tags,members=r.Members.Select(m=>new{type=m.Type,reference=m.Reference,role=m.Role})})});
             return(nodes.Count,ways.Count);
         }
     }

@@ -169,18 +169,18 @@ internal static partial class BrasaRixProjectStore
     }
 
     /// <summary>The state of one external bus road reference build.</summary>
-    private sealed partial class bjl
+    private sealed partial class BusRoadReferenceBuild
     {
         internal IReadOnlyList<string> sources = null!;
         internal string temporary = null!;
         internal (double West, double South, double East, double North)[] windows = null!;
         internal HashSet<string> excluded = null!;
         internal object identities = null!;
-        internal BusReferenceSettings syi = null!;
+        internal BusReferenceSettings settings = null!;
     }
 
     /// <summary>The acquisition corridors, progress and cancellation of a bus road reference build.</summary>
-    private sealed record BusReferenceSettings(JsonElement corridors, Action<long, long>? syh, CancellationToken token);
+    private sealed record BusReferenceSettings(JsonElement corridors, Action<long, long>? progress, CancellationToken token);
 }
 
 /// <summary>Extraction of the road graph around bus corridors from one or more regional extracts.</summary>
@@ -196,10 +196,10 @@ internal static partial class BrasaRixProjectStore
     internal static (int Ways, int Nodes) BuildBusRoadReference(IReadOnlyList<string> sources, string output, (double West, double South, double East, double North)[] windows, HashSet<string> excluded, CancellationToken token)
     {
         var identities = sources.Select(source => new { name = Path.GetFileName(source), bytes = new FileInfo(source).Length }).ToArray();
-        var build = new bjl
+        var build = new BusRoadReferenceBuild
         {
             sources = sources, temporary = output, windows = windows, excluded = excluded, identities = identities,
-            syi = new BusReferenceSettings(System.Text.Json.JsonSerializer.SerializeToElement(windows.Select(window => new[] { window.West, window.South, window.East, window.North })), null, token)
+            settings = new BusReferenceSettings(System.Text.Json.JsonSerializer.SerializeToElement(windows.Select(window => new[] { window.West, window.South, window.East, window.North })), null, token)
         };
         var (nodes, ways) = build.WriteToTemporary();
         return (ways, nodes);
