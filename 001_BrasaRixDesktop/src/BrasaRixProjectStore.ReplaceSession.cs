@@ -35,7 +35,7 @@ internal static partial class BrasaRixProjectStore
     /// one position and counts as one vertex in the budget. Deeper arrays recurse, so an empty
     /// array or a non-array item at any level rejects the whole geometry.
     /// </summary>
-    private static void CountCoordinateVertices(JsonArray value, ref bim budget)
+    private static void CountCoordinateVertices(JsonArray value, ref VertexBudget budget)
     {
         if (value.Count>=2 && value[0] is JsonValue)
         {
@@ -83,9 +83,9 @@ internal static partial class BrasaRixProjectStore
     /// Only the first row is read. The root is cloned because the JsonDocument is disposed when
     /// this method returns, and the clone stays valid after that.
     /// </summary>
-    private static (int Id, JsonElement Root)? ReadRoadFeature(ref bhx scope)
+    private static (int Id, JsonElement Root)? ReadRoadFeature(ref RoadFeatureQuery scope)
     {
-        using var reader=scope.q.ExecuteReader();
+        using var reader=scope.command.ExecuteReader();
         if(!reader.Read()) return null;
         using var json=JsonDocument.Parse(reader.GetString(2));
         return(reader.GetInt32(0),RoadFeatureIdentity(json.RootElement,reader.IsDBNull(1)?null:reader.GetString(1),reader.GetInt64(0)).Clone());
@@ -99,11 +99,11 @@ internal static partial class BrasaRixProjectStore
     }
     internal static double DistanceMeters(double[] from,double[] to) { return PathLengthMeters([(from[0],from[1]),(to[0],to[1])]); }
     internal static JsonElement ToJsonElement(object value) { return TransitDesignModel.Json(value); }
-    private static string[] StringArrayProperty(string field,ref bic scope)
+    private static string[] StringArrayProperty(string field,ref PropertiesScope scope)
     {
         // A missing or non-array property yields an empty array. Elements of any kind are
         // converted with ToString.
-        return scope.p.TryGetProperty(field,out var v)&&v.ValueKind==JsonValueKind.Array?v.EnumerateArray().Select(x=>x.ToString()).ToArray():[];
+        return scope.properties.TryGetProperty(field,out var v)&&v.ValueKind==JsonValueKind.Array?v.EnumerateArray().Select(x=>x.ToString()).ToArray():[];
     }
 
     internal sealed partial class BrasaRixProjectReplaceSession : IAsyncDisposable

@@ -94,7 +94,7 @@ internal static partial class BrasaRixProjectStore
         var node = JsonNode.Parse(geometry.GetRawText()) as JsonObject ?? throw new InvalidDataException("The study area must be a polygon.");
         var shape = node["type"]?.ToString() == "Feature" ? node["geometry"] as JsonObject : node;
         if (shape?["type"]?.ToString() is not ("Polygon" or "MultiPolygon") || shape["coordinates"] is not JsonArray coordinates) throw new InvalidDataException("The study area must be a polygon.");
-        var budget = new BrasaRix.Strategic.bim();
+        var budget = new BrasaRix.Strategic.VertexBudget();
         CountCoordinateVertices(coordinates, ref budget);
         return shape.ToJsonString();
     }
