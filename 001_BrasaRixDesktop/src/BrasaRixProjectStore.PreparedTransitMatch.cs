@@ -9,7 +9,7 @@ namespace BrasaRix.Desktop;
 
 internal static partial class BrasaRixProjectStore
 {
-    private sealed class bhy
+    private sealed class TransitPatternMatch
     {
         public Dictionary<(string collection, string id), JsonElement> cache;
         public Func<string, string, JsonElement?> source;
@@ -20,12 +20,12 @@ internal static partial class BrasaRixProjectStore
         public string[] ids;
         public List<int> anchors;
 
-        public bhy() { }
+        public TransitPatternMatch() { }
 
         /// <summary>
         /// A missing reference throws instead of caching null, so only found elements are cached.
         /// </summary>
-        internal JsonElement swa(string collection, string id)
+        internal JsonElement RequireElement(string collection, string id)
         {
             if (!cache.TryGetValue((collection, id), out var element))
             {
@@ -35,9 +35,9 @@ internal static partial class BrasaRixProjectStore
             return element;
         }
 
-        internal double[] swb(string id)
+        internal double[] NodePoint(string id)
         {
-            var geometry = swa("nodes", id).GetProperty("geometry");
+            var geometry = RequireElement("nodes", id).GetProperty("geometry");
             if (geometry.GetProperty("type").GetString() != "Point") throw new InvalidDataException($"Network node must be a point: {id}");
             return OnePoint(geometry.GetProperty("coordinates"));
         }
@@ -45,10 +45,10 @@ internal static partial class BrasaRixProjectStore
         /// <summary>
         /// Local stops shadow stored stops with the same id.
         /// </summary>
-        internal JsonElement swc(string id) =>
-            localStops.TryGetValue(id, out var s) ? s : swa("stops", id);
+        internal JsonElement ResolveStop(string id) =>
+            localStops.TryGetValue(id, out var s) ? s : RequireElement("stops", id);
 
-        internal JsonElement swd(JsonElement segment, int i)
+        internal JsonElement WithRoadLinks(JsonElement segment, int i)
         {
             // A JsonElement is read-only, so the segment is edited as a JsonNode. The slice ends
             // before anchors[i + 1]: anchors 3 and 7 give ids[3..7], four links, with start 3 and
@@ -60,36 +60,36 @@ internal static partial class BrasaRixProjectStore
             return JsonSerializer.SerializeToElement(node);
         }
 
-        internal (string id, bool? access) swe(string id) =>
-            (id, TransitBusAccess.Source(swa("links", id)));
+        internal (string id, bool? access) LinkBusAccess(string id) =>
+            (id, TransitBusAccess.Source(RequireElement("links", id)));
     }
 
-    private sealed class bhz
+    private sealed class PatternStop
     {
-        public int i;
-        public bhy swf;
+        public int stopIndex;
+        public TransitPatternMatch match;
 
-        public bhz() { }
+        public PatternStop() { }
     }
 
-    private sealed class bia
+    private sealed class StopNodeMatch
     {
         public double[] point;
-        public bhz swg;
+        public PatternStop stop;
 
-        public bia() { }
+        public StopNodeMatch() { }
 
         /// <summary>
         /// A stop matches node n within 30 projected meters. The first stop may match only node 0
         /// and the last stop only the final node; middle stops may match any node.
         /// </summary>
-        internal bool swh(int n) =>
-            (swg.i != 0 || n == 0) &&
-            (swg.i != swg.swf.pattern.StopIds.Length - 1 || n == swg.swf.nodes.Count - 1) &&
-            ProjectedMeters(point, swg.swf.nodePoints[n]) <= 30;
+        internal bool Matches(int n) =>
+            (stop.stopIndex != 0 || n == 0) &&
+            (stop.stopIndex != stop.match.pattern.StopIds.Length - 1 || n == stop.match.nodes.Count - 1) &&
+            ProjectedMeters(point, stop.match.nodePoints[n]) <= 30;
     }
 
-    private sealed partial class bib
+    private sealed partial class TransitDesignLookup
     {
         public bool hasVersions;
         public SqliteConnection db;
@@ -99,9 +99,9 @@ internal static partial class BrasaRixProjectStore
         public Dictionary<string, JsonElement> localFeatures;
         public List<TransitDesignIssue> issues;
 
-        public bib() { }
+        public TransitDesignLookup() { }
 
-        internal JsonElement swi(string id)
+        internal JsonElement ReadSavedDesign(string id)
         {
             // The id must be 32 hex digits (Guid format "N"). The query is scoped to this project,
             // so designs from other projects are reported as not found.
@@ -113,7 +113,7 @@ internal static partial class BrasaRixProjectStore
             return d.RootElement.Clone();
         }
 
-        internal JsonElement? swj(string collection, string id)
+        internal JsonElement? ReadNetworkElement(string collection, string id)
         {
             // Links come through ReadTransitRoad. Other collections are looked up by element_id,
             // and no row yields null.

@@ -96,8 +96,8 @@ internal static partial class BrasaRixProjectStore
         var feature = TransitDesignModel.Json(new { stopIds = pattern.StopIds, stops = stopsById.Values, segments = features });
         var accepted = TransitDesignDrawing.Accept(pattern, feature, source);
         // Each accepted segment names the directed road links it was cut from.
-        var road = new bhy { ids = ids, anchors = anchors };
-        var orderedSegments = accepted.Drawing!.Segments.Select((s, ordinal) => road.swd(s, ordinal)).ToArray();
+        var road = new TransitPatternMatch { ids = ids, anchors = anchors };
+        var orderedSegments = accepted.Drawing!.Segments.Select((s, ordinal) => road.WithRoadLinks(s, ordinal)).ToArray();
         accepted = accepted with { Drawing = new TransitDesignGeometry(accepted.Drawing.Stops, orderedSegments) };
         return TransitDesignModel.Json(new { pattern = accepted, access, assessed = ids.Distinct().Select(id => new { roadLinkId = id, busAccessible = access.TryGetValue(id, out var known) ? known : (bool?)null }), blocked = remaining.Distinct(), anchorIndices=anchors,nodeOccurrences=nodes.Select((n,i)=>new{nodeOccurrenceIndex=i,roadNodeId=n}),stopGapMeters=gaps,requestedLengthMeters=lengths.Sum(),lengthMeters = lengths.Sum(), segments = orderedSegments, ordered = stopsById.Values, checks = new[] { remaining.Count == 0 ? "Percorribilità bus indicata per tutti gli archi." : "Percorribilità bus da indicare: " + string.Join(", ", remaining.Distinct()), "Stop matching uses a 30 m editor tolerance and network-node occurrences; stops inside links require a prepared network node. This is not an accessibility or vehicle-clearance check.", "Turn evaluation is outside the scope of this design workflow." } });
     }
