@@ -158,7 +158,7 @@ internal static partial class BrasaRixProjectStore
     }
 
     /// <summary>The closure a parking source import reads its tables and node ids through.</summary>
-    private sealed partial class bgw
+    private sealed partial class ParkingSourceReader
     {
         internal SqliteConnection db = null!;
         internal SqliteTransaction tx = null!;

@@ -8,9 +8,9 @@ namespace BrasaRix.Desktop;
 
 internal static partial class BrasaRixProjectStore
 {
-    private sealed partial class bgw
+    private sealed partial class ParkingSourceReader
     {
-        internal JsonElement[] stb(string table, int limit)
+        internal JsonElement[] ReadTable(string table, int limit)
         {
             // Rejects an oversized table before any JSON is parsed. The table name goes into the
             // SQL text rather than a parameter, so only fixed table names belong here.
@@ -24,21 +24,21 @@ internal static partial class BrasaRixProjectStore
         /// <summary>
         /// True when either end of the road is not among the known node ids.
         /// </summary>
-        internal bool stc(ParkingSourceRoad r) => !ids.Contains(r.From) || !ids.Contains(r.To);
+        internal bool HasUnknownEnd(ParkingSourceRoad r) => !ids.Contains(r.From) || !ids.Contains(r.To);
         /// <summary>
         /// True when any of from, via or to is not a known node id.
         /// </summary>
-        internal bool std(ParkingSourceTurn t) => !ids.Contains(t.From) || !ids.Contains(t.Via) || !ids.Contains(t.To);
-        internal ParkingSourceZone ste(JsonElement p)
+        internal bool HasUnknownNode(ParkingSourceTurn t) => !ids.Contains(t.From) || !ids.Contains(t.Via) || !ids.Contains(t.To);
+        internal ParkingSourceZone ReadZone(JsonElement properties)
         {
             string? node = null; double? access = null;
             // An osm_demand_access.car object wins and supplies both node and forward time. A
             // plain node is used only when osm_demand_access is absent altogether and the id is a
             // known node, with zero access time. Any other shape of osm_demand_access leaves both
             // null.
-            if (p.TryGetProperty("osm_demand_access", out var anchor) && anchor.ValueKind == JsonValueKind.Object && anchor.TryGetProperty("car", out var source) && source.ValueKind == JsonValueKind.Object) { node = Text(source, "node"); access = Number(source, "forward"); } else if (!p.TryGetProperty("osm_demand_access", out _) && p.TryGetProperty("node", out var n) && ids.Contains(n.ToString())) { node = n.ToString(); access = 0; }
+            if (properties.TryGetProperty("osm_demand_access", out var anchor) && anchor.ValueKind == JsonValueKind.Object && anchor.TryGetProperty("car", out var source) && source.ValueKind == JsonValueKind.Object) { node = Text(source, "node"); access = Number(source, "forward"); } else if (!properties.TryGetProperty("osm_demand_access", out _) && properties.TryGetProperty("node", out var n) && ids.Contains(n.ToString())) { node = n.ToString(); access = 0; }
             // A null access time passes; only negative values are rejected.
-            if (access is < 0) throw new InvalidDataException("Negative zone access time."); return new(Text(p, "id"), node, access);
+            if (access is < 0) throw new InvalidDataException("Negative zone access time."); return new(Text(properties, "id"), node, access);
         }
     }
 

@@ -29,7 +29,7 @@ internal static partial class BrasaRixProjectStore
     private static string StringRequired(JsonElement properties, string key) => RequiredSourceText(properties, key);
 
     /// <summary>A parking source zone, read by the import closure against the known road nodes.</summary>
-    private static ParkingSourceZone Zone(JsonElement properties, HashSet<string> nodes) => new bgw { ids = nodes }.ste(properties);
+    private static ParkingSourceZone Zone(JsonElement properties, HashSet<string> nodes) => new ParkingSourceReader { ids = nodes }.ReadZone(properties);
 
     private static JsonElement ReadFeature(string json)
     {
