@@ -42,13 +42,13 @@ internal static partial class BrasaRixProjectStore
         }
     }
 
-    private sealed class bha
+    private sealed class ProcessStopper
     {
         public Process process;
 
-        public bha() { }
+        public ProcessStopper() { }
 
-        internal void sti()
+        internal void Stop()
         {
             try
             {
@@ -62,7 +62,7 @@ internal static partial class BrasaRixProjectStore
         }
     }
 
-    private sealed class bho
+    private sealed class PbfImportRun
     {
         public CancellationToken cancellationToken;
         public string region;
@@ -70,46 +70,46 @@ internal static partial class BrasaRixProjectStore
         /// <summary>
         /// Delegate slots are filled lazily with ??= so each pass reuses one delegate instance.
         /// </summary>
-        public Action<long, long> stt;
-        public Action<long, long> stu;
-        public Action<long, long> stv;
-        public Action<long, long> stw;
-        public Action<long, long> stx;
-        public Action<long, long> sty;
+        public Action<long, long> nodeSelectionReport;
+        public Action<long, long> relationAncestryReport;
+        public Action<long, long> waySelectionReport;
+        public Action<long, long> roadReentryReport;
+        public Action<long, long> relationWaysReport;
+        public Action<long, long> nodeExportReport;
 
-        public bho() { }
+        public PbfImportRun() { }
 
-        internal void stz(long done, long total) =>
-            suf("pbf-select-nodes", "Selecting nodes inside the study-area polygon", done,
+        internal void ReportNodeSelection(long done, long total) =>
+            Report("pbf-select-nodes", "Selecting nodes inside the study-area polygon", done,
                 total);
 
-        internal void sua(long done, long total) =>
-            suf("pbf-relation-ancestry", "Inspecting nested source relation membership", done,
+        internal void ReportRelationAncestry(long done, long total) =>
+            Report("pbf-relation-ancestry", "Inspecting nested source relation membership", done,
                 total);
 
-        internal void sub(long done, long total) =>
-            suf("pbf-select-ways", "Selecting roads and territorial evidence", done, total);
+        internal void ReportWaySelection(long done, long total) =>
+            Report("pbf-select-ways", "Selecting roads and territorial evidence", done, total);
 
-        internal void suc(long done, long total) =>
-            suf("pbf-road-reentry", "Checking same-name road continuations", done, total);
+        internal void ReportRoadReentry(long done, long total) =>
+            Report("pbf-road-reentry", "Checking same-name road continuations", done, total);
 
-        internal void sud(long done, long total) =>
-            suf("pbf-relation-ways", "Completing multipolygon building and water boundaries",
+        internal void ReportRelationWays(long done, long total) =>
+            Report("pbf-relation-ways", "Completing multipolygon building and water boundaries",
                 done, total);
 
-        internal void sue(long done, long total) =>
-            suf("pbf-export-nodes", "Writing referenced OSM nodes", done, total);
+        internal void ReportNodeExport(long done, long total) =>
+            Report("pbf-export-nodes", "Writing referenced OSM nodes", done, total);
 
         /// <summary>
         /// No report is made when progress is null.
         /// </summary>
-        internal void suf(string phase, string message, long completed, long total)
+        internal void Report(string phase, string message, long completed, long total)
         {
             progress?.Report(new BrasaRixProjectWriteProgress(phase, message, completed, total, 0));
         }
     }
 
-    private sealed class bhp
+    private sealed class PbfImportSource
     {
         public FileInfo sourceInfo;
         public FileStream sourceLease;
@@ -119,22 +119,22 @@ internal static partial class BrasaRixProjectStore
         public string sourceUrl;
         public string sourcePath;
         public PbfSelectionPolygon polygon;
-        public bho sug;
+        public PbfImportRun run;
 
-        public bhp() { }
+        public PbfImportSource() { }
 
-        internal async Task<RegionalExtractReuse.Digest> suh()
+        internal async Task<RegionalExtractReuse.Digest> VerifySourceAsync()
         {
-            sug.suf("pbf-verify-source", "Verifying regional PBF content for extract reuse", 0,
+            run.Report("pbf-verify-source", "Verifying regional PBF content for extract reuse", 0,
                 sourceInfo.Length);
             long lastHashProgress = 0;
             var digest = await RegionalExtractReuse.HashAsync(
-                sourceLease, sug.cancellationToken, done =>
+                sourceLease, run.cancellationToken, done =>
                 {
                     // Reports at most once per 64 MiB (64L << 20 = 67,108,864 bytes), plus once at
                     // the exact end. A 1 GiB source gives 16 reports, the last of them being the
                     // end.
-                    if (done == sourceInfo.Length || done - lastHashProgress >= 64L << 20) { lastHashProgress = done; sug.suf("pbf-verify-source", "Verifying regional PBF content for extract reuse", done, sourceInfo.Length); }
+                    if (done == sourceInfo.Length || done - lastHashProgress >= 64L << 20) { lastHashProgress = done; run.Report("pbf-verify-source", "Verifying regional PBF content for extract reuse", done, sourceInfo.Length); }
                 });
             // The digest is recorded only when a version was captured and the file still shows
             // that same version after hashing. A file that changed while being hashed gets no
@@ -142,7 +142,7 @@ internal static partial class BrasaRixProjectStore
             if (version is not null &&
                 RegionalPbfSourceDigest.TryGetVersion(sourceLease) == version)
                 await RegionalPbfSourceDigest.RememberAsync(
-                    receiptPath, version, digest, sug.cancellationToken);
+                    receiptPath, version, digest, run.cancellationToken);
             return digest;
         }
 
@@ -150,17 +150,18 @@ internal static partial class BrasaRixProjectStore
         /// Any difference in region, polygon, content hash, size, write time, file name or URL
         /// gives a different identity.
         /// </summary>
-        internal RegionalExtractReuse.Identity sui(RegionalExtractReuse.Digest digest) =>
-            new(9, sug.region, polygonJson, digest.sha256, digest.bytes,
+        internal RegionalExtractReuse.Identity ReuseIdentity(RegionalExtractReuse.Digest digest) =>
+            new(9, run.region, polygonJson, digest.sha256, digest.bytes,
                 sourceInfo.LastWriteTimeUtc, sourceInfo.Name, sourceUrl);
     }
 
     /// <summary>
     /// State shared by the sequential PBF passes. Later passes read sets filled by earlier ones:
-    /// svb needs inside from sux, svd and svi need selectedWayIds, and the node export needs
-    /// referenced and contextNodes.
+    /// ReadWays needs inside from ReadNodesAndRelations, ReadReentryWays and
+    /// ReadMissingMemberWays need selectedWayIds, and the node export needs referenced and
+    /// contextNodes.
     /// </summary>
-    private sealed class bhr
+    private sealed class PbfSelectionPasses
     {
         public HashSet<long> inside;
         public RoadBoundaryFringe fringe;
@@ -178,31 +179,31 @@ internal static partial class BrasaRixProjectStore
         public HashSet<long> missingMembers;
         public HashSet<long> contextNodes;
         public long nodeCount;
-        public bhp sul;
-        public Action<OsmPbfNode> sun;
-        public Action<OsmPbfRelation> suo;
-        public Action<OsmPbfWay> sup;
-        public Action<OsmPbfWay> suq;
-        public Action<OsmPbfWay> sur;
-        public Func<OsmPbfRelationMember, bool> sus;
-        public Func<OsmPbfRelationMember, bool> sut;
-        public Func<OsmPbfRelationMember, bool> suu;
-        public Func<OsmPbfRelationMember, bool> suv;
-        public Func<long, bool> suw;
+        public PbfImportSource source;
+        public Action<OsmPbfNode> selectNodeCallback;
+        public Action<OsmPbfRelation> observeRelationCallback;
+        public Action<OsmPbfWay> selectWayCallback;
+        public Action<OsmPbfWay> reentryWayCallback;
+        public Action<OsmPbfWay> missingMemberWayCallback;
+        public Func<OsmPbfRelationMember, bool> missingWayMemberTest;
+        public Func<OsmPbfRelationMember, bool> memberIdsTest;
+        public Func<OsmPbfRelationMember, bool> missingIdsTest;
+        public Func<OsmPbfRelationMember, bool> selectedWayMemberTest;
+        public Func<long, bool> keepNodeTest;
 
-        public bhr() { }
+        public PbfSelectionPasses() { }
 
-        internal void sux()
+        internal void ReadNodesAndRelations()
         {
-            OsmPbfReader.Read(sul.sourcePath, null, sun ??= suy, null,
-                sul.sug.stt ??= sul.sug.stz, sul.sug.cancellationToken, suo ??= suz);
+            OsmPbfReader.Read(source.sourcePath, null, selectNodeCallback ??= SelectNode, null,
+                source.run.nodeSelectionReport ??= source.run.ReportNodeSelection, source.run.cancellationToken, observeRelationCallback ??= ObserveRelation);
         }
 
-        internal void suy(OsmPbfNode node)
+        internal void SelectNode(OsmPbfNode node)
         {
             // Inside nodes are not also tested against the fringe. Outside nodes far from the
             // fringe are dropped.
-            if (sul.polygon.Contains(node.Longitude, node.Latitude))
+            if (source.polygon.Contains(node.Longitude, node.Latitude))
             {
                 inside.Add(node.Id);
                 return;
@@ -211,7 +212,7 @@ internal static partial class BrasaRixProjectStore
                 nearOutside.Add(node.Id);
         }
 
-        internal void suz(OsmPbfRelation relation)
+        internal void ObserveRelation(OsmPbfRelation relation)
         {
             relationSelection.Observe(relation);
             transit.Observe(relation);
@@ -219,19 +220,19 @@ internal static partial class BrasaRixProjectStore
             if (IsOsmTurnRestriction(relation)) turnRelations[relation.Id] = relation;
         }
 
-        internal void sva()
+        internal void ReadRelationAncestry()
         {
-            OsmPbfReader.Read(sul.sourcePath,
-                null, null, null, sul.sug.stu ??= sul.sug.sua, sul.sug.cancellationToken, relationSelection.ObserveDescendant);
+            OsmPbfReader.Read(source.sourcePath,
+                null, null, null, source.run.relationAncestryReport ??= source.run.ReportRelationAncestry, source.run.cancellationToken, relationSelection.ObserveDescendant);
         }
 
-        internal void svb()
+        internal void ReadWays()
         {
-            OsmPbfReader.Read(sul.sourcePath, sup ??= svc, null, null,
-                sul.sug.stv ??= sul.sug.sub, sul.sug.cancellationToken, null);
+            OsmPbfReader.Read(source.sourcePath, selectWayCallback ??= SelectWay, null, null,
+                source.run.waySelectionReport ??= source.run.ReportWaySelection, source.run.cancellationToken, null);
         }
 
-        internal void svc(OsmPbfWay way)
+        internal void SelectWay(OsmPbfWay way)
         {
             transit.Observe(way);
             // Territorial means a highway, a demand tag or a zoning separator. Relation member
@@ -258,34 +259,34 @@ internal static partial class BrasaRixProjectStore
             foreach (var id in reference) referenced.Add(id);
         }
 
-        internal void svd()
+        internal void ReadReentryWays()
         {
-            OsmPbfReader.Read(sul.sourcePath, suq ??= sve, null, null,
-                sul.sug.stw ??= sul.sug.suc, sul.sug.cancellationToken, null);
+            OsmPbfReader.Read(source.sourcePath, reentryWayCallback ??= ObserveReentryWay, null, null,
+                source.run.roadReentryReport ??= source.run.ReportRoadReentry, source.run.cancellationToken, null);
         }
 
-        internal void sve(OsmPbfWay way)
+        internal void ObserveReentryWay(OsmPbfWay way)
         {
             // Only ways not already selected count as exterior for same-name reentry.
             if (!selectedWayIds.Contains(way.Id)) reentry.ObserveExterior(way);
         }
 
-        internal bool svf((long Id, IReadOnlyDictionary<string, string> Tags, long[] References) w) =>
+        internal bool IsNotWholeMember((long Id, IReadOnlyDictionary<string, string> Tags, long[] References) w) =>
             !wholeMembers.Contains(w.Id);
 
-        internal bool svg((long Id, IReadOnlyDictionary<string, string> Tags, long[] References) w) =>
+        internal bool IsNotWholeOrNamed((long Id, IReadOnlyDictionary<string, string> Tags, long[] References) w) =>
             !wholeMembers.Contains(w.Id) && !namedIds.Contains(w.Id);
 
-        internal bool svh(OsmPbfRelationMember member) =>
+        internal bool IsUnselectedWayMember(OsmPbfRelationMember member) =>
             member.Type == "way" && !selectedWayIds.Contains(member.Reference);
 
-        internal void svi()
+        internal void ReadMissingMemberWays()
         {
-            OsmPbfReader.Read(sul.sourcePath, sur ??= svj, null, null,
-                sul.sug.stx ??= sul.sug.sud, sul.sug.cancellationToken, null);
+            OsmPbfReader.Read(source.sourcePath, missingMemberWayCallback ??= CompleteMissingMember, null, null,
+                source.run.relationWaysReport ??= source.run.ReportRelationWays, source.run.cancellationToken, null);
         }
 
-        internal void svj(OsmPbfWay way)
+        internal void CompleteMissingMember(OsmPbfWay way)
         {
             // Remove is both the membership test and the guard against adding a way twice. Ways
             // still left in missingMembers after this pass were never found in the source.
@@ -297,79 +298,79 @@ internal static partial class BrasaRixProjectStore
             foreach (var id in reference) { referenced.Add(id); contextNodes.Remove(id); }
         }
 
-        internal bool svk(OsmPbfRelation relation) =>
-            relation.Members.Any(sus ??= svl);
+        internal bool HasMissingWayMember(OsmPbfRelation relation) =>
+            relation.Members.Any(missingWayMemberTest ??= IsMissingWayMember);
 
-        internal bool svl(OsmPbfRelationMember member) =>
+        internal bool IsMissingWayMember(OsmPbfRelationMember member) =>
             member.Type == "way" && missingMembers.Contains(member.Reference);
 
         /// <summary>
         /// memberWayIds are plain numbers; missingWayIds carry the "way/" prefix. Both lists are
         /// distinct and sorted.
         /// </summary>
-        internal object svm(OsmPbfRelation relation) => new
+        internal object DescribeIncompleteRelation(OsmPbfRelation relation) => new
         {
             id = "relation/" + relation.Id, osmType = "relation", osmId = relation.Id,
             tags = relation.Tags,
             parts = relation.Members.Select(m => new { type = m.Type, reference = m.Reference, role = m.Role }).ToArray(),
             reason = "Incomplete multipolygon relation: member ways absent from the source PBF; no parent geometry was inferred.",
-            memberWayIds = relation.Members.Where(sut ??= svn).Select(member => member.Reference).Distinct().Order().ToArray(),
-            missingWayIds = relation.Members.Where(suu ??= svo).Select(member => member.Reference).Distinct().Order().Select(id => "way/" + id).ToArray()
+            memberWayIds = relation.Members.Where(memberIdsTest ??= IsMissingWayMemberForMemberIds).Select(member => member.Reference).Distinct().Order().ToArray(),
+            missingWayIds = relation.Members.Where(missingIdsTest ??= IsMissingWayMemberForMissingIds).Select(member => member.Reference).Distinct().Order().Select(id => "way/" + id).ToArray()
         };
 
-        internal bool svn(OsmPbfRelationMember member) =>
+        internal bool IsMissingWayMemberForMemberIds(OsmPbfRelationMember member) =>
             member.Type == "way" && missingMembers.Contains(member.Reference);
 
-        internal bool svo(OsmPbfRelationMember member) =>
+        internal bool IsMissingWayMemberForMissingIds(OsmPbfRelationMember member) =>
             member.Type == "way" && missingMembers.Contains(member.Reference);
 
-        internal bool svp(OsmPbfRelation relation) =>
-            relation.Members.Any(suv ??= svq);
+        internal bool HasSelectedWayMember(OsmPbfRelation relation) =>
+            relation.Members.Any(selectedWayMemberTest ??= IsSelectedWayMember);
 
-        internal bool svq(OsmPbfRelationMember member) =>
+        internal bool IsSelectedWayMember(OsmPbfRelationMember member) =>
             member.Type == "way" && selectedWayIds.Contains(member.Reference);
 
         /// <summary>
         /// A node is kept if a selected way references it or transit needs it.
         /// </summary>
-        internal bool svr(long id) => referenced.Contains(id) || transit.NeedsNode(id);
+        internal bool KeepsNode(long id) => referenced.Contains(id) || transit.NeedsNode(id);
     }
 
-    private sealed class bhs
+    private sealed class IncompleteRelationFilter
     {
         public HashSet<long> incompleteIds;
 
-        public bhs() { }
+        public IncompleteRelationFilter() { }
 
-        internal bool svs(OsmPbfRelation relation) => !incompleteIds.Contains(relation.Id);
+        internal bool IsComplete(OsmPbfRelation relation) => !incompleteIds.Contains(relation.Id);
     }
 
-    private sealed class bht
+    private sealed class PbfNodeExport
     {
         public Utf8JsonWriter writer;
-        public bhr svt;
-        public Action<OsmPbfNode> svu;
+        public PbfSelectionPasses passes;
+        public Action<OsmPbfNode> writeNodeCallback;
 
-        public bht() { }
+        public PbfNodeExport() { }
 
-        internal void svv()
+        internal void ReadNodes()
         {
-            OsmPbfReader.Read(svt.sul.sourcePath,
-                null, svu ??= svw, svt.suw ??= svt.svr, svt.sul.sug.sty ??= svt.sul.sug.sue, svt.sul.sug.cancellationToken, null);
+            OsmPbfReader.Read(passes.source.sourcePath,
+                null, writeNodeCallback ??= WriteNode, passes.keepNodeTest ??= passes.KeepsNode, passes.source.run.nodeExportReport ??= passes.source.run.ReportNodeExport, passes.source.run.cancellationToken, null);
         }
 
-        internal void svw(OsmPbfNode node)
+        internal void WriteNode(OsmPbfNode node)
         {
             // Transit sees every node the reader delivers, before the referenced filter.
-            svt.transit.Observe(node);
-            if (!svt.referenced.Contains(node.Id)) return;
+            passes.transit.Observe(node);
+            if (!passes.referenced.Contains(node.Id)) return;
             writer.WriteStartObject();
             writer.WriteNumber("id", node.Id);
             writer.WriteNumber("lon", node.Longitude); writer.WriteNumber("lat", node.Latitude);
             // The flag is written only when true, so its absence means false.
-            if (svt.contextNodes.Contains(node.Id)) writer.WriteBoolean("roadContextOnly", true);
+            if (passes.contextNodes.Contains(node.Id)) writer.WriteBoolean("roadContextOnly", true);
             writer.WritePropertyName("tags"); JsonSerializer.Serialize(writer, node.Tags);
-            writer.WriteEndObject(); svt.nodeCount++;
+            writer.WriteEndObject(); passes.nodeCount++;
         }
     }
 }
