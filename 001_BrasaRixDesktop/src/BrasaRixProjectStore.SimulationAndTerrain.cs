@@ -98,7 +98,7 @@ internal static partial class BrasaRixProjectStore
             writer.Flush();
         }, token);
 
-    // Readiness is read by the one consistent reader (BrasaRixProjectStore.ParkingProject.cs).
+    // Readiness is read by the one consistent reader (BrasaRixProjectStore.SimulationReadinessReader.cs).
     internal static Task<SimulationReadiness> ReadSimulationReadinessAsync(string path, CancellationToken token = default) => new SimulationReadinessReader { path = path, token = token }.ReadAsync();
 
     private static (bool Present, bool Reachable) PairFacts(JsonElement pairs, CancellationToken token)
