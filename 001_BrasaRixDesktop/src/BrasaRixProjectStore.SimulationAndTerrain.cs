@@ -98,8 +98,8 @@ internal static partial class BrasaRixProjectStore
             writer.Flush();
         }, token);
 
-    // Readiness is read by the one consistent reader (BrasaRixProjectStore.ParkingProject.cs).
-    internal static Task<SimulationReadiness> ReadSimulationReadinessAsync(string path, CancellationToken token = default) => new bhv { path = path, token = token }.svy();
+    // Readiness is read by the one consistent reader (BrasaRixProjectStore.SimulationReadinessReader.cs).
+    internal static Task<SimulationReadiness> ReadSimulationReadinessAsync(string path, CancellationToken token = default) => new SimulationReadinessReader { path = path, token = token }.ReadAsync();
 
     private static (bool Present, bool Reachable) PairFacts(JsonElement pairs, CancellationToken token)
     {

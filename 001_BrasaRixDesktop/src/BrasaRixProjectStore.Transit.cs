@@ -29,7 +29,7 @@ internal static partial class BrasaRixProjectStore
     private static string StringRequired(JsonElement properties, string key) => RequiredSourceText(properties, key);
 
     /// <summary>A parking source zone, read by the import closure against the known road nodes.</summary>
-    private static ParkingSourceZone Zone(JsonElement properties, HashSet<string> nodes) => new bgw { ids = nodes }.ste(properties);
+    private static ParkingSourceZone Zone(JsonElement properties, HashSet<string> nodes) => new ParkingSourceReader { ids = nodes }.ReadZone(properties);
 
     private static JsonElement ReadFeature(string json)
     {
@@ -94,7 +94,7 @@ internal static partial class BrasaRixProjectStore
         var node = JsonNode.Parse(geometry.GetRawText()) as JsonObject ?? throw new InvalidDataException("The study area must be a polygon.");
         var shape = node["type"]?.ToString() == "Feature" ? node["geometry"] as JsonObject : node;
         if (shape?["type"]?.ToString() is not ("Polygon" or "MultiPolygon") || shape["coordinates"] is not JsonArray coordinates) throw new InvalidDataException("The study area must be a polygon.");
-        var budget = new BrasaRix.Strategic.bim();
+        var budget = new BrasaRix.Strategic.VertexBudget();
         CountCoordinateVertices(coordinates, ref budget);
         return shape.ToJsonString();
     }
