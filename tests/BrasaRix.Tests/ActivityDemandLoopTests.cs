@@ -4,7 +4,7 @@ using Xunit;
 
 namespace BrasaRix.Tests;
 
-/// <summary>The activity-demand feedback loop (job F4) through the main window's routing.</summary>
+/// <summary>The activity-demand feedback loop through the main window's routing.</summary>
 [Collection("alone")]
 public sealed class ActivityDemandLoopTests
 {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace BrasaRix.Tests;
 
-/// <summary>The demand part's own self-tests, each on a project it makes in a temporary folder.</summary>
+/// <summary>The program's own demand self-tests, each on a project it makes in a temporary folder.</summary>
 [Collection("alone")]
 public sealed class DemandSelfTests
 {
