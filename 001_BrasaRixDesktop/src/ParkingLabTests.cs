@@ -1,7 +1,7 @@
 using System.IO;
 using System.Windows;
 using System.Windows.Interop;
-using StrictJson=System.Text.Json;
+using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
 using ParkingDesign_GPT;
 using Microsoft.Web.WebView2.Wpf;
@@ -50,7 +50,7 @@ internal static class ParkingLabTests
         var saved=Path.Combine(path,"parking-runs",id+".json");
         // The run was dispatched with the unrenamed study, so its recorded input hash is compared
         // with the hash of that object, not of the saved copy.
-        if(!File.Exists(saved)||StrictJson.JsonDocument.Parse(File.ReadAllText(saved)).RootElement.GetProperty("inputHash").GetString()!=ParkingLabService.Hash(study))throw new Exception("Saved run provenance failed.");
+        if(!File.Exists(saved)||JsonDocument.Parse(File.ReadAllText(saved)).RootElement.GetProperty("inputHash").GetString()!=ParkingLabService.Hash(study))throw new Exception("Saved run provenance failed.");
         var other=Path.Combine(root,"other-"+Guid.NewGuid().ToString("N"));
         await store.CreateAsync(other,"parking_design","Other",false);
         rejected=false;
@@ -287,7 +287,7 @@ internal static class ParkingLabTests
             browser.Reload();await Wait("!!study && !!source && document.querySelector('#runs').options.length===2");
             if(await browser.ExecuteScriptAsync("source.request.periods[0].purpose==='work' && source.graph.turns.length===1")!="true")throw new Exception("Urban source did not survive reopening.");
             // Written only after every check above has passed.
-            File.WriteAllText(Path.Combine(root,"ui-verification.json"),StrictJson.JsonSerializer.Serialize(new{real=true,fieldChanged=true,saved=true,equilibrium=true,design=true,adopted=true,secondRun=true,persistedRuns=true,legacyParkingUnchanged=true,withinDayReal=true,withinDayRuns=true,curbReal=true,curbChart=true,inventoryReal=true,inventoryStaleRejected=true,multiclassOptimization=true,curbComparison=true,importReal=true,mapChanged=true,importSaved=true,importSolved=true,reopened=true}));
+            File.WriteAllText(Path.Combine(root,"ui-verification.json"),JsonSerializer.Serialize(new{real=true,fieldChanged=true,saved=true,equilibrium=true,design=true,adopted=true,secondRun=true,persistedRuns=true,legacyParkingUnchanged=true,withinDayReal=true,withinDayRuns=true,curbReal=true,curbChart=true,inventoryReal=true,inventoryStaleRejected=true,multiclassOptimization=true,curbComparison=true,importReal=true,mapChanged=true,importSaved=true,importSolved=true,reopened=true}));
             Console.WriteLine("PASS Parking Lab real WebView editing, save, equilibrium, design, adoption, replay, fixed visual area and PDF report.");
             exit=0;
             }catch(Exception error){File.WriteAllText(Path.Combine(root,"ui-error.txt"),error.ToString());Console.Error.WriteLine(error);}
