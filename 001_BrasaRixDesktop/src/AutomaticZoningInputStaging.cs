@@ -3,7 +3,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using AsyncTasks = System.Threading.Tasks;
 
 namespace BrasaRix.Desktop;
 
@@ -26,7 +25,7 @@ internal static class AutomaticZoningInputStaging
     /// </summary>
     private static readonly ConcurrentDictionary<string, Session> Sessions = new(StringComparer.OrdinalIgnoreCase);
     internal static bool Handles(string command) => command == "begin_automatic_zoning_input" || command == "append_automatic_zoning_input" || command == "complete_automatic_zoning_input" || command == "abort_automatic_zoning_input";
-    internal static async AsyncTasks.Task<JsonElement> DispatchAsync(string command, JsonElement args)
+    internal static async Task<JsonElement> DispatchAsync(string command, JsonElement args)
     {
         string project = AutomaticZoningService.ValidateProjectPath(Required(args, "projectPath")), runId = AutomaticZoningService.ValidateRunId(Required(args, "runId")), key = Path.Combine(project, runId);
         if (command == "abort_automatic_zoning_input") { await AbortAsync(project, runId); return Json(new { ok = true, runId }); }
@@ -89,7 +88,7 @@ internal static class AutomaticZoningInputStaging
     /// The token is single-use. A successful consume removes the session, so a second call finds
     /// nothing.
     /// </summary>
-    internal static async AsyncTasks.Task ConsumeAsync(string project, string runId, string token, string destination)
+    internal static async Task ConsumeAsync(string project, string runId, string token, string destination)
     {
         project = AutomaticZoningService.ValidateProjectPath(project); runId = AutomaticZoningService.ValidateRunId(runId); string key = Path.Combine(project, runId);
         if (!Sessions.TryGetValue(key, out var session)) throw new InvalidOperationException("The staged input token is missing or already consumed.");
@@ -103,7 +102,7 @@ internal static class AutomaticZoningInputStaging
         }
         finally { session.Gate.Release(); }
     }
-    internal static async AsyncTasks.Task AbortAsync(string project, string runId)
+    internal static async Task AbortAsync(string project, string runId)
     {
         // Aborting an unknown or already finished run does nothing.
         project = AutomaticZoningService.ValidateProjectPath(project); runId = AutomaticZoningService.ValidateRunId(runId); string key = Path.Combine(project, runId); if (!Sessions.TryGetValue(key, out var session)) return;
@@ -130,7 +129,7 @@ internal static class AutomaticZoningInputStaging
         // Non-recursive delete: this throws if anything else remains in the folder.
         if (Directory.Exists(session.Directory)) Directory.Delete(session.Directory, false);
     }
-    internal static async AsyncTasks.Task ValidateFileAsync(string path)
+    internal static async Task ValidateFileAsync(string path)
     {
         var buffer = new byte[MaxChunkBytes]; int count = 0; var state = default(JsonReaderState); var contract = new InputContract(); await using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, true);
         do

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using AsyncTasks = System.Threading.Tasks;
 
 namespace BrasaRix.Desktop;
 
@@ -12,7 +11,7 @@ internal static class AutomaticZoningInputStagingTests
     /// <summary>
     /// End-to-end check: the worker's durable input.json must equal the staged bytes exactly.
     /// </summary>
-    internal static async AsyncTasks.Task RunWorkerAsync(string runtimeRoot, string fixture, string output)
+    internal static async Task RunWorkerAsync(string runtimeRoot, string fixture, string output)
     {
         string project = Path.GetFullPath(Path.Combine(output, "worker-project")); await BrasaRixProjectStore.CreateAsync(project, "zoning-worker-input", "Zoning worker input regression", JsonSerializer.SerializeToElement(new { layers = Array.Empty<object>() }));
         // The whole fixture is sent as one chunk, so it must stay within the 1,048,576-byte limit.
@@ -25,7 +24,7 @@ internal static class AutomaticZoningInputStagingTests
         Assert((await File.ReadAllBytesAsync(Path.Combine(project, "reports", "automatic-zoning", "staged-worker", "input.json"))).SequenceEqual(Encoding.UTF8.GetBytes(text)), "Worker did not receive the exact staged input bytes.");
         File.WriteAllText(Path.Combine(output, "worker-result.json"), result.GetRawText()); Console.WriteLine("Staged build command, actual Python worker, selected method and exact durable input bytes: PASS");
     }
-    internal static async AsyncTasks.Task RunAsync(string output)
+    internal static async Task RunAsync(string output)
     {
         Directory.CreateDirectory(output); string project = Path.Combine(output, "project"); await BrasaRixProjectStore.CreateAsync(project, "zoning-input", "Zoning input fixture", JsonSerializer.SerializeToElement(new { layers = Array.Empty<object>() }));
         // Exact JSON bytes include escaped quotes, a multibyte character and non-BMP text.
@@ -76,7 +75,7 @@ internal static class AutomaticZoningInputStagingTests
         Assert(!Directory.EnumerateDirectories(Path.Combine(project, "reports/automatic-zoning"), ".input-*").Any(), "Staging directories remain after completion/cancellation.");
         Console.WriteLine("Zoning input: exact Unicode bytes/hash, streaming validation, sequence/hash/size/completeness rejection, scoped single-use tokens, abort/cancel cleanup: PASS");
 
-        async AsyncTasks.Task<JsonElement> VerifiedRun(string runId, string text)
+        async Task<JsonElement> VerifiedRun(string runId, string text)
         {
             await Call("begin", new { projectPath = project, runId }); int sequence = 0; long totalBytes = 0;
             for (int offset = 0; offset < text.Length;)
@@ -93,7 +92,7 @@ internal static class AutomaticZoningInputStagingTests
             return await Call("complete", new { projectPath = project, runId, chunks = sequence, totalBytes });
         }
     }
-    private static AsyncTasks.Task<JsonElement> Call(string verb, object args) => AutomaticZoningInputStaging.DispatchAsync(verb + "_automatic_zoning_input", JsonSerializer.SerializeToElement(args));
+    private static Task<JsonElement> Call(string verb, object args) => AutomaticZoningInputStaging.DispatchAsync(verb + "_automatic_zoning_input", JsonSerializer.SerializeToElement(args));
     /// <summary>
     /// Produces uppercase hex, which relies on the case-insensitive hash comparison.
     /// </summary>
@@ -103,5 +102,5 @@ internal static class AutomaticZoningInputStagingTests
     /// Only the expected rejection exception types count. Any other exception propagates and fails
     /// the test.
     /// </summary>
-    private static async AsyncTasks.Task Reject(Func<AsyncTasks.Task> action) { try { await action(); } catch (Exception exception) when (exception is InvalidDataException or InvalidOperationException or JsonException) { return; } throw new Exception("Invalid staging operation unexpectedly succeeded."); }
+    private static async Task Reject(Func<Task> action) { try { await action(); } catch (Exception exception) when (exception is InvalidDataException or InvalidOperationException or JsonException) { return; } throw new Exception("Invalid staging operation unexpectedly succeeded."); }
 }
