@@ -232,12 +232,12 @@ internal static class DynamicIndicatorQueries
             t.InNetwork += Math.Max(0, r.Admitted - r.Completed) * fraction;
             t.Travel += r.TravelMoment * fraction; t.Distance += r.DistanceMoment * fraction;
             // Micro results weight the reference time by completed trips, and others weight it by
-            // released trips. The reference is a weighted mean of each cohort's reference moment
-            // divided by its weight.
+            // released trips. The reference is a weighted mean, over the cohorts that have one, of
+            // each cohort's reference moment divided by its weight.
             var weight = (micro ? r.Completed : r.Released) * fraction;
-            t.ReferenceWeight += weight;
             if (r.ReferenceMoment is { } reference && r.ReferenceWeight > 0)
             {
+                t.ReferenceWeight += weight;
                 t.Reference += reference / r.ReferenceWeight * weight;
                 t.AnyReference = true;
             }

@@ -147,6 +147,19 @@ public sealed class DynamicTests
         // A link whose static volume differs from its movements is refused.
         Assert.Throws<InvalidDataException>(() => StaticDnlRouting_GPT.Build(Plan(500), network, clock));
     }
+
+    [Fact]
+    public void OdReferenceTimeWeighsOnlyTheCohortsThatHaveOne()
+    {
+        // Two cohorts of ten trips of one pair and departure interval take 100 s each; only one has
+        // a reference, of 60 s, so the pair's reference is 60 s and its delay 40 s.
+        var whole = new DynamicPerformance.Period(0, 300, 20, 20, 20, 0, 0, 0, 0, 0, 0, 0, 0, null, 0, []);
+        DynamicOdMetrics.Cohort Cohort(double? reference) => new("o", "d", 0, 0, 300, 10, 10, 10, 1000, reference, 10, 0, 0);
+        var state = new DynamicIndicatorArchive.State(new(1, 0, 300, 300, null, [], whole, "test"), new("policy", [Cohort(600), Cohort(null)]), 5);
+        var row = DynamicIndicatorQueries.Read("", System.Text.Json.JsonSerializer.SerializeToElement(new { id = "run" }), state, "dynamic_od_page",
+            System.Text.Json.JsonSerializer.SerializeToElement(new { draw = 1 }), () => []).GetProperty("data")[0];
+        Assert.Equal((60.0, 40.0), (row.GetProperty("referenceSeconds").GetDouble(), row.GetProperty("delaySeconds").GetDouble()));
+    }
 }
 
 [Collection("assignment-worker")]
