@@ -170,7 +170,7 @@ public sealed class AssignmentTests
     /// Publishes 20000 daily car persons from origin to destination as the car layer of a matrix run, binds it to the
     /// model of a road-only construction (so the automatic suite holds the LUCE stage alone) and runs the automatic job.
     /// </summary>
-    static async Task<(BrasaRixProjectSnapshot Saved, string Matrix)> AutomaticRunOnCarMatrixAsync(string path, BrasaRixProjectSnapshot project)
+    static async Task<(BrasaRixProjectSnapshot Saved, string Matrix)> AutomaticRunOnCarMatrixAsync(string path, BrasaRixProjectSnapshot project, Func<BrasaRixProjectSnapshot, Task>? beforeRun = null)
     {
         string matrix = await MatrixStore.BeginAsync(path, project.Revision, project.Model.GetProperty("zones"), Json(new[] { new { vehicleClassId = "car", trafficInUnits = "daily_person_trips", totalVehicles = 20000 } }));
         await MatrixStore.AppendAsync(path, matrix, Json(new object[] { new { layerId = "car", origin = 0, destination = 1, value = 20000 },
@@ -182,6 +182,7 @@ public sealed class AssignmentTests
         model["odmxs"]!["car"] = new JsonObject { ["name"] = "Daily car persons", ["mode"] = "car", ["nativeMatrix"] = new JsonObject { ["runId"] = matrix, ["layerId"] = "car" } };
         model["infos"] = new JsonObject { ["automatic_import_policy"] = new JsonObject { ["road_only"] = true } };
         var saved = await BrasaRixProjectStore.SaveModelAsync(path, Json(model), project.Revision);
+        if (beforeRun is not null) await beforeRun(saved);
         await AutomaticAssignmentIntegrationTests_GPT.Run_GPT(path, saved.ProjectId, saved.Revision);
         return (saved, matrix);
     }
@@ -204,6 +205,19 @@ public sealed class AssignmentTests
         string sessionRun = reply.Result.GetProperty("run").GetProperty("assignmentRunId").GetString()!;
         od = Od(await ResultsStore.DispatchAsync(path, "assignment_od_page", Json(new { runId = sessionRun, expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision })));
         Assert.Equal((1000, 1000), (od.GetProperty("demand").GetDouble(), od.GetProperty("served").GetDouble()));
+    });
+
+    [Fact]
+    public Task AutomaticStartRefusedOnAnUnreadableSignalSupplyLeavesTheProjectFree() => InTwoRouteProject(async (path, project) =>
+    {
+        // A start that cannot read the signal supply is refused; once the supply is mended the next start runs the suite.
+        string supply = Path.Combine(path, SignalSupplyStore_GPT.FileName_GPT);
+        await AutomaticRunOnCarMatrixAsync(path, project, async saved =>
+        {
+            File.WriteAllText(supply, "null");
+            await Assert.ThrowsAsync<InvalidDataException>(() => Dispatch("automatic_assignment_start", new { projectPath = path, expectedProjectId = saved.ProjectId, expectedRevision = saved.Revision }));
+            File.Delete(supply);
+        });
     });
 
     [Fact]
