@@ -61,7 +61,7 @@ internal sealed class ChoiceAuthoringRunner(string installationPath) { internal 
  var configuration=BehaviouralRuntimeConfiguration.Load(installationPath);
  var script=Path.Combine(configuration.RuntimeDirectory,"choice_authoring.py");
  if(!File.Exists(script))throw new InvalidDataException("Il runtime del laboratorio di scelta non è installato in questa build.");
- // Linked, so either the caller's cancellation or the five-minute limit stops the engine.
+ // Linked, so the caller's cancellation, the five-minute limit or a reply over its limit stops the engine.
  using var controlled=CancellationTokenSource.CreateLinkedTokenSource(cancellationToken); controlled.CancelAfter(TimeSpan.FromMinutes(5));
  var start=new ProcessStartInfo(configuration.PythonExecutable){WorkingDirectory=configuration.RuntimeDirectory,RedirectStandardInput=true,RedirectStandardOutput=true,RedirectStandardError=true,UseShellExecute=false,CreateNoWindow=true,StandardOutputEncoding=Encoding.UTF8};
  // -B stops Python writing bytecode files into the runtime folder.
@@ -71,12 +71,13 @@ internal sealed class ChoiceAuthoringRunner(string installationPath) { internal 
  // Both readers start before stdin is written, so the engine cannot stall on a full output pipe
  // while input is still being sent. Kill(true) ends the whole process tree. An already-exited
  // process raises InvalidOperationException, which is ignored.
- using var registration=controlled.Token.Register(()=>{try{if(!process.HasExited)process.Kill(true);}catch(InvalidOperationException){}}); var output=ReadBounded(process.StandardOutput,4*1024*1024,controlled.Token); var error=ReadBounded(process.StandardError,128*1024,controlled.Token); await process.StandardInput.WriteAsync(input); process.StandardInput.Close(); await process.WaitForExitAsync(controlled.Token); var json=await output; var message=await error; if(process.ExitCode!=0)throw new InvalidOperationException("Il motore locale non ha completato l'analisi."); return JsonNode.Parse(json)?.AsObject()??throw new InvalidDataException("Risposta del motore non valida.");
+ using var registration=controlled.Token.Register(()=>{try{if(!process.HasExited)process.Kill(true);}catch(InvalidOperationException){}}); var output=ReadBounded(process.StandardOutput,4*1024*1024,controlled); var error=ReadBounded(process.StandardError,128*1024,controlled); await process.StandardInput.WriteAsync(input); process.StandardInput.Close(); await Task.WhenAll(output,error); await process.WaitForExitAsync(controlled.Token); var json=await output; var message=await error; if(process.ExitCode!=0)throw new InvalidOperationException("Il motore locale non ha completato l'analisi."); return JsonNode.Parse(json)?.AsObject()??throw new InvalidDataException("Risposta del motore non valida.");
  }
  /// <summary>
- /// The limit counts characters, not bytes.
+ /// The limit counts characters, not bytes. Passing it cancels the run, which ends the engine, so
+ /// the size error is raised at once rather than after the engine blocks on a full pipe.
  /// </summary>
- private static async Task<string> ReadBounded(StreamReader reader,int maximum,CancellationToken token){ var result=new StringBuilder(); var characters=new char[4096]; int count; while((count=await reader.ReadAsync(characters.AsMemory(),token))>0){ if(result.Length+count>maximum)throw new InvalidDataException("Risposta del motore troppo grande."); result.Append(characters,0,count);} return result.ToString(); }}
+ private static async Task<string> ReadBounded(StreamReader reader,int maximum,CancellationTokenSource run){ var result=new StringBuilder(); var characters=new char[4096]; int count; while((count=await reader.ReadAsync(characters.AsMemory(),run.Token))>0){ if(result.Length+count>maximum){run.Cancel();throw new InvalidDataException("Risposta del motore troppo grande.");} result.Append(characters,0,count);} return result.ToString(); }}
 /// <summary>
 /// Factor defaults to 1, leaving values unscaled.
 /// </summary>

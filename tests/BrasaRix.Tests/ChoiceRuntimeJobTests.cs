@@ -76,6 +76,18 @@ public sealed class ChoiceRuntimeJobTests
     }
 
     [Fact]
+    public async Task AnInspectionThatOverrunsTheReplyLimitFailsAtOnceWithTheSizeError()
+    {
+        string source = Path.Combine(Directory.CreateTempSubdirectory("brasarix-choice-").FullName, "interviews.csv");
+        // Five rows of ten 100,000-character answers: the engine's preview of them passes 4 MiB.
+        var cells = string.Join(",", Enumerable.Repeat(new string('x', 100_000), 10));
+        File.WriteAllLines(source, ["a,b,c,d,e,f,g,h,i,j", .. Enumerable.Repeat(cells, 5)]);
+        var request = new JsonObject { ["operation"] = "inspect", ["source"] = new JsonObject { ["path"] = source, ["format"] = "csv" } };
+        var error = await Assert.ThrowsAsync<InvalidDataException>(() => new ChoiceAuthoringRunner(AppContext.BaseDirectory).RunAsync(request).WaitAsync(TimeSpan.FromMinutes(1)));
+        Assert.Equal("Risposta del motore troppo grande.", error.Message);
+    }
+
+    [Fact]
     public async Task GravityCalibrationFitsTheDeterrenceOfAProjectTripTable()
     {
         string path = Path.Combine(Directory.CreateTempSubdirectory("brasarix-gravity-").FullName, "project");
