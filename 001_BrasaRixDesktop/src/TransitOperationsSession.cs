@@ -63,22 +63,22 @@ internal sealed class TransitOperationsSession
         if (IsRunning)
             throw new InvalidOperationException("Wait for the calculation to finish.");
 
-        var project = await CivilScenarioStore.Project(path, args);
-        // A run needs a study imported for the same project id and the same revision.
-        if (study is null || projectId != project.ProjectId || revision != project.Revision)
-            throw new InvalidOperationException("Import the operational study for the current project revision.");
-
-        var operation = args.GetProperty("operation").GetString();
-        double seconds = args.GetProperty("seconds").GetDouble();
-        if (operation is not ("vehicles" or "crew" or "joint"))
-            throw new InvalidDataException("Unknown operational scheduling stage.");
-
         using CancellationTokenSource cancel = new();
-        // Set before the background work starts. The finally block clears it on success, failure
-        // or cancel.
+        // Set before the first await, so a second Run, Import or Open is refused while this one
+        // reads the project. The finally block clears it on success, failure or cancel.
         running = cancel;
         try
         {
+            var project = await CivilScenarioStore.Project(path, args);
+            // A run needs a study imported for the same project id and the same revision.
+            if (study is null || projectId != project.ProjectId || revision != project.Revision)
+                throw new InvalidOperationException("Import the operational study for the current project revision.");
+
+            var operation = args.GetProperty("operation").GetString();
+            double seconds = args.GetProperty("seconds").GetDouble();
+            if (operation is not ("vehicles" or "crew" or "joint"))
+                throw new InvalidDataException("Unknown operational scheduling stage.");
+
             var result = await Task.Run(() =>
             {
                 return TransitOperationsEngine.Run(study, operation!, seconds, blocks, cancel.Token);

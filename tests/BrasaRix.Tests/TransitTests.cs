@@ -78,6 +78,24 @@ public sealed class TransitTests
     });
 
     [Fact]
+    public Task OperationalRunHoldsTheSessionFromItsStart() => InTemp("transit-operations-busy", async folder =>
+    {
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "operations", "Operations", JsonSerializer.SerializeToElement(new { }));
+        string path = project.ProjectDirectory, file = Path.Combine(folder, "study.json");
+        File.WriteAllText(file, Study());
+        var args = JsonSerializer.SerializeToElement(new { operation = "vehicles", seconds = 10, expectedProjectId = project.ProjectId, expectedRevision = project.Revision });
+        var session = new TransitOperationsSession();
+        await session.Import(path, file, args);
+        // While the first run reads the project, a second run or a new import is refused.
+        var first = session.Run(path, args);
+        Assert.True(session.IsRunning);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => session.Run(path, args));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => session.Import(path, file, args));
+        await first;
+        Assert.False(session.IsRunning);
+    });
+
+    [Fact]
     public void CalendarArchiveKeepsDaysAndEventsAreHalfOpen()
     {
         string folder = Directory.CreateTempSubdirectory("calendar-archive").FullName;
