@@ -96,6 +96,16 @@ public sealed class TransitTests
     });
 
     [Fact]
+    public Task TransitViewIgnoresSkimsWithoutANumberOfPassengers() => InTemp("transit-view", folder =>
+    {
+        string file = Path.Combine(folder, "result.json");
+        File.WriteAllText(file, """{"demand":[],"result":{"skims":[{"passengers":null},{"passengers":"5"},{"passengers":10,"expectedGeneralizedSeconds":600}]}}""");
+        var costs = TransitSimulationService_GPT.ReadView_GPT(file)["kpiCosts"]!;
+        Assert.Equal((10d, 0d, 600d), (costs["travelledPax"]!.GetValue<double>(), costs["missingPax"]!.GetValue<double>(), costs["averageWaitSeconds"]!.GetValue<double>()));
+        return Task.CompletedTask;
+    });
+
+    [Fact]
     public void CalendarArchiveKeepsDaysAndEventsAreHalfOpen()
     {
         string folder = Directory.CreateTempSubdirectory("calendar-archive").FullName;
