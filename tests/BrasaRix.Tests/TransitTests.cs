@@ -78,6 +78,34 @@ public sealed class TransitTests
     });
 
     [Fact]
+    public Task OperationalRunHoldsTheSessionFromItsStart() => InTemp("transit-operations-busy", async folder =>
+    {
+        var project = await BrasaRixProjectStore.CreateAsync(Path.Combine(folder, "project"), "operations", "Operations", JsonSerializer.SerializeToElement(new { }));
+        string path = project.ProjectDirectory, file = Path.Combine(folder, "study.json");
+        File.WriteAllText(file, Study());
+        var args = JsonSerializer.SerializeToElement(new { operation = "vehicles", seconds = 10, expectedProjectId = project.ProjectId, expectedRevision = project.Revision });
+        var session = new TransitOperationsSession();
+        await session.Import(path, file, args);
+        // While the first run reads the project, a second run or a new import is refused.
+        var first = session.Run(path, args);
+        Assert.True(session.IsRunning);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => session.Run(path, args));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => session.Import(path, file, args));
+        await first;
+        Assert.False(session.IsRunning);
+    });
+
+    [Fact]
+    public Task TransitViewIgnoresSkimsWithoutANumberOfPassengers() => InTemp("transit-view", folder =>
+    {
+        string file = Path.Combine(folder, "result.json");
+        File.WriteAllText(file, """{"demand":[],"result":{"skims":[{"passengers":null},{"passengers":"5"},{"passengers":10,"expectedGeneralizedSeconds":600}]}}""");
+        var costs = TransitSimulationService_GPT.ReadView_GPT(file)["kpiCosts"]!;
+        Assert.Equal((10d, 0d, 600d), (costs["travelledPax"]!.GetValue<double>(), costs["missingPax"]!.GetValue<double>(), costs["averageWaitSeconds"]!.GetValue<double>()));
+        return Task.CompletedTask;
+    });
+
+    [Fact]
     public void CalendarArchiveKeepsDaysAndEventsAreHalfOpen()
     {
         string folder = Directory.CreateTempSubdirectory("calendar-archive").FullName;
