@@ -76,6 +76,8 @@ internal static partial class BrasaRixProjectStore
                 elementInsertCommand.Parameters["$ordinal"].Value = batch[0].Ordinal;
                 elementInsertCommand.Parameters["$json"].Value = batch[0].Json;
                 elementInsertCommand.Parameters["$entityRevision"].Value = batch[0].EntityRevision;
+                // A structured file keeps the split row: the codec columns and the remaining JSON.
+                if (IsStructured(connection)) ConfigureStructuredInsert(elementInsertCommand, collection, BrasaRixRowCodec.Split(batch[0].Json));
                 await elementInsertCommand.ExecuteNonQueryAsync(cancellationToken);
                 if (batch[0].Bounds is { } bounds)
                 {
