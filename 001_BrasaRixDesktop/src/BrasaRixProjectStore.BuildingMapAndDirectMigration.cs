@@ -287,14 +287,16 @@ WHERE m.phase_block_id=$link AND m.snapshot_index=2;
                                 {
                                     if (!phaseLabel.IsDBNull(0))
                                     {
-                                        logicalBoundary = phaseLabel.GetInt64(2);
-                                        logicalBoundaryRow = phaseLabel.GetInt64(3);
+                                        // Without a matching checkpoint item the left join
+                                        // leaves both columns NULL, and no boundary is known.
+                                        logicalBoundary = phaseLabel.IsDBNull(2) ? null : phaseLabel.GetInt64(2);
+                                        logicalBoundaryRow = phaseLabel.IsDBNull(3) ? null : phaseLabel.GetInt64(3);
                                         if (!phaseLabel.IsDBNull(1))
                                         {
                                             var complete = phaseLabel.GetInt32(1);
                                             // The index-0 prefix is replayed only when the
                                             // boundary is past 0.
-                                            if (logicalBoundary.Value > 0) replaySharedPrefix(0, null, null);
+                                            if (logicalBoundary > 0) replaySharedPrefix(0, null, null);
                                             replaySharedPrefix(1, null, null);
                                             // When the required total differs from the full total,
                                             // all of snapshot 0 is replayed and snapshot 1 resumes
