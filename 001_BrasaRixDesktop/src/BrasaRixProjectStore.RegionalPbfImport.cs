@@ -213,24 +213,24 @@ internal static partial class BrasaRixProjectStore
                     // later leaves only the portion whose nodes lie inside the polygon.
                     bool crossesIntoArea = road && way.Nodes.Any(inside.Contains);
                     bool routedWay = way.Tags.TryGetValue("route", out var routeType)
-                        && RegionalPbfTransit.IsRouteType(routeType);
-                    bool transitStop = transit.HasStop(way.Tags);
+                        && RegionalPbfTransit.IsRouteType(routeType) && way.Nodes.Any(inside.Contains);
+                    bool transitStop = transit.HasStop(way.Tags) && way.Nodes.Any(inside.Contains);
                     bool turnRestriction = way.Tags.TryGetValue("type", out var wayType) && wayType == "restriction";
                     bool directMultipolygon = TransportEvidenceClassifier.Supports(way.Tags) && way.Nodes.Any(inside.Contains);
-                    if (!road && !crossesIntoArea && !routedWay && !transitStop && !turnRestriction && !directMultipolygon) continue;
+                    // An unselected road lying wholly in the fringe stays a candidate for the
+                    // connected road context below; the fringe reads the decoded nodes given here.
+                    if (!crossesIntoArea && !routedWay && !transitStop && !turnRestriction && !directMultipolygon) { fringe.ObserveExterior(new OsmPbfWay(way.Id, way.Tags, []), way.Nodes, nearOutside); continue; }
                     selectedWayIds.Add(way.Id);
                     transit.SelectWay(way.Id, way.Nodes);
                     selectedWays.Add((way.Id, way.Tags, way.Nodes));
-                    // Each selected way's nodes join the export set and, on first sight, the
-                    // inside set. Ways read later in this same pass therefore test crossesIntoArea
-                    // and directMultipolygon against nodes of earlier selected ways too, so the
-                    // result depends on block order.
-                    foreach (long node in way.Nodes) if (referenced.Add(node)) inside.Add(node);
+                    // Each selected way's nodes join the export set only; inside keeps the polygon's
+                    // own nodes, so a later way never counts as reaching the area through them.
+                    foreach (long node in way.Nodes) referenced.Add(node);
                 }
             }, cancellationToken);
         }, cancellationToken);
         var reentry = new NamedRoadReentry();
-        // Boundary observation runs against the widened inside set. Nothing later reads inside, so
+        // Boundary observation runs against the polygon's inside set. Nothing later reads inside, so
         // it is cleared right after to free the largest id set before further passes.
         foreach (var way in selectedWays) reentry.ObserveBoundary(way.Tags, way.Nodes, inside);
         // Nothing after this point reads the inside set.

@@ -452,4 +452,41 @@ public sealed class ImportTests
         Assert.Contains("incomplete", refused.Message);
         Assert.False(File.Exists(Path.Combine(project, "cache", "regional-pbf", "study-area-osm.json")));
     });
+
+    /// <summary>One raw OSMData block holding a single primitive group.</summary>
+    private static byte[] PbfBlock(string[] strings, byte[] group)
+    {
+        var block = Proto((1, Proto(strings.Select(text => (1, (object)text)).ToArray())), (2, group), (17, 100UL));
+        var blob = Proto((1, block), (2, (ulong)block.Length));
+        var header = Proto((1, "OSMData"), (3, (ulong)blob.Length));
+        var length = new byte[4];
+        BinaryPrimitives.WriteInt32BigEndian(length, header.Length);
+        return [.. length, .. header, .. blob];
+    }
+
+    [Fact]
+    public Task RegionalPbfCutKeepsTheRoadsThatReachTheStudyAreaWithTheirTurnRestrictions() => WithDownloads(async root =>
+    {
+        var project = Directory.CreateDirectory(Path.Combine(root, "project")).FullName;
+        var geometry = System.Text.Json.JsonSerializer.SerializeToElement(new { type = "Polygon", coordinates = new[] { new[] { new[] { 12.3, 41.8 }, new[] { 12.7, 41.8 }, new[] { 12.7, 42.0 }, new[] { 12.3, 42.0 }, new[] { 12.3, 41.8 } } } });
+        // Nodes 1, 2, 7 lie inside; 9 and 17 about 100 and 200 m north of the border; 3, 4, 5, 6, 8 kilometres away; 1000-1249 the rest of the region.
+        (long Id, double Lon, double Lat)[] nodes = [(1, 12.5, 41.9), (2, 12.52, 41.9), (3, 12.5, 42.05), (4, 12.5, 42.1), (5, 12.9, 41.9), (6, 13.0, 41.9), (7, 12.51, 41.91), (8, 12.52, 42.1), (9, 12.5, 42.001), (17, 12.502, 42.002),
+            .. Enumerable.Range(0, 250).Select(i => (1000L + i, 13.5 + i * .001, 41.0))];
+        string[] strings = ["", "highway", "residential", "primary", "service", "building", "house", "H", "2", "type", "restriction", "no_left_turn", "from", "via", "to", "platform"];
+        byte[] Way(long id, long[] keys, long[] values, long[] refs) => Proto((1, (ulong)id), (2, Packed(keys, false)), (3, Packed(values, false)), (8, Packed(refs, true)));
+        var dense = Proto((1, Packed(nodes.Select(n => n.Id), true)), (8, Packed(nodes.Select(n => (long)Math.Round(n.Lat * 1e7)), true)),
+            (9, Packed(nodes.Select(n => (long)Math.Round(n.Lon * 1e7)), true)), (10, Packed(nodes.Select(_ => 0L), false)));
+        // Road 11 crosses the border; road 12 and platform 14 lie far outside, 12 touching 11's outer end; service road 15 joins 11 near the border.
+        var ways = Proto((3, Way(10, [1], [2], [1, 2])), (3, Way(11, [1], [3], [2, 9, 3, 4])), (3, Way(12, [1], [2], [4, 8])),
+            (3, Way(13, [5, 7], [6, 8], [1, 7, 2, 1])), (3, Way(14, [1], [15], [5, 6])), (3, Way(15, [1], [4], [9, 17])));
+        var relation = Proto((1, 100UL), (2, Packed([9, 10], false)), (3, Packed([10, 11], false)), (8, Packed([12, 13, 14], false)), (9, Packed([10, 2, 11], true)), (10, Packed([1, 0, 1], false)));
+        var sud = Path.Combine(root, "sud-latest.osm.pbf");
+        await File.WriteAllBytesAsync(sud, [.. PbfBlock(strings, Proto((2, dense))), .. PbfBlock(strings, ways), .. PbfBlock(strings, Proto((4, relation)))]);
+        await DesktopCommandRouter.DispatchAsync("prepare_regional_pbf_study_area",
+            System.Text.Json.JsonSerializer.SerializeToElement(new { projectPath = project, region = "ITF1", geometry, localSourcePath = sud }), null);
+        using var extract = System.Text.Json.JsonDocument.Parse(await File.ReadAllTextAsync(Path.Combine(project, "cache", "regional-pbf", "study-area-osm.json")));
+        var exported = extract.RootElement.GetProperty("ways").EnumerateArray().ToDictionary(way => way.GetProperty("id").GetInt64());
+        Assert.Equal([10L, 11L, 13L, 15L], exported.Keys.Order());
+        Assert.True(exported[15].GetProperty("roadContextOnly").GetBoolean());
+    });
 }
