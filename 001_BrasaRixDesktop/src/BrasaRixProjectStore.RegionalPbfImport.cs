@@ -160,6 +160,10 @@ internal static partial class BrasaRixProjectStore
             var cutter = new RegionalPbfCutter(input) { Contains = polygon0.Contains, Fringe = fringe.Contains };
             cutter.Blocks(block =>
             {
+                // Turn restrictions are gathered in the same pass; the export below keeps those
+                // whose ways were selected.
+                if (block.Kind == RegionalPbfBlockKind.Relations)
+                    foreach (var relation in cutter.ReadRelations(block)) if (IsOsmTurnRestriction(relation)) turnRelations[relation.Id] = relation;
                 if (block.Kind != RegionalPbfBlockKind.Nodes) return;
                 if (cancellationToken.IsCancellationRequested) return;
                 foreach (var (node, location) in cutter.ReadNodes(block))

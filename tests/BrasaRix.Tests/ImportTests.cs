@@ -488,5 +488,6 @@ public sealed class ImportTests
         var exported = extract.RootElement.GetProperty("ways").EnumerateArray().ToDictionary(way => way.GetProperty("id").GetInt64());
         Assert.Equal([10L, 11L, 13L, 15L], exported.Keys.Order());
         Assert.True(exported[15].GetProperty("roadContextOnly").GetBoolean());
+        Assert.Equal([100L], extract.RootElement.GetProperty("relations").EnumerateArray().Select(r => r.GetProperty("id").GetInt64()));
     });
 }
