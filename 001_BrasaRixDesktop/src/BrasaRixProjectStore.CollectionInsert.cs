@@ -66,28 +66,9 @@ internal static partial class BrasaRixProjectStore
                 cancellationToken.ThrowIfCancellationRequested();
 
                 var elementInsertCommand = insertCommand;
-                // The internal id is the stored one for the element id (or ordinal), else the
-                // element id, else "@ordinal:N".
-                ExistingEntity? previous = batch[0].ElementId is not null && existingIds.ByElementId.TryGetValue(batch[0].ElementId, out var byId) ? byId
-                    : existingIds.ByOrdinal.TryGetValue(batch[0].Ordinal, out var byOrdinal) ? byOrdinal : null;
-                var internalId = previous?.InternalId ?? batch[0].ElementId ?? PresentationOrdinalPrefix + batch[0].Ordinal;
-                elementInsertCommand.Parameters["$internalId"].Value = internalId;
-                elementInsertCommand.Parameters["$elementId"].Value = (object?)batch[0].ElementId ?? DBNull.Value;
-                elementInsertCommand.Parameters["$ordinal"].Value = batch[0].Ordinal;
-                elementInsertCommand.Parameters["$json"].Value = batch[0].Json;
-                elementInsertCommand.Parameters["$entityRevision"].Value = batch[0].EntityRevision;
-                // A structured file keeps the split row: the codec columns and the remaining JSON.
-                if (IsStructured(connection)) ConfigureStructuredInsert(elementInsertCommand, collection, BrasaRixRowCodec.Split(batch[0].Json));
-                await elementInsertCommand.ExecuteNonQueryAsync(cancellationToken);
-                if (batch[0].Bounds is { } bounds)
-                {
-                    spatialEntityCommand.Parameters["$internalId"].Value = internalId;
-                    spatialEntityCommand.Parameters["$west"].Value = bounds.West;
-                    spatialEntityCommand.Parameters["$east"].Value = bounds.East;
-                    spatialEntityCommand.Parameters["$south"].Value = bounds.South;
-                    spatialEntityCommand.Parameters["$north"].Value = bounds.North;
-                    await spatialEntityCommand.ExecuteNonQueryAsync(cancellationToken);
-                }
+                // Written as a single-row insert writes it: the stored or own internal id, the split
+                // row in a structured file, and the spatial rows.
+                await InsertCollectionElementAsync(connection, collection, batch[0], BrasaRixRowCodec.Split(batch[0].Json), existingIds, elementInsertCommand, spatialEntityCommand, cancellationToken);
 
                 batch.RemoveAt(0);
             }
